@@ -1,0 +1,69 @@
+using System.ComponentModel.DataAnnotations;
+using System.ComponentModel.DataAnnotations.Schema;
+
+namespace CYRIVIA.Domain.Entities.HR
+{
+    /// <summary>
+    /// Devamsızlık istisna türleri
+    /// </summary>
+    public enum AttendanceExceptionType
+    {
+        /// <summary>
+        /// Starts at 1, unlike LeaveCategory, which starts at 0.
+        /// </summary>
+        [System.ComponentModel.Description("Sağlık Raporu")]
+        Medical = 1,                // Sağlık raporu
+        [System.ComponentModel.Description("Acil Durum")]
+        Emergency = 2,              // Acil durum
+        [System.ComponentModel.Description("Eğitim")]
+        Training = 3,               // Eğitim
+        [System.ComponentModel.Description("İş Seyahati")]
+        BusinessTrip = 4,           // İş seyahati
+        [System.ComponentModel.Description("Diğer")]
+        Other = 5                   // Diğer
+    }
+
+    /// <summary>
+    /// Holiday and Weekend are recorded as statuses, so they count as attendance rows rather than
+    /// gaps.
+    /// </summary>
+    public enum AttendanceStatus
+    {
+        [System.ComponentModel.Description("Mevcut")]
+        Present = 1,                // Mevcut
+        [System.ComponentModel.Description("Devamsız")]
+        Absent = 2,                 // Devamsız
+        [System.ComponentModel.Description("Geç Geldi")]
+        Late = 3,                   // Geç geldi
+        [System.ComponentModel.Description("Erken Çıktı")]
+        EarlyLeave = 4,             // Erken çıktı
+        [System.ComponentModel.Description("Yarım Gün")]
+        HalfDay = 5,                // Yarım gün
+        [System.ComponentModel.Description("İzinli")]
+        OnLeave = 6,                // İzinli
+        [System.ComponentModel.Description("Tatil")]
+        Holiday = 7,                // Tatil
+        [System.ComponentModel.Description("Hafta Sonu")]
+        Weekend = 8                 // Hafta sonu
+    }
+
+    /// <summary>
+    /// Zero is Paid, so an unset leave category reads as paid leave.
+    /// </summary>
+    public enum LeaveCategory
+    {
+        [System.ComponentModel.Description("Ücretli")]
+        Paid = 0,         // Ücretli
+        [System.ComponentModel.Description("Ücretsiz")]
+        Unpaid = 1,       // Ücretsiz
+        [System.ComponentModel.Description("Hastalık")]
+        Sick = 2,         // Hastalık
+        [System.ComponentModel.Description("Doğum")]
+        Maternity = 3,     // Doğum
+        /// <summary>
+        /// The last member; adding new ones after it keeps stored numbers stable.
+        /// </summary>
+        [System.ComponentModel.Description("Telafi")]
+        Compensatory = 4    // Telafi
+    }
+}

@@ -1,0 +1,28 @@
+using System.ComponentModel;
+
+namespace CYRIVIA.Domain.Entities.Warehouse;
+
+/// <summary>
+/// Handoff/Transfer kalite durumu - Beklemede, Muayenede, Onaylandı, Reddedildi, Karantinada
+/// </summary>
+public enum HandoffQualityStatus
+{
+    /// <summary>
+    /// The numbers and labels mirror QualityStatus one for one; keep the two enums aligned if
+    /// either changes.
+    /// </summary>
+    [Description("Beklemede")]
+    Pending = 0,
+    
+    [Description("Muayenede")]
+    InInspection = 1,
+    
+    [Description("Onaylandı")]
+    Approved = 2,
+    
+    [Description("Reddedildi")]
+    Rejected = 3,
+    
+    [Description("Karantinada")]
+    Quarantine = 4
+}

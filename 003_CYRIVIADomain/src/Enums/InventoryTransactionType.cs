@@ -1,0 +1,30 @@
+using System.ComponentModel;
+
+namespace CYRIVIA.Domain.Enums;
+
+/// <summary>
+/// Stok işlem tipi
+/// </summary>
+public enum InventoryTransactionType
+{
+    /// <summary>
+    /// Starts at 1, so zero means no transaction type. Scrap and Consumption are separate from
+    /// Issue.
+    /// </summary>
+    [Description("Giriş")]
+    Receipt = 1,
+    [Description("Çıkış")]
+    Issue = 2,
+    [Description("Transfer")]
+    Transfer = 3,
+    [Description("Düzeltme")]
+    Adjustment = 4,
+    [Description("Üretim")]
+    Production = 5,
+    [Description("Tüketim")]
+    Consumption = 6,
+    [Description("İade")]
+    Return = 7,
+    [Description("Fire")]
+    Scrap = 8
+}

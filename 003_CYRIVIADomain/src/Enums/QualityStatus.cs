@@ -1,0 +1,24 @@
+using System.ComponentModel;
+
+namespace CYRIVIA.Domain.Enums;
+
+/// <summary>
+/// Kalite durumu
+/// </summary>
+public enum QualityStatus
+{
+    /// <summary>
+    /// The numbers and labels mirror HandoffQualityStatus; keep the two enums aligned if either
+    /// changes.
+    /// </summary>
+    [Description("Beklemede")]
+    Pending = 0,
+    [Description("İncelemede")]
+    InInspection = 1,
+    [Description("Onaylandı")]
+    Approved = 2,
+    [Description("Reddedildi")]
+    Rejected = 3,
+    [Description("Karantinada")]
+    Quarantine = 4
+}

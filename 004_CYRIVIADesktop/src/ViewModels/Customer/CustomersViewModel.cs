@@ -1,0 +1,179 @@
+using System.Collections.ObjectModel;
+using System.Net.Http;
+using System.Windows;
+using CommunityToolkit.Mvvm.Messaging;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using CYRIVIA.Application.Common.Interfaces;
+using CYRIVIA.Application.Interfaces;
+using CYRIVIA.Desktop.Services.Pdf;
+using CYRIVIA.Desktop.Services.Geocoding;
+using CYRIVIA.Desktop.ViewModels.Common;
+using CYRIVIA.Domain.Entities.MDM;
+using CYRIVIA.Domain.Entities.Customer;
+using CYRIVIA.Infrastructure.Data;
+using CYRIVIA.Infrastructure.Services.Common;
+using CYRIVIA.Infrastructure.Services.Gartevia;
+using CYRIVIA.Infrastructure.Services.Gartevia.Models.Common;
+using CYRIVIA.Shared.Constants;
+using MapsuiView = Mapsui.UI.Wpf.MapControl;
+using Map = Mapsui.Map;
+using Mapsui.Nts.Extensions;
+using Mapsui.Tiling;
+using Mapsui.Styles;
+using Mapsui.Extensions;
+using Mapsui.Widgets.SlippyMapWidget;
+using NetTopologySuite.Geometries;
+using NtpCoordinate = NetTopologySuite.Geometries.Coordinate;
+using CYRIVIA.Domain.Entities;
+using CYRIVIA.Domain.Enums;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Win32;
+using ClosedXML.Excel;
+using CYRIVIA.Desktop.Windows;
+using CYRIVIA.Reporting.Infrastructure;
+using CYRIVIA.Reporting.Renderers;
+using CYRIVIA.Desktop.ViewModels.Reports;
+using CYRIVIA.Domain.Entities.Reporting;
+
+namespace CYRIVIA.Desktop.ViewModels.Customer
+{
+    public partial class CustomersViewModel : PageViewModel
+    {
+        /// <summary>
+        /// Each [ObservableProperty] field gets a generated PascalCase property that raises change
+        /// notification; assign through that property, because writing the field directly updates
+        /// no binding.
+        /// </summary>
+        [ObservableProperty]
+        private string? filterCityName;
+
+        /// <summary>
+        /// Collections start empty rather than null, so bindings have a list to show before
+        /// anything is loaded.
+        /// </summary>
+        [ObservableProperty]
+        private ObservableCollection<string> cityList = [];
+
+        /// <summary>
+        /// The initial sort is on "Name", ascending, since SortDescending starts false.
+        /// </summary>
+        [ObservableProperty]
+        private string selectedSortField = "Name";
+
+        [ObservableProperty]
+        private bool sortDescending = false;
+
+        [ObservableProperty]
+        private int totalCustomers = 0;
+
+        [ObservableProperty]
+        private int activeCustomers = 0;
+
+        [ObservableProperty]
+        private int passiveCustomers = 0;
+
+        /// <summary>
+        /// Decimal keeps summed credit limits free of binary floating-point rounding, so a total
+        /// such as 0.1 + 0.2 comes out as exactly 0.3.
+        /// </summary>
+        [ObservableProperty]
+        private decimal totalCreditLimit = 0;
+
+        [ObservableProperty]
+        private int eInvoiceUsers = 0;
+
+        // Ödeme Tipi Bazlı Sayılar
+        [ObservableProperty]
+        private int noPaymentTermCount = 0;
+
+        [ObservableProperty]
+        private int pesinCount = 0;
+
+        [ObservableProperty]
+        private int vadeliCount = 0;
+
+        // Cari Tipi Bazlı Sayılar
+        [ObservableProperty]
+        private int perakendeCount = 0;
+
+        [ObservableProperty]
+        private int toptanCount = 0;
+
+        [ObservableProperty]
+        private int distributorCount = 0;
+
+        // Excel import properties
+        [ObservableProperty]
+        private bool isImporting = false;
+
+        [ObservableProperty]
+        private string importMessage = string.Empty;
+
+        #region Detail Panel Properties
+
+        [ObservableProperty]
+        private ObservableCollection<CYRIVIA.Domain.Entities.Customer.CustomerContact> contacts = [];
+
+        [ObservableProperty]
+        private ObservableCollection<Address> addresses = [];
+
+        [ObservableProperty]
+        private bool isQueryingTaxNumber = false;
+
+        /// <summary>
+        /// Nullable: there is no taxpayer info until one is assigned, so anything bound to it has
+        /// to handle null.
+        /// </summary>
+        [ObservableProperty]
+        private TaxpayerInfo? lastTaxpayerInfo;
+
+        [ObservableProperty]
+        private string taxQueryMessage = string.Empty;
+
+        [ObservableProperty]
+        private ObservableCollection<CYRIVIA.Domain.Entities.MDM.City> cities = [];
+
+        [ObservableProperty]
+        private CYRIVIA.Domain.Entities.MDM.City? selectedCity;
+
+        [ObservableProperty]
+        private string newAddressLine = string.Empty;
+
+        [ObservableProperty]
+        private bool isGeneratingCode = false;
+
+        [ObservableProperty]
+        private ObservableCollection<AccountItem> availableAccounts = [];
+
+        [ObservableProperty]
+        private bool isCreatingAccount = false;
+
+        [ObservableProperty]
+        private bool isBulkAnalysisModalOpen = false;
+
+        [ObservableProperty]
+        private bool isBulkQuerying = false;
+
+        /// <summary>
+        /// BulkQueryTotal and BulkQueryProcessed both start at 0, so any progress ratio built from
+        /// them must guard against dividing by zero before a run sets the total.
+        /// </summary>
+        [ObservableProperty]
+        private int bulkQueryTotal = 0;
+
+        [ObservableProperty]
+        private int bulkQueryProcessed = 0;
+
+        [ObservableProperty]
+        private string bulkQueryStatus = string.Empty;
+
+        // Analiz Modalı Sayfalama (Pagination)
+        [ObservableProperty]
+        private ObservableCollection<CustomerAnalysisItem> analysisPageItems = [];
+
+        [ObservableProperty]
+        private int analysisPageIndex = 0;
+        #endregion
+    }
+}

@@ -1,0 +1,5 @@
+namespace CYRIVIA.Desktop.ViewModels.MDM;
+
+public partial class EditProductViewModel : PageViewModel
+{
+}

@@ -1,0 +1,11 @@
+using System.Windows;
+
+namespace CYRIVIA.Desktop.Views.Dialogs;
+
+public partial class DuplicateOrderDialog : Window
+{
+    public DuplicateOrderDialog()
+    {
+        InitializeComponent();
+    }
+}

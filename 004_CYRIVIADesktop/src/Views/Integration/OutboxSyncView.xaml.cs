@@ -1,0 +1,31 @@
+using System.Windows;
+using System.Windows.Controls;
+using CYRIVIA.Desktop.ViewModels.Integration;
+
+namespace CYRIVIA.Desktop.Views.Integration;
+
+/// <summary>
+/// Gartevia Giden Faturalar Sync View - Kod arkası
+/// View ilk yüklendiğinde Gartevia'tan veriyi çeker
+/// </summary>
+public partial class OutboxSyncView : UserControl
+{
+    public OutboxSyncView()
+    {
+        InitializeComponent();
+    }
+
+    private async void UserControl_Loaded(object sender, RoutedEventArgs e)
+    {
+        if (DataContext is OutboxSyncViewModel vm)
+        {
+            // Eğer veri yüklenmemişse Gartevia'tan çek
+            if (vm.SyncItems.Count == 0)
+            {
+                // An empty item list counts as not loaded, so coming back to a view whose fetch
+                // returned nothing fetches again.
+                await vm.FetchFromGarteviaCommand.ExecuteAsync(null);
+            }
+        }
+    }
+}

@@ -1,0 +1,15 @@
+using System.Windows.Controls;
+
+namespace CYRIVIA.Desktop.Views.Production
+{
+    public partial class CreateEditOEERecordView : UserControl
+    {
+        /// <summary>
+        /// Only loads the XAML; this view has no code-behind logic.
+        /// </summary>
+        public CreateEditOEERecordView()
+        {
+            InitializeComponent();
+        }
+    }
+}

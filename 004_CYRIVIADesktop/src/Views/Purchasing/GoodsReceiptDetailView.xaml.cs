@@ -1,0 +1,15 @@
+using System.Windows.Controls;
+
+namespace CYRIVIA.Desktop.Views.Purchasing
+{
+    public partial class GoodsReceiptDetailView : UserControl
+    {
+        /// <summary>
+        /// The view has no code-behind logic beyond loading its XAML.
+        /// </summary>
+        public GoodsReceiptDetailView()
+        {
+            InitializeComponent();
+        }
+    }
+}

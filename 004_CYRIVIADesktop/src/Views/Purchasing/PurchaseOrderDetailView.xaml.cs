@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+
+namespace CYRIVIA.Desktop.Views.Purchasing;
+
+public partial class PurchaseOrderDetailView : UserControl
+{
+    /// <summary>
+    /// No logic beyond loading the XAML component.
+    /// </summary>
+    public PurchaseOrderDetailView()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+
+namespace CYRIVIA.Desktop.Views.SysAdmin;
+
+public partial class MenuManagementView : UserControl
+{
+    /// <summary>
+    /// Unlike the sibling views, this code-behind starts no initial data load.
+    /// </summary>
+    public MenuManagementView()
+    {
+        InitializeComponent();
+    }
+}

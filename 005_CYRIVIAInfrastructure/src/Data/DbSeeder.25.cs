@@ -1,0 +1,5 @@
+namespace CYRIVIA.Infrastructure.Data;
+
+public partial class DbSeeder
+{
+}

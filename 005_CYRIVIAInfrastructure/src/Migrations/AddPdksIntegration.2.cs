@@ -1,0 +1,11 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace CYRIVIA.Infrastructure.Migrations
+{
+    /// <inheritdoc />
+    public partial class AddPdksIntegration : Migration
+    {
+    }
+}

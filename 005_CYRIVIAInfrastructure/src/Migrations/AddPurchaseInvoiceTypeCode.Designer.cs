@@ -1,0 +1,17 @@
+using CYRIVIA.Infrastructure.Data;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
+using Npgsql.EntityFrameworkCore.PostgreSQL.Metadata;
+
+#nullable disable
+
+namespace CYRIVIA.Infrastructure.Migrations
+{
+    [DbContext(typeof(CyriviaDbContext))]
+    [Migration("20260308034834_AddPurchaseInvoiceTypeCode")]
+    public partial class AddPurchaseInvoiceTypeCode : Migration
+    {
+    }
+}

@@ -1,0 +1,10 @@
+using Microsoft.EntityFrameworkCore.Metadata;
+using Microsoft.EntityFrameworkCore.Migrations;
+
+namespace CYRIVIA.Infrastructure.Migrations
+{
+    /// <inheritdoc />
+    public partial class LinkPackagingOrdersToBOM : Migration
+    {
+    }
+}

@@ -1,0 +1,1059 @@
+using System.Data;
+using CYRIVIA.Application.DTOs.Migration;
+using Microsoft.Data.SqlClient;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Logging;
+using CYRIVIA.Application.Interfaces.Migration;
+using CYRIVIA.Domain.Entities.MDM;
+using CYRIVIA.Infrastructure.Data;
+
+namespace CYRIVIA.Infrastructure.Services.Migration;
+
+public partial class ValretorMigrationService : IValretorMigrationService
+{
+    private readonly IDbContextFactory<CyriviaDbContext> _contextFactory;
+    private const string ImageUrlBackupPath = @"C:\HAMURERP\resources\products\image-urls-backup.json";
+
+    /// <summary>
+    /// VALRETOR kodu → CYRIVIA Partner.Id eslestirme tablosu.
+    /// Batch stok hareket migrasyonu icin bridge olarak kullanilir.
+    /// </summary>
+    private static string BridgeFilePath =>
+        Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "VeriGocLog", "valretor_bridge.json");
+
+    private readonly Dictionary<string, int> _valretorCodeToPartnerId = new(StringComparer.OrdinalIgnoreCase);
+
+    public ValretorMigrationService(IDbContextFactory<CyriviaDbContext> contextFactory)
+    {
+        _contextFactory = contextFactory;
+    }
+
+    /// <summary>Bridge dictionary'yi dosyaya kaydeder (restart sonrasi kullanmak icin).</summary>
+    private void SaveBridgeToFile()
+    {
+        try
+        {
+            var dir = Path.GetDirectoryName(BridgeFilePath)!;
+            Directory.CreateDirectory(dir);
+            var json = System.Text.Json.JsonSerializer.Serialize(_valretorCodeToPartnerId);
+            File.WriteAllText(BridgeFilePath, json);
+        }
+        catch { /* sessizce gec — ana akisa zarar verme */ }
+    }
+
+    /// <summary>
+    /// KRALKODU bridge'ini olusturur: VALRETOR STK_STNO → CYRIVIA Product.ProductCode → Partner.FaprikKodu.
+    /// KMMIKTAR tablosundaki VALRETOR cari kodlari ile CYRIVIA partner'lari eslestirmek icin gereklidir.
+    /// </summary>
+    private async Task EnsureValretorCodeBridgeAsync(ValretorConnectionSettings settings, CancellationToken ct)
+    {
+        // Zaten yuklenmis olan Partner migrasyonundan bridge kur
+        await using var valretorConnection = new SqlConnection(settings.GetConnectionString());
+        await valretorConnection.OpenAsync(ct);
+
+        // VALRETOR: STK_STNO (cari kodu) → CYRIVIA Partner.FaprikKodu eslestirmesi
+        var cmd = new SqlCommand(@"
+            SELECT STK_STNO
+            FROM DB_STOKLAR
+            WHERE STK_STNO IS NOT NULL AND LTRIM(RTRIM(STK_STNO)) != ''",
+            valretorConnection)
+        { CommandTimeout = 300 };
+
+        // STK_STNO tablosundaki CYRIVIA urun kodlarini topla
+        var valretorProductCodes = new List<string>();
+        await using (var reader = await cmd.ExecuteReaderAsync(ct))
+        {
+            while (await reader.ReadAsync(ct))
+                valretorProductCodes.Add(reader.GetString(0).Trim());
+        }
+
+        // CYRIVIA'deki urunleri kod ile cek (CYRIVIA.ProductCode = VALRETOR.STK_STNO)
+        await using var context = await _contextFactory.CreateDbContextAsync(ct);
+        // Only the intersection below uses these codes, and that result is never read. The bridge
+        // itself comes solely from Partner.FaprikKodu.
+        var cyriviaProducts = await context.Set<Product>()
+            .AsNoTracking()
+            .Select(p => new { p.ProductCode })
+            .ToListAsync(ct);
+        var cyriviaProductCodes = cyriviaProducts.Select(p => p.ProductCode).ToList();
+
+        // Hem VALRETOR hem CYRIVIA'de oldugu icin sadece kesismeyi al
+        var matchingCodes = valretorProductCodes.Intersect(cyriviaProductCodes, StringComparer.OrdinalIgnoreCase).ToList();
+
+        // Partner tablosundaki FaprikKodu ile bridge kur
+        // KMMIKTAR'daki KCMIKODU (PGC_CRH) degerleriyle Partner.FaprikKodu eslestirilecek
+        var partners = await context.Set<Partner>().AsNoTracking()
+            .Select(p => new { p.FaprikKodu, p.Id })
+            .ToListAsync(ct);
+
+        foreach (var p in partners)
+        {
+            // Empty codes are skipped, and when two partners share a code the first one loaded is
+            // kept. The map is case-insensitive and lives as long as this service instance, so
+            // partners added later in the same run are not picked up.
+            if (!string.IsNullOrEmpty(p.FaprikKodu) &&
+                !_valretorCodeToPartnerId.ContainsKey(p.FaprikKodu))
+            {
+                _valretorCodeToPartnerId[p.FaprikKodu] = p.Id;
+            }
+        }
+
+        // Bridge'i dosyaya kaydet — restart sonrasi kullanmak icin
+        SaveBridgeToFile();
+    }
+
+    public async Task<ConnectionTestResult> TestConnectionAsync(ValretorConnectionSettings settings, CancellationToken ct = default)
+    {
+        try
+        {
+            await using var connection = new SqlConnection(settings.GetConnectionString());
+            await connection.OpenAsync(ct);
+
+            // Count products
+            await using var productCmd = new SqlCommand("SELECT COUNT(*) FROM DB_STOKLAR", connection);
+            // The direct int cast relies on COUNT(*) returning int. A table with more rows than
+            // int can hold would need COUNT_BIG and a long.
+            var productCount = (int)(await productCmd.ExecuteScalarAsync(ct))!;
+
+            // Count customers - VALRETOR use (120-xxx) pattern
+            await using var customerCmd = new SqlCommand(@"
+                SELECT COUNT(*) FROM DB_CARI_SICIL
+                WHERE (CS_NUM LIKE '120-%' OR CS_NUM LIKE '120.%')
+                AND (CS_NUM LIKE '%-%-%' OR CS_NUM LIKE '%.%.%')", connection);
+            var customerCount = (int)(await customerCmd.ExecuteScalarAsync(ct))!;
+
+            // Count suppliers - VALRETOR use (320-xxx) pattern
+            await using var supplierCmd = new SqlCommand(@"
+                SELECT COUNT(*) FROM DB_CARI_SICIL
+                WHERE (CS_NUM LIKE '320-%' OR CS_NUM LIKE '320.%')
+                AND (CS_NUM LIKE '%-%-%' OR CS_NUM LIKE '%.%.%')", connection);
+            var supplierCount = (int)(await supplierCmd.ExecuteScalarAsync(ct))!;
+
+            return new ConnectionTestResult
+            {
+                IsConnected = true,
+                Message = $"Bağlantı başarılı. {productCount} ürün, {customerCount} müşteri, {supplierCount} tedarikçi bulundu.",
+                TotalProducts = productCount,
+                TotalCustomers = customerCount,
+                TotalSuppliers = supplierCount
+            };
+        }
+        catch (Exception ex)
+        {
+            return new ConnectionTestResult
+            {
+                IsConnected = false,
+                Message = "Bağlantı hatası",
+                ErrorDetails = ex.Message
+            };
+        }
+    }
+
+    public async Task<MigrationStatistics> GetStatisticsAsync(ValretorConnectionSettings settings, CancellationToken ct = default)
+    {
+        try
+        {
+            await using var connection = new SqlConnection(settings.GetConnectionString());
+            await connection.OpenAsync(ct);
+
+            return await GetStatisticsInternalAsync(connection, ct);
+        }
+        catch
+        {
+            return new MigrationStatistics();
+        }
+    }
+
+    private async Task<MigrationStatistics> GetStatisticsInternalAsync(SqlConnection connection, CancellationToken ct)
+    {
+        var stats = new MigrationStatistics();
+
+        // Ürünler
+        await using var productCmd = new SqlCommand("SELECT COUNT(*) FROM DB_STOKLAR", connection);
+        // Only this count is not wrapped in try/catch. If DB_STOKLAR fails, the whole statistics
+        // call falls back to zeros.
+        stats.TotalProducts = (int)(await productCmd.ExecuteScalarAsync(ct) ?? 0);
+
+        // Müşteriler - VALRETOR kullanım order (120-xxx)
+        await using var customerCmd = new SqlCommand("SELECT COUNT(*) FROM DB_CARI_SICIL WHERE (CS_NUM LIKE '120-%' OR CS_NUM LIKE '120.%') AND (CS_NUM LIKE '%-%-%' OR CS_NUM LIKE '%.%.%')", connection);
+        // Each count is isolated, so a missing legacy table shows as 0 instead of failing the
+        // whole statistics call.
+        try { stats.TotalCustomers = (int)(await customerCmd.ExecuteScalarAsync(ct) ?? 0); } catch { stats.TotalCustomers = 0; }
+
+        // Tedarikçiler - VALRETOR kullanım order (320-xxx)
+        await using var supplierCmd = new SqlCommand("SELECT COUNT(*) FROM DB_CARI_SICIL WHERE (CS_NUM LIKE '320-%' OR CS_NUM LIKE '320.%') AND (CS_NUM LIKE '%-%-%' OR CS_NUM LIKE '%.%.%')", connection);
+        try { stats.TotalSuppliers = (int)(await supplierCmd.ExecuteScalarAsync(ct) ?? 0); } catch { stats.TotalSuppliers = 0; }
+
+        // Gruplar
+        await using var groupCmd = new SqlCommand("SELECT COUNT(*) FROM DB_GRUPLAR", connection);
+        try { stats.TotalGroups = (int)(await groupCmd.ExecuteScalarAsync(ct) ?? 0); } catch { stats.TotalGroups = 0; }
+
+        // Depolar
+        await using var warehouseCmd = new SqlCommand("SELECT COUNT(*) FROM DB_DEPOLAR", connection);
+        try { stats.TotalWarehouses = (int)(await warehouseCmd.ExecuteScalarAsync(ct) ?? 0); } catch { stats.TotalWarehouses = 0; }
+
+        // Üretim kayıtları
+        await using var prodRecCmd = new SqlCommand("SELECT COUNT(*) FROM URT_SICIL", connection);
+        try { stats.TotalProductionRecords = (int)(await prodRecCmd.ExecuteScalarAsync(ct) ?? 0); } catch { stats.TotalProductionRecords = 0; }
+
+        // Üretim grupları
+        await using var prodGrpCmd = new SqlCommand("SELECT COUNT(DISTINCT US_GRPNO) FROM URT_SICIL", connection);
+        try { stats.TotalProductionGroups = (int)(await prodGrpCmd.ExecuteScalarAsync(ct) ?? 0); } catch { stats.TotalProductionGroups = 0; }
+
+        // Üretim hareketleri
+        await using var prodDataCmd = new SqlCommand("SELECT COUNT(*) FROM URT_DATA", connection);
+        try { stats.TotalProductionLines = (int)(await prodDataCmd.ExecuteScalarAsync(ct) ?? 0); } catch { stats.TotalProductionLines = 0; }
+
+        // Reçeteler
+        await using var recipeCmd = new SqlCommand("SELECT COUNT(*) FROM DB_RECSICIL", connection);
+        try { stats.TotalRecipes = (int)(await recipeCmd.ExecuteScalarAsync(ct) ?? 0); } catch { stats.TotalRecipes = 0; }
+
+        // Recipe details
+        await using var dataCmd = new SqlCommand("SELECT COUNT(*) FROM DB_RECDATA", connection);
+        try { stats.TotalRecipeDetails = (int)(await dataCmd.ExecuteScalarAsync(ct) ?? 0); } catch { stats.TotalRecipeDetails = 0; }
+
+        // Sales headers
+        await using var saleSicilCmd = new SqlCommand("SELECT COUNT(*) FROM DB_SATISSICIL", connection);
+        try { stats.TotalSalesHeaders = (int)(await saleSicilCmd.ExecuteScalarAsync(ct) ?? 0); } catch { stats.TotalSalesHeaders = 0; }
+
+        // Sales lines
+        await using var saleDataCmd = new SqlCommand("SELECT COUNT(*) FROM DB_SATISDATA", connection);
+        try { stats.TotalSalesLines = (int)(await saleDataCmd.ExecuteScalarAsync(ct) ?? 0); } catch { stats.TotalSalesLines = 0; }
+
+        // Purchase headers
+        await using var purchSicilCmd = new SqlCommand("SELECT COUNT(*) FROM DB_ALIMSICIL", connection);
+        try { stats.TotalPurchaseHeaders = (int)(await purchSicilCmd.ExecuteScalarAsync(ct) ?? 0); } catch { stats.TotalPurchaseHeaders = 0; }
+
+        // Purchase lines
+        await using var purchDataCmd = new SqlCommand("SELECT COUNT(*) FROM DB_ALIMDATA", connection);
+        try { stats.TotalPurchaseLines = (int)(await purchDataCmd.ExecuteScalarAsync(ct) ?? 0); } catch { stats.TotalPurchaseLines = 0; }
+
+        // Discounts
+        await using var discountCmd = new SqlCommand("SELECT COUNT(*) FROM DB_DISKON", connection);
+        try { stats.TotalDiscounts = (int)(await discountCmd.ExecuteScalarAsync(ct) ?? 0); } catch { stats.TotalDiscounts = 0; }
+
+        // Customer products
+        await using var custProdCmd = new SqlCommand("SELECT COUNT(*) FROM DI_STOKACIK", connection);
+        try { stats.TotalCustomerProducts = (int)(await custProdCmd.ExecuteScalarAsync(ct) ?? 0); } catch { stats.TotalCustomerProducts = 0; }
+
+        // Accounts (Hesaplar)
+        await using var accountCmd = new SqlCommand("SELECT COUNT(*) FROM DB_ERP_HESPLAN", connection);
+        try { stats.TotalAccounts = (int)(await accountCmd.ExecuteScalarAsync(ct) ?? 0); } catch { }
+
+        // Journal Headers (Fiş Sicil)
+        await using var fissicilCmd = new SqlCommand("SELECT COUNT(*) FROM DB_ERP_FISSICIL", connection);
+        try { stats.TotalJournalHeaders = (int)(await fissicilCmd.ExecuteScalarAsync(ct) ?? 0); } catch { }
+
+        // Journal Details (Fiş Data)
+        await using var fisDataCmd = new SqlCommand("SELECT COUNT(*) FROM DB_ERP_FISDATA", connection);
+        try { stats.TotalJournalDetails = (int)(await fisDataCmd.ExecuteScalarAsync(ct) ?? 0); } catch { }
+
+        // Account Openings (Hesap Devirleri)
+        await using var hesDevirCmd = new SqlCommand("SELECT COUNT(*) FROM DB_ERP_HESDEVIR", connection);
+        try { stats.TotalAccountOpenings = (int)(await hesDevirCmd.ExecuteScalarAsync(ct) ?? 0); } catch { }
+
+        // Received Checks (Alınan Çekler)
+        await using var ceklerCmd = new SqlCommand("SELECT COUNT(*) FROM DB_ACEKLER", connection);
+        try { stats.TotalReceivedChecks = (int)(await ceklerCmd.ExecuteScalarAsync(ct) ?? 0); } catch { }
+
+        // Issued Checks (Verilen Çekler)
+        await using var bCeklerCmd = new SqlCommand("SELECT COUNT(*) FROM DB_BCEKLER", connection);
+        try { stats.TotalIssuedChecks = (int)(await bCeklerCmd.ExecuteScalarAsync(ct) ?? 0); } catch { }
+
+        // Check Results (A + B combined)
+        try
+        {
+            await using var aSonucCmd = new SqlCommand("SELECT COUNT(*) FROM DB_ACEKSONUC", connection);
+            var aSonucCount = (int)(await aSonucCmd.ExecuteScalarAsync(ct) ?? 0);
+            await using var bSonucCmd = new SqlCommand("SELECT COUNT(*) FROM DB_BCEKSONUC", connection);
+            var bSonucCount = (int)(await bSonucCmd.ExecuteScalarAsync(ct) ?? 0);
+            // Both result tables are summed inside one try block. If either query fails,
+            // TotalCheckResults stays at its default.
+            stats.TotalCheckResults = aSonucCount + bSonucCount;
+        }
+        catch { }
+
+        // Transfers (Virmanlar)
+        await using var transferCmd = new SqlCommand("SELECT COUNT(*) FROM DB_VIRMANLAR", connection);
+        try { stats.TotalTransfers = (int)(await transferCmd.ExecuteScalarAsync(ct) ?? 0); } catch { }
+
+        // Collection Receipts (Tahsilat Makbuzları)
+        await using var tahmakbuzCmd = new SqlCommand("SELECT COUNT(*) FROM DB_TAHMAKBUZ", connection);
+        try { stats.TotalCollectionReceipts = (int)(await tahmakbuzCmd.ExecuteScalarAsync(ct) ?? 0); } catch { }
+
+        // Payment Receipts (Tediye Makbuzları)
+        await using var tedmakbuzCmd = new SqlCommand("SELECT COUNT(*) FROM DB_TEDMAKBUZ", connection);
+        try { stats.TotalPaymentReceipts = (int)(await tedmakbuzCmd.ExecuteScalarAsync(ct) ?? 0); } catch { }
+
+        // Expenses (Giderler)
+        await using var giderCmd = new SqlCommand("SELECT COUNT(*) FROM DB_GIDERLER", connection);
+        try { stats.TotalExpenses = (int)(await giderCmd.ExecuteScalarAsync(ct) ?? 0); } catch { }
+
+        // Current Account Openings (Cari Açılış)
+        await using var cariDevirCmd = new SqlCommand("SELECT COUNT(*) FROM DB_CARIDEVIR", connection);
+        try { stats.TotalCurrentAccountOpenings = (int)(await cariDevirCmd.ExecuteScalarAsync(ct) ?? 0); } catch { }
+
+        // Stock Movements (Stok Fişleri)
+        await using var stokFisCmd = new SqlCommand("SELECT COUNT(*) FROM DB_STOKHARE", connection);
+        try { stats.TotalStockMovements = (int)(await stokFisCmd.ExecuteScalarAsync(ct) ?? 0); } catch { }
+
+        return stats;
+    }
+
+    public async Task<MigrationResult> MigrateGroupsAsync(
+        ValretorConnectionSettings settings,
+        MigrationOptions options,
+        IProgress<MigrationProgress>? progress = null,
+        CancellationToken ct = default)
+    {
+        var result = new MigrationResult { Module = "Gruplar (Kategoriler)", StartTime = DateTime.Now };
+
+        try
+        {
+            // 1. Fetch Groups from VALRETOR
+            var groups = await GetValretorGroupsAsync(settings, ct);
+            result.TotalRecords = groups.Count;
+
+            // 2. Write to CYRIVIA
+            await using var context = await _contextFactory.CreateDbContextAsync(ct);
+
+            foreach (var group in groups)
+            {
+                try
+                {
+                    progress?.Report(new MigrationProgress
+                    {
+                        Module = result.Module,
+                        CurrentOperation = "Grup işleniyor",
+                        TotalRecords = result.TotalRecords,
+                        ProcessedRecords = result.SuccessCount + result.FailedCount + result.SkippedCount,
+                        CurrentItem = group.PADI
+                    });
+
+                    // Find existing by code
+                    var existing = await context.Set<ProductCategory>()
+                        .FirstOrDefaultAsync(c => c.CategoryCode == group.PKOD.Trim(), ct);
+
+                    if (existing != null)
+                    {
+                        if (options.UpdateExisting)
+                        {
+                            existing.CategoryName = group.PADI.Trim();
+                            existing.ModifiedDate = DateTime.UtcNow;
+                            result.SuccessCount++;
+                        }
+                        else
+                        {
+                            result.SkippedCount++;
+                        }
+                        // An existing category is counted as success or skipped and never
+                        // re-added. Its level and active flag are left untouched.
+                        continue;
+                    }
+
+                    var category = new ProductCategory
+                    {
+                        CategoryCode = group.PKOD.Trim(),
+                        CategoryName = group.PADI.Trim(),
+                        CategoryLevel = 1,
+                        IsActive = true,
+                        CreatedDate = DateTime.UtcNow
+                    };
+
+                    context.Set<ProductCategory>().Add(category);
+                    result.SuccessCount++;
+                }
+                catch (Exception ex)
+                {
+                    result.FailedCount++;
+                    result.Errors.Add($"Grup {group.PKOD}: {ex.Message}");
+                    if (!options.SkipErrors) throw;
+                }
+            }
+
+            // This is a single save for all groups, so a failure here loses every change from this
+            // run.
+            await context.SaveChangesAsync(ct);
+
+            result.IsSuccess = true;
+        }
+        catch (Exception ex)
+        {
+            result.IsSuccess = false;
+            result.Errors.Add($"Genel hata: {ex.Message}");
+        }
+
+        result.EndTime = DateTime.Now;
+        return result;
+    }
+
+    public async Task<MigrationResult> MigrateProductsAsync(
+        ValretorConnectionSettings settings,
+        MigrationOptions options,
+        IProgress<MigrationProgress>? progress = null,
+        CancellationToken ct = default)
+    {
+        var result = new MigrationResult { Module = "Ürünler (Stoklar)", StartTime = DateTime.Now };
+
+        try
+        {
+            // 0. Ensure partner code bridge is built (VALRETOR cari kodu -> CYRIVIA partner)
+            await EnsureValretorCodeBridgeAsync(settings, ct);
+
+            // 1. Fetch Products from VALRETOR (batched to avoid huge resultset & timeouts)
+            const int productBatchSize = 500;
+            var allValretorProducts = new List<ValretorProductDto>();
+            int productOffset = 0;
+            while (true)
+            {
+                // Pages are fetched until an empty batch comes back, and the offset advances by
+                // the rows actually returned. The whole table is held in memory before any write
+                // happens.
+                var batch = await GetValretorProductsAsync(settings, productOffset, productBatchSize, ct);
+                if (batch.Count == 0) break;
+                allValretorProducts.AddRange(batch);
+                productOffset += batch.Count;
+            }
+            result.TotalRecords = allValretorProducts.Count;
+
+            // 2. Write to CYRIVIA
+            await using var context = await _contextFactory.CreateDbContextAsync(ct);
+
+            // Get default unit or existing
+            int defaultUnitId = 2;
+            int defaultTaxRateId = 1;
+
+            foreach (var item in allValretorProducts)
+            {
+                try
+                {
+                    progress?.Report(new MigrationProgress
+                    {
+                        Module = result.Module,
+                        CurrentOperation = "Ürün işleniyor",
+                        TotalRecords = result.TotalRecords,
+                        ProcessedRecords = result.SuccessCount + result.FailedCount + result.SkippedCount,
+                        CurrentItem = item.STK_STADI.Trim()
+                    });
+                    
+                    string code = item.STK_STNO.Trim();
+                    string name = item.STK_STADI.Trim();
+                    string barcode = item.STK_BARKOD.Trim();
+
+                    // Check if product is deleted
+                    bool isValretorDeleted = item.STK_SLINDI == 1;
+
+                    // Check existing by code + filter out deleted records
+                    var existing = await context.Set<Product>()
+                        .FirstOrDefaultAsync(p => p.ProductCode == code && !p.IsDeleted, ct);
+
+                    if (existing != null)
+                    {
+                        if (options.UpdateExisting)
+                        {
+                            // Guard: IsDeleted CYRIVIA-owned field — VALRETOR false göndersin, silinenleri geri açmasın
+                            // Guard: BurnOilRatio CYRIVIA-owned field — VALRETOR JSON'unda yanma oranı yok, üzerine yazılmasın
+                            // Guard: Factory/material/timing ID'ler CYRIVIA-ownds package page WRITES these
+                            var preserveDeleted = existing.IsDeleted;
+                            var preserveBurnOil = existing.BurnOilRatio;
+                            var preserveFactory = existing.FactoryId;
+                            var preserveUnitsPerCase = existing.UnitsPerCase;
+                            var preserveCasePackType = existing.CasePackType;
+                            var preserveUnitSize = existing.UnitSize;
+                            var preserveUnitSizeUnit = existing.UnitSizeUnit;
+                            var preserveBoardWeight = existing.BoardWeightGram;
+                            var preserveCasePackagingId = existing.CasePackagingMaterialId;
+                            var preserveVacuumCase = existing.IsVacuumCasePackRequired;
+                            var preserveBoardPackagingId = existing.BoardPackagingMaterialId;
+                            var preserveEpeBarrier = existing.EpeBarrierThicknessCm;
+                            var preserveInnerPackaging = existing.InnerPackaging;
+                            var preserveGreaseproofPosition = existing.GreaseproofPosition;
+                            var preservePackagingOrderId = existing.PackagingOrderId;
+                            var preserveCookingMode = existing.CookingMode;
+                            var preservePreparationTemp = existing.PreparationTempCelsius;
+                            // When UpdateExisting is set, every packaging, cooking and preparation
+                            // field read here is written back unchanged below, so a re-import
+                            // never overwrites values kept in CYRIVIA. A field must be added both
+                            // here and in the restore block to survive an update.
+                            var preservePreparationMinutes = existing.PreparationMinutes;
+                            var preservePreparationSeconds = existing.PreparationSeconds;
+                            var preservePreparationMWatt = existing.PreparationMWatt;
+                            var preservePreparationPowerLevel = existing.PreparationPowerLevel;
+                            var preserveIsInductionCompatible = existing.IsInductionCompatible;
+                            var preserveCookingDegree = existing.CookingDegree;
+
+                            existing.ProductCode = code;
+                            existing.ProductName = name;
+                            existing.Barcode = string.IsNullOrEmpty(barcode) ? null : barcode;
+                            // Restore DerivedCase — package UI only edits Unit/BoardRaw
+                            if (string.IsNullOrEmpty(existing.DerivedCase) && !string.IsNullOrEmpty(item.STK_DERIVEDCASE?.Trim()))
+                                existing.DerivedCase = item.STK_DERIVEDCASE.Trim();
+                            // This restore runs after the VALRETOR fields are assigned and before the
+                            // deleted-status sync, so IsDeleted can only change through the
+                            // explicit soft-delete or revive branches below.
+                            existing.IsDeleted = preserveDeleted;
+                            existing.BurnOilRatio = preserveBurnOil;
+                            existing.FactoryId = preserveFactory;
+                            existing.UnitsPerCase = preserveUnitsPerCase;
+                            existing.CasePackType = preserveCasePackType;
+                            existing.UnitSize = preserveUnitSize;
+                            existing.UnitSizeUnit = preserveUnitSizeUnit;
+                            existing.BoardWeightGram = preserveBoardWeight;
+                            existing.CasePackagingMaterialId = preserveCasePackagingId;
+                            existing.IsVacuumCasePackRequired = preserveVacuumCase;
+                            existing.BoardPackagingMaterialId = preserveBoardPackagingId;
+                            existing.EpeBarrierThicknessCm = preserveEpeBarrier;
+                            existing.InnerPackaging = preserveInnerPackaging;
+                            existing.GreaseproofPosition = preserveGreaseproofPosition;
+                            existing.PackagingOrderId = preservePackagingOrderId;
+                            existing.CookingMode = preserveCookingMode;
+                            existing.PreparationTempCelsius = preservePreparationTemp;
+                            existing.PreparationMinutes = preservePreparationMinutes;
+                            existing.PreparationSeconds = preservePreparationSeconds;
+                            existing.PreparationMWatt = preservePreparationMWatt;
+                            existing.PreparationPowerLevel = preservePreparationPowerLevel;
+                            existing.IsInductionCompatible = preserveIsInductionCompatible;
+                            existing.CookingDegree = preserveCookingDegree;
+                            // Restore VALRETOR-set weight/thickness
+                            if (item.STK_PAKET_ICI > 0)
+                            {
+                                // STK_PAKET_ICI is in kilograms and stored in grams, for example
+                                // 0.25 kg becomes 250 g. A zero or negative value leaves the
+                                // existing weight untouched, but thickness below is always
+                                // overwritten.
+                                existing.NetWeight = item.STK_PAKET_ICI * 1000m; // kg → gram
+                                existing.GramWeightGram = item.STK_PAKET_ICI * 1000m;
+                            }
+                            existing.Thickness = item.STK_KALINLIK;
+                            existing.ThicknessMin = item.STK_KALINLIK;
+                            existing.ThicknessMax = item.STK_KALINLIK;
+                            existing.ThicknessMm = item.STK_KALINLIK;
+
+                            // — §6 STK_OZELTANIM1–4 → CYRIVIA kolonlari —
+                            if (!string.IsNullOrEmpty(item.STK_OZELTANIM1?.Trim()))
+                                existing.ProductColor = item.STK_OZELTANIM1.Trim();
+                            if (!string.IsNullOrEmpty(item.STK_OZELTANIM2?.Trim()) && decimal.TryParse(item.STK_OZELTANIM2.Trim(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var fatContent))
+                                existing.FatContent = Math.Max(fatContent, 0);
+                            if (!string.IsNullOrEmpty(item.STK_OZELTANIM3?.Trim()))
+                            {
+                                var val3 = item.STK_OZELTANIM3.Trim();
+                                var owner3 = val3.Equals("DBY", StringComparison.OrdinalIgnoreCase) ? "Dilimleme Bayii" :
+                                             val3.Equals("BY", StringComparison.OrdinalIgnoreCase) ? "Büyük Bayi" : val3; // KurbanKesimUretimi — fallback to raw value
+                                // KurbanOwner is only filled when still null, so a value already
+                                // set in CYRIVIA is never replaced. DBY and BY map to fixed
+                                // labels, and any other code is stored as it is.
+                                if (existing.KurbanOwner == null) existing.KurbanOwner = owner3;
+                            }
+                            if (!string.IsNullOrEmpty(item.STK_OZELTANIM4?.Trim()))
+                                existing.ProductionNotes = item.STK_OZELTANIM4.Trim();
+                            // STK_OZELTANIM5 — gramaj aralığı
+                            if (!string.IsNullOrEmpty(item.STK_OZELTANIM5?.Trim()))
+                            {
+                                // The range must be exactly "min-max", for example "180-220" gives
+                                // GramWeightMin 180 and GramWeightMax 220. A negative number or a
+                                // third part makes the split length differ from 2, so nothing is
+                                // written.
+                                var parts = item.STK_OZELTANIM5.Trim().Split('-');
+                                if (parts.Length == 2
+                                    && decimal.TryParse(parts[0].Trim(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var min)
+                                    && decimal.TryParse(parts[1].Trim(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var max))
+                                {
+                                    existing.GramWeightMin = min;
+                                    existing.GramWeightMax = max;
+                                }
+                            }
+                            
+                            // Handle deleted status update + SOFT DELETE (keep history)
+                            if (isValretorDeleted && !existing.IsDeleted)
+                            {
+                                // VALRETOR'de silinmis ise → CYRIVIA'de de soft delete (tarih tutulsun)
+                                existing.IsDeleted = true;
+                                existing.DeletedDate = DateTime.UtcNow;
+                                existing.ModifiedDate = DateTime.UtcNow;
+                                result.Warnings.Add($"🗑️ Ürün soft silindi (tarih tutuldu): {code} - {name}");
+                            }
+                            else if (!isValretorDeleted && existing.IsDeleted)
+                            {
+                                // VALRETOR'de aktif ise → CYRIVIA'de silinmemis olarak revive et
+                                existing.IsDeleted = false;
+                                existing.DeletedDate = null;
+                                existing.ModifiedDate = DateTime.UtcNow;
+                                result.Warnings.Add($"♻️ Ürün aktive edildi: {code} - {name}");
+                            }
+
+                            // — STK_NOTU → internal description fallback (first line only) —
+                            var noteLines = item.STK_NOTU?.Split('\n', '\r') ?? Array.Empty<string>();
+                            var firstNote = noteLines.Select(l => l.Trim()).FirstOrDefault(l => !string.IsNullOrEmpty(l) && l.Length > 3);
+                            if (firstNote != null)
+                                existing.InternalDescription = firstNote;
+
+                            existing.ModifiedDate = DateTime.UtcNow;
+                            result.SuccessCount++;
+                        }
+                        else
+                        {
+                            result.SkippedCount++;
+                        }
+                        continue;
+                    }
+
+                    var product = new Product
+                    {
+                        ProductCode = code,
+                        ProductName = name,
+                        Barcode = string.IsNullOrEmpty(barcode) ? null : barcode,
+                        DerivedCase = !string.IsNullOrEmpty(item.STK_DERIVEDCASE?.Trim()) ? item.STK_DERIVEDCASE.Trim() : null,
+                        UnitId = defaultUnitId,
+                        SalesTaxRateId = defaultTaxRateId,
+                        ProductType = ProductTypeEnum.Intermediate,
+                        IsActive = true,
+                        IsDeleted = isValretorDeleted,
+                        BurnOilRatio = 0,
+                        NetWeight = item.STK_PAKET_ICI > 0 ? item.STK_PAKET_ICI * 1000m : null, // VALRETOR Kg → CYRIVIA Gram (1 kg = 1000 g)
+                        GramWeightGram = item.STK_PAKET_ICI > 0 ? item.STK_PAKET_ICI * 1000m : null,
+                        Thickness = item.STK_KALINLIK,
+                        ThicknessMin = item.STK_KALINLIK,
+                        ThicknessMax = item.STK_KALINLIK,
+                        ThicknessMm = item.STK_KALINLIK,
+                        CreatedDate = DateTime.UtcNow,
+                        // — VALRETOR'dan çekilen yeni alanlar —
+                        MainProducerPartnerId = item.STK_MUSTERIKODU > 0 && _valretorCodeToPartnerId.TryGetValue(item.STK_MUSTERIKODU.ToString(), out var producerId) ? producerId : null,
+                        Specification = string.IsNullOrEmpty(item.STK_DOKUMNO) ? null : $"Doküman No: {item.STK_DOKUMNO}",
+                        // — STK_OZELTANIM1–4 → CYRIVIA —
+                        ProductColor = !string.IsNullOrEmpty(item.STK_OZELTANIM1?.Trim()) ? item.STK_OZELTANIM1.Trim() : null,
+                        FatContent = decimal.TryParse(item.STK_OZELTANIM2?.Trim(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var fc) ? Math.Max(fc, 0) : 0,
+                        KurbanOwner = item.STK_OZELTANIM3?.Trim().Equals("DBY", StringComparison.OrdinalIgnoreCase) == true ? "Dilimleme Bayii"
+                                    : item.STK_OZELTANIM3?.Trim().Equals("BY", StringComparison.OrdinalIgnoreCase) == true ? "Büyük Bayi"
+                                    : string.IsNullOrEmpty(item.STK_OZELTANIM3?.Trim()) ? null : item.STK_OZELTANIM3.Trim(),
+                        ProductionNotes = !string.IsNullOrEmpty(item.STK_OZELTANIM4?.Trim()) ? item.STK_OZELTANIM4.Trim() : null,
+                        GramWeightMin = null, GramWeightMax = null, // Parsed below from STK_OZELTANIM5
+                        // — STK_NOTU → internal description (first line only) —
+                        InternalDescription = item.STK_NOTU?.Split('\n', '\r').Select(l => l.Trim()).FirstOrDefault(l => !string.IsNullOrEmpty(l) && l.Length > 3)
+                    };
+
+                    // Parse gramaj range from OZELTANIM5
+                    if (!string.IsNullOrEmpty(item.STK_OZELTANIM5?.Trim()))
+                    {
+                        var parts = item.STK_OZELTANIM5.Trim().Split('-');
+                        if (parts.Length == 2
+                            && decimal.TryParse(parts[0].Trim(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var gMin)
+                            && decimal.TryParse(parts[1].Trim(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var gMax))
+                        {
+                            product.GramWeightMin = gMin;
+                            product.GramWeightMax = gMax;
+                        }
+                    }
+
+                    context.Set<Product>().Add(product);
+                    result.SuccessCount++;
+                }
+                catch (Exception ex)
+                {
+                    result.FailedCount++;
+                    result.Errors.Add($"Ürün {item.STK_STNO}: {ex.Message}");
+                    // Without SkipErrors the first failing row aborts the loop. It is then
+                    // reported as a general error, and none of the pending changes are saved.
+                    if (!options.SkipErrors) throw;
+                }
+            }
+
+            // All inserts and updates are saved in one SaveChanges after the loop. If it throws,
+            // nothing from this run is persisted, even though SuccessCount already reflects the
+            // whole loop.
+            await context.SaveChangesAsync(ct);
+
+            result.IsSuccess = true;
+        }
+        catch (Exception ex)
+        {
+            result.IsSuccess = false;
+            result.Errors.Add($"Genel hata: {ex.Message}");
+        }
+
+        result.EndTime = DateTime.Now;
+        return result;
+    }
+
+    /// <summary>
+    /// Yalnızca ambalaj ve ürün özelliklerini VALRETOR'den okur ve CYRIVIA'e yazar (mevcut ürünleri günceller).
+    /// PACK/KOLI kapasiteleri artık kullanılmayıyor — CYRIVIA kendi değerlerini girer.
+    /// </summary>
+    public async Task<MigrationResult> MigratePackagingDataAsync(
+        ValretorConnectionSettings settings,
+        MigrationOptions options,
+        IProgress<MigrationProgress>? progress = null,
+        CancellationToken ct = default)
+    {
+        var result = new MigrationResult { Module = "Ambalaj & Ürün Özellikleri", StartTime = DateTime.Now };
+
+        try
+        {
+            // 1. VALRETOR'den tüm ürünleri çek (batch)
+            const int batchSize = 500;
+            var valretorProducts = new List<ValretorProductDto>();
+            int offset = 0;
+            while (true)
+            {
+                var batch = await GetValretorProductsAsync(settings, offset, batchSize, ct);
+                if (batch.Count == 0) break;
+                valretorProducts.AddRange(batch);
+                offset += batch.Count;
+            }
+            result.TotalRecords = valretorProducts.Count;
+
+            // 2. CYRIVIA ürünlerini çek
+            await using var context = await _contextFactory.CreateDbContextAsync(ct);
+            var cyriviaProducts = await context.Set<Product>()
+                .Where(p => !p.IsDeleted && p.IsActive)
+                .ToListAsync(ct);
+
+            // 3. Her VALRETOR ürünü için CYRIVIA'de eşleşeni bul ve ambalaj/özellik alanlarını güncelle
+            foreach (var valretor in valretorProducts)
+            {
+                try
+                {
+                    progress?.Report(new MigrationProgress
+                    {
+                        Module = result.Module,
+                        CurrentOperation = "Ambalaj/özellikler yazılıyor",
+                        TotalRecords = result.TotalRecords,
+                        ProcessedRecords = result.SuccessCount + result.FailedCount + result.SkippedCount,
+                        CurrentItem = valretor.STK_STADI.Trim()
+                    });
+
+                    var code = valretor.STK_STNO.Trim();
+                    // The match is case-insensitive and limited to active, non-deleted products.
+                    // Deleted or inactive products are counted as skipped.
+                    var existing = cyriviaProducts.FirstOrDefault(p =>
+                        string.Equals(p.ProductCode, code, StringComparison.OrdinalIgnoreCase));
+
+                    if (existing == null || !options.UpdateExisting)
+                    {
+                        result.SkippedCount++;
+                        continue;
+                    }
+
+                    bool changed = false;
+                    var warnings = new List<string>();
+
+                    // ── Ambalaj → CasePackType ──
+                    if (!string.IsNullOrEmpty(valretor.STK_AMBALAJSEKLI))
+                    {
+                        // Every legacy packaging text except "Vakum", including unknown ones, maps
+                        // to Standart.
+                        var newCasePackType = valretor.STK_AMBALAJSEKLI.Trim() switch
+                        {
+                            "Vakum" => CasePackType.Vakumlu,
+                            "Standart" => CasePackType.Standart,
+                            "Ham" => CasePackType.Standart,
+                            "Ambalaj" => CasePackType.Standart,
+                            _ => CasePackType.Standart,
+                        };
+                        if (existing.CasePackType != newCasePackType)
+                        {
+                            existing.CasePackType = newCasePackType;
+                            changed = true;
+                        }
+                    }
+
+                    // ── Janwurst → IsJanWurst ──
+                    if (valretor.STK_PISTO == 1 && existing.IsJanWurst != true)
+                    {
+                        existing.IsJanWurst = true;
+                        changed = true;
+                    }
+
+                    // ── PeloidYeri → GreaseproofPosition ──
+                    if (!string.IsNullOrEmpty(valretor.STK_PELOIDYERI) && valretor.STK_PELOIDYERI != "Kılıf Dışında")
+                    {
+                        var newPosition = valretor.STK_PELOIDYERI switch
+                        {
+                            "Parça İçinde" => GreaseproofPositionType.InPiece,
+                            "Parça Üzerinde" => GreaseproofPositionType.OnPiece,
+                            _ => GreaseproofPositionType.InPiece
+                        };
+                        if (existing.GreaseproofPosition != newPosition)
+                        {
+                            existing.GreaseproofPosition = newPosition;
+                            changed = true;
+                        }
+                        // The warning is only reported when the product actually changed. An
+                        // unknown value that is already InPiece produces no warning.
+                        if (valretor.STK_PELOIDYERI != "Parça İçinde" && valretor.STK_PELOIDYERI != "Parça Üzerinde")
+                        {
+                            warnings.Add($"PeloidYeri '{valretor.STK_PELOIDYERI}' bilinmeyen değer, InPiece olarak atandı");
+                        }
+                    }
+
+                    // ── BaskiSekli → PrintType ──
+                    if (!string.IsNullOrEmpty(valretor.STK_BASKISEKLI) && valretor.STK_BASKISEKLI != "-1")
+                    {
+                        // VALRETOR baskı şekli value'den CYRIVIA PrintType'a eşleme
+                        // VALRETOR: 1=İçi Rapor Baskılı, 2=Dışı Rapor Baskılı, 3=Dışı Çift Numaralı (Logolu)
+                        if (int.TryParse(valretor.STK_BASKISEKLI.Trim(), out var baskiSekli))
+                        {
+                            var newPrintType = baskiSekli switch
+                            {
+                                1 => PrintType.IcBaskili,
+                                2 => PrintType.DisBaskili,
+                                3 => PrintType.DisCiftNumarali,
+                                _ => PrintType.None
+                            };
+                            if (existing.PrintType != newPrintType)
+                            {
+                                existing.PrintType = newPrintType;
+                                changed = true;
+                            }
+                        }
+                    }
+
+                    // ── ParseAluminumSealCode tekrar çalıştır (AluminumSealCode'dan SealCode+ParsedUnitPerSeal) ──
+                    if (!string.IsNullOrEmpty(existing.AluminumSealCode))
+                    {
+                        // The private static ParseAluminumSealCode on PackageFieldCommands is
+                        // called through reflection, so renaming it or changing its signature is
+                        // not caught by the compiler. If the method is not found, the default
+                        // tuple with false leaves the seal fields unchanged.
+                        var prop = typeof(PackageFieldCommands).GetMethod("ParseAluminumSealCode",
+                            System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+                        var parsed = (false, SealCode.Kurumsal512, 0);
+                        if (prop != null)
+                            parsed = ((bool, SealCode, int))prop.Invoke(null, [existing.AluminumSealCode])!;
+                        // The parsed values are only applied when the parse reports success and
+                        // the seal code or units-per-seal differ.
+                        if (parsed.Item1 && (existing.SealCode != parsed.Item2 || existing.ParsedUnitPerSeal != parsed.Item3))
+                        {
+                            existing.SealCode = parsed.Item2;
+                            existing.ParsedUnitPerSeal = parsed.Item3;
+                            changed = true;
+                        }
+                    }
+
+                    // ── Ürün Özellikleri Sayfası: KISL + ONDAFSON Sync ──
+                    if (!string.IsNullOrEmpty(valretor.STK_OZELTANIM4?.Trim()))
+                    {
+                        // KISL PK221 - Koli Isıl İşlem Aralığı (infeedTempMax reused: 36-40)
+                        if (decimal.TryParse(valretor.STK_OZELTANIM4.Trim(),
+                            System.Globalization.NumberStyles.Any,
+                            System.Globalization.CultureInfo.InvariantCulture,
+                            out var kisl))
+                        {
+                            if (existing.InfeedTempMax != kisl) { existing.InfeedTempMax = kisl; changed = true; }
+                        }
+                    }
+                    if (!string.IsNullOrEmpty(valretor.STK_OZELTANIM5?.Trim()))
+                    {
+                        // ONDAFSON PK221 - On Dakika Fason (outfeedCenterTemp reused: 5 Min.)
+                        if (decimal.TryParse(valretor.STK_OZELTANIM5.Trim(),
+                            System.Globalization.NumberStyles.Any,
+                            System.Globalization.CultureInfo.InvariantCulture,
+                            out var fas))
+                        {
+                            if (existing.OutfeedCenterTemp != fas) { existing.OutfeedCenterTemp = fas; changed = true; }
+                        }
+                    }
+
+                    if (changed)
+                    {
+                        existing.ModifiedDate = DateTime.UtcNow;
+                        if (warnings.Count > 0)
+                            result.Warnings.AddRange(warnings);
+                        result.SuccessCount++;
+                    }
+                    else
+                    {
+                        result.SkippedCount++;
+                    }
+                }
+                catch (Exception ex)
+                {
+                    result.FailedCount++;
+                    result.Errors.Add($"Ürün {valretor.STK_STNO}: {ex.Message}");
+                    if (!options.SkipErrors) throw;
+                }
+            }
+
+            await context.SaveChangesAsync(ct);
+            result.IsSuccess = true;
+        }
+        catch (Exception ex)
+        {
+            result.IsSuccess = false;
+            result.Errors.Add($"Genel hata: {ex.Message}");
+        }
+
+        result.EndTime = DateTime.Now;
+        return result;
+    }
+
+    public async Task<MigrationResult> RefreshWeightConversionsAsync(
+        ValretorConnectionSettings settings,
+        IProgress<MigrationProgress>? progress = null,
+        CancellationToken ct = default)
+    {
+        var result = new MigrationResult { Module = "Agirlik Donusumleri Yenileme", StartTime = DateTime.Now };
+
+        try
+        {
+            progress?.Report(new MigrationProgress
+            {
+                Module = result.Module,
+                CurrentOperation = "Mevcut birim donusumleri siliniyor...",
+                TotalRecords = 0,
+                ProcessedRecords = 0
+            });
+
+            await using var context = await _contextFactory.CreateDbContextAsync(ct);
+
+            // 1. Remove ALL existing ProductUnitConversion records
+            var deletedCount = await context.ProductUnitConversions.ExecuteDeleteAsync(ct);
+            result.Warnings.Add($"Silinen mevcut donusum: {deletedCount}");
+
+            // 2. Fetch products
+            progress?.Report(new MigrationProgress
+            {
+                Module = result.Module,
+                CurrentOperation = "VALRETOR2013 urunleri okunuyor...",
+                TotalRecords = 0,
+                ProcessedRecords = 0
+            });
+
+            const int batchSize = 500;
+            var allValretorProducts = new List<ValretorProductDto>();
+            int batchOffset = 0;
+            while (true)
+            {
+                var batch = await GetValretorProductsAsync(settings, batchOffset, batchSize, ct);
+                if (batch.Count == 0) break;
+                allValretorProducts.AddRange(batch);
+                batchOffset += batch.Count;
+            }
+
+            // The total counts only products carrying a package weight or a case count. Products
+            // skipped for having no match are still included in it.
+            result.TotalRecords = allValretorProducts.Count(k => k.STK_PAKET_ICI > 0 || k.STK_KOLI_ICI > 0);
+
+            // 3. Load CYRIVIA products by ProductCode
+            var cyriviaProducts = await context.Set<Product>()
+                .ToDictionaryAsync(p => p.ProductCode, p => p, ct);
+
+            // 4. Load existing Unit IDs for AD, GR, KG and KOL
+            var unitMap = await context.Set<Unit>()
+                .ToDictionaryAsync(u => u.UnitCode, u => u.Id, ct);
+            // If a unit code is missing, a fixed fallback id is used that may not exist in the
+            // Unit table.
+            int unitAD = unitMap.GetValueOrDefault("AD", 1);
+            int unitGR = unitMap.GetValueOrDefault("GR", 7);
+            int unitKOL = unitMap.GetValueOrDefault("KOL", 3);
+            int unitKG = unitMap.GetValueOrDefault("KG", 6);
+
+            int conversionsCreated = 0;
+            int productsUpdated = 0;
+
+            // 5. For each VALRETOR product with STK_PAKET_ICI or STK_KOLI_ICI, create conversions
+            foreach (var item in allValretorProducts)
+            {
+                if (item.STK_PAKET_ICI <= 0 && item.STK_KOLI_ICI <= 0) continue;
+
+                var code = item.STK_STNO.Trim();
+                if (!cyriviaProducts.TryGetValue(code, out var cyriviaProduct))
+                {
+                    result.SkippedCount++;
+                    continue;
+                }
+
+                try
+                {
+                    progress?.Report(new MigrationProgress
+                    {
+                        Module = result.Module,
+                        CurrentOperation = "Birim donusumleri olusturuluyor",
+                        TotalRecords = result.TotalRecords,
+                        ProcessedRecords = conversionsCreated,
+                        CurrentItem = $"{code} - {item.STK_STADI.Trim()}"
+                    });
+
+                    if (item.STK_PAKET_ICI > 0)
+                    {
+                        // Update Product.NetWeight with PAKET_ICI (VALRETOR Kg → CYRIVIA Gram)
+                        var newWeightGram = item.STK_PAKET_ICI * 1000m;
+                        // Only NetWeight is refreshed here. GramWeightGram is not touched.
+                        if (cyriviaProduct.NetWeight != newWeightGram)
+                        {
+                            cyriviaProduct.NetWeight = newWeightGram;
+                            cyriviaProduct.ModifiedDate = DateTime.UtcNow;
+                            productsUpdated++;
+                        }
+
+                        // AD → GR conversion (Gram)
+                        context.ProductUnitConversions.Add(new ProductUnitConversion
+                        {
+                            ProductId = cyriviaProduct.Id,
+                            FromUnitId = unitAD,
+                            ToUnitId = unitGR,
+                            ConversionFactor = newWeightGram,
+                            Description = $"1 adet = {newWeightGram:N0} gram (VALRETOR2013)",
+                            IsActive = true,
+                            CreatedDate = DateTime.UtcNow
+                        });
+                        conversionsCreated++;
+
+                        // AD → KG conversion (Kilogram)
+                        context.ProductUnitConversions.Add(new ProductUnitConversion
+                        {
+                            ProductId = cyriviaProduct.Id,
+                            FromUnitId = unitAD,
+                            ToUnitId = unitKG,
+                            ConversionFactor = item.STK_PAKET_ICI,
+                            Description = $"1 adet = {item.STK_PAKET_ICI:N3} kg (VALRETOR2013)",
+                            IsActive = true,
+                            CreatedDate = DateTime.UtcNow
+                        });
+                        conversionsCreated++;
+                    }
+
+                    // The case count becomes KOL→AD, for example 12 means 1 koli = 12 adet. It is
+                    // added independently of the package weight.
+                    if (item.STK_KOLI_ICI > 0)
+                    {
+                        // KOL → AD conversion (Koliden Adede)
+                        context.ProductUnitConversions.Add(new ProductUnitConversion
+                        {
+                            ProductId = cyriviaProduct.Id,
+                            FromUnitId = unitKOL,
+                            ToUnitId = unitAD,
+                            ConversionFactor = item.STK_KOLI_ICI,
+                            Description = $"1 koli = {item.STK_KOLI_ICI:N0} adet (VALRETOR2013)",
+                            IsActive = true,
+                            CreatedDate = DateTime.UtcNow
+                        });
+                        conversionsCreated++;
+                    }
+
+                    result.SuccessCount++;
+                }
+                catch (Exception ex)
+                {
+                    result.FailedCount++;
+                    result.Errors.Add($"Urun {code}: {ex.Message}");
+                }
+            }
+
+            await context.SaveChangesAsync(ct);
+
+            result.IsSuccess = true;
+            // Insert(0) and Insert(1) put these totals ahead of the deleted-count warning added
+            // earlier.
+            result.Warnings.Insert(0, $"Guncellenen urunler (NetWeight): {productsUpdated}");
+            result.Warnings.Insert(1, $"Olusturulan birim donusumleri (AD→GR + AD→KG + KOL→AD): {conversionsCreated}");
+        }
+        catch (Exception ex)
+        {
+            result.IsSuccess = false;
+            result.Errors.Add($"Genel hata: {ex.Message}");
+        }
+
+        result.EndTime = DateTime.Now;
+        return result;
+    }
+}

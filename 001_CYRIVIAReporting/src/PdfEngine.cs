@@ -30,6 +30,10 @@ public static class PdfEngine
         {
             if (_hazir) return;
             QuestPDF.Settings.License = LicenseType.Community;
+            // Since QuestPDF 2026.9 system fonts are off and a missing glyph throws by default; the
+            // earlier defaults are kept so symbols that Lato lacks (✓ ☐ ⚠) come from system fonts.
+            QuestPDF.Settings.UseSystemFonts = true;
+            QuestPDF.Settings.ThrowOnMissingTextGlyphs = false;
             var dizin = Path.Combine(Path.GetTempPath(), "cyrivia-questpdf");
             Directory.CreateDirectory(dizin);
             QuestPDF.Settings.TemporaryStoragePath = dizin;
@@ -60,14 +64,14 @@ public static class PdfEngine
                 ?? throw new InvalidOperationException(
                     "Gömülü font bulunamadı: " + kaynak +
                     ". PDF üretimi fontsuz çalışamaz — csproj'daki EmbeddedResource girdileri silinmiş olabilir.");
-            QuestPDF.Drawing.FontManager.RegisterFont(akis);
+            QuestPDF.Drawing.FontManager.RegisterFontFromStream(akis);
         }
     }
 
     // ------------------------------------------------------------------
     // TÜRKÇE FONT SINAMASI
     //
-    // CheckIfAllTextGlyphsAreAvailable statik global bir ayardır; üretim süresince
+    // ThrowOnMissingTextGlyphs statik global bir ayardır; üretim süresince
     // açılır ve ardından önceki değerine geri döndürülür.
     // ------------------------------------------------------------------
 
@@ -76,8 +80,8 @@ public static class PdfEngine
         EnsureInitialized();
         // The glyph check is a process-wide setting, so another PDF generated on another thread
         // during this call also sees it switched on.
-        var eskiDegeri = QuestPDF.Settings.CheckIfAllTextGlyphsAreAvailable;
-        QuestPDF.Settings.CheckIfAllTextGlyphsAreAvailable = true;
+        var eskiDegeri = QuestPDF.Settings.ThrowOnMissingTextGlyphs;
+        QuestPDF.Settings.ThrowOnMissingTextGlyphs = true;
         try
         {
             // With the check on, generation throws if any character below lacks a glyph in the
@@ -106,7 +110,7 @@ public static class PdfEngine
         finally
         {
             // Restores the caller's value even when generation throws on a missing glyph.
-            QuestPDF.Settings.CheckIfAllTextGlyphsAreAvailable = eskiDegeri;
+            QuestPDF.Settings.ThrowOnMissingTextGlyphs = eskiDegeri;
         }
     }
 }

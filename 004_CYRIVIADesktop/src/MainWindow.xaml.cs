@@ -24,6 +24,13 @@ public partial class MainWindow : MetroWindow
                 vm.PropertyChanged += OnMainVmPropertyChanged;
         };
         PreviewMouseDown += MainWindow_PreviewMouseDown;
+        // Each login shows this same window again; the session (user, menu rights, favourites,
+        // first screen) starts when it appears.
+        IsVisibleChanged += async (_, e) =>
+        {
+            if (e.NewValue is true && DataContext is MainViewModel vm)
+                await vm.StartSessionAsync();
+        };
         // This runs after InitializeComponent, so Title already holds the XAML title, which gets
         // the warning appended.
         VeritabaniUyarisiniGoster();

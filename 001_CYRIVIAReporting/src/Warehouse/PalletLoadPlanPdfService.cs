@@ -1,4 +1,3 @@
-using CYRIVIA.Application.Ambar.PalletPlans;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
@@ -229,7 +228,7 @@ public class PalletLoadPlanPdfService : IPalletLoadPlanPdfService
                 layers.PrimaryLayer();
 
                 // Palet zemini
-                layers.Layer().TranslateX(Sx(0)).TranslateY(Sy(0))
+                layers.Layer().OffsetX(Sx(0)).OffsetY(Sy(0))
                     .Width((float)v.PaletUzunlukCm * olcek).Height((float)v.PaletGenislikCm * olcek)
                     .Border(1).BorderColor(Colors.Grey.Darken1)
                     .Background(Colors.Grey.Lighten4);
@@ -244,7 +243,7 @@ public class PalletLoadPlanPdfService : IPalletLoadPlanPdfService
                     var bh = Math.Min((float)b.BoyCm * olcek, yukseklikPt - y);
                     if (bw <= 0 || bh <= 0) continue;
 
-                    layers.Layer().TranslateX(x).TranslateY(y)
+                    layers.Layer().OffsetX(x).OffsetY(y)
                         .Width(bw).Height(bh)
                         .Border(0.8f).BorderColor(Colors.Grey.Darken3)
                         .Background(b.Dondurulmus ? Colors.Amber.Lighten3 : Colors.Blue.Lighten4)

@@ -36,7 +36,7 @@ public record GoogleTaniRaporu(
     {
         get
         {
-            var sb = new System.Text.StringBuilder();
+            var sb = new global::System.Text.StringBuilder();
             // Fixed day-first pattern with the current culture; ZamanDamgasi is printed as stored,
             // with no time-zone conversion.
             sb.AppendLine("GOOGLE MAPS BAĞLANTI TANISI — " + ZamanDamgasi.ToString("dd.MM.yyyy HH:mm:ss"));

@@ -20,5 +20,7 @@ public enum DeliveryNoteStatus
     [Description("Teslim Edildi")]
     Delivered = 3,
     [Description("İptal Edildi")]
-    Cancelled = 4
+    Cancelled = 4,
+    [Description("İade Edildi")]
+    Returned = 5
 }

@@ -22,5 +22,7 @@ public enum InvoiceStatus
     [Description("Ödendi")]
     Paid = 4,
     [Description("İptal Edildi")]
-    Cancelled = 5
+    Cancelled = 5,
+    Closed = Paid,
+    Reversed = 6,
 }

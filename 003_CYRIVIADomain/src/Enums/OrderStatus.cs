@@ -8,7 +8,8 @@ namespace CYRIVIA.Domain.Enums;
 public enum OrderStatus
 {
     /// <summary>
-    /// Cancelled is 5 and comes last, so a higher number does not always mean further along.
+    /// Cancelled is 5 and sits between the shipping and invoicing steps, so a higher number does
+    /// not always mean further along.
     /// </summary>
     [Description("Taslak")]
     Draft = 0,
@@ -21,5 +22,11 @@ public enum OrderStatus
     [Description("Teslim Edildi")]
     Delivered = 4,
     [Description("İptal Edildi")]
-    Cancelled = 5
+    Cancelled = 5,
+    [Description("Kısmi Sevk")]
+    PartialShipped = 6,
+    [Description("Faturalandı")]
+    Invoiced = 7,
+    [Description("Tamamlandı")]
+    Completed = 8
 }

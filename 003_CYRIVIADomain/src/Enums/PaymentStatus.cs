@@ -17,5 +17,6 @@ public enum PaymentStatus
     [Description("Ödendi")]
     Paid = 2,
     [Description("Vadesi Geçti")]
-    Overdue = 3
+    Overdue = 3,
+    Partial = PartiallyPaid,
 }

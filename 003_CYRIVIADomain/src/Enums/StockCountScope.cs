@@ -1,17 +1,5 @@
 namespace CYRIVIA.Domain.Enums;
 
-public enum StockCountScope
-{
-    /// <summary>
-    /// Values are numbered explicitly, so keep them stable.
-    /// </summary>
-    All = 0,
-    RawMaterial = 1,
-    SemiFinished = 2,
-    FinishedGoods = 3,
-    Trading = 4
-}
-
 public static class StockCountScopeExtensions
 {
     /// <summary>

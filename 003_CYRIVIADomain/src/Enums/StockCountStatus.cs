@@ -26,5 +26,7 @@ public enum StockCountStatus
     [Description("Muhasebeleşti")]
     Posted = 6,
     [Description("Storno")]
-    Reversed = 7
+    Reversed = 7,
+    Eslendi = Approved,
+    Kapatildi = Posted,
 }

@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Threading;
-using CYRIVIA.Desktop.Controls;
 
 namespace CYRIVIA.Desktop.Helpers;
 

@@ -4,7 +4,7 @@ namespace CYRIVIA.Desktop.Helpers;
 /// Rapor, envanter vb. ekranlar için dönem (tarih aralığı) hesaplayıcı.
 /// Tüm ekranlarda tek bir tanım; mali yıl başlangıcı ayarlardan okunur.
 /// </summary>
-public static class DateRangeHelper
+public static partial class DateRangeHelper
 {
     /// <summary>
     /// Verilen tarihin ait olduğu mali yılın (fiscal year) başlangıç tarihi.

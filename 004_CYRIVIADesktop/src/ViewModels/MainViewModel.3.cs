@@ -2,7 +2,6 @@ using System.Collections.ObjectModel;
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using CYRIVIA.Desktop.Constants;
 using CYRIVIA.Desktop.Models;
 using CYRIVIA.Desktop.Services;
 
@@ -41,9 +40,6 @@ public partial class MainViewModel : BaseViewModel
     [ObservableProperty]
     private bool _canSeeIntegration;
 
-    [ObservableProperty]
-    private bool _isSidebarCollapsed;
-
     /// <summary>
     /// The sidebar starts expanded at 280 units; this width is independent of IsSidebarCollapsed,
     /// so both must be set together to keep them consistent.
@@ -64,13 +60,7 @@ public partial class MainViewModel : BaseViewModel
     private ObservableCollection<MenuItemInfo> _filteredMenuItems;
 
     [ObservableProperty]
-    private bool _isMenuSearchOpen;
-
-    [ObservableProperty]
     private int _selectedSearchIndex;
-
-    [ObservableProperty]
-    private string _menuSectionToExpand;
 
     /// <summary>
     /// HasFavorites is a separate flag, not derived from this collection, so it must be updated
@@ -78,9 +68,6 @@ public partial class MainViewModel : BaseViewModel
     /// </summary>
     [ObservableProperty]
     private ObservableCollection<FavoriteMenuItem> _favoriteMenuItems;
-
-    [ObservableProperty]
-    private bool _hasFavorites;
 
     // Admin Menu Sub-permissions
     [ObservableProperty]

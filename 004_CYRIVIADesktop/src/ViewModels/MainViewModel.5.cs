@@ -3,8 +3,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CYRIVIA.Application.Interfaces;
 using CYRIVIA.Desktop.Services;
-using CYRIVIA.Application.Planning;
-using CYRIVIA.Shared.Inventory;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace CYRIVIA.Desktop.ViewModels;

@@ -9,23 +9,11 @@ using CYRIVIA.Desktop.Models;
 using CYRIVIA.Domain.Entities.Notification;
 using CYRIVIA.Desktop.ViewModels.HR;
 using CYRIVIA.Desktop.ViewModels.Quality;
-using CYRIVIA.Desktop.ViewModels.Mt;
-using CYRIVIA.Desktop.ViewModels.Crm;
-using CYRIVIA.Desktop.ViewModels.Srm;
-using CYRIVIA.Desktop.ViewModels.Definition;
 using CYRIVIA.Desktop.ViewModels.Production;
-using CYRIVIA.Desktop.ViewModels.Integrator;
 using CYRIVIA.Desktop.ViewModels.Finance;
 using CYRIVIA.Desktop.ViewModels.Sales;
 using CYRIVIA.Desktop.ViewModels.Logistics;
-using CYRIVIA.Desktop.ViewModels.Payroll;
-using CYRIVIA.Desktop.ViewModels.Inventory;
-using CYRIVIA.Desktop.ViewModels.Admin;
-using CYRIVIA.Desktop.ViewModels.Reporting;
-using CYRIVIA.Desktop.ViewModels.Documents;
-using CYRIVIA.Desktop.ViewModels.Notifications;
-using CYRIVIA.Application.Common.Interfaces.Notifications;
-using CYRIVIA.Application.Common.Authorization;
+using CYRIVIA.Desktop.ViewModels.Communication;
 
 namespace CYRIVIA.Desktop.ViewModels;
 
@@ -821,7 +809,7 @@ public partial class MainViewModel : BaseViewModel
     }
 
     [RelayCommand]
-    private void NavigateToDispatchLists()
+    public void NavigateToDispatchLists()
     {
         _ = _navigationService.NavigateTo("DispatchLists");
     }
@@ -1155,7 +1143,7 @@ public partial class MainViewModel : BaseViewModel
     }
 
     [RelayCommand]
-    private void NavigateToPaymentReceipts()
+    public void NavigateToPaymentReceipts()
     {
         // The payment receipt list, the create command and the pending POS receipts command all
         // open the single "TahsilatMakbuzu" screen.
@@ -1369,13 +1357,9 @@ public partial class MainViewModel : BaseViewModel
     [RelayCommand]
     private void ShowAllNotifications()
     {
-        // GetRequiredService throws when the type is not registered and otherwise returns an
-        // instance. The pattern only names that result.
-        if (_serviceProvider.GetRequiredService<NotificationListViewModel>() is { } listVm)
+        // The notification list opens as a screen of its own, taken from the container.
+        if (_serviceProvider.GetRequiredService<UserNotificationsViewModel>() is { } listVm)
         {
-            // The recipient scope is set before navigating, so the list is already tenant-wide
-            // when it opens.
-            listVm.Recipients = NotificationRecipients.AllForTenant;
             _navigationService.NavigateToAsync(listVm);
         }
     }
@@ -1385,21 +1369,17 @@ public partial class MainViewModel : BaseViewModel
     {
         if (notification is null) return;
 
-        // The dispatcher is resolved for each click rather than held in a field, and it is handed
-        // to the list view model that acts on the click.
-        var dispatcher = _serviceProvider.GetRequiredService<INotificationDispatcher>();
         // When the notification list is already the current screen, that same instance handles the
         // click, so its state and filters stay in place. Otherwise a new one is resolved from the
         // container.
-        var vm = CurrentViewModel as NotificationListViewModel
-                 ?? _serviceProvider.GetRequiredService<NotificationListViewModel>();
-        // The scope is forced to tenant-wide on both paths, so a reused list that showed another
-        // scope is switched before it handles the click.
-        vm.Recipients = NotificationRecipients.AllForTenant;
+        var vm = CurrentViewModel as UserNotificationsViewModel
+                 ?? _serviceProvider.GetRequiredService<UserNotificationsViewModel>();
+        if (!ReferenceEquals(vm, CurrentViewModel))
+            await _navigationService.NavigateToAsync(vm);
 
-        // The list view model receives the navigation service, so any screen the notification
-        // points to opens through the same service as menu navigation.
-        await vm.HandleClickAsync(notification, dispatcher, _navigationService);
+        // The clicked notification is marked read and shown selected in the list.
+        await vm.MarkAsReadCommand.ExecuteAsync(notification);
+        vm.SelectedNotification = notification;
     }
 
     [RelayCommand]
@@ -1526,5 +1506,464 @@ public partial class MainViewModel : BaseViewModel
     private void NavigateToValretor2013GelenSync()
     {
         _ = _navigationService.NavigateTo("Valretor2013GelenSync");
+    }
+
+    // ---------- Shell: start, session, permissions, menu search, favourites, screens ----------
+
+    private List<MenuItemInfo> _allMenuItems = new();
+    private Dictionary<string, MenuItemInfo> _menuItemsByKey = new();
+
+    /// <summary>Screens left for a sub page, newest on top; GoBack returns to them.</summary>
+    private readonly Stack<BaseViewModel> _history = new();
+
+    /// <summary>Menu entries of the administration that only ADMIN members see.</summary>
+    private static readonly HashSet<string> AdminOnlyMenuKeys = new(StringComparer.Ordinal)
+    {
+        "DataResetViewModel",
+        "VpnYonetimiViewModel",
+        "AddressResolutionViewModel",
+    };
+
+    /// <summary>CanView flags not named after one menu entry: the entries they follow.</summary>
+    private static readonly Dictionary<string, string[]> FlagMenuKeys = new(StringComparer.Ordinal)
+    {
+        ["Geography"] = new[] { "CountriesViewModel", "CitiesViewModel", "DistrictsViewModel" },
+        ["Gs1Prefixes"] = new[] { "BarcodePrefixesViewModel" },
+    };
+
+    /// <summary>CanSee flags: the menu section each one shows.</summary>
+    private static readonly Dictionary<string, string> SectionFlags = new(StringComparer.Ordinal)
+    {
+        ["Production"] = "ÜRETİM",
+        ["Quality"] = "KALİTE",
+        ["Maintenance"] = "BAKIM",
+        ["Finance"] = "FİNANS",
+        ["Accounting"] = "MUHASEBE",
+        ["Documents"] = "DOKÜMAN",
+        ["Notifications"] = "BİLDİRİMLER",
+        ["Reports"] = "RAPORLAR",
+        ["Integration"] = "ENTEGRASYON",
+    };
+
+    [ObservableProperty]
+    private string _currentPageTitle = string.Empty;
+
+    [ObservableProperty]
+    private string _currentPageBreadcrumb = string.Empty;
+
+    [ObservableProperty]
+    private string _currentUserDisplayName = string.Empty;
+
+    public MainViewModel(
+        INavigationService navigationService,
+        IServiceProvider serviceProvider,
+        ThemeService themeService,
+        IAuthService authService,
+        Services.IAuthorizationService authorizationService,
+        IUserMenuFavoritesService favoritesService)
+    {
+        _navigationService = navigationService;
+        _serviceProvider = serviceProvider;
+        _themeService = themeService;
+        _authService = authService;
+        _authorizationService = authorizationService;
+        _favoritesService = favoritesService;
+        _currentViewModel = null!;
+        _menuSearchText = string.Empty;
+        _filteredMenuItems = new();
+        _favoriteMenuItems = favoritesService.Favorites;
+        Title = "CYRIVIA ERP";
+
+        InitializeMenuSearch();
+        MenuItemKeyMapper.Register(_menuItemsByKey);
+        _isDarkTheme = themeService.CurrentTheme == ThemeType.Dark;
+    }
+
+    public int? CurrentUserId => _authService.CurrentUser?.Id;
+
+    /// <summary>
+    /// Runs when the main window appears after a login: the user's name, the menu flags from the
+    /// permissions App loaded, the user's favourites, and the dashboard as the first screen.
+    /// </summary>
+    public async Task StartSessionAsync()
+    {
+        var user = _authService.CurrentUser;
+        CurrentUserDisplayName = string.IsNullOrWhiteSpace(user?.FullName) ? user?.Username ?? string.Empty : user!.FullName;
+        OnPropertyChanged(nameof(CurrentUserId));
+        ApplyPermissions();
+
+        await _favoritesService.LoadAsync();
+        FavoriteMenuItems = _favoritesService.Favorites;
+        HasFavorites = FavoriteMenuItems.Count > 0;
+
+        if (CurrentViewModel == null) NavigateToDashboard();
+    }
+
+    /// <summary>Forgets the screens of the session that ends at logout.</summary>
+    public void ResetSession()
+    {
+        _history.Clear();
+        CurrentViewModel = null!;
+        MenuSearchText = string.Empty;
+        IsMenuSearchOpen = false;
+    }
+
+    private bool CanSeeMenuItem(MenuItemInfo item)
+    {
+        if (AdminOnlyMenuKeys.Contains(item.Key ?? string.Empty)) return _authorizationService.IsAdmin;
+        return string.IsNullOrEmpty(item.RequiredPermissionCode) || _authorizationService.HasPermission(item.RequiredPermissionCode);
+    }
+
+    /// <summary>
+    /// Sets each CanViewX flag from the permission of the menu entry XViewModel, and each CanSee
+    /// flag from whether its section holds an entry the user may open.
+    /// </summary>
+    private void ApplyPermissions()
+    {
+        foreach (var prop in GetType().GetProperties())
+        {
+            if (prop.PropertyType != typeof(bool) || !prop.CanWrite) continue;
+            bool? visible = null;
+            if (prop.Name.StartsWith("CanView", StringComparison.Ordinal))
+            {
+                var name = prop.Name["CanView".Length..];
+                var keys = FlagMenuKeys.TryGetValue(name, out var k) ? k : new[] { name + "ViewModel" };
+                visible = keys.Any(key => _menuItemsByKey.TryGetValue(key, out var item) && CanSeeMenuItem(item));
+            }
+            else if (prop.Name.StartsWith("CanSee", StringComparison.Ordinal)
+                     && SectionFlags.TryGetValue(prop.Name["CanSee".Length..], out var section))
+            {
+                visible = _allMenuItems.Any(m => m.Section == section && CanSeeMenuItem(m));
+            }
+            if (visible.HasValue) prop.SetValue(this, visible.Value);
+        }
+    }
+
+    // Menu search: every word must occur in the entry's name, keywords, description or section,
+    // ignoring case and Turkish letters (ı/i, ş/s ...). Only entries the user may open are listed.
+    partial void OnMenuSearchTextChanged(string value)
+    {
+        var words = CYRIVIA.Shared.Helpers.TurkishSearch.Normalize(value)
+            .Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        if (words.Length == 0)
+        {
+            FilteredMenuItems = new();
+            IsMenuSearchOpen = false;
+            return;
+        }
+
+        var hits = _allMenuItems
+            .Where(m => CanSeeMenuItem(m))
+            .Where(m => words.All(w => CYRIVIA.Shared.Helpers.TurkishSearch.NormalizedContains(
+                $"{m.Name} {m.Keywords} {m.Description} {m.Section}", w)));
+        FilteredMenuItems = new System.Collections.ObjectModel.ObservableCollection<MenuItemInfo>(hits);
+        SelectedSearchIndex = FilteredMenuItems.Count > 0 ? 0 : -1;
+        IsMenuSearchOpen = FilteredMenuItems.Count > 0;
+    }
+
+    /// <summary>Moves the highlighted search result up or down, staying inside the list.</summary>
+    public void MoveSearchSelection(int delta)
+    {
+        if (FilteredMenuItems == null || FilteredMenuItems.Count == 0) return;
+        SelectedSearchIndex = Math.Clamp(SelectedSearchIndex + delta, 0, FilteredMenuItems.Count - 1);
+    }
+
+    /// <summary>Opens the highlighted search result and closes the search.</summary>
+    public void ConfirmSearchSelection()
+    {
+        if (FilteredMenuItems == null || SelectedSearchIndex < 0 || SelectedSearchIndex >= FilteredMenuItems.Count) return;
+        var item = FilteredMenuItems[SelectedSearchIndex];
+        IsMenuSearchOpen = false;
+        MenuSearchText = string.Empty;
+        SelectMenuItemCommand.Execute(item);
+    }
+
+    public bool IsKnownMenuKey(string menuKey) => _menuItemsByKey.ContainsKey(menuKey);
+
+    public bool IsFavorite(string menuKey) => FavoriteMenuItems?.Any(f => f.MenuItemKey == menuKey) == true;
+
+    /// <summary>
+    /// Shows a screen in the main window. A current screen with unsaved work may keep the user; a
+    /// screen whose permission the user lacks is refused. A sub page keeps the current screen for
+    /// GoBack; a menu screen starts a new history.
+    /// </summary>
+    public Task<bool> ShowPageAsync(BaseViewModel viewModel, bool isSubPage)
+    {
+        if (ReferenceEquals(viewModel, CurrentViewModel)) return Task.FromResult(true);
+        if (viewModel is PageViewModel page && !string.IsNullOrEmpty(page.RequiredPermissionCode)
+            && !_authorizationService.HasPermission(page.RequiredPermissionCode))
+        {
+            ErrorMessage = $"'{page.PageTitle}' sayfası için yetkiniz yok.";
+            return Task.FromResult(false);
+        }
+        if (!CanLeaveCurrent()) return Task.FromResult(false);
+
+        if (isSubPage) PushCurrentToHistory();
+        else _history.Clear();
+        CurrentViewModel = viewModel;
+        return Task.FromResult(true);
+    }
+
+    /// <summary>True when the current screen lets the user go (INavigationGuard asks the user).</summary>
+    private bool CanLeaveCurrent()
+    {
+        if (CurrentViewModel is not INavigationGuard guard) return true;
+        var leave = false;
+        guard.RequestLeave(() => leave = true);
+        return leave;
+    }
+
+    partial void OnCurrentViewModelChanged(BaseViewModel value)
+    {
+        var title = (value as PageViewModel)?.PageTitle ?? value?.Title ?? string.Empty;
+        CurrentPageTitle = title;
+        CurrentPageBreadcrumb = string.IsNullOrEmpty(title) ? "Ana Sayfa" : $"Ana Sayfa / {title}";
+    }
+
+    /// <summary>Keeps the current screen so GoBack can return to it.</summary>
+    public void PushCurrentToHistory()
+    {
+        if (CurrentViewModel != null) _history.Push(CurrentViewModel);
+    }
+
+    /// <summary>Returns to the previous screen, or to the dashboard when there is none.</summary>
+    [RelayCommand]
+    public void GoBack()
+    {
+        if (_history.Count == 0)
+        {
+            NavigateToDashboard();
+            return;
+        }
+        if (!CanLeaveCurrent()) return;
+        var previous = _history.Pop();
+        CurrentViewModel = previous;
+        previous.OnNavigatedBack();
+    }
+
+    /// <summary>
+    /// Returns to the latest screen of the given type in the history (dropping the screens after
+    /// it); when there is none, opens a new one of that type.
+    /// </summary>
+    public void GoBackToOrNavigate(Type pageType)
+    {
+        if (_history.Any(pageType.IsInstanceOfType))
+        {
+            if (!CanLeaveCurrent()) return;
+            BaseViewModel previous;
+            do previous = _history.Pop();
+            while (!pageType.IsInstanceOfType(previous));
+            CurrentViewModel = previous;
+            previous.OnNavigatedBack();
+            return;
+        }
+        NavigateTo(pageType, null, isSubPage: false);
+    }
+
+    /// <summary>Opens a new screen of the given view model type, from the container.</summary>
+    public void NavigateTo(Type viewModelType, string? breadcrumb, bool isSubPage)
+    {
+        if (_serviceProvider.GetService(viewModelType) is not BaseViewModel viewModel)
+        {
+            ErrorMessage = $"Sayfa açılamadı: {viewModelType.Name}";
+            return;
+        }
+        if (!ShowPageAsync(viewModel, isSubPage).Result) return;
+        if (!string.IsNullOrEmpty(breadcrumb)) CurrentPageBreadcrumb = breadcrumb;
+    }
+
+    // ---------- Sub pages the screens open (detail, edit and create forms) ----------
+    // Each one takes the page's view model from the container, lets it load its record, and shows
+    // it with the current screen kept for GoBack. A page that opens on one record loads it in its
+    // InitializeAsync(id) unless it names its own loader.
+
+    /// <summary>Opens a sub page, prepared by <paramref name="prepare"/> before it shows.</summary>
+    private async Task OpenSubPageAsync<T>(Func<T, Task>? prepare = null, string? breadcrumb = null) where T : BaseViewModel
+    {
+        if (_serviceProvider.GetService<T>() is not { } vm)
+        {
+            ErrorMessage = $"Sayfa açılamadı: {typeof(T).Name}";
+            return;
+        }
+        try
+        {
+            if (prepare != null) await prepare(vm);
+        }
+        catch (Exception ex)
+        {
+            ErrorMessage = $"Sayfa açılamadı: {ex.Message}";
+            return;
+        }
+        if (await ShowPageAsync(vm, isSubPage: true) && breadcrumb != null) CurrentPageBreadcrumb = breadcrumb;
+    }
+
+    public Task NavigateToProductDetail(int productId)
+        => OpenSubPageAsync<MDM.ProductDetailViewModel>(vm => vm.InitializeAsync(productId));
+
+    public Task NavigateToCustomerDetail(int customerId)
+        => OpenSubPageAsync<Customer.CustomerDetailViewModel>(vm => vm.InitializeAsync(customerId));
+
+    public Task NavigateToSupplierDetail(int supplierId)
+        => OpenSubPageAsync<Supplier.SupplierDetailViewModel>(vm => vm.InitializeAsync(supplierId));
+
+    public Task NavigateToWarehouseDetail(int warehouseId)
+        => OpenSubPageAsync<Warehouse.WarehouseDetailViewModel>(vm => vm.InitializeAsync(warehouseId));
+
+    public Task NavigateToSalesOrderDetail(int salesOrderId)
+        => OpenSubPageAsync<SalesOrderDetailViewModel>(vm => vm.InitializeAsync(salesOrderId));
+
+    public Task NavigateToEditSalesOrder(int salesOrderId)
+        => OpenSubPageAsync<EditSalesOrderViewModel>(vm => vm.InitializeAsync(salesOrderId));
+
+    /// <summary>A new delivery note, filled from the sales order when one is given.</summary>
+    public Task NavigateToCreateDeliveryNote(int? salesOrderId)
+        => OpenSubPageAsync<CreateDeliveryNoteViewModel>(vm => vm.InitializeAsync(salesOrderId));
+
+    public Task NavigateToEditDeliveryNote(int deliveryNoteId)
+        => OpenSubPageAsync<EditDeliveryNoteViewModel>(vm => vm.InitializeAsync(deliveryNoteId));
+
+    /// <summary>
+    /// A new sales invoice from a source ("SIPARIS" a sales order, "IRSALIYE" a delivery note,
+    /// "MANUEL" none), filled from the given document.
+    /// </summary>
+    public Task NavigateToCreateSalesInvoice(string sourceType, int? deliveryNoteId, int? salesOrderId)
+        => OpenSubPageAsync<CreateSalesInvoiceViewModel>(vm => vm.InitializeAsync(sourceType, deliveryNoteId, salesOrderId));
+
+    public Task NavigateToEditSalesInvoice(int invoiceId)
+        => OpenSubPageAsync<EditSalesInvoiceViewModel>(vm => vm.InitializeAsync(invoiceId));
+
+    public Task NavigateToEditSalesInvoiceForm(int invoiceId) => NavigateToEditSalesInvoice(invoiceId);
+
+    public Task NavigateToSalesInvoiceDetail(int invoiceId)
+        => OpenSubPageAsync<SalesInvoiceDetailViewModel>(vm => vm.InitializeAsync(invoiceId));
+
+    /// <summary>Back to the quotation list, which reloads when it is shown again.</summary>
+    public void NavigateToSalesQuotationsRefreshed() => GoBackToOrNavigate(typeof(SalesQuotationsViewModel));
+
+    public Task NavigateToEditPurchaseInvoice(int invoiceId)
+        => OpenSubPageAsync<Purchasing.EditPurchaseInvoiceViewModel>(vm => vm.InitializeForEditAsync(invoiceId));
+
+    public Task NavigateToPurchaseInvoiceDetail(int invoiceId)
+        => OpenSubPageAsync<Purchasing.PurchaseInvoiceDetailViewModel>(vm => vm.InitializeAsync(invoiceId));
+
+    public Task NavigateToEditGoodsReceipt(int receiptId)
+        => OpenSubPageAsync<Purchasing.EditGoodsReceiptViewModel>(vm => vm.InitializeForEditAsync(receiptId));
+
+    public Task NavigateToGoodsReceiptDetail(int receiptId, Purchasing.GoodsReceiptDetailTab tab)
+        => OpenSubPageAsync<Purchasing.GoodsReceiptDetailViewModel>(vm => vm.InitializeAsync(receiptId, tab));
+
+    public Task NavigateToNewPurchaseRequisition()
+        => OpenSubPageAsync<Purchasing.PurchaseRequisitionFormViewModel>(vm => vm.InitializeForNewAsync());
+
+    public Task NavigateToEditPurchaseRequisition(int requisitionId)
+        => OpenSubPageAsync<Purchasing.PurchaseRequisitionFormViewModel>(vm => vm.InitializeForEditAsync(requisitionId));
+
+    /// <summary>A new purchase quotation, tied to the requisition when one is given.</summary>
+    public Task NavigateToNewPurchaseQuotation(int? requisitionId)
+        => OpenSubPageAsync<Purchasing.PurchaseQuotationFormViewModel>(vm => vm.InitializeForNewAsync(requisitionId));
+
+    public Task NavigateToEditPurchaseQuotation(int quotationId)
+        => OpenSubPageAsync<Purchasing.PurchaseQuotationFormViewModel>(vm => vm.InitializeForEditAsync(quotationId));
+
+    public Task NavigateToQuotationComparison(int requisitionId)
+        => OpenSubPageAsync<Purchasing.QuotationComparisonViewModel>(vm => vm.InitializeForRequisitionAsync(requisitionId));
+
+    /// <summary>The quotation list narrowed to one requisition.</summary>
+    public Task NavigateToQuotationsForRequisition(int requisitionId, string requisitionNumber)
+        => OpenSubPageAsync<Purchasing.PurchaseQuotationsViewModel>(vm => vm.InitializeForRequisitionAsync(requisitionId, requisitionNumber));
+
+    public Task NavigateToEditStockCount(int stockCountId)
+        => OpenSubPageAsync<Warehouse.EditStockCountViewModel>(vm => vm.InitializeAsync(stockCountId));
+
+    public Task NavigateToPackagingOrderDetail(int packagingOrderId)
+        => OpenSubPageAsync<PackagingOrderDetailViewModel>(vm => vm.InitializeAsync(packagingOrderId));
+
+    public Task NavigateToPackagingOrderLines(int packagingOrderId)
+        => OpenSubPageAsync<PackagingOrderLinesViewModel>(vm => vm.InitializeAsync(packagingOrderId));
+
+    /// <summary>The pallet load planner: the stored plan, or a new plan when none is given.</summary>
+    public Task PaletPlanlayiciyiAc(int? planId)
+        => OpenSubPageAsync<MDM.PalletLoadPlannerViewModel>(vm => planId.HasValue ? vm.InitializeForEditAsync(planId.Value) : vm.InitializeAsync());
+
+    public Task NavigateToChecksForCheck(int checkId)
+        => OpenSubPageAsync<ChecksViewModel>(vm => vm.InitializeAndViewCheckAsync(checkId));
+
+    /// <summary>A new receipt (collection) or payment voucher, optionally with a payment method chosen.</summary>
+    public Task NavigateToCreatePaymentReceiptForm(
+        CYRIVIA.Domain.Entities.Finance.PaymentReceiptType receiptType = CYRIVIA.Domain.Entities.Finance.PaymentReceiptType.Receipt,
+        CYRIVIA.Domain.Entities.Finance.PaymentMethod? paymentMethod = null)
+        => OpenSubPageAsync<CreatePaymentReceiptViewModel>(vm => vm.InitializeAsync(receiptType, paymentMethod));
+
+    public Task NavigateToEditPaymentReceiptForm(int receiptId)
+        => OpenSubPageAsync<CreatePaymentReceiptViewModel>(vm => vm.InitializeForEditAsync(receiptId));
+
+    /// <summary>The POS receipts still waiting for the bank, as a menu screen.</summary>
+    public async Task NavigateToPendingPosReceiptsForm()
+    {
+        if (_serviceProvider.GetService<PendingPosReceiptsViewModel>() is { } vm)
+            await ShowPageAsync(vm, isSubPage: false);
+    }
+
+    public Task NavigateToCreateExpenseVoucherForm()
+        => OpenSubPageAsync<CreateExpenseVoucherViewModel>();
+
+    public Task NavigateToEditExpenseVoucherForm(int voucherId)
+        => OpenSubPageAsync<CreateExpenseVoucherViewModel>(vm => vm.InitializeForEditAsync(voucherId));
+
+    public Task NavigateToCreateTransfer() => OpenSubPageAsync<CreateTransferViewModel>();
+
+    public Task NavigateToEditLedgerTransaction(int transactionId)
+        => OpenSubPageAsync<Accounting.LedgerTransactionDetailViewModel>(vm => vm.InitializeAsync(transactionId));
+
+    public Task NavigateToAccountLedgerStatementForAccount(int accountId)
+        => OpenSubPageAsync<Accounting.AccountLedgerStatementViewModel>(vm => vm.InitializeForAccountAsync(accountId));
+
+    public Task NavigateToAccountLedgerStatementForCode(string accountCode)
+        => OpenSubPageAsync<Accounting.AccountLedgerStatementViewModel>(vm => vm.InitializeForCodeAsync(accountCode));
+
+    // Shortcuts of a business partner (customer or supplier) from the partner lists.
+
+    /// <summary>The partner's account statement, with the partner chosen through the navigation context.</summary>
+    public async Task NavigateToCariEkstresiAsync(int partnerId, bool isSupplier)
+    {
+        var context = _serviceProvider.GetRequiredService<INavigationContext>();
+        var name = await PartnerNameAsync(partnerId);
+        if (isSupplier)
+        {
+            context.SetSupplierFilter(partnerId, name);
+            await OpenSubPageAsync<SupplierStatementViewModel>();
+        }
+        else
+        {
+            context.SetCustomerFilter(partnerId, name);
+            await OpenSubPageAsync<CustomerStatementViewModel>();
+        }
+    }
+
+    /// <summary>The partner's invoices: the sales or purchase invoice list narrowed to the partner.</summary>
+    public Task NavigateToCariFaturalariAsync(int partnerId, bool isSupplier)
+        => isSupplier
+            ? OpenPartnerListAsync<Purchasing.PurchaseInvoicesViewModel>(partnerId)
+            : OpenPartnerListAsync<SalesInvoicesViewModel>(partnerId);
+
+    /// <summary>The partner's receipts and payment vouchers.</summary>
+    public Task NavigateToCariMakbuzlariAsync(int partnerId, bool isSupplier)
+        => OpenPartnerListAsync<PaymentReceiptsViewModel>(partnerId);
+
+    private async Task OpenPartnerListAsync<T>(int partnerId) where T : BaseViewModel
+    {
+        var name = await PartnerNameAsync(partnerId);
+        await OpenSubPageAsync<T>(async vm =>
+        {
+            if (vm is Base.ICariyeGoreSuzulebilir list) await list.CariyeGoreSuzAsync(partnerId, name);
+        });
+    }
+
+    private async Task<string> PartnerNameAsync(int partnerId)
+    {
+        var factory = _serviceProvider.GetRequiredService<Microsoft.EntityFrameworkCore.IDbContextFactory<CYRIVIA.Infrastructure.Data.CyriviaDbContext>>();
+        await using var context = await factory.CreateDbContextAsync();
+        return await Microsoft.EntityFrameworkCore.EntityFrameworkQueryableExtensions.FirstOrDefaultAsync(
+            context.BusinessPartners.Where(p => p.Id == partnerId).Select(p => p.CompanyName)) ?? string.Empty;
     }
 }

@@ -120,6 +120,8 @@ public partial class CyriviaDbContext : DbContext
             }
 
         // Metin kolonları büyük/küçük harf duyarsız collation ile karşılaştırılır.
+        // Deterministic, so LIKE and substring searches keep working on PostgreSQL before 18.
+        modelBuilder.HasCollation("ci_und_as", locale: "und-u-ks-level2", provider: "icu", deterministic: true);
         foreach (var et in modelBuilder.Model.GetEntityTypes())
             foreach (var p in et.GetProperties())
                 if (p.ClrType == typeof(string))

@@ -11,6 +11,8 @@ public partial class CyriviaDbContext : DbContext
 {
     protected override void OnModelCreating(ModelBuilder modelBuilder)
     {
+        IliskiEslemeleri(modelBuilder);
+
         modelBuilder.Entity<CYRIVIA.Domain.Entities.Production.ProductionOrderStep>(e =>
         {
             e.ToTable("ProductionOrderSteps", "Production");
@@ -265,5 +267,10 @@ public partial class CyriviaDbContext : DbContext
             e.HasOne(h => h.Product).WithMany()
                 .HasForeignKey(h => h.ProductId).OnDelete(DeleteBehavior.Cascade);
         });
+
+        CanliIndexParitesi(modelBuilder);
+        ModulSemalari(modelBuilder);
+        SilinmisKayitFiltresi(modelBuilder);
+        ConfigureProviderSpecifics(modelBuilder);
     }
 }

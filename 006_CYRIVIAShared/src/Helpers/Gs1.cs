@@ -43,6 +43,11 @@ public static partial class Gs1
         return false;
     }
 
+    /// <summary>Barkodu yalnız standart rakamlarına indirir (ayırıcılar ve diğer
+    /// karakterler atılır). Null/boş girişte <c>""</c> döner.</summary>
+    public static string Normalize(string? ham)
+        => string.IsNullOrEmpty(ham) ? string.Empty : new string(ham.Where(char.IsAsciiDigit).ToArray());
+
     // ── Check digit (GS1 mod-10) ─────────────────────────────────────────
 
     /// <summary>Sağdan sola; sağdaki haneler ×3/×1 alternatif. Hesap

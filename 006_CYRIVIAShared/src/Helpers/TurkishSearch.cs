@@ -146,6 +146,31 @@ public static partial class TurkishSearch
     }
 
     /// <summary>
+    /// Türkçe katlamada eşdeğer sayılan harfleri (<see cref="Fold"/>) LIKE karakter kümesine
+    /// çevirir: <c>ş → [sSşŞ]</c>. Diğer karakterler olduğu gibi kalır.
+    /// </summary>
+    private static string TurkceHarfleriJokerYap(string pattern)
+    {
+        var sb = new StringBuilder(pattern.Length * 4);
+        foreach (var ch in pattern)
+        {
+            var kume = Fold(ch) switch
+            {
+                'i' => "[iIİıîÎ]",
+                's' => "[sSşŞ]",
+                'c' => "[cCçÇ]",
+                'g' => "[gGğĞ]",
+                'o' => "[oOöÖ]",
+                'u' => "[uUüÜûÛ]",
+                'a' => "[aAâÂ]",
+                _   => null,
+            };
+            if (kume is null) sb.Append(ch); else sb.Append(kume);
+        }
+        return sb.ToString();
+    }
+
+    /// <summary>
     /// Yalnız LIKE joker kaçışı (<c>\</c>, <c>%</c>, <c>_</c>); baş/son % eklenmez.
     /// </summary>
     public static string EscapeLike(string? term)

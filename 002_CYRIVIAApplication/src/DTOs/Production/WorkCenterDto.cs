@@ -93,7 +93,7 @@ public class CreateWorkCenterDto
     public string? Location { get; set; }
     public int? ProductionLineId { get; set; }
     public decimal DailyCapacity { get; set; }
-    public CapacityUnit CapacityUnit { get; set; } = CapacityUnit.Pieces;
+    public CapacityUnit CapacityUnit { get; set; } = CapacityUnit.Piece;
     /// <summary>
     /// Default of 100 makes effective capacity equal daily capacity.
     /// </summary>

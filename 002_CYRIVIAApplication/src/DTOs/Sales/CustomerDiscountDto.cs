@@ -110,7 +110,7 @@ public class CreateCustomerDiscountDto
     public int? CategoryId { get; set; }
 
     /// <summary>Kademeli indirim uygulama stratejisi</summary>
-    public DiscountCascadeStrategy CascadeStrategy { get; set; } = DiscountCascadeStrategy.Compound;
+    public DiscountCascadeStrategy CascadeStrategy { get; set; } = DiscountCascadeStrategy.Multiplicative;
     public decimal? MaxDiscountPercentage { get; set; }
 
     /// <summary>İlk indirim yüzdesi (Tier 1 / mevcut indirim)</summary>
@@ -139,7 +139,7 @@ public class UpdateCustomerDiscountDto
     public int? ProductId { get; set; }
     public int? CategoryId { get; set; }
 
-    public DiscountCascadeStrategy CascadeStrategy { get; set; } = DiscountCascadeStrategy.Compound;
+    public DiscountCascadeStrategy CascadeStrategy { get; set; } = DiscountCascadeStrategy.Multiplicative;
 
     public decimal? MaxDiscountPercentage { get; set; }
     public decimal Discount1Percentage { get; set; }
@@ -243,9 +243,9 @@ public class CreateCustomerDiscountExclusionDto
 {
     public int CustomerId { get; set; }
     /// <summary>
-    /// AllDiscounts is the default, so a bare exclusion blocks every discount for the customer.
+    /// All is the default, so a bare exclusion blocks every discount for the customer.
     /// </summary>
-    public ExclusionScope Scope { get; set; } = ExclusionScope.AllDiscounts;
+    public ExclusionScope Scope { get; set; } = ExclusionScope.All;
     /// <summary>Scope=SpecificProduct ise dolu; diğer scope'larda null</summary>
     public int? ProductId { get; set; }
     /// <summary>Scope=SpecificCategory ise dolu; diğer scope'larda null</summary>

@@ -111,7 +111,7 @@ public class DeliveryNoteDto : INotifyPropertyChanged
 
     // UUID'si olan ya da taslak/bekliyor veya iade durumunda olmayan irsaliye.
     public bool IsEDispatchOutboxItem => !string.IsNullOrEmpty(EDispatchUUID)
-        || (Status != DeliveryNoteStatus.Pending && Status != DeliveryNoteStatus.Returned);
+        || (Status != DeliveryNoteStatus.Draft && Status != DeliveryNoteStatus.Returned);
 
     // Kolondaki e-irsaliye durumu (EDispatchStatus alanından).
     public string EDispatchDisplayStatus => !string.IsNullOrEmpty(EDispatchUUID)

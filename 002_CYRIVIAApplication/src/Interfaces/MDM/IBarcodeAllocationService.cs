@@ -8,7 +8,7 @@ namespace CYRIVIA.Application.Interfaces.MDM;
 public sealed record BarcodeAllocationRequest(
     int? ConfigId,
     int? BrandId,
-    BarcodePurpose Purpose = BarcodePurpose.Stock,
+    BarcodePurpose Purpose = BarcodePurpose.Product,
     BarcodeTahsisNiyeti Niyet = BarcodeTahsisNiyeti.Rezerve,
     int? ProductId = null,
     int? PackageDefinitionId = null,
@@ -36,9 +36,9 @@ public sealed class BarcodeAllocationResult
     public int? Sira { get; init; }
     public short? IndicatorDigit { get; init; }
     /// <summary>
-    /// Defaults to Bulk even on failed results, so don't read it unless Basarili is true.
+    /// Defaults to EAN13 even on failed results, so don't read it unless Basarili is true.
     /// </summary>
-    public BarcodeType BarkodTuru { get; init; } = BarcodeType.Bulk;
+    public BarcodeType BarkodTuru { get; init; } = BarcodeType.EAN13;
     public bool SiraliyaDusuldu { get; init; }
     public int AtlananSlot { get; init; }
     public string? HataKodu { get; init; }
@@ -68,4 +68,35 @@ public sealed class BarcodeAllocationResult
     /// </summary>
     public static BarcodeAllocationResult Hata(string kod, string mesaj)
         => new() { Basarili = false, HataKodu = kod, HataMesaji = mesaj };
+}
+
+/// <summary>
+/// GS1 barkod tahsisi: numara aralığından sıradaki barkodu ayırır, hedefe bağlar, bırakır,
+/// emekliye ayırır; sahiplik sorgusu, hizalama ve kapasite raporu.
+/// </summary>
+public interface IBarcodeAllocationService
+{
+    Task<BarcodeAllocationResult> AllocateAsync(BarcodeAllocationRequest istek, CancellationToken ct = default);
+    Task<BarcodeAllocationResult> DeriveItf14Async(int parentAllocationId, int? indicatorDigit, PackagingLevel seviye, CancellationToken ct = default);
+    Task<IReadOnlyList<short>> KullanilanIndicatorlarAsync(string gtin13, CancellationToken ct = default);
+    Task<BarcodePreview> PeekAsync(int configId, CancellationToken ct = default);
+    Task<BarcodeIslemSonucu> CommitAsync(int allocationId, BarcodeHedef hedef, CancellationToken ct = default);
+    Task<BarcodeIslemSonucu> ReleaseAsync(int allocationId, string gerekce, CancellationToken ct = default);
+    Task<BarcodeIslemSonucu> RetireAsync(string barkod, string gerekce, CancellationToken ct = default);
+    Task<BarcodeSahiplik?> LookupAsync(string barkod, CancellationToken ct = default);
+    Task<bool> IsTakenAsync(string barkod, CancellationToken ct = default);
+    Task<BarcodeHizalamaRaporu> RealignAsync(BarcodeHizalamaIstegi istek, CancellationToken ct = default);
+    Task<IReadOnlyList<BarcodeKapasiteSatiri>> CapacityAsync(CancellationToken ct = default);
+}
+
+/// <summary>
+/// Tahsis niyeti: Rezerve = süreli ayırma (sonra Commit), Ata = hemen hedefe bağlı,
+/// Uret = yeni barkod üretimi, LegacyPrefix = eski önek düzeniyle tahsis.
+/// </summary>
+public enum BarcodeTahsisNiyeti
+{
+    Rezerve,
+    Ata,
+    Uret,
+    LegacyPrefix
 }

@@ -17,7 +17,7 @@ public interface IBarcodeGeneratorService
     /// </summary>
     Task<BarcodeGenerationResult> GenerateBarcodeAsync(
         int brandId,
-        BarcodePurpose purpose = BarcodePurpose.Retail,
+        BarcodePurpose purpose = BarcodePurpose.Product,
         CancellationToken ct = default);
 
     /// <summary>
@@ -33,7 +33,7 @@ public interface IBarcodeGeneratorService
     /// </summary>
     Task<BarcodeGenerationResult> PeekNextBarcodeAsync(
         int brandId,
-        BarcodePurpose purpose = BarcodePurpose.Retail,
+        BarcodePurpose purpose = BarcodePurpose.Product,
         CancellationToken ct = default);
 
     // ═══════════════════════════════════════════════════════════════

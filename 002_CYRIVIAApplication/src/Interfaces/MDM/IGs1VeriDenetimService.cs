@@ -92,16 +92,6 @@ public enum Gs1Siddet
 }
 
 /// <summary>
-/// Denetim raporunda her bulguya benzersiz bir anahtar — onarım sırasında
-/// uygulanmadan atlanan bir bulgunun yanlışlıkla değiştirilmemesini garantiler.
-/// </summary>
-public readonly record struct Gs1BulguAnahtari(
-    Gs1BulguTuru Tur,
-    string Tablo,
-    int KayitId,
-    string Alan);
-
-/// <summary>
 /// Denetim sonucu. Bulgular listesi + özet sayıları.
 /// </summary>
 public sealed class Gs1DenetimRaporu

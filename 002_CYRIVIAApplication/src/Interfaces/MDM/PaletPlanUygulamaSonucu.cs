@@ -1,5 +1,3 @@
-using CYRIVIA.Domain.Entities.Stok;
-
 namespace CYRIVIA.Application.Interfaces.MDM;
 
 public class PaletPlanUygulamaSonucu

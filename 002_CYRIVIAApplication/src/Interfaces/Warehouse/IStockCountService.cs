@@ -32,11 +32,11 @@ public interface IStockCountService
             int warehouseId,
             string? description = null,
             StockCountType countType = StockCountType.Full,
-            StockCountMode countMode = StockCountMode.LotBased,
+            StockCountMode countMode = StockCountMode.Blind,
             StockCountFreezeMode freezeMode = StockCountFreezeMode.None,
             int? createdByUserId = null,
             bool startImmediately = true,
-            StockCountScope countScope = StockCountScope.WholeWarehouse,
+            StockCountScope countScope = StockCountScope.All,
             int? warehouseLocationId = null,
             global::System.Threading.CancellationToken cancellationToken = default);
 

@@ -13,21 +13,21 @@ namespace CYRIVIA.Domain.Entities.Accounting
         /// Values start at 1 and jump to 9 for off-balance accounts; stored numbers must not be
         /// renumbered.
         /// </summary>
-        [System.ComponentModel.Description("Varlık")]
+        [global::System.ComponentModel.Description("Varlık")]
         Asset = 1,
-        [System.ComponentModel.Description("Borç")]
+        [global::System.ComponentModel.Description("Borç")]
         Liability = 2,
-        [System.ComponentModel.Description("Özkaynaklar")]
+        [global::System.ComponentModel.Description("Özkaynaklar")]
         Equity = 3,
-        [System.ComponentModel.Description("Gelir")]
+        [global::System.ComponentModel.Description("Gelir")]
         Revenue = 4,
-        [System.ComponentModel.Description("Gider")]
+        [global::System.ComponentModel.Description("Gider")]
         Expense = 5,
         /// <summary>
         /// This enum differs from Finance.AccountType, which is zero-based and has no off-balance
         /// member; the two cannot be cast into each other.
         /// </summary>
-        [System.ComponentModel.Description("Nazım Hesaplar")]
+        [global::System.ComponentModel.Description("Nazım Hesaplar")]
         OffBalance = 9,
     }
 }

@@ -11,33 +11,43 @@ namespace CYRIVIA.Domain.Entities.Accounting
         /// <summary>
         /// Numbering starts at 1, so an unset voucher type does not match any member.
         /// </summary>
-        [System.ComponentModel.Description("Açılış")]
+        [global::System.ComponentModel.Description("Açılış")]
         Opening = 1,
-        [System.ComponentModel.Description("Standart")]
+        [global::System.ComponentModel.Description("Standart")]
         Standard = 2,
-        [System.ComponentModel.Description("Düzeltme")]
+        [global::System.ComponentModel.Description("Düzeltme")]
         Adjustment = 3,
-        [System.ComponentModel.Description("Kapanış")]
+        [global::System.ComponentModel.Description("Kapanış")]
         Closing = 4,
-        [System.ComponentModel.Description("Amortisman")]
+        [global::System.ComponentModel.Description("Amortisman")]
         Depreciation = 5,
-        [System.ComponentModel.Description("Karşılık")]
+        [global::System.ComponentModel.Description("Karşılık")]
         Provision = 6,
-        [System.ComponentModel.Description("Entegrasyon")]
+        [global::System.ComponentModel.Description("Entegrasyon")]
         Integration = 7,
-    }
+        Journal = 8,
+        Mahsup = Journal,
+        Payment = 9,
+        Purchase = 10,
+        SatisFaturasi = 11,
+        Diger = 12,
+    Olağan = Standard,
+}
 
     /// <summary>
     /// Draft is zero, so a voucher created without an explicit status defaults to Draft.
     /// </summary>
     public enum VoucherStatus
     {
-        [System.ComponentModel.Description("Taslak")]
+        [global::System.ComponentModel.Description("Taslak")]
         Draft = 0,
-        [System.ComponentModel.Description("Onaylandı")]
+        [global::System.ComponentModel.Description("Onaylandı")]
         Posted = 1,
-        [System.ComponentModel.Description("İptal Edildi")]
+        [global::System.ComponentModel.Description("İptal Edildi")]
         Cancelled = 2,
+        Approved = Posted,
+        Devreden = Posted,
+        Iptal = Cancelled,
     }
 
     /// <summary>
@@ -45,12 +55,13 @@ namespace CYRIVIA.Domain.Entities.Accounting
     /// </summary>
     public enum AccountingPeriodStatus
     {
-        [System.ComponentModel.Description("Açık")]
+        [global::System.ComponentModel.Description("Açık")]
         Open = 0,
-        [System.ComponentModel.Description("Kapalı")]
+        [global::System.ComponentModel.Description("Kapalı")]
         Closed = 1,
-        [System.ComponentModel.Description("Kilitli")]
+        [global::System.ComponentModel.Description("Kilitli")]
         Locked = 2,
+        Aktif = Open,
     }
 
     /// <summary>
@@ -58,9 +69,9 @@ namespace CYRIVIA.Domain.Entities.Accounting
     /// </summary>
     public enum BalanceDirection
     {
-        [System.ComponentModel.Description("Borç")]
+        [global::System.ComponentModel.Description("Borç")]
         Debit = 1,
-        [System.ComponentModel.Description("Alacak")]
+        [global::System.ComponentModel.Description("Alacak")]
         Credit = 2,
     }
 }

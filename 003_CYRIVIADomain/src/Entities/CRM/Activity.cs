@@ -9,19 +9,19 @@ namespace CYRIVIA.Domain.Entities.CRM
     /// </summary>
     public enum ActivityType
     {
-        [System.ComponentModel.Description("Arama")]
+        [global::System.ComponentModel.Description("Arama")]
         Call = 0,
-        [System.ComponentModel.Description("Toplantı")]
+        [global::System.ComponentModel.Description("Toplantı")]
         Meeting = 1,
-        [System.ComponentModel.Description("E-Posta")]
+        [global::System.ComponentModel.Description("E-Posta")]
         Email = 2,
-        [System.ComponentModel.Description("Görev")]
+        [global::System.ComponentModel.Description("Görev")]
         Task = 3,
-        [System.ComponentModel.Description("Ziyaret")]
+        [global::System.ComponentModel.Description("Ziyaret")]
         Visit = 4,
-        [System.ComponentModel.Description("Demo")]
+        [global::System.ComponentModel.Description("Demo")]
         Demo = 5,
-        [System.ComponentModel.Description("Diğer")]
+        [global::System.ComponentModel.Description("Diğer")]
         Other = 6,
     }
 
@@ -31,13 +31,13 @@ namespace CYRIVIA.Domain.Entities.CRM
     /// </summary>
     public enum ActivityStatus
     {
-        [System.ComponentModel.Description("Planlandı")]
+        [global::System.ComponentModel.Description("Planlandı")]
         Planned = 0,
-        [System.ComponentModel.Description("İşlemde")]
+        [global::System.ComponentModel.Description("İşlemde")]
         InProgress = 1,
-        [System.ComponentModel.Description("Tamamlandı")]
+        [global::System.ComponentModel.Description("Tamamlandı")]
         Completed = 2,
-        [System.ComponentModel.Description("İptal Edildi")]
+        [global::System.ComponentModel.Description("İptal Edildi")]
         Cancelled = 3,
     }
 
@@ -46,13 +46,13 @@ namespace CYRIVIA.Domain.Entities.CRM
     /// </summary>
     public enum ActivityPriority
     {
-        [System.ComponentModel.Description("Düşük")]
+        [global::System.ComponentModel.Description("Düşük")]
         Low = 0,
-        [System.ComponentModel.Description("Normal")]
+        [global::System.ComponentModel.Description("Normal")]
         Normal = 1,
-        [System.ComponentModel.Description("Yüksek")]
+        [global::System.ComponentModel.Description("Yüksek")]
         High = 2,
-        [System.ComponentModel.Description("Acil")]
+        [global::System.ComponentModel.Description("Acil")]
         Urgent = 3,
     }
 
@@ -62,15 +62,15 @@ namespace CYRIVIA.Domain.Entities.CRM
     /// </summary>
     public enum LeadStatus
     {
-        [System.ComponentModel.Description("Yeni")]
+        [global::System.ComponentModel.Description("Yeni")]
         New = 0,
-        [System.ComponentModel.Description("İletişime Geçildi")]
+        [global::System.ComponentModel.Description("İletişime Geçildi")]
         Contacted = 1,
-        [System.ComponentModel.Description("Nitelendi")]
+        [global::System.ComponentModel.Description("Nitelendi")]
         Qualified = 2,
-        [System.ComponentModel.Description("Dönüştürüldü")]
+        [global::System.ComponentModel.Description("Dönüştürüldü")]
         Converted = 3,
-        [System.ComponentModel.Description("Diskalifiye")]
+        [global::System.ComponentModel.Description("Diskalifiye")]
         Disqualified = 4,
     }
 
@@ -80,19 +80,19 @@ namespace CYRIVIA.Domain.Entities.CRM
     /// </summary>
     public enum LeadSource
     {
-        [System.ComponentModel.Description("Web Sitesi")]
+        [global::System.ComponentModel.Description("Web Sitesi")]
         Website = 0,
-        [System.ComponentModel.Description("Referans")]
+        [global::System.ComponentModel.Description("Referans")]
         Referral = 1,
-        [System.ComponentModel.Description("Reklam")]
+        [global::System.ComponentModel.Description("Reklam")]
         Advertisement = 2,
-        [System.ComponentModel.Description("Fuar")]
+        [global::System.ComponentModel.Description("Fuar")]
         TradeShow = 3,
-        [System.ComponentModel.Description("Soğuk Arama")]
+        [global::System.ComponentModel.Description("Soğuk Arama")]
         ColdCall = 4,
-        [System.ComponentModel.Description("Sosyal Medya")]
+        [global::System.ComponentModel.Description("Sosyal Medya")]
         SocialMedia = 5,
-        [System.ComponentModel.Description("Diğer")]
+        [global::System.ComponentModel.Description("Diğer")]
         Other = 6,
     }
 
@@ -101,19 +101,19 @@ namespace CYRIVIA.Domain.Entities.CRM
     /// </summary>
     public enum OpportunityStage
     {
-        [System.ComponentModel.Description("Araştırma")]
+        [global::System.ComponentModel.Description("Araştırma")]
         Prospecting = 0,
-        [System.ComponentModel.Description("Nitelendirme")]
+        [global::System.ComponentModel.Description("Nitelendirme")]
         Qualification = 1,
-        [System.ComponentModel.Description("İhtiyaç Analizi")]
+        [global::System.ComponentModel.Description("İhtiyaç Analizi")]
         NeedsAnalysis = 2,
-        [System.ComponentModel.Description("Teklif")]
+        [global::System.ComponentModel.Description("Teklif")]
         Proposal = 3,
-        [System.ComponentModel.Description("Müzakere")]
+        [global::System.ComponentModel.Description("Müzakere")]
         Negotiation = 4,
-        [System.ComponentModel.Description("Kazanıldı")]
+        [global::System.ComponentModel.Description("Kazanıldı")]
         ClosedWon = 5,
-        [System.ComponentModel.Description("Kaybedildi")]
+        [global::System.ComponentModel.Description("Kaybedildi")]
         ClosedLost = 6,
     }
 
@@ -123,21 +123,21 @@ namespace CYRIVIA.Domain.Entities.CRM
     /// </summary>
     public enum CampaignType
     {
-        [System.ComponentModel.Description("E-Posta")]
+        [global::System.ComponentModel.Description("E-Posta")]
         Email = 0,
-        [System.ComponentModel.Description("Sosyal Medya")]
+        [global::System.ComponentModel.Description("Sosyal Medya")]
         Social = 1,
-        [System.ComponentModel.Description("Etkinlik")]
+        [global::System.ComponentModel.Description("Etkinlik")]
         Event = 2,
-        [System.ComponentModel.Description("Webinar")]
+        [global::System.ComponentModel.Description("Webinar")]
         Webinar = 3,
-        [System.ComponentModel.Description("Reklam")]
+        [global::System.ComponentModel.Description("Reklam")]
         Advertisement = 4,
-        [System.ComponentModel.Description("Doğrudan Posta")]
+        [global::System.ComponentModel.Description("Doğrudan Posta")]
         DirectMail = 5,
-        [System.ComponentModel.Description("Telefonla Pazarlama")]
+        [global::System.ComponentModel.Description("Telefonla Pazarlama")]
         Telemarketing = 6,
-        [System.ComponentModel.Description("Diğer")]
+        [global::System.ComponentModel.Description("Diğer")]
         Other = 7,
     }
 
@@ -146,15 +146,15 @@ namespace CYRIVIA.Domain.Entities.CRM
     /// </summary>
     public enum CampaignStatus
     {
-        [System.ComponentModel.Description("Taslak")]
+        [global::System.ComponentModel.Description("Taslak")]
         Draft = 0,
-        [System.ComponentModel.Description("Planlandı")]
+        [global::System.ComponentModel.Description("Planlandı")]
         Planned = 1,
-        [System.ComponentModel.Description("Aktif")]
+        [global::System.ComponentModel.Description("Aktif")]
         Active = 2,
-        [System.ComponentModel.Description("Tamamlandı")]
+        [global::System.ComponentModel.Description("Tamamlandı")]
         Completed = 3,
-        [System.ComponentModel.Description("İptal Edildi")]
+        [global::System.ComponentModel.Description("İptal Edildi")]
         Cancelled = 4,
     }
 }

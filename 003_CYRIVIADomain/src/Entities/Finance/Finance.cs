@@ -142,7 +142,8 @@ namespace CYRIVIA.Domain.Entities.Finance
         [Description("Avans İade")]
         ADVANCE_RETURN = 9,  // Avans İade
         [Description("Açılış")]
-        OPENING = 10         // Açılış Bakiyesi
+        OPENING = 10,         // Açılış Bakiyesi
+        DirectOutflow = EXPENSE,
     }
 
     /// <summary>
@@ -175,7 +176,10 @@ namespace CYRIVIA.Domain.Entities.Finance
         [Description("Otomatik Ödeme")]
         DIRECT_DEBIT = 11,   // Otomatik Ödeme
         [Description("Diğer")]
-        OTHER = 12           // Diğer
+        OTHER = 12,           // Diğer
+        Deposit = DEPOSIT,
+        Withdrawal = WITHDRAWAL,
+        PosSettlement = POS_COLLECTION,
     }
 
     /// <summary>
@@ -194,7 +198,8 @@ namespace CYRIVIA.Domain.Entities.Finance
         [Description("Alınan")]
         RECEIVED = 0,        // Alınan
         [Description("Verilen")]
-        ISSUED = 1           // Verilen
+        ISSUED = 1,           // Verilen
+        Alindi = RECEIVED,
     }
 
     /// <summary>
@@ -218,7 +223,15 @@ namespace CYRIVIA.Domain.Entities.Finance
         [Description("İptal")]
         CANCELLED = 6,       // İptal
         [Description("Takipte")]
-        IN_LEGAL = 7         // Takipte
+        IN_LEGAL = 7,         // Takipte
+        Portfolio = IN_PORTFOLIO,
+        Alindi = IN_PORTFOLIO,
+        TahsileVerildi = IN_COLLECTION,
+        Tahsil = COLLECTED,
+        Ciro = ENDORSED,
+        Odendi = PAID,
+        Karsiliksiz = RETURNED,
+        Takipte = IN_LEGAL,
     }
 
     /// <summary>
@@ -229,7 +242,9 @@ namespace CYRIVIA.Domain.Entities.Finance
         [Description("Musteri")]
         CUSTOMER = 0,        // Müşteri
         [Description("Tedarikci")]
-        SUPPLIER = 1         // Tedarikçi
+        SUPPLIER = 1,         // Tedarikçi
+        Customer = CUSTOMER,
+        Supplier = SUPPLIER,
     }
 
     /// <summary>
@@ -268,7 +283,10 @@ namespace CYRIVIA.Domain.Entities.Finance
         [Description("Faiz")]
         INTEREST = 14,       // Faiz
         [Description("Diger")]
-        OTHER = 15           // Diğer
+        OTHER = 15,           // Diğer
+        Collection = CUSTOMER_PAYMENT,
+        Payment = SUPPLIER_PAYMENT,
+        Invoice = PURCHASE_INVOICE,
     }
 
     /// <summary>

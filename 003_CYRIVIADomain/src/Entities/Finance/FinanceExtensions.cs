@@ -17,6 +17,9 @@ namespace CYRIVIA.Domain.Entities.Finance
         COLLECTION = 0,
         [Description("Tediye")]
         PAYMENT = 1,
+        Collection = COLLECTION,
+        Receipt = COLLECTION,
+        Payment = PAYMENT,
     }
 
     /// <summary>
@@ -30,6 +33,10 @@ namespace CYRIVIA.Domain.Entities.Finance
         CONFIRMED = 1,
         [Description("İptal")]
         CANCELLED = 2,
+        Draft = DRAFT,
+        Confirmed = CONFIRMED,
+        Approved = CONFIRMED,
+        Cancelled = CANCELLED,
     }
 
     /// <summary>
@@ -49,6 +56,15 @@ namespace CYRIVIA.Domain.Entities.Finance
         PROMISSORY_NOTE = 4,
         [Description("Diğer")]
         OTHER = 5,
+        Kasa = CASH,
+        BankaTransferi = BANK_TRANSFER,
+        KrediKarti = CREDIT_CARD,
+        CreditCard = CREDIT_CARD,
+        POS = CREDIT_CARD,
+        Pos = CREDIT_CARD,
+        PosCard = CREDIT_CARD,
+        Cek = CHECK,
+        Senet = PROMISSORY_NOTE,
     }
 
     /// <summary>
@@ -64,6 +80,7 @@ namespace CYRIVIA.Domain.Entities.Finance
         CASH_TO_BANK = 2,
         [Description("Kasalar Arası")]
         CASH_TO_CASH = 3,
+        Virman = BANK_TO_BANK,
     }
 
     public enum TransferStatus
@@ -74,6 +91,7 @@ namespace CYRIVIA.Domain.Entities.Finance
         CONFIRMED = 1,
         [Description("İptal")]
         CANCELLED = 2,
+        Completed = CONFIRMED,
     }
 
     /// <summary>
@@ -85,5 +103,7 @@ namespace CYRIVIA.Domain.Entities.Finance
         BANK = 0,
         [Description("Kasa")]
         CASH = 1,
+        Bank = BANK,
+        Cash = CASH,
     }
 }

@@ -28,7 +28,12 @@ namespace CYRIVIA.Domain.Entities.Finance
         /// supplier debt.
         /// </summary>
         [Description("Cari (Müşteriden Mahsup)")]
-        ON_ACCOUNT_CUSTOMER = 3      // Müşteri cari'den mahsup
+        ON_ACCOUNT_CUSTOMER = 3,      // Müşteri cari'den mahsup
+        Cash = CASH,
+        Nakit = CASH,
+        Bank = BANK,
+        Banka = BANK,
+        CurrentAccount = ON_ACCOUNT,
     }
 
     /// <summary>
@@ -46,6 +51,10 @@ namespace CYRIVIA.Domain.Entities.Finance
         CONFIRMED = 1,               // Onaylanmış (muhasebeleşmiş)
         
         [Description("İptal")]
-        CANCELLED = 2                // İptal edilmiş
+        CANCELLED = 2,                // İptal edilmiş
+        Draft = DRAFT,
+        Confirmed = CONFIRMED,
+        Onaylandi = CONFIRMED,
+        Cancelled = CANCELLED,
     }
 }

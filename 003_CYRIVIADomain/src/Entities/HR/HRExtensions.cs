@@ -11,15 +11,15 @@ namespace CYRIVIA.Domain.Entities.HR
         /// <summary>
         /// Starts at 1, unlike LeaveCategory, which starts at 0.
         /// </summary>
-        [System.ComponentModel.Description("Sağlık Raporu")]
+        [global::System.ComponentModel.Description("Sağlık Raporu")]
         Medical = 1,                // Sağlık raporu
-        [System.ComponentModel.Description("Acil Durum")]
+        [global::System.ComponentModel.Description("Acil Durum")]
         Emergency = 2,              // Acil durum
-        [System.ComponentModel.Description("Eğitim")]
+        [global::System.ComponentModel.Description("Eğitim")]
         Training = 3,               // Eğitim
-        [System.ComponentModel.Description("İş Seyahati")]
+        [global::System.ComponentModel.Description("İş Seyahati")]
         BusinessTrip = 4,           // İş seyahati
-        [System.ComponentModel.Description("Diğer")]
+        [global::System.ComponentModel.Description("Diğer")]
         Other = 5                   // Diğer
     }
 
@@ -29,21 +29,21 @@ namespace CYRIVIA.Domain.Entities.HR
     /// </summary>
     public enum AttendanceStatus
     {
-        [System.ComponentModel.Description("Mevcut")]
+        [global::System.ComponentModel.Description("Mevcut")]
         Present = 1,                // Mevcut
-        [System.ComponentModel.Description("Devamsız")]
+        [global::System.ComponentModel.Description("Devamsız")]
         Absent = 2,                 // Devamsız
-        [System.ComponentModel.Description("Geç Geldi")]
+        [global::System.ComponentModel.Description("Geç Geldi")]
         Late = 3,                   // Geç geldi
-        [System.ComponentModel.Description("Erken Çıktı")]
+        [global::System.ComponentModel.Description("Erken Çıktı")]
         EarlyLeave = 4,             // Erken çıktı
-        [System.ComponentModel.Description("Yarım Gün")]
+        [global::System.ComponentModel.Description("Yarım Gün")]
         HalfDay = 5,                // Yarım gün
-        [System.ComponentModel.Description("İzinli")]
+        [global::System.ComponentModel.Description("İzinli")]
         OnLeave = 6,                // İzinli
-        [System.ComponentModel.Description("Tatil")]
+        [global::System.ComponentModel.Description("Tatil")]
         Holiday = 7,                // Tatil
-        [System.ComponentModel.Description("Hafta Sonu")]
+        [global::System.ComponentModel.Description("Hafta Sonu")]
         Weekend = 8                 // Hafta sonu
     }
 
@@ -52,18 +52,18 @@ namespace CYRIVIA.Domain.Entities.HR
     /// </summary>
     public enum LeaveCategory
     {
-        [System.ComponentModel.Description("Ücretli")]
+        [global::System.ComponentModel.Description("Ücretli")]
         Paid = 0,         // Ücretli
-        [System.ComponentModel.Description("Ücretsiz")]
+        [global::System.ComponentModel.Description("Ücretsiz")]
         Unpaid = 1,       // Ücretsiz
-        [System.ComponentModel.Description("Hastalık")]
+        [global::System.ComponentModel.Description("Hastalık")]
         Sick = 2,         // Hastalık
-        [System.ComponentModel.Description("Doğum")]
+        [global::System.ComponentModel.Description("Doğum")]
         Maternity = 3,     // Doğum
         /// <summary>
         /// The last member; adding new ones after it keeps stored numbers stable.
         /// </summary>
-        [System.ComponentModel.Description("Telafi")]
+        [global::System.ComponentModel.Description("Telafi")]
         Compensatory = 4    // Telafi
     }
 }

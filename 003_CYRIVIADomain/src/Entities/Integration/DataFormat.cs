@@ -6,11 +6,13 @@ namespace CYRIVIA.Domain.Entities.Integration;
 public enum DataFormat
 {
     /// <summary>
-    /// No explicit values, so the numbers are 0 to 3 in declared order; reordering changes any
+    /// No explicit values, so the numbers are 0 to 5 in declared order; reordering changes any
     /// stored number.
     /// </summary>
     JSON,
     XML,
     CSV,
-    Excel
+    Excel,
+    FormData,
+    PlainText
 }

@@ -37,7 +37,9 @@ public enum IntegrationStatus
     [Description("Hata")]
     Error = 2,
     [Description("Bakımda")]
-    Maintenance = 3
+    Maintenance = 3,
+    [Description("Test")]
+    Testing = 4
 }
 
 /// <summary>
@@ -73,7 +75,9 @@ public enum AuthenticationType
     [Description("Bearer Token")]
     BearerToken = 3,
     [Description("OAuth2")]
-    OAuth2 = 4
+    OAuth2 = 4,
+    [Description("Özel")]
+    Custom = 99
 }
 
 /// <summary>

@@ -28,7 +28,7 @@ namespace CYRIVIA.Domain.Entities.MDM
 
         public int SequenceFloor { get; set; } = 1;
 
-        [System.ComponentModel.DataAnnotations.MaxLength(200)]
+        [global::System.ComponentModel.DataAnnotations.MaxLength(200)]
         public string? Description { get; set; }
 
         public int? SequenceCeiling { get; set; }

@@ -5,7 +5,6 @@ using System.ComponentModel.DataAnnotations.Schema;
 using System.Linq;
 using CYRIVIA.Domain.Entities;
 using CYRIVIA.Domain.Entities.Finance;
-using CYRIVIA.Domain.Entities.Orders;
 using CYRIVIA.Domain.Enums;
 
 namespace CYRIVIA.Domain.Entities.MDM
@@ -110,7 +109,7 @@ namespace CYRIVIA.Domain.Entities.MDM
             get
             {
                 // Order is fixed: code, tax number, location, joined with " · ".
-                var parts = new System.Collections.Generic.List<string>(3);
+                var parts = new global::System.Collections.Generic.List<string>(3);
                 if (!string.IsNullOrWhiteSpace(PartnerCode)) parts.Add(PartnerCode!);
                 if (!string.IsNullOrWhiteSpace(TaxNumber)) parts.Add("VKN " + TaxNumber);
                 if (!string.IsNullOrWhiteSpace(SearchLocation)) parts.Add(SearchLocation!);
@@ -429,11 +428,11 @@ namespace CYRIVIA.Domain.Entities.MDM
             // untouched because no "No 235" precedes it.
             var onu = satir.Substring(0, sonBosluk).TrimEnd();
             // Escape keeps the number literal; word boundaries stop "No: 1235" from matching 235.
-            if (!System.Text.RegularExpressions.Regex.IsMatch(
+            if (!global::System.Text.RegularExpressions.Regex.IsMatch(
                     onu,
-                    @"\bno\s*[:.]?\s*" + System.Text.RegularExpressions.Regex.Escape(sonParca) + @"\b",
-                    System.Text.RegularExpressions.RegexOptions.IgnoreCase
-                  | System.Text.RegularExpressions.RegexOptions.CultureInvariant))
+                    @"\bno\s*[:.]?\s*" + global::System.Text.RegularExpressions.Regex.Escape(sonParca) + @"\b",
+                    global::System.Text.RegularExpressions.RegexOptions.IgnoreCase
+                  | global::System.Text.RegularExpressions.RegexOptions.CultureInvariant))
                 return satir;
 
             // Trailing whitespace before the dropped number is already removed.
@@ -468,11 +467,11 @@ namespace CYRIVIA.Domain.Entities.MDM
         {
             // "12/3" gibi ayraç içeren kapı numaraları parçalara bölünemez; bütün olarak ara
             if (no.IndexOfAny(AdresAyiraclari) >= 0)
-                return System.Text.RegularExpressions.Regex.IsMatch(
+                return global::System.Text.RegularExpressions.Regex.IsMatch(
                     satir,
-                    @"(?<![\p{L}\p{Nd}])" + System.Text.RegularExpressions.Regex.Escape(no) + @"(?![\p{L}\p{Nd}])",
-                    System.Text.RegularExpressions.RegexOptions.IgnoreCase
-                  | System.Text.RegularExpressions.RegexOptions.CultureInvariant);
+                    @"(?<![\p{L}\p{Nd}])" + global::System.Text.RegularExpressions.Regex.Escape(no) + @"(?![\p{L}\p{Nd}])",
+                    global::System.Text.RegularExpressions.RegexOptions.IgnoreCase
+                  | global::System.Text.RegularExpressions.RegexOptions.CultureInvariant);
 
             // e.g. "No:235" splits into "No" and "235", so 235 matches while "1235" does not.
             foreach (var parca in satir.Split(AdresAyiraclari, StringSplitOptions.RemoveEmptyEntries))

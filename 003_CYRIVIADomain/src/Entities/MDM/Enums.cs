@@ -108,7 +108,8 @@ public enum EInvoiceScenario
     [Description("Yolcu Beraberi (YOLCUBERABERI)")]
     PassengerAccompanied = 4,
     [Description("e-Arşiv Fatura")]
-    EArchive = 5
+    EArchive = 5,
+    Exports = Export,
 }
 
 #endregion

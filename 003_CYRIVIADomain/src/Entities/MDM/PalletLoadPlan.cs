@@ -31,10 +31,10 @@ public class PalletLoadPlan : BaseEntity
     public string PlanName { get; set; } = string.Empty;
 
     /// <summary>
-    /// New plans start as Draft, so a plan is not treated as final until its status is moved on
+    /// New plans start as Taslak, so a plan is not treated as final until its status is moved on
     /// explicitly.
     /// </summary>
-    public PalletLoadPlanStatus Status { get; set; } = PalletLoadPlanStatus.Draft;
+    public PalletLoadPlanStatus Status { get; set; } = PalletLoadPlanStatus.Taslak;
 
     /// <summary>
     /// Free-form notes, capped at 1000 characters.
@@ -148,7 +148,7 @@ public class PalletLoadPlan : BaseEntity
 
     // ----- Pattern Mode (Faz 5.4 secimleme) -----
 
-    public LayerPatternMode PatternMode { get; set; } = LayerPatternMode.Auto;
+    public LayerPatternMode PatternMode { get; set; } = LayerPatternMode.Otomatik;
     /// <summary>
     /// Interlock records whether layers are laid in alternating orientations; it is stored next to
     /// PatternMode.

@@ -109,9 +109,9 @@ public class ProductBarcode : AuditableEntity
     /// sahiplerin FK'sına null dönmek yerine her zaman buna gönderilerek
     /// veri bütünlüğü garanti edilir.
     ///
-    /// Default = Product, eski kayıtlar yine Product sahipliği taşır.
+    /// Default = Manuel (0), eski kayıtlar yine Manuel sahipliği taşır.
     /// </summary>
-    public BarcodeOwnerKind OwnerKind { get; set; } = BarcodeOwnerKind.Product;
+    public BarcodeOwnerKind OwnerKind { get; set; } = BarcodeOwnerKind.Manuel;
 
     /// <summary>
     /// Faz A: Bu barkod, farklı olabilir düzeyinde olan paket tipinde

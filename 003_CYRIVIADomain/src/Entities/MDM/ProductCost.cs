@@ -94,7 +94,7 @@ public class ProductCost : AuditableEntity
     public string? Notes { get; set; }
 
     /// <summary>Maliyet durumu: Aktif / Iptal / Beklemede</summary>
-    public CostStatus Status { get; set; } = CostStatus.Active;
+    public CostStatus Status { get; set; } = CostStatus.Draft;
 
     /// <summary>Navigation: maliyete bagli kalemler (ProductCostDetail[])</summary>
     public virtual ICollection<ProductCostDetail> Details { get; set; } = new List<ProductCostDetail>();

@@ -62,7 +62,7 @@ namespace CYRIVIA.Domain.Entities.Maintenance
         /// <summary>
         /// Navigation property to Warehouse
         /// </summary>
-        public Warehouse? Warehouse { get; set; }
+        public MDM.Warehouse? Warehouse { get; set; }
 
         /// <summary>
         /// Specific location code within warehouse

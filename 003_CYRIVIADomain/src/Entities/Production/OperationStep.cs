@@ -1,3 +1,4 @@
+using System.ComponentModel.DataAnnotations;
 using CYRIVIA.Domain.Entities.Maintenance;
 
 namespace CYRIVIA.Domain.Entities.Production;

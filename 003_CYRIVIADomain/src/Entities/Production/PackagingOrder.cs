@@ -1,3 +1,4 @@
+using System.ComponentModel.DataAnnotations;
 using CYRIVIA.Domain.Entities.HR;
 using CYRIVIA.Domain.Entities.MDM;
 
@@ -45,7 +46,7 @@ public class PackagingOrder : AuditableEntity
     public string? SourceLotNumber { get; set; }
 
     public int? SourceWarehouseId { get; set; }
-    public virtual Warehouse? SourceWarehouse { get; set; }
+    public virtual MDM.Warehouse? SourceWarehouse { get; set; }
 
     // ========== Изпълнение ==========
 

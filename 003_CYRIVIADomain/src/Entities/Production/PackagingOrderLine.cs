@@ -1,3 +1,4 @@
+using System.ComponentModel.DataAnnotations;
 using CYRIVIA.Domain.Entities.HR;
 using CYRIVIA.Domain.Entities.MDM;
 
@@ -43,7 +44,7 @@ public class PackagingOrderLine : AuditableEntity
     public DateTime? ProductionDate { get; set; }
 
     public int? TargetWarehouseId { get; set; }
-    public virtual Warehouse? TargetWarehouse { get; set; }
+    public virtual MDM.Warehouse? TargetWarehouse { get; set; }
 
     public PackagingLineStatus Status { get; set; }
 

@@ -29,7 +29,7 @@ namespace CYRIVIA.Domain.Entities.Project
         public BusinessPartner? Customer { get; set; }
 
         // Proje Durumu
-        public ProjectStatus Status { get; set; } = ProjectStatus.Planning;
+        public ProjectStatus Status { get; set; } = ProjectStatus.Planned;
         public ProjectPriority Priority { get; set; } = ProjectPriority.Normal;
 
         // Tarihler

@@ -60,7 +60,7 @@ public class PurchaseOrder : AuditableEntity
 
     // Navigation
     public virtual BusinessPartner Supplier { get; set; }
-    public virtual Warehouse DeliveryWarehouse { get; set; }
+    public virtual MDM.Warehouse DeliveryWarehouse { get; set; }
     public virtual Currency Currency { get; set; }
     /// <summary>
     /// Collections start empty rather than null, so a new order can take lines before it is saved.
@@ -157,7 +157,7 @@ public class GoodsReceipt : AuditableEntity
     // Navigation
     public virtual PurchaseOrder PurchaseOrder { get; set; }
     public virtual BusinessPartner Supplier { get; set; }
-    public virtual Warehouse Warehouse { get; set; }
+    public virtual MDM.Warehouse Warehouse { get; set; }
     public virtual ICollection<GoodsReceiptDetail> Details { get; set; } = new List<GoodsReceiptDetail>();
 }
 

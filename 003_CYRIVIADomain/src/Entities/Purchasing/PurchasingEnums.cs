@@ -91,7 +91,8 @@ public enum PurchaseInvoiceStatus
     [Description("Vadesi Geçti")]
     Overdue = 5,
     [Description("İptal Edildi")]
-    Cancelled = 6
+    Cancelled = 6,
+    Reversed = 7,
 }
 
 /// <summary>

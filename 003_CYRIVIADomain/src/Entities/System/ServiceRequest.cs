@@ -16,10 +16,10 @@ public class ServiceRequest : BaseEntity
 
     public ServiceRequestType RequestType { get; set; } = ServiceRequestType.IT;
     /// <summary>
-    /// New requests start in Beklemede, waiting in the queue for their RequestType until someone
+    /// New requests start Open, waiting in the queue for their RequestType until someone
     /// claims them.
     /// </summary>
-    public ServiceRequestStatus Status { get; set; } = ServiceRequestStatus.Beklemede;
+    public ServiceRequestStatus Status { get; set; } = ServiceRequestStatus.Open;
     public ServiceRequestPriority Priority { get; set; } = ServiceRequestPriority.Normal;
 
     public int RequestedById { get; set; }

@@ -51,10 +51,10 @@ public class ProductionWarehouseHandoff : AuditableEntity
     public HandoffQualityStatus QualityStatus { get; set; }
     public int? InspectionOrderId { get; set; }
     /// <summary>
-    /// New handoffs start in PendingReceipt. Each Received, Confirmed or Rejected pair records who
+    /// New handoffs start in ReadyForHandoff. Each Received, Confirmed or Rejected pair records who
     /// moved it forward and when.
     /// </summary>
-    public HandoffStatus Status { get; set; } = HandoffStatus.PendingReceipt;
+    public HandoffStatus Status { get; set; } = HandoffStatus.ReadyForHandoff;
 
     public int? HandedOverBy { get; set; }
     public DateTime? HandedOverDate { get; set; }

@@ -21,13 +21,13 @@ public class StockCount : AuditableEntity
 
     // ---- Pro sayım alanları (WMS modülü için) ----
     /// <summary>Bidirectional / SingleCounter (Excel) / BlindCount (kör sayım)</summary>
-    public StockCountType CountType { get; set; } = StockCountType.Bidirectional;
+    public StockCountType CountType { get; set; } = StockCountType.Full;
 
     /// <summary>WMS: Tek kullanıcı / Excel & Web: Paralel sayım</summary>
-    public StockCountMode CountMode { get; set; } = StockCountMode.SingleUser;
+    public StockCountMode CountMode { get; set; } = StockCountMode.Blind;
 
     /// <summary>Tam sayım / Seçici sayım (filtreli)</summary>
-    public StockCountScope CountScope { get; set; } = StockCountScope.Full;
+    public StockCountScope CountScope { get; set; } = StockCountScope.All;
 
     /// <summary>Anlık görüntünün (snapshot) alındığı zaman.</summary>
     public DateTime? SnapshotTakenAt { get; set; }
@@ -100,7 +100,7 @@ public class StockCountDetail : BaseEntity
 
     // ---- Pro sayım alanları ----
     /// <summary>OPEN / CLOSED / REQUIRES_RECOUNT / APPROVED / UNCOUNTED</summary>
-    public StockCountLineStatus LineStatus { get; set; } = StockCountLineStatus.Open;
+    public StockCountLineStatus LineStatus { get; set; } = StockCountLineStatus.ToCount;
 
     /// <summary>Satırın tekrar sayılması gerekiyorsa true.</summary>
     public bool IsRecountRequired { get; set; }

@@ -16,7 +16,7 @@ public class StockTransfer : AuditableEntity
     /// New transfers start as Draft. The Shipped and Received dates record each later step.
     /// </summary>
     public TransferStatus Status { get; set; } = TransferStatus.Draft;
-    public TransferType TransferType { get; set; } = TransferType.Manual;
+    public TransferType TransferType { get; set; } = TransferType.Normal;
     public string? Description { get; set; }
     public DateTime? ShippedDate { get; set; }
     public DateTime? ReceivedDate { get; set; }

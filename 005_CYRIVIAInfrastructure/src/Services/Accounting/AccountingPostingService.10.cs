@@ -66,7 +66,7 @@ public partial class AccountingPostingService : IAccountingPostingService
             // voucher was needed.
             if (existingPeriodId > 0)
             {
-                await BuildFxDifferenceVoucherAsync(ctx, receipt, cat, existingPeriodId, isCollection, userId, ct);
+                await PostPaymentAllocationAsync(ctx, existingPeriodId, cat, receipt, isCollection, userId ?? 0, ct);
             }
             else if (await ctx.PaymentReceiptAllocations.AnyAsync(
                          a => a.PaymentReceiptId == receipt.Id && !a.IsDeleted && a.FxDifference != 0m, ct))
@@ -87,7 +87,7 @@ public partial class AccountingPostingService : IAccountingPostingService
         try { periodId = await EnsurePeriodAsync(ctx, receipt.ReceiptDate.Year, receipt.ReceiptDate.Month, ct); }
         catch (InvalidOperationException ex) { result.Error = ex.Message; return result; }
 
-        var (lines, voucherTitle) = await BuildPaymentReceiptVoucherLinesAsync(ctx, receipt, ct);
+        var (lines, voucherTitle) = await BuildReceiptEntryRowsAsync(ctx, receipt, ct);
 
         LedgerTransaction? voucher;
         try
@@ -113,7 +113,7 @@ public partial class AccountingPostingService : IAccountingPostingService
             receipt.LedgerTransactionId = voucher.Id;
 
         // Makbuzun KENDİ kur farkı — ana fişle aynı atomik işlemde.
-        await BuildFxDifferenceVoucherAsync(ctx, receipt, cat, periodId, isCollection, userId, ct);
+        await PostPaymentAllocationAsync(ctx, periodId, cat, receipt, isCollection, userId ?? 0, ct);
 
         if (voucher != null)
         {

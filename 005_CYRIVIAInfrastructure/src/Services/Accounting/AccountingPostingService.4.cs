@@ -1,13 +1,11 @@
 using CYRIVIA.Application.Interfaces.Accounting;
 using CYRIVIA.Domain.Entities.Accounting;
 using CYRIVIA.Domain.Entities.Finance;
-using CYRIVIA.Domain.Entities.Integration.EInvoice;
 using CYRIVIA.Domain.Entities.Purchasing;
 using CYRIVIA.Domain.Entities.Sales;
 using CYRIVIA.Domain.Entities.Warehouse;
 using CYRIVIA.Domain.Enums;
 using CYRIVIA.Infrastructure.Data;
-using CYRIVIA.Infrastructure.Repositories.Setup;
 using CYRIVIA.Infrastructure.Services.SystemAdmin;
 using Microsoft.EntityFrameworkCore;
 using System.Runtime.CompilerServices;
@@ -37,8 +35,6 @@ namespace CYRIVIA.Infrastructure.Services.Accounting
     /// </summary>
     public partial class AccountingPostingService : IAccountingPostingService
     {
-        private readonly IDbContextFactory<CyriviaDbContext> _contextFactory;
-
         public async System.Threading.Tasks.Task<AccountingPostingResult> ReverseVoucherAsync(string sourceModule, int sourceDocId, int userId, System.Threading.CancellationToken ct = default)
         {
             var result = new AccountingPostingResult { Preview = false };
@@ -168,8 +164,8 @@ namespace CYRIVIA.Infrastructure.Services.Accounting
         /// Numbers the line from the running counter and adds the amounts to the running debit and
         /// credit totals, so the totals always match the lines added through this helper.
         /// </summary>
-        private static void AddLine(int accId, decimal d, decimal c, string desc, ref PostingLines a)
-        { a.lines.Add(new LedgerTransactionLine { LineNumber = a.ln++, AccountId = accId, DebitAmount = d, CreditAmount = c, Description = desc, CreatedDate = DateTime.UtcNow }); a.td += d; a.tcr += c; }
+        private static void AddLine(List<LedgerTransactionLine> lines, int accId, decimal d, decimal c, string desc, ref int ln, ref decimal td, ref decimal tcr)
+        { lines.Add(new LedgerTransactionLine { LineNumber = ln++, AccountId = accId, DebitAmount = d, CreditAmount = c, Description = desc, CreatedDate = DateTime.UtcNow }); td += d; tcr += c; }
         /// <summary>
         /// Open balance from the customer side is debit minus credit, otherwise credit minus debit.
         /// The closed amount shrinks it toward zero and never flips its sign: raw 500 with 200
@@ -178,8 +174,8 @@ namespace CYRIVIA.Infrastructure.Services.Accounting
         /// </summary>
         internal static decimal OpenBalance(decimal debit, decimal credit, decimal closed, bool cust)
         { decimal raw = cust ? (debit - credit) : (credit - debit); if (closed <= 0) return raw; return raw >= 0 ? Math.Max(0, raw - closed) : Math.Min(0, raw + closed); }
-        private static void AddReversalLine(int accId, decimal d, decimal c, string desc, ref ReversalLines a)
-        { a.rl.Add(new LedgerTransactionLine { LineNumber = a.rln++, AccountId = accId, DebitAmount = d, CreditAmount = c, Description = desc, CreatedDate = DateTime.UtcNow }); a.rtd += d; a.rtc += c; }
+        private static void RevLine(List<LedgerTransactionLine> rl, int accId, decimal d, decimal c, string desc, ref int rln, ref decimal rtd, ref decimal rtc)
+        { rl.Add(new LedgerTransactionLine { LineNumber = rln++, AccountId = accId, DebitAmount = d, CreditAmount = c, Description = desc, CreatedDate = DateTime.UtcNow }); rtd += d; rtc += c; }
         /// <summary>
         /// Same mapping as above but without the packaging case, so packaging falls through to the
         /// default 153.

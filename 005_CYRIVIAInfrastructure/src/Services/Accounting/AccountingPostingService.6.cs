@@ -34,6 +34,8 @@ public partial class AccountingPostingService : IAccountingPostingService
                      && receipt.ExchangeRate > 0
             ? receipt.ExchangeRate
             : 1m;
+        // Each amount is converted to the domestic currency and rounded to 2 decimals on its own.
+        decimal Ext(decimal amount) => Math.Round(amount * fx, 2);
         decimal comm = Ext(receipt.CommissionAmount);
 
         // Çözülen hesap kodları için geçici memo (entity'ye persist edilmez).

@@ -3,6 +3,7 @@ using CYRIVIA.Infrastructure.Data;
 using CYRIVIA.Application.Interfaces.Accounting;
 using CYRIVIA.Domain.Entities.Accounting;
 using CYRIVIA.Domain.Entities.Purchasing;
+using CYRIVIA.Shared.Extensions;
 
 namespace CYRIVIA.Infrastructure.Services.Accounting;
 
@@ -27,13 +28,24 @@ public partial class AccountingPostingService : IAccountingPostingService
         var prodIds = pi.Details.Where(d => d.ProductId.HasValue).Select(d => d.ProductId!.Value).Distinct().ToList();
         var prodById = (await ctx.Products.Where(p => prodIds.Contains(p.Id))
             .Select(p => new { p.Id, p.AccountingGroupId, p.ProductType }).ToListAsync(ct))
-            .ToDictionary(p => p.Id);
+            .ToDictionary(p => p.Id, p => (p.AccountingGroupId, p.ProductType));
 
         // AccountingGroup -> alış hesabı.
         var groupIds = prodById.Values.Where(p => p.AccountingGroupId.HasValue).Select(p => p.AccountingGroupId!.Value).Distinct().ToList();
         var groupPurch = (await ctx.AccountingGroups.Where(g => groupIds.Contains(g.Id))
             .Select(g => new { g.Id, g.PurchaseAccountCode }).ToListAsync(ct))
             .ToDictionary(g => g.Id, g => g.PurchaseAccountCode);
+
+        // A line's stock account is its product group's purchase account, else the account for its
+        // product type; a line without a known product goes to 153.
+        static string StockCodeFor(PurchaseInvoiceDetail d, Dictionary<int, (int? AccountingGroupId, string? ProductType)> prods, Dictionary<int, string?> groups)
+        {
+            if (d.ProductId is not int pid || !prods.TryGetValue(pid, out var p)) return "153";
+            if (p.AccountingGroupId is int gid && groups.TryGetValue(gid, out var code) && !string.IsNullOrWhiteSpace(code)) return code.Trim();
+            return InventoryAccountCode(p.ProductType ?? "");
+        }
+        // Purchase VAT goes to 191; a return's VAT goes back to the purchase-return VAT account of its rate.
+        string VatAccount(decimal rate) => isReturn ? SpecialInvoiceTypes.PurchaseReturnVatAccount(rate) : "191";
 
         // Lines sharing a stock account are summed, and groups netting to zero are dropped so no
         // empty line is posted.

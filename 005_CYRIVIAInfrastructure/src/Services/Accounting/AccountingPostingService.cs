@@ -10,6 +10,7 @@ using CYRIVIA.Domain.Entities.Purchasing;
 using CYRIVIA.Infrastructure.Data;
 using CYRIVIA.Infrastructure.Services.SystemAdmin;
 using Microsoft.EntityFrameworkCore;
+using AccountType = CYRIVIA.Domain.Entities.Accounting.AccountType;
 
 namespace CYRIVIA.Infrastructure.Services.Accounting;
 

@@ -64,9 +64,9 @@ public class ExpenseVoucherService : IExpenseVoucherService
             BuildLines(voucher, validLines);
 
             context.ExpenseVouchers.Add(voucher);
-            context.Denetle("Finans", "Create", "ExpenseVoucher",
-                description: $"Gider fişi oluşturuldu: {voucher.VoucherNumber} ({voucher.GrandTotal * voucher.ExchangeRate:N2} TL)",
-                entityNo: voucher.VoucherNumber);
+            context.Denetle("Finans", "Create", "ExpenseVoucher", null,
+                $"Gider fişi oluşturuldu: {voucher.VoucherNumber} ({voucher.GrandTotal * voucher.ExchangeRate:N2} TL)",
+                voucher.VoucherNumber);
             await context.SaveChangesAsync(ct);
 
             return Result<int>.Success(voucher.Id);
@@ -142,8 +142,8 @@ public class ExpenseVoucherService : IExpenseVoucherService
             BuildLines(voucher, validLines);
 
             context.Denetle("Finans", "Update", "ExpenseVoucher", voucher.Id,
-                description: $"Gider fişi güncellendi: {voucher.VoucherNumber} ({voucher.GrandTotal * voucher.ExchangeRate:N2} TL)",
-                entityNo: voucher.VoucherNumber);
+                $"Gider fişi güncellendi: {voucher.VoucherNumber} ({voucher.GrandTotal * voucher.ExchangeRate:N2} TL)",
+                voucher.VoucherNumber);
             await context.SaveChangesAsync(ct);
             return Result.Success();
         }
@@ -273,8 +273,8 @@ public class ExpenseVoucherService : IExpenseVoucherService
             voucher.ModifiedBy = userId;
             voucher.ModifiedDate = DateTime.UtcNow;
             context.Denetle("Finans", "Confirm", "ExpenseVoucher", voucher.Id,
-                description: $"Gider fişi onaylandı: {voucher.VoucherNumber} ({voucher.GrandTotal * voucher.ExchangeRate:N2} TL)",
-                entityNo: voucher.VoucherNumber);
+                $"Gider fişi onaylandı: {voucher.VoucherNumber} ({voucher.GrandTotal * voucher.ExchangeRate:N2} TL)",
+                voucher.VoucherNumber);
             await context.SaveChangesAsync(ct);
             await tx.CommitAsync(ct);
 
@@ -327,8 +327,8 @@ public class ExpenseVoucherService : IExpenseVoucherService
             voucher.ModifiedBy = userId;
             voucher.ModifiedDate = DateTime.UtcNow;
             context.Denetle("Finans", "Cancel", "ExpenseVoucher", voucher.Id,
-                description: $"Gider fişi iptal edildi: {voucher.VoucherNumber} ({voucher.GrandTotal * voucher.ExchangeRate:N2} TL)",
-                entityNo: voucher.VoucherNumber);
+                $"Gider fişi iptal edildi: {voucher.VoucherNumber} ({voucher.GrandTotal * voucher.ExchangeRate:N2} TL)",
+                voucher.VoucherNumber);
             await context.SaveChangesAsync(ct);
             await tx.CommitAsync(ct);
 

@@ -60,7 +60,7 @@ public partial class PaymentReceiptService : IPaymentReceiptService
                     .Where(c => lineCheckIds.Contains(c.Id) && c.IsActive)
                     .ToListAsync(ct);
                 var driftedChecks = reusedChecks
-                    .Where(c => c.Status != InstrumentStatus.OnHand)
+                    .Where(c => c.Status != CheckStatus.Portfolio)
                     .ToList();
                 if (driftedChecks.Count > 0)
                 {

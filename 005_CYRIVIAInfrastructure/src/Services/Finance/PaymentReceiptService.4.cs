@@ -13,7 +13,7 @@ public partial class PaymentReceiptService : IPaymentReceiptService
     /// credits summed over every ledger account whose code starts with it, so a parent code
     /// includes its sub-accounts.
     /// </summary>
-    public async Task<Result<Dictionary<string, decimal>>> GetAccountBalancesAsync(IEnumerable<string> codes, CancellationToken ct = default)
+    public async Task<Result<Dictionary<string, decimal>>> GetGlBalancesAsync(IEnumerable<string> codes, CancellationToken ct = default)
     {
         try
         {

@@ -8,7 +8,6 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using CYRIVIA.Application.Common;
-using CYRIVIA.Application.DTOs.Finance;
 using CYRIVIA.Application.Interfaces.Finance;
 using CYRIVIA.Application.Interfaces.Banking;
 using CYRIVIA.Domain.Entities;
@@ -26,7 +25,7 @@ public partial class PaymentReceiptService : IPaymentReceiptService
 {
     // Çok-yöntemli (çok satırlı) makbuzu günceller: onaylıysa önce iptal eder, eski
     // hareketleri temizler, satırları yeniden yazar ve makbuzu yeniden onaylar.
-    public async Task<Result> UpdateMultiMethodReceiptAsync(int id, MultiLineReceiptCreateDto req, int userId, CancellationToken ct = default)
+    public async Task<Result> UpdateMultiLineReceiptAsync(int id, MultiLineReceiptRequest req, int userId, CancellationToken ct = default)
     {
         try
         {

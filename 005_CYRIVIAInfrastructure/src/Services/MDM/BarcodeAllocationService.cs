@@ -131,7 +131,7 @@ public class BarcodeAllocationService : IBarcodeAllocationService
         var siraliyaDusuldu = false;
         var atlanan = 0;
         var legacyAdaylar = new List<int>();
-        if (config.AllocationMode == BarcodeAllocationMode.Legacy)
+        if (config.AllocationMode == BarcodeAllocationMode.LegacyProductCode)
         {
             // Legacy mode first tries the candidate sequences derived from the variety number,
             // keeping only those inside [floor, ceiling]; if none survive, the flag is set and
@@ -146,7 +146,7 @@ public class BarcodeAllocationService : IBarcodeAllocationService
         // Sequential mode never starts at or below CurrentSequence, so it does not hand out a gap
         // behind the counter; other modes start from the hint. Example: floor 1, current 41, hint
         // 40 gives a start of 42 in sequential mode and 40 otherwise.
-        var baslangic = config.AllocationMode == BarcodeAllocationMode.Sirali
+        var baslangic = config.AllocationMode == BarcodeAllocationMode.Monotonic
             ? Math.Max(taban, Math.Max(config.CurrentSequence + 1, config.NextFreeHint))
             : Math.Max(taban, config.NextFreeHint);
 
@@ -168,7 +168,7 @@ public class BarcodeAllocationService : IBarcodeAllocationService
                 // If nothing is free from the hint upward in a non-sequential mode, the scan wraps
                 // once back to the floor, so gaps left behind the hint are still found. Sequential
                 // mode never wraps.
-                if (adaylar.Count == 0 && baslangic > taban && config.AllocationMode != BarcodeAllocationMode.Sirali)
+                if (adaylar.Count == 0 && baslangic > taban && config.AllocationMode != BarcodeAllocationMode.Monotonic)
                 {
                     baslangic = taban;
                     adaylar = await BosSlotlarAsync(ctx, ulke, onek, config.SequenceLength, taban, tavan, AdayPenceresi, ct);
@@ -348,9 +348,9 @@ public class BarcodeAllocationService : IBarcodeAllocationService
         // Example: Palet gives 3,1,2,4,5,6,7,8.
         var tercih = seviye switch
         {
-            PackagingLevel.IcKoli => 1,
-            PackagingLevel.Koli => 2,
-            PackagingLevel.Palet => 3,
+            PackagingLevel.InnerPack => 1,
+            PackagingLevel.Case => 2,
+            PackagingLevel.Pallet => 3,
             _ => 2
         };
 
@@ -379,7 +379,7 @@ public class BarcodeAllocationService : IBarcodeAllocationService
         var tavan = config.SequenceCeiling ?? (int)Math.Pow(10, config.SequenceLength) - 1;
         // The preview scans from the floor in non-sequential mode and ignores the hint, so it can
         // show a lower slot than AllocateAsync would take. It also reserves nothing.
-        var baslangic = config.AllocationMode == BarcodeAllocationMode.Sirali
+        var baslangic = config.AllocationMode == BarcodeAllocationMode.Monotonic
             ? Math.Max(taban, Math.Max(config.CurrentSequence + 1, config.NextFreeHint))
             : taban;
 
@@ -530,7 +530,7 @@ public class BarcodeAllocationService : IBarcodeAllocationService
             return new BarcodeSahiplik(normal, urunuGtin.Id, urunuGtin.ProductCode, urunuGtin.ProductName,
                 urunuGtin.GTIN == normal ? "GTIN" : "KOLI_GTIN",
                 null, "Legacy", (short?)Gs1.IndicatorOf(normal),
-                urunuGtin.GTIN == normal ? PackagingLevel.Perake : PackagingLevel.Koli);
+                urunuGtin.GTIN == normal ? PackagingLevel.Piece : PackagingLevel.Case);
         }
 
         // 4) Ambalaj tanımı
@@ -930,7 +930,7 @@ public class BarcodeAllocationService : IBarcodeAllocationService
             // In sequential mode the hint is one past the highest used sequence, capped at ceiling
             // + 1. Other modes point at the first gap from the floor. Example: used {1,2,3,7} with
             // floor 1 gives sequential 8 and otherwise 4.
-            var yeniIpucu = config.AllocationMode == BarcodeAllocationMode.Sirali
+            var yeniIpucu = config.AllocationMode == BarcodeAllocationMode.Monotonic
                 ? Math.Min(tavan + 1, enYuksek + 1)
                 : ilkBos;
             // Moving the counter down is applied only with explicit permission, because a lower

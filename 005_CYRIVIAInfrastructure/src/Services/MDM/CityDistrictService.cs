@@ -22,7 +22,7 @@ public class CityDistrictService : ICityDistrictService
         _httpClient.Timeout = TimeSpan.FromSeconds(30);
     }
 
-    public async Task<(int citiesAdded, int districtsAdded)> SyncFromOnlineAsync(CancellationToken ct = default)
+    public async Task<(int yeniIl, int yeniIlce)> SyncFromOnlineAsync(CancellationToken ct = default)
     {
         await using var context = await _contextFactory.CreateDbContextAsync(ct);
 

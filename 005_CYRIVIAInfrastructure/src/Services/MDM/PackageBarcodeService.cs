@@ -132,7 +132,7 @@ public class PackageBarcodeService : IPackageBarcodeService
                 null,
                 urun.BrandId,
                 BarcodePurpose.Product,
-                BarcodeTahsisNiyeti.LegacyPrefix,
+                BarcodeTahsisNiyeti.Ata,
                 urun.Id,
                 tanim.Id,
                 seviye,
@@ -179,7 +179,7 @@ public class PackageBarcodeService : IPackageBarcodeService
             BaseQuantity = tanim.TotalBaseQuantity,
             PackageDefinitionId = tanim.Id,
             UnitId = tanim.PackageTypeUnitId,
-            OwnerKind = BarcodeOwnerKind.AmbalajKolisi,
+            OwnerKind = BarcodeOwnerKind.AmbalajSenkronu,
             IsPrimaryForPackage = true,
 
             // ITF-14'te GTIN doldurulmaz.
@@ -248,9 +248,9 @@ public class PackageBarcodeService : IPackageBarcodeService
         // Seviyeye göre tercih edilen indicator; doluysa 1-8 arasındaki ilk boş indicator alınır.
         var tercih = seviye switch
         {
-            PackagingLevel.Paket => 1,
-            PackagingLevel.Koli => 2,
-            PackagingLevel.Palet => 3,
+            PackagingLevel.InnerPack => 1,
+            PackagingLevel.Case => 2,
+            PackagingLevel.Pallet => 3,
             _ => 2
         };
         // Pick the level's preferred indicator first, then the rest in ascending order. Example:
@@ -317,7 +317,7 @@ public class PackageBarcodeService : IPackageBarcodeService
             BaseQuantity = tanim.TotalBaseQuantity,
             PackageDefinitionId = tanim.Id,
             UnitId = tanim.PackageTypeUnitId,
-            OwnerKind = BarcodeOwnerKind.Manual,
+            OwnerKind = BarcodeOwnerKind.Manuel,
             IsPrimaryForPackage = true,
             Description = tanim.PackageName + " (elle girildi)",
             IsActive = true,
@@ -437,7 +437,7 @@ public class PackageBarcodeService : IPackageBarcodeService
                     if (def != null)
                     {
                         def.ResultProductId = kart.Id;
-                        def.ResultLinkType = CYRIVIA.Domain.Entities.MDM.ResultLinkType.BaseCodeInferred;
+                        def.ResultLinkType = CYRIVIA.Domain.Entities.MDM.ResultLinkType.Bilgi;
                         def.ResultQuantity = 1;
                         def.Description = string.IsNullOrWhiteSpace(def.Description)
                             ? SonucOneriDamgasi
@@ -544,9 +544,9 @@ public class PackageBarcodeService : IPackageBarcodeService
         // Any unit other than PLT or PKT, including null, counts as Koli.
         return unitCode?.ToUpperInvariant() switch
         {
-            "PLT" => PackagingLevel.Palet,
-            "PKT" => PackagingLevel.Paket,
-            _ => PackagingLevel.Koli
+            "PLT" => PackagingLevel.Pallet,
+            "PKT" => PackagingLevel.InnerPack,
+            _ => PackagingLevel.Case
         };
     }
 }

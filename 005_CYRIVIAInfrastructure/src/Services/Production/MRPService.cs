@@ -8,6 +8,8 @@ using CYRIVIA.Domain.Entities.Sales;
 using CYRIVIA.Domain.Entities.Warehouse;
 using CYRIVIA.Infrastructure.Data;
 using Microsoft.Extensions.Logging;
+using DemandForecast = CYRIVIA.Application.Interfaces.Production.DemandForecast;
+using PurchaseRequisition = CYRIVIA.Application.Interfaces.Production.PurchaseRequisition;
 
 namespace CYRIVIA.Infrastructure.Services.Production;
 

@@ -5,7 +5,7 @@ using CYRIVIA.Domain.Entities.Production;
 using CYRIVIA.Domain.Entities.Warehouse;
 using CYRIVIA.Domain.Enums;
 using CYRIVIA.Domain.Helpers;
-using CYRIVIA.Infrastructure.Database;
+using CYRIVIA.Infrastructure.Data;
 using CYRIVIA.Infrastructure.Services.MDM;
 
 namespace CYRIVIA.Infrastructure.Services.Production;
@@ -13,7 +13,7 @@ namespace CYRIVIA.Infrastructure.Services.Production;
 public partial class PackagingStockService : IPackagingStockService
 {
     public async Task<AmbalajSonucu> AmbalajuStoktanDusAsync(
-        ICyriviaDbContext ctx, PackagingOrder order, List<PackagingOrderLine> pendingLines,
+        CyriviaDbContext ctx, PackagingOrder order, List<PackagingOrderLine> pendingLines,
         int sourceWarehouseId, List<Unit> allUnits, List<string> uyarilar,
         int transactedBy, DateTime now, CancellationToken ct)
     {

@@ -1,5 +1,3 @@
-using CYRIVIA.Domain.Constants;
-using CYRIVIA.Domain.Entities.HumanResources;
 using CYRIVIA.Domain.Entities.Production;
 using CYRIVIA.Domain.Entities.Warehouse;
 using CYRIVIA.Domain.Entities.MDM;

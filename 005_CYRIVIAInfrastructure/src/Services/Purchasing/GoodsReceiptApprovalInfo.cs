@@ -1,14 +1,8 @@
 using CYRIVIA.Application.DTOs;
-using CYRIVIA.Application.DTOs.Purchasing;
-using CYRIVIA.Application.Interfaces.Ai;
-using CYRIVIA.Application.Interfaces.Common;
-using CYRIVIA.Application.Interfaces.Integration;
 using CYRIVIA.Application.Interfaces.Purchasing;
-using CYRIVIA.Application.Models;
 using CYRIVIA.Domain;
 using CYRIVIA.Domain.Entities;
 using CYRIVIA.Domain.Entities.Integration;
-using CYRIVIA.Infrastructure.Persistence;
 using Microsoft.EntityFrameworkCore;
 
 namespace CYRIVIA.Infrastructure.Services.Purchasing

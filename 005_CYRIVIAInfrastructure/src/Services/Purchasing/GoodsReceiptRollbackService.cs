@@ -635,7 +635,7 @@ public class GoodsReceiptRollbackService : IGoodsReceiptRollbackService
     /// mal kabullerin lotlu satırlarından sipariş birimine çevirerek yeniden hesaplar;
     /// sonuç 0 ile sipariş miktarı arasında sınırlanır.
     /// </summary>
-    private static async Task SiparisTeslimMiktariniYenidenHesaplaAsync(
+    internal static async Task SiparisTeslimMiktariniYenidenHesaplaAsync(
         CyriviaDbContext context,
         HashSet<int> siparisDetayIdler,
         HashSet<int> canliSiparisIdler,
@@ -731,7 +731,7 @@ public class GoodsReceiptRollbackService : IGoodsReceiptRollbackService
     }
 
     /// <summary>Etkilenen siparişlerin durumunu satırlardaki teslim miktarlarına göre tazele.</summary>
-    private static async Task SiparisDurumlariniTazeleAsync(
+    internal static async Task SiparisDurumlariniTazeleAsync(
         CyriviaDbContext context, HashSet<int> siparisIdler, CancellationToken ct)
     {
         if (siparisIdler.Count == 0) return;

@@ -1,4 +1,3 @@
-using CYRIVIA.Application.DTOs.Purchasing;
 using CYRIVIA.Domain.Entities.Purchasing;
 using CYRIVIA.Infrastructure.Data;
 using Microsoft.EntityFrameworkCore;

@@ -1,5 +1,4 @@
 using CYRIVIA.Application.Common;
-using CYRIVIA.Application.DTOs.Purchasing;
 using Microsoft.EntityFrameworkCore;
 using CYRIVIA.Domain.Entities.Purchasing;
 using CYRIVIA.Domain.Enums;

@@ -1,6 +1,5 @@
 using System.Threading;
 using System.Threading.Tasks;
-using CYRIVIA.Application.DTOs.Purchasing;
 using CYRIVIA.Domain.Entities.Purchasing;
 using CYRIVIA.Infrastructure.Data;
 

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
-using CYRIVIA.Application.DTOs.Purchasing;
 using CYRIVIA.Domain.Entities.Purchasing;
 using CYRIVIA.Infrastructure.Data;
 using Microsoft.EntityFrameworkCore;

@@ -1,9 +1,7 @@
 using CYRIVIA.Application.Common;
-using CYRIVIA.Application.DTOs.Purchasing;
 using CYRIVIA.Domain.Entities.Purchasing;
 using CYRIVIA.Domain.Enums;
 using CYRIVIA.Infrastructure.Data;
-using CYRIVIA.Infrastructure.Services.Common;
 using Microsoft.EntityFrameworkCore;
 
 namespace CYRIVIA.Infrastructure.Services.Purchasing;

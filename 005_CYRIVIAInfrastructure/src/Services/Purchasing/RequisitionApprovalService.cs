@@ -1,5 +1,4 @@
 using CYRIVIA.Application.Common;
-using CYRIVIA.Application.Services.Common;
 using CYRIVIA.Domain.Entities.Notification;
 using CYRIVIA.Domain.Entities.Purchasing;
 using CYRIVIA.Domain.Enums.Purchasing;
@@ -49,34 +48,34 @@ public sealed class RequisitionApprovalService : IRequisitionApprovalService
 
         var mevcutDurum = await context.PurchaseRequisitions
             .Where(r => r.Id == requisitionId)
-            .Select(r => r.RecordStatus)
+            .Select(r => !r.IsDeleted)
             .FirstOrDefaultAsync(ct);
         // A missing row gives the enum's default, which is not Active, so an unknown id and an
         // inactive one both end up as "not found".
-        if (mevcutDurum != RecordStatus.Active)
+        if (!mevcutDurum)
             return Result<RequisitionActionInfo>.Fail("Talep bulunamadı.");
 
         // The state change only lands when the row still matches the filter at update time, so two
         // concurrent submits cannot both succeed. A rejected request may be submitted again.
         if (!await CyriviaDbContext.TrySetStateAsync(context, transaction, requisitionId, "PurchaseRequisition",
                 from: context.Set<PurchaseRequisition>()
-                    .Where(r => r.Id == requisitionId && r.RecordStatus == RecordStatus.Active
-                        && (r.OnaylamaDurumu == OnaylamaDurumu.Taslak || r.OnaylamaDurumu == OnaylamaDurumu.Reddedildi)),
+                    .Where(r => r.Id == requisitionId && !r.IsDeleted
+                        && (r.Status == RequisitionStatus.Draft || r.Status == RequisitionStatus.Rejected)),
                 configure: r =>
                 {
-                    r.OnaylamaDurumu = OnaylamaDurumu.Gonderildi;
-                    r.SubmittedByUserId = userId;
-                    r.SubmittedDate = simdi;
+                    r.Status = RequisitionStatus.Submitted;
+                    r.ModifiedBy = userId;
+                    r.ModifiedDate = simdi;
                 }))
         {
             // TrySetState loglama + "bitmiş talep" ayrımı (Konsolidasyon)
             return await context.PurchaseRequisitions
                 .AsNoTracking()
-                .Where(r => r.Id == requisitionId && r.RecordStatus == RecordStatus.Active)
-                .Select(r => r.OnaylamaDurumu == OnaylamaDurumu.Konsolide
+                .Where(r => r.Id == requisitionId && !r.IsDeleted)
+                .Select(r => r.Status == RequisitionStatus.Converted
                     ? Result<RequisitionActionInfo>.Fail("Bu talep konsolide edilmiş, tekrar gönderilemez.")
                     : Result<RequisitionActionInfo>.Fail(
-                        $"Bu talep şu an {r.OnaylamaDurumu} durumunda, gönderilemez."))
+                        $"Bu talep şu an {r.Status} durumunda, gönderilemez."))
                 .FirstOrDefaultAsync(ct);
         }
         // The state change is committed before the notification is written, so a failure while
@@ -129,28 +128,28 @@ public sealed class RequisitionApprovalService : IRequisitionApprovalService
         // stale.
         if (!await CyriviaDbContext.TrySetStateAsync(context, transaction, requisitionId, "PurchaseRequisition",
                 from: context.Set<PurchaseRequisition>()
-                    .Where(r => r.Id == requisitionId && r.RecordStatus == RecordStatus.Active
-                        && r.OnaylamaDurumu == OnaylamaDurumu.Gonderildi
-                        && r.SubmittedByUserId != approverUserId),
+                    .Where(r => r.Id == requisitionId && !r.IsDeleted
+                        && r.Status == RequisitionStatus.Submitted
+                        && r.RequestedById != approverUserId),
                 configure: r =>
                 {
                     // ClosedBy and ClosedDate record who made the approval decision, not the
                     // person who submitted the request.
-                    r.OnaylamaDurumu = OnaylamaDurumu.Onaylandi;
-                    r.ClosedByUserId = approverUserId;
-                    r.ClosedDate = simdi;
+                    r.Status = RequisitionStatus.Approved;
+                    r.ApprovedById = approverUserId;
+                    r.ApprovalDate = simdi;
                 }))
         {
             // Bitmiş/konsolide talep vs. ayırt edici mesaj.
             return await context.PurchaseRequisitions
                 .AsNoTracking()
-                .Where(r => r.Id == requisitionId && r.RecordStatus == RecordStatus.Active)
-                .Select(r => r.OnaylamaDurumu == OnaylamaDurumu.Gonderildi
+                .Where(r => r.Id == requisitionId && !r.IsDeleted)
+                .Select(r => r.Status == RequisitionStatus.Submitted
                     ? Result<RequisitionActionInfo>.Fail("Kendi talebinizi onaylayamazsınız.")
-                    : r.OnaylamaDurumu == OnaylamaDurumu.Konsolide
+                    : r.Status == RequisitionStatus.Converted
                         ? Result<RequisitionActionInfo>.Fail("Bu talep konsolide edilmiş, onaylanamaz.")
                         : Result<RequisitionActionInfo>.Fail(
-                            $"Yalnızca gönderilmiş talepler onaylanabilir (mevcut: {r.OnaylamaDurumu})."))
+                            $"Yalnızca gönderilmiş talepler onaylanabilir (mevcut: {r.Status})."))
                 .FirstOrDefaultAsync(ct);
         }
         // Committing here makes the approval final even if the notification or the line count that
@@ -160,7 +159,7 @@ public sealed class RequisitionApprovalService : IRequisitionApprovalService
         var bilgi = await InfoAsync(context, requisitionId, ct);
         // The count includes every detail row of the request, whatever state each row is in.
         var kalemSatiri = await context.PurchaseRequisitionDetails
-            .Where(d => d.PurchaseRequisitionId == requisitionId)
+            .Where(d => d.RequisitionId == requisitionId)
             .CountAsync(ct);
 
         await context.AddAsync(new Notification
@@ -192,14 +191,15 @@ public sealed class RequisitionApprovalService : IRequisitionApprovalService
         // and SubmitAsync accepts that state, so it can be submitted again.
         if (!await CyriviaDbContext.TrySetStateAsync(context, transaction, requisitionId, "PurchaseRequisition",
                 from: context.Set<PurchaseRequisition>()
-                    .Where(r => r.Id == requisitionId && r.RecordStatus == RecordStatus.Active
-                        && r.OnaylamaDurumu == OnaylamaDurumu.Gonderildi
-                        && r.SubmittedByUserId != approverUserId),
+                    .Where(r => r.Id == requisitionId && !r.IsDeleted
+                        && r.Status == RequisitionStatus.Submitted
+                        && r.RequestedById != approverUserId),
                 configure: r =>
                 {
-                    r.OnaylamaDurumu = OnaylamaDurumu.Reddedildi;
-                    r.ClosedByUserId = approverUserId;
-                    r.ClosedDate = simdi;
+                    r.Status = RequisitionStatus.Rejected;
+                    r.ApprovedById = approverUserId;
+                    r.ApprovalDate = simdi;
+                    r.RejectionReason = reason;
                     // The reason is appended to existing notes with a single space between them.
                     // Earlier notes are kept, so repeated rejections pile up in the notes field.
                     r.Notes = (r.Notes == null ? "" : r.Notes + " ") + $"Red nedeni: {reason}";
@@ -208,13 +208,13 @@ public sealed class RequisitionApprovalService : IRequisitionApprovalService
             // Bitmiş/konsolide talep vs. ayırt edici mesaj.
             return await context.PurchaseRequisitions
                 .AsNoTracking()
-                .Where(r => r.Id == requisitionId && r.RecordStatus == RecordStatus.Active)
-                .Select(r => r.OnaylamaDurumu == OnaylamaDurumu.Gonderildi
+                .Where(r => r.Id == requisitionId && !r.IsDeleted)
+                .Select(r => r.Status == RequisitionStatus.Submitted
                     ? Result<RequisitionActionInfo>.Fail("Kendi talebinizi reddedemezsiniz.")
-                    : r.OnaylamaDurumu == OnaylamaDurumu.Konsolide
+                    : r.Status == RequisitionStatus.Converted
                         ? Result<RequisitionActionInfo>.Fail("Bu talep konsolide edilmiş, reddedilemez.")
                         : Result<RequisitionActionInfo>.Fail(
-                            $"Yalnızca gönderilmiş talepler reddedilebilir (mevcut: {r.OnaylamaDurumu})."))
+                            $"Yalnızca gönderilmiş talepler reddedilebilir (mevcut: {r.Status})."))
                 .FirstOrDefaultAsync(ct);
         }
         // As with approval, the rejection stays committed even if writing the notification fails

@@ -1,7 +1,7 @@
 using CYRIVIA.Application.Common;
 using CYRIVIA.Domain.Entities.MDM;
 using CYRIVIA.Domain.Entities.Purchasing;
-using CYRIVIA.Domain.Enums.Purchasing;
+using CYRIVIA.Domain.Enums;
 using CYRIVIA.Infrastructure.Data;
 using Microsoft.EntityFrameworkCore;
 
@@ -24,9 +24,8 @@ public sealed class DonusumSonucu
 /// Satınalma talebi → Satınalma siparişi dönüşümü. (ADSUOS §15)
 ///
 /// Atanan tedarikçilerin (PreferredSupplierId) her biri için AYRI bir
-/// PurchaseOrder oluşturulur.
-/// Tedarikçi atanmamış kalemler için ana depoya tek bir fiyatsız
-/// sipariş oluşturulur.
+/// PurchaseOrder, ana depoya teslim olarak oluşturulur.
+/// Tedarikçi atanmamış kalemler açık kalır.
 /// </summary>
 public sealed class RequisitionOrderConversionService : IRequisitionOrderConversionService
 {
@@ -46,17 +45,19 @@ public sealed class RequisitionOrderConversionService : IRequisitionOrderConvers
 
         var simdi = DateTime.UtcNow;
         var talep = await context.Set<PurchaseRequisition>()
-            .Include(r => r.Details)
-            .ThenInclude(d => d.Product)
             .Include(r => r.Department)
-            .FirstOrDefaultAsync(r => r.Id == requisitionId && r.RecordStatus == RecordStatus.Active, ct);
+            .FirstOrDefaultAsync(r => r.Id == requisitionId && !r.IsDeleted, ct);
         if (talep is null) return new() { Basarili = false, Mesaj = "Talep bulunamadı." };
-        if (talep.OnaylamaDurumu != OnaylamaDurumu.Onaylandi)
-            return new() { Basarili = false, Mesaj = $"Yalnızca Onaylandı durumundaki talepler siparişe dönüştürülebilir. (Durumu: {talep.OnaylamaDurumu})" };
+        if (talep.Status != RequisitionStatus.Approved)
+            return new() { Basarili = false, Mesaj = $"Yalnızca Onaylandı durumundaki talepler siparişe dönüştürülebilir. (Durumu: {talep.Status})" };
 
-        // Atanan tedarikçileri grupla
-        var atananKalemler = talep.Details
-            .Where(d => d.ProductId.HasValue && !d.ConvertedToOrderDetailId.HasValue)
+        // Siparişe aktarılmış satır pasif (IsActive = false) olur; açık kalemler katalog ürünü olan
+        // aktif satırlardır.
+        var kalemler = await context.PurchaseRequisitionDetails
+            .Where(d => d.RequisitionId == requisitionId && !d.IsDeleted)
+            .ToListAsync(ct);
+        var atananKalemler = kalemler
+            .Where(d => d.ProductId.HasValue && d.IsActive)
             .ToList();
 
         var atanmamis = atananKalemler
@@ -68,24 +69,32 @@ public sealed class RequisitionOrderConversionService : IRequisitionOrderConvers
             .GroupBy(d => d.PreferredSupplierId!.Value)
             .ToList();
 
-        // Example: two suppliers plus some unassigned lines gives 2 + 1 = 3 orders.
-        var olusacakSiparisSayisi =
-            tedarikciGruplari.Count + (atanmamis.Count > 0 ? 1 : 0);
+        // Sipariş bir tedarikçiye yazılır; tedarikçisi atanmamış kalem açık kalır ve mesajda
+        // bildirilir.
+        var olusacakSiparisSayisi = tedarikciGruplari.Count;
         if (olusacakSiparisSayisi == 0)
-            return new() { Basarili = false, Mesaj = "Aktarılacak açık kalem yok." };
+            return new()
+            {
+                Basarili = false,
+                Mesaj = atanmamis.Count > 0
+                    ? $"{atanmamis.Count} kalemin tedarikçisi atanmamış — önce tedarikçi seçin."
+                    : "Aktarılacak açık kalem yok."
+            };
 
-        // Varsayılan PB — yoksa TRY
         var varsayilanPb = await context.Set<Currency>()
-            .Where(c => c.IsDefault)
+            .Where(c => c.CurrencyCode == "TRY")
             .Select(c => c.Id)
             .FirstOrDefaultAsync(ct);
-        // A result of 0 means no default currency row was found, so the code tries the row with
-        // code TRY instead. If neither exists, the value stays 0.
+        // With no TRY row the first currency is used; if none exists, the value stays 0.
         if (varsayilanPb == 0)
-            varsayilanPb = await context.Set<Currency>()
-                .Where(c => c.CurrencyCode == "TRY")
-                .Select(c => c.Id)
-                .FirstOrDefaultAsync(ct);
+            varsayilanPb = await context.Set<Currency>().OrderBy(c => c.Id).Select(c => c.Id).FirstOrDefaultAsync(ct);
+
+        var anaDepo = await context.Set<Warehouse>()
+            .Where(w => w.IsMainWarehouse)
+            .Select(w => w.Id)
+            .FirstOrDefaultAsync(ct);
+        if (anaDepo == 0)
+            return new() { Basarili = false, Mesaj = "Ana depo tanımlı değil — siparişin teslim deposu belirlenemedi." };
 
         var ilkSiparisNo = string.Empty;
         int? ilkSiparisId = null;
@@ -93,151 +102,76 @@ public sealed class RequisitionOrderConversionService : IRequisitionOrderConvers
         // === Tedarikçi bazlı gruplar ===
         foreach (var grup in tedarikciGruplari)
         {
-            // Fiyat/PB bilgisi varsayılandan alınır.
+            var seq = await CyriviaDbContext.NextSequenceBaseAsync(context, "OrderSeq", ct);
             var siparis = new PurchaseOrder
             {
-                Id = default,
-                RecordStatus = RecordStatus.Active,
-                RecordDate = simdi,
-                CreatedByUserId = talep.RequestedById,
-                ConvertedFromRequisitionId = requisitionId,
+                OrderNumber = $"PO{seq:D6}",
                 OrderDate = simdi,
-                DeliveryDate = simdi,
+                RequestedDeliveryDate = talep.RequiredDate,
                 SupplierId = grup.Key,
+                DeliveryWarehouseId = anaDepo,
                 CurrencyId = varsayilanPb,
-                FaturaTipi = FaturaTipi.Faturali,
+                Status = OrderStatus.Confirmed,
+                CreatedBy = talep.RequestedById,
                 Notes = $"Satınalma talebinden oluşturuldu: {talep.RequisitionNumber}",
             };
 
-            var seq = await CyriviaDbContext.NextSequenceBaseAsync(context, "OrderSeq", ct);
-            // The order number is the part of the requisition number before the first ':'
-            // multiplied by 1000, plus the sequence value, padded to six digits. For example, 12
-            // and 34 give "012034". int.Parse throws if that part is not numeric.
-            siparis.PurchaseOrderNumber = (int.Parse(talep.RequisitionNumber.Split(':')[0]) * 1000 + seq).ToString("D6");
-
-            await context.AddAsync(siparis, ct);
-            // This save gives the order its Id before the detail rows that reference it are built.
-            await context.SaveChangesAsync(ct);
-
-            foreach (var d in grup)
+            var satirNo = 0;
+            foreach (var d in grup.OrderBy(x => x.LineNumber))
             {
-                var detail = new PurchaseOrderDetail
+                var fiyat = d.EstimatedUnitPrice ?? 0m;
+                siparis.Details.Add(new PurchaseOrderDetail
                 {
-                    Id = default,
-                    RecordStatus = RecordStatus.Active,
-                    RecordDate = simdi,
-                    CreatedByUserId = talep.RequestedById,
-                    PurchaseOrderId = siparis.Id,
+                    LineNumber = ++satirNo,
                     ProductId = d.ProductId!.Value,
-                    Quantity = d.RequestedQty,
-                    Description = d.Product?.ProductName ?? d.CustomDescription ?? "",
-                };
-                await context.AddAsync(detail, ct);
-                // Once a line has been copied to an order it is marked Cancelled, and that keeps
+                    OrderedQuantity = d.RequestedQuantity,
+                    UnitId = d.UnitId,
+                    UnitPrice = fiyat,
+                    LineTotal = d.RequestedQuantity * fiyat,
+                });
+                // Once a line has been copied to an order it is made inactive, and that keeps
                 // it out of the remaining-lines check further down.
-                d.RecordStatus = RecordStatus.Cancelled;
+                d.IsActive = false;
             }
-
-            if (string.IsNullOrEmpty(ilkSiparisNo))
-            {
-                ilkSiparisNo = siparis.PurchaseOrderNumber;
-                ilkSiparisId = siparis.Id;
-            }
-        }
-
-        // === Tedarikçi atanmamış kalemler ===
-        if (atanmamis.Count > 0)
-        {
-            var acikDepo = await context.Set<Warehouse>()
-                .Where(w => w.IsMainWarehouse)
-                .Select(w => w.Id)
-                .FirstOrDefaultAsync(ct);
-            // This early return happens after the supplier orders were saved but before the
-            // commit, so those orders are rolled back when the transaction is disposed.
-            if (acikDepo == 0)
-                return new() { Basarili = false, Mesaj = "Sistem ayarlarında Lokasyon[0] bulunamadı." };
-
-            // Fiyatsız sipariş — ana depoya.
-            var siparis = new PurchaseOrder
-            {
-                Id = default,
-                RecordStatus = RecordStatus.Active,
-                RecordDate = simdi,
-                CreatedByUserId = talep.RequestedById,
-                ConvertedFromRequisitionId = requisitionId,
-                OrderDate = simdi,
-                DeliveryDate = simdi,
-                WarehouseId = acikDepo,
-                CurrencyId = varsayilanPb,
-                FaturaTipi = FaturaTipi.Faturali,
-                Notes = $"Satınalma talebinden oluşturuldu (tedarikçi atanmamış): {talep.RequisitionNumber}",
-            };
-
-            var seqF = await CyriviaDbContext.NextSequenceBaseAsync(context, "OrderSeq", ct);
-            // This order splits the requisition number on '.', while the supplier orders split it
-            // on ':'. The same requisition number can therefore produce different prefixes here.
-            siparis.PurchaseOrderNumber = (int.Parse(talep.RequisitionNumber.Split('.')[0]) * 1000 + seqF).ToString("D6");
+            siparis.Subtotal = siparis.Details.Sum(x => x.LineTotal);
+            siparis.TotalAmount = siparis.Subtotal;
 
             await context.AddAsync(siparis, ct);
             await context.SaveChangesAsync(ct);
 
-            foreach (var d in atanmamis)
-            {
-                if (d.ProductId == null) continue;
-                var detail = new PurchaseOrderDetail
-                {
-                    Id = default,
-                    RecordStatus = RecordStatus.Active,
-                    RecordDate = simdi,
-                    CreatedByUserId = talep.RequestedById,
-                    PurchaseOrderId = siparis.Id,
-                    ProductId = d.ProductId.Value,
-                    Quantity = d.RequestedQty,
-                    Description = d.Product?.ProductName ?? d.CustomDescription ?? "",
-                };
-                await context.AddAsync(detail, ct);
-                d.RecordStatus = RecordStatus.Cancelled;
-            }
-
             if (string.IsNullOrEmpty(ilkSiparisNo))
             {
-                ilkSiparisNo = siparis.PurchaseOrderNumber;
+                ilkSiparisNo = siparis.OrderNumber;
                 ilkSiparisId = siparis.Id;
             }
         }
 
-        // Bekleyen kalem kalmadıysa talebi Donusturuldu (ConvertedToOrder) yap
-        var actirilacakKalemler = talep.Details
-            .Where(d => d.ProductId.HasValue && !d.ConvertedToOrderDetailId.HasValue && d.RecordStatus != RecordStatus.Cancelled)
-            .ToList();
-        if (actirilacakKalemler.Count == 0)
+        // Bekleyen kalem kalmadıysa talep Dönüştürüldü olur.
+        var acikKalemler = kalemler.Where(d => d.ProductId.HasValue && d.IsActive).ToList();
+        talep.ConvertedToOrderId ??= ilkSiparisId;
+        if (acikKalemler.Count == 0)
         {
-            // This filter checks only the id, not the current state. The Onaylandi check made at
-            // load time is what guards the transition.
-            await CyriviaDbContext.TrySetStateAsync(context, transaction, requisitionId, "PurchaseRequisition",
-                from: context.Set<PurchaseRequisition>().Where(r => r.Id == requisitionId),
-                configure: r =>
-                {
-                    r.OnaylamaDurumu = OnaylamaDurumu.Donusturuldu;
-                    r.ClosedByUserId = talep.RequestedById;
-                    r.ClosedDate = simdi;
-                    r.Notes = (r.Notes == null ? "" : r.Notes + " ") + $"Siparişe dönüştürüldü (1 talep → {olusacakSiparisSayisi} sipariş).";
-                });
+            talep.Status = RequisitionStatus.Converted;
+            talep.Notes = (talep.Notes == null ? "" : talep.Notes + " ") + $"Siparişe dönüştürüldü (1 talep → {olusacakSiparisSayisi} sipariş).";
         }
+        talep.ModifiedDate = simdi;
 
-        // This flushes the detail rows and the Cancelled markings before the single commit.
+        // This flushes the detail rows and the state change before the single commit.
         await context.SaveChangesAsync(ct);
         await transaction.CommitAsync(ct);
 
+        var mesaj = olusacakSiparisSayisi == 1
+            ? $"Sipariş oluşturuldu: {ilkSiparisNo}"
+            : $"{olusacakSiparisSayisi} sipariş oluşturuldu.";
+        if (atanmamis.Count > 0)
+            mesaj += $" {atanmamis.Count} kalem tedarikçisi atanmadığı için açık kaldı.";
         return new()
         {
             Basarili = true,
             OlusanSiparisSayisi = olusacakSiparisSayisi,
             IlkSiparisNo = ilkSiparisNo,
             IlkSiparisId = ilkSiparisId,
-            Mesaj = olusacakSiparisSayisi == 1
-                ? $"Sipariş oluşturuldu: {ilkSiparisNo}"
-                : $"{olusacakSiparisSayisi} sipariş oluşturuldu.",
+            Mesaj = mesaj,
         };
     }
 }

@@ -1,4 +1,3 @@
-using CYRIVIA.Application.Interfaces.Notifications;
 using CYRIVIA.Application.Interfaces.Quality;
 using CYRIVIA.Domain.Entities.Quality;
 using CYRIVIA.Infrastructure.Data;

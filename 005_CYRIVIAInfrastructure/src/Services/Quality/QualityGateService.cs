@@ -1051,7 +1051,7 @@ public class QualityGateService : IQualityGateService
 
     #region Private Methods
     
-    private async Task<string> GenerateOrderNumberAsync(CyriviaDbContext context, CancellationToken cancellationToken)
+    internal static async Task<string> GenerateOrderNumberAsync(CyriviaDbContext context, CancellationToken cancellationToken)
     {
         var today = DateTime.UtcNow;
         // The day in the prefix comes from UTC, so numbering restarts at UTC midnight rather than

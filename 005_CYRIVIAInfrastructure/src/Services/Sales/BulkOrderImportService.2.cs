@@ -1,10 +1,8 @@
 using ClosedXML.Excel;
 using CYRIVIA.Application.Common;
 using CYRIVIA.Application.Interfaces;
-using CYRIVIA.Application.Services.Sales;
 using CYRIVIA.Domain.Entities.Accounting;
 using CYRIVIA.Domain.Entities.Customer;
-using CYRIVIA.Domain.Entities.Inventory;
 using CYRIVIA.Domain.Entities.MDM;
 using CYRIVIA.Domain.Entities.Sales;
 using CYRIVIA.Domain.Enums;
@@ -20,7 +18,7 @@ public partial class BulkOrderImportService : IBulkOrderImportService
 {
     /// <summary>Loads the pallet product and its sales price for the customer into the preview.
     /// Falls back to a zero price and a 20% tax rate (with a warning) when no price resolves.</summary>
-    private async Task ResolvePalletProductAsync(BulkOrderImportPreview preview, int productId, CancellationToken ct)
+    public async Task ApplyPalletProductAsync(BulkOrderImportPreview preview, int productId, CancellationToken ct = default)
     {
         // Uses its own short-lived context from the factory and disposes it when the method ends.
         await using var palletCtx = await _contextFactory.CreateDbContextAsync(ct);

@@ -17,7 +17,7 @@ public partial class BulkOrderImportService : IBulkOrderImportService
     /// Makes every distinct partner/product pair an active assignment; returns only the count of
     /// newly added rows, so reactivated ones are not counted.
     /// </summary>
-    public async Task<int> EnsureCustomerProductsAssignedAsync(List<int> partnerIds,
+    public async Task<int> AssignProductsAsync(List<int> partnerIds,
         List<int> productIds, CancellationToken ct = default)
     {
         // Either list empty means no pairs, so no context is opened.

@@ -1,5 +1,4 @@
 using ClosedXML.Excel;
-using CYRIVIA.Application.Interfaces.Common;
 using CYRIVIA.Application.Interfaces.Sales;
 using CYRIVIA.Application.Interfaces.Gartevia;
 using CYRIVIA.Domain.Entities.Customer;
@@ -21,7 +20,7 @@ namespace CYRIVIA.Infrastructure.Services.Sales
     public partial class BulkOrderImportService : IBulkOrderImportService
     {
         /// <summary>Müşteriye bağlı aktif şube cariyelerini ve tercih edilen sevk adreslerini listeler.</summary>
-        public async Task<List<BulkImportBranchInfo>> ListBranchesAsync(int customerId, CancellationToken ct = default)
+        public async Task<List<BulkImportBranchInfo>> GetCustomerBranchesAsync(int customerId, CancellationToken ct = default)
         {
             // Creates a separate context for this call and disposes it on return.
             await using var db = await _contextFactory.CreateDbContextAsync(ct);

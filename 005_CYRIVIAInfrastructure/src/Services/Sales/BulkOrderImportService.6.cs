@@ -12,7 +12,7 @@ namespace CYRIVIA.Infrastructure.Services.Sales;
 
 public partial class BulkOrderImportService : IBulkOrderImportService
 {
-    public async Task<BulkOrderImportPreview> BuildPreviewAsync(
+    public async Task<BulkOrderImportPreview> ParseAsync(
         int customerId,
         string filePath,
         CancellationToken ct = default,

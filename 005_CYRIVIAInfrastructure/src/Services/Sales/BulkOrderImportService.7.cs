@@ -3,15 +3,13 @@ using CYRIVIA.Domain.Entities.MDM;
 using CYRIVIA.Domain.Entities.Sales;
 using CYRIVIA.Domain.Enums;
 using CYRIVIA.Infrastructure.Data;
-using CYRIVIA.Shared.Excel;
-using CYRIVIA.Shared.Excel.Bulk;
 using Microsoft.EntityFrameworkCore;
 
 namespace CYRIVIA.Infrastructure.Services.Sales;
 
 public partial class BulkOrderImportService : IBulkOrderImportService
 {
-    public async Task<BulkImportProductColumn> ResolveProductAsync(
+    public async Task<BulkImportProductColumn> ResolveProductColumnAsync(
         int customerId, BulkImportProductColumn column, int productId, decimal totalQuantity,
         CancellationToken ct = default)
     {

@@ -1,13 +1,8 @@
 using ClosedXML.Excel;
 using CYRIVIA.Application.DTOs.Sales;
-using CYRIVIA.Application.Services.Sales;
 using CYRIVIA.Domain.Entities.MDM;
 using CYRIVIA.Domain.Entities.Sales;
 using CYRIVIA.Infrastructure.Data;
-using CYRIVIA.Infrastructure.Repositories.MDM;
-using CYRIVIA.Infrastructure.Services.ProductSpecifications;
-using CYRIVIA.Shared.Interfaces;
-using CYRIVIA.Shared.Exceptions;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
@@ -21,7 +16,7 @@ public partial class BulkOrderImportService : IBulkOrderImportService
     /// Sets the product's cases-per-pallet and keeps its pallet-to-case unit conversion in step,
     /// all in one save. A value of zero or below is rejected before any database work.
     /// </summary>
-    public async Task SetProductCasesPerPalletAsync(int productId, int casesPerPallet, CancellationToken ct = default)
+    public async Task SavePalletConversionAsync(int productId, int casesPerPallet, CancellationToken ct = default)
     {
         if (casesPerPallet <= 0) throw new ArgumentOutOfRangeException(nameof(casesPerPallet));
 

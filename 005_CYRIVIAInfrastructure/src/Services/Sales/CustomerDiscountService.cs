@@ -100,7 +100,7 @@ public class CustomerDiscountService : ICustomerDiscountService
 
             // Priority: Product > Category > General
             var discount = activeDiscounts
-                .FirstOrDefault(d => d.DiscountType == CustomerDiscountType.ProductBased && d.ProductId == productId);
+                .FirstOrDefault(d => d.DiscountType == CustomerDiscountType.PRODUCT && d.ProductId == productId);
 
             // Each level takes the first match in the order the query returned it. Priority is not
             // used here, so when two rules of the same type and target both match, which one wins
@@ -108,13 +108,13 @@ public class CustomerDiscountService : ICustomerDiscountService
             if (discount == null && product.CategoryId > 0)
             {
                 discount = activeDiscounts
-                    .FirstOrDefault(d => d.DiscountType == CustomerDiscountType.CategoryBased && d.CategoryId == product.CategoryId);
+                    .FirstOrDefault(d => d.DiscountType == CustomerDiscountType.CATEGORY && d.CategoryId == product.CategoryId);
             }
 
             if (discount == null)
             {
                 discount = activeDiscounts
-                    .FirstOrDefault(d => d.DiscountType == CustomerDiscountType.General);
+                    .FirstOrDefault(d => d.DiscountType == CustomerDiscountType.GENERAL);
             }
 
             if (discount == null)
@@ -170,7 +170,7 @@ public class CustomerDiscountService : ICustomerDiscountService
             // is applied although the source still names the rule.
             switch (discount.CascadeStrategy)
             {
-                case DiscountCascadeStrategy.Sequential:
+                case DiscountCascadeStrategy.Multiplicative:
                     // Sequential: Apply each discount to the result of previous
                     foreach (var percentage in discountPercentages)
                     {
@@ -180,7 +180,7 @@ public class CustomerDiscountService : ICustomerDiscountService
                     }
                     break;
 
-                case DiscountCascadeStrategy.Total:
+                case DiscountCascadeStrategy.Additive:
                     // Total: Sum all percentages and apply once
                     var totalDiscount = discountPercentages.Sum();
                     // Percentages are added before being applied: 10% and 5% on 100 give 85.00. A
@@ -188,7 +188,7 @@ public class CustomerDiscountService : ICustomerDiscountService
                     currentPrice = listPrice * (1 - totalDiscount / 100);
                     break;
 
-                case DiscountCascadeStrategy.Highest:
+                case DiscountCascadeStrategy.BestMatch:
                     // Highest: Apply only the highest discount
                     var maxDiscount = discountPercentages.Any() ? discountPercentages.Max() : 0;
                     // With no percentages this uses 0, so the price stays at list. Max on an empty
@@ -303,7 +303,7 @@ public class CustomerDiscountService : ICustomerDiscountService
                 ProductCode = d.Product?.ProductCode,
                 ProductName = d.Product?.ProductName,
                 CategoryId = d.CategoryId,
-                CategoryName = d.Category?.Name,
+                CategoryName = d.Category?.CategoryName,
                 Discount1Percentage = d.Discount1Percentage,
                 Discount2Percentage = d.Discount2Percentage,
                 Discount3Percentage = d.Discount3Percentage,
@@ -402,7 +402,7 @@ public class CustomerDiscountService : ICustomerDiscountService
                 ProductCode = created.Product?.ProductCode,
                 ProductName = created.Product?.ProductName,
                 CategoryId = created.CategoryId,
-                CategoryName = created.Category?.Name,
+                CategoryName = created.Category?.CategoryName,
                 Discount1Percentage = created.Discount1Percentage,
                 Discount2Percentage = created.Discount2Percentage,
                 Discount3Percentage = created.Discount3Percentage,
@@ -483,7 +483,7 @@ public class CustomerDiscountService : ICustomerDiscountService
                 ProductCode = updated.Product?.ProductCode,
                 ProductName = updated.Product?.ProductName,
                 CategoryId = updated.CategoryId,
-                CategoryName = updated.Category?.Name,
+                CategoryName = updated.Category?.CategoryName,
                 Discount1Percentage = updated.Discount1Percentage,
                 Discount2Percentage = updated.Discount2Percentage,
                 Discount3Percentage = updated.Discount3Percentage,
@@ -651,7 +651,7 @@ public class CustomerDiscountService : ICustomerDiscountService
                 ProductCode = e.Product?.ProductCode,
                 ProductName = e.Product?.ProductName,
                 CategoryId = e.CategoryId,
-                CategoryName = e.Category?.Name,
+                CategoryName = e.Category?.CategoryName,
                 EffectiveDate = e.EffectiveDate,
                 ExpiryDate = e.ExpiryDate,
                 Reason = e.Reason,
@@ -677,11 +677,11 @@ public class CustomerDiscountService : ICustomerDiscountService
     {
         return type switch
         {
-            CustomerDiscountType.General => "Genel İskonto",
-            CustomerDiscountType.ProductBased => "Ürün Bazlı",
-            CustomerDiscountType.CategoryBased => "Kategori Bazlı",
-            CustomerDiscountType.VolumeBased => "Hacim Bazlı",
-            CustomerDiscountType.Campaign => "Kampanya",
+            CustomerDiscountType.GENERAL => "Genel İskonto",
+            CustomerDiscountType.PRODUCT => "Ürün Bazlı",
+            CustomerDiscountType.CATEGORY => "Kategori Bazlı",
+            CustomerDiscountType.VOLUME => "Hacim Bazlı",
+            CustomerDiscountType.CAMPAIGN => "Kampanya",
             _ => type.ToString()
         };
     }

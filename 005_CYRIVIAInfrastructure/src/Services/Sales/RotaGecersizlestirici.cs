@@ -1,3 +1,4 @@
+using CYRIVIA.Domain.Enums;
 using CYRIVIA.Domain.Entities.Sales;
 using CYRIVIA.Infrastructure.Data;
 using Microsoft.EntityFrameworkCore;
@@ -70,10 +71,10 @@ public static class RotaGecersizlestirici
             .Include(d => d.Items).ThenInclude(i => i.SalesOrder)
             .Where(d => adayListeIdler.Contains(d.Id) && !d.IsDeleted &&
                         d.RouteComputedAt != null &&
-                        d.Status != DispatchStatus.Yuklendi &&
-                        d.Status != DispatchStatus.YolaCikti &&
-                        d.Status != DispatchStatus.Tamamlandi &&
-                        d.Status != DispatchStatus.Iptal)
+                        d.Status != DispatchListStatus.Loading &&
+                        d.Status != DispatchListStatus.Shipped &&
+                        d.Status != DispatchListStatus.Delivered &&
+                        d.Status != DispatchListStatus.Cancelled)
             .ToListAsync(ct);
 
         var sayac = 0;

@@ -2,10 +2,9 @@ using CYRIVIA.Application.Common;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using CYRIVIA.Application.Interfaces.Sales;
-using CYRIVIA.Domain.Entities.Inventory;
 using CYRIVIA.Domain.Entities.Sales;
+using CYRIVIA.Domain.Enums;
 using CYRIVIA.Infrastructure.Data;
-using CYRIVIA.Infrastructure.Services.Inventory;
 
 namespace CYRIVIA.Infrastructure.Services.Sales;
 
@@ -115,7 +114,7 @@ public class SalesReservationService(
             // reservation are picked. Only ids are read, so nothing is tracked here.
             var siparisIdleri = await ctx.SalesOrders.AsNoTracking()
                 .Where(o => !o.IsDeleted
-                           && (int)o.Status == (int)SalesOrderStatus.Approved
+                           && o.Status == OrderStatus.Confirmed
                            && o.RequestedDeliveryDate > SuresiGecmeTabani
                            && o.RequestedDeliveryDate < esik
                            && !o.Details.Any(d => !d.IsDeleted && d.ShippedQuantity > 0)

@@ -187,7 +187,7 @@ public class ShippingService : IShippingService
                 Id = 0,
                 ShipmentNumber = $"SEV-{today:yyyyMMdd}",
                 PlannedDate = today,
-                Status = ShipmentStatus.InProgress,
+                Status = ShipmentStatus.InTransit,
                 DeliveryCount = deliveryNotes.Count,
                 CompletedDeliveryCount = deliveryNotes.Count(d => d.Status == DeliveryNoteStatus.Delivered),
                 TotalValue = 0
@@ -221,7 +221,7 @@ public class ShippingService : IShippingService
             Id = shipmentId,
             ShipmentNumber = $"SEV-{shipmentId:D6}",
             PlannedDate = DateTime.Today,
-            Status = ShipmentStatus.Planning,
+            Status = ShipmentStatus.Planned,
             Deliveries = new List<ShipmentDeliveryDto>()
         });
     }

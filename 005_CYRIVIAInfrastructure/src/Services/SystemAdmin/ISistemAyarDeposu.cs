@@ -1,6 +1,5 @@
 using CYRIVIA.Domain.Entities.System;
 using CYRIVIA.Infrastructure.Data;
-using CYRIVIA.Infrastructure.Security;
 using Microsoft.EntityFrameworkCore;
 
 namespace CYRIVIA.Infrastructure.Services.SystemAdmin;

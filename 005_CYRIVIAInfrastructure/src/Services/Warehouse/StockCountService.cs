@@ -428,8 +428,8 @@ namespace CYRIVIA.Infrastructure.Services.Warehouse
         }
 
         public async Task<Result<int>> CreateCountAsync(int warehouseId, string? description = null,
-            StockCountType countType = StockCountType.Full, StockCountMode countMode = StockCountMode.Standard,
-            StockCountFreezeMode freezeMode = StockCountFreezeMode.Frozen, int? createdByUserId = null,
+            StockCountType countType = StockCountType.Full, StockCountMode countMode = StockCountMode.Blind,
+            StockCountFreezeMode freezeMode = StockCountFreezeMode.None, int? createdByUserId = null,
             bool startImmediately = true, StockCountScope countScope = StockCountScope.All,
             int? warehouseLocationId = null, CancellationToken cancellationToken = default)
         {
@@ -704,6 +704,191 @@ public async Task<Result> ReopenCountAsync(int stockCountId, CancellationToken c
                 .OrderByDescending(il => il.ReceivedDate)
                 .Select(il => il.UnitCost)
                 .FirstOrDefaultAsync(ct);
+        }
+        /// <summary>Satırın sayılan miktarını verilen değere ayarlar; fark bir sayım girişi olarak kaydedilir. Data satır Id'sidir.</summary>
+        public async Task<Result<int>> SetCountedQuantityAsync(int stockCountId, int? detailId, int productId, string lotNumber, decimal countedQuantity,
+            DateTime? expiryDate = null, string? countedBy = null, string? entryLabel = null, int? locationId = null,
+            CancellationToken cancellationToken = default)
+        {
+            if (countedQuantity < 0)
+                return Result<int>.Failure("Sayılan miktar negatif olamaz.");
+            var sonuc = await SayimGirisiAsync(stockCountId, detailId, productId, lotNumber, eski => countedQuantity,
+                expiryDate, countedBy, entryLabel, locationId, cancellationToken);
+            return sonuc.IsSuccess ? Result<int>.Success(sonuc.Data.DetailId) : Result<int>.Failure(sonuc.ErrorMessage!);
+        }
+
+        /// <summary>Sayılan miktara delta ekler (eksi delta çıkarır); toplam negatife düşemez. Data yeni toplamdır.</summary>
+        public async Task<Result<decimal>> AddCountedQuantityAsync(int stockCountId, int? detailId, int productId, string lotNumber, decimal delta,
+            DateTime? expiryDate = null, string? countedBy = null, string? entryLabel = null, int? locationId = null,
+            CancellationToken cancellationToken = default)
+        {
+            var sonuc = await SayimGirisiAsync(stockCountId, detailId, productId, lotNumber, eski => eski + delta,
+                expiryDate, countedBy, entryLabel, locationId, cancellationToken);
+            return sonuc.IsSuccess ? Result<decimal>.Success(sonuc.Data.Counted) : Result<decimal>.Failure(sonuc.ErrorMessage!);
+        }
+
+        private async Task<Result<(int DetailId, decimal Counted)>> SayimGirisiAsync(int stockCountId, int? detailId, int productId, string lotNumber,
+            Func<decimal, decimal> yeniMiktar, DateTime? expiryDate, string? countedBy, string? entryLabel, int? locationId,
+            CancellationToken cancellationToken)
+        {
+            try
+            {
+                await using var context = await _contextFactory.CreateDbContextAsync(cancellationToken);
+                var stockCount = await context.StockCounts.Include(sc => sc.Details)
+                    .FirstOrDefaultAsync(sc => sc.Id == stockCountId, cancellationToken);
+                if (stockCount == null)
+                    return Result<(int, decimal)>.Failure("Sayım bulunamadı.");
+                if (stockCount.Status is not (StockCountStatus.Draft or StockCountStatus.InProgress or StockCountStatus.NeedsRecount))
+                    return Result<(int, decimal)>.Failure($"Bu durumdaki sayıma giriş yapılamaz: {stockCount.Status}.");
+
+                var lot = string.IsNullOrWhiteSpace(lotNumber) ? null : lotNumber.Trim();
+                var detail = detailId.HasValue
+                    ? stockCount.Details.FirstOrDefault(d => d.Id == detailId.Value)
+                    : stockCount.Details.FirstOrDefault(d => d.ProductId == productId && d.LotNumber == lot
+                        && (!locationId.HasValue || d.WarehouseLocationId == null || d.WarehouseLocationId == locationId));
+                if (detailId.HasValue && detail == null)
+                    return Result<(int, decimal)>.Failure("Sayım satırı bulunamadı.");
+                if (detail == null)
+                {
+                    // Listede olmayan ürün/lot: sistem miktarı sıfır olan yeni satır açılır.
+                    var birimId = await context.Products.Where(p => p.Id == productId)
+                        .Select(p => (int?)p.BaseUnitId).FirstOrDefaultAsync(cancellationToken);
+                    if (birimId == null)
+                        return Result<(int, decimal)>.Failure("Ürün bulunamadı.");
+                    detail = new StockCountDetail
+                    {
+                        StockCountId = stockCount.Id,
+                        LineNumber = stockCount.Details.Count == 0 ? 1 : stockCount.Details.Max(d => d.LineNumber) + 1,
+                        ProductId = productId,
+                        LotNumber = lot,
+                        UnitId = birimId.Value,
+                        WarehouseLocationId = locationId,
+                        SystemQuantity = 0m
+                    };
+                    stockCount.Details.Add(detail);
+                }
+                if (detail.IsAdjusted)
+                    return Result<(int, decimal)>.Failure("Stoğa uygulanmış satır değiştirilemez.");
+
+                var eski = detail.CountedQuantity;
+                var yeni = yeniMiktar(eski);
+                if (yeni < 0)
+                    return Result<(int, decimal)>.Failure($"Sayılan miktar negatife düşemez (mevcut {eski}).");
+                detail.CountedQuantity = yeni;
+                detail.Variance = yeni - detail.SystemQuantity;
+                detail.CountedBy = countedBy ?? detail.CountedBy;
+                detail.CountedDate = DateTime.Now;
+                detail.ExpiryDate = expiryDate ?? detail.ExpiryDate;
+                detail.WarehouseLocationId = locationId ?? detail.WarehouseLocationId;
+                detail.LineStatus = StockCountLineStatus.Counted;
+                if (stockCount.Status == StockCountStatus.Draft)
+                    stockCount.Status = StockCountStatus.InProgress;
+                await context.SaveChangesAsync(cancellationToken);
+
+                context.StockCountEntries.Add(new StockCountEntry
+                {
+                    StockCountId = stockCount.Id,
+                    StockCountDetailId = detail.Id,
+                    ProductId = productId,
+                    LotNumber = detail.LotNumber,
+                    QuantityDelta = yeni - eski,
+                    EntryLabel = entryLabel,
+                    CountedBy = countedBy,
+                    LocationId = locationId,
+                    CreatedAt = DateTime.Now
+                });
+                await context.SaveChangesAsync(cancellationToken);
+                return Result<(int, decimal)>.Success((detail.Id, yeni));
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "Sayım girişi kaydedilemedi (StockCountId={Id})", stockCountId);
+                return Result<(int, decimal)>.Failure("Sayım girişi kaydedilemedi: " + ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// Stoğa uygulanmış (ve muhasebeleşmişse fişi ters kaydedilen) sayımı geri alır: her
+        /// uygulanmış satırın farkı lottan geri düşülür ve ters düzeltme hareketi yazılır; satırlar
+        /// yeniden uygulanabilir olur, sayım Reversed olur.
+        /// </summary>
+        public async Task<Result> ReversePostedCountAsync(int stockCountId, int? userId = null, CancellationToken cancellationToken = default)
+        {
+            try
+            {
+                await using var context = await _contextFactory.CreateDbContextAsync(cancellationToken);
+                await using var tx = await context.Database.BeginTransactionAsync(cancellationToken);
+                var stockCount = await context.StockCounts.Include(sc => sc.Details)
+                    .FirstOrDefaultAsync(sc => sc.Id == stockCountId, cancellationToken);
+                if (stockCount == null)
+                    return Result.Failure("Sayım bulunamadı.");
+                var uygulananlar = stockCount.Details.Where(d => d.IsAdjusted).ToList();
+                if (uygulananlar.Count == 0)
+                    return Result.Failure("Stoğa uygulanmış sayım satırı yok — geri alınacak bir şey yok.");
+
+                if (stockCount.IsPosted && _accountingPostingService != null)
+                {
+                    var ters = await _accountingPostingService.ReverseVoucherAsync("StockCount", stockCount.Id, userId ?? 0, cancellationToken);
+                    if (!ters.Success)
+                        return Result.Failure("Sayım fişi ters kaydedilemedi: " + ters.Error);
+                }
+
+                var depoId = stockCount.WarehouseId;
+                var yerelSayim = stockCount.WarehouseLocationId.HasValue;
+                foreach (var detail in uygulananlar)
+                {
+                    if (!yerelSayim && detail.Variance != 0m)
+                    {
+                        var urunId = detail.ProductId;
+                        var lotNo = detail.LotNumber ?? "SC-" + stockCount.CountNumber;
+                        var lot = await context.InventoryLots
+                            .Where(il => il.ProductId == urunId && il.WarehouseId == depoId && il.IsActive && il.LotNumber == lotNo)
+                            .OrderBy(il => il.Id).FirstOrDefaultAsync(cancellationToken);
+                        if (lot == null && detail.LotNumber == null)
+                            lot = await context.InventoryLots
+                                .Where(il => il.ProductId == urunId && il.WarehouseId == depoId && il.IsActive)
+                                .OrderBy(il => il.Id).FirstOrDefaultAsync(cancellationToken);
+                        if (lot != null)
+                        {
+                            if (lot.AvailableQuantity < detail.Variance)
+                                return Result.Failure($"Lot {lot.LotNumber} sayımdan sonra kullanılmış — fark geri alınamaz.");
+                            lot.Quantity -= detail.Variance;
+                            lot.AvailableQuantity -= detail.Variance;
+                        }
+                        context.InventoryTransactions.Add(new InventoryTransaction
+                        {
+                            TransactionDate = DateTime.Now,
+                            TransactionType = InventoryTransactionType.StockCountAdjustment,
+                            WarehouseId = depoId,
+                            ProductId = urunId,
+                            LotNumber = lotNo,
+                            UnitId = detail.UnitId,
+                            Quantity = -detail.Variance,
+                            ReferenceType = "StockCountReversal",
+                            ReferenceId = stockCount.Id,
+                            TransactedBy = userId ?? 0,
+                            UnitCost = detail.UnitCost,
+                            TotalCost = -detail.Variance * detail.UnitCost
+                        });
+                    }
+                    detail.IsAdjusted = false;
+                    detail.LineStatus = StockCountLineStatus.Counted;
+                }
+                stockCount.IsPosted = false;
+                stockCount.PostedDate = null;
+                stockCount.VoucherId = null;
+                stockCount.Status = StockCountStatus.Reversed;
+                context.Denetle("Depo", "Undo", "StockCount", stockCount.Id,
+                    $"Sayım geri alındı: {stockCount.CountNumber} — {uygulananlar.Count} satır", stockCount.CountNumber, "WARN");
+                await context.SaveChangesAsync(cancellationToken);
+                await tx.CommitAsync(cancellationToken);
+                return Result.Success();
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "Sayım geri alma hatası (StockCountId={Id})", stockCountId);
+                return Result.Failure("Sayım geri alınamadı: " + ex.Message);
+            }
         }
     }
 }

@@ -1,10 +1,7 @@
 using CYRIVIA.Application.Common;
-using CYRIVIA.Application.DTOs.Common;
 using CYRIVIA.Application.DTOs.Warehouse;
 using CYRIVIA.Application.Interfaces.Warehouse;
-using CYRIVIA.Application.Interfaces.Integration;
 using CYRIVIA.Application.Interfaces;
-using CYRIVIA.Application.Models.Wms;
 using CYRIVIA.Domain.Entities.Warehouse;
 using CYRIVIA.Domain.Enums;
 using CYRIVIA.Infrastructure.Data;
@@ -13,7 +10,6 @@ using Microsoft.Extensions.Logging;
 using System.Text.Json;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Data.SqlClient;
-using CYRIVIA.Infrastructure.Services.Integration;
 using System;
 
 namespace CYRIVIA.Infrastructure.Services.Warehouse;

@@ -2,7 +2,6 @@ using CYRIVIA.Application.Common;
 using CYRIVIA.Application.DTOs.MDM;
 using CYRIVIA.Application.DTOs.Warehouse;
 using CYRIVIA.Application.Interfaces.Warehouse;
-using CYRIVIA.Application.Services.Uretim.TedarikIhtiyac;
 using CYRIVIA.Domain.Entities.Warehouse;
 using CYRIVIA.Domain.Enums;
 using CYRIVIA.Infrastructure.Data;

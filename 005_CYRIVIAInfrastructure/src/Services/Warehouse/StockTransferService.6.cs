@@ -5,7 +5,6 @@ using CYRIVIA.Application.Interfaces;
 using CYRIVIA.Application.Interfaces.Warehouse;
 using CYRIVIA.Domain.Entities.Integration;
 using CYRIVIA.Domain.Entities.MDM;
-using CYRIVIA.Domain.Entities.Purchase;
 using CYRIVIA.Domain.Entities.Sales;
 using CYRIVIA.Domain.Entities.Warehouse;
 using CYRIVIA.Domain.Enums;

@@ -1,0 +1,33 @@
+namespace CYRIVIA.Application.Common;
+
+/// <summary>
+/// One page of a filtered list: the page's items and the count of all filtered rows. Pages are numbered from 1.
+/// </summary>
+public class PagedResult<T>
+{
+    public PagedResult()
+    {
+    }
+
+    public PagedResult(List<T> items, int totalCount, int pageNumber, int pageSize)
+    {
+        Items = items;
+        TotalCount = totalCount;
+        PageNumber = pageNumber;
+        PageSize = pageSize;
+    }
+
+    public List<T> Items { get; set; } = new();
+    public int TotalCount { get; set; }
+    public int PageNumber { get; set; }
+    public int PageSize { get; set; }
+
+    public int Page
+    {
+        get => PageNumber;
+        set => PageNumber = value;
+    }
+
+    public static PagedResult<T> Create(List<T> items, int totalCount, int pageNumber, int pageSize) =>
+        new(items, totalCount, pageNumber, pageSize);
+}

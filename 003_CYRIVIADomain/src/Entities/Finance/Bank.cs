@@ -1,0 +1,38 @@
+using CYRIVIA.Domain.Entities.MDM;
+
+namespace CYRIVIA.Domain.Entities.Finance;
+
+/// <summary>Banka hesabı (POS hesapları 108 kodludur).</summary>
+public class BankAccount : BaseEntity
+{
+    public string Code { get; set; } = "";
+    public string Name { get; set; } = "";
+    public string? BankName { get; set; }
+    public BankAccountType AccountType { get; set; }
+    public int? CurrencyId { get; set; }
+    public decimal CurrentBalance { get; set; }
+    public decimal AvailableBalance { get; set; }
+    public decimal PosCommissionAmount { get; set; }
+    public int? GeneralLedgerAccountId { get; set; }
+    public GeneralLedgerAccount? GeneralLedgerAccount { get; set; }
+    /// <summary>POS hesabında valörde paranın geçtiği banka hesabı.</summary>
+    public int? SettlementTargetBankAccountId { get; set; }
+}
+
+/// <summary>Banka hareketi; tutar işaretlidir (giriş +, çıkış −).</summary>
+public class BankTransaction : BaseEntity
+{
+    public int BankAccountId { get; set; }
+    public string? TransactionNumber { get; set; }
+    public DateTime TransactionDate { get; set; }
+    public DateTime? ValueDate { get; set; }
+    public BankTransactionType TransactionType { get; set; }
+    public decimal Amount { get; set; }
+    public decimal BalanceAfter { get; set; }
+    public string? Description { get; set; }
+    public string? ReferenceType { get; set; }
+    public int? ReferenceId { get; set; }
+    public string? ReferenceNumber { get; set; }
+    public int? CustomerId { get; set; }
+    public int? SupplierId { get; set; }
+}

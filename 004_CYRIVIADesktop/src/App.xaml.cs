@@ -255,7 +255,7 @@ public partial class App : System.Windows.Application
         services.AddSingleton<UpdateService>();
         // One HttpClient for the whole process, shared by every service that takes it from the
         // container.
-        services.AddSingleton<HttpClient>();
+        services.AddSingleton<System.Net.Http.HttpClient>();
 
         // MDM ViewModels
         services.AddTransient<MDM.ProductsViewModel>();
@@ -742,7 +742,7 @@ public partial class App : System.Windows.Application
         // Neither of these two is awaited. A failure in either surfaces only through
         // OnUnobservedTaskException once the task is collected.
         _ = Task.Run(() => CYRIVIA.Infrastructure.Services.Finance.BusinessDayHelper.WarmUpAsync(
-            _host.Services.GetService<IDbContextFactory<CyriviaDbContext>>(), CancellationToken.None));
+            _host.Services.GetService<IDbContextFactory<CYRIVIA.Infrastructure.Pdks.Data.PdksDbContext>>(), CancellationToken.None));
         // Nothing runs when IslemGunlugu.Aktif is null.
         _ = Task.Run(() => CYRIVIA.Infrastructure.Services.SystemAdmin.IslemGunlugu.Aktif?.TrySaklamaTemizligiAsync());
     }
@@ -848,9 +848,9 @@ public partial class App : System.Windows.Application
                                 promptWindow.DataContext = promptVm;
                                 promptWindow.ShowDialog();
 
-                                if (promptVm.Result == CYRIVIA.Desktop.ViewModels.Dialogs.UpdatePromptResult.ExitRequired)
+                                if (promptVm.Result == CYRIVIA.Desktop.ViewModels.Dialogs.UpdatePromptResult.Exit)
                                 {
-                                    // ExitRequired ends the whole application, not just the
+                                    // Exit ends the whole application, not just the
                                     // dialog.
                                     Current.Shutdown();
                                 }
@@ -882,7 +882,7 @@ public partial class App : System.Windows.Application
                                 .SendToRoleAsync("ADMIN", "POS Valör Kontrol Bekliyor",
                                     $"{overdue} POS tahsilatının bankaya geçişi (108→102) bekleniyor — 'Bekleyen POS Tahsilatları' sayfasından kontrol ediniz.",
                                     CYRIVIA.Domain.Entities.Notification.NotificationCategory.Finance,
-                                    CYRIVIA.Domain.Entities.Notification.NotificationPriority.Attention);
+                                    CYRIVIA.Domain.Entities.Notification.NotificationPriority.High);
                         }
                     }
                     catch { /* uyarı üretilemedi — ana akışı etkilemez */ }

@@ -54,7 +54,7 @@ public partial class LoginWindow : Window
 
     private void CloseButton_Click(object sender, RoutedEventArgs e)
     {
-        Application.Current.Shutdown();
+        System.Windows.Application.Current.Shutdown();
     }
 
     // Şifre kutusu her değiştiğinde ViewModel'e kopyala (floating label için)

@@ -1,7 +1,9 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using CYRIVIA.Domain.Interfaces;
 using CYRIVIA.Infrastructure.Data;
+using CYRIVIA.Infrastructure.Pdks.Data;
 using CYRIVIA.Infrastructure.Services.SystemAdmin;
 
 namespace CYRIVIA.Infrastructure
@@ -25,7 +27,41 @@ namespace CYRIVIA.Infrastructure
             // Services that take the context itself get one per scope, made by the same factory.
             services.AddScoped(sp => sp.GetRequiredService<IDbContextFactory<CyriviaDbContext>>().CreateDbContext());
 
+            // PDKS cihaz veritabanı (SQL Server) yalnız ConnectionStrings:PdksConnection verilmişse bağlanır;
+            // yoksa PDKS ekranı "yapılandırılmamış" uyarısı gösterir.
+            var pdksConnection = configuration.GetConnectionString("PdksConnection");
+            if (!string.IsNullOrWhiteSpace(pdksConnection))
+                services.AddDbContextFactory<PdksDbContext>(options => options.UseSqlServer(pdksConnection));
+
+            // PDKS puantaj hesabı ve senkronizasyon; SGK / APHB raporları CYRIVIA kayıtlarından. Cihaz
+            // veritabanını okuyan veri ve tatil servisleri yalnız PDKS bağlantısı varsa.
+            services.AddSingleton<Pdks.Services.PdksShiftDetector>();
+            services.AddSingleton<Pdks.Services.PdksAttendanceCalculator>();
+            services.AddScoped<Pdks.Services.PdksSyncService>();
+            services.AddScoped<Pdks.Services.SgkComplianceService>();
+            services.AddScoped<Pdks.Services.AphbReportService>();
+            if (!string.IsNullOrWhiteSpace(pdksConnection))
+            {
+                services.AddScoped<Pdks.Services.PdksHolidayService>();
+                services.AddScoped<Pdks.Services.PdksDataService>();
+            }
+
+            // Repositories and the unit of work share the scoped context, so their changes save together.
+            services.AddScoped(typeof(IRepository<>), typeof(Repository<>));
+            services.AddScoped<IUnitOfWork, UnitOfWork>();
+
             services.AddSingleton<ISistemAyarDeposu, SistemAyarDeposu>();
+
+            // Satış / MDM: geocoding ve il/ilçe servisleri HTTP istemcisini fabrikadan alır.
+            services.AddHttpClient();
+            services.AddScoped<CYRIVIA.Application.Interfaces.MDM.IPackageDefinitionProvider, Services.MDM.PackageDefinitionProvider>();
+            services.AddScoped<Services.Sales.IBranchBulkOrderService, Services.Sales.BranchBulkOrderService>();
+
+            // Gartevia e-Fatura (REST) ve e-İrsaliye (SOAP): adresler ve kullanıcı "Gartevia" ayar bölümünden.
+            services.Configure<Services.Gartevia.GarteviaSettings>(configuration.GetSection(Services.Gartevia.GarteviaSettings.SectionName));
+            services.AddHttpClient<Services.Gartevia.IGarteviaClient, Services.Gartevia.GarteviaClient>();
+            services.AddHttpClient<Services.Gartevia.IEDespatchService, Services.Gartevia.EDespatchService>();
+            services.AddScoped<Services.Gartevia.IEDispatchPdfReader, Services.Gartevia.EDispatchPdfReader>();
 
             return services;
         }

@@ -5,10 +5,6 @@ namespace CYRIVIA.Application.Common;
 /// </summary>
 public class PagedResult<T>
 {
-    public PagedResult()
-    {
-    }
-
     public PagedResult(List<T> items, int totalCount, int pageNumber, int pageSize)
     {
         Items = items;
@@ -17,17 +13,8 @@ public class PagedResult<T>
         PageSize = pageSize;
     }
 
-    public List<T> Items { get; set; } = new();
+    public List<T> Items { get; set; }
     public int TotalCount { get; set; }
     public int PageNumber { get; set; }
     public int PageSize { get; set; }
-
-    public int Page
-    {
-        get => PageNumber;
-        set => PageNumber = value;
-    }
-
-    public static PagedResult<T> Create(List<T> items, int totalCount, int pageNumber, int pageSize) =>
-        new(items, totalCount, pageNumber, pageSize);
 }

@@ -19,5 +19,6 @@ public interface IGeocodingService
 /// <summary>Rotanın tek durağı.</summary>
 public sealed record RouteWaypoint(decimal Latitude, decimal Longitude, string? Name = null);
 
-/// <summary>Gerçek yol rotası: mesafe (km), süre (dakika) ve çözülmüş çizgi noktaları.</summary>
-public sealed record RoadRoute(double DistanceKm, double DurationMinutes, List<(double Lat, double Lng)> DecodedPoints);
+/// <summary>Gerçek yol rotası: mesafe (km), süre (dakika), çözülmüş çizgi noktaları ve kodlanmış çizgi.</summary>
+public sealed record RoadRoute(double DistanceKm, double DurationMinutes, List<(double Lat, double Lng)> DecodedPoints,
+    string? EncodedPolyline = null);

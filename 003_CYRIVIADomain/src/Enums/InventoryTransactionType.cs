@@ -26,5 +26,22 @@ public enum InventoryTransactionType
     [Description("İade")]
     Return = 7,
     [Description("Fire")]
-    Scrap = 8
+    Scrap = 8,
+    [Description("Sayım Düzeltmesi")]
+    StockCountAdjustment = 9,
+    [Description("Damgalı İade")]
+    DamgaliIade = 10,
+    [Description("İade İmha")]
+    IadeImha = 11,
+
+    /// <summary>Servislerdeki eş adlar: giriş/çıkış, üretim tüketimi ve üretim çıkışı, transfer çıkışı.</summary>
+    In = Receipt,
+    Out = Issue,
+    Consume = Consumption,
+    ProductionConsumption = Consumption,
+    ProductionInput = Consumption,
+    ProductionOut = Production,
+    ProductionOutput = Production,
+    ProductionReceipt = Production,
+    TransferOut = Transfer
 }

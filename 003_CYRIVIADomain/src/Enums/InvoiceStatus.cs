@@ -25,4 +25,5 @@ public enum InvoiceStatus
     Cancelled = 5,
     Closed = Paid,
     Reversed = 6,
+    Iptal = Cancelled,
 }

@@ -28,5 +28,10 @@ public enum OrderStatus
     [Description("Faturalandı")]
     Invoiced = 7,
     [Description("Tamamlandı")]
-    Completed = 8
+    Completed = 8,
+
+    /// <summary>Satın alma siparişinin mal kabul adları: onaylı, kısmi teslim, tamamı teslim alınmış (fatura bekliyor).</summary>
+    CONFIRMED = Confirmed,
+    PARTIAL = PartialShipped,
+    FaturaBekliyor = Delivered
 }

@@ -20,5 +20,16 @@ public enum QualityStatus
     [Description("Reddedildi")]
     Rejected = 3,
     [Description("Karantinada")]
-    Quarantine = 4
+    Quarantine = 4,
+
+    /// <summary>Servislerdeki eş adlar.</summary>
+    Onaylandi = Approved,
+    Aktif = Approved,
+    Onayli = Approved,
+    Passed = Approved,
+    Good = Approved,
+    Red = Rejected,
+    Condemned = Rejected,
+    Bekliyor = Pending,
+    NotTested = Pending
 }

@@ -20,5 +20,10 @@ public enum StockCountLineStatus
     [Description("Yeniden Say")]
     Recount = 3,
     [Description("Onaylandı")]
-    ApprovedLine = 4
+    ApprovedLine = 4,
+    [Description("Yeniden Sayıldı")]
+    Recounted = 5,
+    [Description("Reddedildi")]
+    Rejected = 6,
+    Approved = ApprovedLine
 }

@@ -19,5 +19,6 @@ public enum StockCountScope
     [Description("152 Mamuller")]
     FinishedGoods = 3,
     [Description("153 Ticari Mallar")]
-    Trading = 4
+    Trading = 4,
+    Genel = All,
 }

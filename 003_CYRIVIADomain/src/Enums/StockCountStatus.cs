@@ -29,4 +29,9 @@ public enum StockCountStatus
     Reversed = 7,
     Eslendi = Approved,
     Kapatildi = Posted,
+    /// <summary>Farkları stoğa uygulanmış sayım (Eslendi); tolerans dışı fark çıkınca yeniden sayım beklenir.</summary>
+    Adjusted = Approved,
+    NeedsRecount = PendingReview,
+    [Description("Kısmen Muhasebeleşti")]
+    PartiallyPosted = 8,
 }

@@ -17,5 +17,6 @@ public enum StockCountType
     [Description("ABC Sayım")]
     Abc = 2,
     [Description("Spot / Kısmi Sayım")]
-    Spot = 3
+    Spot = 3,
+    Random = Spot,
 }

@@ -26,5 +26,10 @@ public enum TransferStatus
     [Description("Hazırlanıyor")]
     Preparing = 6,
     [Description("Hazır")]
-    Prepared = 7
+    Prepared = 7,
+
+    /// <summary>Servislerin kullandığı adlar: onaylanan transfer beklemede, sevk edilen yoldadır.</summary>
+    Confirmed = Pending,
+    Shipped = InTransit,
+    Ready = Prepared
 }

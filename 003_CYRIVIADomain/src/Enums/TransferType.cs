@@ -15,5 +15,6 @@ public enum TransferType
     [Description("Üretim Malzeme Talebi")]
     ProductionRequest = 1,
     [Description("Üretim İade")]
-    ProductionReturn = 2
+    ProductionReturn = 2,
+    ProductionMaterialRequest = ProductionRequest
 }

@@ -28,5 +28,11 @@ public enum WarehouseType
     [Description("Transit Depo")]
     Transit = 8,
     [Description("Üretim Ara Deposu")]
-    Production = 9
+    Production = 9,
+
+    /// <summary>Teslim kurallarındaki adlar: mamul deposu, üretim (ara) deposu, yarı mamul ara deposu.</summary>
+    MAMUL_DEPO = FinishedGoods,
+    URETIM_DEPO = Production,
+    ARA_DEPO = SemiFinished,
+    Mamul = FinishedGoods,
 }

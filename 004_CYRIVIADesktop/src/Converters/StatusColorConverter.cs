@@ -18,7 +18,7 @@ namespace CYRIVIA.Desktop.Converters
         /// </summary>
         public static SolidColorBrush Resolve(string resourceKey, string fallbackHex)
         {
-            return Application.Current?.TryFindResource(resourceKey) as SolidColorBrush
+            return System.Windows.Application.Current?.TryFindResource(resourceKey) as SolidColorBrush
                 ?? new SolidColorBrush((Color)ColorConverter.ConvertFromString(fallbackHex));
         }
     }

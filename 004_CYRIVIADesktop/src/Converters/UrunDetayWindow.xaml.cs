@@ -47,7 +47,7 @@ public class PercentageToProgressColorConverter : IValueConverter
         // Only a boxed decimal is read. An int or double percentage is treated as 0 and gets the
         // muted brush, so the bound property must be decimal.
         var percentage = value is decimal d ? d : 0m;
-        var app = Application.Current;
+        var app = System.Windows.Application.Current;
 
         // 100 and above counts as complete, so overshoot such as 120 is still shown as success.
         // Negative values fall to the muted brush along with zero.
@@ -229,8 +229,7 @@ public class AccountLevelToForegroundConverter : IValueConverter
     {
         // The theme is read at the time of conversion. Bindings already evaluated do not change
         // colour after a theme switch until they re-evaluate.
-        var theme = Themes.ThemeManager.CurrentTheme;
-        var isDark = theme == Themes.AppTheme.Dark;
+        var isDark = CYRIVIA.Desktop.Helpers.ThemeColorHelper.KoyuTemaMi();
         // Only a boxed int is matched. Levels outside 1 to 3, and non-int values, get the
         // secondary slate colour.
         if (value is int level)
@@ -266,8 +265,7 @@ public class BalanceToForegroundConverter : IValueConverter
 {
     public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
     {
-        var theme = Themes.ThemeManager.CurrentTheme;
-        var isDark = theme == Themes.AppTheme.Dark;
+        var isDark = CYRIVIA.Desktop.Helpers.ThemeColorHelper.KoyuTemaMi();
         // Only a boxed decimal is coloured by sign. Other numeric types, and null, are shown with
         // the muted zero colour.
         if (value is decimal balance)

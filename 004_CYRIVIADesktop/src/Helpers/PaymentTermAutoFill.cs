@@ -22,7 +22,7 @@ public static class PaymentTermAutoFill
         try
         {
             await using var context = await factory.CreateDbContextAsync();
-            var resolved = await PaymentTermResolution.ResolveAsync(context, customerId);
+            var resolved = await PaymentTermResolution.ResolveAsync(context, customerId, null);
             // The lookup's own instance is returned so a bound selection matches by reference; a
             // term absent from the lookup also yields null.
             return (resolved is null ? null

@@ -41,7 +41,7 @@ public static class ThemeColorHelper
         if (string.IsNullOrWhiteSpace(resourceKey)) return null;
         try
         {
-            App? app = App.Current;
+            App? app = App.Current as App;
             if (app is null) return null;
             // TryFindResource must run on the UI thread. Calls from other threads get null, so
             // callers fall back instead of throwing.

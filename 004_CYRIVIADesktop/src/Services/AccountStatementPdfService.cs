@@ -11,12 +11,12 @@ namespace CYRIVIA.Desktop.Services;
 public class AccountStatementPdfService
 {
     /// <summary>
-    /// QuestPDF requires a license setting before any document is generated, so the static
-    /// constructor sets it once, before the first instance is used.
+    /// QuestPDF requires a license setting (and here the shared font settings) before any document
+    /// is generated, so the static constructor applies them once, before the first instance is used.
     /// </summary>
     static AccountStatementPdfService()
     {
-        QuestPDF.Settings.License = LicenseType.Community;
+        CYRIVIA.Reporting.PdfEngine.EnsureInitialized();
     }
 
     public void GeneratePdf(AccountStatementPdfData data, string filePath)

@@ -11,6 +11,10 @@ public interface IAuthorizationService
 {
     bool IsAdmin { get; }
 
+    /// <summary>True when the last load could not read the database; the user then holds no
+    /// permission until the next login.</summary>
+    bool YuklemeBasarisiz { get; }
+
     Task LoadPermissionsAsync(int userId);
 
     /// <summary>True when one of the user's roles grants the permission code.</summary>
@@ -43,7 +47,26 @@ public class AuthorizationService : IAuthorizationService
 
     public bool IsAdmin { get; private set; }
 
+    public bool YuklemeBasarisiz { get; private set; }
+
     public async Task LoadPermissionsAsync(int userId)
+    {
+        try
+        {
+            await YukleAsync(userId);
+            YuklemeBasarisiz = false;
+        }
+        catch (Exception ex)
+        {
+            // The main window still opens; every permission check answers no.
+            System.Diagnostics.Trace.WriteLine($"[YETKI] yetkiler yüklenemedi: {ex.Message}");
+            _haklar = new(StringComparer.OrdinalIgnoreCase);
+            IsAdmin = false;
+            YuklemeBasarisiz = true;
+        }
+    }
+
+    private async Task YukleAsync(int userId)
     {
         await using var context = await _contextFactory.CreateDbContextAsync();
         var roller = await context.UserRoles.AsNoTracking()

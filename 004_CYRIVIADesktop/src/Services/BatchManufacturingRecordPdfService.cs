@@ -13,9 +13,9 @@ public class BatchManufacturingRecordPdfService
 {
     static BatchManufacturingRecordPdfService()
     {
-        // The QuestPDF license must be set before any document is generated. The static
-        // constructor does this once per process, before the first GeneratePdf call.
-        QuestPDF.Settings.License = LicenseType.Community;
+        // The QuestPDF license and the shared font settings must be set before any document is
+        // generated. The static constructor does this once per process, before the first GeneratePdf call.
+        CYRIVIA.Reporting.PdfEngine.EnsureInitialized();
     }
 
     public void GeneratePdf(BmrData data, string filePath)

@@ -12,10 +12,10 @@ namespace CYRIVIA.Desktop.Services;
 public class FoodLabelPdfService
 {
     /// <summary>
-    /// QuestPDF refuses to generate documents until a license type is set, so it is set once per
-    /// process before any instance can render.
+    /// QuestPDF refuses to generate documents until a license type is set, so it (with the shared
+    /// font settings) is set once per process before any instance can render.
     /// </summary>
-    static FoodLabelPdfService() { QuestPDF.Settings.License = LicenseType.Community; }
+    static FoodLabelPdfService() { CYRIVIA.Reporting.PdfEngine.EnsureInitialized(); }
 
     /// <summary>
     /// Everything is drawn on a single A5 page. Overflow is left to QuestPDF's own layout, so a

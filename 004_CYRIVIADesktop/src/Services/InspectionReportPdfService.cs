@@ -8,10 +8,10 @@ namespace CYRIVIA.Desktop.Services
     public class InspectionReportPdfService
     {
         /// <summary>
-        /// The static constructor sets the QuestPDF licence once before any document is built;
-        /// QuestPDF requires a licence type to be set before generating.
+        /// The static constructor sets the QuestPDF licence and the shared font settings once before
+        /// any document is built; QuestPDF requires a licence type to be set before generating.
         /// </summary>
-        static InspectionReportPdfService() => QuestPDF.Settings.License = LicenseType.Community;
+        static InspectionReportPdfService() => CYRIVIA.Reporting.PdfEngine.EnsureInitialized();
 
         /// <summary>
         /// Builds the whole document and writes it straight to filePath, overwriting any existing

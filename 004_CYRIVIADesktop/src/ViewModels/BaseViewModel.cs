@@ -82,7 +82,7 @@ public abstract partial class BaseViewModel : ObservableObject
             // ContinueWith runs even when the delay is cancelled, so this check keeps a dismissed
             // or replaced timer from clearing the message.
             if (!token.IsCancellationRequested)
-                Application.Current?.Dispatcher.Invoke(() => ErrorMessage = null);
+                System.Windows.Application.Current?.Dispatcher.Invoke(() => ErrorMessage = null);
         }, TaskScheduler.Default);
     }
 
@@ -98,7 +98,7 @@ public abstract partial class BaseViewModel : ObservableObject
         Task.Delay(4000, token).ContinueWith(_ =>
         {
             if (!token.IsCancellationRequested)
-                Application.Current?.Dispatcher?.Invoke(() => SuccessMessage = null);
+                System.Windows.Application.Current?.Dispatcher?.Invoke(() => SuccessMessage = null);
         }, TaskScheduler.Default);
     }
 }

@@ -1849,7 +1849,7 @@ public partial class MainViewModel : BaseViewModel
     public Task NavigateToEditGoodsReceipt(int receiptId)
         => OpenSubPageAsync<Purchasing.EditGoodsReceiptViewModel>(vm => vm.InitializeForEditAsync(receiptId));
 
-    public Task NavigateToGoodsReceiptDetail(int receiptId, Purchasing.GoodsReceiptDetailTab tab)
+    public Task NavigateToGoodsReceiptDetail(int receiptId, GoodsReceiptDetailTab tab)
         => OpenSubPageAsync<Purchasing.GoodsReceiptDetailViewModel>(vm => vm.InitializeAsync(receiptId, tab));
 
     public Task NavigateToNewPurchaseRequisition()

@@ -17,6 +17,9 @@ public abstract partial class PageViewModel : BaseViewModel
     [ObservableProperty]
     private string _pageIcon = string.Empty;
 
+    /// <summary>The permission code a user needs to open the page; null or empty: everyone.</summary>
+    public virtual string? RequiredPermissionCode => null;
+
     protected PageViewModel()
     {
     }

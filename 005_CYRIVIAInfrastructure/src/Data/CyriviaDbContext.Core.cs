@@ -172,7 +172,6 @@ public partial class CyriviaDbContext : DbContext
     public DbSet<CodeSequence> CodeSequences => Set<CodeSequence>();
     public DbSet<ClientMachine> ClientMachines => Set<ClientMachine>();
     public DbSet<AuditLog> AuditLogs => Set<AuditLog>();
-    public DbSet<BackgroundWorkflow> BackgroundWorkflows => Set<BackgroundWorkflow>();
 
     /// <summary>
     /// Durum geçişi: <paramref name="from"/> hâlâ bir satır veriyorsa <paramref name="configure"/>
@@ -308,7 +307,12 @@ public partial class CyriviaDbContext : DbContext
         {
             if (et.BaseType != null || et.GetSchema() != null) continue;
             var tablo = et.GetTableName();
-            if (tablo != null && semalar.TryGetValue(tablo, out var sema))
+            if (tablo == null) continue;
+            // A type without a set of its own is named after its class; its table has the plural name.
+            if (!semalar.ContainsKey(tablo))
+                foreach (var cogul in new[] { tablo + "s", tablo + "es", tablo.EndsWith('y') ? tablo[..^1] + "ies" : tablo })
+                    if (semalar.ContainsKey(cogul)) { et.SetTableName(cogul); tablo = cogul; break; }
+            if (semalar.TryGetValue(tablo, out var sema))
                 et.SetSchema(sema);
         }
     }

@@ -14,6 +14,11 @@ public partial class CyriviaDbContext
     {
         modelBuilder.Entity<BusinessPartner>().HasOne(b => b.PriceList).WithMany(p => p.Customers).HasForeignKey(b => b.PriceListId);
         modelBuilder.Entity<PriceList>().HasOne(p => p.CustomerOwner).WithMany().HasForeignKey(p => p.CustomerOwnerId);
+        modelBuilder.Entity<CYRIVIA.Domain.Entities.Quality.Certificate>(e =>
+        {
+            e.HasOne(c => c.SupplierCompany).WithMany().HasForeignKey(c => c.SupplierId);
+            e.HasOne(c => c.CustomerCompany).WithMany().HasForeignKey(c => c.CustomerId);
+        });
         BelirsizIliskiler(modelBuilder);
     }
 

@@ -5,10 +5,8 @@ using Microsoft.EntityFrameworkCore;
 
 namespace CYRIVIA.Infrastructure.Data;
 
-public class DbSeeder
+public partial class DbSeeder
 {
-    private readonly CyriviaDbContext _context;
-
     private async Task SeedSalesOrdersAsync()
     {
         // Any existing order skips the whole step, so this seeder never merges with or tops up

@@ -20,7 +20,7 @@ public static class ProductionWarehouseResolver
                             && !l.IsDeleted
                             && l.Warehouse.IsActive
                             && !l.Warehouse.IsDeleted)
-                .Select(l => l.WarehouseId)
+                .Select(l => (int?)l.WarehouseId)
                 .FirstOrDefaultAsync(ct);
             // A line that is found but has no WarehouseId also goes to the fallback.
             if (lineWhId.HasValue) return lineWhId;

@@ -117,10 +117,10 @@ public class GeocodingService : IGeocodingService
             var metre = rota.TryGetProperty("distanceMeters", out var d) ? d.GetDouble() : 0;
             var saniye = rota.TryGetProperty("duration", out var sure)
                 ? double.Parse(sure.GetString()!.TrimEnd('s'), CultureInfo.InvariantCulture) : 0;
-            var cizgi = rota.TryGetProperty("polyline", out var p) && p.TryGetProperty("encodedPolyline", out var e)
-                ? PolylineCoz(e.GetString()) : new List<(double Lat, double Lng)>();
+            var kodlu = rota.TryGetProperty("polyline", out var p) && p.TryGetProperty("encodedPolyline", out var e)
+                ? e.GetString() : null;
             SonSaglayiciUyarisi = null;
-            return new RoadRoute(metre / 1000.0, saniye / 60.0, cizgi);
+            return new RoadRoute(metre / 1000.0, saniye / 60.0, PolylineCoz(kodlu), kodlu);
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException)
         {

@@ -21,11 +21,16 @@ public class MigrationProgress
     public int ProcessedRecords { get; set; }
 
     /// <summary>
+    /// Adım bazlı ilerleme yüzdesi (kayıt sayısı olmayan işlemlerde doğrudan verilir)
+    /// </summary>
+    public int? ProgressPercentage { get; set; }
+
+    /// <summary>
     /// İlerleme yüzdesi
     /// </summary>
-    public int PercentComplete => TotalRecords > 0
+    public int PercentComplete => ProgressPercentage ?? (TotalRecords > 0
         ? ProcessedRecords * 100 / TotalRecords
-        : 0;
+        : 0);
 
     /// <summary>
     /// Şu anki işlem açıklaması

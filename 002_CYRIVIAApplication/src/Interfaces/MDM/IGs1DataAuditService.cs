@@ -12,5 +12,5 @@ public interface IGs1DataAuditService
     /// İdempotent onarım. <paramref name="kuruCalisma"/>=true ise yalnızca hedeflenen kayıtları sayar, DB'ye yazmaz.
     /// <paramref name="secilenler"/> onarılacak bulgu anahtarlarıdır.
     /// </summary>
-    Task<Gs1OnarimRaporu> RepairAsync(IReadOnlyList<Gs1BulguAnahtari> secilenler, bool kuruCalisma, int? kullaniciId, CancellationToken ct = default);
+    Task<Gs1OnarimRaporu> RepairAsync(IReadOnlyList<Gs1BulguAnahtari> secilenler, bool kuruCalisma, int? kullaniciId = null, CancellationToken ct = default);
 }

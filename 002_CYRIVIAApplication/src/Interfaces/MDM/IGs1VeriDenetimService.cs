@@ -61,6 +61,15 @@ public enum Gs1BulguTuru
     EksikUrunCinsi,
     EksikIcIcerik,
     StandartIcKoliBelirsiz,
+
+    // Barkod kayıtları (ProductBarcode) — barkod verisi denetimi
+    CopDeger,
+    BosluklıBarkod,
+    UyusmazlikAmac,
+    AynıKaydaMukerrer,
+    YanlisKontrolHane,
+    AmbalajTanimiEksik,
+    KoliyeUrunBağıEksik,
 }
 
 /// Bulgunun bulunduğu kayıt + hangi alan eksik olarak sınıflandırıldı.

@@ -87,6 +87,10 @@ public class PackagingCompletionResultDto
     public string? OrderNumber { get; set; }
     public int SourceWarehouseId { get; set; }
     public int TargetWarehouseId { get; set; }
+    /// <summary>Emrin bağlı olduğu üretim emri (varsa) ve çıktının ikinci birimle taşınıp taşınmadığı.</summary>
+    public int? ProductionOrderId { get; set; }
+    public string? ProductionOrderNumber { get; set; }
+    public bool MoveAsSecondQuantity { get; set; }
     public decimal ConsumedSourceQuantity { get; set; }
     public string? SourceUnitCode { get; set; }
     public decimal ConsumedSourceCost { get; set; }

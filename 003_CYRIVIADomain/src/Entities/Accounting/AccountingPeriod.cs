@@ -13,5 +13,7 @@ public class AccountingPeriod : BaseEntity
     public bool IsFiscalYearEnd { get; set; }
     public DateTime? ClosedDate { get; set; }
     public int? ClosedBy { get; set; }
+    public DateTime? LockedDate { get; set; }
+    public int? LockedBy { get; set; }
     public string? Notes { get; set; }
 }

@@ -12,6 +12,7 @@ public class LedgerTransaction : BaseEntity
     public VoucherType VoucherType { get; set; }
     public VoucherStatus Status { get; set; }
     public string? Description { get; set; }
+    public string? Reference { get; set; }
     /// <summary>Kaynak modül ("Satış-Fatura", "Finans-Tahsilat", ...); iptal fişinde "-İptal" ekli.</summary>
     public string? SourceModule { get; set; }
     public int? SourceDocumentId { get; set; }
@@ -34,4 +35,8 @@ public class LedgerTransactionLine : BaseEntity
     public decimal CreditAmount { get; set; }
     public string? Description { get; set; }
     public int? CostCenterId { get; set; }
+    public int? CurrencyId { get; set; }
+    public decimal? ExchangeRate { get; set; }
+    public decimal? ForeignDebitAmount { get; set; }
+    public decimal? ForeignCreditAmount { get; set; }
 }

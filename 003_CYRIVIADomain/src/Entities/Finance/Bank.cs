@@ -8,6 +8,16 @@ public class BankAccount : BaseEntity
     public string Code { get; set; } = "";
     public string Name { get; set; } = "";
     public string? BankName { get; set; }
+    public int? BankId { get; set; }
+    public string? BranchName { get; set; }
+    public string? BranchCode { get; set; }
+    public string? AccountNumber { get; set; }
+    public string? IBAN { get; set; }
+    public string? SwiftCode { get; set; }
+    public string? Description { get; set; }
+    public decimal OpeningBalance { get; set; }
+    /// <summary>Hesap planındaki karşılığı (Account ağacı).</summary>
+    public int? AccountId { get; set; }
     public BankAccountType AccountType { get; set; }
     public int? CurrencyId { get; set; }
     public decimal CurrentBalance { get; set; }
@@ -35,4 +45,17 @@ public class BankTransaction : BaseEntity
     public string? ReferenceNumber { get; set; }
     public int? CustomerId { get; set; }
     public int? SupplierId { get; set; }
+}
+
+/// <summary>Banka tanımı (kod, kısa ad, logo baş harfleri, SWIFT).</summary>
+public class Bank : BaseEntity
+{
+    public string Code { get; set; } = string.Empty;
+    public string Name { get; set; } = string.Empty;
+    public string ShortName { get; set; } = string.Empty;
+    public string? LogoInitials { get; set; }
+    public string? Color { get; set; }
+    public string? SwiftCode { get; set; }
+    public string? Country { get; set; }
+    public int SortOrder { get; set; }
 }

@@ -26,6 +26,14 @@ public class Check : BaseEntity
     public int? EndorsedToSupplierId { get; set; }
     public int? EndorsedToCustomerId { get; set; }
     public int? EndorsedToAccountId { get; set; }
+    public string? AccountNumber { get; set; }
+    public string? EntryReceiptNumber { get; set; }
+    public string? ExitReceiptNumber { get; set; }
+    public bool HasSeparateDrawer { get; set; }
+    public bool IsEndorsed { get; set; }
+    public DateTime? EndorsementDate { get; set; }
+    public string? EndorserName { get; set; }
+    public string? Description { get; set; }
 }
 
 /// <summary>Çekin ciro kaydı.</summary>
@@ -43,4 +51,10 @@ public class CheckHistory : BaseEntity
     public CheckStatus Status { get; set; }
     public DateTime ChangedAt { get; set; }
     public string? Notes { get; set; }
+    public DateTime TransactionDate { get; set; }
+    public CheckStatus? FromStatus { get; set; }
+    public CheckStatus? ToStatus { get; set; }
+    public string? Description { get; set; }
+    public int? EndorsedToId { get; set; }
+    public int? BankAccountId { get; set; }
 }

@@ -25,6 +25,8 @@ public class CurrentAccountTransaction : BaseEntity
     public decimal ClosedAmount { get; set; }
     public bool IsClosed { get; set; }
     public bool IsAccounted { get; set; }
+    public DateTime? DueDate { get; set; }
+    public decimal AmountInLocalCurrency { get; set; }
 }
 
 /// <summary>Cari bakiye özeti (hareketlerden yeniden hesaplanır).</summary>
@@ -39,4 +41,8 @@ public class CurrentAccountBalance : BaseEntity
     public decimal Balance { get; set; }
     public int TransactionCount { get; set; }
     public DateTime? LastTransactionDate { get; set; }
+    /// <summary>Vadesi geçmiş açık tutar; CurrentAmount vadesi gelmemiş kısımdır.</summary>
+    public decimal OverdueAmount { get; set; }
+    public decimal CurrentAmount { get; set; }
+    public int OverdueDays { get; set; }
 }

@@ -88,6 +88,10 @@ public class PaymentReceiptAllocation : BaseEntity
     public decimal ForeignAmount { get; set; }
     /// <summary>Fatura kuruyla TL karşılık.</summary>
     public decimal AmountAtInvoiceRate { get; set; }
+    /// <summary>Makbuz kuruyla TL karşılık.</summary>
+    public decimal AmountAtReceiptRate { get; set; }
+    public decimal InvoiceExchangeRate { get; set; }
+    public decimal ReceiptExchangeRate { get; set; }
     /// <summary>Makbuz kuruyla TL karşılık − fatura kuruyla TL karşılık.</summary>
     public decimal FxDifference { get; set; }
     public string? FxAccountCode { get; set; }

@@ -17,5 +17,6 @@ public class Transfer : BaseEntity
     public int? CurrencyId { get; set; }
     public decimal ExchangeRate { get; set; } = 1m;
     public string? Description { get; set; }
+    public string? Notes { get; set; }
     public bool IsAccounted { get; set; }
 }

@@ -1,3 +1,5 @@
+using System.ComponentModel.DataAnnotations.Schema;
+
 namespace CYRIVIA.Domain.Entities.HR;
 
 /// <summary>Departman; üst departmana bağlanarak ağaç oluşturur.</summary>
@@ -8,6 +10,7 @@ public class Department : BaseEntity
     public int? ParentDepartmentId { get; set; }
     public virtual Department? ParentDepartment { get; set; }
     public int? ManagerEmployeeId { get; set; }
-    public virtual Employee? ManagerEmployee { get; set; }
+    [ForeignKey(nameof(ManagerEmployeeId))]
+    public virtual Employee? Manager { get; set; }
     public int? CostCenterId { get; set; }
 }

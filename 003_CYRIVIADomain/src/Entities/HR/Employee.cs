@@ -6,6 +6,8 @@ namespace CYRIVIA.Domain.Entities.HR;
 public class Employee : BaseEntity
 {
     public string EmployeeCode { get; set; } = string.Empty;
+    /// <summary>PDKS cihazındaki kayıt numarası (eşleşmiş personelde).</summary>
+    public int? PdksEnrollId { get; set; }
     /// <summary>Sicil numarası.</summary>
     public string? RegistrationNumber { get; set; }
     /// <summary>T.C. kimlik numarası.</summary>

@@ -44,7 +44,12 @@ namespace CYRIVIA.Domain.Entities.HR
         [global::System.ComponentModel.Description("Tatil")]
         Holiday = 7,                // Tatil
         [global::System.ComponentModel.Description("Hafta Sonu")]
-        Weekend = 8                 // Hafta sonu
+        Weekend = 8, // Hafta sonu
+        Normal = Present,
+        Leave = OnLeave,
+        HolidayWork = Holiday,
+        SundayWork = Weekend,
+        Incomplete = 9,
     }
 
     /// <summary>

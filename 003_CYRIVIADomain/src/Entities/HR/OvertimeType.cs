@@ -17,5 +17,7 @@ public enum OvertimeType
     [Description("Tatil Mesaisi")]
     Holiday = 3,
     [Description("Gece Mesaisi")]
-    Night = 4
+    Night = 4,
+    Weekday = Regular,
+    Sunday = Weekend,
 }

@@ -19,7 +19,9 @@ public enum EDeliveryNoteStatus
     [Description("Alındı")]
     Received = 4,
     [Description("İptal")]
-    Cancelled = 5
+    Cancelled = 5,
+    [Description("Gönderilemedi")]
+    Error = 6
 }
 
 /// <summary>
@@ -37,5 +39,7 @@ public enum EDeliveryNoteType
     [Description("İade")]
     Return = 3,
     [Description("Transfer")]
-    Transfer = 4
+    Transfer = 4,
+    [Description("Satış İrsaliyesi")]
+    SatisIrsaliyesi = 5
 }

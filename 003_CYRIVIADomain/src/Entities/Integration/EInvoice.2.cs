@@ -39,7 +39,13 @@ public enum EInvoiceType
     [Description("İade")]
     Return = 3,
     [Description("İptal")]
-    Cancel = 4
+    Cancel = 4,
+    [Description("Fatura")]
+    Invoice = 5,
+    [Description("Satış Faturası")]
+    SalesInvoice = 6,
+    [Description("Proforma")]
+    Proforma = 7
 }
 
 /// <summary>

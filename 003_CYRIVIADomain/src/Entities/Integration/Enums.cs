@@ -19,7 +19,8 @@ public enum IntegratorType
     [Description("Mikro")]
     Mikro = 4,
     [Description("Diğer")]
-    Other = 99
+    Other = 99,
+    GarteviaEInvoice = Gartevia
 }
 
 /// <summary>

@@ -20,6 +20,8 @@ namespace CYRIVIA.Domain.Entities.MDM
         /// One table for all partner kinds; PartnerType tells them apart.
         /// </summary>
         public string? PartnerCode { get; set; }
+        /// <summary>Hesap planındaki cari hesap kodu (ör. 120.01.001).</summary>
+        public string? AccountCode { get; set; }
         public BusinessPartnerType PartnerType { get; set; }
         public string? CompanyName { get; set; }
 

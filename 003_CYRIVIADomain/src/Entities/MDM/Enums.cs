@@ -110,6 +110,11 @@ public enum EInvoiceScenario
     [Description("e-Arşiv Fatura")]
     EArchive = 5,
     Exports = Export,
+    Ticari = Commercial,
+    Temel = Basic,
+    Ihracat = Export,
+    YolcuBeraberi = PassengerAccompanied,
+    EArsiv = EArchive,
 }
 
 #endregion

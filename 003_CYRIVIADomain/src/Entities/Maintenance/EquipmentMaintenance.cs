@@ -7,6 +7,4 @@ public class EquipmentMaintenance : BaseEntity
     public Equipment Equipment { get; set; } = null!;
     public int? WorkOrderId { get; set; }
     public WorkOrder? WorkOrder { get; set; }
-    public DateTime MaintenanceDate { get; set; }
-    public string? Notes { get; set; }
 }

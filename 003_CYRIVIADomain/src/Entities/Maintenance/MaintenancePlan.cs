@@ -15,5 +15,4 @@ public class MaintenancePlanDetail : BaseEntity
     public MaintenancePlan MaintenancePlan { get; set; } = null!;
     public int? SparePartId { get; set; }
     public SparePart? SparePart { get; set; }
-    public decimal Quantity { get; set; }
 }

@@ -22,5 +22,7 @@ public enum NotificationCategory
     Alert = 11,
     Reminder = 12,
     Approval = 13,
-    Report = 14
+    Report = 14,
+    /// <summary>Kalite kontrol bildirimleri (Quality ile aynı).</summary>
+    QualityControl = Quality
 }

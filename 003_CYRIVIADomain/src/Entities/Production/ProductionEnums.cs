@@ -24,7 +24,9 @@ public enum PackagingOrderStatus
     [Description("Kapatıldı")]
     Closed = 5,
     [Description("İptal")]
-    Cancelled = 9
+    Cancelled = 9,
+    /// <summary>Servislerdeki ad: yeni açılmış (taslak) emir.</summary>
+    Created = Draft
 }
 
 /// <summary>
@@ -44,7 +46,9 @@ public enum PackagingLineStatus
     [Description("Kalite Kontrolde")]
     QualityCheck = 3,
     [Description("İptal")]
-    Cancelled = 9
+    Cancelled = 9,
+    /// <summary>Servislerdeki ad: açık (bekleyen) satır.</summary>
+    Open = Pending
 }
 
 /// <summary>
@@ -89,7 +93,12 @@ public enum ProductionLineType
     [Description("Yarı Mamul Üretimi")]
     SemiFinishedProduction = 4,
     [Description("Fire")]
-    Scrap = 5
+    Scrap = 5,
+
+    /// <summary>Üretim emri satırlarındaki adlar: hammadde tüketimi, yarı mamul ve mamul üretimi.</summary>
+    Raw = RawMaterialConsumption,
+    SemiFinished = SemiFinishedProduction,
+    Finished = FinishedProduction
 }
 
 /// <summary>
@@ -180,7 +189,9 @@ public enum WorkCenterStatus
     [Description("Arızalı")]
     Breakdown = 4,
     [Description("Devre Dışı")]
-    Offline = 5
+    Offline = 5,
+    /// <summary>Servislerdeki ad: çalışır durumdaki (müsait) iş merkezi.</summary>
+    Active = Available
 }
 
 /// <summary>
@@ -235,7 +246,9 @@ public enum RoutingStatus
     [Description("Pasif")]
     Inactive = 2,
     [Description("Taslak")]
-    Draft = 3
+    Draft = 3,
+    /// <summary>Yeni sürümü çıkan rota pasife alınır.</summary>
+    Obsolete = Inactive
 }
 
 /// <summary>

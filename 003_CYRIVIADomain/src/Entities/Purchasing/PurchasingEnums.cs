@@ -93,6 +93,9 @@ public enum PurchaseInvoiceStatus
     [Description("İptal Edildi")]
     Cancelled = 6,
     Reversed = 7,
+    /// <summary>Fatura onay akışındaki adlar.</summary>
+    Iptal = Cancelled,
+    Onaylandi = Approved,
 }
 
 /// <summary>
@@ -110,5 +113,8 @@ public enum InvoiceMatchingStatus
     [Description("Tam Eşleştirildi")]
     FullyMatched = 2,
     [Description("Tutarsızlık")]
-    Discrepancy = 3
+    Discrepancy = 3,
+    /// <summary>Fatura onay akışındaki adlar.</summary>
+    FullMatch = FullyMatched,
+    MismatchOrWarning = Discrepancy
 }

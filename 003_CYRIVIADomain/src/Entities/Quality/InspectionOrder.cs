@@ -14,6 +14,8 @@ public enum InspectionOrderStatus
     Draft = 1,
     [Description("Serbest Bırakıldı")]
     Released = 2,
+    /// <summary>Kalite kapısının açtığı, muayeneyi bekleyen emir; Released ile aynı değer.</summary>
+    Planned = Released,
     [Description("Devam Ediyor")]
     InProgress = 3,
     [Description("Tamamlandı")]
@@ -41,7 +43,9 @@ public enum InspectionOrderType
     [Description("Müşteri Talebi")]
     Customer = 5,
     [Description("İç Denetim")]
-    Audit = 6
+    Audit = 6,
+    [Description("Teslim Alınan Ürün")]
+    ReceivedProduct = 7
 }
 
 /// <summary>
@@ -61,6 +65,9 @@ public enum InspectionResult
     Pass = 2,
     [Description("Kaldı (Red)")]
     Fail = 3,
+    /// <summary>Kalite kapısındaki adlar: Approved = Pass, Rejected = Fail.</summary>
+    Approved = Pass,
+    Rejected = Fail,
     /// <summary>
     /// Conditional is conditional acceptance, separate from Pass.
     /// </summary>

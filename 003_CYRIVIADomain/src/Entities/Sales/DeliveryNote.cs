@@ -30,6 +30,7 @@ public class DeliveryNote : AuditableEntity
     public DeliveryNoteStatus Status { get; set; } = DeliveryNoteStatus.Draft;
     public string? Notes { get; set; }
     public string? ReceiverName { get; set; }
+    public string? ProofOfDelivery { get; set; }
 
     // Taşıma
     public string? ShippingMethod { get; set; }
@@ -73,13 +74,15 @@ public class DeliveryNoteDetail : BaseEntity
     public int? SalesOrderDetailId { get; set; }
     public decimal QuantityShipped { get; set; }
     public decimal InvoicedQuantity { get; set; }
+    /// <summary>Faturalanmamış sevk miktarı.</summary>
+    public decimal OpenToInvoice => QuantityShipped - InvoicedQuantity;
     public int? InventoryLotId { get; set; }
     public string? LotNumber { get; set; }
     public DateTime? ExpiryDate { get; set; }
     public int? WarehouseLocationId { get; set; }
     public int? PackageDefinitionId { get; set; }
     public decimal? CaseQuantity { get; set; }
-    public decimal? UnitsPerCase { get; set; }
+    public int? UnitsPerCase { get; set; }
     public decimal RejectedQuantity { get; set; }
     public decimal DefectiveQuantity { get; set; }
     /// <summary>Kusurlu miktarın akıbeti (<see cref="ReturnDisposition"/> sabitleri).</summary>

@@ -15,7 +15,7 @@ public class DispatchList : AuditableEntity
     public DateTime DispatchDate { get; set; } = DateTime.Today;
     public DispatchListStatus Status { get; set; } = DispatchListStatus.Draft;
     public DispatchPurpose DispatchPurpose { get; set; } = DispatchPurpose.MusteriSevki;
-    public int? WarehouseId { get; set; }
+    public int WarehouseId { get; set; }
     public int? DeliveryZoneId { get; set; }
     public string? Notes { get; set; }
     public string? QRCode { get; set; }
@@ -93,6 +93,7 @@ public class DispatchListItem : BaseEntity
     public DateTime? PreparedDate { get; set; }
     public string? PreparedByUser { get; set; }
     public int? DeliveryNoteId { get; set; }
+    public int? DeliveryNoteDetailId { get; set; }
     public int? SplitFromItemId { get; set; }
     public int? MovedFromDispatchListId { get; set; }
     public DateTime? MovedDate { get; set; }

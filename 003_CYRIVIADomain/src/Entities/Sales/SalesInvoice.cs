@@ -14,13 +14,16 @@ public class SalesInvoice : AuditableEntity
     public DateTime DueDate { get; set; } = DateTime.Today;
 
     public int CustomerId { get; set; }
+    public int? CustomerBranchId { get; set; }
     public int? SalesOrderId { get; set; }
     public int? DeliveryNoteId { get; set; }
     /// <summary>Birden çok irsaliyeden kesilen faturada irsaliye Id'leri (virgülle).</summary>
     public string? DeliveryNoteIds { get; set; }
+    /// <summary>İade faturasının dayandığı iade fişi Id'leri (virgülle).</summary>
+    public string? ReturnReceiptIds { get; set; }
     public int? BillingAddressId { get; set; }
     public int? PaymentTermId { get; set; }
-    public int? CurrencyId { get; set; }
+    public int CurrencyId { get; set; }
     public decimal ExchangeRate { get; set; } = 1m;
 
     public decimal Subtotal { get; set; }
@@ -33,6 +36,12 @@ public class SalesInvoice : AuditableEntity
 
     public InvoiceStatus Status { get; set; } = InvoiceStatus.Draft;
     public PaymentStatus PaymentStatus { get; set; } = PaymentStatus.Unpaid;
+    /// <summary>Ödeme kaydı ekranındaki işaretler: tamamı ödendi / kısmi ödendi ve kısmi oran.</summary>
+    public bool IsPaid { get; set; }
+    public bool IsPartiallyPaid { get; set; }
+    public decimal PartialPaymentRatio { get; set; }
+    /// <summary>Fatura çıktısı basıldı mı.</summary>
+    public bool IsPrinted { get; set; }
     public string? Notes { get; set; }
 
     // e-Fatura

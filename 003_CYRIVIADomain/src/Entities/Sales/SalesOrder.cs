@@ -19,7 +19,7 @@ public class SalesOrder : BaseEntity
     /// <summary>Siparişin verildiği şube (BusinessPartner, tip Şube).</summary>
     public int? CustomerBranchId { get; set; }
     public virtual BusinessPartner? CustomerBranch { get; set; }
-    public int? ShippingAddressId { get; set; }
+    public int ShippingAddressId { get; set; }
     public virtual Address? ShippingAddress { get; set; }
     public int? WarehouseId { get; set; }
 
@@ -96,6 +96,8 @@ public class SalesOrderDetail : BaseEntity
     public decimal Discount4Pct { get; set; }
     public decimal Discount5Pct { get; set; }
     public decimal DiscountAmount { get; set; }
+    /// <summary>Uygulanan iskonto kademelerinin kaydı (JSON).</summary>
+    public string? DiscountDetails { get; set; }
     public decimal TaxRate { get; set; }
     public decimal TaxAmount { get; set; }
     public decimal LineTotal { get; set; }

@@ -8,8 +8,6 @@ public class SupplierContact : BaseEntity
     public int SupplierId { get; set; }
     public string FirstName { get; set; } = string.Empty;
     public string? LastName { get; set; }
-    public string? Phone { get; set; }
-    public string? Email { get; set; }
     public bool IsPrimaryContact { get; set; }
 
     [NotMapped]

@@ -24,5 +24,14 @@ public enum HandoffQualityStatus
     Rejected = 3,
     
     [Description("Karantinada")]
-    Quarantine = 4
+    Quarantine = 4,
+    [Description("Şartlı Kabul")]
+    Conditional = 5,
+
+    /// <summary>Servislerdeki eş adlar.</summary>
+    Bekliyor = Pending,
+    Kontrolde = InInspection,
+    InProgress = InInspection,
+    Onayli = Approved,
+    Red = Rejected
 }

@@ -30,5 +30,9 @@ public enum HandoffStatus
     Rejected = 5,
     
     [Description("İptal")]
-    Cancelled = 9
+    Cancelled = 9,
+
+    /// <summary>Servislerdeki eş adlar: teslime hazır, giriş kontrolünde.</summary>
+    Ready = ReadyForHandoff,
+    IncomingControl = InQualityCheck
 }

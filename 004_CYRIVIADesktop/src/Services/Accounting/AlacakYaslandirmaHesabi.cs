@@ -7,6 +7,7 @@ using CYRIVIA.Domain.Entities.Purchasing;
 using CYRIVIA.Domain.Entities.Sales;
 using CYRIVIA.Infrastructure.Data;
 using Microsoft.EntityFrameworkCore;
+using SalesInvoiceStatus = CYRIVIA.Domain.Enums.InvoiceStatus;
 
 namespace CYRIVIA.Desktop.Services.Accounting;
 

@@ -41,16 +41,15 @@ public sealed class AddressResolutionService : IAddressResolutionService
         // Sahip adı (partner ticari unvan/ad-soyad; depo adı) — yalnız gösterim için.
         var partnerler = await ctx.BusinessPartners.AsNoTracking()
             .Where(p => p.IsActive && !p.IsDeleted)
-            .Select(p => new { p.Id, p.CompanyTitle, p.FirstName, p.LastName, p.ParentPartnerId })
-            .ToDictionaryAsync(p => p.Id, p => (CariUnvan: p.CompanyTitle ?? "", AdiSoyadi: (p.FirstName + " " + p.LastName).Trim(),
-                Alt: p.ParentPartnerId != null), ct);
+            .Select(p => new { p.Id, p.CompanyName, p.FirstName, p.LastName, p.ParentCustomerId })
+            .ToDictionaryAsync(p => p.Id, p => (CariUnvan: p.CompanyName ?? "", AdiSoyadi: (p.FirstName + " " + p.LastName).Trim(),
+                Alt: p.ParentCustomerId != null), ct);
         var depolar = await ctx.Warehouses.AsNoTracking()
             .Where(w => w.IsActive && !w.IsDeleted)
-            .Select(w => new { w.Id, w.Code, w.Name })
-            .ToDictionaryAsync(w => w.Id, w => (Kod: w.Code ?? "", Ad: w.Name ?? ""), ct);
+            .Select(w => new { w.Id, w.WarehouseCode, w.WarehouseName })
+            .ToDictionaryAsync(w => w.Id, w => (Kod: w.WarehouseCode ?? "", Ad: w.WarehouseName ?? ""), ct);
 
-        var cozumleyici = new AdresCozumleyici(katalog);
-        var tespitci = new IlIlceTespitcisi(_ => null);
+        var cozumleyici = new AdresCozumleyici(katalog, _postaKodu);
 
         // Belgede kullanılanlar (yalnız yazma adayı adresler için)
         var yazmaAdaylari = filtre.Kategoriler
@@ -69,7 +68,8 @@ public sealed class AddressResolutionService : IAddressResolutionService
             foreach (var sinif in parti)
             {
                 var adres = sinif.Adres;
-                var cozum = await cozumleyici.CozumleAsync(adres, tespitci);
+                var cozum = await cozumleyici.CozAsync(new AdresGirdisi(adres.AddressLine1, adres.CityId, adres.DistrictId,
+                    adres.Neighborhood, adres.StreetName, adres.BuildingNumber, adres.PostalCode), secenekler, ct);
 
                 // Sahip bilgisi (gösterim + ayıklama için)
                 String? sahipTur = null, sahipAdi = null;
@@ -100,8 +100,7 @@ public sealed class AddressResolutionService : IAddressResolutionService
                         BulunanYazim: sinif.BulunanYazim,
                         MevcutIl: yaz.MevcutIl, MevcutIlce: yaz.MevcutIlce,
                         Mahalle: yaz.Mahalle, Sokak: yaz.Sokak, KapiNo: yaz.KapiNo, PostaKodu: yaz.Posta,
-                        KaynakIl: yaz.KaynakIl, KaynakIlce: yaz.KaynakIlce, YapisalParse: cozum.Sonuc.YapisalParse,
-                        Guven: cozum.Guven, Kaynak: cozum.Kaynak, Itiraz: cozum.Itiraz,
+                        KaynakIl: yaz.KaynakIl, KaynakIlce: yaz.KaynakIlce, Cozum: cozum, HamMetin: adres.AddressLine1 ?? "",
                         Belgede: belgede.Contains(adres.Id), GibdeGonderilmis: gibde.Contains(adres.Id),
                         SahipTur: sahipTur, SahipAdi: sahipAdi, SahipAlt: sahipAlt,
                         EntityType: adres.EntityType, EntityId: adres.EntityId));
@@ -139,11 +138,11 @@ public sealed class AddressResolutionService : IAddressResolutionService
         foreach (var a in siparis) belgede.Add(a);
 
         var irsaliye = await ctx.DeliveryNotes.AsNoTracking()
-            .Where(n => ids.Contains(n.ShippingAddressId))
-            .Select(n => n.ShippingAddressId).Distinct().ToListAsync(ct);
+            .Where(n => n.ShippingAddressId != null && ids.Contains(n.ShippingAddressId.Value))
+            .Select(n => n.ShippingAddressId!.Value).Distinct().ToListAsync(ct);
         foreach (var a in irsaliye) belgede.Add(a);
 
-        var sevkiyat = await ctx.Shipments.AsNoTracking()
+        var sevkiyat = await ctx.Set<CYRIVIA.Domain.Entities.Warehouse.Shipment>().AsNoTracking()
             .Where(sh => ids.Contains(sh.ShippingAddressId))
             .Select(sh => sh.ShippingAddressId).Distinct().ToListAsync(ct);
         foreach (var a in sevkiyat) belgede.Add(a);
@@ -151,8 +150,8 @@ public sealed class AddressResolutionService : IAddressResolutionService
         // There is no Distinct here, because each invoice carries its own sent flag. An address
         // used on both sent and unsent invoices ends up in gibde.
         var efatura = await ctx.SalesInvoices.AsNoTracking()
-            .Where(i => ids.Contains(i.BillingAddressId))
-            .Select(i => new { i.BillingAddressId,
+            .Where(i => i.BillingAddressId != null && ids.Contains(i.BillingAddressId.Value))
+            .Select(i => new { BillingAddressId = i.BillingAddressId!.Value,
                                GibDondu = i.EInvoiceUUID != null && i.EInvoiceUUID != "" })
             .ToListAsync(ct);
         foreach (var f in efatura)
@@ -172,11 +171,8 @@ public sealed class AddressResolutionService : IAddressResolutionService
         String? Bos(String? s) => string.IsNullOrWhiteSpace(s) ? null : s.Trim();
         var il = katalog.Il(a.CityId);
         var ilce = a.DistrictId.HasValue ? katalog.Ilceler(a.CityId).FirstOrDefault(d => d.Id == a.DistrictId.Value) : null;
-        var kullanilan = cozum.Kullanilan;
         return (Bos(il?.CityName), Bos(ilce?.DistrictName), Bos(a.Neighborhood), Bos(a.StreetName),
-                Bos(a.BuildingNumber), Bos(a.PostalCode),
-                cozum.Sonuc.IlYapisal ?? kullanilan?.KaynakIl,
-                cozum.Sonuc.IlceYapisal ?? kullanilan?.KaynakIlce);
+                Bos(a.BuildingNumber), Bos(a.PostalCode), cozum.IlAdi, cozum.IlceAdi);
     }
 
     public async Task<AdresUygulamaRaporu> AdresCozumlemeUygulaAsync(

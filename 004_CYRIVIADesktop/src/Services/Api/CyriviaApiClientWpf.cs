@@ -44,6 +44,26 @@ public class CyriviaApiClientWpf
     // Kanonik erişilemediği için yerele düşüldü mü? Yalnız bir kez.
     private bool _yereleDusuldu;
 
+    /// <summary>
+    /// Uygulama dizinindeki appsettings.json'da "ApiUrl" verilmişse istemci yalnız o adrese gider;
+    /// kanonik ve yerel adreslere düşülmez.
+    /// </summary>
+    public CyriviaApiClientWpf()
+    {
+        try
+        {
+            var ayarDosyasi = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "appsettings.json");
+            if (!System.IO.File.Exists(ayarDosyasi)) return;
+            using var doc = JsonDocument.Parse(System.IO.File.ReadAllText(ayarDosyasi));
+            if (doc.RootElement.TryGetProperty("ApiUrl", out var url) && !string.IsNullOrWhiteSpace(url.GetString()))
+            {
+                _tabanAdres = url.GetString()!;
+                _yereleDusuldu = true;
+            }
+        }
+        catch (JsonException) { }
+    }
+
     /// <summary>Bu istemci bir aktif API oturumu taşıyor mu (giriş yapıldı)?</summary>
     public bool OturumVar => !string.IsNullOrEmpty(_erisimTokeni);
 

@@ -695,12 +695,12 @@ public abstract partial class ModernListPageViewModel<TEntity> : PageViewModel, 
                 {
                     be.IsActive = false;
                     context.Set<TEntity>().Update(entity);
-                    context.Denetle(Helpers.DenetimYardimcisi.ModulEtiketi(typeof(TEntity)), "Delete", typeof(TEntity).Name, entity.Id, $"Pasife çekildi: {Helpers.DenetimYardimcisi.KayitEtiketi(be)}", severity: "INFO");
+                    context.Denetle(Helpers.DenetimYardimcisi.ModulEtiketi(typeof(TEntity)), "Delete", typeof(TEntity).Name, entity.Id, $"Pasife çekildi: {Helpers.DenetimYardimcisi.KayitEtiketi(be)}", onem: "INFO");
                 }
                 else
                 {
                     context.Set<TEntity>().Remove(entity);
-                    context.Denetle(Helpers.DenetimYardimcisi.ModulEtiketi(typeof(TEntity)), "HardDelete", typeof(TEntity).Name, entity.Id, $"Kalıcı silindi: {Helpers.DenetimYardimcisi.KayitEtiketi(entity)}", severity: "CRITICAL");
+                    context.Denetle(Helpers.DenetimYardimcisi.ModulEtiketi(typeof(TEntity)), "HardDelete", typeof(TEntity).Name, entity.Id, $"Kalıcı silindi: {Helpers.DenetimYardimcisi.KayitEtiketi(entity)}", onem: "CRITICAL");
                 }
                 await context.SaveChangesAsync();
             }

@@ -18,7 +18,7 @@ namespace CYRIVIA.Desktop.ViewModels.Customer
     /// <summary>
     /// Müşteri kartı ekleme / düzenleme ekranı
     /// </summary>
-    public partial class CustomerEditViewModel : PageViewModel, CYRIVIA.Desktop.Services.INavigationGuard
+    public partial class CustomerEditViewModel : PageViewModel, CYRIVIA.Desktop.ViewModels.INavigationGuard
     {
         private readonly IDbContextFactory<CyriviaDbContext> _contextFactory;
         private readonly IServiceProvider _serviceProvider;

@@ -16,7 +16,7 @@ namespace CYRIVIA.Desktop.ViewModels.Production
     /// Kaydet + geri (list).
     /// OEE hesaplama: Availability × Performance × Quality (anlık hesaplanır).
     /// </summary>
-    public partial class CreateEditOEERecordViewModel : PageViewModel, CYRIVIA.Desktop.Extensions.INavigationGuard
+    public partial class CreateEditOEERecordViewModel : PageViewModel, CYRIVIA.Desktop.ViewModels.INavigationGuard
     {
         public override string? RequiredPermissionCode => "PROD.OEE.MANAGE";
 

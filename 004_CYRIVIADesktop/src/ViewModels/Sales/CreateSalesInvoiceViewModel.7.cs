@@ -20,7 +20,7 @@ using CYRIVIA.Application.Interfaces.Finance;
 
 namespace CYRIVIA.Desktop.ViewModels.Sales;
 
-public partial class CreateSalesInvoiceViewModel : PageViewModel, CYRIVIA.Desktop.Navigation.INavigationGuard
+public partial class CreateSalesInvoiceViewModel : PageViewModel, CYRIVIA.Desktop.ViewModels.INavigationGuard
 {
     private readonly Microsoft.Extensions.Configuration.IConfiguration _configuration;
     private readonly DocumentRenderingService _renderingService;

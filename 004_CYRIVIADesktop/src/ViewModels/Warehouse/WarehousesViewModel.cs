@@ -115,7 +115,7 @@ namespace CYRIVIA.Desktop.ViewModels.Warehouse
 
         private int? _editingAddressId;
 
-        public List<Helpers.EnumDisplayItem<WarehouseType>> WarehouseTypeOptions => EnumHelper.GetDisplayItems<WarehouseType>();
+        public List<EnumDisplayItem<WarehouseType>> WarehouseTypeOptions => EnumHelper.GetDisplayItems<WarehouseType>();
 
         /// <summary>
         /// LoadDataAsync and ClearFiltersAsync compare against these exact strings, so a change

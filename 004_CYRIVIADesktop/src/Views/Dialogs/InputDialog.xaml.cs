@@ -10,9 +10,9 @@ namespace CYRIVIA.Desktop.Views.Dialogs
             InitializeComponent();
         }
 
-        public InputDialog(string prompt, string title, string defaultValue = "", string placeholder = "", bool isRequired = true, bool isMultiline = false) : this()
+        public InputDialog(string prompt, string title, string defaultValue = "", string placeholder = "", bool isRequired = true, bool isMultiline = false, bool isNumeric = false) : this()
         {
-            DataContext = new InputDialogViewModel(this, prompt, title, defaultValue, placeholder, isRequired, isMultiline);
+            DataContext = new InputDialogViewModel(this, prompt, title, defaultValue, placeholder, isRequired, isMultiline, isNumeric);
         }
 
         /// <summary>

@@ -18,5 +18,5 @@ public class PdksConnectionSetting : BaseEntity
     public string? LastSyncStatus { get; set; }
     public int LastSyncLogCount { get; set; }
     public int LastSyncNewCount { get; set; }
-    public int LastSyncErrorCount { get; set; }
+    public int? LastSyncErrorCount { get; set; }
 }

@@ -11,5 +11,7 @@ public enum PdksEmployeeType
     Unknown = 0,
     Production = 1,
     Office = 2,
-    Other = 3
+    Other = 3,
+    WhiteCollar = Office,
+    BlueCollar = Production
 }

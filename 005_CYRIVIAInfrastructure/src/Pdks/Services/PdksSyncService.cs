@@ -570,7 +570,7 @@ public class PdksSyncService
         var approvedLeaves = await cyriviaDb.LeaveRequests
             .Where(lr => lr.StartDate <= rangeEnd &&
                          lr.EndDate >= rangeStart &&
-                         lr.Status == LeaveRequestStatus.Approved &&
+                         lr.Status == LeaveStatus.Approved &&
                          !lr.IsDeleted)
             .ToListAsync();
 

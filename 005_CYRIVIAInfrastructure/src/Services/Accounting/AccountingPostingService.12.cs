@@ -141,7 +141,7 @@ public partial class AccountingPostingService : IAccountingPostingService
             // becomes the account code of its VAT line.
             var taxGroups = inv.Details
                 .Where(d => d.TaxAmount != 0)
-                .GroupBy(d => d.Tax?.Code ?? "___BOS")
+                .GroupBy(d => d.Tax?.SalesTaxAccountCode ?? "___BOS")
                 .Select(g => new { Code = g.Key, Tax = ToTL(g.Sum(d => d.TaxAmount)) })
                 .Where(x => x.Tax > 0)
                 .ToList();

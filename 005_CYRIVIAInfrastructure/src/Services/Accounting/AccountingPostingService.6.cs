@@ -1,10 +1,8 @@
 using CYRIVIA.Application.Interfaces.Accounting;
 using CYRIVIA.Domain.Entities.Accounting;
 using CYRIVIA.Domain.Entities.Finance;
-using CYRIVIA.Domain.Entities.Hr;
 using CYRIVIA.Domain.Entities.Purchasing;
 using CYRIVIA.Domain.Entities.Sales;
-using CYRIVIA.Domain.Enums.Purchasing;
 using CYRIVIA.Infrastructure.Data;
 using Microsoft.EntityFrameworkCore;
 

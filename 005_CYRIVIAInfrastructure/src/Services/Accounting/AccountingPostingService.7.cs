@@ -77,7 +77,7 @@ public partial class AccountingPostingService : IAccountingPostingService
 
         // Satır bazlı KDV (hesap gruplarına ayır).
         var kdvGroups = pi.Details.Where(d => d.TaxAmount != 0)
-            .GroupBy(d => VatAccount(d.TaxRate))
+            .GroupBy(d => VatAccount(d.Tax?.Rate ?? 0m))
             .Select(g => new { Code = g.Key, Tax = g.Sum(d => d.TaxAmount) })
             .Where(x => x.Tax > 0)
             .ToList();

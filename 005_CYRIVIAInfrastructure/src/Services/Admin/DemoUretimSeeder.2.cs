@@ -8,7 +8,7 @@ namespace CYRIVIA.Infrastructure.Services.Admin;
 
 public partial class DemoUretimSeeder : IDemoUretimSeeder
 {
-    public async Task<Result<DemoTemizlikRapor>> DemolariSilAsync(CancellationToken ct = default)
+    public async Task<Result<DemoTemizlikRapor>> SilAsync(CancellationToken ct = default)
     {
         // Aynı transaction'a kayıt YAZAN yardımcılar aynı context'i paylaşsın diye.
         await using var ctx = await _contextFactory.CreateDbContextAsync(ct);

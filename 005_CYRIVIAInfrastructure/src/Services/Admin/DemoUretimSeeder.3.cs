@@ -1,9 +1,9 @@
 using CYRIVIA.Application.Common;
 using CYRIVIA.Application.DTOs.Production;
 using CYRIVIA.Application.DTOs.Warehouse;
-using CYRIVIA.Application.Interfaces.Admin;
 using CYRIVIA.Application.Interfaces.Production;
 using CYRIVIA.Application.Interfaces.Warehouse;
+using CYRIVIA.Domain.Entities.Production;
 using CYRIVIA.Domain.Enums;
 using CYRIVIA.Infrastructure.Data;
 using Microsoft.EntityFrameworkCore;
@@ -14,7 +14,7 @@ namespace CYRIVIA.Infrastructure.Services.Admin;
 
 public partial class DemoUretimSeeder : IDemoUretimSeeder
 {
-    public async Task<Result<DemoUretimRapor>> SeedAsync(CancellationToken ct = default)
+    public async Task<Result<DemoUretimRapor>> UretAsync(CancellationToken ct = default)
     {
         // The manifest collects every Id this run creates and is saved after each creation. If the
         // run fails partway, cleanup still knows exactly which records belong to the demo.

@@ -1,4 +1,3 @@
-using CYRIVIA.Application.Admin.DTOs;
 using System.Collections.Generic;
 using System.Linq;
 

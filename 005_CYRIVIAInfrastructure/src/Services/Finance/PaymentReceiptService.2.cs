@@ -5,7 +5,6 @@ using CYRIVIA.Application.Interfaces.Finance;
 using CYRIVIA.Application.Interfaces.Accounting;
 using CYRIVIA.Domain.Entities;
 using CYRIVIA.Domain.Entities.Finance;
-using CYRIVIA.Domain.Entities.Hr;
 using CYRIVIA.Domain.Entities.Sales;
 using CYRIVIA.Domain.Entities.Purchasing;
 using CYRIVIA.Domain.Enums;

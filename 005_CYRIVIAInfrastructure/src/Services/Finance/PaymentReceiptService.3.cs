@@ -1,10 +1,6 @@
 using CYRIVIA.Application.Common;
 using CYRIVIA.Infrastructure.Services.SystemAdmin;
-using CYRIVIA.Application.Interfaces.Common;
-using CYRIVIA.Application.Interfaces.Exchange;
 using CYRIVIA.Application.Interfaces.Finance;
-using CYRIVIA.Application.Interfaces.Masraf;
-using CYRIVIA.Domain.Constants;
 using CYRIVIA.Domain.Entities;
 using CYRIVIA.Domain.Entities.Finance;
 using CYRIVIA.Domain.Entities.MDM;

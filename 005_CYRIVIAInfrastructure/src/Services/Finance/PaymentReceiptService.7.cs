@@ -2,7 +2,6 @@ using System.Text.Json;
 using CYRIVIA.Application.Interfaces.Finance;
 using CYRIVIA.Application.Common;
 using CYRIVIA.Domain.Entities.Finance;
-using CYRIVIA.Domain.Entities.Cash;
 using CYRIVIA.Domain.Entities.Accounting;
 using CYRIVIA.Domain.Entities.MDM;
 using CYRIVIA.Infrastructure.Data;

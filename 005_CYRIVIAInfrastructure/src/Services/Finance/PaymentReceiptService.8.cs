@@ -9,7 +9,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using CYRIVIA.Application.Common;
 using CYRIVIA.Application.Interfaces.Finance;
-using CYRIVIA.Application.Interfaces.Banking;
 using CYRIVIA.Domain.Entities;
 using CYRIVIA.Domain.Entities.Finance;
 using CYRIVIA.Domain.Entities.Accounting;

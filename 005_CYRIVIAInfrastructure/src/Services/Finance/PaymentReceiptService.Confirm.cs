@@ -2,6 +2,7 @@ using CYRIVIA.Application.Common;
 using CYRIVIA.Application.Interfaces.Accounting;
 using CYRIVIA.Application.Interfaces.Finance;
 using CYRIVIA.Domain.Entities.Finance;
+using CYRIVIA.Domain.Entities.MDM;
 using CYRIVIA.Domain.Entities.Purchasing;
 using CYRIVIA.Domain.Entities.Sales;
 using CYRIVIA.Domain.Enums;
@@ -269,6 +270,16 @@ public partial class PaymentReceiptService : IPaymentReceiptService
         CyriviaDbContext ctx, int currencyId, decimal requested, DateTime receiptDate, CancellationToken ct)
         => ResolveExchangeRateAsync(ctx, currencyId, receiptDate, requested, ct);
 
+    /// <summary>VIR- + yyyyMM- + five-digit sequence.</summary>
+    private static async Task<string> GenerateTransferNumberAsync(CyriviaDbContext context, CancellationToken ct)
+    {
+        var prefix = $"VIR-{DateTime.Now:yyyyMM}-";
+        var last = await context.Transfers.AsNoTracking().Where(t => t.TransferNumber.StartsWith(prefix))
+            .OrderByDescending(t => t.TransferNumber).Select(t => t.TransferNumber).FirstOrDefaultAsync(ct);
+        var next = last != null && int.TryParse(last.Replace(prefix, ""), out var n) ? n + 1 : 1;
+        return $"{prefix}{next:D5}";
+    }
+
     /// <summary>TAH-/TED- + yyyyMM- + five-digit sequence per receipt type and month.</summary>
     private static async Task<string> GenerateReceiptNumberAsync(CyriviaDbContext context, PaymentReceiptType type, CancellationToken ct)
     {
@@ -291,7 +302,7 @@ public partial class PaymentReceiptService : IPaymentReceiptService
                 .Select(i => new OpenInvoiceDto
                 {
                     InvoiceId = i.Id, InvoiceNumber = i.InvoiceNumber, InvoiceDate = i.InvoiceDate, DueDate = i.DueDate,
-                    TotalAmount = i.TotalAmount, PaidAmount = i.PaidAmount, CurrencyId = i.CurrencyId, ExchangeRate = i.ExchangeRate,
+                    TotalAmount = i.TotalAmount, PaidAmount = i.PaidAmount, CurrencyId = (int?)i.CurrencyId ?? 0, ExchangeRate = i.ExchangeRate,
                     IsExport = i.EInvoiceScenario == EInvoiceScenario.Exports
                 })
                 .ToListAsync(ct))

@@ -352,6 +352,8 @@ public class ProductMatchResult
     /// </summary>
     public string LineType { get; set; } = "Product";
     public int LineNumber { get; set; }
+    /// <summary>Kaynak satırın sıra numarası (LineNumber ile aynı).</summary>
+    public int RowNumber => LineNumber;
     /// <summary>
     /// Initialised to null despite the non-nullable type, so whoever builds a result must set it
     /// before use.
@@ -472,4 +474,26 @@ public class AlternativeProductResult
     public int BaseUnitId { get; set; }
     public int MasterProductId { get; set; }
     public bool AlreadyExisted { get; set; }
+}
+
+/// <summary>Satırın ürünle eşleşme biçimi.</summary>
+public enum ProductMatchType
+{
+    None,
+    Auto,
+    Manual
+}
+
+/// <summary>Sipariş miktarını aşan (veya siparişsiz) irsaliye kalemi için verilen karar.</summary>
+public enum OverReceiptAction
+{
+    /// <summary>Karar verilmedi: aşım varsa aktarım "OVER_RECEIPT|" ile durur, kullanıcıya sorulur.</summary>
+    None = 0,
+    Secilmedi = None,
+    Reject = 1,
+    /// <summary>Aşan kısım için yeni satın alma siparişi açılır.</summary>
+    CreateOrder = 2,
+    YeniSiparis = CreateOrder,
+    /// <summary>Aşan kısım siparişsiz kabul edilir.</summary>
+    Siparissiz = 3
 }

@@ -4,8 +4,6 @@ using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
-using CYRIVIA.Application.Common.Models;
-using CYRIVIA.Application.Interfaces.Gartevia;
 using CYRIVIA.Domain.Entities.Integration;
 using CYRIVIA.Infrastructure.Services.Gartevia.Models.Common;
 using CYRIVIA.Infrastructure.Services.Gartevia.Models.Despatch;

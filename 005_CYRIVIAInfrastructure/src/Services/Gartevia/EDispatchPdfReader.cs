@@ -22,7 +22,7 @@ public sealed class EDispatchPdfReader : IEDispatchPdfReader
         if (string.IsNullOrWhiteSpace(eDispatchUuid))
             return ServiceResult<byte[]>.Failure("e-İrsaliye UUID boş.");
 
-        // PDF isteyince ayrica UBL indirmesi tetiklenmez.
-        return await _eDespatch.GetDespatchPdfAsync(eDispatchUuid, downloadUblWhenNotLoaded: false, ct);
+        // Gelen irsaliye: PDF gelen kutusundan istenir.
+        return await _eDespatch.GetDespatchPdfAsync(eDispatchUuid, isInbox: true, ct);
     }
 }

@@ -6,6 +6,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using EInvoice = CYRIVIA.Domain.Entities.Integration.EInvoice;
+using EIntegratorType = CYRIVIA.Domain.Entities.Integration.IntegratorType;
 
 namespace CYRIVIA.Infrastructure.Services.Gartevia;
 

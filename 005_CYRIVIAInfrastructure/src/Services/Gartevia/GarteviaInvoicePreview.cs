@@ -166,3 +166,10 @@ public class OutboxImportResult
         }
     }
 }
+
+/// <summary>İrsaliyenin kaynağı: yerel kayıt veya Gartevia giden kutusu.</summary>
+public enum DeliveryNoteSource
+{
+    Local,
+    Outbox
+}

@@ -21,7 +21,7 @@ namespace CYRIVIA.Infrastructure.Services.Migration
         /// Silinmemiş ve görsel adresi dolu ürünlerin ImageUrl değerlerini JSON yedek dosyasına yazar.
         /// Yedeklenecek kayıt yoksa mevcut yedek dosyasına dokunulmaz.
         /// </summary>
-        public async Task<int> BackupProductImageUrlsAsync(CancellationToken ct)
+        public async Task<int> BackupImageUrlsAsync(CancellationToken ct = default)
         {
             await using var context = await _contextFactory.CreateDbContextAsync(ct);
 
@@ -38,7 +38,7 @@ namespace CYRIVIA.Infrastructure.Services.Migration
             var backup = new
             {
                 CreatedAt = DateTime.Now,
-                ImageUrls = products.ToDictionary(m => m.ProductCode, m => m.ImageUrl!)
+                Mappings = products.ToDictionary(m => m.ProductCode, m => m.ImageUrl!)
             };
 
             var directory = Path.GetDirectoryName(ImageUrlBackupPath);
@@ -62,7 +62,7 @@ namespace CYRIVIA.Infrastructure.Services.Migration
         /// Aynı müşteri, tedarikçi, tarih ve tutarlara sahip bir tahsilat/tediye (TAH-/TED-)
         /// hareketi bulunan virman (VIR-) kayıtları çift kayıt sayılarak silinir.
         /// </summary>
-        public async Task<MigrationResult> CleanupDuplicateVirimanArtifactsAsync(CancellationToken ct)
+        public async Task<MigrationResult> CleanupDuplicateVirmanTransactionsAsync(CancellationToken ct = default)
         {
             var result = new MigrationResult { StartTime = DateTime.Now };
 

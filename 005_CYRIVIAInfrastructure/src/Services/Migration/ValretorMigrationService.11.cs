@@ -15,7 +15,7 @@ namespace CYRIVIA.Infrastructure.Services.Migration
         /// system's transactions for one partner, grouped by transaction type, with the difference
         /// per row and a grand total.
         /// </summary>
-        public async Task<string?> CompareBalancesAsync(ValretorConnectionSettings settings, int cyriviaPartnerId, IReadOnlyList<string> chnos, string partnerName, CancellationToken ct)
+        public async Task<string> ComparePartnerTransactionsAsync(ValretorConnectionSettings settings, string[] chnos, int cyriviaPartnerId, string partnerName, CancellationToken ct = default)
         {
             var sb = new StringBuilder();
             var connectionString = settings.GetConnectionString();
@@ -119,9 +119,9 @@ namespace CYRIVIA.Infrastructure.Services.Migration
             decimal totalCyriviaBorc = 0, totalCyriviaAlacak = 0;
 
             // DEVİR satırı (DEVIR_ACILIS)
-            if (valretorDevirAdet > 0 || cyriviaDict.ContainsKey(CurrentTransactionType.DevirAcilis))
+            if (valretorDevirAdet > 0 || cyriviaDict.ContainsKey(CurrentTransactionType.OPENING_BALANCE))
             {
-                var cyriviaDevir = cyriviaDict.GetValueOrDefault(CurrentTransactionType.DevirAcilis);
+                var cyriviaDevir = cyriviaDict.GetValueOrDefault(CurrentTransactionType.OPENING_BALANCE);
                 sb.AppendLine(FormatCompRow("DEVİR (Açılış)", valretorDevirAdet, valretorDevirBorc, valretorDevirAlacak, cyriviaDevir.Adet, cyriviaDevir.Borc, cyriviaDevir.Alacak, 26, 10, 17));
                 totalValretorAdet += valretorDevirAdet; totalValretorBorc += valretorDevirBorc; totalValretorAlacak += valretorDevirAlacak;
                 totalCyriviaAdet += cyriviaDevir.Adet; totalCyriviaBorc += cyriviaDevir.Borc; totalCyriviaAlacak += cyriviaDevir.Alacak;
@@ -149,7 +149,7 @@ namespace CYRIVIA.Infrastructure.Services.Migration
                 .ToHashSet();
             // The opening type is excluded here because the opening row already reported it.
             // Listing it again below would count it twice in the totals.
-            mappedTypes.Add(CurrentTransactionType.DevirAcilis);
+            mappedTypes.Add(CurrentTransactionType.OPENING_BALANCE);
 
             // New-system types that no legacy code maps to still go into the report and totals,
             // with zero on the legacy side.

@@ -17,7 +17,7 @@ public partial class ValretorMigrationService : IValretorMigrationService
     /// already stored are left untouched, so repeated runs add nothing new. A start month after the
     /// current one adds nothing.
     /// </summary>
-    public async Task MigrateAccountingPeriodsAsync(int startYear, int startMonth, CancellationToken ct = default)
+    public async Task EnsureAccountingPeriodsExistAsync(int startYear, int startMonth, CancellationToken ct = default)
     {
         await using var context = await _contextFactory.CreateDbContextAsync(ct);
 

@@ -23,7 +23,7 @@ namespace CYRIVIA.Infrastructure.Services.Migration
         /// yönü ters kaydedilmişse (borç>0, alacak=0)
         /// Borç↔Alacak swap edilir.
         /// </summary>
-        public async Task<MigrationResult> DuzeltGiderFisiYonuAsync(CancellationToken ct = default)
+        public async Task<MigrationResult> FixExpenseTransactionDirectionAsync(CancellationToken ct = default)
         {
             var result = new MigrationResult
             {

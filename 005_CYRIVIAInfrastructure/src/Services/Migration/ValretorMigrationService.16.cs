@@ -22,9 +22,9 @@ public partial class ValretorMigrationService : IValretorMigrationService
     /// VALRETOR: ADRES + CARI_TANIMLAR (CS_SEHR, CS_ADR1, CS_ADR2).
     /// BP zaten varsa ama adresi yoksa ekler.
     /// </summary>
-    public async Task<MigrationResult> MigrateAdreslerAsync(
-        ValretorConnectionSettings settings, IProgress<MigrationProgress>? progress = null,
-        MigrationOptions? options = null, CancellationToken ct = default)
+    public async Task<MigrationResult> MigrateAddressesAsync(
+        ValretorConnectionSettings settings, MigrationOptions? options = null,
+        IProgress<MigrationProgress>? progress = null, CancellationToken ct = default)
     {
         options ??= new();
         var result = new MigrationResult { Module = "Adresler", StartTime = DateTime.Now };

@@ -7,8 +7,6 @@ using System.Threading.Tasks;
 using CYRIVIA.Application.DTOs.Migration;
 using CYRIVIA.Application.Interfaces.Migration;
 using CYRIVIA.Domain.Entities.Finance;
-using CYRIVIA.Domain.Entities.Fleet;
-using CYRIVIA.Domain.Entities.Inventory;
 using CYRIVIA.Domain.Entities.MDM;
 using CYRIVIA.Domain.Enums;
 using CYRIVIA.Infrastructure.Data;
@@ -21,11 +19,11 @@ namespace CYRIVIA.Infrastructure.Services.Migration;
 
 public partial class ValretorMigrationService : IValretorMigrationService
 {
-    public async Task<MigrationResult> MigrateCurrentTransactionsAsync(
-        ValretorMigrationSettings settings,
-        ValretorMigrationOptions options,
-        IProgress<MigrationProgress>? progress,
-        CancellationToken ct)
+    public async Task<MigrationResult> MigrateCurrentAccountFromFisdataAsync(
+        ValretorConnectionSettings settings,
+        MigrationOptions options,
+        IProgress<MigrationProgress>? progress = null,
+        CancellationToken ct = default)
     {
         // Entry point for moving FISDATA account movements. Any exception escaping the steps below
         // is caught at the end and turned into IsSuccess = false with a "Genel hata" error, so

@@ -11,7 +11,7 @@ namespace CYRIVIA.Infrastructure.Services.Migration;
 
 public partial class ValretorMigrationService : IValretorMigrationService
 {
-    public async Task<MigrationResult> MigrateCurrentAccountOpeningsAsync(LegacyDatabaseSettings settings, MigrationOptions options, IProgress<MigrationProgress>? progress = null, CancellationToken ct = default)
+    public async Task<MigrationResult> MigrateCurrentAccountOpeningsAsync(ValretorConnectionSettings settings, MigrationOptions options, IProgress<MigrationProgress>? progress = null, CancellationToken ct = default)
     {
         var result = new MigrationResult { Module = "Cari Hesap Açılışları", StartTime = DateTime.Now };
 
@@ -143,7 +143,7 @@ public partial class ValretorMigrationService : IValretorMigrationService
                     }
 
                     var isCustomer = partnerInfo.Type == BusinessPartnerType.Customer;
-                    var accountType = isCustomer ? CurrentAccountType.Customer : CurrentAccountType.Vendor;
+                    var accountType = isCustomer ? CurrentAccountType.Customer : CurrentAccountType.Supplier;
 
                     var debit = opening.CRD_BOR;
                     var credit = opening.CRD_ALA;
@@ -180,7 +180,7 @@ public partial class ValretorMigrationService : IValretorMigrationService
                             AccountType = accountType,
                             CustomerId = isCustomer ? partnerInfo.Id : null,
                             SupplierId = isCustomer ? null : partnerInfo.Id,
-                            TransactionType = CurrentTransactionType.DevirTransferi,
+                            TransactionType = CurrentTransactionType.OPENING_BALANCE,
                             DebitAmount = debit,
                             CreditAmount = credit,
                             BalanceAfter = delta,

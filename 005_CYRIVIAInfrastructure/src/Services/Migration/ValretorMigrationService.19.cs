@@ -28,11 +28,11 @@ public partial class ValretorMigrationService : IValretorMigrationService
     /// 3. DB_VIRMANLAR'daki cari virmanlar her iki durumda da eklenir.
     /// 4. DB_CARHAR boşsa DB_ERP_FISDATA'dan MF/TH/TD hareketleri ve iade/gider fark kayıtları eklenir.
     /// </summary>
-    private async Task<MigrationResult> MigrateJournalTransactionsAsync(
-        ValretorMigrationSettings settings,
+    public async Task<MigrationResult> MigrateCurrentAccountTransactionsFromCarharAsync(
+        ValretorConnectionSettings settings,
         MigrationOptions options,
-        IProgress<MigrationProgress>? progress,
-        CancellationToken cancellationToken)
+        IProgress<MigrationProgress>? progress = null,
+        CancellationToken cancellationToken = default)
     {
         // Start and end times use local time, while the CreatedDate values written to the new
         // records use UTC.
@@ -53,7 +53,7 @@ public partial class ValretorMigrationService : IValretorMigrationService
             await using var ctxPre = await _contextFactory.CreateDbContextAsync(cancellationToken);
             // Partners whose code contains ":" never enter the lookup, so legacy rows that resolve
             // only to such codes are skipped as "not found".
-            var allPartners = await ctxPre.Set<MDM.BusinessPartner>()
+            var allPartners = await ctxPre.Set<Domain.Entities.MDM.BusinessPartner>()
                 .AsNoTracking()
                 .Where(p => !p.PartnerCode.Contains(":"))
                 .Select(p => new { p.Id, p.PartnerCode, p.PartnerType })
@@ -93,8 +93,8 @@ public partial class ValretorMigrationService : IValretorMigrationService
                 // supplier, anything else means customer. The partner's own PartnerType is not
                 // consulted here.
                 var type = valretorKod.StartsWith("320")
-                    ? BusinessPartnerType.TedarikciFirma
-                    : BusinessPartnerType.MusteriFirma;
+                    ? BusinessPartnerType.Supplier
+                    : BusinessPartnerType.Customer;
                 // Unlike the TryAdd calls above, the indexer overwrites existing entries. A bridge
                 // mapping therefore wins over a partner code that has the same text.
                 partnerLookup[valretorKod] = (partnerId, type);
@@ -286,7 +286,7 @@ public partial class ValretorMigrationService : IValretorMigrationService
                         }
                     }
 
-                    var isDevirCustomer = devirPartner.Type == BusinessPartnerType.MusteriFirma;
+                    var isDevirCustomer = devirPartner.Type == BusinessPartnerType.Customer;
                     // The document number uses the partner's own code when it is known, rather
                     // than the legacy code. The result looks like "DVR-" followed by that code.
                     var devirCode = partnerIdToCode.GetValueOrDefault(devirPartner.Id, trimmedChno);
@@ -300,7 +300,7 @@ public partial class ValretorMigrationService : IValretorMigrationService
                         AccountType = isDevirCustomer ? CurrentAccountType.Customer : CurrentAccountType.Supplier,
                         CustomerId = isDevirCustomer ? devirPartner.Id : null,
                         SupplierId = isDevirCustomer ? null : devirPartner.Id,
-                        TransactionType = CurrentTransactionType.Opening,
+                        TransactionType = CurrentTransactionType.OPENING_BALANCE,
                         DebitAmount = row.CRD_BOR,
                         CreditAmount = row.CRD_ALA,
                         BalanceAfter = row.CRD_BOR - row.CRD_ALA,
@@ -441,7 +441,7 @@ public partial class ValretorMigrationService : IValretorMigrationService
                             }
                         }
 
-                        var isCustomer = partner.Type == BusinessPartnerType.MusteriFirma;
+                        var isCustomer = partner.Type == BusinessPartnerType.Customer;
 
                         // Balance after this row equals the prior running value plus this row's
                         // debit minus credit. For example, 600 plus a 250 debit gives 850. A
@@ -522,7 +522,7 @@ public partial class ValretorMigrationService : IValretorMigrationService
                         DueDate = inv.DueDate,
                         AccountType = CurrentAccountType.Customer,
                         CustomerId = inv.CustomerId,
-                        TransactionType = isReturn ? CurrentTransactionType.SalesReturn : CurrentTransactionType.SalesInvoice,
+                        TransactionType = isReturn ? CurrentTransactionType.SALES_RETURN : CurrentTransactionType.SALES_INVOICE,
                         DebitAmount = isReturn ? 0 : inv.TotalAmount,
                         CreditAmount = isReturn ? inv.TotalAmount : 0,
                         CurrencyId = 1,
@@ -571,7 +571,7 @@ public partial class ValretorMigrationService : IValretorMigrationService
                         DueDate = inv.DueDate,
                         AccountType = CurrentAccountType.Supplier,
                         SupplierId = inv.SupplierId,
-                        TransactionType = isReturn ? CurrentTransactionType.PurchaseReturn : CurrentTransactionType.PurchaseInvoice,
+                        TransactionType = isReturn ? CurrentTransactionType.PURCHASE_RETURN : CurrentTransactionType.PURCHASE_INVOICE,
                         DebitAmount = isReturn ? inv.TotalAmount : 0,
                         CreditAmount = isReturn ? 0 : inv.TotalAmount,
                         CurrencyId = 1,
@@ -615,7 +615,7 @@ public partial class ValretorMigrationService : IValretorMigrationService
                 {
                     // Receipts that are neither a collection with a known customer nor a payment
                     // with a known supplier are dropped without a warning or a count.
-                    if (receipt.ReceiptType == PaymentReceiptType.AlinanTahsilat && receipt.CustomerId is not null && validCustomerIds.Contains(receipt.CustomerId.Value))
+                    if (receipt.ReceiptType == PaymentReceiptType.Collection && receipt.CustomerId is not null && validCustomerIds.Contains(receipt.CustomerId.Value))
                     {
                         ctxClear.CurrentAccountTransactions.Add(new CurrentAccountTransaction
                         {
@@ -638,7 +638,7 @@ public partial class ValretorMigrationService : IValretorMigrationService
                         });
                         result.SuccessCount++;
                     }
-                    else if (receipt.ReceiptType == PaymentReceiptType.VerilenTediye && receipt.SupplierId is not null && validSupplierIds.Contains(receipt.SupplierId.Value))
+                    else if (receipt.ReceiptType == PaymentReceiptType.Payment && receipt.SupplierId is not null && validSupplierIds.Contains(receipt.SupplierId.Value))
                     {
                         ctxClear.CurrentAccountTransactions.Add(new CurrentAccountTransaction
                         {
@@ -684,7 +684,7 @@ public partial class ValretorMigrationService : IValretorMigrationService
                     // The check reference falls back from portfolio number to check number to the
                     // entity ID. This means the transaction number is never empty.
                     var checkRef = chk.PortfolioNumber ?? chk.CheckNumber ?? chk.Id.ToString();
-                    if (chk.Direction == CheckDirection.Alinan && chk.CustomerId is not null)
+                    if (chk.Direction == CheckDirection.RECEIVED && chk.CustomerId is not null)
                     {
                         ctxClear.CurrentAccountTransactions.Add(new CurrentAccountTransaction
                         {
@@ -693,7 +693,7 @@ public partial class ValretorMigrationService : IValretorMigrationService
                             DueDate = chk.DueDate,
                             AccountType = CurrentAccountType.Customer,
                             CustomerId = chk.CustomerId,
-                            TransactionType = CurrentTransactionType.CheckIn,
+                            TransactionType = CurrentTransactionType.CUSTOMER_CHECK,
                             DebitAmount = 0,
                             CreditAmount = chk.Amount,
                             CurrencyId = 1,
@@ -711,7 +711,7 @@ public partial class ValretorMigrationService : IValretorMigrationService
                     // A given check can produce both this entry and the endorsement entry below,
                     // if it has both a SupplierId and an EndorsedToSupplierId. The two then share
                     // a DocumentId.
-                    if (chk.Direction == CheckDirection.Verilen && chk.SupplierId is not null)
+                    if (chk.Direction == CheckDirection.ISSUED && chk.SupplierId is not null)
                     {
                         ctxClear.CurrentAccountTransactions.Add(new CurrentAccountTransaction
                         {
@@ -720,7 +720,7 @@ public partial class ValretorMigrationService : IValretorMigrationService
                             DueDate = chk.DueDate,
                             AccountType = CurrentAccountType.Supplier,
                             SupplierId = chk.SupplierId,
-                            TransactionType = CurrentTransactionType.CheckOut,
+                            TransactionType = CurrentTransactionType.SUPPLIER_CHECK,
                             DebitAmount = chk.Amount,
                             CreditAmount = 0,
                             CurrencyId = 1,
@@ -737,7 +737,7 @@ public partial class ValretorMigrationService : IValretorMigrationService
                     }
 
                     // Ciro edilen çek → ciro edilen tedarikçiye borç kaydı
-                    if (chk.Direction == CheckDirection.Verilen && chk.EndorsedToSupplierId is not null)
+                    if (chk.Direction == CheckDirection.ISSUED && chk.EndorsedToSupplierId is not null)
                     {
                         ctxClear.CurrentAccountTransactions.Add(new CurrentAccountTransaction
                         {
@@ -746,7 +746,7 @@ public partial class ValretorMigrationService : IValretorMigrationService
                             DueDate = chk.DueDate,
                             AccountType = CurrentAccountType.Supplier,
                             SupplierId = chk.EndorsedToSupplierId,
-                            TransactionType = CurrentTransactionType.CheckOut,
+                            TransactionType = CurrentTransactionType.SUPPLIER_CHECK,
                             DebitAmount = chk.Amount,
                             CreditAmount = 0,
                             CurrencyId = 1,
@@ -1050,7 +1050,7 @@ public partial class ValretorMigrationService : IValretorMigrationService
                         !partnerLookup.TryGetValue(trimmedChnoDot.Replace("-", "."), out finalPartner))
                         continue;
 
-                    var finalIsCustomer = finalPartner.Type == BusinessPartnerType.MusteriFirma;
+                    var finalIsCustomer = finalPartner.Type == BusinessPartnerType.Customer;
                     var trh = row.TipCode;
 
                     // A1 and A2 rows are not written as movements. They are summed per partner for
@@ -1084,8 +1084,8 @@ public partial class ValretorMigrationService : IValretorMigrationService
                         {
                             "TH" => CurrentTransactionType.Collection,
                             "TD" => CurrentTransactionType.Payment,
-                            "MF" => CurrentTransactionType.AccountingClosingEntry,
-                            _ => CurrentTransactionType.DevirKayiti
+                            "MF" => CurrentTransactionType.ADJUSTMENT,
+                            _ => CurrentTransactionType.OPENING_BALANCE
                         };
                         var docType = trh switch
                         {
@@ -1173,7 +1173,7 @@ public partial class ValretorMigrationService : IValretorMigrationService
                     {
                         // The partner type is found by scanning the lookup values. A partner
                         // missing from the lookup as a customer is booked as a supplier.
-                        var isCustomer = partnerLookup.Values.Any(v => v.Id == partnerId && v.Type == BusinessPartnerType.MusteriFirma);
+                        var isCustomer = partnerLookup.Values.Any(v => v.Id == partnerId && v.Type == BusinessPartnerType.Customer);
                         ctxClear.CurrentAccountTransactions.Add(new CurrentAccountTransaction
                         {
                             TransactionNumber = $"FD-IADE-FARK-{partnerId}",
@@ -1181,7 +1181,7 @@ public partial class ValretorMigrationService : IValretorMigrationService
                             AccountType = isCustomer ? CurrentAccountType.Customer : CurrentAccountType.Supplier,
                             CustomerId = isCustomer ? partnerId : null,
                             SupplierId = isCustomer ? null : partnerId,
-                            TransactionType = isCustomer ? CurrentTransactionType.SalesReturn : CurrentTransactionType.PurchaseReturn,
+                            TransactionType = isCustomer ? CurrentTransactionType.SALES_RETURN : CurrentTransactionType.PURCHASE_RETURN,
                             DebitAmount = borc > 0 ? borc : 0,
                             CreditAmount = fark > 0 ? fark : 0,
                             CurrencyId = 1,
@@ -1210,7 +1210,7 @@ public partial class ValretorMigrationService : IValretorMigrationService
 
                     if (Math.Abs(farkAlis) >= 0.01m || Math.Abs(borcAlis) >= 0.01m)
                     {
-                        var isCustomer2 = partnerLookup.Values.Any(v => v.Id == partnerId && v.Type == BusinessPartnerType.MusteriFirma);
+                        var isCustomer2 = partnerLookup.Values.Any(v => v.Id == partnerId && v.Type == BusinessPartnerType.Customer);
                         ctxClear.CurrentAccountTransactions.Add(new CurrentAccountTransaction
                         {
                             TransactionNumber = $"FD-GIDER-FARK-{partnerId}",
@@ -1218,7 +1218,7 @@ public partial class ValretorMigrationService : IValretorMigrationService
                             AccountType = isCustomer2 ? CurrentAccountType.Customer : CurrentAccountType.Supplier,
                             CustomerId = isCustomer2 ? partnerId : null,
                             SupplierId = isCustomer2 ? null : partnerId,
-                            TransactionType = CurrentTransactionType.AccountingClosingEntry,
+                            TransactionType = CurrentTransactionType.ADJUSTMENT,
                             DebitAmount = borcAlis > 0 ? borcAlis : 0,
                             CreditAmount = farkAlis > 0 ? farkAlis : 0,
                             CurrencyId = 1,

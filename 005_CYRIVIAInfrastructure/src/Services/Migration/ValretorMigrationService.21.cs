@@ -1,5 +1,4 @@
 using ClosedXML.Excel;
-using CYRIVIA.Application.Capabilities.Migration.Commands.StartMigration;
 using CYRIVIA.Application.DTOs.Migration;
 using CYRIVIA.Application.Interfaces.Migration;
 using CYRIVIA.Domain.Entities;
@@ -23,7 +22,7 @@ namespace CYRIVIA.Infrastructure.Services.Migration;
 public partial class ValretorMigrationService : IValretorMigrationService
 {
     public async Task<MigrationResult> MigrateCustomerBranchesAsync(
-        ValretorMigrationSettings settings,
+        ValretorConnectionSettings settings,
         MigrationOptions options,
         IProgress<MigrationProgress>? progress = null,
         CancellationToken ct = default)

@@ -17,10 +17,10 @@ public partial class ValretorMigrationService : IValretorMigrationService
     /// <summary>
     /// VALRETOR2013 DB_DISKON tablosundan iskonto verilerini okuyup CYRIVIA'ye aktarir.
     /// </summary>
-    public async Task<MigrationResult> MigrateDiscountsAsync(
-        ValretorConnectionSettings settings,
-        IProgress<MigrationProgress>? progress,
-        CancellationToken ct)
+    public async Task<MigrationResult> MigrateCustomerDiscountsAsync(
+        ValretorConnectionSettings settings, MigrationOptions options,
+        IProgress<MigrationProgress>? progress = null,
+        CancellationToken ct = default)
     {
         var result = new MigrationResult { Module = "Müşteri İskontoları", StartTime = DateTime.Now };
 
@@ -276,9 +276,9 @@ public partial class ValretorMigrationService : IValretorMigrationService
                 }
 
                 // DiscountType belirle: product > category > general
-                var discountType = productId != null ? CustomerDiscountType.Product
-                                 : categoryId != null ? CustomerDiscountType.Category
-                                 : CustomerDiscountType.General;
+                var discountType = productId != null ? CustomerDiscountType.PRODUCT
+                                 : categoryId != null ? CustomerDiscountType.CATEGORY
+                                 : CustomerDiscountType.GENERAL;
 
                 // Sabit fiyatlı kayıtlar: iskonto yok ama fiyat var → atla
                 if (valretor.HasFixedPrice && valretor.Discount1 == 0 && valretor.Discount2 == 0 && valretor.Discount3 == 0)
@@ -312,9 +312,9 @@ public partial class ValretorMigrationService : IValretorMigrationService
                     CategoryId = categoryId,
                     EffectiveDate = startDate,
                     ExpiryDate = endDate,
-                    CascadeStrategy = DiscountCascadeStrategy.BestForCustomer,
-                    Priority = discountType == CustomerDiscountType.Category ? 100
-                             : discountType == CustomerDiscountType.Product ? 200
+                    CascadeStrategy = DiscountCascadeStrategy.BestMatch,
+                    Priority = discountType == CustomerDiscountType.CATEGORY ? 100
+                             : discountType == CustomerDiscountType.PRODUCT ? 200
                              : 50,
                     IsActive = true,
                     Description = "VALRETOR2013'den göç edildi",

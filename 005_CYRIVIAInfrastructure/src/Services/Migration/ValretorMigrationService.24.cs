@@ -5,7 +5,6 @@ using Microsoft.EntityFrameworkCore.ChangeTracking;
 using Microsoft.Extensions.Logging;
 using CYRIVIA.Application.DTOs.Migration;
 using CYRIVIA.Application.Interfaces.Migration;
-using CYRIVIA.Domain.Entities.Common;
 using CYRIVIA.Domain.Entities.Customer;
 using CYRIVIA.Domain.Entities.Finance;
 using CYRIVIA.Domain.Entities.MDM;
@@ -25,7 +24,7 @@ public partial class ValretorMigrationService : IValretorMigrationService
     /// adds a warning, so a failure there never flips IsSuccess; only an exception outside those
     /// stages sets IsSuccess to false.
     /// </summary>
-    public async Task<MigrationResult> ExecuteAsync(ValretorConnectionSettings settings, MigrationOptions options,
+    public async Task<MigrationResult> MigrateCustomersAsync(ValretorConnectionSettings settings, MigrationOptions options,
         IProgress<MigrationProgress>? progress = null, CancellationToken ct = default)
     {
         var result = new MigrationResult { Module = "Müşteriler ve Satıcılar", StartTime = DateTime.Now };

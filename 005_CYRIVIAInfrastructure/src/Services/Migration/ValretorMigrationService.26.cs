@@ -1,20 +1,14 @@
 using CYRIVIA.Application.DTOs.Migration;
 using CYRIVIA.Application.DTOs.MDM;
-using CYRIVIA.Application.DTOs.Finance;
-using CYRIVIA.Application.DTOs.Purchasing;
-using CYRIVIA.Application.DTOs.Inventory;
 using CYRIVIA.Application.Interfaces.Migration;
 using CYRIVIA.Application.Interfaces.MDM;
 using CYRIVIA.Application.Interfaces.Finance;
 using CYRIVIA.Infrastructure.Data;
 using CYRIVIA.Domain.Entities.Finance;
-using CYRIVIA.Infrastructure.Repositories.Purchasing;
-using CYRIVIA.Infrastructure.Repositories.Inventory;
 using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.Extensions.Options;
-using IBusinessPartnerService = CYRIVIA.Application.Interfaces.MDM.IBusinessPartnerService;
 using CYRIVIA.Domain.Entities.MDM;
 using CYRIVIA.Domain.Entities.Purchasing;
 using CYRIVIA.Domain.Enums;
@@ -355,11 +349,11 @@ public partial class ValretorMigrationService : IValretorMigrationService
                     {
                         EntryNumber = entryNumber,
                         EntryDate = entryDate,
-                        EntryType = JournalEntryType.AutoMatch,
-                        Source = JournalEntrySource.ExpenseSlip,
+                        EntryType = JournalEntryType.ADJUSTMENT,
+                        Source = JournalEntrySource.OTHER,
                         TotalDebit = totalWithVat,
                         TotalCredit = totalWithVat,
-                        Status = JournalEntryStatus.Posted,
+                        Status = JournalEntryStatus.POSTED,
                         Description = entryDesc,
                         FiscalYear = entryDate.Year,
                         FiscalMonth = entryDate.Month,

@@ -21,7 +21,7 @@ public partial class ValretorMigrationService : IValretorMigrationService
     /// Akış: Tüm detaylar toplu sorgularla belleğe alınır (N+1 yok),
     /// ardından fiş başlıkları sayfa sayfa okunur ve her 50 fişte bir kaydedilir.
     /// </summary>
-    public async Task<MigrationResult> MigrateJournalAsync(
+    public async Task<MigrationResult> MigrateJournalEntriesAsync(
         ValretorConnectionSettings settings,
         MigrationOptions? options = null,
         IProgress<MigrationProgress>? progress = null,
@@ -391,10 +391,10 @@ public partial class ValretorMigrationService : IValretorMigrationService
                             EntryNumber = fisNo,
                             EntryDate = entryDate,
                             EntryType = fisTur,
-                            Source = JournalEntrySource.Manual,
+                            Source = JournalEntrySource.MANUAL,
                             TotalDebit = header.FSS_BOR,
                             TotalCredit = header.FSS_ALA,
-                            Status = JournalEntryStatus.Posted,
+                            Status = JournalEntryStatus.POSTED,
                             Description = !string.IsNullOrWhiteSpace(header.FSS_ACIK.Trim())
                                 ? header.FSS_ACIK.Trim()
                                 : $"VALRETOR Fiş: {fisNo}",

@@ -3,7 +3,6 @@ using CYRIVIA.Application.Interfaces.Migration;
 using CYRIVIA.Domain.Entities.MDM;
 using CYRIVIA.Domain.Enums;
 using CYRIVIA.Infrastructure.Data;
-using CYRIVIA.Infrastructure.Services.Migration.Models;
 using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
 
@@ -16,9 +15,9 @@ namespace CYRIVIA.Infrastructure.Services.Migration;
 /// </summary>
 public partial class ValretorMigrationService : IValretorMigrationService
 {
-    public async Task<MigrationResult> MigrateKampanyaPricesAsync(
-        OracleConnectionSettings settings,
-        MigrationOptions options,
+    public async Task<MigrationResult> MigrateKampanyaAsync(
+        ValretorConnectionSettings settings,
+        MigrationOptions options, IProgress<MigrationProgress>? progress = null,
         CancellationToken ct = default)
     {
         var result = new MigrationResult
@@ -169,7 +168,7 @@ public partial class ValretorMigrationService : IValretorMigrationService
                     Code = generalListCode,
                     Name = "VALRETOR Kampanya Fiyatları",
                     Description = "DB_KAMPANYA'dan aktarılan kampanya fiyatları",
-                    ListType = PriceListType.Sales,
+                    ListType = PriceListType.Satis,
                     CurrencyId = currencyId,
                     EffectiveDate = new DateTime(2000, 1, 1),
                     IsDefault = false,
@@ -233,7 +232,7 @@ public partial class ValretorMigrationService : IValretorMigrationService
                                 Code = custCode,
                                 Name = $"Kampanya — Müşteri {customerId}",
                                 Description = "DB_KAMPANYA müşteriye özel",
-                                ListType = PriceListType.Sales,
+                                ListType = PriceListType.Satis,
                                 CurrencyId = currencyId,
                                 CustomerOwnerId = customerId,
                                 EffectiveDate = startDate ?? new DateTime(2000, 1, 1),

@@ -12,7 +12,7 @@ namespace CYRIVIA.Infrastructure.Services.Migration
 {
     public partial class ValretorMigrationService : IValretorMigrationService
     {
-        public async Task<MigrationResult> MigrateValretorJournalAsync(DatabaseConnectionSettings settings, MigrationOptions options, IProgress<MigrationProgress>? progress = null, CancellationToken ct = default)
+        public async Task<MigrationResult> MigrateLedgerTransactionsAsync(ValretorConnectionSettings settings, MigrationOptions options, IProgress<MigrationProgress>? progress = null, CancellationToken ct = default)
         {
             var result = new MigrationResult { Module = "Defteri Kebir Fişleri", StartTime = DateTime.Now };
             try

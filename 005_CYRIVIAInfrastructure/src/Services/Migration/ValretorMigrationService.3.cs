@@ -272,10 +272,10 @@ public partial class ValretorMigrationService : IValretorMigrationService
     private ProductionLineType DetermineLineType(ValretorProductionLineDto line)
     {
         // UR_SARF = sarf (1), UR_IMAL = imalat (3), default = Material (1)
-        if (line.UR_SARF) return ProductionLineType.Material;
+        if (line.UR_SARF) return ProductionLineType.RawMaterialConsumption;
         // UR_SARF is checked first, so a line with both flags set is classed as Material.
-        if (line.UR_IMAL) return ProductionLineType.Output;
-        return ProductionLineType.Material;
+        if (line.UR_IMAL) return ProductionLineType.FinishedProduction;
+        return ProductionLineType.RawMaterialConsumption;
     }
 
     #endregion

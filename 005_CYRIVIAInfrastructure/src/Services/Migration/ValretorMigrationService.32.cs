@@ -14,7 +14,7 @@ namespace CYRIVIA.Infrastructure.Services.Migration;
 public partial class ValretorMigrationService : IValretorMigrationService
 {
     // Fiyat Listeleri aktarımı
-    public async Task<MigrationResult> MigratePriceListsAsync(ConnectionSettings settings, CancellationToken ct = default)
+    public async Task<MigrationResult> MigrateProductPriceListsAsync(ValretorConnectionSettings settings, MigrationOptions options, IProgress<MigrationProgress>? progress = null, CancellationToken ct = default)
     {
         var result = new MigrationResult { Module = "Fiyat Listeleri", StartTime = DateTime.Now };
         try
@@ -60,10 +60,10 @@ public partial class ValretorMigrationService : IValretorMigrationService
             var priceLists = new Dictionary<string, PriceList>(StringComparer.OrdinalIgnoreCase);
             var pricelists = new[]
             {
-                ("LISTE", "Liste Fiyatı", "VALRETOR STK_LFIY — Satış liste fiyatı", PriceListType.WholesaleCustomer, true, 10),
-                ("TOPTAN", "Toptan Fiyat", "VALRETOR STK_FIY1 — Toptan/maliyet fiyatı", PriceListType.WholesaleCustomer, false, 20),
-                ("PERAKENDE", "Perakende Fiyat", "VALRETOR STK_FIY2 — Perakende satış fiyatı", PriceListType.WholesaleCustomer, false, 30),
-                ("BAYI", "Bayi Fiyat", "VALRETOR STK_FIY3 — Bayi/distribütör fiyatı", PriceListType.WholesaleCustomer, false, 40)
+                ("LISTE", "Liste Fiyatı", "VALRETOR STK_LFIY — Satış liste fiyatı", PriceListType.Satis, true, 10),
+                ("TOPTAN", "Toptan Fiyat", "VALRETOR STK_FIY1 — Toptan/maliyet fiyatı", PriceListType.Satis, false, 20),
+                ("PERAKENDE", "Perakende Fiyat", "VALRETOR STK_FIY2 — Perakende satış fiyatı", PriceListType.Satis, false, 30),
+                ("BAYI", "Bayi Fiyat", "VALRETOR STK_FIY3 — Bayi/distribütör fiyatı", PriceListType.Satis, false, 40)
             };
 
             foreach (var def in pricelists)

@@ -1,6 +1,5 @@
 using CYRIVIA.Application.DTOs.Migration;
 using CYRIVIA.Application.Interfaces.Migration;
-using CYRIVIA.Domain.Entities.Common;
 using CYRIVIA.Domain.Entities.MDM;
 using CYRIVIA.Domain.Entities.Production;
 using CYRIVIA.Domain.Entities.Warehouse;
@@ -19,7 +18,7 @@ namespace CYRIVIA.Infrastructure.Services.Migration
 {
     public partial class ValretorMigrationService : IValretorMigrationService
     {
-        private async Task<MigrationResult> MigrateProductionLinesAsync(SqlMigrationSettings settings, MigrationOptions options, IProgress<MigrationProgress>? progress, CancellationToken ct)
+        public async Task<MigrationResult> MigrateProductionLinesAsync(ValretorConnectionSettings settings, MigrationOptions options, IProgress<MigrationProgress>? progress = null, CancellationToken ct = default)
         {
             // Start and end times use local time, while the entity timestamps use UTC.
             var result = new MigrationResult { Module = "Üretim Satırları", StartTime = DateTime.Now };
@@ -153,8 +152,8 @@ namespace CYRIVIA.Infrastructure.Services.Migration
 
                         if (isPkg)
                         {
-                            bool isOutputLine = lineType == ProductionLineType.Production || lineType == ProductionLineType.FinishedProduct;
-                            bool isInputLine = lineType == ProductionLineType.RawMaterial || lineType == ProductionLineType.Packaging;
+                            bool isOutputLine = lineType == ProductionLineType.FinishedProduction || lineType == ProductionLineType.FinishedProduction;
+                            bool isInputLine = lineType == ProductionLineType.RawMaterialConsumption || lineType == ProductionLineType.PackagingConsumption;
 
                             if (isOutputLine)
                             {
@@ -217,7 +216,7 @@ namespace CYRIVIA.Infrastructure.Services.Migration
                                         ReservedQuantity = 0,
                                         QuarantineQuantity = 0,
                                         UnitId = muhUnitId,
-                                        QualityStatus = QualityStatus.Released,
+                                        QualityStatus = QualityStatus.Approved,
                                         SourceType = "PACKAGING",
                                         SourceReferenceId = packagingOrderId,
                                         ReceivedDate = dto.UR_SKTT ?? DateTime.UtcNow,
@@ -252,7 +251,7 @@ namespace CYRIVIA.Infrastructure.Services.Migration
                                 var sourceTx = new InventoryTransaction
                                 {
                                     TransactionDate = dto.UR_SKTT ?? DateTime.UtcNow,
-                                    TransactionType = InventoryTransactionType.ManufacturingConsumption,
+                                    TransactionType = InventoryTransactionType.ProductionConsumption,
                                     WarehouseId = targetWarehouseId,
                                     ProductId = productId,
                                     LotNumber = finalLot ?? $"VALRETOR-PKT-TKT-{soruceDocNumber}-{lineNumberCounter}",
@@ -319,7 +318,7 @@ namespace CYRIVIA.Infrastructure.Services.Migration
                                 };
                                 context.Set<ProductionOrderLine>().Add(newLine);
 
-                                if (lineType == ProductionLineType.Production || lineType == ProductionLineType.FinishedProduct)
+                                if (lineType == ProductionLineType.FinishedProduction || lineType == ProductionLineType.FinishedProduction)
                                 {
                                     // Çıktı kaydı
                                     var newOutput = new ProductionOrderOutput
@@ -378,7 +377,7 @@ namespace CYRIVIA.Infrastructure.Services.Migration
                                         ReservedQuantity = 0,
                                         QuarantineQuantity = 0,
                                         UnitId = defaultUnitId,
-                                        QualityStatus = QualityStatus.Released,
+                                        QualityStatus = QualityStatus.Approved,
                                         SourceType = "PRODUCTION",
                                         SourceReferenceId = productionOrderId,
                                         ReceivedDate = dto.UR_SKTT ?? DateTime.UtcNow,
@@ -404,7 +403,7 @@ namespace CYRIVIA.Infrastructure.Services.Migration
                                     };
                                     context.Set<InventoryTransaction>().Add(newTx);
                                 }
-                                else if (lineType == ProductionLineType.RawMaterial || lineType == ProductionLineType.Packaging)
+                                else if (lineType == ProductionLineType.RawMaterialConsumption || lineType == ProductionLineType.PackagingConsumption)
                                 {
                                     // When no batch exists yet for this order, the consumption
                                     // line still gets its ProductionOrderLine but gets no
@@ -430,7 +429,7 @@ namespace CYRIVIA.Infrastructure.Services.Migration
                                         var newTx = new InventoryTransaction
                                         {
                                             TransactionDate = dto.UR_SKTT ?? DateTime.UtcNow,
-                                            TransactionType = InventoryTransactionType.ManufacturingConsumption,
+                                            TransactionType = InventoryTransactionType.ProductionConsumption,
                                             WarehouseId = targetWarehouseId,
                                             ProductId = productId,
                                             LotNumber = newCons.ConsumedLotNumber,

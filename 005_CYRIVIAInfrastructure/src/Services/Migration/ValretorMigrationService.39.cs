@@ -13,7 +13,7 @@ public partial class ValretorMigrationService : IValretorMigrationService
     /// DB_STOKDEVIR — Stok Açılış Hareketleri (Net miktarlar).
     /// Bu metot, Valretor'ın devir/açılış tablosundaki net stok durumunu Parti (InventoryLot) olarak CYRIVIA'ye aktarır.
     /// </summary>
-    public async Task<MigrationResult> MigrateStockOpeningMovementsAsync(CancellationToken ct = default)
+    public async Task<MigrationResult> MigrateStockOpeningFromDevirAsync(ValretorConnectionSettings settings, MigrationOptions options, IProgress<MigrationProgress>? progress = null, CancellationToken ct = default)
     {
         var result = new MigrationResult
         {
@@ -131,7 +131,7 @@ public partial class ValretorMigrationService : IValretorMigrationService
                 .ToDictionaryAsync(p => (p.LegacyCode ?? p.ProductCode).Trim(), p => (p.Id, p.BaseUnitId),
                     StringComparer.OrdinalIgnoreCase, ct);
 
-            var warehouseMap = await context.Set<Warehouse>()
+            var warehouseMap = await context.Set<Domain.Entities.MDM.Warehouse>()
                 .Where(w => w.IsActive)
                 .ToDictionaryAsync(w => w.WarehouseCode.Trim(), w => w.Id,
                     StringComparer.OrdinalIgnoreCase, ct);

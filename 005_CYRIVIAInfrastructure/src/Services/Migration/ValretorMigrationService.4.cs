@@ -5,7 +5,6 @@ using Microsoft.EntityFrameworkCore;
 using CYRIVIA.Application.DTOs.Migration;
 using CYRIVIA.Domain.Entities;
 using CYRIVIA.Domain.Entities.Accounting;
-using CYRIVIA.Domain.Entities.Commercial;
 using CYRIVIA.Domain.Entities.Customer;
 using CYRIVIA.Domain.Entities.Finance;
 using CYRIVIA.Domain.Entities.HR;

@@ -2,14 +2,13 @@ using ClosedXML.Excel;
 using CYRIVIA.Application.DTOs.Migration;
 using CYRIVIA.Application.Interfaces.Migration;
 using CYRIVIA.Domain.Entities;
-using CYRIVIA.Domain.Entities.Core;
 using CYRIVIA.Domain.Entities.Finance;
 using CYRIVIA.Domain.Entities.MDM;
 using CYRIVIA.Domain.Entities.Maintenance;
-using CYRIVIA.Domain.Entities.OCM;
-using CYRIVIA.Domain.Entities.PRM;
 using CYRIVIA.Domain.Enums;
 using CYRIVIA.Infrastructure.Data;
+using TransferType = CYRIVIA.Domain.Entities.Finance.TransferType;
+using TransferStatus = CYRIVIA.Domain.Entities.Finance.TransferStatus;
 using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
@@ -18,9 +17,9 @@ namespace CYRIVIA.Infrastructure.Services.Migration;
 
 public partial class ValretorMigrationService : IValretorMigrationService
 {
-    public async Task<MigrationResult> MigrateVirmanlarAsync(
-        DbConnectionSettings settings,
-        VirmanMigrationOptions options,
+    public async Task<MigrationResult> MigrateTransfersAsync(
+        ValretorConnectionSettings settings,
+        MigrationOptions options,
         IProgress<MigrationProgress>? progress = null,
         CancellationToken ct = default)
     {
@@ -371,11 +370,11 @@ public partial class ValretorMigrationService : IValretorMigrationService
                     // Transfer kaydı oluştur
                     var transferType = (acType, bcType) switch
                     {
-                        ("BANKA", "BANKA") => TransferType.BankToBank,
-                        ("BANKA", "KASA") => TransferType.BankToCash,
-                        ("KASA", "BANKA") => TransferType.CashToBank,
-                        ("KASA", "KASA") => TransferType.CashToCash,
-                        _ => TransferType.BankToBank
+                        ("BANKA", "BANKA") => TransferType.BANK_TO_BANK,
+                        ("BANKA", "KASA") => TransferType.BANK_TO_CASH,
+                        ("KASA", "BANKA") => TransferType.CASH_TO_BANK,
+                        ("KASA", "KASA") => TransferType.CASH_TO_CASH,
+                        _ => TransferType.BANK_TO_BANK
                     };
 
                     // CurrencyId always comes from the options. VM_PARA, VM_KUR and VM_DOVIZ are

@@ -19,7 +19,7 @@ public partial class ValretorMigrationService : IValretorMigrationService
     //  Stok Aktarımı — DB_STOKHARE + InventoryLot kayıtları
     //  Schema: SH_STNO, SH_STADI, SH_DEV(Devir), SH_GIR(Giriş), SH_CIK(Çıkış)
     // -----------------------------------------------------------------------
-    public async Task<MigrationResult> MigrateStockAsync(IProgress<MigrationProgress>? progress = null, CancellationToken ct = default)
+    public async Task<MigrationResult> MigrateWarehouseStocksAsync(ValretorConnectionSettings settings, MigrationOptions options, IProgress<MigrationProgress>? progress = null, CancellationToken ct = default)
     {
         var result = new MigrationResult { Module = "Depo Stokları", StartTime = DateTime.Now };
         try
@@ -225,7 +225,7 @@ public partial class ValretorMigrationService : IValretorMigrationService
                         ReservedQuantity = 0,
                         QuarantineQuantity = 0,
                         UnitId = defaultUnitId,
-                        QualityStatus = QualityStatus.Released,
+                        QualityStatus = QualityStatus.Approved,
                         SourceType = "VALRETOR_MIGRATION",
                         ReceivedDate = DateTime.UtcNow,
                         IsActive = true,

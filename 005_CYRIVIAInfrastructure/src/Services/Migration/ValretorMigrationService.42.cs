@@ -3,7 +3,6 @@ using CYRIVIA.Application.DTOs.Migration;
 using CYRIVIA.Application.Interfaces.Migration;
 using CYRIVIA.Domain.Entities;
 using CYRIVIA.Domain.Entities.Finance;
-using CYRIVIA.Domain.Entities.HumanResources;
 using CYRIVIA.Domain.Enums;
 using CYRIVIA.Infrastructure.Data;
 using Microsoft.Data.SqlClient;
@@ -13,8 +12,8 @@ namespace CYRIVIA.Infrastructure.Services.Migration
 {
     public partial class ValretorMigrationService : IValretorMigrationService
     {
-        private async Task<MigrationResult> RecalculateAccountBalancesInternalAsync(
-            IProgress<MigrationProgress>? progress, CancellationToken ct)
+        public async Task<MigrationResult> RecalculateAccountBalancesAsync(
+            IProgress<MigrationProgress>? progress = null, CancellationToken ct = default)
         {
             var result = new MigrationResult { Module = "Hesap Bakiye Yeniden Hesaplama", StartTime = DateTime.Now };
 
@@ -30,7 +29,7 @@ namespace CYRIVIA.Infrastructure.Services.Migration
                 // the database, so one row comes back per account that has lines. An account with
                 // no lines is absent rather than zero.
                 var journalTotals = await context.Set<JournalEntryDetail>()
-                    .Where(jd => jd.JournalEntry.Status == JournalStatus.Confirmed)
+                    .Where(jd => jd.JournalEntry.Status == JournalEntryStatus.POSTED)
                     .GroupBy(jd => jd.AccountId)
                     .Select(g => new
                     {

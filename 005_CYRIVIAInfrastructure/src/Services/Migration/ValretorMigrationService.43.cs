@@ -19,7 +19,7 @@ public partial class ValretorMigrationService : IValretorMigrationService
     /// (EDocumentProductMatches), DB_CARALT_ADRES'teki şube numaralarını CYRIVIA şube carilerine
     /// (CustomerBranchCodeMatches) bağlar. Her bölüm ayrı kaydedilir ve ayrı hata verir.
     /// </summary>
-    public async Task<MigrationResult> MigrateChainOrderMappingsAsync(DatabaseSettings settings, MigrationOptions options, CancellationToken ct)
+    public async Task<MigrationResult> SeedChainOrderMappingsAsync(ValretorConnectionSettings settings, MigrationOptions options, IProgress<MigrationProgress>? progress = null, CancellationToken ct = default)
     {
         // Start and end times use local time, while created rows are stamped in UTC.
         var result = new MigrationResult

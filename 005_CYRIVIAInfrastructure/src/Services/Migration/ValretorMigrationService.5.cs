@@ -175,8 +175,8 @@ public partial class ValretorMigrationService : IValretorMigrationService
                     ClassifyAccount(firstChar, out var accountType, out var nature, out var category);
 
                     // VALRETOR'daki PL_AK (Borç/Alacak) alanına göre nature belirle
-                    if (valretor.PL_AK.Trim().ToUpperInvariant() == "B") nature = AccountNature.Debit;
-                    else if (valretor.PL_AK.Trim().ToUpperInvariant() == "A") nature = AccountNature.Credit;
+                    if (valretor.PL_AK.Trim().ToUpperInvariant() == "B") nature = AccountNature.DEBIT;
+                    else if (valretor.PL_AK.Trim().ToUpperInvariant() == "A") nature = AccountNature.CREDIT;
 
                     // Hesabı oluştur - KOD OLDUĞU GİBİ KALIYOR (Kod Uyum YOK)
                     var account = new Account
@@ -247,49 +247,49 @@ public partial class ValretorMigrationService : IValretorMigrationService
         switch (firstChar)
         {
             case '1':
-                accountType = AccountType.Asset;
-                nature = AccountNature.Debit;
-                category = AccountCategory.CurrentAsset;
+                accountType = AccountType.ASSET;
+                nature = AccountNature.DEBIT;
+                category = AccountCategory.CURRENT_ASSETS;
                 break;
             case '2':
-                accountType = AccountType.Asset;
-                nature = AccountNature.Debit;
-                category = AccountCategory.FixedAsset;
+                accountType = AccountType.ASSET;
+                nature = AccountNature.DEBIT;
+                category = AccountCategory.NON_CURRENT_ASSETS;
                 break;
             case '3':
-                accountType = AccountType.Liability;
-                nature = AccountNature.Credit;
-                category = AccountCategory.ShortTermLiability;
+                accountType = AccountType.LIABILITY;
+                nature = AccountNature.CREDIT;
+                category = AccountCategory.CURRENT_LIABILITIES;
                 break;
             case '4':
-                accountType = AccountType.Liability;
-                nature = AccountNature.Credit;
-                category = AccountCategory.LongTermLiability;
+                accountType = AccountType.LIABILITY;
+                nature = AccountNature.CREDIT;
+                category = AccountCategory.NON_CURRENT_LIABILITIES;
                 break;
             case '5':
-                accountType = AccountType.Equity;
-                nature = AccountNature.Credit;
-                category = AccountCategory.Equity;
+                accountType = AccountType.EQUITY;
+                nature = AccountNature.CREDIT;
+                category = AccountCategory.EQUITY;
                 break;
             case '6':
-                accountType = AccountType.Revenue;
-                nature = AccountNature.Credit;
-                category = AccountCategory.Income;
+                accountType = AccountType.REVENUE;
+                nature = AccountNature.CREDIT;
+                category = AccountCategory.REVENUE;
                 break;
             case '7':
-                accountType = AccountType.Expense;
-                nature = AccountNature.Debit;
-                category = AccountCategory.Expense;
+                accountType = AccountType.EXPENSE;
+                nature = AccountNature.DEBIT;
+                category = AccountCategory.OTHER_EXPENSES;
                 break;
             case '8':
-                accountType = AccountType.Expense;
-                nature = AccountNature.Debit;
-                category = AccountCategory.Statistical;
+                accountType = AccountType.EXPENSE;
+                nature = AccountNature.DEBIT;
+                category = AccountCategory.OFF_BALANCE_SHEET;
                 break;
             default:
-                accountType = AccountType.Asset;
-                nature = AccountNature.Debit;
-                category = AccountCategory.Other;
+                accountType = AccountType.ASSET;
+                nature = AccountNature.DEBIT;
+                category = AccountCategory.OFF_BALANCE_SHEET;
                 break;
         }
     }
@@ -450,7 +450,7 @@ public partial class ValretorMigrationService : IValretorMigrationService
                     string? ibanValue = null;
                     string? branchNameVal = null;
 
-                    BankAccountType accountType = BankAccountType.Current;
+                    BankAccountType accountType = BankAccountType.CHECKING;
 
                     // 1. Kural: Ticari isimden çıkar
                     // 2. Kural: Hesap kodundan resmi bankaya eşleştir (102.004.001 -> Türkiye Finans)
@@ -461,14 +461,14 @@ public partial class ValretorMigrationService : IValretorMigrationService
                     // EUR becomes USD. The "EURO" test is already covered by "EUR".
                     if (upper.Contains("$") || upper.Contains("DOLAR") || upper.Contains("USD"))
                     {
-                        accountType = BankAccountType.ForeignCurrency;
+                        accountType = BankAccountType.FOREIGN;
                         // Currency ids 1, 2 and 3 are assumed to be TL, USD and EUR as seeded. Any
                         // other currency stays as 1.
                         currencyId = 2; // USD (seeders: 1=TL, 2=USD, 3=EUR)
                     }
                     else if (upper.Contains("EUR") || upper.Contains("EURO"))
                     {
-                        accountType = BankAccountType.ForeignCurrency;
+                        accountType = BankAccountType.FOREIGN;
                         currencyId = 3; // EUR
                     }
 
@@ -555,7 +555,7 @@ public partial class ValretorMigrationService : IValretorMigrationService
             try
             {
                 // Errors from linking are only logged as warnings and do not change IsSuccess.
-                await LinkBankAndCashAccountsAsync(ct, result);
+                await LinkBankAccountsToHierarchyAsync(result, ct);
             }
             catch (Exception linkEx)
             {

@@ -166,18 +166,17 @@ namespace CYRIVIA.Infrastructure.Services.Migration
                     AccountName = acc.Name ?? code,
                     AccountType = acc.AccountType switch
                     {
-                        CYRIVIA.Domain.Entities.Finance.AccountType.Personnel => CYRIVIA.Domain.Entities.Accounting.AccountType.Hesap,
-                        CYRIVIA.Domain.Entities.Finance.AccountType.BankAccount => CYRIVIA.Domain.Entities.Accounting.AccountType.BankaHesabi,
-                        CYRIVIA.Domain.Entities.Finance.AccountType.CashAccount => CYRIVIA.Domain.Entities.Accounting.AccountType.KasaHesabi,
-                        CYRIVIA.Domain.Entities.Finance.AccountType.CreditCardAccount => CYRIVIA.Domain.Entities.Accounting.AccountType.KrediKartiHesabi,
-                        CYRIVIA.Domain.Entities.Finance.AccountType.CheckNote => CYRIVIA.Domain.Entities.Accounting.AccountType.CekSenet,
-                        _ => CYRIVIA.Domain.Entities.Accounting.AccountType.Hesap
+                        CYRIVIA.Domain.Entities.Finance.AccountType.LIABILITY => CYRIVIA.Domain.Entities.Accounting.AccountType.Liability,
+                        CYRIVIA.Domain.Entities.Finance.AccountType.EQUITY => CYRIVIA.Domain.Entities.Accounting.AccountType.Equity,
+                        CYRIVIA.Domain.Entities.Finance.AccountType.REVENUE => CYRIVIA.Domain.Entities.Accounting.AccountType.Revenue,
+                        CYRIVIA.Domain.Entities.Finance.AccountType.EXPENSE => CYRIVIA.Domain.Entities.Accounting.AccountType.Expense,
+                        _ => CYRIVIA.Domain.Entities.Accounting.AccountType.Asset
                     },
                     NormalBalance = acc.Nature switch
                     {
-                        CYRIVIA.Domain.Entities.Finance.AccountNature.Debtor => BalanceDirection.Borc,
-                        CYRIVIA.Domain.Entities.Finance.AccountNature.Creditor => BalanceDirection.Alacak,
-                        _ => BalanceDirection.Borc
+                        CYRIVIA.Domain.Entities.Finance.AccountNature.DEBIT => BalanceDirection.Debit,
+                        CYRIVIA.Domain.Entities.Finance.AccountNature.CREDIT => BalanceDirection.Credit,
+                        _ => BalanceDirection.Debit
                     },
                     Level = acc.Level,
                     IsPostable = acc.AllowPosting,
@@ -249,7 +248,7 @@ namespace CYRIVIA.Infrastructure.Services.Migration
             if (upper.Contains("AMORT"))
                 return VoucherType.Depreciation;
             if (upper.Contains("KARŞI") || upper.Contains("KARSI"))
-                return VoucherType.Transfer;
+                return VoucherType.Mahsup;
             return VoucherType.Mahsup;
         }
 

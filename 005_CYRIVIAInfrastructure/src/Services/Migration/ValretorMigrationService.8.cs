@@ -4,16 +4,11 @@ using ClosedXML.Excel;
 using CYRIVIA.Application.DTOs.Migration;
 using CYRIVIA.Application.Interfaces.Migration;
 using CYRIVIA.Domain.Entities;
-using CYRIVIA.Domain.Entities.Common;
 using CYRIVIA.Domain.Entities.Finance;
 using CYRIVIA.Domain.Entities.Logistics;
 using CYRIVIA.Domain.Entities.MDM;
-using CYRIVIA.Domain.Entities.Purchase;
 using CYRIVIA.Domain.Entities.Sales;
-using CYRIVIA.Domain.Entities.Stock;
 using CYRIVIA.Domain.Enums;
-using CYRIVIA.Infrastructure.Data.Context;
-using CYRIVIA.Infrastructure.Shared;
 using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -187,14 +182,14 @@ public partial class ValretorMigrationService : IValretorMigrationService
     private CYRIVIA.Domain.Entities.MDM.EInvoiceScenario MapEInvoiceScenario(string? valretorTuru)
     {
         // Blank or unknown scenarios default to TICARIFATURA.
-        if (string.IsNullOrWhiteSpace(valretorTuru)) return CYRIVIA.Domain.Entities.MDM.EInvoiceScenario.TICARIFATURA;
+        if (string.IsNullOrWhiteSpace(valretorTuru)) return CYRIVIA.Domain.Entities.MDM.EInvoiceScenario.Ticari;
         return valretorTuru.Trim().ToUpper() switch
         {
-            "TICARIFATURA" => CYRIVIA.Domain.Entities.MDM.EInvoiceScenario.TICARIFATURA,
-            "TEMELFATURA" => CYRIVIA.Domain.Entities.MDM.EInvoiceScenario.TEMELFATURA,
-            "IHRACAT" => CYRIVIA.Domain.Entities.MDM.EInvoiceScenario.IHRACAT,
-            "YOLCUBERABERI" => CYRIVIA.Domain.Entities.MDM.EInvoiceScenario.YOLCUBERABERI,
-            _ => CYRIVIA.Domain.Entities.MDM.EInvoiceScenario.TICARIFATURA
+            "TICARIFATURA" => CYRIVIA.Domain.Entities.MDM.EInvoiceScenario.Ticari,
+            "TEMELFATURA" => CYRIVIA.Domain.Entities.MDM.EInvoiceScenario.Temel,
+            "IHRACAT" => CYRIVIA.Domain.Entities.MDM.EInvoiceScenario.Ihracat,
+            "YOLCUBERABERI" => CYRIVIA.Domain.Entities.MDM.EInvoiceScenario.YolcuBeraberi,
+            _ => CYRIVIA.Domain.Entities.MDM.EInvoiceScenario.Ticari
         };
     }
 

@@ -11,7 +11,7 @@ namespace CYRIVIA.Infrastructure.Services.Migration;
 
 public partial class ValretorMigrationService : IValretorMigrationService
 {
-    public async Task<MigrationResult> MatchProductImagesAsync(IProgress<MigrationProgress>? progress = null, CancellationToken ct = default)
+    public async Task<MigrationResult> AssignProductImagesAsync(IProgress<MigrationProgress>? progress = null, CancellationToken ct = default)
     {
         var result = new MigrationResult { Module = "Ürün Görselleri Otomatik Eşleştirme", StartTime = DateTime.Now };
         try

@@ -166,7 +166,7 @@ public partial class ValretorMigrationService
                         };
 
                         string cikChNo = s.CIK_CHNO.Trim();
-                        if (!string.IsNullOrWhiteSpace(cikChNo) && mappedStatus == CheckStatus.Endorsed)
+                        if (!string.IsNullOrWhiteSpace(cikChNo) && mappedStatus == CheckStatus.ENDORSED)
                         {
                             string normCik = NormalizeValretorCode(cikChNo);
                             // The normalized code is tried first, then the raw trimmed code.
@@ -179,7 +179,7 @@ public partial class ValretorMigrationService
                         context.Set<CheckHistory>().Add(history);
 
                         // 3. Ana Check kaydını güncelle (Date alanlarını doldur)
-                        if (mappedStatus == CheckStatus.Endorsed || mappedStatus == CheckStatus.Disposed || mappedStatus == CheckStatus.Collected)
+                        if (mappedStatus == CheckStatus.ENDORSED || mappedStatus == CheckStatus.PAID || mappedStatus == CheckStatus.COLLECTED)
                         {
                             // FindAsync returns the tracked instance. Later results for the same
                             // check within this table therefore see changes made here before
@@ -188,7 +188,7 @@ public partial class ValretorMigrationService
                             if (checkRecord != null)
                             {
                                 // Update Milestone Dates
-                                if (mappedStatus == CheckStatus.Endorsed)
+                                if (mappedStatus == CheckStatus.ENDORSED)
                                 {
                                     // A date is filled only when it is still empty. When several
                                     // outcomes exist for a check, the first one processed sets the
@@ -220,7 +220,7 @@ public partial class ValretorMigrationService
                                         }
                                     }
                                 }
-                                else if (mappedStatus == CheckStatus.Disposed)
+                                else if (mappedStatus == CheckStatus.PAID)
                                 {
                                     // Banka Şube / Banka Hesabı Atanması
                                     // Vrk_chno veya Cik_chno (daha yaygın olarak Vrk_chno tahsildeki banka hesabı)
@@ -240,7 +240,7 @@ public partial class ValretorMigrationService
                                         }
                                     }
                                 }
-                                else if (mappedStatus == CheckStatus.Collected)
+                                else if (mappedStatus == CheckStatus.COLLECTED)
                                 {
                                     if (!checkRecord.CollectionDate.HasValue) checkRecord.CollectionDate = opDate;
                                 }

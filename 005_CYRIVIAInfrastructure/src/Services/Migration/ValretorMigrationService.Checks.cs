@@ -19,7 +19,7 @@ public partial class ValretorMigrationService
     /// MSSQL Checks tablosuna migration yapar. Tüm VALRETOR çek/senet verisi bu fonksiyonla taşınır.
     /// </summary>
     public async Task<MigrationResult> MigrateChecksAsync(
-        ValretorDatabaseSettings settings,
+        ValretorConnectionSettings settings,
         MigrationOptions options,
         IProgress<MigrationProgress>? progress = null,
         CancellationToken ct = default)
@@ -276,7 +276,7 @@ public partial class ValretorMigrationService
                     var existing = await context.Set<Check>()
                         .FirstOrDefaultAsync(c =>
                             c.PortfolioNumber == portfolioNo &&
-                            c.Direction == CheckDirection.AlinanCek, ct);
+                            c.Direction == CheckDirection.RECEIVED, ct);
 
                     if (existing != null)
                     {
@@ -285,9 +285,9 @@ public partial class ValretorMigrationService
                         // is unchanged counts as skipped, not success.
                         var updatedStatus = MapCheckSonuc(rec.TrimmedSonuc);
                         // Vade +7 gün geçmişse Portföyde → Tahsil Edildi
-                        if (updatedStatus == CheckStatus.Portfoyde && existing.DueDate < DateTime.Today.AddDays(-7))
+                        if (updatedStatus == CheckStatus.IN_PORTFOLIO && existing.DueDate < DateTime.Today.AddDays(-7))
                         {
-                            updatedStatus = CheckStatus.TahsilEdildi;
+                            updatedStatus = CheckStatus.COLLECTED;
                             // ??= keeps dates that are already set, so a rerun never moves an
                             // earlier collection or exit date.
                             existing.CollectionDate ??= existing.DueDate;
@@ -316,8 +316,8 @@ public partial class ValretorMigrationService
                     // Only a first character of C or Ç marks a cheque. Any other value, including
                     // an empty CS, becomes a promissory note.
                     var checkType = (csChar.StartsWith("C") || csChar.StartsWith("Ç") || csChar.StartsWith("Ç"))
-                        ? CheckType.Cek
-                        : CheckType.Senet;
+                        ? CheckType.CHECK
+                        : CheckType.PROMISSORY_NOTE;
 
                     // SONUC durumu map
                     var status = MapCheckSonuc(rec.TrimmedSonuc);
@@ -376,7 +376,7 @@ public partial class ValretorMigrationService
                             : rec.ACK_CEKNO.Trim(),
                         PortfolioNumber = portfolioNo,
                         CheckType = checkType,
-                        Direction = CheckDirection.AlinanCek,
+                        Direction = CheckDirection.RECEIVED,
                         Amount = rec.ACK_TUTAR,
                         CurrencyId = 1, // TL
                         IssueDate = entryDate,
@@ -411,7 +411,7 @@ public partial class ValretorMigrationService
                         // Eğer VRK_CHNO "101" ile başlıyorsa bu kayıt ciro değil, tahsile yazılmış demektir.
                         if (vrkCodeTrimmed.StartsWith("101"))
                         {
-                            check.Status = CheckStatus.Portfoyde;
+                            check.Status = CheckStatus.IN_PORTFOLIO;
                             check.IsEndorsed = false;
 
                             var endDate = rec.ACK_VRK_TAR.Trim();
@@ -459,9 +459,9 @@ public partial class ValretorMigrationService
 
                     // The promotion uses the local status variable, which is still Portfoyde only
                     // for rows that were not reclassified from Ciro.
-                    if (status == CheckStatus.Portfoyde && dueDate < tahsilEdildiThreshold)
+                    if (status == CheckStatus.IN_PORTFOLIO && dueDate < tahsilEdildiThreshold)
                     {
-                        status = CheckStatus.TahsilEdildi;
+                        status = CheckStatus.COLLECTED;
                         check.Status = status;
                         // Plain assignment here, not ??=, because a new entity has no earlier
                         // dates to keep.
@@ -471,14 +471,14 @@ public partial class ValretorMigrationService
 
                     // Rows mapped directly to collected also get collection and exit dates
                     // defaulting to the due date.
-                    if (status == CheckStatus.TahsilEdildi)
+                    if (status == CheckStatus.COLLECTED)
                     {
                         check.CollectionDate ??= dueDate;
                         check.ExitDate ??= dueDate;
                     }
 
                     // Banka hesabı: TahsilEdildi/Portföyde için ACK_VRK_CHNO → BankAccountId
-                    if (status == CheckStatus.TahsilEdildi || status == CheckStatus.Portfoyde)
+                    if (status == CheckStatus.COLLECTED || status == CheckStatus.IN_PORTFOLIO)
                     {
                         var vrkChNoNorm = NormalizeValretorCode(rec.ACK_VRK_CHNO);
                         if (!string.IsNullOrWhiteSpace(vrkChNoNorm))
@@ -520,7 +520,7 @@ public partial class ValretorMigrationService
                             // EndorsedTo FK düşürerek tam check'i rebuild
                             var cs = rec.ACK_CS.Trim().ToUpperInvariant();
                             var checkType = (cs.StartsWith("C") || cs.StartsWith("Ç") || cs.StartsWith("Ç"))
-                                ? CheckType.Cek : CheckType.Senet;
+                                ? CheckType.CHECK : CheckType.PROMISSORY_NOTE;
                             var portfolioDate = ExtractDateFromPortfolioNumber(pNo);
                             var dueDate = ParseValretorDate(rec.ACK_VADE.Trim(), (portfolioDate ?? DateTime.Today).AddMonths(1));
                             var entryDate = ParseValretorDate(rec.ACK_ALK_TAR.Trim(), portfolioDate ?? dueDate.AddMonths(-1));
@@ -540,7 +540,7 @@ public partial class ValretorMigrationService
                                 CheckNumber = string.IsNullOrWhiteSpace(rec.ACK_CEKNO.Trim()) ? pNo : rec.ACK_CEKNO.Trim(),
                                 PortfolioNumber = pNo,
                                 CheckType = checkType,
-                                Direction = CheckDirection.AlinanCek,
+                                Direction = CheckDirection.RECEIVED,
                                 Amount = rec.ACK_TUTAR,
                                 CurrencyId = 1,
                                 IssueDate = entryDate,
@@ -613,15 +613,15 @@ public partial class ValretorMigrationService
                     var existing = await context.Set<Check>()
                         .FirstOrDefaultAsync(c =>
                             c.PortfolioNumber == portfolioNo &&
-                            c.Direction == CheckDirection.VerilenCek, ct);
+                            c.Direction == CheckDirection.ISSUED, ct);
 
                     if (existing != null)
                     {
                         var updatedStatus = MapCheckSonuc(iss.TrimmedSonuc);
                         // Vade +7 gün geçmişse Portföyde → Tahsil Edildi
-                        if (updatedStatus == CheckStatus.Portfoyde && existing.DueDate < DateTime.Today.AddDays(-7))
+                        if (updatedStatus == CheckStatus.IN_PORTFOLIO && existing.DueDate < DateTime.Today.AddDays(-7))
                         {
-                            updatedStatus = CheckStatus.TahsilEdildi;
+                            updatedStatus = CheckStatus.COLLECTED;
                             existing.CollectionDate ??= existing.DueDate;
                             existing.ExitDate ??= existing.DueDate;
                         }
@@ -641,8 +641,8 @@ public partial class ValretorMigrationService
 
                     var csChar = iss.BCK_CS.Trim().ToUpperInvariant();
                     var checkType = (csChar.StartsWith("C") || csChar.StartsWith("Ç") || csChar.StartsWith("Ç"))
-                        ? CheckType.Cek
-                        : CheckType.Senet;
+                        ? CheckType.CHECK
+                        : CheckType.PROMISSORY_NOTE;
 
                     var status = MapCheckSonuc(iss.TrimmedSonuc);
 
@@ -692,7 +692,7 @@ public partial class ValretorMigrationService
                             : iss.BCK_CEKNO.Trim(),
                         PortfolioNumber = portfolioNo,
                         CheckType = checkType,
-                        Direction = CheckDirection.VerilenCek,
+                        Direction = CheckDirection.ISSUED,
                         Amount = iss.BCK_TUTAR,
                         CurrencyId = 1,
                         IssueDate = verDate,
@@ -718,9 +718,9 @@ public partial class ValretorMigrationService
                     // Vade +7 gün geçmişse Portföyde → Tahsil Edildi
                     var nowToday = DateTime.Today;
                     var tahsilEdildiThreshold = nowToday.AddDays(-7);
-                    if (status == CheckStatus.Portfoyde && vadeDate < tahsilEdildiThreshold)
+                    if (status == CheckStatus.IN_PORTFOLIO && vadeDate < tahsilEdildiThreshold)
                     {
-                        status = CheckStatus.TahsilEdildi;
+                        status = CheckStatus.COLLECTED;
                         check.Status = status;
                         check.CollectionDate = vadeDate;
                         check.ExitDate = vadeDate;
@@ -752,7 +752,7 @@ public partial class ValretorMigrationService
                             var pNo = iss.TrimmedPortfoyNo;
                             var cs = iss.BCK_CS.Trim().ToUpperInvariant();
                             var checkType = (cs.StartsWith("C") || cs.StartsWith("Ç") || cs.StartsWith("Ç"))
-                                ? CheckType.Cek : CheckType.Senet;
+                                ? CheckType.CHECK : CheckType.PROMISSORY_NOTE;
                             var portfolioDate = ExtractDateFromPortfolioNumber(pNo);
                             var dueDate = ParseValretorDate(iss.BCK_VADE.Trim(), (portfolioDate ?? DateTime.Today).AddMonths(1));
                             var entryDate = ParseValretorDate(iss.BCK_VRK_TAR.Trim(), portfolioDate ?? dueDate.AddMonths(-1));
@@ -763,7 +763,7 @@ public partial class ValretorMigrationService
                                     ? pNo : iss.BCK_CEKNO.Trim(),
                                 PortfolioNumber = pNo,
                                 CheckType = checkType,
-                                Direction = CheckDirection.VerilenCek,
+                                Direction = CheckDirection.ISSUED,
                                 Amount = iss.BCK_TUTAR,
                                 CurrencyId = 1,
                                 IssueDate = entryDate,
@@ -806,7 +806,7 @@ public partial class ValretorMigrationService
             }
 
             // 6. CheckHistory (hareket detay) migration
-            await MigrateCheckHistoryAsync(connectionString, context, portfolioToCheckId, partnerCodeMap, result, options, progress, ct);
+            await SyncCheckResultsAsync(context, connectionString, result, portfolioToCheckId, partnerCodeMap, options, ct);
 
             // FK doğrulama: ilgili cari için çeklere/senetlere CustomerId atanmış mı?
             try

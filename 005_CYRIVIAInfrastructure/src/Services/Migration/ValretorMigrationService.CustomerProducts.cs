@@ -15,8 +15,8 @@ public partial class ValretorMigrationService
 {
     #region Müşteri Tanımlı Ürünler
 
-    public async Task<MigrationResult> MigrateCustomerProductsAsync(
-        ValretorConnectionSettings settings,
+    public async Task<MigrationResult> MigrateCustomerDefinedProductsAsync(
+        ValretorConnectionSettings settings, MigrationOptions options,
         IProgress<MigrationProgress>? progress = null,
         CancellationToken ct = default)
     {

@@ -15,7 +15,7 @@ public partial class ValretorMigrationService
     /// VALRETOR2013 açılış bakiyelerini (DB_ERP_HESDEVIR) yeni DB'ye açılış fişi (LedgerTransaction) olarak aktarır.
     /// Açılış tarihi: 2024-12-31, VoucherNumber: "DEVIR-2024", VoucherType: Kapanis
     /// </summary>
-    public async Task<MigrationResult> OpenBalancesSyncAsync(ValretorConnectionSettings settings, IProgress<MigrationProgress>? progress = null, CancellationToken ct = default)
+    public async Task<MigrationResult> MigrateOpeningBalanceLedgerTransactionAsync(ValretorConnectionSettings settings, MigrationOptions options, IProgress<MigrationProgress>? progress = null, CancellationToken ct = default)
     {
         var result = new MigrationResult
         {
@@ -172,8 +172,8 @@ ORDER BY HD_HESNO";
             {
                 VoucherNumber = "DEVIR-2024",
                 TransactionDate = new DateTime(2024, 12, 31),
-                VoucherType = VoucherType.Kapanis,
-                Status = VoucherStatus.Kesinlesti,
+                VoucherType = VoucherType.Closing,
+                Status = VoucherStatus.Posted,
                 PeriodId = period.Id,
                 TotalDebit = totalDebit,
                 TotalCredit = totalCredit,

@@ -11,10 +11,10 @@ public partial class ValretorMigrationService
     /// <summary>
     /// VALRETOR CRM'den paketleme verilerini aktarır
     /// </summary>
-    public async Task<MigrationResult> ImportPackagingsAsync(
+    public async Task<MigrationResult> MigratePackagingDataAsync(
         ValretorConnectionSettings settings,
-        IProgress<MigrationProgress>? progress = null,
         MigrationOptions? options = null,
+        IProgress<MigrationProgress>? progress = null,
         CancellationToken ct = default)
     {
         var result = new MigrationResult { Module = "Paketleme Verileri", StartTime = DateTime.Now };

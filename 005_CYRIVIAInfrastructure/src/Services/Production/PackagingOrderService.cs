@@ -375,7 +375,7 @@ public class PackagingOrderService : IPackagingOrderService
                 .Where(o => o.Id == id && o.Status == order.Status)
                 .ExecuteUpdateAsync(s => s
                     .SetProperty(o => o.Status, yeni)
-                    .SetProperty(o => o.UpdatedAt, DateTime.UtcNow));
+                    .SetProperty(o => o.ModifiedDate, DateTime.UtcNow));
             if (etkilenen == 0)
                 return Result.Failure($"Emrin durumu başka bir işlemle değişti — yenileyip tekrar deneyin.");
 

@@ -98,7 +98,7 @@ public partial class PackagingStockService : IPackagingStockService
         // Malzeme grup üyelerinden ikame adayları
         foreach (var materialId in gerekli.Keys)
             uyariliTuketim.Add(materialId);
-        var whOrder = await AmbalajDepoSirasiAsync(ctx, sourceWarehouseId, ct);
+        var whOrder = await GetWarehousePriorityAsync(sourceWarehouseId, ctx, ct);
         var uyeByProduct = await AlternativeGroupResolver.GrupUyeleriAsync(ctx, gerekli.Keys, ct);
 
         var dusulen = new Dictionary<int, decimal>();

@@ -18,7 +18,7 @@ public partial class PackagingStockService : IPackagingStockService
         // Virtual warehouses sort first because true orders before false when descending; ties are
         // broken by warehouse code so the choice is repeatable.
         var candidateIds = await ctx.Warehouses.AsNoTracking()
-            .Where(w => w.IsActive && (w.IsVirtual || w.WarehouseType == WarehouseType.Standard || w.WarehouseType == WarehouseType.PackagingShippingRack))
+            .Where(w => w.IsActive && (w.IsVirtual || w.WarehouseType == WarehouseType.Production || w.WarehouseType == WarehouseType.SemiFinished))
             .OrderByDescending(w => w.IsVirtual)
             .ThenBy(w => w.WarehouseCode)
             .Select(w => w.Id)
@@ -55,7 +55,7 @@ public partial class PackagingStockService : IPackagingStockService
 
         // The lot Id tie-break keeps the order fixed when dates are equal, so repeated consumption
         // picks lots in the same sequence.
-        var ordered = stratejiyeUy && LotStrategySettings.ConsumptionStrategy == LotSelectionStrategy.Fifo
+        var ordered = stratejiyeUy && LotStrategySettings.ConsumptionStrategy == LotSelectionStrategy.FIFO
             ? query.OrderBy(l => l.ReceivedDate).ThenBy(l => l.ManufacturingDate).ThenBy(l => l.Id)
             : query.OrderBy(l => l.ExpiryDate).ThenBy(l => l.ManufacturingDate).ThenBy(l => l.Id);
 
@@ -63,7 +63,7 @@ public partial class PackagingStockService : IPackagingStockService
     }
 
     // Kaynak (yarımamul) stoğu yetersizken kullanıcıya gösterilecek açıklama.
-    public async Task<string> EnsurePackagingSourceUnitCoveredAsync(CyriviaDbContext ctx, PackagingOrder order, int warehouseId, string srcUnitCode, decimal availableHere, decimal requiredQty, List<ProductUnitConversion> srcPucs, List<Unit> allUnits, System.Threading.CancellationToken ct)
+    public static async Task<string> EnsurePackagingSourceUnitCoveredAsync(CyriviaDbContext ctx, PackagingOrder order, int warehouseId, string srcUnitCode, decimal availableHere, decimal requiredQty, List<ProductUnitConversion> srcPucs, List<Unit> allUnits, System.Threading.CancellationToken ct)
     {
         var productName = order.SourceProduct?.ProductName ?? "Kaynak ürün";
 
@@ -76,8 +76,8 @@ public partial class PackagingStockService : IPackagingStockService
 
         // Lot quantities can be in different units, so each is converted through the source
         // conversions before summing; mixing raw lot quantities would add unlike units.
-        var approvedTotal = lots.Where(l => l.QualityStatus == QualityStatus.Passed).Sum(l => Warehouse.StockQuantityHelper.ElimizdekiDegerBirim(l.UnitId, l.AvailableQuantity, srcPucs, allUnits, order.PallettyUnitId));
-        var pendingTotal = lots.Where(l => l.QualityStatus == QualityStatus.Pending).Sum(l => Warehouse.StockQuantityHelper.ElimizdekiDegerBirim(l.UnitId, l.AvailableQuantity, srcPucs, allUnits, order.PallettyUnitId));
+        var approvedTotal = lots.Where(l => l.QualityStatus == QualityStatus.Passed).Sum(l => Warehouse.StockQuantityHelper.ElimizdekiDegerBirim(l.UnitId, l.AvailableQuantity, srcPucs, allUnits, order.SourceUnitId));
+        var pendingTotal = lots.Where(l => l.QualityStatus == QualityStatus.Pending).Sum(l => Warehouse.StockQuantityHelper.ElimizdekiDegerBirim(l.UnitId, l.AvailableQuantity, srcPucs, allUnits, order.SourceUnitId));
         var anyPositive = lots.Count > 0;
         var grupNotu = string.Empty;
 

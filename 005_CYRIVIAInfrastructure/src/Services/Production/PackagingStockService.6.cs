@@ -162,7 +162,7 @@ public partial class PackagingStockService : IPackagingStockService
 
         var compIds = bilesenler.Select(d => d.ComponentProductId).Distinct().ToList();
 
-        var whOrder = await AmbalajDepoSirasiAsync(ctx, sourceWarehouseId, ct);
+        var whOrder = await GetWarehousePriorityAsync(sourceWarehouseId, ctx, ct);
 
         var convs2 = await ctx.ProductUnitConversions.AsNoTracking()
             .Where(c => compIds.Contains(c.ProductId) && !c.IsDeleted)

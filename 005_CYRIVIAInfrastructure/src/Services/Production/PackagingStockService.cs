@@ -287,9 +287,9 @@ public partial class PackagingStockService : IPackagingStockService
                     Quantity = takeQty,
                     UnitId = lot.UnitId,
                     UnitCode = lot.Unit?.UnitCode,
-                    ProductionDate = lot.ProductionDate,
+                    ProductionDate = lot.ManufacturingDate,
                     ExpiryDate = lot.ExpiryDate,
-                    Status = lot.Status.ToString(),
+                    Status = lot.QualityStatus.ToString(),
                     CreatedDate = lot.CreatedDate
                 };
 
@@ -305,77 +305,12 @@ public partial class PackagingStockService : IPackagingStockService
         }
     }
 
-    /// <inheritdoc />
-    public async Task<Result<SourceMaterialAvailabilityDto>> CheckSourceAvailabilityAsync(
+    /// <summary>GetSourceMaterialAvailabilityAsync ile aynı kontrol (kaynak lotların kullanılabilir toplamı).</summary>
+    public Task<Result<SourceMaterialAvailabilityDto>> CheckSourceAvailabilityAsync(
         int packagingOrderId,
         int warehouseId,
         CancellationToken cancellationToken = default)
-    {
-        try
-        {
-            await using var ctx = await _contextFactory.CreateDbContextAsync(cancellationToken);
-
-            var order = await ctx.PackagingOrders
-                .Include(o => o.SourceProduct)
-                .Include(o => o.SourceUnit)
-                .FirstOrDefaultAsync(o => o.Id == packagingOrderId, cancellationToken);
-
-            if (order is null)
-            {
-                return Result<SourceMaterialAvailabilityDto>.Failure(
-                    $"Paketleme emri bulunamadi. ID: {packagingOrderId}");
-            }
-
-            var lots = await ctx.InventoryLots
-                .Include(l => l.Product)
-                .Include(l => l.Unit)
-                .Where(l => l.ProductId == order.SourceProductId
-                    && l.WarehouseId == warehouseId
-                    && l.AvailableQuantity > 0 && !l.IsDeleted)
-                .OrderBy(l => l.ExpiryDate ?? DateTime.MaxValue).ThenBy(l => l.CreatedDate)
-                .ToListAsync(cancellationToken);
-
-            var totalAvailable = lots.Sum(l => l.AvailableQuantity);
-            var required = order.PlannedSourceQuantity;
-
-            var dto = new SourceMaterialAvailabilityDto
-            {
-                IsAvailable = totalAvailable >= required && order.ActualSourceQuantity > 0,
-                QuantityPerLotRequirement = order.PlannedBatchCount > 0
-                    ? order.PlannedSourceQuantity / order.PlannedBatchCount
-                    : required,
-                LotFeasibility = order.PlannedBatchCount > 0
-                    ? Math.Min(lots.Count, order.PlannedBatchCount)
-                    : lots.Count,
-                RequestedSourceQuantity = required,
-                AvailableSourceQuantity = totalAvailable,
-                ConsumedSourceQuantity = order.ActualSourceQuantity > 0 ? order.ActualSourceQuantity : decimal.Zero,
-                Lots = lots.Select(l => new InventoryLotDto
-                {
-                    Id = l.Id,
-                    LotNumber = l.LotNumber,
-                    ProductId = l.ProductId,
-                    ProductCode = l.Product?.ProductCode,
-                    ProductName = l.Product?.ProductName,
-                    WarehouseId = l.WarehouseId,
-                    SourceOrderNumber = l.SourcePurchaseOrder?.OrderNumber,
-                    Quantity = l.AvailableQuantity,
-                    UnitId = l.UnitId,
-                    UnitCode = l.Unit?.UnitCode,
-                    ProductionDate = l.ProductionDate,
-                    ExpiryDate = l.ExpiryDate,
-                    Status = l.Status.ToString(),
-                    CreatedDate = l.CreatedDate
-                }).ToList()
-            };
-
-            return Result<SourceMaterialAvailabilityDto>.Success(dto);
-        }
-        catch (Exception ex)
-        {
-            return Result<SourceMaterialAvailabilityDto>.Failure($"Stok kontrolu basarisiz: {ex.Message}");
-        }
-    }
+        => GetSourceMaterialAvailabilityAsync(packagingOrderId, warehouseId, cancellationToken);
 
     // ------------- Ic yardimcilar -------------
 
@@ -475,8 +410,8 @@ public partial class PackagingStockService : IPackagingStockService
         if (mevcut < required)
         {
             return Result<KaynakTuketimSonucu>.Failure(
-                await KaynakYetersizMesajiAsync(ctx, order, sourceWarehouseId, required, mevcut, srcUnitCode,
-                    allUnits, conversions, ct));
+                await EnsurePackagingSourceUnitCoveredAsync(ctx, order, sourceWarehouseId, srcUnitCode,
+                    mevcut, required, conversions, allUnits, ct));
         }
 
         var satirlar = new List<PackagingConsumptionDto>();

@@ -2,6 +2,7 @@ using CYRIVIA.Application.Common;
 using CYRIVIA.Application.DTOs.Production;
 using CYRIVIA.Application.Interfaces.Production;
 using CYRIVIA.Domain.Entities.Production;
+using CYRIVIA.Domain.Entities.Warehouse;
 using CYRIVIA.Infrastructure.Data;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
@@ -60,7 +61,7 @@ public class ProductLineageService : IProductLineageService
                 var p = await context.Products.AsNoTracking().Where(x => x.Id == productId)
                     .Select(x => new { x.ProductCode, x.ProductName, x.ProductType, x.StandardCost, Birim = x.BaseUnit != null ? x.BaseUnit.UnitCode : null })
                     .FirstOrDefaultAsync(cancellationToken);
-                var stok = await context.InventoryLots.AsNoTracking()
+                var stok = await context.Set<InventoryLot>().AsNoTracking()
                     .Where(l => l.ProductId == productId && l.IsActive && !l.IsDeleted)
                     .SumAsync(l => (decimal?)l.Quantity, cancellationToken);
                 var alis = await context.ProductPurchasePriceHistories.AsNoTracking()

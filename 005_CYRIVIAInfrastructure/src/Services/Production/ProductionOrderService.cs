@@ -195,7 +195,7 @@ public class ProductionOrderService : IProductionOrderService
         {
             await using var ctx = await _contextFactory.CreateDbContextAsync(cancellationToken);
 
-            var activeStatuses = new[]
+            var activeStatuses = new List<ProductionStatus>
             {
                 ProductionStatus.Planned,
                 ProductionStatus.Released,
@@ -436,7 +436,7 @@ public class ProductionOrderService : IProductionOrderService
                     PlannedQuantity = output.OutputQuantity * batchCarpani,
                     UnitId = output.UnitId,
                     LotNumber = order.LotNumber,
-                    Status = ProductionOutputStatus.Produced
+                    Status = ProductionOutputStatus.Pending
                 });
             }
         }

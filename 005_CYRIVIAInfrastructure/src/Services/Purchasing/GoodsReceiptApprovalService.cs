@@ -95,14 +95,14 @@ public class GoodsReceiptApprovalService : IGoodsReceiptApprovalService
                     CreatedDate = simdi,
                     IsActive = true
                 };
-                context.InventoryLots.Add(lot);
+                context.Set<InventoryLot>().Add(lot);
                 satir.InternalLotNumber = lotNo;
                 lotlar.Add((satir, lot));
 
                 context.Set<InventoryTransaction>().Add(new InventoryTransaction
                 {
                     TransactionDate = simdi,
-                    TransactionType = InventoryTransactionType.In,
+                    TransactionType = InventoryTransactionType.Receipt,
                     WarehouseId = receipt.WarehouseId,
                     ProductId = satir.ProductId,
                     LotNumber = lotNo,

@@ -76,7 +76,7 @@ public static class GoodsReceiptConditionNotifier
                 NotificationPriority.High,
                 relatedEntityType: IlgiliKayitTipi,
                 relatedEntityId: info.ReceiptId,
-                relatedEntityNo: "Mal Kabul " + info.ReceiptNumber,
+                referenceNumber: "Mal Kabul " + info.ReceiptNumber,
                 senderUserId: senderUserId,
                 ct: ct);
 
@@ -142,7 +142,7 @@ public static class GoodsReceiptConditionNotifier
                 NotificationPriority.High,
                 relatedEntityType: IlgiliKayitTipi,
                 relatedEntityId: info.ReceiptId,
-                relatedEntityNo: "Mal Kabul " + info.ReceiptNumber,
+                referenceNumber: "Mal Kabul " + info.ReceiptNumber,
                 senderUserId: senderUserId,
                 ct: ct);
         }

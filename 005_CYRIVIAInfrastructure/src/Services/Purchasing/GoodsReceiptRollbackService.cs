@@ -419,7 +419,7 @@ public class GoodsReceiptRollbackService : IGoodsReceiptRollbackService
             var faturalar = await context.Set<CYRIVIA.Domain.Entities.Purchasing.PurchaseInvoice>()
                 .AsNoTracking()
                 .Where(pi => pi.GoodsReceiptId == rid && !pi.IsDeleted
-                          && pi.Status != CYRIVIA.Domain.Enums.InvoiceStatus.Iptal)
+                          && pi.Status != PurchaseInvoiceStatus.Iptal)
                 .Select(pi => pi.InvoiceNumber)
                 .ToListAsync(ct);
             if (faturalar.Count > 0)

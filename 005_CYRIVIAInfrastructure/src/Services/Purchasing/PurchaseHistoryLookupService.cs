@@ -26,7 +26,7 @@ public sealed class PurchaseHistoryLookupService : IPurchaseHistoryLookupService
 
         // Son satın alma faturaları (iptal edilmiş olanlar hariç).
         var invoices = await context.PurchaseInvoiceDetails.AsNoTracking()
-            .Where(d => d.ProductId == productId && d.Invoice.Status != PurchaseDocumentStatus.Cancelled)
+            .Where(d => d.ProductId == productId && d.Invoice.Status != PurchaseInvoiceStatus.Cancelled)
             .OrderByDescending(d => d.Invoice.InvoiceDate)
             .ThenByDescending(d => d.Id)
             .Take(5)

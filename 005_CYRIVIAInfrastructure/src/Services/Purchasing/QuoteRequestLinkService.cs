@@ -37,7 +37,7 @@ public sealed class QuoteRequestLinkService : IQuoteRequestLinkService
 
         // Yalnız bu talebe ait, silinmemiş satırlar linke girer.
         var istenen = requisitionDetailIds?.Distinct().ToList() ?? new List<int>();
-        var satirlar = await context.PurchaseRequisitionDetails.AsNoTracking()
+        var satirlar = await context.Set<PurchaseRequisitionDetail>().AsNoTracking()
             .Where(d => d.RequisitionId == requisitionId && !d.IsDeleted && istenen.Contains(d.Id))
             .Select(d => d.Id)
             .ToListAsync(ct);

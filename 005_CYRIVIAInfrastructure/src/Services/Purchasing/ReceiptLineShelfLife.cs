@@ -18,7 +18,7 @@ public sealed class ReceiptLineShelfLife
     /// <summary>
     /// Only the Negatif level requires a gate check; every other severity level leaves this false.
     /// </summary>
-    public bool KapiGerekli => Seviye == SktSeviye.Negatif;
+    public bool KapiGerekli => Seviye == SktSeviye.Gecmis;
     public string OnerilenDurumKodu { get; set; } = "OK";
     public string Metin
     {

@@ -1,8 +1,8 @@
 using CYRIVIA.Application.Common;
 using CYRIVIA.Domain.Entities.Notification;
 using CYRIVIA.Domain.Entities.Purchasing;
-using CYRIVIA.Domain.Enums.Purchasing;
 using CYRIVIA.Infrastructure.Data;
+using CYRIVIA.Infrastructure.Services.Notifications;
 using Microsoft.EntityFrameworkCore;
 
 namespace CYRIVIA.Infrastructure.Services.Purchasing;
@@ -86,26 +86,18 @@ public sealed class RequisitionApprovalService : IRequisitionApprovalService
         // meantime because InfoAsync uses FirstAsync.
         var bilgi = await InfoAsync(context, requisitionId, ct);
 
-        // The notification priority follows the request: Urgent becomes Critical, High becomes
+        // The notification priority follows the request: Urgent stays Urgent, High becomes
         // High, and everything else becomes Normal.
-        await context.AddAsync(new Notification
-        {
-            Id = default,
-            RecordStatus = RecordStatus.Active,
-            RecordDate = simdi,
-            CreatedByUserId = userId,
-            Title = $"Satın alma talebi gönderildi: {bilgi.RequisitionNumber}",
-            Body = $"{bilgi.DepartmentName} tarafından gönderilen talep onayınızı bekliyor. (Öncelik: {PriorityText(bilgi.Priority)})",
-            Type = "RequisitionSubmitted",
-            RelatedEntityType = nameof(PurchaseRequisition),
-            RelatedEntityId = requisitionId,
-            Priority = bilgi.Priority == RequisitionPriority.Urgent
-                ? NotificationPriority.Critical
+        await RoleNotifier.SendToRoleAsync(_contextFactory, "ADMIN",
+            $"Satın alma talebi gönderildi: {bilgi.RequisitionNumber}",
+            $"{bilgi.DepartmentName} tarafından gönderilen talep onayınızı bekliyor. (Öncelik: {PriorityText(bilgi.Priority)})",
+            NotificationCategory.Order,
+            bilgi.Priority == RequisitionPriority.Urgent
+                ? NotificationPriority.Urgent
                 : bilgi.Priority == RequisitionPriority.High
                     ? NotificationPriority.High
                     : NotificationPriority.Normal,
-        }, ct);
-        await context.SaveChangesAsync(ct);
+            nameof(PurchaseRequisition), requisitionId, bilgi.RequisitionNumber, userId, ct);
         return Result<RequisitionActionInfo>.Ok(bilgi);
     }
 
@@ -162,19 +154,11 @@ public sealed class RequisitionApprovalService : IRequisitionApprovalService
             .Where(d => d.RequisitionId == requisitionId)
             .CountAsync(ct);
 
-        await context.AddAsync(new Notification
-        {
-            Id = default,
-            RecordStatus = RecordStatus.Active,
-            RecordDate = simdi,
-            CreatedByUserId = approverUserId,
-            Title = $"Satın alma talebi onaylandı: {bilgi.RequisitionNumber}",
-            Body = $"{bilgi.DepartmentName} talebi onaylandı ({kalemSatiri} kalem) — sipariş oluşturma için hazır.",
-            Type = "RequisitionApproved",
-            RelatedEntityType = nameof(PurchaseRequisition),
-            RelatedEntityId = requisitionId,
-        }, ct);
-        await context.SaveChangesAsync(ct);
+        await RoleNotifier.SendToUserAsync(_contextFactory, bilgi.RequestedById,
+            $"Satın alma talebi onaylandı: {bilgi.RequisitionNumber}",
+            $"{bilgi.DepartmentName} talebi onaylandı ({kalemSatiri} kalem) — sipariş oluşturma için hazır.",
+            NotificationCategory.Order, NotificationPriority.Normal,
+            nameof(PurchaseRequisition), requisitionId, bilgi.RequisitionNumber, approverUserId, ct);
 
         return Result<RequisitionActionInfo>.Ok(bilgi);
     }
@@ -222,19 +206,11 @@ public sealed class RequisitionApprovalService : IRequisitionApprovalService
         await transaction.CommitAsync(ct);
 
         var bilgi = await InfoAsync(context, requisitionId, ct);
-        await context.AddAsync(new Notification
-        {
-            Id = default,
-            RecordStatus = RecordStatus.Active,
-            RecordDate = simdi,
-            CreatedByUserId = approverUserId,
-            Title = $"Satın alma talebi reddedildi: {bilgi.RequisitionNumber}",
-            Body = $"{bilgi.DepartmentName} talebi reddedildi. Gerekçe: {reason}",
-            Type = "RequisitionRejected",
-            RelatedEntityType = nameof(PurchaseRequisition),
-            RelatedEntityId = requisitionId,
-        }, ct);
-        await context.SaveChangesAsync(ct);
+        await RoleNotifier.SendToUserAsync(_contextFactory, bilgi.RequestedById,
+            $"Satın alma talebi reddedildi: {bilgi.RequisitionNumber}",
+            $"{bilgi.DepartmentName} talebi reddedildi. Gerekçe: {reason}",
+            NotificationCategory.Order, NotificationPriority.Normal,
+            nameof(PurchaseRequisition), requisitionId, bilgi.RequisitionNumber, approverUserId, ct);
 
         return Result<RequisitionActionInfo>.Ok(bilgi);
     }

@@ -53,7 +53,7 @@ public sealed class RequisitionOrderConversionService : IRequisitionOrderConvers
 
         // Siparişe aktarılmış satır pasif (IsActive = false) olur; açık kalemler katalog ürünü olan
         // aktif satırlardır.
-        var kalemler = await context.PurchaseRequisitionDetails
+        var kalemler = await context.Set<PurchaseRequisitionDetail>()
             .Where(d => d.RequisitionId == requisitionId && !d.IsDeleted)
             .ToListAsync(ct);
         var atananKalemler = kalemler
@@ -81,15 +81,20 @@ public sealed class RequisitionOrderConversionService : IRequisitionOrderConvers
                     : "Aktarılacak açık kalem yok."
             };
 
+        // Varsayılan PB — yoksa TRY
         var varsayilanPb = await context.Set<Currency>()
-            .Where(c => c.CurrencyCode == "TRY")
+            .Where(c => c.IsDefault)
             .Select(c => c.Id)
             .FirstOrDefaultAsync(ct);
-        // With no TRY row the first currency is used; if none exists, the value stays 0.
+        // A result of 0 means no default currency row was found, so the code tries the row with
+        // code TRY instead. If neither exists, the value stays 0.
         if (varsayilanPb == 0)
-            varsayilanPb = await context.Set<Currency>().OrderBy(c => c.Id).Select(c => c.Id).FirstOrDefaultAsync(ct);
+            varsayilanPb = await context.Set<Currency>()
+                .Where(c => c.CurrencyCode == "TRY")
+                .Select(c => c.Id)
+                .FirstOrDefaultAsync(ct);
 
-        var anaDepo = await context.Set<Warehouse>()
+        var anaDepo = await context.Set<Domain.Entities.MDM.Warehouse>()
             .Where(w => w.IsMainWarehouse)
             .Select(w => w.Id)
             .FirstOrDefaultAsync(ct);

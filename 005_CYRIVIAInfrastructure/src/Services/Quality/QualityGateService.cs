@@ -63,7 +63,7 @@ public class QualityGateService : IQualityGateService
             {
                 var ailesi = await context.Products
                     .Where(pr => pr.Id == productId)
-                    .Select(pr => pr.CategoryId)
+                    .Select(pr => (int?)pr.CategoryId)
                     .FirstOrDefaultAsync(cancellationToken);
                 // Handles both a missing product (default null) and a null or zero CategoryId. In
                 // either case no category fallback is tried.

@@ -45,7 +45,7 @@ public class QualityPhotoService : IQualityPhotoService
                 return Result<int>.Failure("Parametre satırı bu muayene emrine ait değil.");
 
             var ozet = Convert.ToHexString(SHA256.HashData(imageData)).ToLowerInvariant();
-            if (await context.InspectionPhotos.AnyAsync(p => p.InspectionOrderId == inspectionOrderId && !p.IsDeleted && p.ContentHash == ozet, cancellationToken))
+            if (await context.Set<InspectionPhoto>().AnyAsync(p => p.InspectionOrderId == inspectionOrderId && !p.IsDeleted && p.ContentHash == ozet, cancellationToken))
                 return Result<int>.Failure("Bu fotoğraf bu muayene emrine zaten eklenmiş.");
 
             var simdi = DateTime.UtcNow;
@@ -67,7 +67,7 @@ public class QualityPhotoService : IQualityPhotoService
                 CreatedDate = simdi,
                 CreatedBy = userId
             };
-            context.InspectionPhotos.Add(foto);
+            context.Set<InspectionPhoto>().Add(foto);
             await context.SaveChangesAsync(cancellationToken);
             return Result<int>.Success(foto.Id);
         }
@@ -81,7 +81,7 @@ public class QualityPhotoService : IQualityPhotoService
     public async Task<Result<List<InspectionPhoto>>> GetPhotosAsync(int inspectionOrderId, CancellationToken cancellationToken = default)
     {
         await using var context = await _contextFactory.CreateDbContextAsync(cancellationToken);
-        var liste = await context.InspectionPhotos.AsNoTracking()
+        var liste = await context.Set<InspectionPhoto>().AsNoTracking()
             .Where(p => p.InspectionOrderId == inspectionOrderId && !p.IsDeleted)
             .OrderBy(p => p.UploadedAt).ThenBy(p => p.Id)
             .Select(p => new InspectionPhoto
@@ -100,7 +100,7 @@ public class QualityPhotoService : IQualityPhotoService
     public async Task<Result<byte[]>> GetImageAsync(int photoId, CancellationToken cancellationToken = default)
     {
         await using var context = await _contextFactory.CreateDbContextAsync(cancellationToken);
-        var foto = await context.InspectionPhotos.AsNoTracking()
+        var foto = await context.Set<InspectionPhoto>().AsNoTracking()
             .Where(p => p.Id == photoId && !p.IsDeleted)
             .Select(p => new { p.ImageData, p.ImagePurgedAt })
             .FirstOrDefaultAsync(cancellationToken);
@@ -116,7 +116,7 @@ public class QualityPhotoService : IQualityPhotoService
     public async Task<Result> DeletePhotoAsync(int photoId, int? userId, CancellationToken cancellationToken = default)
     {
         await using var context = await _contextFactory.CreateDbContextAsync(cancellationToken);
-        var foto = await context.InspectionPhotos.FirstOrDefaultAsync(p => p.Id == photoId && !p.IsDeleted, cancellationToken);
+        var foto = await context.Set<InspectionPhoto>().FirstOrDefaultAsync(p => p.Id == photoId && !p.IsDeleted, cancellationToken);
         if (foto == null)
             return Result.Failure("Fotoğraf bulunamadı.");
         foto.IsDeleted = true;

@@ -12,11 +12,11 @@ namespace CYRIVIA.Infrastructure.Services.Sales
     public partial class DeliveryNoteService : IDeliveryNoteService
     {
         /// <summary>
-        /// Shipped and already-cancelled notes are refused, and only Pending or Delivered notes
-        /// that were not imported return stock.
+        /// Delivered and already-cancelled notes are refused, and only shipped (stock deducted)
+        /// notes that were not imported return stock.
         /// </summary>
-        public async Task<Result> CancelAsync(int id, CancellationToken cancellationToken = default,
-            bool adminOverride = false, string? cancellationReason = null)
+        public async Task<Result> CancelDeliveryNoteAsync(int id, string? cancellationReason = null,
+            bool adminOverride = false, CancellationToken cancellationToken = default)
         {
             // All stock, order, reservation and audit changes commit together or not at all. An
             // early return disposes the transaction without committing, and nothing has been saved
@@ -32,7 +32,7 @@ namespace CYRIVIA.Infrastructure.Services.Sales
                 if (note == null)
                     return Result.Failure($"İrsaliye bulunamadı. ID: {id}");
 
-                if (note.Status == DeliveryNoteStatus.Shipped)
+                if (note.Status == DeliveryNoteStatus.Delivered)
                     return Result.Failure("Teslim edilmiş irsaliyeler iptal edilemez.");
 
                 if (note.Status == DeliveryNoteStatus.Cancelled)
@@ -52,8 +52,7 @@ namespace CYRIVIA.Infrastructure.Services.Sales
 
                 // Yalnız stoğu düşülmüş irsaliyede stok geri verilir; Gartevia'tan ithal
                 // irsaliyeler stoksuz yaşar.
-                if (!imported && (note.Status == DeliveryNoteStatus.Pending ||
-                    note.Status == DeliveryNoteStatus.Delivered))
+                if (!imported && note.Status == DeliveryNoteStatus.Shipped)
                 {
                     foreach (var detail in note.Details)
                     {
@@ -75,7 +74,7 @@ namespace CYRIVIA.Infrastructure.Services.Sales
                                 _context.InventoryTransactions.Add(new InventoryTransaction
                                 {
                                     TransactionDate = DateTime.Now,
-                                    TransactionType = InventoryTransactionType.SalesExit,
+                                    TransactionType = InventoryTransactionType.Return,
                                     WarehouseId = lot.WarehouseId,
                                     ProductId = detail.ProductId,
                                     LotNumber = lot.LotNumber,
@@ -111,7 +110,7 @@ namespace CYRIVIA.Infrastructure.Services.Sales
                         // still have their shipping progress recalculated below.
                         var activeOrderIds = await _context.SalesOrders
                             .Where(o => affectedOrderIds.Contains(o.Id) && !o.IsDeleted
-                                     && o.Status == SalesOrderStatus.Confirmed)
+                                     && o.Status == OrderStatus.Confirmed)
                             .Select(o => o.Id)
                             .ToListAsync(cancellationToken);
 

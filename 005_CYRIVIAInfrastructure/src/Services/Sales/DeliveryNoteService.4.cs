@@ -17,7 +17,7 @@ namespace CYRIVIA.Infrastructure.Services.Sales;
 /// </summary>
 public partial class DeliveryNoteService : IDeliveryNoteService
 {
-    public async Task<Result> ConfirmAsync(int deliveryNoteId, CancellationToken cancellationToken = default)
+    public async Task<Result> ConfirmDeliveryAsync(int deliveryNoteId, CancellationToken cancellationToken = default)
     {
         // One transaction covers the freeze check, stock deduction, reservation release, order
         // percentages and audit entry, so a failure leaves none of them applied.
@@ -143,7 +143,7 @@ public partial class DeliveryNoteService : IDeliveryNoteService
                     _context.InventoryTransactions.Add(new InventoryTransaction
                     {
                         TransactionDate = DateTime.Now,
-                        TransactionType = InventoryTransactionType.Sale,
+                        TransactionType = InventoryTransactionType.Issue,
                         WarehouseId = lot.WarehouseId,
                         ProductId = detail.ProductId,
                         LotNumber = lot.LotNumber,

@@ -4,10 +4,7 @@ using CYRIVIA.Application.Interfaces.Sales;
 using CYRIVIA.Infrastructure.Services.SystemAdmin;
 using CYRIVIA.Application.Interfaces.Warehouse;
 using CYRIVIA.Domain.Entities.Sales;
-using CYRIVIA.Domain.Entities.Base;
-using CYRIVIA.Domain.Entities.Integration_ERP;
 using CYRIVIA.Domain.Enums;
-using CYRIVIA.Infrastructure.Persistence;
 using Microsoft.EntityFrameworkCore;
 using CYRIVIA.Application.Interfaces;
 using System.Text.Json;
@@ -22,7 +19,7 @@ public partial class DeliveryNoteService : IDeliveryNoteService
     /// Every refusal returns a failed Result instead of throwing, and any exception rolls back the
     /// transaction.
     /// </summary>
-    public async Task<Result> HardDeleteAsync(int id, bool adminOverride = false, CancellationToken cancellationToken = default)
+    public async Task<Result> DeleteDeliveryNoteAsync(int id, bool adminOverride = false, CancellationToken cancellationToken = default)
     {
         await using var tx = await _context.Database.BeginTransactionAsync(cancellationToken);
         try

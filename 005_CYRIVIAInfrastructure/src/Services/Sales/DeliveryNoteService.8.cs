@@ -48,7 +48,7 @@ public partial class DeliveryNoteService : IDeliveryNoteService
                 return Result<DeliveryNoteDto>.Failure("İrsaliyede en az bir geçerli kalem olmalıdır.");
 
             // Stok varsa önce ters al
-            var shouldReverseStock = note.Status == DeliveryNoteStatus.Shipped || note.Status == DeliveryNoteStatus.Invoiced;
+            var shouldReverseStock = note.Status == DeliveryNoteStatus.Shipped || note.Status == DeliveryNoteStatus.Delivered;
             if (shouldReverseStock)
             {
                 // Stock is reversed before the old lines are removed, because the reversal works

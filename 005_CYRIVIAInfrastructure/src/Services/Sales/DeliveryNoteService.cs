@@ -38,8 +38,8 @@ public partial class DeliveryNoteService : IDeliveryNoteService
 
             // Only approved (Onaylandi) or shipped (Sevk) notes may produce an e-dispatch; every
             // other status is refused before any data is built.
-            if (deliveryNote.Status != DeliveryNoteStatus.Onaylandi && 
-                deliveryNote.Status != DeliveryNoteStatus.Sevk)
+            if (deliveryNote.Status != DeliveryNoteStatus.Confirmed && 
+                deliveryNote.Status != DeliveryNoteStatus.Shipped)
             {
                 return Result.Failure("Sadece onaylanmış veya sevk edilmiş irsaliyeler için e-İrsaliye oluşturulabilir.");
             }
@@ -56,8 +56,8 @@ public partial class DeliveryNoteService : IDeliveryNoteService
             {
                 UUID = Guid.NewGuid().ToString(),
                 NoteNumber = deliveryNote.DeliveryNoteNumber,
-                Type = EDeliveryNoteType.Gonderim,
-                Status = EDeliveryNoteStatus.Taslak,
+                Type = EDeliveryNoteType.Outgoing,
+                Status = EDeliveryNoteStatus.Draft,
                 NoteDate = deliveryNote.DeliveryDate,
                 DeliveryNoteId = deliveryNote.Id,
                 PartnerVKN = deliveryNote.Customer?.TaxNumber ?? "",
@@ -67,7 +67,7 @@ public partial class DeliveryNoteService : IDeliveryNoteService
                 TrailerPlate = deliveryNote.TrailerPlate,
                 DriverTcNo = deliveryNote.DriverTcNo,
                 DeliveryAddress = deliveryNote.ShippingAddress?.GetFullAddress(),
-                Notes = deliveryNote.DispatchPurpose == DispatchPurpose.Iade
+                Notes = deliveryNote.DispatchPurpose == DispatchPurpose.TedarikciIade
                     ? "İADE - Satıcıya iade" + (string.IsNullOrWhiteSpace(deliveryNote.Notes) ? "" : " · " + deliveryNote.Notes)
                     : deliveryNote.Notes
             };
@@ -130,7 +130,7 @@ public partial class DeliveryNoteService : IDeliveryNoteService
                 if (sendResult.IsSuccess && sendResult.Data != null)
                 {
                     // Başarılı gönderim
-                    eDeliveryNote.Status = EDeliveryNoteStatus.GidenKutudaBekliyor;
+                    eDeliveryNote.Status = EDeliveryNoteStatus.Pending;
                     // Local time is used here, while the status query log uses DateTime.UtcNow for
                     // CreatedDate.
                     eDeliveryNote.SendDate = DateTime.Now;
@@ -155,7 +155,7 @@ public partial class DeliveryNoteService : IDeliveryNoteService
                 else
                 {
                     // Başarısız gönderim kayda geçsin
-                    eDeliveryNote.Status = EDeliveryNoteStatus.Taslak;
+                    eDeliveryNote.Status = EDeliveryNoteStatus.Draft;
                     var log = new EDocumentLog
                     {
                         DocumentType = "EDeliveryNote",
@@ -176,7 +176,7 @@ public partial class DeliveryNoteService : IDeliveryNoteService
             else
             {
                 // Entegratör pasif/test modu: GİB'e göndermeden test edilebilir şekilde işaretle
-                eDeliveryNote.Status = EDeliveryNoteStatus.GidenKutudaBekliyor;
+                eDeliveryNote.Status = EDeliveryNoteStatus.Pending;
                 eDeliveryNote.SendDate = DateTime.Now;
 
                 deliveryNote.EDispatchUUID = eDeliveryNote.UUID;
@@ -248,7 +248,7 @@ public partial class DeliveryNoteService : IDeliveryNoteService
             {
                 UUID = string.IsNullOrEmpty(deliveryNote.EDispatchUUID) ? Guid.NewGuid().ToString() : deliveryNote.EDispatchUUID,
                 NoteNumber = deliveryNote.DeliveryNoteNumber,
-                Type = EDeliveryNoteType.Gonderim,
+                Type = EDeliveryNoteType.Outgoing,
                 NoteDate = deliveryNote.DeliveryDate,
                 PartnerVKN = deliveryNote.Customer?.TaxNumber ?? "",
                 PartnerName = deliveryNote.Customer?.CompanyName ?? "",
@@ -257,7 +257,7 @@ public partial class DeliveryNoteService : IDeliveryNoteService
                 TrailerPlate = deliveryNote.TrailerPlate,
                 DriverTcNo = deliveryNote.DriverTcNo,
                 DeliveryAddress = deliveryNote.ShippingAddress?.GetFullAddress(),
-                Notes = deliveryNote.DispatchPurpose == DispatchPurpose.Iade
+                Notes = deliveryNote.DispatchPurpose == DispatchPurpose.TedarikciIade
                     ? "İADE - Satıcıya iade" + (string.IsNullOrWhiteSpace(deliveryNote.Notes) ? "" : " · " + deliveryNote.Notes)
                     : deliveryNote.Notes
             };

@@ -3,11 +3,9 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using CYRIVIA.Application.DTOs.Sales;
-using CYRIVIA.Domain.Entities.Core;
 using CYRIVIA.Domain.Entities.Sales;
 using CYRIVIA.Domain.Enums;
 using CYRIVIA.Infrastructure.Data;
-using CYRIVIA.Infrastructure.Services.Common;
 using Microsoft.EntityFrameworkCore;
 
 namespace CYRIVIA.Infrastructure.Services.Sales;

@@ -16,7 +16,7 @@ namespace CYRIVIA.Infrastructure.Services.Sales
 {
     public partial class SalesInvoiceService : ISalesInvoiceService
     {
-        public async Task<Result> IssueAsync(int invoiceId, CancellationToken cancellationToken = default)
+        public async Task<Result> IssueInvoiceAsync(int invoiceId, CancellationToken cancellationToken = default)
         {
             try
             {
@@ -43,7 +43,7 @@ namespace CYRIVIA.Infrastructure.Services.Sales
 
                 // Set before the later saves, so the status change is stored together with the
                 // ledger, stock and audit records.
-                invoice.Status = InvoiceStatus.Issued;
+                invoice.Status = InvoiceStatus.Approved;
 
                 // Cari bakiye — kaynak CurrentAccountTransaction tablosu (aynı belge için bir kez yazılır).
                 var isReturn = invoice.InvoiceTypeCode == "IADE";
@@ -75,7 +75,7 @@ namespace CYRIVIA.Infrastructure.Services.Sales
                         DueDate = invoice.DueDate,
                         AccountType = CurrentAccountType.Customer,
                         CustomerId = invoice.CustomerId,
-                        TransactionType = isReturn ? CurrentTransactionType.IncomingInvoice : CurrentTransactionType.OutgoingInvoice,
+                        TransactionType = isReturn ? CurrentTransactionType.SALES_RETURN : CurrentTransactionType.SALES_INVOICE,
                         DebitAmount = isReturn ? 0m : lcCh,
                         CreditAmount = isReturn ? lcCh : 0m,
                         BalanceAfter = isReturn ? lastCariCh - lcCh : lastCariCh + lcCh,
@@ -157,7 +157,7 @@ namespace CYRIVIA.Infrastructure.Services.Sales
                                     ReservedQuantity = 0m,
                                     QuarantineQuantity = det.Quantity,
                                     UnitId = det.UnitId,
-                                    QualityStatus = QualityStatus.Passed,
+                                    QualityStatus = QualityStatus.Approved,
                                     UnitCost = unitCost,
                                     SourceType = "SalesInvoiceReturn",
                                     SourceReferenceId = invoice.Id,
@@ -201,7 +201,7 @@ namespace CYRIVIA.Infrastructure.Services.Sales
 
                 // Teslimat takibi: varsa irsaliyeler faturalandı olarak işaretlenir
                 if (!isReturn)
-                    await ApplyDeliveryInvoicedAsync(invoice.Id, 1, cancellationToken);
+                    await AdjustLinkedInvoicedQuantitiesAsync(invoice.Id, 1, cancellationToken);
 
                 // The audit text shows the total in TL using the same rate fallback of 1; this
                 // uses the gross total, not the withholding-adjusted payable amount.

@@ -8,7 +8,7 @@ namespace CYRIVIA.Infrastructure.Services.Sales;
 
 public partial class SalesInvoiceService : ISalesInvoiceService
 {
-    public async Task<Result<SalesInvoiceDto>> UpdateAsync(int id, CreateSalesInvoiceDto dto, CancellationToken cancellationToken = default)
+    public async Task<Result<SalesInvoiceDto>> UpdateInvoiceAsync(int id, CreateSalesInvoiceDto dto, CancellationToken cancellationToken = default)
     {
         // Early returns leave this transaction uncommitted, so disposing it discards anything done
         // before the return.
@@ -85,11 +85,11 @@ public partial class SalesInvoiceService : ISalesInvoiceService
             // E-Arsiv <-> E-Fatura senaryo gecisinde cakismayi onlemek icin fatura numarasini yeni seri ile yeniden uret
             // (eski senaryoya ait GIB numarasinin yeni senaryoda tekrari kullanilmaz). Faturada numara zaten var olsa da
             // senaryo degistiginde yeniden verilir.
-            if (oldScenario != newScenario && (oldScenario == Domain.Entities.MDM.EInvoiceScenario.EArsiv || newScenario == Domain.Entities.MDM.EInvoiceScenario.EArsiv))
+            if (oldScenario != newScenario && (oldScenario == Domain.Entities.MDM.EInvoiceScenario.EArchive || newScenario == Domain.Entities.MDM.EInvoiceScenario.EArchive))
             {
                 // If numbering fails or returns blank, the invoice keeps its old number while the
                 // scenario still changes.
-                var num = await GenerateInvoiceNumberAsync(newScenario == Domain.Entities.MDM.EInvoiceScenario.EArsiv, cancellationToken);
+                var num = await GenerateInvoiceNumberAsync(newScenario == Domain.Entities.MDM.EInvoiceScenario.EArchive, cancellationToken);
                 if (num.IsSuccess && !string.IsNullOrWhiteSpace(num.Data))
                     invoice.InvoiceNumber = num.Data!;
             }

@@ -144,7 +144,7 @@ public partial class SalesInvoiceService : ISalesInvoiceService
                 InvoiceNumber = invoice.InvoiceNumber,
                 Type = invoice.InvoiceTypeCode == "IADE" ? EInvoiceType.Return : EInvoiceType.Sales,
                 Status = EInvoiceStatus.Draft,
-                Direction = EInvoiceDirection.Outbound,
+                Direction = EInvoiceDirection.Outgoing,
                 InvoiceDate = invoice.InvoiceDate,
                 SubTotal = invoice.Subtotal,
                 TaxTotal = invoice.TaxAmount,

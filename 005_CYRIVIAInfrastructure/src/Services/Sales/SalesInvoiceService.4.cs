@@ -167,7 +167,7 @@ public partial class SalesInvoiceService : ISalesInvoiceService
                     DocumentType = "EInvoice",
                     DocumentId = invoice.Id,
                     UUID = invoice.EInvoiceUUID,
-                    Action = Domain.Entities.Integration.EDocumentAction.StatusQueried,
+                    Action = Domain.Entities.Integration.EDocumentAction.Query,
                     IsSuccess = true,
                     Response = $"Status: {data.Status}, GIB: {data.GibResponseCode} - {data.GibResponseDescription}"
                 };

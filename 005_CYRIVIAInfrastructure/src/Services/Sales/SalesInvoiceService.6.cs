@@ -22,7 +22,7 @@ namespace CYRIVIA.Infrastructure.Services.Sales;
 
 public partial class SalesInvoiceService : ISalesInvoiceService
 {
-    public async Task<Result> CancelAsync(int id, bool force = false, string? cancellationReason = null, CancellationToken cancellationToken = default)
+    public async Task<Result> CancelInvoiceAsync(int id, string? cancellationReason = null, CancellationToken cancellationToken = default, bool force = false)
     {
         // İptal işlemi atomik: invoice status + ödeme sıfırlama + cari hareketler
         // + cari bakiye + audit log → ya hepsi başarılı, ya hepsi rollback.
@@ -88,7 +88,7 @@ public partial class SalesInvoiceService : ISalesInvoiceService
                 }
 
                 // İrsaliyelerin faturalanma etkisi bu iptalle geri alınır.
-                await ApplyDeliveryInvoicedAsync(invoice.Id, -1, cancellationToken);
+                await AdjustLinkedInvoicedQuantitiesAsync(invoice.Id, -1, cancellationToken);
             }
 
             // Denetim izi (iptal audit)

@@ -12,7 +12,7 @@ namespace CYRIVIA.Infrastructure.Services.Sales;
 
 public partial class SalesInvoiceService : ISalesInvoiceService
 {
-    public async Task<PagedResult<SalesInvoiceDto>> GetPagedInvoicesAsync(InvoiceFilterDto filter, CancellationToken cancellationToken = default)
+    public async Task<PagedResult<SalesInvoiceDto>> GetInvoicesAsync(InvoiceFilterDto filter, CancellationToken cancellationToken = default)
     {
         try
         {
@@ -142,7 +142,7 @@ public partial class SalesInvoiceService : ISalesInvoiceService
             return new PagedResult<SalesInvoiceDto>(
                 entities.Select(x => 
                 {
-                    var dto = ToDto(x.Entity);
+                    var dto = MapToDto(x.Entity);
                     dto.LineCount = x.LineCount;
                     dto.TotalQty = x.TotalQty;
                     dto.VoucherId = x.Voucher?.Id;

@@ -36,8 +36,8 @@ public partial class SalesInvoiceService : ISalesInvoiceService
                 return Result<SalesInvoiceDto>.Failure($"İrsaliye bulunamadı. ID: {deliveryNoteId}");
             }
 
-            // Sadece onaylanmış veya teslim edilmiş irsaliyeler faturalandırılabilir
-            if (deliveryNote.Status != DeliveryNoteStatus.Delivered && deliveryNote.Status != DeliveryNoteStatus.Confirmed)
+            // Sadece sevk edilmiş (onaylanıp stoğu düşülmüş) veya teslim edilmiş irsaliyeler faturalandırılabilir
+            if (deliveryNote.Status != DeliveryNoteStatus.Delivered && deliveryNote.Status != DeliveryNoteStatus.Shipped)
             {
                 return Result<SalesInvoiceDto>.Failure("Sadece onaylanmış veya teslim edilmiş irsaliyelerden fatura kesilebilir.");
             }
@@ -243,7 +243,7 @@ public partial class SalesInvoiceService : ISalesInvoiceService
             if (invoice == null)
                 return Result.Failure($"Fatura bulunamadı. ID: {dto.InvoiceId}");
 
-            if (invoice.Status != InvoiceStatus.Confirmed && invoice.Status != InvoiceStatus.Submitted)
+            if (invoice.Status != InvoiceStatus.Approved && invoice.Status != InvoiceStatus.Sent)
                 return Result.Failure("Sadece onaylanmış/gönderilmiş faturalara ödeme kaydedilebilir.");
 
             // The payment is capped at the remaining amount, so PaidAmount never exceeds

@@ -102,6 +102,18 @@ public class SalesOrderService : ISalesOrderService
         var urunHatasi = await UrunleriDenetleAsync(context, dto.Details.Select(d => d.ProductId), cancellationToken);
         if (urunHatasi != null) return Result<SalesOrderDto>.Failure(urunHatasi);
 
+        // Aynı belge yeniden gönderildiyse (ClientOperationKey) mevcut sipariş döner.
+        if (!string.IsNullOrWhiteSpace(dto.ClientOperationKey))
+        {
+            var mevcutId = await context.Set<SalesOrder>()
+                .Where(o => o.ClientOperationKey == dto.ClientOperationKey)
+                .Select(o => (int?)o.Id).FirstOrDefaultAsync(cancellationToken);
+            if (mevcutId.HasValue) return await GetOrderByIdAsync(mevcutId.Value, cancellationToken);
+        }
+        var sevkAdresi = dto.ShippingAddressId ?? await SevkAdresiAsync(context, dto.CustomerId, dto.CustomerBranchId, cancellationToken);
+        if (sevkAdresi == null)
+            return Result<SalesOrderDto>.Failure("Müşterinin sevk adresi bulunamadı.");
+
         var numara = await GenerateOrderNumberAsync(cancellationToken);
         if (!numara.IsSuccess) return Result<SalesOrderDto>.Failure(numara.ErrorMessage!);
 
@@ -112,7 +124,7 @@ public class SalesOrderService : ISalesOrderService
             SalesChannel = dto.SalesChannel ?? "MANUAL",
             CustomerId = dto.CustomerId,
             CustomerBranchId = dto.CustomerBranchId,
-            ShippingAddressId = dto.ShippingAddressId,
+            ShippingAddressId = sevkAdresi.Value,
             SalespersonCode = dto.SalespersonCode,
             SalespersonName = dto.SalespersonName,
             RequestedDeliveryDate = dto.RequestedDeliveryDate,
@@ -120,6 +132,8 @@ public class SalesOrderService : ISalesOrderService
             PaymentTermId = dto.PaymentTermId,
             CurrencyId = dto.CurrencyId,
             ExchangeRate = dto.ExchangeRate <= 0 ? 1m : dto.ExchangeRate,
+            SourceQuotationId = dto.SourceQuotationId,
+            ClientOperationKey = string.IsNullOrWhiteSpace(dto.ClientOperationKey) ? null : dto.ClientOperationKey,
             CustomerPOReference = dto.CustomerPOReference,
             CostCenterId = dto.CostCenterId,
             Notes = dto.Notes,
@@ -182,7 +196,10 @@ public class SalesOrderService : ISalesOrderService
         order.SalesChannel = dto.SalesChannel ?? order.SalesChannel;
         order.CustomerId = dto.CustomerId;
         order.CustomerBranchId = dto.CustomerBranchId;
-        order.ShippingAddressId = dto.ShippingAddressId;
+        var sevkAdresi = dto.ShippingAddressId ?? await SevkAdresiAsync(context, dto.CustomerId, dto.CustomerBranchId, cancellationToken);
+        if (sevkAdresi == null)
+            return Result<SalesOrderDto>.Failure("Müşterinin sevk adresi bulunamadı.");
+        order.ShippingAddressId = sevkAdresi.Value;
         order.SalespersonCode = dto.SalespersonCode;
         order.SalespersonName = dto.SalespersonName;
         order.RequestedDeliveryDate = dto.RequestedDeliveryDate;
@@ -489,6 +506,22 @@ public class SalesOrderService : ISalesOrderService
         return (order, null);
     }
 
+    /// <summary>
+    /// Sevk adresi verilmezse: şubenin, yoksa müşterinin sevk adresi (önce varsayılan).
+    /// </summary>
+    private static async Task<int?> SevkAdresiAsync(CyriviaDbContext context, int customerId, int? branchId, CancellationToken ct)
+    {
+        foreach (var sahip in new[] { branchId, customerId }.Where(i => i is > 0).Select(i => i!.Value))
+        {
+            var adres = await context.Set<Address>()
+                .Where(a => a.EntityType == "BusinessPartner" && a.EntityId == sahip && a.IsActive && !a.IsDeleted)
+                .OrderByDescending(a => a.IsShippingAddress).ThenByDescending(a => a.IsDefault).ThenBy(a => a.Id)
+                .Select(a => (int?)a.Id).FirstOrDefaultAsync(ct);
+            if (adres.HasValue) return adres;
+        }
+        return null;
+    }
+
     private static async Task<string?> UrunleriDenetleAsync(CyriviaDbContext context, IEnumerable<int> productIds, CancellationToken ct)
     {
         var ids = productIds.Distinct().ToList();
@@ -605,7 +638,6 @@ public class SalesOrderService : ISalesOrderService
             LineTotal = d.LineTotal,
             WarehouseId = d.WarehouseId,
             RequestedDeliveryDate = d.RequestedDeliveryDate,
-            ShippedQuantity = d.ShippedQuantity,
             InvoicedQuantity = d.InvoicedQuantity,
             IsFullyInvoiced = d.InvoicedQuantity >= d.OrderedQuantity && d.OrderedQuantity > 0,
         }).ToList(),

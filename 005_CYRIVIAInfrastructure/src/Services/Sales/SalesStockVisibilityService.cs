@@ -1,6 +1,7 @@
 using CYRIVIA.Application.Common;
 using CYRIVIA.Application.Interfaces.Sales;
 using CYRIVIA.Domain.Entities.MDM;
+using CYRIVIA.Domain.Entities.Production;
 using CYRIVIA.Domain.Enums;
 using CYRIVIA.Domain.Helpers;
 using CYRIVIA.Infrastructure.Data;
@@ -132,9 +133,9 @@ public class SalesStockVisibilityService : ISalesStockVisibilityService
             // Üretim ile paketleme emirlerinde kalan (planlanan − gerçekleşen) miktar.
             var uretimKalanlari = await ctx.ProductionOrders.AsNoTracking()
                 .Where(o => !o.IsDeleted && pids.Contains(o.ProductId)
-                            && (o.Status == UretimEmriDurumu.Planlandi
-                                || o.Status == UretimEmriDurumu.Uretiliyor
-                                || o.Status == UretimEmriDurumu.Bekliyor))
+                            && (o.Status == ProductionStatus.Planned
+                                || o.Status == ProductionStatus.InProgress
+                                || o.Status == ProductionStatus.Released))
                 .Select(o => new { o.ProductId, o.UnitId, o.PlannedQuantity, o.ActualQuantity })
                 .ToListAsync(ct);
             var paketlemeKalanlari = await ctx.PackagingOrderLines.AsNoTracking()
@@ -142,10 +143,10 @@ public class SalesStockVisibilityService : ISalesStockVisibilityService
                           o => o.Id, (l, o) => new { l, o })
                     .Where(x => !x.l.IsDeleted && !x.o.IsDeleted
                                 && pids.Contains(x.l.TargetProductId)
-                                && (x.o.Status == PaketlemeEmriDurumu.Onaylandi
-                                    || x.o.Status == PaketlemeEmriDurumu.Uretiliyor
-                                    || x.o.Status == PaketlemeEmriDurumu.Bekliyor)
-                                && x.l.Status != PaketlemeSatiriDurumu.Cancelled)
+                                && (x.o.Status == PackagingOrderStatus.Released
+                                    || x.o.Status == PackagingOrderStatus.InProgress
+                                    || x.o.Status == PackagingOrderStatus.Planned)
+                                && x.l.Status != PackagingLineStatus.Cancelled)
                     .Select(x => new
                     {
                         x.l.TargetProductId, x.l.UnitId, x.l.PlannedQuantity,
@@ -162,8 +163,8 @@ public class SalesStockVisibilityService : ISalesStockVisibilityService
                             && pids.Contains(x.d.ProductId)
                             && x.d.ProductionOrderId == null
                             && x.d.PackagingOrderId == null
-                            && x.p.Status != UretimPlanDurumu.Iptal
-                            && x.p.Status != UretimPlanDurumu.Tamamlandi)
+                            && x.p.Status != ProductionPlanStatus.Cancelled
+                            && x.p.Status != ProductionPlanStatus.Completed)
                 .Select(x => new { x.d.ProductId, x.d.UnitId, x.d.PlannedQuantity, x.d.NetRequirement })
                 .ToListAsync(ct);
 

@@ -56,7 +56,7 @@ public static class AmbalajFaktoruCozucu
                 TanimTaban = b.PackageDefinitionId != null
                     ? ctx.ProductPackageDefinitions
                         .Where(d => d.Id == b.PackageDefinitionId)
-                        .Select(d => d.TotalBaseQuantity)
+                        .Select(d => (decimal?)d.TotalBaseQuantity)
                         .FirstOrDefault()
                     : null,
             })
@@ -105,7 +105,7 @@ public static class AmbalajFaktoruCozucu
                             .FirstOrDefault() == "KOL")
             .OrderByDescending(d => d.IsDefault)
             .ThenBy(d => d.Id)
-            .Select(d => d.TotalBaseQuantity)
+            .Select(d => (decimal?)d.TotalBaseQuantity)
             .FirstOrDefaultAsync(ct);
 
         if (baseMiktari is > 0)
@@ -132,7 +132,7 @@ public static class AmbalajFaktoruCozucu
                 .Select(u => u.UnitCode)
                 .FirstOrDefault() == "AD" ? 0 : 1)
             .ThenBy(c => c.Id)
-            .Select(c => c.ConversionFactor)
+            .Select(c => (decimal?)c.ConversionFactor)
             .FirstOrDefaultAsync(ct);
 
         if (dönüşüm is > 0)

@@ -29,7 +29,7 @@ public class InventoryService : IInventoryService
         try
         {
             await using var context = await _contextFactory.CreateDbContextAsync(cancellationToken);
-            var satirlar = await context.InventoryLots.AsNoTracking()
+            var satirlar = await context.Set<InventoryLot>().AsNoTracking()
                 .Where(l => l.WarehouseId == warehouseId && l.IsActive && !l.IsDeleted && l.Quantity > 0)
                 .GroupBy(l => new { l.ProductId, l.Product.ProductCode, l.Product.ProductName, l.UnitId, l.Unit.UnitCode })
                 .Select(g => new InventorySummaryDto

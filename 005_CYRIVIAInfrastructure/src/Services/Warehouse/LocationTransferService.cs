@@ -30,7 +30,7 @@ public class LocationTransferService : ILocationTransferService
         try
         {
             await using var context = await _contextFactory.CreateDbContextAsync(cancellationToken);
-            var lot = await context.InventoryLots.FirstOrDefaultAsync(l => l.Id == lotId && !l.IsDeleted, cancellationToken);
+            var lot = await context.Set<InventoryLot>().FirstOrDefaultAsync(l => l.Id == lotId && !l.IsDeleted, cancellationToken);
             if (lot == null)
                 return Result<string>.Failure("Lot bulunamadı.");
             var hedef = await context.WarehouseLocations
@@ -55,7 +55,7 @@ public class LocationTransferService : ILocationTransferService
             if (eski.HasValue)
             {
                 var eskiId = eski.Value;
-                var dolu = await context.InventoryLots
+                var dolu = await context.Set<InventoryLot>()
                     .Where(InventoryLotPredicates.RaftaDuruyor)
                     .AnyAsync(l => l.LocationId == eskiId && l.Id != lot.Id, cancellationToken);
                 if (!dolu)
@@ -94,7 +94,7 @@ public class LocationTransferService : ILocationTransferService
         CyriviaDbContext ctx, int lotId, int productId, int? fromLocationId, int toLocationId,
         decimal quantity, string? movedBy, string? source, CancellationToken ct = default)
     {
-        ctx.LocationMovements.Add(new LocationMovement
+        ctx.Set<LocationMovement>().Add(new LocationMovement
         {
             InventoryLotId = lotId,
             ProductId = productId,

@@ -330,7 +330,7 @@ public partial class ReturnReceiptService : IReturnReceiptService
             // transaction.
             await context.SaveChangesAsync(ct);
 
-            await DamgalaIadeAlaniAsync(
+            await ApplyLocationFulnessAsync(
                 context, defaultLocation, damgaliEklenenLotlar, userId, ct);
             // Stamping changes are saved separately; nothing is visible outside until the commit.
             await context.SaveChangesAsync(ct);

@@ -4,7 +4,6 @@ using CYRIVIA.Application.Interfaces.Warehouse;
 using CYRIVIA.Domain.Entities.Sales;
 using CYRIVIA.Domain.Entities.Warehouse;
 using CYRIVIA.Infrastructure.Data;
-using CYRIVIA.Infrastructure.Services.Common;
 using CYRIVIA.Infrastructure.Services.Gartevia;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;

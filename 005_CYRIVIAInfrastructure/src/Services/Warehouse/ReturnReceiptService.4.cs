@@ -1,4 +1,3 @@
-using CYRIVIA.Application.DTOs.Common;
 using CYRIVIA.Application.DTOs.Warehouse;
 using CYRIVIA.Application.Interfaces;
 using CYRIVIA.Domain.Entities.Sales;

@@ -1,4 +1,3 @@
-using CYRIVIA.Application.Common.Interfaces;
 using CYRIVIA.Domain.Entities.Sales;
 using CYRIVIA.Infrastructure.Data;
 using CYRIVIA.Infrastructure.Services.Gartevia;
@@ -121,7 +120,7 @@ public partial class ReturnReceiptService : IReturnReceiptService
             // The union keeps products that appear only on receipts. They get an invoice quantity
             // of 0 and show up as over.
             var productIds = faturaMiktar.Keys.Union(kabul.Keys).Distinct().ToList();
-            var urunAdlari = await UrunAdlariAsync(db, productIds, ct);
+            var urunAdlari = await GetProductLabelsAsync(productIds, db, ct);
             foreach (var pid in productIds)
             {
                 var fat = faturaMiktar.GetValueOrDefault(pid);
@@ -149,7 +148,7 @@ public partial class ReturnReceiptService : IReturnReceiptService
                 sonuc.Status = "MalKabulYok";
                 sonuc.StatusText = "Mal Kabul Yok";
                 sonuc.Summary = "Bu iade için depo mal kabulü yapılmamış — stok faturadan (karantina-bekler) girecek.";
-                sonuc.Candidates = await AdaylariGetirAsync(db, ct0, invDate, ct);
+                sonuc.Candidates = await GetPotentialReturnsAsync(ct0, invDate, db, ct);
             }
             else
             {

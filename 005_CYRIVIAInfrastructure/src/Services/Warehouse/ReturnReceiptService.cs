@@ -1,10 +1,5 @@
 using ClosedXML.Excel;
 using CYRIVIA.Application.Common;
-using CYRIVIA.Application.DTOs.Earchives;
-using CYRIVIA.Application.DTOs.Responses;
-using CYRIVIA.Application.Services.Einvoice;
-using CYRIVIA.Application.Interfaces.Services.Warehouse;
-using CYRIVIA.Application.Services.Sales;
 using CYRIVIA.Domain.Entities.Sales;
 using CYRIVIA.Domain.Entities.Warehouse;
 using CYRIVIA.Domain.Enums;

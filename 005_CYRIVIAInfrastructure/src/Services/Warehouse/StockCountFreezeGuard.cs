@@ -1,11 +1,12 @@
 using CYRIVIA.Domain.Entities.Warehouse;
+using CYRIVIA.Domain.Enums;
 using CYRIVIA.Infrastructure.Data;
 using Microsoft.EntityFrameworkCore;
 
 namespace CYRIVIA.Infrastructure.Services.Warehouse;
 
 /// <summary>
-/// Depoda Status==InProgress ve FreezeMode.Total olan bir sayım varsa stok
+/// Depoda Status==InProgress ve FreezeMode.MovementBlock olan bir sayım varsa stok
 /// hareketlerini bloklar.
 /// </summary>
 public static class StockCountFreezeGuard
@@ -20,7 +21,7 @@ public static class StockCountFreezeGuard
         return await context.StockCounts.AsNoTracking()
             .Where(sc => sc.WarehouseId == warehouseId
                       && sc.Status == StockCountStatus.InProgress
-                      && sc.FreezeMode == FreezeMode.Total)
+                      && sc.FreezeMode == StockCountFreezeMode.MovementBlock)
             .OrderBy(sc => sc.Id)   // deterministik hata mesajı
             .Select(sc => sc.CountNumber)
             .FirstOrDefaultAsync(cancellationToken);

@@ -1,6 +1,7 @@
 using CYRIVIA.Application.Common;
 using CYRIVIA.Application.Interfaces.Accounting;
 using CYRIVIA.Application.Interfaces.Warehouse;
+using CYRIVIA.Domain.Entities.Purchasing;
 using CYRIVIA.Domain.Entities.Warehouse;
 using CYRIVIA.Domain.Enums;
 using CYRIVIA.Infrastructure.Services.SystemAdmin;
@@ -291,7 +292,7 @@ namespace CYRIVIA.Infrastructure.Services.Warehouse
                 if (adjustedByUserId.HasValue && !stockCount.ApprovedBy.HasValue)
                     stockCount.ApprovedBy = adjustedByUserId;
 
-                var warehouseName = await context.Set<MDM.Warehouse>().AsNoTracking()
+                var warehouseName = await context.Set<Domain.Entities.MDM.Warehouse>().AsNoTracking()
                     .Where(w => w.Id == stockCount.WarehouseId).Select(w => w.WarehouseName)
                     .FirstOrDefaultAsync(cancellationToken) ?? $"Depo #{stockCount.WarehouseId}";
                 context.Denetle("Depo", "Approve", "StockCount", stockCount.Id,
@@ -402,7 +403,7 @@ namespace CYRIVIA.Infrastructure.Services.Warehouse
                         }
                     }
 
-                    var warehouseName = await context.Set<MDM.Warehouse>().AsNoTracking()
+                    var warehouseName = await context.Set<Domain.Entities.MDM.Warehouse>().AsNoTracking()
                         .Where(w => w.Id == stockCount.WarehouseId).Select(w => w.WarehouseName)
                         .FirstOrDefaultAsync(cancellationToken) ?? $"Depo #{stockCount.WarehouseId}";
                     context.Denetle("Depo", "Confirm", "StockCount", stockCount.Id,
@@ -572,7 +573,7 @@ public async Task<Result> CancelCountAsync(int stockCountId, int? userId = null,
         stockCount.Status = StockCountStatus.Cancelled;
         stockCount.ModifiedBy = userId;
 
-        var warehouseName = await context.Set<MDM.Warehouse>().AsNoTracking()
+        var warehouseName = await context.Set<Domain.Entities.MDM.Warehouse>().AsNoTracking()
             .Where(w => w.Id == stockCount.WarehouseId).Select(w => w.WarehouseName)
             .FirstOrDefaultAsync(cancellationToken) ?? $"Depo #{stockCount.WarehouseId}";
         context.Denetle("Depo", "Cancel", "StockCount", stockCount.Id,

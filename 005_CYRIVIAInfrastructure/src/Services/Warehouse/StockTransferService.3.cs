@@ -83,64 +83,27 @@ public partial class StockTransferService : IStockTransferService
     }
 
     /// <summary>
-    /// Sevk edilen ürünlerin InventoryLot miadlarýný üretim e-Ýrsaliye (stok giriþ) miadlarý ile senkronize eder.
+    /// Lotu olan ve tarihi boş kalemlere lotun üretim ve son kullanma tarihini yazar (e-İrsaliye
+    /// ve fatura satırları bu tarihleri okur). Dolu tarihler değişmez; kaydetmek çağıranın işidir.
     /// </summary>
     private static async Task ApplyLotManufacturingDatesAsync(
         CyriviaDbContext context,
         IEnumerable<StockTransferDetail> details,
         CancellationToken cancellationToken)
     {
-        // Only lines pointing at a lot take part; several lines can share one lot, so ids are made
-        // distinct to update each lot once.
-        var lotIds = details.Where(d => d.InventoryLotId.HasValue)
-            .Select(d => d.InventoryLotId!.Value)
-            .Distinct()
-            .ToList();
+        var eksik = details.Where(d => d.InventoryLotId.HasValue && (!d.ManufacturingDate.HasValue || !d.ExpiryDate.HasValue)).ToList();
+        if (eksik.Count == 0) return;
 
-        // Nothing to align when no line carries a lot; this also avoids sending an empty Contains
-        // list to the database.
-        if (!lotIds.Any()) return;
-
-        // Only lots created from a local dispatch and linked to a goods-receipt item through
-        // SyncId are aligned; all other lots keep their own dates.
-        var lots = await context.Set<InventoryLot>()
-            .Where(l => lotIds.Contains(l.Id) && l.DataSource == "LocalDispatch" && l.SyncId != null)
-            .ToListAsync(cancellationToken);
-
-        if (!lots.Any()) return;
-
-        // SyncId holds the Id of an InventoryEntryItem, so these values are matched against entry
-        // item keys below.
-        var syncIds = lots.Select(l => l.SyncId!.Value).Distinct().ToList();
-
-        // InventoryEntry is included because the lot number is read from the parent entry, not
-        // from the item.
-        var entryItems = await context.Set<InventoryEntryItem>()
-            .Include(ii => ii.InventoryEntry)
-            .Where(ii => syncIds.Contains(ii.Id))
-            .ToListAsync(cancellationToken);
-
-        // The lots are tracked by this context, so the changes here are written only when the
-        // caller saves the same context.
-        foreach (var lot in lots)
+        var lotIds = eksik.Select(d => d.InventoryLotId!.Value).Distinct().ToList();
+        var lots = await context.Set<InventoryLot>().AsNoTracking()
+            .Where(l => lotIds.Contains(l.Id))
+            .Select(l => new { l.Id, l.ManufacturingDate, l.ExpiryDate })
+            .ToDictionaryAsync(l => l.Id, cancellationToken);
+        foreach (var detail in eksik)
         {
-            var match = entryItems.FirstOrDefault(e => e.Id == lot.SyncId!.Value);
-            // A lot whose receipt item no longer exists is left unchanged.
-            if (match == null) continue;
-
-            // Each date is copied only when the receipt has it, so a missing receipt date never
-            // clears a date already on the lot.
-            if (match.ProductionDate.HasValue)
-                lot.ProductionDate = match.ProductionDate.Value;
-
-            if (match.ExpiryDate.HasValue)
-                lot.ExpiryDate = match.ExpiryDate.Value;
-
-            // The lot number is replaced only by a non-blank entry lot number that differs from
-            // the current one.
-            if (match.InventoryEntry != null && !string.IsNullOrWhiteSpace(match.InventoryEntry.LotNo)
-                && lot.LotNumber != match.InventoryEntry.LotNo)
-                lot.LotNumber = match.InventoryEntry.LotNo;
+            if (!lots.TryGetValue(detail.InventoryLotId!.Value, out var lot)) continue;
+            detail.ManufacturingDate ??= lot.ManufacturingDate;
+            detail.ExpiryDate ??= lot.ExpiryDate;
         }
     }
 

@@ -26,7 +26,7 @@ public partial class StockTransferService : IStockTransferService
             await using var context = await _contextFactory.CreateDbContextAsync(cancellationToken);
 
             // The quality check compares the enum values as ints, so only lots whose status has
-            // the same number as Healthy pass. The Includes load the navigations the DTO reads
+            // the same number as Approved pass. The Includes load the navigations the DTO reads
             // codes and names from.
             var lots = await context.Set<InventoryLot>()
                 .Include(l => l.Product)
@@ -35,7 +35,7 @@ public partial class StockTransferService : IStockTransferService
                 .Where(l => l.WarehouseId == fromWarehouseId
                     && l.ProductId == productId
                     && l.AvailableQuantity > 0
-                    && (int)l.QualityStatus == (int)CyriviaQualityStatus.Healthy)
+                    && (int)l.QualityStatus == (int)QualityStatus.Approved)
                 .OrderBy(l => l.ExpiryDate)
                 .ToListAsync(cancellationToken);
 

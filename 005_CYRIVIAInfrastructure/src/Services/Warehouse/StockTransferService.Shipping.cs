@@ -9,6 +9,7 @@ using CYRIVIA.Domain.Entities.Warehouse;
 using CYRIVIA.Domain.Enums;
 using CYRIVIA.Infrastructure.Data;
 using CYRIVIA.Infrastructure.Services.Gartevia;
+using CYRIVIA.Infrastructure.Services.Notifications;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 
@@ -83,7 +84,7 @@ public partial class StockTransferService
                 transfer.Notes = string.IsNullOrWhiteSpace(transfer.Notes) ? dto.Notes : transfer.Notes + "\n" + dto.Notes;
             await context.SaveChangesAsync(cancellationToken);
 
-            await HareketYazAsync(transfer, transfer.FromWarehouse?.WarehouseName, InventoryTransactionType.Out, -1, d => d.ShippedQuantity, cancellationToken);
+            await HareketYazAsync(transfer, transfer.FromWarehouse?.WarehouseName, InventoryTransactionType.Transfer, -1, d => d.ShippedQuantity, cancellationToken);
             _logger.LogInformation("Transfer sevk edildi: {TransferNumber}", transfer.TransferNumber);
             return Result<StockTransferDto>.Success(MapToDto(transfer));
         }
@@ -165,7 +166,7 @@ public partial class StockTransferService
                 transfer.Notes = string.IsNullOrWhiteSpace(transfer.Notes) ? dto.Notes : transfer.Notes + "\n" + dto.Notes;
             await context.SaveChangesAsync(cancellationToken);
 
-            await HareketYazAsync(transfer, transfer.ToWarehouse?.WarehouseName, InventoryTransactionType.In, 1, d => d.ReceivedQuantity, cancellationToken);
+            await HareketYazAsync(transfer, transfer.ToWarehouse?.WarehouseName, InventoryTransactionType.Transfer, 1, d => d.ReceivedQuantity, cancellationToken);
             _logger.LogInformation("Transfer teslim alındı: {TransferNumber}", transfer.TransferNumber);
             return Result<StockTransferDto>.Success(MapToDto(transfer));
         }
@@ -175,6 +176,8 @@ public partial class StockTransferService
             return Result<StockTransferDto>.Failure($"Transfer teslim alınamadı: {ex.Message}");
         }
     }
+
+    private static bool IsUniqueViolation(DbUpdateException ex) => DbErrors.IsUniqueViolation(ex);
 
     /// <summary>e-İrsaliye gönderildiğinde stok çıkışı: tüm istenen miktar sevk edilir; yetmezse hata fırlatır.</summary>
     private async Task<List<StockTransferDetail>> ApplyEDispatchShipAsync(CyriviaDbContext context, StockTransfer transfer, CancellationToken cancellationToken)
@@ -374,24 +377,16 @@ public partial class StockTransferService
         return (despatch, satirlar);
     }
 
-    /// <summary>Hedef depoya "transfer yolda" bildirimi; bildirim hatası sevki bozmaz.</summary>
+    /// <summary>"Transfer yolda" bildirimi (yönetici rolüne); bildirim hatası sevki bozmaz.</summary>
     private async Task TransferYoldaBildirimiAsync(StockTransfer transfer, CancellationToken cancellationToken)
     {
         try
         {
-            await using var context = await _contextFactory.CreateDbContextAsync(cancellationToken);
-            await context.AddAsync(new Notification
-            {
-                RecordStatus = RecordStatus.Active,
-                RecordDate = DateTime.Now,
-                Title = $"Transfer yolda: {transfer.TransferNumber}",
-                Body = $"{transfer.FromWarehouse?.WarehouseName} → {transfer.ToWarehouse?.WarehouseName} sevk edildi; hedef depoda teslim alınmayı bekliyor.",
-                Type = "StockTransferShipped",
-                RelatedEntityType = nameof(StockTransfer),
-                RelatedEntityId = transfer.Id,
-                Priority = NotificationPriority.Normal,
-            }, cancellationToken);
-            await context.SaveChangesAsync(cancellationToken);
+            await RoleNotifier.SendToRoleAsync(_contextFactory, "ADMIN",
+                $"Transfer yolda: {transfer.TransferNumber}",
+                $"{transfer.FromWarehouse?.WarehouseName} → {transfer.ToWarehouse?.WarehouseName} sevk edildi; hedef depoda teslim alınmayı bekliyor.",
+                NotificationCategory.Inventory, NotificationPriority.Normal,
+                nameof(StockTransfer), transfer.Id, transfer.TransferNumber, null, cancellationToken);
         }
         catch (Exception ex)
         {

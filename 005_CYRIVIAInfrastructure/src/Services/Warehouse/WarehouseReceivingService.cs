@@ -427,6 +427,53 @@ public class WarehouseReceivingService : IWarehouseReceivingService
     }
 
     /// <summary>
+    /// Reddedilmiş teslimi yeniden kabule sunar: teslime hazır ve kalite bekliyor durumuna döner,
+    /// red bilgisi temizlenir; önceki red nedeni denetim kaydında kalır.
+    /// </summary>
+    public async Task<Result<HandoffDto>> ResubmitHandoffAsync(
+        int handoffId,
+        int userId,
+        CancellationToken cancellationToken = default)
+    {
+        try
+        {
+            using var context = await _contextFactory.CreateDbContextAsync(cancellationToken);
+
+            var handoff = await context.Set<ProductionWarehouseHandoff>()
+                .Include(h => h.Product)
+                .Include(h => h.Unit)
+                .Include(h => h.TargetWarehouse)
+                .FirstOrDefaultAsync(h => h.Id == handoffId, cancellationToken);
+
+            if (handoff == null)
+                return Result<HandoffDto>.Failure($"Teslim kaydı bulunamadı: {handoffId}");
+            if (handoff.Status != HandoffStatus.Rejected)
+                return Result<HandoffDto>.Failure($"Yalnız reddedilmiş teslim yeniden sunulabilir. Mevcut durum: {handoff.Status}");
+
+            var oncekiNeden = handoff.RejectionReason;
+            handoff.Status = HandoffStatus.Ready;
+            handoff.QualityStatus = HandoffQualityStatus.Bekliyor;
+            handoff.RejectedBy = null;
+            handoff.RejectedDate = null;
+            handoff.RejectionReason = null;
+            handoff.ModifiedBy = userId;
+            handoff.ModifiedDate = DateTime.UtcNow;
+
+            context.Denetle("Depo", "Resubmit", "ProductionWarehouseHandoff", handoffId,
+                $"Teslim yeniden sunuldu: {handoff.HandoffNumber} — lot {handoff.LotNumber}; önceki red nedeni: {oncekiNeden}",
+                handoff.HandoffNumber);
+            await context.SaveChangesAsync(cancellationToken);
+
+            return Result<HandoffDto>.Success(MapToDto(handoff));
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Teslim yeniden sunulurken hata: HandoffId={HandoffId}", handoffId);
+            return Result<HandoffDto>.Failure($"Teslim yeniden sunulamadı: {ex.Message}");
+        }
+    }
+
+    /// <summary>
     /// Teslimi kabul et ve Inventory Lot oluştur
     /// </summary>
     public async Task<Result<CYRIVIA.Application.DTOs.InventoryLotDto>> ConfirmAndCreateInventoryAsync(

@@ -1,0 +1,14 @@
+namespace CYRIVIA.Domain.Entities.Integration;
+
+/// <summary>
+/// Bir senkronizasyon işinin tek çalıştırma kaydı.
+/// </summary>
+public class SyncJobLog : BaseEntity
+{
+    public int SyncJobId { get; set; }
+    public virtual SyncJob? SyncJob { get; set; }
+    public DateTime StartTime { get; set; }
+    public DateTime? EndTime { get; set; }
+    public SyncStatus Status { get; set; }
+    public string? ExecutedBy { get; set; }
+}

@@ -1,0 +1,11 @@
+namespace CYRIVIA.Desktop.Services.Accounting;
+
+/// <summary>Bilanço / gelir tablosu satırının türü.</summary>
+public enum StatementRowKind
+{
+    Line,
+    Header,
+    Subtotal,
+    GrandTotal,
+    Spacer
+}

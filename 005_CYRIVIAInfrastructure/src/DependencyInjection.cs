@@ -56,12 +56,17 @@ namespace CYRIVIA.Infrastructure
             services.AddHttpClient();
             services.AddScoped<CYRIVIA.Application.Interfaces.MDM.IPackageDefinitionProvider, Services.MDM.PackageDefinitionProvider>();
             services.AddScoped<Services.Sales.IBranchBulkOrderService, Services.Sales.BranchBulkOrderService>();
+            services.AddScoped<Services.Sales.IBulkOrderImportService, Services.Sales.BulkOrderImportService>();
 
             // Gartevia e-Fatura (REST) ve e-İrsaliye (SOAP): adresler ve kullanıcı "Gartevia" ayar bölümünden.
             services.Configure<Services.Gartevia.GarteviaSettings>(configuration.GetSection(Services.Gartevia.GarteviaSettings.SectionName));
             services.AddHttpClient<Services.Gartevia.IGarteviaClient, Services.Gartevia.GarteviaClient>();
             services.AddHttpClient<Services.Gartevia.IEDespatchService, Services.Gartevia.EDespatchService>();
             services.AddScoped<Services.Gartevia.IEDispatchPdfReader, Services.Gartevia.EDispatchPdfReader>();
+            services.AddScoped<Services.Gartevia.IEInvoiceService, Services.Gartevia.EInvoiceService>();
+
+            // Mal kabul tamamlama ekranı (CompleteGoodsReceiptViewModel) yerleştirme servisini kapsayıcıdan alır; App kaydetmez.
+            services.AddScoped<CYRIVIA.Application.Interfaces.Purchasing.IGoodsReceiptPutawayService, Services.Purchasing.GoodsReceiptPutawayService>();
 
             return services;
         }

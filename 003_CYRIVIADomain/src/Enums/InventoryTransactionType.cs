@@ -33,6 +33,12 @@ public enum InventoryTransactionType
     DamgaliIade = 10,
     [Description("İade İmha")]
     IadeImha = 11,
+    [Description("Dönüşüm")]
+    Conversion = 12,
+    [Description("Rezervasyon")]
+    Reserve = 13,
+    [Description("Karantina")]
+    Quarantine = 14,
 
     /// <summary>Servislerdeki eş adlar: giriş/çıkış, üretim tüketimi ve üretim çıkışı, transfer çıkışı.</summary>
     In = Receipt,

@@ -17,6 +17,10 @@ public abstract partial class PageViewModel : BaseViewModel
     [ObservableProperty]
     private string _pageIcon = string.Empty;
 
+    /// <summary>Set once the page's first full load has run; a later visit only refreshes.</summary>
+    [ObservableProperty]
+    private bool _isDataInitialized;
+
     /// <summary>The permission code a user needs to open the page; null or empty: everyone.</summary>
     public virtual string? RequiredPermissionCode => null;
 

@@ -11,6 +11,7 @@ using CYRIVIA.Domain.Entities.System;
 using CYRIVIA.Infrastructure.Pdks.Entities;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage;
+using Microsoft.Extensions.Configuration;
 
 namespace CYRIVIA.Infrastructure.Data;
 
@@ -124,7 +125,6 @@ public partial class CyriviaDbContext : DbContext
     public DbSet<LedgerAccount> LedgerAccounts => Set<LedgerAccount>();
     public DbSet<LedgerTransaction> LedgerTransactions => Set<LedgerTransaction>();
     public DbSet<LedgerTransactionLine> LedgerTransactionLines => Set<LedgerTransactionLine>();
-    public DbSet<CYRIVIA.Domain.Entities.Finance.BankMovement> BankMovements => Set<CYRIVIA.Domain.Entities.Finance.BankMovement>();
 
     // HR module
     public DbSet<Employee> Employees => Set<Employee>();
@@ -172,6 +172,22 @@ public partial class CyriviaDbContext : DbContext
     public DbSet<CodeSequence> CodeSequences => Set<CodeSequence>();
     public DbSet<ClientMachine> ClientMachines => Set<ClientMachine>();
     public DbSet<AuditLog> AuditLogs => Set<AuditLog>();
+
+    /// <summary>
+    /// Uygulama dışından çalışan betikler için: uygulama klasöründeki appsettings.json'un
+    /// bağlantı dizesi ve sağlayıcısıyla kendi context'ini kurar.
+    /// </summary>
+    public static CyriviaDbContext CreateForMigrationScript()
+    {
+        var ayarlar = new ConfigurationBuilder()
+            .SetBasePath(AppContext.BaseDirectory)
+            .AddJsonFile("appsettings.json", optional: false)
+            .Build();
+        var secenekler = new DbContextOptionsBuilder<CyriviaDbContext>()
+            .UseCyriviaDb(ayarlar.GetConnectionString("DefaultConnection")!, ayarlar.SecilenSaglayici())
+            .Options;
+        return new CyriviaDbContext(secenekler);
+    }
 
     /// <summary>
     /// Durum geçişi: <paramref name="from"/> hâlâ bir satır veriyorsa <paramref name="configure"/>

@@ -23,6 +23,13 @@ public class SalesInvoiceDto
     public string? DeliveryNoteNumber { get; set; }
     public string? DeliveryNoteIds { get; set; }
 
+    // Liste görünümü: kalem sayısı, toplam miktar, muhasebe fişi, gelen (alış tarafı) e-Fatura mı
+    public int LineCount { get; set; }
+    public decimal TotalQty { get; set; }
+    public int? VoucherId { get; set; }
+    public string? VoucherNumber { get; set; }
+    public bool IsIncoming { get; set; }
+
     public int? BillingAddressId { get; set; }
     public string BillingAddressText { get; set; } = string.Empty;
     public string? BillingStreet { get; set; }

@@ -10,6 +10,8 @@ public interface IAccountingPostingService
     Task<AccountingPostingResult> PostSalesInvoiceAsync(int invoiceId, int userId = 0, CancellationToken ct = default);
     Task<AccountingPostingResult> PostPaymentReceiptAsync(int receiptId, CancellationToken ct = default, int? userId = null);
     Task<AccountingPostingResult> PostExpenseVoucherAsync(int expenseVoucherId, int userId, CancellationToken ct = default);
+    /// <summary>Çekin/senedin güncel durumunun (giriş, tahsile verme, tahsil, ciro, karşılıksız...) fişi.</summary>
+    Task<AccountingPostingResult> PostCheckEventAsync(int checkId, int userId, CancellationToken ct = default);
     Task<AccountingPostingResult> PostPosSettlementAsync(int receiptId, string targetBankCode, int userId, CancellationToken ct = default);
     /// <summary>Belgenin fişini ters kayıtla (storno) iptal eder.</summary>
     Task<AccountingPostingResult> ReverseVoucherAsync(string sourceModule, int sourceDocId, int userId, CancellationToken ct = default);

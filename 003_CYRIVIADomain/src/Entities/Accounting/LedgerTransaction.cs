@@ -3,7 +3,7 @@ namespace CYRIVIA.Domain.Entities.Accounting;
 /// <summary>
 /// Yevmiye fişi (muhasebe fişi). Kaynak belgeden üretilenlerde SourceModule + SourceDocumentId belgeyi gösterir.
 /// </summary>
-public class LedgerTransaction : BaseEntity
+public class LedgerTransaction : AuditableEntity
 {
     public string VoucherNumber { get; set; } = "";
     public int PeriodId { get; set; }

@@ -16,7 +16,17 @@ namespace CYRIVIA.Domain.Entities.Customer
         VISIT = 5,      // Ziyaret
         LETTER = 6,
         FAX = 7,
-        OTHER = 99
+        OTHER = 99,
+
+        // The names the screens read.
+        Phone = PHONE,
+        Email = EMAIL,
+        Meeting = MEETING,
+        VideoCall = VIDEO_CALL,
+        Visit = VISIT,
+        Letter = LETTER,
+        Fax = FAX,
+        Other = OTHER
     }
 
     /// <summary>
@@ -25,7 +35,11 @@ namespace CYRIVIA.Domain.Entities.Customer
     public enum CommunicationDirection
     {
         INCOMING = 1,
-        OUTGOING = 2
+        OUTGOING = 2,
+
+        // The names the screens read.
+        Incoming = INCOMING,
+        Outgoing = OUTGOING
     }
 
     public enum CustomerNoteType
@@ -36,7 +50,16 @@ namespace CYRIVIA.Domain.Entities.Customer
         COMPLAINT = 4,
         FEEDBACK = 5,
         REMINDER = 6,
-        WARNING = 7
+        WARNING = 7,
+
+        // The names the screens read.
+        General = GENERAL,
+        Meeting = MEETING,
+        PhoneCall = PHONE_CALL,
+        Complaint = COMPLAINT,
+        Feedback = FEEDBACK,
+        Reminder = REMINDER,
+        Warning = WARNING
     }
 
     public enum CustomerNotePriority
@@ -44,7 +67,13 @@ namespace CYRIVIA.Domain.Entities.Customer
         LOW = 1,
         NORMAL = 2,
         HIGH = 3,
-        URGENT = 4
+        URGENT = 4,
+
+        // The names the screens read.
+        Low = LOW,
+        Normal = NORMAL,
+        High = HIGH,
+        Urgent = URGENT
     }
 
     /// <summary>

@@ -26,6 +26,7 @@ public class CurrentAccountTransaction : BaseEntity
     public bool IsClosed { get; set; }
     public bool IsAccounted { get; set; }
     public DateTime? DueDate { get; set; }
+    public int? PaymentTermId { get; set; }
     public decimal AmountInLocalCurrency { get; set; }
 }
 

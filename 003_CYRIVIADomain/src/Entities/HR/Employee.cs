@@ -3,7 +3,7 @@ using System.ComponentModel.DataAnnotations.Schema;
 namespace CYRIVIA.Domain.Entities.HR;
 
 /// <summary>Personel kartı.</summary>
-public class Employee : BaseEntity
+public class Employee : AuditableEntity
 {
     public string EmployeeCode { get; set; } = string.Empty;
     /// <summary>PDKS cihazındaki kayıt numarası (eşleşmiş personelde).</summary>

@@ -1,7 +1,7 @@
 namespace CYRIVIA.Domain.Entities.HR;
 
 /// <summary>İzin talebi.</summary>
-public class LeaveRequest : BaseEntity
+public class LeaveRequest : AuditableEntity
 {
     public string RequestNumber { get; set; } = "";
     public int EmployeeId { get; set; }

@@ -8,7 +8,7 @@ namespace CYRIVIA.Domain.Entities.Production;
 /// Üretim emri: bir reçeteye (BOM) göre PlannedQuantity kadar ürün; sarfiyat ve çıktı satırları
 /// (Lines) ile partileri (Batches) taşır.
 /// </summary>
-public class ProductionOrder : BaseEntity
+public class ProductionOrder : AuditableEntity
 {
     public string OrderNumber { get; set; } = string.Empty;
     /// <summary>"Production", "Packaging" ...</summary>

@@ -198,6 +198,7 @@ public class GoodsReceiptDetail : BaseEntity
     public DateTime? ConditionAt { get; set; }
 
     // Navigation
+    [ForeignKey(nameof(ReceiptId))]
     public virtual GoodsReceipt GoodsReceipt { get; set; }
     public virtual PurchaseOrderDetail OrderDetail { get; set; }
     public virtual Product Product { get; set; }

@@ -7,7 +7,7 @@ namespace CYRIVIA.Domain.Entities.Sales;
 /// Satış siparişi. Tutarlar satırlardan toplanır (Subtotal = Σ LineTotal, TaxAmount = Σ satır
 /// KDV'si); sevk ve fatura yüzdeleri satır miktarlarından türetilir.
 /// </summary>
-public class SalesOrder : BaseEntity
+public class SalesOrder : AuditableEntity
 {
     public string OrderNumber { get; set; } = string.Empty;
     public DateTime OrderDate { get; set; }

@@ -8,25 +8,25 @@ public enum SupplierRating
     /// <summary>
     /// A - Mükemmel
     /// </summary>
-    A_EXCELLENT,
+    A,
     
     /// <summary>
     /// B - İyi
     /// </summary>
-    B_GOOD,
+    B,
     
     /// <summary>
     /// C - Ortalama
     /// </summary>
-    C_AVERAGE,
+    C,
     
     /// <summary>
     /// D - Ortalamanın altında
     /// </summary>
-    D_BELOW_AVERAGE,
+    D,
     
     /// <summary>
     /// F - Kötü
     /// </summary>
-    F_POOR
+    F
 }

@@ -93,7 +93,7 @@ public partial class CustomerBankAccountsViewModel : ModernListPageViewModel<Dom
         _navigationContext.Clear();
 
         var mainVm = _serviceProvider.GetService(typeof(MainViewModel)) as MainViewModel;
-        mainVm?.NavigateTo(targetPageType);
+        mainVm?.GoBackToOrNavigate(targetPageType);
     }
 
     protected override async Task LoadLookupsAsync()
@@ -123,7 +123,7 @@ public partial class CustomerBankAccountsViewModel : ModernListPageViewModel<Dom
                 .IgnoreQueryFilters()
                 .AsNoTracking()
                 .Where(bp => !bp.IsDeleted)
-                .Where(bp => bp.IsActive && bp.PartnerType == CYRIVIA.Domain.Enums.PartnerType.Customer && bp.ParentCustomerId == null)
+                .Where(bp => bp.IsActive && bp.PartnerType == CYRIVIA.Domain.Enums.BusinessPartnerType.Customer && bp.ParentCustomerId == null)
                 .OrderBy(bp => bp.CompanyName)
                 .ToListAsync();
             Customers = new ObservableCollection<BusinessPartner>(customers);
@@ -311,8 +311,17 @@ public partial class CustomerBankAccountsViewModel : ModernListPageViewModel<Dom
             .Include(a => a.Customer)
             .Include(a => a.Bank)
             .Include(a => a.Currency)
-            .Where(a => a.Customer.PartnerType == CYRIVIA.Domain.Enums.PartnerType.Customer)
+            .Where(a => a.Customer.PartnerType == CYRIVIA.Domain.Enums.BusinessPartnerType.Customer)
             .AsNoTracking();
+    }
+
+    protected override IQueryable<DomainCustomerBankAccount> ApplySearchFilter(IQueryable<DomainCustomerBankAccount> query, string searchText)
+    {
+        var text = searchText.Trim().ToLower();
+        return query.Where(a => (a.Customer != null && a.Customer.CompanyName != null && a.Customer.CompanyName.ToLower().Contains(text))
+                                || (a.BankName != null && a.BankName.ToLower().Contains(text))
+                                || (a.IBAN != null && a.IBAN.ToLower().Contains(text))
+                                || (a.AccountNumber != null && a.AccountNumber.Contains(text)));
     }
 
     protected override Expression<Func<DomainCustomerBankAccount, object>> GetDefaultOrderExpression()

@@ -829,11 +829,11 @@ public partial class CustomerCodeManagementViewModel : PageViewModel
 
         if (!string.IsNullOrWhiteSpace(SearchText))
         {
-            var search = Shared.Helpers.TurkishSearch.Normalize(SearchText.Trim());
+            var search = CYRIVIA.Shared.Helpers.TurkishSearch.Normalize(SearchText.Trim());
             query = query.Where(i =>
-                Shared.Helpers.TurkishSearch.NormalizedContains(i.CurrentCode, search) ||
-                Shared.Helpers.TurkishSearch.NormalizedContains(i.CompanyName, search) ||
-                Shared.Helpers.TurkishSearch.NormalizedContains(i.SuggestedCode, search));
+                CYRIVIA.Shared.Helpers.TurkishSearch.NormalizedContains(i.CurrentCode, search) ||
+                CYRIVIA.Shared.Helpers.TurkishSearch.NormalizedContains(i.CompanyName, search) ||
+                CYRIVIA.Shared.Helpers.TurkishSearch.NormalizedContains(i.SuggestedCode, search));
         }
 
         query = SelectedStatusFilter switch

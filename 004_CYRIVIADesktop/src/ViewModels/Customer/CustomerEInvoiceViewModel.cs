@@ -231,7 +231,7 @@ public partial class CustomerEInvoiceViewModel : PageViewModel
             
             var query = context.BusinessPartners
                 .AsNoTracking()
-                .Where(p => p.IsCustomer);
+                .Where(p => (p.PartnerType == CYRIVIA.Domain.Enums.BusinessPartnerType.Customer || p.PartnerType == CYRIVIA.Domain.Enums.BusinessPartnerType.Both));
 
             // Navigasyon filtresi (tek müşteri)
             if (_navigationCustomerId.HasValue)
@@ -301,7 +301,7 @@ public partial class CustomerEInvoiceViewModel : PageViewModel
             // Müşteri listesini yükle
             var allCustomers = await context.BusinessPartners
                 .AsNoTracking()
-                .Where(p => p.IsCustomer && p.IsActive)
+                .Where(p => (p.PartnerType == CYRIVIA.Domain.Enums.BusinessPartnerType.Customer || p.PartnerType == CYRIVIA.Domain.Enums.BusinessPartnerType.Both) && p.IsActive)
                 .OrderBy(p => p.CompanyName)
                 .ToListAsync();
 
@@ -311,14 +311,14 @@ public partial class CustomerEInvoiceViewModel : PageViewModel
             UpdateFilteredCustomers();
 
             // Özet
-            TotalCustomers = await context.BusinessPartners.CountAsync(p => p.IsCustomer);
+            TotalCustomers = await context.BusinessPartners.CountAsync(p => (p.PartnerType == CYRIVIA.Domain.Enums.BusinessPartnerType.Customer || p.PartnerType == CYRIVIA.Domain.Enums.BusinessPartnerType.Both));
             // The summary totals, including TotalCustomers above, count every customer, active or
             // not, and ignore all filters on the page.
-            EInvoiceUsers = await context.BusinessPartners.CountAsync(p => p.IsCustomer && p.IsEInvoiceUser);
-            EArchiveUsers = await context.BusinessPartners.CountAsync(p => p.IsCustomer && !p.IsEInvoiceUser && 
+            EInvoiceUsers = await context.BusinessPartners.CountAsync(p => (p.PartnerType == CYRIVIA.Domain.Enums.BusinessPartnerType.Customer || p.PartnerType == CYRIVIA.Domain.Enums.BusinessPartnerType.Both) && p.IsEInvoiceUser);
+            EArchiveUsers = await context.BusinessPartners.CountAsync(p => (p.PartnerType == CYRIVIA.Domain.Enums.BusinessPartnerType.Customer || p.PartnerType == CYRIVIA.Domain.Enums.BusinessPartnerType.Both) && !p.IsEInvoiceUser && 
                 p.DefaultEInvoiceScenario == EInvoiceScenario.EArsiv);
-            EDespatchUsers = await context.BusinessPartners.CountAsync(p => p.IsCustomer && p.IsEDespatchUser);
-            PaperInvoiceUsers = await context.BusinessPartners.CountAsync(p => p.IsCustomer && !p.IsEInvoiceUser && 
+            EDespatchUsers = await context.BusinessPartners.CountAsync(p => (p.PartnerType == CYRIVIA.Domain.Enums.BusinessPartnerType.Customer || p.PartnerType == CYRIVIA.Domain.Enums.BusinessPartnerType.Both) && p.IsEDespatchUser);
+            PaperInvoiceUsers = await context.BusinessPartners.CountAsync(p => (p.PartnerType == CYRIVIA.Domain.Enums.BusinessPartnerType.Customer || p.PartnerType == CYRIVIA.Domain.Enums.BusinessPartnerType.Both) && !p.IsEInvoiceUser && 
                 p.DefaultEInvoiceScenario != EInvoiceScenario.EArsiv);
 
             // Seçili müşteriyi yeni yüklenen listedeki kayıtla eşle
@@ -824,7 +824,7 @@ public partial class CustomerEInvoiceViewModel : PageViewModel
                 // TicariFatura together with the flag puts the customer in the E-Fatura group. The
                 // e-despatch flag and the alias are left as they are.
                 entity.IsEInvoiceUser = true;
-                entity.DefaultEInvoiceScenario = EInvoiceScenario.TicariFatura;
+                entity.DefaultEInvoiceScenario = EInvoiceScenario.Commercial;
                 entity.EInvoiceStartDate = DateTime.Now;
                 await context.SaveChangesAsync();
                 SuccessMessage = $"{entity.CompanyName} E-Fatura mükellefi olarak işaretlendi.";
@@ -876,7 +876,7 @@ public partial class CustomerEInvoiceViewModel : PageViewModel
                 entity.IsEDespatchUser = false;
                 // Any scenario other than EArsiv with the flag off counts as Kağıt Fatura. The
                 // alias and the e-despatch flag are cleared too, while profiles are kept.
-                entity.DefaultEInvoiceScenario = EInvoiceScenario.TemelFatura;
+                entity.DefaultEInvoiceScenario = EInvoiceScenario.Basic;
                 entity.EInvoiceAlias = null;
                 await context.SaveChangesAsync();
                 SuccessMessage = $"{entity.CompanyName} Kağıt Fatura mükellefi olarak işaretlendi.";
@@ -912,9 +912,9 @@ public partial class CustomerEInvoiceViewModel : PageViewModel
     /// </summary>
     public static string GetScenarioText(EInvoiceScenario scenario) => scenario switch
     {
-        EInvoiceScenario.TicariFatura => "Ticari Fatura",
-        EInvoiceScenario.TemelFatura => "Temel Fatura",
-        EInvoiceScenario.IhracatFaturasi => "İhracat Faturası",
+        EInvoiceScenario.Commercial => "Ticari Fatura",
+        EInvoiceScenario.Basic => "Temel Fatura",
+        EInvoiceScenario.Export => "İhracat Faturası",
         EInvoiceScenario.YolcuBeraberi => "Yolcu Beraberi",
         EInvoiceScenario.EArsiv => "E-Arşiv",
         _ => scenario.ToString()
@@ -925,8 +925,8 @@ public partial class CustomerEInvoiceViewModel : PageViewModel
         EDocumentType.EInvoice => "E-Fatura",
         EDocumentType.EDespatch => "E-İrsaliye",
         EDocumentType.EArchive => "E-Arşiv",
-        EDocumentType.EMustahsil => "E-Müstahsil",
-        EDocumentType.ESMM => "E-SMM",
+        EDocumentType.EProducerReceipt => "E-Müstahsil",
+        EDocumentType.ESelfEmploymentReceipt => "E-SMM",
         _ => type.ToString()
     };
 

@@ -83,10 +83,10 @@ namespace CYRIVIA.Desktop.ViewModels.Customer
 
         public List<EInvoiceScenarioItem> EInvoiceScenarios { get; } = new()
         {
-            new EInvoiceScenarioItem(EInvoiceScenario.CommercialInvoice, "Ticari Fatura"),
-            new EInvoiceScenarioItem(EInvoiceScenario.TemelFatura, "Temel Fatura"),
-            new EInvoiceScenarioItem(EInvoiceScenario.ExportInvoice, "İhracat Faturası"),
-            new EInvoiceScenarioItem(EInvoiceScenario.EArchiveInvoice, "E-Arşiv Fatura")
+            new EInvoiceScenarioItem(EInvoiceScenario.Commercial, "Ticari Fatura"),
+            new EInvoiceScenarioItem(EInvoiceScenario.Basic, "Temel Fatura"),
+            new EInvoiceScenarioItem(EInvoiceScenario.Export, "İhracat Faturası"),
+            new EInvoiceScenarioItem(EInvoiceScenario.EArchive, "E-Arşiv Fatura")
         };
 
         /// <summary>
@@ -263,7 +263,7 @@ namespace CYRIVIA.Desktop.ViewModels.Customer
             // Fiyat listeleri
             var priceLists = await context.PriceLists
                 .AsNoTracking()
-                .Where(pl => pl.IsActive && pl.ListType == PriceListType.Sales)
+                .Where(pl => pl.IsActive && pl.ListType == PriceListType.Satis)
                 .OrderBy(pl => pl.Name)
                 .ToListAsync();
             PriceLists = new ObservableCollection<PriceListEntity>(priceLists);
@@ -534,9 +534,9 @@ namespace CYRIVIA.Desktop.ViewModels.Customer
             // 320 gives a Liability, Credit, Suppliers account. All three levels share these
             // values.
             var isCustomer = parts[0] == "120";
-            var acctType = isCustomer ? CYRIVIA.Domain.Entities.Finance.AccountType.Asset : CYRIVIA.Domain.Entities.Finance.AccountType.Liability;
-            var nature = isCustomer ? CYRIVIA.Domain.Entities.Finance.AccountNature.Debit : CYRIVIA.Domain.Entities.Finance.AccountNature.Credit;
-            var category = isCustomer ? CYRIVIA.Domain.Entities.Finance.AccountCategory.Customers : CYRIVIA.Domain.Entities.Finance.AccountCategory.Suppliers;
+            var acctType = isCustomer ? CYRIVIA.Domain.Entities.Finance.AccountType.ASSET : CYRIVIA.Domain.Entities.Finance.AccountType.LIABILITY;
+            var nature = isCustomer ? CYRIVIA.Domain.Entities.Finance.AccountNature.DEBIT : CYRIVIA.Domain.Entities.Finance.AccountNature.CREDIT;
+            var category = isCustomer ? CYRIVIA.Domain.Entities.Finance.AccountCategory.CURRENT_ASSETS : CYRIVIA.Domain.Entities.Finance.AccountCategory.CURRENT_LIABILITIES;
 
             // Parent level 1 (120 or 320)
             var level1Code = parts[0];
@@ -1023,7 +1023,7 @@ namespace CYRIVIA.Desktop.ViewModels.Customer
                     if (result.IsEInvoiceUser)
                     {
                         // e-Fatura user
-                        EditingEntity.DefaultEInvoiceScenario = EInvoiceScenario.CommercialInvoice;
+                        EditingEntity.DefaultEInvoiceScenario = EInvoiceScenario.Commercial;
                         if (result.Aliases?.Any() == true)
                         {
                             EditingEntity.EInvoiceAlias = result.Aliases.First().Alias;
@@ -1035,7 +1035,7 @@ namespace CYRIVIA.Desktop.ViewModels.Customer
                     else
                     {
                         // E-Archive user
-                        EditingEntity.DefaultEInvoiceScenario = EInvoiceScenario.EArchiveInvoice;
+                        EditingEntity.DefaultEInvoiceScenario = EInvoiceScenario.EArchive;
                         EditingEntity.EInvoiceAlias = null; // Clear Alias for e-archive users
                         TaxQueryMessage = $"ℹ E-Arşiv kullanıcısı (e-Fatura mükellefi değil): {result.Title ?? taxNumber}";
                         SuccessMessage = "E-Arşiv kullanıcısı olarak belirlendi.";
@@ -1050,7 +1050,7 @@ namespace CYRIVIA.Desktop.ViewModels.Customer
                     {
                         EditingEntity.IsEInvoiceUser = false;
                         EditingEntity.IsEDespatchUser = false;
-                        EditingEntity.DefaultEInvoiceScenario = EInvoiceScenario.EArchiveInvoice;
+                        EditingEntity.DefaultEInvoiceScenario = EInvoiceScenario.EArchive;
                         OnPropertyChanged(nameof(EditingEntity));
                     }
                     TaxQueryMessage = $"ℹ E-Arşiv kullanıcısı (sorgulanamadı): {taxNumber}";
@@ -1199,6 +1199,12 @@ namespace CYRIVIA.Desktop.ViewModels.Customer
 
         #endregion
     }
+
+    /// <summary>A customer type choice: the code stored on the customer and the label shown.</summary>
+    public record CustomerTypeItem(string Value, string DisplayName);
+
+    /// <summary>An e-invoice scenario choice with its label.</summary>
+    public record EInvoiceScenarioItem(EInvoiceScenario Value, string DisplayName);
 
     /// <summary>
     /// TDHP hesap seçimi için liste öğesi.

@@ -1,40 +1,7 @@
 using System.Collections.ObjectModel;
-using System.Net.Http;
-using System.Windows;
-using CommunityToolkit.Mvvm.Messaging;
 using CommunityToolkit.Mvvm.ComponentModel;
-using CommunityToolkit.Mvvm.Input;
-using CYRIVIA.Application.Common.Interfaces;
-using CYRIVIA.Application.Interfaces;
-using CYRIVIA.Desktop.Services.Pdf;
-using CYRIVIA.Desktop.Services.Geocoding;
-using CYRIVIA.Desktop.ViewModels.Common;
 using CYRIVIA.Domain.Entities.MDM;
-using CYRIVIA.Domain.Entities.Customer;
-using CYRIVIA.Infrastructure.Data;
-using CYRIVIA.Infrastructure.Services.Common;
-using CYRIVIA.Infrastructure.Services.Gartevia;
 using CYRIVIA.Infrastructure.Services.Gartevia.Models.Common;
-using CYRIVIA.Shared.Constants;
-using MapsuiView = Mapsui.UI.Wpf.MapControl;
-using Map = Mapsui.Map;
-using Mapsui.Nts.Extensions;
-using Mapsui.Tiling;
-using Mapsui.Styles;
-using Mapsui.Extensions;
-using Mapsui.Widgets.SlippyMapWidget;
-using NetTopologySuite.Geometries;
-using NtpCoordinate = NetTopologySuite.Geometries.Coordinate;
-using CYRIVIA.Domain.Entities;
-using CYRIVIA.Domain.Enums;
-using Microsoft.EntityFrameworkCore;
-using Microsoft.Win32;
-using ClosedXML.Excel;
-using CYRIVIA.Desktop.Windows;
-using CYRIVIA.Reporting.Infrastructure;
-using CYRIVIA.Reporting.Renderers;
-using CYRIVIA.Desktop.ViewModels.Reports;
-using CYRIVIA.Domain.Entities.Reporting;
 
 namespace CYRIVIA.Desktop.ViewModels.Customer
 {

@@ -4,6 +4,7 @@ using CommunityToolkit.Mvvm.Input;
 using CYRIVIA.Desktop.Services;
 using CYRIVIA.Domain.Entities.Customer;
 using CYRIVIA.Domain.Entities.MDM;
+using CYRIVIA.Domain.Enums;
 using CYRIVIA.Infrastructure.Data;
 using Microsoft.EntityFrameworkCore;
 using System.Windows;
@@ -167,7 +168,7 @@ public partial class ProductListsViewModel : PageViewModel
                 // Müşterileri de yükle
                 var customerQuery = context.BusinessPartners
                     .Where(bp => bp.IsActive && !bp.IsDeleted && 
-                               (bp.PartnerType == PartnerType.Customer || bp.PartnerType == PartnerType.Both));
+                               (bp.PartnerType == BusinessPartnerType.Customer || bp.PartnerType == BusinessPartnerType.Both));
 
                 // The assignment count uses the same filter as LoadAssignmentsAsync (non-null
                 // product, not deleted), so the count in the list matches the rows in the grid.
@@ -263,10 +264,10 @@ public partial class ProductListsViewModel : PageViewModel
 
             if (!string.IsNullOrWhiteSpace(SearchText))
             {
-                var search = Shared.Helpers.TurkishSearch.Normalize(SearchText.Trim());
+                var search = CYRIVIA.Shared.Helpers.TurkishSearch.Normalize(SearchText.Trim());
                 query = query.Where(c =>
-                    Shared.Helpers.TurkishSearch.NormalizedContains(c.CustomerCode, search) ||
-                    Shared.Helpers.TurkishSearch.NormalizedContains(c.CustomerName, search));
+                    CYRIVIA.Shared.Helpers.TurkishSearch.NormalizedContains(c.CustomerCode, search) ||
+                    CYRIVIA.Shared.Helpers.TurkishSearch.NormalizedContains(c.CustomerName, search));
             }
 
             var filtered = query.ToList();
@@ -358,6 +359,44 @@ public partial class ProductListsViewModel : PageViewModel
         SelectedProduct = null;
         ProductSearchText = string.Empty;
         SelectedCategoryFilter = null;
+    }
+
+    /// <summary>
+    /// Opens the add-product panel with the active products not yet assigned to the selected
+    /// customer, narrowed by the product search text and category.
+    /// </summary>
+    private async Task ShowAddProductAsync()
+    {
+        if (SelectedCustomerGroup == null)
+        {
+            SetError("Lütfen önce bir müşteri seçin!");
+            return;
+        }
+        try
+        {
+            await using var context = await _contextFactory.CreateDbContextAsync();
+            var customerId = SelectedCustomerGroup.CustomerId;
+            var assigned = context.CustomerProductAssignments
+                .Where(a => a.CustomerId == customerId && a.ProductId != null && !a.IsDeleted).Select(a => a.ProductId!.Value);
+            var query = context.Products.AsNoTracking().Where(p => p.IsActive && !p.IsDeleted && !assigned.Contains(p.Id));
+            if (SelectedCategoryFilter != null)
+            {
+                var categoryId = SelectedCategoryFilter.Id;
+                query = query.Where(p => p.CategoryId == categoryId);
+            }
+            if (!string.IsNullOrWhiteSpace(ProductSearchText))
+            {
+                var text = ProductSearchText.Trim().ToLower();
+                query = query.Where(p => (p.ProductCode != null && p.ProductCode.ToLower().Contains(text)) || (p.ProductName != null && p.ProductName.ToLower().Contains(text)));
+            }
+            AvailableProducts = new ObservableCollection<Product>(await query.OrderBy(p => p.ProductCode).Take(500).ToListAsync());
+            ShowAddListPanel = false;
+            ShowAddProductPanel = true;
+        }
+        catch (Exception ex)
+        {
+            SetError($"Ürünler yüklenemedi: {ex.Message}");
+        }
     }
 
     [RelayCommand]

@@ -64,6 +64,16 @@ public partial class DriversViewModel : ModernListPageViewModel<Driver>
         return context.Drivers.AsNoTracking();
     }
 
+    protected override IQueryable<Driver> ApplySearchFilter(IQueryable<Driver> query, string searchText)
+    {
+        var arama = searchText.ToLower();
+        return query.Where(d =>
+            (d.FirstName != null && d.FirstName.ToLower().Contains(arama)) ||
+            (d.LastName != null && d.LastName.ToLower().Contains(arama)) ||
+            (d.TcNo != null && d.TcNo.Contains(arama)) ||
+            (d.Phone != null && d.Phone.Contains(arama)));
+    }
+
     protected override Expression<Func<Driver, object>> GetDefaultOrderExpression()
     {
         return d => d.FirstName;

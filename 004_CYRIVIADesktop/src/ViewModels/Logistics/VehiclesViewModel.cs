@@ -283,6 +283,15 @@ public partial class VehiclesViewModel : ModernListPageViewModel<Vehicle>
         return context.Vehicles.AsNoTracking();
     }
 
+    protected override IQueryable<Vehicle> ApplySearchFilter(IQueryable<Vehicle> query, string searchText)
+    {
+        var arama = searchText.ToLower();
+        return query.Where(v =>
+            (v.PlateNumber != null && v.PlateNumber.ToLower().Contains(arama)) ||
+            (v.TrailerPlate != null && v.TrailerPlate.ToLower().Contains(arama)) ||
+            (v.VehicleType != null && v.VehicleType.ToLower().Contains(arama)));
+    }
+
     protected override Expression<Func<Vehicle, object>> GetDefaultOrderExpression()
     {
         return v => v.PlateNumber;

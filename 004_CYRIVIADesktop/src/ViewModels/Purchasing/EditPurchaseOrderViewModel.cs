@@ -45,7 +45,7 @@ public partial class EditPurchaseOrderViewModel : PageViewModel, INavigationGuar
     private BusinessPartner? _selectedSupplier;
 
     [ObservableProperty]
-    private Warehouse? _selectedWarehouse;
+    private Domain.Entities.MDM.Warehouse? _selectedWarehouse;
 
     [ObservableProperty]
     private Currency? _selectedCurrency;
@@ -59,7 +59,7 @@ public partial class EditPurchaseOrderViewModel : PageViewModel, INavigationGuar
     private ObservableCollection<BusinessPartner> _suppliers = new();
 
     [ObservableProperty]
-    private ObservableCollection<Warehouse> _warehouses = new();
+    private ObservableCollection<Domain.Entities.MDM.Warehouse> _warehouses = new();
 
     [ObservableProperty]
     private ObservableCollection<Currency> _currencies = new();
@@ -251,12 +251,12 @@ public partial class EditPurchaseOrderViewModel : PageViewModel, INavigationGuar
         Suppliers = new ObservableCollection<BusinessPartner>(suppliers);
 
         // Warehouses
-        var warehouses = await context.Set<Warehouse>()
+        var warehouses = await context.Set<Domain.Entities.MDM.Warehouse>()
             .AsNoTracking()
             .Where(w => w.IsActive)
             .OrderBy(w => w.WarehouseCode)
             .ToListAsync();
-        Warehouses = new ObservableCollection<Warehouse>(warehouses);
+        Warehouses = new ObservableCollection<Domain.Entities.MDM.Warehouse>(warehouses);
 
         // Currencies
         var currencies = await context.Set<Currency>()

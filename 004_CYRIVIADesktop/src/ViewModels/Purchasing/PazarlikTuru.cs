@@ -14,7 +14,7 @@ public sealed class PazarlikTuru
     public decimal? YeniTutar { get; init; }
     public string Istek { get; init; }
     public string? SaticiNotu { get; init; }
-    public bool Bekliyor { get; init; }
+    public bool Bekliyor { get; set; }
     public string TutarMetni => YeniTutar is null
         ? $"{OncekiTutar:N2} → (yanıt bekleniyor)"
         : $"{OncekiTutar:N2} → {YeniTutar.Value:N2}";
@@ -26,6 +26,6 @@ public sealed class PazarlikTuru
         ? ""
         : $"−{(OncekiTutar - YeniTutar.Value):N2} (%{((OncekiTutar - YeniTutar.Value) / OncekiTutar * 100m):0.#})";
     public string TurMetni { get; init; } = "";
-    public string YontemMetni { get; init; } = "";
-    public string TarihMetni { get; init; } = "";
+    public string YontemMetni { get; set; } = "";
+    public string TarihMetni { get; set; } = "";
 }

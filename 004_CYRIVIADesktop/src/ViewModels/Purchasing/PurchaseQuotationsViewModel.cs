@@ -6,6 +6,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.EntityFrameworkCore;
 using CYRIVIA.Domain.Entities.Purchasing;
+using CYRIVIA.Infrastructure.Services.SystemAdmin;
 using CYRIVIA.Desktop.Services;
 
 namespace CYRIVIA.Desktop.ViewModels.Purchasing;
@@ -95,6 +96,49 @@ public partial class PurchaseQuotationsViewModel : PageViewModel
         await LoadDataAsync();
     }
 
+    /// <summary>
+    /// Teklifleri talep, tarih, durum ve arama metnine göre listeler; sayaçlar aynı bağlamla
+    /// yenilenir.
+    /// </summary>
+    [RelayCommand]
+    private async Task LoadDataAsync()
+    {
+        try
+        {
+            IsLoading = true;
+            await using var context = await _contextFactory.CreateDbContextAsync();
+            var query = context.PurchaseQuotations.AsNoTracking()
+                .Include(q => q.Supplier).Include(q => q.Requisition)
+                .Where(q => !q.IsDeleted);
+            if (RequisitionFilterId is int rid) query = query.Where(q => q.RequisitionId == rid);
+            if (StartDate.HasValue) query = query.Where(q => q.QuotationDate >= StartDate.Value.Date);
+            if (EndDate.HasValue)
+            {
+                var bitis = EndDate.Value.Date.AddDays(1);
+                query = query.Where(q => q.QuotationDate < bitis);
+            }
+            if (SelectedStatus is { } status) query = query.Where(q => q.Status == status);
+            if (!string.IsNullOrWhiteSpace(SearchText))
+            {
+                var s = SearchText.Trim();
+                query = query.Where(q => q.QuotationNumber.Contains(s) || (q.CompanyName ?? "").Contains(s)
+                                         || (q.Supplier != null && (q.Supplier.CompanyName ?? "").Contains(s)));
+            }
+            var list = await query.OrderByDescending(q => q.QuotationDate).ThenByDescending(q => q.Id).ToListAsync();
+            Quotations = new ObservableCollection<PurchaseQuotation>(list);
+            await LoadStatisticsAsync(context);
+            IsDataInitialized = true;
+        }
+        catch (Exception ex)
+        {
+            ErrorMessage = "Teklifler yüklenemedi: " + ex.Message;
+        }
+        finally
+        {
+            IsLoading = false;
+        }
+    }
+
     private async Task LoadStatisticsAsync(CYRIVIA.Infrastructure.Data.CyriviaDbContext context)
     {
         // The counts follow the requisition and date filters but not the status or search text.
@@ -121,7 +165,7 @@ public partial class PurchaseQuotationsViewModel : PageViewModel
         ReceivedCount = await temel.CountAsync(q =>
             q.Status == QuotationStatus.Received ||
             q.Status == QuotationStatus.RevisionRequested ||
-            q.Status == QuotationStatus.UnderReview);
+            q.Status == QuotationStatus.UnderEvaluation);
         SelectedCount = await temel.CountAsync(q => q.Status == QuotationStatus.Selected);
         RejectedCount = await temel.CountAsync(q => q.Status == QuotationStatus.Rejected);
     }

@@ -11,6 +11,7 @@ using CYRIVIA.Desktop.ViewModels.Shared;
 using CYRIVIA.Desktop.Views.Shared;
 using CYRIVIA.Domain.Entities.Purchasing;
 using CYRIVIA.Domain.Entities.MDM;
+using CYRIVIA.Domain.Enums;
 using CYRIVIA.Domain.Entities.HR;
 using CYRIVIA.Infrastructure.Data;
 using CYRIVIA.Infrastructure.Services.Purchasing;
@@ -236,6 +237,9 @@ namespace CYRIVIA.Desktop.ViewModels.Purchasing
             _authService = authService;
         }
 
+        /// <summary>The signed-in user holds the approve flag on the requisition permission.</summary>
+        private bool CanUserApprove => _serviceProvider.GetRequiredService<IAuthorizationService>().CanApprove(RequiredPermissionCode);
+
         private int OturumKullaniciId() => _authService.CurrentUser?.Id ?? 1;
 
         public async Task InitializeForNewAsync()
@@ -341,7 +345,7 @@ namespace CYRIVIA.Desktop.ViewModels.Purchasing
 
             // Tedarikçiler (MDM.BusinessPartner — Supplier/Both)
             var suppliers = await context.Set<BusinessPartner>()
-                .Where(bp => bp.IsActive && (bp.PartnerType == PartnerTypeEnum.Supplier || bp.PartnerType == PartnerTypeEnum.Both))
+                .Where(bp => bp.IsActive && (bp.PartnerType == BusinessPartnerType.Supplier || bp.PartnerType == BusinessPartnerType.Both))
                 .OrderBy(bp => bp.CompanyName)
                 .AsNoTracking()
                 .ToListAsync();
@@ -585,7 +589,7 @@ namespace CYRIVIA.Desktop.ViewModels.Purchasing
                 var msg = new Views.Dialogs.InputDialog(
                     "Online satış sayfasının linkini yapıştırın:",
                     "Linkten Satır Ekle", "", "https://www.trendyol.com/...",
-                    allowMultiline: true)
+                    isMultiline: true)
                 { Owner = System.Windows.Application.Current?.MainWindow };
                 // The dialog accepts several lines, but the trimmed text must still be a single
                 // absolute http/https URI.
@@ -697,7 +701,7 @@ namespace CYRIVIA.Desktop.ViewModels.Purchasing
             if (detail == null || !CanAddRemoveLines) return;
             var msg = new Views.Dialogs.InputDialog(
                 "Ürün linki (boş bırakılırsa satırdan kaldırılır):",
-                "Satır Linki", detail.ProductUrl ?? "", "https://...", allowMultiline: false)
+                "Satır Linki", detail.ProductUrl ?? "", "https://...", isMultiline: false)
             { Owner = System.Windows.Application.Current?.MainWindow };
             if (msg.ShowDialog() != true) return;
             string? yeni = msg.InputValue?.Trim();
@@ -1178,9 +1182,9 @@ namespace CYRIVIA.Desktop.ViewModels.Purchasing
             var dialog = new Views.Dialogs.InputDialog(
                 "Talebin red gerekçesini yazın:",
                 "Talebi Reddet",
-                initialValue: "",
+                defaultValue: "",
                 placeholder: "Örn: Bütçe dışı / alternatif ürün mevcut...",
-                allowMultiline: true,
+                isMultiline: true,
                 isRequired: true)
             { Owner = System.Windows.Application.Current?.MainWindow };
             // A reason that is blank after trimming cancels the rejection. The service receives

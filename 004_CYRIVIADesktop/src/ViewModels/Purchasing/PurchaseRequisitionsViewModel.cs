@@ -27,6 +27,7 @@ namespace CYRIVIA.Desktop.ViewModels.Purchasing
         private readonly IRequisitionOrderConversionService _conversionService;
         private readonly IQuoteRequestLinkService _linkService;
         private readonly IAuthService _authService;
+        private readonly IAuthorizationService _authorizationService;
 
         public override string RequiredPermissionCode => "PURCH.REQUISITIONS.VIEW";
 
@@ -138,7 +139,8 @@ namespace CYRIVIA.Desktop.ViewModels.Purchasing
             IRequisitionApprovalService approvalService,
             IRequisitionOrderConversionService conversionService,
             IQuoteRequestLinkService linkService,
-            IAuthService authService)
+            IAuthService authService,
+            IAuthorizationService authorizationService)
             : base("Satınalma Talepleri", "Departman satınalma talepleri", "ClipboardText")
         {
             _contextFactory = contextFactory;
@@ -147,6 +149,7 @@ namespace CYRIVIA.Desktop.ViewModels.Purchasing
             _conversionService = conversionService;
             _linkService = linkService;
             _authService = authService;
+            _authorizationService = authorizationService;
         }
 
         /// <summary>
@@ -154,6 +157,9 @@ namespace CYRIVIA.Desktop.ViewModels.Purchasing
         /// situation instead.
         /// </summary>
         private int OturumKullaniciId() => _authService.CurrentUser?.Id ?? 0;
+
+        /// <summary>The signed-in user holds the approve flag on the requisition permission.</summary>
+        private bool CanUserApprove => _authorizationService.CanApprove(RequiredPermissionCode);
 
         public async Task InitializeAsync()
         {
@@ -168,6 +174,51 @@ namespace CYRIVIA.Desktop.ViewModels.Purchasing
             await LoadStatisticsAsync();
             // This flag is set only after both the list and the counts have loaded.
             IsDataInitialized = true;
+        }
+
+        /// <summary>
+        /// Talepleri arama metni, durum, öncelik, departman ve tarih aralığına göre süzer ve
+        /// geçerli sayfayı yükler.
+        /// </summary>
+        [RelayCommand]
+        private async Task LoadDataAsync()
+        {
+            try
+            {
+                IsLoading = true;
+                await using var context = await _contextFactory.CreateDbContextAsync();
+                if (DepartmentFilters.Count == 0)
+                    DepartmentFilters = new ObservableCollection<Department>(
+                        await context.Set<Department>().AsNoTracking().OrderBy(d => d.DepartmentName).ToListAsync());
+
+                var query = context.PurchaseRequisitions.AsNoTracking().Include(r => r.Department).AsQueryable();
+                if (!string.IsNullOrWhiteSpace(SearchText))
+                {
+                    var s = SearchText.Trim();
+                    query = query.Where(r => r.RequisitionNumber.Contains(s) || (r.Purpose ?? "").Contains(s));
+                }
+                if (SelectedStatus is { } status) query = query.Where(r => r.Status == status);
+                if (SelectedPriority is { } priority) query = query.Where(r => r.Priority == priority);
+                if (SelectedDepartmentId is { } departmentId) query = query.Where(r => r.DepartmentId == departmentId);
+                if (StartDate is { } start) query = query.Where(r => r.RequisitionDate >= start.Date);
+                if (EndDate is { } end) query = query.Where(r => r.RequisitionDate < end.Date.AddDays(1));
+
+                TotalCount = await query.CountAsync();
+                TotalPages = Math.Max(1, (int)Math.Ceiling(TotalCount / (double)PageSize));
+                if (CurrentPage > TotalPages) CurrentPage = TotalPages;
+                var page = await query.OrderByDescending(r => r.RequisitionDate).ThenByDescending(r => r.Id)
+                    .Skip((CurrentPage - 1) * PageSize).Take(PageSize).ToListAsync();
+                Requisitions = new ObservableCollection<PurchaseRequisition>(page);
+                OnPropertyChanged(nameof(IsEmpty));
+            }
+            catch (Exception ex)
+            {
+                SetError("Talepler yüklenemedi: " + ex.Message);
+            }
+            finally
+            {
+                IsLoading = false;
+            }
         }
 
         [RelayCommand]
@@ -717,7 +768,7 @@ namespace CYRIVIA.Desktop.ViewModels.Purchasing
             RequisitionStatus.Approved => "Onaylandı",
             RequisitionStatus.Rejected => "Reddedildi",
             RequisitionStatus.Cancelled => "İptal",
-            RequisitionStatus.ConvertedToOrder => "Siparişe Çevrildi",
+            RequisitionStatus.Converted => "Siparişe Çevrildi",
             _ => status.ToString()
         };
 

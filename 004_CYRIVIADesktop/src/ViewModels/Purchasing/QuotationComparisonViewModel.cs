@@ -12,6 +12,7 @@ using CYRIVIA.Infrastructure.Data;
 using CYRIVIA.Infrastructure.Services.Purchasing;
 using CYRIVIA.Infrastructure.Services.SystemAdmin;
 using Microsoft.EntityFrameworkCore;
+using QuotationStatus = CYRIVIA.Domain.Entities.Purchasing.QuotationStatus;
 
 namespace CYRIVIA.Desktop.ViewModels.Purchasing;
 
@@ -186,7 +187,7 @@ public partial class QuotationComparisonViewModel : PageViewModel
         var gerekceDlg = new InputDialog(
             $"{hedef.Firma} — {hedef.Teklif.QuotationNumber} ({hedef.Teklif.GrandTotal:N2}) seçilecek.\n" +
             "Seçim gerekçesi (zorunlu):",
-            "Teklifi Seç", "", "", requireReason: true, reasonOnly: true);
+            "Teklifi Seç", "", "", isRequired: true);
         // Cancelling the dialog returns silently. An error is shown only when OK was pressed with
         // a blank reason.
         if (gerekceDlg.ShowDialog() != true || string.IsNullOrWhiteSpace(gerekceDlg.InputValue))

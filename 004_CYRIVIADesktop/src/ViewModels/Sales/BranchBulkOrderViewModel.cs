@@ -9,6 +9,7 @@ using CYRIVIA.Application.Interfaces;
 using CYRIVIA.Desktop.Services;
 using CYRIVIA.Desktop.ViewModels.Shared;
 using CYRIVIA.Domain.Entities.MDM;
+using MdmWarehouse = CYRIVIA.Domain.Entities.MDM.Warehouse;
 using CYRIVIA.Infrastructure.Data;
 using CYRIVIA.Infrastructure.Services.Sales;
 using Microsoft.EntityFrameworkCore;
@@ -41,8 +42,8 @@ public partial class BranchBulkOrderViewModel : PageViewModel
     [ObservableProperty] private ObservableCollection<BusinessPartner> _customers = new();
     [ObservableProperty] private BusinessPartner? _selectedCustomer;
 
-    [ObservableProperty] private ObservableCollection<Warehouse> _warehouses = new();
-    [ObservableProperty] private Warehouse? _selectedWarehouse;
+    [ObservableProperty] private ObservableCollection<MdmWarehouse> _warehouses = new();
+    [ObservableProperty] private MdmWarehouse? _selectedWarehouse;
 
     /// <summary>Tüm şubelere aynı sipariş tarihi atanır.</summary>
     [ObservableProperty] private DateTime _orderDate = DateTime.Today;
@@ -112,7 +113,8 @@ public partial class BranchBulkOrderViewModel : PageViewModel
     public async Task InitializeAsync()
     {
         IsLoading = true;
-        ClearMessages();
+        ClearError();
+        SuccessMessage = null;
         try
         {
             await using var context = await _contextFactory.CreateDbContextAsync();
@@ -121,10 +123,10 @@ public partial class BranchBulkOrderViewModel : PageViewModel
             // suppliers.
             Customers = new ObservableCollection<BusinessPartner>(
                 await context.BusinessPartners.AsNoTracking()
-                    .Where(p => p.PartnerType != CYRIVIA.Domain.Enums.PartnerType.Supplier)
-                    .OrderBy(p => p.CustomerCode).Take(3000).ToListAsync());
+                    .Where(p => p.PartnerType != CYRIVIA.Domain.Enums.BusinessPartnerType.Supplier)
+                    .OrderBy(p => p.PartnerCode).Take(3000).ToListAsync());
 
-            Warehouses = new ObservableCollection<Warehouse>(
+            Warehouses = new ObservableCollection<MdmWarehouse>(
                 await context.Warehouses.AsNoTracking().OrderBy(w => w.WarehouseCode).ToListAsync());
         }
         catch (Exception ex) { SetError("Veriler yüklenemedi: " + ex.Message); }

@@ -7,6 +7,8 @@ using CYRIVIA.Desktop.Services;
 using CYRIVIA.Desktop.Views.Shared;
 using CYRIVIA.Desktop.ViewModels.Shared;
 using CYRIVIA.Domain.Entities.MDM;
+using CYRIVIA.Domain.Enums;
+using MdmWarehouse = CYRIVIA.Domain.Entities.MDM.Warehouse;
 using CYRIVIA.Infrastructure.Data;
 using CYRIVIA.Infrastructure.Services.Sales;
 using Microsoft.EntityFrameworkCore;
@@ -64,10 +66,10 @@ public partial class BulkOrderImportViewModel : PageViewModel
     public string FileDisplayName => string.IsNullOrEmpty(FilePath) ? "Dosya seçilmedi" : Path.GetFileName(FilePath);
 
     [ObservableProperty]
-    private ObservableCollection<Warehouse> _warehouses = new();
+    private ObservableCollection<MdmWarehouse> _warehouses = new();
 
     [ObservableProperty]
-    private Warehouse? _selectedWarehouse;
+    private MdmWarehouse? _selectedWarehouse;
 
     [ObservableProperty]
     private DateTime _orderDate = DateTime.Today;
@@ -201,12 +203,12 @@ public partial class BulkOrderImportViewModel : PageViewModel
                 .ToListAsync();
             Customers = new ObservableCollection<BusinessPartner>(customers);
 
-            var warehouses = await context.Set<Warehouse>()
+            var warehouses = await context.Set<MdmWarehouse>()
                 .AsNoTracking()
                 .Where(w => !w.IsDeleted && w.IsActive)
                 .OrderBy(w => w.WarehouseName)
                 .ToListAsync();
-            Warehouses = new ObservableCollection<Warehouse>(warehouses);
+            Warehouses = new ObservableCollection<MdmWarehouse>(warehouses);
         }
         catch (Exception ex)
         {
@@ -313,7 +315,7 @@ public partial class BulkOrderImportViewModel : PageViewModel
             var dialog = new ProductPickerDialog
             {
                 DataContext = dialogVm,
-                Owner = Application.Current?.MainWindow
+                Owner = System.Windows.Application.Current?.MainWindow
             };
             if (dialog.ShowDialog() != true || !dialogVm.WasSuccessful || dialogVm.PickedProducts.Count == 0)
                 return;

@@ -326,7 +326,7 @@ namespace CYRIVIA.Desktop.ViewModels.Sales
             var musteriler = await context.Set<BusinessPartner>()
                 .Where(bp => bp.IsActive
                              && bp.ParentCustomerId == null
-                             && (bp.PartnerType == PartnerType.Customer || bp.PartnerType == PartnerType.Both))
+                             && (bp.PartnerType == BusinessPartnerType.Customer || bp.PartnerType == BusinessPartnerType.Both))
                 .OrderBy(bp => bp.CompanyName)
                 .AsNoTracking()
                 .ToListAsync();
@@ -397,7 +397,7 @@ namespace CYRIVIA.Desktop.ViewModels.Sales
             IsEditMode = true;
             QuotationNumber = q.QuotationNumber;
             QuotationDate = q.QuotationDate;
-            ValidUntil = q.ValidUntil;
+            ValidUntil = q.ValidUntil ?? q.QuotationDate.AddDays(30);
             SelectedCustomer = Customers.FirstOrDefault(c => c.Id == q.CustomerId);
 
             // The customer on a stored quotation may be inactive or no longer listed. It is
@@ -1188,7 +1188,7 @@ namespace CYRIVIA.Desktop.ViewModels.Sales
         }
 
         [RelayCommand]
-        private Task SaveApprovedAsync()  => SaveInternalAsync(QuotationStatus.Approved, exitAfter:true);
+        private Task SaveApprovedAsync()  => SaveInternalAsync(QuotationStatus.Accepted, exitAfter:true);
 
         [RelayCommand]
         private Task SaveAndExitAsync()   => SaveInternalAsync(QuotationStatus.PendingApproval, exitAfter:true);
@@ -1266,7 +1266,7 @@ namespace CYRIVIA.Desktop.ViewModels.Sales
                         TaxAmount = taxAmount,
                         TotalAmount = subtotal + taxAmount,
                         Status = status,
-                        AcceptedDate = status == QuotationStatus.Approved ? DateTime.Now : null,
+                        AcceptedDate = status == QuotationStatus.Accepted ? DateTime.Now : null,
                         Details = lines.Select(d => new SalesQuotationDetail
                         {
                             LineNumber = d.LineNumber,
@@ -1312,9 +1312,9 @@ namespace CYRIVIA.Desktop.ViewModels.Sales
                     entity.Status = status;
                     // The first approval date is kept when an approved quotation is saved again.
                     // Any other status clears it.
-                    if (status == QuotationStatus.Approved && entity.AcceptedDate == null)
+                    if (status == QuotationStatus.Accepted && entity.AcceptedDate == null)
                         entity.AcceptedDate = DateTime.Now;
-                    if (status != QuotationStatus.Approved)
+                    if (status != QuotationStatus.Accepted)
                         entity.AcceptedDate = null;
 
                     // All stored lines are deleted and the current rows are written again, so line
@@ -1348,7 +1348,7 @@ namespace CYRIVIA.Desktop.ViewModels.Sales
                 string statusMessage = status switch
                 {
                     QuotationStatus.Draft    => "Teklif taslak olarak kaydedildi.",
-                    QuotationStatus.Approved => "Teklif kaydedildi (Onaylı).",
+                    QuotationStatus.Accepted => "Teklif kaydedildi (Onaylı).",
                     _                        => "Teklif kaydedildi (Onay Bekliyor)."
                 };
 

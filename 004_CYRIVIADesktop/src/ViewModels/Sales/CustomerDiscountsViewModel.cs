@@ -72,7 +72,7 @@ public partial class CustomerDiscountsViewModel : PageViewModel
     public bool HasSelectedDiscount => SelectedDiscount != null;
 
     [ObservableProperty]
-    private CustomerDiscountType _editingDiscountType = CustomerDiscountType.General;
+    private CustomerDiscountType _editingDiscountType = CustomerDiscountType.GENERAL;
 
     [ObservableProperty]
     private int? _editingProductId;
@@ -84,7 +84,7 @@ public partial class CustomerDiscountsViewModel : PageViewModel
     /// Cascade strategy (.NET enum serileştirmesiyle aynı: Multiply=1, Additive=2, Best=3).
     /// </summary>
     [ObservableProperty]
-    private DiscountCascadeStrategy _editingCascadeStrategy = DiscountCascadeStrategy.Multiply;
+    private DiscountCascadeStrategy _editingCascadeStrategy = DiscountCascadeStrategy.Multiplicative;
 
     [ObservableProperty]
     private decimal? _editingMaxDiscountPercentage;
@@ -133,32 +133,32 @@ public partial class CustomerDiscountsViewModel : PageViewModel
     [ObservableProperty]
     private ObservableCollection<Product> _products = [];
     [ObservableProperty]
-    private ObservableCollection<CustomerCategory> _categories = [];
+    private ObservableCollection<ProductCategory> _categories = [];
 
     /// <summary>
     /// Combo kutuları için değer / görünen metin listeleri.
     /// </summary>
     public System.Collections.Generic.List<DiscountTypeItem> DiscountTypeItems { get; } = new()
     {
-        new() { Value = CustomerDiscountType.General, DisplayText = "Genel İskonto" },
-        new() { Value = CustomerDiscountType.Product, DisplayText = "Ürün Bazlı İskonto" },
-        new() { Value = CustomerDiscountType.Category, DisplayText = "Kategori Bazlı İskonto" },
-        new() { Value = CustomerDiscountType.Volume, DisplayText = "Hacim Bazlı İskonto" },
-        new() { Value = CustomerDiscountType.Campaign, DisplayText = "Kampanya İskontosu" },
+        new() { Value = CustomerDiscountType.GENERAL, DisplayText = "Genel İskonto" },
+        new() { Value = CustomerDiscountType.PRODUCT, DisplayText = "Ürün Bazlı İskonto" },
+        new() { Value = CustomerDiscountType.CATEGORY, DisplayText = "Kategori Bazlı İskonto" },
+        new() { Value = CustomerDiscountType.VOLUME, DisplayText = "Hacim Bazlı İskonto" },
+        new() { Value = CustomerDiscountType.CAMPAIGN, DisplayText = "Kampanya İskontosu" },
     };
 
     public System.Collections.Generic.List<CascadeStrategyItem> CascadeStrategyItems { get; } = new()
     {
-        new() { Value = DiscountCascadeStrategy.Multiply, DisplayText = "Çarpımsal (Kademeli)" },
+        new() { Value = DiscountCascadeStrategy.Multiplicative, DisplayText = "Çarpımsal (Kademeli)" },
         new() { Value = DiscountCascadeStrategy.Additive, DisplayText = "Toplamsal" },
-        new() { Value = DiscountCascadeStrategy.Best, DisplayText = "En İyi Eşleşme" },
+        new() { Value = DiscountCascadeStrategy.BestMatch, DisplayText = "En İyi Eşleşme" },
     };
 
     public System.Collections.Generic.List<ExclusionScopeItem> ExclusionScopeItems { get; } = new()
     {
         new() { Value = ExclusionScope.Product, DisplayText = "Ürün" },
         new() { Value = ExclusionScope.Category, DisplayText = "Kategori" },
-        new() { Value = ExclusionScope.AllDiscounts, DisplayText = "Tümü" },
+        new() { Value = ExclusionScope.All, DisplayText = "Tümü" },
     };
 
     // Backward compat — mevcut XAML ComboBox ItemsSource="{Binding DiscountTypes}" expects enum array
@@ -274,7 +274,7 @@ public partial class CustomerDiscountsViewModel : PageViewModel
         OnPropertyChanged(nameof(ShowExclusionsPanelForGeneral));
         // The exempt-products list is needed only for General discounts, so it is loaded when the
         // type switches to General.
-        if (value == CustomerDiscountType.General && SelectedCustomerGroup != null)
+        if (value == CustomerDiscountType.GENERAL && SelectedCustomerGroup != null)
             _ = LoadExclusionsForCustomerAsync(SelectedCustomerGroup.CustomerId);
     }
 
@@ -291,9 +291,9 @@ public partial class CustomerDiscountsViewModel : PageViewModel
     partial void OnSelectedTypeFilterChanged(CustomerDiscountType? value) => LoadCustomerDiscountsAsync();
     partial void OnShowOnlyActiveChanged(bool value) => LoadCustomerDiscountsAsync();
 
-    public bool ShowProductField => EditingDiscountType == CustomerDiscountType.Product;
-    public bool ShowCategoryField => EditingDiscountType == CustomerDiscountType.Category;
-    public bool ShowExclusionsPanelForGeneral => EditingDiscountType == CustomerDiscountType.General && SelectedCustomerGroup != null;
+    public bool ShowProductField => EditingDiscountType == CustomerDiscountType.PRODUCT;
+    public bool ShowCategoryField => EditingDiscountType == CustomerDiscountType.CATEGORY;
+    public bool ShowExclusionsPanelForGeneral => EditingDiscountType == CustomerDiscountType.GENERAL && SelectedCustomerGroup != null;
 
     /// <summary>
     /// Veri Yükleme
@@ -316,12 +316,12 @@ public partial class CustomerDiscountsViewModel : PageViewModel
             Products = new ObservableCollection<Product>(products);
 
             // Kategoriler
-            var categories = await context.Set<CustomerCategory>()
+            var categories = await context.Set<ProductCategory>()
                 .AsNoTracking()
                 .Where(c => c.IsActive)
-                .OrderBy(c => c.Name)
+                .OrderBy(c => c.CategoryName)
                 .ToListAsync();
-            Categories = new ObservableCollection<CustomerCategory>(categories);
+            Categories = new ObservableCollection<ProductCategory>(categories);
 
             await LoadCustomerGroupsAsync(context);
         }
@@ -363,8 +363,8 @@ public partial class CustomerDiscountsViewModel : PageViewModel
                     // Lower-casing both sides makes the search on name or code case-insensitive.
                     var searchText = CustomerSearchText.ToLower();
                     discounts = discounts.Where(d =>
-                        (d.Customer != null && (d.Customer.Name.ToLower().Contains(searchText) ||
-                         d.Customer.Code.ToLower().Contains(searchText))));
+                        (d.Customer != null && (d.Customer.CompanyName!.ToLower().Contains(searchText) ||
+                         d.Customer.PartnerCode!.ToLower().Contains(searchText))));
                 }
 
                 // Grouping and counting run in the database per customer. Rows whose Customer is
@@ -373,8 +373,8 @@ public partial class CustomerDiscountsViewModel : PageViewModel
                     .GroupBy(d => new
                     {
                         d.CustomerId,
-                        d.Customer!.Code,
-                        d.Customer!.Name
+                        Code = d.Customer!.PartnerCode,
+                        Name = d.Customer!.CompanyName
                     })
                     .Select(g => new
                     {
@@ -382,8 +382,8 @@ public partial class CustomerDiscountsViewModel : PageViewModel
                         CustomerCode = g.Key.Code,
                         CustomerName = g.Key.Name,
                         TotalCount = g.Count(),
-                        GeneralCount = g.Count(d => d.DiscountType == CustomerDiscountType.General),
-                        ProductCount = g.Count(d => d.DiscountType == CustomerDiscountType.Product)
+                        GeneralCount = g.Count(d => d.DiscountType == CustomerDiscountType.GENERAL),
+                        ProductCount = g.Count(d => d.DiscountType == CustomerDiscountType.PRODUCT)
                     })
                     .OrderByDescending(g => g.TotalCount)
                     .ThenBy(g => g.CustomerName)
@@ -413,8 +413,8 @@ public partial class CustomerDiscountsViewModel : PageViewModel
                 // These statistics count every non-deleted discount for all customers, ignoring
                 // the search text. TotalCustomers counts only the groups that match the search.
                 var totalCount = allDiscounts.Count();
-                var generalCount = allDiscounts.Count(d => d.DiscountType == CustomerDiscountType.General);
-                var productCount = allDiscounts.Count(d => d.DiscountType == CustomerDiscountType.Product);
+                var generalCount = allDiscounts.Count(d => d.DiscountType == CustomerDiscountType.GENERAL);
+                var productCount = allDiscounts.Count(d => d.DiscountType == CustomerDiscountType.PRODUCT);
                 var customerCount = customerGroups.Count;
 
                 TotalCustomers = customerCount;
@@ -626,9 +626,9 @@ public partial class CustomerDiscountsViewModel : PageViewModel
         {
             // Validasyon
             if (SelectedCustomerGroup == null) { ErrorMessage = "Müşteri seçimi zorunludur!"; return; }
-            if (EditingDiscountType == CustomerDiscountType.Product && !EditingProductId.HasValue)
+            if (EditingDiscountType == CustomerDiscountType.PRODUCT && !EditingProductId.HasValue)
             { ErrorMessage = "Ürün bazlı iskonto için ürün seçimi zorunludur!"; return; }
-            if (EditingDiscountType == CustomerDiscountType.Category && !EditingCategoryId.HasValue)
+            if (EditingDiscountType == CustomerDiscountType.CATEGORY && !EditingCategoryId.HasValue)
             { ErrorMessage = "Kategori bazlı iskonto için kategori seçimi zorunludur!"; return; }
             if (EditingEffectiveDate == default)
             { ErrorMessage = "Başlangıç tarihi zorunludur!"; return; }
@@ -653,10 +653,10 @@ public partial class CustomerDiscountsViewModel : PageViewModel
             if (IsNewRecord)
             {
                 // Genel iskonto: müşteri başına sadece 1 tane (tek paylaşılan satır)
-                if (EditingDiscountType == CustomerDiscountType.General)
+                if (EditingDiscountType == CustomerDiscountType.GENERAL)
                 {
                     var existing = await context.Set<CustomerDiscount>()
-                        .AnyAsync(d => d.CustomerId == customerId && d.DiscountType == CustomerDiscountType.General && !d.IsDeleted);
+                        .AnyAsync(d => d.CustomerId == customerId && d.DiscountType == CustomerDiscountType.GENERAL && !d.IsDeleted);
                     if (existing) { ErrorMessage = "Bu müşteri için zaten genel iskonto tanımlı! Mevcut iskontoyu düzenleyin."; return; }
                 }
 
@@ -713,11 +713,11 @@ public partial class CustomerDiscountsViewModel : PageViewModel
 
                 // Genel iskonto: başka bir kayda taşınmıyorsa kontrol gereksiz
                 // (zaten mevcut kayıt düzenlendiği için duplicate olmaz)
-                if (EditingDiscountType == CustomerDiscountType.General && discount.DiscountType != CustomerDiscountType.General)
+                if (EditingDiscountType == CustomerDiscountType.GENERAL && discount.DiscountType != CustomerDiscountType.GENERAL)
                 {
                     // Mevcut kaydın tipi değişiyor → başka bir Genel kayıt var mı?
                     var existing = await context.Set<CustomerDiscount>()
-                        .AnyAsync(d => d.CustomerId == customerId && d.DiscountType == CustomerDiscountType.General
+                        .AnyAsync(d => d.CustomerId == customerId && d.DiscountType == CustomerDiscountType.GENERAL
                             && d.Id != discount.Id && !d.IsDeleted);
                     if (existing) { ErrorMessage = "Bu müşteri için zaten genel iskonto tanımlı!"; return; }
                 }
@@ -913,7 +913,7 @@ public partial class CustomerDiscountsViewModel : PageViewModel
 
         switch (EditingCascadeStrategy)
         {
-            case DiscountCascadeStrategy.Multiply:
+            case DiscountCascadeStrategy.Multiplicative:
                 // Each tier applies to the price left by the previous tier, so order matters for
                 // the step rows but not for the final net price: 10 then 5 and 5 then 10 both end
                 // at 85.50.
@@ -953,7 +953,7 @@ public partial class CustomerDiscountsViewModel : PageViewModel
                 });
                 break;
 
-            case DiscountCascadeStrategy.Best:
+            case DiscountCascadeStrategy.BestMatch:
                 // Only the highest percentage counts. On a tie, the tier with the lower
                 // TierSequence wins, because the sort is stable over the sequence-ordered list.
                 // With no tiers, no row is added and the net price stays equal to the list price.
@@ -1271,11 +1271,11 @@ public partial class CustomerDiscountsViewModel : PageViewModel
     {
         return type switch
         {
-            CustomerDiscountType.General => "Genel",
-            CustomerDiscountType.Product => "Ürün Bazlı",
-            CustomerDiscountType.Category => "Kategori Bazlı",
-            CustomerDiscountType.Volume => "Hacim Bazlı",
-            CustomerDiscountType.Campaign => "Kampanya",
+            CustomerDiscountType.GENERAL => "Genel",
+            CustomerDiscountType.PRODUCT => "Ürün Bazlı",
+            CustomerDiscountType.CATEGORY => "Kategori Bazlı",
+            CustomerDiscountType.VOLUME => "Hacim Bazlı",
+            CustomerDiscountType.CAMPAIGN => "Kampanya",
             _ => type.ToString()
         };
     }
@@ -1287,9 +1287,9 @@ public partial class CustomerDiscountsViewModel : PageViewModel
     {
         return strategy switch
         {
-            DiscountCascadeStrategy.Multiply => "Çarpımsal (Kademeli)",
+            DiscountCascadeStrategy.Multiplicative => "Çarpımsal (Kademeli)",
             DiscountCascadeStrategy.Additive => "Toplamsal",
-            DiscountCascadeStrategy.Best => "En İyi Eşleşme",
+            DiscountCascadeStrategy.BestMatch => "En İyi Eşleşme",
             _ => strategy.ToString()
         };
     }
@@ -1303,7 +1303,7 @@ public partial class CustomerDiscountsViewModel : PageViewModel
         {
             ExclusionScope.Product => "Ürün",
             ExclusionScope.Category => "Kategori",
-            ExclusionScope.AllDiscounts => "Tümü",
+            ExclusionScope.All => "Tümü",
             _ => scope.ToString()
         };
     }
@@ -1314,10 +1314,10 @@ public partial class CustomerDiscountsViewModel : PageViewModel
     /// </summary>
     private void ResetEditingFields()
     {
-        EditingDiscountType = CustomerDiscountType.General;
+        EditingDiscountType = CustomerDiscountType.GENERAL;
         EditingProductId = null;
         EditingCategoryId = null;
-        EditingCascadeStrategy = DiscountCascadeStrategy.Multiply;
+        EditingCascadeStrategy = DiscountCascadeStrategy.Multiplicative;
         EditingMaxDiscountPercentage = null;
         EditingMinQuantity = null;
         EditingMaxQuantity = null;

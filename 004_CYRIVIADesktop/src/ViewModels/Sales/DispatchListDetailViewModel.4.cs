@@ -4,16 +4,12 @@ using CommunityToolkit.Mvvm.Input;
 using CYRIVIA.Application.Interfaces;
 using CYRIVIA.Application.Services;
 using CYRIVIA.Desktop.Services;
-using CYRIVIA.Desktop.Dialogs;
 using CYRIVIA.Desktop.Views.Dialogs;
-using CYRIVIA.Domain.Entities.Inventory;
 using CYRIVIA.Domain.Entities.Sales;
 using CYRIVIA.Domain.Entities.MDM;
 using CYRIVIA.Domain.Enums;
-using CYRIVIA.Infrastructure.Persistence;
 using CYRIVIA.Infrastructure.Services;
 using CYRIVIA.Infrastructure.Services.Sales;
-using CYRIVIA.Reporting.Services;
 using Microsoft.EntityFrameworkCore;
 using WinFlow = global::System.Windows.Window;
 using WinFlowPos = global::System.Windows.WindowStartupLocation;
@@ -24,7 +20,6 @@ namespace CYRIVIA.Desktop.ViewModels.Sales;
 
 public partial class DispatchListDetailViewModel : PageViewModel
 {
-    [ObservableProperty] private string _stockDecisionNote = "";
 
     partial void OnStatusChanged(DispatchListStatus value)
     {

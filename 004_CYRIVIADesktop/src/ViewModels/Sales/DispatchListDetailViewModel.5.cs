@@ -2,7 +2,6 @@ using System.Collections.ObjectModel;
 using System.Windows;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.EntityFrameworkCore;
-using CYRIVIA.Desktop.Commands;
 using CYRIVIA.Domain.Entities.Logistics;
 using CYRIVIA.Domain.Entities.MDM;
 using CYRIVIA.Domain.Entities.Sales;
@@ -21,6 +20,9 @@ namespace CYRIVIA.Desktop.ViewModels.Sales;
 /// </summary>
 public partial class DispatchListDetailViewModel : PageViewModel
 {
+    /// <summary>Loads the given dispatch list into the screen.</summary>
+    public Task InitializeAsync(int dispatchListId) => LoadAsync(dispatchListId);
+
     private async Task LoadAsync(int dispatchListId)
     {
         IsLoading = true;

@@ -49,7 +49,7 @@ public partial class LotSelectionDialogViewModel : BaseViewModel
     private bool _autoAllocate = true;
 
     [ObservableProperty]
-    private LotSelectionStrategy _selectedStrategy = LotSelectionStrategy.Fefo;
+    private LotSelectionStrategy _selectedStrategy = LotSelectionStrategy.FEFO;
 
     [ObservableProperty]
     private bool _isDialogOpen = false;
@@ -133,8 +133,8 @@ public partial class LotSelectionDialogViewModel : BaseViewModel
     {
         // Any value other than "FIFO" (in any case), including null, selects FEFO.
         SelectedStrategy = string.Equals(strategy, "FIFO", StringComparison.OrdinalIgnoreCase)
-            ? LotSelectionStrategy.Fifo
-            : LotSelectionStrategy.Fefo;
+            ? LotSelectionStrategy.FIFO
+            : LotSelectionStrategy.FEFO;
     }
 
     private async Task LoadAvailableLotsAsync()

@@ -1,3 +1,4 @@
+using CYRIVIA.Domain.Enums;
 using CYRIVIA.Domain.Entities.Sales;
 using CYRIVIA.Domain.Entities.MDM;
 using CYRIVIA.Infrastructure.Data;
@@ -22,12 +23,12 @@ public static class OrderStatsProvider
     {
         await using var db = await factory.CreateDbContextAsync();
 
-        // Cancelled and Closed orders are left out of every figure below, because all three
+        // Cancelled and Completed orders are left out of every figure below, because all three
         // queries start from this filter.
         var filtered = db.SalesOrders.AsNoTracking()
             .Where(o => o.CustomerId == customerId
-                        && o.Status != SalesOrderStatus.Cancelled
-                        && o.Status != SalesOrderStatus.Closed);
+                        && o.Status != OrderStatus.Cancelled
+                        && o.Status != OrderStatus.Completed);
 
         // With no branch given, orders from all of the customer's branches are counted.
         if (branchId.HasValue)
@@ -76,8 +77,8 @@ public static class OrderStatsProvider
         var baseQ = db.Set<SalesOrderDetail>().AsNoTracking()
             .Where(d => d.ProductId == productId
                         && d.SalesOrder.CustomerId == customerId
-                        && d.SalesOrder.Status != SalesOrderStatus.Cancelled
-                        && d.SalesOrder.Status != SalesOrderStatus.Closed);
+                        && d.SalesOrder.Status != OrderStatus.Cancelled
+                        && d.SalesOrder.Status != OrderStatus.Completed);
 
         // The same tie rule applies here: lines on the same latest date give an undefined pick of
         // price, discount and quantity.

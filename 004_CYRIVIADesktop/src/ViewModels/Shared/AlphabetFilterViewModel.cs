@@ -75,7 +75,7 @@ public partial class AlphabetFilterViewModel : ObservableObject
         }
     }
 
-    public Expression<Func<CYRIVIA.Domain.Transaction, bool>> GetPredicate(string columnName)
+    public Expression<Func<object, bool>> GetPredicate(string columnName)
     {
        throw new NotSupportedException("Use GetPredicate<T> with specific Property Expression");
     }

@@ -3,9 +3,9 @@ using System.Threading;
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using CYRIVIA.Application.Common.Exceptions;
 using CYRIVIA.Desktop.Helpers;
 using CYRIVIA.Domain.Entities.MDM;
+using CYRIVIA.Domain.Enums;
 using CYRIVIA.Infrastructure.Data;
 using CYRIVIA.Shared.Helpers;
 using Microsoft.EntityFrameworkCore;
@@ -135,6 +135,33 @@ public partial class CustomerPickerViewModel : ObservableObject
     }
 
     private static char TurkishToUpper(char c) => TurkishSearch.ToUpper(c);
+
+    /// <summary>
+    /// Fills FilteredCustomers with the active top-level partners of the picker's kind whose name or
+    /// code contains the text and whose name starts with the chosen letter.
+    /// </summary>
+    private async Task SearchCustomersAsync(string? text, CancellationToken ct)
+    {
+        try
+        {
+            await using var context = await _contextFactory.CreateDbContextAsync(ct);
+            var query = ApplyPartnerFilter(context.Set<BusinessPartner>()
+                .Where(bp => bp.IsActive && bp.ParentCustomerId == null && bp.CompanyName != null));
+            if (!string.IsNullOrWhiteSpace(text))
+            {
+                var pattern = TurkishSearch.LikePattern(text);
+                query = query.Where(bp => EF.Functions.Like(bp.CompanyName!, pattern, TurkishSearch.LikeEscape)
+                                          || (bp.PartnerCode != null && EF.Functions.Like(bp.PartnerCode, pattern, TurkishSearch.LikeEscape)));
+            }
+            var found = await query.OrderBy(bp => bp.CompanyName).AsNoTracking().ToListAsync(ct);
+            var letter = CustomerLetterFilter;
+            if (!string.IsNullOrEmpty(letter))
+                found = found.Where(bp => bp.CompanyName!.Length > 0 && TurkishToUpper(bp.CompanyName[0]).ToString() == letter).ToList();
+            if (ct.IsCancellationRequested) return;
+            FilteredCustomers = new ObservableCollection<BusinessPartner>(found);
+        }
+        catch (OperationCanceledException) { }
+    }
 
     [RelayCommand]
     private void SetCustomerLetterFilter(string? letter) =>

@@ -1,15 +1,3 @@
-using CYRIVIA.Application.Common.Models;
-using CYRIVIA.Application.DTOs.Supplier;
-using CYRIVIA.Application.Services;
-using CYRIVIA.Desktop.Services;
-using CYRIVIA.Desktop.Views.Dialogs;
-using CYRIVIA.Domain.Entities;
-using CYRIVIA.Domain.Entities.MDM;
-using CYRIVIA.Domain.Enums;
-using MahApps.Metro.IconPacks;
-using Microsoft.Win32;
-using System.Windows;
-
 namespace CYRIVIA.Desktop.ViewModels.Supplier
 {
     public class SupplierAddressItem

@@ -78,10 +78,10 @@ public partial class SupplierBankAccountsViewModel : ViewModels.Base.ModernListP
 
         // İstatistik kartları - statik label'lar
         ConfigureStatistics(
-            statistic1Label: "Toplam Hesap", statistic1Icon: "Bank", statistic1Color: "#E6F0FA",
-            statistic2Label: "Aktif Hesap", statistic2Icon: "CheckCircle", statistic2Color: "#DCFCE7",
-            statistic3Label: "Pasif Hesap", statistic3Icon: "BankMinus", statistic3Color: "#FEF3C7",
-            statistic4Label: "Birincil Hesap", statistic4Icon: "Star", statistic4Color: "#F3E8FF");
+            "Toplam Hesap", "Bank", "#E6F0FA",
+            "Aktif Hesap", "CheckCircle", "#DCFCE7",
+            "Pasif Hesap", "BankMinus", "#FEF3C7",
+            "Birincil Hesap", "Star", "#F3E8FF");
 
         // Navigasyon: bir satıcıdan yönlendirilmişse bu satıcının hesaplarını göster
         if (_navigationContext.SupplierId.HasValue)
@@ -285,6 +285,15 @@ public partial class SupplierBankAccountsViewModel : ViewModels.Base.ModernListP
             .Include(a => a.Bank)
             .Include(a => a.Currency)
             .AsNoTracking();
+    }
+
+    protected override IQueryable<SupplierBankAccount> ApplySearchFilter(IQueryable<SupplierBankAccount> query, string searchText)
+    {
+        var text = searchText.Trim().ToLower();
+        return query.Where(a => (a.Supplier != null && a.Supplier.CompanyName != null && a.Supplier.CompanyName.ToLower().Contains(text))
+                                || (a.BankName != null && a.BankName.ToLower().Contains(text))
+                                || (a.IBAN != null && a.IBAN.ToLower().Contains(text))
+                                || (a.AccountNumber != null && a.AccountNumber.Contains(text)));
     }
 
     protected override System.Linq.Expressions.Expression<Func<SupplierBankAccount, object>> GetDefaultOrderExpression()

@@ -186,7 +186,7 @@ public partial class SupplierNotesViewModel : PageViewModel
             var notes = await query
                 .OrderByDescending(n => n.IsReminded == false)
                 .ThenByDescending(n => n.ReminderDate)
-                .ThenByDescending(n => n.CreatedAt)
+                .ThenByDescending(n => n.CreatedDate)
                 .Skip((CurrentPage - 1) * PageSize)
                 .Take(PageSize)
                 .ToListAsync();
@@ -199,7 +199,7 @@ public partial class SupplierNotesViewModel : PageViewModel
             ActiveNotes = await context.SupplierNotes.CountAsync(n => n.IsActive && !n.IsDeleted);
             // The month starts at local midnight on the 1st, using the machine's clock.
             var startOfMonth = new DateTime(DateTime.Now.Year, DateTime.Now.Month, 1);
-            ThisMonthCount = await context.SupplierNotes.CountAsync(n => n.CreatedAt >= startOfMonth);
+            ThisMonthCount = await context.SupplierNotes.CountAsync(n => n.CreatedDate >= startOfMonth);
 
             // The list now holds new instances, so any earlier selection would point to an object
             // that is no longer shown.

@@ -3,6 +3,7 @@ using CommunityToolkit.Mvvm.Input;
 using CYRIVIA.Domain.Entities;
 using CYRIVIA.Domain.Entities.MDM;
 using CYRIVIA.Domain.Entities.Supplier;
+using CYRIVIA.Domain.Enums;
 using CYRIVIA.Infrastructure.Data;
 using Microsoft.EntityFrameworkCore;
 using System;

@@ -72,9 +72,9 @@ public partial class DispatchPreparationViewModel : PageViewModel
                 .Include(d => d.Warehouse)
                 .Include(d => d.Items)
                 .Where(d => d.IsActive && !d.IsDeleted
-                         && (d.Status == DispatchListStatus.Approved
+                         && (d.Status == DispatchListStatus.Confirmed
                           || d.Status == DispatchListStatus.Preparing
-                          || d.Status == DispatchListStatus.Ready))
+                          || d.Status == DispatchListStatus.PrepareComplete))
                 .OrderByDescending(d => d.DispatchDate)
                 .ThenByDescending(d => d.Id)
                 .ToListAsync();
@@ -91,9 +91,9 @@ public partial class DispatchPreparationViewModel : PageViewModel
                     Status = d.Status,
                     StatusText = d.Status switch
                     {
-                        DispatchListStatus.Approved => "Onaylandı",
+                        DispatchListStatus.Confirmed => "Onaylandı",
                         DispatchListStatus.Preparing => "Hazırlanıyor",
-                        DispatchListStatus.Ready => "Hazır",
+                        DispatchListStatus.PrepareComplete => "Hazır",
                         _ => d.Status.ToString()
                     },
                     TotalItems = d.Items.Count(i => i.IsActive),
@@ -215,7 +215,7 @@ public partial class DispatchPreparationViewModel : PageViewModel
             {
                 var result = await _fefoLotService.SelectLotsAsync(
                     line.ProductId, line.WarehouseId, line.OrderedQuantity,
-                    salesOrderId: line.SalesOrderId);
+                    excludeSalesOrderId: line.SalesOrderId);
 
                 if (result.IsSuccess && result.Data?.Count > 0)
                 {
@@ -442,7 +442,7 @@ public partial class DispatchPreparationViewModel : PageViewModel
                 AvailableQuantity = NewLotQuantity,
                 ReservedQuantity = 0,
                 QuarantineQuantity = 0,
-                QualityStatus = QualityStatus.QualityPassed,
+                QualityStatus = QualityStatus.Approved,
                 UnitCost = productCost,
                 SourceType = "ManualEntry",
                 SourceReferenceId = SelectedPrepLine.DispatchListId,
@@ -550,7 +550,7 @@ public partial class DispatchPreparationViewModel : PageViewModel
             var dispatch = await context.DispatchLists.FindAsync(SelectedDispatch.Id);
             if (dispatch != null)
             {
-                dispatch.Status = DispatchListStatus.Ready;
+                dispatch.Status = DispatchListStatus.PrepareComplete;
                 // The Windows login name is recorded as the preparer, not an application user
                 // identity.
                 dispatch.PreparedByUser = Environment.UserName;
@@ -576,7 +576,7 @@ public partial class DispatchPreparationViewModel : PageViewModel
     {
         // A start is allowed only from Approved; Preparing and Ready lists are ignored without a
         // message.
-        if (SelectedDispatch == null || SelectedDispatch.Status != DispatchListStatus.Approved) return;
+        if (SelectedDispatch == null || SelectedDispatch.Status != DispatchListStatus.Confirmed) return;
 
         try
         {
@@ -652,10 +652,10 @@ public partial class DispatchPreparationViewModel : PageViewModel
             await context.SaveChangesAsync();
 
             // Onaylı liste hazırlanıyor durumuna geçer
-            if (SelectedDispatch?.Status == DispatchListStatus.Approved)
+            if (SelectedDispatch?.Status == DispatchListStatus.Confirmed)
             {
                 var dispatch = await context.DispatchLists.FindAsync(SelectedDispatch.Id);
-                if (dispatch != null && dispatch.Status == DispatchListStatus.Approved)
+                if (dispatch != null && dispatch.Status == DispatchListStatus.Confirmed)
                 {
                     dispatch.Status = DispatchListStatus.Preparing;
                     dispatch.PreparedByUser = Environment.UserName;

@@ -11,7 +11,6 @@ using CYRIVIA.Domain.Entities.Warehouse;
 using CYRIVIA.Domain.Enums;
 using CYRIVIA.Infrastructure.Data;
 using CYRIVIA.Infrastructure.Services.Warehouse;
-using CYRIVIA.Desktop.Mvvm;
 using CYRIVIA.Shared.Helpers;
 using System.Collections.ObjectModel;
 using System.Windows;

@@ -236,6 +236,84 @@ namespace CYRIVIA.Desktop.ViewModels.Warehouse
             }
         }
 
+        /// <summary>
+        /// Eldeki lotları süzgeçlere göre ürün (ya da ana ürün) bazında özetler ve geçerli sayfayı
+        /// doldurur; toplamlar tüm süzülmüş lotlardan hesaplanır.
+        /// </summary>
+        [RelayCommand]
+        private async Task SearchAsync()
+        {
+            try
+            {
+                IsLoading = true;
+                using var context = await _dbContextFactory.CreateDbContextAsync();
+                var query = context.InventoryLots.AsNoTracking().Where(l => l.Quantity > 0);
+                if (SelectedWarehouseFilter != null)
+                    query = query.Where(l => l.WarehouseId == SelectedWarehouseFilter.Id);
+                if (ShowProductionWarehousesOnly)
+                    query = query.Where(l => l.Warehouse.WarehouseType == WarehouseType.Production);
+                if (!string.IsNullOrWhiteSpace(SearchText))
+                {
+                    var s = SearchText.Trim();
+                    query = query.Where(l => (l.Product.ProductCode ?? "").Contains(s) || (l.Product.ProductName ?? "").Contains(s)
+                                             || (l.LotNumber ?? "").Contains(s));
+                }
+                var today = DateTime.Today;
+                var soon = today.AddDays(ExpiringSoonDays);
+                if (ShowExpiringSoonOnly)
+                    query = query.Where(l => l.ExpiryDate != null && l.ExpiryDate <= soon);
+
+                var lots = await query.Select(l => new
+                {
+                    ProductId = GroupByMasterProduct && l.Product.MasterProductId != null ? l.Product.MasterProductId.Value : l.ProductId,
+                    l.Quantity, l.AvailableQuantity, l.ReservedQuantity, l.QuarantineQuantity, l.QualityStatus,
+                    l.ExpiryDate, l.ReceivedDate
+                }).ToListAsync();
+                var productIds = lots.Select(l => l.ProductId).Distinct().ToList();
+                var products = await context.Products.AsNoTracking().Where(p => productIds.Contains(p.Id))
+                    .Select(p => new { p.Id, p.ProductCode, p.ProductName, UnitCode = p.BaseUnit != null ? p.BaseUnit.UnitCode : null })
+                    .ToDictionaryAsync(p => p.Id);
+
+                var summaries = lots.GroupBy(l => l.ProductId).Select(g =>
+                {
+                    products.TryGetValue(g.Key, out var p);
+                    return new ProductStockSummary
+                    {
+                        ProductId = g.Key,
+                        ProductCode = p?.ProductCode ?? "",
+                        ProductName = p?.ProductName ?? "",
+                        UnitCode = p?.UnitCode ?? "",
+                        TotalQuantity = g.Sum(l => l.Quantity),
+                        AvailableQuantity = g.Sum(l => l.AvailableQuantity),
+                        PendingQuantity = g.Where(l => l.QualityStatus is QualityStatus.Pending or QualityStatus.InInspection).Sum(l => l.Quantity),
+                        BlockedQuantity = g.Sum(l => l.QuarantineQuantity),
+                        LotCount = g.Count(),
+                        EarliestExpiry = g.Min(l => l.ExpiryDate),
+                        ExpiringSoonLotCount = g.Count(l => l.ExpiryDate >= today && l.ExpiryDate <= soon),
+                        ExpiredLotCount = g.Count(l => l.ExpiryDate < today),
+                        OldestLotDate = g.Min(l => l.ReceivedDate)
+                    };
+                }).OrderBy(x => x.ProductName).ToList();
+
+                TotalProductCount = summaries.Count;
+                TotalQuantity = summaries.Sum(x => x.TotalQuantity);
+                ExpiringSoonCount = summaries.Sum(x => x.ExpiringSoonLotCount);
+                ExpiredCount = summaries.Sum(x => x.ExpiredLotCount);
+                TotalPages = Math.Max(1, (int)Math.Ceiling(summaries.Count / (double)PageSize));
+                if (CurrentPage > TotalPages) CurrentPage = TotalPages;
+                ProductSummaries = new ObservableCollection<ProductStockSummary>(
+                    summaries.Skip((CurrentPage - 1) * PageSize).Take(PageSize));
+            }
+            catch (Exception ex)
+            {
+                ErrorMessage = "Stok aranırken hata oluştu: " + ex.Message;
+            }
+            finally
+            {
+                IsLoading = false;
+            }
+        }
+
         [RelayCommand]
         private async Task ViewProductDetailAsync(object? parameter)
         {

@@ -75,7 +75,7 @@ public class LotDisplayItem
   public string QualityStatusText => QualityStatus switch
   {
     QualityStatus.Pending => "Beklemede",
-    QualityStatus.UnderReview => "Incelemede",
+    QualityStatus.InInspection => "Incelemede",
     QualityStatus.Approved => "Onaylandi",
     QualityStatus.Rejected => "Reddedildi",
     QualityStatus.Quarantine => "Karantina",

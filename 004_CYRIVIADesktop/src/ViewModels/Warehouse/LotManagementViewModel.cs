@@ -501,7 +501,7 @@ public partial class LotManagementViewModel : PageViewModel
                     return;
                 }
 
-                lot.QualityStatus = QualityStatus.Released;
+                lot.QualityStatus = QualityStatus.Approved;
                 // Release returns all quarantined quantity to available. A lot that was blocked
                 // without being quarantined keeps its quantities as they are.
                 lot.AvailableQuantity += lot.QuarantineQuantity;

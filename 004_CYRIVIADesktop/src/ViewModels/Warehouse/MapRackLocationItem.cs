@@ -1,5 +1,4 @@
 using System.Windows;
-using CYRIVIA.Desktop.UI;
 using CYRIVIA.Domain.Entities.Warehouse;
 using System.Collections.ObjectModel;
 

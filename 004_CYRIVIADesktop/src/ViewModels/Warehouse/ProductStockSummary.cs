@@ -1,5 +1,4 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using CYRIVIA.Desktop.UI;
 
 namespace CYRIVIA.Desktop.ViewModels.Warehouse;
 

@@ -484,7 +484,7 @@ public partial class ShelfLifeViewModel : PageViewModel
 
             // Scrap moves the whole Quantity into QuarantineQuantity and leaves ReservedQuantity
             // as it is. Quantity stays above 0, so the lot still appears in the list.
-            entity.QualityStatus = QualityStatus.Damaged;
+            entity.QualityStatus = QualityStatus.Rejected;
             entity.AvailableQuantity = 0;
             entity.QuarantineQuantity = entity.Quantity;
             await context.SaveChangesAsync();

@@ -291,7 +291,7 @@ namespace CYRIVIA.Desktop.ViewModels.Warehouse
             {
                 WarehouseCode = string.Empty,
                 WarehouseName = string.Empty,
-                WarehouseType = Domain.Enums.WarehouseType.HammaddeDeposu,
+                WarehouseType = Domain.Enums.WarehouseType.RawMaterial,
                 IsTemperatureControlled = false
             };
             _editingAddressId = null;

@@ -263,7 +263,7 @@ namespace CYRIVIA.Desktop.Views.Sales
                 if (vm.TryMergeDuplicateLine(row))
                     return;
 
-                vm.ApplyProductToLine(row, null, fromManualSelection: true);
+                vm.ApplyProductToLine(row, null, isProductChange: true);
                 return;
             }
 

@@ -12,7 +12,7 @@ namespace CYRIVIA.Infrastructure.Services.Migration;
 /// <summary>
 /// Her ortak Valretor Excel'inden ayrı çağırılır; kendi <see cref="CyriviaDbContext"/>'ini açar ve commit edilir.
 /// </summary>
-public partial class ValretorMigrationService : IValretorMigrationService
+public class ValretorMigrationService : IValretorMigrationService
 {
     public async Task<MigrationBalanceVerificationResult> VerifyPerPartnerTotalsFromFileAsync(
         MigrationBalancesExcelRequest request,
@@ -35,11 +35,11 @@ public partial class ValretorMigrationService : IValretorMigrationService
         return await Task.Run(() => ParsePerPartnerTotalsExcel(request.FileContent!), ct).ConfigureAwait(false);
     }
 
-    public async Task<MigrationVerificationReport> VerifyPartnerDataAsync(
-        ValretorConnectionSettings settings,
+    public async Task<MigrationVerificationReport> VerifyAsync(
         string partnerName,
-        string[] cyriviaChnos,
-        int? cyriviaPartnerId,
+        ValretorConnectionSettings settings,
+        int? cyriviaPartnerId = null,
+        string[]? cyriviaChnos = null,
         CancellationToken ct = default)
     {
         // Every Valretor lookup below uses the canonical partner name, not the raw input.

@@ -24,18 +24,26 @@ public partial class ValretorMigrationService
         };
 
     /// <summary>
-    /// The customer run limited to a test set: the options' test filter when one is given,
-    /// otherwise the first ten source customers.
+    /// The customer run limited to a test set: the options' test filter (customer names) when
+    /// one is given, otherwise the names of the first ten source customers.
     /// </summary>
     public async Task<List<MigrationResult>> MigrateTestCustomersAsync(ValretorConnectionSettings settings, MigrationOptions options,
         IProgress<MigrationProgress>? progress = null, CancellationToken ct = default)
     {
-        if (!options.HasTestFilter)
+        var callerFilter = options.TestCustomerFilter;
+        try
         {
-            var first = await GetValretorCustomersAsync(settings, 0, 10, ct);
-            options.TestCustomerFilter = string.Join(",", first.Select(c => c.CS_NUM.Trim()));
+            if (!options.HasTestFilter)
+            {
+                var first = await GetValretorCustomersAsync(settings, 0, 10, ct);
+                options.TestCustomerFilter = string.Join(",", first.Select(c => c.CS_ADI.Trim()).Where(n => n.Length > 0));
+            }
+            return new() { await MigrateCustomersAsync(settings, options, progress, ct) };
         }
-        return new() { await MigrateCustomersAsync(settings, options, progress, ct) };
+        finally
+        {
+            options.TestCustomerFilter = callerFilter;
+        }
     }
 
     public async Task<MigrationResult> MigrateRecipeDataAsync(ValretorConnectionSettings settings, MigrationOptions options,

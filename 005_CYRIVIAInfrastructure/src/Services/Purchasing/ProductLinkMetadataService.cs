@@ -18,6 +18,8 @@ public sealed class ProductLinkMetadata
     public string? ImageUrl { get; set; }
     public string? SellerName { get; set; }
     public string? SiteName { get; set; }
+    /// <summary>True when Title was not read from the page but guessed from the link's path.</summary>
+    public bool FromSlug { get; set; }
 }
 
 /// <summary>

@@ -69,14 +69,18 @@ public sealed class RequisitionApprovalService : IRequisitionApprovalService
                 }))
         {
             // TrySetState loglama + "bitmiş talep" ayrımı (Konsolidasyon)
-            return await context.PurchaseRequisitions
+            // The status is read first and the message built in memory; EF cannot project
+            // Result instances inside the query.
+            return (await context.PurchaseRequisitions
                 .AsNoTracking()
                 .Where(r => r.Id == requisitionId && !r.IsDeleted)
+                .Select(r => new { r.Status })
+                .ToListAsync(ct))
                 .Select(r => r.Status == RequisitionStatus.Converted
                     ? Result<RequisitionActionInfo>.Fail("Bu talep konsolide edilmiş, tekrar gönderilemez.")
                     : Result<RequisitionActionInfo>.Fail(
                         $"Bu talep şu an {r.Status} durumunda, gönderilemez."))
-                .FirstOrDefaultAsync(ct);
+                .FirstOrDefault();
         }
         // The state change is committed before the notification is written, so a failure while
         // adding the notification leaves the submission in place.
@@ -133,16 +137,20 @@ public sealed class RequisitionApprovalService : IRequisitionApprovalService
                 }))
         {
             // Bitmiş/konsolide talep vs. ayırt edici mesaj.
-            return await context.PurchaseRequisitions
+            // The status is read first and the message built in memory; EF cannot project
+            // Result instances inside the query.
+            return (await context.PurchaseRequisitions
                 .AsNoTracking()
                 .Where(r => r.Id == requisitionId && !r.IsDeleted)
+                .Select(r => new { r.Status })
+                .ToListAsync(ct))
                 .Select(r => r.Status == RequisitionStatus.Submitted
                     ? Result<RequisitionActionInfo>.Fail("Kendi talebinizi onaylayamazsınız.")
                     : r.Status == RequisitionStatus.Converted
                         ? Result<RequisitionActionInfo>.Fail("Bu talep konsolide edilmiş, onaylanamaz.")
                         : Result<RequisitionActionInfo>.Fail(
                             $"Yalnızca gönderilmiş talepler onaylanabilir (mevcut: {r.Status})."))
-                .FirstOrDefaultAsync(ct);
+                .FirstOrDefault();
         }
         // Committing here makes the approval final even if the notification or the line count that
         // follows fails.
@@ -190,16 +198,20 @@ public sealed class RequisitionApprovalService : IRequisitionApprovalService
                 }))
         {
             // Bitmiş/konsolide talep vs. ayırt edici mesaj.
-            return await context.PurchaseRequisitions
+            // The status is read first and the message built in memory; EF cannot project
+            // Result instances inside the query.
+            return (await context.PurchaseRequisitions
                 .AsNoTracking()
                 .Where(r => r.Id == requisitionId && !r.IsDeleted)
+                .Select(r => new { r.Status })
+                .ToListAsync(ct))
                 .Select(r => r.Status == RequisitionStatus.Submitted
                     ? Result<RequisitionActionInfo>.Fail("Kendi talebinizi reddedemezsiniz.")
                     : r.Status == RequisitionStatus.Converted
                         ? Result<RequisitionActionInfo>.Fail("Bu talep konsolide edilmiş, reddedilemez.")
                         : Result<RequisitionActionInfo>.Fail(
                             $"Yalnızca gönderilmiş talepler reddedilebilir (mevcut: {r.Status})."))
-                .FirstOrDefaultAsync(ct);
+                .FirstOrDefault();
         }
         // As with approval, the rejection stays committed even if writing the notification fails
         // afterwards.

@@ -1,6 +1,5 @@
 using ClosedXML.Excel;
 using CYRIVIA.Application.Interfaces.Sales;
-using CYRIVIA.Application.Interfaces.Gartevia;
 using CYRIVIA.Domain.Entities.Customer;
 using CYRIVIA.Domain.Entities.MDM;
 using CYRIVIA.Domain.Entities.Sales;

@@ -58,7 +58,7 @@ namespace CYRIVIA.Infrastructure.Services.Sales
                     // whatever its currency; with no prior entry it starts from 0.
                     var lastCariCh = await _context.Set<CurrentAccountTransaction>()
                         .Where(t => t.AccountType == CurrentAccountType.Customer && t.CustomerId == invoice.CustomerId)
-                        .OrderByDescending(t => t.Id).Select(t => t.BalanceAfter).FirstOrDefaultAsync(cancellationToken) ?? 0m;
+                        .OrderByDescending(t => t.Id).Select(t => (decimal?)t.BalanceAfter).FirstOrDefaultAsync(cancellationToken) ?? 0m;
                     // A rate of zero or less is treated as 1, so the customer entry is booked at
                     // face value. Example: payable 1,000.00 at rate 32.5 gives 32,500.00 in local
                     // currency.
@@ -112,7 +112,7 @@ namespace CYRIVIA.Infrastructure.Services.Sales
                         // The main warehouse is preferred, otherwise the lowest Id among active,
                         // undeleted ones; if none exists, no stock is created and issuing still
                         // succeeds.
-                        var returnWarehouseId = await _context.Set<Warehouse>()
+                        var returnWarehouseId = await _context.Set<Domain.Entities.MDM.Warehouse>()
                             .Where(w => w.IsActive && !w.IsDeleted)
                             .OrderByDescending(w => w.IsMainWarehouse)
                             .ThenBy(w => w.Id)

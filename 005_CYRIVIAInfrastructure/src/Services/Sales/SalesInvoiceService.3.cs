@@ -202,7 +202,7 @@ public partial class SalesInvoiceService : ISalesInvoiceService
 
         // Ticari sicil: aktif/varsayılan satıcı ayarlarındaki ticaret sicil no + işletme merkezi.
         var sellerSettings = _context.IntegratorSettings.FirstOrDefault(s =>
-            s.IsActive && s.IsDefault && s.Type == CYRIVIA.Domain.Constants.IntegratorType.Seller);
+            s.IsActive && s.IsDefault && s.Type == CYRIVIA.Domain.Entities.Integration.IntegratorType.Gartevia);
         // The registry note appears only when the default active seller settings exist and carry a
         // registry number.
         if (sellerSettings != null && !string.IsNullOrEmpty(sellerSettings.RegistryNo))

@@ -521,7 +521,7 @@ public partial class SalesInvoiceService : ISalesInvoiceService
                 UnitPrice = d.UnitPrice,
                 DiscountPercent = d.DiscountPercent,
                 DiscountAmount = d.DiscountAmount,
-                TaxId = d.TaxId,
+                TaxId = d.TaxId ?? 0,
                 TaxName = d.Tax?.TaxName ?? "",
                 TaxRate = d.TaxRate,
                 TaxAmount = d.TaxAmount,

@@ -57,7 +57,7 @@ public partial class SalesInvoiceService : ISalesInvoiceService
                 // so export invoices are found whatever their InvoiceTypeCode.
                 if (filter.InvoiceTypeCode == "IHRACAT")
                 {
-                    query = query.Where(i => i.EInvoiceScenario == Domain.Enums.EInvoiceScenario.ExportInvoice);
+                    query = query.Where(i => i.EInvoiceScenario == Domain.Entities.MDM.EInvoiceScenario.Export);
                 }
                 else
                 {
@@ -130,11 +130,11 @@ public partial class SalesInvoiceService : ISalesInvoiceService
                     LineCount = i.Details.Count,
                     TotalQty = i.Details.Sum(d => d.Quantity),
                     Voucher = _context.LedgerTransactions
-                        .Where(t => t.SourceModule == "Satış-Fatura" && t.SourceDocumentId == i.Id && t.Status != Domain.Enums.LedgerStatus.IsDeleted)
+                        .Where(t => t.SourceModule == "Satış-Fatura" && t.SourceDocumentId == i.Id && t.Status != Domain.Entities.Accounting.VoucherStatus.Cancelled)
                         .OrderByDescending(t => t.Id)
                         .Select(t => new { t.Id, t.VoucherNumber })
                         .FirstOrDefault(),
-                    Incoming = _context.EInvoices.Any(e => e.InvoiceId == i.Id && e.Direction == Domain.Enums.EInvoiceDirection.Incoming)
+                    Incoming = _context.EInvoices.Any(e => e.InvoiceId == i.Id && e.Direction == Domain.Entities.Integration.EInvoiceDirection.Incoming)
                 })
                 .ToListAsync(cancellationToken);
 

@@ -1,5 +1,4 @@
 using CYRIVIA.Application.Common;
-using CYRIVIA.Application.DTOs.Common;
 using CYRIVIA.Application.DTOs.Sales;
 using CYRIVIA.Application.Interfaces.Sales;
 using CYRIVIA.Domain.Entities.Sales;

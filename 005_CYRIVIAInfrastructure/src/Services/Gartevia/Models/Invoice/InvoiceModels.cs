@@ -174,6 +174,7 @@ public class BillingDocRefDto
 {
     public string Id { get; set; } = string.Empty;
     public string? IssueDate { get; set; }
+    public string? DocumentType { get; set; }
 }
 
 public class InvoiceLineDto

@@ -14,6 +14,8 @@ public partial class CyriviaDbContext
     {
         modelBuilder.Entity<BusinessPartner>().HasOne(b => b.PriceList).WithMany(p => p.Customers).HasForeignKey(b => b.PriceListId);
         modelBuilder.Entity<PriceList>().HasOne(p => p.CustomerOwner).WithMany().HasForeignKey(p => p.CustomerOwnerId);
+        // Barkod defteri: tahsis SQL'i ON CONFLICT ("Barcode") ile yazar, bu yüzden barkod tekildir.
+        modelBuilder.Entity<BarcodeAllocation>().HasIndex(b => b.Barcode).IsUnique();
         modelBuilder.Entity<CYRIVIA.Domain.Entities.Quality.Certificate>(e =>
         {
             e.HasOne(c => c.SupplierCompany).WithMany().HasForeignKey(c => c.SupplierId);

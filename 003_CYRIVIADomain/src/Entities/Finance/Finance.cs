@@ -287,6 +287,8 @@ namespace CYRIVIA.Domain.Entities.Finance
         Collection = CUSTOMER_PAYMENT,
         Payment = SUPPLIER_PAYMENT,
         Invoice = PURCHASE_INVOICE,
+        SalesInvoice = SALES_INVOICE,
+        PurchaseInvoice = PURCHASE_INVOICE,
     }
 
     /// <summary>

@@ -94,7 +94,7 @@ public partial class PendingPostingViewModel : PageViewModel
             // GL'in kaynak modül / belge anahtarları — "toplu post bekliyor" ile "bayrak
             // yazılmıyor" GL'in KENDİSİNDEN bakılarak ayrılır.
             var glCiftleri = await context.LedgerTransactions
-                .Where(t => !t.IsDeleted && t.Status != LedgerTransactionStatus.Iptal && t.SourceDocumentId != null
+                .Where(t => !t.IsDeleted && t.Status != Domain.Entities.Accounting.VoucherStatus.Iptal && t.SourceDocumentId != null
                             && t.SourceModule != null)
                 .Select(t => new { t.SourceModule, DocId = t.SourceDocumentId!.Value })
                 .Distinct()

@@ -85,7 +85,7 @@ public partial class RevenueCostMatchViewModel : PageViewModel
             // 1. Dönemin muhasebeleşmiş COGS hareketleri, kaynak irsaliye id'si ile.
             var cogsRaw = await ctx.LedgerTransactions.AsNoTracking()
                 .Where(t => t.SourceModule == "Satış-COGS" && !t.IsDeleted
-                         && t.Status == Domain.Enums.LedgerTransactionStatus.Posted
+                         && t.Status == Domain.Entities.Accounting.VoucherStatus.Posted
                          && t.TransactionDate >= start && t.TransactionDate < endExclusive
                          && t.SourceDocumentId != null)
                 .Select(t => new
@@ -311,7 +311,7 @@ public partial class RevenueCostMatchViewModel : PageViewModel
         // 60 brüt satışlar, 61 satış iadeleri, 62 satışların maliyeti.
         var pl = await ctx.LedgerTransactionLines.AsNoTracking()
             .Where(l => !l.IsDeleted && !l.Transaction.IsDeleted
-                     && l.Transaction.Status == Domain.Enums.LedgerTransactionStatus.Posted
+                     && l.Transaction.Status == Domain.Entities.Accounting.VoucherStatus.Posted
                      && l.Transaction.TransactionDate >= start && l.Transaction.TransactionDate < endExclusive
                      && (l.Account.AccountCode.StartsWith("60") || l.Account.AccountCode.StartsWith("61") || l.Account.AccountCode.StartsWith("62")))
             .GroupBy(l => l.Account.AccountCode.Substring(0, 2))

@@ -313,7 +313,7 @@ public partial class SubLedgerReportViewModel : PageViewModel
 
                 var openingQuery = context.LedgerTransactionLines
                     .Where(l => accountIds.Contains(l.AccountId) &&
-                        l.Transaction.Status == LedgerTransactionStatus.Posted &&
+                        l.Transaction.Status == Domain.Entities.Accounting.VoucherStatus.Posted &&
                         l.Transaction.TransactionDate < dateFrom);
                 if (costCenterId.HasValue)
                     openingQuery = openingQuery.Where(l => l.CostCenterId == costCenterId.Value);
@@ -329,7 +329,7 @@ public partial class SubLedgerReportViewModel : PageViewModel
 
                 var movementQuery = context.LedgerTransactionLines
                     .Where(l => accountIds.Contains(l.AccountId) &&
-                        l.Transaction.Status == LedgerTransactionStatus.Posted &&
+                        l.Transaction.Status == Domain.Entities.Accounting.VoucherStatus.Posted &&
                         l.Transaction.TransactionDate >= dateFrom &&
                         l.Transaction.TransactionDate < dateToExclusive);
                 if (costCenterId.HasValue)

@@ -21,7 +21,7 @@ public partial class CustomersViewModel
     private readonly INavigationContext _navigationContext;
     private readonly IServiceProvider _serviceProvider;
 
-    /// <summary>Set when a sub page returns after a change: the list reloads once on the next visit.</summary>
+    /// <summary>Set when a return from a sub page has already reloaded the list, so the view's load skips it once.</summary>
     private bool _geriDonusTazelemesi;
 
     /// <summary>Asks the view to scroll the selected row into sight.</summary>
@@ -56,6 +56,7 @@ public partial class CustomersViewModel
     {
         base.OnNavigatedBack();
         _geriDonusTazelemesi = true;
+        _ = LoadDataCommand.ExecuteAsync(null);
     }
 
     [RelayCommand]

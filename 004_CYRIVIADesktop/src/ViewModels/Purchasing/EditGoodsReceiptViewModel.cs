@@ -10,6 +10,7 @@ using CYRIVIA.Infrastructure.Data;
 using CYRIVIA.Infrastructure.Services.Purchasing;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using MdmBusinessPartnerType = CYRIVIA.Domain.Enums.BusinessPartnerType;
 
 namespace CYRIVIA.Desktop.ViewModels.Purchasing;
 
@@ -63,11 +64,11 @@ public partial class EditGoodsReceiptViewModel : PageViewModel, INavigationGuard
     [ObservableProperty] private int _purchaseOrderId;
 
     [ObservableProperty] private BusinessPartner? _selectedSupplier;
-    [ObservableProperty] private Warehouse? _selectedWarehouse;
+    [ObservableProperty] private Domain.Entities.MDM.Warehouse? _selectedWarehouse;
     [ObservableProperty] private ObservableCollection<GoodsReceiptDetail> _editingDetails = new();
 
     [ObservableProperty] private ObservableCollection<BusinessPartner> _suppliers = new();
-    [ObservableProperty] private ObservableCollection<Warehouse> _warehouses = new();
+    [ObservableProperty] private ObservableCollection<Domain.Entities.MDM.Warehouse> _warehouses = new();
     [ObservableProperty] private ObservableCollection<Product> _products = new();
     [ObservableProperty] private ObservableCollection<Unit> _units = new();
 
@@ -258,12 +259,12 @@ public partial class EditGoodsReceiptViewModel : PageViewModel, INavigationGuard
         Suppliers = new ObservableCollection<BusinessPartner>(suppliers);
 
         // Depolar
-        List<Warehouse> warehouses = await context.Set<Warehouse>()
+        List<Domain.Entities.MDM.Warehouse> warehouses = await context.Set<Domain.Entities.MDM.Warehouse>()
             .AsNoTracking()
             .Where(w => w.IsActive)
             .OrderBy(w => w.WarehouseCode)
             .ToListAsync();
-        Warehouses = new ObservableCollection<Warehouse>(warehouses);
+        Warehouses = new ObservableCollection<Domain.Entities.MDM.Warehouse>(warehouses);
 
         // Ürünler
         List<Product> products = await context.Set<Product>()

@@ -335,7 +335,7 @@ public partial class EditPurchaseInvoiceViewModel : PageViewModel, INavigationGu
     {
         await using var context = await _dbContextFactory.CreateDbContextAsync();
         var suppliers = await context.Set<BusinessPartner>()
-            .Where(bp => bp.IsActive && (bp.PartnerType == PartnerType.Supplier || bp.PartnerType == PartnerType.Both))
+            .Where(bp => bp.IsActive && (bp.PartnerType == BusinessPartnerType.Supplier || bp.PartnerType == BusinessPartnerType.Both))
             .OrderBy(bp => bp.CompanyName)
             .AsNoTracking()
             .ToListAsync();

@@ -8,7 +8,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace CYRIVIA.Desktop.ViewModels.Purchasing;
 
-/// <summary>Satın alma siparişleri listesi: arama, düzenleme, detay ve Excel'e aktarma.</summary>
+/// <summary>Satın alma siparişleri listesi: arama, yeni sipariş, düzenleme, detay ve Excel'e aktarma.</summary>
 public partial class PurchaseOrdersViewModel : PageViewModel
 {
     private readonly IDbContextFactory<CyriviaDbContext> _contextFactory;
@@ -68,6 +68,14 @@ public partial class PurchaseOrdersViewModel : PageViewModel
 
     [RelayCommand]
     private Task SearchAsync() => LoadDataAsync();
+
+    [RelayCommand]
+    private async Task NewOrderAsync()
+    {
+        var vm = _serviceProvider.GetRequiredService<CreatePurchaseOrderViewModel>();
+        await vm.InitializeAsync();
+        await _serviceProvider.GetRequiredService<MainViewModel>().ShowPageAsync(vm, isSubPage: true);
+    }
 
     [RelayCommand]
     private async Task EditOrderAsync()

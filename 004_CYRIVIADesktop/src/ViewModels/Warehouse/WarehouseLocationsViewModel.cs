@@ -1,7 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using CYRIVIA.Application.Common.Interfaces;
-using CYRIVIA.Shared.Models;
 using CYRIVIA.Domain.Entities.MDM;
 
 using System.Collections.Concurrent;
@@ -36,16 +34,16 @@ public partial class WarehouseLocationsViewModel : PageViewModel
     [ObservableProperty] private string? _successMessage;
 
     // Filtre & Warehouse selector
-    [ObservableProperty] private Warehouse? _selectedWarehouseFilter;
+    [ObservableProperty] private Domain.Entities.MDM.Warehouse? _selectedWarehouseFilter;
     [ObservableProperty] private bool _showInactiveLocations;
 
     // Warehouse combobox data
-    [ObservableProperty] private ObservableCollection<Warehouse> _warehouses = null!;
-    [ObservableProperty] private Warehouse? _selectedWarehouse;
+    [ObservableProperty] private ObservableCollection<Domain.Entities.MDM.Warehouse> _warehouses = null!;
+    [ObservableProperty] private Domain.Entities.MDM.Warehouse? _selectedWarehouse;
 
     // Toplu Üretici
     [ObservableProperty] private bool _showBulkGenerate;
-    [ObservableProperty] private Warehouse? _bulkWarehouse;
+    [ObservableProperty] private Domain.Entities.MDM.Warehouse? _bulkWarehouse;
     /// <summary>
     /// Bulk inputs are held as text and must be parsed before generating.
     /// </summary>
@@ -75,7 +73,7 @@ public partial class WarehouseLocationsViewModel : PageViewModel
     /// cannot point past the end of the new one. The task is discarded, so the setter returns at
     /// once and load errors are not observed here.
     /// </summary>
-    partial void OnSelectedWarehouseFilterChanged(Warehouse? value)
+    partial void OnSelectedWarehouseFilterChanged(Domain.Entities.MDM.Warehouse? value)
         => _ = LoadDataAsync(1);
 
     /// <summary>

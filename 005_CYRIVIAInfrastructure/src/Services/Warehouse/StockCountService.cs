@@ -829,7 +829,7 @@ public async Task<Result> ReopenCountAsync(int stockCountId, CancellationToken c
 
                 if (stockCount.IsPosted && _accountingPostingService != null)
                 {
-                    var ters = await _accountingPostingService.ReverseVoucherAsync("StockCount", stockCount.Id, userId ?? 0, cancellationToken);
+                    var ters = await _accountingPostingService.ReverseVoucherAsync("Stok-Sayım", stockCount.Id, userId ?? 0, cancellationToken);
                     if (!ters.Success)
                         return Result.Failure("Sayım fişi ters kaydedilemedi: " + ters.Error);
                 }

@@ -156,6 +156,7 @@ public partial class App : System.Windows.Application
         services.AddSingleton<ThemeService>();
         services.AddScoped<IAuthService, AuthService>();
         services.AddSingleton<CYRIVIA.Desktop.Services.IAuthorizationService, AuthorizationService>();
+        services.AddSingleton<CYRIVIA.Infrastructure.Identity.ICurrentUserProvider, CYRIVIA.Desktop.Services.DesktopCurrentUserProvider>();
         services.AddSingleton<IGeocodingService, CYRIVIA.Infrastructure.Services.GeocodingService>();
         services.AddSingleton<CYRIVIA.Application.Interfaces.IDepotLocationService, CYRIVIA.Infrastructure.Services.DepotLocationService>();
         services.AddSingleton<CYRIVIA.Infrastructure.Services.RouteOptimizationService>();

@@ -47,6 +47,18 @@ public abstract partial class BaseViewModel : ObservableObject
         ErrorMessage = null;
     }
 
+    /// <summary>Sets IsLoading until the returned scope is disposed.</summary>
+    protected IDisposable BeginLoading(string? message = null)
+    {
+        IsLoading = true;
+        return new LoadingScope(this);
+    }
+
+    private sealed class LoadingScope(BaseViewModel owner) : IDisposable
+    {
+        public void Dispose() => owner.IsLoading = false;
+    }
+
     public bool HasSuccess => !string.IsNullOrEmpty(SuccessMessage);
 
     public void DismissSuccessAction()

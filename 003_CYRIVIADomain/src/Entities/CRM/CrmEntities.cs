@@ -33,6 +33,8 @@ public class Lead : BaseEntity
     public int? AssignedToId { get; set; }
     public virtual User? AssignedTo { get; set; }
     public DateTime? NextFollowUpDate { get; set; }
+    public DateTime? LastContactDate { get; set; }
+    public DateTime? ConvertedDate { get; set; }
     public string? Description { get; set; }
     public string? Notes { get; set; }
 }
@@ -56,6 +58,7 @@ public class Opportunity : BaseEntity
     public decimal Probability { get; set; }
     public OpportunityStage Stage { get; set; }
     public DateTime? ExpectedCloseDate { get; set; }
+    public DateTime? ActualCloseDate { get; set; }
     public int? AssignedToId { get; set; }
     public virtual User? AssignedTo { get; set; }
     public string? NextStep { get; set; }

@@ -38,6 +38,10 @@ namespace CYRIVIA.Domain.Entities.Integration
         public string Request { get; set; }
         
         /// <summary>
+        /// Çağrılan servis adresi
+        /// </summary>
+        public string EndpointUrl { get; set; } = string.Empty;
+        /// <summary>
         /// Yanıt verisi (XML/JSON)
         /// </summary>
         public string Response { get; set; }

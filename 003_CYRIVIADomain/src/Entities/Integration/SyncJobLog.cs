@@ -11,4 +11,9 @@ public class SyncJobLog : BaseEntity
     public DateTime? EndTime { get; set; }
     public SyncStatus Status { get; set; }
     public string? ExecutedBy { get; set; }
+    public long? DurationMs { get; set; }
+    public int TotalRecords { get; set; }
+    public int ProcessedRecords { get; set; }
+    public int SuccessRecords { get; set; }
+    public int FailedRecords { get; set; }
 }

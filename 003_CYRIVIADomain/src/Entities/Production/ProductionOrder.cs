@@ -35,6 +35,7 @@ public class ProductionOrder : AuditableEntity
     public string? Notes { get; set; }
     /// <summary>Üretimin yapıldığı grup, vardiya ve sorumlu personel.</summary>
     public int? ProductionGroupId { get; set; }
+    public virtual ProductionGroup? ProductionGroup { get; set; }
     public int? ShiftId { get; set; }
     public int? AssignedEmployeeId { get; set; }
     public string? LotNumber { get; set; }

@@ -112,7 +112,7 @@ public partial class RevenueCostMatchViewModel : PageViewModel
 
             // 3. Satış faturaları (iade ve iptal edilmişler hariç).
             var invoices = await ctx.SalesInvoices.AsNoTracking()
-                .Where(i => !i.IsDeleted && i.InvoiceTypeCode != "IADE" && i.Status != SalesInvoiceStatus.Cancelled)
+                .Where(i => !i.IsDeleted && i.InvoiceTypeCode != "IADE" && i.Status != InvoiceStatus.Cancelled)
                 .Select(i => new { i.Id, i.InvoiceNumber, i.InvoiceDate, i.Subtotal, i.DeliveryNoteId, i.DeliveryNoteIds })
                 .ToListAsync();
 

@@ -1,11 +1,7 @@
 using System.Windows;
 using ClosedXML.Excel;
-using CYRIVIA.Application.Accounting.Contracts;
-using CYRIVIA.Application.Accounting.DTOs;
 using CYRIVIA.Desktop.Services;
 using CYRIVIA.Desktop.Services.Accounting;
-using CYRIVIA.Desktop.Views.Accounting;
-using CYRIVIA.Desktop.ViewModels.Common;
 using CYRIVIA.Domain.Entities.Accounting;
 using MahApps.Metro.IconPacks;
 
@@ -31,7 +27,7 @@ public class SubLedgerLine
     public string VoucherTypeText => VoucherType switch
     {
         Domain.Entities.Accounting.VoucherType.Opening => "Açılış",
-        Domain.Entities.Accounting.VoucherType.General => "Standart",
+        Domain.Entities.Accounting.VoucherType.Standard => "Standart",
         Domain.Entities.Accounting.VoucherType.Adjustment => "Düzeltme",
         Domain.Entities.Accounting.VoucherType.Closing => "Kapanış",
         Domain.Entities.Accounting.VoucherType.Depreciation => "Amortisman",

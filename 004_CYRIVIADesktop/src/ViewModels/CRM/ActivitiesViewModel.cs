@@ -97,12 +97,10 @@ public partial class ActivitiesViewModel : PageViewModel
             var leads = await context.Leads.Where(l => l.IsActive).OrderBy(l => l.Subject).ToListAsync();
             Leads = new ObservableCollection<Lead>(leads);
             
-            var opportunities = await context.Opportunities.Where(o => o.IsActive).OrderBy(o => o.Name).ToListAsync();
+            var opportunities = await context.Opportunities.Where(o => o.IsActive).OrderBy(o => o.OpportunityName).ToListAsync();
             Opportunities = new ObservableCollection<Opportunity>(opportunities);
             
-            // Customers are matched by the literal TypeText "Customer"; partners stored under
-            // another spelling are left out of the lookup.
-            var customers = await context.BusinessPartners.Where(b => b.TypeText == "Customer" && b.IsActive).OrderBy(b => b.Name).ToListAsync();
+            var customers = await context.BusinessPartners.Where(b => b.PartnerType == CYRIVIA.Domain.Enums.BusinessPartnerType.Customer && b.IsActive).OrderBy(b => b.CompanyName).ToListAsync();
             Customers = new ObservableCollection<BusinessPartner>(customers);
 
             // Stats

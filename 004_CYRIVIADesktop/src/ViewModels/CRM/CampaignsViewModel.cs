@@ -113,11 +113,10 @@ public partial class CampaignsViewModel : PageViewModel
             CompletedCampaigns = await context.Campaigns.CountAsync(c => c.Status == CampaignStatus.Completed);
             // SumAsync over BudgetedCost gives the total for all campaigns, whatever filter is
             // set; with no campaigns it is zero.
-            TotalBudget = await context.Campaigns.SumAsync(c => c.BudgetedCost);
+            TotalBudget = await context.Campaigns.SumAsync(c => c.BudgetedCost ?? 0);
         }
         catch (Exception ex)
         {
-            HasError = true;
             ErrorMessage = "Kampanyalar yuklenirken hata olustu: " + ex.Message;
         }
         finally
@@ -409,7 +408,7 @@ public partial class CampaignsViewModel : PageViewModel
         return status switch
         {
             CampaignStatus.Draft => "Taslak",
-            CampaignStatus.Planning => "Planli",
+            CampaignStatus.Planned => "Planli",
             CampaignStatus.Active => "Aktif",
             CampaignStatus.Completed => "Tamamlandi",
             CampaignStatus.Cancelled => "Iptal",
@@ -425,7 +424,7 @@ public partial class CampaignsViewModel : PageViewModel
         return type switch
         {
             CampaignType.Email => "E-posta",
-            CampaignType.SocialMedia => "Sosyal Medya",
+            CampaignType.Social => "Sosyal Medya",
             CampaignType.Event => "Etkinlik",
             CampaignType.Webinar => "Webinar",
             CampaignType.Advertisement => "Reklam",

@@ -126,7 +126,7 @@ namespace CYRIVIA.Desktop.ViewModels.CRM
                 if (SelectedAssignedToId.HasValue)
                     query = query.Where(l => l.AssignedToId == SelectedAssignedToId.Value);
 
-                var leadsData = await query.OrderByDescending(l => l.CreatedAt).ToListAsync();
+                var leadsData = await query.OrderByDescending(l => l.CreatedDate).ToListAsync();
                 // The whole collection is replaced rather than cleared and refilled, so the bound
                 // list gets a single property-change notification.
                 Leads = new ObservableCollection<Lead>(leadsData);
@@ -150,7 +150,7 @@ namespace CYRIVIA.Desktop.ViewModels.CRM
                 // Campaigns
                 var campaignsData = await context.Campaigns
                     .Where(c => c.IsActive)
-                    .OrderBy(c => c.Name)
+                    .OrderBy(c => c.CampaignName)
                     .ToListAsync();
                 Campaigns = new ObservableCollection<Campaign>(campaignsData);
             }
@@ -444,7 +444,7 @@ namespace CYRIVIA.Desktop.ViewModels.CRM
             LeadSource.Website => "Web Sitesi",
             LeadSource.Referral => "Referans",
             LeadSource.Advertisement => "Reklam",
-            LeadSource.Exhibition => "Fuar",
+            LeadSource.TradeShow => "Fuar",
             LeadSource.ColdCall => "Soguk Arama",
             LeadSource.SocialMedia => "Sosyal Medya",
             LeadSource.Other => "Diger",

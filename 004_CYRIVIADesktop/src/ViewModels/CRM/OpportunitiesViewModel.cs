@@ -112,8 +112,8 @@ public partial class OpportunitiesViewModel : PageViewModel
             query = query.Where(o =>
                 o.OpportunityCode.Contains(SearchText) ||
                 o.OpportunityName.Contains(SearchText) ||
-                (o.Customer != null && o.Customer.Name.Contains(SearchText)) ||
-                (o.Lead != null && o.Lead.FullName.Contains(SearchText)));
+                (o.Customer != null && o.Customer.CompanyName != null && o.Customer.CompanyName!.Contains(SearchText)) ||
+                (o.Lead != null && o.Lead.ContactName != null && o.Lead.ContactName!.Contains(SearchText)));
         }
 
         if (SelectedStage.HasValue)
@@ -123,18 +123,18 @@ public partial class OpportunitiesViewModel : PageViewModel
             query = query.Where(o => o.AssignedToId == SelectedAssignedToId.Value);
 
         // Load reference data for dropdowns
-        Employees = new ObservableCollection<Employee>(await context.Employees.Where(e => e.Status == EmployeeStatus.Active).ToListAsync());
+        Employees = new ObservableCollection<Employee>(await context.Employees.Where(e => e.IsActive).ToListAsync());
         // Reference lists hold only usable entries: active staff and customers, leads not yet
-        // converted or lost, and active or planned campaigns. An opportunity that points to an
+        // converted or disqualified, and active or planned campaigns. An opportunity that points to an
         // entry outside these sets will have no matching item in its dropdown.
-        Leads = new ObservableCollection<Lead>(await context.Leads.Where(l => l.Status != LeadStatus.Converted && l.Status != LeadStatus.Lost).ToListAsync());
-        Customers = new ObservableCollection<BusinessPartner>(await context.BusinessPartners.Where(c => c.IsCustomer && c.IsActive).ToListAsync());
+        Leads = new ObservableCollection<Lead>(await context.Leads.Where(l => l.Status != LeadStatus.Converted && l.Status != LeadStatus.Disqualified).ToListAsync());
+        Customers = new ObservableCollection<BusinessPartner>(await context.BusinessPartners.Where(c => (c.PartnerType == CYRIVIA.Domain.Enums.BusinessPartnerType.Customer || c.PartnerType == CYRIVIA.Domain.Enums.BusinessPartnerType.Both) && c.IsActive).ToListAsync());
         Currencies = new ObservableCollection<Currency>(await context.Currencies.Where(c => c.IsActive).ToListAsync());
         Campaigns = new ObservableCollection<Campaign>(await context.Campaigns.Where(c => c.Status == CampaignStatus.Active || c.Status == CampaignStatus.Planned).ToListAsync());
 
         // Replacing the collection gives the list new instances, so a held SelectedOpportunity
         // refers to an object from an earlier load. Newest records come first.
-        Opportunities = new ObservableCollection<Opportunity>(await query.OrderByDescending(o => o.CreatedAt).ToListAsync());
+        Opportunities = new ObservableCollection<Opportunity>(await query.OrderByDescending(o => o.CreatedDate).ToListAsync());
 
         // Stats
         TotalOpportunities = await context.Opportunities.CountAsync();

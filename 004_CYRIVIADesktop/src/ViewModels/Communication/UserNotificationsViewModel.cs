@@ -130,8 +130,8 @@ public partial class UserNotificationsViewModel : PageViewModel
                     // collation is.
                     var searchLower = SearchText.ToLower();
                     query = query.Where(un =>
-                        un.NotificationLog.Title.ToLower().Contains(searchLower) ||
-                        un.NotificationLog.Message.ToLower().Contains(searchLower));
+                        un.NotificationLog.Subject.ToLower().Contains(searchLower) ||
+                        un.NotificationLog.Body.ToLower().Contains(searchLower));
                 }
 
                 // Category filter
@@ -169,12 +169,12 @@ public partial class UserNotificationsViewModel : PageViewModel
 
                 // Date range filter
                 if (DateFrom.HasValue)
-                    query = query.Where(un => un.CreatedAt >= DateFrom.Value);
+                    query = query.Where(un => un.CreatedDate >= DateFrom.Value);
 
                 // DateTo is compared against the full timestamp and is inclusive. A DateTo at
                 // midnight therefore admits nothing created later on that day.
                 if (DateTo.HasValue)
-                    query = query.Where(un => un.CreatedAt <= DateTo.Value);
+                    query = query.Where(un => un.CreatedDate <= DateTo.Value);
 
                 // Calculate total count
                 TotalCount = await query.CountAsync();
@@ -190,7 +190,7 @@ public partial class UserNotificationsViewModel : PageViewModel
                 TodayCount = await context.UserNotifications
                     .Where(un => un.UserId == userId &&
                                 !un.IsDeleted &&
-                                un.CreatedAt.Date == DateTime.Today)
+                                un.CreatedDate.Date == DateTime.Today)
                     .CountAsync();
 
                 HighPriorityCount = await context.UserNotifications
@@ -208,7 +208,7 @@ public partial class UserNotificationsViewModel : PageViewModel
                 var list = await query
                     .Include(un => un.NotificationLog)
                     .OrderByDescending(un => un.IsPinned)
-                    .ThenByDescending(un => un.CreatedAt)
+                    .ThenByDescending(un => un.CreatedDate)
                     .Skip(skip)
                     .Take(PageSize)
                     .ToListAsync();

@@ -161,7 +161,7 @@ public partial class ExchangeRatesViewModel : PageViewModel
                 "Silme Onayı",
                 $"Tarih: {rate.RateDate:dd.MM.yyyy} · Kur: {rate.Rate:N4}"
                 + (string.IsNullOrWhiteSpace(rate.Source) ? "" : $" · Kaynak: {rate.Source}"),
-                tehlikeli: true))
+                yikici: true))
             return;
 
         try

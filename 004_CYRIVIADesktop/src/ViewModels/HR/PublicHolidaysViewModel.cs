@@ -145,6 +145,9 @@ public partial class PublicHolidaysViewModel : CrudViewModel<PublicHoliday>
         return query;
     }
 
+    protected override IQueryable<PublicHoliday> ApplySearchFilter(IQueryable<PublicHoliday> query, string searchText)
+        => query.Where(h => h.Name.Contains(searchText) || (h.Description != null && h.Description.Contains(searchText)));
+
     protected override System.Linq.Expressions.Expression<Func<PublicHoliday, object>> GetDefaultOrderExpression()
         => h => h.Date;
 

@@ -3,7 +3,6 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.DependencyInjection;
 using CYRIVIA.Domain.Entities;
 using CYRIVIA.Infrastructure.Data;
-using CYRIVIA.Infrastructure.Repositories;
 
 namespace CYRIVIA.Desktop.ViewModels.HR;
 

@@ -97,7 +97,7 @@ public partial class ExternalSystemsViewModel : PageViewModel
         ErrorSystems = systems.Count(s => s.Status == IntegrationStatus.Error);
 
         // Get endpoint count
-        TotalEndpoints = await context.ExternalEndpoints.CountAsync();
+        TotalEndpoints = await context.IntegrationEndpoints.CountAsync();
     }
 
     [RelayCommand]

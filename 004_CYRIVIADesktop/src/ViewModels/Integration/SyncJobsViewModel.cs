@@ -459,7 +459,7 @@ public partial class SyncJobsViewModel : PageViewModel
     {
         SyncDirection.Import => "Icerik Al",
         SyncDirection.Export => "Disari Aktar",
-        SyncDirection.Both => "Cift Yonlu",
+        SyncDirection.Bidirectional => "Cift Yonlu",
         _ => direction.ToString()
     };
 

@@ -22,6 +22,9 @@ public partial class EquipmentViewModel : PageViewModel
     private ObservableCollection<Equipment> _equipmentList = new();
 
     [ObservableProperty]
+    private string? _statusMessage;
+
+    [ObservableProperty]
     private Equipment? _selectedEquipment;
 
     [ObservableProperty]
@@ -90,14 +93,14 @@ public partial class EquipmentViewModel : PageViewModel
             // Kategorileri yükle
             var categories = await context.EquipmentCategories
                 .Where(c => c.IsActive)
-                .OrderBy(c => c.DisplayOrder)
+                .OrderBy(c => c.CategoryName)
                 .ToListAsync();
             Categories = new ObservableCollection<EquipmentCategory>(categories);
 
             // Departmanları yükle
             var departments = await context.Departments
                 .Where(d => d.IsActive)
-                .OrderBy(d => d.Name)
+                .OrderBy(d => d.DepartmentName)
                 .ToListAsync();
             Departments = new ObservableCollection<CYRIVIA.Domain.Entities.HR.Department>(departments);
 
@@ -133,7 +136,7 @@ public partial class EquipmentViewModel : PageViewModel
             // İstatistikleri hesapla
             TotalEquipment = equipment.Count;
             ActiveEquipment = equipment.Count(e => e.Status == EquipmentStatus.Active);
-            UnderMaintenanceCount = equipment.Count(e => e.Status == EquipmentStatus.InMaintenance);
+            UnderMaintenanceCount = equipment.Count(e => e.Status == EquipmentStatus.UnderMaintenance);
             OutOfServiceCount = equipment.Count(e => e.Status == EquipmentStatus.OutOfService);
 
             StatusMessage = $"Toplam {EquipmentList.Count} ekipman listelendi.";
@@ -367,7 +370,7 @@ public partial class EquipmentViewModel : PageViewModel
     {
         EquipmentStatus.Active => "Aktif",
         EquipmentStatus.Inactive => "Pasif",
-        EquipmentStatus.InMaintenance => "Bakımda",
+        EquipmentStatus.UnderMaintenance => "Bakımda",
         EquipmentStatus.OutOfService => "Servis Dışı",
         _ => status.ToString()
     };

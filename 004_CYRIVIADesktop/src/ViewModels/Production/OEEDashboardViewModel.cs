@@ -309,7 +309,7 @@ public partial class OEEDashboardViewModel : PageViewModel
             .ToListAsync();
 
         WeeklyPlannedOrders = weeklyOrders.Count(po => po.Status == Domain.Enums.ProductionStatus.Planned);
-        WeeklyActiveOrders = weeklyOrders.Count(po => po.Status == Domain.Enums.ProductionStatus.InProgress || po.Status == Domain.Enums.ProductionStatus.Approved);
+        WeeklyActiveOrders = weeklyOrders.Count(po => po.Status == Domain.Enums.ProductionStatus.InProgress || po.Status == Domain.Enums.ProductionStatus.Released);
         WeeklyCompletedOrders = weeklyOrders.Count(po => po.Status == Domain.Enums.ProductionStatus.Completed);
         WeeklyPlannedQuantity = weeklyOrders.Sum(po => po.PlannedQuantity);
         // Orders without an ActualQuantity add nothing to the completed quantity.
@@ -326,7 +326,7 @@ public partial class OEEDashboardViewModel : PageViewModel
                 GroupName = g.Key.GroupName,
                 TotalOrders = g.Count(),
                 PlannedOrders = g.Count(po => po.Status == Domain.Enums.ProductionStatus.Planned),
-                ActiveOrders = g.Count(po => po.Status == Domain.Enums.ProductionStatus.InProgress || po.Status == Domain.Enums.ProductionStatus.Approved),
+                ActiveOrders = g.Count(po => po.Status == Domain.Enums.ProductionStatus.InProgress || po.Status == Domain.Enums.ProductionStatus.Released),
                 CompletedOrders = g.Count(po => po.Status == Domain.Enums.ProductionStatus.Completed),
                 TotalPlannedQty = g.Sum(po => po.PlannedQuantity)
             })

@@ -453,7 +453,7 @@ public partial class ShiftControlPanelViewModel : PageViewModel
                 MeasuredByName = auth?.CurrentUser?.FullName,
                 MeasuredByUserId = auth?.CurrentUser?.Id,
                 ShiftId = SelectedShiftId,
-                CorrectiveAction = within ? null : OlcumDuzelticiFaaliyet,
+                Notes = within ? null : OlcumDuzelticiFaaliyet,
                 IsActive = true
             });
             await ctx.SaveChangesAsync();

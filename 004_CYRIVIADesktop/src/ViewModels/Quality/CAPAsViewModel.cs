@@ -101,7 +101,7 @@ public partial class CAPAsViewModel : PageViewModel
             // Uygunsuzlukları yükle (dropdown için)
             NonConformances = new ObservableCollection<NonConformance>(
                 await context.NonConformances
-                    .OrderByDescending(n => ((CYRIVIA.Domain.Interfaces.IHasCreationTime)n).CreationTime)
+                    .OrderByDescending(n => n.CreatedDate)
                     .Take(100)
                     .ToListAsync());
 

@@ -247,11 +247,11 @@ public partial class ExecutiveDashboardViewModel : PageViewModel
     private async Task LoadCustomerMetricsAsync(CyriviaDbContext context, DateTime startDate)
     {
         ActiveCustomers = await context.BusinessPartners
-            .Where(bp => bp.IsActive && !bp.IsDeleted && bp.ParentCustomerId == null && bp.PartnerType != PartnerType.Supplier)
+            .Where(bp => bp.IsActive && !bp.IsDeleted && bp.ParentCustomerId == null && bp.PartnerType != BusinessPartnerType.Supplier)
             .CountAsync();
 
         NewCustomers = await context.BusinessPartners
-            .Where(bp => bp.IsActive && !bp.IsDeleted && bp.ParentCustomerId == null && bp.PartnerType != PartnerType.Supplier && bp.CreatedDate >= startDate)
+            .Where(bp => bp.IsActive && !bp.IsDeleted && bp.ParentCustomerId == null && bp.PartnerType != BusinessPartnerType.Supplier && bp.CreatedDate >= startDate)
             .CountAsync();
     }
 
@@ -429,4 +429,14 @@ public partial class ExecutiveDashboardViewModel : PageViewModel
     private void QuickSettings()
     {
     }
+}
+
+/// <summary>Son siparişler listesinin satırı.</summary>
+public class RecentOrderDto
+{
+    public string OrderNumber { get; set; } = string.Empty;
+    public string CustomerName { get; set; } = string.Empty;
+    public decimal TotalAmount { get; set; }
+    public DateTime OrderDate { get; set; }
+    public string Status { get; set; } = string.Empty;
 }

@@ -7,6 +7,7 @@ using Microsoft.EntityFrameworkCore;
 using System.Linq.Expressions;
 using CYRIVIA.Infrastructure.Services.SystemAdmin;
 using CYRIVIA.Desktop.ViewModels.Base;
+using CYRIVIA.Application.DTOs.System;
 
 namespace CYRIVIA.Desktop.ViewModels.SysAdmin;
 
@@ -228,6 +229,9 @@ public partial class CodeSequencesViewModel : CrudViewModel<CodeSequence>
         return query;
     }
 
+    protected override IQueryable<CodeSequence> ApplySearchFilter(IQueryable<CodeSequence> query, string searchText)
+        => query.Where(s => s.Code.Contains(searchText) || s.Name.Contains(searchText));
+
     protected override Expression<Func<CodeSequence, object>> GetDefaultOrderExpression()
     {
         return s => s.DocumentType;
@@ -375,7 +379,7 @@ public partial class CodeSequencesViewModel : CrudViewModel<CodeSequence>
                 "Sistem", "Update", "CodeSequence",
                 sequence.Id,
                 $"Varsayılan seri değişti: {DocumentTypes.GetDisplayName(sequence.DocumentType)} → '{sequence.Code}'",
-                severity: "CRITICAL");
+                onem: "CRITICAL");
 
             // The cleared defaults, the new default and the audit entry go in one
             // SaveChangesAsync, so the flag change and its log are stored together or not at all.
@@ -437,7 +441,7 @@ public partial class CodeSequencesViewModel : CrudViewModel<CodeSequence>
                     "Sistem", "Update", "CodeSequence",
                     dbSequence.Id,
                     $"Sayaç sıfırlandı: '{dbSequence.Code}' — mevcut numara {sequence.CurrentNumber} → 0",
-                    severity: "CRITICAL");
+                    onem: "CRITICAL");
 
                 // Save is only called when the row still exists. If it is gone, nothing is
                 // written, but the list is still reloaded and the success message is still shown.
@@ -503,7 +507,7 @@ public partial class CodeSequencesViewModel : CrudViewModel<CodeSequence>
                     "Sistem", "Create", "CodeSequence",
                     null,
                     $"Varsayılan kod serileri oluşturuldu: {newSequences.Count} yeni seri",
-                    severity: "INFO");
+                    onem: "INFO");
 
                 // The new series and their audit entry are stored in one save. The audit entry has
                 // no entity id because it covers several rows.

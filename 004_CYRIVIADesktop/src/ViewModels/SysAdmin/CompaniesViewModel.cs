@@ -93,6 +93,10 @@ public partial class CompaniesViewModel : CrudViewModel<Company>
         return query;
     }
 
+    protected override IQueryable<Company> ApplySearchFilter(IQueryable<Company> query, string searchText)
+        => query.Where(c => c.CompanyCode.Contains(searchText) || c.CompanyName.Contains(searchText)
+            || (c.TaxNumber != null && c.TaxNumber.Contains(searchText)));
+
     protected override System.Linq.Expressions.Expression<Func<Company, object>> GetDefaultOrderExpression()
     {
         return c => c.CompanyCode;

@@ -60,10 +60,10 @@ public partial class DocumentTypesViewModel : PageViewModel
             var displayItems = DocumentTypes.GetAll()
                 .Select(t => new DocumentTypeDisplayItem
                 {
-                    Code = t.Code,
-                    Name = t.Name,
-                    Icon = GetIconForDocumentType(t.Code),
-                    SequenceCount = sequenceCounts.TryGetValue(t.Code, out var cnt) ? cnt : 0
+                    Code = t.Value,
+                    Name = t.Text,
+                    Icon = GetIconForDocumentType(t.Value),
+                    SequenceCount = sequenceCounts.TryGetValue(t.Value, out var cnt) ? cnt : 0
                 })
                 .ToList();
 

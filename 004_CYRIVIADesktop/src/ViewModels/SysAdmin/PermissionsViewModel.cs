@@ -131,6 +131,9 @@ public partial class PermissionsViewModel : CrudViewModel<Permission>
         return query;
     }
 
+    protected override IQueryable<Permission> ApplySearchFilter(IQueryable<Permission> query, string searchText)
+        => query.Where(p => p.PermissionCode.Contains(searchText) || p.PermissionName.Contains(searchText));
+
     protected override System.Linq.Expressions.Expression<Func<Permission, object>> GetDefaultOrderExpression()
     {
         return p => p.ModuleName;
@@ -294,7 +297,7 @@ public partial class PermissionsViewModel : CrudViewModel<Permission>
                     "Permission",
                     null,
                     $"Varsayılan yetkiler oluşturuldu: {newPermissions.Count} yeni yetki tanımı",
-                    riskLevel: "CRITICAL"
+                    onem: "CRITICAL"
                 );
 
                 await context.SaveChangesAsync();

@@ -229,7 +229,6 @@ public partial class App : System.Windows.Application
         services.AddSingleton<MainViewModel>();
         services.AddTransient<DashboardViewModel>();
         services.AddTransient<ProcessGuideViewModel>();
-        services.AddTransient<ProductsViewModel>();
         services.AddTransient<InventoryViewModel>();
         services.AddTransient<UsersViewModel>();
         services.AddTransient<RolesViewModel>();
@@ -382,7 +381,6 @@ public partial class App : System.Windows.Application
         services.AddTransient<Sales.DeliveryNotesViewModel>();
         services.AddTransient<Sales.CreateDeliveryNoteViewModel>();
         services.AddTransient<Sales.DispatchListsViewModel>();
-        services.AddTransient<Sales.CreateDispatchListViewModel>();
         services.AddTransient<Sales.DispatchWorkbenchViewModel>();
         services.AddTransient<Sales.DispatchListDetailViewModel>();
         services.AddTransient<Sales.LotSelectionDialogViewModel>();
@@ -484,6 +482,7 @@ public partial class App : System.Windows.Application
         services.AddTransient<Accounting.RevenueCostMatchViewModel>();
         services.AddTransient<Accounting.PendingPostingViewModel>();
         services.AddTransient<Accounting.VatSummaryViewModel>();
+        services.AddTransient<Accounting.AccountingPeriodsViewModel>();
 
         // Document ViewModels
         services.AddTransient<Document.DocumentsViewModel>();

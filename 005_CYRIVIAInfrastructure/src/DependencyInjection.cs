@@ -51,12 +51,16 @@ namespace CYRIVIA.Infrastructure
             services.AddScoped<IUnitOfWork, UnitOfWork>();
 
             services.AddSingleton<ISistemAyarDeposu, SistemAyarDeposu>();
+            services.AddScoped<Services.Admin.ITransactionDataResetService, Services.Admin.TransactionDataResetService>();
 
             // Satış / MDM: geocoding ve il/ilçe servisleri HTTP istemcisini fabrikadan alır.
             services.AddHttpClient();
             services.AddScoped<CYRIVIA.Application.Interfaces.MDM.IPackageDefinitionProvider, Services.MDM.PackageDefinitionProvider>();
+            services.AddScoped<CYRIVIA.Application.Interfaces.MDM.IProductPackagingSyncService, Services.MDM.ProductPackagingSyncService>();
+            services.AddScoped<CYRIVIA.Application.Interfaces.MDM.IPalletLoadPlanApplyService, Services.MDM.PalletLoadPlanApplyService>();
             services.AddScoped<Services.Sales.IBranchBulkOrderService, Services.Sales.BranchBulkOrderService>();
             services.AddScoped<Services.Sales.IBulkOrderImportService, Services.Sales.BulkOrderImportService>();
+            services.AddScoped<Services.Sales.IBulkInvoiceService, Services.Sales.BulkInvoiceService>();
 
             // Gartevia e-Fatura (REST) ve e-İrsaliye (SOAP): adresler ve kullanıcı "Gartevia" ayar bölümünden.
             services.Configure<Services.Gartevia.GarteviaSettings>(configuration.GetSection(Services.Gartevia.GarteviaSettings.SectionName));
@@ -64,6 +68,8 @@ namespace CYRIVIA.Infrastructure
             services.AddHttpClient<Services.Gartevia.IEDespatchService, Services.Gartevia.EDespatchService>();
             services.AddScoped<Services.Gartevia.IEDispatchPdfReader, Services.Gartevia.EDispatchPdfReader>();
             services.AddScoped<Services.Gartevia.IEInvoiceService, Services.Gartevia.EInvoiceService>();
+            services.AddScoped<Services.Gartevia.IEDocumentImportService, Services.Gartevia.EDocumentImportService>();
+            services.AddScoped<Services.Gartevia.IOutboxDocumentImportService, Services.Gartevia.OutboxDocumentImportService>();
 
             // Mal kabul tamamlama ekranı (CompleteGoodsReceiptViewModel) yerleştirme servisini kapsayıcıdan alır; App kaydetmez.
             services.AddScoped<CYRIVIA.Application.Interfaces.Purchasing.IGoodsReceiptPutawayService, Services.Purchasing.GoodsReceiptPutawayService>();

@@ -14,7 +14,7 @@ namespace CYRIVIA.Desktop.Services
     {
         private readonly HttpClient _httpClient;
         // Güncelleme sunucusu adresi: uygulama dizinindeki appsettings.json'da "UpdateUrl"
-        // (verilmişse yalnız o, yoksa yalnızca varsayılan adresler denenir).
+        // (verilmemişse hiçbir adres denenmez).
         private readonly string _updateBaseUrl;
         private readonly string _appDir;
         // Durum raporu: yarıda kalan otomatik kurulumu teşhis edebilmek için.
@@ -113,8 +113,7 @@ namespace CYRIVIA.Desktop.Services
             if (!string.IsNullOrWhiteSpace(_updateBaseUrl))
                 urlsToTry.Add(_updateBaseUrl.TrimEnd('/') + "/");
             // TÜM kaynaklar PARALEL yoklanır — en hızlı YANIT veren kazanır (normal ağda saniyeler,
-            // bir kaynak ölüyken en fazla ortak zaman aşımı kadar). "UpdateUrl" verilmişse yalnız o denenir.
-            if (urlsToTry.Count == 0) urlsToTry.AddRange(DefaultBaseUrls);
+            // bir kaynak ölüyken en fazla ortak zaman aşımı kadar). Yalnız "UpdateUrl" denenir.
 
             UpdateInfo? updateInfo = null;
             string? workingBaseUrl = null;
@@ -213,7 +212,6 @@ namespace CYRIVIA.Desktop.Services
             var urlsToTry = new List<string>();
             if (!string.IsNullOrWhiteSpace(_updateBaseUrl))
                 urlsToTry.Add(_updateBaseUrl.TrimEnd('/') + "/");
-            if (urlsToTry.Count == 0) urlsToTry.AddRange(DefaultBaseUrls);
 
             foreach (var baseUrl in urlsToTry.Distinct())
             {
@@ -624,12 +622,5 @@ exit
 
         private static Version ParseVersion(string versionStr)
             => Version.TryParse(versionStr, out var v) ? v : new Version(1, 0, 0);
-
-        // Varsayılan güncelleme adresleri: appsettings.json'da "UpdateUrl" verilmediğinde denenir.
-        private static readonly string[] DefaultBaseUrls = new[]
-        {
-            "https://guncelleme.example/",
-            "http://192.168.0.4:8081/"
-        };
     }
 }

@@ -174,10 +174,10 @@ public partial class DashboardViewModel : BaseViewModel
             // PaymentReceipt created but not collected (PlannedValueDate set but IsReconciled false)
             // filter at DB level: Status=Draft, IsReconciled=false, PlannedValueDate!=null and has line with PaymentMethod=PaymentReceiptNote
             var posCandidates = await _context.PaymentReceipts
-                .Where(r => r.Status == Domain.Enums.PaymentReceiptStatus.Draft
+                .Where(r => r.Status == Domain.Entities.Finance.PaymentReceiptStatus.Draft
                          && r.IsReconciled == false
                          && r.PlannedValueDate != null
-                         && r.Lines.Any(l => l.PaymentMethod == Domain.Enums.PaymentMethod.PaymentReceiptNote))
+                         && r.Lines.Any(l => l.PaymentMethod == Domain.Entities.Finance.PaymentMethod.Pos))
                 .Select(r => r.PlannedValueDate)
                 .ToListAsync();
             PendingPosCount = posCandidates.Count;
@@ -285,14 +285,14 @@ public partial class DashboardViewModel : BaseViewModel
         // Enum values not listed here fall back to their enum name.
         return type switch
         {
-            InventoryTransactionType.Entry => "Giriş",
-            InventoryTransactionType.Exit => "Çıkış",
+            InventoryTransactionType.Receipt => "Giriş",
+            InventoryTransactionType.Issue => "Çıkış",
             InventoryTransactionType.Transfer => "Transfer",
             InventoryTransactionType.Adjustment => "Düzeltme",
             InventoryTransactionType.Production => "Üretim",
             InventoryTransactionType.Consumption => "Tüketim",
             InventoryTransactionType.Return => "İade",
-            InventoryTransactionType.Waste => "Fire",
+            InventoryTransactionType.Scrap => "Fire",
             _ => type.ToString()
         };
     }

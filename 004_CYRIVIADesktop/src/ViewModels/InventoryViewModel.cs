@@ -137,3 +137,18 @@ public partial class InventoryViewModel : BaseViewModel
         }
     }
 }
+
+/// <summary>SKT yaklaşan lot satırı (stok ekranı uyarı listesi).</summary>
+public class ExpiryAlertDto
+{
+    public string? WarehouseName { get; set; }
+    public string? ProductCode { get; set; }
+    public string? ProductName { get; set; }
+    public string? LotNumber { get; set; }
+    public DateTime ExpiryDate { get; set; }
+    public int RemainingDays { get; set; }
+    public decimal AvailableQuantity { get; set; }
+    public string? UnitCode { get; set; }
+    /// <summary>URGENT (≤30 gün), WARNING (≤60), ATTENTION.</summary>
+    public string AlertLevel { get; set; } = string.Empty;
+}

@@ -1085,7 +1085,7 @@ public partial class MainViewModel : BaseViewModel
                 Keywords = "tahsilat tediye makbuz receipt yeni nakit ödeme kasa banka",
                 Section = "TAHSİLAT VE ÖDEMELER", RequiredPermissionCode = "FIN.RECEIPTS.VIEW",
                 NavigateAction = () => NavigateToCreatePaymentReceiptForm(
-                    CYRIVIA.Domain.Entities.Finance.PaymentReceiptType.Tahsilat, null)
+                    CYRIVIA.Domain.Entities.Finance.PaymentReceiptType.Collection, null)
             },
             new() {
                 Key = nameof(PaymentReceiptsViewModel), Name = "Tahsilat / Tediye Makbuzları",

@@ -76,6 +76,7 @@ public partial class CyriviaDbContext : DbContext
     public DbSet<SalesReturn> SalesReturns => Set<SalesReturn>();
     public DbSet<SalesReturnDetail> SalesReturnDetails => Set<SalesReturnDetail>();
     public DbSet<ReturnReceipt> ReturnReceipts => Set<ReturnReceipt>();
+    public DbSet<QualityCallRecord> QualityCallRecords => Set<QualityCallRecord>();
     public DbSet<ReturnReceiptDetail> ReturnReceiptDetails => Set<ReturnReceiptDetail>();
     public DbSet<BulkOrderImportBatch> BulkOrderImportBatches => Set<BulkOrderImportBatch>();
 
@@ -140,6 +141,11 @@ public partial class CyriviaDbContext : DbContext
     public DbSet<Overtime> Overtimes => Set<Overtime>();
     public DbSet<PayrollPeriod> PayrollPeriods => Set<PayrollPeriod>();
     public DbSet<PayrollItem> PayrollItems => Set<PayrollItem>();
+    public DbSet<Salary> Salaries => Set<Salary>();
+    public DbSet<EmployeeEducation> EmployeeEducations => Set<EmployeeEducation>();
+    public DbSet<EmployeeFamilyMember> EmployeeFamilyMembers => Set<EmployeeFamilyMember>();
+    public DbSet<EmployeeEmergencyContact> EmployeeEmergencyContacts => Set<EmployeeEmergencyContact>();
+    public DbSet<EmployeeDocumentChecklist> EmployeeDocumentChecklists => Set<EmployeeDocumentChecklist>();
     public DbSet<TimeClockDevice> TimeClockDevices => Set<TimeClockDevice>();
     public DbSet<TimeClockLog> TimeClockLogs => Set<TimeClockLog>();
     public DbSet<PdksConnectionSetting> PdksConnectionSettings => Set<PdksConnectionSetting>();
@@ -154,6 +160,7 @@ public partial class CyriviaDbContext : DbContext
     // Messages and notifications
     public DbSet<InternalMessage> InternalMessages => Set<InternalMessage>();
     public DbSet<InternalMessageRecipient> InternalMessageRecipients => Set<InternalMessageRecipient>();
+    public DbSet<UserTask> UserTasks => Set<UserTask>();
     public DbSet<NotificationChannel> NotificationChannels => Set<NotificationChannel>();
     public DbSet<NotificationTemplate> NotificationTemplates => Set<NotificationTemplate>();
     public DbSet<NotificationLog> NotificationLogs => Set<NotificationLog>();

@@ -216,7 +216,7 @@ public class UpdateDispatchListDto
 public class DispatchStockDecisionDto
 {
     public int DispatchListId { get; set; }
-    public string Decision { get; set; } = ""; // cancel | adjust
+    public string Decision { get; set; } = ""; // BEKLET | SIPARISI_GUNCELLE
     public string? Note { get; set; }
 }
 

@@ -20,6 +20,7 @@ public class BankAccount : BaseEntity
     public int? AccountId { get; set; }
     public BankAccountType AccountType { get; set; }
     public int? CurrencyId { get; set; }
+    public Currency? Currency { get; set; }
     public decimal CurrentBalance { get; set; }
     public decimal AvailableBalance { get; set; }
     public decimal PosCommissionAmount { get; set; }
@@ -33,6 +34,7 @@ public class BankAccount : BaseEntity
 public class BankTransaction : BaseEntity
 {
     public int BankAccountId { get; set; }
+    public BankAccount? BankAccount { get; set; }
     public string? TransactionNumber { get; set; }
     public DateTime TransactionDate { get; set; }
     public DateTime? ValueDate { get; set; }
@@ -44,7 +46,14 @@ public class BankTransaction : BaseEntity
     public int? ReferenceId { get; set; }
     public string? ReferenceNumber { get; set; }
     public int? CustomerId { get; set; }
+    public BusinessPartner? Customer { get; set; }
     public int? SupplierId { get; set; }
+    public BusinessPartner? Supplier { get; set; }
+    /// <summary>Banka ekstresindeki referans; mutabakatta yazılır.</summary>
+    public string? BankReference { get; set; }
+    public bool IsReconciled { get; set; }
+    public DateTime? ReconciledDate { get; set; }
+    public bool IsAccounted { get; set; }
 }
 
 /// <summary>Banka tanımı (kod, kısa ad, logo baş harfleri, SWIFT).</summary>

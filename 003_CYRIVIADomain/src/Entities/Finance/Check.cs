@@ -56,5 +56,6 @@ public class CheckHistory : BaseEntity
     public CheckStatus? ToStatus { get; set; }
     public string? Description { get; set; }
     public int? EndorsedToId { get; set; }
+    public string? EndorsedToName { get; set; }
     public int? BankAccountId { get; set; }
 }

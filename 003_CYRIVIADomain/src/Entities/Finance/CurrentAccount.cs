@@ -1,3 +1,5 @@
+using CYRIVIA.Domain.Entities.MDM;
+
 namespace CYRIVIA.Domain.Entities.Finance;
 
 /// <summary>
@@ -10,12 +12,15 @@ public class CurrentAccountTransaction : BaseEntity
     public DateTime TransactionDate { get; set; }
     public CurrentAccountType AccountType { get; set; }
     public int? CustomerId { get; set; }
+    public BusinessPartner? Customer { get; set; }
     public int? SupplierId { get; set; }
+    public BusinessPartner? Supplier { get; set; }
     public CurrentTransactionType TransactionType { get; set; }
     public decimal DebitAmount { get; set; }
     public decimal CreditAmount { get; set; }
     public decimal BalanceAfter { get; set; }
     public int CurrencyId { get; set; }
+    public Currency? Currency { get; set; }
     public decimal ExchangeRate { get; set; } = 1m;
     public string? DocumentType { get; set; }
     public int? DocumentId { get; set; }
@@ -35,8 +40,10 @@ public class CurrentAccountBalance : BaseEntity
 {
     public CurrentAccountType AccountType { get; set; }
     public int? CustomerId { get; set; }
+    public BusinessPartner? Customer { get; set; }
     public int? SupplierId { get; set; }
     public int CurrencyId { get; set; }
+    public Currency? Currency { get; set; }
     public decimal TotalDebit { get; set; }
     public decimal TotalCredit { get; set; }
     public decimal Balance { get; set; }

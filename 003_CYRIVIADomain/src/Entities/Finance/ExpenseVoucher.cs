@@ -14,6 +14,7 @@ public class ExpenseVoucher : BaseEntity
     public int? CashRegisterId { get; set; }
     public int? BankAccountId { get; set; }
     public int? SupplierId { get; set; }
+    public BusinessPartner? Supplier { get; set; }
     public int? CustomerId { get; set; }
     public int? CurrencyId { get; set; }
     public decimal ExchangeRate { get; set; } = 1m;

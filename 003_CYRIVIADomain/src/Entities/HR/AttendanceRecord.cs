@@ -19,6 +19,8 @@ public class AttendanceRecord : BaseEntity
     public int LateMinutes { get; set; }
     public int EarlyLeaveMinutes { get; set; }
     public AttendanceStatus Status { get; set; }
+    /// <summary>Durumun gerekçesi (izin, rapor, geç kalma açıklaması).</summary>
+    public string? StatusReason { get; set; }
     /// <summary>Kaydın kaynağı: "PDKS", "MOBIL", elle giriş...</summary>
     public string? Source { get; set; }
     public string? DeviceId { get; set; }

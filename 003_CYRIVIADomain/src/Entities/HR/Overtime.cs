@@ -16,4 +16,6 @@ public class Overtime : BaseEntity
     public int? AttendanceRecordId { get; set; }
     public string? Reason { get; set; }
     public DateTime RequestedAt { get; set; }
+    public DateTime? ApprovedAt { get; set; }
+    public string? Notes { get; set; }
 }

@@ -28,4 +28,5 @@ public class PayrollItem : AuditableEntity
     public decimal NetSalary { get; set; }
     public PaymentMethod PaymentMethod { get; set; }
     public bool IsPaid { get; set; }
+    public DateTime? PaymentDate { get; set; }
 }

@@ -49,27 +49,27 @@ namespace CYRIVIA.Domain.Entities.Integration
         /// <summary>
         /// Sevk adresi
         /// </summary>
-        public string DeliveryAddress { get; set; }
+        public string? DeliveryAddress { get; set; }
         
         /// <summary>
         /// Sürücü adı
         /// </summary>
-        public string DriverName { get; set; }
+        public string? DriverName { get; set; }
         
         /// <summary>
         /// Araç plakası
         /// </summary>
-        public string VehiclePlate { get; set; }
+        public string? VehiclePlate { get; set; }
         
         /// <summary>
         /// Dorse/Römork plakası
         /// </summary>
-        public string TrailerPlate { get; set; }
+        public string? TrailerPlate { get; set; }
         
         /// <summary>
         /// Sürücü TCKN
         /// </summary>
-        public string DriverTcNo { get; set; }
+        public string? DriverTcNo { get; set; }
         
         /// <summary>
         /// Durum
@@ -89,27 +89,27 @@ namespace CYRIVIA.Domain.Entities.Integration
         /// <summary>
         /// GİB zarf ID
         /// </summary>
-        public string GIBEnvelopeId { get; set; }
+        public string? GIBEnvelopeId { get; set; }
         
         /// <summary>
         /// GİB yanıt mesajı
         /// </summary>
-        public string GIBResponse { get; set; }
+        public string? GIBResponse { get; set; }
         
         /// <summary>
         /// GİB yanıt kodu
         /// </summary>
-        public string GIBResponseCode { get; set; }
+        public string? GIBResponseCode { get; set; }
         
         /// <summary>
         /// UBL XML içeriği (base64 encoded)
         /// </summary>
-        public string XMLContent { get; set; }
+        public string? XMLContent { get; set; }
         
         /// <summary>
         /// PDF dosya yolu
         /// </summary>
-        public string PDFPath { get; set; }
+        public string? PDFPath { get; set; }
         
         /// <summary>
         /// İrsaliye ID (varsa)
@@ -134,73 +134,73 @@ namespace CYRIVIA.Domain.Entities.Integration
         /// <summary>
         /// Taban notlar
         /// </summary>
-        public string Notes { get; set; }
+        public string? Notes { get; set; }
         
         // UBL-TR Extensions (Feature 24)
         /// <summary>
         /// Sipariş referans numaraları (virgülle ayrılmış, UBL-TR cac:OrderReference)
         /// </summary>
         [NotMapped]
-        public string OrderReferenceNumbers { get; set; }
+        public string? OrderReferenceNumbers { get; set; }
         
         /// <summary>
         /// Gönderici cadde bilgisi
         /// </summary>
         [NotMapped]
-        public string SupplierStreet { get; set; }
+        public string? SupplierStreet { get; set; }
         
         /// <summary>
         /// Gönderici mahalle/semt
         /// </summary>
         [NotMapped]
-        public string SupplierDistrict { get; set; }
+        public string? SupplierDistrict { get; set; }
         
         /// <summary>
         /// Gönderici şehir
         /// </summary>
         [NotMapped]
-        public string SupplierCity { get; set; }
+        public string? SupplierCity { get; set; }
         
         /// <summary>
         /// Gönderici posta kodu
         /// </summary>
         [NotMapped]
-        public string SupplierPostalZone { get; set; }
+        public string? SupplierPostalZone { get; set; }
         
         /// <summary>
         /// Gönderici vergi dairesi
         /// </summary>
         [NotMapped]
-        public string SupplierTaxOffice { get; set; }
+        public string? SupplierTaxOffice { get; set; }
         
         /// <summary>
         /// Alıcı cadde bilgisi
         /// </summary>
         [NotMapped]
-        public string CustomerStreet { get; set; }
+        public string? CustomerStreet { get; set; }
         
         /// <summary>
         /// Alıcı mahalle/semt
         /// </summary>
         [NotMapped]
-        public string CustomerDistrict { get; set; }
+        public string? CustomerDistrict { get; set; }
         
         /// <summary>
         /// Alıcı şehir
         /// </summary>
         [NotMapped]
-        public string CustomerCity { get; set; }
+        public string? CustomerCity { get; set; }
         
         /// <summary>
         /// Alıcı posta kodu
         /// </summary>
         [NotMapped]
-        public string CustomerPostalZone { get; set; }
+        public string? CustomerPostalZone { get; set; }
         
         /// <summary>
         /// Alıcı vergi dairesi
         /// </summary>
         [NotMapped]
-        public string CustomerTaxOffice { get; set; }
+        public string? CustomerTaxOffice { get; set; }
     }
 }

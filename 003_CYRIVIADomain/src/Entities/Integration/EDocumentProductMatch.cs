@@ -39,6 +39,6 @@ namespace CYRIVIA.Domain.Entities.Integration
         /// Muhasebe hesap kodu (ör: 152.40.08)
         /// e-Defter import'ında onLineMap için kullanılır
         /// </summary>
-        public string AccountCode { get; set; }
+        public string? AccountCode { get; set; }
     }
 }

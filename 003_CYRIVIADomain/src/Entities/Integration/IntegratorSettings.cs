@@ -39,4 +39,7 @@ public class IntegratorSettings : BaseEntity
     public string? Fax { get; set; }
     public string? Email { get; set; }
     public string? Website { get; set; }
+
+    public DateTime? LastConnectionDate { get; set; }
+    public string? LastConnectionStatus { get; set; }
 }

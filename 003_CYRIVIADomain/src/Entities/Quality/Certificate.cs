@@ -18,6 +18,8 @@ public class Certificate : BaseEntity
     public string? ReferenceNumber { get; set; }
     public DateTime IssueDate { get; set; }
     public DateTime? ExpiryDate { get; set; }
+    public DateTime? LastRenewalDate { get; set; }
+    public int? RenewalCount { get; set; }
     public int? ValidityMonths { get; set; }
     public bool RequiresRenewal { get; set; }
     public int RenewalReminderDays { get; set; }

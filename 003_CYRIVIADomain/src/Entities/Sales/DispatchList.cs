@@ -92,6 +92,13 @@ public class DispatchListItem : BaseEntity
     public int? WarehouseLocationId { get; set; }
     public DateTime? PreparedDate { get; set; }
     public string? PreparedByUser { get; set; }
+    // Yükleme son kontrolü (araca yüklenen sayım) ve kalemin tahmini kapasite payı
+    public decimal? LoadedQuantity { get; set; }
+    public string? LoadDiscrepancyNote { get; set; }
+    public DateTime? LoadCheckedDate { get; set; }
+    public string? LoadCheckedByUser { get; set; }
+    public int? EstimatedCases { get; set; }
+    public decimal? EstimatedWeightKg { get; set; }
     public int? DeliveryNoteId { get; set; }
     public int? DeliveryNoteDetailId { get; set; }
     public int? SplitFromItemId { get; set; }

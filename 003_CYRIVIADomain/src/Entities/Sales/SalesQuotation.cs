@@ -27,6 +27,7 @@ public class SalesQuotation : BaseEntity
     public decimal TotalAmount { get; set; }
     public DateTime? AcceptedDate { get; set; }
     public int? ConvertedToDeliveryNoteId { get; set; }
+    public int? ConvertedToInvoiceId { get; set; }
     public string? Notes { get; set; }
     public virtual ICollection<SalesQuotationDetail> Details { get; set; } = new List<SalesQuotationDetail>();
 }

@@ -13,20 +13,10 @@ namespace CYRIVIA.Desktop.Services.Api;
 ///
 /// Tokenlar bellekte tutulur; çıkışta temizlenir.
 ///
-/// Adres: kanonik <see cref="KanonikAdres"/>. Kanona hiç erişilemezse
-/// girişte bir kez YEREL adrese düşülür.
+/// Adres: appsettings.json'daki "ApiUrl".
 /// </summary>
 public class CyriviaApiClientWpf
 {
-    /// <summary>Canlı API kökü.</summary>
-    public const string KanonikAdres = "https://api.service-host.example/";
-
-    /// <summary>
-    /// Yedek yerel adres: sunucunun yerel ağdaki adresi. Kanonik adres
-    /// erişilmezse bir kez buna düşülür.
-    /// </summary>
-    public const string YerelAdres = "http://192.168.0.4:8080/";
-
     private readonly HttpClient _http = new()
     {
         Timeout = TimeSpan.FromSeconds(15)
@@ -35,18 +25,14 @@ public class CyriviaApiClientWpf
 
     private static readonly JsonSerializerOptions Secenekler = new(JsonSerializerDefaults.Web);
 
-    // Tabana giden yol (varsayılan kanonik).
-    private string _tabanAdres = KanonikAdres;
+    // Tabana giden yol: appsettings.json'daki "ApiUrl" (yoksa boş; hiçbir adrese gidilmez).
+    private string _tabanAdres = "";
 
     private string? _erisimTokeni;
     private string? _yenilemeTokeni;
 
-    // Kanonik erişilemediği için yerele düşüldü mü? Yalnız bir kez.
-    private bool _yereleDusuldu;
-
     /// <summary>
-    /// Uygulama dizinindeki appsettings.json'da "ApiUrl" verilmişse istemci yalnız o adrese gider;
-    /// kanonik ve yerel adreslere düşülmez.
+    /// Uygulama dizinindeki appsettings.json'da "ApiUrl" verilmişse istemci yalnız o adrese gider.
     /// </summary>
     public CyriviaApiClientWpf()
     {
@@ -58,7 +44,6 @@ public class CyriviaApiClientWpf
             if (doc.RootElement.TryGetProperty("ApiUrl", out var url) && !string.IsNullOrWhiteSpace(url.GetString()))
             {
                 _tabanAdres = url.GetString()!;
-                _yereleDusuldu = true;
             }
         }
         catch (JsonException) { }
@@ -83,6 +68,8 @@ public class CyriviaApiClientWpf
     public async Task<ApiSonucW<bool>> GirisAsync(string kullaniciAdi, string parola, CancellationToken ct = default)
     {
         SonHata = null;
+        if (_tabanAdres.Length == 0)
+            return ApiSonucW<bool>.Basarisiz(SonHata = "API adresi ayarlanmamış (appsettings.json: ApiUrl).", 0);
         try
         {
             string surum = Assembly.GetExecutingAssembly().GetName().Version?.ToString(3) ?? "?";
@@ -121,13 +108,6 @@ public class CyriviaApiClientWpf
             _yenilemeTokeni = tokenlar.RefreshToken;
             OturumKullanicisi = kullaniciAdi;
             return ApiSonucW<bool>.Basarili(true);
-        }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException && !_yereleDusuldu)
-        {
-            // Kanonik adrese bağlanılamadı: bir kez yerel adrese düş ve tekrar dene.
-            _yereleDusuldu = true;
-            _tabanAdres = YerelAdres;
-            return await GirisAsync(kullaniciAdi, parola, ct);
         }
         catch (Exception ex)
         {

@@ -140,6 +140,9 @@ public partial class AccountingPeriodsViewModel : ModernListPageViewModel<Accoun
     protected override IQueryable<AccountingPeriod> GetBaseQuery(CyriviaDbContext context)
         => context.AccountingPeriods.AsNoTracking();
 
+    protected override IQueryable<AccountingPeriod> ApplySearchFilter(IQueryable<AccountingPeriod> query, string searchText)
+        => query.Where(p => p.Name.Contains(searchText) || p.Code.Contains(searchText));
+
     /// <summary>
     /// Sort key packs year and month into one number so periods order chronologically, e.g. 2024/3
     /// gives 202403, which sorts after 2023/12 (202312).
@@ -469,7 +472,7 @@ public partial class AccountingPeriodsViewModel : ModernListPageViewModel<Accoun
             
             // Dönem kapatılmadan önce "Taslak" kalmış hiçbir muhasebe fişi olmamalı
             var draftsCount = await context.LedgerTransactions
-                .CountAsync(t => t.PeriodId == target.Id && t.Status == TransactionStatus.Draft);
+                .CountAsync(t => t.PeriodId == target.Id && t.Status == VoucherStatus.Draft);
             if (draftsCount > 0)
             {
                 SetError($"Bu dönemde {draftsCount} adet onaylanmamış (taslak) fiş bulunmaktadır. Dönemi kapatmadan önce tüm fişleri onaylayın veya iptal edin.");

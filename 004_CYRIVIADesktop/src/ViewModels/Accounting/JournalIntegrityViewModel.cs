@@ -703,7 +703,7 @@ namespace CYRIVIA.Desktop.ViewModels.Accounting
             // same result for every year or month. It yields at most one finding.
             var devirFisiDizili = await ctx.LedgerTransactions.AsNoTracking()
                 .AnyAsync(t => !t.IsDeleted && t.Status != VoucherStatus.Cancelled &&
-                               (t.VoucherType == VoucherType.AcilisFisi ||
+                               (t.VoucherType == VoucherType.Opening ||
                                 (t.SourceModule != null && t.SourceModule.StartsWith("VALRETOR2013-Devir"))));
             if (devirFisiDizili) return;
 

@@ -159,8 +159,8 @@ public partial class PendingPostingViewModel : PageViewModel
                 .Select(c => new { c.Id, c.TransactionType, c.DocumentNumber, Tarih = c.TransactionDate,
                     c.DocumentId,
                     c.DebitAmount, c.CreditAmount,
-                    Cari = c.Customer != null ? c.Customer.CompanyName
-                           : (c.Supplier != null ? c.Supplier.CompanyName : null) })
+                    Cari = c.CustomerId != null ? context.BusinessPartners.Where(x => x.Id == c.CustomerId).Select(x => x.CompanyName).FirstOrDefault()
+                           : context.BusinessPartners.Where(x => x.Id == c.SupplierId).Select(x => x.CompanyName).FirstOrDefault() })
                 .ToListAsync();
             foreach (var c in cariler)
             {
@@ -224,8 +224,7 @@ public partial class PendingPostingViewModel : PageViewModel
                 .ToListAsync();
             foreach (var b in bankaBekleyen)
             {
-                bool ilgili = b.TransactionType == BankTransactionType.BankaMasrafi
-                           || b.TransactionType == BankTransactionType.Komisyon;
+                bool ilgili = b.TransactionType == BankTransactionType.FEE;
                 // A ledger entry overrides the type check. Bank charges and commissions without
                 // one wait for bulk posting; every other bank type is treated as never read.
                 string neden = glBankaMasraf.Contains(b.Id)
@@ -239,7 +238,7 @@ public partial class PendingPostingViewModel : PageViewModel
                 .Where(v => !v.IsDeleted && !v.IsAccounted)
                 .Select(v => new { v.Id, v.VoucherNumber, Tarih = v.VoucherDate,
                                     v.GrandTotal, v.Status,
-                                    Cari = v.Supplier != null ? v.Supplier.CompanyName : null })
+                                    Cari = context.BusinessPartners.Where(x => x.Id == v.SupplierId).Select(x => x.CompanyName).FirstOrDefault() })
                 .ToListAsync();
             foreach (var v in gider)
             {
@@ -259,7 +258,7 @@ public partial class PendingPostingViewModel : PageViewModel
                 .ToListAsync();
             foreach (var t in virmanlar)
             {
-                bool onayli = t.Status == TransferStatus.Onaylandi;
+                bool onayli = t.Status == Domain.Entities.Finance.TransferStatus.CONFIRMED;
                 // Only approved transfers can be waiting for bulk posting. Unapproved ones without
                 // a ledger entry are treated as never read.
                 string neden = glVirman.Contains(t.Id)
@@ -332,7 +331,7 @@ public partial class PendingPostingViewModel : PageViewModel
             ("Cari hareket — alış faturası",
              belgeId is int fid && glAlis.Contains(fid) ? BayrakYazilmiyor : TopluBekliyor,
              AuditNavigationKind.AlisFaturasi),
-        CurrentTransactionType.SalesReturn or CurrentTransactionType.PurchaseReturn =>
+        CurrentTransactionType.SALES_RETURN or CurrentTransactionType.PURCHASE_RETURN =>
             ("Cari hareket — iade",
              belgeId is int fid && (glIade.Contains(fid) || glSatis.Contains(fid)
                                      || glAlis.Contains(fid))
@@ -367,7 +366,7 @@ public partial class PendingPostingViewModel : PageViewModel
                     AuditNavigationKind.MalKabul);
         // These stock types have no ledger check, so they are always listed as waiting, never as a
         // false alarm.
-        if (tip is InventoryTransactionType.Production or InventoryTransactionType.Waste
+        if (tip is InventoryTransactionType.Production or InventoryTransactionType.Scrap
             or InventoryTransactionType.Consumption)
             return ($"Stok hareketi — {Aciklama(tip)}", TopluBekliyor, null);
         return ($"Stok hareketi — {Aciklama(tip)}", MotorOkumuyor, null);

@@ -5,6 +5,7 @@ using CYRIVIA.Domain.Entities.Finance;
 using CYRIVIA.Domain.Entities.MDM;
 using CYRIVIA.Domain.Entities.Purchasing;
 using CYRIVIA.Domain.Entities.Sales;
+using CYRIVIA.Domain.Enums;
 using CYRIVIA.Desktop.Helpers;
 using CYRIVIA.Desktop.Services.Accounting;
 using CYRIVIA.Infrastructure.Data;
@@ -203,7 +204,7 @@ public partial class VatSummaryViewModel : PageViewModel
                               join a in ctx.LedgerAccounts on l.AccountId equals a.Id
                               where a.IsActive
                                     && (a.AccountCode.StartsWith("190") || a.AccountCode.StartsWith("191") || a.AccountCode.StartsWith("391"))
-                                    && l.Transaction.Status == TransactionStatus.Posted
+                                    && l.Transaction.Status == VoucherStatus.Posted
                                     && l.Transaction.TransactionDate < endExclusive
                               select new { a.AccountCode, l.DebitAmount, l.CreditAmount, l.Transaction.TransactionDate })
                              .ToListAsync(ct);
@@ -351,16 +352,16 @@ public partial class VatSummaryViewModel : PageViewModel
     {
         // Only documents with a posted ledger transaction count, so draft-only or unposted
         // invoices never enter the grid totals.
-        var postedSales = (await ctx.LedgerTransactions.Where(t => t.SourceModule == "Satış-Fatura" && t.Status == TransactionStatus.Posted && t.SourceDocumentId != null).Select(t => t.SourceDocumentId!.Value).Distinct().ToListAsync()).ToHashSet();
-        var postedPurchase = (await ctx.LedgerTransactions.Where(t => t.SourceModule == "Alış-Fatura" && t.Status == TransactionStatus.Posted && t.SourceDocumentId != null).Select(t => t.SourceDocumentId!.Value).Distinct().ToListAsync()).ToHashSet();
-        var postedExpense = (await ctx.LedgerTransactions.Where(t => t.SourceModule == "Gider-Fişi" && t.Status == TransactionStatus.Posted && t.SourceDocumentId != null).Select(t => t.SourceDocumentId!.Value).Distinct().ToListAsync()).ToHashSet();
+        var postedSales = (await ctx.LedgerTransactions.Where(t => t.SourceModule == "Satış-Fatura" && t.Status == VoucherStatus.Posted && t.SourceDocumentId != null).Select(t => t.SourceDocumentId!.Value).Distinct().ToListAsync()).ToHashSet();
+        var postedPurchase = (await ctx.LedgerTransactions.Where(t => t.SourceModule == "Alış-Fatura" && t.Status == VoucherStatus.Posted && t.SourceDocumentId != null).Select(t => t.SourceDocumentId!.Value).Distinct().ToListAsync()).ToHashSet();
+        var postedExpense = (await ctx.LedgerTransactions.Where(t => t.SourceModule == "Gider-Fişi" && t.Status == VoucherStatus.Posted && t.SourceDocumentId != null).Select(t => t.SourceDocumentId!.Value).Distinct().ToListAsync()).ToHashSet();
 
         var taxRateById = await ctx.Taxes.Select(t => new { t.Id, t.Rate }).ToDictionaryAsync(t => t.Id, t => t.Rate);
         // A missing or unknown tax id is grouped under 0%.
         decimal RateOf(int? taxId) => taxId.HasValue && taxRateById.TryGetValue(taxId.Value, out var r) ? r : 0m;
 
         var satisDetay = (await ctx.SalesInvoiceDetails
-                .Where(d => d.SalesInvoice.InvoiceDate >= start && d.SalesInvoice.InvoiceDate < endExclusive && d.SalesInvoice.Status != SalesInvoiceStatus.Draft && d.SalesInvoice.Status != SalesInvoiceStatus.Cancelled)
+                .Where(d => d.SalesInvoice.InvoiceDate >= start && d.SalesInvoice.InvoiceDate < endExclusive && d.SalesInvoice.Status != InvoiceStatus.Draft && d.SalesInvoice.Status != InvoiceStatus.Cancelled)
                 .Select(d => new { InvoiceId = d.SalesInvoiceId, Type = d.SalesInvoice.InvoiceTypeCode, d.TaxRate, d.LineTotal, d.DiscountAmount, d.TaxAmount })
                 .ToListAsync())
             .Where(d => postedSales.Contains(d.InvoiceId)).ToList();
@@ -378,7 +379,7 @@ public partial class VatSummaryViewModel : PageViewModel
         var giderFaturalari = alisDetay.Where(d => d.Type != "IADE" && d.LineType == "Expense").Select(d => (Oran: RateOf(d.TaxId), Toplam: d.LineTotal + d.DiscountAmount, Iskonto: d.DiscountAmount, Matrah: d.LineTotal, Kdv: d.TaxAmount)).ToList();
         var alisIadeleri = alisDetay.Where(d => d.Type == "IADE").Select(d => (Oran: RateOf(d.TaxId), Toplam: d.LineTotal + d.DiscountAmount, Iskonto: d.DiscountAmount, Matrah: d.LineTotal, Kdv: d.TaxAmount)).ToList();
 
-        var expObjs = await ctx.ExpenseVoucherLines.Where(l => l.ExpenseVoucher.VoucherDate >= start && l.ExpenseVoucher.VoucherDate < endExclusive && l.ExpenseVoucher.Status == ExpenseVoucherStatus.Active).Select(l => new { l.ExpenseVoucherId, l.TaxRate, l.Amount, l.TaxAmount }).ToListAsync();
+        var expObjs = await ctx.ExpenseVoucherLines.Where(l => l.ExpenseVoucher.VoucherDate >= start && l.ExpenseVoucher.VoucherDate < endExclusive && l.ExpenseVoucher.Status == ExpenseVoucherStatus.Confirmed).Select(l => new { l.ExpenseVoucherId, l.TaxRate, l.Amount, l.TaxAmount }).ToListAsync();
         // Expense voucher lines have no discount, so gross is amount plus tax and the discount
         // column stays zero.
         var giderFisleri = expObjs.Where(l => postedExpense.Contains(l.ExpenseVoucherId)).Select(l => (Oran: l.TaxRate, Toplam: l.Amount + l.TaxAmount, Iskonto: 0m, Matrah: l.Amount, Kdv: l.TaxAmount)).ToList();
@@ -387,7 +388,7 @@ public partial class VatSummaryViewModel : PageViewModel
         // Kaynak evrağı olmayan (elle girilmiş) onaylı muhasebe fişlerindeki
         // hesaplanan (391) / indirilecek (191) KDV hareketleri.
         var records = await ctx.LedgerTransactionLines
-            .Where(l => l.Transaction.SourceModule == null && l.Transaction.Status == TransactionStatus.Posted && l.Transaction.TransactionDate >= start && l.Transaction.TransactionDate < endExclusive)
+            .Where(l => l.Transaction.SourceModule == null && l.Transaction.Status == VoucherStatus.Posted && l.Transaction.TransactionDate >= start && l.Transaction.TransactionDate < endExclusive)
             .Select(l => new { Code = l.Account!.AccountCode, l.DebitAmount, l.CreditAmount })
             .ToListAsync();
         // The rate of a manual entry comes from the last segment of its account code, e.g. a code

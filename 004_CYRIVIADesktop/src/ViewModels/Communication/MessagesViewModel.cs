@@ -59,10 +59,10 @@ public partial class MessagesViewModel : PageViewModel
     private string _newBody = string.Empty;
 
     [ObservableProperty]
-    private MessageCategory _newCategory = MessageCategory.General;
+    private MessageCategory _newCategory = MessageCategory.GENERAL;
 
     [ObservableProperty]
-    private MessagePriority _newPriority = MessagePriority.Normal;
+    private MessagePriority _newPriority = MessagePriority.NORMAL;
 
     [ObservableProperty]
     private ObservableCollection<User> _availableUsers = new();
@@ -190,7 +190,7 @@ public partial class MessagesViewModel : PageViewModel
         TotalPages = Math.Max(1, (int)Math.Ceiling(totalCount / (double)PageSize));
 
         var results = await query
-            .OrderByDescending(r => r.Message.Priority == MessagePriority.High || r.Message.Priority == MessagePriority.Critical)
+            .OrderByDescending(r => r.Message.Priority == MessagePriority.HIGH || r.Message.Priority == MessagePriority.URGENT)
             .ThenByDescending(r => r.Message.CreatedDate)
             .Skip((CurrentPage - 1) * PageSize)
             .Take(PageSize)
@@ -314,8 +314,8 @@ public partial class MessagesViewModel : PageViewModel
         ReplyToMessageId = null;
         NewSubject = string.Empty;
         NewBody = string.Empty;
-        NewCategory = MessageCategory.General;
-        NewPriority = MessagePriority.Normal;
+        NewCategory = MessageCategory.GENERAL;
+        NewPriority = MessagePriority.NORMAL;
         SelectedRecipients = new();
 
         await LoadAvailableUsersAsync();
@@ -521,11 +521,11 @@ public partial class MessagesViewModel : PageViewModel
     {
         return text switch
         {
-            "Genel" => MessageCategory.General,
-            "Acil" => MessageCategory.Urgent,
-            "Istek" => MessageCategory.Request,
-            "Bilgi" => MessageCategory.Information,
-            "Soru" => MessageCategory.Question,
+            "Genel" => MessageCategory.GENERAL,
+            "Acil" => MessageCategory.URGENT,
+            "Istek" => MessageCategory.REQUEST,
+            "Bilgi" => MessageCategory.INFO,
+            "Soru" => MessageCategory.QUESTION,
             _ => null
         };
     }
@@ -535,39 +535,39 @@ public partial class MessagesViewModel : PageViewModel
     /// </summary>
     public static string GetCategoryText(MessageCategory cat) => cat switch
     {
-        MessageCategory.General => "Genel",
-        MessageCategory.Urgent => "Acil",
-        MessageCategory.Request => "Istek",
-        MessageCategory.Information => "Bilgi",
-        MessageCategory.Question => "Soru",
+        MessageCategory.GENERAL => "Genel",
+        MessageCategory.URGENT => "Acil",
+        MessageCategory.REQUEST => "Istek",
+        MessageCategory.INFO => "Bilgi",
+        MessageCategory.QUESTION => "Soru",
         _ => cat.ToString()
     };
 
     public static string GetCategoryColor(MessageCategory cat) => cat switch
     {
-        MessageCategory.General => "#3B82F6",
-        MessageCategory.Urgent => "#EF4444",
-        MessageCategory.Request => "#F59E0B",
-        MessageCategory.Information => "#10B981",
-        MessageCategory.Question => "#8B5CF6",
+        MessageCategory.GENERAL => "#3B82F6",
+        MessageCategory.URGENT => "#EF4444",
+        MessageCategory.REQUEST => "#F59E0B",
+        MessageCategory.INFO => "#10B981",
+        MessageCategory.QUESTION => "#8B5CF6",
         _ => "#94A3B8"
     };
 
     public static string GetPriorityText(MessagePriority priority) => priority switch
     {
-        MessagePriority.Low => "Dusuk",
-        MessagePriority.Normal => "Normal",
-        MessagePriority.High => "Yuksek",
-        MessagePriority.Critical => "Acil",
+        MessagePriority.LOW => "Dusuk",
+        MessagePriority.NORMAL => "Normal",
+        MessagePriority.HIGH => "Yuksek",
+        MessagePriority.URGENT => "Acil",
         _ => priority.ToString()
     };
 
     public static string GetPriorityColor(MessagePriority priority) => priority switch
     {
-        MessagePriority.Low => "#94A3B8",
-        MessagePriority.Normal => "#3B82F6",
-        MessagePriority.High => "#F59E0B",
-        MessagePriority.Critical => "#EF4444",
+        MessagePriority.LOW => "#94A3B8",
+        MessagePriority.NORMAL => "#3B82F6",
+        MessagePriority.HIGH => "#F59E0B",
+        MessagePriority.URGENT => "#EF4444",
         _ => "#94A3B8"
     };
 }

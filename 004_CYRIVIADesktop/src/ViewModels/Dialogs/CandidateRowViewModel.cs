@@ -39,7 +39,7 @@ public partial class CandidateRowViewModel : ObservableObject
         {
             // Picking a catalogue supplier discards any free-typed company name.
             CompanyName = null;
-            _parent.LoadContactsAsync(this, value.Value, preselectedContactId: null);
+            _parent.LoadContactsAsync(this, value.Value, preselectContactId: null);
         }
         else
         {

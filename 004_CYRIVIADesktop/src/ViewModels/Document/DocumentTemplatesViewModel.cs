@@ -92,6 +92,12 @@ public partial class DocumentTemplatesViewModel : ModernListPageViewModel<Docume
         catch { }
     }
 
+    protected override IQueryable<DocumentTemplate> ApplySearchFilter(IQueryable<DocumentTemplate> query, string searchText)
+    {
+        var s = searchText.ToLower();
+        return query.Where(t => t.Code.ToLower().Contains(s) || t.Name.ToLower().Contains(s));
+    }
+
     protected override IQueryable<DocumentTemplate> ApplyAdvancedFilters(IQueryable<DocumentTemplate> query)
     {
         if (SelectedCategoryFilter != null)

@@ -9,6 +9,7 @@ using CYRIVIA.Domain.Entities.Document;
 using CYRIVIA.Desktop.ViewModels.Base;
 using CYRIVIA.Infrastructure.Data;
 using Microsoft.EntityFrameworkCore;
+using DocumentEntity = CYRIVIA.Domain.Entities.Document.Document;
 
 namespace CYRIVIA.Desktop.ViewModels.Document
 {
@@ -119,13 +120,20 @@ namespace CYRIVIA.Desktop.ViewModels.Document
                 var allDocs = context.Documents.AsNoTracking();
                 Statistic1Count = await allDocs.CountAsync();
                 Statistic2Count = await allDocs.CountAsync(d => d.Status == DocumentStatus.Draft);
-                Statistic3Count = await allDocs.CountAsync(d => d.Status == DocumentStatus.PendingApproval);
+                Statistic3Count = await allDocs.CountAsync(d => d.Status == DocumentStatus.Pending);
                 Statistic4Count = await allDocs.CountAsync(d => d.Status == DocumentStatus.Approved);
             }
             catch
             {
                 // Statistics loading failed silently
             }
+        }
+
+        protected override IQueryable<DocumentEntity> ApplySearchFilter(IQueryable<DocumentEntity> query, string searchText)
+        {
+            var s = searchText.ToLower();
+            return query.Where(d => d.DocumentNumber.ToLower().Contains(s) || d.Title.ToLower().Contains(s)
+                                    || (d.Keywords != null && d.Keywords.ToLower().Contains(s)));
         }
 
         protected override IQueryable<DocumentEntity> ApplyAdvancedFilters(IQueryable<DocumentEntity> query)
@@ -438,7 +446,7 @@ namespace CYRIVIA.Desktop.ViewModels.Document
                 var existing = await context.Documents.FindAsync(SelectedItem.Id);
                 if (existing != null)
                 {
-                    existing.Status = DocumentStatus.PendingApproval;
+                    existing.Status = DocumentStatus.Pending;
                     existing.ModifiedDate = DateTime.Now;
                     await context.SaveChangesAsync();
                 }
@@ -464,7 +472,7 @@ namespace CYRIVIA.Desktop.ViewModels.Document
             if (SelectedItem == null) return;
 
             // Approve and reject both require PendingApproval.
-            if (SelectedItem.Status != DocumentStatus.PendingApproval)
+            if (SelectedItem.Status != DocumentStatus.Pending)
             {
                 SetError("Sadece onay bekleyen dokümanlar onaylanabilir.");
                 return;
@@ -502,7 +510,7 @@ namespace CYRIVIA.Desktop.ViewModels.Document
         {
             if (SelectedItem == null) return;
 
-            if (SelectedItem.Status != DocumentStatus.PendingApproval)
+            if (SelectedItem.Status != DocumentStatus.Pending)
             {
                 SetError("Sadece onay bekleyen dokümanlar reddedilebilir.");
                 return;
@@ -594,7 +602,7 @@ namespace CYRIVIA.Desktop.ViewModels.Document
             return status switch
             {
                 DocumentStatus.Draft => "Taslak",
-                DocumentStatus.PendingApproval => "Onay Bekliyor",
+                DocumentStatus.Pending => "Onay Bekliyor",
                 DocumentStatus.Approved => "Onaylanmış",
                 DocumentStatus.Rejected => "Reddedilmiş",
                 DocumentStatus.Archived => "Arşivlenmiş",

@@ -40,6 +40,18 @@ public abstract partial class AccountStatementViewModel
     {
         _contextFactory = contextFactory;
         _serviceProvider = serviceProvider;
+        // Cari kısayolundan gelindiyse (NavigateToCariEkstresiAsync) o cari seçili açılır.
+        var nav = serviceProvider.GetService(typeof(CYRIVIA.Desktop.Services.INavigationContext)) as CYRIVIA.Desktop.Services.INavigationContext;
+        var partnerId = AccountType == CurrentAccountType.SUPPLIER ? nav?.SupplierId : nav?.CustomerId;
+        _ = partnerId is int id ? LoadForPartnerAsync(id) : LoadDataAsync();
+    }
+
+    /// <summary>Ekstreyi verilen cari seçili olarak yükler.</summary>
+    public async Task LoadForPartnerAsync(int partnerId)
+    {
+        if (Partners.Count == 0) await LoadDataAsync();
+        SelectedPartner = Partners.FirstOrDefault(p => p.Id == partnerId);
+        if (SelectedPartner is not null) await LoadDataAsync();
     }
 
     partial void OnPartnerSearchTextChanged(string? value)

@@ -9,6 +9,7 @@ using CYRIVIA.Domain.Entities.Finance;
 using CYRIVIA.Domain.Entities.MDM;
 using CYRIVIA.Desktop.ViewModels.Base;
 using CYRIVIA.Desktop.Converters;
+using CYRIVIA.Desktop.Services;
 using CYRIVIA.Desktop.Views.Dialogs;
 using CYRIVIA.Infrastructure.Data;
 using CYRIVIA.Infrastructure.Services.SystemAdmin;
@@ -48,6 +49,8 @@ namespace CYRIVIA.Desktop.ViewModels.Finance
         private string? _selectedTransactionType;
 
         public override string RequiredPermissionCode => "FIN.BANKTRANS.VIEW";
+        private bool CanUserEdit => _serviceProvider.GetRequiredService<IAuthorizationService>().CanEdit(RequiredPermissionCode);
+        private bool CanUserDelete => CanUserEdit;
 
         public override bool HasDetailsPage => true;
 
@@ -121,10 +124,10 @@ namespace CYRIVIA.Desktop.ViewModels.Finance
             : base(contextFactory, serviceProvider, "Banka Hareketleri", "Banka hesap hareketleri yönetimi", "BankTransfer")
         {
             ConfigureStatistics(
-                s1Label: "Toplam Giriş", s1Icon: "ArrowDown", s1Color: "#DCFCE7",
-                s2Label: "Toplam Çıkış", s2Icon: "ArrowUp", s2Color: "#FEE2E2",
-                s3Label: "Bakiye", s3Icon: "CashMultiple", s3Color: "#E6F0FA",
-                s4Label: "Mutabakat", s4Icon: "CheckAll", s4Color: "#F3E8FF");
+                "Toplam Giriş", "ArrowDown", "#DCFCE7",
+                "Toplam Çıkış", "ArrowUp", "#FEE2E2",
+                "Bakiye", "CashMultiple", "#E6F0FA",
+                "Mutabakat", "CheckAll", "#F3E8FF");
 
             // Fire the load explicitly so the screen populates even if Loaded is swallowed by the
             // container transition (see ModernListPageViewModel.InitializeAsync).
@@ -175,7 +178,7 @@ namespace CYRIVIA.Desktop.ViewModels.Finance
                 // Load customers
                 var customers = await context.BusinessPartners.AsNoTracking()
 
-                    .Where(bp => (bp.PartnerType == Domain.Entities.MDM.PartnerType.Customer || bp.PartnerType == Domain.Entities.MDM.PartnerType.Both) && bp.IsActive)
+                    .Where(bp => (bp.PartnerType == CYRIVIA.Domain.Enums.BusinessPartnerType.Customer || bp.PartnerType == CYRIVIA.Domain.Enums.BusinessPartnerType.Both) && bp.IsActive)
 
                     .OrderBy(bp => bp.CompanyName)
 
@@ -185,7 +188,7 @@ namespace CYRIVIA.Desktop.ViewModels.Finance
                 // Load suppliers
                 var suppliers = await context.BusinessPartners.AsNoTracking()
 
-                    .Where(bp => (bp.PartnerType == Domain.Entities.MDM.PartnerType.Supplier || bp.PartnerType == Domain.Entities.MDM.PartnerType.Both) && bp.IsActive)
+                    .Where(bp => (bp.PartnerType == CYRIVIA.Domain.Enums.BusinessPartnerType.Supplier || bp.PartnerType == CYRIVIA.Domain.Enums.BusinessPartnerType.Both) && bp.IsActive)
 
                     .OrderBy(bp => bp.CompanyName)
 
@@ -308,6 +311,12 @@ namespace CYRIVIA.Desktop.ViewModels.Finance
 
                 .Include(t => t.Supplier);
         }
+
+        protected override IQueryable<BankTransaction> ApplySearchFilter(IQueryable<BankTransaction> query, string searchText)
+            => query.Where(t => (t.TransactionNumber != null && t.TransactionNumber.Contains(searchText))
+                             || (t.Description != null && t.Description.Contains(searchText))
+                             || (t.ReferenceNumber != null && t.ReferenceNumber.Contains(searchText))
+                             || (t.BankReference != null && t.BankReference.Contains(searchText)));
 
         protected override Expression<Func<BankTransaction, object>> GetDefaultOrderExpression()
         {
@@ -542,11 +551,11 @@ namespace CYRIVIA.Desktop.ViewModels.Finance
             // Nothing is deleted unless the user confirms; cancelling returns without changing any
             // state.
             if (!FinansOnay.Sor(
-                    title: "Banka Hareketi Sil",
-                    ozet: $"'{SelectedItem.TransactionNumber}' banka hareketini kalıcı olarak silmek istediğinize emin misiniz?",
-                    detay: $"Tutar: {SelectedItem.Amount:N2}\nTarih: {SelectedItem.TransactionDate:dd.MM.yyyy}\n" +
+                    baslik: "Banka Hareketi Sil",
+                    mesaj: $"'{SelectedItem.TransactionNumber}' banka hareketini kalıcı olarak silmek istediğinize emin misiniz?",
+                    ayrinti: $"Tutar: {SelectedItem.Amount:N2}\nTarih: {SelectedItem.TransactionDate:dd.MM.yyyy}\n" +
                            $"Hesap bakiyesi bu tutar kadar geri alınacaktır.",
-                    hardDelete: true))
+                    yikici: true))
                 return;
 
             try
@@ -721,16 +730,16 @@ namespace CYRIVIA.Desktop.ViewModels.Finance
         {
             BankTransactionType.Deposit => "Yatırma",
             BankTransactionType.Withdrawal => "Çekme",
-            BankTransactionType.Transfer => "Gelen Transfer",
-            BankTransactionType.TransferOut => "Giden Transfer",
-            BankTransactionType.Check => "Çek Tahsilat",
-            BankTransactionType.CheckOut => "Çek Ödeme",
-            BankTransactionType.Interest => "Faiz",
-            BankTransactionType.Charge => "Masraf",
+            BankTransactionType.TRANSFER_IN => "Gelen Transfer",
+            BankTransactionType.TRANSFER_OUT => "Giden Transfer",
+            BankTransactionType.CHECK_DEPOSIT => "Çek Tahsilat",
+            BankTransactionType.CHECK_PAYMENT => "Çek Ödeme",
+            BankTransactionType.INTEREST => "Faiz",
+            BankTransactionType.FEE => "Masraf",
             BankTransactionType.PosSettlement => "POS Tahsilat",
-            BankTransactionType.EftIn => "Gelen EFT",
-            BankTransactionType.EftOut => "Giden EFT",
-            BankTransactionType.AutoPayment => "Otomatik Ödeme",
+            BankTransactionType.EFT_IN => "Gelen EFT",
+            BankTransactionType.EFT_OUT => "Giden EFT",
+            BankTransactionType.DIRECT_DEBIT => "Otomatik Ödeme",
             _ => type.ToString()
         };
 
@@ -738,12 +747,12 @@ namespace CYRIVIA.Desktop.ViewModels.Finance
         {
             BankTransactionType.Deposit => "#4CAF50",
             BankTransactionType.Withdrawal => "#F44336",
-            BankTransactionType.Transfer => "#2196F3",
-            BankTransactionType.TransferOut => "#FF9800",
-            BankTransactionType.Check => "#4CAF50",
-            BankTransactionType.CheckOut => "#F44336",
-            BankTransactionType.Interest => "#00BCD4",
-            BankTransactionType.Charge => "#FF5722",
+            BankTransactionType.TRANSFER_IN => "#2196F3",
+            BankTransactionType.TRANSFER_OUT => "#FF9800",
+            BankTransactionType.CHECK_DEPOSIT => "#4CAF50",
+            BankTransactionType.CHECK_PAYMENT => "#F44336",
+            BankTransactionType.INTEREST => "#00BCD4",
+            BankTransactionType.FEE => "#FF5722",
             _ => "#9E9E9E"
         };
     }

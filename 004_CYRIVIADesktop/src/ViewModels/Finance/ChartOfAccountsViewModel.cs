@@ -213,6 +213,9 @@ namespace CYRIVIA.Desktop.ViewModels.Finance
 
         #region Base Query & Data Loading
 
+        protected override IQueryable<Account> ApplySearchFilter(IQueryable<Account> query, string searchText)
+            => query.Where(a => a.Code.Contains(searchText) || a.Name.Contains(searchText));
+
         protected override IQueryable<Account> GetBaseQuery(CyriviaDbContext context)
         {
             // Parent and currency are included so list columns can show them from no-tracking
@@ -251,7 +254,7 @@ namespace CYRIVIA.Desktop.ViewModels.Finance
                 // line in the database, not only from accounts on the current page.
                 var exactBalances = await context.Set<CYRIVIA.Domain.Entities.Accounting.LedgerTransactionLine>()
                     .AsNoTracking()
-                    .Where(l => l.Transaction.Status == CYRIVIA.Domain.Entities.Accounting.TransactionStatus.Posted)
+                    .Where(l => l.Transaction.Status == CYRIVIA.Domain.Entities.Accounting.VoucherStatus.Posted)
                     .GroupBy(l => l.Account.AccountCode)
                     .Select(g => new
                     {
@@ -346,9 +349,9 @@ namespace CYRIVIA.Desktop.ViewModels.Finance
             {
                 Code = string.Empty,
                 Name = string.Empty,
-                AccountType = AccountType.KasaBankaHesaplari,
-                Nature = AccountNature.Borc,
-                Category = AccountCategory.DonenVarliklar,
+                AccountType = AccountType.ASSET,
+                Nature = AccountNature.DEBIT,
+                Category = AccountCategory.CURRENT_ASSETS,
                 Level = 1,
                 AllowPosting = true,
                 IsActive = true
@@ -565,11 +568,11 @@ namespace CYRIVIA.Desktop.ViewModels.Finance
         {
             return type switch
             {
-                AccountType.KasaBankaHesaplari => "Varlık",
-                AccountType.StokHesaplari => "Borç",
-                AccountType.SermayeHesaplari => "Özsermaye",
-                AccountType.GelirHesaplari => "Gelir",
-                AccountType.GiderHesaplari => "Gider",
+                AccountType.ASSET => "Varlık",
+                AccountType.LIABILITY => "Borç",
+                AccountType.EQUITY => "Özsermaye",
+                AccountType.REVENUE => "Gelir",
+                AccountType.EXPENSE => "Gider",
                 _ => type.ToString()
             };
         }
@@ -581,15 +584,15 @@ namespace CYRIVIA.Desktop.ViewModels.Finance
         {
             return category switch
             {
-                AccountCategory.DonenVarliklar => "Dönen Varlıklar",
-                AccountCategory.DuranVarliklar => "Duran Varlıklar",
-                AccountCategory.KisaVadeliBorclar => "Kısa Vadeli Borçlar",
-                AccountCategory.UzunVadeliBorclar => "Uzun Vadeli Borçlar",
-                AccountCategory.Ozkaynaklar => "Özsermaye",
-                AccountCategory.Gelirler => "Gelirler",
-                AccountCategory.SatislarinMaliyeti => "Satışların Maliyeti",
-                AccountCategory.FaaliyetGiderleri => "Giderler",
-                AccountCategory.NazimHesaplar => "Nazım Hesaplar",
+                AccountCategory.CURRENT_ASSETS => "Dönen Varlıklar",
+                AccountCategory.NON_CURRENT_ASSETS => "Duran Varlıklar",
+                AccountCategory.CURRENT_LIABILITIES => "Kısa Vadeli Borçlar",
+                AccountCategory.NON_CURRENT_LIABILITIES => "Uzun Vadeli Borçlar",
+                AccountCategory.EQUITY => "Özsermaye",
+                AccountCategory.REVENUE => "Gelirler",
+                AccountCategory.COST_OF_SALES => "Satışların Maliyeti",
+                AccountCategory.OTHER_EXPENSES => "Giderler",
+                AccountCategory.OFF_BALANCE_SHEET => "Nazım Hesaplar",
                 _ => category.ToString()
             };
         }
@@ -601,8 +604,8 @@ namespace CYRIVIA.Desktop.ViewModels.Finance
         {
             return nature switch
             {
-                AccountNature.Borc => "Borç",
-                AccountNature.Alacak => "Alacak",
+                AccountNature.DEBIT => "Borç",
+                AccountNature.CREDIT => "Alacak",
                 _ => nature.ToString()
             };
         }

@@ -18,8 +18,8 @@ public partial class ChecksViewModel : ModernListPageViewModel<CheckEntity>
             // due today, since DateTime.Today is midnight and a due date of today compares equal.
             // Only the amount is loaded, read-only, so nothing is tracked.
             var cheques = await ctx.Checks.AsNoTracking()
-                .Where(c => c.Status == CheckStatus.InPortfolio
-                            && c.Direction == CheckDirection.Incoming
+                .Where(c => c.Status == CheckStatus.IN_PORTFOLIO
+                            && c.Direction == CheckDirection.RECEIVED
                             && c.DueDate <= DateTime.Today)
                 .Select(c => new { c.Amount })
                 .ToListAsync();

@@ -4,12 +4,9 @@ using System.Threading.Tasks;
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using CYRIVIA.Application.Interfaces.Generic;
-using CYRIVIA.Desktop.Interfaces;
 using CYRIVIA.Desktop.ViewModels.Base;
 using CYRIVIA.Domain.Entities.Finance;
 using CYRIVIA.Domain.Entities.MDM;
-using CYRIVIA.Domain.Entities.PMM;
 using CYRIVIA.Infrastructure.Data;
 using CYRIVIA.Infrastructure.Services.SystemAdmin;
 using Microsoft.EntityFrameworkCore;
@@ -56,7 +53,7 @@ public partial class ChecksViewModel : ModernListPageViewModel<Check>
             var fromStatus = check.Status;
 
             // Çeki ciro edilmiş olarak işaretle
-            check.Status = CheckStatus.Endorsed; // Ciro edilmiş
+            check.Status = CheckStatus.ENDORSED; // Ciro edilmiş
             check.IsEndorsed = true;
             check.EndorsementDate = DateTime.Now;
             check.ExitDate = DateTime.Now;
@@ -95,7 +92,7 @@ public partial class ChecksViewModel : ModernListPageViewModel<Check>
                 CheckId = check.Id,
                 TransactionDate = DateTime.Now,
                 FromStatus = fromStatus,
-                ToStatus = CheckStatus.Endorsed,
+                ToStatus = CheckStatus.ENDORSED,
                 Description = EndorseDescription ?? $"Çek {targetName} firmasına ciro edildi",
                 EndorsedToId = SelectedEndorseTargetId,
                 EndorsedToName = targetName
@@ -120,10 +117,10 @@ public partial class ChecksViewModel : ModernListPageViewModel<Check>
                     DueDate = check.DueDate,
                     AccountType = CurrentAccountType.Customer,
                     CustomerId = check.CustomerId,
-                    TransactionType = CurrentTransactionType.CheckIn,
+                    TransactionType = CurrentTransactionType.CUSTOMER_CHECK,
                     DebitAmount = check.Amount,
                     AmountInLocalCurrency = check.Amount,
-                    CurrencyId = check.CurrencyId,
+                    CurrencyId = check.CurrencyId ?? 1,
                     ExchangeRate = 1,
                     DocumentType = "CHECK",
                     DocumentId = check.Id,
@@ -147,10 +144,10 @@ public partial class ChecksViewModel : ModernListPageViewModel<Check>
                     DueDate = check.DueDate,
                     AccountType = CurrentAccountType.Customer,
                     CustomerId = SelectedEndorseTargetId,
-                    TransactionType = CurrentTransactionType.CheckIn,
+                    TransactionType = CurrentTransactionType.CUSTOMER_CHECK,
                     CreditAmount = check.Amount,
                     AmountInLocalCurrency = check.Amount,
-                    CurrencyId = check.CurrencyId,
+                    CurrencyId = check.CurrencyId ?? 1,
                     ExchangeRate = 1,
                     DocumentType = "CHECK",
                     DocumentId = check.Id,
@@ -172,10 +169,10 @@ public partial class ChecksViewModel : ModernListPageViewModel<Check>
                     DueDate = check.DueDate,
                     AccountType = CurrentAccountType.Supplier,
                     SupplierId = SelectedEndorseTargetId,
-                    TransactionType = CurrentTransactionType.CheckOut,
+                    TransactionType = CurrentTransactionType.SUPPLIER_CHECK,
                     DebitAmount = check.Amount,
                     AmountInLocalCurrency = check.Amount,
-                    CurrencyId = check.CurrencyId,
+                    CurrencyId = check.CurrencyId ?? 1,
                     ExchangeRate = 1,
                     DocumentType = "CHECK",
                     DocumentId = check.Id,

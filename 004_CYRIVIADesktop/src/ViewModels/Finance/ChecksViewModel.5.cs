@@ -2,7 +2,7 @@
 using System.Collections.ObjectModel;
 using Microsoft.EntityFrameworkCore;
 using CYRIVIA.Desktop.ViewModels.Base;
-using CYRIVIA.Application.Finance.Services;
+using CYRIVIA.Domain.Enums;
 using CYRIVIA.Domain.Entities.Finance;
 using CYRIVIA.Domain.Entities.MDM;
 using CYRIVIA.Infrastructure.Data;
@@ -11,7 +11,7 @@ namespace CYRIVIA.Desktop.ViewModels.Finance;
 
 public partial class ChecksViewModel : ModernListPageViewModel<Check>
 {
-    protected override async Task LoadLookupDataAsync()
+    protected override async Task LoadLookupsAsync()
     {
         try
         {
@@ -41,6 +41,7 @@ public partial class ChecksViewModel : ModernListPageViewModel<Check>
             Suppliers = new ObservableCollection<BusinessPartner>(suppliers);
 
             var bankAccounts = await ctx.BankAccounts
+                .Include(ba => ba.GeneralLedgerAccount)
                 .Where(ba => ba.IsActive)
                 .OrderBy(ba => ba.Name)
                 .AsNoTracking()
@@ -61,7 +62,7 @@ public partial class ChecksViewModel : ModernListPageViewModel<Check>
             // Options come from the GL code and name on each loaded bank account, not from the 102
             // leaf list queried above.
             BankAccountOptions = new ObservableCollection<AccountOption>(
-                BankAccounts.Select(ba => AccountOption.FromGLAccount(ba.GLAccountCode, ba.GLAccountName)));
+                BankAccounts.Select(ba => AccountOption.FromGLAccount(ba.GeneralLedgerAccount?.AccountCode, ba.GeneralLedgerAccount?.AccountName)));
 
             // 100 (Kasa) muhasebe kodları — Kasa Hesabı kolonu için.
             var glLeaves100 = await ctx.Set<GeneralLedgerAccount>().AsNoTracking()
@@ -70,6 +71,7 @@ public partial class ChecksViewModel : ModernListPageViewModel<Check>
                 .ToListAsync();
 
             var cashRegisters = await ctx.CashRegisters
+                .Include(c => c.Account)
                 .Where(c => c.IsActive)
                 .OrderBy(c => c.Name)
                 .AsNoTracking()
@@ -77,7 +79,7 @@ public partial class ChecksViewModel : ModernListPageViewModel<Check>
             // Cash options come from each active cash register's GL code and name, not from the
             // 100 leaf list.
             CashRegisterOptions = new ObservableCollection<AccountOption>(
-                cashRegisters.Select(c => AccountOption.FromGLAccount(c.GLAccountCode, c.GLAccountName)));
+                cashRegisters.Select(c => AccountOption.FromGLAccount(c.Account?.Code, c.Account?.Name)));
 
             var postingAccounts = await ctx.Accounts
                 .Where(a => a.AllowPosting && a.IsActive)
@@ -97,46 +99,5 @@ public partial class ChecksViewModel : ModernListPageViewModel<Check>
             // ones unchanged, and is reported through SetError instead of being thrown.
             SetError($"Lookup verileri yüklenirken hata: {ex.Message}");
         }
-    }
-
-    /// <summary>
-    /// SectionView dashboard: çek portföyü KPI'ları (ödenecek + tahsil edilecek tutar/adet + vadeyi geçmiş) –
-    /// aktif durumdaki (Kapanmadı + İadeli) çekler üzerinden, tek DB turunda group-by + CountAsync/SumAsync.
-    /// </summary>
-    protected override async Task LoadKpisAsync()
-    {
-        // Unlike the lookup loader, this method catches nothing, so a query failure is left to the
-        // caller.
-        await using var ctx = await _contextFactory.CreateDbContextAsync();
-
-        // This query is only composed here and reused by the rollup and the overdue queries, so
-        // the Open or Returned status filter applies to every figure.
-        var activeChecks = ctx.Checks.AsNoTracking()
-            .Where(c => !c.IsDeleted && (c.Status == CheckStatus.Open || c.Status == CheckStatus.Returned));
-
-        // Grouping runs in the database and returns at most one row per direction and status pair,
-        // so the sums that follow work on a handful of rows.
-        var rollup = await activeChecks
-            .GroupBy(c => new { c.Direction, c.Status })
-            .Select(g => new { g.Key.Direction, g.Key.Status, Count = g.Count(), Amount = g.Sum(c => c.Amount) })
-            .ToListAsync();
-        // The local date is taken once so both overdue queries compare against the same day.
-        var today = DateTime.Today;
-        var paidCount = rollup.Where(r => r.Direction == CheckDirection.Paid).Sum(r => r.Count);
-        var paidAmount = rollup.Where(r => r.Direction == CheckDirection.Paid).Sum(r => r.Amount);
-        var collectCount = rollup.Where(r => r.Direction == CheckDirection.Collect).Sum(r => r.Count);
-        var collectAmount = rollup.Where(r => r.Direction == CheckDirection.Collect).Sum(r => r.Amount);
-        // The overdue figures are two more queries, not part of the grouped rollup, and cover both
-        // directions; a cheque due today does not count as overdue.
-        var overdueCount = await activeChecks.CountAsync(c => c.MaturityDate < today);
-        var overdueAmount = await activeChecks.Where(c => c.MaturityDate < today).SumAsync(c => c.Amount);
-
-        TotalKpi = $"{paidCount} adet";
-        TotalKpiSubtitle = paidAmount.ToString("N2") + " ödenecek";
-        ArApCurrentKpi = $"{collectCount} adet";
-        ArApCurrentKpiCaption = collectAmount.ToString("N2") + " tahsil edilecek";
-        OverdueKpi = $"{overdueCount} adet";
-        // With no overdue amount the caption shows fixed text instead of a zero total.
-        OverdueKpiCaption = overdueAmount > 0 ? overdueAmount.ToString("N2") + " vadesi geçmiş" : "vadesi geçmiş akan yok";
     }
 }

@@ -8,7 +8,6 @@ using System.Windows;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
-using CYRIVIA.Application.DTOs.Finance;
 using CYRIVIA.Desktop.Services;
 using CYRIVIA.Desktop.ViewModels.Base;
 using CYRIVIA.Domain.Entities.Finance;

@@ -5,9 +5,7 @@ using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CYRIVIA.Desktop.ViewModels.Base;
-using CYRIVIA.Application.Services.Finance;
 using CYRIVIA.Domain.Entities.Finance;
-using CYRIVIA.Shared.Settings;
 using CYRIVIA.Desktop.Views.Finance;
 using CYRIVIA.Infrastructure.Data;
 using MahApps.Metro.Controls;
@@ -91,7 +89,7 @@ namespace CYRIVIA.Desktop.ViewModels.Finance
                         // The list of check ids includes the selected check, so this also fails
                         // when the selected check itself has left the portfolio.
                         bool tumKiymetlerPortfoyde = !await db.Checks.AsNoTracking()
-                            .AnyAsync(x => makbuzCekIdleri.Contains(x.Id) && x.Status != CheckStatus.Pending);
+                            .AnyAsync(x => makbuzCekIdleri.Contains(x.Id) && x.Status != CheckStatus.IN_PORTFOLIO);
 
                         // A blank or whitespace receipt number is stored as an empty string so the
                         // label below falls back to the generic wording.
@@ -113,7 +111,7 @@ namespace CYRIVIA.Desktop.ViewModels.Finance
                 }
             }
 
-            bool portfoyde = cek.Status == CheckStatus.Pending;
+            bool portfoyde = cek.Status == CheckStatus.IN_PORTFOLIO;
             bool makbuzOnayli = bag.HasValue && bag.Value.Durum == PaymentReceiptStatus.Approved;
             // After a failed lookup bag is null while makbuzdanDogdu is true, so this stays false
             // and the "could not be resolved" reason is shown.

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using CYRIVIA.Domain.Entities.Finance;
 using CYRIVIA.Desktop.Views.Dialogs;
+using CommunityToolkit.Mvvm.Input;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -14,6 +15,7 @@ namespace CYRIVIA.Desktop.ViewModels.Finance
         /// Seçili çek/senet bir makbuzdan doğduysa düzenleme o makbuzun ekranında yapılır;
         /// çekin ve makbuzun durumu ile kullanıcının yetkisi kontrol edildikten sonra makbuz düzenleme ekranı açılır.
         /// </summary>
+        [RelayCommand(CanExecute = nameof(SeciliCekiDuzenlenebilir))]
         private async Task SeciliCekiDuzenleAsync()
         {
             // Checks not created from a receipt are edited directly, without any of the database
@@ -49,18 +51,18 @@ namespace CYRIVIA.Desktop.ViewModels.Finance
 
                 // Status is checked before IsActive. An inactive check that has also left the
                 // portfolio reports the portfolio message.
-                if (cekDurumu.Status != CheckStatus.InPortfolio)
+                if (cekDurumu.Status != CheckStatus.IN_PORTFOLIO)
                 {
                     SetError("Çek/senet artık portföyde değil (" + GetStatusText(cekDurumu.Status) + "); makbuz düzenlenemez. Önce çeki portföye iade edin (İade Et).");
                     // Refreshes the lock state so the UI reflects the status that blocked editing.
-                    await RefreshSelectedCheckLocksAsync();
+                    await SeciliCekKilitDurumunuGuncelleAsync();
                     return;
                 }
 
                 if (!cekDurumu.IsActive)
                 {
                     SetError("Bu çek/senet kaydı pasif durumda (kaynağı iptal edilmiş olabilir); makbuz düzenlemesi açılamaz.");
-                    await RefreshSelectedCheckLocksAsync();
+                    await SeciliCekKilitDurumunuGuncelleAsync();
                     return;
                 }
 
@@ -82,7 +84,7 @@ namespace CYRIVIA.Desktop.ViewModels.Finance
                 if (guncel == null || guncel.MakbuzId <= 0 || !guncel.MakbuzDurum.HasValue)
                 {
                     SetError("Bu çek/senetin kaynağı olan makbuz bulunamadı; düzenleme yapılamaz.");
-                    await RefreshSelectedCheckLocksAsync();
+                    await SeciliCekKilitDurumunuGuncelleAsync();
                     return;
                 }
 
@@ -92,14 +94,14 @@ namespace CYRIVIA.Desktop.ViewModels.Finance
                     SetError(guncel.MakbuzDurum.Value == PaymentReceiptStatus.Cancelled
                         ? makbuzNo + " makbuzu İPTAL EDİLMİŞ; düzenleme yapılamaz. Gerekiyorsa yeni bir makbuz düzenleyin."
                         : makbuzNo + " makbuzu onaylı değil (taslak); düzenleme Tahsilatlar/Tediyeler sayfasından yapılmalıdır.");
-                    await RefreshSelectedCheckLocksAsync();
+                    await SeciliCekKilitDurumunuGuncelleAsync();
                     return;
                 }
 
                 if (!MakbuzYetkisiVar())
                 {
                     SetError("Makbuz düzenleme ekranını açma yetkiniz (FIN.RECEIPTS.VIEW) yok.");
-                    await RefreshSelectedCheckLocksAsync();
+                    await SeciliCekKilitDurumunuGuncelleAsync();
                     return;
                 }
 
@@ -113,7 +115,7 @@ namespace CYRIVIA.Desktop.ViewModels.Finance
                 // Only the first check number out of the portfolio is needed for the message. With
                 // no sibling checks, the list is empty and the result is null.
                 var islemGorenCekNo = await db.Checks.AsNoTracking()
-                    .Where(x => makbuzunCekIdleri.Contains(x.Id) && x.Status != CheckStatus.InPortfolio)
+                    .Where(x => makbuzunCekIdleri.Contains(x.Id) && x.Status != CheckStatus.IN_PORTFOLIO)
                     .Select(x => x.CheckNumber)
                     .FirstOrDefaultAsync();
 
@@ -121,7 +123,7 @@ namespace CYRIVIA.Desktop.ViewModels.Finance
                 {
                     var makbuzNo = string.IsNullOrWhiteSpace(guncel.MakbuzNo) ? "Kaynak" : guncel.MakbuzNo.Trim();
                     SetError(makbuzNo + " makbuzu düzenlenemez: üzerindeki " + islemGorenCekNo + " numaralı çek/senet işlem görmüş (takasa gönderilmiş/tahsil edilmiş). Makbuz ancak tüm kıymetleri portföydeyken düzenlenebilir.");
-                    await RefreshSelectedCheckLocksAsync();
+                    await SeciliCekKilitDurumunuGuncelleAsync();
                     return;
                 }
 

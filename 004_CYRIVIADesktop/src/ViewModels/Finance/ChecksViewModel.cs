@@ -1,7 +1,11 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.EntityFrameworkCore;
+using CYRIVIA.Application.Interfaces.Accounting;
 using CYRIVIA.Desktop.Helpers;
+using CYRIVIA.Desktop.Services;
+using CYRIVIA.Infrastructure.Identity;
+using Microsoft.Extensions.DependencyInjection;
 using CYRIVIA.Desktop.ViewModels.Base;
 using CYRIVIA.Domain.Entities.Finance;
 using CYRIVIA.Domain.Entities.MDM;
@@ -348,7 +352,7 @@ namespace CYRIVIA.Desktop.ViewModels.Finance
         /// False when nothing is selected, so every text derived from it defaults to the check
         /// wording.
         /// </summary>
-        public bool SeciliSenetMi => SelectedItem?.CheckType == CheckType.PromissoryNote;
+        public bool SeciliSenetMi => SelectedItem?.CheckType == CheckType.PROMISSORY_NOTE;
 
         public string TakasFiiliAdi => SeciliSenetMi ? "Tahsile Ver" : "Takasa Gönder";
 
@@ -398,6 +402,8 @@ namespace CYRIVIA.Desktop.ViewModels.Finance
             {
                 if (e.PropertyName == nameof(SelectedItem) && IsVoucherPanelOpen)
                     _ = LoadSelectedVoucherAsync();
+                if (e.PropertyName == nameof(SelectedItem))
+                    _ = SeciliCekKilitDurumunuGuncelleAsync();
             };
 
             // The picker lists both customers and suppliers because a check can be endorsed to
@@ -419,7 +425,7 @@ namespace CYRIVIA.Desktop.ViewModels.Finance
             // reloaded only when at least one check changed status, which avoids a second query on
             // a normal open.
             await InitializeAsync();
-            await CheckAndAutoCollectAsync();
+            await LoadAutoCollectedAsync();
             if (AutoCollectedCount > 0)
                 await LoadDataAsync();
         }
@@ -517,6 +523,164 @@ namespace CYRIVIA.Desktop.ViewModels.Finance
             // The amount bounds are read by the shared search, so applying them only needs a new
             // search.
             await SearchAsync();
+        }
+
+        #endregion
+
+        #region Selected Check Lock
+
+        public bool IsSelectedFromReceipt => SeciliCekMakbuzdanDogdu;
+
+        public string DuzenleDugmeMetni => SeciliCekMakbuzdanDogdu ? "Makbuzu Düzenle" : "Düzenle";
+
+        public string SelectedLockReason => SeciliCekKilitGerekcesi;
+
+        private bool SeciliCekiDuzenlenebilir() => CanEditSelectedCheck || SeciliCekMakbuzaGidilebilir;
+
+        [RelayCommand(CanExecute = nameof(CanDeleteSelectedCheck))]
+        private Task SeciliCekiSilAsync() => DeleteSelectedAsync();
+
+        private bool MakbuzYetkisiVar()
+            => _serviceProvider.GetService<IAuthorizationService>()?.CanView(MakbuzIzinKodu) == true;
+
+        /// <summary>Seçime bağlı çek/senet etiketlerini tazeler.</summary>
+        private void TakasEtiketleriniBildir()
+        {
+            foreach (var ad in new[] { nameof(SeciliSenetMi), nameof(CollectionDateLabel), nameof(TakasFiiliAdi), nameof(TakasModalBasligi),
+                                       nameof(TakasModalAciklamasi), nameof(SeciliKiymetEtiketi), nameof(TakasMuhasebeIpucu) })
+                OnPropertyChanged(ad);
+        }
+
+        #endregion
+
+        #region List Page
+
+        protected override async Task LoadDataAsync()
+        {
+            await base.LoadDataAsync();
+            await MakbuzBagiOlculenleri();
+            await SeciliCekKilitDurumunuGuncelleAsync();
+        }
+
+        protected override IQueryable<Check> GetBaseQuery(CyriviaDbContext context)
+            => context.Checks.AsNoTracking();
+
+        protected override IQueryable<Check> ApplySearchFilter(IQueryable<Check> query, string searchText)
+            => query.Where(c => c.CheckNumber.Contains(searchText)
+                             || (c.DrawerName != null && c.DrawerName.Contains(searchText))
+                             || (c.BankName != null && c.BankName.Contains(searchText))
+                             || (c.PortfolioNumber != null && c.PortfolioNumber.Contains(searchText)));
+
+        protected override IQueryable<Check> ApplyAdvancedFilters(IQueryable<Check> query)
+        {
+            if (Enum.TryParse<CheckType>(SelectedCheckType, out var tur)) query = query.Where(c => c.CheckType == tur);
+            if (Enum.TryParse<CheckDirection>(SelectedDirection, out var yon)) query = query.Where(c => c.Direction == yon);
+            if (Enum.TryParse<CheckStatus>(SelectedStatus, out var durum)) query = query.Where(c => c.Status == durum);
+            if (FilterCustomerId.HasValue) query = query.Where(c => c.CustomerId == FilterCustomerId || c.SupplierId == FilterCustomerId);
+            if (MinAmount.HasValue) query = query.Where(c => c.Amount >= MinAmount.Value);
+            if (MaxAmount.HasValue) query = query.Where(c => c.Amount <= MaxAmount.Value);
+            var bitis = DueDateTo?.Date.AddDays(1);
+            if (DateFilterField == "IssueDate")
+            {
+                if (DueDateFrom.HasValue) query = query.Where(c => c.IssueDate >= DueDateFrom.Value.Date);
+                if (bitis.HasValue) query = query.Where(c => c.IssueDate < bitis.Value);
+            }
+            else
+            {
+                if (DueDateFrom.HasValue) query = query.Where(c => c.DueDate >= DueDateFrom.Value.Date);
+                if (bitis.HasValue) query = query.Where(c => c.DueDate < bitis.Value);
+            }
+            return query;
+        }
+
+        protected override System.Linq.Expressions.Expression<Func<Check, object>> GetDefaultOrderExpression() => c => c.DueDate;
+
+        protected override Check CreateNewEntity() => new()
+        {
+            CheckType = CheckType.CHECK,
+            Direction = CheckDirection.RECEIVED,
+            Status = CheckStatus.IN_PORTFOLIO,
+            IssueDate = DateTime.Today,
+            DueDate = DateTime.Today,
+            EntryDate = DateTime.Today,
+            CurrencyId = Currencies.FirstOrDefault(c => c.IsDefault)?.Id,
+        };
+
+        protected override Check CloneEntity(Check source) => new()
+        {
+            CheckType = source.CheckType, Direction = source.Direction, Status = CheckStatus.IN_PORTFOLIO,
+            Amount = source.Amount, CurrencyId = source.CurrencyId, IssueDate = source.IssueDate, DueDate = source.DueDate,
+            EntryDate = DateTime.Today, BankName = source.BankName, BranchName = source.BranchName, AccountNumber = source.AccountNumber,
+            DrawerName = source.DrawerName, CustomerId = source.CustomerId, SupplierId = source.SupplierId,
+        };
+
+        protected override bool ValidateEntity(Check entity)
+        {
+            if (string.IsNullOrWhiteSpace(entity.CheckNumber)) { SetError("Çek/senet numarası girilmelidir."); return false; }
+            if (entity.Amount <= 0) { SetError("Tutar sıfırdan büyük olmalıdır."); return false; }
+            return true;
+        }
+
+        #endregion
+
+        #region Helpers
+
+        public static string GetStatusText(CheckStatus status) => EnumHelper.GetDescription(status);
+
+        private void ShowSuccess(string message)
+        {
+            SuccessMessage = message;
+            _successTimer?.Stop();
+            _successTimer = new System.Timers.Timer(4000) { AutoReset = false };
+            _successTimer.Elapsed += (_, _) => SuccessMessage = null;
+            _successTimer.Start();
+        }
+
+        /// <summary>Muhasebe fişi sonucunu kullanıcı mesajına ekler.</summary>
+        private static string GlEkle(string mesaj, AccountingPostingResult sonuc)
+            => sonuc.Success ? mesaj + " Muhasebe fişi kesildi." : $"{mesaj} (Muhasebe fişi kesilemedi: {sonuc.Error})";
+
+        /// <summary>Çekin son durum olayını muhasebeleştirir.</summary>
+        private async Task<AccountingPostingResult> PostCheckGlAsync(int checkId)
+        {
+            var posting = _serviceProvider.GetRequiredService<IAccountingPostingService>();
+            var userId = _serviceProvider.GetService<ICurrentUserProvider>()?.UserId ?? 0;
+            return await posting.PostCheckEventAsync(checkId, userId);
+        }
+
+        /// <summary>Seçili çekin muhasebe fişini (Finans-Çek-*) önizleme paneline yükler.</summary>
+        private async Task LoadSelectedVoucherAsync()
+        {
+            var cek = SelectedItem;
+            if (cek == null) { SelectedVoucher = null; return; }
+            try
+            {
+                await using var ctx = await _contextFactory.CreateDbContextAsync();
+                var fis = await ctx.LedgerTransactions.AsNoTracking()
+                    .Where(t => t.SourceDocumentId == cek.Id && t.SourceModule != null && t.SourceModule.StartsWith("Finans-Çek-"))
+                    .OrderByDescending(t => t.Id)
+                    .Select(t => new VoucherPreviewData
+                    {
+                        VoucherId = t.Id,
+                        VoucherNumber = t.VoucherNumber,
+                        VoucherDate = t.TransactionDate,
+                        Description = t.Description,
+                        SourceModule = t.SourceModule,
+                        Rows = t.Lines.OrderBy(l => l.LineNumber).Select(l => new CYRIVIA.Infrastructure.Services.Gartevia.AccountingPreviewVoucherRow
+                        {
+                            AccountCode = l.Account != null ? l.Account.AccountCode : "",
+                            AccountName = l.Account != null ? l.Account.AccountName : "",
+                            Debit = l.DebitAmount,
+                            Credit = l.CreditAmount,
+                        }).ToList(),
+                    })
+                    .FirstOrDefaultAsync();
+                if (SelectedItem?.Id == cek.Id) SelectedVoucher = fis;
+            }
+            catch (Exception ex)
+            {
+                SetError("Muhasebe fişi yüklenemedi: " + ex.Message);
+            }
         }
 
         #endregion

@@ -133,6 +133,9 @@ public partial class CostCentersViewModel : ModernListPageViewModel<CostCenter>
         await base.ClearFiltersAsync();
     }
 
+    protected override IQueryable<CostCenter> ApplySearchFilter(IQueryable<CostCenter> query, string searchText)
+        => query.Where(cc => cc.Code.Contains(searchText) || cc.Name.Contains(searchText));
+
     protected override IQueryable<CostCenter> GetBaseQuery(CyriviaDbContext context)
     {
         return context.CostCenters
@@ -156,7 +159,7 @@ public partial class CostCentersViewModel : ModernListPageViewModel<CostCenter>
         {
             Code = string.Empty,
             Name = string.Empty,
-            CenterType = CostCenterType.Department,
+            CenterType = CostCenterType.DEPARTMENT,
             Level = 1,
             IsActive = true
         };
@@ -342,11 +345,11 @@ public partial class CostCentersViewModel : ModernListPageViewModel<CostCenter>
     /// </summary>
     public static string GetCenterTypeText(CostCenterType type) => type switch
     {
-        CostCenterType.Department => "Departman",
-        CostCenterType.Project => "Proje",
-        CostCenterType.Branch => "Şube",
-        CostCenterType.ProductLine => "Ürün Hattı",
-        CostCenterType.Other => "Diğer",
+        CostCenterType.DEPARTMENT => "Departman",
+        CostCenterType.PROJECT => "Proje",
+        CostCenterType.BRANCH => "Şube",
+        CostCenterType.PRODUCT_LINE => "Ürün Hattı",
+        CostCenterType.OTHER => "Diğer",
         _ => type.ToString()
     };
 #endregion

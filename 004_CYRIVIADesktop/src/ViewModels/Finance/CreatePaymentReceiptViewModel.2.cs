@@ -7,15 +7,12 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.DependencyInjection;
 using CYRIVIA.Application.Interfaces.Finance;
-using CYRIVIA.Application.Interfaces.MDM;
 using CYRIVIA.Domain.Entities.MDM;
 using CYRIVIA.Domain.Entities.Finance;
 using CYRIVIA.Domain.Enums;
-using CYRIVIA.Desktop.Infrastructure;
 using CYRIVIA.Desktop.Services;
 using CYRIVIA.Desktop.Views.Dialogs;
 using CYRIVIA.Desktop.Views.Finance;
-using MahApps.Metro.Controls.Dialogs;
 
 namespace CYRIVIA.Desktop.ViewModels.Finance
 {
@@ -53,8 +50,7 @@ namespace CYRIVIA.Desktop.ViewModels.Finance
                     OpenInvoices.Select(o => new CYRIVIA.Application.Services.Accounting.FxFifoAllocator.OpenInvoice(
                         o.InvoiceId, o.InvoiceNumber, o.InvoiceDate, o.DueDate,
                         o.CurrencyId, o.ExchangeRate, o.TotalAmount, o.PaidAmount, o.IsExport)),
-                    lineTotal, ExchangeRate, SelectedCurrency.Id, ReceiptDate.Year,
-                    isReceipt: true);
+                    lineTotal, ExchangeRate, SelectedCurrency.Id, ReceiptDate.Year);
 
                 // Satır bacakları receiptRate ile TRY — FIFO table-TL ile aynı şemada kalsın.
                 foreach (var r in rows)
@@ -221,7 +217,7 @@ namespace CYRIVIA.Desktop.ViewModels.Finance
                 ? (int)Math.Round(checks.Sum(l => (double)l.Amount * (l.DueDate!.Value.Date - DateTime.Today).TotalDays) / (double)checkTotal)
                 : 0;
             var rating = SelectedCustomer?.CreditStatus;
-            var blockedByRating = rating == CreditStatus.Blocked || rating == CreditStatus.ExceededLimit;
+            var blockedByRating = rating == CreditStatus.Blocked || rating == CreditStatus.OverLimit;
             // The flag is set before the zero-total check below, which then clears it again when
             // the total is not positive.
             IsRisky = blockedByRating || !coversOverdue || WAdaysAll > 90;

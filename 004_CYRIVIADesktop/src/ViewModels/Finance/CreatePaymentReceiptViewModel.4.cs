@@ -28,7 +28,7 @@ namespace CYRIVIA.Desktop.ViewModels.Finance
         {
             // The rate is refetched only for a foreign currency, since it depends on the date.
             if (IsForeignCurrency)
-                FetchExchangeRateAsync();
+                _ = RecalculateForeignRate();
         }
 
         partial void OnSelectedCustomerChanged(BusinessPartner? value)
@@ -41,7 +41,7 @@ namespace CYRIVIA.Desktop.ViewModels.Finance
 
         partial void OnSelectedCustomerIdChanged(int? value)
         {
-            LoadCustomerOpenAsync(value);
+            _ = LoadCustomerOpenSummaryAsync(value);
         }
 
         partial void OnSelectedCurrencyChanged(Currency? value)
@@ -58,7 +58,7 @@ namespace CYRIVIA.Desktop.ViewModels.Finance
             }
             else
             {
-                FetchExchangeRateAsync();
+                _ = RecalculateForeignRate();
             }
         }
 

@@ -5,12 +5,9 @@ using System.Windows;
 using System.Windows.Threading;
 using CommunityToolkit.Mvvm.Input;
 using CYRIVIA.Application.Interfaces.Finance;
-using CYRIVIA.Application.Interfaces.Services;
 using CYRIVIA.Domain.Entities;
 using CYRIVIA.Domain.Entities.Finance;
 using CYRIVIA.Domain.Entities.MDM;
-using CYRIVIA.Domain.Resources;
-using CYRIVIA.Infrastructure.Services;
 using Microsoft.EntityFrameworkCore;
 using CYRIVIA.Infrastructure.Data;
 
@@ -79,7 +76,7 @@ namespace CYRIVIA.Desktop.ViewModels.Finance
         }
 
         /// <summary>Makbuzu edit moduna çekip form'a doldurur — her seferinde lookup'lar yeniden okur.</summary>
-        private async System.Threading.Tasks.Task LoadForEditAsync(int id)
+        public async System.Threading.Tasks.Task InitializeForEditAsync(int id)
         {
             IsSubmitted = false;
             _editingId = null;
@@ -151,7 +148,7 @@ namespace CYRIVIA.Desktop.ViewModels.Finance
                         // Önce tam BankAccountId eşleşmesi dene, eski kayıtlar için GlAccountCode fallback.
                         if (ln.BankAccountId.HasValue)
                             l.SelectedBankPos = l.BankPosOptions.FirstOrDefault(o => o.BankAccountId == ln.BankAccountId);
-                        else if (ln.PaymentMethod == PaymentMethod.DebitCredit && !string.IsNullOrEmpty(ln.GlAccountCode))
+                        else if (ln.PaymentMethod == PaymentMethod.CREDIT_CARD && !string.IsNullOrEmpty(ln.GlAccountCode))
                             l.SelectedBankPos = PosAccounts.FirstOrDefault(o => o.AccountCode == ln.GlAccountCode);
 
                         // Çek/Senet özel alanları

@@ -45,7 +45,7 @@ namespace CYRIVIA.Desktop.ViewModels.Finance
                     List<OpenInvoiceDto> openInvoices = await ctx.PurchaseInvoices
                         .AsNoTracking()
                         .Where(i => i.SupplierId == supplierId
-                             && i.Status != CYRIVIA.Domain.Enums.PurchaseInvoiceStatus.Cancelled
+                             && i.Status != CYRIVIA.Domain.Entities.Purchasing.PurchaseInvoiceStatus.Cancelled
                              && i.TotalAmount > i.PaidAmount)
                         .OrderBy(i => i.DueDate)
                         .Select(i => new OpenInvoiceDto

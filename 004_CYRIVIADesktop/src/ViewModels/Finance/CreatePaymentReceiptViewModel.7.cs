@@ -1,12 +1,10 @@
 using System.Runtime.CompilerServices;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using CYRIVIA.Application.Interfaces;
 using CYRIVIA.Domain.Entities.Accounting;
 using CYRIVIA.Domain.Entities.Finance;
 using CYRIVIA.Domain.Enums;
 using CYRIVIA.Infrastructure.Data;
-using CYRIVIA.Shared.Services;
 using Microsoft.EntityFrameworkCore;
 using System.Windows;
 namespace CYRIVIA.Desktop.ViewModels.Finance;
@@ -16,7 +14,7 @@ public partial class CreatePaymentReceiptViewModel : PageViewModel
     /// Runs as async void, so the try/catch below is the only place a failure is caught; anything
     /// escaping it would reach the dispatcher unhandled.
     /// </summary>
-    private async void LoadDefinitionsAsync()
+    private async Task LoadLookupsAsync()
     {
         try
         {
@@ -28,8 +26,8 @@ public partial class CreatePaymentReceiptViewModel : PageViewModel
 
             var custRows = await ctx.BusinessPartners.AsNoTracking()
                 .Where(p => p.IsActive && (payMode
-                    ? (p.PartnerType == PartnerType.Supplier || p.PartnerType == PartnerType.Both)
-                    : (p.PartnerType == PartnerType.Customer || p.PartnerType == PartnerType.Both)))
+                    ? (p.PartnerType == BusinessPartnerType.Supplier || p.PartnerType == BusinessPartnerType.Both)
+                    : (p.PartnerType == BusinessPartnerType.Customer || p.PartnerType == BusinessPartnerType.Both)))
                 .OrderBy(p => p.CompanyName).ToListAsync();
             Customers.Clear();
             foreach (var r in custRows) Customers.Add(r);
@@ -87,10 +85,10 @@ public partial class CreatePaymentReceiptViewModel : PageViewModel
                 // Uyumsuz bağlı hesapları yoksay: kasa hesabı '100' ile başlamalı, değilse addan önek çıkar
                 if (leafCode != null && !leafCode.StartsWith("100")) leafCode = null;
                 var cashCode = ResolveLeafCode(leafCode ?? InferLedgerPrefixFromName(c.Name, "100") ?? "100");
-                var curCode = curCodeById.TryGetValue(c.CurrencyId, out var x) ? x : null;
+                var curCode = c.CurrencyId is int cid && curCodeById.TryGetValue(cid, out var x) ? x : null;
                 // The currency id is passed only when its code was found among active currencies,
                 // so an option never carries an id without a code.
-                cashOpts.Add(new AccountOption(c.Id, DisplayBalance(cashCode, c.Name, curCode), cashCode, c.CurrentBalance, null, c.Id, curCode == null ? null : (int?)c.CurrencyId, curCode));
+                cashOpts.Add(new AccountOption(c.Id, FormatAccountDisplay(cashCode, c.Name, curCode), cashCode, c.CurrentBalance, null, c.Id, curCode == null ? null : (int?)c.CurrencyId, curCode));
             }
             // Ordinal sorting by code groups registers under the same ledger leaf; the display
             // text breaks ties.
@@ -105,8 +103,8 @@ public partial class CreatePaymentReceiptViewModel : PageViewModel
                 var hint = !string.IsNullOrWhiteSpace(b.Code) && b.Code.StartsWith("102") ? b.Code : null;
                 var leafCode = ResolveLeafCode((b.GeneralLedgerAccountId.HasValue && glMap.TryGetValue(b.GeneralLedgerAccountId.Value, out var x) ? x : null)
                                          ?? hint ?? InferLedgerPrefixFromName(b.Name, "102") ?? "102");
-                var curCode = curCodeById.TryGetValue(b.CurrencyId, out var y) ? y : null;
-                bnkOpts.Add(new AccountOption(b.Id, DisplayBalance(leafCode, b.Name, curCode), leafCode, b.CurrentBalance, b.Id, null, curCode == null ? null : (int?)b.CurrencyId, curCode));
+                var curCode = b.CurrencyId is int bid && curCodeById.TryGetValue(bid, out var y) ? y : null;
+                bnkOpts.Add(new AccountOption(b.Id, FormatAccountDisplay(leafCode, b.Name, curCode), leafCode, b.CurrentBalance, b.Id, null, curCode == null ? null : (int?)b.CurrencyId, curCode));
             }
             foreach (var o in bnkOpts.OrderBy(o => o.AccountCode, StringComparer.Ordinal).ThenBy(o => o.Display, StringComparer.Ordinal)) BankAccounts.Add(o);
 
@@ -129,10 +127,23 @@ public partial class CreatePaymentReceiptViewModel : PageViewModel
 
             // Set default currency = first currency marked IsDefault
             _defaultCurrencyId = Currencies.FirstOrDefault(c => c.IsDefault)?.Id ?? 0;
+
+            // Muhasebe planı kodunun defterdeki yazımı (noktalı / tireli) ile aynı hesap.
+            string ResolveLeafCode(string code) => defterIkiz.TryGetValue(code.Replace('-', '.'), out var g) ? g : code;
             // Raised explicitly because the default currency id is set through a field, which does
             // not notify dependents.
             OnPropertyChanged(nameof(IsForeignCurrency));
         }
         catch (Exception ex) { SetError("Tanımlar yüklenirken hata: " + ex.Message); }
+    }
+
+    /// <summary>
+    /// Kasa / banka adının başındaki hesap kodunu okur (ör. "102.01.003 Ziraat" → "102.01.003");
+    /// kod verilen önekle başlamıyorsa null.
+    /// </summary>
+    private static string? InferLedgerPrefixFromName(string? name, string prefix)
+    {
+        var ilk = (name ?? "").Trim().Split(' ', '\t').FirstOrDefault() ?? "";
+        return ilk.StartsWith(prefix, StringComparison.Ordinal) && ilk.All(ch => char.IsDigit(ch) || ch is '.' or '-') ? ilk : null;
     }
 }

@@ -117,7 +117,7 @@ namespace CYRIVIA.Desktop.ViewModels.Finance
         public string LineCountText => string.Format(LineCountFormat, FilledLineCount);
         /// <summary>Header mode for a new record (the save buttons pick this).</summary>
         public PaymentReceiptType ReceiptMode => IsPaymentMode
-            ? PaymentReceiptType.PaymentVoucher : PaymentReceiptType.Receipt;
+            ? PaymentReceiptType.Payment : PaymentReceiptType.Receipt;
 
         /// <summary>
         /// The blank tail row is excluded, so it never adds to the total or to the line count.
@@ -151,7 +151,7 @@ namespace CYRIVIA.Desktop.ViewModels.Finance
         {
             IsSubmitted = false;
             _editingId = null;
-            IsPaymentMode = receiptType == PaymentReceiptType.PaymentVoucher;
+            IsPaymentMode = receiptType == PaymentReceiptType.Payment;
             await LoadLookupsAsync();
             // LoadLookupsAsync must finish first. ResetForm picks the default currency from
             // Currencies, and NewLine takes its account lists from CashRegisters and BankAccounts.
@@ -184,7 +184,7 @@ namespace CYRIVIA.Desktop.ViewModels.Finance
             if (ilk is null) return;
             // Cash is the default on a new row, so any other method here is treated as a
             // deliberate choice and is not overwritten.
-            if (ilk.PaymentMethod != CYRIVIA.Domain.Entities.Finance.PaymentMethod.Cash) return;
+            if (ilk.PaymentMethod != CYRIVIA.Domain.Entities.Finance.PaymentMethod.CASH) return;
             ilk.PaymentMethod = yontem;
         }
 
@@ -336,11 +336,11 @@ namespace CYRIVIA.Desktop.ViewModels.Finance
         /// </summary>
         private (string ledger, string name) MethodAccount(CYRIVIA.Domain.Entities.Finance.PaymentMethod m) => m switch
         {
-            PaymentMethod.Cash             => ("100", "Kasa"),
-            PaymentMethod.BankTransfer     => ("102", "Bankalar"),
-            PaymentMethod.CreditCard       => ("108", "POS / Kredi Kartı"),
-            PaymentMethod.Check            => IsPaymentMode ? ("103", "Verilen Çekler") : ("101", "Alınan Çekler"),
-            PaymentMethod.PromissoryNote   => IsPaymentMode ? ("321", "Borç Senetleri") : ("121", "Alacak Senetleri"),
+            PaymentMethod.CASH             => ("100", "Kasa"),
+            PaymentMethod.BANK_TRANSFER    => ("102", "Bankalar"),
+            PaymentMethod.CREDIT_CARD      => ("108", "POS / Kredi Kartı"),
+            PaymentMethod.CHECK            => IsPaymentMode ? ("103", "Verilen Çekler") : ("101", "Alınan Çekler"),
+            PaymentMethod.PROMISSORY_NOTE  => IsPaymentMode ? ("321", "Borç Senetleri") : ("121", "Alacak Senetleri"),
             _                              => ("102", "Bankalar"),
         };
     }

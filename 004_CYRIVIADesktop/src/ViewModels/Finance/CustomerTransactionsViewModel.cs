@@ -3,6 +3,7 @@ using CommunityToolkit.Mvvm.Input;
 using CYRIVIA.Desktop.ViewModels.Base;
 using CYRIVIA.Domain.Entities.Finance;
 using CYRIVIA.Domain.Entities.MDM;
+using CYRIVIA.Domain.Enums;
 using CYRIVIA.Infrastructure.Data;
 using CYRIVIA.Infrastructure.Services.Finance;
 using CYRIVIA.Infrastructure.Services.SystemAdmin;
@@ -150,6 +151,12 @@ public partial class CustomerTransactionsViewModel : ModernListPageViewModel<Cur
         }
     }
 
+    protected override IQueryable<CurrentAccountTransaction> ApplySearchFilter(IQueryable<CurrentAccountTransaction> query, string searchText)
+        => query.Where(t => (t.TransactionNumber != null && t.TransactionNumber.Contains(searchText))
+                         || (t.DocumentNumber != null && t.DocumentNumber.Contains(searchText))
+                         || (t.Description != null && t.Description.Contains(searchText))
+                         || (t.Customer != null && t.Customer.CompanyName != null && t.Customer.CompanyName.Contains(searchText)));
+
     protected override IQueryable<CurrentAccountTransaction> ApplyAdvancedFilters(IQueryable<CurrentAccountTransaction> query)
     {
         if (SelectedCustomerId.HasValue)
@@ -212,7 +219,7 @@ public partial class CustomerTransactionsViewModel : ModernListPageViewModel<Cur
             TransactionNumber = transactionNumber,
             TransactionDate = DateTime.Today,
             AccountType = CurrentAccountType.Customer,
-            TransactionType = CurrentTransactionType.CustomerPayment,
+            TransactionType = CurrentTransactionType.CUSTOMER_PAYMENT,
             CurrencyId = Currencies.FirstOrDefault(c => c.IsDefault)?.Id ?? Currencies.FirstOrDefault()?.Id ?? 0,
             ExchangeRate = 1,
             Description = string.Empty
@@ -519,26 +526,26 @@ public partial class CustomerTransactionsViewModel : ModernListPageViewModel<Cur
     public static string GetTransactionTypeText(CurrentTransactionType type) => type switch
     {
         CurrentTransactionType.SalesInvoice => "Satış Faturası",
-        CurrentTransactionType.SalesReturn => "Satış İadesi",
-        CurrentTransactionType.CustomerPayment => "Müşteri Tahsilat",
-        CurrentTransactionType.CustomerRefund => "Müşteri İade",
-        CurrentTransactionType.CustomerCheck => "Müşteri Çeki",
-        CurrentTransactionType.OpeningBalance => "Açılış Bakiyesi",
-        CurrentTransactionType.Adjustment => "Düzeltme",
-        CurrentTransactionType.DebitNote => "Borç Dekontu",
-        CurrentTransactionType.CreditNote => "Alacak Dekontu",
-        CurrentTransactionType.Interest => "Faiz",
-        CurrentTransactionType.Other => "Diğer",
+        CurrentTransactionType.SALES_RETURN => "Satış İadesi",
+        CurrentTransactionType.CUSTOMER_PAYMENT => "Müşteri Tahsilat",
+        CurrentTransactionType.CUSTOMER_REFUND => "Müşteri İade",
+        CurrentTransactionType.CUSTOMER_CHECK => "Müşteri Çeki",
+        CurrentTransactionType.OPENING_BALANCE => "Açılış Bakiyesi",
+        CurrentTransactionType.ADJUSTMENT => "Düzeltme",
+        CurrentTransactionType.DEBIT_NOTE => "Borç Dekontu",
+        CurrentTransactionType.CREDIT_NOTE => "Alacak Dekontu",
+        CurrentTransactionType.INTEREST => "Faiz",
+        CurrentTransactionType.OTHER => "Diğer",
         _ => type.ToString()
     };
 
     // Bir cari hareket satırından doğrudan Cari Kartı'na git
-    protected override (int partnerId, bool isSupplier, string? kod)? CariKisayolHedefi()
+    protected override (int partnerId, bool isSupplier, string adi)? CariKisayolHedefi()
     {
         var partnerId = SelectedItem?.CustomerId;
         // A null CustomerId makes the comparison false, so the shortcut returns null for entries
         // without a customer.
-        return partnerId > 0 ? (partnerId.Value, false, SelectedItem?.Customer?.CariGosterimi) : null;
+        return partnerId > 0 ? (partnerId.Value, false, SelectedItem?.Customer?.CariGosterimi ?? "") : null;
     }
 
     #endregion

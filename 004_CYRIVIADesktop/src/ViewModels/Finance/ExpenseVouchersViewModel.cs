@@ -238,24 +238,24 @@ public partial class ExpenseVouchersViewModel : ModernListPageViewModel<JournalE
 
             // Toplam sayi
             TotalVouchers = statusCounts.Sum(s => s.Count);
-            PostedVouchers = statusCounts.Where(s => s.Status == JournalEntryStatus.Posted).Sum(s => s.Count);
-            DraftVouchers = statusCounts.Where(s => s.Status == JournalEntryStatus.Draft).Sum(s => s.Count);
-            CancelledVouchers = statusCounts.Where(s => s.Status == JournalEntryStatus.Cancelled).Sum(s => s.Count);
-            TotalAmount = statusCounts.Where(s => s.Status == JournalEntryStatus.Posted).Sum(s => s.Total);
+            PostedVouchers = statusCounts.Where(s => s.Status == JournalEntryStatus.POSTED).Sum(s => s.Count);
+            DraftVouchers = statusCounts.Where(s => s.Status == JournalEntryStatus.DRAFT).Sum(s => s.Count);
+            CancelledVouchers = statusCounts.Where(s => s.Status == JournalEntryStatus.CANCELLED).Sum(s => s.Count);
+            TotalAmount = statusCounts.Where(s => s.Status == JournalEntryStatus.POSTED).Sum(s => s.Total);
 
             // >>> Aylik bazda — grid yenilense de degismez
             var firstDayOfMonth = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1);
             // Month-to-date figure is taken from baseQuery, not from the grid filters, so it stays
             // the same whatever status or date range the user picks.
             MonthlyAmount = await baseQuery
-                .Where(j => j.Status == JournalEntryStatus.Posted && j.EntryDate >= firstDayOfMonth)
+                .Where(j => j.Status == JournalEntryStatus.POSTED && j.EntryDate >= firstDayOfMonth)
                 .SumAsync(j => (decimal?)j.TotalDebit) ?? 0;
 
             // VAT total adds the debit side of posted expense lines whose account code starts with
             // "191", the same prefix used for VatAccounts.
             TotalKdvAmount = await context.Set<JournalEntryDetail>().AsNoTracking()
                 .Where(d => d.JournalEntry.ReferenceType == "EXPENSE"
-                         && d.JournalEntry.Status == JournalEntryStatus.Posted
+                         && d.JournalEntry.Status == JournalEntryStatus.POSTED
                          && d.Account != null && d.Account.Code.StartsWith("191"))
                 .SumAsync(d => (decimal?)d.DebitAmount) ?? 0;
 
@@ -267,14 +267,14 @@ public partial class ExpenseVouchersViewModel : ModernListPageViewModel<JournalE
                 startOfWeek = startOfWeek.AddDays(-7);
 
             WeeklyAmount = await baseQuery
-                .Where(j => j.Status == JournalEntryStatus.Posted && j.EntryDate >= startOfWeek)
+                .Where(j => j.Status == JournalEntryStatus.POSTED && j.EntryDate >= startOfWeek)
                 .SumAsync(j => (decimal?)j.TotalDebit) ?? 0;
 
             var today = DateTime.Today;
             // GroupBy on a constant folds count and sum into one query. When no rows match,
             // FirstOrDefaultAsync returns null and the daily figures fall back to 0.
             var dailyResult = await baseQuery
-                .Where(j => j.Status == JournalEntryStatus.Posted && j.EntryDate.Date == today)
+                .Where(j => j.Status == JournalEntryStatus.POSTED && j.EntryDate.Date == today)
                 .GroupBy(j => 1)
                 .Select(g => new { Count = g.Count(), Total = g.Sum(x => (decimal?)x.TotalDebit) ?? 0 })
                 .FirstOrDefaultAsync();
@@ -282,7 +282,7 @@ public partial class ExpenseVouchersViewModel : ModernListPageViewModel<JournalE
             DailyVoucherCount = dailyResult?.Count ?? 0;
 
             MonthlyVoucherCount = await baseQuery
-                .Where(j => j.Status == JournalEntryStatus.Posted && j.EntryDate >= firstDayOfMonth)
+                .Where(j => j.Status == JournalEntryStatus.POSTED && j.EntryDate >= firstDayOfMonth)
                 .CountAsync();
 
             // Ortalama fiş tutarı
@@ -292,7 +292,7 @@ public partial class ExpenseVouchersViewModel : ModernListPageViewModel<JournalE
             var topCategory = await context.Set<JournalEntryDetail>()
                 .AsNoTracking()
                 .Where(d => d.JournalEntry.ReferenceType == "EXPENSE"
-                    && d.JournalEntry.Status == JournalEntryStatus.Posted
+                    && d.JournalEntry.Status == JournalEntryStatus.POSTED
                     && d.Account != null
                     && (d.Account.Code.StartsWith("6") || d.Account.Code.StartsWith("7"))
                     && d.DebitAmount > 0)
@@ -346,6 +346,11 @@ public partial class ExpenseVouchersViewModel : ModernListPageViewModel<JournalE
         await base.ClearFiltersAsync();
     }
 
+    protected override IQueryable<JournalEntry> ApplySearchFilter(IQueryable<JournalEntry> query, string searchText)
+        => query.Where(j => j.EntryNumber.Contains(searchText)
+                         || (j.Description != null && j.Description.Contains(searchText))
+                         || (j.ReferenceNumber != null && j.ReferenceNumber.Contains(searchText)));
+
     protected override IQueryable<JournalEntry> GetBaseQuery(CyriviaDbContext context)
     {
         return context.JournalEntries
@@ -372,10 +377,10 @@ public partial class ExpenseVouchersViewModel : ModernListPageViewModel<JournalE
         {
             EntryNumber = "",
             EntryDate = DateTime.Now,
-            EntryType = JournalEntryType.Manual,
-            Source = JournalEntrySource.Manual,
+            EntryType = JournalEntryType.GENERAL,
+            Source = JournalEntrySource.MANUAL,
             ReferenceType = "EXPENSE",
-            Status = JournalEntryStatus.Draft,
+            Status = JournalEntryStatus.DRAFT,
             FiscalYear = DateTime.Now.Year,
             FiscalMonth = DateTime.Now.Month,
             IsActive = true,
@@ -624,7 +629,7 @@ public partial class ExpenseVouchersViewModel : ModernListPageViewModel<JournalE
     {
         if (SelectedItem == null) return;
 
-        if (SelectedItem.Status != JournalEntryStatus.Draft)
+        if (SelectedItem.Status != JournalEntryStatus.DRAFT)
         {
             SetError("Sadece taslak durumdaki fişler muhasebeleştirilebilir!");
             return;
@@ -647,7 +652,7 @@ public partial class ExpenseVouchersViewModel : ModernListPageViewModel<JournalE
             var entry = await context.JournalEntries.FindAsync(SelectedItem.Id);
             if (entry != null)
             {
-                entry.Status = JournalEntryStatus.Posted;
+                entry.Status = JournalEntryStatus.POSTED;
                 entry.ApprovedDate = DateTime.Now;
                 await context.SaveChangesAsync();
                 ShowSuccess("Gider fişi muhasebeleştirildi.");
@@ -670,7 +675,7 @@ public partial class ExpenseVouchersViewModel : ModernListPageViewModel<JournalE
     {
         if (SelectedItem == null) return;
 
-        if (SelectedItem.Status == JournalEntryStatus.Cancelled)
+        if (SelectedItem.Status == JournalEntryStatus.CANCELLED)
         {
             SetError("Bu fiş zaten iptal edilmiş!");
             return;
@@ -691,7 +696,7 @@ public partial class ExpenseVouchersViewModel : ModernListPageViewModel<JournalE
             var entry = await context.JournalEntries.FindAsync(SelectedItem.Id);
             if (entry != null)
             {
-                entry.Status = JournalEntryStatus.Cancelled;
+                entry.Status = JournalEntryStatus.CANCELLED;
                 // Cancelling keeps the record in place and marks it as reversed. A draft can also
                 // be cancelled this way.
                 entry.IsReversed = true;
@@ -725,7 +730,7 @@ public partial class ExpenseVouchersViewModel : ModernListPageViewModel<JournalE
             EditingItem.TotalDebit = EditingTotalDebit;
             EditingItem.TotalCredit = EditingTotalCredit;
             EditingItem.ReferenceType = "EXPENSE";
-            EditingItem.Source = JournalEntrySource.Manual;
+            EditingItem.Source = JournalEntrySource.MANUAL;
 
             if (IsNewRecord)
             {
@@ -813,7 +818,7 @@ public partial class ExpenseVouchersViewModel : ModernListPageViewModel<JournalE
 
         // Only posted vouchers are blocked from deletion. Drafts and cancelled vouchers can be
         // deleted.
-        if (SelectedItem.Status == JournalEntryStatus.Posted)
+        if (SelectedItem.Status == JournalEntryStatus.POSTED)
         {
             SetError("Muhasebeleşmiş fişler silinemez! Önce iptal edin.");
             return;
@@ -1001,9 +1006,9 @@ public partial class ExpenseVouchersViewModel : ModernListPageViewModel<JournalE
 
     public static string GetVoucherStatusColor(JournalEntryStatus status) => status switch
     {
-        JournalEntryStatus.Draft => "#FF9800",
-        JournalEntryStatus.Posted => "#4CAF50",
-        JournalEntryStatus.Cancelled => "#9E9E9E",
+        JournalEntryStatus.DRAFT => "#FF9800",
+        JournalEntryStatus.POSTED => "#4CAF50",
+        JournalEntryStatus.CANCELLED => "#9E9E9E",
         _ => "#9E9E9E"
     };
 }

@@ -161,10 +161,10 @@ namespace CYRIVIA.Desktop.ViewModels.Finance
                 var totalEntriesCount = await allEntries.CountAsync();
                 TotalEntries = totalEntriesCount;
 
-                var draftCountValue = await allEntries.CountAsync(je => je.Status == JournalEntryStatus.Draft);
+                var draftCountValue = await allEntries.CountAsync(je => je.Status == JournalEntryStatus.DRAFT);
                 DraftCount = draftCountValue;
 
-                var postedCountValue = await allEntries.CountAsync(je => je.Status == JournalEntryStatus.Posted);
+                var postedCountValue = await allEntries.CountAsync(je => je.Status == JournalEntryStatus.POSTED);
                 PostedCount = postedCountValue;
 
                 // Current period totals
@@ -173,7 +173,7 @@ namespace CYRIVIA.Desktop.ViewModels.Finance
                 // Period totals cover only posted vouchers whose fiscal month and year equal
                 // today's, for example FiscalMonth 3 and FiscalYear 2025 when today is in March
                 // 2025.
-                var monthEntries = allEntries.Where(je => je.FiscalMonth == currentMonth && je.FiscalYear == currentYear && je.Status == JournalEntryStatus.Posted);
+                var monthEntries = allEntries.Where(je => je.FiscalMonth == currentMonth && je.FiscalYear == currentYear && je.Status == JournalEntryStatus.POSTED);
 
                 // Each total is a separate query over the same filtered set; if there are no
                 // matching rows, the sum is zero.
@@ -254,6 +254,11 @@ namespace CYRIVIA.Desktop.ViewModels.Finance
         /// <summary>
         /// Get base query
         /// </summary>
+        protected override IQueryable<JournalEntry> ApplySearchFilter(IQueryable<JournalEntry> query, string searchText)
+            => query.Where(je => je.EntryNumber.Contains(searchText)
+                              || (je.Description != null && je.Description.Contains(searchText))
+                              || (je.ReferenceNumber != null && je.ReferenceNumber.Contains(searchText)));
+
         protected override IQueryable<JournalEntry> GetBaseQuery(CyriviaDbContext context)
         {
             // Details are included so each listed voucher carries its lines.
@@ -289,9 +294,9 @@ namespace CYRIVIA.Desktop.ViewModels.Finance
             {
                 EntryNumber = entryNumber,
                 EntryDate = DateTime.Today,
-                EntryType = JournalEntryType.General,
-                Source = JournalEntrySource.Manual,
-                Status = JournalEntryStatus.Draft,
+                EntryType = JournalEntryType.GENERAL,
+                Source = JournalEntrySource.MANUAL,
+                Status = JournalEntryStatus.DRAFT,
                 FiscalYear = DateTime.Today.Year,
                 FiscalMonth = DateTime.Today.Month,
                 Description = string.Empty
@@ -458,16 +463,16 @@ namespace CYRIVIA.Desktop.ViewModels.Finance
             if (SelectedItem == null) return;
 
             // Check if posted
-            if (SelectedItem.Status == JournalEntryStatus.Posted)
+            if (SelectedItem.Status == JournalEntryStatus.POSTED)
             {
                 SetError("Muhasebeleşmiş fişler silinemez!");
                 return;
             }
 
             if (!FinansOnay.Sor(
-                kisa: $"'{SelectedItem.EntryNumber}' numaralı yevmiye fişi kalıcı olarak silinecek. Onaylıyor musunuz?",
+                mesaj: $"'{SelectedItem.EntryNumber}' numaralı yevmiye fişi kalıcı olarak silinecek. Onaylıyor musunuz?",
                 baslik: "Silme Onayı",
-                ihbar: $"Fiş tarihi: {SelectedItem.EntryDate:dd.MM.yyyy}",
+                ayrinti: $"Fiş tarihi: {SelectedItem.EntryDate:dd.MM.yyyy}",
                 yikici: true))
             {
                 return;
@@ -516,7 +521,7 @@ namespace CYRIVIA.Desktop.ViewModels.Finance
 
             // Only drafts can be posted, so posting twice or posting a voided voucher is refused
             // before any database work.
-            if (selectedItem.Status != JournalEntryStatus.Draft)
+            if (selectedItem.Status != JournalEntryStatus.DRAFT)
             {
                 SetError("Sadece taslak fişler muhasebeleştirilebilir!");
                 return;
@@ -539,7 +544,7 @@ namespace CYRIVIA.Desktop.ViewModels.Finance
                 var entry = await context.JournalEntries.FindAsync(selectedItem.Id);
                 if (entry != null)
                 {
-                    entry.Status = JournalEntryStatus.Posted;
+                    entry.Status = JournalEntryStatus.POSTED;
                     entry.ApprovedDate = DateTime.Now;
                     await context.SaveChangesAsync();
                     SuccessMessage = "Yevmiye fişi muhasebeleşti.";
@@ -564,11 +569,11 @@ namespace CYRIVIA.Desktop.ViewModels.Finance
         {
             return type switch
             {
-                JournalEntryType.General => "Genel",
-                JournalEntryType.Opening => "Açılış",
-                JournalEntryType.Closing => "Kapanış",
-                JournalEntryType.Correction => "Düzeltme",
-                JournalEntryType.Reversal => "Ters Kayıt",
+                JournalEntryType.GENERAL => "Genel",
+                JournalEntryType.OPENING => "Açılış",
+                JournalEntryType.CLOSING => "Kapanış",
+                JournalEntryType.ADJUSTMENT => "Düzeltme",
+                JournalEntryType.REVERSAL => "Ters Kayıt",
                 _ => type.ToString()
             };
         }
@@ -580,9 +585,9 @@ namespace CYRIVIA.Desktop.ViewModels.Finance
         {
             return status switch
             {
-                JournalEntryStatus.Draft => "Taslak",
-                JournalEntryStatus.Posted => "Muhasebeleşti",
-                JournalEntryStatus.Voided => "İptal",
+                JournalEntryStatus.DRAFT => "Taslak",
+                JournalEntryStatus.POSTED => "Muhasebeleşti",
+                JournalEntryStatus.CANCELLED => "İptal",
                 _ => status.ToString()
             };
         }
@@ -594,9 +599,9 @@ namespace CYRIVIA.Desktop.ViewModels.Finance
         {
             return status switch
             {
-                JournalEntryStatus.Draft => "#FF9800",
-                JournalEntryStatus.Posted => "#4CAF50",
-                JournalEntryStatus.Voided => "#9E9E9E",
+                JournalEntryStatus.DRAFT => "#FF9800",
+                JournalEntryStatus.POSTED => "#4CAF50",
+                JournalEntryStatus.CANCELLED => "#9E9E9E",
                 _ => "#9E9E9E"
             };
         }

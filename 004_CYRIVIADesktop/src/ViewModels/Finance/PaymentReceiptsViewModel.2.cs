@@ -6,8 +6,6 @@ using CYRIVIA.Infrastructure.Data;
 using CYRIVIA.Desktop.ViewModels.Base;
 using CYRIVIA.Desktop.Services;
 using Microsoft.EntityFrameworkCore;
-using CYRIVIA.Application.Max.Models;
-using CYRIVIA.Application.Services;
 using CYRIVIA.Desktop.Helpers;
 using Microsoft.Extensions.DependencyInjection;
 using QuestPDF.Fluent;
@@ -16,8 +14,6 @@ using QuestPDF.Infrastructure;
 using CYRIVIA.Domain.Entities.Finance;
 using CYRIVIA.Domain.Entities.MDM;
 using CYRIVIA.Desktop.Views.Finance;
-using CYRIVIA.Reporting.Services.Reports;
-using CYRIVIA.Desktop.Services.Settings;
 
 namespace CYRIVIA.Desktop.ViewModels.Finance;
 

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
-using CYRIVIA.Desktop.ViewModels.Common;
 using CYRIVIA.Domain.Entities;
 using CYRIVIA.Domain.Entities.Finance;
 using DomainPaymentMethod = CYRIVIA.Domain.Entities.Finance.PaymentMethod;
@@ -11,7 +10,7 @@ namespace CYRIVIA.Desktop.ViewModels.Finance
 {
     public partial class PaymentReceiptsViewModel : Base.ModernListPageViewModel<PaymentReceipt>
     {
-        protected override async Task LoadCollectionAsync()
+        protected override async Task LoadStatisticsAsync()
         {
             // On any failure the error is only logged, and properties assigned before the throw
             // keep their new values while the rest keep their old ones.
@@ -40,11 +39,11 @@ namespace CYRIVIA.Desktop.ViewModels.Finance
 
                 // Cash and bank splits use confirmed receipts only. Confirmed receipts with any
                 // other method count toward the confirmed figures but toward neither split.
-                CollectionCashCount = receiptTypeStats.Where(s => s.ReceiptType == PaymentReceiptType.Collection && s.Status == PaymentReceiptStatus.Confirmed && s.PaymentMethod == DomainPaymentMethod.Cash).Sum(s => s.Count);
-                CollectionCashTotal = receiptTypeStats.Where(s => s.ReceiptType == PaymentReceiptType.Collection && s.Status == PaymentReceiptStatus.Confirmed && s.PaymentMethod == DomainPaymentMethod.Cash).Sum(s => s.Total);
+                CollectionCashCount = receiptTypeStats.Where(s => s.ReceiptType == PaymentReceiptType.Collection && s.Status == PaymentReceiptStatus.Confirmed && s.PaymentMethod == DomainPaymentMethod.CASH).Sum(s => s.Count);
+                CollectionCashTotal = receiptTypeStats.Where(s => s.ReceiptType == PaymentReceiptType.Collection && s.Status == PaymentReceiptStatus.Confirmed && s.PaymentMethod == DomainPaymentMethod.CASH).Sum(s => s.Total);
 
-                CollectionBankCount = receiptTypeStats.Where(s => s.ReceiptType == PaymentReceiptType.Collection && s.Status == PaymentReceiptStatus.Confirmed && s.PaymentMethod == DomainPaymentMethod.BankTransfer).Sum(s => s.Count);
-                CollectionBankTotal = receiptTypeStats.Where(s => s.ReceiptType == PaymentReceiptType.Collection && s.Status == PaymentReceiptStatus.Confirmed && s.PaymentMethod == DomainPaymentMethod.BankTransfer).Sum(s => s.Total);
+                CollectionBankCount = receiptTypeStats.Where(s => s.ReceiptType == PaymentReceiptType.Collection && s.Status == PaymentReceiptStatus.Confirmed && s.PaymentMethod == DomainPaymentMethod.BANK_TRANSFER).Sum(s => s.Count);
+                CollectionBankTotal = receiptTypeStats.Where(s => s.ReceiptType == PaymentReceiptType.Collection && s.Status == PaymentReceiptStatus.Confirmed && s.PaymentMethod == DomainPaymentMethod.BANK_TRANSFER).Sum(s => s.Total);
 
                 PaymentCount = receiptTypeStats.Where(s => s.ReceiptType == PaymentReceiptType.Payment).Sum(s => s.Count);
                 PaymentTotal = receiptTypeStats.Where(s => s.ReceiptType == PaymentReceiptType.Payment).Sum(s => s.Total);
@@ -55,11 +54,11 @@ namespace CYRIVIA.Desktop.ViewModels.Finance
                 PaymentConfirmedCount = receiptTypeStats.Where(s => s.ReceiptType == PaymentReceiptType.Payment && s.Status == PaymentReceiptStatus.Confirmed).Sum(s => s.Count);
                 PaymentConfirmedTotal = receiptTypeStats.Where(s => s.ReceiptType == PaymentReceiptType.Payment && s.Status == PaymentReceiptStatus.Confirmed).Sum(s => s.Total);
 
-                PaymentCashCount = receiptTypeStats.Where(s => s.ReceiptType == PaymentReceiptType.Payment && s.Status == PaymentReceiptStatus.Confirmed && s.PaymentMethod == DomainPaymentMethod.Cash).Sum(s => s.Count);
-                PaymentCashTotal = receiptTypeStats.Where(s => s.ReceiptType == PaymentReceiptType.Payment && s.Status == PaymentReceiptStatus.Confirmed && s.PaymentMethod == DomainPaymentMethod.Cash).Sum(s => s.Total);
+                PaymentCashCount = receiptTypeStats.Where(s => s.ReceiptType == PaymentReceiptType.Payment && s.Status == PaymentReceiptStatus.Confirmed && s.PaymentMethod == DomainPaymentMethod.CASH).Sum(s => s.Count);
+                PaymentCashTotal = receiptTypeStats.Where(s => s.ReceiptType == PaymentReceiptType.Payment && s.Status == PaymentReceiptStatus.Confirmed && s.PaymentMethod == DomainPaymentMethod.CASH).Sum(s => s.Total);
 
-                PaymentBankCount = receiptTypeStats.Where(s => s.ReceiptType == PaymentReceiptType.Payment && s.Status == PaymentReceiptStatus.Confirmed && s.PaymentMethod == DomainPaymentMethod.BankTransfer).Sum(s => s.Count);
-                PaymentBankTotal = receiptTypeStats.Where(s => s.ReceiptType == PaymentReceiptType.Payment && s.Status == PaymentReceiptStatus.Confirmed && s.PaymentMethod == DomainPaymentMethod.BankTransfer).Sum(s => s.Total);
+                PaymentBankCount = receiptTypeStats.Where(s => s.ReceiptType == PaymentReceiptType.Payment && s.Status == PaymentReceiptStatus.Confirmed && s.PaymentMethod == DomainPaymentMethod.BANK_TRANSFER).Sum(s => s.Count);
+                PaymentBankTotal = receiptTypeStats.Where(s => s.ReceiptType == PaymentReceiptType.Payment && s.Status == PaymentReceiptStatus.Confirmed && s.PaymentMethod == DomainPaymentMethod.BANK_TRANSFER).Sum(s => s.Total);
 
                 // Headline totals use confirmed amounts only, while the headline counts below
                 // include every status, so a count and its total cover different sets.
@@ -98,7 +97,7 @@ namespace CYRIVIA.Desktop.ViewModels.Finance
                 Statistic1Count = TotalCollectionCount;
                 Statistic2Count = TotalPaymentCount;
             }
-            catch (Exception ex) { AppLogger.Error(ex, "Operation error"); }
+            catch (Exception ex) { System.Diagnostics.Trace.TraceError(ex.ToString()); }
         }
     }
 }

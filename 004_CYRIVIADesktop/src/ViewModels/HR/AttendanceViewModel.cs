@@ -161,6 +161,40 @@ public partial class AttendanceViewModel : PageViewModel
         }
     }
 
+    private async Task LoadAttendanceRecordsAsync(CyriviaDbContext context)
+    {
+        // Same inclusive date range and employee filter as the overtimes, plus the status filter
+        // and the name/code search.
+        var query = context.AttendanceRecords
+            .Include(ar => ar.Employee)
+            .Include(ar => ar.ShiftDefinition)
+            .AsNoTracking()
+            .Where(ar => ar.Date >= StartDate && ar.Date <= EndDate);
+
+        if (SelectedEmployeeId.HasValue)
+            query = query.Where(ar => ar.EmployeeId == SelectedEmployeeId.Value);
+        if (SelectedStatus.HasValue)
+            query = query.Where(ar => ar.Status == SelectedStatus.Value);
+        if (!string.IsNullOrWhiteSpace(SearchText))
+        {
+            var search = SearchText.ToLower();
+            query = query.Where(ar => ar.Employee != null && (ar.Employee.FirstName.ToLower().Contains(search)
+                || ar.Employee.LastName.ToLower().Contains(search) || ar.Employee.EmployeeCode.ToLower().Contains(search)));
+        }
+
+        var records = await query
+            .OrderByDescending(ar => ar.Date)
+            .ThenBy(ar => ar.Employee!.FirstName)
+            .ToListAsync();
+
+        AttendanceRecords.Clear();
+        foreach (var r in records)
+        {
+            AttendanceRecords.Add(r);
+        }
+        OnPropertyChanged(nameof(AttendanceRecords));
+    }
+
     private async Task LoadOvertimesAsync(CyriviaDbContext context)
     {
         // The date bounds are inclusive. A Date with a time-of-day later than midnight on EndDate

@@ -1,9 +1,6 @@
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using CYRIVIA.Application.DTOs.HR.EmployeeManagement;
-using CYRIVIA.Application.Interfaces.HR;
-using CYRIVIA.Application.Common.Interfaces;
 using CYRIVIA.Desktop.Services;
 using CYRIVIA.Desktop.Helpers;
 

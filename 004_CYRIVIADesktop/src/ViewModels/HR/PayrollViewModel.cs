@@ -138,8 +138,8 @@ public partial class PayrollViewModel : PageViewModel
             TotalPeriods = Periods.Count;
             // The statistics are computed from the filtered list, so they change with the year,
             // month and status filters.
-            DraftPeriods = Periods.Count(p => p.Status == PayrollPeriodStatus.Taslak);
-            PaidPeriods = Periods.Count(p => p.Status == PayrollPeriodStatus.Odendi);
+            DraftPeriods = Periods.Count(p => p.Status == PayrollPeriodStatus.Draft);
+            PaidPeriods = Periods.Count(p => p.Status == PayrollPeriodStatus.Paid);
             TotalNetSalary = Periods.Sum(p => p.TotalNetSalary);
 
             // Load items for selected period
@@ -237,7 +237,7 @@ public partial class PayrollViewModel : PageViewModel
             PeriodName = $"{today.Year} {GetMonthName(today.Month)} Bordrosu",
             StartDate = new DateTime(today.Year, today.Month, 1),
             EndDate = new DateTime(today.Year, today.Month, DateTime.DaysInMonth(today.Year, today.Month)),
-            Status = PayrollPeriodStatus.Taslak
+            Status = PayrollPeriodStatus.Draft
         };
         IsNewRecord = true;
         IsEditing = true;
@@ -247,7 +247,7 @@ public partial class PayrollViewModel : PageViewModel
     private void EditPeriod()
     {
         if (SelectedPeriod == null) return;
-        if (SelectedPeriod.Status == PayrollPeriodStatus.Odendi)
+        if (SelectedPeriod.Status == PayrollPeriodStatus.Paid)
         {
             SetError("Ödenmiş bordro düzenlenemez!");
             return;
@@ -332,9 +332,9 @@ public partial class PayrollViewModel : PageViewModel
                 "Sistem",
                 IsNewRecord ? "Create" : "Update",
                 "PayrollPeriod",
-                entityId: IsNewRecord ? null : EditingPeriod.Id,
+                hedefId: IsNewRecord ? null : EditingPeriod.Id,
                 $"Bordro dönemi {(IsNewRecord ? "oluşturuldu" : "güncellendi")}: {EditingPeriod.PeriodName}",
-                reference: EditingPeriod.PeriodCode);
+                belgeNo: EditingPeriod.PeriodCode);
 
             await context.SaveChangesAsync();
 
@@ -365,7 +365,7 @@ public partial class PayrollViewModel : PageViewModel
         if (SelectedPeriod == null) return;
         // Calculation starts only from Taslak. Approve requires Hesaplandı, and mark-as-paid
         // requires Onaylandı, so each step can only follow the one before it.
-        if (SelectedPeriod.Status != PayrollPeriodStatus.Taslak)
+        if (SelectedPeriod.Status != PayrollPeriodStatus.Draft)
         {
             SetError("Sadece taslak durumdaki bordrolar hesaplanabilir!");
             return;
@@ -398,7 +398,7 @@ public partial class PayrollViewModel : PageViewModel
             // This status change is saved on its own, before the items are rebuilt. Old item
             // removal, new items, totals and the final status are then committed together by the
             // second SaveChangesAsync.
-            period.Status = PayrollPeriodStatus.Hesaplanıyor;
+            period.Status = PayrollPeriodStatus.Calculating;
             await context.SaveChangesAsync();
 
             // Delete existing items
@@ -463,7 +463,7 @@ public partial class PayrollViewModel : PageViewModel
                     OtherDeductions = 0,
                     TotalDeductions = Math.Round(totalDeductionsForEmployee, 2),
                     NetSalary = Math.Round(netSalary, 2),
-                    PaymentMethod = PaymentMethod.Bordro,
+                    PaymentMethod = PaymentMethod.BankTransfer,
                     IsPaid = false
                 };
 
@@ -482,15 +482,15 @@ public partial class PayrollViewModel : PageViewModel
             period.TotalDeductions = Math.Round(totalDeductions, 2);
             period.TotalNetSalary = Math.Round(totalNet, 2);
             period.EmployeeCount = employees.Count;
-            period.Status = PayrollPeriodStatus.Hesaplandı;
+            period.Status = PayrollPeriodStatus.Calculated;
 
             context.Denetle(
                 "Sistem",
                 "Post",
                 "PayrollPeriod",
-                entityId: period.Id,
+                hedefId: period.Id,
                 $"Bordro hesaplandı: {period.PeriodName} — {employees.Count} personel, brüt {period.TotalGrossSalary:N2}, net {period.TotalNetSalary:N2} TL",
-                reference: period.PeriodCode);
+                belgeNo: period.PeriodCode);
             await context.SaveChangesAsync();
 
             SuccessMessage = $"Bordro hesaplandı. {employees.Count} personel, toplam {period.TotalNetSalary:N2} TL net maaş.";
@@ -519,7 +519,7 @@ public partial class PayrollViewModel : PageViewModel
     private async Task ApprovePayrollAsync()
     {
         if (SelectedPeriod == null) return;
-        if (SelectedPeriod.Status != PayrollPeriodStatus.Hesaplandı)
+        if (SelectedPeriod.Status != PayrollPeriodStatus.Calculated)
         {
             SetError("Sadece hesaplanmış bordrolar onaylanabilir!");
             return;
@@ -539,14 +539,14 @@ public partial class PayrollViewModel : PageViewModel
             var period = await context.PayrollPeriods.FindAsync(SelectedPeriod.Id);
             if (period != null)
             {
-                period.Status = PayrollPeriodStatus.Onaylandı;
+                period.Status = PayrollPeriodStatus.Approved;
                 context.Denetle(
                     "Sistem",
                     "Approve",
                     "PayrollPeriod",
-                    entityId: period.Id,
+                    hedefId: period.Id,
                     $"Bordro onaylandı: {period.PeriodName} — {period.EmployeeCount} personel, net {period.TotalNetSalary:N2} TL",
-                    reference: period.PeriodCode);
+                    belgeNo: period.PeriodCode);
                 await context.SaveChangesAsync();
                 SuccessMessage = "Bordro onaylandı.";
             }
@@ -567,7 +567,7 @@ public partial class PayrollViewModel : PageViewModel
     private async Task MarkAsPaidAsync()
     {
         if (SelectedPeriod == null) return;
-        if (SelectedPeriod.Status != PayrollPeriodStatus.Onaylandı)
+        if (SelectedPeriod.Status != PayrollPeriodStatus.Approved)
         {
             SetError("Sadece onaylanmış bordrolar ödendi olarak işaretlenebilir!");
             return;
@@ -592,7 +592,7 @@ public partial class PayrollViewModel : PageViewModel
 
             if (period != null)
             {
-                period.Status = PayrollPeriodStatus.Odendi;
+                period.Status = PayrollPeriodStatus.Paid;
                 period.PaymentDate = DateTime.Today;
 
                 // Mark all items as paid
@@ -606,9 +606,9 @@ public partial class PayrollViewModel : PageViewModel
                     "Sistem",
                     "Complete",
                     "PayrollPeriod",
-                    entityId: period.Id,
+                    hedefId: period.Id,
                     $"Bordro ödendi olarak işaretlendi: {period.PeriodName} — {period.PayrollItems.Count} personel, net {period.TotalNetSalary:N2} TL",
-                    reference: period.PeriodCode);
+                    belgeNo: period.PeriodCode);
                 await context.SaveChangesAsync();
                 SuccessMessage = "Bordro ödendi olarak işaretlendi.";
             }
@@ -630,7 +630,7 @@ public partial class PayrollViewModel : PageViewModel
     {
         if (SelectedPeriod == null) return;
         // Any status except Odendi can be deleted, including approved periods.
-        if (SelectedPeriod.Status == PayrollPeriodStatus.Odendi)
+        if (SelectedPeriod.Status == PayrollPeriodStatus.Paid)
         {
             SetError("Ödenmiş bordro silinemez!");
             return;
@@ -660,10 +660,10 @@ public partial class PayrollViewModel : PageViewModel
                     "Sistem",
                     "HardDelete",
                     "PayrollPeriod",
-                    entityId: period.Id,
+                    hedefId: period.Id,
                     $"Bordro dönemi kalıcı silindi: {period.PeriodName} ({period.PayrollItems.Count} bordro kalemiyle)",
-                    reference: period.PeriodCode,
-                    severity: "CRITICAL");
+                    belgeNo: period.PeriodCode,
+                    onem: "CRITICAL");
                 await context.SaveChangesAsync();
                 SuccessMessage = "Bordro dönemi silindi.";
             }
@@ -725,12 +725,12 @@ public partial class PayrollViewModel : PageViewModel
 
     public static string GetStatusColor(PayrollPeriodStatus status) => status switch
     {
-        PayrollPeriodStatus.Taslak => "#9E9E9E",
-        PayrollPeriodStatus.Hesaplanıyor => "#2196F3",
-        PayrollPeriodStatus.Hesaplandı => "#FF9800",
-        PayrollPeriodStatus.Onaylandı => "#4CAF50",
-        PayrollPeriodStatus.Odendi => "#00BCD4",
-        PayrollPeriodStatus.Iptal => "#F44336",
+        PayrollPeriodStatus.Draft => "#9E9E9E",
+        PayrollPeriodStatus.Calculating => "#2196F3",
+        PayrollPeriodStatus.Calculated => "#FF9800",
+        PayrollPeriodStatus.Approved => "#4CAF50",
+        PayrollPeriodStatus.Paid => "#00BCD4",
+        PayrollPeriodStatus.Cancelled => "#F44336",
         _ => "#9E9E9E"
     };
 

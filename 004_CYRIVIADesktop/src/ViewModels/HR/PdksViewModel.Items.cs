@@ -136,8 +136,8 @@ public class PdksDeviceItem
 
     public string DeviceModeText => DeviceMode switch
     {
-        PdksDeviceMode.CheckIn => "Giriş",
-        PdksDeviceMode.CheckOut => "Çıkış",
+        PdksDeviceMode.EntryOnly => "Giriş",
+        PdksDeviceMode.ExitOnly => "Çıkış",
         PdksDeviceMode.Both => "Giriş/Çıkış",
         _ => "Belirsiz"
     };

@@ -1,8 +1,13 @@
+using System.Collections.ObjectModel;
+using System.Globalization;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using CYRIVIA.Domain.Entities;
+using CYRIVIA.Domain.Entities.HR;
 using CYRIVIA.Infrastructure.Data;
+using CYRIVIA.Infrastructure.Services.SystemAdmin;
 
 namespace CYRIVIA.Desktop.ViewModels.HR;
 
@@ -126,4 +131,224 @@ public class ShiftDailySummary
     /// of 3, 2 and 1 give "G:3 A:2 N:1".
     /// </summary>
     public string SummaryText => $"G:{MorningCount} A:{EveningCount} N:{NightCount}";
+}
+
+/// <summary>
+/// Vardiya planlama: a month grid of employees × days. A cell shows the shift that applies to the
+/// employee that day (the newest active assignment whose work days hold that weekday); picking a
+/// shift option and clicking cells changes them, and saving writes each changed cell as a one-day
+/// ShiftAssignment (a cleared cell removes that day's one-day assignments).
+/// </summary>
+public partial class ShiftScheduleViewModel : PageViewModel
+{
+    private readonly IDbContextFactory<CyriviaDbContext> _contextFactory;
+    private readonly HashSet<ShiftDayCell> _changed = new();
+
+    [ObservableProperty] private DateTime _selectedMonth = new(DateTime.Today.Year, DateTime.Today.Month, 1);
+    [ObservableProperty] private ObservableCollection<ShiftDayColumn> _dayColumns = new();
+    [ObservableProperty] private ObservableCollection<ShiftEmployeeRow> _employeeRows = new();
+    [ObservableProperty] private ObservableCollection<ShiftOption> _shiftOptions = new();
+    [ObservableProperty] private ShiftOption? _selectedShiftOption;
+    [ObservableProperty] private ObservableCollection<ShiftDailySummary> _dailySummaries = new();
+    [ObservableProperty] private ObservableCollection<Department> _departments = new();
+    [ObservableProperty] private Department? _selectedDepartment;
+    [ObservableProperty] private bool _hasChanges;
+
+    public string MonthTitle => SelectedMonth.ToString("MMMM yyyy", new CultureInfo("tr-TR"));
+
+    public override string RequiredPermissionCode => "HR.SHIFTS.VIEW";
+
+    public ShiftScheduleViewModel(IDbContextFactory<CyriviaDbContext> contextFactory)
+        : base("Vardiya Planlama", "Aylık personel vardiya çizelgesi", "CalendarClock")
+    {
+        _contextFactory = contextFactory;
+    }
+
+    partial void OnSelectedMonthChanged(DateTime value) => OnPropertyChanged(nameof(MonthTitle));
+
+    [RelayCommand]
+    private async Task LoadDataAsync()
+    {
+        try
+        {
+            IsLoading = true;
+            ClearError();
+            await using var context = await _contextFactory.CreateDbContextAsync();
+            var first = SelectedMonth;
+            var last = first.AddMonths(1).AddDays(-1);
+
+            if (ShiftOptions.Count == 0)
+            {
+                var defs = await context.ShiftDefinitions.AsNoTracking().Where(d => d.IsActive && !d.IsDeleted)
+                    .OrderBy(d => d.SortOrder).ThenBy(d => d.ShiftCode).ToListAsync();
+                ShiftOptions = new ObservableCollection<ShiftOption>(defs.Select(d => new ShiftOption
+                {
+                    Code = KodOf(d), Name = d.ShiftName, ShiftDefinitionId = d.Id,
+                    TimeRange = $"{d.StartTime:hh\\:mm}-{d.EndTime:hh\\:mm}",
+                    ColorBrush = new ShiftDayCell { ShiftCode = KodOf(d) }.ForegroundBrush
+                }).Append(new ShiftOption { Code = "", Name = "Temizle" }));
+                SelectedShiftOption = ShiftOptions.FirstOrDefault();
+                Departments = new ObservableCollection<Department>(await context.Departments.AsNoTracking()
+                    .Where(d => d.IsActive).OrderBy(d => d.DepartmentName).ToListAsync());
+            }
+
+            var holidays = await context.PublicHolidays.AsNoTracking()
+                .Where(h => h.IsActive && (h.Date >= first && h.Date <= last || h.IsRecurring && h.Date.Month == first.Month))
+                .ToListAsync();
+            var columns = Enumerable.Range(1, last.Day).Select(d =>
+            {
+                var date = first.AddDays(d - 1);
+                var holiday = holidays.FirstOrDefault(h => h.Date.Day == d);
+                return new ShiftDayColumn
+                {
+                    Day = d, Date = DateOnly.FromDateTime(date), DayName = date.ToString("ddd", new CultureInfo("tr-TR")),
+                    IsSunday = date.DayOfWeek == DayOfWeek.Sunday, IsSaturday = date.DayOfWeek == DayOfWeek.Saturday,
+                    IsHoliday = holiday != null, HolidayName = holiday?.Name, IsToday = date == DateTime.Today
+                };
+            }).ToList();
+
+            var employees = context.Employees.AsNoTracking().Include(e => e.Department)
+                .Where(e => e.IsActive && !e.IsDeleted && e.HireDate <= last && (e.TerminationDate == null || e.TerminationDate >= first));
+            if (SelectedDepartment != null)
+            {
+                var departmentId = SelectedDepartment.Id;
+                employees = employees.Where(e => e.DepartmentId == departmentId);
+            }
+            var employeeList = await employees.OrderBy(e => e.FirstName).ThenBy(e => e.LastName).ToListAsync();
+            var ids = employeeList.Select(e => e.Id).ToList();
+            var assignments = await context.ShiftAssignments.AsNoTracking().Include(a => a.ShiftDefinition)
+                .Where(a => ids.Contains(a.EmployeeId) && a.IsActive && !a.IsDeleted && a.EffectiveDate <= last && (a.EndDate == null || a.EndDate >= first))
+                .OrderByDescending(a => a.EffectiveDate).ThenByDescending(a => a.Id).ToListAsync();
+
+            EmployeeRows = new ObservableCollection<ShiftEmployeeRow>(employeeList.Select(e => new ShiftEmployeeRow
+            {
+                EmployeeId = e.Id, Name = e.FullName, Department = e.Department?.DepartmentName,
+                DayCells = columns.Select(c =>
+                {
+                    var date = c.Date.ToDateTime(TimeOnly.MinValue);
+                    var a = assignments.FirstOrDefault(x => x.EmployeeId == e.Id && x.EffectiveDate.Date <= date
+                        && (x.EndDate == null || x.EndDate.Value.Date >= date) && GunUyar(x.WorkDays, date));
+                    return new ShiftDayCell
+                    {
+                        Day = c.Day, EmployeeId = e.Id, IsSunday = c.IsSunday, IsSaturday = c.IsSaturday, IsHoliday = c.IsHoliday,
+                        ShiftCode = a?.ShiftDefinition == null ? "" : KodOf(a.ShiftDefinition),
+                        ShiftName = a?.ShiftDefinition?.ShiftName ?? "", ShiftDefinitionId = a?.ShiftDefinitionId
+                    };
+                }).ToList()
+            }));
+            DayColumns = new ObservableCollection<ShiftDayColumn>(columns);
+            _changed.Clear();
+            HasChanges = false;
+            RefreshSummaries();
+            IsDataInitialized = true;
+        }
+        catch (Exception ex)
+        {
+            SetError($"Vardiya planı yüklenemedi: {ex.Message}");
+        }
+        finally
+        {
+            IsLoading = false;
+        }
+    }
+
+    private static string KodOf(ShiftDefinition d) => d.ShiftLetter != default ? d.ShiftLetter.ToString() : d.ShiftCode;
+
+    /// <summary>WorkDays is a JSON list of weekdays 1 (Mon) … 7 (Sun); empty or unreadable means every day.</summary>
+    private static bool GunUyar(string? workDays, DateTime date)
+    {
+        if (string.IsNullOrWhiteSpace(workDays)) return true;
+        var gunNo = date.DayOfWeek == DayOfWeek.Sunday ? 7 : (int)date.DayOfWeek;
+        try
+        {
+            var gunler = System.Text.Json.JsonSerializer.Deserialize<List<int>>(workDays);
+            return gunler is null || gunler.Count == 0 || gunler.Contains(gunNo);
+        }
+        catch { return true; }
+    }
+
+    [RelayCommand]
+    private async Task PreviousMonthAsync()
+    {
+        SelectedMonth = SelectedMonth.AddMonths(-1);
+        await LoadDataAsync();
+    }
+
+    [RelayCommand]
+    private async Task NextMonthAsync()
+    {
+        SelectedMonth = SelectedMonth.AddMonths(1);
+        await LoadDataAsync();
+    }
+
+    /// <summary>Puts the chosen shift option on the cell (Sunday cells are not editable).</summary>
+    [RelayCommand]
+    private void AssignShift(ShiftDayCell? cell)
+    {
+        if (cell == null || !cell.IsEditable || SelectedShiftOption == null) return;
+        cell.ShiftCode = SelectedShiftOption.Code;
+        cell.ShiftName = SelectedShiftOption.ShiftDefinitionId == null ? "" : SelectedShiftOption.Name;
+        cell.ShiftDefinitionId = SelectedShiftOption.ShiftDefinitionId;
+        _changed.Add(cell);
+        HasChanges = true;
+        RefreshSummaries();
+    }
+
+    /// <summary>Puts the chosen shift on every editable day of the selected employees' rows.</summary>
+    [RelayCommand]
+    private void AssignToSelectedEmployees()
+    {
+        foreach (var cell in EmployeeRows.Where(r => r.IsSelected).SelectMany(r => r.DayCells))
+            AssignShift(cell);
+    }
+
+    [RelayCommand]
+    private async Task SaveAsync()
+    {
+        if (_changed.Count == 0) return;
+        try
+        {
+            IsLoading = true;
+            ClearError();
+            await using var context = await _contextFactory.CreateDbContextAsync();
+            foreach (var cell in _changed)
+            {
+                var date = SelectedMonth.AddDays(cell.Day - 1);
+                var tekGun = await context.ShiftAssignments
+                    .Where(a => a.EmployeeId == cell.EmployeeId && !a.IsDeleted && a.EffectiveDate == date && a.EndDate == date)
+                    .ToListAsync();
+                foreach (var a in tekGun) { a.IsDeleted = true; a.IsActive = false; a.ModifiedDate = DateTime.UtcNow; }
+                if (cell.ShiftDefinitionId is int defId)
+                    context.ShiftAssignments.Add(new ShiftAssignment { EmployeeId = cell.EmployeeId, ShiftDefinitionId = defId, EffectiveDate = date, EndDate = date, IsActive = true });
+            }
+            context.Denetle("IK", "Update", "ShiftAssignments", null, $"Vardiya planı kaydedildi: {MonthTitle}, {_changed.Count} hücre");
+            await context.SaveChangesAsync();
+            SetSuccess("Vardiya planı kaydedildi.");
+            await LoadDataAsync();
+        }
+        catch (Exception ex)
+        {
+            SetError($"Kayıt sırasında hata: {ex.Message}");
+        }
+        finally
+        {
+            IsLoading = false;
+        }
+    }
+
+    private void RefreshSummaries()
+    {
+        DailySummaries = new ObservableCollection<ShiftDailySummary>(DayColumns.Select(c =>
+        {
+            var cells = EmployeeRows.Select(r => r.DayCells.FirstOrDefault(x => x.Day == c.Day)).Where(x => x != null).ToList();
+            return new ShiftDailySummary
+            {
+                Day = c.Day,
+                MorningCount = cells.Count(x => x!.ShiftCode == "G"),
+                EveningCount = cells.Count(x => x!.ShiftCode == "A"),
+                NightCount = cells.Count(x => x!.ShiftCode == "N"),
+                TotalCount = cells.Count(x => x!.ShiftDefinitionId != null)
+            };
+        }));
+    }
 }

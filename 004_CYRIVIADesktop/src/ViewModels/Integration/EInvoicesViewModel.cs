@@ -189,7 +189,7 @@ public partial class EInvoicesViewModel : PageViewModel
         PendingCount = await invoicesInRange.CountAsync(i => i.Status == EInvoiceStatus.Pending);
         // Accepted invoices are counted together with Sent ones, because both have already left
         // for the provider.
-        SentCount = await invoicesInRange.CountAsync(i => i.Status == EInvoiceStatus.Sent || i.Status == EInvoiceStatus.Accepted);
+        SentCount = await invoicesInRange.CountAsync(i => i.Status == EInvoiceStatus.Sent || i.Status == EInvoiceStatus.Approved);
         // GrandTotal is summed as stored, with no currency conversion. Invoices in different
         // CurrencyCode values are added together as plain numbers.
         TotalAmount = await invoicesInRange.SumAsync(i => i.GrandTotal);
@@ -428,7 +428,7 @@ public partial class EInvoicesViewModel : PageViewModel
         {
             100 or 200 or 300 => EInvoiceStatus.Pending,
             1000 or 1100 => EInvoiceStatus.Sent,
-            1200 or 1300 => EInvoiceStatus.Accepted,
+            1200 or 1300 => EInvoiceStatus.Approved,
             1400 or 1500 => EInvoiceStatus.Rejected,
             2000 => EInvoiceStatus.Cancelled,
             _ => EInvoiceStatus.Pending
@@ -653,7 +653,7 @@ public partial class EInvoicesViewModel : PageViewModel
                     {
                         UUID = s.Uuid ?? Guid.NewGuid().ToString(),
                         InvoiceNumber = s.InvoiceNumber,
-                        Type = EInvoiceType.SATIS,
+                        Type = EInvoiceType.Sales,
                         Status = EInvoiceStatus.Pending,
                         Direction = EInvoiceDirection.Incoming,
                         PartnerVKN = s.TargetVknTckn ?? "",

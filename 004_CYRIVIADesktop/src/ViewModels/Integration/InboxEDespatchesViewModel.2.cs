@@ -31,14 +31,8 @@ namespace CYRIVIA.Desktop.ViewModels.Integration
                 if (string.IsNullOrEmpty(uuid))
                     return;
 
-                // Self-transfer and return modes take priority over the normal flow. Their own
-                // handlers do the whole import.
-                if (IsSelfTransferImportMode)
-                {
-                    await ConfirmSelfTransferImportAsync();
-                    return;
-                }
-
+                // Return mode takes priority over the normal flow. Its own handler does the whole
+                // import.
                 if (IsReturnImportMode)
                 {
                     await ConfirmReturnDespatchImportAsync(uuid);
@@ -252,7 +246,7 @@ namespace CYRIVIA.Desktop.ViewModels.Integration
                     else
                     {
                         var orderInfo = firstOrderId.HasValue
-                            ? " Sipariş bağlandı: " + string.Join(", ", ImportOrderOptions.Where(o => o.Id > 0 && o.IsSelected).Select(o => o.OrderNumber)) + "."
+                            ? " Sipariş bağlandı: " + SelectedImportOrder?.OrderNumber + "."
                             : "";
                         var warning = !string.IsNullOrWhiteSpace(result.Warning) ? " " + result.Warning : "";
                         ImportStatusMessage = $"Başarıyla aktarıldı! Mal Kabul (Beklemede) ID: {result.Data}.{orderInfo}{warning} "

@@ -2,15 +2,10 @@ using System.Collections.ObjectModel;
 using System.IO;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Win32;
-using CYRIVIA.Application.CustomerReturn.DTOs;
-using CYRIVIA.Application.CustomerReturn.Services;
-using CYRIVIA.Application.Irsaliye.Abstractions;
 using CYRIVIA.Domain.Enums;
 using CYRIVIA.Domain.Entities.MDM;
 using CYRIVIA.Domain.Entities.Sales;
-using CYRIVIA.Domain.Enums.Sales;
 using CYRIVIA.Infrastructure.Services.Gartevia;
-using CYRIVIA.Application.Irsaliye.DTOs;
 
 namespace CYRIVIA.Desktop.ViewModels.Integration;
 
@@ -29,11 +24,9 @@ public partial class InboxEDespatchesViewModel : PageViewModel
         }
 
         // Return mode is set before the self-transfer check, so a self-transfer note always runs
-        // with return mode off. The self-transfer flag is reset here and only the separate flow
-        // sets it.
+        // with return mode off.
         IsReturnImportMode = string.Equals(
             SelectedDespatch.SenderKind, SenderKindReturn, StringComparison.OrdinalIgnoreCase);
-        IsSelfTransferImportMode = false;
 
         // Transfer (kendi şubemize) — ayrı akış
         if (string.Equals(SelectedDespatch.SenderKind, SenderKindSelfTransfer,
@@ -69,7 +62,7 @@ public partial class InboxEDespatchesViewModel : PageViewModel
             using var context = await _contextFactory.CreateDbContextAsync();
 
             Warehouses = new ObservableCollection<WarehouseSelectItem>(
-                await context.Set<Warehouse>()
+                await context.Set<CYRIVIA.Domain.Entities.MDM.Warehouse>()
                     .Where(w => w.IsActive && !w.IsDeleted)
                     .OrderBy(w => w.WarehouseName)
                     .Select(w => new WarehouseSelectItem { Id = w.Id, Name = w.WarehouseName })
@@ -94,14 +87,14 @@ public partial class InboxEDespatchesViewModel : PageViewModel
                     .AsNoTracking()
                     .ToListAsync();
 
-                // Partner ranking: in return mode, Dealer and Wholesale partners sort first;
+                // Partner ranking: in return mode, customer partners sort first;
                 // otherwise that key is false for every row and has no effect. Among equals, rows
                 // without a parent come before branch rows, then the lowest Id wins, so duplicate
                 // tax numbers resolve the same way each time.
                 var best = partners
                     .OrderByDescending(p => IsReturnImportMode &&
-                              (p.PartnerType == BusinessPartnerType.Dealer
-                            || p.PartnerType == BusinessPartnerType.Wholesale))
+                              (p.PartnerType == BusinessPartnerType.Customer
+                            || p.PartnerType == BusinessPartnerType.Both))
                     .ThenBy(p => p.ParentCustomerId != null)
                     .ThenBy(p => p.Id)
                     .FirstOrDefault();
@@ -150,23 +143,12 @@ public partial class InboxEDespatchesViewModel : PageViewModel
                     SelectedDespatch.TrailerPlate = detailResult.Data.TrailerPlate;
                 if (!string.IsNullOrWhiteSpace(detailResult.Data.DriverTcNo))
                     SelectedDespatch.DriverTcNo = detailResult.Data.DriverTcNo;
-                _vehicleLoader.StoreDetail(uuid, detailResult.Data);
             }
-            // Blank notes are dropped before joining. If every note is blank, the join yields an
-            // empty string, which is then normalised to null.
-            ImportDocumentNotes = _importDespatchDetail?.Notes is { Count: > 0 } docNotes
-                ? string.Join(Environment.NewLine, docNotes.Where(n => !string.IsNullOrWhiteSpace(n)))
-                : null;
-            if (string.IsNullOrWhiteSpace(ImportDocumentNotes))
-                ImportDocumentNotes = null;
-
             // The sender name from the detail takes priority over the list title. Branch and
             // supplier Ids from the tax-number match are passed so branch resolution can reuse
             // them.
             await ResolveBranchForImportAsync(supplierId,
                 _importDespatchDetail?.SenderName ?? SelectedDespatch.TargetTitle,
-                _importDespatchDetail?.SenderCityName,
-                _importDespatchDetail?.SenderDistrictName,
                 branchPartnerId: branchPartnerId,
                 branchName: branchName);
 

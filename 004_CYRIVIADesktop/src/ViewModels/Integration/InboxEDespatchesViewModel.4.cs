@@ -2,12 +2,9 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using System.Windows;
 using CYRIVIA.Domain.Entities.Integration;
 using CYRIVIA.Domain.Entities.Purchasing;
-using CYRIVIA.Desktop.Messages;
-using CYRIVIA.Application.Integration.Interfaces;
 using CYRIVIA.Infrastructure.Data;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.EntityFrameworkCore;
-using CYRIVIA.Shared.Query;
 
 namespace CYRIVIA.Desktop.ViewModels.Integration;
 
@@ -25,7 +22,7 @@ public partial class InboxEDespatchesViewModel : PageViewModel
             await using var db = await _contextFactory.CreateDbContextAsync();
 
             var goodsReceiptEDNs = await db.Set<EDeliveryNote>()
-                .Where(e => e.Type == EDeliveryNoteType.GoodsReceipt
+                .Where(e => e.Type == EDeliveryNoteType.Incoming
                          && e.ImportedDate != null
                          && e.UUID != null)
                 .Select(e => new { UUID = e.UUID, GoodsReceiptId = (int?)e.GoodsReceiptId })
@@ -83,7 +80,7 @@ public partial class InboxEDespatchesViewModel : PageViewModel
 
             var transfers = await db.Set<CYRIVIA.Domain.Entities.Warehouse.StockTransfer>()
                 .Where(t => t.EDispatchUUID != null && !t.IsDeleted
-                         && t.Status == StockTransferStatus.Completed)
+                         && t.Status == CYRIVIA.Domain.Enums.TransferStatus.Received)
                 .Select(t => new { t.EDispatchUUID, t.Id, t.TransferNumber })
                 .AsNoTracking()
                 .ToListAsync();

@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using CYRIVIA.Application.Interfaces.Services;
 using CYRIVIA.Desktop.Helpers;
 using CYRIVIA.Desktop.Models;
 using CYRIVIA.Desktop.Services;

@@ -11,7 +11,6 @@ using System.Net.Http;
 using System.Windows;
 using CYRIVIA.Application.Interfaces;
 using CYRIVIA.Application.Services;
-using CYRIVIA.Shared.Http;
 
 namespace CYRIVIA.Desktop.ViewModels.Integration
 {

@@ -7,10 +7,8 @@ using CYRIVIA.Desktop.Views;
 using CYRIVIA.Desktop.Views.Integration;
 using Microsoft.Web.WebView2.Wpf;
 using CYRIVIA.Infrastructure.Services.Gartevia;
-using CYRIVIA.Infrastructure.Services.Gartevia.MootorModels;
 using Microsoft.Extensions.Configuration;
 using MahApps.Metro.Controls;
-using Warehouse = CYRIVIA.Infrastructure.Services.Warehouse;
 
 namespace CYRIVIA.Desktop.ViewModels.Integration;
 
@@ -27,9 +25,6 @@ public partial class InboxEInvoicesViewModel : PageViewModel
 
     partial void OnSelectedInvoiceChanged(EInvoiceSummary? value)
     {
-        // Kalem matrah diff'i (secim disi) - fatura degisince hemen gorunur
-        OnPropertyChanged(nameof(SelectedInvoiceMatrah));
-
         // Fatura tipi satiri: fatura degisince once sifirla, sonra cozumle
         // (entegrasyon + GIB PDF; cache'de varsa aninda).
         SelectedResolvedTypeLabel = null;
@@ -67,7 +62,7 @@ public partial class InboxEInvoicesViewModel : PageViewModel
     // Hesap arama kutusu degisince tara
     partial void OnAccountSearchTextChanged(string value) => _ = SearchAccountsAsync();
 
-    partial void OnSelectedReturnReceiptCandidateChanged(Warehouse.ReturnReceiptCandidate? value)
+    partial void OnSelectedReturnReceiptCandidateChanged(CYRIVIA.Infrastructure.Services.Warehouse.ReturnReceiptCandidate? value)
     {
         // Kullanici elle eslestirdi -> satirlari cevir -> eslesme/miktar/serbest yeniden hesapla
         // (tarih penceresinden bagimsiz: bu fiste yoksa zaten serbest kalmali)

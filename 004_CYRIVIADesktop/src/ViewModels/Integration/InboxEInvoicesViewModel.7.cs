@@ -19,14 +19,14 @@ public partial class InboxEInvoicesViewModel : PageViewModel
             // Ελέγχουμε ΟΛΑ τα υφιστάμενα Linked τιμολόγια για να ανακαλύψουμε αν, λόγω εσωτερικών ακυρωτικών (IAKY),
             // το log μας είναι πλέον DELETED (ακυρωμένο από μέσα εσωτερικά), ή ACTIVE!
             var linkedData = await db.EInvoices
-                .Where(e => e.Direction == CYRIVIA.Domain.Enums.EInvoiceDirection.Incoming && e.ImportedDate != null)
+                .Where(e => e.Direction == EInvoiceDirection.Incoming && e.ImportedDate != null)
                 .Select(e => new { e.UUID, e.Type, e.PurchaseInvoiceId, e.InvoiceId })
                 .AsNoTracking()
                 .ToListAsync();
 
             // Every type except sales documents received links through PurchaseInvoiceId; Distinct
             // keeps the Contains list short when several e-invoices share one purchase invoice.
-            var piIds = linkedData.Where(s => s.Type != EInvoiceType.SalesInvoicesReceived && s.PurchaseInvoiceId.HasValue).Select(s => s.PurchaseInvoiceId!.Value).Distinct().ToList();
+            var piIds = linkedData.Where(s => s.Type != EInvoiceType.Return && s.PurchaseInvoiceId.HasValue).Select(s => s.PurchaseInvoiceId!.Value).Distinct().ToList();
             var activePiIds = await db.Set<CYRIVIA.Domain.Entities.Purchasing.PurchaseInvoice>()
                 .Where(p => piIds.Contains(p.Id) && !p.IsDeleted)
                 .Select(p => new { p.Id, p.InvoiceNumber })
@@ -34,7 +34,7 @@ public partial class InboxEInvoicesViewModel : PageViewModel
                 .ToListAsync();
             var activePiDict = activePiIds.ToDictionary(p => p.Id, p => p.InvoiceNumber);
 
-            var srIds = linkedData.Where(s => s.Type == EInvoiceType.SalesInvoicesReceived && s.InvoiceId.HasValue).Select(s => s.InvoiceId!.Value).Distinct().ToList();
+            var srIds = linkedData.Where(s => s.Type == EInvoiceType.Return && s.InvoiceId.HasValue).Select(s => s.InvoiceId!.Value).Distinct().ToList();
             var activeSrDict = new Dictionary<int, string>();
             // Sales documents received link through InvoiceId, which may point to a reverse-charge
             // ("IADE") sales invoice or to a sales return, so both tables are queried with the
@@ -65,7 +65,7 @@ public partial class InboxEInvoicesViewModel : PageViewModel
                 // Rows without a UUID cannot be matched against inbox items, so they are skipped.
                 if (string.IsNullOrEmpty(item.UUID)) continue;
 
-                if (item.Type == EInvoiceType.SalesInvoicesReceived)
+                if (item.Type == EInvoiceType.Return)
                 {
                     if (item.InvoiceId.HasValue && activeSrDict.TryGetValue(item.InvoiceId.Value, out var sInvNo))
                     {

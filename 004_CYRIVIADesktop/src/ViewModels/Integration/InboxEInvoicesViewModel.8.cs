@@ -89,7 +89,7 @@ public partial class InboxEInvoicesViewModel : PageViewModel
             // Partners of the priority type always rank above the others, then by similarity; only
             // scores of at least 0.4 count, and at most five are kept.
             var scored = candidates
-                .Select(c => new { c, score = NameSimilarity(invoiceSupplierName, c.CompanyName) })
+                .Select(c => new { c, score = CYRIVIA.Shared.Extensions.NameSimilarity.Score(invoiceSupplierName, c.CompanyName) })
                 .Where(x => x.score >= 0.4)
                 .OrderByDescending(x => x.c.PartnerType == priorityType ? 1 : 0)
                 .ThenByDescending(x => x.score)

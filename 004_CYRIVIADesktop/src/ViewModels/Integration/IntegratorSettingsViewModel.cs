@@ -57,7 +57,7 @@ public partial class IntegratorSettingsViewModel : PageViewModel
         : base(
             title: "Entegratör Ayarları",
             description: "E-Fatura/E-İrsaliye entegratör yapılandırması",
-            iconKey: "Cog")
+            icon: "Cog")
     {
         _contextFactory = contextFactory;
         _eInvoiceService = eInvoiceService;
@@ -362,14 +362,6 @@ public partial class IntegratorSettingsViewModel : PageViewModel
             ConnectionStatus = "Bağlantı test ediliyor...";
             IsConnected = false;
             SystemDate = null;
-
-            // Önce çok basit bir test yap (diagnostics)
-            var directTest = await TestGartevia.TestConnectionDirectAsync();
-            if (!string.IsNullOrEmpty(directTest))
-            {
-                ConnectionStatus = $"TEST SONUCU: {directTest}";
-                return;
-            }
 
             var result = await _eInvoiceService.TestConnectionAsync();
             // The connection flag follows only the test call. A failed system-date call below

@@ -109,7 +109,7 @@ public partial class OutboxDespatchSyncViewModel : PageViewModel
             {
                 var result = await _eDespatchService.GetOutboxDespatchesPagedAsync(
                     startDate: StartDate, endDate: EndDate,
-                    page: page, pageSize: requestSize);
+                    pageIndex: page, pageSize: requestSize);
 
                 if (!result.IsSuccess || result.Data == null)
                 {
@@ -170,7 +170,7 @@ public partial class OutboxDespatchSyncViewModel : PageViewModel
                 .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
 
             var localNumberMap = await context.Set<Domain.Entities.Sales.DeliveryNote>()
-                .Where(d => d.Status != Domain.Enums.DeliveryStatus.Cancelled)
+                .Where(d => d.Status != Domain.Enums.DeliveryNoteStatus.Cancelled)
                 .Select(d => new { d.DeliveryNoteNumber, d.Id })
                 .AsNoTracking()
                 .ToListAsync();
@@ -184,7 +184,7 @@ public partial class OutboxDespatchSyncViewModel : PageViewModel
 
             // Lokal firma VKN (kendi-kesim → depo transferi tespiti karşı taraf VKN'si üzerinden)
             var firmaVknHam = await context.IntegratorSettings
-                .Where(s => s.IsActive && s.IsDefault && s.Type == Domain.Enums.IntegratorType.Gartevia)
+                .Where(s => s.IsActive && s.IsDefault && s.Type == Domain.Entities.Integration.IntegratorType.Gartevia)
                 .Select(s => s.CompanyVkn)
                 .FirstOrDefaultAsync() ?? "";
             // Only digits are compared, so spaces or other characters in the stored or received

@@ -41,6 +41,25 @@ public partial class BanksViewModel : ModernListPageViewModel<Bank>
     protected override IQueryable<Bank> GetBaseQuery(CyriviaDbContext context)
         => context.Banks.AsNoTracking();
 
+    protected override IQueryable<Bank> ApplySearchFilter(IQueryable<Bank> query, string searchText)
+
+    {
+
+        var arama = searchText.ToLower();
+
+        return query.Where(b =>
+
+            b.Code.ToLower().Contains(arama) ||
+
+            b.Name.ToLower().Contains(arama) ||
+
+            b.ShortName.ToLower().Contains(arama) ||
+
+            (b.SwiftCode != null && b.SwiftCode.ToLower().Contains(arama)));
+
+    }
+
+
     protected override Expression<Func<Bank, object>> GetDefaultOrderExpression()
         => b => b.SortOrder;
 

@@ -71,6 +71,23 @@ public partial class CountriesViewModel : ModernListPageViewModel<Country>
     protected override IQueryable<Country> GetBaseQuery(CyriviaDbContext context)
         => context.Countries.Include(c => c.DefaultCurrency).AsNoTracking();
 
+    protected override IQueryable<Country> ApplySearchFilter(IQueryable<Country> query, string searchText)
+
+    {
+
+        var arama = searchText.ToLower();
+
+        return query.Where(c =>
+
+            (c.CountryCode != null && c.CountryCode.ToLower().Contains(arama)) ||
+
+            (c.CountryName != null && c.CountryName.ToLower().Contains(arama)) ||
+
+            (c.PhoneCode != null && c.PhoneCode.ToLower().Contains(arama)));
+
+    }
+
+
     protected override Expression<Func<Country, object>> GetDefaultOrderExpression()
         => c => c.CountryName;
 

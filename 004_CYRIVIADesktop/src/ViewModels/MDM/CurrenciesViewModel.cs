@@ -43,6 +43,15 @@ public partial class CurrenciesViewModel : ModernListPageViewModel<Currency>
     }
 
     protected override IQueryable<Currency> GetBaseQuery(CyriviaDbContext context) => context.Currencies.AsNoTracking();
+    protected override IQueryable<Currency> ApplySearchFilter(IQueryable<Currency> query, string searchText)
+    {
+        var arama = searchText.ToLower();
+        return query.Where(c =>
+            (c.CurrencyCode != null && c.CurrencyCode.ToLower().Contains(arama)) ||
+            (c.CurrencyName != null && c.CurrencyName.ToLower().Contains(arama)) ||
+            (c.Symbol != null && c.Symbol.ToLower().Contains(arama)));
+    }
+
     protected override Expression<Func<Currency, object>> GetDefaultOrderExpression() => c => c.CurrencyCode;
 
     protected override Currency CreateNewEntity() => new()

@@ -58,7 +58,7 @@ public partial class DeliveryZonesViewModel : ModernListPageViewModel<DeliveryZo
         IServiceProvider serviceProvider)
         : base(contextFactory, serviceProvider,
             title: "Teslimat Bolgeleri",
-            subtitle: "Teslimat bolgeleri ve rota tanimlama",
+            description: "Teslimat bolgeleri ve rota tanimlama",
             icon: "MapMarker")
     {
         // Lookup verilerini yükle ve ilk veriyi çek
@@ -146,6 +146,23 @@ public partial class DeliveryZonesViewModel : ModernListPageViewModel<DeliveryZo
             .Include(dz => dz.ResponsibleEmployee)
             .AsNoTracking();
     }
+
+    protected override IQueryable<DeliveryZone> ApplySearchFilter(IQueryable<DeliveryZone> query, string searchText)
+
+    {
+
+        var arama = searchText.ToLower();
+
+        return query.Where(dz =>
+
+            (dz.ZoneCode != null && dz.ZoneCode.ToLower().Contains(arama)) ||
+
+            (dz.ZoneName != null && dz.ZoneName.ToLower().Contains(arama)) ||
+
+            (dz.Description != null && dz.Description.ToLower().Contains(arama)));
+
+    }
+
 
     protected override Expression<Func<DeliveryZone, object>> GetDefaultOrderExpression()
     {

@@ -117,6 +117,14 @@ namespace CYRIVIA.Desktop.ViewModels.MDM
 
         protected override async Task ClearFiltersAsync() { SelectedCountry = null; SelectedCityFilter = null; await base.ClearFiltersAsync(); }
         protected override IQueryable<District> GetBaseQuery(CyriviaDbContext context) => context.Districts.AsNoTracking().Include(d => d.City).ThenInclude(c => c.Country);
+        protected override IQueryable<District> ApplySearchFilter(IQueryable<District> query, string searchText)
+        {
+            var arama = searchText.ToLower();
+            return query.Where(d =>
+                (d.DistrictName != null && d.DistrictName.ToLower().Contains(arama)) ||
+                (d.PostalCode != null && d.PostalCode.ToLower().Contains(arama)));
+        }
+
         protected override Expression<Func<District, object>> GetDefaultOrderExpression() => d => d.DistrictName;
         /// <summary>
         /// CityId 0 when no city filter is set; ValidateEntity then rejects the record until a city

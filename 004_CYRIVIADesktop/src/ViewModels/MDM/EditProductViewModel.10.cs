@@ -21,9 +21,10 @@ public partial class EditProductViewModel : PageViewModel
             // Read once so every row uses the same permission value.
             var capaGorunumu = CanManageChildren;
             AlternativeSiblings = new ObservableCollection<AlternativeSiblingRow>(adaylar.Select(p =>
-                new AlternativeSiblingRow(p.Id)
+                new AlternativeSiblingRow
                 {
-                    ProductCode = p.ProductCode, ProductName = p.ProductName, IsEditable = capaGorunumu && p.IsActive
+                    ProductId = p.Id, ProductCode = p.ProductCode ?? string.Empty, ProductName = p.ProductName ?? string.Empty,
+                    IsActive = p.IsActive, CanRemove = capaGorunumu && p.IsActive
                 }));
             // Pending links are not saved yet, so they are not in the query results. Ids already
             // listed are skipped to avoid duplicate rows.
@@ -34,7 +35,7 @@ public partial class EditProductViewModel : PageViewModel
                     // The row goes into the collection this call built, even if
                     // AlternativeSiblings is reassigned during the await below.
                     var snap = AlternativeSiblings;
-                    var row = await BekleyenSatirKurAsync(ctx, pendingId, capaGorunumu);
+                    var row = await CreateAyraliYonakilMarkAsync(pendingId, ctx, capaGorunumu);
                     snap.Add(row);
                 }
             }

@@ -22,7 +22,8 @@ public partial class EditProductViewModel : PageViewModel
     /// <summary>
     /// Kaydet işlemi
     /// </summary>
-    protected override async Task SaveAsync()
+    [RelayCommand]
+    private async Task SaveAsync()
     {
         if (string.IsNullOrWhiteSpace(ProductCode))
         {
@@ -267,7 +268,7 @@ public partial class EditProductViewModel : PageViewModel
                 pdEntity.ResultProductId = row.ResultProductId;
                 // FK yoksa tip sıfırlanır — bilgi taşınmasın
                 pdEntity.ResultLinkType = row.ResultProductId.HasValue
-                    ? row.ResultLinkType : ResultLinkType.None;
+                    ? row.ResultLinkType : ResultLinkType.Yok;
                 // Always saved as 1 regardless of the row's value.
                 pdEntity.ResultQuantity = 1m;
                 pdEntity.UseOwnBarcode = row.UseOwnBarcode;

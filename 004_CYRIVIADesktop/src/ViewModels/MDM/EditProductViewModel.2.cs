@@ -9,6 +9,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CYRIVIA.Application.Interfaces.MDM;
 using CYRIVIA.Domain.Entities.MDM;
+using CYRIVIA.Domain.Enums;
 using CYRIVIA.Infrastructure.Data;
 using Microsoft.EntityFrameworkCore;
 
@@ -243,20 +244,18 @@ namespace CYRIVIA.Desktop.ViewModels.MDM
             try
             {
                 IsLoading = true;
-                // UrunId is null and KaynakId is null for an unsaved card (EditingProductId <= 0),
-                // so the allocation can be made before the product exists.
+                // ProductId is null for an unsaved card (EditingProductId <= 0), so the allocation
+                // can be made before the product exists.
                 var sonuc = await tahsis.AllocateAsync(new BarcodeAllocationRequest(
-                    UrunId: null,
-                    MarkaId: SelectedBrand.Id,
-                    Amac: BarcodePurpose.Retail,
+                    ConfigId: null,
+                    BrandId: SelectedBrand.Id,
+                    Purpose: BarcodePurpose.Product,
                     Niyet: BarcodeTahsisNiyeti.Uret,
-                    KaynakId: EditingProductId > 0 ? EditingProductId : null,
-                    AmbalajId: null,
-                    Seviye: CYRIVIA.Domain.Entities.MDM.PackagingLevel.Unit,
-                    IsletmeKodu: null,
+                    ProductId: EditingProductId > 0 ? EditingProductId : null,
+                    PackageDefinitionId: null,
+                    Seviye: CYRIVIA.Domain.Entities.MDM.PackagingLevel.Piece,
                     KullaniciId: null,
-                    Kaynak: "UrunKarti",
-                    KilitAl: null), CancellationToken.None);
+                    Kaynak: "UrunKarti"), CancellationToken.None);
 
                 if (!sonuc.Basarili)
                 {
@@ -470,8 +469,8 @@ namespace CYRIVIA.Desktop.ViewModels.MDM
                 // Tedarikçiler (satın alma partneri)
                 var suppliersList = await context.BusinessPartners
                     .Where(b => b.IsActive && !b.IsDeleted &&
-                                (b.PartnerType == PartnerType.Supplier ||
-                                 b.PartnerType == PartnerType.Both))
+                                (b.PartnerType == BusinessPartnerType.Supplier ||
+                                 b.PartnerType == BusinessPartnerType.Both))
                     .OrderBy(b => b.CompanyName)
                     .ToListAsync();
                 Suppliers = new ObservableCollection<BusinessPartner>(suppliersList);

@@ -10,33 +10,6 @@ public partial class EditProductViewModel : PageViewModel
     /// <summary>Combodaki seçenekler.</summary>
     public static string[] IncomingQcOptions { get; } = ["Otomatik (ürün türüne göre)", "Giriş KK ZORUNLU", "KK'sız — doğrudan stoğa"];
 
-    [ObservableProperty]
-    private string? _masterProductDisplay;
-
-    [ObservableProperty]
-    private ObservableCollection<AlternativeSiblingRow> _alternativeSiblings = new();
-
-    /// <summary>Çoğaltma modunda işaretlenince kaynak ürünün ana ürünü bağlanır, kaldırılınca bağ çözülür.</summary>
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(DuplicateBannerText))]
-    private bool _linkAsAlternative;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(DuplicateBannerText))]
-    private string? _duplicateSourceDisplay;
-
-    [ObservableProperty]
-    private bool _isDuplicateMode;
-
-    [ObservableProperty]
-    private string? _gtinDurumMesaji;
-
-    [ObservableProperty]
-    private bool? _gtinGecerli;
-
-    [ObservableProperty]
-    private string? _caseGtinDurumMesaji;
-
     partial void OnGtinChanged(string? value)
     {
         OnPropertyChanged("CanGenerateCaseGtin");

@@ -31,7 +31,7 @@ public partial class EditProductViewModel : PageViewModel
         try
         {
             var picker = new ProductPickerDialogViewModel(_contextFactory);
-            await picker.InitializeAsync(null, multiSelect: false);
+            await picker.InitializeAsync(null, allowMultiSelect: false);
 
             var dialog = new ProductPickerDialog
             {

@@ -2,12 +2,10 @@ using System.Text.Json;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Messaging;
 using CYRIVIA.Application.Common;
-using CYRIVIA.Desktop.Infrastructure;
 using CYRIVIA.Desktop.Services;
 using CYRIVIA.Desktop.ViewModels.Shared;
 using CYRIVIA.Domain.Entities.MDM;
 using CYRIVIA.Infrastructure.Data;
-using CYRIVIA.Infrastructure.Services.Barcodes;
 using CYRIVIA.Infrastructure.Services.Gartevia;
 using Microsoft.EntityFrameworkCore;
 using System.Windows.Threading;
@@ -37,7 +35,7 @@ public partial class EditProductViewModel : PageViewModel
 
         // Lookups load before the product so its group, type and unit selections can resolve.
         await LoadLookupsAsync();
-        await LoadProductAsync(productId);
+        await ExecuteLoadAsync(productId);
 
         // Kimlik alanlarını sıfırla
         ProductCode = ProductCode + "_KOPYA";
@@ -55,7 +53,7 @@ public partial class EditProductViewModel : PageViewModel
             pkg.Barcode = null;
             pkg.ResultProductId = null;
             pkg.ResultProductDisplay = null;
-            pkg.ResultLinkType = CYRIVIA.Domain.Entities.MDM.ResultLinkType.None;
+            pkg.ResultLinkType = CYRIVIA.Domain.Entities.MDM.ResultLinkType.Yok;
         }
         // The loaded rows now belong to the new record, so no deletions may be applied to the
         // source product.

@@ -11,7 +11,6 @@ using CYRIVIA.Desktop.ViewModels.Shared;
 using CYRIVIA.Desktop.Views.Shared;
 using CYRIVIA.Domain.Entities;
 using CYRIVIA.Domain.Entities.MDM;
-using CYRIVIA.Domain.Entities.SET;
 using CYRIVIA.Infrastructure.Data;
 using CYRIVIA.Shared;
 
@@ -43,7 +42,7 @@ namespace CYRIVIA.Desktop.ViewModels.MDM
                 }
 
                 var viewModel = new ProductPickerDialogViewModel(_contextFactory, null);
-                await viewModel.InitializeAsync(null, includePassive: false);
+                await viewModel.InitializeAsync(null, allowMultiSelect: false);
 
                 var dlg = new ProductPickerDialog
                 {
@@ -100,7 +99,7 @@ namespace CYRIVIA.Desktop.ViewModels.MDM
                     MasterProductDisplay = $"{master.ProductCode} - {master.ProductName}";
                     // Reload the group list so the screen shows the products that share the newly
                     // chosen master.
-                    await LoadSiblingsAsync(master.Id);
+                    await LoadAlternativeSiblingsAsync(master.Id);
                 }
             }
             catch (Exception ex)

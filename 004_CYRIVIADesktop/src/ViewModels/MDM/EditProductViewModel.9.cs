@@ -18,7 +18,6 @@ public partial class EditProductViewModel : PageViewModel
     {
         // The id is stored before the query runs, so it stays set even when loading fails or the
         // product is not found.
-        CurrentProductId = productId;
         IsLoading = true;
         try
         {
@@ -57,7 +56,7 @@ public partial class EditProductViewModel : PageViewModel
             // selects nothing (null).
             SelectedCategory = Categories.FirstOrDefault(c => c.Id == product.CategoryId);
             SelectedBrand = Brands.FirstOrDefault(b => b.Id == product.BrandId);
-            SelectedUnit = Units.FirstOrDefault(u => u.Id == product.UnitId);
+            SelectedUnit = Units.FirstOrDefault(u => u.Id == product.BaseUnitId);
             SelectedCurrency = Currencies.FirstOrDefault(c => c.Id == product.CurrencyId);
 
             ListPrice = product.ListPrice;
@@ -169,14 +168,14 @@ public partial class EditProductViewModel : PageViewModel
                     .FirstOrDefaultAsync();
                 // Siblings are looked up by the master's id, so every variant of one master shows
                 // the same set.
-                await LoadSiblingsAsync(product.MasterProductId.Value);
+                await LoadAlternativeSiblingsAsync(product.MasterProductId.Value);
             }
             else
             {
                 MasterProductDisplay = null;
                 // A product without a master is treated as the master itself, and its own id is
                 // used to find its variants.
-                await LoadSiblingsAsync(productId);
+                await LoadAlternativeSiblingsAsync(productId);
             }
         }
         catch (Exception ex)

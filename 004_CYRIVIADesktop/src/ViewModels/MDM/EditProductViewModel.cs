@@ -279,8 +279,8 @@ public partial class EditProductViewModel : PageViewModel
             row.ResultProductDisplay = $"{picked.ProductCode} — {picked.ProductName}";
             // A link type the user already chose is kept; only None is replaced with
             // PackagedProduct.
-            if (row.ResultLinkType == ResultLinkType.None)
-                row.ResultLinkType = ResultLinkType.PackagedProduct;
+            if (row.ResultLinkType == ResultLinkType.Yok)
+                row.ResultLinkType = ResultLinkType.StokIkizi;
         }
         catch (Exception ex)
         {
@@ -298,7 +298,7 @@ public partial class EditProductViewModel : PageViewModel
         row.ResultProductDisplay = null;
         // The link type is reset together with the product so no link type remains without a
         // result.
-        row.ResultLinkType = ResultLinkType.None;
+        row.ResultLinkType = ResultLinkType.Yok;
     }
 
     [RelayCommand]
@@ -357,7 +357,7 @@ public partial class EditProductViewModel : PageViewModel
         row.ParentRow = null;
     }
 
-    internal void OnPackageRowChanged(PackageDefinitionRow changed, bool defaultChanged)
+    internal void OnPackageRowChanged(PackageDefinitionRow changed, bool defaultChanged = false)
     {
         // When a row becomes default, other defaults of the same package type are cleared so each
         // type keeps a single default.
@@ -404,58 +404,6 @@ public partial class EditProductViewModel : PageViewModel
     private readonly HashSet<int> _pendingChildUnlinks = new();
 
     [RelayCommand]
-    private async Task AddAlternativeChildAsync()
-    {
-        var query = await Views.Shared.ProductAltSearchDialog.AskInlineAsync("grubuna eklenecek");
-        if (query == null) return;
-
-        using var ctx = _contextFactory.CreateDbContext();
-        var q = query.Trim();
-        var existingIds = AlternativeSiblings.Select(s => s.ProductId).ToList();
-        // Products already listed are excluded, so the same product cannot be added twice; at most
-        // 30 matches, ordered by code, are offered.
-        var results = await ctx.Products.AsNoTracking()
-            .Where(p => p.IsActive && p.ParentProductId == null && !p.IsMaster && p.Id != EditingProductId
-                && !existingIds.Contains(p.Id)
-                && (EF.Functions.Like(p.ProductCode!, $"%{q}%")
-                    || EF.Functions.Like(p.ProductName!, $"%{q}%")))
-            .OrderBy(p => p.ProductCode)
-            .Take(30)
-            .Select(p => new AlternativeSiblingRow { ProductId = p.Id, ProductCode = p.ProductCode, ProductName = p.ProductName })
-            .ToListAsync();
-
-        if (results.Count == 0)
-        {
-            MessageBox.Show($"«{query}» için eklenebilir ürün bulunamadı.\n(Zaten bir gruba bağlı olanlar çıkmaz.)",
-                "Alternatif ürün — sonuç yok", MessageBoxButton.OK, MessageBoxImage.Information);
-            return;
-        }
-
-        var dialogVm = new ProductAltSearchDialogViewModel();
-        dialogVm.Initialize("Alternatif eklenecek (birden fazla seçilebilir — Ctrl+tıklama):", results);
-        var dialog = new Views.Shared.ProductAltSearchDialog
-        {
-            DataContext = dialogVm,
-            Owner = System.Windows.Application.Current?.MainWindow,
-        };
-        if (dialog.ShowDialog() == true && dialogVm.IsConfirmed)
-        {
-            foreach (var p in dialogVm.SelectedProducts)
-            {
-                // The link is only recorded as pending; nothing is written until save.
-                _pendingChildLinks.Add(p.ProductId);
-                AlternativeSiblings.Add(new AlternativeSiblingRow
-                {
-                    ProductId = p.ProductId,
-                    ProductCode = p.ProductCode,
-                    ProductName = p.ProductName,
-                    IsPendingAdd = true,
-                });
-            }
-        }
-    }
-
-    [RelayCommand]
     private void RemoveAlternativeChild(AlternativeSiblingRow? row)
     {
         // Ignored for new records and for products that are members of another group.
@@ -483,108 +431,6 @@ public partial class EditProductViewModel : PageViewModel
         row.IsPendingRemoval = true;
     }
 
-    /// <summary>
-    /// Child sibling listesi + pin marker pill text yukleme. UI'da row.PinKombinasyonText NULL
-    /// kalirsa bos pill gorunur.
-    /// </summary>
-    private async Task LoadSiblingsAsync(int masterId)
-    {
-        using var ctx = _contextFactory.CreateDbContext();
-
-        var master = await ctx.Products.AsNoTracking()
-            .Where(p => p.Id == masterId)
-            .Select(p => new { p.ProductCode, p.ProductName, p.ParentProductId, p.IsMaster })
-            .FirstOrDefaultAsync();
-        if (master != null)
-        {
-            MasterProductId = masterId;
-            MasterProductDisplay = $"{master.ProductCode} — {master.ProductName}";
-        }
-
-        // Bekleyen eklemeler ezilmez; ayni urun iki kez eklenmez (kaydedilmis olan + bekleyen).
-        var results = new List<AlternativeSiblingRow>();
-
-        // Members are loaded only when the given id is itself a group master; otherwise only the
-        // master display fields are set and the list is left untouched.
-        if (master?.IsMaster == true)
-        {
-            // Grup uyeleri parcalar halinde yuklenir; her turda UI thread'i nefes alir.
-            var childIds = await ctx.Products.AsNoTracking()
-                .Where(p => p.ParentProductId == masterId && p.Id != EditingProductId)
-                .Select(p => p.Id).ToListAsync();
-            // Ids are queried in batches of 2000 so each Contains list stays bounded in size;
-            // every batch is awaited separately and followed by a short delay that lets the UI
-            // thread process messages.
-            foreach (var part in childIds.Chunk(2000))
-            {
-                var partial = await ctx.Products.AsNoTracking()
-                    .Where(p => part.Contains(p.Id))
-                    .OrderBy(p => p.ProductCode)
-                    .Select(p => new { p.Id, p.ProductCode, p.ProductName, p.SiblingNotu, p.PinMarkerId, p.CikisMarkerId, p.IsHammadde })
-                    .ToListAsync();
-                // Legacy kimlik C# tarafinda cikarilir.
-                var extracted = partial.Select(r => new
-                {
-                    r.Id, r.ProductCode, r.ProductName, r.SiblingNotu, LegacyId = ExtractLegacyId(r.PinMarkerId ?? r.CikisMarkerId ?? ""), r.IsHammadde,
-                }).ToList();
-                var legacyIds = extracted.Select(x => x.LegacyId).Where(id => id != null).Distinct().ToList();
-                // With no legacy ids the configuration table is not queried at all and every row
-                // gets the fallback pill text.
-                var markerTexts = legacyIds.Count == 0 ? new Dictionary<string, string>()
-                    : await ctx.Set<Domain.Entities.Admin.AppConfiguration>().AsNoTracking()
-                        .Where(c => legacyIds.Contains(c.ConfigurationKey))
-                        .Select(c => new { c.ConfigurationKey, c.SettingValue })
-                        .ToDictionaryAsync(c => c.ConfigurationKey, c => c.SettingValue);
-
-                results.AddRange(extracted.Select(r => new AlternativeSiblingRow
-                {
-                    ProductId = r.Id,
-                    ProductCode = r.ProductCode,
-                    ProductName = r.ProductName,
-                    SiblingNotu = r.SiblingNotu,
-                    PinKombinasyonText = r.LegacyId != null && markerTexts.TryGetValue(r.LegacyId, out var txt)
-                        ? (r.IsHammadde == true ? $"{txt}  [HM]" : txt)
-                        : (r.IsHammadde == true ? "[HM] Hammadde" : "Standart"),
-                }));
-
-                await Task.Delay(1);
-            }
-
-            // Mevcut satirlar (bekleyen eklemeler dahil) korunur, yeni yuklenenlerle birlestirilir.
-            var lookup = AlternativeSiblings.Concat(results).DistinctBy(r => r.ProductId).ToDictionary(r => r.ProductId);
-            AlternativeSiblings.Clear();
-            // Anchor rows are listed first, then the rest by product code.
-            foreach (var row in lookup.Values.OrderByDescending(r => r.IsAnchor).ThenBy(r => r.ProductCode))
-                AlternativeSiblings.Add(row);
-
-            await Task.Delay(1); // UI nefes
-        }
-    }
-
-    /// <summary>
-    /// Returns the text after the rightmost '_' whose next character is a digit, or null for blank
-    /// input or when no such '_' exists.
-    /// </summary>
-    private static string? ExtractLegacyId(string marker)
-    {
-        if (string.IsNullOrWhiteSpace(marker)) return null;
-        // Searches from the last character, so a marker ending in '_' yields an empty tail that is
-        // skipped by the length check below.
-        var idx = marker.LastIndexOf('_', marker.Length - 1);
-        // _ sonrasi rakamla baslamiyorsa bir onceki _'a bakilir
-        while (idx >= 0)
-        {
-            // Example: "PIN_A_12" gives tail "12" at the last '_'; "PIN_12_AB" first gives "AB",
-            // which starts with a letter, so the loop steps back and returns "12_AB".
-            var tail = marker[(idx + 1)..];
-            if (tail.Length > 0 && char.IsDigit(tail[0])) return tail;
-            // At index 0 there is no earlier '_' to search from, so the loop ends instead of
-            // calling LastIndexOf with -1.
-            idx = idx > 0 ? marker.LastIndexOf('_', idx - 1) : -1;
-        }
-        return null;
-    }
-
     // ═══════════════════ DUPLICATE MODE ═══════════════════
     /// <summary>
     /// Duplicate modunda acildiginda dolu. Banner'da kaynak goster, "Yerine gecer" checkbox'i
@@ -610,65 +456,6 @@ public partial class EditProductViewModel : PageViewModel
     public string? DuplicateBannerText => LinkAsAlternative
         ? $"Bu kart «{DuplicateSourceDisplay}» kartından kopyalanıyor ve onun YERİNE KULLANILABİLİR ürünü olarak bağlanacak."
         : $"Bu kart «{DuplicateSourceDisplay}» kartından kopyalanıyor. Grup bağı kurulmayacak — bağımsız ürün olacak.";
-
-    /// <summary>
-    /// Arama dialog ile aday bul; secilenler bekleyen satir olarak listeye eklenir.
-    /// </summary>
-    [RelayCommand]
-    private async Task LinkToMasterAsync()
-    {
-        var query = await Views.Shared.ProductAltSearchDialog.AskInlineAsync("ALT ÜRÜN");
-        if (query == null) return;
-
-        using var ctx = _contextFactory.CreateDbContext();
-        var q = query.Trim();
-
-        // No ordering is applied before Take(30), so which 30 matches appear is not fixed when
-        // more exist.
-        var results = await ctx.Products.AsNoTracking()
-            .Where(p => p.IsActive
-                // Yalniz bagimsiz urunler aday olur (master ya da bir gruba bagli olanlar degil).
-                && !p.IsMaster && p.ParentProductId == null && p.Id != EditingProductId
-                && (EF.Functions.Like(p.ProductCode!, $"%{q}%")
-                    || EF.Functions.Like(p.ProductName!, $"%{q}%")))
-            .Take(30)
-            .Select(p => new AlternativeSiblingRow { ProductId = p.Id, ProductCode = p.ProductCode, ProductName = p.ProductName })
-            .ToListAsync();
-
-        if (results.Count == 0)
-        {
-            MessageBox.Show($"«{query}» için eklenebilir üst ürün bulunamadı.", "Üst olarak bağla",
-                MessageBoxButton.OK, MessageBoxImage.Information);
-            return;
-        }
-
-        var dialogVm = new ProductAltSearchDialogViewModel();
-        dialogVm.Initialize("Üst eklenecek (birden fazla seçilebilir — Ctrl+tıklama):", results);
-        var dialog = new Views.Shared.ProductAltSearchDialog
-        {
-            DataContext = dialogVm,
-            Owner = System.Windows.Application.Current?.MainWindow,
-        };
-        if (dialog.ShowDialog() == true && dialogVm.IsConfirmed)
-        {
-            int? firstLink = null;
-            foreach (var p in dialogVm.SelectedProducts)
-            {
-                firstLink ??= p.ProductId;
-                AlternativeSiblings.Add(new AlternativeSiblingRow
-                {
-                    ProductId = p.ProductId,
-                    ProductCode = p.ProductCode,
-                    ProductName = p.ProductName,
-                    IsPendingAdd = true,
-                });
-            }
-            // Uses the first selected product only; if it already belongs to a group, that group's
-            // members are merged into the list. Find goes through the context, which is still open
-            // because of the using declaration.
-            if (firstLink is { } f) { var b2 = ctx.Products.Find(f); if (b2?.ParentProductId is { } bag) await LoadSiblingsAsync(bag); }
-        }
-    }
 
     [RelayCommand]
     private void UnlinkMaster()

@@ -71,7 +71,7 @@ public partial class PackageDefinitionRow : ObservableObject
     /// </summary>
     partial void OnIsDefaultChanged(bool value)
     {
-        if (value) _owner.OnPackageRowChanged(this, changeDefault: true);
+        if (value) _owner.OnPackageRowChanged(this, defaultChanged: true);
     }
     partial void OnIsActiveChanged(bool value)
     {

@@ -35,6 +35,10 @@ public partial class PalletLoadPlannerViewModel : PageViewModel, INavigationGuar
     private readonly IDbContextFactory<CyriviaDbContext> _contextFactory;
     private readonly IPalletLoadPlanApplyService _applyService;
     private readonly CYRIVIA.Desktop.Services.IAuthService? _auth;
+    private readonly CYRIVIA.Desktop.Services.IAuthorizationService? _authorization;
+
+    /// <summary>Ürün ana verisini (ambalaj tanımı, birim dönüşümü) değiştirme yetkisi.</summary>
+    private bool CanUserEdit => _authorization?.CanEdit(RequiredPermissionCode) ?? false;
 
     /// <summary>
     /// Null when no auth service was supplied or no user is logged in. The write-back and apply
@@ -47,7 +51,8 @@ public partial class PalletLoadPlannerViewModel : PageViewModel, INavigationGuar
     public PalletLoadPlannerViewModel(
         IDbContextFactory<CyriviaDbContext> contextFactory,
         IPalletLoadPlanApplyService applyService,
-        CYRIVIA.Desktop.Services.IAuthService? auth = null)
+        CYRIVIA.Desktop.Services.IAuthService? auth = null,
+        CYRIVIA.Desktop.Services.IAuthorizationService? authorization = null)
         : base("Palet Yükleme Planlayıcı",
                "Koli ölçüsü ve palet tipine göre yerleşim, 3B görünüm ve birim dönüşümü",
                "PackageVariantClosed")
@@ -55,6 +60,7 @@ public partial class PalletLoadPlannerViewModel : PageViewModel, INavigationGuar
         _contextFactory = contextFactory;
         _applyService = applyService;
         _auth = auth;
+        _authorization = authorization;
     }
 
     /// <summary>Toplu alan atamaları sırasında yeniden hesaplamayı bastırır.</summary>
@@ -73,7 +79,7 @@ public partial class PalletLoadPlannerViewModel : PageViewModel, INavigationGuar
     /// </summary>
     public static IEnumerable<CYRIVIA.Domain.Enums.LayerPatternMode> DesenSecenekleri
         => Enum.GetValues<CYRIVIA.Domain.Enums.LayerPatternMode>()
-               .Where(d => d != CYRIVIA.Domain.Enums.LayerPatternMode.UserDefined);
+               .Where(d => d != CYRIVIA.Domain.Enums.LayerPatternMode.Elle);
 
     /// <summary>
     /// Above 100 % the footprint includes overhang, so it is labelled as usage rather than fill.
@@ -136,7 +142,7 @@ public partial class PalletLoadPlannerViewModel : PageViewModel, INavigationGuar
     [ObservableProperty] private bool _donebilir = true;
     [ObservableProperty] private bool _yanYatabilir;
     [ObservableProperty] private bool _ucUstuDikilebilir;
-    [ObservableProperty] private LayerPatternMode _desen = LayerPatternMode.Auto;
+    [ObservableProperty] private LayerPatternMode _desen = LayerPatternMode.Otomatik;
     [ObservableProperty] private bool _kilitliIstif;
 
     #endregion
@@ -278,7 +284,7 @@ public partial class PalletLoadPlannerViewModel : PageViewModel, INavigationGuar
             UcUstuDikilebilir = plan.AllowStandOnEnd;
             // UserDefined is not offered in DesenSecenekleri, so a plan saved with it reopens as
             // Auto.
-            Desen = plan.PatternMode == LayerPatternMode.UserDefined ? LayerPatternMode.Auto : plan.PatternMode;
+            Desen = plan.PatternMode == LayerPatternMode.Elle ? LayerPatternMode.Otomatik : plan.PatternMode;
             KilitliIstif = plan.Interlock;
             _hesaplamayiBastir = false;
 
@@ -364,7 +370,7 @@ public partial class PalletLoadPlannerViewModel : PageViewModel, INavigationGuar
         // The legacy Level 3 record with the largest Length is used. A null Length sorts as 0, so
         // a record without one is picked only when no record has a Length.
         var eskiKoli = await ctx.ProductPackagings.AsNoTracking()
-            .Where(p => p.ProductId == productId && p.Level == 3 && !p.IsDeleted)
+            .Where(p => p.ProductId == productId && p.Level == PackagingLevel.Case && !p.IsDeleted)
             .OrderByDescending(p => p.Length ?? 0)
             .FirstOrDefaultAsync();
 
@@ -518,15 +524,15 @@ public partial class PalletLoadPlannerViewModel : PageViewModel, INavigationGuar
         _hesaplamayiBastir = true;
         switch (durus.Orientation)
         {
-            case PalletLayoutCalculator.CartonOrientation.Upright:
+            case PalletLayoutCalculator.CartonOrientation.Normal:
                 YanYatabilir = false;
                 UcUstuDikilebilir = false;
                 break;
-            case PalletLayoutCalculator.CartonOrientation.LaidOnSide:
+            case PalletLayoutCalculator.CartonOrientation.YanYatik:
                 YanYatabilir = true;
                 UcUstuDikilebilir = false;
                 break;
-            case PalletLayoutCalculator.CartonOrientation.StoodOnEnd:
+            case PalletLayoutCalculator.CartonOrientation.UcUstu:
                 YanYatabilir = false;
                 UcUstuDikilebilir = true;
                 break;
@@ -536,11 +542,11 @@ public partial class PalletLoadPlannerViewModel : PageViewModel, INavigationGuar
     }
     private static string DesenAdi(LayerPatternMode desen) => desen switch
     {
-        LayerPatternMode.Block => "Blok (kolon)",
-        LayerPatternMode.Brick => "Karma sıra",
-        LayerPatternMode.FourBlock => "Dört blok",
-        LayerPatternMode.Pinwheel => "Fırıldak",
-        LayerPatternMode.UserDefined => "Elle düzenlenmiş",
+        LayerPatternMode.Blok => "Blok (kolon)",
+        LayerPatternMode.KarmaSira => "Karma sıra",
+        LayerPatternMode.DortBlok => "Dört blok",
+        LayerPatternMode.Firildak => "Fırıldak",
+        LayerPatternMode.Elle => "Elle düzenlenmiş",
         _ => "Otomatik"
     };
 

@@ -82,7 +82,7 @@ namespace CYRIVIA.Desktop.ViewModels.MDM
         {
             PlanCode = string.Empty,
             PlanName = string.Empty,
-            Status = PalletLoadPlanStatus.Draft,
+            Status = PalletLoadPlanStatus.Taslak,
             IsActive = true
         };
 
@@ -171,8 +171,8 @@ namespace CYRIVIA.Desktop.ViewModels.MDM
                 // rows, so it can differ from the other three counts, which ignore the search text
                 // and status filter.
                 Statistic1Count = TotalCount;
-                Statistic2Count = statuses.Count(p => p.Status == PalletLoadPlanStatus.Draft);
-                Statistic3Count = statuses.Count(p => p.Status == PalletLoadPlanStatus.Applied);
+                Statistic2Count = statuses.Count(p => p.Status == PalletLoadPlanStatus.Taslak);
+                Statistic3Count = statuses.Count(p => p.Status == PalletLoadPlanStatus.Uygulandi);
                 // Plans with no product (a null ProductId) still add one to the distinct product
                 // count if any exist.
                 Statistic4Count = statuses.Select(p => p.ProductId).Distinct().Count();
@@ -185,8 +185,8 @@ namespace CYRIVIA.Desktop.ViewModels.MDM
             }
             catch (Exception ex)
             {
-                // A failure here only sets the status message, so the list itself stays usable.
-                StatusMessage = $"İstatistik yükleme hatası: {ex.Message}";
+                // A failure here only sets the error message, so the list itself stays usable.
+                SetError($"İstatistik yükleme hatası: {ex.Message}");
             }
         }
     }

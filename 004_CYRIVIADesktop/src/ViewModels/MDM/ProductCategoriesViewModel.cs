@@ -1,6 +1,5 @@
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
-using CYRIVIA.Application.MDM;
 using CYRIVIA.Desktop.ViewModels.Base;
 using CYRIVIA.Domain.Entities.MDM;
 using CYRIVIA.Infrastructure.Data;
@@ -110,6 +109,21 @@ public partial class ProductCategoriesViewModel : ModernListPageViewModel<Produc
             .Include(c => c.ParentCategory)
             .AsNoTracking();
     }
+
+    protected override IQueryable<ProductCategory> ApplySearchFilter(IQueryable<ProductCategory> query, string searchText)
+
+    {
+
+        var arama = searchText.ToLower();
+
+        return query.Where(c =>
+
+            (c.CategoryCode != null && c.CategoryCode.ToLower().Contains(arama)) ||
+
+            (c.CategoryName != null && c.CategoryName.ToLower().Contains(arama)));
+
+    }
+
 
     protected override System.Linq.Expressions.Expression<Func<ProductCategory, object>> GetDefaultOrderExpression()
         => c => c.CategoryCode;

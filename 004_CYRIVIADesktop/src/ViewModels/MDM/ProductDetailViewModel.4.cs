@@ -20,11 +20,6 @@ public partial class ProductDetailViewModel : PageViewModel
     [ObservableProperty] private bool _hasHistory;
 
     // --- Alternative Product Group ---
-    [ObservableProperty] private bool _hasAlternativeGroup;
-    [ObservableProperty] private string? _alternativeMasterName;
-    [ObservableProperty] private decimal _alternativeGroupTotalStock;
-    [ObservableProperty] private ObservableCollection<AlternativeProductItem> _alternativeGroup = new();
-
     private async Task LoadAlternativeGroupAsync()
     {
         // A fresh context is created for each load and disposed when the method returns.
@@ -87,11 +82,6 @@ public partial class ProductDetailViewModel : PageViewModel
         // 5 + 0 + 12 gives 17.
         AlternativeGroupTotalStock = AlternativeGroup.Sum(a => a.Stock);
         HasAlternativeGroup = true;
-    }
-
-    private void LoadBreadcrumbFromSelection()
-    {
-        if (_selectedProduct == null) return;
     }
 
     private async Task LoadInventoryHistoryAsync()

@@ -1,9 +1,3 @@
-using CommunityToolkit.Mvvm.Input;
-using CYRIVIA.Application.Common.Interfaces;
-using CYRIVIA.Desktop.Services;
-using CYRIVIA.Domain.Entities.Logistics;
-using CYRIVIA.Domain.Entities.MDM;
-using CYRIVIA.Domain.Entities.WMS;
 using CYRIVIA.Domain.Helpers;
 using CYRIVIA.Infrastructure.Data;
 using Microsoft.EntityFrameworkCore;
@@ -12,49 +6,6 @@ namespace CYRIVIA.Desktop.ViewModels.MDM;
 
 public partial class ProductDetailViewModel : PageViewModel
 {
-    private async System.Threading.Tasks.Task LoadPurchasePriceHistoryAsync()
-    {
-        try
-        {
-            await using var context = await this._contextFactory.CreateDbContextAsync();
-            var history = await context.ProductPurchasePriceHistories
-                .Include(h => h.Product)
-                .Where(h => h.ProductId == this.ProductId && h.IsActive)
-                .OrderByDescending(h => h.EffectiveDate)
-                .AsNoTracking()
-                .ToListAsync();
-
-            // Location names are looked up in one query instead of per row; rows whose location is
-            // missing or inactive get the name "Unknown".
-            var locationIds = history.Select(h => h.MergingLocationId).Distinct().ToList();
-            var locationDict = await context.MergingLocations
-                .Where(ml => locationIds.Contains(ml.Id) && ml.IsActive)
-                .ToDictionaryAsync(ml => ml.Id, ml => ml.Name);
-
-            this.PurchasePriceHistory.Clear();
-            foreach (var h in history)
-            {
-                this.PurchasePriceHistory.Add(new ProductPurchasePriceHistoryDisplay
-                {
-                    Id = h.Id,
-                    EffectiveDate = h.EffectiveDate,
-                    UnitPrice = h.UnitPrice,
-                    Currency = h.Currency,
-                    IsLocked = h.IsLocked,
-                    Notes = h.Notes,
-                    MergingLocationId = h.MergingLocationId,
-                    MergingLocationName = locationDict.TryGetValue(h.MergingLocationId, out var name) ? name : "Unknown"
-                });
-            }
-        }
-        catch (Exception ex)
-        {
-            // A failed load is only logged, so the list keeps whatever it held before the failure
-            // point.
-            this.Logger.LogError(ex, "Error loading purchase price history for product {ProductId}", this.ProductId);
-        }
-    }
-
     private async System.Threading.Tasks.Task LoadPackagingInfoAsync(CyriviaDbContext context)
     {
         var unitConversions = await context.ProductUnitConversions

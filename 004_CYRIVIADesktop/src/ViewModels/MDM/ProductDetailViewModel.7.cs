@@ -10,8 +10,6 @@ using CYRIVIA.Domain.Entities.Sales;
 using CYRIVIA.Domain.Enums;
 using CYRIVIA.Domain.Terminology;
 using CYRIVIA.Infrastructure.Data;
-using CYRIVIA.Shared.Messages;
-using CYRIVIA.Shared.Services;
 using Microsoft.EntityFrameworkCore;
 using System.Collections.ObjectModel;
 namespace CYRIVIA.Desktop.ViewModels.MDM
@@ -49,11 +47,10 @@ namespace CYRIVIA.Desktop.ViewModels.MDM
             PurchasePriceHistory = new ObservableCollection<PurchasePriceHistoryItem>(
                 history.Select(h => new PurchasePriceHistoryItem
                 {
-                    UnitPrice = h.Price,
+                    UnitPrice = h.NewPrice,
                     TransactionDate = h.CreatedDate,
                     SupplierName = h.SupplierId.HasValue ? supplierNames.GetValueOrDefault(h.SupplierId.Value) : null,
-                    PriceSource = h.PriceSource,
-                    Notes = h.Notes
+                    PriceSource = h.InvoiceNumber
                 }));
             HasPurchasePriceHistory = PurchasePriceHistory.Count > 0;
         }

@@ -5,7 +5,6 @@ using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CYRIVIA.Application.Interfaces;
-using CYRIVIA.Application.Services.Print;
 using CYRIVIA.Domain.Entities.MDM;
 using CYRIVIA.Domain.Entities.Customer;
 using CYRIVIA.Domain.Entities.Production;
@@ -15,8 +14,6 @@ using CYRIVIA.Domain.Entities.Warehouse;
 using CYRIVIA.Infrastructure.Data;
 using CYRIVIA.Shared.Extensions;
 using Microsoft.EntityFrameworkCore;
-using SharedEnums = CYRIVIA.Shared.Enums;
-using SharedMappers = CYRIVIA.Shared.Mappers;
 
 namespace CYRIVIA.Desktop.ViewModels.MDM;
 
@@ -207,6 +204,70 @@ public class ProductProductionItem
     public decimal? ActualQuantity { get; set; }
     public string ProductionLineName { get; set; } = string.Empty;
     public string Status { get; set; } = string.Empty;
+}
+
+public class BarcodeItem
+{
+    public string BarcodeType { get; set; } = string.Empty;
+    public string Barcode { get; set; } = string.Empty;
+    public string PackagingLevel { get; set; } = string.Empty;
+    public bool IsPrimary { get; set; }
+    public int Quantity { get; set; }
+}
+
+/// <summary>A product of the alternative group (the master and its alternatives) with its available stock.</summary>
+public class AlternativeProductItem
+{
+    public int Id { get; set; }
+    public string? Name { get; set; }
+    public string? ProductCode { get; set; }
+    public bool IsCurrent { get; set; }
+    public bool IsMaster { get; set; }
+    public decimal Stock { get; set; }
+}
+
+public class PackageDefinitionItem
+{
+    public string TypeCode { get; set; } = string.Empty;
+    public string PackageCode { get; set; } = string.Empty;
+    public string PackageName { get; set; } = string.Empty;
+    public decimal ContentQuantity { get; set; }
+    public decimal TotalBaseQuantity { get; set; }
+    public bool IsDefault { get; set; }
+    public string? SupplierName { get; set; }
+    public string? MaterialProductName { get; set; }
+    public string? Barcode { get; set; }
+}
+
+public class PurchasePriceHistoryItem
+{
+    public decimal UnitPrice { get; set; }
+    public DateTime TransactionDate { get; set; }
+    public string? SupplierName { get; set; }
+    public string? PriceSource { get; set; }
+    public string? Notes { get; set; }
+}
+
+/// <summary>A packaging order that used this semi-finished product as its source.</summary>
+public class PackagingHistoryItem
+{
+    public string OrderNumber { get; set; } = string.Empty;
+    public DateTime OrderDate { get; set; }
+    public string Status { get; set; } = string.Empty;
+    public decimal PlannedQuantity { get; set; }
+    public decimal ActualQuantity { get; set; }
+    public decimal WastePercentage { get; set; }
+}
+
+/// <summary>A finished product packaged from this semi-finished product, with totals over its packaging orders.</summary>
+public class PackageableProductItem
+{
+    public int ProductId { get; set; }
+    public string? ProductCode { get; set; }
+    public string? ProductName { get; set; }
+    public decimal TotalPackaged { get; set; }
+    public int OrderCount { get; set; }
+    public DateTime LastPackagingDate { get; set; }
 }
 
 #endregion

@@ -4,7 +4,6 @@ using CYRIVIA.Domain.Entities.Production;
 using CYRIVIA.Domain.Enums;
 using CYRIVIA.Infrastructure.Data;
 using Microsoft.EntityFrameworkCore;
-using CYRIVIA.Shared.Enums;
 using System.Collections.ObjectModel;
 using System.Threading.Tasks;
 using System.Linq;

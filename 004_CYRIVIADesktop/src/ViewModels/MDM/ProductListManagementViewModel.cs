@@ -165,10 +165,10 @@ public partial class ProductListManagementViewModel : PageViewModel
 
         if (!string.IsNullOrWhiteSpace(SearchText))
         {
-            var search = Shared.Helpers.TurkishSearch.Normalize(SearchText.Trim());
+            var search = CYRIVIA.Shared.Helpers.TurkishSearch.Normalize(SearchText.Trim());
             filtered = filtered.Where(l =>
-                Shared.Helpers.TurkishSearch.NormalizedContains(l.Code, search) ||
-                Shared.Helpers.TurkishSearch.NormalizedContains(l.Name, search));
+                CYRIVIA.Shared.Helpers.TurkishSearch.NormalizedContains(l.Code, search) ||
+                CYRIVIA.Shared.Helpers.TurkishSearch.NormalizedContains(l.Name, search));
         }
 
         ProductLists = new ObservableCollection<ProductListDisplayItem>(filtered);

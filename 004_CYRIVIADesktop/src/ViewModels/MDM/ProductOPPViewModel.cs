@@ -127,7 +127,6 @@ public partial class ProductOPPViewModel : PageViewModel
 
             var query = context.OperationProcedures
                 .Include(p => p.Product)
-                .Include(p => p.ApprovedBy)
                 .Include(p => p.Steps)
                 .AsQueryable();
 

@@ -116,6 +116,23 @@ public partial class UnitsViewModel : ModernListPageViewModel<Unit>
             .AsNoTracking();
     }
 
+    protected override IQueryable<Unit> ApplySearchFilter(IQueryable<Unit> query, string searchText)
+
+    {
+
+        var arama = searchText.ToLower();
+
+        return query.Where(u =>
+
+            (u.UnitCode != null && u.UnitCode.ToLower().Contains(arama)) ||
+
+            (u.UnitName != null && u.UnitName.ToLower().Contains(arama)) ||
+
+            (u.Symbol != null && u.Symbol.ToLower().Contains(arama)));
+
+    }
+
+
     protected override System.Linq.Expressions.Expression<Func<Unit, object>> GetDefaultOrderExpression()
         => u => u.UnitType;
 

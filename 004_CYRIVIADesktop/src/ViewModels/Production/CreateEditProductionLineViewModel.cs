@@ -9,6 +9,8 @@ using Microsoft.EntityFrameworkCore;
 
 namespace CYRIVIA.Desktop.ViewModels.Production;
 
+using Warehouse = CYRIVIA.Domain.Entities.MDM.Warehouse;
+
 /// <summary>
 /// Üretim hattı Ekle/Düzenle ViewModel.
 /// Hat kodu benzersizlik kontrolü (Id != EditingEntity.Id); depolar ComboBox için WarehouseCode'a göre sıralı.
@@ -219,7 +221,7 @@ public partial class CreateEditProductionLineViewModel : PageViewModel, INavigat
             EditingEntity.LineCode ?? "",
             EditingEntity.LineName ?? "",
             EditingEntity.WarehouseId.ToString(),
-            EditingEntity.CapacityPerHour?.ToString() ?? "",
+            EditingEntity.CapacityPerHour.ToString(),
             EditingEntity.Status ?? "",
         ];
         return string.Join(sep, parts);

@@ -113,7 +113,7 @@ public partial class CreateEditRoutingViewModel : PageViewModel, INavigationGuar
                     Code = "RT-" + DateTime.Now.ToString("yyyyMMddHHmmss"),
                     Name = string.Empty,
                     Version = "1.0",
-                    Status = RoutingStatus.InProduction,
+                    Status = RoutingStatus.Active,
                     ValidFrom = DateTime.Today,
                     IsActive = true
                 };

@@ -111,10 +111,10 @@ public partial class CreateEditWorkCenterViewModel : PageViewModel, INavigationG
                 {
                     Code = $"WC-{DateTime.Now:yyyyMMddHHmmss}",
                     Name = string.Empty,
-                    Type = WorkCenterType.PROCESSING,
-                    Status = WorkCenterStatus.OPERATIONAL,
+                    Type = WorkCenterType.Machine,
+                    Status = WorkCenterStatus.Available,
                     DailyCapacity = 8,
-                    CapacityUnit = CapacityUnit.HOURS,
+                    CapacityUnit = CapacityUnit.Hour,
                     EfficiencyRate = 100,
                     MinOperators = 1,
                     MaxOperators = 1,

@@ -135,7 +135,6 @@ public partial class OEERecordsViewModel : PageViewModel
         // Build query with filters (no tracking - read-only list)
         var query = context.OEERecords
             .Include(r => r.ProductionLine)
-            .Include(r => r.Shift)
             .AsNoTracking()
             .AsQueryable();
 

@@ -203,6 +203,88 @@ public partial class PackagingOrdersViewModel : PageViewModel
     }
 
     /// <summary>
+    /// Loads the page of orders that match the filters (search, status, source and target product,
+    /// priority, date range), the product lookups on the first load, and the status counters.
+    /// </summary>
+    [RelayCommand]
+    public async Task LoadDataAsync()
+    {
+        try
+        {
+            IsLoading = true;
+            ClearError();
+            await using var context = await _contextFactory.CreateDbContextAsync();
+
+            if (!IsDataInitialized)
+            {
+                SourceProducts = new ObservableCollection<Product>(await context.Products.AsNoTracking()
+                    .Where(p => context.PackagingOrders.Any(po => po.SourceProductId == p.Id)).OrderBy(p => p.ProductName).ToListAsync());
+                TargetProducts = new ObservableCollection<Product>(await context.Products.AsNoTracking()
+                    .Where(p => context.PackagingOrderLines.Any(l => l.TargetProductId == p.Id)).OrderBy(p => p.ProductName).ToListAsync());
+            }
+
+            var query = context.PackagingOrders.AsNoTracking().Where(po => !po.IsDeleted);
+            var search = SearchText?.Trim();
+            if (!string.IsNullOrEmpty(search))
+                query = query.Where(po => po.OrderNumber.Contains(search)
+                    || (po.SourceLotNumber != null && po.SourceLotNumber.Contains(search))
+                    || (po.SourceProduct.ProductName != null && po.SourceProduct.ProductName.Contains(search))
+                    || (po.SourceProduct.ProductCode != null && po.SourceProduct.ProductCode.Contains(search)));
+            if (SelectedStatus.HasValue) { var st = SelectedStatus.Value; query = query.Where(po => po.Status == st); }
+            if (SelectedSourceProductId.HasValue) { var sp = SelectedSourceProductId.Value; query = query.Where(po => po.SourceProductId == sp); }
+            if (SelectedTargetProductId.HasValue) { var tp = SelectedTargetProductId.Value; query = query.Where(po => po.Lines.Any(l => l.TargetProductId == tp)); }
+            if (FilterPriority.HasValue) { var pr = FilterPriority.Value; query = query.Where(po => po.Priority == pr); }
+            if (FilterStartDate.HasValue) { var s = FilterStartDate.Value.Date; query = query.Where(po => po.OrderDate >= s); }
+            if (FilterEndDate.HasValue) { var e = FilterEndDate.Value.Date.AddDays(1); query = query.Where(po => po.OrderDate < e); }
+
+            TotalCount = await query.CountAsync();
+            var rows = await query
+                .OrderByDescending(po => po.OrderDate).ThenByDescending(po => po.Id)
+                .Skip((Math.Max(CurrentPage, 1) - 1) * PageSize).Take(PageSize)
+                .Select(po => new PackagingOrderListItem
+                {
+                    Id = po.Id,
+                    OrderNumber = po.OrderNumber,
+                    OrderDate = po.OrderDate,
+                    PlannedStartDate = po.PlannedStartDate,
+                    Status = po.Status,
+                    Priority = po.Priority,
+                    SourceProductId = po.SourceProductId,
+                    SourceProductCode = po.SourceProduct.ProductCode ?? "",
+                    SourceProductName = po.SourceProduct.ProductName ?? "",
+                    PlannedSourceQuantity = po.PlannedSourceQuantity,
+                    ActualSourceQuantity = po.ActualSourceQuantity,
+                    SourceUnitCode = po.SourceUnit.UnitCode ?? "",
+                    SourceLotNumber = po.SourceLotNumber,
+                    ProductionOrderNumber = po.ProductionOrder != null ? po.ProductionOrder.OrderNumber : null,
+                    ProductionLineName = po.ProductionLine != null ? po.ProductionLine.LineName : null,
+                    LineCount = po.Lines.Count(l => !l.IsDeleted),
+                    PlannedPackages = po.Lines.Where(l => !l.IsDeleted).Sum(l => l.PlannedQuantity),
+                    PackedPackages = po.Lines.Where(l => !l.IsDeleted).Sum(l => l.ActualQuantity),
+                    Notes = po.Notes
+                })
+                .ToListAsync();
+            var selectedId = SelectedItem?.Id;
+            Items = new ObservableCollection<PackagingOrderListItem>(rows);
+            if (selectedId.HasValue) SelectedItem = Items.FirstOrDefault(x => x.Id == selectedId.Value);
+            OnPropertyChanged(nameof(TotalPages));
+            OnPropertyChanged(nameof(CanGoPrevious));
+            OnPropertyChanged(nameof(CanGoNext));
+
+            await LoadStatisticsAsync();
+            IsDataInitialized = true;
+        }
+        catch (Exception ex)
+        {
+            SetError($"Paketleme emirleri yüklenirken hata: {ex.Message}");
+        }
+        finally
+        {
+            IsLoading = false;
+        }
+    }
+
+    /// <summary>
     /// Her durum için ayrı sayacı yükle (hızlı SQL COUNT sorguları)
     /// </summary>
     private async Task LoadStatisticsAsync()

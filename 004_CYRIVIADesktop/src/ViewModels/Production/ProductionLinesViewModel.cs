@@ -12,6 +12,8 @@ using CYRIVIA.Infrastructure.Data;
 
 namespace CYRIVIA.Desktop.ViewModels.Production;
 
+using Warehouse = CYRIVIA.Domain.Entities.MDM.Warehouse;
+
 /// <summary>
 /// Üretim Hatları Listesi ViewModel
 /// </summary>
@@ -71,7 +73,7 @@ public partial class ProductionLinesViewModel : PageViewModel
     private readonly IServiceProvider? _serviceProvider;
 
     public ProductionLinesViewModel(IDbContextFactory<CyriviaDbContext> contextFactory, IServiceProvider? serviceProvider = null)
-        : base("Üretim Hatları", "Üretim hattı tanımları ve yönetimi", route: "ProductionLine")
+        : base("Üretim Hatları", "Üretim hattı tanımları ve yönetimi", "ProductionLine")
     {
         _contextFactory = contextFactory;
         _serviceProvider = serviceProvider;
@@ -101,7 +103,7 @@ public partial class ProductionLinesViewModel : PageViewModel
 
         // Depo listesini yükle
         var warehouses = await context.Warehouses
-            .Where(w => w.DeletedAt == null && w.IsActive)
+            .Where(w => !w.IsDeleted && w.IsActive)
             .OrderBy(w => w.WarehouseName)
             .ToListAsync();
 

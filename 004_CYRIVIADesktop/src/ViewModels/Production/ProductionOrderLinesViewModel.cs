@@ -215,10 +215,6 @@ public partial class ProductionOrderLinesViewModel : PageViewModel
                     .ThenInclude(l => l.Product)
                 .Include(po => po.Lines)
                     .ThenInclude(l => l.Unit)
-                .Include(po => po.Lines)
-                    .ThenInclude(l => l.SourceWarehouse)
-                .Include(po => po.Lines)
-                    .ThenInclude(l => l.TargetWarehouse)
                 .FirstOrDefaultAsync(po => po.Id == productionOrderId);
 
             if (ProductionOrder == null)
@@ -227,7 +223,7 @@ public partial class ProductionOrderLinesViewModel : PageViewModel
                 return;
             }
 
-            // ScrapOutput lines fall into neither list, so they are not shown here, not totalled
+            // Scrap lines fall into neither list, so they are not shown here, not totalled
             // and not saved by SaveActualsAsync.
             ConsumptionLines = new ObservableCollection<ProductionOrderLine>(
                 ProductionOrder.Lines
@@ -238,7 +234,7 @@ public partial class ProductionOrderLinesViewModel : PageViewModel
 
             OutputLines = new ObservableCollection<ProductionOrderLine>(
                 ProductionOrder.Lines
-                    .Where(l => l.LineType == ProductionLineType.FinishedGoods
+                    .Where(l => l.LineType == ProductionLineType.FinishedProduction
                              || l.LineType == ProductionLineType.SemiFinished)
                     .OrderBy(l => l.LineNumber)
             );
@@ -256,7 +252,7 @@ public partial class ProductionOrderLinesViewModel : PageViewModel
 
             ConsumptionCount = ConsumptionLines.Count;
             OutputCount = OutputLines.Count;
-            // These two counts cover every line type, ScrapOutput included, so together they can
+            // These two counts cover every line type, Scrap included, so together they can
             // be more than ConsumptionCount + OutputCount.
             ProcessedCount = ProductionOrder.Lines.Count(l => l.IsInventoryProcessed);
             PendingCount = ProductionOrder.Lines.Count(l => !l.IsInventoryProcessed);
@@ -411,9 +407,9 @@ public partial class ProductionOrderLinesViewModel : PageViewModel
     {
         ProductionLineType.RawMaterialConsumption => "Hammadde Sarfı",
         ProductionLineType.PackagingConsumption => "Ambalaj Sarfı",
-        ProductionLineType.FinishedGoods => "Mamul Üretimi",
+        ProductionLineType.FinishedProduction => "Mamul Üretimi",
         ProductionLineType.SemiFinished => "Yarı Mamul Üretimi",
-        ProductionLineType.ScrapOutput => "Fire",
+        ProductionLineType.Scrap => "Fire",
         _ => type.ToString()
     };
 
@@ -424,9 +420,9 @@ public partial class ProductionOrderLinesViewModel : PageViewModel
     {
         ProductionLineType.RawMaterialConsumption => "#F59E0B", // Amber
         ProductionLineType.PackagingConsumption => "#8B5CF6",   // Violet
-        ProductionLineType.FinishedGoods => "#10B981",          // Emerald
+        ProductionLineType.FinishedProduction => "#10B981",          // Emerald
         ProductionLineType.SemiFinished => "#3B82F6",           // Blue
-        ProductionLineType.ScrapOutput => "#EF4444",            // Red
+        ProductionLineType.Scrap => "#EF4444",            // Red
         _ => "#64748B"                                          // Slate
     };
 

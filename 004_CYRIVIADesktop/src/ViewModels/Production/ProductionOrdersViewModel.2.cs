@@ -3,24 +3,18 @@ using System.Windows;
 using CommunityToolkit.Mvvm.Input;
 using CYRIVIA.Desktop.Services;
 using CYRIVIA.Desktop.ViewModels;
-using CYRIVIA.Domain.Entities.Audit;
-using CYRIVIA.Domain.Entities.BarcodeDocuments;
 using CYRIVIA.Domain.Entities.Production;
-using CYRIVIA.Domain.Entities.Purchase;
 using CYRIVIA.Domain.Entities.MDM;
-using CYRIVIA.Domain.Entities.Stok;
-using CYRIVIA.Domain.Entities.WMS;
 using CYRIVIA.Domain.Enums;
 using CYRIVIA.Domain.Helpers;
 using CYRIVIA.Infrastructure.Data;
-using CYRIVIA.Reporting.QuestPdf;
 using CYRIVIA.Infrastructure.Services.MDM;
-using CYRIVIA.Infrastructure.Services.Sevkiyat;
-using CYRIVIA.Infrastructure.Services.WMS;
 using Microsoft.EntityFrameworkCore;
 using System.Collections.ObjectModel;
 
 namespace CYRIVIA.Desktop.ViewModels.Production;
+
+using Warehouse = CYRIVIA.Domain.Entities.MDM.Warehouse;
 
 public partial class ProductionOrdersViewModel : PageViewModel
 {

@@ -82,7 +82,7 @@ public partial class ProductionOrdersViewModel : PageViewModel
             var prices = await context.Set<PriceListItem>()
                 .AsNoTracking()
                 .Where(p => finalIds.Contains(p.ProductId)
-                            && p.PriceList.ListType == PriceListType.Sales
+                            && p.PriceList.ListType == PriceListType.Satis
                             && p.PriceList.IsActive
                             && p.PriceList.EffectiveDate <= today
                             && (p.PriceList.ExpiryDate == null || p.PriceList.ExpiryDate >= today))

@@ -28,7 +28,7 @@ namespace CYRIVIA.Desktop.ViewModels.Production
             // any order are excluded here.
             var stocks = await db.InventoryLots.AsNoTracking()
                 .Where(l => ids.Contains(l.ProductId) && l.WarehouseId == wh
-                    && l.QualityStatus == QualityStatus.Released && l.AvailableQuantity > 0
+                    && l.QualityStatus == QualityStatus.Approved && l.AvailableQuantity > 0
                     && (l.ExpiryDate == null || l.ExpiryDate >= now))
                 .GroupBy(l => new { l.ProductId, l.UnitId })
                 .Select(g => new { g.Key.ProductId, g.Key.UnitId, Qty = g.Sum(x => x.AvailableQuantity - x.ReservedQuantity) })

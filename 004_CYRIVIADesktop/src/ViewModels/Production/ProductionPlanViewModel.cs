@@ -157,11 +157,11 @@ namespace CYRIVIA.Desktop.ViewModels.Production
 
         /// <summary>Seçili planın durumuna dayalı komut kapıları.
         /// Onay: yalnız Taslak · Başlatma: Planlandı · Tamamlama: Yürütülüyor · Emir üretimi: Planlandı/Yürütülüyor.</summary>
-        public bool OnaylanabilirMi => SelectedPlan?.Status == ProductionPlanStatus.Taslak;
-        public bool BaslatilabilirMi => SelectedPlan?.Status == ProductionPlanStatus.Planlandi;
-        public bool TamamlanabilirMi => SelectedPlan?.Status == ProductionPlanStatus.YurutuluyorProduksiyon;
-        public bool EmirUretilebilirMi => SelectedPlan?.Status == ProductionPlanStatus.Planlandi
-                                       || SelectedPlan?.Status == ProductionPlanStatus.YurutuluyorProduksiyon;
+        public bool OnaylanabilirMi => SelectedPlan?.Status == ProductionPlanStatus.Draft;
+        public bool BaslatilabilirMi => SelectedPlan?.Status == ProductionPlanStatus.Planned;
+        public bool TamamlanabilirMi => SelectedPlan?.Status == ProductionPlanStatus.InProgress;
+        public bool EmirUretilebilirMi => SelectedPlan?.Status == ProductionPlanStatus.Planned
+                                       || SelectedPlan?.Status == ProductionPlanStatus.InProgress;
 
         /// <summary>
         /// Raises the four gate properties and re-queries CanExecute of the matching commands; call
@@ -228,7 +228,7 @@ namespace CYRIVIA.Desktop.ViewModels.Production
             if (SelectedPlan == null) { OrderGenMessage = "Önce bir plan seçin."; return; }
             if (!EmirUretilebilirMi)
             {
-                OrderGenMessage = SelectedPlan.Status == ProductionPlanStatus.Taslak
+                OrderGenMessage = SelectedPlan.Status == ProductionPlanStatus.Draft
                     ? "Taslak plandan emir üretilemez — önce onaylayın."
                     : $"'{DurumAdi(SelectedPlan.Status)}' durumundaki plandan emir üretilemez (yalnız Planlandı veya Yürütülüyor).";
                 return;
@@ -260,7 +260,7 @@ namespace CYRIVIA.Desktop.ViewModels.Production
                 // Emir üretildiyse Planlandı durumundaki plan yürütmeye alınır;
                 // hiç emir üretilmediyse durum değişmez.
                 if (result.Data.UretimEmriSayisi + result.Data.PaketlemeEmriSayisi > 0
-                    && oncekiDurum == ProductionPlanStatus.Planlandi)
+                    && oncekiDurum == ProductionPlanStatus.Planned)
                 {
                     try
                     {
@@ -270,9 +270,9 @@ namespace CYRIVIA.Desktop.ViewModels.Production
                         var p = await durumContext.ProductionPlans.FindAsync(planId);
                         // The status is checked again in the database so that a plan moved on by
                         // another session in the meantime is not overwritten.
-                        if (p != null && p.Status == ProductionPlanStatus.Planlandi)
+                        if (p != null && p.Status == ProductionPlanStatus.Planned)
                         {
-                            p.Status = ProductionPlanStatus.YurutuluyorProduksiyon;
+                            p.Status = ProductionPlanStatus.InProgress;
                             p.ModifiedDate = DateTime.Now;
                             p.ModifiedBy = OturumKullaniciId();
                             durumContext.Denetle("Uretim", "Issue", "ProductionPlans", p.Id,
@@ -407,9 +407,9 @@ namespace CYRIVIA.Desktop.ViewModels.Production
             // The counts are awaited one by one because a DbContext cannot run two queries at the
             // same time.
             TotalPlans = await plansInRange.CountAsync();
-            DraftPlans = await plansInRange.CountAsync(pp => pp.Status == ProductionPlanStatus.Taslak);
-            PlannedCount = await plansInRange.CountAsync(pp => pp.Status == ProductionPlanStatus.Planlandi);
-            InProgressCount = await plansInRange.CountAsync(pp => pp.Status == ProductionPlanStatus.YurutuluyorProduksiyon);
+            DraftPlans = await plansInRange.CountAsync(pp => pp.Status == ProductionPlanStatus.Draft);
+            PlannedCount = await plansInRange.CountAsync(pp => pp.Status == ProductionPlanStatus.Planned);
+            InProgressCount = await plansInRange.CountAsync(pp => pp.Status == ProductionPlanStatus.InProgress);
             TotalQuantity = await plansInRange.SumAsync(pp => pp.TotalPlannedQuantity);
         }
 
@@ -576,7 +576,7 @@ namespace CYRIVIA.Desktop.ViewModels.Production
             if (SelectedPlan == null) return;
             // The command is already disabled by OnaylanabilirMi; this check gives a readable
             // message if the command is run anyway.
-            if (SelectedPlan.Status != ProductionPlanStatus.Taslak)
+            if (SelectedPlan.Status != ProductionPlanStatus.Draft)
             {
                 SetError("Yalnız TASLAK plan onaylanabilir — bu plan '" + DurumAdi(SelectedPlan.Status) + "'.");
                 return;
@@ -590,8 +590,8 @@ namespace CYRIVIA.Desktop.ViewModels.Production
                 if (plan == null) { await LoadDataAsync(); SetError("Plan bulunamadı — başka bir oturumda silinmiş olabilir."); return; }
                 // The message is built from the freshly read status before the reload, and set
                 // after it, because the reload clears errors.
-                if (plan.Status != ProductionPlanStatus.Taslak) { var bayat = "Plan bu arada '" + DurumAdi(plan.Status) + "' oldu — onaylanamaz."; await LoadDataAsync(); SetError(bayat); return; }
-                plan.Status = ProductionPlanStatus.Planlandi;
+                if (plan.Status != ProductionPlanStatus.Draft) { var bayat = "Plan bu arada '" + DurumAdi(plan.Status) + "' oldu — onaylanamaz."; await LoadDataAsync(); SetError(bayat); return; }
+                plan.Status = ProductionPlanStatus.Planned;
                 plan.ApprovedAt = DateTime.Now;
                 plan.ApprovedById = OturumKullaniciId(); plan.ModifiedDate = DateTime.Now; plan.ModifiedBy = OturumKullaniciId(); context.Denetle("Uretim", "Approve", "ProductionPlans", plan.Id, $"Üretim planı onaylandı: {plan.PlanNumber} — {plan.Name}", plan.PlanNumber, "INFO");
                 await context.SaveChangesAsync();
@@ -608,7 +608,7 @@ namespace CYRIVIA.Desktop.ViewModels.Production
             if (SelectedPlan == null) return;
             if (!BaslatilabilirMi)
             {
-                SetError(SelectedPlan.Status == ProductionPlanStatus.Taslak ? "Taslak plan başlatılamaz — önce onaylayın."
+                SetError(SelectedPlan.Status == ProductionPlanStatus.Draft ? "Taslak plan başlatılamaz — önce onaylayın."
                     : "'" + DurumAdi(SelectedPlan.Status) + "' durumundaki plan başlatılamaz (yalnız Planlandı durumundaki plan başlatılır).");
                 return;
             }
@@ -619,8 +619,8 @@ namespace CYRIVIA.Desktop.ViewModels.Production
                 await using var context = await _contextFactory.CreateDbContextAsync();
                 var plan = await context.ProductionPlans.FindAsync(SelectedPlan.Id);
                 if (plan == null) { await LoadDataAsync(); SetError("Plan bulunamadı — başka bir oturumda silinmiş olabilir."); return; }
-                if (plan.Status != ProductionPlanStatus.Planlandi) { var bayat = "Plan bu arada '" + DurumAdi(plan.Status) + "' oldu — başlatılamaz."; await LoadDataAsync(); SetError(bayat); return; }
-                plan.Status = ProductionPlanStatus.YurutuluyorProduksiyon;
+                if (plan.Status != ProductionPlanStatus.Planned) { var bayat = "Plan bu arada '" + DurumAdi(plan.Status) + "' oldu — başlatılamaz."; await LoadDataAsync(); SetError(bayat); return; }
+                plan.Status = ProductionPlanStatus.InProgress;
                 plan.ModifiedDate = DateTime.Now; plan.ModifiedBy = OturumKullaniciId(); context.Denetle("Uretim", "Issue", "ProductionPlans", plan.Id, $"Üretim planı yürütmeye alındı (elle başlatıldı): {plan.PlanNumber} — {plan.Name}", plan.PlanNumber, "INFO");
                 await context.SaveChangesAsync();
                 await LoadDataAsync(); SuccessMessage = "Plan başlatıldı";
@@ -635,8 +635,8 @@ namespace CYRIVIA.Desktop.ViewModels.Production
             if (SelectedPlan == null) return;
             if (!TamamlanabilirMi)
             {
-                SetError(SelectedPlan.Status == ProductionPlanStatus.Taslak ? "Taslak plan tamamlanamaz — önce onaylayın."
-                    : SelectedPlan.Status == ProductionPlanStatus.Planlandi ? "Plan henüz yürütmeye alınmadı — önce emirleri oluşturun (veya Başlat)."
+                SetError(SelectedPlan.Status == ProductionPlanStatus.Draft ? "Taslak plan tamamlanamaz — önce onaylayın."
+                    : SelectedPlan.Status == ProductionPlanStatus.Planned ? "Plan henüz yürütmeye alınmadı — önce emirleri oluşturun (veya Başlat)."
                     : "'" + DurumAdi(SelectedPlan.Status) + "' durumundaki plan tamamlanamaz.");
                 return;
             }
@@ -658,8 +658,8 @@ namespace CYRIVIA.Desktop.ViewModels.Production
                 if (plan == null) { await LoadDataAsync(); SetError("Plan bulunamadı — başka bir oturumda silinmiş olabilir."); return; }
                 // The database status is checked again because the listed status may be out of
                 // date.
-                if (plan.Status != ProductionPlanStatus.YurutuluyorProduksiyon) { var bayat = "Plan bu arada '" + DurumAdi(plan.Status) + "' oldu — tamamlanamaz."; await LoadDataAsync(); SetError(bayat); return; }
-                plan.Status = ProductionPlanStatus.Tamamlandi;
+                if (plan.Status != ProductionPlanStatus.InProgress) { var bayat = "Plan bu arada '" + DurumAdi(plan.Status) + "' oldu — tamamlanamaz."; await LoadDataAsync(); SetError(bayat); return; }
+                plan.Status = ProductionPlanStatus.Completed;
                 plan.ModifiedDate = DateTime.Now; plan.ModifiedBy = OturumKullaniciId(); context.Denetle("Uretim", "Complete", "ProductionPlans", plan.Id, $"Üretim planı tamamlandı: {plan.PlanNumber} — {plan.Name}", plan.PlanNumber, "INFO");
                 await context.SaveChangesAsync();
                 await LoadDataAsync(); SuccessMessage = "Plan tamamlandı";
@@ -731,7 +731,7 @@ namespace CYRIVIA.Desktop.ViewModels.Production
                         Name = kaynak.Name + " (kopya)",
                         Description = kaynak.Description,
                         Type = kaynak.Type,
-                        Status = ProductionPlanStatus.Taslak,
+                        Status = ProductionPlanStatus.Draft,
                         PlanStartDate = yeniBaslangic,
                         PlanEndDate = yeniBitis,
                         Year = yeniBaslangic.Year,
@@ -995,6 +995,72 @@ namespace CYRIVIA.Desktop.ViewModels.Production
 
         [RelayCommand]
         private Task RefreshSchedule() => RefreshScheduleAsync();
+
+        /// <summary>
+        /// Loads the items of the visible calendar grid (and the shift day): production orders,
+        /// packaging orders and plan lines with no order yet, each on its planned start day; then
+        /// rebuilds the calendar and the shift columns.
+        /// </summary>
+        private async Task RefreshScheduleAsync()
+        {
+            try
+            {
+                var ilk = FirstVisibleCalendarDay();
+                var from = ShiftDay.Date < ilk ? ShiftDay.Date : ilk;
+                var son = ilk.AddDays(42);
+                var to = ShiftDay.Date >= son ? ShiftDay.Date.AddDays(1) : son;
+
+                await using var context = await _contextFactory.CreateDbContextAsync();
+                ScheduleShifts = new ObservableCollection<ShiftDefinition>(await context.ShiftDefinitions
+                    .AsNoTracking().Where(s => s.IsActive).OrderBy(s => s.ShiftLetter).ToListAsync());
+
+                var emirler = await context.ProductionOrders.AsNoTracking()
+                    .Where(o => !o.IsDeleted && o.Status != CYRIVIA.Domain.Enums.ProductionStatus.Cancelled
+                                && o.PlannedStartDate >= from && o.PlannedStartDate < to)
+                    .Select(o => new ScheduleItem
+                    {
+                        RefType = "ProductionOrder", RefId = o.Id, OrderNumber = o.OrderNumber,
+                        ProductName = o.Product!.ProductName ?? "", Quantity = o.PlannedQuantity,
+                        PlannedDate = o.PlannedStartDate.Date, ShiftId = o.ShiftId, IsProduction = true,
+                        StatusText = o.Status.ToString()
+                    }).ToListAsync();
+                var paketler = await context.PackagingOrders.AsNoTracking()
+                    .Where(o => !o.IsDeleted && o.Status != PackagingOrderStatus.Cancelled
+                                && o.PlannedStartDate >= from && o.PlannedStartDate < to)
+                    .Select(o => new ScheduleItem
+                    {
+                        RefType = "PackagingOrder", RefId = o.Id, OrderNumber = o.OrderNumber,
+                        ProductName = o.SourceProduct.ProductName ?? "", Quantity = o.PlannedSourceQuantity,
+                        PlannedDate = o.PlannedStartDate!.Value.Date, ShiftId = o.ShiftId, IsProduction = false,
+                        StatusText = o.Status.ToString()
+                    }).ToListAsync();
+                var kalemler = await context.ProductionPlanDetails.AsNoTracking()
+                    .Where(d => !d.IsDeleted && d.IsActive && d.ProductionOrderId == null && d.PackagingOrderId == null
+                                && d.PlannedStartDate >= from && d.PlannedStartDate < to)
+                    .Select(d => new ScheduleItem
+                    {
+                        RefType = "PlanDetail", RefId = d.Id, OrderNumber = d.ProductionPlan.PlanNumber + "/" + d.LineNumber.ToString(),
+                        ProductName = d.Product.ProductName ?? "", Quantity = d.PlannedQuantity,
+                        PlannedDate = d.PlannedStartDate.Date, ShiftId = d.ShiftId, IsProduction = d.LineKind == 1,
+                        StatusText = "Plan"
+                    }).ToListAsync();
+
+                _allScheduleItems.Clear();
+                _allScheduleItems.AddRange(emirler.Concat(paketler).Concat(kalemler));
+                MorningShiftLabel = FormatShiftLabel('A', "Sabah");
+                EveningShiftLabel = FormatShiftLabel('B', "Akşam");
+                NightShiftLabel = FormatShiftLabel('C', "Gece");
+                RebuildCalendar();
+                RebuildShiftLanes();
+                // The selection is found again among the new items, or dropped.
+                SelectedScheduleItem = SelectedScheduleItem == null ? null
+                    : _allScheduleItems.FirstOrDefault(i => i.RefType == SelectedScheduleItem.RefType && i.RefId == SelectedScheduleItem.RefId);
+            }
+            catch (Exception ex)
+            {
+                ScheduleMessage = $"Takvim yüklenemedi: {ex.Message}";
+            }
+        }
 
         /// <summary>Takvim ızgarasının ilk günü: ayın ilk gününün haftasının pazartesisi.</summary>
         private DateTime FirstVisibleCalendarDay()

@@ -25,6 +25,7 @@ public class VardiyaEmirVM
     public string AdimOzet { get; set; } = string.Empty;
     public string CcpOzet { get; set; } = string.Empty;
     public int GecikmisCcpSayisi { get; set; }
+    public bool Gecikmis => GecikmisCcpSayisi > 0;
 }
 
 public class VardiyaAdimVM

@@ -19,14 +19,16 @@ public partial class UretimAdimVM : ObservableObject
 
     public int Id => _s.Id;
     public int Sequence => _s.Sequence;
-    public string Name => _s.Name;
+    public string Name => _s.Name ?? string.Empty;
     public bool IsCCP => _s.IsCCP;
     public string? Instructions => _s.Instructions;
     public int? MinDurationMin => _s.MinDurationMin;
     public int? TargetDurationMin => _s.TargetDurationMin;
     public DateTime? StartedAt => _s.StartedAt;
     public DateTime? CompletedAt => _s.CompletedAt;
-    public bool DinlenmeTipiMi => _s.DinlenmeTipiMi;
+    /// <summary>A waiting step (resting, proofing, fermentation) that runs against its target time.</summary>
+    public bool DinlenmeTipiMi => (ProductionStepType)_s.StepType is ProductionStepType.Resting or ProductionStepType.IntermediateProofing
+        or ProductionStepType.FinalProofing or ProductionStepType.BulkFermentation;
 
     public bool Bekliyor => _s.StartedAt is null && _s.CompletedAt is null;
     public bool DevamEdiyor => _s.StartedAt is not null && _s.CompletedAt is null;

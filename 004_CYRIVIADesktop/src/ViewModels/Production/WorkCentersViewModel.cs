@@ -10,7 +10,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CYRIVIA.Desktop.Helpers;
 using CYRIVIA.Domain.Entities.Production;
-using CYRIVIA.Domain.Entities.Settings;
 using CYRIVIA.Infrastructure.Data;
 using Microsoft.EntityFrameworkCore;
 

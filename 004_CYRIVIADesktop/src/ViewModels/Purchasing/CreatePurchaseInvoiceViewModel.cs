@@ -10,6 +10,7 @@ using CYRIVIA.Application.DTOs.MDM;
 using CYRIVIA.Application.Interfaces.MDM;
 using CYRIVIA.Domain.Entities.MDM;
 using CYRIVIA.Domain.Entities.Purchasing;
+using CYRIVIA.Domain.Enums;
 using CYRIVIA.Desktop.Helpers;
 using CYRIVIA.Desktop.ViewModels.Shared;
 using CYRIVIA.Desktop.Views.Shared;
@@ -501,7 +502,7 @@ public partial class CreatePurchaseInvoiceViewModel : PageViewModel
                 TotalAmount = GrandTotal,
                 PaidAmount = 0,
                 Status = PurchaseInvoiceStatus.Draft,
-                MatchingStatus = InvoiceMatchingStatus.Unmatched,
+                MatchingStatus = InvoiceMatchingStatus.NotMatched,
                 PaymentTermId = SelectedPaymentTermId > 0 ? SelectedPaymentTermId : null,
                 Notes = Notes,
                 IsActive = true
@@ -699,7 +700,7 @@ public partial class CreatePurchaseInvoiceViewModel : PageViewModel
             await using var context = await _dbContextFactory.CreateDbContextAsync();
 
             var suppliers = await context.BusinessPartners
-                .Where(bp => bp.IsActive && (bp.PartnerType == PartnerType.Supplier || bp.PartnerType == PartnerType.Both))
+                .Where(bp => bp.IsActive && (bp.PartnerType == BusinessPartnerType.Supplier || bp.PartnerType == BusinessPartnerType.Both))
                 .OrderBy(bp => bp.CompanyName)
                 .AsNoTracking()
                 .ToListAsync();
@@ -810,7 +811,7 @@ public partial class CreatePurchaseInvoiceViewModel : PageViewModel
 
             // Load purchase orders for this supplier (exclude cancelled)
             var orders = await context.PurchaseOrders
-                .Where(po => po.SupplierId == supplierId && po.Status != PurchaseOrderStatus.Cancelled)
+                .Where(po => po.SupplierId == supplierId && po.Status != OrderStatus.Cancelled)
                 .OrderByDescending(po => po.OrderDate)
                 .Take(50)
                 .AsNoTracking()

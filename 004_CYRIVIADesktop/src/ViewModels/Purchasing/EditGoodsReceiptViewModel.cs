@@ -751,20 +751,8 @@ public partial class EditGoodsReceiptViewModel : PageViewModel, INavigationGuard
     {
         // The prefix holds today's date, so the sequence is claimed per day prefix.
         string prefix = $"MGR-{DateTime.Today:yyyyMMdd}-";
-        string sql = CYRIVIA.Infrastructure.Data.Sql.NumberSequenceSql.Claim(
-            "Purchasing", "GoodsReceipts", "ReceiptNumber");
+        int sira = await CyriviaDbContext.NextSequenceBaseAsync(context, prefix);
 
-        List<int> rows = await context.Database
-            .SqlQueryRaw<int>(sql, prefix)
-            .ToListAsync();
-
-        // An empty result from the counter query is treated as a hard failure, and the save is
-        // aborted through the outer catch.
-        if (rows.Count == 0)
-            throw new InvalidOperationException("Mal kabul numarası sayacı okunamadı.");
-
-        // The number is padded to at least three digits; for example, 7 becomes MGR-…-007, and
-        // values above 999 simply grow longer.
-        return prefix + rows[0].ToString("D3");
+        return prefix + sira.ToString("D3");
     }
 }

@@ -512,6 +512,7 @@ public partial class EditPurchaseInvoiceViewModel : PageViewModel, INavigationGu
 
             // 4) Inspection emirlerini toplu yükle (0 veya 1 / lot)
             var inspections = await context.Set<InspectionOrder>()
+                .Include(io => io.Details)
                 .Where(io => io.GoodsReceiptId == grId.Value)
                 .AsNoTracking()
                 .ToListAsync();
@@ -617,7 +618,10 @@ public partial class EditPurchaseInvoiceViewModel : PageViewModel, INavigationGu
                 if (io is not null)
                 {
                     row.InspectionResultText = EditPurchaseInvoiceViewModel.EnumDesc(io.Result);
-                    row.QualityScore = io.QualityScore;
+                    // Score: share of the order's measured parameters that passed (0-100).
+                    var olculen = io.Details.Where(x => x.Result != InspectionResult.Pending).ToList();
+                    row.QualityScore = olculen.Count == 0 ? null
+                        : Math.Round(100m * olculen.Count(x => x.Result == InspectionResult.Pass) / olculen.Count, 1);
                     row.InspectionDate = io.ActualEndDate;
                     // Counts are per invoice line, not per lot. An inspection result takes
                     // precedence over the lot's QualityStatus. Anything other than Pass/Approved
@@ -692,7 +696,7 @@ public partial class EditPurchaseInvoiceViewModel : PageViewModel, INavigationGu
                 before = del;
                 after = running;
             }
-            if (afterAlt is null && t.TransactionType == InventoryTransactionType.Input && t.Quantity > 0)
+            if (afterAlt is null && t.TransactionType == InventoryTransactionType.Receipt && t.Quantity > 0)
             {
                 beforeAlt = del;
                 afterAlt = running;
@@ -940,14 +944,14 @@ public partial class EditPurchaseInvoiceViewModel : PageViewModel, INavigationGu
             // rounded to 2 places. Example: 1,000 × 32.5 gives 32,500.00. It is called on the same
             // context before SaveChangesAsync.
             context.Denetle(
-                kategori: "Depo",
-                eylem: "Update",
-                varlik: "PurchaseInvoice",
-                varlikId: entity.Id,
-                detay: $"Alış faturası güncellendi: {entity.InvoiceNumber} — {Suppliers.FirstOrDefault(s => s.Id == entity.SupplierId)?.CompanyName} " +
+                modul: "Depo",
+                islem: "Update",
+                hedefTablo: "PurchaseInvoice",
+                hedefId: entity.Id,
+                ozet: $"Alış faturası güncellendi: {entity.InvoiceNumber} — {Suppliers.FirstOrDefault(s => s.Id == entity.SupplierId)?.CompanyName} " +
                        $"({Math.Round(entity.TotalAmount * (entity.ExchangeRate > 0 ? entity.ExchangeRate : 1), 2):N2} TL)",
-                hedef: entity.InvoiceNumber,
-                seviye: "INFO");
+                belgeNo: entity.InvoiceNumber,
+                onem: "INFO");
             await context.SaveChangesAsync();
 
             // The reload replaces EditingDetails with the stored rows before the snapshot is
@@ -987,8 +991,8 @@ public partial class EditPurchaseInvoiceViewModel : PageViewModel, INavigationGu
             var sonuc = await PurchaseInvoiceApprovalFlow.ApproveAsync(
                 _dbContextFactory,
                 EditingInvoiceId,
-                kullaniciId: 0,
-                accountingPosting: _serviceProvider.GetService(typeof(CYRIVIA.Application.Interfaces.Accounting.IAccountingPostingService)) as CYRIVIA.Application.Interfaces.Accounting.IAccountingPostingService);
+                userId: 0,
+                posting: _serviceProvider.GetService(typeof(CYRIVIA.Application.Interfaces.Accounting.IAccountingPostingService)) as CYRIVIA.Application.Interfaces.Accounting.IAccountingPostingService);
 
             // Basarili false means the invoice was not approved. Basarili true together with Hata
             // is handled below.
@@ -1053,14 +1057,14 @@ public partial class EditPurchaseInvoiceViewModel : PageViewModel, INavigationGu
             context.Set<PurchaseInvoiceDetail>().RemoveRange(entity.Details);
             context.Set<PurchaseInvoice>().Remove(entity);
             context.Denetle(
-                kategori: "Depo",
-                eylem: "HardDelete",
-                varlik: "PurchaseInvoice",
-                varlikId: entity.Id,
-                detay: $"Alış faturası kalıcı silindi: {entity.InvoiceNumber} — {Suppliers.FirstOrDefault(s => s.Id == entity.SupplierId)?.CompanyName} " +
+                modul: "Depo",
+                islem: "HardDelete",
+                hedefTablo: "PurchaseInvoice",
+                hedefId: entity.Id,
+                ozet: $"Alış faturası kalıcı silindi: {entity.InvoiceNumber} — {Suppliers.FirstOrDefault(s => s.Id == entity.SupplierId)?.CompanyName} " +
                        $"({Math.Round(entity.TotalAmount * (entity.ExchangeRate > 0 ? entity.ExchangeRate : 1), 2):N2} TL)",
-                hedef: entity.InvoiceNumber,
-                seviye: "CRITICAL");
+                belgeNo: entity.InvoiceNumber,
+                onem: "CRITICAL");
             await context.SaveChangesAsync();
 
             // Navigation happens only after a successful save. On failure the user stays on the

@@ -95,7 +95,7 @@ public partial class GoodsReceiptDetailViewModel : PageViewModel
                     // Each inspection order gets its own service call. A failed result, a null
                     // list or an empty list skips only that order, and its Photos collection stays
                     // untouched.
-                    var photos = await _photoService.ListAsync(grup.InspectionOrderId);
+                    var photos = await _photoService.GetPhotosAsync(grup.InspectionOrderId);
                     if (!photos.IsSuccess || photos.Data is null || photos.Data.Count == 0)
                     {
                         continue;
@@ -107,7 +107,12 @@ public partial class GoodsReceiptDetailViewModel : PageViewModel
                     // Decoding runs on a pool thread, and the results return as a list; the Add
                     // calls below run after the await, back on the calling context, so that the
                     // bound collection changes there.
-                    var items = await Task.Run(() => source.Select(QualityPhotoItem.FromInfo).ToList());
+                    var items = await Task.Run(() => source.Select(p => QualityPhotoMapper.ToItem(new CYRIVIA.Application.Interfaces.Quality.QualityPhotoInfo
+                    {
+                        Id = p.Id, InspectionOrderId = p.InspectionOrderId, FileName = p.FileName, Description = p.Description,
+                        DeviceName = p.DeviceName, UploadedAt = p.UploadedAt, CapturedAt = p.CapturedAt, FileSize = p.FileSize,
+                        HasImage = true, LegacyFilePath = p.LegacyFilePath, Thumbnail = p.ThumbnailData
+                    })).ToList());
                     foreach (var item in items)
                     {
                         grup.Photos.Add(item);

@@ -1,7 +1,5 @@
 using System.Collections.ObjectModel;
-using CYRIVIA.Application.Common.Interfaces;
 using CYRIVIA.Desktop.Helpers;
-using CYRIVIA.Desktop.Resources.Strings;
 using CYRIVIA.Desktop.Services;
 using CYRIVIA.Domain.Entities.Purchasing;
 using Microsoft.EntityFrameworkCore;
@@ -16,6 +14,7 @@ public partial class GoodsReceiptDetailViewModel : PageViewModel
         // rather than reading the view model during translation.
         var receiptId = ReceiptId;
         var headerOrderId = PurchaseOrderId;
+        await using var context = await _contextFactory.CreateDbContextAsync();
 
         var rows = await context.GoodsReceiptDetails.AsNoTracking()
             .Where(d => d.ReceiptId == receiptId)

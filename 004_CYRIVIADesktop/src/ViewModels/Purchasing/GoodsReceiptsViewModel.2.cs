@@ -2,8 +2,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.EntityFrameworkCore;
 using CYRIVIA.Application.Common;
-using CYRIVIA.Application.DTOs.Inventory;
-using CYRIVIA.Application.DTOs.Lookups;
 using CYRIVIA.Application.DTOs.Warehouse;
 using CYRIVIA.Desktop.Services;
 using CYRIVIA.Domain.Entities.Warehouse;

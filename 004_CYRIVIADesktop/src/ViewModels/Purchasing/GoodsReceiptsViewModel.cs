@@ -1,12 +1,8 @@
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using CYRIVIA.Application.Interfaces.Repositories.MDM;
-using CYRIVIA.Application.Interfaces.Repositories.Purchasing;
 using CYRIVIA.Desktop.ViewModels.Integration;
 using CYRIVIA.Desktop.Services;
-using CYRIVIA.Desktop.Messaging.Core;
-using CYRIVIA.Desktop.Messaging.Messages.Notify;
 using CYRIVIA.Domain.Entities.MDM;
 using CYRIVIA.Domain.Entities.Purchasing;
 using System.Collections.ObjectModel;
@@ -59,11 +55,13 @@ namespace CYRIVIA.Desktop.ViewModels.Purchasing
         /// <summary>
         /// Yukleme durumu değiştiğinde overlay görünürlüğünü tetikle
         /// </summary>
-        partial void OnIsLoadingChanged(bool value)
+        protected override void OnPropertyChanged(System.ComponentModel.PropertyChangedEventArgs e)
         {
-            // The overlay visibility is derived from the loading flag, so it needs its own change
-            // notification here or bindings would not refresh.
-            OnPropertyChanged(nameof(YuklemeKaplamasiGorunur));
+            base.OnPropertyChanged(e);
+            // The overlay visibility is derived from the loading flag (declared on the base view
+            // model), so it needs its own change notification here or bindings would not refresh.
+            if (e.PropertyName == nameof(IsLoading))
+                OnPropertyChanged(nameof(YuklemeKaplamasiGorunur));
         }
 
         /// <summary>

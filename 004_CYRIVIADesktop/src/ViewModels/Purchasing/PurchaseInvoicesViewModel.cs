@@ -5,16 +5,9 @@ using CYRIVIA.Domain.Entities;
 using CYRIVIA.Domain.Entities.MDM;
 using CYRIVIA.Domain.Entities.Purchasing;
 using CYRIVIA.Domain.Enums;
-using CYRIVIA.Infrastructure.Services.Inventory;
 using CYRIVIA.Infrastructure.Services.Purchasing;
-using CYRIVIA.Application.Services.Currency;
-using CYRIVIA.Application.Services.EDocument.Archive;
-using CYRIVIA.Application.Services.EDocument.Enums;
-using CYRIVIA.Application.Services.EDocument.Interfaces;
 using CYRIVIA.Desktop.ViewModels.HR;
 using CYRIVIA.Infrastructure.Services;
-using CYRIVIA.Reporting.Interfaces;
-using CYRIVIA.Shared.Resources;
 using Microsoft.EntityFrameworkCore;
 using System;
 using System.Collections.Generic;
@@ -23,7 +16,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using static CYRIVIA.Infrastructure.Services.Purchasing.PurchaseInvoiceService;
 
 namespace CYRIVIA.Desktop.ViewModels.Purchasing
 {

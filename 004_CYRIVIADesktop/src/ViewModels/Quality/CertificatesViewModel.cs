@@ -283,7 +283,7 @@ namespace CYRIVIA.Desktop.ViewModels.Quality
             var soon = today.AddDays(30);
 
             TotalCertificates = await allCerts.CountAsync();
-            ActiveCount = await allCerts.CountAsync(c => c.Status == CertificateStatus.Valid);
+            ActiveCount = await allCerts.CountAsync(c => c.Status == CertificateStatus.Active);
             // A certificate counts as expired either by status or by a past expiry date. So a
             // Valid certificate past its date is counted in both ActiveCount and ExpiredCount, and
             // the counts do not add up to TotalCertificates.
@@ -378,7 +378,7 @@ namespace CYRIVIA.Desktop.ViewModels.Quality
             {
                 CertificateNumber = $"CERT-{now:yyyyMMdd}-{now:HHmmss}",
                 IssueDate = DateTime.Today,
-                Type = CertificateType.ProductCertificate,
+                Type = CertificateType.CoC,
                 Status = CertificateStatus.Draft,
                 ValidityMonths = 12,
                 RequiresRenewal = true,
@@ -671,7 +671,7 @@ namespace CYRIVIA.Desktop.ViewModels.Quality
         public async Task ActivateCertificateAsync()
         {
             if (SelectedCertificate == null) return;
-            await UpdateStatusAsync(CertificateStatus.Valid, "Sertifika aktif edildi");
+            await UpdateStatusAsync(CertificateStatus.Active, "Sertifika aktif edildi");
         }
 
         [RelayCommand]
@@ -714,7 +714,7 @@ namespace CYRIVIA.Desktop.ViewModels.Quality
                     certificate.LastRenewalDate = DateTime.Now;
                     // A null count is treated as zero, so the first renewal stores 1.
                     certificate.RenewalCount = (certificate.RenewalCount ?? 0) + 1;
-                    certificate.Status = CertificateStatus.Valid;
+                    certificate.Status = CertificateStatus.Active;
                     
                     // Yeni son kullanma tarihi hesapla
                     if (certificate.ValidityMonths.HasValue)

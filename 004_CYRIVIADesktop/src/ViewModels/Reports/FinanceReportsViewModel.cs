@@ -104,17 +104,31 @@ namespace CYRIVIA.Desktop.ViewModels.Reports
             }
         }
 
+        private async Task LoadReportDataAsync(CyriviaDbContext context)
+        {
+            var q = context.CashFlowTransactions.AsNoTracking()
+                .Where(cf => cf.IsActive && cf.TransactionDate >= StartDate && cf.TransactionDate <= EndDate);
+            if (SelectedTransactionType.HasValue) q = q.Where(cf => cf.FlowType == SelectedTransactionType.Value);
+            if (!string.IsNullOrWhiteSpace(SearchText)) q = q.Where(cf => cf.Description != null && cf.Description.Contains(SearchText));
+            ReportData = new ObservableCollection<FinanceReportItem>(await q.OrderByDescending(cf => cf.TransactionDate)
+                .Select(cf => new FinanceReportItem
+                {
+                    Id = cf.Id, TransactionDate = cf.TransactionDate, FlowType = cf.FlowType, Category = cf.Category,
+                    Status = cf.Status, Amount = cf.Amount, Description = cf.Description, ReferenceType = cf.ReferenceType
+                }).ToListAsync());
+        }
+
         private async Task LoadStatisticsAsync(CyriviaDbContext context)
         {
             var query = context.CashFlowTransactions
-                .Where(cf => cf.IsActive && cf.Status == CashFlowStatus.Realized &&
+                .Where(cf => cf.IsActive && cf.Status == CashFlowStatus.Completed &&
                              cf.TransactionDate >= StartDate && cf.TransactionDate <= EndDate);
 
             // Income and expense sum the same filtered query, so both use identical date bounds
-            // and status rules; a null ActualAmount counts as 0, and an empty range gives 0 rather
+            // and status rules; an empty range gives 0 rather
             // than failing.
-            TotalIncome = await query.Where(cf => cf.Type == CashFlowType.Inflow).SumAsync(cf => cf.ActualAmount ?? 0);
-            TotalExpense = await query.Where(cf => cf.Type == CashFlowType.Outflow).SumAsync(cf => cf.ActualAmount ?? 0);
+            TotalIncome = await query.Where(cf => cf.FlowType == CashFlowType.Inflow).SumAsync(cf => cf.Amount);
+            TotalExpense = await query.Where(cf => cf.FlowType == CashFlowType.Outflow).SumAsync(cf => cf.Amount);
             // Worked example: income 12,500 and expense 8,200 give net profit 4,300; a loss shows
             // as a negative value.
             NetProfit = TotalIncome - TotalExpense;

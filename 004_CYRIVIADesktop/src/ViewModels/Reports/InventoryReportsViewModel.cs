@@ -59,12 +59,12 @@ public partial class InventoryReportsViewModel : PageViewModel
             await using var context = await _contextFactory.CreateDbContextAsync();
 
             var warehouseList = await context.Warehouses.Where(w => w.IsActive)
-                .Select(w => new WarehouseLookup { Id = w.Id, Name = w.WarehouseName })
+                .Select(w => new WarehouseLookup { Id = w.Id, Name = w.WarehouseName ?? "" })
                 .AsNoTracking().OrderBy(w => w.Name).ToListAsync();
             Desktop.Helpers.AcilirListe.Tazele(Warehouses, warehouseList, x => x.Id, k => Warehouses = k);
 
             var categoryList = await context.ProductCategories.Where(c => c.IsActive)
-                .Select(c => new CategoryLookup { Id = c.Id, Name = c.CategoryName })
+                .Select(c => new CategoryLookup { Id = c.Id, Name = c.CategoryName ?? "" })
                 .AsNoTracking().OrderBy(c => c.Name).ToListAsync();
             Desktop.Helpers.AcilirListe.Tazele(Categories, categoryList, x => x.Id, k => Categories = k);
             
@@ -80,6 +80,34 @@ public partial class InventoryReportsViewModel : PageViewModel
             // This runs on failure too, so the loading state never stays set.
             IsLoading = false;
         }
+    }
+
+    private async Task LoadReportDataAsync(CyriviaDbContext context)
+    {
+        var q = context.InventoryLots.AsNoTracking().Where(il => il.IsActive && il.Quantity != 0);
+        if (SelectedWarehouseId.HasValue) q = q.Where(il => il.WarehouseId == SelectedWarehouseId.Value);
+        if (SelectedCategoryId.HasValue) q = q.Where(il => il.Product.CategoryId == SelectedCategoryId.Value);
+        var bugun = DateTime.Today;
+        q = SelectedExpiryFilter switch
+        {
+            -1 => q.Where(il => il.ExpiryDate != null && il.ExpiryDate < bugun),
+            -2 => q.Where(il => il.ExpiryDate == null),
+            > 0 => q.Where(il => il.ExpiryDate != null && il.ExpiryDate >= bugun && il.ExpiryDate <= bugun.AddDays(SelectedExpiryFilter.Value)),
+            _ => q
+        };
+        if (!string.IsNullOrWhiteSpace(SearchText))
+            q = q.Where(il => (il.Product.ProductCode != null && il.Product.ProductCode.Contains(SearchText))
+                || (il.Product.ProductName != null && il.Product.ProductName.Contains(SearchText))
+                || (il.LotNumber != null && il.LotNumber.Contains(SearchText)));
+        ReportData = new ObservableCollection<InventoryReportItem>(await q
+            .OrderBy(il => il.Product.ProductCode).ThenBy(il => il.ExpiryDate)
+            .Select(il => new InventoryReportItem
+            {
+                LotId = il.Id, WarehouseName = il.Warehouse.WarehouseName ?? "", ProductCode = il.Product.ProductCode ?? "",
+                ProductName = il.Product.ProductName ?? "", CategoryName = il.Product.Category != null ? il.Product.Category.CategoryName : null,
+                LotNumber = il.LotNumber, ExpiryDate = il.ExpiryDate, Quantity = il.Quantity, AvailableQuantity = il.AvailableQuantity,
+                UnitCost = il.UnitCost ?? 0
+            }).ToListAsync());
     }
 
     private async Task LoadStatisticsAsync(CyriviaDbContext context)

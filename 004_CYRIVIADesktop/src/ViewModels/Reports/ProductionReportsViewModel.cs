@@ -1,11 +1,8 @@
 using System.Collections.ObjectModel;
-using CYRIVIA.Application.Common.Interfaces;
-using CYRIVIA.Application.Rapor.Queries;
 using CYRIVIA.Desktop.Helpers;
 using CYRIVIA.Domain.Entities;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using CYRIVIA.Infrastructure.Services.Bildirim;
 using CYRIVIA.Reporting;
 using Microsoft.EntityFrameworkCore;
 
@@ -101,7 +98,7 @@ public partial class ProductionReportsViewModel : PageViewModel
         // values strictly before it.
         var end = EndDate.Date.AddDays(1);
 
-        var data = await ReportDataLoadHelper.PaginatedToListAsync(
+        var data = await (
             context.ProductionOrders
                 .Include(po => po.Product)
                 .Include(po => po.ProductionLine)
@@ -111,18 +108,18 @@ public partial class ProductionReportsViewModel : PageViewModel
                 {
                     Id = po.Id,
                     OrderNumber = po.OrderNumber,
-                    ProductCode = po.Product.ProductCode,
+                    ProductCode = po.Product!.ProductCode,
                     ProductName = po.Product.ProductName,
                     LineCode = po.ProductionLine != null ? po.ProductionLine.LineCode : "",
                     PlannedQuantity = po.PlannedQuantity,
-                    ProducedQuantity = po.ProducedQuantity,
-                    RejectedQuantity = po.RejectedQuantity,
+                    ProducedQuantity = po.ActualQuantity ?? 0,
+                    RejectedQuantity = po.Batches.Sum(b => b.ScrapQuantity ?? 0),
                     Status = po.Status,
                     PlannedStartDate = po.PlannedStartDate,
                     ActualStartDate = po.ActualStartDate,
                     ActualEndDate = po.ActualEndDate
                 })
-                .AsNoTracking());
+                .AsNoTracking()).ToListAsync();
 
         ReportData = new ObservableCollection<ProductionReportItem>(data);
     }
@@ -160,7 +157,7 @@ public partial class ProductionReportsViewModel : PageViewModel
         EfficiencyRate = totalPlanned > 0 ? (TotalProduction / totalPlanned) * 100 : 0;
 
         ActiveOrderCount = await query
-            .CountAsync(po => po.Status == Domain.Enums.ProductionOrderStatus.InProgress);
+            .CountAsync(po => po.Status == Domain.Enums.ProductionStatus.InProgress);
     }
 
     [RelayCommand]

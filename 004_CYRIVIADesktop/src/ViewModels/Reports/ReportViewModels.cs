@@ -9,51 +9,11 @@ using CYRIVIA.Application.Interfaces.Sales;
 using CYRIVIA.Infrastructure.Data;
 using CYRIVIA.Domain.Entities.Sales;
 using CYRIVIA.Domain.Entities.Production;
+using CYRIVIA.Domain.Enums;
 using Microsoft.EntityFrameworkCore;
 
 namespace CYRIVIA.Desktop.ViewModels.Reports
 {
-    public class SalesReportItem
-    {
-        public string OrderNumber { get; set; } = string.Empty;
-        public DateTime OrderDate { get; set; }
-        public string CustomerCode { get; set; } = string.Empty;
-        public string CustomerName { get; set; } = string.Empty;
-        public string? ParentName { get; set; }
-        public string? ParentCode { get; set; }
-        /// <summary>
-        /// The display text is built by a throwaway BusinessPartner so the report uses the same
-        /// CariGosterimi rule as the partner entity.
-        /// </summary>
-        public string CariGosterimi =>
-            new Domain.Entities.MDM.BusinessPartner
-            {
-                CompanyName = CustomerName,
-                PartnerCode = CustomerCode ?? string.Empty,
-                SearchParentName = ParentName,
-                SearchParentCode = ParentCode
-            }.CariGosterimi;
-        public decimal TotalAmount { get; set; }
-        public int ItemCount { get; set; }
-        public string Status { get; set; } = string.Empty;
-    }
-
-    public class CustomerLookup
-    {
-        public int Id { get; set; }
-        public string Name { get; set; } = string.Empty;
-    }
-
-    public class ProductLookup
-    {
-        public int Id { get; set; }
-        public string Code { get; set; } = string.Empty;
-        public string Name { get; set; } = string.Empty;
-        /// <summary>Görünümde gösterilecek metin — kod ve varsa isim.</summary>
-        public string Display =>
-            string.IsNullOrWhiteSpace(Name) ? Code : $"{Code} — {Name}";
-    }
-
     /// <summary>
     /// İkame (yerine geçen malzeme) raporu — "neyin yerine ne kullandık?" sorusu.
     /// Üretim, mal kabul ve paketlemedeki ikameleri tek listede gösterir.
@@ -79,7 +39,7 @@ namespace CYRIVIA.Desktop.ViewModels.Reports
         [RelayCommand]
         private async Task YukleAsync()
         {
-            IsBusy = true;
+            IsLoading = true;
             try
             {
                 // A fresh context is created for each load and disposed at the end, so repeated
@@ -92,62 +52,67 @@ namespace CYRIVIA.Desktop.ViewModels.Reports
                 // gives CreatedDate >= 01.01 00:00 and < 01.02 00:00.
                 var bit = Bitis.Date.AddDays(1);
 
-                // ÜRETİM — reçete tüketim satırlarındaki ikameler.
+                // ÜRETİM — reçete bileşeni yerine, bileşenin tanımlı alternatifinden yapılan tüketimler.
                 var uretimIkameleri = await (
-                    from l in context.BillOfMaterialLines.AsNoTracking()
-                    join b in context.BillsOfMaterials.AsNoTracking() on l.BillOfMaterialId equals b.Id
-                    join t in context.WarehouseTransfers.AsNoTracking() on (int?)b.ReferenceId equals (int?)t.Id into tj
-                    from tr in tj.DefaultIfEmpty()
-                    where l.LineKind == BillOfMaterialLineKind.Consumption
-                       && l.LineOrigin == BillLineOrigin.Ikame
-                       && l.OriginalProductId != null
-                       && b.CreatedDate >= bas && b.CreatedDate < bit
+                    from c in context.ProductionConsumptions.AsNoTracking()
+                    join o in context.ProductionOrders.AsNoTracking() on c.ProductionOrderId equals o.Id
+                    join d in context.BOMDetails.AsNoTracking() on o.BOMId equals d.BOMId
+                    join a in context.Set<BOMDetailAlternative>().AsNoTracking()
+                        on new { D = d.Id, P = c.ComponentProductId } equals new { D = a.BOMDetailId, P = a.AlternativeProductId }
+                    where c.CreatedDate >= bas && c.CreatedDate < bit
                     select new
                     {
-                        Tarih = b.CreatedDate,
-                        Belge = (tr != null ? tr.TransferNumber : null) ?? (b.BatchNumber ?? b.BomNumber),
-                        YerineProductId = l.OriginalProductId!.Value,
-                        KullanilanProductId = l.ProductId,
-                        Miktar = l.RequiredQuantity,
-                        l.UnitId,
-                        Lot = (string?)l.Lot
+                        Tarih = c.CreatedDate,
+                        Belge = o.OrderNumber,
+                        YerineProductId = d.ComponentProductId,
+                        KullanilanProductId = c.ComponentProductId,
+                        Miktar = c.ConsumedQuantity,
+                        c.UnitId,
+                        Lot = c.ConsumedLotNumber
                     }).ToListAsync();
 
-                // MAL KABUL — yerini alınan ürün planlanan satırın ürünü, kullanılan OriginalProductId.
+                // MAL KABUL — sipariş satırındaki ürün yerine başka ürün teslim alınan kabul satırları.
                 var malKabulIkameleri = await (
-                    from l in context.ReceiptLines.AsNoTracking()
-                    join r in context.Receipts.AsNoTracking() on l.ReceiptId equals r.Id
-                    where l.OriginalProductId != null && l.Status != ReceiptLineStatus.Rejected
+                    from l in context.GoodsReceiptDetails.AsNoTracking()
+                    join r in context.GoodsReceipts.AsNoTracking() on l.ReceiptId equals r.Id
+                    join od in context.PurchaseOrderDetails.AsNoTracking() on l.OrderDetailId equals (int?)od.Id
+                    where l.ProductId != od.ProductId && r.Status != "CANCELLED"
                        && r.CreatedDate >= bas && r.CreatedDate < bit
                     select new
                     {
-                        // In goods receipt the direction is reversed from production: the line's
-                        // ProductId is the planned product that was replaced, and
-                        // OriginalProductId is the product actually received.
+                        // The ordered product is the one replaced; the line's ProductId is the
+                        // product actually received.
                         Tarih = r.CreatedDate,
-                        Belge = r.WaybillNo ?? string.Empty,
-                        YerineProductId = l.ProductId,
-                        KullanilanProductId = l.OriginalProductId!.Value,
+                        Belge = r.DespatchNumber ?? r.ReceiptNumber,
+                        YerineProductId = od.ProductId,
+                        KullanilanProductId = l.ProductId,
                         Miktar = l.ReceivedQuantity,
                         l.UnitId,
-                        Lot = (string?)l.Lot
+                        Lot = l.InternalLotNumber ?? l.SupplierLotNumber
                     }).ToListAsync();
 
-                // PAKETLEME — iş emirlerinde planlanan yerine kullanılan ürünler.
+                // PAKETLEME — ambalaj tanımındaki malzeme yerine aynı alternatif gruptan düşülen ürünler.
                 var paketlemeIkameleri = await (
-                    from i in context.WorkOrderIkameleri.AsNoTracking()
-                    join w in context.WorkOrders.AsNoTracking() on i.WorkOrderId equals w.Id
-                    where w.CreatedDate >= bas && w.CreatedDate < bit
+                    from t in context.InventoryTransactions.AsNoTracking()
+                    join w in context.PackagingOrders.AsNoTracking() on t.ReferenceId equals (int?)w.Id
+                    join pl in context.PackagingOrderLines.AsNoTracking() on w.Id equals pl.PackagingOrderId
+                    join k in context.ProductPackageDefinitions.AsNoTracking() on pl.TargetProductId equals k.ProductId
+                    join m in context.Products.AsNoTracking() on k.PackagingMaterialProductId equals (int?)m.Id
+                    join u in context.Products.AsNoTracking() on t.ProductId equals u.Id
+                    where t.ReferenceType == "PackagingOrder" && t.TransactionType == InventoryTransactionType.ProductionOut
+                       && u.Id != m.Id && (u.MasterProductId ?? u.Id) == (m.MasterProductId ?? m.Id)
+                       && t.CreatedDate >= bas && t.CreatedDate < bit
                     select new
                     {
-                        w.CreatedDate,
+                        t.Id,
+                        t.CreatedDate,
                         w.OrderNumber,
-                        i.PlannedProductId,
-                        i.UsedProductId,
-                        i.Quantity,
-                        i.UnitId,
-                        i.LotNumber
-                    }).ToListAsync();
+                        PlannedProductId = m.Id,
+                        UsedProductId = t.ProductId,
+                        Quantity = -t.Quantity,
+                        t.UnitId,
+                        t.LotNumber
+                    }).Distinct().ToListAsync();
                 // Packing rows are mapped into HamIkame so they fit the same shape as the other
                 // two sources; a null order number becomes an empty string here.
                 var paketlemeHam = paketlemeIkameleri.Select(x => new HamIkame(
@@ -209,7 +174,7 @@ namespace CYRIVIA.Desktop.ViewModels.Reports
             }
             finally
             {
-                IsBusy = false;
+                IsLoading = false;
             }
         }
     }

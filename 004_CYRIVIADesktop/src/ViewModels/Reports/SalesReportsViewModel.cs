@@ -71,7 +71,7 @@ public partial class SalesReportsViewModel : PageViewModel
 
             // Load customers and products for filters
             var customers = await context.BusinessPartners
-                .Where(c => c.IsActive && c.PartnerType == PartnerType.Customer)
+                .Where(c => c.IsActive && c.PartnerType == CYRIVIA.Domain.Enums.BusinessPartnerType.Customer)
                 .Select(c => new
                 {
                     c.Id, c.CompanyName, c.PartnerCode,
@@ -143,14 +143,14 @@ public partial class SalesReportsViewModel : PageViewModel
 
         if (SelectedProductId.HasValue)
         {
-            query = query.Where(s => s.Items.Any(i => i.ProductId == SelectedProductId.Value));
+            query = query.Where(s => s.Details.Any(i => i.ProductId == SelectedProductId.Value));
         }
 
         if (!string.IsNullOrWhiteSpace(SearchText))
         {
             query = query.Where(s =>
-                s.OrderNo.Contains(SearchText) ||
-                s.Customer.CompanyName.Contains(SearchText));
+                s.OrderNumber.Contains(SearchText) ||
+                (s.Customer!.CompanyName != null && s.Customer.CompanyName.Contains(SearchText)));
         }
 
         // Any leading filter must be built before this projection, which runs as one database
@@ -160,19 +160,14 @@ public partial class SalesReportsViewModel : PageViewModel
             .Select(s => new SalesReportItem
             {
                 OrderDate = s.OrderDate,
-                OrderNumber = s.OrderNo,
-                CustomerName = s.Customer.CompanyName,
+                OrderNumber = s.OrderNumber,
+                CustomerCode = s.Customer!.PartnerCode ?? "",
+                CustomerName = s.Customer.CompanyName ?? "",
+                ParentName = s.Customer.ParentCustomer != null ? s.Customer.ParentCustomer.CompanyName : null,
+                ParentCode = s.Customer.ParentCustomer != null ? s.Customer.ParentCustomer.PartnerCode : null,
                 TotalAmount = s.TotalAmount,
-                IsDispatched = s.Items.Any(i => i.DispatchedQuantity > 0),
-                Status = s.Status.ToString(),
-                ProductsSummary = string.Join(", ", s.Items.Select(i => i.Product.ProductName + " x " + i.Quantity + " " + i.Product.Unit)),
-                TotalProfit = s.Items.Sum(i => i.LineProfit),
-                MakasT1 = s.Items.Sum(i => (decimal?)i.MakasT1LineProfit) ?? 0m,
-                MakasT2 = s.Items.Sum(i => (decimal?)i.MakasT2LineProfit) ?? 0m,
-                FinalProfit = s.Items.Sum(i => (decimal?)i.FinalLineProfit)
-                    ?? s.Items.Sum(i => (decimal?)i.MakasT2LineProfit)
-                    ?? s.Items.Sum(i => i.LineProfit),
-                PaymentStatus = "Belirsiz"
+                ItemCount = s.Details.Count,
+                Status = s.Status.ToString()
             })
             .ToListAsync();
 
@@ -243,4 +238,8 @@ public partial class SalesReportsViewModel : PageViewModel
     }
 
     public override string RequiredPermissionCode => "RPT.SALES.VIEW";
+
+    /// <summary>Raporun kaynağı: silinmemiş satış siparişleri.</summary>
+    private static IQueryable<SalesOrder> BaglamyaGoreSatisSiparisleri(CyriviaDbContext context)
+        => context.SalesOrders.AsNoTracking().Where(s => !s.IsDeleted);
 }

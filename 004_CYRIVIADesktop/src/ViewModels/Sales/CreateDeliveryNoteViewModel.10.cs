@@ -10,7 +10,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using CYRIVIA.Domain.Entities.MDM;
 using CYRIVIA.Domain.Entities.Sales;
-using CYRIVIA.Infrastructure.Services.Printing;
 using CYRIVIA.Application.Services;
 using CYRIVIA.Desktop.Controls.Invoice;
 using CYRIVIA.Desktop.Helpers;

@@ -45,7 +45,9 @@ public partial class CreateDeliveryNoteViewModel : PageViewModel, INavigationGua
             _cachedWarehouses.Select(w => new WarehouseStockItem
             {
                 Warehouse = w,
-                HasStock = stockDict.TryGetValue((int)w.Id, out var count) && count > 0
+                LotCount = stockDict.TryGetValue(w.Id, out var count) ? count : 0
             }).OrderByDescending(x => x.HasStock).ThenBy(x => x.Warehouse.WarehouseCode));
+        // The new items replace the old ones, so the chosen warehouse is selected again by id.
+        SelectedWarehouseItem = WarehouseItems.FirstOrDefault(w => w.Warehouse.Id == WarehouseId);
     }
 }

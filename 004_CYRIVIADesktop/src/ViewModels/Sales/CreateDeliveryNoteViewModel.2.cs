@@ -2,13 +2,12 @@ using System.Collections.ObjectModel;
 using System.Windows;
 using Microsoft.EntityFrameworkCore;
 using CommunityToolkit.Mvvm.Input;
-using CYRIVIA.Application.DTOs.Logistics;
 using CYRIVIA.Application.DTOs.Sales;
 using CYRIVIA.Application.Interfaces.Finance;
-using CYRIVIA.Application.Interfaces.Logistics;
 using CYRIVIA.Application.Interfaces.Sales;
 using CYRIVIA.Application.Interfaces.MDM;
 using CYRIVIA.Domain.Entities.Finance;
+using CYRIVIA.Domain.Enums;
 using CYRIVIA.Domain.Entities.Logistics;
 using CYRIVIA.Domain.Entities.MDM;
 using CYRIVIA.Desktop.Services;
@@ -31,7 +30,7 @@ public partial class CreateDeliveryNoteViewModel : PageViewModel, CYRIVIA.Deskto
             using var context = await _contextFactory.CreateDbContextAsync();
             
             var customers = await context.Set<BusinessPartner>()
-                .Where(bp => bp.IsActive && bp.ParentCustomerId == null && (bp.PartnerType == PartnerType.Customer || bp.PartnerType == PartnerType.Both))
+                .Where(bp => bp.IsActive && bp.ParentCustomerId == null && (bp.PartnerType == BusinessPartnerType.Customer || bp.PartnerType == BusinessPartnerType.Both))
                 .OrderBy(bp => bp.CompanyName)
                 .AsNoTracking()
                 .ToListAsync();
@@ -59,7 +58,7 @@ public partial class CreateDeliveryNoteViewModel : PageViewModel, CYRIVIA.Deskto
                 .ToListAsync();
             Units = new ObservableCollection<Unit>(units);
 
-            var warehouses = await context.Set<Warehouse>()
+            var warehouses = await context.Set<CYRIVIA.Domain.Entities.MDM.Warehouse>()
                 .Where(w => w.IsActive)
                 .OrderBy(w => w.WarehouseCode)
                 .AsNoTracking()
@@ -170,7 +169,7 @@ public partial class CreateDeliveryNoteViewModel : PageViewModel, CYRIVIA.Deskto
                 }
                 await ApplyOrderCustomerBranchAsync(SelectedCustomer, order.CustomerBranchId);
                 
-                await UpdateWarehouseStockInfoAsync();
+                await UpdateWarehouseStockAsync();
                 NotifyTotals();
             }
             else
@@ -257,7 +256,7 @@ public partial class CreateDeliveryNoteViewModel : PageViewModel, CYRIVIA.Deskto
             
             await ApplyOrderCustomerBranchAsync(SelectedCustomer, firstOrder.CustomerBranchId);
             
-            await UpdateWarehouseStockInfoAsync();
+            await UpdateWarehouseStockAsync();
 
             // The order's warehouse is used only when the user has none selected and all open
             // lines agree on exactly one warehouse. If that warehouse is not active, the selection

@@ -437,10 +437,10 @@ public partial class CreateDeliveryNoteViewModel : PageViewModel, INavigationGua
     #region Save
 
     [RelayCommand]
-    private Task SaveDeliveryNoteAsync() => SaveInternalAsync(isDraft: false);
+    private Task SaveDeliveryNoteAsync() => SaveInternalAsync(asDraft: false);
 
     [RelayCommand]
-    private Task SaveDraft() => SaveInternalAsync(isDraft: true);
+    private Task SaveDraft() => SaveInternalAsync(asDraft: true);
 
     #endregion
 }

@@ -5,16 +5,15 @@ using System.Linq;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.Input;
 using CYRIVIA.Application.Common;
-using CYRIVIA.Application.DTOs.Inventory;
 using CYRIVIA.Application.DTOs.Sales;
 using CYRIVIA.Application.Interfaces.Sales;
 using CYRIVIA.Desktop.Helpers;
 using CYRIVIA.Desktop.Services;
 using CYRIVIA.Domain.Entities;
-using CYRIVIA.Domain.Entities.Inventory;
 using CYRIVIA.Domain.Entities.Logistics;
 using CYRIVIA.Domain.Entities.MDM;
 using CYRIVIA.Domain.Entities.Sales;
+using CYRIVIA.Domain.Enums;
 using CYRIVIA.Infrastructure.Data;
 using Microsoft.EntityFrameworkCore;
 
@@ -349,7 +348,7 @@ public partial class CreateDeliveryNoteViewModel : PageViewModel, INavigationGua
 			// Only active lists in Yuklendi status can be turned into delivery notes; newest
 			// first.
 			List<DispatchList> lists = await context.DispatchLists.Include((DispatchList d) => d.Items).AsNoTracking()
-				.Where((DispatchList d) => d.IsActive && d.Status == DispatchListStatus.Yuklendi)
+				.Where((DispatchList d) => d.IsActive && d.Status == DispatchListStatus.Loading)
 				.OrderByDescending((DispatchList d) => d.DispatchDate)
 				.ToListAsync();
 			DispatchLists = new ObservableCollection<DispatchListSelectionItem>(lists.Select((DispatchList d) => new DispatchListSelectionItem
@@ -380,10 +379,10 @@ public partial class CreateDeliveryNoteViewModel : PageViewModel, INavigationGua
 	/// </summary>
 	private static int CikisKalemiKoliIci(DispatchListItem item, int? satirUnitsPerCase)
 	{
-		int? num = item.PackQuantitySnapshot;
+		int? num = (int?)item.PackQuantitySnapshot;
 		if (num.HasValue && num.GetValueOrDefault() > 1)
 		{
-			return item.PackQuantitySnapshot.Value;
+			return (int)item.PackQuantitySnapshot.Value;
 		}
 		if (!satirUnitsPerCase.HasValue || satirUnitsPerCase.GetValueOrDefault() <= 1)
 		{

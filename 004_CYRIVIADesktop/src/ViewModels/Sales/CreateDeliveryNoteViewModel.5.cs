@@ -6,13 +6,11 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CYRIVIA.Application.Common;
 using CYRIVIA.Domain.Entities.Finance;
-using CYRIVIA.Desktop.Dialogs;
 using CYRIVIA.Desktop.Helpers;
 using CYRIVIA.Desktop.Services;
 using CYRIVIA.Domain.Entities.Logistics;
 using CYRIVIA.Domain.Entities.MDM;
 using CYRIVIA.Domain.Entities.Sales;
-using CYRIVIA.Domain.Entities.Inventory;
 using CYRIVIA.Domain.Entities.Warehouse;
 using CYRIVIA.Domain.Entities.System;
 using CYRIVIA.Domain.Enums;
@@ -20,8 +18,6 @@ using CYRIVIA.Infrastructure.Data;
 using Microsoft.EntityFrameworkCore;
 using CYRIVIA.Application.DTOs.Sales;
 using CYRIVIA.Application.DTOs;
-using BaseInterfaces = CYRIVIA.Application.Common.Interfaces;
-using CYRIVIA.Application.Common.Utilities;
 using CYRIVIA.Domain.Helpers;
 
 namespace CYRIVIA.Desktop.ViewModels.Sales;
@@ -56,7 +52,7 @@ public partial class CreateDeliveryNoteViewModel : PageViewModel, INavigationGua
             // Only active, undeleted items in the prepared state are loaded, in customer route
             // order, so line numbers follow the delivery route.
             var hazirKalemler = dispatch.Items
-                .Where(i => i.IsActive && !i.IsDeleted && i.ItemStatus == DispatchItemStatus.Hazır)
+                .Where(i => i.IsActive && !i.IsDeleted && i.ItemStatus == DispatchItemStatus.Prepared)
                 .OrderBy(i => i.CustomerRouteOrder)
                 .ToList();
 
@@ -68,7 +64,7 @@ public partial class CreateDeliveryNoteViewModel : PageViewModel, INavigationGua
             {
                 // A missing order line or package definition leaves koliTanim at its default
                 // value; CikisKalemiKoliIci then decides the case size.
-                koliTanimSozlugu.TryGetValue(kalem.SalesOrderDetailId ?? 0, out var koliTanim);
+                koliTanimSozlugu.TryGetValue(kalem.SalesOrderDetailId, out var koliTanim);
                 int koliIci = CikisKalemiKoliIci(kalem, koliTanim.BirimKoliIci);
                 var line = new DeliveryLineItem
                 {
@@ -155,14 +151,10 @@ public partial class CreateDeliveryNoteViewModel : PageViewModel, INavigationGua
     #region Commands - Wizard Navigation
 
     /// <summary>
-    /// Önizleme oluştur - artık gerekli değil, UI binding ile otomatik
+    /// Önizleme oluştur (çıkış listesi modunda müşteri başına irsaliye önizlemesi)
     /// </summary>
     [RelayCommand]
-    private async Task BuildPreviewAsync()
-    {
-        // UI artık otomatik güncelleniyor, bu komut boş
-        await Task.CompletedTask;
-    }
+    private Task BuildPreviewAsync() => GeneratePreviewAsync();
 
     /// <summary>
     /// Kod sequence'dan gerçek numarayı formatla
@@ -234,7 +226,7 @@ public partial class CreateDeliveryNoteViewModel : PageViewModel, INavigationGua
 
             // Sadece hazırlanmış kalemleri al
             var kesilecekKalemler = dispatch.Items
-                .Where(i => i.IsActive && !i.IsDeleted && i.ItemStatus == DispatchItemStatus.Hazır)
+                .Where(i => i.IsActive && !i.IsDeleted && i.ItemStatus == DispatchItemStatus.Prepared)
                 .ToList();
 
             // Koli bilgilerini SalesOrderDetail'den al
@@ -292,7 +284,7 @@ public partial class CreateDeliveryNoteViewModel : PageViewModel, INavigationGua
                     DriverTcNo = dispatch.DriverTcNo,
                     DriverPhone = dispatch.DriverPhone,
                     ShippingMethod = "Karayolu",
-                    Status = DeliveryNoteStatus.Taslak,
+                    Status = DeliveryNoteStatus.Draft,
                     Notes = $"Çıkış listesi {dispatch.DispatchNumber} üzerinden oluşturuldu."
                 };
 
@@ -301,7 +293,7 @@ public partial class CreateDeliveryNoteViewModel : PageViewModel, INavigationGua
                 {
                     // Items without an order line look up key 0; when nothing is found, koliTanim
                     // stays default, so the case size comes from the item alone.
-                    koliTanimSozlugu.TryGetValue(item.SalesOrderDetailId ?? 0, out var koliTanim);
+                    koliTanimSozlugu.TryGetValue(item.SalesOrderDetailId, out var koliTanim);
                     int koliIci = CikisKalemiKoliIci(item, koliTanim.BirimKoliIci);
                     // Splits the prepared quantity into whole cases by the case size, so the note
                     // records cases as well as units.
@@ -313,8 +305,8 @@ public partial class CreateDeliveryNoteViewModel : PageViewModel, INavigationGua
                         SalesOrderDetailId = item.SalesOrderDetailId,
                         ProductId = item.ProductId,
                         QuantityShipped = item.PreparedQuantity,
-                        CaseQuantity = kirilim.Koli,
-                        UnitsPerCase = kirilim.BirimKoli > 0 ? (int)kirilim.BirimKoli.Value : null,
+                        CaseQuantity = kirilim.NetKoliMiktar,
+                        UnitsPerCase = kirilim.KoliIciMiktar > 0 ? (int)kirilim.KoliIciMiktar.Value : null,
                         PackageDefinitionId = koliTanim.KoliTanimId,
                         UnitId = item.UnitId,
                         InventoryLotId = item.InventoryLotId,
@@ -346,7 +338,7 @@ public partial class CreateDeliveryNoteViewModel : PageViewModel, INavigationGua
                     if (detail != null)
                         dispatchItem.DeliveryNoteDetailId = detail.Id;
 
-                    dispatchItem.ItemStatus = DispatchItemStatus.İrsaliyeKesildi;
+                    dispatchItem.ItemStatus = DispatchItemStatus.Loaded;
                 }
 
                 createdCount++;
@@ -355,7 +347,7 @@ public partial class CreateDeliveryNoteViewModel : PageViewModel, INavigationGua
             // The list status and the item links set in the loop are written only by this final
             // save; if it throws, the notes already created stay while their items remain marked
             // as prepared.
-            dispatch.Status = DispatchListStatus.İrsaliyeKesildi;
+            dispatch.Status = DispatchListStatus.Shipped;
             dispatch.ModifiedDate = DateTime.Now;
             await context.SaveChangesAsync();
 
@@ -375,43 +367,6 @@ public partial class CreateDeliveryNoteViewModel : PageViewModel, INavigationGua
         }
     }
 
-    /// <summary>
-    /// Seçili deponun stok bilgisini günceller (Cache'den)
-    /// </summary>
-    private async Task UpdateWarehouseStockInfoAsync()
-    {
-        try
-        {
-            if (SelectedWarehouseItem == null) return;
-
-            // Cache'den stok bilgilerini al
-            await _cacheService.RefreshStokAsync();
-
-            // The stock map is keyed by product code ignoring case; ToDictionary throws on a
-            // repeated code, and the catch below then only logs it.
-            var stoklar = _cacheService.Stoklar
-                .Where(s => s.DepoKodu == SelectedWarehouseItem.Warehouse.Code)
-                .ToDictionary(s => s.UrunKodu, s => s.KullanilabilirMiktar, StringComparer.OrdinalIgnoreCase);
-
-            SelectedWarehouseItem.StockMap = stoklar;
-            // TotalStock adds usable amounts across different products, so it is a raw sum and not
-            // a single unit.
-            SelectedWarehouseItem.TotalStock = stoklar.Values.Sum();
-            SelectedWarehouseItem.ProductCount = stoklar.Count;
-
-            System.Diagnostics.Debug.WriteLine($"📦 Stok ve görünüm yenilendi: {SelectedWarehouseItem.Warehouse.Code} - {SelectedWarehouseItem.ProductCount} ürün");
-
-            // Stok değişince UI'ı güncellemek için tetikle
-            OnPropertyChanged(nameof(SelectedWarehouseItem));
-
-            ValidateCurrentStep();
-        }
-        catch (Exception ex)
-        {
-            System.Diagnostics.Debug.WriteLine($"⚠️ Depo stok güncelleme hatası: {ex.Message}");
-        }
-    }
-
     #endregion
 
     #region Helper Methods
@@ -428,15 +383,6 @@ public partial class CreateDeliveryNoteViewModel : PageViewModel, INavigationGua
 
     [ObservableProperty]
     private int _currentStep;
-
-    [ObservableProperty]
-    private bool _canGoNext;
-
-    [ObservableProperty]
-    private bool _canGoPrevious;
-
-    [ObservableProperty]
-    private bool _canSave;
 
     #endregion
 }

@@ -3,9 +3,7 @@ using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CYRIVIA.Application.DTOs.Sales;
-using CYRIVIA.Application.Helpers;
 using CYRIVIA.Domain.Entities;
-using CYRIVIA.Domain.Entities.Inventory;
 using CYRIVIA.Domain.Entities.Logistics;
 using CYRIVIA.Domain.Entities.MDM;
 using CYRIVIA.Domain.Entities.Purchasing;
@@ -14,11 +12,8 @@ using CYRIVIA.Domain.Enums;
 using CYRIVIA.Shared;
 using MahApps.Metro.Controls;
 using MahApps.Metro.IconPacks;
-using CYRIVIA.Desktop.Commands;
 using CYRIVIA.Desktop.Helpers;
-using CYRIVIA.Desktop.Messages;
 using CYRIVIA.Desktop.Services;
-using CYRIVIA.Desktop.Services.Views;
 
 namespace CYRIVIA.Desktop.ViewModels.Sales;
 
@@ -314,7 +309,7 @@ public partial class CreateDeliveryNoteViewModel : PageViewModel, INavigationGua
         // Amounts are recalculated only when they are turned on. Turning them off leaves the last
         // values in place.
         if (value)
-            _ = RecalculateAmountsAsync();
+            _ = ComputeAmountsAsync();
     }
 
     [ObservableProperty]

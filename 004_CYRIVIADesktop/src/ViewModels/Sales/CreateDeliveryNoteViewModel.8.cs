@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using CYRIVIA.Domain.Entities.Sales;
 using CYRIVIA.Domain.Enums;
-using CYRIVIA.Desktop.Services.Navigation;
 using Microsoft.EntityFrameworkCore;
 namespace CYRIVIA.Desktop.ViewModels.Sales;
 
@@ -41,7 +40,7 @@ public partial class CreateDeliveryNoteViewModel : PageViewModel, INavigationGua
             if (dispatchList == null) return;
 
             var readyItems = dispatchList.Items
-                .Where(i => i.IsActive && !i.IsDeleted && i.ItemStatus == DispatchItemStatus.Ready)
+                .Where(i => i.IsActive && !i.IsDeleted && i.ItemStatus == DispatchItemStatus.Prepared)
                 .ToList();
 
             // One note per customer, so every ready item of the same customer lands on a single

@@ -1,25 +1,13 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using CYRIVIA.Application.DTOs.ManualReceivingNote;
-using CYRIVIA.Application.DTOs.Purchase;
 using CYRIVIA.Application.DTOs.Sales;
 using CYRIVIA.Domain.Entities;
-using CYRIVIA.Domain.Entities.Inventory;
 using CYRIVIA.Domain.Entities.Production;
-using CYRIVIA.Domain.Entities.Purchase;
 using CYRIVIA.Domain.Entities.Sales;
-using CYRIVIA.Domain.Entities.Stock;
 using CYRIVIA.Desktop.Services;
-using CYRIVIA.Desktop.Services.Documents;
-using CYRIVIA.Desktop.Views.Common;
 using CYRIVIA.Desktop.Views.Sales;
 using CYRIVIA.Infrastructure.Data;
-using CYRIVIA.Infrastructure.Services.Consignment;
-using CYRIVIA.Infrastructure.Services.Contacts;
-using CYRIVIA.Infrastructure.Services.Inventory;
-using CYRIVIA.Infrastructure.Services.Purchase;
 using CYRIVIA.Infrastructure.Services.Sales;
-using CYRIVIA.Infrastructure.Services.Stock;
 using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
@@ -40,11 +28,11 @@ public partial class CreateDeliveryNoteViewModel : PageViewModel, INavigationGua
     /// package definition; items with no sales order line are left out, and lines missing from the
     /// database have no entry.
     /// </summary>
-    private static async Task<System.Collections.Generic.Dictionary<int, (int? UnitsPerCase, int? PackageDefinitionId)>> _ambarAnlikYukleAsync(
-            IEnumerable<DispatchListItem> kalemler, CyriviaDbContext context)
+    private static async Task<System.Collections.Generic.Dictionary<int, (int? BirimKoliIci, int? KoliTanimId)>> KoliTanimSozluguAsync(
+            CyriviaDbContext context, IEnumerable<DispatchListItem> kalemler)
         {
             // Distinct keeps the Contains list short when several items share one order line.
-            var satirIdler = kalemler.Where(i => i.SalesOrderDetailId.HasValue).Select(i => i.SalesOrderDetailId!.Value).Distinct().ToList();
+            var satirIdler = kalemler.Where(i => i.SalesOrderDetailId > 0).Select(i => i.SalesOrderDetailId).Distinct().ToList();
             // Skips the query when no item refers to a sales order line, returning an empty map.
             if (satirIdler.Count == 0) return new();
             var liste = await context.Set<SalesOrderDetail>().AsNoTracking()

@@ -6,16 +6,11 @@ using CYRIVIA.Application.DTOs.MDM;
 using CYRIVIA.Application.Interfaces.MDM;
 using CYRIVIA.Application.Interfaces.Sales;
 using CYRIVIA.Application.Common;
-using CYRIVIA.Application.Constants;
 using CYRIVIA.Application.Interfaces.System;
-using CYRIVIA.Application.Interfaces.Logistics;
 using CYRIVIA.Infrastructure.Data;
-using CYRIVIA.Desktop.ViewModels.Documents;
 using CYRIVIA.Desktop.ViewModels.MDM;
-using CYRIVIA.Desktop.ViewModels.Common;
 using CYRIVIA.Domain.Entities.MDM;
 using CYRIVIA.Domain.Entities.Logistics;
-using CYRIVIA.Application.Interfaces.Documents;
 using Microsoft.EntityFrameworkCore;
 using CommunityToolkit.Mvvm.Input;
 using System;
@@ -25,7 +20,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using CYRIVIA.Desktop.Helpers;
 using CYRIVIA.Desktop.Services;
-using CYRIVIA.Reporting.Services;
 
 namespace CYRIVIA.Desktop.ViewModels.Sales;
 
@@ -74,24 +68,6 @@ public partial class CreateDeliveryNoteViewModel : PageViewModel, INavigationGua
     [ObservableProperty] private WarehouseStockItem? _selectedWarehouseItem;
     [ObservableProperty] private Address? _selectedShippingAddress;
     [ObservableProperty] private Vehicle? _selectedVehicle;
-    [ObservableProperty] private Driver? _selectedDriver;
-    [ObservableProperty] private string? _vehiclePlate;
-    [ObservableProperty] private string? _trailerPlate;
-    [ObservableProperty] private string? _driverName;
-    [ObservableProperty] private string? _driverPhone;
-    [ObservableProperty] private string? _driverTcNo;
-    [ObservableProperty] private string? _carrier;
-    [ObservableProperty] private string? _shippingMethod;
-    [ObservableProperty] private string? _trackingNumber;
-    [ObservableProperty] private string? _notes;
-    [ObservableProperty] private int? _salesOrderId;
-    [ObservableProperty] private int _customerId;
-    [ObservableProperty] private int? _warehouseId;
-    [ObservableProperty] private OrderPartyStats? _customerStats;
-    [ObservableProperty] private OrderPartyStats? _branchStats;
-    [ObservableProperty] private ProductSalesInfo? _productInfo;
-    [ObservableProperty] private bool _showAmounts;
-    [ObservableProperty] private DeliveryAmountsInfo? _deliveryAmounts;
     private int _amountsCalcVersion;
 
     /// <summary>Düzenleme modunda açılan irsaliyenin kimliği (null = yeni kayıt).</summary>
@@ -105,7 +81,6 @@ public partial class CreateDeliveryNoteViewModel : PageViewModel, INavigationGua
     /// <summary>Teklifler ekranından dönüştürmede taşınan teklif kimliği (null = normal irsaliye).</summary>
     private int? _sourceQuotationId;
 
-    [ObservableProperty] private bool _isLeaveConfirmOpen;
     private Action? _pendingLeaveAction;
 
     /// <summary>Ürün için koli seçenekleri.</summary>
@@ -375,6 +350,262 @@ public partial class CreateDeliveryNoteViewModel : PageViewModel, INavigationGua
                 // The loading flag is cleared even when a service call throws.
                 IsLoading = false;
             }
+        }
+    }
+
+    #endregion
+
+    #region Setup and helpers
+
+    private List<int> _sourceOrderIds = new();
+    private Dictionary<int, List<PackageDefinitionDto>> _packageOptionsByProduct = new();
+    private readonly HashSet<int> _packageLookupTried = new();
+    private List<CYRIVIA.Domain.Entities.MDM.Warehouse> _cachedWarehouses = new();
+    private readonly CascadeGuard _customerCascade = new();
+
+    public CreateDeliveryNoteViewModel(
+        IDeliveryNoteService deliveryNoteService,
+        ISalesOrderService salesOrderService,
+        IFefoLotSelectionService fefoLotService,
+        IDbContextFactory<CyriviaDbContext> contextFactory,
+        IServiceProvider serviceProvider,
+        MainViewModel mainViewModel,
+        ICodeSequenceService codeSequenceService,
+        IPackageDefinitionProvider packageDefinitionProvider)
+        : base("Yeni İrsaliye", "Siparişten, çıkış listesinden ya da serbest sevk irsaliyesi", "TruckDelivery")
+    {
+        _deliveryNoteService = deliveryNoteService;
+        _salesOrderService = salesOrderService;
+        _fefoLotService = fefoLotService;
+        _contextFactory = contextFactory;
+        _serviceProvider = serviceProvider;
+        _mainViewModel = mainViewModel;
+        _codeSequenceService = codeSequenceService;
+        _packageDefinitionProvider = packageDefinitionProvider;
+        DeliveryLines.CollectionChanged += OnDeliveryLinesChanged;
+    }
+
+    public override string? RequiredPermissionCode => "SALES.DELIVERY.VIEW";
+
+    /// <summary>Yeni irsaliye; sipariş verilmişse açık kalemleriyle doldurulur.</summary>
+    public async Task InitializeAsync(int? salesOrderId)
+    {
+        ClearForm();
+        await LoadLookupsAsync();
+        if (salesOrderId is int id)
+        {
+            _sourceOrderIds = new List<int> { id };
+            await LoadOrderDetailsAsync(id);
+            // The mode is set after the order is loaded, so the order list it reloads does not
+            // run beside the order query.
+            CreationMode = "SIPARIS";
+            CurrentStep = 2;
+        }
+        else
+        {
+            DeliveryLines.Clear();
+            EnsureLineEntryRow();
+        }
+        ValidateCurrentStep();
+    }
+
+    public bool IsEditMode => _editingDeliveryNoteId.HasValue;
+    public CYRIVIA.Domain.Entities.MDM.Warehouse? SelectedWarehouse => SelectedWarehouseItem?.Warehouse;
+    public bool IsCargoMode => ShippingMethod == "Cargo";
+    public bool IsVehicleMode => ShippingMethod == "OwnVehicle";
+
+    /// <summary>Çıkış listesinden gelen irsaliye.</summary>
+    public bool CikisListesineBagli => _kaynakCikisListesiId.HasValue;
+    /// <summary>Çıkış listesinden gelen satırların miktarı listeyle mutabıktır; satır silinmez.</summary>
+    public bool MiktarKilitli => IsDispatchListMode || CikisListesineBagli;
+    public string MiktarKilitAciklamasi =>
+        $"Miktarlar çıkış listesiyle ({_kaynakCikisListesiNo ?? SelectedDispatchList?.DispatchNumber}) mutabık; satır silinemez.";
+
+    public decimal TotalQuantity => DeliveryLines.Where(l => l.IsRealLine).Sum(l => l.QuantityShipped);
+    public decimal TotalKoli => DeliveryLines.Where(l => l.IsRealLine).Sum(l => l.KoliCount);
+    public int FilledLineCount => DeliveryLines.Count(l => l.IsRealLine);
+
+    private void NotifyTotals()
+    {
+        OnPropertyChanged(nameof(TotalQuantity));
+        OnPropertyChanged(nameof(TotalKoli));
+        OnPropertyChanged(nameof(FilledLineCount));
+        if (ShowAmounts) _ = ComputeAmountsAsync();
+    }
+
+    private void OnDeliveryLinesChanged(object? sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e)
+    {
+        if (e.NewItems != null)
+            foreach (DeliveryLineItem line in e.NewItems) line.PropertyChanged += OnLinePropertyChanged;
+        NotifyTotals();
+    }
+
+    private void OnLinePropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+    {
+        if (sender is not DeliveryLineItem line) return;
+        if (e.PropertyName == nameof(DeliveryLineItem.ProductId))
+        {
+            _ = KoliTanimlariniSonradanYukleAsync(line);
+            EnsurePhantomRow();
+        }
+        if (e.PropertyName is nameof(DeliveryLineItem.ProductId) or nameof(DeliveryLineItem.QuantityShipped))
+        {
+            NotifyTotals();
+            ValidateCurrentStep();
+        }
+    }
+
+    /// <summary>Serbest girişte sonda bir boş giriş satırı bulunur.</summary>
+    private void EnsurePhantomRow()
+    {
+        if (IsOrderMode || IsDispatchListMode || DeliveryLines.Any(l => !l.IsRealLine)) return;
+        AddLine();
+    }
+
+    private void RemovePhantomRows()
+    {
+        foreach (var line in DeliveryLines.Where(l => !l.IsRealLine).ToList())
+            DeliveryLines.Remove(line);
+    }
+
+    private void EnsureLineEntryRow()
+    {
+        EnsurePhantomRow();
+        NotifyTotals();
+    }
+
+    /// <summary>Sipariş bağını kaldırır; irsaliye serbest (manuel) kaydedilir.</summary>
+    private void DropOrderBindings()
+    {
+        _sourceOrderIds = new List<int>();
+        SalesOrderId = null;
+        foreach (var order in SalesOrders) order.IsSelectedForDelivery = false;
+        CheckedOrderCount = 0;
+        foreach (var line in DeliveryLines) line.SalesOrderDetailId = null;
+        CreationMode = "MANUEL";
+    }
+
+    /// <summary>Kaynak sipariş listesi: arama metni ve tarih aralığına göre, açık (sevk edilmemiş) siparişler.</summary>
+    private async Task LoadOrdersAsync()
+    {
+        try
+        {
+            var result = await _salesOrderService.GetOrdersAsync(new OrderFilterDto
+            {
+                StartDate = SourceStartDate,
+                EndDate = SourceEndDate?.Date.AddDays(1).AddTicks(-1),
+                CustomerSearchText = string.IsNullOrWhiteSpace(OrderSearchText) ? null : OrderSearchText.Trim(),
+                IsFullyShipped = false,
+                PageSize = 500
+            });
+            SalesOrders = new ObservableCollection<SalesOrderDto>(result.Items.Where(o =>
+                o.Status is not (Domain.Enums.OrderStatus.Draft or Domain.Enums.OrderStatus.Cancelled or Domain.Enums.OrderStatus.Completed)));
+            CheckedOrderCount = 0;
+        }
+        catch (Exception ex)
+        {
+            SetError($"Siparişler yüklenemedi: {ex.Message}");
+        }
+    }
+
+    private DeliveryLineItem BuildLineFromOrderDetail(SalesOrderDetailDto detail, int lineNumber, string orderNumber, decimal openQuantity)
+    {
+        var line = new DeliveryLineItem
+        {
+            LineNumber = lineNumber,
+            SalesOrderDetailId = detail.Id,
+            SourceOrderNumber = orderNumber,
+            AvailableProducts = new ObservableCollection<Product>(Products),
+            AvailableUnits = new ObservableCollection<Unit>(Units),
+            ProductId = detail.ProductId,
+            ProductCode = detail.ProductCode,
+            ProductName = detail.ProductName,
+            QuantityOrdered = detail.OrderedQuantity,
+            UnitId = detail.UnitId,
+            UnitCode = detail.UnitCode ?? "AD"
+        };
+        ApplyPackageOptionsToLine(line, detail.PackageDefinitionId, detail.UnitsPerCase);
+        line.QuantityShipped = openQuantity;
+        return line;
+    }
+
+    /// <summary>Siparişin müşterisinin şubelerini yükler, siparişin şubesini seçer, sevk adreslerini getirir.</summary>
+    private async Task ApplyOrderCustomerBranchAsync(BusinessPartner? customer, int? branchId)
+    {
+        if (customer == null) return;
+        await LoadCustomerBranchesAsync(customer.Id);
+        var branch = branchId.HasValue ? CustomerBranches.FirstOrDefault(b => b.Id == branchId.Value) : null;
+        if (branch != null && !ReferenceEquals(branch, SelectedBranch))
+            SelectedBranch = branch; // şube değişimi adresleri yükler
+        else
+            await LoadCustomerAddressesAsync(branch?.Id ?? customer.Id, _customerCascade.Begin());
+    }
+
+    private async Task LoadCustomerBranchesAsync(int customerId)
+    {
+        try
+        {
+            await using var context = await _contextFactory.CreateDbContextAsync();
+            var branches = await context.Set<BusinessPartner>()
+                .Where(bp => bp.ParentCustomerId == customerId && bp.IsActive)
+                .OrderBy(bp => bp.CompanyName)
+                .AsNoTracking().ToListAsync();
+            CustomerBranches = new ObservableCollection<BusinessPartner>(branches);
+            CustomerHasBranches = branches.Count > 0;
+        }
+        catch (Exception ex)
+        {
+            SetError($"Şube bilgileri yüklenirken hata: {ex.Message}");
+        }
+    }
+
+    private async Task LoadCustomerThenFocusAsync(int customerId, int requestId)
+    {
+        try
+        {
+            await LoadCustomerBranchesAsync(customerId);
+            if (_customerCascade.IsStale(requestId)) return;
+            await LoadCustomerAddressesAsync(customerId, requestId);
+            if (_customerCascade.IsStale(requestId)) return;
+            _ = LoadPartyStatsAsync(customerId, null);
+        }
+        finally
+        {
+            if (!_customerCascade.IsStale(requestId)) IsCustomerLoading = false;
+        }
+    }
+
+    private async Task LoadBranchThenFocusAsync(int branchId, bool suppressFocus, int requestId)
+    {
+        await LoadCustomerAddressesAsync(branchId, requestId);
+        if (!_customerCascade.IsStale(requestId) && SelectedCustomer != null)
+            _ = LoadPartyStatsAsync(SelectedCustomer.Id, branchId);
+    }
+
+    private async Task LoadPartyStatsAsync(int customerId, int? branchId = null)
+    {
+        try
+        {
+            var stats = await OrderStatsProvider.GetPartyStatsAsync(_contextFactory, customerId, branchId);
+            // A late result for an earlier selection is dropped.
+            if (branchId.HasValue) { if (SelectedBranch?.Id == branchId.Value) BranchStats = stats; }
+            else if (SelectedCustomer?.Id == customerId) CustomerStats = stats;
+        }
+        catch
+        {
+        }
+    }
+
+    private async Task LoadProductInfoAsync(int productId, int customerId)
+    {
+        try
+        {
+            var info = await OrderStatsProvider.GetProductInfoAsync(_contextFactory, productId, customerId);
+            if (SelectedLine?.ProductId == productId && SelectedCustomer?.Id == customerId)
+                ProductInfo = info;
+        }
+        catch
+        {
         }
     }
 

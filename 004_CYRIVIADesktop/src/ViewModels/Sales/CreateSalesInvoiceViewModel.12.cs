@@ -8,7 +8,6 @@ using System.Windows.Input;
 using CYRIVIA.Application.DTOs.Sales;
 using CYRIVIA.Application.Interfaces.MDM;
 using CYRIVIA.Application.Interfaces.Finance;
-using CYRIVIA.Application.Interfaces.Inventory;
 using CYRIVIA.Application.Interfaces.Sales;
 using CYRIVIA.Domain.Entities.MDM;
 using CYRIVIA.Domain.Entities.Sales;
@@ -20,7 +19,7 @@ namespace CYRIVIA.Desktop.ViewModels.Sales;
 
 public partial class CreateSalesInvoiceViewModel : PageViewModel, INavigationGuard
 {
-    private async Task SaveAsync(bool asDraft, bool navigateAfter)
+    private async Task SaveAsync(bool asDraft, bool navigateAfter = true)
     {
         // Lines without a product or with zero quantity (such as the trailing empty entry row) are
         // dropped before validation and are not counted as invoice lines.

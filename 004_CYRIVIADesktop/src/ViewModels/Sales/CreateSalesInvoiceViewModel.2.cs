@@ -1,11 +1,9 @@
 using System.Collections.ObjectModel;
 using System.Windows;
 using CommunityToolkit.Mvvm.Input;
-using CYRIVIA.Application.DTOs.Finance;
 using CYRIVIA.Application.DTOs.MDM;
 using CYRIVIA.Application.DTOs.Sales;
 using CYRIVIA.Desktop.Helpers;
-using CYRIVIA.Desktop.Mappings;
 using CYRIVIA.Desktop.Services;
 using CYRIVIA.Domain.Entities.MDM;
 using CYRIVIA.Domain.Entities.Sales;
@@ -32,7 +30,7 @@ public partial class CreateSalesInvoiceViewModel : PageViewModel, INavigationGua
             // Müşteriler (aktif, üst firması olmayan)
             var customers = await context.Set<BusinessPartner>()
                 .Where(bp => bp.IsActive &&
-                      (bp.PartnerType == PartnerType.Customer || bp.PartnerType == PartnerType.Both) &&
+                      (bp.PartnerType == BusinessPartnerType.Customer || bp.PartnerType == BusinessPartnerType.Both) &&
                       bp.ParentCustomerId == null)
                 .OrderBy(bp => bp.CompanyName)
                 .AsNoTracking()
@@ -101,7 +99,7 @@ public partial class CreateSalesInvoiceViewModel : PageViewModel, INavigationGua
             SelectedPaymentTerm = paymentTerms.FirstOrDefault(pt => pt.IsDefault);
 
             // Depolar
-            var warehouses = await context.Set<Warehouse>()
+            var warehouses = await context.Set<CYRIVIA.Domain.Entities.MDM.Warehouse>()
                 .Where(w => w.IsActive)
                 .OrderBy(w => w.WarehouseCode)
                 .AsNoTracking()
@@ -199,7 +197,7 @@ public partial class CreateSalesInvoiceViewModel : PageViewModel, INavigationGua
         // 2. adımda fatura adresleri henüz yüklenmediyse müşteriden yükle.
         if (CurrentStep == 2 && BillingAddresses.Count == 0 && SelectedCustomerId > 0)
         {
-            await LoadCustomerAddressesAsync(SelectedCustomerId);
+            await LoadCustomerAddressesAsync(SelectedCustomerId, true);
         }
 
         // 3. adımdan 4. adıma geçerken vergi dağılımını hesapla
@@ -278,9 +276,9 @@ public partial class CreateSalesInvoiceViewModel : PageViewModel, INavigationGua
             InvoiceLines.Clear();
 
             if (IsFromDeliveryNote)
-                await PopulateFromDeliveryNotesAsync();
+                await LoadFromDeliveryNotesAsync();
             else if (IsFromOrder)
-                await PopulateFromOrderAsync();
+                await LoadFromSalesOrderAsync();
 
             await LoadSourceBranchNameAsync();
 
@@ -386,6 +384,16 @@ public partial class CreateSalesInvoiceViewModel : PageViewModel, INavigationGua
         }
 
         return customer;
+    }
+
+    /// <summary>Müşterinin geçerli ödeme vadesi seçilir; çözüm başarısızsa vade boş kalır.</summary>
+    private async Task AutoFillPaymentTermAsync(BusinessPartner? customer)
+    {
+        if (customer is null) return;
+        var (term, found) = await PaymentTermAutoFill.ResolveAsync(_contextFactory, customer.Id, PaymentTerms);
+        SelectedPaymentTerm = found ? term : null;
+        if (!found)
+            SetError("Vade çözümü başarısız oldu (bağlantı hatası olabilir) — müşteriyi yeniden seçin.");
     }
 
     [RelayCommand]

@@ -182,7 +182,7 @@ public partial class CreateSalesInvoiceViewModel : PageViewModel, INavigationGua
             }
 
             var currentUnitCode = Units.FirstOrDefault(u => u.Id == line.UnitId)?.UnitCode ?? line.UnitCode ?? "";
-            var vm = new UnitQuantityDialogViewModel();
+            var vm = new Dialogs.UnitQuantityDialogViewModel();
             vm.Initialize(line.ProductCode, line.ProductName, currentUnitCode, options, line.Quantity);
             var dlg = new CYRIVIA.Desktop.Views.Dialogs.UnitQuantityDialog
             {
@@ -484,13 +484,13 @@ public partial class CreateSalesInvoiceViewModel : PageViewModel, INavigationGua
     }
 
     [RelayCommand]
-    private Task SaveInvoiceAsync() => SaveInternalAsync(asDraft: false);
+    private Task SaveInvoiceAsync() => SaveAsync(asDraft: false);
 
     /// <summary>
     /// Saves the current invoice as a draft.
     /// </summary>
     [RelayCommand]
-    private Task SaveDraft() => SaveInternalAsync(asDraft: true);
+    private Task SaveDraft() => SaveAsync(asDraft: true);
 
     [RelayCommand]
     private void GoBack() => _serviceProvider.GetRequiredService<MainViewModel>().GoBack();
@@ -516,7 +516,7 @@ public partial class CreateSalesInvoiceViewModel : PageViewModel, INavigationGua
     {
         // The draft is saved without navigating, so the leave action below decides where to go. If
         // the save sets an error, the pending action is dropped and the user stays on this page.
-        await SaveInternalAsync(asDraft: true, navigateAfter: false);
+        await SaveAsync(asDraft: true, navigateAfter: false);
         IsLeaveConfirmOpen = false;
         var action = _pendingLeaveAction;
         _pendingLeaveAction = null;

@@ -1,33 +1,21 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.DependencyInjection;
-using CYRIVIA.Application.DTOs.Finance;
 using CYRIVIA.Application.Interfaces;
 using CYRIVIA.Application.Interfaces.MDM;
 using CYRIVIA.Desktop.Helpers;
-using CYRIVIA.Desktop.Interfaces;
 using CYRIVIA.Application.DTOs.Sales;
-using CYRIVIA.Application.Features.Sales.Commands;
-using CYRIVIA.Domain.Entities.Common;
-using CYRIVIA.Domain.Entities.Core;
 using CYRIVIA.Application.Interfaces.Sales;
 using CYRIVIA.Domain.Entities.MDM;
 using CYRIVIA.Domain.Entities.Sales;
-using CYRIVIA.Desktop.Views.Catalog;
 
 namespace CYRIVIA.Desktop.ViewModels.Sales;
 
 public partial class CreateSalesInvoiceViewModel : PageViewModel, INavigationGuard
 {
-    /// <summary>İade faturalarında ilgili asıl (kaynak) faturanın fatura tarihi.</summary>
-    [ObservableProperty] private DateTime? _originalInvoiceDate;
-
-    /// <summary>Müşteri e-fatura (PK etiketli) mükellefi mi?</summary>
-    [ObservableProperty] private bool _customerIsEInvoiceUser;
 
     /// <summary>Müşteri e-fatura alıcı listesindeyse kısa rozet metni (ör. "e-Fatura · PK: X").</summary>
     [ObservableProperty] private string? _customerEInvoiceInfo;
-    [ObservableProperty] private bool _isLeaveConfirmOpen;
 
     /// <summary>
     /// IsLastStep is derived from CurrentStep, so the binding has to be told separately.
@@ -219,7 +207,7 @@ public partial class CreateSalesInvoiceViewModel : PageViewModel, INavigationGua
         OnTaxExemptStateChanged();
 
         // İhracat senaryosu seçilince şirket banka hesapları yüklenir.
-        if (value == EInvoiceScenario.EXPORT)
+        if (value == EInvoiceScenario.Export)
         {
             // The bank accounts load asynchronously, while the export quantities are recomputed
             // right away from the current lines.

@@ -1,21 +1,11 @@
 using System.Windows;
 using CYRIVIA.Application.Common;
-using CYRIVIA.Application.DTOs.Common;
-using CYRIVIA.Application.DTOs.Purchase;
 using CYRIVIA.Application.DTOs.Sales;
 using CYRIVIA.Application.Interfaces;
-using CYRIVIA.Application.Interfaces.Purchase;
 using CYRIVIA.Application.Interfaces.Sales;
-using CYRIVIA.Domain.Entities.Inventory;
 using CYRIVIA.Domain.Entities.MDM;
 using CYRIVIA.Domain.Entities.Sales;
-using CYRIVIA.Desktop.Core.Services;
-using CYRIVIA.Desktop.Core.Statistics;
-using CYRIVIA.Desktop.Core.Utilities;
-using CYRIVIA.Desktop.Navigation;
 using CYRIVIA.Desktop.Services;
-using CYRIVIA.Desktop.Views.Common;
-using CYRIVIA.Shared.Mapping;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace CYRIVIA.Desktop.ViewModels.Sales;

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using CYRIVIA.Desktop.ViewModels;
-using CYRIVIA.Desktop.Infrastructure;
 using CYRIVIA.Domain.Entities.MDM;
 using EInvoiceScenarioEntity = CYRIVIA.Domain.Entities.MDM.EInvoiceScenario;
 using CYRIVIA.Desktop.Services;

@@ -4,26 +4,17 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using CommunityToolkit.Mvvm.Input;
 using CYRIVIA.Application.Common;
-using CYRIVIA.Application.DTOs.Inventory;
 using CYRIVIA.Application.DTOs.Sales;
 using CYRIVIA.Application.Interfaces;
 using CYRIVIA.Application.Interfaces.Sales;
-using CYRIVIA.Application.Services.Sales;
 using CYRIVIA.Domain.Entities.Finance;
 using CYRIVIA.Domain.Entities.MDM;
 using Microsoft.EntityFrameworkCore;
-using CYRIVIA.Desktop.Commands;
-using CYRIVIA.Desktop.Navigation;
-using CYRIVIA.Desktop.Security;
 using CYRIVIA.Desktop.Services;
-using CYRIVIA.Desktop.Services.Printing;
-using CYRIVIA.Desktop.Services.TrendyolIntegration;
 using CYRIVIA.Desktop.Views;
-using CYRIVIA.Desktop.Views.Inventory;
 using CYRIVIA.Desktop.Views.Sales;
 using CYRIVIA.Infrastructure.Services.Sales;
 using Microsoft.Extensions.DependencyInjection;
-using CYRIVIA.Desktop.Views.Component.Controls;
 using System.Windows;
 using System.Threading.Tasks;
 
@@ -34,7 +25,7 @@ public partial class CreateSalesInvoiceViewModel
     private async Task LoadCustomerThenFocusAsync(int customerId, int cascadeToken)
     {
         await LoadCustomerBranchesAsync(customerId);
-        await LoadCustomerAddressesAsync(customerId, updateOtherAddress: true);
+        await LoadCustomerAddressesAsync(customerId, true);
 
         // Müşteri bu zincir tetiklendikten sonra değişmiş (hızlı tıklayan kullanıcı) →
         // ödeme koşulu/adres/fiyat sonraki müşteri zincirine bırakılır, bu eskisi artık
@@ -96,7 +87,7 @@ public partial class CreateSalesInvoiceViewModel
     {
         // For a branch, the address is looked up by the branch id, and the other address is left
         // as it is.
-        await LoadCustomerAddressesAsync(branchId, updateOtherAddress: false);
+        await LoadCustomerAddressesAsync(branchId, false);
         FocusDateRequested?.Invoke();
     }
 
@@ -132,17 +123,6 @@ public partial class CreateSalesInvoiceViewModel
     {
         EnsureEmptyLineExists();
         RecalculateTotals();
-    }
-
-    [RelayCommand]
-    private async Task OpenProductPickerAsync()
-    {
-        var row = SelectedLine;
-        // If no row is selected, an empty entry row is created and selected, then the code tries
-        // again.
-        if (row is null) { EnsureEmptyLineExists(); row = SelectedLine; }
-        if (row is null) return;
-        await _formFactory.ShowFormDialogAsync(typeof(Views.Sales.InvoiceProductPickerPage), row);
     }
 
     // Satır başına fiyatlama jetonu: aynı satır için daha yeni bir fiyatlama
@@ -360,7 +340,7 @@ public partial class CreateSalesInvoiceViewModel
                : InvoiceDate.Date.AddDays(SelectedPaymentTerm.DueDays));
 
     public bool IsTevkifatInvoice =>
-        Shared.Extensions.SpecialInvoiceTypes.IsTevkifat(InvoiceTypeCode);
+        CYRIVIA.Shared.Extensions.SpecialInvoiceTypes.IsTevkifat(InvoiceTypeCode);
 
     /// <summary>
     /// True when a non-default currency is selected (EUR, USD, …). The header

@@ -1,6 +1,5 @@
 using System.Runtime.ExceptionServices;
 using Microsoft.EntityFrameworkCore;
-using CYRIVIA.Application.Configuration;
 using CYRIVIA.Application.DTOs.MDM;
 using CYRIVIA.Desktop.Services;
 using CYRIVIA.Desktop.Utilities;
@@ -8,8 +7,6 @@ using CYRIVIA.Desktop.ViewModels.Shared;
 using CYRIVIA.Domain.Entities;
 using CYRIVIA.Domain.Entities.MDM;
 using CYRIVIA.Domain.Entities.Sales;
-using CYRIVIA.Domain.Entities.Catalog;
-using CYRIVIA.Infrastructure.Services.Reporting;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace CYRIVIA.Desktop.ViewModels.Sales;
@@ -52,7 +49,7 @@ public partial class CreateSalesInvoiceViewModel : PageViewModel, INavigationGua
         if (SelectedCustomer != null)
         {
             await LoadCustomerBranchesAsync(SelectedCustomer.Id);
-            await LoadCustomerAddressesAsync(SelectedCustomer.Id, isBranch: true);
+            await LoadCustomerAddressesAsync(SelectedCustomer.Id, true);
             if (q.CustomerBranchId.HasValue)
                 SelectedBranch = CustomerBranches.FirstOrDefault(b => b.Id == q.CustomerBranchId.Value);
         }
@@ -63,8 +60,8 @@ public partial class CreateSalesInvoiceViewModel : PageViewModel, INavigationGua
             SetError("Teklifin müşterisi bulunamadı — faturayı kaydetmeden önce müşteriyi seçin.");
         }
 
-        // An unknown currency code leaves the current selection unchanged instead of clearing it.
-        SelectedCurrency = Currencies.FirstOrDefault(c => c.CurrencyCode == q.CurrencyCode) ?? SelectedCurrency;
+        // An unknown currency leaves the current selection unchanged instead of clearing it.
+        SelectedCurrency = Currencies.FirstOrDefault(c => c.Id == q.CurrencyId) ?? SelectedCurrency;
         Notes = q.Notes;
 
         InvoiceLines.Clear();
@@ -107,7 +104,7 @@ public partial class CreateSalesInvoiceViewModel : PageViewModel, INavigationGua
             // A saved package id wins; otherwise a case package is looked up by product and the
             // line's UnitsPerCase.
             var casePackageId = d.PackageDefinitionId ?? EslesenKoliTanimiId(d.ProductId, d.UnitsPerCase);
-            ApplyPackageOptionsToInvoiceLine(line, casePackageId, recalculatePrice: !isCaseLine);
+            ApplyPackageOptionsToInvoiceLine(line, casePackageId, varsayilanaDus: !isCaseLine);
 
             var selectedPackage = line.SelectedPackageOption;
             // When the chosen package has a positive UnitsPerPackage it sets the quantity step,

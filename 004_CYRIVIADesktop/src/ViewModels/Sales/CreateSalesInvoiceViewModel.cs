@@ -3,28 +3,18 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CYRIVIA.Application.DTOs;
 using CYRIVIA.Application.DTOs.MDM;
-using CYRIVIA.Application.DTOs.Finance;
 using CYRIVIA.Application.DTOs.Sales;
 using CYRIVIA.Application.Interfaces;
 using CYRIVIA.Application.Interfaces.Finance;
 using CYRIVIA.Application.Interfaces.MDM;
 using CYRIVIA.Application.Interfaces.Production;
 using CYRIVIA.Application.Interfaces.Sales;
-using CYRIVIA.Application.Interfaces.Inventory;
-using CYRIVIA.Application.Queries.Finance;
-using CYRIVIA.Application.Queries.MDM;
-using CYRIVIA.Application.Queries.Inventory;
-using CYRIVIA.Application.Queries.Sales;
-using CYRIVIA.Application.Commands.Sales;
-using CYRIVIA.Application.Commands.Finance;
-using CYRIVIA.Application.Commands.Inventory;
 using CYRIVIA.Desktop.Helpers;
 using CYRIVIA.Domain.Entities;
 using CYRIVIA.Domain.Entities.Finance;
 using CYRIVIA.Domain.Entities.MDM;
 using CYRIVIA.Domain.Entities.Sales;
 using CYRIVIA.Domain.Enums;
-using CYRIVIA.Domain.Exceptions;
 using CYRIVIA.Infrastructure;
 using CYRIVIA.Infrastructure.Data;
 using Microsoft.EntityFrameworkCore;
@@ -43,7 +33,7 @@ public partial class CreateSalesInvoiceViewModel : PageViewModel, INavigationGua
     private readonly IFefoLotSelectionService _fefoLotService;
     private readonly IDbContextFactory<CyriviaDbContext> _contextFactory;
     private readonly IServiceProvider _serviceProvider;
-    private readonly ITcmbExchangeRateService _tcmbService;
+    private readonly ITcmbExchangeRateService? _tcmbService;
     private readonly IPackageDefinitionProvider _packageDefinitionProvider;
     private readonly IPriceService _priceService;
 
@@ -308,8 +298,6 @@ public partial class CreateSalesInvoiceViewModel : PageViewModel, INavigationGua
     [ObservableProperty] private Domain.Entities.MDM.Currency? _selectedCurrency;
     [ObservableProperty] private string? _exchangeRateInfo;
 
-    private bool _lastTaxExemptState = false;
-
     // === İHRACAT ALANLARI ===
     [ObservableProperty] private string? _exportIncoterm;            // FOB, CFR, CIF vb.
     [ObservableProperty] private string? _exportTransportMode;       // DENIZ, HAVA, KARA
@@ -442,7 +430,7 @@ public partial class CreateSalesInvoiceViewModel : PageViewModel, INavigationGua
         _ = LoadPartyStatsAsync(customerId, null);
     }
 
-    private async Task LoadPartyStatsAsync(int customerId, int? branchId)
+    private async Task LoadPartyStatsAsync(int customerId, int? branchId = null)
     {
         try
         {
@@ -480,5 +468,113 @@ public partial class CreateSalesInvoiceViewModel : PageViewModel, INavigationGua
         catch
         {
         }
+    }
+
+    // === KURULUM ===
+    private readonly CascadeGuard _customerCascade = new();
+    private Dictionary<int, List<PackageDefinitionDto>> _packageOptionsByProduct = new();
+    /// <summary>Satır başına son fiyatlama jetonu.</summary>
+    private readonly Dictionary<InvoiceLineItem, int> _lineRepriceTokens = new();
+    /// <summary>Satıra fiyat servisinden en son yazılan fiyat (elle değişmemişse miktarla yeniden fiyatlanır).</summary>
+    private readonly Dictionary<InvoiceLineItem, decimal> _lastResolverPrices = new();
+    /// <summary>İade faturasında ürün başına orijinal satırın fiyatı, iskontosu ve satılan miktarı.</summary>
+    private readonly Dictionary<int, (decimal BirimFiyat, decimal Iskonto, decimal SatilanMiktar)> _iadeOrijinalSatirlar = new();
+
+    /// <summary>Seçili müşterinin kredi limiti/blokaj durumu.</summary>
+    public Shared.CustomerCreditStatusViewModel Credit { get; } = new();
+
+    public bool IsReturnInvoice => InvoiceTypeCode == "IADE";
+
+    partial void OnOriginalInvoiceNumberChanged(string? value) => _ = LoadOriginalInvoiceLinesAsync(value);
+
+    /// <summary>
+    /// İade faturasında girilen orijinal faturanın satırları okunur: ürün başına fiyat, iskonto ve
+    /// satılan miktar (iade satırının fiyatı ve iade aşımı kontrolü bunları kullanır).
+    /// </summary>
+    private async Task LoadOriginalInvoiceLinesAsync(string? invoiceNumber)
+    {
+        _iadeOrijinalSatirlar.Clear();
+        _iadeOrijinalFaturaId = 0;
+        if (!IsReturnInvoice || string.IsNullOrWhiteSpace(invoiceNumber)) return;
+        try
+        {
+            var number = invoiceNumber.Trim();
+            var customerId = SelectedCustomerId;
+            await using var context = await _contextFactory.CreateDbContextAsync();
+            var original = await context.Set<SalesInvoice>().AsNoTracking().Include(i => i.Details)
+                .FirstOrDefaultAsync(i => i.InvoiceNumber == number && i.InvoiceTypeCode != "IADE"
+                                          && (customerId <= 0 || i.CustomerId == customerId));
+            if (original == null) return;
+            _iadeOrijinalFaturaId = original.Id;
+            foreach (var g in original.Details.GroupBy(d => d.ProductId))
+                _iadeOrijinalSatirlar[g.Key] = (g.First().UnitPrice, g.First().DiscountPercent, g.Sum(d => d.Quantity));
+        }
+        catch
+        {
+        }
+    }
+
+    [ObservableProperty] private ObservableCollection<TaxBreakdownItem> _taxBreakdown = new();
+
+    public CreateSalesInvoiceViewModel(
+        ISalesInvoiceService invoiceService,
+        ISalesOrderService salesOrderService,
+        IDeliveryNoteService deliveryNoteService,
+        IFefoLotSelectionService fefoLotService,
+        IDbContextFactory<CyriviaDbContext> contextFactory,
+        IServiceProvider serviceProvider,
+        IPackageDefinitionProvider packageDefinitionProvider,
+        IPriceService priceService,
+        ITcmbExchangeRateService? tcmbService = null)
+        : base("Yeni Satış Faturası", "İrsaliyeden, siparişten ya da manuel satış faturası", "FileDocument")
+    {
+        _invoiceService = invoiceService;
+        _salesOrderService = salesOrderService;
+        _deliveryNoteService = deliveryNoteService;
+        _fefoLotService = fefoLotService;
+        _contextFactory = contextFactory;
+        _serviceProvider = serviceProvider;
+        _packageDefinitionProvider = packageDefinitionProvider;
+        _priceService = priceService;
+        _tcmbService = tcmbService;
+    }
+
+    public override string? RequiredPermissionCode => "SALES.INVOICE.VIEW";
+
+    /// <summary>
+    /// Yeni fatura; kaynak "IRSALIYE" ise irsaliyeden, "SIPARIS" ise siparişten doldurulur,
+    /// "MANUEL" boş başlar.
+    /// </summary>
+    public async Task InitializeAsync(string sourceType, int? deliveryNoteId, int? salesOrderId)
+    {
+        _kaynakYuklemesiBastirildi = true;
+        SourceType = string.IsNullOrEmpty(sourceType) ? "MANUEL" : sourceType;
+        _kaynakYuklemesiBastirildi = false;
+        CurrentStep = 1;
+        await LoadLookupsAsync();
+
+        if (IsFromDeliveryNote && deliveryNoteId is int noteId)
+        {
+            var note = DeliveryNotes.FirstOrDefault(d => d.Id == noteId)
+                       ?? (await _deliveryNoteService.GetDeliveryNoteByIdAsync(noteId)).Data;
+            if (note != null)
+            {
+                note.IsSelectedForPicking = true;
+                SelectedDeliveryNotes.Add(note);
+                await ConfirmDeliveryNoteSelectionAsync();
+            }
+        }
+        else if (IsFromOrder && salesOrderId is int orderId)
+        {
+            SelectedOrder = SalesOrders.FirstOrDefault(o => o.Id == orderId)
+                            ?? (await _salesOrderService.GetOrderByIdAsync(orderId)).Data;
+            if (SelectedOrder != null)
+                await ConfirmOrderSelectionAsync();
+        }
+        else
+        {
+            EnsureEmptyLineExists();
+        }
+        ValidateCurrentStep();
     }
 }

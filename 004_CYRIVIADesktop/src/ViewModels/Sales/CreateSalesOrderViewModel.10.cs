@@ -11,7 +11,6 @@ using CYRIVIA.Application.DTOs.Sales;
 using CYRIVIA.Application.Interfaces.MDM;
 using CYRIVIA.Application.Interfaces.Sales;
 using CYRIVIA.Desktop.Services;
-using CYRIVIA.Desktop.Services.Dialog;
 using CYRIVIA.Domain.Entities.MDM;
 using CYRIVIA.Domain.Entities.Sales;
 using CYRIVIA.Infrastructure.Data;
@@ -22,7 +21,7 @@ namespace CYRIVIA.Desktop.ViewModels.Sales
 {
     public partial class CreateSalesOrderViewModel : PageViewModel, INavigationGuard, CYRIVIA.Desktop.Helpers.IKalemIzgarasiSahibi
     {
-        private async Task LoadDataAsync()
+        private async Task LoadLookupsAsync()
         {
             try
             {

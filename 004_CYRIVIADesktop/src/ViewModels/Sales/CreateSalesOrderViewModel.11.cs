@@ -349,5 +349,133 @@ namespace CYRIVIA.Desktop.ViewModels.Sales
                 IsLoading = false;
             }
         }
+
+        private List<CreateSalesOrderDetailDto> BuildCreateDetails() => OrderLines
+            .Where(d => d.ProductId > 0)
+            .Select((d, i) => new CreateSalesOrderDetailDto
+            {
+                LineNumber = i + 1,
+                ProductId = d.ProductId,
+                OrderedQuantity = d.OrderedQuantity,
+                CaseQuantity = d.CaseQuantity,
+                UnitsPerCase = d.UnitsPerCase,
+                PackageDefinitionId = d.PackageDefinitionId,
+                UnitId = d.UnitId,
+                UnitPrice = d.UnitPrice,
+                DiscountPercentage = d.DiscountPercentage,
+                TaxRate = d.TaxRate,
+                WarehouseId = d.WarehouseId,
+                RequestedDeliveryDate = d.RequestedDeliveryDate
+            }).ToList();
+
+        private List<UpdateSalesOrderDetailDto> BuildUpdateDetails() => BuildCreateDetails()
+            .Select(d => new UpdateSalesOrderDetailDto
+            {
+                LineNumber = d.LineNumber,
+                ProductId = d.ProductId,
+                OrderedQuantity = d.OrderedQuantity,
+                CaseQuantity = d.CaseQuantity,
+                UnitsPerCase = d.UnitsPerCase,
+                PackageDefinitionId = d.PackageDefinitionId,
+                UnitId = d.UnitId,
+                UnitPrice = d.UnitPrice,
+                DiscountPercentage = d.DiscountPercentage,
+                TaxRate = d.TaxRate,
+                WarehouseId = d.WarehouseId,
+                RequestedDeliveryDate = d.RequestedDeliveryDate
+            }).ToList();
+
+        /// <summary>
+        /// Siparisi kaydeder (taslak yolu: yeni ya da bu oturumdaki taslagin guncellemesi) ve
+        /// onaylar; kaydedilen siparis basari penceresinde gosterilir.
+        /// </summary>
+        [RelayCommand]
+        private async Task SaveOrderAsync()
+        {
+            if (!CanSave)
+            {
+                SetError(KaydetEngeli ?? "Sipariş şu an kaydedilemiyor.");
+                return;
+            }
+            await SaveDraft();
+            if (HasError || !DraftOrderId.HasValue) return;
+
+            try
+            {
+                IsLoading = true;
+                var confirm = await _salesOrderService.ConfirmOrderAsync(DraftOrderId.Value, _authService.CurrentUser?.Id);
+                if (!confirm.IsSuccess)
+                {
+                    SetError(confirm.ErrorMessage ?? "Sipariş onaylanamadı!");
+                    return;
+                }
+                var saved = await _salesOrderService.GetOrderByIdAsync(DraftOrderId.Value);
+                SavedOrderDto = saved.IsSuccess ? saved.Data : null;
+                SuccessMessage = null;
+                IsSuccessModalOpen = true;
+            }
+            catch (Exception ex)
+            {
+                SetError($"Sipariş kaydedilirken hata: {ex.Message}");
+            }
+            finally
+            {
+                IsLoading = false;
+            }
+        }
+
+        /// <summary>Basari penceresini kapatir ve formu yeni siparis icin bosaltir.</summary>
+        [RelayCommand]
+        private void CloseSuccessModal()
+        {
+            IsSuccessModalOpen = false;
+            SavedOrderDto = null;
+            DraftOrderId = null;
+            SelectedCustomer = null;
+            Notes = null;
+            CustomerPOReference = null;
+            ResetOrderLines();
+            RefreshOrderCommandStates();
+        }
+
+        // ====== LEAVE CONFIRMATION ======
+        public void RequestLeave(Action onConfirmLeave)
+        {
+            // Only a grid with product lines holds work that leaving would lose.
+            if (!HasValidLines || IsSuccessModalOpen) { onConfirmLeave(); return; }
+            _pendingLeaveAction = onConfirmLeave;
+            IsLeaveConfirmOpen = true;
+        }
+
+        [RelayCommand]
+        private async Task LeaveWithSaveAsync()
+        {
+            await SaveDraft();
+            IsLeaveConfirmOpen = false;
+            var action = _pendingLeaveAction;
+            _pendingLeaveAction = null;
+            // A failed save keeps the user on the screen with the error.
+            if (HasError) return;
+            // The draft is stored; the emptied grid lets a repeated leave go through.
+            ResetOrderLines();
+            action?.Invoke();
+        }
+
+        [RelayCommand]
+        private void LeaveWithoutSave()
+        {
+            IsLeaveConfirmOpen = false;
+            ResetOrderLines();
+            var action = _pendingLeaveAction;
+            _pendingLeaveAction = null;
+            action?.Invoke();
+        }
+
+        [RelayCommand]
+        private void CancelLeave()
+        {
+            IsLeaveConfirmOpen = false;
+            _pendingLeaveAction = null;
+        }
     }
 }

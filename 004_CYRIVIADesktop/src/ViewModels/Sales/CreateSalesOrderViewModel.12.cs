@@ -1,18 +1,13 @@
 using CYRIVIA.Application.Interfaces;
-using CYRIVIA.Application.Settings;
-using CYRIVIA.Domain.Entities.Company;
 using CommunityToolkit.Mvvm.Input;
-using CYRIVIA.Application.Services.Quality;
 using Microsoft.EntityFrameworkCore;
 using CYRIVIA.Application.Services;
 using CYRIVIA.Domain.Entities.MDM;
-using CYRIVIA.Domain.Entities.Inventory;
 using CYRIVIA.Domain.Entities.Logistics;
 using CYRIVIA.Domain.Entities.Sales;
 using CYRIVIA.Domain.Enums;
 using CYRIVIA.Infrastructure.Data;
 using CYRIVIA.Desktop.Services;
-using CYRIVIA.Desktop.Services.Notify;
 using CYRIVIA.Desktop.Helpers;
 using CYRIVIA.Desktop.Models;
 using CYRIVIA.Shared.Constants;
@@ -21,6 +16,7 @@ namespace CYRIVIA.Desktop.ViewModels.Sales;
 
 public partial class CreateSalesOrderViewModel : PageViewModel, INavigationGuard, IKalemIzgarasiSahibi
 {
+    [RelayCommand]
     private async Task SaveNewBranchAsync()
     {
         // The same message is shown when no customer is selected, because a branch cannot exist

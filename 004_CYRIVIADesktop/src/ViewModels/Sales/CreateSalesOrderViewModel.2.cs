@@ -12,6 +12,7 @@ using CYRIVIA.Domain.Entities;
 using CYRIVIA.Domain.Entities.Customer;
 using CYRIVIA.Domain.Entities.MDM;
 using CYRIVIA.Domain.Entities.Sales;
+using CYRIVIA.Domain.Enums;
 using CYRIVIA.Infrastructure.Data;
 using CYRIVIA.Shared.Helpers;
 using Microsoft.EntityFrameworkCore;
@@ -159,112 +160,11 @@ public partial class CreateSalesOrderViewModel : PageViewModel, INavigationGuard
     private readonly Dictionary<object, int> _lineRepriceTokens = new();
     private readonly Dictionary<object, decimal> _lastResolvedPrice = new();
 
-    // ---- Wizard State ----
-
-    [ObservableProperty]
-    private int _currentStep = 1;
-
-    // ---- Lookups ----
-
-    [ObservableProperty]
-    private ObservableCollection<BusinessPartner> _customers = new();
-
-    [ObservableProperty]
-    private ObservableCollection<BusinessPartner> _customerBranches = new();
-
-    [ObservableProperty]
-    private ObservableCollection<Address> _shippingAddresses = new();
-
-    // ---- K1 takip modu: inline yeni şube ----
-    [ObservableProperty]
-    private string _newBranchName = string.Empty;
-
-    [ObservableProperty]
-    private string _newBranchPhone = string.Empty;
-
-    [ObservableProperty]
-    private string _newBranchEmail = string.Empty;
-
-    [ObservableProperty]
-    private string _newBranchContactPerson = string.Empty;
-
-    [ObservableProperty]
-    private string _newBranchAddressLine = string.Empty;
-
-    [ObservableProperty]
-    private ObservableCollection<Product> _products = new();
-
-    [ObservableProperty]
-    private ObservableCollection<Unit> _units = new();
-
     [ObservableProperty]
     private decimal _quantity = 1m;
 
     [ObservableProperty]
-    private string _productSearchText = string.Empty;
-
-    // ---- Sepet ----
-
-    [ObservableProperty]
-    private ObservableCollection<CartLineItem> _cart = new();
-
-    // ---- Desktop — ürün kartları ve filtreleme ----
-
-    [ObservableProperty]
-    private ObservableCollection<ProductDisplayItem> _displayProducts = [];
-
-    [ObservableProperty]
-    private ObservableCollection<ProductDisplayItem> _filteredDisplayProducts = [];
-
-    [ObservableProperty]
-    private ObservableCollection<ProductDisplayItem> _frequentProducts = [];
-
-    [ObservableProperty]
     private int _maxDiscountTier = 1;
-
-    [ObservableProperty]
-    private string _zoomMode = string.Empty;
-
-    [ObservableProperty]
-    private string _productFilterText = string.Empty;
-
-    // ---- Lookup: Kategoriler ----
-
-    [ObservableProperty]
-    private ObservableCollection<ProductCategory> _categories = new();
-
-    [ObservableProperty]
-    private DateTime _orderDate = DateTime.Now;
-
-    [ObservableProperty]
-    private DateTime _requestedDeliveryDate = DateTime.Now.AddDays(7);
-
-    [ObservableProperty]
-    private ObservableCollection<PaymentTerm> _paymentTerms = new();
-
-    [ObservableProperty]
-    private ObservableCollection<Currency> _currencies = new();
-
-    [ObservableProperty]
-    private decimal _exchangeRate = 1.0m;
-
-    // ---- Yeni Panel Properties ----
-
-    [ObservableProperty]
-    private ObservableCollection<Address> _customerAddresses = new();
-
-    [ObservableProperty]
-    private ObservableCollection<CustomerContact> _customerContacts = new();
-
-    // ---- Sipariş Kalemleri ----
-
-    [ObservableProperty]
-    private ObservableCollection<SalesOrderDetail> _orderLines = new();
-
-    // ---- Desktop — iskonto kısayolları ----
-
-    [ObservableProperty]
-    private ObservableCollection<DiscountShortcutGroup> _discountShortcuts = [];
 
     public CreateSalesOrderViewModel(
         ISalesOrderService salesOrderService,
@@ -357,7 +257,7 @@ public partial class CreateSalesOrderViewModel : PageViewModel, INavigationGuard
             .AsNoTracking()
             .Where(bp => bp.IsActive && bp.ParentCustomerId == null &&
                 (bp.PartnerType == BusinessPartnerType.Customer ||
-                 bp.PartnerType == BusinessPartnerType.CustomerSupplier))
+                 bp.PartnerType == BusinessPartnerType.Both))
             .OrderBy(bp => bp.CompanyName)
             .ToListAsync();
 
@@ -451,7 +351,7 @@ public partial class CreateSalesOrderViewModel : PageViewModel, INavigationGuard
             // left as they were.
             if (result.IsSuccess && result.Data != null)
             {
-                CustomerGeneralDiscount = result.Data.FirstOrDefault(d => d.DiscountType == CustomerDiscountType.Genel);
+                CustomerGeneralDiscount = result.Data.FirstOrDefault(d => d.DiscountType == CustomerDiscountType.GENERAL);
 
                 if (CustomerGeneralDiscount != null)
                 {

@@ -7,7 +7,6 @@ using CYRIVIA.Application.DTOs.Sales;
 using CYRIVIA.Application.DTOs.MDM;
 using CYRIVIA.Domain.Entities.MDM;
 using CYRIVIA.Domain.Entities.Sales;
-using CYRIVIA.Domain.Entities.Stock;
 using CYRIVIA.Application.Interfaces.MDM;
 using CYRIVIA.Application.Interfaces.Sales;
 using CYRIVIA.Application.Common;
@@ -62,6 +61,8 @@ public partial class CreateSalesOrderViewModel : PageViewModel, INavigationGuard
                 CanSaveDraft = SelectedCustomer != null; // Step4'te draft kaydedilebilir
                 break;
         }
+        // The order grid screen saves from any step: its save state follows the lines.
+        RefreshOrderCommandStates();
     }
 
     // ==================== CART COMMANDS ====================
@@ -531,8 +532,8 @@ public partial class CreateSalesOrderViewModel : PageViewModel, INavigationGuard
 
         var packageOptions = GetPackageOptionsForProduct(detail.ProductId);
 
-        var coz = AmbalajCozumu.Coz(packageOptions, detail.PackageDefinitionId,
-            displayItem?.SelectedPackageOption, displayItem?.PackQuantity ?? product.PackQuantity);
+        var coz = AmbalajCozumu.Coz(packageOptions, detail.PackageDefinitionId ?? displayItem?.SelectedPackageOption?.Id,
+            detail.UnitsPerCase, displayItem?.PackQuantity ?? product.PackQuantity);
         // If the package lookup finds no definition, the row keeps its previous package id.
         detail.PackageDefinitionId = coz.Tanim?.Id ?? detail.PackageDefinitionId;
         detail.UnitsPerCase = coz.KoliIci;
@@ -574,5 +575,146 @@ public partial class CreateSalesOrderViewModel : PageViewModel, INavigationGuard
         d.Discount3Pct = tiers is { Count: > 2 } ? tiers[2] : 0;
         d.Discount4Pct = tiers is { Count: > 3 } ? tiers[3] : 0;
         d.Discount5Pct = tiers is { Count: > 4 } ? tiers[4] : 0;
+    }
+
+    private static void RecalcLine(SalesOrderDetail d)
+    {
+        // Tax is charged on the discounted amount: 10 × 5 = 50, 10% off gives 45, 20% tax 9, 54.
+        var gross = d.OrderedQuantity * d.UnitPrice;
+        d.DiscountAmount = gross * (d.DiscountPercentage / 100m);
+        d.LineTotal = gross - d.DiscountAmount;
+        d.TaxAmount = d.LineTotal * (d.TaxRate / 100m);
+        d.LineTotalWithTax = d.LineTotal + d.TaxAmount;
+    }
+
+    /// <summary>Grid toplamlari: yalniz urunlu satirlar; bos sablon satir girmez.</summary>
+    private void RecalculateOrderTotals()
+    {
+        var lines = OrderLines.Where(d => d.ProductId > 0).ToList();
+        foreach (var d in lines) RecalcLine(d);
+        Subtotal = lines.Sum(d => d.OrderedQuantity * d.UnitPrice);
+        TotalDiscount = lines.Sum(d => d.DiscountAmount);
+        TotalTax = lines.Sum(d => d.TaxAmount);
+        GrandTotal = lines.Sum(d => d.LineTotalWithTax);
+        OnPropertyChanged(nameof(HasValidLines));
+        OnPropertyChanged(nameof(IsOrderEmpty));
+        OnPropertyChanged(nameof(OrderLineCount));
+    }
+
+    public void NotifyTotalsChanged()
+    {
+        RecalculateOrderTotals();
+        RefreshOrderCommandStates();
+    }
+
+    /// <summary>Kaydet dugmeleri: musteri (subeliyse sube), kredi blogu, yukleme durumu ve satirlar.</summary>
+    private void RefreshOrderCommandStates()
+    {
+        KaydetEngeli = SelectedCustomer == null ? "Müşteri seçiniz."
+            : CustomerHasBranches && SelectedBranch == null ? "Şube seçiniz."
+            : IsCustomerLoading ? "Müşteri bilgileri yükleniyor."
+            : CustomerCreditBlocked ? "Müşterinin kredisi bloke."
+            : !HasValidLines ? "En az bir ürün satırı giriniz."
+            : null;
+        CanSave = KaydetEngeli == null;
+        CanSaveDraft = SelectedCustomer != null && !IsCustomerLoading;
+        OnPropertyChanged(nameof(HasValidLines));
+        OnPropertyChanged(nameof(IsOrderEmpty));
+        OnPropertyChanged(nameof(OrderLineCount));
+    }
+
+    /// <summary>Miktar degisince satiri yeniden hesaplar; fiyat/iskonto servisten tazelenir.</summary>
+    public void RefreshLineDiscountForQuantity(SalesOrderDetail detail, decimal? previousQuantity = null)
+    {
+        if (detail == null) return;
+        RecalcLine(detail);
+        RecalculateOrderTotals();
+        if (detail.ProductId > 0)
+            _ = ApplyServicePriceAndDiscountAsync(detail, keepDiscountWhenUnresolved: true, previousQuantity: previousQuantity);
+    }
+
+    /// <summary>
+    /// Satirin musteri fiyatini ve (atanmis urunse) iskontosunu servisten cozer. Daha yeni bir
+    /// istek, satirin silinmesi ya da musteri degisimi sonucu bayat kilar.
+    /// </summary>
+    public async Task ApplyServicePriceAndDiscountAsync(
+        SalesOrderDetail detail, bool keepDiscountWhenUnresolved = false, decimal? previousQuantity = null)
+    {
+        if (detail == null || detail.ProductId <= 0 || SelectedCustomer == null) return;
+
+        var customerId = SelectedCustomer.Id;
+        var qty = detail.OrderedQuantity > 0 ? detail.OrderedQuantity : 1m;
+        var lineToken = _lineRepriceTokens.TryGetValue(detail, out var t) ? t + 1 : 1;
+        _lineRepriceTokens[detail] = lineToken;
+        var cascadeToken = _customerCascade.Current;
+        var changed = false;
+        Interlocked.Increment(ref _pendingLineReprices);
+        try
+        {
+            try
+            {
+                // With a previous quantity the price is refreshed only while the line still holds
+                // the last resolved price, so a price typed by the user is kept.
+                var keep = !previousQuantity.HasValue
+                    || !_lastResolvedPrice.TryGetValue(detail, out var lastPrice) || detail.UnitPrice == lastPrice;
+                if (keep)
+                {
+                    var resolved = await _priceService.GetProductPriceAsync(customerId, detail.ProductId, qty);
+                    if (IsLineRepriceStale(cascadeToken, detail, lineToken)) return;
+                    if (resolved.IsSuccess && resolved.Data > 0)
+                    {
+                        _lastResolvedPrice[detail] = resolved.Data;
+                        if (detail.UnitPrice != resolved.Data) { detail.UnitPrice = resolved.Data; changed = true; }
+                    }
+                }
+            }
+            catch
+            {
+            }
+
+            var assigned = DisplayProducts.FirstOrDefault(dp => dp.ProductId == detail.ProductId)?.IsAssignedProduct ?? false;
+            if (assigned && detail.UnitPrice > 0)
+            {
+                try
+                {
+                    var discountRes = await _discountService.CalculateDiscountAsync(customerId, detail.ProductId, detail.UnitPrice, qty);
+                    if (IsLineRepriceStale(cascadeToken, detail, lineToken)) return;
+                    if (discountRes.IsSuccess && discountRes.Data != null
+                        && (discountRes.Data.TotalDiscountPercentage > 0 || !keepDiscountWhenUnresolved)
+                        && detail.DiscountPercentage != discountRes.Data.TotalDiscountPercentage)
+                    {
+                        detail.DiscountPercentage = discountRes.Data.TotalDiscountPercentage;
+                        ApplyDiscountTiers(detail, discountRes.Data.AppliedTiers?.Select(x => x.DiscountPercentage).ToList());
+                        changed = true;
+                    }
+                }
+                catch
+                {
+                }
+            }
+            else if (!keepDiscountWhenUnresolved && detail.DiscountPercentage != 0)
+            {
+                detail.DiscountPercentage = 0m;
+                ApplyDiscountTiers(detail, null);
+                changed = true;
+            }
+
+            if (!changed) return;
+            RecalcLine(detail);
+            RecalculateOrderTotals();
+            RefreshLinesRequested?.Invoke();
+        }
+        finally
+        {
+            Interlocked.Decrement(ref _pendingLineReprices);
+        }
+    }
+
+    /// <summary>Bekleyen satir fiyatlamalarini en fazla 2 sn bekler; bitmediyse false.</summary>
+    private async Task<bool> DrainPendingLineRepricesAsync()
+    {
+        for (var i = 0; i < 20 && Volatile.Read(ref _pendingLineReprices) > 0; i++)
+            await Task.Delay(100);
+        return Volatile.Read(ref _pendingLineReprices) == 0;
     }
 }

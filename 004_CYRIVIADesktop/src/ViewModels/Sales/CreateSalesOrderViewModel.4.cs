@@ -2,7 +2,6 @@ using System.Collections.ObjectModel;
 using ClosedXML.Excel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using CYRIVIA.Application.DTOs.Finance;
 using CYRIVIA.Application.DTOs.Sales;
 using CYRIVIA.Application.Interfaces.Sales;
 using CYRIVIA.Desktop.Helpers;
@@ -11,7 +10,6 @@ using CYRIVIA.Desktop.Views.Shared;
 using CYRIVIA.Domain.Entities.MDM;
 using CYRIVIA.Domain.Entities.Sales;
 using CYRIVIA.Domain.Enums;
-using CYRIVIA.Domain.Logging;
 using CYRIVIA.Infrastructure.Data;
 using Microsoft.EntityFrameworkCore;
 using ZXing;
@@ -69,7 +67,7 @@ public partial class CreateSalesOrderViewModel : PageViewModel, INavigationGuard
                     .ThenInclude(d => d.Product)
                 .Include(o => o.Details)
                     .ThenInclude(d => d.Unit)
-                .FirstOrDefaultAsync(o => o.Id == orderId && o.Status == SalesOrderStatus.Draft);
+                .FirstOrDefaultAsync(o => o.Id == orderId && o.Status == OrderStatus.Draft);
 
             // The lookup also filters on Draft status. An order that has moved past draft comes
             // back as not found, even when the id exists.
@@ -230,7 +228,7 @@ public partial class CreateSalesOrderViewModel : PageViewModel, INavigationGuard
 
             // ── Ürüne Özel İskontolar (CustomerProduct) ─────────────────
             var productDiscounts = allActiveDiscounts
-                .Where(d => d.DiscountType == CYRIVIA.Domain.Entities.Customer.CustomerDiscountType.CustomerProduct
+                .Where(d => d.DiscountType == CYRIVIA.Domain.Entities.Customer.CustomerDiscountType.PRODUCT
                             && d.ProductId.HasValue)
                 .ToList();
             if (productDiscounts.Count > 0)
@@ -246,7 +244,7 @@ public partial class CreateSalesOrderViewModel : PageViewModel, INavigationGuard
 
             // ── Kategori Bazlı İskontolar (CustomerCategory) ───────────
             var categoryDiscounts = allActiveDiscounts
-                .Where(d => d.DiscountType == CYRIVIA.Domain.Entities.Customer.CustomerDiscountType.CustomerCategory
+                .Where(d => d.DiscountType == CYRIVIA.Domain.Entities.Customer.CustomerDiscountType.CATEGORY
                             && d.CategoryId.HasValue)
                 .ToList();
 

@@ -3,18 +3,9 @@ using System.Net.Http.Headers;
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using CYRIVIA.Application.DTOs.Common;
-using CYRIVIA.Application.DTOs.Products;
 using CYRIVIA.Application.Services;
-using CYRIVIA.Application.Services.Bankalar;
-using CYRIVIA.Application.Services.Common;
-using CYRIVIA.Application.Services.MDM;
-using CYRIVIA.Application.Services.M200;
-using CYRIVIA.Application.Services.Sales;
 using CYRIVIA.Desktop.Helpers;
-using CYRIVIA.Desktop.Services.GlobalFilter;
 using CYRIVIA.Desktop.ViewModels;
-using CYRIVIA.Desktop.ViewModels.Products;
 using CYRIVIA.Domain.Entities.MDM;
 using CYRIVIA.Domain.Entities.Purchasing;
 using CYRIVIA.Domain.Entities.Sales;
@@ -182,12 +173,6 @@ public partial class CreateSalesOrderViewModel : PageViewModel, INavigationGuard
 
     [ObservableProperty]
     private CYRIVIA.Domain.Entities.MDM.Unit? _selectedUnit;
-
-    /// <summary>
-    /// Defaults to zero, so the quantity is zero until it is entered.
-    /// </summary>
-    [ObservableProperty]
-    private decimal _quantity;
 
     /// <summary>
     /// Defaults to zero, so the price is zero until it is set.

@@ -13,11 +13,8 @@ using CYRIVIA.Desktop.Helpers;
 using CYRIVIA.Desktop.ViewModels;
 using CYRIVIA.Application.Interfaces.MDM;
 using CYRIVIA.Application.Interfaces.Sales;
-using CYRIVIA.Domain.Entities.Branch;
 using CYRIVIA.Domain.Entities.Customer;
 using CYRIVIA.Domain.Entities.MDM;
-using CYRIVIA.Domain.Entities.Orders;
-using CYRIVIA.Domain.Entities.Quotes;
 using CYRIVIA.Domain.Entities.Sales;
 using ClosedXML.Excel;
 using Microsoft.Win32;
@@ -47,7 +44,6 @@ public partial class CreateSalesOrderViewModel : PageViewModel, INavigationGuard
     /// </summary>
     [ObservableProperty] private ObservableCollection<ProductDisplayItem> _filteredDisplayProducts = [];
     [ObservableProperty] private ObservableCollection<ProductDisplayItem> _frequentProducts = [];
-    [ObservableProperty] private int _maxDiscountTier;
     [ObservableProperty] private ProductDisplayItem? _selectedProductDetail;
     [ObservableProperty] private bool _isProductDetailOpen;
     [ObservableProperty] private bool _isImageZoomOpen;

@@ -133,7 +133,7 @@ public partial class CreateSalesOrderViewModel : PageViewModel, INavigationGuard
     {
         if (value != null)
         {
-            LoadBranchAddressesAsync(value.Id);
+            _ = LoadBranchShippingAddressesAsync(value.Id);
             // Sucursal: sus propias métricas históricas.
             if (SelectedCustomer != null) LoadPartyStatsAsync(SelectedCustomer.Id, value.Id);
         }

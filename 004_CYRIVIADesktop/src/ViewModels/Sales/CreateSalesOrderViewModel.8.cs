@@ -3,11 +3,7 @@ using CommunityToolkit.Mvvm.Input;
 using CYRIVIA.Application.DTOs.Sales;
 using CYRIVIA.Application.Interfaces;
 using CYRIVIA.Desktop.Helpers;
-using CYRIVIA.Desktop.Services.UI;
-using CYRIVIA.Desktop.Services.Sales;
 using CYRIVIA.Desktop.ViewModels.Shared;
-using CYRIVIA.Shared.Common;
-using CYRIVIA.Shared.Enums;
 
 namespace CYRIVIA.Desktop.ViewModels.Sales
 {

@@ -1,6 +1,5 @@
 using System.Collections.ObjectModel;
 using Microsoft.EntityFrameworkCore;
-using CYRIVIA.Desktop.Composition;
 using CYRIVIA.Desktop.Helpers;
 using CYRIVIA.Domain.Entities.MDM;
 

@@ -5,13 +5,12 @@ using System.Linq;
 using System.Threading.Tasks;
 using CYRIVIA.Application.DTOs.MDM;
 using CYRIVIA.Application.DTOs.Sales;
-using CYRIVIA.Application.Interfaces.Application;
 using CYRIVIA.Desktop.Helpers;
 using CYRIVIA.Domain.Entities.Customer;
 using CYRIVIA.Domain.Entities.MDM;
 using CYRIVIA.Domain.Entities.Production;
 using CYRIVIA.Domain.Entities.Warehouse;
-using CYRIVIA.Domain.ValueObjects;
+using CYRIVIA.Domain.Enums;
 using Microsoft.EntityFrameworkCore;
 
 namespace CYRIVIA.Desktop.ViewModels.Sales;
@@ -28,7 +27,7 @@ public partial class CreateSalesOrderViewModel
     /// okuyup DisplayProducts'i kurar. Musteri "yalniz atanmis urunler"
     /// bayragina sahipse havuz atanmis urunlerle sinirlanir.
     /// </summary>
-    private async Task LoadProductsAsync()
+    private async Task LoadProductDisplayItemsAsync()
     {
         if (SelectedCustomer is null)
             return;
@@ -114,7 +113,7 @@ public partial class CreateSalesOrderViewModel
             if (discountResult.IsSuccess && discountResult.Data != null)
                 discounts = discountResult.Data;
             var generalDiscount = discounts.FirstOrDefault(d =>
-                d.DiscountType == CustomerDiscountType.General && d.IsActive);
+                d.DiscountType == CustomerDiscountType.GENERAL && d.IsActive);
 
             // When the customer is not restricted, the full pool is shown and assignment only
             // affects sorting and discount eligibility.
@@ -133,8 +132,8 @@ public partial class CreateSalesOrderViewModel
             // Bekleyen uretim: tamamlanmamis ve iptal edilmemis emirlerin kalan miktari.
             var plannedProduction = await ctx.Set<ProductionOrder>()
                 .Where(po => !po.IsDeleted
-                             && po.Status != ProductionOrderStatus.Completed
-                             && po.Status != ProductionOrderStatus.Cancelled)
+                             && po.Status != ProductionStatus.Completed
+                             && po.Status != ProductionStatus.Cancelled)
                 .GroupBy(po => po.ProductId)
                 .Select(g => new
                 {
@@ -211,11 +210,11 @@ public partial class CreateSalesOrderViewModel
                 {
                     // Oncelik: urun iskontosu > kategori iskontosu > genel iskonto.
                     var productDiscount = discounts.FirstOrDefault(d =>
-                        d.DiscountType == CustomerDiscountType.Product
+                        d.DiscountType == CustomerDiscountType.PRODUCT
                         && d.ProductId == product.Id
                         && d.IsActive);
                     var categoryDiscount = discounts.FirstOrDefault(d =>
-                        d.DiscountType == CustomerDiscountType.Category
+                        d.DiscountType == CustomerDiscountType.CATEGORY
                         && d.CategoryId == product.CategoryId
                         && d.IsActive);
                     // A product or category discount hides the general discount entirely; they
@@ -244,9 +243,9 @@ public partial class CreateSalesOrderViewModel
                         item.TotalDiscountPercentage = Math.Round((1m - multiplier) * 100m, 2);
                         item.DiscountSource = discount.DiscountType switch
                         {
-                            CustomerDiscountType.Product => "Product",
-                            CustomerDiscountType.Category => "Category",
-                            CustomerDiscountType.General => "General",
+                            CustomerDiscountType.PRODUCT => "Product",
+                            CustomerDiscountType.CATEGORY => "Category",
+                            CustomerDiscountType.GENERAL => "General",
                             _ => ""
                         };
                     }

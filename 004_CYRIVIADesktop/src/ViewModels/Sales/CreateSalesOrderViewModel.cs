@@ -1,14 +1,8 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using CYRIVIA.Application.Config;
-using CYRIVIA.Application.DTOs.Inventory;
-using CYRIVIA.Application.DTOs.Logistics;
 using CYRIVIA.Application.DTOs.Sales;
-using CYRIVIA.Application.Exceptions;
 using CYRIVIA.Application.Interfaces;
 using CYRIVIA.Application.Interfaces.Finance;
-using CYRIVIA.Application.Interfaces.Inventory;
-using CYRIVIA.Application.Interfaces.Logistics;
 using CYRIVIA.Application.Interfaces.MDM;
 using CYRIVIA.Application.Interfaces.Sales;
 using CYRIVIA.Desktop.Services;
@@ -40,67 +34,11 @@ public partial class CreateSalesOrderViewModel : PageViewModel, CYRIVIA.Desktop.
     private System.Threading.CancellationTokenSource? _customerLoadCts;
     private int _pendingLineReprices;
 
-    [ObservableProperty] private bool _canGoNext;
-    [ObservableProperty] private bool _canGoPrevious;
-    [ObservableProperty] private bool _canSave;
-    [ObservableProperty] private bool _canSaveDraft;
-    [ObservableProperty] private int? _draftOrderId;
-    [ObservableProperty] private string? _successMessage;
-    [ObservableProperty] private BusinessPartner? _selectedCustomer;
-    [ObservableProperty] private BusinessPartner? _selectedBranch;
-    [ObservableProperty] private CustomerDiscountDto? _customerGeneralDiscount;
-    [ObservableProperty] private string? _discountSummary;
-    [ObservableProperty] private decimal? _customerCreditLimit;
-    [ObservableProperty] private decimal _customerCreditUsed;
-    [ObservableProperty] private decimal? _customerAvailableCredit;
-    [ObservableProperty] private bool _customerCreditBlocked;
-    [ObservableProperty] private string? _customerCreditBlockReason;
-    [ObservableProperty] private string? _creditStatusMessage;
-    [ObservableProperty] private bool _hasCreditWarning;
-    [ObservableProperty] private OrderPartyStats? _customerStats;
-    [ObservableProperty] private OrderPartyStats? _branchStats;
-    [ObservableProperty] private ProductSalesInfo? _productInfo;
-    [ObservableProperty] private bool _customerHasBranches;
-    [ObservableProperty] private bool _isNewBranchMode;
-    [ObservableProperty] private bool _useCustomerInfoForBranch;
-    [ObservableProperty] private Product? _selectedProduct;
-    [ObservableProperty] private Unit? _selectedUnit;
-    [ObservableProperty] private decimal _unitPrice;
-    [ObservableProperty] private decimal _discountPercentage;
-    [ObservableProperty] private decimal? _caseQuantity;
-    [ObservableProperty] private int? _unitsPerCase;
-    [ObservableProperty] private bool _useCaseEntry;
-    [ObservableProperty] private ProductDisplayItem? _selectedProductDetail;
-    [ObservableProperty] private bool _isProductDetailOpen;
-    [ObservableProperty] private bool _isImageZoomOpen;
-    [ObservableProperty] private ProductCategory? _selectedCategoryFilter;
-    [ObservableProperty] private bool _isLoadingProducts;
     private System.Threading.CancellationTokenSource? _productFilterCts;
-    [ObservableProperty] private PaymentTerm? _selectedPaymentTerm;
-    [ObservableProperty] private bool _isCustomerLoading;
     private int? _draftPaymentTermId;
     private int? _draftBranchId;
-    [ObservableProperty] private Currency? _selectedCurrency;
-    [ObservableProperty] private string? _notes;
-    [ObservableProperty] private string? _customerPOReference;
-    [ObservableProperty] private Address? _selectedShippingAddress;
-    [ObservableProperty] private CustomerContact? _selectedContact;
-    [ObservableProperty] private string? _approvedByName;
-    [ObservableProperty] private string? _approvedByTitle;
-    [ObservableProperty] private string? _approvedByPhone;
-    [ObservableProperty] private string? _approvedByEmail;
-    [ObservableProperty] private decimal _subtotal;
-    [ObservableProperty] private decimal _totalDiscount;
-    [ObservableProperty] private decimal _totalTax;
-    [ObservableProperty] private decimal _grandTotal;
     private bool _viewLoadedOnce;
-    [ObservableProperty] private SalesOrderDetail? _selectedDetail;
-    [ObservableProperty] private string? _kaydetEngeli;
-    [ObservableProperty] private bool _isSuccessModalOpen;
-    [ObservableProperty] private SalesOrderDto? _savedOrderDto;
-    [ObservableProperty] private bool _isLeaveConfirmOpen;
     private System.Action? _pendingLeaveAction;
-    [ObservableProperty] private DiscountShortcutGroup? _activeDiscountShortcut;
 
     public System.Collections.Generic.IReadOnlyList<CYRIVIA.Application.DTOs.MDM.PackageDefinitionDto> GetPackageOptionsForProduct(int productId)
         => _packageOptionsByProduct.TryGetValue(productId, out var opts)
@@ -386,52 +324,6 @@ public partial class CreateSalesOrderViewModel : PageViewModel, CYRIVIA.Desktop.
                                ?? addresses.FirstOrDefault();
     }
 
-    private async System.Threading.Tasks.Task LoadBranchAddressesAsync(int branchId)
-    {
-        try
-        {
-            // Without a branch service the current addresses are left as they are.
-            if (_customerBranchService == null) return;
-            
-            var addresses = await _customerBranchService.GetAddressesByCustomerIdAsync(branchId);
-            var shippingAddresses = addresses.Where(a => a.IsShippingAddress).ToList();
-            
-            if (!shippingAddresses.Any())
-            {
-                shippingAddresses = addresses.ToList();
-            }
-
-            // Null text fields from the DTO become empty strings on the entity.
-            var addressEntities = shippingAddresses.Select(dto => new Address
-            {
-                Id = dto.Id,
-                CustomerId = dto.CustomerId,
-                ShortCode = dto.ShortCode ?? string.Empty,
-                Description = dto.Description ?? string.Empty,
-                AddressLine = dto.AddressLine ?? string.Empty,
-                AdditionalInfo = dto.AdditionalInfo ?? string.Empty,
-                Country = dto.Country ?? string.Empty,
-                City = dto.City ?? string.Empty,
-                District = dto.District ?? string.Empty,
-                PostalCode = dto.PostalCode ?? string.Empty,
-                IsDefault = dto.IsDefault,
-                IsBillingAddress = dto.IsBillingAddress,
-                IsShippingAddress = dto.IsShippingAddress
-            }).ToList();
-
-            ShippingAddresses = new ObservableCollection<Address>(addressEntities);
-            
-            SelectedShippingAddress = addressEntities.FirstOrDefault(a => a.IsDefault) 
-                                   ?? addressEntities.FirstOrDefault();
-                                   
-            System.Diagnostics.Debug.WriteLine($"[SalesOrder] Loaded {addressEntities.Count} addresses for branch {branchId}. Selected: {SelectedShippingAddress?.Id}");
-        }
-        catch (Exception ex)
-        {
-            System.Diagnostics.Debug.WriteLine($"Error loading branch addresses: {ex.Message}");
-        }
-    }
-
     [RelayCommand]
     private void ToggleNewBranchMode()
     {
@@ -441,86 +333,6 @@ public partial class CreateSalesOrderViewModel : PageViewModel, CYRIVIA.Desktop.
         {
             // Mod kapatılınca yeni şube alanlarını temizle
             ClearNewBranchFields();
-        }
-    }
-
-    [RelayCommand]
-    private async System.Threading.Tasks.Task SaveNewBranchAsync()
-    {
-        // Müşteri seçimi boşalmış olsa bile seçili şubenin ana müşterisiyle devam et
-        int? safeParentId = SelectedCustomer?.Id ?? SelectedBranch?.ParentCustomerId;
-        if (SelectedCustomer == null && safeParentId != null)
-        {
-            // Reloads the parent's details with a placeholder name so the branch lists exist
-            // before the new branch is added to them.
-            await LoadCustomerDetailsAsync(new BusinessPartner { Id = safeParentId.Value, Name = "(Parent)" }, cascadeVersion: _customerLoadVersion);
-        }
-        
-        EnsureBranchPartnerTypeInitialized();
-        // Without a parent id there is nothing to attach the branch to.
-        if (safeParentId == null) return;
-
-        try
-        {
-            using var context = await _contextFactory.CreateDbContextAsync();
-            var customer = await context.BusinessPartners.FindAsync(safeParentId.Value);
-            if (customer == null) return;
-
-            var newBranch = new BusinessPartner
-            {
-                CompanyCode = _branchInheritFromParent ? customer.CompanyCode : CompanyCode.Tanimsiz,
-                ParentCustomerId = safeParentId.Value,
-                Name = NewBranchName ?? (UseCustomerInfoForBranch ? customer.Name : null),
-                Type = PartnerType.Of(BusinessPartnerType.Sube), // zorla type: Şube
-                Phone = NewBranchPhone ?? (UseCustomerInfoForBranch ? customer.Phone : null),
-                Email = NewBranchEmail ?? (UseCustomerInfoForBranch ? customer.Email : null),
-                ContactPerson = NewBranchContactPerson ?? (UseCustomerInfoForBranch ? customer.ContactPerson : null),
-                Country = UseCustomerInfoForBranch ? customer.Country : "Türkiye",
-                City = UseCustomerInfoForBranch ? customer.City : null,
-                District = UseCustomerInfoForBranch ? customer.District : null,
-                PostalCode = UseCustomerInfoForBranch ? customer.PostalCode : null,
-                TaxNumber = _branchInheritFromParent ? customer.TaxNumber : null,
-                VKN = _branchInheritFromParent ? customer.VKN : null,
-                IsActive = true
-            };
-
-            context.BusinessPartners.Add(newBranch);
-            // Saved before the address because the address needs the generated newBranch.Id.
-            await context.SaveChangesAsync();
-
-            // Address fallback takes the parent's default address line, then its first one.
-            var address = new CYRIVIA.Domain.Entities.BusinessPartners.CustomerBranchAddress
-            {
-                CustomerBranchId = newBranch.Id,
-                Description = "Ana Merkez",
-                AddressLine = NewBranchAddressLine ?? (UseCustomerInfoForBranch ? customer.Addresses.FirstOrDefault(a => a.IsDefault)?.AddressLine ?? customer.Addresses.FirstOrDefault()?.AddressLine : null),
-                Country = newBranch.Country,
-                City = newBranch.City,
-                District = newBranch.District,
-                PostalCode = newBranch.PostalCode,
-                IsDefault = true,
-                IsBillingAddress = true,
-                IsShippingAddress = true
-            };
-
-            context.CustomerBranchAddresses.Add(address);
-            // This is a second save, so if it fails the branch already exists without its address.
-            await context.SaveChangesAsync();
-            
-            LoggingService.Instance.Info("CreateSalesOrder", $"Yeni şube kaydedildi: {newBranch.Name} (ID: {newBranch.Id}), Parent: {safeParentId}");
-
-            // The list is reloaded before selecting so the new branch can be found by id.
-            await LoadCustomerBranchesAsync(safeParentId.Value);
-            SelectedBranch = CustomerBranches.FirstOrDefault(b => b.Id == newBranch.Id);
-            IsNewBranchMode = false;
-            ClearNewBranchFields();
-
-            _branchMenuPanel?.Clear();
-            SetSuccess("Şube başarıyla oluşturuldu ve seçildi.");
-        }
-        catch (Exception ex)
-        {
-            System.Windows.MessageBox.Show($"Şube kaydedilirken hata: {ex.Message}", "Hata", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
         }
     }
 

@@ -81,7 +81,7 @@ public partial class DispatchListDetailViewModel : PageViewModel
                 ItemCount = grup.Count(),
                 PreparedCount = grup.Count(i =>
                     i.ItemStatus == DispatchItemStatus.Prepared ||
-                    i.ItemStatus == DispatchItemStatus.OutForDelivery ||
+                    i.ItemStatus == DispatchItemStatus.Loaded ||
                     i.ItemStatus == DispatchItemStatus.Delivered),
                 QuantitySummary = MiktarOzeti(grup),
                 DominantStatus = dominant,
@@ -105,7 +105,7 @@ public partial class DispatchListDetailViewModel : PageViewModel
         // data, unless the list is Cancelled.
         ShowLotColumns = kalemler.Any(i => i.HasLotInfo) ||
                          (Status != DispatchListStatus.Draft
-                          && Status != DispatchListStatus.Awaiting
+                          && Status != DispatchListStatus.Confirmed
                           && Status != DispatchListStatus.Cancelled);
         TotalQuantitySummary = MiktarOzeti(kalemler);
         // This must run after every item's Grup is set, because the item view sorts by

@@ -79,14 +79,14 @@ public partial class DispatchListDetailViewModel : PageViewModel
             TotalItems = aktifKalemler.Count;
             PreparedItems = aktifKalemler.Count(i =>
                 i.ItemStatus == DispatchItemStatus.Prepared
-                || i.ItemStatus == DispatchItemStatus.Dispatched
-                || i.ItemStatus == DispatchItemStatus.Completed);
+                || i.ItemStatus == DispatchItemStatus.Loaded
+                || i.ItemStatus == DispatchItemStatus.Delivered);
             PendingItems = aktifKalemler.Count(i =>
                 i.ItemStatus == DispatchItemStatus.Pending
-                || i.ItemStatus == DispatchItemStatus.Ready);
+                || i.ItemStatus == DispatchItemStatus.Prepared);
             CancelledItems = aktifKalemler.Count(i =>
                 i.ItemStatus == DispatchItemStatus.Cancelled
-                || i.ItemStatus == DispatchItemStatus.Refused);
+                || i.ItemStatus == DispatchItemStatus.Returned);
 
             // Cancelled and refused lines are left out of the percentage base. For example, 10
             // lines with 2 cancelled and 4 prepared gives 4 / 8 × 100 = 50. When every line is
@@ -168,8 +168,8 @@ public partial class DispatchListDetailViewModel : PageViewModel
 
             DispatchDeliveryNotes = new ObservableCollection<DispatchDraftNoteDto>(irsaliyeler);
 
-            // Stok Kararı kartı yalnız Completed'te
-            if (liste.Status == DispatchListStatus.Completed)
+            // Stok Kararı kartı yalnız stok kararı bekleyen listede
+            if (liste.Status == DispatchListStatus.StockCorrectionPending)
             {
                 // Taslak irsaliye satırları
                 var satirIds = aktifKalemler
@@ -186,9 +186,8 @@ public partial class DispatchListDetailViewModel : PageViewModel
 
                 var notlar = irsaliyeler.ToDictionary(n => n.Id);
 
-                // Refused lines stay in the decision table, while cancelled ones are dropped. This
-                // order differs from the item list: it sorts by customer, then order, then
-                // product, not by route.
+                // Cancelled lines are dropped. This order differs from the item list: it sorts by
+                // customer, then order, then product, not by route.
                 var kararlar = aktifKalemler
                     .Where(i => i.ItemStatus != DispatchItemStatus.Cancelled)
                     .OrderBy(i => i.Customer?.CompanyName)
@@ -196,42 +195,30 @@ public partial class DispatchListDetailViewModel : PageViewModel
                     .ThenBy(i => i.Product?.ProductName)
                     .Select(i =>
                     {
-                        // A line counts as delivered only when its linked draft note line was
-                        // loaded. A missing link or a deleted detail row leaves the delivered
-                        // amount at zero.
+                        // The draft quantity is the linked draft note line's quantity; only a line of
+                        // a note still in Draft can be edited here.
                         var ts = i.DeliveryNoteDetailId.HasValue
                             && taslakSatirlar.TryGetValue(i.DeliveryNoteDetailId.Value, out var satir)
                                 ? satir
                                 : null;
-                        var satirVar = ts != null;
-                        decimal teslim = satirVar ? ts!.QuantityShipped : decimal.Zero;
-                        // The returned quantity is taken only from notes whose status is
-                        // Completed. Other notes add nothing, even if they already hold a returned
-                        // amount. Cancelled notes were filtered out of the note list and so are
-                        // never found here.
-                        decimal iade = satirVar && notlar.TryGetValue(ts!.DeliveryNoteId, out var doc)
-                            && doc.Status == DeliveryNoteStatus.Completed
-                                ? doc.ReturnedQuantity
-                                : decimal.Zero;
-                        DeliveryNoteDetail? f = null;
+                        var doc = ts != null && notlar.TryGetValue(ts.DeliveryNoteId, out var n) ? n : null;
                         return new StockDecisionRow
                         {
-                            StockItemId = i.Id,
+                            DispatchItemId = i.Id,
                             CustomerName = i.Customer?.CompanyName ?? "",
+                            BranchName = i.SalesOrder?.CustomerBranch?.CompanyName ?? "",
                             OrderNumber = i.SalesOrder?.OrderNumber ?? "",
                             ProductCode = i.Product?.ProductCode ?? "",
                             ProductName = i.Product?.ProductName ?? "",
                             UnitCode = i.Unit?.UnitCode ?? "",
+                            DeliveryNoteNumber = doc?.DeliveryNoteNumber ?? "",
                             OrderedQuantity = i.OrderedQuantity,
                             PreparedQuantity = i.PreparedQuantity,
-                            DeliveredQuantity = teslim,
-                            ReturnedQuantity = iade,
-                            DecidedAction = StockResolution.MevcutKararAction(i.Status, f, teslim),
-                            RejectedQuantity = f?.RejectedQuantity ?? decimal.Zero,
-                            DefectiveAction = (int?)f?.DefectiveDisposition ?? 0,
-                            DefectiveQuantity = f?.DefectiveQuantity ?? decimal.Zero,
-                            WasteQuantity = f?.WasteQuantity ?? decimal.Zero,
-                            WasteReason = f?.WasteReason ?? ""
+                            DraftQuantity = ts?.QuantityShipped,
+                            OriginalDraftQuantity = ts?.QuantityShipped,
+                            DeliveryNoteId = ts?.DeliveryNoteId,
+                            DeliveryNoteDetailId = ts?.Id,
+                            IsEditable = doc?.Status == DeliveryNoteStatus.Draft
                         };
                     })
                     .ToList();
@@ -307,8 +294,8 @@ public partial class DispatchListDetailViewModel : PageViewModel
                     AddressId = addr?.Id,
                     ItemCount = grup.Count(),
                     PreparedCount = grup.Count(i => i.ItemStatus == DispatchItemStatus.Prepared
-                                                 || i.ItemStatus == DispatchItemStatus.Dispatched
-                                                 || i.ItemStatus == DispatchItemStatus.Completed)
+                                                 || i.ItemStatus == DispatchItemStatus.Loaded
+                                                 || i.ItemStatus == DispatchItemStatus.Delivered)
                 };
                 routePoints.Add(rp);
             }

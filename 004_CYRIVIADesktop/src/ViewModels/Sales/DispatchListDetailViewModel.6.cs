@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
+using CommunityToolkit.Mvvm.Input;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using CYRIVIA.Domain.Entities.Sales;
@@ -17,6 +18,7 @@ namespace CYRIVIA.Desktop.ViewModels.Sales
         /// Nothing is written until the user confirms the preview, and any exception ends in an
         /// error box instead of escaping the command.
         /// </summary>
+        [RelayCommand]
         private async Task BulkInvoice()
         {
             if (DispatchListId <= 0) return;
@@ -32,7 +34,7 @@ namespace CYRIVIA.Desktop.ViewModels.Sales
                     .ToListAsync();
                 // Only Approved notes are sent to the invoice service; Draft notes are counted
                 // here only so both dialogs can say they were left out.
-                var approvedIds = deliveryNoteIds.Where(n => n.Status == Domain.Enums.DeliveryNoteStatus.Approved)
+                var approvedIds = deliveryNoteIds.Where(n => n.Status == Domain.Enums.DeliveryNoteStatus.Confirmed)
                     .Select(n => n.Id).ToList();
                 var draftCount = deliveryNoteIds.Count(n => n.Status == Domain.Enums.DeliveryNoteStatus.Draft);
 

@@ -174,10 +174,10 @@ public partial class DispatchListDetailViewModel : PageViewModel
     /// </summary>
     public bool RotaYazilabilir => Status switch
     {
-        DispatchListStatus.OnRoad => false,
-        DispatchListStatus.Completed => false,
+        DispatchListStatus.Shipped => false,
+        DispatchListStatus.Delivered => false,
         DispatchListStatus.Cancelled => false,
-        DispatchListStatus.SplitCompleted => false,
+        DispatchListStatus.PartialDelivery => false,
         _ => true,
     };
 
@@ -369,7 +369,7 @@ public partial class DispatchListDetailViewModel : PageViewModel
     {
         try
         {
-            var noktalar = Infrastructure.Services.GeocodingService.DecodePolyline(encoded);
+            var noktalar = Infrastructure.Services.GeocodingService.PolylineCoz(encoded);
             // An empty decode or any exception gives null, so callers see one "no polyline" case.
             return noktalar.Count > 0 ? noktalar : null;
         }
@@ -500,7 +500,7 @@ public partial class DispatchListDetailViewModel : PageViewModel
     [ObservableProperty] private string? _stockDecisionNote;
 
     /// <summary>Stok karar paneli yalnız "Stok bekleniyor" statüsündeki listelerde görünür.</summary>
-    public bool IsStockDecisionPanelVisible => Status == DispatchListStatus.AwaitingStock;
+    public bool IsStockDecisionPanelVisible => Status == DispatchListStatus.StockCorrectionPending;
 
     /// <summary>Stok kararı yalnız yönetici veya sipariş onay yetkisi olan kullanıcıya açıktır.</summary>
     public bool CanDecideStock =>

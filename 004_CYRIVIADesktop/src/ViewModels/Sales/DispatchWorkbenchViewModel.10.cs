@@ -8,19 +8,13 @@ using System.Windows;
 using Microsoft.EntityFrameworkCore;
 using CommunityToolkit.Mvvm.Input;
 using CYRIVIA.Application.Common;
-using CYRIVIA.Application.DTOs.Collections;
 using CYRIVIA.Application.DTOs.Sales;
 using CYRIVIA.Domain.Entities.Sales;
 using CYRIVIA.Domain.Entities.CRM;
 using CYRIVIA.Domain.Entities;
-using CYRIVIA.Desktop.Services.Framework;
 using CYRIVIA.Domain.Entities.MDM;
-using CYRIVIA.Desktop.Services.Hr;
-using CYRIVIA.Desktop.ViewModels.Framework;
 using CYRIVIA.Desktop.ViewModels.Logistics;
 using CYRIVIA.Infrastructure.Data;
-using CYRIVIA.Infrastructure.Data.Seeding.Support;
-using CYRIVIA.Infrastructure.Services.Collections;
 using CYRIVIA.Infrastructure.Services.Sales;
 
 namespace CYRIVIA.Desktop.ViewModels.Sales
@@ -31,7 +25,7 @@ namespace CYRIVIA.Desktop.ViewModels.Sales
         /// Reloads the pool and puts the quantities already assigned to the load back on the
         /// matching new lines, matched by SalesOrderDetailId.
         /// </summary>
-        private async Task HavuzuDuzenlenebilirHaleGetirAsync(CyriviaDbContext ctx)
+        private async Task RefreshPoolAsync(CyriviaDbContext ctx)
         {
             // The old line objects are captured before the reload because the reload replaces
             // PoolOrders and the old values would be lost.
@@ -59,12 +53,12 @@ namespace CYRIVIA.Desktop.ViewModels.Sales
                     foreach (var (eski, miktar) in eskiler)
                     {
                         // An old quantity is restored only if the line still exists, still has
-                        // remaining cases and can take the whole old amount; otherwise that line
+                        // plannable cases and can take the whole old amount; otherwise that line
                         // stays unassigned rather than being partly filled.
                         if (yeniSatirlar.TryGetValue(eski.SalesOrderDetailId, out var yeni)
-                            && yeni.RemainingCases > 0 && yeni.RemainingBoxesForEntry >= miktar)
+                            && yeni.PlannableCases > 0 && yeni.PlannableQuantity >= miktar)
                         {
-                            yeni.AssignedQuantity = miktar;
+                            yeni.DuzenlemedenYukle(miktar);
                         }
                     }
                 });
@@ -134,7 +128,7 @@ namespace CYRIVIA.Desktop.ViewModels.Sales
                 // Zero or negative branch ids are treated as no branch.
                 var mevcutSubeId = siparis.CustomerBranchId is { } sb and > 0 ? sb : (int?)null;
                 if (mevcutSubeId.HasValue
-                    && !secenekler.Any(s => s.SubeId == mevcutSubeId.Value))
+                    && !secenekler.Any(s => s.Id == mevcutSubeId.Value))
                 {
                     // Şube kaydı müşterinin aktif şube listesinde yok: ya bulunamadı,
                     // ya silinmiş/pasif, ya başka cari'ye ait. Etikette ne olduğu YAZAR.
@@ -192,7 +186,7 @@ namespace CYRIVIA.Desktop.ViewModels.Sales
                 SubeModalMusteri = siparis.CustomerName;
                 SubeSecenekleri = new ObservableCollection<SubeSecenek>(secenekler);
                 // Falls back to the "no branch" entry when the current id is null or not present.
-                SeciliSube = secenekler.FirstOrDefault(s => s.SubeId == mevcutSubeId) ?? secenekler[0];
+                SeciliSube = secenekler.FirstOrDefault(s => s.Id == mevcutSubeId) ?? secenekler[0];
                 OnPropertyChanged(nameof(SubeBagiKaldirilacak));
                 IsSubeModalOpen = true;
             }

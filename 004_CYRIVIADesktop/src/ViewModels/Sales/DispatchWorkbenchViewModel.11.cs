@@ -73,7 +73,7 @@ public partial class DispatchWorkbenchViewModel : PageViewModel, INavigationGuar
     }
 
     /// <summary>Depo, araç ve şoför seçeneklerini yükler; zorla = true ise listeler dolu olsa da yeniden okunur ve önceki seçim korunur.</summary>
-    private async Task SecimListeleriniYukleAsync(CyriviaDbContext ctx, bool zorla)
+    private async Task SozlukleriYukleAsync(CyriviaDbContext ctx, bool zorla = false)
     {
         if (zorla || Warehouses.Count == 0)
         {

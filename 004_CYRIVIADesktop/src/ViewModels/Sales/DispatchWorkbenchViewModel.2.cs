@@ -8,7 +8,6 @@ using System.Windows;
 using System.Windows.Data;
 using CommunityToolkit.Mvvm.Input;
 using CYRIVIA.Application.Common;
-using CYRIVIA.Application.DTOs.Account;
 using CYRIVIA.Application.DTOs.Sales;
 using CYRIVIA.Application.Interfaces.Sales;
 using CYRIVIA.Domain.Entities.Sales;
@@ -17,7 +16,6 @@ using CYRIVIA.Domain.Helpers;
 using CYRIVIA.Infrastructure.Data;
 using CYRIVIA.Infrastructure.Services.Sales;
 using Microsoft.EntityFrameworkCore;
-using CYRIVIA.Desktop.Services.Sales;
 
 namespace CYRIVIA.Desktop.ViewModels.Sales
 {

@@ -399,7 +399,7 @@ public partial class DispatchWorkbenchViewModel : PageViewModel, INavigationGuar
             PaketModalHata = null;
             var urunler = satir is null
                 ? PoolOrders.SelectMany(o => o.Lines)
-                    .Where(l => l.Kaynak.PalletSize == 0 || l.Kaynak.UnitQuantity == 0)
+                    .Where(l => l.Kaynak.PalletUnknown || l.KoliBilinmiyor)
                     .GroupBy(l => l.ProductId).Select(g => g.First())
                     .OrderBy(l => l.ProductCode).ToList()
                 : new List<PoolLineItem> { satir };
@@ -421,17 +421,20 @@ public partial class DispatchWorkbenchViewModel : PageViewModel, INavigationGuar
 
             var paylar = paket.Data!.ToDictionary(p => p.ProductId);
             PaketDuzeltmeSatirlari = new ObservableCollection<PaketDuzeltmeSatiri>(
-                urunler.Select(l => new PaketDuzeltmeSatiri
+                urunler.Select(l =>
                 {
-                    ProductId = l.ProductId,
-                    ProductCode = l.ProductCode,
-                    ProductName = l.ProductName,
-                    UnitLabel = l.Kaynak.UnitLabel,
-                    PaletAdet = l.Kaynak.PalletSize == 0 ? "" : l.Kaynak.PalletSize.ToString(),
-                    PaleteKoli = l.Kaynak.UnitQuantity == 0 ? "" : l.Kaynak.UnitQuantity.ToString(),
-                    Hacim = paylar.TryGetValue(l.ProductId, out var p) && p.BirimHacmiM3 > 0
-                        ? p.BirimHacmiM3.ToString("0.####")
-                        : "0",
+                    paylar.TryGetValue(l.ProductId, out var p);
+                    return new PaketDuzeltmeSatiri
+                    {
+                        ProductId = l.ProductId,
+                        Kod = l.ProductCode,
+                        Ad = l.ProductName,
+                        KoliIci = p?.PackQuantity,
+                        PaletKoli = p?.CasesPerPallet,
+                        KoliIciDuzenlenebilir = p is not { PackQuantityKilitli: true },
+                        PaletDuzenlenebilir = p is not { CasesPerPalletKilitli: true },
+                        KilitNotu = p?.KilitNotu,
+                    };
                 })
                 .ToList());
             PaketModalBaslik = satir is null

@@ -519,8 +519,8 @@ public partial class DispatchWorkbenchViewModel : PageViewModel, INavigationGuar
                     District = SelectedDistrict?.Ad,
                     ProductId = SelectedProduct?.Id,
                     CustomerId = SelectedCustomer?.Id,
-                    DeliveryDateFrom = tarih.Baslangic,
-                    DeliveryDateTo = tarih.Bitis,
+                    DeliveryDateFrom = tarih.From,
+                    DeliveryDateTo = tarih.To,
                     HideFullyPlanned = true,
                     // Düzenlemede listenin kendi dilimleri havuzdan hariç tutulur.
                     ExcludeDispatchListId = _editListId,

@@ -56,7 +56,7 @@ public partial class DispatchWorkbenchViewModel : PageViewModel, INavigationGuar
             }
 
             // Sözlükler: depo, araç, şoför — ardından listenin deposu atanır.
-            await SozlukleriYukleAsync(ctx, seciliAracaGoreSofor: false);
+            await SozlukleriYukleAsync(ctx);
             // This guard keeps the WarehouseId change from acting like a user filter change while
             // the edit state is still being built.
             _filtreDolduruluyor = true;
@@ -72,7 +72,7 @@ public partial class DispatchWorkbenchViewModel : PageViewModel, INavigationGuar
                 if (arac is null)
                 {
                     arac = new VehicleSecenek(aracId, liste.VehiclePlate ?? "(plaka yok)", "", liste.VehicleCapacityM3,
-                        liste.VehicleCapacityPallets, liste.VehicleCapacityKg, DorseLazim: false, liste.TrailerPlate, Sablon: false);
+                        liste.VehicleCapacityPallets, liste.VehicleCapacityKg, Frigo: false, liste.TrailerPlate, Sablon: false);
                     AvailableVehicles.Add(arac);
                 }
                 SelectedVehicle = arac;
@@ -110,8 +110,8 @@ public partial class DispatchWorkbenchViewModel : PageViewModel, INavigationGuar
 
             // Kalemleri sipariş satırına göre topla — sepet havuz KURULDUKTAN SONRA doldurulur.
             _bekleyenKalemler = liste.Items
-                .Where(i => i.IsActive && !i.IsDeleted && i.SalesOrderDetailId is not null && i.OrderedQuantity > 0)
-                .GroupBy(i => i.SalesOrderDetailId!.Value)
+                .Where(i => i.IsActive && !i.IsDeleted && i.OrderedQuantity > 0)
+                .GroupBy(i => i.SalesOrderDetailId)
                 .Select(g => (Sid: g.Key, Miktar: g.Sum(x => x.OrderedQuantity)))
                 .ToList();
 

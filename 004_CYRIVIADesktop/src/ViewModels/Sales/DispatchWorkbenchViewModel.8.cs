@@ -2,56 +2,16 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Text.Json;
 using System.Windows;
-using CYRIVIA.Application.DTOs.Aracfiyat;
-using CYRIVIA.Application.DTOs.Logistics;
 using CYRIVIA.Application.DTOs.Sales;
 using CYRIVIA.Application.Interfaces;
 using CYRIVIA.Desktop.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using CYRIVIA.Desktop.ViewModels.Aracfiyat;
 
 namespace CYRIVIA.Desktop.ViewModels.Sales;
 
 public partial class DispatchWorkbenchViewModel : PageViewModel, INavigationGuard
 {
-    // ─── Adres/kargo içeriği ───
-    [ObservableProperty] private string? _adresIcerikKullanimNotu;
-    [ObservableProperty] private bool _adresIcerikPaylasimli;
-    [ObservableProperty] private string? _adresIcerikModalHata;
-
-    // ─── Senaryo (Scenario Planner) ───
-    [ObservableProperty] private bool _isScenarioPanelOpen;
-    [ObservableProperty] private ObservableCollection<DispatchScenarioDto> _scenarios = [];
-    [ObservableProperty] private ObservableCollection<string> _scenarioWarnings = [];
-    [ObservableProperty] private int _scenarioVehicleCount;
-
-    [ObservableProperty]
-    private bool _isEditMode;
-
-    [ObservableProperty]
-    private bool _isReadOnlyMode;
-
-    [ObservableProperty]
-    private string _editDispatchNumber = "";
-
-    [ObservableProperty]
-    private string _editStatusText = "Olusturuldu";
-
-    // ─── Kayıt Başarı Modalı ───
-    [ObservableProperty] private bool _isKayitBasariModalOpen;
-    [ObservableProperty] private DispatchListSummaryDto? _kaydedilenListe;
-    [ObservableProperty] private string _kayitBasariBaslik = "";
-    [ObservableProperty] private string _kayitBasariDurum = "";
-    [ObservableProperty] private string _kayitBasariNotu = "";
-    [ObservableProperty] private string _kayitBasariPlaka = "";
-    [ObservableProperty] private string _kayitBasariSurucu = "";
-    [ObservableProperty] private string _kayitBasariSayaclar = "";
-    [ObservableProperty] private string _kayitBasariEkNumaralar = "";
-    [ObservableProperty] private string _kayitBasariUyari = "";
-
-    [ObservableProperty] private bool _isLeaveConfirmOpen;
-
     partial void OnSelectedOrderChanged(PoolOrderItem? value)
     {
         // A null order gives an empty line list rather than null, so the lines grid always has a
@@ -69,8 +29,6 @@ public partial class DispatchWorkbenchViewModel : PageViewModel, INavigationGuar
         OnPropertyChanged(nameof(PaletEksikUrunSayisi));
         OnPropertyChanged(nameof(PaletDuzeltmeEtiketi));
     }
-
-    private bool _filtreDolduruluyor;
 
     partial void OnSelectedCityChanged(IlSecenek? value)
     {

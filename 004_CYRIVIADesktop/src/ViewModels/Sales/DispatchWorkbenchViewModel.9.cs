@@ -19,6 +19,21 @@ public partial class DispatchWorkbenchViewModel : PageViewModel, INavigationGuar
 
     public record IlceSecenek(string Ad);
 
+    public record BolgeSecenek(string Key, string Ad);
+
+    public record MusteriSecenek(int Id, string Ad);
+
+    public record DepoSecenek(int Id, string? Ad);
+
+    /// <summary>Araç seçeneği; şablon araç (plakasız kapasite tanımı) Sablon ile işaretlidir.</summary>
+    public record VehicleSecenek(int Id, string? Plaka, string Tip, decimal? M3, int? Palet, decimal? Kg, bool Frigo, string? Dorse, bool Sablon)
+    {
+        public string Gosterim => (string.IsNullOrWhiteSpace(Plaka) ? "(plakasız)" : Plaka) + (string.IsNullOrWhiteSpace(Tip) ? "" : " — " + Tip) + (Sablon ? " [şablon]" : "");
+    }
+
+    /// <summary>Şoför seçeneği; Id 0 kartı olmayan (elle girilen) şofördür, Not bunu açıklar.</summary>
+    public record SoforSecenek(int Id, string AdSoyad, string? TcNo, string? Telefon, string? Not);
+
     public partial record UrunSecenek(int Id, string Kod, string Ad)
     {
         public string Gosterim => Kod + " — " + Ad;

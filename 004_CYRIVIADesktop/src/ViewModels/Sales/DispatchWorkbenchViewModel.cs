@@ -1,7 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CYRIVIA.Application.DTOs.Sales;
-using CYRIVIA.Desktop.Utils;
 using CYRIVIA.Desktop.ViewModels.Shared;
 using CYRIVIA.Domain.Entities.Sales;
 using CYRIVIA.Infrastructure.Data;

@@ -28,19 +28,16 @@ namespace CYRIVIA.Desktop.ViewModels.Sales
         /// <param name="branchId">Şube tercihi; null ise cari hesaba düşülür.</param>
         /// <param name="korunacakAdresId">Satırdan yüklenirken veritabanında kayıtlı, önceden seçili adres Id'si.</param>
         private async Task LoadShippingAddressesAsync(
-            int? branchId,
             int customerId,
-            int? cascadeVersion = null,
-            int? korunacakAdresId = null)
+            int? branchId,
+            int? korunacakAdresId = null,
+            int? cascadeVersion = null)
         {
             try
             {
                 await using var context = await _dbContextFactory.CreateDbContextAsync();
 
-                Task<List<Address>> AdresleriGetirAsync(int cariId) => context.Addresses
-                    .AsNoTracking()
-                    .Where(a => a.CustomerId == cariId && !a.IsDeleted)
-                    .ToListAsync();
+                Task<List<Address>> AdresleriGetirAsync(int cariId) => LoadShippingAddressesAsync(context, cariId);
 
                 var adreslerKaynak = new List<Address>();
                 // A branch id equal to the customer id is the same account, so only the customer

@@ -2,13 +2,12 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using System.Collections.ObjectModel;
 using System.Linq;
-using CYRIVIA.Desktop.Commands;
 using CYRIVIA.Domain.Entities.Customer;
 using CYRIVIA.Domain.Entities.Sales;
 using CYRIVIA.Domain.Entities.MDM;
+using CYRIVIA.Domain.Enums;
 using CYRIVIA.Infrastructure.Data;
 using Microsoft.EntityFrameworkCore;
-using CYRIVIA.Desktop.Extensions;
 using Microsoft.Extensions.DependencyInjection;
 using CYRIVIA.Desktop.ViewModels.MDM;
 using CYRIVIA.Application.Interfaces;
@@ -25,7 +24,7 @@ namespace CYRIVIA.Desktop.ViewModels.Sales
             // SADECE bagimsiz ana kayitlar: alt bayinin genis arama/kopya secicisine
             // "Alt Bayi" olarak sızmaması ve ust-alt ikiletmesi icin ParentCustomerId==null.
             var customers = await context.BusinessPartners.AsNoTracking()
-                .Where(c => c.IsActive && !c.IsDeleted && (c.PartnerType == PartnerType.Customer || c.PartnerType == PartnerType.Both) && c.ParentCustomerId == null)
+                .Where(c => c.IsActive && !c.IsDeleted && (c.PartnerType == BusinessPartnerType.Customer || c.PartnerType == BusinessPartnerType.Both) && c.ParentCustomerId == null)
                 .OrderBy(c => c.CompanyName)
                 .ToListAsync();
 

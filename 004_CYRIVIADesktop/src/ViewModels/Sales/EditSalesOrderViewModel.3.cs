@@ -7,11 +7,9 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CYRIVIA.Application.Common;
 using CYRIVIA.Application.DTOs.Sales;
-using CYRIVIA.Application.Helpers;
 using CYRIVIA.Application.Interfaces;
 using CYRIVIA.Desktop.Helpers;
 using CYRIVIA.Desktop.Services;
-using CYRIVIA.Domain.Entities.Catalog;
 using CYRIVIA.Domain.Entities.Finance;
 using CYRIVIA.Domain.Entities.Integration;
 using CYRIVIA.Domain.Entities.MDM;
@@ -96,7 +94,7 @@ public partial class EditSalesOrderViewModel
                 // order id. A payment with the same document number under another customer would
                 // also match.
                 var transactions = await context.CurrentAccountTransactions
-                    .Where(t => t.AccountType == AccountType.Customer
+                    .Where(t => t.AccountType == CurrentAccountType.Customer
                         && invoiceNumbers.Contains(t.DocumentNumber)
                         && !t.IsDeleted)
                     .OrderByDescending(t => t.TransactionDate)
@@ -124,7 +122,7 @@ public partial class EditSalesOrderViewModel
             TotalPaid = invoices.Sum(i => i.PaidAmount);
             // İade toplamı: stoğa işlenmiş iadelerin tutarı
             TotalReturned = returns
-                .Where(r => r.Status == Domain.Enums.ReturnStatus.InventoryProcessed)
+                .Where(r => r.Status == Domain.Enums.ReturnStatus.Processed)
                 .Sum(r => r.TotalAmount);
             // TotalRemaining has no setter of its own, so its change is raised by hand after its
             // inputs are updated.

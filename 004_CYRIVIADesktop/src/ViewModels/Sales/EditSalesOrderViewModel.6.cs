@@ -26,51 +26,6 @@ public partial class EditSalesOrderViewModel : PageViewModel, INavigationGuard, 
     private ObservableCollection<EDeliveryNote> _relatedEDeliveryNotes = [];
 
     [ObservableProperty]
-    private bool _hasReturns;
-
-    [ObservableProperty]
-    private bool _hasDeliveryStep;
-
-    [ObservableProperty]
-    private bool _hasInvoiceStep;
-
-    [ObservableProperty]
-    private bool _hasEInvoiceStep;
-
-    [ObservableProperty]
-    private bool _hasPaymentStep;
-
-    [ObservableProperty]
-    private DateTime? _deliveryStepDate;
-
-    [ObservableProperty]
-    private DateTime? _invoiceStepDate;
-
-    [ObservableProperty]
-    private DateTime? _eInvoiceStepDate;
-
-    [ObservableProperty]
-    private DateTime? _paymentStepDate;
-
-    [ObservableProperty]
-    private decimal _totalInvoiced;
-
-    [ObservableProperty]
-    private decimal _totalPaid;
-
-    [ObservableProperty]
-    private decimal _totalReturned;
-
-    [ObservableProperty]
-    private int _selectedRelatedTabIndex;
-
-    [ObservableProperty]
-    private DeliveryNote? _selectedRelatedDeliveryNote;
-
-    [ObservableProperty]
-    private SalesInvoice? _selectedRelatedInvoice;
-
-    [ObservableProperty]
     private ObservableCollection<BusinessPartner> _customers = [];
 
     [ObservableProperty]
@@ -90,9 +45,6 @@ public partial class EditSalesOrderViewModel : PageViewModel, INavigationGuard, 
 
     [ObservableProperty]
     private ObservableCollection<PaymentTerm> _paymentTerms = [];
-
-    [ObservableProperty]
-    private bool _isLeaveConfirmOpen;
 
     #endregion
 

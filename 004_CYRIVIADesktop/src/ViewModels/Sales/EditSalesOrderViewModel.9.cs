@@ -18,7 +18,7 @@ namespace CYRIVIA.Desktop.ViewModels.Sales
         /// rely on change tracking. If the order is missing, only the error is set and every field
         /// keeps its previous value.
         /// </summary>
-        private async Task LoadOrderAsync(int orderId)
+        private async Task LoadOrderCoreAsync(int orderId)
         {
             await using var db = await _dbContextFactory.CreateDbContextAsync();
 
@@ -122,7 +122,7 @@ namespace CYRIVIA.Desktop.ViewModels.Sales
                     }
                 }
 
-                SelectedContact = CustomerContacts.FirstOrDefault(c => c.Id == order.CustomerContactId);
+                SelectedContact = CustomerContacts.FirstOrDefault(c => c.Id == order.ApprovedByContactId);
             }
 
             EditingDetails = new ObservableCollection<SalesOrderDetail>(order.Details.OrderBy(d => d.LineNumber));

@@ -8,11 +8,8 @@ using CYRIVIA.Domain.Enums;
 using CYRIVIA.Application.Interfaces;
 using CYRIVIA.Application.Interfaces.MDM;
 using CYRIVIA.Application.Interfaces.Sales;
-using CYRIVIA.Application.Interfaces.Shipping;
 using CYRIVIA.Application.DTOs.MDM;
 using CYRIVIA.Desktop.Services;
-using CYRIVIA.Desktop.Services.Printing;
-using CYRIVIA.Infrastructure.Services.Printing;
 using CYRIVIA.Desktop.Helpers;
 using CYRIVIA.Application.DTOs.Sales;
 using System.Windows;
@@ -21,8 +18,6 @@ using CYRIVIA.Reporting.Sales;
 using Microsoft.Extensions.DependencyInjection;
 using System.Threading.Tasks;
 using CYRIVIA.Application.Common;
-using CYRIVIA.Application.DTOs.Logistics;
-using CYRIVIA.Desktop.Controls.Messages;
 using CYRIVIA.Desktop.Controls.Invoice;
 
 namespace CYRIVIA.Desktop.ViewModels.Sales
@@ -46,6 +41,198 @@ namespace CYRIVIA.Desktop.ViewModels.Sales
 
         private Task EnsurePackageOptionsLoadedAsync(IEnumerable<int> productIds) =>
             AmbalajCozumu.TanimlariYukleAsync(_packageDefinitionProvider, _packageOptionsByProduct, productIds, "EditSalesOrder");
+
+        private readonly Dictionary<int, List<PackageDefinitionDto>> _packageOptionsByProduct = new();
+        // Per-line state is keyed by the line instance; the cascade guard drops results of an
+        // earlier customer selection.
+        private readonly Dictionary<SalesOrderDetail, int?> _rowPackageSnapshot = new();
+        private readonly Dictionary<object, int> _lineRepriceTokens = new();
+        private readonly Dictionary<object, decimal> _lastResolvedPrice = new();
+        private readonly CascadeGuard _customerCascade = new();
+        private HashSet<int> _assignedProductIds = new();
+        private Dictionary<SalesOrderDetail, OriginalLineValues> _originalDetailValues = new();
+
+        public EditSalesOrderViewModel(
+            IDbContextFactory<CyriviaDbContext> dbContextFactory,
+            IPriceService priceService,
+            ISalesOrderService salesOrderService,
+            ICustomerDiscountService discountService,
+            IServiceProvider serviceProvider,
+            IAuthService authService,
+            IPackageDefinitionProvider packageDefinitionProvider)
+            : base("Sipariş Düzenle", "Satış siparişi düzenleme", "CartOutline")
+        {
+            _dbContextFactory = dbContextFactory;
+            _priceService = priceService;
+            _salesOrderService = salesOrderService;
+            _discountService = discountService;
+            _serviceProvider = serviceProvider;
+            _authService = authService;
+            _packageDefinitionProvider = packageDefinitionProvider;
+        }
+
+        /// <summary>Siparişi, seçim listelerini ve bağlı belgeleri yükler.</summary>
+        public async Task InitializeAsync(int salesOrderId)
+        {
+            EditingSalesOrderId = salesOrderId;
+            IsLoading = true;
+            ClearError();
+            try
+            {
+                await LoadLookupsAsync();
+                await LoadOrderAsync(salesOrderId);
+                await LoadAssignedProductsAsync();
+                await LoadRelatedDocumentsAsync(salesOrderId);
+                _originalSnapshot = CreateSnapshot();
+            }
+            catch (Exception ex)
+            {
+                SetError($"Sipariş yüklenirken hata: {ex.Message}");
+            }
+            finally
+            {
+                IsLoading = false;
+            }
+        }
+
+        [ObservableProperty]
+        private string? _orderNumber;
+
+        // Totals over the lines that carry a product; the empty template row does not count.
+        public decimal OrderSubtotal => EditingDetails?.Where(d => d.ProductId > 0).Sum(d => d.OrderedQuantity * d.UnitPrice) ?? 0m;
+        public decimal OrderDiscountTotal => EditingDetails?.Where(d => d.ProductId > 0).Sum(d => d.DiscountAmount) ?? 0m;
+        public decimal OrderTaxTotal => EditingDetails?.Where(d => d.ProductId > 0).Sum(d => d.TaxAmount) ?? 0m;
+        public decimal OrderGrandTotal => EditingDetails?.Where(d => d.ProductId > 0).Sum(d => d.LineTotalWithTax) ?? 0m;
+        public decimal TotalRemaining => TotalInvoiced - TotalPaid - TotalReturned;
+        public bool ShowRelatedSection => HasDeliveryNotes || HasInvoices || HasReturns;
+
+        private void RecalculateTotals()
+        {
+            foreach (var d in (EditingDetails ?? []).Where(d => d.ProductId > 0))
+                RecalcLine(d);
+            OnPropertyChanged(nameof(OrderSubtotal));
+            OnPropertyChanged(nameof(OrderDiscountTotal));
+            OnPropertyChanged(nameof(OrderTaxTotal));
+            OnPropertyChanged(nameof(OrderGrandTotal));
+            OnPropertyChanged(nameof(TaxRows));
+        }
+
+        public void NotifyTotalsChanged() => RecalculateTotals();
+
+        private async Task LoadPartyStatsAsync(int customerId, int? branchId = null)
+        {
+            try
+            {
+                var stats = await OrderStatsProvider.GetPartyStatsAsync(_dbContextFactory, customerId, branchId);
+                // Only applied while the same customer / branch is still selected.
+                if (branchId.HasValue) { if (SelectedBranch?.Id == branchId.Value) BranchStats = stats; }
+                else if (SelectedCustomer?.Id == customerId) CustomerStats = stats;
+            }
+            catch
+            {
+                // İstatistikler opsiyonel.
+            }
+        }
+
+        private async Task LoadProductInfoAsync(int productId, int customerId)
+        {
+            try
+            {
+                var info = await OrderStatsProvider.GetProductInfoAsync(_dbContextFactory, productId, customerId);
+                if (SelectedDetail?.ProductId == productId && SelectedCustomer?.Id == customerId) ProductInfo = info;
+            }
+            catch
+            {
+            }
+        }
+
+        /// <summary>
+        /// Müşteri iskonto anlık görüntüsünden satırın iskontosu: ürün > kategori > genel (aktif,
+        /// tarihte geçerli, miktar aralığında). Kademeler bileşik uygulanır: %10 + %5 = %14,5.
+        /// </summary>
+        private static (decimal Total, List<decimal> Tiers) SnapshotIskontoCoz(
+            List<CustomerDiscountDto> discounts, int productId, int? categoryId, decimal quantity, decimal unitPrice)
+        {
+            var today = DateTime.Today;
+            var valid = discounts.Where(d => d.IsActive && d.EffectiveDate <= today
+                && (d.ExpiryDate == null || d.ExpiryDate >= today)
+                && (d.MinQuantity == null || quantity >= d.MinQuantity)
+                && (d.MaxQuantity == null || quantity <= d.MaxQuantity)).ToList();
+            var discount = valid.FirstOrDefault(d => d.DiscountType == CustomerDiscountType.PRODUCT && d.ProductId == productId)
+                ?? valid.FirstOrDefault(d => d.DiscountType == CustomerDiscountType.CATEGORY && categoryId != null && d.CategoryId == categoryId)
+                ?? valid.FirstOrDefault(d => d.DiscountType == CustomerDiscountType.GENERAL);
+            if (discount == null) return (0m, new List<decimal>());
+
+            var tiers = discount.Tiers.Count > 0
+                ? discount.Tiers.OrderBy(t => t.TierSequence).Select(t => t.DiscountPercentage).Where(p => p > 0).ToList()
+                : new[] { discount.Discount1Percentage, discount.Discount2Percentage, discount.Discount3Percentage }.Where(p => p > 0).ToList();
+            var multiplier = tiers.Aggregate(1m, (m, t) => m * (1m - t / 100m));
+            return (Math.Round((1m - multiplier) * 100m, 2), tiers);
+        }
+
+        // === Değişiklik takibi ===
+
+        private void StoreOriginalDetailValues() =>
+            _originalDetailValues = EditingDetails.Where(d => d.ProductId > 0).ToDictionary(d => d, d => new OriginalLineValues(
+                d.CaseQuantity, d.UnitsPerCase, d.ExtraQuantity, d.OrderedQuantity, d.UnitPrice,
+                d.DiscountPercentage, d.TaxRate, d.LineTotal, d.LineTotalWithTax));
+
+        /// <summary>Başlık alanları ve satırların karşılaştırılabilir anlık görüntüsü.</summary>
+        private Dictionary<string, object> CreateSnapshot() => new()
+        {
+            ["Customer"] = SelectedCustomer?.Id ?? 0,
+            ["Branch"] = SelectedBranch?.Id ?? 0,
+            ["Address"] = SelectedShippingAddress?.Id ?? 0,
+            ["PaymentTerm"] = SelectedPaymentTerm?.Id ?? 0,
+            ["Currency"] = SelectedCurrency?.Id ?? 0,
+            ["Delivery"] = RequestedDeliveryDate,
+            ["Notes"] = Notes ?? "",
+            ["PO"] = CustomerPOReference ?? "",
+            ["Lines"] = string.Join(";", EditingDetails.Where(d => d.ProductId > 0).Select(d =>
+                $"{d.ProductId}|{d.OrderedQuantity}|{d.UnitPrice}|{d.DiscountPercentage}|{d.PackageDefinitionId}"))
+        };
+
+        private bool HasUnsavedChanges()
+        {
+            if (_originalSnapshot == null || !CanSave) return false;
+            var now = CreateSnapshot();
+            return now.Any(kv => !_originalSnapshot.TryGetValue(kv.Key, out var old) || !Equals(old, kv.Value));
+        }
+
+        public void RequestLeave(Action onConfirmLeave)
+        {
+            if (!HasUnsavedChanges()) { onConfirmLeave(); return; }
+            _pendingLeaveAction = onConfirmLeave;
+            IsLeaveConfirmOpen = true;
+        }
+
+        [RelayCommand]
+        private async Task LeaveWithSaveAsync()
+        {
+            await SaveAsync();
+            IsLeaveConfirmOpen = false;
+            var action = _pendingLeaveAction;
+            _pendingLeaveAction = null;
+            // A failed save keeps the user on the screen with the error.
+            if (!HasError) action?.Invoke();
+        }
+
+        [RelayCommand]
+        private void LeaveWithoutSave()
+        {
+            IsLeaveConfirmOpen = false;
+            _originalSnapshot = null;
+            var action = _pendingLeaveAction;
+            _pendingLeaveAction = null;
+            action?.Invoke();
+        }
+
+        [RelayCommand]
+        private void CancelLeave()
+        {
+            IsLeaveConfirmOpen = false;
+            _pendingLeaveAction = null;
+        }
 
         [ObservableProperty]
         private int _editingSalesOrderId;
@@ -476,7 +663,7 @@ namespace CYRIVIA.Desktop.ViewModels.Sales
                             // its current UnitPrice is kept.
                             if (products.TryGetValue(line.ProductId, out var product))
                                 priceByLine[line] = await _priceService.GetGuncelBirimFiyatAsync(
-                                    product, customer.GeneralManager, customer.FinanceOfficer, readScope, customer.Id, SelectedBranch?.Id);
+                                    product, null, null, readScope, customer.Id, SelectedBranch?.Id);
                         }
                         catch { /* swallow — line keeps existing price */ }
                     }
@@ -485,10 +672,12 @@ namespace CYRIVIA.Desktop.ViewModels.Sales
                 {
                     try
                     {
-                        using var ctx = await _dbContextFactory.CreateDbContextAsync();
-                        discounts = await CyriviaDbContext.DeferCacheWritesAsync(ct =>
-                            Queries.SatisSiparisInternal.SnapshotLoadAsync(ctx, _discountService, customer.Id, ct));
-                        discountSnapshotOk = true;
+                        var snapshot = await _discountService.GetCustomerDiscountsAsync(customer.Id);
+                        if (snapshot.IsSuccess && snapshot.Data != null)
+                        {
+                            discounts = snapshot.Data;
+                            discountSnapshotOk = true;
+                        }
                     }
                     catch { /* swallow — iskonto atlanır, fiyat/adet bozulmaz */ }
                 }));

@@ -62,7 +62,7 @@ public partial class LoadCheckRow : ObservableObject
 
     // Sayıma kapalı kalemde gösterilen kilit gerekçesi.
     public string KilitNedeni => SayimaAcik ? "" :
-        ItemStatus == (int)DispatchItemStatus.IrsaliyeEdildi
+        ItemStatus == (int)DispatchItemStatus.Prepared
             ? (string.IsNullOrEmpty(DeliveryNoteNumber)
                 ? "İrsaliyesi onaylı/geçersiz — sayım değiştirilemez"
                 : $"İrsaliye {DeliveryNoteNumber} onaylı — sayım değiştirilemez")

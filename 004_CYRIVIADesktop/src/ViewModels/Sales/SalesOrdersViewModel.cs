@@ -110,7 +110,13 @@ public partial class SalesOrdersViewModel : PageViewModel, ICariyeGoreSuzulebili
     }
 
     [RelayCommand]
-    private void NewOrder() => Main.NavigateTo(typeof(CreateSalesOrderViewModel), null, isSubPage: true);
+    private async Task NewOrderAsync()
+    {
+        // The form loads its lookups before it shows (navigation alone starts no loader).
+        var form = _serviceProvider.GetRequiredService<CreateSalesOrderViewModel>();
+        await form.InitializeAsync();
+        await Main.ShowPageAsync(form, isSubPage: true);
+    }
 
     [RelayCommand]
     private async Task EditOrderAsync()

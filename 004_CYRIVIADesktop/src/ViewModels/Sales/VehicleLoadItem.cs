@@ -78,7 +78,7 @@ namespace CYRIVIA.Desktop.ViewModels.Sales
         {
             var toplam = DispatchCapacityCalculator.Aggregate(Lines.Select(l =>
             {
-                DispatchCapacityCalculator.LineResult res = l.Kaynak;
+                var res = l.Kaynak;
                 // The unknown flags are passed through unscaled, so even a partly assigned line
                 // still marks its totals as uncertain.
                 return new DispatchCapacityCalculator.LineResult

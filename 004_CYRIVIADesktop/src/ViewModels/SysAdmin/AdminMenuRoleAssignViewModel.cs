@@ -4,9 +4,6 @@ using Microsoft.Extensions.DependencyInjection;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CYRIVIA.Domain.Entities.HR;
-using CYRIVIA.Application.DTOs.Role;
-using CYRIVIA.Shared.Permissions;
-using CYRIVIA.Shared.Services;
 using CYRIVIA.Desktop.Services;
 using CYRIVIA.Infrastructure.Data;
 

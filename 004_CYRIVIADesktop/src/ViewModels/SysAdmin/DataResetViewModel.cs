@@ -123,8 +123,8 @@ public partial class DataResetViewModel : PageViewModel
                 // completed task, so the reset still reports success with no log entry.
                 await (Infrastructure.Services.SystemAdmin.IslemGunlugu.Aktif?.TryKaydetAsync(
                     "Sistem", "Delete", "TransactionData",
-                    description: $"Hareket verileri sıfırlandı ({DatabaseName}): {r.ClearedTables} tablo / {r.DeletedRows:N0} satır silindi, {r.BalanceResets} bakiye 0'landı{(r.Reseeded ? ", ID'ler 1'den" : "")}",
-                    eventType: "CRITICAL") ?? Task.CompletedTask);
+                    null, $"Hareket verileri sıfırlandı ({DatabaseName}): {r.ClearedTables} tablo / {r.DeletedRows:N0} satır silindi, {r.BalanceResets} bakiye 0'landı{(r.Reseeded ? ", ID'ler 1'den" : "")}",
+                    onem: "CRITICAL") ?? Task.CompletedTask);
                 SetSuccess($"Sıfırlandı: {r.ClearedTables} tablo / {r.DeletedRows:N0} satır silindi, {r.BalanceResets} bakiye 0'landı{(r.Reseeded ? ", ID'ler 1'den" : "")}.");
                 // Clearing the confirmation text and the backup flag makes CanReset false again,
                 // so a second reset needs a fresh backup check and a retyped "SIFIRLA".

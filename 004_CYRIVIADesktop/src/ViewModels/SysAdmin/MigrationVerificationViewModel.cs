@@ -76,7 +76,7 @@ namespace CYRIVIA.Desktop.ViewModels.SysAdmin
                 // Only top-level customers are offered; partners with a ParentCustomerId are left
                 // out.
                 var data = await ctx.BusinessPartners
-                    .Where(bp => bp.PartnerType == Domain.Enums.PartnerType.Customer && bp.ParentCustomerId == null)
+                    .Where(bp => bp.PartnerType == Domain.Enums.BusinessPartnerType.Customer && bp.ParentCustomerId == null)
                     .OrderBy(bp => bp.CompanyName)
                     .ToListAsync();
                 _allPartners = data;

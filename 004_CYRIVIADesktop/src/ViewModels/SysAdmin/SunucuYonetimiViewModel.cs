@@ -212,15 +212,13 @@ public partial class SunucuYonetimiViewModel : PageViewModel
         // API restart'ında client kopar — bekle, health'le geri gelmeyi göster, yenile.
         if (k.Ad == "cyrivia-api")
         {
-            using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(3) };
             var basladi = DateTime.UtcNow;
             await Task.Delay(3000);
             while ((DateTime.UtcNow - basladi).TotalSeconds < 60)
             {
                 try
                 {
-                    var h = await http.GetAsync("https://api.sunucu.example/health");
-                    if (h.IsSuccessStatusCode)
+                    if ((await _api.GetAsync<object>("health")).BasariliMi)
                     {
                         IslemSonucu = $"✓ API geri geldi ({(DateTime.UtcNow - basladi).TotalSeconds:N0} sn)";
                         await LoadDataAsync();

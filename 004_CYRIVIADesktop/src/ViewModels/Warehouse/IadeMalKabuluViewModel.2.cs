@@ -12,7 +12,7 @@ public partial class IadeMalKabuluViewModel : PageViewModel
 {
     // ─── Veri yükleme ────────────────────────────────────────────────────────
 
-    public override async Task LoadAsync()
+    public async Task LoadAsync()
     {
         try
         {

@@ -6,9 +6,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using Microsoft.EntityFrameworkCore;
 using CYRIVIA.Desktop.Services;
-using CYRIVIA.Desktop.Services.Printing;
 using CYRIVIA.Infrastructure.Data;
-using CYRIVIA.Shared.Services;
 using CYRIVIA.Application.Common;
 using CYRIVIA.Infrastructure.Services.Gartevia;
 using CYRIVIA.Infrastructure.Services.Warehouse;
@@ -131,8 +129,7 @@ namespace CYRIVIA.Desktop.ViewModels.Warehouse
                 // message is then shown as the error below.
                 var lines = ddResult.IsSuccess && ddResult.Data != null ? ddResult.Data.Lines : new List<IncomingLineItem>();
 
-                // Taşıyıcı: irsaliye XML'inde Plaka/Şoför varsa satıra yaz,
-                // ve bu veriyi VehicleLoader'a stokla.
+                // Taşıyıcı: irsaliye XML'inde Plaka/Şoför varsa satıra yaz.
                 if (ddResult.IsSuccess && ddResult.Data != null)
                 {
                     // Plate and driver are copied onto the row before any linking, because the
@@ -141,7 +138,6 @@ namespace CYRIVIA.Desktop.ViewModels.Warehouse
                         satir.Plaka = ddResult.Data.VehiclePlate;
                     if (!string.IsNullOrWhiteSpace(ddResult.Data.EffectiveDriver))
                         satir.Sofor = ddResult.Data.EffectiveDriver;
-                    _vehicleLoader?.StoreDetail(satir.Uuid, ddResult.Data);
                 }
 
                 if (lines.Count == 0)
@@ -167,7 +163,7 @@ namespace CYRIVIA.Desktop.ViewModels.Warehouse
                 if (urunIdleri.Count > 0)
                 {
                     var adaylar = await _returnReceiptService.FindLinkableForDespatchAsync(
-                        eslesenCari.Id, urunIdleri, satir.Tarih);
+                        eslesenCari.Id, urunIdleri, satir.Tarih ?? DateTime.Today);
                     if (adaylar.Count > 0)
                     {
                         // Only the first candidate is offered. The user is told how many others
@@ -193,15 +189,12 @@ namespace CYRIVIA.Desktop.ViewModels.Warehouse
 
                             if (baglamaResult.IsSuccess)
                             {
-                                // Staging kaydını da bağla
-                                await StagingUpsertAsync(satir, aday.Id, KullaniciId);
-
                                 _tumIrsaliyeler.RemoveAll(x => x.Uuid == satir.Uuid);
                                 ApplyIrsaliyeFilter();
                                 SuccessMessage = $"e-İrsaliye ({satir.IrsaliyeNo}) mevcut iade mal kabulüne bağlandı: {aday.ReceiptNumber} (#{aday.Id}) — stok TEKRAR ÜRETİLMEDİ.";
                                 // The lists are reloaded so that the linked receipt shows its new
                                 // despatch data.
-                                await LoadDataAsync();
+                                await LoadAsync();
                                 return;
                             }
                             // When linking fails, the process stops instead of falling back to a

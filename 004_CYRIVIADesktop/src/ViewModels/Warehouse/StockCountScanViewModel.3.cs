@@ -5,14 +5,11 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using System.Collections.ObjectModel;
 using System.Windows;
-using CYRIVIA.Desktop.Commands;
 using CYRIVIA.Desktop.Services;
 using CYRIVIA.Domain.Entities.MDM;
 using CYRIVIA.Domain.Entities.Warehouse;
 using CYRIVIA.Domain.Enums;
-using CYRIVIA.Domain.Enums.Barcode;
 using CYRIVIA.Infrastructure.Data;
-using CYRIVIA.Shared.Barcode;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 

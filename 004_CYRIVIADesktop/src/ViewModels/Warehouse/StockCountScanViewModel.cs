@@ -7,7 +7,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.EntityFrameworkCore;
 using CYRIVIA.Desktop.Services;
-using CYRIVIA.Desktop.Services.Printing;
 using CYRIVIA.Domain.Entities.Warehouse;
 using CYRIVIA.Domain.Enums;
 using CYRIVIA.Domain.Entities.MDM;
@@ -41,10 +40,10 @@ public partial class StockCountScanViewModel : PageViewModel
     private WarehouseLocation? _selectedWarehouseLocation;
 
     [ObservableProperty]
-    private StockCountType _selectedCountType = StockCountType.ZoneLocation;
+    private StockCountType _selectedCountType = StockCountType.Spot;
 
     [ObservableProperty]
-    private StockCountMode _selectedCountMode = StockCountMode.Open;
+    private StockCountMode _selectedCountMode = StockCountMode.Informed;
 
     /// <summary>
     /// Sayima dahil edilecek hesap grubu (150/151/152/153).
@@ -209,11 +208,11 @@ public partial class StockCountScanViewModel : PageViewModel
     public bool CanSync => (StockCount?.Status == StockCountStatus.InProgress ||
                             StockCount?.Status == StockCountStatus.Completed ||
                             StockCount?.Status == StockCountStatus.PendingReview) && Details.Count > 0;
-    public bool IsSynced => StockCount?.Status == StockCountStatus.Synced;
+    public bool IsSynced => StockCount?.Status == StockCountStatus.Approved;
     public bool CanComplete => StockCount?.Status == StockCountStatus.InProgress && Details.Any(d => d.CountedQuantity > 0);
     public bool CanReopen => StockCount?.Status == StockCountStatus.Completed;
     /// <summary>
-    /// Completed, Synced, Accounted, Cancelled and Reversed are read-only. Reopening is offered
+    /// Completed, Approved, Posted, Cancelled and Reversed are read-only. Reopening is offered
     /// only from Completed.
     /// </summary>
     public bool CanEdit => StockCount?.Status is StockCountStatus.Draft or StockCountStatus.InProgress or StockCountStatus.PendingReview;
@@ -223,10 +222,10 @@ public partial class StockCountScanViewModel : PageViewModel
         StockCountStatus.Draft => "Taslak",
         StockCountStatus.InProgress => "Devam Ediyor",
         StockCountStatus.Completed => "Tamamlandi",
-        StockCountStatus.Synced => "Esitlenmis",
+        StockCountStatus.Approved => "Esitlenmis",
         StockCountStatus.Cancelled => "Iptal",
         StockCountStatus.PendingReview => "Inceleme Bekliyor",
-        StockCountStatus.Accounted => "Muhasebelesti",
+        StockCountStatus.Posted => "Muhasebelesti",
         StockCountStatus.Reversed => "Storno",
         _ => ""
     };
@@ -236,10 +235,10 @@ public partial class StockCountScanViewModel : PageViewModel
         StockCountStatus.Draft => "#607D8B",
         StockCountStatus.InProgress => "#2196F3",
         StockCountStatus.Completed => "#FF9800",
-        StockCountStatus.Synced => "#4CAF50",
+        StockCountStatus.Approved => "#4CAF50",
         StockCountStatus.Cancelled => "#F44336",
         StockCountStatus.PendingReview => "#FF5722",
-        StockCountStatus.Accounted => "#9C27B0",
+        StockCountStatus.Posted => "#9C27B0",
         StockCountStatus.Reversed => "#795548",
         _ => "#9E9E9E"
     };
@@ -249,10 +248,10 @@ public partial class StockCountScanViewModel : PageViewModel
     /// </summary>
     public string ScopeText => StockCount?.CountScope switch
     {
-        StockCountScope.RawMaterials => "150 Hammaddeler",
+        StockCountScope.RawMaterial => "150 Hammaddeler",
         StockCountScope.SemiFinished => "151 Yarı Mamuller",
-        StockCountScope.Finished => "152 Mamuller",
-        StockCountScope.Merchandise => "153 Ticari Mallar",
+        StockCountScope.FinishedGoods => "152 Mamuller",
+        StockCountScope.Trading => "153 Ticari Mallar",
         _ => ""
     };
 
@@ -350,8 +349,8 @@ public partial class StockCountScanViewModel : PageViewModel
         StockCountStatus.InProgress => 1,
         StockCountStatus.PendingReview => 1,
         StockCountStatus.Completed => 2,
-        StockCountStatus.Synced => 3,
-        StockCountStatus.Accounted => 4,
+        StockCountStatus.Approved => 3,
+        StockCountStatus.Posted => 4,
         _ => -1
     };
 

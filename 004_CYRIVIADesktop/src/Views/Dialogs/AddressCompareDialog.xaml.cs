@@ -29,9 +29,9 @@ public partial class AddressCompareDialog : Window
         // above whichever window opened it.
         var d = new AddressCompareDialog
         {
-            Owner = Application.Current?.Windows.OfType<Window>()
+            Owner = System.Windows.Application.Current?.Windows.OfType<Window>()
                         .FirstOrDefault(w => w.IsActive)
-                    ?? Application.Current?.MainWindow
+                    ?? System.Windows.Application.Current?.MainWindow
         };
         // With no saved address, the title and button switch to saving the UBL address instead of
         // updating.

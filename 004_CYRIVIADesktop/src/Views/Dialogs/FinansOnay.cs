@@ -44,7 +44,7 @@ public static class FinansOnay
 
     private static void SahipAta(Window dialog)
     {
-        var ana = Application.Current?.MainWindow;
+        var ana = System.Windows.Application.Current?.MainWindow;
         // A window cannot own itself, and setting Owner to a window that has never been shown
         // throws, so the owner is set only in those safe cases. Unlike AddressCompareDialog, the
         // active window is ignored.

@@ -21,7 +21,7 @@ namespace CYRIVIA.Desktop.Views.Dialogs
         public static void Goster(IDbContextFactory<CyriviaDbContext> fabrika,
             string entityAdi, int? entityId, string? belgeNo, string baslik)
         {
-            var pencere = new IslemGecmisiPenceresi { Owner = Application.Current.MainWindow };
+            var pencere = new IslemGecmisiPenceresi { Owner = System.Windows.Application.Current.MainWindow };
             pencere.BaslikMetni.Text = baslik;
             // Loading waits for Loaded, so the window is already visible while the query runs. On
             // failure a warning is shown and the list stays empty.

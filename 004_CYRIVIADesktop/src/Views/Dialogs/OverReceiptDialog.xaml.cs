@@ -42,8 +42,8 @@ namespace CYRIVIA.Desktop.Views.Dialogs
             // otherwise the main window does. With no Application, the owner stays null.
             var w = new OverReceiptDialog(detay)
             {
-                Owner = Application.Current?.Windows.OfType<Window>().FirstOrDefault(x => x.IsActive)
-                        ?? Application.Current?.MainWindow
+                Owner = System.Windows.Application.Current?.Windows.OfType<Window>().FirstOrDefault(x => x.IsActive)
+                        ?? System.Windows.Application.Current?.MainWindow
             };
             // This is null when the window closes without a button or Secim is still Secilmedi.
             return w.ShowDialog() == true && w.Secim != OverReceiptAction.Secilmedi ? w.Secim : null;

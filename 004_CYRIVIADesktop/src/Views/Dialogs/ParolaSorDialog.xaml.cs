@@ -13,7 +13,7 @@ namespace CYRIVIA.Desktop.Views.Dialogs
         /// <summary>Parolayı döner; iptalde null.</summary>
         public static string? Sor(string mesaj)
         {
-            var w = new ParolaSorDialog { Owner = Application.Current.MainWindow };
+            var w = new ParolaSorDialog { Owner = System.Windows.Application.Current.MainWindow };
             w.Mesaj.Text = mesaj;
             w.Parola.Focus();
             // The password is returned only after OK; closing any other way yields null.

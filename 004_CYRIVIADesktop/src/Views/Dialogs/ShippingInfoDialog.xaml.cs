@@ -32,7 +32,7 @@ namespace CYRIVIA.Desktop.Views.Dialogs
 
             // Approved notes can be shipped and shipped notes delivered. Any other status hides
             // the primary button, leaving only save and cancel.
-            if (_status == DeliveryNoteStatus.Approved)
+            if (_status == DeliveryNoteStatus.Confirmed)
             {
                 PrimaryText.Text = "Sevke Çıkar";
                 PrimaryIcon.Kind = (MahApps.Metro.IconPacks.PackIconMaterialKind)6939;
@@ -78,7 +78,7 @@ namespace CYRIVIA.Desktop.Views.Dialogs
         {
             var dto = BuildDto();
             // At most one flag is set. Any other status saves the details only.
-            if (_status == DeliveryNoteStatus.Approved) dto.MarkShipped = true;
+            if (_status == DeliveryNoteStatus.Confirmed) dto.MarkShipped = true;
             else if (_status == DeliveryNoteStatus.Shipped) dto.MarkDelivered = true;
             Result = dto;
             DialogResult = true;

@@ -25,7 +25,7 @@ namespace CYRIVIA.Desktop.Views.Dialogs
         /// <summary>Yeni istemci için ad+açıklama sorar. İptalde null döner.</summary>
         public static (string Ad, string Aciklama)? Sor()
         {
-            var dlg = new VpnPeerOlusturDialog { Owner = Application.Current.MainWindow };
+            var dlg = new VpnPeerOlusturDialog { Owner = System.Windows.Application.Current.MainWindow };
             return dlg.ShowDialog() == true ? (dlg.Ad, dlg.Aciklama) : null;
         }
 

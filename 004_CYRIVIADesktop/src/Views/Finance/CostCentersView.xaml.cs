@@ -2,6 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using CYRIVIA.Desktop.ViewModels.Finance;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace CYRIVIA.Desktop.Views.Finance
 {
@@ -11,6 +12,15 @@ namespace CYRIVIA.Desktop.Views.Finance
         {
             InitializeComponent();
         }
+
+        public CostCentersView(CostCentersViewModel viewModel) : this() => DataContext = viewModel;
+
+        /// <summary>
+        /// When the DI container builds this view it takes this constructor and resolves the view model
+        /// itself; the other constructors stay for callers that already hold one.
+        /// </summary>
+        [ActivatorUtilitiesConstructor]
+        public CostCentersView(IServiceProvider serviceProvider) : this(serviceProvider.GetRequiredService<CostCentersViewModel>()) { }
 
         /// <summary>
         /// Data is fetched only the first time the view is shown.

@@ -27,8 +27,8 @@ public partial class CreateSalesInvoiceView : UserControl
         _izgara.HucreDuzenlenebilirMi += Izgara_HucreDuzenlenebilirMi;
         _izgara.HucreCommitEdildi += Izgara_HucreCommitEdildi;
         _izgara.TazelemeTamamlandi += Izgara_TazelemeTamamlandi;
-        LinesDataGrid.BeginningEdit += LinesDataGrid_BeginningEdit;
-        LinesDataGrid.CellEditEnding += LinesDataGrid_CellEditEnding;
+        ((DataGrid)LinesDataGrid).BeginningEdit += LinesDataGrid_BeginningEdit;
+        ((DataGrid)LinesDataGrid).CellEditEnding += LinesDataGrid_CellEditEnding;
 
         // Fare tekeri: DataGrid üzerindeyken üstteki ScrollViewer kaydırılır.
         AddHandler(UIElement.PreviewMouseWheelEvent, new MouseWheelEventHandler(OnDataGridPreviewMouseWheel));
@@ -69,7 +69,7 @@ public partial class CreateSalesInvoiceView : UserControl
 
     private void FocusBranch()
     {
-        DeferFocus(CustomerCombo, DoFocusBranch);
+        DeferFocus((ComboBox)CustomerCombo, DoFocusBranch);
     }
 
     /// <summary>
@@ -77,7 +77,7 @@ public partial class CreateSalesInvoiceView : UserControl
     /// </summary>
     private void FocusDate()
     {
-        var sourceCombo = BranchCombo.IsVisible && BranchCombo.IsDropDownOpen
+        ComboBox? sourceCombo = BranchCombo.IsVisible && BranchCombo.IsDropDownOpen
             ? BranchCombo
             : CustomerCombo.IsDropDownOpen ? CustomerCombo : null;
 
@@ -132,7 +132,7 @@ public partial class CreateSalesInvoiceView : UserControl
     /// </summary>
     private void FocusProductEntry()
     {
-        var sourceCombo = BranchCombo.IsVisible && BranchCombo.IsDropDownOpen
+        ComboBox? sourceCombo = BranchCombo.IsVisible && BranchCombo.IsDropDownOpen
             ? BranchCombo
             : CustomerCombo.IsDropDownOpen ? CustomerCombo : null;
 
@@ -144,7 +144,7 @@ public partial class CreateSalesInvoiceView : UserControl
         try
         {
             // İlk boş satır (ProductId=0) = aktif kalem satırı.
-            var template = LinesDataGrid.Items.OfType<InvoiceLineItem>().FirstOrDefault(l => l.ProductId == 0);
+            var template = ((DataGrid)LinesDataGrid).Items.OfType<InvoiceLineItem>().FirstOrDefault(l => l.ProductId == 0);
             if (template == null)
                 return;
 
@@ -294,7 +294,7 @@ public partial class CreateSalesInvoiceView : UserControl
 
     /// <summary>Görünür, düzenlenebilir ve Ürün sütunu olmayan kolonlar, görüntü sırasına göre.</summary>
     private System.Collections.Generic.List<DataGridColumn> DuzenlenebilirKolonlar() =>
-        LinesDataGrid.Columns.Where(c => KalemIzgarasiBehavior.GetIsEditable(c)
+        ((DataGrid)LinesDataGrid).Columns.Where(c => KalemIzgarasiBehavior.GetIsEditable(c)
                                          && !KalemIzgarasiBehavior.GetIsProductColumn(c)
                                          && c.Visibility == Visibility.Visible)
                              .OrderBy(c => c.DisplayIndex).ToList();

@@ -40,7 +40,7 @@ public partial class DeliveryNotesView : UserControl
             item.Click += (_, _) =>
             {
                 // One column always stays visible.
-                if (!item.IsChecked && DeliveryNotesGrid.Columns.Count(c => c.Visibility == Visibility.Visible) <= 1) { item.IsChecked = true; return; }
+                if (!item.IsChecked && ((DataGrid)DeliveryNotesGrid).Columns.Count(c => c.Visibility == Visibility.Visible) <= 1) { item.IsChecked = true; return; }
                 col.Visibility = item.IsChecked ? Visibility.Visible : Visibility.Collapsed;
             };
             menu.Items.Add(item);

@@ -1,6 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
-using CYRIVIA.Application.Sales.DTOs;
+using CYRIVIA.Application.DTOs.Sales;
 using CYRIVIA.Desktop.ViewModels.Sales;
 using CYRIVIA.Infrastructure.Services;
 using Mapsui;
@@ -190,7 +190,7 @@ namespace CYRIVIA.Desktop.Views.Sales
                 return;
             }
 
-            var map = DetailMapControl.Map;
+            Map map = DetailMapControl.Map;
 
             map.Layers.Add(OpenStreetMap.CreateTileLayer());
 
@@ -205,7 +205,7 @@ namespace CYRIVIA.Desktop.Views.Sales
 
         private void DrawRoute(DispatchListDetailViewModel vm, bool zoomToFit = true)
         {
-            var map = DetailMapControl.Map;
+            Map map = DetailMapControl.Map;
 
             // Clear existing route layers (but keep base tile layer)
             var toRemove = map.Layers
@@ -243,7 +243,7 @@ namespace CYRIVIA.Desktop.Views.Sales
             {
                 foreach (var p in vm.LastRoutePolyline!)
                 {
-                    var proj = SphericalMercator.FromLonLat(p.Lon, p.Lat);
+                    var proj = SphericalMercator.FromLonLat(p.Lng, p.Lat);
                     lineCoords.Add(new Coordinate(proj.x, proj.y));
                 }
             }

@@ -88,7 +88,7 @@ namespace CYRIVIA.Desktop.Views.Sales
         {
             if (sender is not MenuItem mi || mi.Tag is not DataGridColumn column) return;
             // Hiding the last visible column is refused, and the item is re-checked.
-            if (!mi.IsChecked && DispatchListsGrid.Columns.Count(c => c.Visibility == Visibility.Visible) <= 1)
+            if (!mi.IsChecked && ((DataGrid)DispatchListsGrid).Columns.Count(c => c.Visibility == Visibility.Visible) <= 1)
             { mi.IsChecked = true; return; }
             column.Visibility = mi.IsChecked ? Visibility.Visible : Visibility.Collapsed;
         }

@@ -94,7 +94,7 @@ public partial class SalesInvoicesView : UserControl
         // undone, so one column always stays visible.
         if (!menuItem.IsChecked)
         {
-            var visibleCount = InvoicesGrid.Columns.Count(c => c.Visibility == Visibility.Visible);
+            var visibleCount = ((DataGrid)InvoicesGrid).Columns.Count(c => c.Visibility == Visibility.Visible);
             if (visibleCount <= 1)
             {
                 menuItem.IsChecked = true;

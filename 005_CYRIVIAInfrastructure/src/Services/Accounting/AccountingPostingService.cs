@@ -171,7 +171,7 @@ public partial class AccountingPostingService : IAccountingPostingService
 
     private static string LineName(string code) => CheckAccountResolver.DisplayName(code) ?? DefaultName(code);
 
-    private static string DefaultName(string code) => code switch
+    internal static string DefaultName(string code) => code switch
     {
         "100" => "Kasa", "101" => "Alınan Çekler", "102" => "Bankalar", "103" => "Verilen Çekler", "108" => "Diğer Hazır Değerler (Kredi Kartı)",
         "120" => "Alıcılar", "121" => "Alacak Senetleri",

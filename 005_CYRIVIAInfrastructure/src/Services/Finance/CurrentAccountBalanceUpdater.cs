@@ -69,4 +69,16 @@ public static class CurrentAccountBalanceUpdater
         bal.TransactionCount = agg?.Count ?? 0;
         if (agg != null) bal.LastTransactionDate = agg.LastDate;
     }
+
+    /// <summary>
+    /// Vadesi geçmiş açık tutar: kapanmamış, vadesi <paramref name="asOf"/> tarihinden önceki
+    /// hareketlerin cari yönündeki kalanı (müşteride borç − alacak − kapanan, tedarikçide tersi).
+    /// </summary>
+    public static Task<decimal> PortfoyVadesiGecmisAsync(IQueryable<CurrentAccountTransaction> q, CurrentAccountType type, DateTime asOf, CancellationToken ct = default)
+    {
+        q = q.Where(t => !t.IsClosed && t.DueDate.HasValue && t.DueDate.Value < asOf);
+        return type == CurrentAccountType.Customer
+            ? q.SumAsync(t => t.DebitAmount - t.CreditAmount - t.ClosedAmount, ct)
+            : q.SumAsync(t => t.CreditAmount - t.DebitAmount - t.ClosedAmount, ct);
+    }
 }

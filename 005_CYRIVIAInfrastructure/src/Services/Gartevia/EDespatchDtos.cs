@@ -294,6 +294,8 @@ public class LinkableGoodsReceiptInfo
     public string Status { get; set; } = "";
     public int LineCount { get; set; }
     public int MatchedLineCount { get; set; }
+    /// <summary>Otomatik bağlama puanı (70000 ve üstü tek aday otomatik bağlanır).</summary>
+    public int Score { get; set; }
 }
 
 /// <summary>Yerel açık satınalma siparişi.</summary>

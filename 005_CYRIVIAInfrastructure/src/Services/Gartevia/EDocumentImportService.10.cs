@@ -8,8 +8,6 @@ using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using CYRIVIA.Application.Common;
-using CYRIVIA.Application.Features.Integration;
-using CYRIVIA.Application.Features.Purchasing;
 using CYRIVIA.Domain.Entities.Integration;
 using CYRIVIA.Domain.Entities.Purchasing;
 using CYRIVIA.Domain.Entities.Sales;

@@ -1,19 +1,13 @@
 using System.Text.Json;
 using ClosedXML.Excel;
-using CYRIVIA.Application.Accounting.Interfaces;
 using CYRIVIA.Application.Common;
-using CYRIVIA.Application.Common.Interfaces;
 using CYRIVIA.Domain.Entities;
 using CYRIVIA.Domain.Entities.Accounting;
-using CYRIVIA.Domain.Entities.Future;
 using CYRIVIA.Domain.Entities.Integration;
-using CYRIVIA.Domain.Entities.Inventory;
 using CYRIVIA.Domain.Entities.MDM;
 using CYRIVIA.Domain.Entities.Quality;
-using CYRIVIA.Application.Stock.Commands.CreateStockEntry;
 using CYRIVIA.Domain.Entities.Purchasing;
 using CYRIVIA.Infrastructure.Data;
-using CYRIVIA.Infrastructure.Services.Materyal;
 using Microsoft.EntityFrameworkCore;
 
 namespace CYRIVIA.Infrastructure.Services.Gartevia;
@@ -104,8 +98,8 @@ public partial class EDocumentImportService : IEDocumentImportService
             {
                 UUID = uuid,
                 NoteNumber = noteNumber!,
-                Type = EDeliveryNoteType.INCOMING,
-                Status = EDeliveryNoteStatus.IMPORTED,
+                Type = EDeliveryNoteType.Incoming,
+                Status = EDeliveryNoteStatus.Received,
                 BusinessPartnerId = supplierId,
                 PartnerVKN = snap?.TaxNumber ?? string.Empty,
                 PartnerName = snap?.CompanyName ?? string.Empty,
@@ -130,4 +124,58 @@ public partial class EDocumentImportService : IEDocumentImportService
         await context.SaveChangesAsync();
         return Result<int>.Success(gr.Id);
     }
+    /// <summary>İrsaliyeyi mevcut mal kabule bağlar (AttachToGoodsReceiptAsync); geçersizse failIfInvalid=false iken null döner.</summary>
+    private Task<Result<int>?> LinkDespatchToGoodsReceiptAsync(CyriviaDbContext context, int goodsReceiptId, string uuid, int supplierId,
+        string? noteNumber, DateTime noteDate, string? vehiclePlate, string? driverName, string? carrierName, DateTime? shippedDate,
+        string? trailerPlate, string? driverTcNo, IReadOnlyList<string?>? extraTrailerPlates, bool failIfInvalid)
+        => AttachToGoodsReceiptAsync(uuid, supplierId, goodsReceiptId, context, failIfInvalid, noteNumber, noteDate, vehiclePlate,
+            trailerPlate, driverName, driverTcNo, carrierName, shippedDate,
+            extraTrailerPlates?.Where(p => !string.IsNullOrWhiteSpace(p)).Select(p => p!).ToList())!;
+
+    /// <summary>
+    /// Satıcının henüz irsaliyeye bağlanmamış, iptal edilmemiş mal kabulleri; Score = irsaliye ürünleriyle örtüşme
+    /// (100000 tam örtüşme) eksi tarih farkı başına 1000 (en çok 30 gün).
+    /// </summary>
+    private static async Task<List<LinkableGoodsReceiptInfo>> QueryLinkableReceiptsAsync(CyriviaDbContext context, int supplierId,
+        List<int> productIds, DateTime noteDate, CancellationToken ct)
+    {
+        var fisler = await context.GoodsReceipts.AsNoTracking()
+            .Where(g => g.SupplierId == supplierId && !g.IsDeleted && g.Status != "CANCELLED"
+                        && (g.EDespatchUUID == null || g.EDespatchUUID == "") && (g.DespatchNumber == null || g.DespatchNumber == ""))
+            .Select(g => new { g.Id, g.ReceiptNumber, g.ReceiptDate, g.Status, Urunler = g.Details.Select(d => d.ProductId).ToList() })
+            .ToListAsync(ct);
+        var irsaliyeUrunleri = productIds.Distinct().ToList();
+        return fisler.Select(g =>
+        {
+            var urunler = g.Urunler.Distinct().ToList();
+            var eslesen = urunler.Count(irsaliyeUrunleri.Contains);
+            var kapsam = Math.Max(urunler.Count, irsaliyeUrunleri.Count);
+            var gun = (int)Math.Min(30, Math.Abs((g.ReceiptDate.Date - noteDate.Date).TotalDays));
+            return new LinkableGoodsReceiptInfo
+            {
+                Id = g.Id, ReceiptNumber = g.ReceiptNumber, ReceiptDate = g.ReceiptDate, Status = g.Status,
+                LineCount = g.Urunler.Count, MatchedLineCount = eslesen,
+                Score = kapsam == 0 ? 0 : eslesen * 100000 / kapsam - gun * 1000
+            };
+        }).Where(m => m.MatchedLineCount > 0).OrderByDescending(m => m.Score).ToList();
+    }
+
+    /// <summary>İkinci ve sonraki dorse plakalarını irsaliye notuna ekler.</summary>
+    private static void AppendExtraTrailerNote(EDeliveryNote? note, IReadOnlyList<string?>? extraTrailerPlates)
+    {
+        var plakalar = extraTrailerPlates?.Where(p => !string.IsNullOrWhiteSpace(p)).Select(p => p!.Trim()).ToList();
+        if (note == null || plakalar == null || plakalar.Count == 0) return;
+        var ek = "Ek dorse: " + string.Join(", ", plakalar);
+        note.Notes = string.IsNullOrWhiteSpace(note.Notes) ? ek : note.Notes + " | " + ek;
+    }
+
+    /// <summary>Bu UUID ile iptal edilmemiş, silinmemiş bir mal kabul var mı?</summary>
+    private static Task<bool> IsDespatchTargetAliveAsync(CyriviaDbContext context, string uuid)
+        => context.GoodsReceipts.AsNoTracking().AnyAsync(g => g.EDespatchUUID == uuid && !g.IsDeleted && g.Status != "CANCELLED");
+
+    /// <summary>Bu UUID ile aktarılmış faturanın bağlı alış (durum 6 dışı) veya satış faturası (durum 5 dışı) hâlâ geçerli mi?</summary>
+    private static Task<bool> IsImportTargetAliveAsync(CyriviaDbContext context, string uuid)
+        => context.EInvoices.AsNoTracking().AnyAsync(e => e.UUID == uuid && e.ImportedDate != null
+            && (context.PurchaseInvoices.Any(p => p.Id == e.PurchaseInvoiceId && !p.IsDeleted && (int)p.Status != 6)
+                || context.SalesInvoices.Any(i => i.Id == e.InvoiceId && !i.IsDeleted && (int)i.Status != 5)));
 }

@@ -1,6 +1,5 @@
 using CYRIVIA.Domain.Entities.Integration;
 using CYRIVIA.Domain.Entities.MDM;
-using CYRIVIA.Domain.Entities.Treasury;
 using CYRIVIA.Infrastructure.Data;
 using CYRIVIA.Shared.Extensions;
 using Microsoft.EntityFrameworkCore;
@@ -9,13 +8,28 @@ namespace CYRIVIA.Infrastructure.Services.Gartevia;
 
 public partial class EDocumentImportService : IEDocumentImportService
 {
+    // Ad benzerliği eşikleri (toplu sipariş aktarımındaki eşleştirmeyle aynı değerler).
+    private const double StrongMatchThreshold = 0.78;
+    private const double CandidateThreshold = 0.40;
+    private const double DominanceMargin = 0.10;
+
+    /// <summary>Otomatik eşleşen kalemi tedarikçi hafızasına yazılmak üzere sıraya alır (anahtar: MatchKeyOf).</summary>
+    private static void LearnMatch(ProductMatchResult result, HashSet<string> learnedSellerCodes,
+        List<(string SellerCode, int ProductId, string Name)> matchesToLearn, int? supplierId)
+    {
+        if (!supplierId.HasValue || result.MatchedProductId is not int productId || result.SourceLine == null) return;
+        var key = MatchKeyOf(result.SourceLine.SellerProductCode, result.SourceLine.ProductName);
+        if (key.Length == 0 || !learnedSellerCodes.Add(key)) return;
+        matchesToLearn.Add((key, productId, result.SourceLine.ProductName ?? key));
+    }
+
     /// <summary>
     /// Runs a fixed chain per line and stops at the first hit: supplier memory, buyer code, seller
     /// code or legacy code, barcode table, product GTIN, then name similarity. Order matters,
     /// because an earlier step wins even when a later one would pick a different product. Units and
     /// taxes are then filled for every result, matched or not.
     /// </summary>
-    public async Task<List<ProductMatchResult>> MatchProductsAsync(List<IncomingLineItem> lines, bool autoLearn, int? supplierId = null)
+    public async Task<List<ProductMatchResult>> MatchProductsAsync(List<IncomingLineItem> lines, int? supplierId = null, bool autoLearn = true, bool autoCreateUnits = false, bool isStockTaking = false)
     {
         using var ctx = await _dbContextFactory.CreateDbContextAsync();
         var results = new List<ProductMatchResult>();

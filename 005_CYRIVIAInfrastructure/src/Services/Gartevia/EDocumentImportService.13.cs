@@ -1,16 +1,12 @@
 using ClosedXML.Excel;
 using CYRIVIA.Application.DTOs.Sales;
-using CYRIVIA.Application.DTOs.Gartevia;
 using CYRIVIA.Application.Interfaces.Sales;
-using CYRIVIA.Application.Interfaces.Gartevia;
-using CYRIVIA.Domain.Entities.Banking;
 using CYRIVIA.Domain.Entities.MDM;
 using CYRIVIA.Domain.Entities.Purchasing;
 using CYRIVIA.Domain.Entities.Sales;
 using CYRIVIA.Domain.Helpers;
 using CYRIVIA.Infrastructure.Data;
 using CYRIVIA.Infrastructure.Services.Purchasing;
-using CYRIVIA.Shared.Exceptions;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using System.Security.Cryptography;
@@ -126,7 +122,7 @@ public partial class EDocumentImportService : IEDocumentImportService
         // clamped at 0. For example, 100 − 60 − 50 gives 0, not −10.
         var remaining = openDetails.ToDictionary(
             d => d.Id,
-            d => Math.Max(0m, d.Quantity - d.ReceivedQuantity - (reserved.TryGetValue(d.Id, out var r) ? r : 0m)));
+            d => Math.Max(0m, d.OrderedQuantity - d.ReceivedQuantity - (reserved.TryGetValue(d.Id, out var r) ? r : 0m)));
         // This is a copy taken before allocation changes remaining. It feeds KalanOnce.
         var remainingBefore = new Dictionary<int, decimal>(remaining);
         var allocated = new Dictionary<int, decimal>();

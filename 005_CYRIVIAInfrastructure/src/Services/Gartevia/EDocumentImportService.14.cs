@@ -14,11 +14,11 @@ namespace CYRIVIA.Infrastructure.Services.Gartevia;
 
 public partial class EDocumentImportService : IEDocumentImportService
 {
-    private static async Task<List<PurchaseOrderDetail>> GetMatchingPODetailsAsync(int supplierId, List<int> productIds, CyriviaDbContext context, IReadOnlyList<int>? purchaseOrderIds)
+    private static async Task<List<PurchaseOrderDetail>> QueryOpenOrderDetailsAsync(CyriviaDbContext context, int supplierId, List<int> productIds, IReadOnlyList<int>? purchaseOrderIds)
     {
         var query = context.PurchaseOrderDetails
             .Include(d => d.PurchaseOrder)
-            .Where(d => !d.PurchaseOrder.IsDeleted && d.PurchaseOrder.SupplierId == supplierId && (d.PurchaseOrder.Status == PurchaseOrderStatus.Approved || d.PurchaseOrder.Status == PurchaseOrderStatus.PartiallyReceived) && d.OrderedQuantity > d.ReceivedQuantity);
+            .Where(d => !d.PurchaseOrder.IsDeleted && d.PurchaseOrder.SupplierId == supplierId && (d.PurchaseOrder.Status == OrderStatus.Confirmed || d.PurchaseOrder.Status == OrderStatus.PartialShipped) && d.OrderedQuantity > d.ReceivedQuantity);
 
         // Ids of zero or below and duplicates are dropped; if none remain, or null was passed, the
         // search is not narrowed by order.

@@ -3,7 +3,6 @@ using System.Data;
 using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
-using CYRIVIA.Application.DTOs.EDocument;
 using CYRIVIA.Application.Interfaces;
 using CYRIVIA.Domain.Entities.MDM;
 using CYRIVIA.Domain.Enums;

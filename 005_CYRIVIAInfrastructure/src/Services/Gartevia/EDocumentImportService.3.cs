@@ -2,10 +2,7 @@ using System.IO.Compression;
 using System.Net.Http.Headers;
 using ClosedXML.Excel;
 using CYRIVIA.Application.Common;
-using CYRIVIA.Application.Features.Accounting.Dto;
-using CYRIVIA.Application.Features.CRM.BusinessPartners;
 using CYRIVIA.Application.Interfaces;
-using CYRIVIA.Application.Interfaces.Gartevia;
 using CYRIVIA.Domain.Entities.Integration;
 using CYRIVIA.Domain.Entities.Sales;
 using CYRIVIA.Domain.Entities.MDM;
@@ -222,8 +219,8 @@ public partial class EDocumentImportService : IEDocumentImportService
                 dbO.ProductBarcodes.Add(new ProductBarcode
                 {
                     ProductId = yeni.Id, Barcode = validGtin,
-                    BarcodeType = validGtin.Length == 14 ? BarcodeType.GTIN14 : BarcodeType.EAN13,
-                    PackagingLevel = PackagingLevel.Unit, Quantity = 1, IsPrimary = true, GTIN = validGtin, IsActive = true,
+                    BarcodeType = validGtin.Length == 14 ? BarcodeType.ITF14 : BarcodeType.EAN13,
+                    PackagingLevel = PackagingLevel.Piece, Quantity = 1, IsPrimary = true, GTIN = validGtin, IsActive = true,
                 });
 
             if (request.SupplierId is > 0 && effLineKey is not null)

@@ -1,5 +1,4 @@
 using CYRIVIA.Application.Services;
-using CYRIVIA.Application.Services.Gartevia;
 using CYRIVIA.Domain.Entities.Purchasing;
 using CYRIVIA.Domain.Entities.MDM;
 using CYRIVIA.Domain.Enums;
@@ -15,19 +14,20 @@ namespace CYRIVIA.Infrastructure.Services.Gartevia
         /// existing orders. Returns the order number and a map from (product, unit) to the new
         /// detail id, or null when there are no lines, no free number or no currency.
         /// </summary>
-        private async Task<(string OrderNumber, Dictionary<(int ProductId, int UnitId), int> Map)?> TryCreateTokenFallbackOrderAsync(
+        private async Task<(string OrderNumber, Dictionary<(int ProductId, int UnitId), int> Map)?> CreateAutoPurchaseOrderAsync(
+            CYRIVIA.Infrastructure.Data.CyriviaDbContext context,
             int supplierId,
             int warehouseId,
-            int userId,
-            int? baglamCurrencyId,
             List<(int ProductId, decimal Qty, int ProductUnitId)> fazlaSatirlar,
             Dictionary<int, (decimal UnitPrice, decimal TaxRate, int? TaxId)> baglamFiyatlari,
             Dictionary<int, int> baglamBirimleri,
-            List<(int FromUnitId, int ToUnitId, decimal Quantity)> cevrimPucs,
-            List<(int Id, string Name, string Code, decimal FactorToBase)> cevrimUnits,
-            DateTime noteDate,
+            int? baglamCurrencyId,
+            List<ProductUnitConversion> cevrimPucs,
+            List<Unit> cevrimUnits,
             string receiptNumber,
-            string noteNumber)
+            string noteNumber,
+            DateTime noteDate,
+            int userId)
         {
             // Empty input yields null, so no order is saved.
             if (fazlaSatirlar.Count == 0) return null;
@@ -78,7 +78,7 @@ namespace CYRIVIA.Infrastructure.Services.Gartevia
                 SupplierId = supplierId,
                 DeliveryWarehouseId = warehouseId,
                 CurrencyId = currencyId,
-                Status = OrderStatus.Approved,
+                Status = OrderStatus.Confirmed,
                 Notes = $"Mal kabulden otomatik üretildi: {receiptNumber} / irsaliye {noteNumber} (sipariş dışı / fazla teslim)"
             };
             siparis.CreatedBy = userId > 0 ? userId : null;
@@ -95,14 +95,16 @@ namespace CYRIVIA.Infrastructure.Services.Gartevia
             var saticiId = supplierId;
             // Results are ordered newest invoice first, so the first price kept per product below
             // is the latest.
-            var sonFaturaFiyatlariRaw = await context.PurchaseInvoiceDetails.AsNoTracking()
-                .Where(d => d.ProductId != null && pids.Contains(d.ProductId.Value)
-                         && d.Invoice.SupplierId == saticiId
-                         && !d.Invoice.IsDeleted
-                         && (int)d.Invoice.Status != 6
-                         && d.UnitPrice > 0)
-                .OrderByDescending(d => d.Invoice.InvoiceDate)
-                .Select(d => new { ProductId = d.ProductId!.Value, d.UnitPrice })
+            var sonFaturaFiyatlariRaw = await (
+                from d in context.PurchaseInvoiceDetails.AsNoTracking()
+                join inv in context.PurchaseInvoices.AsNoTracking() on d.InvoiceId equals inv.Id
+                where d.ProductId != null && pids.Contains(d.ProductId.Value)
+                      && inv.SupplierId == saticiId
+                      && !inv.IsDeleted
+                      && (int)inv.Status != 6
+                      && d.UnitPrice > 0
+                orderby inv.InvoiceDate descending
+                select new { ProductId = d.ProductId!.Value, d.UnitPrice })
                 .ToListAsync();
             var sonFaturaFiyatlari = sonFaturaFiyatlariRaw
                 .GroupBy(x => x.ProductId)

@@ -1,5 +1,3 @@
-using CYRIVIA.Application.Services.Gartevia;
-using CYRIVIA.Domain.Entities.AdminFinance;
 using CYRIVIA.Domain.Entities.Purchasing;
 using CYRIVIA.Domain.Enums;
 using CYRIVIA.Infrastructure.Data;

@@ -135,7 +135,7 @@ public partial class EDocumentImportService : IEDocumentImportService
                         {
                             EmirId = g.Key,
                             KalemSayisi = g.Count(),
-                            TeslimTarihi = g.Min(d => d.PurchaseOrder.ExpectedDeliveryDate ?? d.PurchaseOrder.OrderDate)
+                            TeslimTarihi = g.Min(d => d.PurchaseOrder.RequestedDeliveryDate)
                         }).OrderByDescending(x => x.KalemSayisi).ThenBy(x => x.TeslimTarihi).ThenBy(x => x.EmirId).Select(x => (int?)x.EmirId).FirstOrDefault();
                         purchaseOrderId = enUygunEmir.HasValue ? enUygunEmir : purchaseOrderId;
                     }
@@ -146,7 +146,7 @@ public partial class EDocumentImportService : IEDocumentImportService
                         {
                             EmirId = g.Key,
                             KalemSayisi = g.Count(),
-                            TeslimTarihi = g.Min(d => d.PurchaseOrder.ExpectedDeliveryDate ?? d.PurchaseOrder.OrderDate)
+                            TeslimTarihi = g.Min(d => d.PurchaseOrder.RequestedDeliveryDate)
                         }).OrderByDescending(x => x.KalemSayisi).ThenBy(x => x.TeslimTarihi).ThenBy(x => x.EmirId);
                         purchaseOrderId = gunOzetleri.Select(x => (int?)x.EmirId).FirstOrDefault();
                         detaylar = bulunanSatirlar;
@@ -179,7 +179,7 @@ public partial class EDocumentImportService : IEDocumentImportService
                     // Remaining quantity is ordered minus received minus reserved, floored at zero
                     // so that over-received order lines count as full. Example: 100 ordered, 70
                     // received, 20 reserved gives 10; 100, 90 and 20 gives 0.
-                    Dictionary<int, decimal> remainingByDetail = detaylar.ToDictionary(d => d.Id, d => Math.Max(0m, d.Quantity - d.ReceivedQuantity - (rezerveByDetail.TryGetValue(d.Id, out decimal rezerve) ? rezerve : 0m)));
+                    Dictionary<int, decimal> remainingByDetail = detaylar.ToDictionary(d => d.Id, d => Math.Max(0m, d.OrderedQuantity - d.ReceivedQuantity - (rezerveByDetail.TryGetValue(d.Id, out decimal rezerve) ? rezerve : 0m)));
                     Dictionary<int, string> grupEmir = new Dictionary<int, string>();
                     if (detaylar.Count > 0)
                     {
@@ -424,12 +424,12 @@ public partial class EDocumentImportService : IEDocumentImportService
                     }
 
                     string? otomatikSiparisNo = null;
-                    // Reject rolls back the whole transaction, including the header that was
-                    // already saved. The OVER_RECEIPT| prefix lets the caller recognise this case.
-                    // Any other action keeps the order-less lines.
+                    // No decision (None) or Reject rolls back the whole transaction, including the
+                    // header that was already saved. The OVER_RECEIPT| prefix lets the caller
+                    // recognise this case and ask. Any other action keeps the order-less lines.
                     if (fazlaMiktar > 0)
                     {
-                        if (overReceiptAction == OverReceiptAction.Reject)
+                        if (overReceiptAction is OverReceiptAction.None or OverReceiptAction.Reject)
                         {
                             await transaction.RollbackAsync();
                             return Result<int>.Failure("OVER_RECEIPT|" + AsimMesajiKur(asim, fazlaMiktar, acikEmirler));
@@ -471,8 +471,8 @@ public partial class EDocumentImportService : IEDocumentImportService
                         {
                             UUID = uuid,
                             NoteNumber = noteNumber,
-                            Type = EDeliveryNoteType.Gelen,
-                            Status = EDeliveryNoteStatus.Onaylandi,
+                            Type = EDeliveryNoteType.Incoming,
+                            Status = EDeliveryNoteStatus.Received,
                             BusinessPartnerId = supplierId,
                             PartnerVKN = partner?.TaxNumber ?? "",
                             PartnerName = partner?.CompanyName ?? "",
@@ -540,7 +540,7 @@ public partial class EDocumentImportService : IEDocumentImportService
                                 string baslik = "Kalite Kontrol Bekleniyor: " + sonuc.Data.ReceiptNumber;
                                 string mesaj = "Satıcı: " + sonuc.Data.SupplierName + " · Sipariş: " + sonuc.Data.OrderNumber + " · " + sonuc.Data.DetailCount + " kalem karantinada muayene bekliyor.";
                                 int? gonderenId = (userId > 0) ? userId : (int?)null;
-                                await RoleNotifier.SendToRoleAsync(_dbContextFactory, "QUALITY_CONTROL", baslik, mesaj, NotificationCategory.PENDING, NotificationPriority.HIGH, "GoodsReceipt", sonuc.Data.ReceiptId, null, gonderenId, CancellationToken.None);
+                                await RoleNotifier.SendToRoleAsync(_dbContextFactory, "QUALITY_CONTROL", baslik, mesaj, NotificationCategory.Quality, NotificationPriority.High, "GoodsReceipt", sonuc.Data.ReceiptId, null, gonderenId, CancellationToken.None);
                             }
                         }
                         catch

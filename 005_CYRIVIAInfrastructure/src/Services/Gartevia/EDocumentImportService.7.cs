@@ -1,10 +1,8 @@
 using CYRIVIA.Application.Common;
 using CYRIVIA.Application.Interfaces;
 using CYRIVIA.Application.Interfaces.Accounting;
-using CYRIVIA.Application.Interfaces.Integration;
 using CYRIVIA.Domain.Entities.Integration;
 using CYRIVIA.Domain.Entities.MDM;
-using CYRIVIA.Domain.Constants;
 using CYRIVIA.Domain.Entities.Purchasing;
 using CYRIVIA.Domain.Entities.Sales;
 using CYRIVIA.Domain.Entities.Warehouse;

@@ -1,10 +1,8 @@
 using CYRIVIA.Application.Common;
-using CYRIVIA.Application.Interfaces.Integration;
 using CYRIVIA.Application.Interfaces.Accounting;
 using CYRIVIA.Domain.Entities.Finance;
 using CYRIVIA.Domain.Entities.Integration;
 using CYRIVIA.Domain.Entities.MDM;
-using CYRIVIA.Domain.Entities.Purchase;
 using CYRIVIA.Domain.Entities.Sales;
 using CYRIVIA.Domain.Entities.Warehouse;
 using CYRIVIA.Domain.Enums;

@@ -1,17 +1,10 @@
 using System.Text.Json;
 using ClosedXML.Excel;
-using CYRIVIA.Application.Common.Authorization;
-using CYRIVIA.Application.Common.Exceptions;
-using CYRIVIA.Application.Common.Interfaces;
-using CYRIVIA.Application.Common.Models;
-using CYRIVIA.Application.Services.Gartevia;
-using CYRIVIA.Domain.Constants;
 using CYRIVIA.Domain.Entities.Integration;
 using CYRIVIA.Domain.Entities.Purchasing;
 using CYRIVIA.Domain.Entities.Sales;
 using CYRIVIA.Domain.Entities.Warehouse;
 using CYRIVIA.Infrastructure.Data;
-using CYRIVIA.Shared.Locking;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using DomainEInvoiceType = CYRIVIA.Domain.Entities.Integration.EInvoiceType;

@@ -15,6 +15,41 @@ namespace CYRIVIA.Infrastructure.Services.Gartevia;
 /// </summary>
 public partial class EDocumentImportService : IEDocumentImportService
 {
+    private readonly IDbContextFactory<CyriviaDbContext> _dbContextFactory;
+    private readonly IEDespatchService? _eDespatchService;
+
+    public EDocumentImportService(IDbContextFactory<CyriviaDbContext> dbContextFactory, IEDespatchService? eDespatchService = null)
+    {
+        _dbContextFactory = dbContextFactory;
+        _eDespatchService = eDespatchService;
+    }
+
+    /// <summary>Gelen e-İrsaliyeyi bekleyen mal kabulü olarak içe aktarır (ImportReceiptFromEDocumentAsync).</summary>
+    public Task<Result<int>> ImportEDespatchAsync(string uuid, List<ProductMatchResult> matchedLines, int supplierId, int warehouseId,
+        string noteNumber, DateTime noteDate, string? vehiclePlate = null, string? driverName = null, string? carrierName = null,
+        DateTime? shippedDate = null, int? purchaseOrderId = null, bool autoApprove = false, int? linkGoodsReceiptId = null,
+        bool autoLinkReceipt = false, string? trailerPlate = null, string? driverTcNo = null, int userId = 0,
+        IReadOnlyList<string?>? extraTrailerPlates = null, OverReceiptAction overReceiptAction = OverReceiptAction.None,
+        IReadOnlyList<int>? purchaseOrderIds = null, bool autoMatchOrder = true, int? supplierBranchId = null)
+        => ImportReceiptFromEDocumentAsync(uuid, supplierId, noteNumber, noteDate, vehiclePlate, driverName, warehouseId, userId, matchedLines,
+            carrierName, shippedDate, trailerPlate, driverTcNo, overReceiptAction, autoApprove, purchaseOrderId, autoLinkReceipt,
+            linkGoodsReceiptId, purchaseOrderIds, extraTrailerPlates, autoMatchOrder);
+
+    /// <summary>Tedarikçinin gönderici anahtarını bir şube cariyle eşler (öğrenilmiş şube eşlemesi).</summary>
+    public async Task LearnBranchMatchAsync(int supplierId, string matchKey, string? senderName, int branchId)
+    {
+        var key = (matchKey ?? "").Trim();
+        if (key.Length == 0) return;
+        if (key.Length > 50) key = key[..50];
+        await using var context = await _dbContextFactory.CreateDbContextAsync();
+        var match = await context.CustomerBranchCodeMatches.FirstOrDefaultAsync(m => m.CustomerId == supplierId && m.ExternalBranchCode == key);
+        if (match == null)
+            context.CustomerBranchCodeMatches.Add(match = new CYRIVIA.Domain.Entities.Customer.CustomerBranchCodeMatch { CustomerId = supplierId, ExternalBranchCode = key });
+        match.BranchPartnerId = branchId;
+        if (!string.IsNullOrWhiteSpace(senderName)) match.ExternalBranchName = senderName.Trim();
+        await context.SaveChangesAsync();
+    }
+
     /// <summary>
     /// Miktarı ürünün birim çevrimlerine göre kaynak birimden hedef birime çevirir.
     /// </summary>
@@ -186,7 +221,7 @@ public partial class EDocumentImportService : IEDocumentImportService
                 ReservedQuantity = 0,
                 QuarantineQuantity = 0,
                 UnitId = detail.UnitId,
-                QualityStatus = CYRIVIA.Domain.Enums.QualityStatus.Released,
+                QualityStatus = CYRIVIA.Domain.Enums.QualityStatus.Approved,
                 UnitCost = unitCost,
                 SourceType = "GoodsReceipt",
                 SourceReferenceId = gr.Id,

@@ -1,7 +1,6 @@
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
-using CYRIVIA.Application.Abstractions;
 using CYRIVIA.Domain.Entities.Finance;
 using CYRIVIA.Domain.Entities.Logistics;
 using CYRIVIA.Domain.Entities.MDM;
@@ -13,16 +12,16 @@ namespace CYRIVIA.Infrastructure.Services.Gartevia;
 
 public partial class OutboxDocumentImportService : IOutboxDocumentImportService
 {
-    public async Task<(int CariId, bool CreatedNew)> EnsureCariFromGarteviaAsync(
+    public async Task<(int CariId, bool CreatedNew)> ResolveOrCreateCustomerCoreAsync(
+        CyriviaDbContext ctx,
         string? vkn,
         string? title,
-        CyriviaDbContext ctx,
+        AddressDto? postalAddress,
+        string? taxOffice,
+        string? phone,
+        string? email,
         CancellationToken ct,
-        bool ihracat = false,
-        AddressDto? postalAddress = null,
-        string? taxOffice = null,
-        string? phone = null,
-        string? email = null)
+        bool ihracat = false)
     {
         vkn = vkn?.Trim();
         var digits = DigitsOnly(vkn);
@@ -104,7 +103,7 @@ public partial class OutboxDocumentImportService : IOutboxDocumentImportService
             CompanyName = title,
             TaxNumber = vkn,
             TaxOffice = taxOffice,
-            IdentificationType = isRealPerson ? IdentificationType.TCNumber : IdentificationType.TaxNumber,
+            IdentificationType = isRealPerson ? IdentificationType.TCKN : IdentificationType.VKN,
             IsRealPerson = isRealPerson,
             IsEInvoiceUser = true,
             CurrencyId = currencyId,

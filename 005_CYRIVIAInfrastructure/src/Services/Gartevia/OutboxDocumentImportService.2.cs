@@ -52,7 +52,7 @@ public partial class OutboxDocumentImportService : IOutboxDocumentImportService
             var invoiceNumber = (dto.Id ?? "").Trim();
             res.InvoiceNumber = invoiceNumber;
             // An unparsable or missing issue date falls back to today. That date then drives the
-            // exchange rate and the dispatch-note pull.
+            // exchange rate.
             var invoiceDate = DateTime.TryParse(dto.IssueDate, out var dt) ? dt : DateTime.Today;
             var tip = FaturaTipiniCoz(dto);
 
@@ -112,7 +112,7 @@ public partial class OutboxDocumentImportService : IOutboxDocumentImportService
                 // fails or returns a non-positive id is dropped without error.
                 foreach (var dn in pullDespatchNumbers.Where(n => !string.IsNullOrWhiteSpace(n)).Distinct())
                 {
-                    var (ok, idn, _) = await PullDespatchByNumberAsync(dn.Trim(), invoiceDate, userId, customerId, ct);
+                    var (ok, idn, _) = await PullDespatchByNumberAsync(dn.Trim(), userId, customerId, ct);
                     if (ok && idn > 0) dnIds.Add(idn);
                 }
             }
@@ -145,29 +145,6 @@ public partial class OutboxDocumentImportService : IOutboxDocumentImportService
     }
 
     // ── Yardımcılar ──────────────────────────────────────────────────────────
-
-    internal static string NormalizeDocNo(string? s) =>
-        new string((s ?? "").Where(char.IsLetterOrDigit).ToArray()).ToUpperInvariant();
-
-    /// <summary>
-    /// Matches on normalized numbers, for example "ab-499" becomes "AB499". An exact match wins.
-    /// Otherwise a suffix match in either direction is tried, so "499" can match
-    /// "MOW2026000000499". Inputs shorter than 4 characters are rejected, and suffix candidates
-    /// shorter than 6 are ignored, to keep short numbers from matching unrelated notes.
-    /// </summary>
-    internal static EDespatchSummary? FindDespatchByNumber(
-        IEnumerable<EDespatchSummary> list, string number)
-    {
-        var rn = NormalizeDocNo(number);
-        if (rn.Length < 4) return null;
-        // 1) tam eşleşme  2) firma kısaltmalı farklı formatlar (499 vs MOW2026000000499)
-        return list.FirstOrDefault(x => NormalizeDocNo(x.DespatchNumber) == rn)
-            ?? list.FirstOrDefault(x =>
-            {
-                var a = NormalizeDocNo(x.DespatchNumber);
-                return a.Length >= 6 && (a.EndsWith(rn) || rn.EndsWith(a));
-            });
-    }
 
     private static void WriteDespatchDebug(string line)
     {

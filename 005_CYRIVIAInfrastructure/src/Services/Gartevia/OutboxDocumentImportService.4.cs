@@ -1,6 +1,5 @@
 using CYRIVIA.Domain.Entities.Document;
 using CYRIVIA.Domain.Entities.MDM;
-using CYRIVIA.Domain.Entities.Setting;
 using CYRIVIA.Domain.Enums;
 using CYRIVIA.Infrastructure.Data;
 using Microsoft.EntityFrameworkCore;
@@ -9,13 +8,13 @@ namespace CYRIVIA.Infrastructure.Services.Gartevia;
 
 public partial class OutboxDocumentImportService : IOutboxDocumentImportService
 {
-    public async Task<AccountingPreview> PreviewAccountingAsync(
-        List<ProductMatchResult> matched,
+    public async Task<AccountingPreview> BuildSalesAccountingPreviewAsync(
+        CyriviaDbContext ctx,
         int customerId,
         string customerName,
-        bool isExport,
-        CyriviaDbContext ctx,
-        CancellationToken ct)
+        List<ProductMatchResult> matched,
+        CancellationToken ct,
+        bool isExport = false)
     {
         const string fallbackCariAccount = "120";
 
@@ -69,7 +68,7 @@ public partial class OutboxDocumentImportService : IOutboxDocumentImportService
 
         // ── Revenue credits grouped by RevenueAccountCode ─────────────────────
         var revenueGroups = matched
-            .GroupBy(m => m.SourceLine.RevenueAccountCode ?? fallbackCariAccount)
+            .GroupBy(m => taxInfo.GetValueOrDefault(m.MatchedTaxId ?? 0)?.SalesRevenueAccountCode ?? fallbackCariAccount)
             .Select(g => new { Code = g.Key, Amt = g.Sum(x => x.SourceLine.LineTotal) })
             .Where(x => x.Amt != 0)
             .ToList();
@@ -121,9 +120,9 @@ public partial class OutboxDocumentImportService : IOutboxDocumentImportService
 
     // ---------------------------------------------------------------- autocomplete
 
-    public async Task<List<CustomerSuggestion>> SuggestCustomersAsync(
-        string? name,
+    public async Task<List<CustomerSuggestion>> FindCustomerSuggestionsAsync(
         CyriviaDbContext ctx,
+        string? name,
         CancellationToken ct)
     {
         if (string.IsNullOrWhiteSpace(name))

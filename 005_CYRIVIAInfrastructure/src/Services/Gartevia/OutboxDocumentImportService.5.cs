@@ -3,27 +3,20 @@ using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading;
-using CYRIVIA.Application.Interfaces.Mdm;
-using CYRIVIA.Application.Interfaces.MM;
-using CYRIVIA.Application.Interfaces.Gartevia;
 using CYRIVIA.Application.Interfaces.Warehouse;
 using CYRIVIA.Domain.Entities.MDM;
-using CYRIVIA.Domain.Entities.Mdm;
-using CYRIVIA.Domain.Entities.MM;
 using CYRIVIA.Domain.Entities.Notification;
-using CYRIVIA.Domain.Entities.Gartevia;
 using CYRIVIA.Domain.Entities.Warehouse;
 using CYRIVIA.Infrastructure.Data;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Options;
-using WarehouseEntity = CYRIVIA.Domain.Entities.Warehouse.Warehouse;
 
 namespace CYRIVIA.Infrastructure.Services.Gartevia;
 
 public partial class OutboxDocumentImportService : IOutboxDocumentImportService
 {
     // ─── 62: Firma adından BP eşleştirme ───
-    private async Task<int> MatchBusinessPartnerByNameAsync(CyriviaDbContext ctx, string? title, CancellationToken ct)
+    private static async Task<int> MatchBusinessPartnerByNameAsync(CyriviaDbContext ctx, string? title, CancellationToken ct)
     {
         // A blank title or the placeholder name returns zero without querying.
         if (string.IsNullOrWhiteSpace(title) || title == "Bilinmeyen Müşteri") return 0;
@@ -35,12 +28,12 @@ public partial class OutboxDocumentImportService : IOutboxDocumentImportService
             .Select(b => new { b.Id, b.CompanyName })
             .ToListAsync(ct);
 
-        // Jaro-Winkler benzerlik ile en iyi eşleşme
+        // Ad benzerliği (NameSimilarity) ile en iyi eşleşme
         var scored = allPartners
             .Select(bp => new
             {
                 bp.Id,
-                Score = StringSimilarity.JaroWinkler(title.ToUpperInvariant().Trim(), bp.CompanyName?.ToUpperInvariant() ?? "")
+                Score = StringSimilarity(title.ToUpperInvariant().Trim(), bp.CompanyName?.ToUpperInvariant() ?? "")
             })
             .Where(x => x.Score >= 0.90) // %90 üstü eşleşme
             .OrderByDescending(x => x.Score)

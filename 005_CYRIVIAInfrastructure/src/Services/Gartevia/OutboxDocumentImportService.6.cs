@@ -1,8 +1,5 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
-using CYRIVIA.Application.Common.Interfaces;
-using CYRIVIA.Domain.Entities.AccountingCore;
-using CYRIVIA.Domain.Entities.Procurement;
 using CYRIVIA.Domain.Entities.Warehouse;
 using CYRIVIA.Domain.Entities.MDM; // Warehouse (depo transferi)
 using CYRIVIA.Domain.Enums;
@@ -17,10 +14,10 @@ namespace CYRIVIA.Infrastructure.Services.Gartevia
     /// </summary>
     public partial class OutboxDocumentImportService : IOutboxDocumentImportService
     {
-        public async Task<OutboxImportResult> ImportOutboxDocumentAsync(
-            OutboxDocumentSummary summary,
-            List<ProductMatchResult> matchedLines,
-            int fromWarehouseId, int toWarehouseId, int userId,
+        public async Task<OutboxImportResult> ImportHistoricalSelfTransferAsync(
+            EDespatchSummary summary,
+            int fromWarehouseId, int toWarehouseId,
+            List<ProductMatchResult> matchedLines, int userId,
             CancellationToken ct = default)
         {
             var result = new OutboxImportResult
@@ -92,8 +89,8 @@ namespace CYRIVIA.Infrastructure.Services.Gartevia
                 }
 
                 // Soft-deleted warehouses count as missing.
-                var fromWhOk = await ctx.Set<Warehouse>().AnyAsync(w => w.Id == fromWarehouseId && !w.IsDeleted, ct);
-                var toWhOk = await ctx.Set<Warehouse>().AnyAsync(w => w.Id == toWarehouseId && !w.IsDeleted, ct);
+                var fromWhOk = await ctx.Set<CYRIVIA.Domain.Entities.MDM.Warehouse>().AnyAsync(w => w.Id == fromWarehouseId && !w.IsDeleted, ct);
+                var toWhOk = await ctx.Set<CYRIVIA.Domain.Entities.MDM.Warehouse>().AnyAsync(w => w.Id == toWarehouseId && !w.IsDeleted, ct);
                 if (!fromWhOk) { result.Error = "Kaynak depo bulunamadı."; return result; }
                 if (!toWhOk) { result.Error = "Hedef depo bulunamadı."; return result; }
 
@@ -108,8 +105,8 @@ namespace CYRIVIA.Infrastructure.Services.Gartevia
                     TransferDate = transferDate,
                     FromWarehouseId = fromWarehouseId,
                     ToWarehouseId = toWarehouseId,
-                    Status = TransferStatus.Completed,
-                    TransferType = TransferType.Warehouse,
+                    Status = TransferStatus.Received,
+                    TransferType = TransferType.Normal,
                     RequiresEDispatch = true,
                     EDispatchUUID = uuid,
                     EDispatchStatus = "Gönderildi",
@@ -147,13 +144,13 @@ namespace CYRIVIA.Infrastructure.Services.Gartevia
                 // The audit entry is recorded before saving, so it carries no record id yet; the
                 // transfer number stands in as the detail data.
                 ctx.Denetle(
-                    eventCategory: "eBelge",
-                    action: "Import",
-                    tableName: "StockTransfers",
-                    recordId: null,
-                    description: $"Giden e-İrsaliyeden tarihsel depo transferi içeri alındı: {transfer.TransferNumber} ({goodLines.Count} kalem, stok hareketi yok)",
-                    detailData: transfer.TransferNumber,
-                    severity: "INFO");
+                    "eBelge",
+                    "Import",
+                    "StockTransfers",
+                    null,
+                    $"Giden e-İrsaliyeden tarihsel depo transferi içeri alındı: {transfer.TransferNumber} ({goodLines.Count} kalem, stok hareketi yok)",
+                    transfer.TransferNumber,
+                    "INFO");
 
                 try
                 {

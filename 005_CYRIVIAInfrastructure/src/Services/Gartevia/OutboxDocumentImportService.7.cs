@@ -1,4 +1,5 @@
 using Microsoft.EntityFrameworkCore;
+using CYRIVIA.Domain.Entities.Integration;
 using CYRIVIA.Domain.Entities.MDM;
 using CYRIVIA.Domain.Entities.Sales;
 using CYRIVIA.Domain.Entities.Warehouse;
@@ -17,7 +18,7 @@ public partial class OutboxDocumentImportService : IOutboxDocumentImportService
     /// the result, never thrown: every failure path sets Error and returns with Success false,
     /// while skips set Success true.
     /// </summary>
-    public async Task<OutboxImportResult> ImportAsDraftAsync(IncomingDocumentDto summary, int? overrideCustomerId, int userId, CancellationToken ct)
+    public async Task<OutboxImportResult> ImportOutboxDespatchAsync(EDespatchSummary summary, int userId, int? overrideCustomerId, CancellationToken ct)
     {
         var result = new OutboxImportResult { InvoiceNumber = summary.DespatchNumber };
 
@@ -162,7 +163,7 @@ public partial class OutboxDocumentImportService : IOutboxDocumentImportService
             // and the import goes on.
             try
             {
-                var allWarehouses = (await db.Set<Warehouse>().Where(w => w.IsActive && !w.IsDeleted)
+                var allWarehouses = (await db.Set<CYRIVIA.Domain.Entities.MDM.Warehouse>().Where(w => w.IsActive && !w.IsDeleted)
                     .Select(w => new { w.Id, w.WarehouseName, w.WarehouseCode, w.City, w.District, w.Address }).AsNoTracking().ToListAsync(ct))
                     .Select(w => new WarehouseAddr(w.Id, w.WarehouseName, w.WarehouseCode, w.City, w.District, w.Address)).ToList();
                 sourceWarehouse = SuggestWarehouseByAddress(detail.Data.SenderName, detail.Data.SenderAddressText, allWarehouses, null);
@@ -184,7 +185,7 @@ public partial class OutboxDocumentImportService : IOutboxDocumentImportService
                 ShippingAddressId = shippingAddressId,
                 WarehouseId = sourceWarehouse,
                 Status = DeliveryNoteStatus.Shipped,
-                DispatchPurpose = DispatchPurpose.Sale,
+                DispatchPurpose = DispatchPurpose.MusteriSevki,
                 ShippedDate = summary.DespatchDate,
                 VehiclePlate = detail.Data.VehiclePlate,
                 TrailerPlate = detail.Data.TrailerPlate,
@@ -230,6 +231,22 @@ public partial class OutboxDocumentImportService : IOutboxDocumentImportService
             db.Denetle("eBelge", "Import", "DeliveryNotes", null,
                 $"Giden e-İrsaliye içeri alındı: {note.DeliveryNoteNumber} — {(!string.IsNullOrWhiteSpace(summary.TargetTitle) ? summary.TargetTitle : detail.Data.ReceiverName)}",
                 note.DeliveryNoteNumber, "INFO");
+            await db.SaveChangesAsync(ct);
+
+            // Giden e-İrsaliye kaydı (gönderilmiş belge) yeni irsaliyeye bağlanır; UUID zaten kayıtlıysa o satır güncellenir.
+            var eNote = await db.EDeliveryNotes.FirstOrDefaultAsync(e => e.UUID == uuid, ct);
+            if (eNote == null)
+                db.EDeliveryNotes.Add(eNote = new EDeliveryNote
+                {
+                    UUID = uuid, NoteNumber = note.DeliveryNoteNumber, Type = EDeliveryNoteType.Outgoing, NoteDate = note.DeliveryDate,
+                    PartnerVKN = targetVkn ?? "", PartnerName = summary.TargetTitle ?? detail.Data.ReceiverName ?? "",
+                    VehiclePlate = note.VehiclePlate, TrailerPlate = note.TrailerPlate, DriverName = note.DriverName, DriverTcNo = note.DriverTcNo,
+                    SendDate = summary.DespatchDate, Notes = note.Notes
+                });
+            eNote.Status = EDeliveryNoteStatus.Sent;
+            eNote.BusinessPartnerId = customerId;
+            eNote.DeliveryNoteId = note.Id;
+            eNote.ImportedDate = DateTime.Now;
             await db.SaveChangesAsync(ct);
 
             // The note id is set by the database only after SaveChanges; any earlier failure

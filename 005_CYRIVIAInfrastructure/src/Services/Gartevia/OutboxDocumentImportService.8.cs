@@ -1,7 +1,5 @@
 using CYRIVIA.Application.Common;
-using CYRIVIA.Application.Integration;
 using CYRIVIA.Domain.Entities.Integration;
-using CYRIVIA.Domain.Entities.Invoices;
 using CYRIVIA.Domain.Entities.MDM;
 using CYRIVIA.Domain.Entities.Warehouse;
 using CYRIVIA.Infrastructure.Data;
@@ -16,7 +14,7 @@ public partial class OutboxDocumentImportService : IOutboxDocumentImportService
     /// Builds a preview only and writes nothing. Failures come back in Error with Success false
     /// rather than being thrown, and every early exit returns the partly filled result.
     /// </summary>
-    public async Task<SelfTransferPreviewResult> PreviewSingleAsync(EDespatchSummary summary, CancellationToken ct = default)
+    public async Task<SelfTransferPreviewResult> PreviewSelfTransferAsync(EDespatchSummary summary, CancellationToken ct = default)
     {
         var result = new SelfTransferPreviewResult
         {
@@ -102,7 +100,7 @@ public partial class OutboxDocumentImportService : IOutboxDocumentImportService
             {
                 result.SuggestedFromWarehouseId = SuggestWarehouseByAddress(
                     detailRes.Data.SenderName, detailRes.Data.SenderAddressText, whList,
-                    excludeId: result.SuggestedToWarehouseId);
+                    excludeWarehouseId: result.SuggestedToWarehouseId);
             }
 
             result.Success = true;

@@ -3,7 +3,6 @@ using System.Text.Json.Nodes;
 using CYRIVIA.Application.Common;
 using CYRIVIA.Application.DTOs;
 using CYRIVIA.Domain.Entities.MDM;
-using CYRIVIA.Domain.Entities.Procurement;
 using CYRIVIA.Domain.Entities.Sales;
 using CYRIVIA.Infrastructure.Data;
 using CYRIVIA.Infrastructure.Services.Gartevia;
@@ -21,7 +20,7 @@ public partial class OutboxDocumentImportService : IOutboxDocumentImportService
     /// Returns (success, local id, message). The id is 0 whenever success is false; messages are
     /// user-facing Turkish text.
     /// </summary>
-    public async Task<(bool Success, int DeliveryNoteId, string Message)> PullDespatchToLocalAsync(
+    public async Task<(bool Success, int DeliveryNoteId, string Message)> PullDespatchByNumberAsync(
         string despatchNumber,
         int userId,
         int? customerId,
@@ -40,7 +39,7 @@ public partial class OutboxDocumentImportService : IOutboxDocumentImportService
                 // Soft-deleted notes are ignored here, so a deleted note with this number can be
                 // pulled again.
                 var exists = await check.Set<DeliveryNote>()
-                    .Where(d => d.DeliveryNoteNumber == despatchNumber && d.Status != ActiveStatus.Deleted)
+                    .Where(d => d.DeliveryNoteNumber == despatchNumber && !d.IsDeleted)
                     .Select(d => d.Id)
                     .FirstOrDefaultAsync(ct);
                 if (exists > 0)

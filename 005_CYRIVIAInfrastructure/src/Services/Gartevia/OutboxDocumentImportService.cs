@@ -1,10 +1,9 @@
 using Microsoft.EntityFrameworkCore;
-using CYRIVIA.Application.Services.Products;
 using CYRIVIA.Domain.Entities.Finance;
 using CYRIVIA.Domain.Entities.Logistics;
 using CYRIVIA.Domain.Entities.MDM;
-using CYRIVIA.Domain.Entities.Purchase;
 using CYRIVIA.Domain.Entities.Sales;
+using CYRIVIA.Domain.Enums;
 using CYRIVIA.Domain.Helpers;
 using CYRIVIA.Infrastructure.Data;
 using CYRIVIA.Infrastructure.Services.Gartevia.Models.Despatch;
@@ -38,18 +37,18 @@ public partial class OutboxDocumentImportService : IOutboxDocumentImportService
         // Profile checks also go first match wins, and any profile not listed is treated as
         // Ticari.
         var kategori = profile.Contains("IHRACAT") ? IhracatKategori.Ihracat
-                     : profile.Contains("YOLCUBERABER") ? IhracatKategori.YolcuBeraberiSatisi
+                     : profile.Contains("YOLCUBERABER") ? IhracatKategori.YolcuBeraberi
                      : profile.Contains("EARSIV") ? IhracatKategori.EArsiv
-                     : profile.Contains("TEMEL") ? IhracatKategori.TemelFatura
+                     : profile.Contains("TEMEL") ? IhracatKategori.Temel
                      : IhracatKategori.Ticari;
 
         decimal? tevOran = null;
         string? tevKod = null;
         if (tip.Contains("TEVKIFAT") && dto.WithholdingTaxTotals != null)
         {
-            // Only the first subtotal with a positive percent is taken. Zero or null percents are
-            // skipped, so the rate and code stay null if every subtotal is zero.
-            var sub = dto.WithholdingTaxTotals.SelectMany(t => t.TaxSubtotals).FirstOrDefault(s => (s.Percent ?? 0) > 0);
+            // Only the first subtotal with a positive percent is taken. Zero percents are skipped,
+            // so the rate and code stay null if every subtotal is zero.
+            var sub = dto.WithholdingTaxTotals.SelectMany(t => t.TaxSubtotals).FirstOrDefault(s => s.Percent > 0);
             tevOran = sub?.Percent;
             tevKod = sub?.TaxCategory.TaxScheme.TaxTypeCode;
         }
@@ -355,7 +354,7 @@ public partial class OutboxDocumentImportService : IOutboxDocumentImportService
                     if (res.DespatchReferences.Any(x => x.Number == no)) continue;
                     var issue = DateTime.TryParse(dr.IssueDate, out var dISO) ? (DateTime?)dISO : null;
                     var localDnId = await ctx.Set<CYRIVIA.Domain.Entities.Sales.DeliveryNote>()
-                        .Where(dn => dn.DeliveryNoteNumber == no && dn.Status != DespatchStatus.Cancelled)
+                        .Where(dn => dn.DeliveryNoteNumber == no && dn.Status != DeliveryNoteStatus.Cancelled)
                         .Select(dn => (int?)dn.Id)
                         .FirstOrDefaultAsync(ct);
 

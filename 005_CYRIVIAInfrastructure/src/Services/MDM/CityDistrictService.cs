@@ -4,6 +4,7 @@ using CYRIVIA.Application.Interfaces.MDM;
 using CYRIVIA.Domain.Entities.MDM;
 using CYRIVIA.Infrastructure.Data;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
 
 namespace CYRIVIA.Infrastructure.Services.MDM;
 
@@ -11,11 +12,14 @@ public class CityDistrictService : ICityDistrictService
 {
     private readonly IDbContextFactory<CyriviaDbContext> _contextFactory;
     private readonly HttpClient _httpClient;
-    private const string ApiUrl = "https://turkiyeapi.dev/api/v1/provinces";
+    // İl/ilçe servisinin adresi ayardan okunur (appsettings.json "TurkiyeApi:ProvincesUrl").
+    public const string ApiUrlAyari = "TurkiyeApi:ProvincesUrl";
+    private readonly string? ApiUrl;
 
-    public CityDistrictService(IDbContextFactory<CyriviaDbContext> contextFactory, IHttpClientFactory httpClientFactory)
+    public CityDistrictService(IDbContextFactory<CyriviaDbContext> contextFactory, IHttpClientFactory httpClientFactory, IConfiguration configuration)
     {
         _contextFactory = contextFactory;
+        ApiUrl = configuration[ApiUrlAyari];
         _httpClient = httpClientFactory.CreateClient();
         // Bounds the whole download; a timeout surfaces as an exception and is treated as a failed
         // fetch.

@@ -19,7 +19,7 @@ namespace CYRIVIA.Infrastructure.Services.Sales;
 
 public partial class DispatchListService : IDispatchListService
 {
-    public async Task<Result<DispatchLoadCheckDto>> SaveLoadCheckAsync(ConfirmLoadCheckDto dto, string? userName, CancellationToken ct = default)
+    public async Task<Result<DispatchLoadCheckDto>> ConfirmLoadCheckAsync(ConfirmLoadCheckDto dto, int? userId, string userName, CancellationToken ct = default)
     {
         if (dto == null || dto.DispatchListId <= 0) return Result<DispatchLoadCheckDto>.Failure("Çıkış listesi belirtilmedi.");
 
@@ -32,7 +32,7 @@ public partial class DispatchListService : IDispatchListService
         var liste = await ListeyiKalemleriyleGetirAsync(dto.DispatchListId, activeOnly: true, ct);
         if (liste == null) return Result<DispatchLoadCheckDto>.Failure($"#{dto.DispatchListId} — çıkış listesi bulunamadı.");
         // A check may be repeated on a list whose loading is already marked complete.
-        if (liste.Status != DispatchListStatus.HazirlikTamam && liste.Status != DispatchListStatus.YuklemeTamam)
+        if (liste.Status != DispatchListStatus.PrepareComplete && liste.Status != DispatchListStatus.Loading)
             return Result<DispatchLoadCheckDto>.Failure($"'{liste.DispatchNumber}' durumu '{liste.Status.GetDescription()}' — yükleme son kontrolü " +
                 "yalnız hazırlığı tamamlanmış listede yapılır.");
 
@@ -65,7 +65,7 @@ public partial class DispatchListService : IDispatchListService
                     return Result<DispatchLoadCheckDto>.Failure($"#{s.ItemId} — kalemin bağlı irsaliyesi silinmiş " +
                         $"({note?.DeliveryNoteNumber ?? $"#{kalem.DeliveryNoteId}"}) — sayım kaydedilemez, " +
                         "listeyi ve irsaliyeleri denetleyin.");
-                if (note.Status != DeliveryNoteStatus.Taslak)
+                if (note.Status != DeliveryNoteStatus.Draft)
                     return Result<DispatchLoadCheckDto>.Failure($"#{s.ItemId} — bu kalemin irsaliyesi onaylanmış, sayım değiştirilemez.");
                 irsaliyeli = true;
             }
@@ -87,7 +87,7 @@ public partial class DispatchListService : IDispatchListService
             // would never count anything.
             if (s.LoadedQuantity != kalem.PreparedQuantity) sapma++;
             kalem.PreparedQuantity = s.LoadedQuantity; // yüklenen = resmi (devir/fatura) miktar
-            if (s.LoadedQuantity == 0) { kalem.ItemStatus = DispatchItemStatus.Iptal; iptal++; }
+            if (s.LoadedQuantity == 0) { kalem.ItemStatus = DispatchItemStatus.Cancelled; iptal++; }
             kalem.ModifiedDate = simdi;
             guncel++;
 
@@ -144,9 +144,9 @@ public partial class DispatchListService : IDispatchListService
                         .Where(n => bosNotIdler.Contains(n.Id)).ToListAsync(ct);
                     // Only draft notes are cancelled. A note in any other status is left as it is,
                     // even when it has no live rows.
-                    foreach (var n in bosNotlar.Where(n => n.Status == DeliveryNoteStatus.Taslak))
+                    foreach (var n in bosNotlar.Where(n => n.Status == DeliveryNoteStatus.Draft))
                     {
-                        n.Status = DeliveryNoteStatus.Iptal;
+                        n.Status = DeliveryNoteStatus.Cancelled;
                         n.ModifiedDate = simdi;
                     }
                 }
@@ -203,7 +203,7 @@ public partial class DispatchListService : IDispatchListService
         if (aracDuzeltildi)
         {
             var taslaklar = await _context.Set<DeliveryNote>()
-                .Where(n => n.DispatchListId == liste.Id && !n.IsDeleted && n.Status == DeliveryNoteStatus.Taslak).ToListAsync(ct);
+                .Where(n => n.DispatchListId == liste.Id && !n.IsDeleted && n.Status == DeliveryNoteStatus.Draft).ToListAsync(ct);
             foreach (var ntd in taslaklar)
             {
                 // Only drafts of this list are copied to, and only when something was corrected,
@@ -221,11 +221,13 @@ public partial class DispatchListService : IDispatchListService
         liste.LoadCheckedByUser = userName;
         // A blank note keeps the existing note rather than clearing it.
         if (!string.IsNullOrWhiteSpace(dto.Note)) liste.LoadCheckNote = dto.Note.Trim(); // boş = mevcut not silinmez
+        // Kaydedilen son kontrol yüklemeyi tamamlar.
+        liste.Status = DispatchListStatus.Loading;
         liste.ModifiedDate = simdi;
 
         // Totals are recomputed after quantities and statuses change and before the save, so they
         // are stored in the same commit.
-        await ActualToplamlariHesaplaAsync(liste, ct);
+        await RecalculateActualsAsync(liste, ct);
         _context.Denetle("Satis", "LoadCheck", "DispatchLists", liste.Id, $"Yükleme son kontrolü: {liste.DispatchNumber} — {guncel} kalem sayıldı" +
             (sapma > 0 ? $", {sapma} kalemde sapma" : ", sapma yok") + (iptal > 0 ? $", {iptal} kalem iptal (0 yüklendi)" : "") +
             (irsaliyeSet.Count > 0 ? $", {irsaliyeSet.Count} taslak irsaliye satırı sayıma hizalandı" : "") +
@@ -239,7 +241,7 @@ public partial class DispatchListService : IDispatchListService
         // activeOnly false also returns the items cancelled above.
         _context.ChangeTracker.Clear();
         liste = await ListeyiKalemleriyleGetirAsync(dto.DispatchListId, activeOnly: false, ct);
-        return Result<DispatchLoadCheckDto>.Success(await LoadCheckDtoKurAsync(liste!, ct));
+        return Result<DispatchLoadCheckDto>.Success(await YuklemeKontrolDtoOlusturAsync(liste!, ct));
         }
         catch (Exception ex)
         {

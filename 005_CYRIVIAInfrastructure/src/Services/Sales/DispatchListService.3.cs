@@ -1,10 +1,8 @@
 using CYRIVIA.Application.DTOs.Sales;
-using CYRIVIA.Application.DTOs.Stock;
 using CYRIVIA.Application.Interfaces.Sales;
-using CYRIVIA.Application.Persistence;
 using CYRIVIA.Domain.Entities.Sales;
 using CYRIVIA.Domain.Enums;
-using CYRIVIA.Domain.Enums.Stock;
+using CYRIVIA.Infrastructure.Data;
 using Microsoft.EntityFrameworkCore;
 
 namespace CYRIVIA.Infrastructure.Services.Sales;
@@ -17,7 +15,8 @@ public partial class DispatchListService : IDispatchListService
     /// </summary>
     private async Task<string> GenerateDispatchListNumberAsync(List<string> uretilenler, CancellationToken ct)
     {
-        Func<Task<string>> numaraUret = () => _numberGenerator.GenerateNumberAsync(NumberType.Future);
+        Func<Task<string>> numaraUret = async () => _codeSequenceService != null && await _codeSequenceService.GetNextNumberAsync("DeliveryNote", ct) is { IsSuccess: true } seri
+            ? seri.Data! : await DocSequence.NextAsync(_context, "IRS", ct: ct);
 
         string numara = await numaraUret();
         int deneme = 0;

@@ -15,7 +15,7 @@ public partial class DispatchListService : IDispatchListService
     {
         // Cancelled, inactive and deleted lines are left out here, so every total, count and
         // blocker below covers only the remaining lines.
-        var aktif = liste.Items.Where(i => i.IsActive && !i.IsDeleted && i.ItemStatus != DispatchItemStatus.Iptal).ToList();
+        var aktif = liste.Items.Where(i => i.IsActive && !i.IsDeleted && i.ItemStatus != DispatchItemStatus.Cancelled).ToList();
         var urunIdler  = aktif.Select(i => i.ProductId).Distinct().ToList();
         var birimIdler = aktif.Select(i => i.UnitId).Distinct().ToList();
         // Lines without an order or branch map to 0 and are dropped, so only real branch ids reach
@@ -118,10 +118,10 @@ public partial class DispatchListService : IDispatchListService
             if (i.DeliveryNoteId is int otomatikIrsId && irsMap.TryGetValue(otomatikIrsId, out var otomatikIrs))
             {
                 otomatikIrsNo = otomatikIrs.DeliveryNoteNumber;
-                otomatikSayim = !otomatikIrs.IsDeleted && otomatikIrs.Status == DeliveryNoteStatus.Taslak;
+                otomatikSayim = !otomatikIrs.IsDeleted && otomatikIrs.Status == DeliveryNoteStatus.Draft;
             }
             else
-                otomatikSayim = i.DeliveryNoteId == null && i.ItemStatus == DispatchItemStatus.Hazirlandi;
+                otomatikSayim = i.DeliveryNoteId == null && i.ItemStatus == DispatchItemStatus.Prepared;
             dto.Items.Add(new LoadCheckItemDto
             {
                 ItemId            = i.Id,
@@ -159,8 +159,8 @@ public partial class DispatchListService : IDispatchListService
         dto.LoadedTotal   = dto.Items.Sum(i => i.LoadedQuantity ?? 0);
         dto.CheckedCount  = dto.Items.Count(i => i.LoadChecked);
 
-        // Only Preparing and Ready lists can be loaded; any other status blocks confirmation.
-        if (liste.Status is not (DispatchListStatus.Preparing or DispatchListStatus.Ready))
+        // Only lists whose preparation is complete (or already loading) can be loaded; any other status blocks confirmation.
+        if (liste.Status is not (DispatchListStatus.PrepareComplete or DispatchListStatus.Loading))
             dto.Blockers.Add($"Liste durumu '{dto.Status}' — yükleme yalnız hazırlığı tamamlanmış listede yapılır.");
 
         if (liste.LoadCheckedDate is null)
@@ -168,8 +168,8 @@ public partial class DispatchListService : IDispatchListService
 
         // Either a prepared line still to be invoiced or a pending draft note is enough to give
         // the load something to confirm; only when both are absent is it blocked.
-        bool irsMevcut  = dto.Items.Any(i => i.ItemStatus == (int)DispatchItemStatus.Hazirlandi);
-        bool taslakMevcut = irsMap.Values.Any(n => !n.IsDeleted && n.Status == DeliveryNoteStatus.Taslak);
+        bool irsMevcut  = dto.Items.Any(i => i.ItemStatus == (int)DispatchItemStatus.Prepared);
+        bool taslakMevcut = irsMap.Values.Any(n => !n.IsDeleted && n.Status == DeliveryNoteStatus.Draft);
         if (!irsMevcut && !taslakMevcut)
             dto.Blockers.Add("Kesilecek hazırlanmış kalem yok ve onay bekleyen taslak irsaliye de yok.");
 

@@ -24,13 +24,13 @@ public partial class DispatchListService : IDispatchListService
     /// <summary>
     /// Birden çok sevk listesini tek hedef listede birleştirir.
     /// Kurallar (Domain.DispatchSplitRules):
-    ///   • Hedef ve kaynaklar yalnız Taslak / Beklemede durumunda olabilir.
+    ///   • Hedef ve kaynaklar yalnız Taslak / Onaylandı durumunda olabilir.
     ///   • Farklı depodaki veya statüsü ilerlemiş kaynak listeler atlanır.
     ///   • Yalnız taşınabilir kalemler (DispatchSplitRules.TasinabilirMi) taşınır.
     /// İşlem sonunda hedefin toplamları yeniden hesaplanır ve rotası geçersiz kılınır.
     /// </summary>
     public async Task<Result<DispatchSplitResultDto>> MergeAsync(
-        MergeDispatchListsDto dto, int? userId, CancellationToken ct = default)
+        MergeDispatchListsDto dto, int? userId, string userName, CancellationToken ct = default)
     {
         // An empty selection fails before a transaction is opened.
         if (dto.SourceDispatchListIds.Count == 0)
@@ -46,8 +46,8 @@ public partial class DispatchListService : IDispatchListService
                 .FirstOrDefaultAsync(d => d.Id == dto.TargetDispatchListId && !d.IsDeleted, ct);
             if (hedef == null)
                 return Result<DispatchSplitResultDto>.Failure("Hedef liste bulunamadı.");
-            // Only Draft or Pending targets accept lines. Later states have started preparation.
-            if (hedef.Status is not (DispatchListStatus.Draft or DispatchListStatus.Pending))
+            // Only Draft or Confirmed targets accept lines. Later states have started preparation.
+            if (hedef.Status is not (DispatchListStatus.Draft or DispatchListStatus.Confirmed))
                 return Result<DispatchSplitResultDto>.Failure(
                     $"Hedef liste uygun değil ({hedef.Status}).");
 
@@ -70,7 +70,7 @@ public partial class DispatchListService : IDispatchListService
                     atlanan.Add($"{kaynak.DispatchNumber} farklı depoda — atlandı.");
                     continue;
                 }
-                if (kaynak.Status is not (DispatchListStatus.Draft or DispatchListStatus.Pending))
+                if (kaynak.Status is not (DispatchListStatus.Draft or DispatchListStatus.Confirmed))
                 {
                     atlanan.Add($"{kaynak.DispatchNumber} hazırlığa girmiş ({kaynak.Status}) — atlandı.");
                     continue;
@@ -104,7 +104,7 @@ public partial class DispatchListService : IDispatchListService
                             LineOrderedQuantity = kalem.LineOrderedQuantity,
                             IsPartialLine = kalem.IsPartialLine,
                             // Bekliyor'a dön: rota onayı/hazırlık hedef listede yapılır
-                            ItemStatus = DispatchItemStatus.Beklemede,
+                            ItemStatus = DispatchItemStatus.Pending,
                             CustomerRouteOrder = kalem.CustomerRouteOrder,
                             ShippingAddressId = kalem.ShippingAddressId,
                             DeliveryZoneId = kalem.DeliveryZoneId,
@@ -151,7 +151,7 @@ public partial class DispatchListService : IDispatchListService
             // invalidated. Both steps take the updated target list.
             await _context.SaveChangesAsync(ct);
 
-            await ToplamlariYenidenHesaplaAsync(hedef, ct);
+            await RecalculateActualsAsync(hedef, ct);
             RotayiGecersizKil(hedef);
 
             _context.Denetle("Satis", "Merge", "DispatchLists", hedef.Id,

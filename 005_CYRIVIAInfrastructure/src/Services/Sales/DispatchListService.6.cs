@@ -19,7 +19,7 @@ public partial class DispatchListService : IDispatchListService
     /// taşınmaz, uyarı olarak döner. Kısmi seçilirse kalemin miktarı bölünür
     /// (kalan güncellenir, yeni kalem SplitFromItemId ile izlenir).
     /// </summary>
-    public async Task<Result<DispatchSplitResultDto>> SplitToDispatchAsync(SplitDispatchListDto dto, string userName, int userId, CancellationToken ct = default)
+    public async Task<Result<DispatchSplitResultDto>> SplitAsync(SplitDispatchListDto dto, int? userId, string userName, CancellationToken ct = default)
     {
         if (dto.Lines.Count == 0) return Result<DispatchSplitResultDto>.Failure("Taşınacak kalem seçilmedi.");
         await using var tx = await _context.Database.BeginTransactionAsync(ct);
@@ -27,7 +27,7 @@ public partial class DispatchListService : IDispatchListService
         {
             var kaynak = await _context.DispatchLists.Include(d => d.Items).FirstOrDefaultAsync(d => d.Id == dto.SourceDispatchListId && !d.IsDeleted, ct);
             if (kaynak == null) return Result<DispatchSplitResultDto>.Failure("Kaynak çıkış listesi bulunamadı.");
-            if (kaynak.Status is not (DispatchListStatus.Draft or DispatchListStatus.Approved))
+            if (kaynak.Status is not (DispatchListStatus.Draft or DispatchListStatus.Confirmed))
                 return Result<DispatchSplitResultDto>.Failure($"Ayrıştırma yalnız taslak/onaylı listede yapılabilir. Bu liste: {kaynak.Status}.");
 
             DispatchList hedef;
@@ -42,7 +42,7 @@ public partial class DispatchListService : IDispatchListService
                 // Both lists must be in the same warehouse; status is also checked because only
                 // draft or approved lists accept lines.
                 if (hedefX.WarehouseId != kaynak.WarehouseId) return Result<DispatchSplitResultDto>.Failure("Kaynak ve hedef aynı depoda olmalı.");
-                if (hedefX.Status is not (DispatchListStatus.Draft or DispatchListStatus.Approved))
+                if (hedefX.Status is not (DispatchListStatus.Draft or DispatchListStatus.Confirmed))
                     return Result<DispatchSplitResultDto>.Failure($"Hedef liste ayrıştırmaya uygun değil ({hedefX.Status}).");
                 hedef = hedefX;
             }
@@ -72,7 +72,6 @@ public partial class DispatchListService : IDispatchListService
                     DriverPhone = baslik?.DriverPhone,
                     DeliveryZoneId = baslik?.DeliveryZoneId ?? kaynak.DeliveryZoneId,
                     Status = DispatchListStatus.Draft,
-                    CreatedByUser = userName,
                     PlanGroupKey = kaynak.PlanGroupKey,
                     PlanSequence = (maxSeq ?? kaynak.PlanSequence) + 1,
                     ScenarioCode = "SPLIT",
@@ -124,7 +123,7 @@ public partial class DispatchListService : IDispatchListService
                         LineOrderedQuantity = kalem.LineOrderedQuantity,
                         IsPartialLine = !tamami || kalem.IsPartialLine,
                         PreparedQuantity = 0,
-                        ItemStatus = DispatchItemStatus.Planned,
+                        ItemStatus = DispatchItemStatus.Pending,
                         CustomerRouteOrder = kalem.CustomerRouteOrder,
                         ShippingAddressId = kalem.ShippingAddressId,
                         DeliveryZoneId = kalem.DeliveryZoneId,
@@ -166,8 +165,8 @@ public partial class DispatchListService : IDispatchListService
             // Changes are saved before the totals are recalculated, so the new list has its key
             // and the moved items are stored when the recalculation runs.
             await _context.SaveChangesAsync(ct);
-            await ToplamlariYenidenHesaplaAsync(kaynak, ct);
-            await ToplamlariYenidenHesaplaAsync(hedef, ct);
+            await RecalculateActualsAsync(kaynak, ct);
+            await RecalculateActualsAsync(hedef, ct);
             // Moving lines changes the stops on both lists, so any stored route for either list is
             // reset.
             RotayiGecersizKil(kaynak);

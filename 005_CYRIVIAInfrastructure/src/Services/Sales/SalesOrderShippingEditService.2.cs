@@ -25,9 +25,9 @@ namespace CYRIVIA.Infrastructure.Services.Sales
         /// writes nothing. A changed address returns Success, or SuccessWithWarning when any
         /// warning was collected.
         /// </summary>
-        public async Task<Result<SevkAdresiIcerikGuncelleSonucDto>> SevkAdresiIcerikGuncelleAsync(
+        public async Task<Result<SevkAdresiIcerikGuncelleSonucDto>> SevkAdresiIcerigiGuncelleAsync(
             int orderId, int addressId, SevkAdresiIcerikGuncelleDto icerik,
-            int? userId, string? userName, CancellationToken ct)
+            int? userId, string? userName, CancellationToken ct = default)
         {
             try
             {

@@ -16,7 +16,7 @@ namespace CYRIVIA.Infrastructure.Services.Sales;
 /// </summary>
 public sealed partial class SalesOrderShippingEditService : ISalesOrderShippingEditService
 {
-    public async Task<Result<SiparisSubeGuncelleSonucDto>> SiparisSubeGuncelleAsync(
+    public async Task<Result<SiparisSubeGuncelleSonucDto>> SiparisSubesiGuncelleAsync(
         int orderId,
         int? customerBranchId,
         int? shippingAddressId,

@@ -21,6 +21,8 @@ public interface IReturnReceiptService
     Task<List<ReturnReceiptCandidate>> GetPotentialReturnsAsync(int customerId, DateTime invoiceDate, CyriviaDbContext ctx, CancellationToken ct = default);
     Task<int> ExistsForDespatchAsync(string? uuid, string? despatchNumber, CancellationToken ct = default);
     Task<List<ReturnReceiptCandidate>> FindLinkableForDespatchAsync(int customerId, IReadOnlyCollection<int> productIds, DateTime despatchDate, CancellationToken ct = default);
+    Task<Result<int>> CreateReturnReceiptFromDespatchAsync(int customerId, int warehouseId, string? uuid, string? despatchNumber, DateTime? despatchDate,
+        string? vehiclePlate, string? driverName, int userId, List<(ProductMatchResult Line, decimal AcceptedQuantity)> lines, string? notes = null, CancellationToken ct = default);
     Task<Result> LinkDespatchAsync(int receiptId, string? uuid, string? despatchNumber, DateTime? despatchDate, string? vehiclePlate, string? driverName, int userId, CancellationToken ct = default);
 }
 

@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace CYRIVIA.Desktop.Views;
+
+public partial class InventoryView : UserControl
+{
+    public InventoryView()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace CYRIVIA.Desktop.Views.MDM;
+
+public partial class ProductCategoriesView : UserControl
+{
+    public ProductCategoriesView()
+    {
+        InitializeComponent();
+    }
+}

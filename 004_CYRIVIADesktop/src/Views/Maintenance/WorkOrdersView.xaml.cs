@@ -1,0 +1,21 @@
+using System.Windows;
+using System.Windows.Controls;
+using CYRIVIA.Desktop.ViewModels.Maintenance;
+
+namespace CYRIVIA.Desktop.Views.Maintenance;
+
+public partial class WorkOrdersView : UserControl
+{
+    public WorkOrdersView()
+    {
+        InitializeComponent();
+    }
+
+    private async void UserControl_Loaded(object sender, RoutedEventArgs e)
+    {
+        if (DataContext is WorkOrdersViewModel vm && !vm.IsDataInitialized)
+        {
+            await vm.LoadDataCommand.ExecuteAsync(null);
+        }
+    }
+}

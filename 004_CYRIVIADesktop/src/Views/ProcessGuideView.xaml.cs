@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace CYRIVIA.Desktop.Views;
+
+public partial class ProcessGuideView : UserControl
+{
+    public ProcessGuideView()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace CYRIVIA.Desktop.Views.Warehouse;
+
+public partial class CreateInventoryTransactionView : UserControl
+{
+    public CreateInventoryTransactionView()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,94 @@
+using CYRIVIA.Domain.Entities.MDM;
+using CYRIVIA.Domain.Entities.Purchasing;
+using CYRIVIA.Domain.Enums;
+using CYRIVIA.Infrastructure.Services.Gartevia;
+using CYRIVIA.Tests.Support;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+
+namespace CYRIVIA.Tests.Gartevia;
+
+/// <summary>Gelen e-İrsaliyenin ürün eşleştirmesi ve mal kabul olarak içe aktarımı (AddInfrastructure kaydıyla).</summary>
+public class EDocumentImportTests
+{
+    private sealed record Veri(TestDatabase Db, IEDocumentImportService Servis, int Tedarikci, int Urun, int Depo, int Siparis);
+
+    private static async Task<Veri> HazirlaAsync(decimal siparisMiktari = 10m)
+    {
+        // The e-despatch client is only built here, never called: its address points at this machine.
+        var db = await TestDatabase.CreateAsync(s => s.Configure<GarteviaSettings>(g => { g.BaseUrl = g.DespatchUrl = "http://localhost:9/"; }));
+        await using var ctx = await db.Factory.CreateDbContextAsync();
+        var para = new Currency { CurrencyCode = "TRY", CurrencyName = "Türk Lirası" };
+        var birim = new Unit { UnitCode = "C62", UnitName = "Adet" };
+        var kdv = new Tax { TaxCode = "KDV10", TaxName = "KDV %10", Rate = 10m, TaxType = "KDV" };
+        var kategori = new ProductCategory { CategoryCode = "K1", CategoryName = "Un" };
+        var marka = new Brand { BrandCode = "M1", BrandName = "Marka" };
+        ctx.AddRange(para, birim, kdv, kategori, marka);
+        await ctx.SaveChangesAsync();
+        var urun = new Product { ProductCode = "UN-50", ProductName = "Buğday Unu 50 kg", CategoryId = kategori.Id, BrandId = marka.Id, BaseUnitId = birim.Id, TaxId = kdv.Id, CurrencyId = para.Id };
+        var tedarikci = new BusinessPartner { PartnerCode = "320.01.0001", CompanyName = "Tedarikçi Un A.Ş.", CurrencyId = para.Id };
+        var depo = new Domain.Entities.MDM.Warehouse { WarehouseCode = "D1", WarehouseName = "Ana Depo" };
+        ctx.AddRange(urun, tedarikci, depo);
+        await ctx.SaveChangesAsync();
+        var siparis = new PurchaseOrder
+        {
+            OrderNumber = "PO-1", OrderDate = DateTime.Today.AddDays(-3), RequestedDeliveryDate = DateTime.Today, SupplierId = tedarikci.Id,
+            DeliveryWarehouseId = depo.Id, CurrencyId = para.Id, Status = OrderStatus.Confirmed,
+        };
+        siparis.Details.Add(new PurchaseOrderDetail { LineNumber = 1, ProductId = urun.Id, UnitId = birim.Id, OrderedQuantity = siparisMiktari, UnitPrice = 100m, TaxRate = 10m });
+        ctx.Add(siparis);
+        await ctx.SaveChangesAsync();
+        return new Veri(db, db.Services.GetRequiredService<IEDocumentImportService>(), tedarikci.Id, urun.Id, depo.Id, siparis.Id);
+    }
+
+    private static List<IncomingLineItem> Kalem(decimal miktar) =>
+        [new IncomingLineItem { LineNumber = 1, SellerProductCode = "TED-77", BuyerProductCode = "UN-50", ProductName = "UN 50KG", Quantity = miktar, TaxPercent = 10m }];
+
+    [Fact]
+    public async Task Gelen_irsaliye_eslesir_siparise_baglanan_mal_kabul_olur_ve_ikinci_kez_alinmaz()
+    {
+        var v = await HazirlaAsync();
+        await using var _ = v.Db;
+
+        var eslesme = await v.Servis.MatchProductsAsync(Kalem(8m), v.Tedarikci);
+        Assert.Equal(v.Urun, Assert.Single(eslesme).MatchedProductId);
+
+        var sonuc = await v.Servis.ImportEDespatchAsync("UUID-1", eslesme, v.Tedarikci, v.Depo, "IRS-1", DateTime.Today);
+        Assert.True(sonuc.IsSuccess, sonuc.ErrorMessage);
+        Assert.True(await v.Servis.IsDespatchImportedAsync("UUID-1"));
+
+        await using (var ctx = await v.Db.Factory.CreateDbContextAsync())
+        {
+            var fis = await ctx.GoodsReceipts.Include(g => g.Details).SingleAsync(g => g.Id == sonuc.Data);
+            Assert.Equal(("UUID-1", "IRS-1", v.Siparis), (fis.EDespatchUUID, fis.DespatchNumber, fis.PurchaseOrderId));
+            var satir = Assert.Single(fis.Details);
+            Assert.Equal(8m, satir.ReceivedQuantity);
+            Assert.NotNull(satir.OrderDetailId);
+            // Eşleşme tedarikçi hafızasına yazıldı: aynı satıcı kodu sonra hafızadan gelir.
+            Assert.True(await ctx.EDocumentProductMatches.AnyAsync(m => m.BusinessPartnerId == v.Tedarikci && m.SupplierProductCode == "TED-77" && m.ProductId == v.Urun));
+        }
+
+        var tekrar = await v.Servis.ImportEDespatchAsync("UUID-1", eslesme, v.Tedarikci, v.Depo, "IRS-1", DateTime.Today);
+        Assert.False(tekrar.IsSuccess);
+    }
+
+    [Fact]
+    public async Task Siparisi_asan_miktar_karar_verilmeden_aktarilmaz_siparissiz_secilince_aktarilir()
+    {
+        var v = await HazirlaAsync(siparisMiktari: 10m);
+        await using var _ = v.Db;
+        var eslesme = await v.Servis.MatchProductsAsync(Kalem(12m), v.Tedarikci);
+
+        var sorulur = await v.Servis.ImportEDespatchAsync("UUID-2", eslesme, v.Tedarikci, v.Depo, "IRS-2", DateTime.Today);
+        Assert.StartsWith("OVER_RECEIPT|", sorulur.ErrorMessage);
+        Assert.False(await v.Servis.IsDespatchImportedAsync("UUID-2"));
+
+        var sonuc = await v.Servis.ImportEDespatchAsync("UUID-2", eslesme, v.Tedarikci, v.Depo, "IRS-2", DateTime.Today,
+            overReceiptAction: OverReceiptAction.Siparissiz);
+        Assert.True(sonuc.IsSuccess, sonuc.ErrorMessage);
+        await using var ctx = await v.Db.Factory.CreateDbContextAsync();
+        var satirlar = await ctx.Set<GoodsReceiptDetail>().Where(d => d.ReceiptId == sonuc.Data).OrderBy(d => d.LineNumber).ToListAsync();
+        Assert.Equal(new[] { (10m, true), (2m, false) }, satirlar.Select(s => (s.ReceivedQuantity, s.OrderDetailId.HasValue)));
+    }
+}

@@ -2,8 +2,7 @@ using System.Diagnostics.CodeAnalysis;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CYRIVIA.Application.DTOs;
-using CYRIVIA.Application.UseCases.MDM;
-using CYRIVIA.Application.UseCases.Warehouse;
+using CYRIVIA.Domain.Enums;
 using CYRIVIA.Desktop.Models;
 using Microsoft.EntityFrameworkCore;
 
@@ -37,12 +36,12 @@ public class ExpiryAlertItem
     /// Thresholds are checked top down: 0 or less is Expired, 1 to 7 Critical, 8 to 14 Warning, 15
     /// and above Normal.
     /// </summary>
-    public AlertLevel Level => RemainingDays switch
+    public ExpiryStatus Level => RemainingDays switch
     {
-        <= 0 => AlertLevel.Expired,
-        <= 7 => AlertLevel.Critical,
-        <= 14 => AlertLevel.Warning,
-        _ => AlertLevel.Normal
+        <= 0 => ExpiryStatus.Expired,
+        <= 7 => ExpiryStatus.Critical,
+        <= 14 => ExpiryStatus.Warning,
+        _ => ExpiryStatus.Normal
     };
 }
 

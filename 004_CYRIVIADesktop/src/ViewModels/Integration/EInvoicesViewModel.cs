@@ -525,9 +525,9 @@ public partial class EInvoicesViewModel : PageViewModel
             if (result.IsSuccess && result.Data != null)
             {
                 // Geçici dosya oluştur
-                var tempPath = Path.Combine(Path.GetTempPath(),
+                var tempPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(),
                                             $"EFatura_{SelectedInvoice.UUID}.pdf");
-                await File.WriteAllBytesAsync(tempPath, result.Data);
+                await System.IO.File.WriteAllBytesAsync(tempPath, result.Data);
 
                 // UseShellExecute opens the PDF with the viewer associated with .pdf files.
                 // Without it, Process.Start would try to run the PDF as a program.

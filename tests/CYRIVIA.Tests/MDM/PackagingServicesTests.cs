@@ -62,9 +62,8 @@ public class PackagingServicesTests
 
     private static async Task SenkronAsync(TestDatabase db, int urun, int beklenenUyari = 0)
     {
-        await using var ctx = await db.Factory.CreateDbContextAsync();
-        var sonuc = await PackageDefinitionLegacySync.SyncAsync(ctx, urun);
-        await ctx.SaveChangesAsync();
+        using var scope = db.Services.CreateScope();
+        var sonuc = await scope.ServiceProvider.GetRequiredService<IProductPackagingSyncService>().SyncLegacyFieldsAsync(urun);
         Assert.Equal(beklenenUyari, sonuc.Warnings.Count);
     }
 

@@ -1,5 +1,7 @@
 using CYRIVIA.Domain.Entities.MDM;
 using CYRIVIA.Domain.Entities.Purchasing;
+using CYRIVIA.Domain.Entities.Integration;
+using CYRIVIA.Domain.Entities.Sales;
 using CYRIVIA.Domain.Enums;
 using CYRIVIA.Infrastructure.Services.Gartevia;
 using CYRIVIA.Tests.Support;
@@ -90,5 +92,47 @@ public class EDocumentImportTests
         await using var ctx = await v.Db.Factory.CreateDbContextAsync();
         var satirlar = await ctx.Set<GoodsReceiptDetail>().Where(d => d.ReceiptId == sonuc.Data).OrderBy(d => d.LineNumber).ToListAsync();
         Assert.Equal(new[] { (10m, true), (2m, false) }, satirlar.Select(s => (s.ReceivedQuantity, s.OrderDetailId.HasValue)));
+    }
+
+    [Fact]
+    public async Task Gelen_iade_faturasi_satis_iadesi_olur_stok_karantinaya_girer_ve_geri_alinir()
+    {
+        var v = await HazirlaAsync();
+        await using var _ = v.Db;
+        int musteri;
+        await using (var ctx = await v.Db.Factory.CreateDbContextAsync())
+        {
+            var bp = new BusinessPartner { PartnerCode = "120.01.0001", CompanyName = "Müşteri Market A.Ş.", CurrencyId = 1, PartnerType = BusinessPartnerType.Customer };
+            ctx.Add(bp);
+            await ctx.SaveChangesAsync();
+            musteri = bp.Id;
+        }
+        var eslesme = await v.Servis.MatchProductsAsync([new IncomingLineItem { LineNumber = 1, BuyerProductCode = "UN-50", ProductName = "UN 50KG", Quantity = 3m, UnitPrice = 100m, LineTotal = 300m, TaxAmount = 30m, TaxPercent = 10m }], musteri);
+
+        // Önizleme: satıştan iadeler (610) ve iade KDV borç, müşterinin 120 alt hesabı alacak.
+        var onizleme = await v.Servis.LookupAccountingPreviewAsync(eslesme, musteri, true, null);
+        Assert.Equal(("610", 300m), (onizleme.VoucherRows[0].AccountCode, onizleme.VoucherRows[0].Debit));
+        Assert.Equal(("120.01.0001", 330m), (onizleme.VoucherRows[^1].AccountCode, onizleme.VoucherRows[^1].Credit));
+
+        var sonuc = await v.Servis.ImportSalesReturnFromEDocumentAsync("IAD2026000000001", DateTime.Today, musteri, 1, "UUID-IADE", 330m, 30m, eslesme);
+        Assert.True(sonuc.IsSuccess, sonuc.ErrorMessage);
+        Assert.False((await v.Servis.ImportSalesReturnFromEDocumentAsync("IAD2026000000001", DateTime.Today, musteri, 1, "UUID-IADE", 330m, 30m, eslesme)).IsSuccess);
+        await using (var ctx = await v.Db.Factory.CreateDbContextAsync())
+        {
+            var fatura = await ctx.SalesInvoices.SingleAsync(i => i.Id == sonuc.Data);
+            Assert.Equal(("IADE", 330m, "UUID-IADE"), (fatura.InvoiceTypeCode, fatura.TotalAmount, fatura.EInvoiceUUID));
+            var lot = await ctx.InventoryLots.SingleAsync(l => l.SourceType == "SalesInvoiceReturn" && l.SourceReferenceId == fatura.Id);
+            Assert.Equal((3m, 3m, 0m), (lot.Quantity, lot.QuarantineQuantity, lot.AvailableQuantity));
+            Assert.Equal(330m, await ctx.CurrentAccountTransactions.Where(t => t.CustomerId == musteri).SumAsync(t => t.CreditAmount));
+            Assert.Equal(EInvoiceType.Return, (await ctx.EInvoices.SingleAsync(e => e.UUID == "UUID-IADE")).Type);
+        }
+
+        Assert.True((await v.Servis.UndoImportAsync("UUID-IADE")).IsSuccess);
+        await using (var ctx = await v.Db.Factory.CreateDbContextAsync())
+        {
+            Assert.False(await ctx.SalesInvoices.AnyAsync());
+            Assert.False(await ctx.InventoryLots.AnyAsync());
+            Assert.False(await ctx.CurrentAccountTransactions.AnyAsync());
+        }
     }
 }

@@ -1,5 +1,10 @@
 using System.Text.Json;
+using CYRIVIA.Application.Interfaces.Accounting;
 using CYRIVIA.Domain.Entities.Integration;
+using CYRIVIA.Domain.Entities.MDM;
+using CYRIVIA.Domain.Entities.Purchasing;
+using CYRIVIA.Infrastructure.Services.Accounting;
+using Microsoft.EntityFrameworkCore;
 using CYRIVIA.Infrastructure.Services.Gartevia;
 using CYRIVIA.Infrastructure.Services.Gartevia.Models.Invoice;
 using CYRIVIA.Stubs.Gartevia;
@@ -117,6 +122,75 @@ public class GarteviaTests
         Assert.Equal(("Un Tip 550", "UN-550", 4m, "KGM", 50m, 10m),
             (kalem.Item.Name, kalem.Item.SellersItemIdentification!.Id, kalem.InvoicedQuantity.Value, kalem.InvoicedQuantity.UnitCode, kalem.Price.PriceAmount, kalem.TaxTotal!.TaxSubtotals[0].Percent));
         Assert.Equal(220m, fatura.LegalMonetaryTotal.PayableAmount);
+    }
+
+    [Fact]
+    public async Task Gelen_e_fatura_alis_faturasi_olarak_alinir_ikinci_kez_alinmaz_ve_geri_alinir()
+    {
+        var uuid = Guid.NewGuid().ToString();
+        using var g = Baslat(gelenFaturalar: new() { GelenFatura(uuid) });
+        await using var sp = Servisler(g);
+        await using var db = await TestDatabase.CreateAsync(s => s.AddScoped<IAccountingPostingService, AccountingPostingService>()
+            .Configure<GarteviaSettings>(x => { x.BaseUrl = g.BaseUrl; x.DespatchUrl = g.DespatchUrl; }));
+        int tedarikci;
+        await using (var ctx = await db.Factory.CreateDbContextAsync())
+        {
+            var para = new Currency { CurrencyCode = "TRY", CurrencyName = "Türk Lirası" };
+            var birim = new Unit { UnitCode = "KGM", UnitName = "Kilogram" };
+            var kdv = new Tax { TaxCode = "KDV10", TaxName = "KDV %10", Rate = 10m, TaxType = "KDV" };
+            var kategori = new ProductCategory { CategoryCode = "K1", CategoryName = "Un" };
+            var marka = new Brand { BrandCode = "M1", BrandName = "Marka" };
+            ctx.AddRange(para, birim, kdv, kategori, marka);
+            await ctx.SaveChangesAsync();
+            var bp = new BusinessPartner { PartnerCode = "320.01.0001", CompanyName = "Tedarikçi Un A.Ş.", TaxNumber = Tedarikci, CurrencyId = para.Id };
+            ctx.AddRange(bp, new Product { ProductCode = "UN-550", ProductName = "Un Tip 550", ProductType = "Hammadde", CategoryId = kategori.Id, BrandId = marka.Id, BaseUnitId = birim.Id, TaxId = kdv.Id, CurrencyId = para.Id });
+            await ctx.SaveChangesAsync();
+            tedarikci = bp.Id;
+        }
+        var client = sp.GetRequiredService<IGarteviaClient>();
+        var servis = db.Services.GetRequiredService<IEDocumentImportService>();
+
+        var satir = Assert.Single((await client.GetInboxInvoiceListAsync(new DateTime(2026, 3, 1), new DateTime(2026, 3, 31))).Value!.AllInvoices!);
+        var fatura = (await client.GetInboxInvoiceDetailAsync(satir.EffectiveUUID!))!;
+        var kalemler = fatura.InvoiceLines.Select((l, i) => new IncomingLineItem
+        {
+            LineNumber = i + 1, SellerProductCode = l.Item.SellersItemIdentification?.Id, ProductName = l.Item.Name, Quantity = l.InvoicedQuantity.Value,
+            UnitCode = l.InvoicedQuantity.UnitCode, UnitPrice = l.Price.PriceAmount, LineTotal = l.LineExtensionAmount,
+            TaxAmount = l.TaxTotal!.TaxAmount, TaxPercent = l.TaxTotal.TaxSubtotals[0].Percent
+        }).ToList();
+        var eslesme = await servis.MatchProductsAsync(kalemler, tedarikci);
+        Assert.NotNull(Assert.Single(eslesme).MatchedProductId);
+
+        // Önizleme: hammadde stok (150) ve indirilecek KDV (191) borç, tedarikçinin 320 alt hesabı alacak.
+        var onizleme = await servis.LookupAccountingPreviewAsync(eslesme, tedarikci, false, "320");
+        Assert.Equal(new[] { ("150", 200m, 0m), ("191", 20m, 0m), ("320.01.0001", 0m, 220m) },
+            onizleme.VoucherRows.Select(r => (r.AccountCode, r.Debit, r.Credit)));
+
+        var sonuc = await servis.ImportPurchaseInvoiceFromEDocumentAsync(fatura.Id, new DateTime(2026, 3, 10), tedarikci, 1, uuid,
+            fatura.LegalMonetaryTotal.PayableAmount, 20m, eslesme, "320");
+        Assert.True(sonuc.IsSuccess, sonuc.ErrorMessage);
+        Assert.False((await servis.ImportPurchaseInvoiceFromEDocumentAsync(fatura.Id, new DateTime(2026, 3, 10), tedarikci, 1, uuid, 220m, 20m, eslesme)).IsSuccess);
+        await using (var ctx = await db.Factory.CreateDbContextAsync())
+        {
+            var pi = await ctx.PurchaseInvoices.Include(p => p.Details).SingleAsync(p => p.Id == sonuc.Data);
+            Assert.Equal(("TED2026000000007", uuid, 220m, PurchaseInvoiceStatus.Approved, true), (pi.SupplierInvoiceNumber, pi.EInvoiceUUID, pi.TotalAmount, pi.Status, pi.IsAccounted));
+            Assert.Equal(4m, Assert.Single(pi.Details).Quantity);
+            Assert.Equal(220m, await ctx.CurrentAccountTransactions.Where(t => t.SupplierId == tedarikci).SumAsync(t => t.CreditAmount));
+            // Ödemesi olan fatura geri alınamaz.
+            pi.PaidAmount = 10m;
+            await ctx.SaveChangesAsync();
+            Assert.False((await servis.UndoImportAsync(uuid)).IsSuccess);
+            pi.PaidAmount = 0m;
+            await ctx.SaveChangesAsync();
+        }
+
+        Assert.True((await servis.UndoImportAsync(uuid)).IsSuccess);
+        await using (var ctx = await db.Factory.CreateDbContextAsync())
+        {
+            Assert.False(await ctx.PurchaseInvoices.AnyAsync());
+            Assert.False(await ctx.CurrentAccountTransactions.AnyAsync());
+            Assert.Null((await ctx.EInvoices.SingleAsync(e => e.UUID == uuid)).ImportedDate);
+        }
     }
 
     [Fact]

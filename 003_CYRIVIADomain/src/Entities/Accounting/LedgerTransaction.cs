@@ -20,6 +20,7 @@ public class LedgerTransaction : AuditableEntity
     public decimal TotalCredit { get; set; }
     public DateTime? PostedDate { get; set; }
     public int? PostedBy { get; set; }
+    public DateTime? CancelledDate { get; set; }
     public ICollection<LedgerTransactionLine> Lines { get; set; } = new List<LedgerTransactionLine>();
 }
 

@@ -89,27 +89,27 @@ namespace CYRIVIA.Domain.Entities.Integration
         /// <summary>
         /// GİB zarf ID
         /// </summary>
-        public string GIBEnvelopeId { get; set; }
+        public string? GIBEnvelopeId { get; set; }
         
         /// <summary>
         /// GİB yanıt mesajı
         /// </summary>
-        public string GIBResponse { get; set; }
+        public string? GIBResponse { get; set; }
         
         /// <summary>
         /// GİB yanıt kodu
         /// </summary>
-        public string GIBResponseCode { get; set; }
+        public string? GIBResponseCode { get; set; }
         
         /// <summary>
         /// UBL XML içeriği (base64 encoded)
         /// </summary>
-        public string XMLContent { get; set; }
+        public string? XMLContent { get; set; }
         
         /// <summary>
         /// PDF dosya yolu
         /// </summary>
-        public string PDFPath { get; set; }
+        public string? PDFPath { get; set; }
         
         /// <summary>
         /// Satış faturası ID (varsa)
@@ -129,6 +129,6 @@ namespace CYRIVIA.Domain.Entities.Integration
         /// <summary>
         /// Notlar
         /// </summary>
-        public string Notes { get; set; }
+        public string? Notes { get; set; }
     }
 }

@@ -471,9 +471,12 @@ public partial class InboxEInvoicesViewModel : PageViewModel
         UpdateCariLabel();
     }
 
+    /// <summary>Carinin alacak hesabı: 120'ye geçilmediyse 320.</summary>
+    private string PostingAccount => ImportPostingTarget == "120" ? "120" : "320";
+
     private void UpdateCariLabel()
     {
-        var hesap = ImportPostingTarget == "120" ? "120 Alıcılar" : "320 Satıcılar";
+        var hesap = PostingAccount == "120" ? "120 Alıcılar" : "320 Satıcılar";
         ImportCariAccountLabel = string.IsNullOrEmpty(ImportSupplierCode) ? hesap : $"{hesap} · {ImportSupplierCode}";
     }
 
@@ -524,7 +527,9 @@ public partial class InboxEInvoicesViewModel : PageViewModel
             Quantity = l.InvoicedQuantity?.Value ?? 0m,
             UnitCode = l.InvoicedQuantity?.UnitCode ?? "C62",
             UnitPrice = l.Price?.PriceAmount ?? 0m,
-            LineTotal = l.LineExtensionAmount
+            LineTotal = l.LineExtensionAmount,
+            TaxAmount = l.TaxTotal?.TaxAmount ?? 0m,
+            TaxPercent = l.TaxTotal?.TaxSubtotals.FirstOrDefault()?.Percent ?? 0m
         }).ToList();
     }
 
@@ -534,18 +539,38 @@ public partial class InboxEInvoicesViewModel : PageViewModel
         UnmatchedCount = ImportLines.Count(l => !l.IsMatched);
     }
 
-    /// <summary>
-    /// Muhasebe fiş önizlemesi EDocumentImportService.LookupAccountingPreviewAsync'e dayanır; o
-    /// parça derlemede olmadığından önizleme boş bırakılır.
-    /// </summary>
-    private Task RebuildAccountingPreviewAsync()
+    /// <summary>Ekrandaki eşleşmelerle (ürün, birim, borç hesabı) muhasebe fişi önizlemesini yeniden kurar.</summary>
+    private async Task RebuildAccountingPreviewAsync()
     {
-        AccountingVoucherRows = new();
-        AccountingTotalDebit = 0;
-        AccountingTotalCredit = 0;
-        AccountingBalanced = true;
-        HasAccountingPreview = false;
-        return Task.CompletedTask;
+        var p = await _importService.LookupAccountingPreviewAsync(MatchesFromScreen(), ImportSupplierId, IsReturnImportPreview, PostingAccount);
+        AccountingVoucherRows = new(p.VoucherRows);
+        AccountingTotalDebit = p.TotalDebit;
+        AccountingTotalCredit = p.TotalCredit;
+        AccountingBalanced = p.TotalDebit == p.TotalCredit;
+        HasAccountingPreview = p.VoucherRows.Count > 0;
+    }
+
+    /// <summary>
+    /// Ekranda seçilen ürün ve borç hesabını eşleşme sonuçlarına yazar. Temel birimden farklı bir
+    /// birim seçilen satırın miktarı ve fiyatı bir kez temel birime çevrilir.
+    /// </summary>
+    private List<ProductMatchResult> MatchesFromScreen()
+    {
+        foreach (var m in _currentMatchResults)
+        {
+            var line = ImportLines.FirstOrDefault(l => l.LineNumber == m.LineNumber);
+            if (line == null) continue;
+            m.MatchedProductId = line.IsExcluded ? null : line.MatchedProductId;
+            if (line.BaseUnitId > 0) m.MatchedUnitId = line.BaseUnitId;
+            m.DebitAccountOverride = _debitOverrides.GetValueOrDefault(m.LineNumber);
+            var kat = line.SelectedUnitOption?.Multiplier ?? 1m;
+            if (kat != 1m && kat > 0 && _convertedLines.Add(m.LineNumber))
+            {
+                m.SourceLine.Quantity *= kat;
+                m.SourceLine.UnitPrice /= kat;
+            }
+        }
+        return _currentMatchResults;
     }
 
     private async Task RefreshReturnReceiptMatchAsync()
@@ -585,8 +610,8 @@ public partial class InboxEInvoicesViewModel : PageViewModel
     }
 
     /// <summary>
-    /// Eşleşmeleri kaydeder. Gelen e-faturadan alış faturası oluşturan bir servis metodu
-    /// (IEDocumentImportService'te) bulunmadığından fatura aktarılmaz ve bu açıkça bildirilir.
+    /// Eşleşmeleri kaydeder ve faturayı içeri alır: iade faturası müşterinin satış iadesi, diğerleri
+    /// tedarikçinin alış faturası olur.
     /// </summary>
     [RelayCommand]
     private async Task ConfirmInvoiceImportAsync()
@@ -597,14 +622,33 @@ public partial class InboxEInvoicesViewModel : PageViewModel
             ImportStatusColor = "#E53935";
             return;
         }
+        if (SelectedInvoice?.Uuid is not { Length: > 0 } uuid || _currentInvoiceDetail is not { } d) return;
         try
         {
             ImportIsProcessing = true;
             foreach (var line in ImportLines.Where(l => l.IsMatched && l.MatchedProductId.HasValue && (l.RememberMatch || _debitOverrides.ContainsKey(l.LineNumber))))
                 await _importService.SaveProductMatchAsync(ImportSupplierId.Value, line.SupplierProductCode, line.ProductName, line.MatchedProductId!.Value,
                     _debitOverrides.GetValueOrDefault(line.LineNumber));
-            ImportStatusMessage = "Ürün eşleşmeleri kaydedildi. Gelen e-faturadan alış faturası oluşturma servisi bu sürümde yok; fatura aktarılmadı.";
-            ImportStatusColor = "#F59E0B";
+            int currencyId;
+            await using (var db = await _contextFactory.CreateDbContextAsync())
+                currencyId = await db.Currencies.Where(c => c.CurrencyCode == d.DocumentCurrencyCode).Select(c => c.Id).FirstOrDefaultAsync();
+            if (currencyId == 0) { ImportStatusMessage = $"Para birimi tanımlı değil: {d.DocumentCurrencyCode}"; ImportStatusColor = "#E53935"; return; }
+            var date = SelectedInvoice.InvoiceDate?.Date ?? DateTime.Today;
+            var total = d.LegalMonetaryTotal.PayableAmount;
+            var tax = d.TaxTotals.Sum(t => t.TaxAmount);
+            var r = IsReturnImportPreview
+                ? await _importService.ImportSalesReturnFromEDocumentAsync(d.Id, date, ImportSupplierId.Value, currencyId, uuid, total, tax, MatchesFromScreen(),
+                    d.DespatchDocumentReferences?.Select(x => x.Id).ToList(), d.BillingReferences?.Select(x => x.InvoiceDocumentReference.Id).ToList(), _manualReturnReceiptIds.ToList())
+                : await _importService.ImportPurchaseInvoiceFromEDocumentAsync(d.Id, date, ImportSupplierId.Value, currencyId, uuid, total, tax, MatchesFromScreen(), PostingAccount);
+            if (!r.IsSuccess)
+            {
+                ImportStatusMessage = r.ErrorMessage;
+                ImportStatusColor = "#E53935";
+                return;
+            }
+            IsImportModalOpen = false;
+            SuccessMessage = IsReturnImportPreview ? $"{d.Id} satış iadesi olarak içeri alındı." : $"{d.Id} alış faturası olarak içeri alındı.";
+            await RefreshImportStatesAsync();
         }
         catch (Exception ex)
         {
@@ -615,6 +659,28 @@ public partial class InboxEInvoicesViewModel : PageViewModel
         {
             ImportIsProcessing = false;
         }
+    }
+
+    /// <summary>Seçili faturanın içeri aktarımını geri alır (oluşan alış faturası / satış iadesi silinir).</summary>
+    [RelayCommand]
+    private async Task UndoImportAsync(EInvoiceSummary? invoice)
+    {
+        invoice ??= SelectedInvoice;
+        if (string.IsNullOrEmpty(invoice?.Uuid) || !invoice.IsImported) { SetError("Lütfen içeri aktarılmış bir fatura seçiniz!"); return; }
+        if (MessageBox.Show($"{invoice.InvoiceNumber} faturasının içeri aktarımı geri alınsın mı?", "Aktarımı Geri Al",
+                MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
+        var r = await _importService.UndoImportAsync(invoice.Uuid);
+        if (!r.IsSuccess) { SetError(r.ErrorMessage ?? "Geri alınamadı."); return; }
+        ClearError();
+        SuccessMessage = $"{invoice.InvoiceNumber} aktarımı geri alındı.";
+        await RefreshImportStatesAsync();
+    }
+
+    private async Task RefreshImportStatesAsync()
+    {
+        await LoadLinkedUuidsAsync();
+        foreach (var i in _tumu) ApplyImportState(i);
+        RefreshDisplayed();
     }
 
     // ==================== CARİ ARAMA ====================

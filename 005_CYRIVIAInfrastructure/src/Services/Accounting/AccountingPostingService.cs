@@ -198,7 +198,7 @@ public partial class AccountingPostingService : IAccountingPostingService
     /// </summary>
     private static BalanceDirection MapNormal(string code) => MapType(code) is AccountType.Asset or AccountType.Expense ? BalanceDirection.Debit : BalanceDirection.Credit;
 
-    private static string ResolveCariSub(string partnerCode, string controlCode)
+    internal static string ResolveCariSub(string partnerCode, string controlCode)
     {
         var pc = (partnerCode ?? "").Trim();
         // "3201" is not taken as a sub-account of "320" because it has no "." or "-".

@@ -40,7 +40,7 @@ public partial class EDocumentImportService : IEDocumentImportService
                 // The legacy flow stored the created sales document id in InvoiceId for incoming
                 // e-invoices; the same id is tried first as a return invoice, then as a return
                 // document.
-                if (oldEinv?.Type == Domain.Entities.Integration.EInvoiceType.Incoming && oldEinv.InvoiceId is int salesDocId)
+                if (oldEinv?.Direction == Domain.Entities.Integration.EInvoiceDirection.Incoming && oldEinv.InvoiceId is int salesDocId)
                 {
                     var salesInv = await db.Set<Domain.Entities.Sales.SalesInvoice>()
                         .Include(x => x.Details)
@@ -154,7 +154,7 @@ public partial class EDocumentImportService : IEDocumentImportService
 
             // 3) Cari hareket
             var cari = await db.Set<Domain.Entities.Finance.CurrentAccountTransaction>()
-                .Where(t => t.DocumentType == "EINVOICE_PURCHASE" && t.DocumentId == (int?)piId).ToListAsync();
+                .Where(t => (t.DocumentType == "EINVOICE_PURCHASE" || t.DocumentType == "PurchaseInvoice") && t.DocumentId == (int?)piId).ToListAsync();
             if (cari.Count > 0) db.Set<Domain.Entities.Finance.CurrentAccountTransaction>().RemoveRange(cari);
 
             // 4) Satınalma fiyat tarihçesi — bu faturadan doğan kayıtlar:

@@ -120,7 +120,7 @@ public partial class EDocumentImportService : IEDocumentImportService
 
             // The main warehouse is preferred, then the lowest Id. A result of 0 means no active
             // warehouse exists, and the import stops before anything is written.
-            int warehouseId = await context.Set<Warehouse>()
+            int warehouseId = await context.Set<Domain.Entities.MDM.Warehouse>()
                 .Where(w => w.IsActive && !w.IsDeleted)
                 .OrderByDescending(w => w.IsMainWarehouse)
                 .ThenBy(w => w.Id)
@@ -148,7 +148,7 @@ public partial class EDocumentImportService : IEDocumentImportService
                 .Where(a => a.EntityType == "BusinessPartner" && a.EntityId == customerId
                          && a.IsActive)
                 .OrderByDescending(a => a.IsBillingAddress)
-                .Select(a => a.Id)
+                .Select(a => (int?)a.Id)
                 .FirstOrDefaultAsync();
 
             var inv = new SalesInvoice
@@ -284,7 +284,7 @@ public partial class EDocumentImportService : IEDocumentImportService
                 context.Set<InventoryTransaction>().Add(new InventoryTransaction
                 {
                     TransactionDate = now,
-                    TransactionType = InventoryTransactionType.SalesReturn,
+                    TransactionType = InventoryTransactionType.Return,
                     WarehouseId = warehouseId,
                     ProductId = productId,
                     LotNumber = lot.LotNumber,
@@ -314,7 +314,7 @@ public partial class EDocumentImportService : IEDocumentImportService
                     .Where(t => t.AccountType == CurrentAccountType.Customer
                         && t.CustomerId == inv.CustomerId)
                     .OrderByDescending(t => t.Id)
-                    .Select(t => t.BalanceAfter)
+                    .Select(t => (decimal?)t.BalanceAfter)
                     .FirstOrDefaultAsync();
 
                 var balanceBefore = customerBookedBalance ?? 0m;
@@ -324,7 +324,7 @@ public partial class EDocumentImportService : IEDocumentImportService
                     TransactionDate = inv.InvoiceDate,
                     AccountType = CurrentAccountType.Customer,
                     CustomerId = inv.CustomerId,
-                    TransactionType = CurrentTransactionType.SalesReturn,
+                    TransactionType = CurrentTransactionType.SALES_RETURN,
                     DebitAmount = 0,
                     CreditAmount = inv.TotalAmount,
                     BalanceAfter = balanceBefore - inv.TotalAmount,
@@ -352,9 +352,9 @@ public partial class EDocumentImportService : IEDocumentImportService
                 {
                     UUID = uuid,
                     InvoiceNumber = invoiceNumber,
-                    Type = EInvoiceType.Iade,
-                    Status = EInvoiceStatus.Onaylandi,
-                    Direction = EInvoiceDirection.Gelen,
+                    Type = EInvoiceType.Return,
+                    Status = Domain.Entities.Integration.EInvoiceStatus.Approved,
+                    Direction = EInvoiceDirection.Incoming,
                     BusinessPartnerId = customerId,
                     PartnerVKN = bp?.TaxNumber ?? "",
                     PartnerName = bp?.CompanyName ?? "",
@@ -363,7 +363,7 @@ public partial class EDocumentImportService : IEDocumentImportService
                 };
                 context.EInvoices.Add(einv);
             }
-            einv.Type = EInvoiceType.Iade;
+            einv.Type = EInvoiceType.Return;
             einv.InvoiceId = inv.Id;
             einv.PurchaseInvoiceId = null;
             einv.ImportedDate = now;

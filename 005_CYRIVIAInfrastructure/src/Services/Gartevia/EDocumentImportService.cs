@@ -17,11 +17,14 @@ public partial class EDocumentImportService : IEDocumentImportService
 {
     private readonly IDbContextFactory<CyriviaDbContext> _dbContextFactory;
     private readonly IEDespatchService? _eDespatchService;
+    private readonly CYRIVIA.Application.Interfaces.Accounting.IAccountingPostingService? _postingService;
 
-    public EDocumentImportService(IDbContextFactory<CyriviaDbContext> dbContextFactory, IEDespatchService? eDespatchService = null)
+    public EDocumentImportService(IDbContextFactory<CyriviaDbContext> dbContextFactory, IEDespatchService? eDespatchService = null,
+        CYRIVIA.Application.Interfaces.Accounting.IAccountingPostingService? postingService = null)
     {
         _dbContextFactory = dbContextFactory;
         _eDespatchService = eDespatchService;
+        _postingService = postingService;
     }
 
     /// <summary>Gelen e-İrsaliyeyi bekleyen mal kabulü olarak içe aktarır (ImportReceiptFromEDocumentAsync).</summary>

@@ -17,4 +17,13 @@ public interface IEDocumentImportService
         bool autoLinkReceipt = false, string? trailerPlate = null, string? driverTcNo = null, int userId = 0,
         IReadOnlyList<string?>? extraTrailerPlates = null, OverReceiptAction overReceiptAction = OverReceiptAction.None,
         IReadOnlyList<int>? purchaseOrderIds = null, bool autoMatchOrder = true, int? supplierBranchId = null);
+    /// <summary>Kaydetmeden muhasebe fişi önizlemesi (alış: stok/KDV borç, cari alacak; iade: 610/iade KDV borç, 120 alacak).</summary>
+    Task<AccountingPreview> LookupAccountingPreviewAsync(List<ProductMatchResult> matchedLines, int? supplierId, bool isReturn, string? creditAccountCode);
+    Task<CYRIVIA.Application.Common.Result<int>> ImportPurchaseInvoiceFromEDocumentAsync(string invoiceNumber, DateTime invoiceDate, int supplierId, int currencyId,
+        string uuid, decimal totalAmount, decimal taxAmount, List<ProductMatchResult> matchedLines, string? cariAccountCode = null, int userId = 0);
+    Task<CYRIVIA.Application.Common.Result<int>> ImportSalesReturnFromEDocumentAsync(string invoiceNumber, DateTime invoiceDate, int customerId, int currencyId,
+        string uuid, decimal totalAmount, decimal taxAmount, List<ProductMatchResult> matchedLines,
+        List<string>? despatchNumbers = null, List<string>? originalInvoiceNumbers = null, List<int>? linkedReturnReceiptIds = null);
+    /// <summary>İçeri alınmış e-faturayı (alış faturası ya da satış iadesi) geri alır.</summary>
+    Task<CYRIVIA.Application.Common.Result> UndoImportAsync(string uuid);
 }

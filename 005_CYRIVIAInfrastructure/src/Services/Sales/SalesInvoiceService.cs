@@ -196,7 +196,10 @@ public partial class SalesInvoiceService : ISalesInvoiceService
     /// Lot numarası üret: IADE-{FATURA_NO}-{SATIR_NO}
     /// Lot kuralı: VARCHAR(50). Mevcut ise -2, -3 ... eki alır.
     /// </summary>
-    private async Task<string> GenerateReturnLotNumberAsync(int warehouseId, int productId, string invoiceNumber, int lineNumber, CancellationToken ct)
+    private Task<string> GenerateReturnLotNumberAsync(int warehouseId, int productId, string invoiceNumber, int lineNumber, CancellationToken ct)
+        => GenerateReturnLotNumberAsync(_context, warehouseId, productId, invoiceNumber, lineNumber, ct);
+
+    internal static async Task<string> GenerateReturnLotNumberAsync(CyriviaDbContext context, int warehouseId, int productId, string invoiceNumber, int lineNumber, CancellationToken ct = default)
     {
         string core = $"IADE-{invoiceNumber}-{lineNumber}";
         // Truncating to 46 leaves room for a "-N" suffix of up to three characters ("-50" is the
@@ -208,7 +211,7 @@ public partial class SalesInvoiceService : ISalesInvoiceService
         for (int i = 1; i <= 50; i++)
         {
             var candidate = i == 1 ? core : $"{core}-{i}";
-            var exists = await _context.Set<InventoryLot>()
+            var exists = await context.Set<InventoryLot>()
                 .AnyAsync(l => l.WarehouseId == warehouseId && l.ProductId == productId && l.LotNumber == candidate, ct);
             if (!exists) return candidate;
         }

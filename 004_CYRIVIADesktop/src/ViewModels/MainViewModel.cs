@@ -1875,6 +1875,13 @@ public partial class MainViewModel : BaseViewModel
     public Task NavigateToEditStockCount(int stockCountId)
         => OpenSubPageAsync<Warehouse.EditStockCountViewModel>(vm => vm.InitializeAsync(stockCountId));
 
+    /// <summary>The QR scan of a count; 0 starts a new count with the warehouse selection.</summary>
+    public Task NavigateToStockCountScan(int stockCountId)
+        => OpenSubPageAsync<Warehouse.StockCountScanViewModel>(vm => vm.InitializeAsync(stockCountId));
+
+    public Task NavigateToEmployeeDetail(int employeeId)
+        => OpenSubPageAsync<HR.EmployeeDetailViewModel>(vm => vm.InitializeAsync(employeeId));
+
     public Task NavigateToPackagingOrderDetail(int packagingOrderId)
         => OpenSubPageAsync<PackagingOrderDetailViewModel>(vm => vm.InitializeAsync(packagingOrderId));
 

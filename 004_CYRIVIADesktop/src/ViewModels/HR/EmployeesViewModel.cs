@@ -5,6 +5,7 @@ using CYRIVIA.Desktop.ViewModels.Base;
 using CYRIVIA.Domain.Entities.HR;
 using CYRIVIA.Infrastructure.Data;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace CYRIVIA.Desktop.ViewModels.HR;
 
@@ -85,6 +86,12 @@ public partial class EmployeesViewModel : ModernListPageViewModel<Employee>
         base.Edit(item);
         FilterPositionsByDepartment();
     }
+
+    /// <summary>Seçili personelin kartı: eğitim, aile, acil durum kişileri ve belgeleri.</summary>
+    [CommunityToolkit.Mvvm.Input.RelayCommand]
+    private Task OpenDetailAsync()
+        => SelectedItem == null ? Task.CompletedTask
+            : _serviceProvider.GetRequiredService<MainViewModel>().NavigateToEmployeeDetail(SelectedItem.Id);
 
     protected override async Task LoadLookupsAsync()
     {

@@ -78,6 +78,11 @@ public partial class StockCountsViewModel : PageViewModel
         await _serviceProvider.GetRequiredService<MainViewModel>().NavigateToEditStockCount(SelectedItem.Id);
     }
 
+    /// <summary>Seçili sayımı QR ile sayar; seçim yoksa tarama ekranı yeni sayım için depo sorar.</summary>
+    [RelayCommand]
+    private Task ScanCountAsync()
+        => _serviceProvider.GetRequiredService<MainViewModel>().NavigateToStockCountScan(SelectedItem?.Id ?? 0);
+
     [RelayCommand]
     private async Task CancelCountAsync()
     {

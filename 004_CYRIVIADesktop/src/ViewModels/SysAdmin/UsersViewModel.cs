@@ -97,14 +97,19 @@ public partial class UsersViewModel : ModernListPageViewModel<User>
 
     protected override async Task SaveAsync()
     {
-        if (!string.IsNullOrWhiteSpace(NewPassword))
-            EditingItem.PasswordHash = PasswordHasher.Hash(NewPassword);
+        // A new user's hash goes in with the insert; an existing user's is written after the save,
+        // so the audit entry's old and new values never carry password hashes.
+        var yeniHash = string.IsNullOrWhiteSpace(NewPassword) ? null : PasswordHasher.Hash(NewPassword);
+        var yeniKayit = IsNewRecord;
+        if (yeniKayit && yeniHash != null) EditingItem.PasswordHash = yeniHash;
         await base.SaveAsync();
-        // Başarılı kayıttan sonra (IsEditing kapanır) rol atamaları eşitlenir.
+        // Başarılı kayıttan sonra (IsEditing kapanır) parola ve rol atamaları eşitlenir.
         if (IsEditing || EditingItem.Id == 0) return;
         try
         {
             await using var db = await _contextFactory.CreateDbContextAsync();
+            if (!yeniKayit && yeniHash != null)
+                await db.Users.Where(u => u.Id == EditingItem.Id).ExecuteUpdateAsync(u => u.SetProperty(x => x.PasswordHash, yeniHash));
             var secili = RoleSelections.Where(r => r.IsSelected).Select(r => r.Role.Id).ToHashSet();
             var mevcut = await db.UserRoles.Where(ur => ur.UserId == EditingItem.Id).ToListAsync();
             db.UserRoles.RemoveRange(mevcut.Where(ur => !secili.Contains(ur.RoleId)));

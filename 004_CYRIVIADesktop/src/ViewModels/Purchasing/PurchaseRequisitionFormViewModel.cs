@@ -753,6 +753,22 @@ namespace CYRIVIA.Desktop.ViewModels.Purchasing
         }
 
         [RelayCommand]
+        private void EditSupplierCandidates(PurchaseRequisitionDetail? detail)
+        {
+            if (detail == null) return;
+            // Candidates can be changed only where the requisition itself can still be saved.
+            var dialogVm = new Dialogs.RequisitionSupplierCandidatesDialogViewModel(
+                _dbContextFactory, Suppliers, detail.SupplierCandidates, detail.PurchaseNotes, isReadOnly: !CanSave);
+            var dlg = new Views.Dialogs.RequisitionSupplierCandidatesDialog { DataContext = dialogVm, Owner = System.Windows.Application.Current?.MainWindow };
+            if (dlg.ShowDialog() != true || !dialogVm.WasSaved) return;
+            var adaylar = dialogVm.BuildResult();
+            detail.SupplierCandidates.Clear();
+            foreach (var c in adaylar) detail.SupplierCandidates.Add(c);
+            detail.PurchaseNotes = dialogVm.PurchaseNotes;
+            RefreshLine(detail);
+        }
+
+        [RelayCommand]
         private void OpenLineUrl(PurchaseRequisitionDetail? detail)
         {
             if (string.IsNullOrWhiteSpace(detail?.ProductUrl)) return;

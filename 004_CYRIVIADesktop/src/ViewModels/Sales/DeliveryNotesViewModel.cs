@@ -5,6 +5,7 @@ using CommunityToolkit.Mvvm.Input;
 using CYRIVIA.Application.DTOs.Sales;
 using CYRIVIA.Application.Interfaces.Sales;
 using CYRIVIA.Desktop.ViewModels.Base;
+using CYRIVIA.Desktop.Views.Dialogs;
 using CYRIVIA.Domain.Enums;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -12,7 +13,7 @@ namespace CYRIVIA.Desktop.ViewModels.Sales;
 
 /// <summary>
 /// İrsaliyeler: the delivery note list, filtered by text, date and status, with the note's next
-/// steps (new, edit, confirm, cancel, delete, invoice, export).
+/// steps (new, edit, confirm, shipping info, cancel, delete, invoice, export).
 /// </summary>
 public partial class DeliveryNotesViewModel : PageViewModel, ICariyeGoreSuzulebilir
 {
@@ -125,6 +126,21 @@ public partial class DeliveryNotesViewModel : PageViewModel, ICariyeGoreSuzulebi
         if (result.IsFailure) { SetError(result.ErrorMessage ?? "İrsaliye onaylanamadı."); return; }
         SetSuccess($"{SelectedDeliveryNote.DeliveryNoteNumber} onaylandı.");
         await ReloadAsync(SelectedDeliveryNote.Id);
+    }
+
+    [RelayCommand]
+    private async Task EditShippingInfoAsync()
+    {
+        if (SelectedDeliveryNote == null) { SetError("Lütfen bir irsaliye seçiniz!"); return; }
+        var note = SelectedDeliveryNote;
+        var dlg = new ShippingInfoDialog(note) { Owner = System.Windows.Application.Current.MainWindow };
+        if (dlg.ShowDialog() != true || dlg.Result == null) return;
+        // The dialog has no field for the driver's ID number, so the stored one is sent back as is.
+        dlg.Result.DriverTcNo = note.DriverTcNo;
+        var result = await _deliveryNoteService.UpdateShippingInfoAsync(note.Id, dlg.Result);
+        if (result.IsFailure) { SetError(result.ErrorMessage ?? "Sevk bilgileri kaydedilemedi."); return; }
+        SetSuccess($"{note.DeliveryNoteNumber} sevk bilgileri kaydedildi.");
+        await ReloadAsync(note.Id);
     }
 
     [RelayCommand]

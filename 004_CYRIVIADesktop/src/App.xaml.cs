@@ -303,6 +303,8 @@ public partial class App : System.Windows.Application
         services.AddTransient<HR.ShiftScheduleViewModel>();
         services.AddTransient<HR.PublicHolidaysViewModel>();
         services.AddTransient<HR.EmployeeDetailViewModel>();
+        services.AddTransient<HR.PdksAttendanceViewModel>();
+        services.AddTransient<HR.PdksManagementViewModel>();
 
         // Customer ViewModels
         services.AddTransient<Customer.CustomersViewModel>();

@@ -436,6 +436,20 @@ public partial class MainViewModel : BaseViewModel
                 Section = "İNSAN KAYNAKLARI", RequiredPermissionCode = "HR.LEAVE.VIEW",
                 NavigateAction = NavigateToLeaveManagement
             },
+            new() {
+                Key = nameof(PdksAttendanceViewModel), Name = "PDKS Puantaj",
+                Description = "PDKS cihaz kayıtlarından aylık/haftalık puantaj",
+                Keywords = "pdks puantaj parmak izi kart giriş çıkış devam sgk aphb mesai",
+                Section = "İNSAN KAYNAKLARI", RequiredPermissionCode = "HR.PDKS.VIEW",
+                NavigateAction = NavigateToPdksAttendance
+            },
+            new() {
+                Key = nameof(PdksManagementViewModel), Name = "PDKS Yönetimi",
+                Description = "PDKS bağlantısı, personel eşleştirme ve senkronizasyon",
+                Keywords = "pdks yönetim bağlantı eşleştirme senkronizasyon cihaz log doğrulama",
+                Section = "İNSAN KAYNAKLARI", RequiredPermissionCode = "HR.PDKS.MANAGE",
+                NavigateAction = NavigateToPdksManagement
+            },
 
             // MÜŞTERİLER
             new() {

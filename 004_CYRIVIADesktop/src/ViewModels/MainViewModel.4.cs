@@ -81,6 +81,12 @@ namespace CYRIVIA.Desktop.ViewModels;
         [ObservableProperty]
         private bool _canViewPublicHolidays;
 
+        [ObservableProperty]
+        private bool _canViewPdksAttendance;
+
+        [ObservableProperty]
+        private bool _canViewPdksManagement;
+
         /// <summary>
         /// The class is partial because the toolkit writes the generated properties into a second
         /// part of it.

@@ -550,6 +550,18 @@ public partial class MainViewModel : BaseViewModel
     }
 
     [RelayCommand]
+    private void NavigateToPdksAttendance()
+    {
+        _ = _navigationService.NavigateTo("PdksAttendance");
+    }
+
+    [RelayCommand]
+    private void NavigateToPdksManagement()
+    {
+        _ = _navigationService.NavigateTo("PdksManagement");
+    }
+
+    [RelayCommand]
     private void NavigateToCustomers()
     {
         _ = _navigationService.NavigateTo("Customers");

@@ -6,6 +6,8 @@ using CYRIVIA.Application.DTOs;
 using CYRIVIA.Domain.Entities.MDM;
 using Microsoft.EntityFrameworkCore;
 using CYRIVIA.Infrastructure.Data;
+using CYRIVIA.Desktop.Views.Dialogs;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace CYRIVIA.Desktop.ViewModels.MDM;
 
@@ -15,6 +17,7 @@ namespace CYRIVIA.Desktop.ViewModels.MDM;
 public partial class ProductsViewModel : BaseViewModel
 {
     private readonly IDbContextFactory<CyriviaDbContext> _contextFactory;
+    private readonly IServiceProvider _serviceProvider;
 
     [ObservableProperty]
     private ObservableCollection<ProductDto> _products = new();
@@ -42,9 +45,10 @@ public partial class ProductsViewModel : BaseViewModel
 
     private const int PageSize = 50;
 
-    public ProductsViewModel(IDbContextFactory<CyriviaDbContext> contextFactory)
+    public ProductsViewModel(IDbContextFactory<CyriviaDbContext> contextFactory, IServiceProvider serviceProvider)
     {
         _contextFactory = contextFactory;
+        _serviceProvider = serviceProvider;
         Title = "Ürün Yönetimi";
         // Started without awaiting, so the constructor returns before categories or products are
         // loaded.
@@ -120,6 +124,34 @@ public partial class ProductsViewModel : BaseViewModel
         finally
         {
             IsLoading = false;
+        }
+    }
+
+    /// <summary>Seçili ürünün önizlemesi; "Detaya Git" ürün detayını açar.</summary>
+    [RelayCommand]
+    private async Task PreviewProduct()
+    {
+        if (SelectedProduct == null) return;
+        try
+        {
+            Product? product;
+            await using (var context = await _contextFactory.CreateDbContextAsync())
+            {
+                product = await context.Products.AsNoTracking()
+                    .Include(p => p.Category).Include(p => p.Brand).Include(p => p.BaseUnit)
+                    .FirstOrDefaultAsync(p => p.Id == SelectedProduct.Id);
+            }
+            if (product == null) return;
+            var dialog = new ProductPreviewDialog(product,
+                id => _ = _serviceProvider.GetRequiredService<MainViewModel>().NavigateToProductDetail(id))
+            {
+                Owner = System.Windows.Application.Current.MainWindow
+            };
+            dialog.ShowDialog();
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show($"Ürün önizlemesi açılamadı: {ex.Message}", "Hata", MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }
 

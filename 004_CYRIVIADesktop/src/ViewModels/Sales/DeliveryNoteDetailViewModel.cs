@@ -3,6 +3,9 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CYRIVIA.Application.DTOs.Sales;
 using CYRIVIA.Application.Interfaces.Sales;
+using CYRIVIA.Desktop.Views.Dialogs;
+using CYRIVIA.Infrastructure.Data;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace CYRIVIA.Desktop.ViewModels.Sales;
@@ -59,6 +62,15 @@ public partial class DeliveryNoteDetailViewModel : PageViewModel
     private async Task CreateInvoiceAsync()
     {
         if (DeliveryNote != null) await Main.NavigateToCreateSalesInvoice("IRSALIYE", DeliveryNote.Id, null);
+    }
+
+    /// <summary>İrsaliyenin işlem geçmişi (işlem günlüğü kayıtları).</summary>
+    [RelayCommand]
+    private void ShowHistory()
+    {
+        if (DeliveryNote == null) return;
+        IslemGecmisiPenceresi.Goster(_serviceProvider.GetRequiredService<IDbContextFactory<CyriviaDbContext>>(),
+            "DeliveryNote", DeliveryNote.Id, DeliveryNote.DeliveryNoteNumber, $"İrsaliye {DeliveryNote.DeliveryNoteNumber} — İşlem Geçmişi");
     }
 
     [RelayCommand]

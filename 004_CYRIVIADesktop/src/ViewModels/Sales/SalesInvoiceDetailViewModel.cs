@@ -3,6 +3,9 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CYRIVIA.Application.DTOs.Sales;
 using CYRIVIA.Application.Interfaces.Sales;
+using CYRIVIA.Desktop.Views.Dialogs;
+using CYRIVIA.Infrastructure.Data;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace CYRIVIA.Desktop.ViewModels.Sales;
@@ -73,6 +76,15 @@ public partial class SalesInvoiceDetailViewModel : PageViewModel
         if (result.IsFailure) { SetError(result.ErrorMessage ?? "E-fatura gönderilemedi."); return; }
         SetSuccess($"{Invoice.InvoiceNumber} e-fatura olarak gönderildi.");
         await InitializeAsync(Invoice.Id);
+    }
+
+    /// <summary>Faturanın işlem geçmişi (işlem günlüğü kayıtları).</summary>
+    [RelayCommand]
+    private void ShowHistory()
+    {
+        if (Invoice == null) return;
+        IslemGecmisiPenceresi.Goster(_serviceProvider.GetRequiredService<IDbContextFactory<CyriviaDbContext>>(),
+            "SalesInvoice", Invoice.Id, Invoice.InvoiceNumber, $"Fatura {Invoice.InvoiceNumber} — İşlem Geçmişi");
     }
 
     [RelayCommand]

@@ -3,6 +3,9 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CYRIVIA.Application.DTOs.Sales;
 using CYRIVIA.Application.Interfaces.Sales;
+using CYRIVIA.Desktop.Views.Dialogs;
+using CYRIVIA.Infrastructure.Data;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace CYRIVIA.Desktop.ViewModels.Sales;
@@ -89,6 +92,15 @@ public partial class SalesOrderDetailViewModel : PageViewModel
     private async Task OpenInvoiceAsync(RelatedInvoice? invoice)
     {
         if (invoice != null) await Main.NavigateToSalesInvoiceDetail(invoice.Id);
+    }
+
+    /// <summary>Siparişin işlem geçmişi (işlem günlüğü kayıtları).</summary>
+    [RelayCommand]
+    private void ShowHistory()
+    {
+        if (Order == null) return;
+        IslemGecmisiPenceresi.Goster(_serviceProvider.GetRequiredService<IDbContextFactory<CyriviaDbContext>>(),
+            "SalesOrders", Order.Id, Order.OrderNumber, $"Sipariş {Order.OrderNumber} — İşlem Geçmişi");
     }
 
     [RelayCommand]

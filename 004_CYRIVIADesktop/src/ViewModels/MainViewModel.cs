@@ -1708,21 +1708,26 @@ public partial class MainViewModel : BaseViewModel
             ErrorMessage = $"'{page.PageTitle}' sayfası için yetkiniz yok.";
             return Task.FromResult(false);
         }
-        if (!CanLeaveCurrent()) return Task.FromResult(false);
-
-        if (isSubPage) PushCurrentToHistory();
-        else _history.Clear();
-        CurrentViewModel = viewModel;
-        return Task.FromResult(true);
+        // False while the current screen still asks the user; the page is shown once they agree.
+        var shown = false;
+        LeaveCurrentThen(() =>
+        {
+            if (isSubPage) PushCurrentToHistory();
+            else _history.Clear();
+            CurrentViewModel = viewModel;
+            shown = true;
+        });
+        return Task.FromResult(shown);
     }
 
-    /// <summary>True when the current screen lets the user go (INavigationGuard asks the user).</summary>
-    private bool CanLeaveCurrent()
+    /// <summary>
+    /// Runs the navigation once the current screen lets the user go: at once, or when the user
+    /// confirms leaving (INavigationGuard asks).
+    /// </summary>
+    private void LeaveCurrentThen(Action navigate)
     {
-        if (CurrentViewModel is not INavigationGuard guard) return true;
-        var leave = false;
-        guard.RequestLeave(() => leave = true);
-        return leave;
+        if (CurrentViewModel is INavigationGuard guard) guard.RequestLeave(navigate);
+        else navigate();
     }
 
     partial void OnCurrentViewModelChanged(BaseViewModel value)
@@ -1747,10 +1752,12 @@ public partial class MainViewModel : BaseViewModel
             NavigateToDashboard();
             return;
         }
-        if (!CanLeaveCurrent()) return;
-        var previous = _history.Pop();
-        CurrentViewModel = previous;
-        previous.OnNavigatedBack();
+        LeaveCurrentThen(() =>
+        {
+            var previous = _history.Pop();
+            CurrentViewModel = previous;
+            previous.OnNavigatedBack();
+        });
     }
 
     /// <summary>
@@ -1761,12 +1768,14 @@ public partial class MainViewModel : BaseViewModel
     {
         if (_history.Any(pageType.IsInstanceOfType))
         {
-            if (!CanLeaveCurrent()) return;
-            BaseViewModel previous;
-            do previous = _history.Pop();
-            while (!pageType.IsInstanceOfType(previous));
-            CurrentViewModel = previous;
-            previous.OnNavigatedBack();
+            LeaveCurrentThen(() =>
+            {
+                BaseViewModel previous;
+                do previous = _history.Pop();
+                while (!pageType.IsInstanceOfType(previous));
+                CurrentViewModel = previous;
+                previous.OnNavigatedBack();
+            });
             return;
         }
         NavigateTo(pageType, null, isSubPage: false);

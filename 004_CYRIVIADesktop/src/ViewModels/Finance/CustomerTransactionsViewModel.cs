@@ -519,6 +519,19 @@ public partial class CustomerTransactionsViewModel : ModernListPageViewModel<Cur
         }
     }
 
+    /// <summary>Seçili müşterinin açılış bakiyesini girer ya da düzeltir.</summary>
+    [RelayCommand]
+    private async Task OpenOpeningBalanceAsync()
+    {
+        var customer = Customers.FirstOrDefault(c => c.Id == SelectedCustomerId);
+        if (customer == null) { SetError("Lütfen bir müşteri seçiniz."); return; }
+        var dialog = new Views.Dialogs.OpeningBalanceDialog(_contextFactory, customer, CurrentAccountType.Customer)
+            { Owner = System.Windows.Application.Current.MainWindow };
+        if (dialog.ShowDialog() != true) return;
+        SuccessMessage = "Açılış bakiyesi kaydedildi.";
+        await LoadDataAsync();
+    }
+
     #endregion
 
     #region Helper Methods

@@ -99,6 +99,19 @@ public partial class SupplierTransactionsViewModel : PageViewModel
         IsEditing = true;
     }
 
+    /// <summary>Seçili tedarikçinin açılış bakiyesini girer ya da düzeltir.</summary>
+    [RelayCommand]
+    private async Task OpenOpeningBalanceAsync()
+    {
+        var supplier = Suppliers.FirstOrDefault(s => s.Id == SelectedSupplierId);
+        if (supplier == null) { SetError("Lütfen bir tedarikçi seçiniz."); return; }
+        var dialog = new Views.Dialogs.OpeningBalanceDialog(_contextFactory, supplier, CurrentAccountType.SUPPLIER)
+            { Owner = System.Windows.Application.Current.MainWindow };
+        if (dialog.ShowDialog() != true) return;
+        SetSuccess("Açılış bakiyesi kaydedildi.");
+        await LoadDataAsync();
+    }
+
     [RelayCommand]
     private void CancelEdit()
     {

@@ -378,6 +378,7 @@ public partial class CustomerTransactionsViewModel : ModernListPageViewModel<Cur
             if (EditingItem.CustomerId.HasValue)
                 await CurrentAccountBalanceUpdater.RecalculateAsync(
                     context, CurrentAccountType.Customer, EditingItem.CustomerId.Value, EditingItem.CurrencyId);
+            await context.SaveChangesAsync();
 
             IsEditing = false;
             // The reload also refreshes the statistics and top balances after the recalculation.
@@ -455,6 +456,7 @@ public partial class CustomerTransactionsViewModel : ModernListPageViewModel<Cur
                 if (custId.HasValue)
                     await CurrentAccountBalanceUpdater.RecalculateAsync(
                         context, CurrentAccountType.Customer, custId.Value, curId);
+                await context.SaveChangesAsync();
 
                 SuccessMessage = "Cari hareket silindi ve bakiye yeniden hesaplandı.";
             }

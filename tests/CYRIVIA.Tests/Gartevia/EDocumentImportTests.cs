@@ -135,4 +135,42 @@ public class EDocumentImportTests
             Assert.False(await ctx.CurrentAccountTransactions.AnyAsync());
         }
     }
+
+    [Fact]
+    public async Task Bagli_iade_kabulu_stok_uretmez_stogundan_cikilan_iade_ve_eslesmesiz_fatura_reddedilir()
+    {
+        var v = await HazirlaAsync();
+        await using var _ = v.Db;
+        int musteri, kabul;
+        await using (var ctx = await v.Db.Factory.CreateDbContextAsync())
+        {
+            var bp = new BusinessPartner { PartnerCode = "120.01.0002", CompanyName = "Market B", CurrencyId = 1, PartnerType = BusinessPartnerType.Customer };
+            ctx.Add(bp);
+            await ctx.SaveChangesAsync();
+            var rr = new ReturnReceipt { ReceiptNumber = "IMK-1", ReceiptDate = DateTime.Today, CustomerId = bp.Id, WarehouseId = v.Depo, Status = "COMPLETED", DespatchNumber = "IRS-9" };
+            ctx.Add(rr);
+            await ctx.SaveChangesAsync();
+            (musteri, kabul) = (bp.Id, rr.Id);
+        }
+        var eslesme = await v.Servis.MatchProductsAsync([new IncomingLineItem { LineNumber = 1, BuyerProductCode = "UN-50", ProductName = "UN 50KG", Quantity = 3m, UnitPrice = 100m, LineTotal = 300m, TaxAmount = 30m, TaxPercent = 10m }], musteri);
+
+        Assert.Equal("Eşleşmiş satır yok!", (await v.Servis.ImportPurchaseInvoiceFromEDocumentAsync("TED-1", DateTime.Today, v.Tedarikci, 1, "UUID-0", 110m, 10m,
+            [new ProductMatchResult { LineNumber = 1, SourceLine = new IncomingLineItem { ProductName = "Bilinmeyen", Quantity = 1m } }])).ErrorMessage);
+
+        // İrsaliye numarası iade mal kabulüne bağlanır: stok oradan girmiştir, fatura lot açmaz.
+        var bagli = await v.Servis.ImportSalesReturnFromEDocumentAsync("IAD-1", DateTime.Today, musteri, 1, "UUID-A", 330m, 30m, eslesme, despatchNumbers: ["IRS-9"]);
+        Assert.True(bagli.IsSuccess, bagli.ErrorMessage);
+        var serbest = await v.Servis.ImportSalesReturnFromEDocumentAsync("IAD-2", DateTime.Today, musteri, 1, "UUID-B", 330m, 30m, eslesme);
+        await using (var ctx = await v.Db.Factory.CreateDbContextAsync())
+        {
+            Assert.Equal(kabul.ToString(), (await ctx.SalesInvoices.SingleAsync(i => i.Id == bagli.Data)).ReturnReceiptIds);
+            var lot = await ctx.InventoryLots.SingleAsync();
+            Assert.Equal(serbest.Data, lot.SourceReferenceId);
+            // Karantinadaki iade stoğunun bir kısmı çıktı: iade geri alınamaz.
+            lot.QuarantineQuantity = 1m;
+            await ctx.SaveChangesAsync();
+        }
+        Assert.False((await v.Servis.UndoImportAsync("UUID-B")).IsSuccess);
+        Assert.True((await v.Servis.UndoImportAsync("UUID-A")).IsSuccess);
+    }
 }

@@ -1830,6 +1830,30 @@ public partial class MainViewModel : BaseViewModel
     public Task NavigateToWarehouseDetail(int warehouseId)
         => OpenSubPageAsync<Warehouse.WarehouseDetailViewModel>(vm => vm.InitializeAsync(warehouseId));
 
+    /// <summary>The locations of one warehouse (Depolar > Lokasyonlar).</summary>
+    public Task NavigateToWarehouseLocationsOf(Domain.Entities.MDM.Warehouse warehouse)
+        => OpenSubPageAsync<Warehouse.WarehouseLocationsViewModel>(async vm =>
+        {
+            await vm.LoadDataCommand.ExecuteAsync(null);
+            vm.SelectedWarehouseFilter = vm.Warehouses.FirstOrDefault(w => w.Id == warehouse.Id);
+        });
+
+    /// <summary>The lots in stock in one warehouse (Depolar > Stok).</summary>
+    public Task NavigateToInventoryOf(Domain.Entities.MDM.Warehouse warehouse)
+        => OpenSubPageAsync<Warehouse.InventoryLotsViewModel>(async vm =>
+        {
+            await vm.LoadDataCommand.ExecuteAsync(null);
+            vm.SelectedWarehouseFilter = vm.Warehouses.FirstOrDefault(w => w.Id == warehouse.Id);
+        });
+
+    /// <summary>The transfers out of and into one warehouse (Depolar > Transferler).</summary>
+    public Task NavigateToStockTransfersOf(Domain.Entities.MDM.Warehouse warehouse)
+        => OpenSubPageAsync<Warehouse.StockTransfersViewModel>(vm =>
+        {
+            vm.WarehouseNameFilter = warehouse.WarehouseName;
+            return vm.LoadDataCommand.ExecuteAsync(null);
+        });
+
     public Task NavigateToSalesOrderDetail(int salesOrderId)
         => OpenSubPageAsync<SalesOrderDetailViewModel>(vm => vm.InitializeAsync(salesOrderId));
 
@@ -1872,6 +1896,10 @@ public partial class MainViewModel : BaseViewModel
 
     public Task NavigateToGoodsReceiptDetail(int receiptId, GoodsReceiptDetailTab tab)
         => OpenSubPageAsync<Purchasing.GoodsReceiptDetailViewModel>(vm => vm.InitializeAsync(receiptId, tab));
+
+    /// <summary>The put-away of a quality-approved receipt (Yerleştir).</summary>
+    public Task NavigateToCompleteGoodsReceipt(int receiptId)
+        => OpenSubPageAsync<Purchasing.CompleteGoodsReceiptViewModel>(vm => vm.InitializeAsync(receiptId));
 
     public Task NavigateToNewPurchaseRequisition()
         => OpenSubPageAsync<Purchasing.PurchaseRequisitionFormViewModel>(vm => vm.InitializeForNewAsync());

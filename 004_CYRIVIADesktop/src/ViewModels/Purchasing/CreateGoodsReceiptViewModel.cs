@@ -4,6 +4,7 @@ using CommunityToolkit.Mvvm.Input;
 using CYRIVIA.Domain.Entities.Purchasing;
 using CYRIVIA.Infrastructure.Data;
 using CYRIVIA.Infrastructure.Identity;
+using CYRIVIA.Infrastructure.Services.Purchasing;
 using Microsoft.EntityFrameworkCore;
 
 namespace CYRIVIA.Desktop.ViewModels.Purchasing;
@@ -71,6 +72,20 @@ public partial class CreateGoodsReceiptViewModel : PageViewModel
         try
         {
             await using var context = await _contextFactory.CreateDbContextAsync();
+            // Sipariş kalanı aşılamaz: açık = sipariş − alınan − bekleyen diğer fişler.
+            var siparis = await context.PurchaseOrderDetails.AsNoTracking().Include(d => d.Unit)
+                .Where(d => d.PurchaseOrderId == SelectedOrder.Id).ToDictionaryAsync(d => d.Id);
+            var rezerv = await OrderQuantityMath.RezerveByOrderDetailAsync(context, siparis.Keys);
+            foreach (var l in lines)
+            {
+                if (l.OrderDetailId is not int odId || !siparis.TryGetValue(odId, out var od)) continue;
+                var acik = Math.Max(0, od.OrderedQuantity - od.ReceivedQuantity - rezerv.GetValueOrDefault(odId));
+                if (l.AcceptedQuantity > acik + 0.0001m)
+                {
+                    ErrorMessage = $"{l.Product?.ProductName}: sipariş kalanı aşıldı (girilen {l.AcceptedQuantity:0.##} {od.Unit?.UnitCode}, kalan {acik:0.##} {od.Unit?.UnitCode}). Sipariş miktarı aşılamaz — fazlalık için ayrı bir mal kabul açın.";
+                    return;
+                }
+            }
             var receipt = new GoodsReceipt
             {
                 ReceiptNumber = $"MK-{DateTime.Now:yyyyMMddHHmmss}", ReceiptDate = ReceiptDate, PurchaseOrderId = SelectedOrder.Id,

@@ -894,12 +894,14 @@ public partial class EditPurchaseInvoiceViewModel : PageViewModel, INavigationGu
             foreach (var detail in EditingDetails)
             {
                 // Tutarları ortak matematikle hesapla (Alış Faturası Formülü Sözleşmesi §2.2)
+                var kdvOrani = Taxes.FirstOrDefault(t => t.Id == detail.TaxId)?.Rate;
                 var matSonuc = AlisFaturaMatematigi.Satir(
-                    detail.Quantity, detail.UnitPrice, detail.DiscountPercent, 0m);
-                // Gross, discount and net come from the shared line math. TaxAmount is copied from
-                // the edited line as-is.
+                    detail.Quantity, detail.UnitPrice, detail.DiscountPercent, kdvOrani ?? 0m);
+                // Gross, discount, net and VAT come from the shared line math, so a changed rate or
+                // price gives its VAT; a line without a chosen rate keeps the VAT typed on it.
                 var lineSubTotal = matSonuc.Brut;
                 var lineDiscountAmount = matSonuc.Iskonto;
+                if (kdvOrani.HasValue) detail.TaxAmount = matSonuc.Kdv;
 
                 var newDetail = new PurchaseInvoiceDetail
                 {

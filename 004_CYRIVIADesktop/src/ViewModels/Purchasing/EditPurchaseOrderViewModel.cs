@@ -105,7 +105,9 @@ public partial class EditPurchaseOrderViewModel : PageViewModel, INavigationGuar
 
     public decimal OrderSubtotal => EditingDetails.Sum(d => d.LineTotal);
 
-    public decimal OrderTotalAmount => OrderSubtotal; // Tax is 0 for now
+    public decimal OrderTaxAmount => EditingDetails.Sum(d => d.TaxAmount);
+
+    public decimal OrderTotalAmount => OrderSubtotal + OrderTaxAmount;
 
     // ============================================
     // UNSAVED CHANGES TRACKING
@@ -424,11 +426,13 @@ public partial class EditPurchaseOrderViewModel : PageViewModel, INavigationGuar
         foreach (var d in EditingDetails)
         {
             d.LineTotal = d.OrderedQuantity * d.UnitPrice;
+            d.TaxAmount = Math.Round(d.LineTotal * d.TaxRate / 100m, 2);
         }
 
-        // OrderSubtotal and OrderTotalAmount are computed properties, so bindings only refresh on
+        // OrderSubtotal, OrderTaxAmount and OrderTotalAmount are computed properties, so bindings only refresh on
         // these explicit notifications.
         OnPropertyChanged(nameof(OrderSubtotal));
+        OnPropertyChanged(nameof(OrderTaxAmount));
         OnPropertyChanged(nameof(OrderTotalAmount));
     }
 
@@ -516,7 +520,7 @@ public partial class EditPurchaseOrderViewModel : PageViewModel, INavigationGuar
             order.DeliveryWarehouseId = SelectedWarehouse.Id;
             order.CurrencyId = SelectedCurrency.Id;
             order.Subtotal = OrderSubtotal;
-            order.TaxAmount = 0;
+            order.TaxAmount = OrderTaxAmount;
             order.TotalAmount = OrderTotalAmount;
 
             // Remove all existing details
@@ -535,7 +539,10 @@ public partial class EditPurchaseOrderViewModel : PageViewModel, INavigationGuar
                     OrderedQuantity = uiDetail.OrderedQuantity,
                     UnitPrice = uiDetail.UnitPrice,
                     UnitId = uiDetail.UnitId,
-                    LineTotal = uiDetail.OrderedQuantity * uiDetail.UnitPrice
+                    LineTotal = uiDetail.OrderedQuantity * uiDetail.UnitPrice,
+                    TaxRate = uiDetail.TaxRate,
+                    TaxAmount = uiDetail.TaxAmount,
+                    TaxId = uiDetail.TaxId
                 };
                 context.Set<PurchaseOrderDetail>().Add(detail);
             }

@@ -57,6 +57,8 @@ public partial class GoodsReceiptsViewModel
     public override string RequiredPermissionCode => "PUR.RECEIPTS.VIEW";
 
     public bool CanRollbackSelected => SelectedItem != null && SelectedItem.Status != "CANCELLED";
+    /// <summary>Yerleştirme yalnız KK onaylı (QC_APPROVED) mal kabulde açılır.</summary>
+    public bool CanPutAwaySelected => SelectedItem?.Status == "QC_APPROVED";
     public bool YuklemeKaplamasiGorunur => IsLoading;
     public bool CreateFromTemplateNameReadonly => CreateFromTemplateBusy;
 
@@ -206,6 +208,15 @@ public partial class GoodsReceiptsViewModel
         if (SelectedItem == null) return;
         _sonAcilanId = SelectedItem.Id;
         await Main.NavigateToGoodsReceiptDetail(SelectedItem.Id, GoodsReceiptDetailTab.Quality);
+    }
+
+    /// <summary>KK onaylı mal kabulün lotlarını raflara yerleştirme sayfası (Yerleştir).</summary>
+    [RelayCommand]
+    private async Task PutAwayAsync()
+    {
+        if (SelectedItem == null || !CanPutAwaySelected) return;
+        _sonAcilanId = SelectedItem.Id;
+        await Main.NavigateToCompleteGoodsReceipt(SelectedItem.Id);
     }
 
     [RelayCommand]

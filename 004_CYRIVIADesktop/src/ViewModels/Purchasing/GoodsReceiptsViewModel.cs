@@ -50,6 +50,7 @@ namespace CYRIVIA.Desktop.ViewModels.Purchasing
         {
             // CanRollbackSelected computed propertysini tetikle
             OnPropertyChanged(nameof(CanRollbackSelected));
+            OnPropertyChanged(nameof(CanPutAwaySelected));
         }
 
         /// <summary>

@@ -114,7 +114,8 @@ public partial class PurchaseQuotationFormViewModel : PageViewModel
             }
             else
             {
-                q = new PurchaseQuotation { RequisitionId = RequisitionId.Value, QuotationNumber = QuotationNumber };
+                q = new PurchaseQuotation { RequisitionId = RequisitionId.Value, QuotationNumber = QuotationNumber,
+                    Status = Domain.Entities.Purchasing.QuotationStatus.Received };
                 context.PurchaseQuotations.Add(q);
             }
             q.SupplierId = SelectedSupplier.Id;

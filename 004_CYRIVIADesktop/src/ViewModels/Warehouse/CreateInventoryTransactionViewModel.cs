@@ -257,16 +257,16 @@ public partial class CreateInventoryTransactionViewModel : PageViewModel
     {
         OnPropertyChanged(nameof(IsReceiptType));
         OnPropertyChanged(nameof(IsIssueType));
-        ValidateCurrentStep();
+        OnSelectedProductChanged(SelectedProduct);
     }
 
     /// <summary>
-    /// Lots are loaded only for issue-type movements, because those must pick an existing lot.
+    /// Lots are loaded for every type but the receipt types, because those must pick an existing lot.
     /// Receipt types enter a lot number by hand instead.
     /// </summary>
     partial void OnSelectedProductChanged(Product? value)
     {
-        if (value != null && SelectedWarehouse != null && IsIssueType)
+        if (value != null && SelectedWarehouse != null && !IsReceiptType)
         {
             _ = LoadAvailableLotsAsync(SelectedWarehouse.Id, value.Id);
         }

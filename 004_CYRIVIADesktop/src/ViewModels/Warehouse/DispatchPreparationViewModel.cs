@@ -223,12 +223,13 @@ public partial class DispatchPreparationViewModel : PageViewModel
                     line.LotNumber = firstLot.LotNumber;
                     line.ExpiryDate = firstLot.ExpiryDate;
                     line.LocationCode = firstLot.WarehouseLocationCode;
-                    // Only the first FEFO lot is used, so a line whose order exceeds that lot's
-                    // available stock is saved with a smaller prepared quantity. Example: ordered
-                    // 50, first lot has 30 available, prepared becomes 30.
-                    line.PreparedQuantity = Math.Min(firstLot.ActualAvailable, line.OrderedQuantity);
+                    // When the first FEFO lot cannot cover the order, the line is split: the first
+                    // lot keeps this line and each further lot gets its own part of the same order
+                    // line. Example: ordered 120, lots 100 + 50 give parts of 100 and 20.
+                    line.PreparedQuantity = result.Data.Count > 1 ? firstLot.QuantityToAllocate : Math.Min(firstLot.ActualAvailable, line.OrderedQuantity);
                     line.LotId = firstLot.InventoryLotId;
                     line.LocationId = firstLot.WarehouseLocationId;
+                    if (result.Data.Count > 1) await SplitLineByLotsAsync(line, result.Data.Skip(1));
                     assigned++;
                 }
                 else
@@ -500,9 +501,14 @@ public partial class DispatchPreparationViewModel : PageViewModel
             return;
         }
 
-        line.ItemStatus = DispatchItemStatus.Prepared;
         // A prepared quantity of zero is taken to mean "not entered" and becomes the ordered
-        // quantity; a partial amount set earlier is kept.
+        // quantity; a line with less than its ordered quantity is not prepared.
+        if (line.PreparedQuantity > 0 && line.PreparedQuantity < line.OrderedQuantity)
+        {
+            SetError($"Hazırlanan miktar ({line.PreparedQuantity:#,0.##}) sipariş miktarından ({line.OrderedQuantity:#,0.##}) az — eksik kalem hazır işaretlenemez.");
+            return;
+        }
+        line.ItemStatus = DispatchItemStatus.Prepared;
         line.PreparedQuantity = line.PreparedQuantity > 0 ? line.PreparedQuantity : line.OrderedQuantity;
         await SaveSingleLineAsync(line);
         await LoadPrepLinesAsync(line.DispatchListId);
@@ -513,9 +519,10 @@ public partial class DispatchPreparationViewModel : PageViewModel
     {
         if (SelectedDispatch == null) return;
 
-        // Only lines that have a lot can be marked; lines still without a lot stay pending and
+        // Only lines that have a lot and no shortfall can be marked; the others stay pending and
         // will block CompletePreparationAsync.
-        var pendingLines = PrepLines.Where(l => l.ItemStatus != DispatchItemStatus.Prepared && !string.IsNullOrEmpty(l.LotNumber)).ToList();
+        var pendingLines = PrepLines.Where(l => l.ItemStatus != DispatchItemStatus.Prepared && !string.IsNullOrEmpty(l.LotNumber)
+            && (l.PreparedQuantity <= 0 || l.PreparedQuantity >= l.OrderedQuantity)).ToList();
         if (pendingLines.Count == 0)
         {
             SetError("Tüm kalemler zaten hazır veya lot ataması eksik!");
@@ -597,6 +604,30 @@ public partial class DispatchPreparationViewModel : PageViewModel
         {
             SetError($"Başlatma hatası: {ex.Message}");
         }
+    }
+
+    /// <summary>Moves each further FEFO lot's share of the line into a new part (SplitFromItemId) with that lot.</summary>
+    private async Task SplitLineByLotsAsync(PrepLineItem line, IEnumerable<LotAllocationDto> lots)
+    {
+        await using var context = await _contextFactory.CreateDbContextAsync();
+        var item = await context.DispatchListItems.FindAsync(line.Id);
+        if (item == null) return;
+        foreach (var lot in lots)
+        {
+            var parca = (DispatchListItem)context.Entry(item).CurrentValues.ToObject();
+            parca.Id = 0;
+            parca.SplitFromItemId = item.Id;
+            parca.OrderedQuantity = parca.PreparedQuantity = lot.QuantityToAllocate;
+            parca.InventoryLotId = lot.InventoryLotId;
+            parca.LotNumber = lot.LotNumber;
+            parca.ExpiryDate = lot.ExpiryDate;
+            parca.WarehouseLocationId = lot.WarehouseLocationId;
+            parca.ItemStatus = DispatchItemStatus.Pending;
+            item.OrderedQuantity -= lot.QuantityToAllocate;
+            context.DispatchListItems.Add(parca);
+        }
+        line.OrderedQuantity = item.OrderedQuantity;
+        await context.SaveChangesAsync();
     }
 
     private async Task SaveSingleLineAsync(PrepLineItem line)

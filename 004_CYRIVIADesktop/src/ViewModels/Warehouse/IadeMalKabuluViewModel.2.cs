@@ -113,8 +113,20 @@ public partial class IadeMalKabuluViewModel : PageViewModel
                 .GroupBy(t => t.ReferenceId!.Value)
                 .ToDictionary(g => g.Key, g => g.ToList());
 
+            // İade mal kabulünün onayı hareketlerini fiş Id'siyle yazar (ReturnReceipt, imhada
+            // StokImha); bunlar fişin lotuna ürün ve parti numarasıyla bağlanır.
+            var onayTxs = receiptIds.Count == 0
+                ? new List<InventoryTransaction>()
+                : await ctx.Set<InventoryTransaction>()
+                    .Where(t => t.ReferenceId.HasValue && receiptIds.Contains(t.ReferenceId.Value)
+                                && (t.ReferenceType == "ReturnReceipt" || t.ReferenceType == "StokImha"))
+                    .AsNoTracking()
+                    .ToListAsync();
+            foreach (var l in iadeLots.Where(l => l.SourceType == "ReturnReceipt"))
+                qcByLot[l.Id] = onayTxs.Where(t => t.ReferenceId == l.SourceReferenceId && t.ProductId == l.ProductId && t.LotNumber == l.LotNumber).ToList();
+
             // Kim işlemi yaptı
-            var userIds = qcTxs.Select(t => t.TransactedBy).Where(id => id > 0).Distinct().ToList();
+            var userIds = qcByLot.Values.SelectMany(t => t).Select(t => t.TransactedBy).Where(id => id > 0).Distinct().ToList();
             // A user with a blank first and last name is shown by username; ids of zero or below
             // are dropped before the lookup.
             var userMap = userIds.Count == 0

@@ -79,6 +79,9 @@ namespace CYRIVIA.Desktop.ViewModels.Warehouse
             var (no, musteri) = l.SourceReferenceId is int rid && map.TryGetValue(rid, out var v) ? v : ("-", "-");
             var txs = qcByLot.GetValueOrDefault(l.Id) ?? new List<InventoryTransaction>();
             var son = txs.OrderByDescending(t => t.TransactionDate).FirstOrDefault();
+            // Onaylanmış iade mal kabulünde karar lotun kendisindedir: satılabilir kısım kullanılabilir
+            // stokta, imha edilen lot Condemned, karantinada kalan kısım bekler.
+            var fisOnayi = l.SourceType == "ReturnReceipt" && txs.Any(t => t.ReferenceType == "ReturnReceipt");
             return new IadeMalKabulSatirVM
             {
                 LotId = l.Id, SourceReferenceId = l.SourceReferenceId, ProductId = l.ProductId, SourceType = l.SourceType ?? "",
@@ -86,10 +89,12 @@ namespace CYRIVIA.Desktop.ViewModels.Warehouse
                 UrunKod = l.Product?.ProductCode ?? "-", UrunAd = l.Product?.ProductName ?? "-", Depo = l.Warehouse?.WarehouseName ?? "-",
                 UnitCode = l.Unit?.UnitCode ?? "AD", LotNumber = l.LotNumber ?? "", BekleyenMiktar = l.Quantity, KabulMiktari = l.Quantity,
                 ToplamMiktar = l.Quantity + txs.Where(t => t.ReferenceType == "StokImha").Sum(t => Math.Abs(t.Quantity)),
-                KabulEdilenMiktar = txs.Where(t => t.ReferenceType == "IadeMalKabul").Sum(t => Math.Abs(t.Quantity)),
+                KabulEdilenMiktar = fisOnayi ? l.AvailableQuantity : txs.Where(t => t.ReferenceType == "IadeMalKabul").Sum(t => Math.Abs(t.Quantity)),
                 HasarliMiktar = txs.Where(t => t.ReferenceType == "IadeHasarli").Sum(t => Math.Abs(t.Quantity)),
                 QcTarihi = son?.TransactionDate, QcKisi = son != null ? userMap.GetValueOrDefault(son.TransactedBy, "-") : null,
-                Durum = son?.ReferenceType switch { "IadeMalKabul" => "Satışa Uygun", "IadeHasarli" => "Hasarlı", "StokImha" => "İmha", _ => DurumBekliyor }
+                Durum = fisOnayi
+                    ? l.QualityStatus switch { QualityStatus.Good => "Satışa Uygun", QualityStatus.Condemned => "İmha", _ => DurumBekliyor }
+                    : son?.ReferenceType switch { "IadeMalKabul" => "Satışa Uygun", "IadeHasarli" => "Hasarlı", "StokImha" => "İmha", _ => DurumBekliyor }
             };
         }
 

@@ -78,6 +78,12 @@ public partial class ProductionReceivingViewModel : PageViewModel
             ReceivedBy = _currentUser.UserId ?? 0, Notes = Notes, RequireQualityCheck = SelectedHandoff.QcRequired
         });
         if (!result.IsSuccess) { ErrorMessage = result.ErrorMessage; return; }
+        // Kalite kontrolü gerekmeyen teslim kabulle birlikte stoğa alınır (lot + üretim girişi hareketi).
+        if (result.Data?.QcRequired != true)
+        {
+            var stok = await _receivingService.ConfirmAndCreateInventoryAsync(SelectedHandoff.Id, SelectedLocation.Id, _currentUser.UserId ?? 0);
+            if (!stok.IsSuccess) { ErrorMessage = stok.ErrorMessage; return; }
+        }
         SuccessMessage = "Teslim kabul edildi: " + SelectedHandoff.HandoffNumber;
         await LoadDataAsync();
     }

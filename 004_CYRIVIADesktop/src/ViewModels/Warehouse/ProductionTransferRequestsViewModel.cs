@@ -54,7 +54,16 @@ public partial class ProductionTransferRequestsViewModel : PageViewModel
     private Task MarkPreparedAsync() => RunAsync(id => _transferService.MarkPreparedAsync(id, _currentUser.UserId ?? 0), "Talep hazırlandı.");
 
     [RelayCommand]
-    private Task ShipAsync() => RunAsync(id => _transferService.ShipAsync(id, new ShipTransferDto { ShippedById = _currentUser.UserId }), "Talep sevk edildi.");
+    private Task ShipAsync() => RunAsync(async id =>
+    {
+        // Her kalem talep edilen miktarıyla sevk edilir.
+        var kalemler = (await _transferService.GetByIdAsync(id)).Data?.Details ?? new();
+        return await _transferService.ShipAsync(id, new ShipTransferDto
+        {
+            ShippedById = _currentUser.UserId,
+            Details = kalemler.Select(d => new ShipDetailDto { DetailId = d.Id, ShippedQuantity = d.RequestedQuantity }).ToList()
+        });
+    }, "Talep sevk edildi.");
 
     private async Task RunAsync(Func<int, Task<CYRIVIA.Application.Common.Result<StockTransferDto>>> action, string done)
     {

@@ -256,6 +256,9 @@ public partial class ShelfLifeViewModel : PageViewModel
             // Build base query
             IQueryable<InventoryLot> query = context.Set<InventoryLot>()
                 .AsNoTracking()
+                .Include(l => l.Product).ThenInclude(p => p.Category)
+                .Include(l => l.Warehouse)
+                .Include(l => l.Unit)
                 .Where(l => l.Quantity > 0 && l.ExpiryDate != null);
 
             // Apply filters

@@ -29,6 +29,8 @@ public partial class StockTransfersViewModel : PageViewModel
     [ObservableProperty] private StockTransferListDto? _selectedItem;
     [ObservableProperty] private string _searchText = string.Empty;
     [ObservableProperty] private int _totalCount;
+    /// <summary>Depolar ekranından açıldığında yalnız bu depodan çıkan ve bu depoya gelen transferler.</summary>
+    [ObservableProperty] private string? _warehouseNameFilter;
 
     [RelayCommand]
     private async Task LoadDataAsync()
@@ -41,8 +43,9 @@ public partial class StockTransfersViewModel : PageViewModel
                 SearchText = string.IsNullOrWhiteSpace(SearchText) ? null : SearchText.Trim(),
                 PageSize = 500
             });
-            Items = new ObservableCollection<StockTransferListDto>(page.Items);
-            TotalCount = page.TotalCount;
+            Items = new ObservableCollection<StockTransferListDto>(page.Items.Where(t => WarehouseNameFilter == null
+                || t.FromWarehouseName == WarehouseNameFilter || t.ToWarehouseName == WarehouseNameFilter));
+            TotalCount = WarehouseNameFilter == null ? page.TotalCount : Items.Count;
             IsDataInitialized = true;
         }
         catch (Exception ex)

@@ -449,7 +449,7 @@ namespace CYRIVIA.Desktop.ViewModels.Warehouse
                             PostalCode = string.IsNullOrWhiteSpace(EditPostalCode) ? null : EditPostalCode,
                             CityId = EditSelectedCity?.Id,
                             DistrictId = EditSelectedDistrict?.Id,
-                            CountryId = 1,
+                            CountryId = EditSelectedCity?.CountryId ?? 1,
                             IsDefault = true,
                             IsActive = true,
                             CreatedDate = DateTime.Now
@@ -506,7 +506,7 @@ namespace CYRIVIA.Desktop.ViewModels.Warehouse
                             PostalCode = string.IsNullOrWhiteSpace(EditPostalCode) ? null : EditPostalCode,
                             CityId = EditSelectedCity?.Id,
                             DistrictId = EditSelectedDistrict?.Id,
-                            CountryId = 1,
+                            CountryId = EditSelectedCity?.CountryId ?? 1,
                             IsDefault = true,
                             IsActive = true,
                             CreatedDate = DateTime.Now
@@ -874,7 +874,7 @@ namespace CYRIVIA.Desktop.ViewModels.Warehouse
         }
 
         [RelayCommand]
-        private void NavigateToLocations(Domain.Entities.MDM.Warehouse? warehouse)
+        private async Task NavigateToLocationsAsync(Domain.Entities.MDM.Warehouse? warehouse)
         {
             if (warehouse == null && SelectedItem != null)
             {
@@ -884,15 +884,12 @@ namespace CYRIVIA.Desktop.ViewModels.Warehouse
             if (warehouse == null)
                 return;
 
-            MessageBox.Show(
-                $"'{warehouse.WarehouseName}' deposunun lokasyonları görüntülenecek.\n\nBu özellik henüz geliştirme aşamasında.",
-                "Lokasyonlar",
-                MessageBoxButton.OK,
-                MessageBoxImage.Information);
+            _sonAcilanDepoId = warehouse.Id;
+            await _mainViewModel.NavigateToWarehouseLocationsOf(warehouse);
         }
 
         [RelayCommand]
-        private void ViewInventory(Domain.Entities.MDM.Warehouse? warehouse)
+        private async Task ViewInventoryAsync(Domain.Entities.MDM.Warehouse? warehouse)
         {
             if (warehouse == null && SelectedItem != null)
             {
@@ -902,15 +899,12 @@ namespace CYRIVIA.Desktop.ViewModels.Warehouse
             if (warehouse == null)
                 return;
 
-            MessageBox.Show(
-                $"'{warehouse.WarehouseName}' deposundaki stoklar görüntülenecek.\n\nBu özellik henüz geliştirme aşamasında.",
-                "Stok Durumu",
-                MessageBoxButton.OK,
-                MessageBoxImage.Information);
+            _sonAcilanDepoId = warehouse.Id;
+            await _mainViewModel.NavigateToInventoryOf(warehouse);
         }
 
         [RelayCommand]
-        private void ViewTransfers(Domain.Entities.MDM.Warehouse? warehouse)
+        private async Task ViewTransfersAsync(Domain.Entities.MDM.Warehouse? warehouse)
         {
             if (warehouse == null && SelectedItem != null)
             {
@@ -920,11 +914,8 @@ namespace CYRIVIA.Desktop.ViewModels.Warehouse
             if (warehouse == null)
                 return;
 
-            MessageBox.Show(
-                $"'{warehouse.WarehouseName}' deposunun transfer geçmişi görüntülenecek.\n\nBu özellik henüz geliştirme aşamasında.",
-                "Transfer Geçmişi",
-                MessageBoxButton.OK,
-                MessageBoxImage.Information);
+            _sonAcilanDepoId = warehouse.Id;
+            await _mainViewModel.NavigateToStockTransfersOf(warehouse);
         }
     }
 }

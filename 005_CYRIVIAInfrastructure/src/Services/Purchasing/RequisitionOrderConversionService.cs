@@ -101,6 +101,13 @@ public sealed class RequisitionOrderConversionService : IRequisitionOrderConvers
         if (anaDepo == 0)
             return new() { Basarili = false, Mesaj = "Ana depo tanımlı değil — siparişin teslim deposu belirlenemedi." };
 
+        // KDV oranı ürünün vergisinden; tanımsızsa sipariş ekranının varsayılanı (%20).
+        var urunIdleri = atananKalemler.Select(d => d.ProductId!.Value).Distinct().ToList();
+        var kdvOranlari = await context.Set<Domain.Entities.MDM.Product>()
+            .Where(p => urunIdleri.Contains(p.Id))
+            .Select(p => new { p.Id, Oran = p.Tax != null ? (decimal?)p.Tax.Rate : null })
+            .ToDictionaryAsync(p => p.Id, p => p.Oran ?? 20m, ct);
+
         var ilkSiparisNo = string.Empty;
         int? ilkSiparisId = null;
 
@@ -125,6 +132,7 @@ public sealed class RequisitionOrderConversionService : IRequisitionOrderConvers
             foreach (var d in grup.OrderBy(x => x.LineNumber))
             {
                 var fiyat = d.EstimatedUnitPrice ?? 0m;
+                var kdv = kdvOranlari.GetValueOrDefault(d.ProductId!.Value, 20m);
                 siparis.Details.Add(new PurchaseOrderDetail
                 {
                     LineNumber = ++satirNo,
@@ -133,13 +141,16 @@ public sealed class RequisitionOrderConversionService : IRequisitionOrderConvers
                     UnitId = d.UnitId,
                     UnitPrice = fiyat,
                     LineTotal = d.RequestedQuantity * fiyat,
+                    TaxRate = kdv,
+                    TaxAmount = Math.Round(d.RequestedQuantity * fiyat * kdv / 100m, 2),
                 });
                 // Once a line has been copied to an order it is made inactive, and that keeps
                 // it out of the remaining-lines check further down.
                 d.IsActive = false;
             }
             siparis.Subtotal = siparis.Details.Sum(x => x.LineTotal);
-            siparis.TotalAmount = siparis.Subtotal;
+            siparis.TaxAmount = siparis.Details.Sum(x => x.TaxAmount);
+            siparis.TotalAmount = siparis.Subtotal + siparis.TaxAmount;
 
             await context.AddAsync(siparis, ct);
             await context.SaveChangesAsync(ct);

@@ -343,11 +343,12 @@ namespace CYRIVIA.Infrastructure.Services.Warehouse
 
                 var populated = 0;
                 // The SnapshotTakenAt flag makes ApplyStockCountAdjustmentAsync trust each line's
-                // SystemQuantity. It is set even for non-Full counts, which then get no pre-filled
-                // lines.
+                // SystemQuantity, so it is set only for Full counts, whose lines are pre-filled here;
+                // other counts take their system quantities from the live lots when synced.
                 if (!stockCount.SnapshotTakenAt.HasValue)
                 {
-                    stockCount.SnapshotTakenAt = DateTime.Now;
+                    if (stockCount.CountType == StockCountType.Full)
+                        stockCount.SnapshotTakenAt = DateTime.Now;
 
                     if (stockCount.CountType == StockCountType.Full)
                     {

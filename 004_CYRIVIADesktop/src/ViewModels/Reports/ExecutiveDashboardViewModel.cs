@@ -160,7 +160,7 @@ public partial class ExecutiveDashboardViewModel : PageViewModel
         return period switch
         {
             "Bugun" => today,
-            "Bu Hafta" => today.AddDays(-(int)today.DayOfWeek + 1),
+            "Bu Hafta" => Helpers.TarihAraligi.HaftaBasi(today),
             "Bu Ay" => new DateTime(today.Year, today.Month, 1),
             "Bu Ceyrek" => new DateTime(today.Year, ((today.Month - 1) / 3) * 3 + 1, 1),
             "Bu Yil" => new DateTime(today.Year, 1, 1),
@@ -178,7 +178,7 @@ public partial class ExecutiveDashboardViewModel : PageViewModel
         return period switch
         {
             "Bugun" => today.AddDays(-1),
-            "Bu Hafta" => today.AddDays(-(int)today.DayOfWeek + 1 - 7),
+            "Bu Hafta" => Helpers.TarihAraligi.HaftaBasi(today).AddDays(-7),
             "Bu Ay" => new DateTime(today.Year, today.Month, 1).AddMonths(-1),
             "Bu Ceyrek" => new DateTime(today.Year, ((today.Month - 1) / 3) * 3 + 1, 1).AddMonths(-3),
             "Bu Yil" => new DateTime(today.Year - 1, 1, 1),
@@ -191,9 +191,10 @@ public partial class ExecutiveDashboardViewModel : PageViewModel
         // Status 5 orders and inactive or deleted orders are left out of every sales figure built
         // on this query.
         var baseQuery = context.SalesOrders.Where(o => o.IsActive && !o.IsDeleted && (int)o.Status != 5);
+        var bitisHaric = Helpers.TarihAraligi.GunSonuHaricKesim(today);
 
         var totalSales = await baseQuery
-            .Where(o => o.OrderDate >= startDate && o.OrderDate <= today)
+            .Where(o => o.OrderDate >= startDate && o.OrderDate < bitisHaric)
             .SumAsync(o => o.TotalAmount);
 
         // Aynı süreli bir önceki dönem (gün sayısına kadar)
@@ -209,7 +210,7 @@ public partial class ExecutiveDashboardViewModel : PageViewModel
         if (lastPeriodEnd > sonGun) lastPeriodEnd = sonGun; // dönemler örtüşmesin
 
         var lastPeriodSales = await baseQuery
-            .Where(o => o.OrderDate >= lastPeriodStart && o.OrderDate <= lastPeriodEnd)
+            .Where(o => o.OrderDate >= lastPeriodStart && o.OrderDate < Helpers.TarihAraligi.GunSonuHaricKesim(lastPeriodEnd))
             .SumAsync(o => o.TotalAmount);
 
         TotalSales = totalSales;
@@ -223,11 +224,11 @@ public partial class ExecutiveDashboardViewModel : PageViewModel
         KiyasMetni = $"{KiyasEtiketi(SelectedPeriod)} ({lastPeriodStart:dd.MM} – {lastPeriodEnd:dd.MM})";
 
         TotalOrders = await baseQuery
-            .Where(o => o.OrderDate >= startDate && o.OrderDate <= today)
+            .Where(o => o.OrderDate >= startDate && o.OrderDate < bitisHaric)
             .CountAsync();
 
         PendingOrders = await baseQuery
-            .Where(o => o.OrderDate >= startDate && o.OrderDate <= today)
+            .Where(o => o.OrderDate >= startDate && o.OrderDate < bitisHaric)
             .Where(o => (int)o.Status == 0 || (int)o.Status == 1)
             .CountAsync();
     }

@@ -142,14 +142,15 @@ public partial class InventoryReportsViewModel : PageViewModel
 
         // These totals use only the date range. The warehouse, category, expiry and search filters
         // do not affect them.
+        var bitisHaric = Desktop.Helpers.TarihAraligi.GunSonuHaricKesim(EndDate);
         TopMovingCount = await context.InventoryTransactions
-            .Where(t => t.IsActive && t.TransactionDate >= StartDate && t.TransactionDate <= EndDate)
+            .Where(t => t.IsActive && t.TransactionDate >= StartDate && t.TransactionDate < bitisHaric)
             .Select(t => t.ProductId)
             .Distinct()
             .CountAsync();
 
         TotalMovements = await context.InventoryTransactions
-            .Where(t => t.IsActive && t.TransactionDate >= StartDate && t.TransactionDate <= EndDate)
+            .Where(t => t.IsActive && t.TransactionDate >= StartDate && t.TransactionDate < bitisHaric)
             .CountAsync();
     }
 

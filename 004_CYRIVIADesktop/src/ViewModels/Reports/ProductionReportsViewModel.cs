@@ -97,12 +97,18 @@ public partial class ProductionReportsViewModel : PageViewModel
         // day are included, e.g. EndDate 31 Mar 14:00 gives end = 1 Apr 00:00 and the filter keeps
         // values strictly before it.
         var end = EndDate.Date.AddDays(1);
+        var ara = SearchText?.Trim();
 
         var data = await (
             context.ProductionOrders
                 .Include(po => po.Product)
                 .Include(po => po.ProductionLine)
                 .Where(po => po.IsActive && po.PlannedStartDate >= start && po.PlannedStartDate < end)
+                .Where(po => SelectedLineId == null || po.ProductionLineId == SelectedLineId)
+                .Where(po => SelectedProductId == null || po.ProductId == SelectedProductId)
+                .Where(po => string.IsNullOrEmpty(ara) || po.OrderNumber.Contains(ara)
+                    || (po.Product!.ProductCode != null && po.Product.ProductCode.Contains(ara))
+                    || (po.Product!.ProductName != null && po.Product.ProductName.Contains(ara)))
                 .OrderByDescending(po => po.PlannedStartDate)
                 .Select(po => new ProductionReportItem
                 {

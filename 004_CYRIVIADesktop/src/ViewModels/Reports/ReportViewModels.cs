@@ -48,8 +48,8 @@ namespace CYRIVIA.Desktop.ViewModels.Reports
 
                 var bas = Baslangic.Date;
                 // The end bound is the day after the chosen end date and is compared with "<", so
-                // records created at any time on the end date are included; e.g. 01.01 to 31.01
-                // gives CreatedDate >= 01.01 00:00 and < 01.02 00:00.
+                // documents dated at any time on the end date are included; e.g. 01.01 to 31.01
+                // gives a document date >= 01.01 00:00 and < 01.02 00:00.
                 var bit = Bitis.Date.AddDays(1);
 
                 // ÜRETİM — reçete bileşeni yerine, bileşenin tanımlı alternatifinden yapılan tüketimler.
@@ -59,10 +59,10 @@ namespace CYRIVIA.Desktop.ViewModels.Reports
                     join d in context.BOMDetails.AsNoTracking() on o.BOMId equals d.BOMId
                     join a in context.Set<BOMDetailAlternative>().AsNoTracking()
                         on new { D = d.Id, P = c.ComponentProductId } equals new { D = a.BOMDetailId, P = a.AlternativeProductId }
-                    where c.CreatedDate >= bas && c.CreatedDate < bit
+                    where c.ConsumedDate >= bas && c.ConsumedDate < bit
                     select new
                     {
-                        Tarih = c.CreatedDate,
+                        Tarih = c.ConsumedDate,
                         Belge = o.OrderNumber,
                         YerineProductId = d.ComponentProductId,
                         KullanilanProductId = c.ComponentProductId,
@@ -77,12 +77,12 @@ namespace CYRIVIA.Desktop.ViewModels.Reports
                     join r in context.GoodsReceipts.AsNoTracking() on l.ReceiptId equals r.Id
                     join od in context.PurchaseOrderDetails.AsNoTracking() on l.OrderDetailId equals (int?)od.Id
                     where l.ProductId != od.ProductId && r.Status != "CANCELLED"
-                       && r.CreatedDate >= bas && r.CreatedDate < bit
+                       && r.ReceiptDate >= bas && r.ReceiptDate < bit
                     select new
                     {
                         // The ordered product is the one replaced; the line's ProductId is the
                         // product actually received.
-                        Tarih = r.CreatedDate,
+                        Tarih = r.ReceiptDate,
                         Belge = r.DespatchNumber ?? r.ReceiptNumber,
                         YerineProductId = od.ProductId,
                         KullanilanProductId = l.ProductId,
@@ -101,11 +101,11 @@ namespace CYRIVIA.Desktop.ViewModels.Reports
                     join u in context.Products.AsNoTracking() on t.ProductId equals u.Id
                     where t.ReferenceType == "PackagingOrder" && t.TransactionType == InventoryTransactionType.ProductionOut
                        && u.Id != m.Id && (u.MasterProductId ?? u.Id) == (m.MasterProductId ?? m.Id)
-                       && t.CreatedDate >= bas && t.CreatedDate < bit
+                       && t.TransactionDate >= bas && t.TransactionDate < bit
                     select new
                     {
                         t.Id,
-                        t.CreatedDate,
+                        t.TransactionDate,
                         w.OrderNumber,
                         PlannedProductId = m.Id,
                         UsedProductId = t.ProductId,
@@ -116,7 +116,7 @@ namespace CYRIVIA.Desktop.ViewModels.Reports
                 // Packing rows are mapped into HamIkame so they fit the same shape as the other
                 // two sources; a null order number becomes an empty string here.
                 var paketlemeHam = paketlemeIkameleri.Select(x => new HamIkame(
-                    x.CreatedDate, x.OrderNumber ?? string.Empty,
+                    x.TransactionDate, x.OrderNumber ?? string.Empty,
                     x.PlannedProductId, x.UsedProductId, x.Quantity, x.UnitId, x.LotNumber)).ToList();
 
                 // Ürün ve birim adlarını topluca çek (N+1 yerine).

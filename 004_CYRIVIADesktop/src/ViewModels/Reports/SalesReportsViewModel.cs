@@ -239,7 +239,7 @@ public partial class SalesReportsViewModel : PageViewModel
 
     public override string RequiredPermissionCode => "RPT.SALES.VIEW";
 
-    /// <summary>Raporun kaynağı: silinmemiş satış siparişleri.</summary>
+    /// <summary>Raporun kaynağı: silinmemiş, iptal edilmemiş satış siparişleri.</summary>
     private static IQueryable<SalesOrder> BaglamyaGoreSatisSiparisleri(CyriviaDbContext context)
-        => context.SalesOrders.AsNoTracking().Where(s => !s.IsDeleted);
+        => context.SalesOrders.AsNoTracking().Where(s => !s.IsDeleted && s.Status != CYRIVIA.Domain.Enums.OrderStatus.Cancelled);
 }

@@ -100,6 +100,8 @@ public class NavigationService : INavigationService
             return false;
         }
 
+        // The receipt form loads its lists and first line before it shows, as a partner screen opens it.
+        if (viewModel is ViewModels.Finance.CreatePaymentReceiptViewModel receiptForm) await receiptForm.InitializeAsync();
         if (!await Main.ShowPageAsync(viewModel, isSubPage: false)) return false;
         // Duplicates are allowed, so navigating to the same view twice pushes it twice.
         _navigationStack.Push(key);

@@ -65,7 +65,7 @@ public partial class CashStatementViewModel : PageViewModel
             var before = await ctx.CashTransactions.AsNoTracking()
                 .Where(t => t.CashRegisterId == id && t.TransactionDate < start)
                 .Select(t => new { t.TransactionType, t.Amount }).ToListAsync();
-            var balance = before.Sum(t => IsInflow(t.TransactionType) ? t.Amount : -t.Amount);
+            var balance = before.Sum(t => IsInflow(t.TransactionType) ? Math.Abs(t.Amount) : -Math.Abs(t.Amount));
 
             var list = new List<CashStatementLine>
             {
@@ -79,7 +79,7 @@ public partial class CashStatementViewModel : PageViewModel
             foreach (var t in txs)
             {
                 var inflow = IsInflow(t.TransactionType);
-                balance += inflow ? t.Amount : -t.Amount;
+                balance += inflow ? Math.Abs(t.Amount) : -Math.Abs(t.Amount);
                 list.Add(new CashStatementLine
                 {
                     RowNumber = ++row,
@@ -90,8 +90,8 @@ public partial class CashStatementViewModel : PageViewModel
                     TransactionTypeText = t.TransactionType.ToString(),
                     RegisterName = SelectedRegister.Name,
                     Description = t.Description,
-                    InflowAmount = inflow ? t.Amount : 0,
-                    OutflowAmount = inflow ? 0 : t.Amount,
+                    InflowAmount = inflow ? Math.Abs(t.Amount) : 0,
+                    OutflowAmount = inflow ? 0 : Math.Abs(t.Amount),
                     RunningBalance = balance,
                 });
             }

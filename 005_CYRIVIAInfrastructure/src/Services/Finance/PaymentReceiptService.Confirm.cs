@@ -205,6 +205,23 @@ public partial class PaymentReceiptService : IPaymentReceiptService
                 }
             }
 
+            // Nakit akışı (Finans Raporları): iptalde ReferenceType "PaymentReceipt" ile geri alınır.
+            ctx.CashFlowTransactions.Add(new CashFlowTransaction
+            {
+                TransactionDate = receipt.ReceiptDate,
+                FlowType = isReceipt ? CashFlowType.Inflow : CashFlowType.Outflow,
+                Category = isReceipt ? CashFlowCategory.SalesCollection : CashFlowCategory.PurchasePayment,
+                Status = CashFlowStatus.Completed,
+                Amount = local,
+                Description = cat.Description,
+                ReferenceType = "PaymentReceipt",
+                ReferenceId = receipt.Id
+            });
+
+            // POS satırı: planlanan valör, makbuz tarihinden sonraki ilk iş günü (bekleyen POS listesi buna bakar).
+            if (lines.Any(l => l.PaymentMethod == PaymentMethod.POS))
+                receipt.PlannedValueDate = await BusinessDayHelper.RollForwardAsync(_pdksFactory, receipt.ReceiptDate.Date.AddDays(1), ct);
+
             receipt.Status = PaymentReceiptStatus.Confirmed;
             receipt.ModifiedBy = userId;
             receipt.ModifiedDate = DateTime.UtcNow;
@@ -228,6 +245,9 @@ public partial class PaymentReceiptService : IPaymentReceiptService
                 _logger.LogWarning("Makbuz {Id} muhasebeleştirilemedi: {Err}", receipt.Id, posting.Error);
                 return Result.SuccessWithWarning("Makbuz onaylandı ANCAK muhasebe fişi oluşturulamadı: " + posting.Error);
             }
+            // Fiş banka satırlarını da kapsar: makbuzun banka hareketleri muhasebeleşmiş sayılır.
+            await ctx.BankTransactions.Where(b => b.ReferenceType == "PAYMENT_RECEIPT" && b.ReferenceId == receipt.Id)
+                .ExecuteUpdateAsync(s => s.SetProperty(b => b.IsAccounted, true), ct);
             return Result.Success();
         }
         catch (Exception ex)

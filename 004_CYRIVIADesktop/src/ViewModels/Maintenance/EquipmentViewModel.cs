@@ -233,8 +233,8 @@ public partial class EquipmentViewModel : PageViewModel
                 return;
             }
 
-            // CategoryId is an int, so 0 is its unset default and means no category was chosen.
-            if (EditingEquipment.CategoryId == 0)
+            // CategoryId is an int?: null (or 0) means no category was chosen.
+            if (EditingEquipment.CategoryId is null or 0)
             {
                 SetError("Kategori seçilmeli!");
                 return;

@@ -4,7 +4,9 @@ using CommunityToolkit.Mvvm.Input;
 using CYRIVIA.Application.Interfaces.Production;
 using CYRIVIA.Desktop.Helpers;
 using CYRIVIA.Domain.Entities.Production;
+using CYRIVIA.Domain.Enums;
 using CYRIVIA.Infrastructure.Data;
+using CYRIVIA.Infrastructure.Helpers;
 using Microsoft.EntityFrameworkCore;
 
 namespace CYRIVIA.Desktop.ViewModels.Production;
@@ -77,8 +79,24 @@ public partial class ProductionOrderDetailViewModel : PageViewModel
     [RelayCommand]
     private Task StartAsync() => RunAsync(id => _orderService.StartOrderAsync(id), "Emir başlatıldı.");
 
+    /// <summary>
+    /// Listedeki tamamlama penceresinin yolu (IProductionCompletionService), onun öntanımlarıyla:
+    /// hammadde ana depodan düşer, mamul üretim ara deposunun ilk lokasyonuna girer.
+    /// </summary>
     [RelayCommand]
-    private Task CompleteAsync() => RunAsync(id => _orderService.CompleteOrderAsync(id), "Emir tamamlandı.");
+    private async Task CompleteAsync()
+    {
+        if (Order == null) return;
+        if (Order.Status != ProductionStatus.InProgress) { SetError("Sadece devam eden emirler tamamlanabilir!"); return; }
+        if (_serviceProvider?.GetService(typeof(IProductionCompletionService)) is not IProductionCompletionService tamamla) { SetError("Tamamlama servisi kayıtlı değil."); return; }
+        await using var ctx = await _contextFactory.CreateDbContextAsync();
+        var kaynak = await ctx.Warehouses.Where(w => w.IsActive).OrderByDescending(w => w.IsMainWarehouse).ThenBy(w => w.WarehouseCode).Select(w => (int?)w.Id).FirstOrDefaultAsync();
+        var hedefDepo = await ProductionWarehouseResolver.ResolveTargetAsync(ctx, Order.ProductionLineId);
+        var hedef = await ctx.WarehouseLocations.Where(l => l.IsActive && l.WarehouseId == hedefDepo).OrderBy(l => l.LocationCode).Select(l => (int?)l.Id).FirstOrDefaultAsync();
+        if (kaynak == null || hedef == null) { SetError("Tanımlı üretim ara deposu yok. Önce Depolar'dan sanal/üretim ara deposu (örn. URT-ARA) oluşturun."); return; }
+        var miktar = Order.ActualQuantity ?? Order.PlannedQuantity;
+        await RunAsync(async id => await tamamla.CompleteOrderAsync(id, miktar, kaynak.Value, hedef.Value), "Emir tamamlandı.");
+    }
 
     [RelayCommand]
     private Task CancelOrderAsync() => RunAsync(id => _orderService.CancelOrderAsync(id), "Emir iptal edildi.");

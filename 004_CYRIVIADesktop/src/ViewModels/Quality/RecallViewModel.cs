@@ -44,7 +44,7 @@ public partial class RecallViewModel : PageViewModel
             var orderIds = await context.ProductionOrders.AsNoTracking()
                 .Where(o => o.LotNumber == lot).Select(o => o.Id).ToListAsync();
             var sources = await context.ProductionConsumptions.AsNoTracking()
-                .Where(c => orderIds.Contains(c.ProductionOrderId))
+                .Where(c => orderIds.Contains(c.ProductionOrderId) || (c.ProductionBatch != null && c.ProductionBatch.BatchNumber == lot))
                 .Select(c => new
                 {
                     Code = c.ComponentProduct != null ? c.ComponentProduct.ProductCode : null,

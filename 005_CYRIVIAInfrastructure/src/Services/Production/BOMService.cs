@@ -371,6 +371,7 @@ public class BOMService : IBOMService
             {
                 BOMCode = $"{sourceBom.BOMCode}-{newVersion}",
                 BOMVersion = newVersion,
+                BOMType = sourceBom.BOMType,
                 ProductId = sourceBom.ProductId,
                 BatchSize = sourceBom.BatchSize,
                 BatchSizeUnitId = sourceBom.BatchSizeUnitId,

@@ -1,6 +1,7 @@
 using CYRIVIA.Application.Common;
 using CYRIVIA.Application.DTOs.Production;
 using CYRIVIA.Application.Interfaces.Production;
+using CYRIVIA.Domain.Entities.Production;
 using CYRIVIA.Domain.Enums;
 using CYRIVIA.Infrastructure.Data;
 using Microsoft.EntityFrameworkCore;
@@ -68,7 +69,30 @@ public class ProductionCompletionService : IProductionCompletionService
             return Result<ProductionCompletionResultDto>.Failure(parti.ErrorMessage ?? "Üretim partisi açılamadı.");
         var partiId = parti.Data.Id;
 
-        var sonuc = await _stockService.CompleteBatchWithInventoryAsync(partiId, sourceWarehouseId, targetLocationId, null, cancellationToken);
+        // Üretim Emri Satırları'nda gerçekleşen sarf girildiyse reçete önerisi yerine o tüketilir;
+        // girilmeyen satır, planının üretilen miktara düşen payı kadar.
+        var satirlar = await context.ProductionOrderLines
+            .Where(l => l.ProductionOrderId == productionOrderId && !l.IsDeleted).ToListAsync(cancellationToken);
+        var sarfSatirlari = satirlar.Where(l => l.LineType is ProductionLineType.Raw or ProductionLineType.PackagingConsumption).ToList();
+        List<ProductionConsumptionDto>? girilen = null;
+        Result<ProductionCompletionResultDto>? sonuc = null;
+        if (sarfSatirlari.Any(l => l.ActualQuantity != null))
+        {
+            girilen = new();
+            foreach (var s in sarfSatirlari)
+            {
+                var miktar = s.ActualQuantity ?? s.PlannedQuantity * producedQuantity / order.PlannedQuantity;
+                if (miktar <= 0) continue;
+                var lotlar = await _stockService.SelectLotsForConsumptionAsync(s.ProductId, miktar, sourceWarehouseId, cancellationToken);
+                if (!lotlar.IsSuccess) { sonuc = Result<ProductionCompletionResultDto>.Failure(lotlar.ErrorMessage ?? "Lot seçilemedi."); break; }
+                girilen.AddRange(lotlar.Data!.Select(l => new ProductionConsumptionDto
+                {
+                    ComponentProductId = s.ProductId, ConsumedLotNumber = l.LotNumber, ConsumedQuantity = l.AvailableQuantity, UnitId = s.UnitId
+                }));
+            }
+        }
+
+        sonuc ??= await _stockService.CompleteBatchWithInventoryAsync(partiId, sourceWarehouseId, targetLocationId, girilen, cancellationToken);
         var batch = await context.ProductionBatches.FirstAsync(b => b.Id == partiId, cancellationToken);
         if (!sonuc.IsSuccess || sonuc.Data == null)
         {
@@ -80,6 +104,14 @@ public class ProductionCompletionService : IProductionCompletionService
         batch.ProducedQuantity = producedQuantity;
         batch.GoodQuantity ??= producedQuantity;
         batch.Status = "COMPLETED";
+        // Satırlara gerçekleşen yazılır: sarf satırı tüketilen miktar, çıktı satırı üretilen miktar.
+        foreach (var s in satirlar.Where(l => l.LineType != ProductionLineType.Scrap))
+        {
+            s.ActualQuantity = sarfSatirlari.Contains(s)
+                ? sonuc.Data.Consumptions.Where(c => c.ComponentProductId == s.ProductId).Sum(c => c.ConsumedQuantity)
+                : producedQuantity;
+            s.IsInventoryProcessed = true;
+        }
         await context.SaveChangesAsync(cancellationToken);
 
         var tamam = await _orderService.CompleteOrderAsync(productionOrderId, null, cancellationToken);

@@ -196,6 +196,7 @@ public class ProductionStockService : IProductionStockService
                 return Result<bool>.Failure($"Yetersiz stok. Mevcut: {availableQuantity}, İstenen: {consumption.ConsumedQuantity}");
 
             // Lot miktarını güncelle
+            lot.Quantity -= consumption.ConsumedQuantity;
             lot.AvailableQuantity -= consumption.ConsumedQuantity;
             await _lotRepository.UpdateAsync(lot, cancellationToken);
 
@@ -483,6 +484,9 @@ public class ProductionStockService : IProductionStockService
     {
         try
         {
+            // The context may live for the whole session; rows tracked by an earlier completion
+            // are dropped so lots and batches are read as they are now (xmin included).
+            _context.ChangeTracker.Clear();
             // Every step below runs in one transaction. Each early exit rolls it back, so
             // consumption and the finished-goods lot are saved together or not at all.
             await _unitOfWork.BeginTransactionAsync(cancellationToken);
@@ -586,6 +590,7 @@ public class ProductionStockService : IProductionStockService
             return Result<int>.Failure($"Yetersiz stok. Mevcut: {availableQuantity}, İstenen: {consumption.ConsumedQuantity}");
 
         // Lot miktarını güncelle (context tracking üzerinden EF değişiklik takibi ile)
+        lot.Quantity -= consumption.ConsumedQuantity;
         lot.AvailableQuantity -= consumption.ConsumedQuantity;
 
         var transaction = new InventoryTransaction

@@ -149,6 +149,11 @@ namespace CYRIVIA.Desktop.ViewModels.Customer
                 // The untracked row is copied, and the form edits the copy. SaveAsync writes
                 // fields back onto a separately loaded tracked row.
                 EditingEntity = CloneForEdit(partner);
+                // Kayıtlı merkez adresi forma yüklenir; adresi olmayan müşteride form boş açılır.
+                var merkez = await context.Addresses.AsNoTracking()
+                    .Where(a => a.EntityType == "BusinessPartner" && a.EntityId == id && !a.IsDeleted)
+                    .OrderByDescending(a => a.AddressType == "MERKEZ").FirstOrDefaultAsync();
+                if (merkez != null) await AddressForm.LoadFromAsync(merkez);
                 SyncPaymentTermSelection(partner.PaymentDueDays);
                 // This runs after EditingEntity is set, because the account filter reads its Id
                 // and AccountId.

@@ -26,6 +26,13 @@ public partial class EditProductViewModel : PageViewModel
     private bool _returnToDetail;
     private int _returnProductId;
 
+    public EditProductViewModel(IDbContextFactory<CyriviaDbContext> contextFactory, IServiceProvider serviceProvider)
+        : base("Ürün Düzenle", "Ürün kartı bilgilerini doldurunuz", "PackageVariant")
+    {
+        _contextFactory = contextFactory;
+        _serviceProvider = serviceProvider;
+    }
+
     // Identity
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(CanManageChildren))]

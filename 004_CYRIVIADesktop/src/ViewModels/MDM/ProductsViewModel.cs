@@ -155,6 +155,25 @@ public partial class ProductsViewModel : BaseViewModel
         }
     }
 
+    /// <summary>Yeni ürün kartını açar.</summary>
+    [RelayCommand]
+    private Task NewProduct() => OpenEditProductAsync(vm => vm.InitializeForNewAsync());
+
+    /// <summary>Seçili ürünü kopyalayarak yeni ürün kartını açar.</summary>
+    [RelayCommand]
+    private Task DuplicateProduct() => SelectedProduct == null ? Task.CompletedTask
+        : OpenEditProductAsync(vm => vm.InitForDuplicateAsync(SelectedProduct.Id));
+
+    private async Task OpenEditProductAsync(Func<EditProductViewModel, Task> prepare)
+    {
+        var edit = _serviceProvider.GetRequiredService<EditProductViewModel>();
+        await prepare(edit);
+        await _serviceProvider.GetRequiredService<MainViewModel>().ShowPageAsync(edit, isSubPage: true);
+    }
+
+    // Kaydedilen ürün listeye dönüşte görünsün.
+    public override void OnNavigatedBack() => _ = LoadProducts();
+
     [RelayCommand]
     private async Task Search()
     {

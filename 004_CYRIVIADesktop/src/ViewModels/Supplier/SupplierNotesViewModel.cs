@@ -148,10 +148,14 @@ public partial class SupplierNotesViewModel : PageViewModel
             IsLoading = true;
             ClearError();
 
-            // Tedarikçileri yükle
-            UpdateFilteredSuppliers();
-
             await using var context = await _contextFactory.CreateDbContextAsync();
+
+            // Tedarikçileri yükle
+            if (Suppliers.Count == 0)
+                Suppliers = new ObservableCollection<BusinessPartner>(await context.BusinessPartners.AsNoTracking()
+                    .Where(b => b.IsActive && !b.IsDeleted && (b.PartnerType == CYRIVIA.Domain.Enums.BusinessPartnerType.Supplier || b.PartnerType == CYRIVIA.Domain.Enums.BusinessPartnerType.Both))
+                    .OrderBy(b => b.CompanyName).ToListAsync());
+            UpdateFilteredSuppliers();
 
             var query = context.SupplierNotes
                 .Include(n => n.Supplier)

@@ -62,7 +62,7 @@ namespace CYRIVIA.Infrastructure
             services.AddScoped<Services.Sales.IBulkOrderImportService, Services.Sales.BulkOrderImportService>();
             services.AddScoped<Services.Sales.IBulkInvoiceService, Services.Sales.BulkInvoiceService>();
 
-            // Gartevia e-Fatura (REST) ve e-İrsaliye (SOAP): adresler ve kullanıcı "Gartevia" ayar bölümünden.
+            // Gartevia e-Fatura (REST) ve e-İrsaliye (SOAP): adresler ve kullanıcı varsayılan entegratör satırından, yoksa "Gartevia" ayar bölümünden.
             services.Configure<Services.Gartevia.GarteviaSettings>(configuration.GetSection(Services.Gartevia.GarteviaSettings.SectionName));
             services.AddHttpClient<Services.Gartevia.IGarteviaClient, Services.Gartevia.GarteviaClient>();
             services.AddHttpClient<Services.Gartevia.IEDespatchService, Services.Gartevia.EDespatchService>();

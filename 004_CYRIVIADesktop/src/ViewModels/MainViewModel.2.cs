@@ -1325,7 +1325,7 @@ public partial class MainViewModel : BaseViewModel
                 Key = nameof(NotificationsViewModel), Name = "Bildirim Yönetimi",
                 Description = "Bildirim kuralları ve şablon yönetimi",
                 Keywords = "bildirim yönetim notification kural şablon tetikleyici ayar",
-                Section = "BİLDİRİMLER", RequiredPermissionCode = "NOTIF.VIEW",
+                Section = "BİLDİRİMLER", RequiredPermissionCode = "NOTIF.MANAGE.VIEW",
                 NavigateAction = NavigateToNotifications
             },
 

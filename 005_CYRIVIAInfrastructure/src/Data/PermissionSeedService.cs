@@ -39,6 +39,8 @@ public static class PermissionSeedService
             ("SYS.MIGRATION.MANAGE", "Veri Aktarimi Yonet", "SYS", "CRITICAL"),
             ("SYS.MENUS.VIEW", "Menu Yonetimi Goruntule", "SYS", "MEDIUM"),
             ("SYS.CLIENTS.VIEW", "Client Bilgisayarlar Goruntule", "SYS", "LOW"),
+            ("SYS.SERVER.VIEW", "Sunucu Yonetimi Goruntule", "SYS", "HIGH"),
+            ("SYS.ADDRESS.RESOLVE", "Adres Cozumleme", "SYS", "MEDIUM"),
 
             // MDM — Master Data Management
             ("MDM.PRODUCTS.VIEW", "Urunler Goruntule", "MDM", "LOW"),
@@ -61,6 +63,7 @@ public static class PermissionSeedService
             ("MDM.PRICELISTS.MANAGE", "Fiyat Listesi Yonet", "MDM", "HIGH"),
             ("MDM.BARCODES.VIEW", "Barkodlar Goruntule", "MDM", "LOW"),
             ("MDM.BARCODES.MANAGE", "Barkod Yonet", "MDM", "MEDIUM"),
+            ("MDM.GS1.MANAGE", "GS1 Barkod Onekleri Yonet", "MDM", "MEDIUM"),
             ("MDM.GEOGRAPHY.VIEW", "Ulke/Sehir/Ilce Goruntule", "MDM", "LOW"),
             ("MDM.GEOGRAPHY.MANAGE", "Ulke/Sehir/Ilce Yonet", "MDM", "MEDIUM"),
             ("MDM.PAYMENTTERMS.VIEW", "Odeme Sartlari Goruntule", "MDM", "LOW"),
@@ -69,6 +72,7 @@ public static class PermissionSeedService
             ("MDM.ACCGROUPS.MANAGE", "Muhasebe Gruplari Yonet", "MDM", "MEDIUM"),
             ("MDM.LEDGER.VIEW", "Hesap Plani Goruntule", "MDM", "LOW"),
             ("MDM.LEDGER.MANAGE", "Hesap Plani Yonet", "MDM", "HIGH"),
+            ("MDM.BANKS.VIEW", "Bankalar Goruntule", "MDM", "LOW"),
 
             // CUST — Customer Management
             ("CUST.CUSTOMERS.VIEW", "Musteriler Goruntule", "CUST", "LOW"),
@@ -133,6 +137,8 @@ public static class PermissionSeedService
             ("HR.LEAVE.MANAGE", "Izin Yonet", "HR", "MEDIUM"),
             ("HR.SHIFTS.VIEW", "Vardiya Goruntule", "HR", "LOW"),
             ("HR.SHIFTS.MANAGE", "Vardiya Yonet", "HR", "MEDIUM"),
+            ("HR.SHIFTS.SCHEDULE", "Vardiya Planlama", "HR", "MEDIUM"),
+            ("HR.HOLIDAYS.MANAGE", "Resmi Tatiller Yonet", "HR", "MEDIUM"),
             ("HR.PDKS.VIEW", "PDKS Puantaj Goruntule", "HR", "LOW"),
             ("HR.PDKS.EXPORT", "PDKS Puantaj Excel Export", "HR", "MEDIUM"),
             ("HR.PDKS.MANAGE", "PDKS Yonetim", "HR", "HIGH"),
@@ -175,6 +181,7 @@ public static class PermissionSeedService
             ("PURCH.RECEIPTS.CREATE", "Mal Kabul Olustur", "PURCH", "MEDIUM"),
             ("PURCH.INVOICES.VIEW", "Alis Faturalari Goruntule", "PURCH", "LOW"),
             ("PURCH.INVOICES.CREATE", "Alis Faturasi Olustur", "PURCH", "HIGH"),
+            ("PURCH.QUOTATIONS.VIEW", "Satin Alma Teklifleri Goruntule", "PURCH", "LOW"),
 
             // SALES — Sales
             ("SALES.ORDERS.VIEW", "Satis Siparisleri Goruntule", "SALES", "LOW"),
@@ -183,6 +190,7 @@ public static class PermissionSeedService
             ("SALES.ORDERS.DELETE", "Satis Siparisi Sil", "SALES", "HIGH"),
             ("SALES.QUOTATIONS.VIEW", "Teklifler Goruntule", "SALES", "LOW"),
             ("SALES.QUOTATIONS.MANAGE", "Teklif Yonet", "SALES", "MEDIUM"),
+            ("SALES.QUOTATIONS.CREATE", "Teklif Olustur", "SALES", "MEDIUM"),
             ("SALES.INVOICES.VIEW", "Satis Faturalari Goruntule", "SALES", "LOW"),
             ("SALES.INVOICES.CREATE", "Satis Faturasi Olustur", "SALES", "HIGH"),
             ("SALES.DISPATCH.VIEW", "Cikis Listeleri Goruntule", "SALES", "LOW"),
@@ -204,6 +212,7 @@ public static class PermissionSeedService
             ("PROD.ORDERS.CREATE", "Uretim Emri Olustur", "PROD", "MEDIUM"),
             ("PROD.ORDERS.EDIT", "Uretim Emri Duzenle", "PROD", "MEDIUM"),
             ("PROD.ORDERS.COMPLETE", "Uretim Emri Tamamla", "PROD", "HIGH"),
+            ("PROD.ORDERS.MANAGE", "Uretim Emri Yonet", "PROD", "MEDIUM"),
             ("PROD.MATREQ.MANAGE", "Uretim Malzeme Talebi Yonet", "PROD", "MEDIUM"),
             ("PROD.BATCHES.VIEW", "Uretim Partileri Goruntule", "PROD", "LOW"),
             ("PROD.BATCHES.MANAGE", "Uretim Partisi Yonet", "PROD", "MEDIUM"),
@@ -240,6 +249,7 @@ public static class PermissionSeedService
             ("QC.CALLS.VIEW", "Kalite Cagrilari Goruntule", "QC", "LOW"),
             ("QC.CERTIFICATES.VIEW", "Sertifikalar Goruntule", "QC", "LOW"),
             ("QC.CERTIFICATES.MANAGE", "Sertifika Yonet", "QC", "MEDIUM"),
+            ("QC.RECALL.VIEW", "Geri Cagirma Goruntule", "QC", "MEDIUM"),
 
             // MNT — Maintenance
             ("MNT.EQUIPMENT.VIEW", "Ekipmanlar Goruntule", "MNT", "LOW"),
@@ -289,6 +299,10 @@ public static class PermissionSeedService
             ("ACC.VAT.VIEW", "KDV Ozeti Goruntule", "ACC", "LOW"),
             ("ACC.PERIODS.VIEW", "Muhasebe Donemleri Goruntule", "ACC", "LOW"),
             ("ACC.PERIODS.MANAGE", "Muhasebe Donemi Yonet", "ACC", "HIGH"),
+            ("ACC.STATEMENT.VIEW", "Hesap Ekstresi Goruntule", "ACC", "LOW"),
+            ("ACC.SUBLEDGER.VIEW", "Yardimci Defter Goruntule", "ACC", "LOW"),
+            ("ACC.RECON.VIEW", "Mutabakat Kontrolleri Goruntule", "ACC", "LOW"),
+            ("ACC.JOURNALAUDIT.VIEW", "Yevmiye Denetimi Goruntule", "ACC", "LOW"),
 
             // DOC — Document Management
             ("DOC.DOCUMENTS.VIEW", "Dokumanlar Goruntule", "DOC", "LOW"),
@@ -301,6 +315,7 @@ public static class PermissionSeedService
 
             // NOTIF — Notifications
             ("NOTIF.VIEW", "Bildirimler Goruntule", "NOTIF", "LOW"),
+            ("NOTIF.MANAGE.VIEW", "Bildirim Yonetimi Goruntule", "NOTIF", "MEDIUM"),
 
             // RPT — Reports
             ("RPT.INVENTORY.VIEW", "Stok Raporlari Goruntule", "RPT", "LOW"),

@@ -35,7 +35,7 @@ namespace CYRIVIA.Domain.Entities.Integration
         /// <summary>
         /// istek verisi (XML/JSON)
         /// </summary>
-        public string Request { get; set; }
+        public string? Request { get; set; }
         
         /// <summary>
         /// Çağrılan servis adresi
@@ -44,17 +44,17 @@ namespace CYRIVIA.Domain.Entities.Integration
         /// <summary>
         /// Yanıt verisi (XML/JSON)
         /// </summary>
-        public string Response { get; set; }
+        public string? Response { get; set; }
         
         /// <summary>
         /// Hata mesajı
         /// </summary>
-        public string ErrorMessage { get; set; }
+        public string? ErrorMessage { get; set; }
         
         /// <summary>
         /// Hata kodu
         /// </summary>
-        public string ErrorCode { get; set; }
+        public string? ErrorCode { get; set; }
         
         /// <summary>
         /// İşlem süresi (ms)
@@ -64,11 +64,11 @@ namespace CYRIVIA.Domain.Entities.Integration
         /// <summary>
         /// IP adresi
         /// </summary>
-        public string IPAddress { get; set; }
+        public string? IPAddress { get; set; }
         
         /// <summary>
         /// Kullanıcı agent bilgisi
         /// </summary>
-        public string UserAgent { get; set; }
+        public string? UserAgent { get; set; }
     }
 }

@@ -28,7 +28,7 @@ public partial class AccountLedgerStatementViewModel : PageViewModel
 {
     private readonly IDbContextFactory<CyriviaDbContext> _contextFactory;
 
-    public override string RequiredPermissionCode => "ACC.LEDGER.VIEW";
+    public override string RequiredPermissionCode => "ACC.STATEMENT.VIEW";
 
     /// <summary>The view exports its grid when this is raised.</summary>
     public event Action? ExportToExcelRequested;

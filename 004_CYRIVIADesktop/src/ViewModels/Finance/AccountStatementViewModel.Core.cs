@@ -162,7 +162,7 @@ public abstract partial class AccountStatementViewModel
 
 public partial class CustomerStatementViewModel : AccountStatementViewModel
 {
-    public override string RequiredPermissionCode => "FIN.CUSTSTATEMENT.VIEW";
+    public override string RequiredPermissionCode => "FIN.CUSTTRANS.VIEW";
     protected override CurrentAccountType AccountType => CurrentAccountType.CUSTOMER;
 
     public CustomerStatementViewModel(IDbContextFactory<CyriviaDbContext> contextFactory, IServiceProvider serviceProvider)
@@ -171,7 +171,7 @@ public partial class CustomerStatementViewModel : AccountStatementViewModel
 
 public partial class SupplierStatementViewModel : AccountStatementViewModel
 {
-    public override string RequiredPermissionCode => "FIN.SUPPSTATEMENT.VIEW";
+    public override string RequiredPermissionCode => "FIN.SUPPTRANS.VIEW";
     protected override CurrentAccountType AccountType => CurrentAccountType.SUPPLIER;
 
     public SupplierStatementViewModel(IDbContextFactory<CyriviaDbContext> contextFactory, IServiceProvider serviceProvider)

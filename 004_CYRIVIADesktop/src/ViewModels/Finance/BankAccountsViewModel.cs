@@ -14,7 +14,7 @@ public partial class BankAccountsViewModel : PageViewModel
 {
     private readonly IDbContextFactory<CyriviaDbContext> _contextFactory;
 
-    public override string RequiredPermissionCode => "FIN.BANKACCOUNTS.VIEW";
+    public override string RequiredPermissionCode => "FIN.BANK.VIEW";
 
     [ObservableProperty] private ObservableCollection<BankAccount> _accounts = new();
     [ObservableProperty] private BankAccount? _selectedAccount;

@@ -15,7 +15,7 @@ public partial class BankStatementViewModel : PageViewModel
 {
     private readonly IDbContextFactory<CyriviaDbContext> _contextFactory;
 
-    public override string RequiredPermissionCode => "FIN.BANK.VIEW";
+    public override string RequiredPermissionCode => "FIN.BANKTRANS.VIEW";
 
     /// <summary>The view exports its grid when this is raised.</summary>
     public event Action? ExportToExcelRequested;

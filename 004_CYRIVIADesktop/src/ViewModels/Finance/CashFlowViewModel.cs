@@ -15,7 +15,7 @@ public partial class CashFlowViewModel : PageViewModel
 {
     private readonly IDbContextFactory<CyriviaDbContext> _contextFactory;
 
-    public override string RequiredPermissionCode => "FIN.CASHFLOW.VIEW";
+    public override string RequiredPermissionCode => "FIN.CASH.VIEW";
 
     [ObservableProperty] private ObservableCollection<CashFlowTransaction> _items = new();
     [ObservableProperty] private CashFlowTransaction? _selectedItem;

@@ -15,7 +15,7 @@ public partial class CashRegisterViewModel : PageViewModel
 {
     private readonly IDbContextFactory<CyriviaDbContext> _contextFactory;
 
-    public override string RequiredPermissionCode => "FIN.CASH.VIEW";
+    public override string RequiredPermissionCode => "FIN.CASHREGISTER.VIEW";
 
     [ObservableProperty] private ObservableCollection<CashRegister> _registers = new();
     [ObservableProperty] private CashRegister? _selectedRegister;

@@ -15,7 +15,7 @@ public partial class CashStatementViewModel : PageViewModel
 {
     private readonly IDbContextFactory<CyriviaDbContext> _contextFactory;
 
-    public override string RequiredPermissionCode => "FIN.CASH.VIEW";
+    public override string RequiredPermissionCode => "FIN.CASHREGISTER.VIEW";
 
     /// <summary>The view exports its grid when this is raised.</summary>
     public event Action? ExportToExcelRequested;

@@ -36,7 +36,7 @@ public partial class ShiftDefinitionsViewModel : PageViewModel
     [ObservableProperty] private decimal _minWorkingHours;
     [ObservableProperty] private int _totalAssignedEmployees;
 
-    public override string RequiredPermissionCode => "HR.SHIFTS.VIEW";
+    public override string RequiredPermissionCode => "HR.SHIFTS.SCHEDULE";
 
     public ShiftDefinitionsViewModel(IDbContextFactory<CyriviaDbContext> contextFactory) 
         : base("Vardiya Tanimlari", "Calisma vardiyalari ve mesai saatleri", "ShiftDefinition")

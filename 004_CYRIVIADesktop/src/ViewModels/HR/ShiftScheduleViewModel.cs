@@ -156,7 +156,7 @@ public partial class ShiftScheduleViewModel : PageViewModel
 
     public string MonthTitle => SelectedMonth.ToString("MMMM yyyy", new CultureInfo("tr-TR"));
 
-    public override string RequiredPermissionCode => "HR.SHIFTS.VIEW";
+    public override string RequiredPermissionCode => "HR.SHIFTS.SCHEDULE";
 
     public ShiftScheduleViewModel(IDbContextFactory<CyriviaDbContext> contextFactory)
         : base("Vardiya Planlama", "Aylık personel vardiya çizelgesi", "CalendarClock")

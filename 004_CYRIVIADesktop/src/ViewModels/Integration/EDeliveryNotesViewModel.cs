@@ -268,7 +268,26 @@ namespace CYRIVIA.Desktop.ViewModels.Integration
                 IsLoading = true;
                 ClearError();
 
-                var result = await _despatchService.SendDespatchAsync(SelectedNote);
+                // Bağlı satış irsaliyesinin kalemleri DeliveryNoteService'teki gibi satır olarak gider.
+                List<DespatchLineInput>? lines = null;
+                if (SelectedNote.DeliveryNoteId.HasValue)
+                {
+                    using var linesContext = await _contextFactory.CreateDbContextAsync();
+                    lines = (await linesContext.DeliveryNoteDetails.AsNoTracking()
+                        .Include(d => d.Product).Include(d => d.Unit)
+                        .Where(d => d.DeliveryNoteId == SelectedNote.DeliveryNoteId.Value)
+                        .OrderBy(d => d.Id).ToListAsync())
+                        .Select(d => new DespatchLineInput
+                        {
+                            ProductName = d.Product?.ProductName ?? "Ürün",
+                            Quantity = d.QuantityShipped,
+                            UnitCode = DespatchLineInput.MapUnitCode(d.Unit?.UnitCode, d.Unit?.UnitName),
+                            SellerProductCode = d.Product?.ProductCode,
+                            Note = string.IsNullOrWhiteSpace(d.LotNumber) ? null : $"Lot: {d.LotNumber}"
+                        }).ToList();
+                }
+
+                var result = await _despatchService.SendDespatchAsync(SelectedNote, lines);
 
                 if (result.IsSuccess && result.Data != null)
                 {

@@ -260,11 +260,16 @@ public partial class ExternalSystemsViewModel : PageViewModel
         try
         {
             IsLoading = true;
-            
-            // Simulate connection test
-            await Task.Delay(1000);
-            
-            SuccessMessage = "Baglanti testi basarili!";
+            ClearError();
+            SuccessMessage = null;
+
+            // Sistemin adresine, tanımlı zaman aşımı içinde istek atılır; gelen yanıt bildirilir.
+            using var http = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(SelectedSystem.TimeoutSeconds ?? 30) };
+            using var response = await http.GetAsync(SelectedSystem.BaseUrl);
+            if (response.IsSuccessStatusCode)
+                SuccessMessage = $"Baglanti testi basarili: {(int)response.StatusCode} {response.ReasonPhrase}";
+            else
+                SetError($"Baglanti testi basarisiz: {(int)response.StatusCode} {response.ReasonPhrase}");
         }
         catch (Exception ex)
         {

@@ -22,7 +22,7 @@ public partial class AccountingGroupsViewModel : PageViewModel
         _contextFactory = contextFactory;
     }
 
-    public override string RequiredPermissionCode => "MDM.ACCOUNTINGGROUPS.VIEW";
+    public override string RequiredPermissionCode => "MDM.ACCGROUPS.VIEW";
 
     [ObservableProperty] private ObservableCollection<AccountingGroup> _items = new();
     [ObservableProperty] private AccountingGroup? _selectedItem;

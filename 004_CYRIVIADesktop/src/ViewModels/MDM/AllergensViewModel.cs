@@ -22,7 +22,7 @@ public partial class AllergensViewModel : PageViewModel
         _contextFactory = contextFactory;
     }
 
-    public override string RequiredPermissionCode => "MDM.ALLERGENS.VIEW";
+    public override string RequiredPermissionCode => "MDM.PRODUCTS.VIEW";
 
     [ObservableProperty] private ObservableCollection<Allergen> _items = new();
     [ObservableProperty] private Allergen? _selectedItem;

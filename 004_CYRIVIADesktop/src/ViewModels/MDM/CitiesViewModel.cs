@@ -22,7 +22,7 @@ public partial class CitiesViewModel : PageViewModel
         _contextFactory = contextFactory;
     }
 
-    public override string RequiredPermissionCode => "MDM.CITIES.VIEW";
+    public override string RequiredPermissionCode => "MDM.GEOGRAPHY.VIEW";
 
     [ObservableProperty] private ObservableCollection<City> _items = new();
     [ObservableProperty] private City? _selectedItem;

@@ -22,7 +22,7 @@ public partial class PalletTypesViewModel : PageViewModel
         _contextFactory = contextFactory;
     }
 
-    public override string RequiredPermissionCode => "MDM.PALLETTYPES.VIEW";
+    public override string RequiredPermissionCode => "MDM.PRODUCTS.VIEW";
 
     [ObservableProperty] private ObservableCollection<PalletType> _items = new();
     [ObservableProperty] private PalletType? _selectedItem;

@@ -23,7 +23,7 @@ public partial class ProjectTasksViewModel : ModernListPageViewModel<ProjectTask
     public ProjectTaskStatus[] Statuses { get; } = Enum.GetValues<ProjectTaskStatus>();
     public TaskPriority[] Priorities { get; } = Enum.GetValues<TaskPriority>();
 
-    public override string RequiredPermissionCode => "PRJ.TASKS.VIEW";
+    public override string RequiredPermissionCode => "PROJ.TASKS.VIEW";
 
     public ProjectTasksViewModel(IDbContextFactory<CyriviaDbContext> contextFactory, IServiceProvider serviceProvider)
         : base(contextFactory, serviceProvider, "Görevler", "Proje görevleri ve ilerleme", "FormatListChecks")

@@ -24,7 +24,7 @@ public partial class ProjectsViewModel : ModernListPageViewModel<ProjectEntity>
     public ProjectStatus[] Statuses { get; } = Enum.GetValues<ProjectStatus>();
     public ProjectPriority[] Priorities { get; } = Enum.GetValues<ProjectPriority>();
 
-    public override string RequiredPermissionCode => "PRJ.PROJECTS.VIEW";
+    public override string RequiredPermissionCode => "PROJ.PROJECTS.VIEW";
 
     public ProjectsViewModel(IDbContextFactory<CyriviaDbContext> contextFactory, IServiceProvider serviceProvider)
         : base(contextFactory, serviceProvider, "Projeler", "Proje listesi, bütçe ve ilerleme", "BriefcaseOutline")

@@ -54,7 +54,7 @@ public partial class GoodsReceiptsViewModel
         new("", "Tümü"), new("PENDING", "Bekliyor"), new("CONFIRMED", "Onaylandı"), new("CANCELLED", "İptal")
     };
 
-    public override string RequiredPermissionCode => "PUR.RECEIPTS.VIEW";
+    public override string RequiredPermissionCode => "PURCH.RECEIPTS.VIEW";
 
     public bool CanRollbackSelected => SelectedItem != null && SelectedItem.Status != "CANCELLED";
     public bool YuklemeKaplamasiGorunur => IsLoading;

@@ -37,7 +37,7 @@ public partial class PurchaseInvoicesViewModel
 
     public PurchaseInvoiceStatus[] StatusOptions { get; } = Enum.GetValues<PurchaseInvoiceStatus>();
 
-    public override string RequiredPermissionCode => "PUR.INVOICES.VIEW";
+    public override string RequiredPermissionCode => "PURCH.INVOICES.VIEW";
 
     public PurchaseInvoicesViewModel(IDbContextFactory<CyriviaDbContext> contextFactory, IServiceProvider serviceProvider)
         : base("Alış Faturaları", "Tedarikçi faturaları, ödemeler ve e-Fatura durumu", "FileDocumentOutline")

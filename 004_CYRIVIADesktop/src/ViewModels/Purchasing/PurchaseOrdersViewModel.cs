@@ -25,7 +25,7 @@ public partial class PurchaseOrdersViewModel : PageViewModel
         _serviceProvider = serviceProvider;
     }
 
-    public override string RequiredPermissionCode => "PUR.ORDERS.VIEW";
+    public override string RequiredPermissionCode => "PURCH.ORDERS.VIEW";
 
     [ObservableProperty] private ObservableCollection<PurchaseOrder> _items = new();
     [ObservableProperty] private PurchaseOrder? _selectedItem;

@@ -15,7 +15,7 @@ public partial class RecallViewModel : PageViewModel
 {
     private readonly IDbContextFactory<CyriviaDbContext> _contextFactory;
 
-    public override string RequiredPermissionCode => "QC.INSPECTIONS.VIEW";
+    public override string RequiredPermissionCode => "QC.RECALL.VIEW";
 
     [ObservableProperty] private string _lotNumber = string.Empty;
     [ObservableProperty] private ObservableCollection<RecallSourceItem> _sources = new();

@@ -34,7 +34,7 @@ namespace CYRIVIA.Desktop.ViewModels.Reports
             _contextFactory = contextFactory;
         }
 
-        public override string RequiredPermissionCode => "MDM.PRODUCTS.VIEW";
+        public override string RequiredPermissionCode => "RPT.PRODUCTION.VIEW";
 
         [RelayCommand]
         private async Task YukleAsync()

@@ -385,7 +385,7 @@ public partial class CreateDeliveryNoteViewModel : PageViewModel, INavigationGua
         DeliveryLines.CollectionChanged += OnDeliveryLinesChanged;
     }
 
-    public override string? RequiredPermissionCode => "SALES.DELIVERY.VIEW";
+    public override string? RequiredPermissionCode => "SALES.DELIVERIES.VIEW";
 
     /// <summary>Yeni irsaliye; sipariş verilmişse açık kalemleriyle doldurulur.</summary>
     public async Task InitializeAsync(int? salesOrderId)

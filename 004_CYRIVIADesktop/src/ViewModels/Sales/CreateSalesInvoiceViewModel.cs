@@ -539,7 +539,7 @@ public partial class CreateSalesInvoiceViewModel : PageViewModel, INavigationGua
         _tcmbService = tcmbService;
     }
 
-    public override string? RequiredPermissionCode => "SALES.INVOICE.VIEW";
+    public override string? RequiredPermissionCode => "SALES.INVOICES.VIEW";
 
     /// <summary>
     /// Yeni fatura; kaynak "IRSALIYE" ise irsaliyeden, "SIPARIS" ise siparişten doldurulur,

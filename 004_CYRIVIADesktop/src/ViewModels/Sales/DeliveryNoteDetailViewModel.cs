@@ -19,7 +19,7 @@ public partial class DeliveryNoteDetailViewModel : PageViewModel
     [ObservableProperty] private DeliveryNoteDto? _deliveryNote;
     [ObservableProperty] private ObservableCollection<DeliveryNoteDetailDto> _lines = [];
 
-    public override string? RequiredPermissionCode => "SALES.DELIVERY.VIEW";
+    public override string? RequiredPermissionCode => "SALES.DELIVERIES.VIEW";
 
     public DeliveryNoteDetailViewModel(IDeliveryNoteService deliveryNoteService, IServiceProvider serviceProvider)
         : base("İrsaliye Detayı", "İrsaliye ve kalemleri", "TruckDelivery")

@@ -34,7 +34,7 @@ public partial class DeliveryNotesViewModel : PageViewModel, ICariyeGoreSuzulebi
 
     public DeliveryNoteStatus[] Statuses { get; } = Enum.GetValues<DeliveryNoteStatus>();
 
-    public override string? RequiredPermissionCode => "SALES.DELIVERY.VIEW";
+    public override string? RequiredPermissionCode => "SALES.DELIVERIES.VIEW";
 
     public DeliveryNotesViewModel(IDeliveryNoteService deliveryNoteService, IServiceProvider serviceProvider)
         : base("İrsaliyeler", "Sevk irsaliyesi ve FEFO lot seçimi", "TruckDelivery")

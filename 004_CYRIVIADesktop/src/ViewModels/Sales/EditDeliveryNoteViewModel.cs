@@ -33,7 +33,7 @@ public partial class EditDeliveryNoteViewModel : PageViewModel
     /// <summary>Line quantities change only on a draft.</summary>
     public bool IsDraft => DeliveryNote?.Status == DeliveryNoteStatus.Draft;
 
-    public override string? RequiredPermissionCode => "SALES.DELIVERY.VIEW";
+    public override string? RequiredPermissionCode => "SALES.DELIVERIES.VIEW";
 
     public EditDeliveryNoteViewModel(IDeliveryNoteService deliveryNoteService, IServiceProvider serviceProvider)
         : base("İrsaliye Düzenle", "Sevk bilgileri ve taslak miktarları", "TruckDelivery")

@@ -19,7 +19,7 @@ public partial class MenuManagementViewModel : PageViewModel
     [ObservableProperty] private Role? _selectedRole;
     [ObservableProperty] private ObservableCollection<MenuSectionItem> _sections = new();
 
-    public override string RequiredPermissionCode => "SYS.MENU.VIEW";
+    public override string RequiredPermissionCode => "SYS.MENUS.VIEW";
 
     public MenuManagementViewModel(IDbContextFactory<CyriviaDbContext> contextFactory)
         : base("Menü Yönetimi", "Rollere göre menü görünürlüğü", "MenuOpen")

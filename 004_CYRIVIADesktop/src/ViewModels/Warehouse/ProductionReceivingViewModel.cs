@@ -28,7 +28,7 @@ public partial class ProductionReceivingViewModel : PageViewModel
         _currentUser = currentUser;
     }
 
-    public override string RequiredPermissionCode => "WH.PRODUCTIONRECEIVING.VIEW";
+    public override string RequiredPermissionCode => "WH.PRODRECEIVE.VIEW";
 
     [ObservableProperty] private ObservableCollection<HandoffDto> _pendingHandoffs = new();
     [ObservableProperty] private HandoffDto? _selectedHandoff;

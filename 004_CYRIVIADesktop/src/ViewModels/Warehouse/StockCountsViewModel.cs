@@ -30,7 +30,7 @@ public partial class StockCountsViewModel : PageViewModel
         _serviceProvider = serviceProvider;
     }
 
-    public override string RequiredPermissionCode => "WH.STOCKCOUNTS.VIEW";
+    public override string RequiredPermissionCode => "WH.COUNTS.VIEW";
 
     [ObservableProperty] private ObservableCollection<StockCount> _items = new();
     [ObservableProperty] private StockCount? _selectedItem;

@@ -8,6 +8,8 @@ using CYRIVIA.Domain.Entities.Integration;
 using CYRIVIA.Infrastructure.Services.Gartevia.Models.Common;
 using CYRIVIA.Infrastructure.Services.Gartevia.Models.Despatch;
 using CYRIVIA.Infrastructure.Services.Gartevia.Models.Invoice;
+using CYRIVIA.Infrastructure.Data;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 
@@ -21,21 +23,26 @@ namespace CYRIVIA.Infrastructure.Services.Gartevia;
 public class EDespatchService : IEDespatchService
 {
     private readonly HttpClient _httpClient;
-    private readonly GarteviaSettings _settings;
+    private readonly GarteviaSettings _appSettings;
+    private readonly IDbContextFactory<CyriviaDbContext> _contextFactory;
+    // Her okumada Entegratör Ayarları'nın varsayılan satırı, yoksa appsettings.
+    private GarteviaSettings _settings => _appSettings.WithDefaultRow(_contextFactory);
     private readonly ILogger<EDespatchService> _logger;
     private readonly JsonSerializerOptions _jsonOptions;
 
     public EDespatchService(
         HttpClient httpClient,
         IOptions<GarteviaSettings> settings,
+        IDbContextFactory<CyriviaDbContext> contextFactory,
         ILogger<EDespatchService> logger)
     {
         _httpClient = httpClient;
-        _settings = settings.Value;
+        _appSettings = settings.Value;
+        _contextFactory = contextFactory;
         _logger = logger;
 
-        // The injected `HttpClient` is reconfigured here. Every post uses "" as a relative URI, so
-        // all SOAP actions go to `DespatchUrl`.
+        // The injected `HttpClient` is reconfigured here. Every post goes to the current
+        // `DespatchUrl`, so all SOAP actions share it.
         _httpClient.BaseAddress = new Uri(_settings.DespatchUrl);
         // `TimeoutSeconds` applies to every call. Its expiry surfaces as the "TIMEOUT" result from
         // `SendRequestAsync`.
@@ -583,7 +590,7 @@ public class EDespatchService : IEDespatchService
             var httpContent = new StringContent(soapRequest, Encoding.UTF8, "text/xml");
             httpContent.Headers.Add("SOAPAction", "http://tempuri.org/IDespatchIntegration/GetInboxDespatch");
 
-            var httpResponse = await _httpClient.PostAsync("", httpContent, cancellationToken);
+            var httpResponse = await _httpClient.PostAsync(_settings.DespatchUrl, httpContent, cancellationToken);
             var responseContent = await httpResponse.Content.ReadAsStringAsync(cancellationToken);
 
             // HTTP hata durumunda veya writeSoapLog açıksa istek/yanıtı dosyaya yaz.
@@ -675,7 +682,7 @@ public class EDespatchService : IEDespatchService
             var httpContent = new StringContent(soapRequest, Encoding.UTF8, "text/xml");
             httpContent.Headers.Add("SOAPAction", "http://tempuri.org/IDespatchIntegration/GetOutboxDespatch");
 
-            var httpResponse = await _httpClient.PostAsync("", httpContent, cancellationToken);
+            var httpResponse = await _httpClient.PostAsync(_settings.DespatchUrl, httpContent, cancellationToken);
             var responseContent = await httpResponse.Content.ReadAsStringAsync(cancellationToken);
 
             if (writeSoapLog || !httpResponse.IsSuccessStatusCode)
@@ -1343,11 +1350,11 @@ public class EDespatchService : IEDespatchService
                 // The request is written before the call and the response appended after it. A
                 // request that throws or times out therefore still leaves its request in the file.
                 File.WriteAllText(logFile,
-                    $"=== REQUEST ===\nURL: {_httpClient.BaseAddress}\nSOAPAction: http://tempuri.org/IDespatchIntegration/{action}\n\n{MaskPassword(soapRequest)}");
+                    $"=== REQUEST ===\nURL: {_settings.DespatchUrl}\nSOAPAction: http://tempuri.org/IDespatchIntegration/{action}\n\n{MaskPassword(soapRequest)}");
             }
             catch { }
 
-            var response = await _httpClient.PostAsync("", httpContent, cancellationToken);
+            var response = await _httpClient.PostAsync(_settings.DespatchUrl, httpContent, cancellationToken);
             var responseContent = await response.Content.ReadAsStringAsync(cancellationToken);
 
             try

@@ -1,6 +1,8 @@
 using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
+using CYRIVIA.Infrastructure.Data;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using CYRIVIA.Infrastructure.Services.Gartevia.Models.Common;
@@ -14,17 +16,22 @@ namespace CYRIVIA.Infrastructure.Services.Gartevia;
 public class GarteviaClient : IGarteviaClient
 {
     private readonly HttpClient _httpClient;
-    private readonly GarteviaSettings _settings;
+    private readonly GarteviaSettings _appSettings;
+    private readonly IDbContextFactory<CyriviaDbContext> _contextFactory;
+    // Her okumada Entegratör Ayarları'nın varsayılan satırı, yoksa appsettings.
+    private GarteviaSettings _settings => _appSettings.WithDefaultRow(_contextFactory);
     private readonly ILogger<GarteviaClient> _logger;
     private readonly JsonSerializerOptions _jsonOptions;
 
     public GarteviaClient(
         HttpClient httpClient,
         IOptions<GarteviaSettings> settings,
+        IDbContextFactory<CyriviaDbContext> contextFactory,
         ILogger<GarteviaClient> logger)
     {
         _httpClient = httpClient;
-        _settings = settings.Value;
+        _appSettings = settings.Value;
+        _contextFactory = contextFactory;
         _logger = logger;
         
         // Case-insensitive reading lets PascalCase fields such as "IsSucceeded" and "Value" bind
@@ -101,9 +108,9 @@ public class GarteviaClient : IGarteviaClient
         try
         {
             var content = new StringContent(json, Encoding.UTF8, "application/json");
-            // An empty relative URI posts to BaseAddress itself, so every action shares one
+            // Every action posts to the current BaseUrl, so every action shares one
             // endpoint and differs only by the "Action" field in the body.
-            var response = await _httpClient.PostAsync("", content, cancellationToken);
+            var response = await _httpClient.PostAsync(_settings.BaseUrl, content, cancellationToken);
             var responseJson = await response.Content.ReadAsStringAsync(cancellationToken);
             
             if (_settings.EnableRequestLogging)

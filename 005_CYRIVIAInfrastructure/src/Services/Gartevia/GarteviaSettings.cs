@@ -1,3 +1,7 @@
+using CYRIVIA.Domain.Entities.Integration;
+using CYRIVIA.Infrastructure.Data;
+using Microsoft.EntityFrameworkCore;
+
 namespace CYRIVIA.Infrastructure.Services.Gartevia;
 
 /// <summary>
@@ -16,4 +20,30 @@ public class GarteviaSettings
     public string CompanyName { get; set; } = string.Empty;
     public int TimeoutSeconds { get; set; } = 100;
     public bool EnableRequestLogging { get; set; }
+
+    /// <summary>
+    /// Entegratör Ayarları'ndaki varsayılan aktif Gartevia satırının dolu alanları (kullanıcı, şifre,
+    /// adresler, firma VKN/unvan) bu ayarların yerine geçer; satır yoksa veya okunamazsa appsettings kalır.
+    /// </summary>
+    public GarteviaSettings WithDefaultRow(IDbContextFactory<CyriviaDbContext> contextFactory)
+    {
+        IntegratorSettings? row;
+        try
+        {
+            using var ctx = contextFactory.CreateDbContext();
+            row = ctx.IntegratorSettings.AsNoTracking()
+                .FirstOrDefault(s => s.IsActive && s.IsDefault && s.Type == IntegratorType.Gartevia);
+        }
+        catch { row = null; }
+        if (row == null) return this;
+        static string Pick(string? value, string fallback) => string.IsNullOrWhiteSpace(value) ? fallback : value;
+        var merged = (GarteviaSettings)MemberwiseClone();
+        merged.BaseUrl = Pick(row.EInvoiceApiUrl, BaseUrl);
+        merged.DespatchUrl = Pick(row.EDespatchApiUrl, DespatchUrl);
+        merged.Username = Pick(row.Username, Username);
+        merged.Password = Pick(row.Password, Password);
+        merged.CompanyVkn = Pick(row.CompanyVkn, CompanyVkn);
+        merged.CompanyName = Pick(row.CompanyName, CompanyName);
+        return merged;
+    }
 }

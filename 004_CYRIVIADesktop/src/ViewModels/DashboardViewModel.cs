@@ -2,6 +2,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using CYRIVIA.Desktop.Services;
 using CYRIVIA.Desktop.ViewModels;
 using CYRIVIA.Domain.Enums;
 using CYRIVIA.Infrastructure.Data;
@@ -15,6 +16,7 @@ namespace CYRIVIA.Desktop.ViewModels;
 public partial class DashboardViewModel : BaseViewModel
 {
     private readonly CyriviaDbContext _context;
+    private readonly INavigationService _navigationService;
 
     [ObservableProperty]
     private int _totalProducts;
@@ -92,9 +94,10 @@ public partial class DashboardViewModel : BaseViewModel
     [ObservableProperty]
     private ObservableCollection<UpcomingTaskItem> _upcomingTasks = [];
 
-    public DashboardViewModel(CyriviaDbContext context)
+    public DashboardViewModel(CyriviaDbContext context, INavigationService navigationService)
     {
         _context = context;
+        _navigationService = navigationService;
         Title = "Dashboard";
         // The constructor starts the load without awaiting it, so it returns before any data is in
         // place and the view first binds to zeros and empty lists.
@@ -151,9 +154,9 @@ public partial class DashboardViewModel : BaseViewModel
             ActiveProductionOrders = await _context.ProductionOrders
                 .CountAsync(po => po.IsActive);
 
-            // Active purchase orders
+            // Open purchase orders (not yet delivered or cancelled)
             PendingPurchaseOrders = await _context.PurchaseOrders
-                .CountAsync(po => po.IsActive);
+                .CountAsync(po => po.IsActive && po.Status != OrderStatus.Delivered && po.Status != OrderStatus.Cancelled);
 
             // Active employees
             ActiveEmployees = await _context.Employees
@@ -161,15 +164,15 @@ public partial class DashboardViewModel : BaseViewModel
 
             // Pending leave requests
             PendingLeaveRequests = await _context.LeaveRequests
-                .CountAsync(lr => lr.IsActive);
+                .CountAsync(lr => lr.IsActive && lr.Status == Domain.Entities.HR.LeaveStatus.Pending);
 
             // Open work orders (maintenance)
             OpenWorkOrders = await _context.WorkOrders
-                .CountAsync(wo => wo.IsActive);
+                .CountAsync(wo => wo.IsActive && wo.Status != Domain.Entities.Maintenance.WorkOrderStatus.Completed && wo.Status != Domain.Entities.Maintenance.WorkOrderStatus.Cancelled);
 
             // Pending quality inspections
             PendingQualityInspections = await _context.QualityInspections
-                .CountAsync(qi => qi.IsActive);
+                .CountAsync(qi => qi.IsActive && qi.Status != "COMPLETED" && qi.Status != "CANCELLED");
             
             // PaymentReceipt created but not collected (PlannedValueDate set but IsReconciled false)
             // filter at DB level: Status=Draft, IsReconciled=false, PlannedValueDate!=null and has line with PaymentMethod=PaymentReceiptNote
@@ -300,11 +303,13 @@ public partial class DashboardViewModel : BaseViewModel
     [RelayCommand]
     private void ViewAllExpiryAlerts()
     {
+        _ = _navigationService.NavigateTo("ShelfLifeManagement");
     }
 
     [RelayCommand]
     private void ViewAllTransactions()
     {
+        _ = _navigationService.NavigateTo("InventoryTransactions");
     }
 
     [RelayCommand]

@@ -1,4 +1,5 @@
 using System.Reflection;
+using CYRIVIA.Domain.Entities.HR;
 using CYRIVIA.Domain.Entities.MDM;
 using Microsoft.EntityFrameworkCore;
 
@@ -22,6 +23,8 @@ public partial class CyriviaDbContext
             e.HasOne(c => c.CustomerCompany).WithMany().HasForeignKey(c => c.CustomerId);
         });
         BelirsizIliskiler(modelBuilder);
+        // Departman yöneticisi ManagerEmployeeId üzerinden ayrı bir ilişkidir; bir departmanda çok personel olur.
+        modelBuilder.Entity<Employee>().HasMany<Department>().WithOne(d => d.Manager).HasForeignKey(d => d.ManagerEmployeeId);
     }
 
     /// <summary>

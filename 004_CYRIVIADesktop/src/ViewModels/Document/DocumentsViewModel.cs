@@ -228,8 +228,8 @@ namespace CYRIVIA.Desktop.ViewModels.Document
                 return false;
             }
 
-            // Any CategoryId of zero or less counts as no category chosen.
-            if (entity.CategoryId <= 0)
+            // A missing CategoryId, or one of zero or less, counts as no category chosen.
+            if (entity.CategoryId is not > 0)
             {
                 SetError("Kategori seçimi zorunludur.");
                 return false;

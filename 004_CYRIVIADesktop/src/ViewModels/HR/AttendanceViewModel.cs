@@ -150,6 +150,10 @@ public partial class AttendanceViewModel : PageViewModel
             await LoadAttendanceRecordsAsync(context);
             await LoadOvertimesAsync(context);
             await LoadStatisticsAsync(context);
+            // The monthly summaries of StartDate's month, the month CalculateMonthlySummary uses.
+            Summaries = new ObservableCollection<MonthlyAttendanceSummary>(await context.MonthlyAttendanceSummaries.AsNoTracking()
+                .Where(s => s.Year == StartDate.Year && s.Month == StartDate.Month && (SelectedEmployeeId == null || s.EmployeeId == SelectedEmployeeId))
+                .ToListAsync());
         }
         catch (Exception ex)
         {
@@ -643,7 +647,7 @@ public partial class AttendanceViewModel : PageViewModel
             };
 
             // The counts and sums run in memory over the month's records. With no records, every
-            // total is 0 and WorkingDays is the full month length.
+            // total is 0.
             summary.PresentDays = records.Count(r => r.Status == AttendanceStatus.Present);
             summary.AbsentDays = records.Count(r => r.Status == AttendanceStatus.Absent);
             summary.LateDays = records.Count(r => r.Status == AttendanceStatus.Late);
@@ -656,14 +660,17 @@ public partial class AttendanceViewModel : PageViewModel
             summary.TotalOvertimeHours = records.Sum(r => r.OvertimeHours);
             summary.TotalLateMinutes = records.Sum(r => r.LateMinutes);
             summary.TotalEarlyLeaveMinutes = records.Sum(r => r.EarlyLeaveMinutes);
-            // Calendar days in the month minus the records marked Weekend or Holiday. A weekend
-            // with no record still counts as a working day. Example: 30 days, 8 Weekend records
-            // and 1 Holiday record give 21.
-            summary.WorkingDays = (lastDay - firstDay).Days + 1 - summary.WeekendDays - summary.HolidayDays;
+            // Weekdays of the month less the entered public holidays. Example: December 2026 has
+            // 23 weekdays; with 2 holidays on weekdays it gives 21.
+            var holidays = await context.PublicHolidays.AsNoTracking()
+                .Where(h => h.IsActive && (h.Date >= firstDay && h.Date <= lastDay || h.IsRecurring && h.Date.Month == month))
+                .Select(h => h.Date.Day).ToListAsync();
+            summary.WorkingDays = Enumerable.Range(0, lastDay.Day).Select(d => firstDay.AddDays(d))
+                .Count(d => !d.IsWeekend() && !holidays.Contains(d.Day));
             // The decimal cast comes before the division, so this is not integer division.
             // Example: 18 Present of 21 working days gives 85.71. Only Present counts, so Late and
-            // HalfDay days lower the rate. The zero guard keeps a month of only weekend or holiday
-            // records from dividing by zero.
+            // HalfDay days lower the rate. The zero guard keeps a month with no working day from
+            // dividing by zero.
             summary.AttendanceRate = summary.WorkingDays > 0
                 ? (decimal)summary.PresentDays / summary.WorkingDays * 100
                 : 0;

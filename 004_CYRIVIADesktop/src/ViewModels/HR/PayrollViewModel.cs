@@ -481,7 +481,7 @@ public partial class PayrollViewModel : PageViewModel
             period.TotalGrossSalary = Math.Round(totalGross, 2);
             period.TotalDeductions = Math.Round(totalDeductions, 2);
             period.TotalNetSalary = Math.Round(totalNet, 2);
-            period.EmployeeCount = employees.Count;
+            period.EmployeeCount = employees.Count(e => salaries.Any(s => s.EmployeeId == e.Id));
             period.Status = PayrollPeriodStatus.Calculated;
 
             context.Denetle(
@@ -489,11 +489,11 @@ public partial class PayrollViewModel : PageViewModel
                 "Post",
                 "PayrollPeriod",
                 hedefId: period.Id,
-                $"Bordro hesaplandı: {period.PeriodName} — {employees.Count} personel, brüt {period.TotalGrossSalary:N2}, net {period.TotalNetSalary:N2} TL",
+                $"Bordro hesaplandı: {period.PeriodName} — {period.EmployeeCount} personel, brüt {period.TotalGrossSalary:N2}, net {period.TotalNetSalary:N2} TL",
                 belgeNo: period.PeriodCode);
             await context.SaveChangesAsync();
 
-            SuccessMessage = $"Bordro hesaplandı. {employees.Count} personel, toplam {period.TotalNetSalary:N2} TL net maaş.";
+            SuccessMessage = $"Bordro hesaplandı. {period.EmployeeCount} personel, toplam {period.TotalNetSalary:N2} TL net maaş.";
             await LoadDataAsync();
 
             // Re-select the same period to refresh item details

@@ -221,6 +221,10 @@ public partial class ShiftDefinitionsViewModel : PageViewModel
             StartTime = SelectedItem.StartTime,
             EndTime = SelectedItem.EndTime,
             WorkingHours = SelectedItem.WorkingHours,
+            BreakDurationMinutes = SelectedItem.BreakDurationMinutes,
+            ShiftLetter = SelectedItem.ShiftLetter,
+            SortOrder = SelectedItem.SortOrder,
+            Description = SelectedItem.Description,
             IsActive = SelectedItem.IsActive
         };
         
@@ -322,6 +326,9 @@ public partial class ShiftDefinitionsViewModel : PageViewModel
                     return;
                 }
 
+                // A new shift without a lot-number letter takes the next one in turn (A, B, C, D...).
+                if (EditingEntity.ShiftLetter == default)
+                    EditingEntity.ShiftLetter = (char)('A' + await context.ShiftDefinitions.CountAsync());
                 context.ShiftDefinitions.Add(EditingEntity);
                 SuccessMessage = "Vardiya basariyla olusturuldu.";
             }
@@ -506,6 +513,7 @@ public partial class ShiftDefinitionsViewModel : PageViewModel
             StartTime = item.StartTime,
             EndTime = item.EndTime,
             WorkingHours = item.WorkingHours,
+            BreakDurationMinutes = item.BreakDurationMinutes,
             IsActive = item.IsActive
         };
         StartTimeText = item.StartTime.ToString(@"hh\:mm");

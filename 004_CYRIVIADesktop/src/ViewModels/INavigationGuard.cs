@@ -7,4 +7,8 @@ namespace CYRIVIA.Desktop.ViewModels;
 public interface INavigationGuard
 {
     void RequestLeave(Action onConfirmLeave);
+
+    /// <summary>False once the screen's work is saved; leaving then asks nothing. A screen that
+    /// does not tell is always asked.</summary>
+    bool HasUnsavedWork => true;
 }

@@ -1722,11 +1722,11 @@ public partial class MainViewModel : BaseViewModel
 
     /// <summary>
     /// Runs the navigation once the current screen lets the user go: at once, or when the user
-    /// confirms leaving (INavigationGuard asks).
+    /// confirms leaving (INavigationGuard asks while it has unsaved work).
     /// </summary>
     private void LeaveCurrentThen(Action navigate)
     {
-        if (CurrentViewModel is INavigationGuard guard) guard.RequestLeave(navigate);
+        if (CurrentViewModel is INavigationGuard { HasUnsavedWork: true } guard) guard.RequestLeave(navigate);
         else navigate();
     }
 
@@ -1849,6 +1849,14 @@ public partial class MainViewModel : BaseViewModel
     /// </summary>
     public Task NavigateToCreateSalesInvoice(string sourceType, int? deliveryNoteId, int? salesOrderId)
         => OpenSubPageAsync<CreateSalesInvoiceViewModel>(vm => vm.InitializeAsync(sourceType, deliveryNoteId, salesOrderId));
+
+    /// <summary>A new sales invoice filled from a quotation, which the saved invoice marks converted.</summary>
+    public Task NavigateToCreateSalesInvoiceFromQuotation(int quotationId)
+        => OpenSubPageAsync<CreateSalesInvoiceViewModel>(async vm =>
+        {
+            await vm.InitializeAsync("MANUEL", null, null);
+            await vm.PreloadFromQuotationAsync(quotationId);
+        });
 
     public Task NavigateToEditSalesInvoice(int invoiceId)
         => OpenSubPageAsync<EditSalesInvoiceViewModel>(vm => vm.InitializeAsync(invoiceId));

@@ -406,6 +406,21 @@ public partial class CustomerDiscountsViewModel : PageViewModel
                     .ThenByDescending(g => g.GeneralCount)
                     .ToList();
 
+                // İskontosu henüz olmayan müşteriler de listelenir ki ilk iskontoları tanımlanabilsin.
+                var listedIds = customerGroups.Select(g => g.CustomerId).ToList();
+                var withoutDiscount = context.BusinessPartners.AsNoTracking()
+                    .Where(c => c.IsActive && !c.IsDeleted && !listedIds.Contains(c.Id)
+                        && (c.PartnerType == BusinessPartnerType.Customer || c.PartnerType == BusinessPartnerType.Both));
+                if (!string.IsNullOrWhiteSpace(CustomerSearchText))
+                {
+                    var searchText = CustomerSearchText.ToLower();
+                    withoutDiscount = withoutDiscount.Where(c => (c.CompanyName != null && c.CompanyName.ToLower().Contains(searchText))
+                        || (c.PartnerCode != null && c.PartnerCode.ToLower().Contains(searchText)));
+                }
+                customerGroups.AddRange(await withoutDiscount.OrderBy(c => c.CompanyName)
+                    .Select(c => new CustomerDiscountGroup { CustomerId = c.Id, CustomerCode = c.PartnerCode, CustomerName = c.CompanyName })
+                    .ToListAsync());
+
                 CustomerGroups = new ObservableCollection<CustomerDiscountGroup>(customerGroups);
 
                 // Statistics
@@ -434,6 +449,12 @@ public partial class CustomerDiscountsViewModel : PageViewModel
                     {
                         SelectedCustomerGroup = previousSelected;
                     }
+                }
+                // Bir cari ekranından açıldıysa o müşteri seçili gelir (ilk yüklemede bir kez).
+                else if (_navigationCustomerId is int navigationCustomerId)
+                {
+                    _navigationCustomerId = null;
+                    SelectedCustomerGroup = customerGroups.FirstOrDefault(g => g.CustomerId == navigationCustomerId);
                 }
             }
             finally

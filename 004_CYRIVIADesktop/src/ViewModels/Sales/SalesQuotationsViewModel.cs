@@ -119,6 +119,15 @@ public partial class SalesQuotationsViewModel : PageViewModel
         }
     }
 
+    /// <summary>An accepted quotation opens in a new sales invoice.</summary>
+    [RelayCommand]
+    private async Task CreateInvoiceAsync()
+    {
+        if (SelectedQuotation == null) { SetError("Lütfen bir teklif seçiniz!"); return; }
+        if (SelectedQuotation.Status != QuotationStatus.Accepted) { SetError("Yalnızca kabul edilmiş teklifler faturalanabilir."); return; }
+        await _serviceProvider.GetRequiredService<MainViewModel>().NavigateToCreateSalesInvoiceFromQuotation(SelectedQuotation.Id);
+    }
+
     /// <summary>Only a draft quotation is deleted (marked deleted, with its lines).</summary>
     [RelayCommand]
     private async Task DeleteQuotationAsync()

@@ -567,6 +567,7 @@ public class SalesOrderService : ISalesOrderService
         satir.DiscountAmount = Math.Round(brut * satir.DiscountPercentage / 100m, 2);
         satir.LineTotal = Math.Round(brut - satir.DiscountAmount, 2);
         satir.TaxAmount = Math.Round(satir.LineTotal * satir.TaxRate / 100m, 2);
+        satir.LineTotalWithTax = satir.LineTotal + satir.TaxAmount;
     }
 
     /// <summary>Başlık iskontosu: toplam iskontonun satır iskontoları dışında kalan kısmı.</summary>

@@ -1,4 +1,5 @@
 using System.Runtime.CompilerServices;
+using CYRIVIA.Application.DTOs.Production;
 using CYRIVIA.Application.Interfaces;
 using CYRIVIA.Application.Interfaces.Production;
 using CYRIVIA.Application.Interfaces.Purchasing;
@@ -7,6 +8,7 @@ using CYRIVIA.Application.Interfaces.Warehouse;
 using CYRIVIA.Domain.Entities.HR;
 using CYRIVIA.Domain.Entities.MDM;
 using CYRIVIA.Domain.Entities.Production;
+using CYRIVIA.Domain.Entities.Purchasing;
 using CYRIVIA.Domain.Entities.Warehouse;
 using CYRIVIA.Domain.Enums;
 using CYRIVIA.Infrastructure.Services.Gartevia;
@@ -16,6 +18,8 @@ using CYRIVIA.Infrastructure.Services.Quality;
 using CYRIVIA.Infrastructure.Services.Warehouse;
 using CYRIVIA.Tests.Support;
 using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+using PurchaseRequisition = CYRIVIA.Domain.Entities.Purchasing.PurchaseRequisition;
 
 namespace CYRIVIA.Tests.Operations;
 
@@ -130,5 +134,38 @@ internal static class OperationsFixture
 
         return new Temel(kg.Id, para.Id, un.Id, seker.Id, baklava.Id, anaDepo.Id, anaRaf.Id, karantina.Id, depo2.Id, depo2Raf.Id,
             tedarikci.Id, departman.Id, unLot.Id, sekerLot.Id, bom.Id);
+    }
+
+    /// <summary>Baklava için serbest bırakılmış (istenirse başlatılmış) bir üretim emri.</summary>
+    internal static async Task<int> UretimEmriAsync(IServiceProvider sp, Temel t, decimal miktar, bool baslat = false)
+    {
+        var emirler = sp.GetRequiredService<IProductionOrderService>();
+        var emir = await emirler.CreateOrderAsync(new CreateProductionOrderDto
+        {
+            ProductId = t.Baklava, BOMId = t.BaklavaBom, PlannedQuantity = miktar, UnitId = t.Kg,
+            PlannedStartDate = DateTime.Today, PlannedEndDate = DateTime.Today.AddDays(1)
+        });
+        Assert.True(emir.IsSuccess, emir.ErrorMessage);
+        Assert.True((await emirler.ReleaseOrderAsync(emir.Data!.Id)).IsSuccess);
+        if (baslat) Assert.True((await emirler.StartOrderAsync(emir.Data.Id)).IsSuccess);
+        return emir.Data.Id;
+    }
+
+    /// <summary>Un 25 kg ve şeker 5 kg isteyen, tedarikçisi önerilmiş bir satın alma talebi.</summary>
+    internal static async Task<int> TalepAsync(TestDatabase db, Temel t, RequisitionStatus durum)
+    {
+        await using var ctx = await db.Factory.CreateDbContextAsync();
+        var talep = new PurchaseRequisition
+        {
+            RequisitionNumber = "TAL-0001", RequisitionDate = DateTime.Today, RequestedById = 5, DepartmentId = t.Departman,
+            RequiredDate = DateTime.Today.AddDays(7), Status = durum
+        };
+        ctx.Add(talep);
+        await ctx.SaveChangesAsync();
+        ctx.PurchaseRequisitionDetails.AddRange(
+            new PurchaseRequisitionDetail { RequisitionId = talep.Id, LineNumber = 1, ProductId = t.Un, RequestedQuantity = 25m, UnitId = t.Kg, EstimatedUnitPrice = 12m, PreferredSupplierId = t.Tedarikci },
+            new PurchaseRequisitionDetail { RequisitionId = talep.Id, LineNumber = 2, ProductId = t.Seker, RequestedQuantity = 5m, UnitId = t.Kg, EstimatedUnitPrice = 30m, PreferredSupplierId = t.Tedarikci });
+        await ctx.SaveChangesAsync();
+        return talep.Id;
     }
 }

@@ -222,19 +222,6 @@ public class OperationsTests
         Assert.False((await svc.SetCountedQuantityAsync(sayim.Data, null, t.Un, "UN-001", -1m)).IsSuccess);
     }
 
-    private static async Task<int> UretimEmriAsync(IServiceProvider sp, Temel t, decimal miktar)
-    {
-        var emirler = sp.GetRequiredService<IProductionOrderService>();
-        var emir = await emirler.CreateOrderAsync(new CreateProductionOrderDto
-        {
-            ProductId = t.Baklava, BOMId = t.BaklavaBom, PlannedQuantity = miktar, UnitId = t.Kg,
-            PlannedStartDate = DateTime.Today, PlannedEndDate = DateTime.Today.AddDays(1)
-        });
-        Assert.True(emir.IsSuccess, emir.ErrorMessage);
-        Assert.True((await emirler.ReleaseOrderAsync(emir.Data!.Id)).IsSuccess);
-        return emir.Data.Id;
-    }
-
     [Fact]
     public async Task ProductionOrder_CompletesFromBom_ConsumingMaterialsAndMakingAProductLot()
     {
@@ -353,22 +340,7 @@ public class OperationsTests
     {
         var (db, sp, t) = await KurAsync();
         await using var _ = db;
-        int talepId;
-        await using (var ctx = await db.Factory.CreateDbContextAsync())
-        {
-            var talep = new PurchaseRequisition
-            {
-                RequisitionNumber = "TAL-0001", RequisitionDate = DateTime.Today, RequestedById = 5, DepartmentId = t.Departman,
-                RequiredDate = DateTime.Today.AddDays(7), Status = RequisitionStatus.Draft
-            };
-            ctx.Add(talep);
-            await ctx.SaveChangesAsync();
-            ctx.PurchaseRequisitionDetails.AddRange(
-                new PurchaseRequisitionDetail { RequisitionId = talep.Id, LineNumber = 1, ProductId = t.Un, RequestedQuantity = 25m, UnitId = t.Kg, EstimatedUnitPrice = 12m, PreferredSupplierId = t.Tedarikci },
-                new PurchaseRequisitionDetail { RequisitionId = talep.Id, LineNumber = 2, ProductId = t.Seker, RequestedQuantity = 5m, UnitId = t.Kg, EstimatedUnitPrice = 30m, PreferredSupplierId = t.Tedarikci });
-            await ctx.SaveChangesAsync();
-            talepId = talep.Id;
-        }
+        var talepId = await TalepAsync(db, t, RequisitionStatus.Draft);
         var onay = sp.GetRequiredService<IRequisitionApprovalService>();
 
         Assert.True((await onay.SubmitAsync(talepId, 5)).IsSuccess);

@@ -17,20 +17,6 @@ namespace CYRIVIA.Tests.Operations;
 /// <summary>Üretim ve kalite ekranlarının işleri, ekranların çağırdığı yoldan (Baklava: 10 kg'da 4 Un + 2 Şeker).</summary>
 public class ProductionScreenTests
 {
-    private static async Task<int> EmirAsync(IServiceProvider sp, Temel t, decimal miktar, bool baslat = false)
-    {
-        var emirler = sp.GetRequiredService<IProductionOrderService>();
-        var emir = await emirler.CreateOrderAsync(new CreateProductionOrderDto
-        {
-            ProductId = t.Baklava, BOMId = t.BaklavaBom, PlannedQuantity = miktar, UnitId = t.Kg,
-            PlannedStartDate = DateTime.Today, PlannedEndDate = DateTime.Today.AddDays(1)
-        });
-        Assert.True(emir.IsSuccess, emir.ErrorMessage);
-        Assert.True((await emirler.ReleaseOrderAsync(emir.Data!.Id)).IsSuccess);
-        if (baslat) Assert.True((await emirler.StartOrderAsync(emir.Data.Id)).IsSuccess);
-        return emir.Data.Id;
-    }
-
     private static async Task LotAsync(TestDatabase db, int lotId, decimal miktar)
     {
         await using var ctx = await db.Factory.CreateDbContextAsync();
@@ -46,8 +32,8 @@ public class ProductionScreenTests
         await using var _ = db;
         var tamamla = sp.GetRequiredService<IProductionCompletionService>();
 
-        var ilk = await tamamla.CompleteOrderAsync(await EmirAsync(sp, t, 10m), 10m, t.AnaDepo, t.AnaRaf);
-        var ikinci = await tamamla.CompleteOrderAsync(await EmirAsync(sp, t, 20m), 20m, t.AnaDepo, t.AnaRaf);
+        var ilk = await tamamla.CompleteOrderAsync(await UretimEmriAsync(sp, t, 10m), 10m, t.AnaDepo, t.AnaRaf);
+        var ikinci = await tamamla.CompleteOrderAsync(await UretimEmriAsync(sp, t, 20m), 20m, t.AnaDepo, t.AnaRaf);
 
         Assert.True(ilk.IsSuccess, ilk.ErrorMessage);
         Assert.True(ikinci.IsSuccess, ikinci.ErrorMessage);
@@ -73,7 +59,7 @@ public class ProductionScreenTests
             await ctx.SaveChangesAsync();
             araRaf = raf.Id;
         }
-        var emirId = await EmirAsync(sp, t, 10m, baslat: true);
+        var emirId = await UretimEmriAsync(sp, t, 10m, baslat: true);
         var vm = new ProductionOrderDetailViewModel(db.Factory, sp.GetRequiredService<IProductionOrderService>(), sp);
         await vm.InitializeAsync(emirId);
 
@@ -93,7 +79,7 @@ public class ProductionScreenTests
     {
         var (db, sp, t) = await KurAsync();
         await using var _ = db;
-        var sonuc = await sp.GetRequiredService<IProductionCompletionService>().CompleteOrderAsync(await EmirAsync(sp, t, 20m), 20m, t.AnaDepo, t.AnaRaf);
+        var sonuc = await sp.GetRequiredService<IProductionCompletionService>().CompleteOrderAsync(await UretimEmriAsync(sp, t, 20m), 20m, t.AnaDepo, t.AnaRaf);
         Assert.True(sonuc.IsSuccess, sonuc.ErrorMessage);
         var vm = new RecallViewModel(db.Factory) { LotNumber = sonuc.Data!.CreatedLotNumber! };
 
@@ -109,7 +95,7 @@ public class ProductionScreenTests
     {
         var (db, sp, t) = await KurAsync();
         await using var _ = db;
-        var emirId = await EmirAsync(sp, t, 10m, baslat: true);
+        var emirId = await UretimEmriAsync(sp, t, 10m, baslat: true);
         var satirlar = new ProductionOrderLinesViewModel(db.Factory);
         await satirlar.LoadForOrderAsync(emirId);
         satirlar.ConsumptionLines.Single(l => l.ProductId == t.Un).ActualQuantity = 5m;

@@ -17,23 +17,6 @@ namespace CYRIVIA.Tests.Operations;
 /// <summary>Satın alma ekranlarının işleri, ekranın view model'i üzerinden.</summary>
 public class PurchasingScreenTests
 {
-    private static async Task<int> TalepAsync(Tests.Support.TestDatabase db, Temel t, RequisitionStatus durum)
-    {
-        await using var ctx = await db.Factory.CreateDbContextAsync();
-        var talep = new PurchaseRequisition
-        {
-            RequisitionNumber = "TAL-0001", RequisitionDate = DateTime.Today, RequestedById = 5, DepartmentId = t.Departman,
-            RequiredDate = DateTime.Today.AddDays(7), Status = durum
-        };
-        ctx.Add(talep);
-        await ctx.SaveChangesAsync();
-        ctx.PurchaseRequisitionDetails.AddRange(
-            new PurchaseRequisitionDetail { RequisitionId = talep.Id, LineNumber = 1, ProductId = t.Un, RequestedQuantity = 25m, UnitId = t.Kg, EstimatedUnitPrice = 12m, PreferredSupplierId = t.Tedarikci },
-            new PurchaseRequisitionDetail { RequisitionId = talep.Id, LineNumber = 2, ProductId = t.Seker, RequestedQuantity = 5m, UnitId = t.Kg, EstimatedUnitPrice = 30m, PreferredSupplierId = t.Tedarikci });
-        await ctx.SaveChangesAsync();
-        return talep.Id;
-    }
-
     private static async Task<PurchaseOrder> SiparisAsync(Tests.Support.TestDatabase db, Temel t, OrderStatus durum, params PurchaseOrderDetail[] satirlar)
     {
         await using var ctx = await db.Factory.CreateDbContextAsync();

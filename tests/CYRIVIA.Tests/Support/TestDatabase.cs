@@ -9,7 +9,8 @@ namespace CYRIVIA.Tests.Support;
 
 /// <summary>
 /// A fresh, uniquely named PostgreSQL database on the server named by CYRIVIA_TEST_PG, with the
-/// services built as the program's start builds them and the schema created from the model.
+/// services built as the program's start builds them and the schema of the shipped script
+/// (005_CYRIVIAInfrastructure/Schema/cyrivia.sql), as a new installation makes it.
 /// </summary>
 public sealed class TestDatabase : IAsyncDisposable
 {
@@ -65,22 +66,33 @@ public sealed class TestDatabase : IAsyncDisposable
         return new TestDatabase(services.BuildServiceProvider(), server, name);
     }
 
-    // The schema is created from the model (EnsureCreated) once per run, in a template database;
-    // each test's database is a copy of it. The template is dropped when the run ends.
+    /// <summary>The schema script that ships with the program.</summary>
+    public static string SchemaScriptPath
+    {
+        get
+        {
+            var dir = new DirectoryInfo(AppContext.BaseDirectory);
+            while (!File.Exists(Path.Combine(dir!.FullName, "CYRIVIA.sln"))) dir = dir.Parent;
+            return Path.Combine(dir.FullName, "005_CYRIVIAInfrastructure", "Schema", "cyrivia.sql");
+        }
+    }
+
+    // The schema script is run once per run, in a template database; each test's database is a
+    // copy of it. The template is dropped when the run ends.
     private static async Task<string> TemplateAsync(string server)
     {
         await TemplateLock.WaitAsync();
         try
         {
             if (_template != null) return _template;
-            var db = Build(server, "cyrivia_template_" + Guid.NewGuid().ToString("N"), null);
-            await using (var ctx = await db.Factory.CreateDbContextAsync())
-                await ctx.Database.EnsureCreatedAsync();
-            await db._provider.DisposeAsync();
+            var name = "cyrivia_template_" + Guid.NewGuid().ToString("N");
+            await ExecuteAsync(server, $"CREATE DATABASE \"{name}\"");
+            await ExecuteAsync(new NpgsqlConnectionStringBuilder(server) { Database = name }.ConnectionString,
+                await File.ReadAllTextAsync(SchemaScriptPath));
             NpgsqlConnection.ClearAllPools();
             AppDomain.CurrentDomain.ProcessExit += (_, _) =>
-                ExecuteAsync(server, $"DROP DATABASE IF EXISTS \"{db._name}\" WITH (FORCE)").GetAwaiter().GetResult();
-            return _template = db._name;
+                ExecuteAsync(server, $"DROP DATABASE IF EXISTS \"{name}\" WITH (FORCE)").GetAwaiter().GetResult();
+            return _template = name;
         }
         finally
         {

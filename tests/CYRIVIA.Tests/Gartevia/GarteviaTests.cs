@@ -249,6 +249,20 @@ public class GarteviaTests
     }
 
     [Fact]
+    public async Task Vkn_kontrol_e_irsaliye_kullanicisina_evet_listede_olmayana_hayir_der()
+    {
+        using var g = Baslat();
+        await using var sp = Servisler(g);
+        var irsaliye = sp.GetRequiredService<IEDespatchService>();
+
+        var evet = await irsaliye.IsEDespatchUserAsync(Musteri);
+        var hayir = await irsaliye.IsEDespatchUserAsync("5555555555");
+
+        Assert.True(evet.IsSuccess && evet.Data, evet.Message);
+        Assert.True(hayir.IsSuccess && !hayir.Data, hayir.Message);
+    }
+
+    [Fact]
     public async Task Entegrator_hatalari_ve_e_fatura_kullanicisi_olmayan_alici()
     {
         using var g = Baslat();

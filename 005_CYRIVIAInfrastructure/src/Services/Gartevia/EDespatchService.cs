@@ -1390,9 +1390,8 @@ public class EDespatchService : IEDespatchService
             }
 
             // The typed value is returned only when the parsed object already has type `T`.
-            // Otherwise the call reports success with `default(T)`: `false` for bool and null for
-            // string or class types. The PDF and view callers treat a null string as failure, but
-            // `IsEDespatchUser` would see a successful `false`.
+            // Otherwise the call reports success with `default(T)`: null for string or class
+            // types, which the PDF and view callers treat as failure.
             if (parsed.Data is T typed)
             {
                 return ServiceResult<T>.Success(typed);
@@ -1519,6 +1518,11 @@ public class EDespatchService : IEDespatchService
                 sb.AppendLine($"        <arr:string>{System.Security.SecurityElement.Escape(param.Uuid)}</arr:string>");
                 sb.AppendLine(@"      </tem:despatchIds>");
             }
+        }
+        else if (!string.IsNullOrEmpty(param?.VknTckn))
+        {
+            // IsEDespatchUser: sorgulanan VKN/TCKN tek string değer
+            sb.AppendLine($"      <tem:vknTckn>{System.Security.SecurityElement.Escape(param.VknTckn)}</tem:vknTckn>");
         }
 
         sb.AppendLine($"    </tem:{action}>");
@@ -1902,6 +1906,12 @@ public class EDespatchService : IEDespatchService
 
                     return ServiceResult<object>.Success(resp, message);
                 }
+            }
+
+            // Evet/hayır sonucu (IsEDespatchUser): <Value>true|false</Value>
+            if (bool.TryParse(ExtractElement(contentXml, "Value"), out var flag))
+            {
+                return ServiceResult<object>.Success(flag, message);
             }
 
             // PDF / HTML şeması (Base64 metin)

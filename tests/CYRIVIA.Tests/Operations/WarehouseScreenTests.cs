@@ -2,6 +2,7 @@ using CYRIVIA.Application.DTOs.Warehouse;
 using CYRIVIA.Application.Interfaces;
 using CYRIVIA.Application.Interfaces.Sales;
 using CYRIVIA.Application.Interfaces.Warehouse;
+using CYRIVIA.Desktop.ViewModels.Quality;
 using CYRIVIA.Desktop.ViewModels.Warehouse;
 using CYRIVIA.Domain.Entities.Sales;
 using CYRIVIA.Domain.Entities.Warehouse;
@@ -115,6 +116,44 @@ public class WarehouseScreenTests
         var lot = await kontrol.InventoryLots.SingleAsync(l => l.LotNumber == "URT-001");
         Assert.Equal((t.Depo2, t.Depo2Raf, 118m), (lot.WarehouseId, lot.LocationId!.Value, lot.Quantity));
         Assert.Empty(vm.PendingHandoffs);
+    }
+
+    [Fact]
+    public async Task ProductionReceiving_QcHandoff_ApprovedOnPackagingQuality_ThenConfirmedIntoStock()
+    {
+        var (db, sp, t) = await KurAsync();
+        await using var _ = db;
+        await using (var ctx = await db.Factory.CreateDbContextAsync())
+        {
+            ctx.Add(new ProductionWarehouseHandoff
+            {
+                HandoffNumber = "TES-002", SourceType = "PackagingOrder", ProductId = t.Baklava, LotNumber = "URT-002",
+                ProducedQuantity = 120m, UnitId = t.Kg, TargetWarehouseId = t.Depo2, Status = HandoffStatus.Ready, QcRequired = true
+            });
+            await ctx.SaveChangesAsync();
+        }
+        var kabul = new ProductionReceivingViewModel(sp.GetRequiredService<IWarehouseReceivingService>(), db.Factory, new Kullanici());
+        await kabul.InitializeAsync();
+        kabul.SelectedHandoff = kabul.PendingHandoffs.Single();
+        await BekleAsync(() => kabul.SelectedLocation != null);
+        await kabul.AcceptCommand.ExecuteAsync(null);
+
+        var kalite = new PackagingQualityViewModel(db.Factory, sp.GetRequiredService<IWarehouseReceivingService>());
+        await kalite.InitializeAsync();
+        kalite.SelectedHandoff = kalite.QcHandoffs.Single();
+        await kalite.ApproveHandoffCommand.ExecuteAsync(null);
+        Assert.Null(kalite.ErrorMessage);
+        Assert.Empty(kalite.QcHandoffs);
+
+        kabul.SelectedHandoff = kabul.PendingHandoffs.Single();
+        await BekleAsync(() => kabul.Locations.Count > 0);
+        await kabul.ConfirmCommand.ExecuteAsync(null);
+
+        Assert.Null(kabul.ErrorMessage);
+        await using var kontrol = await db.Factory.CreateDbContextAsync();
+        var lot = await kontrol.InventoryLots.SingleAsync(l => l.LotNumber == "URT-002");
+        Assert.Equal((t.Depo2, t.Depo2Raf, 120m), (lot.WarehouseId, lot.LocationId!.Value, lot.Quantity));
+        Assert.Empty(kabul.PendingHandoffs);
     }
 
     [Fact]

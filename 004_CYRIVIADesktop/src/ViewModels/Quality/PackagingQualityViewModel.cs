@@ -1,10 +1,12 @@
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using CYRIVIA.Application.Interfaces.Warehouse;
 using CYRIVIA.Desktop.Services;
 using CYRIVIA.Desktop.ViewModels.Production;
 using CYRIVIA.Domain.Entities.Production;
 using CYRIVIA.Domain.Entities.Quality;
+using CYRIVIA.Domain.Entities.Warehouse;
 using CYRIVIA.Infrastructure.Data;
 using Microsoft.EntityFrameworkCore;
 
@@ -17,10 +19,12 @@ public record PackagedLotRow(int PackagingOrderId, string OrderNumber, int Produ
 /// <summary>
 /// Paketleme kalite (şahit numune): son günlerde paketlenen çıktı lotları ve alınmış şahit
 /// numuneler; seçili lottan numune kaydı (RetentionSample) oluşturulur, numune kontrol edildi işaretlenir.
+/// Depoca teslim alınmış, kalite kontrolü gereken üretim teslimleri de burada kalite onayı alır.
 /// </summary>
 public partial class PackagingQualityViewModel : PageViewModel
 {
     private readonly IDbContextFactory<CyriviaDbContext> _contextFactory;
+    private readonly IWarehouseReceivingService _receivingService;
     private readonly IAuthService? _authService;
 
     public override string RequiredPermissionCode => "QC.INSPECTIONS.VIEW";
@@ -34,11 +38,15 @@ public partial class PackagingQualityViewModel : PageViewModel
     [ObservableProperty] private string _storageCondition = "4±2°C";
     [ObservableProperty] private string? _storageLocation;
     [ObservableProperty] private int _retentionDays = 90;
+    [ObservableProperty] private ObservableCollection<HandoffDto> _qcHandoffs = new();
+    [ObservableProperty] private HandoffDto? _selectedHandoff;
 
-    public PackagingQualityViewModel(IDbContextFactory<CyriviaDbContext> contextFactory, IAuthService? authService = null)
+    public PackagingQualityViewModel(IDbContextFactory<CyriviaDbContext> contextFactory, IWarehouseReceivingService receivingService,
+        IAuthService? authService = null)
         : base("Paketleme Kalite (Şahit Numune)", "Paketleme çıktısı şahit numune ve onayı", "FlaskOutline")
     {
         _contextFactory = contextFactory;
+        _receivingService = receivingService;
         _authService = authService;
     }
 
@@ -71,6 +79,12 @@ public partial class PackagingQualityViewModel : PageViewModel
                 l.PackagingOrderId, l.OrderNumber, l.TargetProductId, l.ProductName ?? "", l.OutputLotNumber, l.ActualQuantity,
                 l.UnitCode ?? "", l.ProductionDate, l.ExpiryDate, sampled.Contains((l.PackagingOrderId, l.OutputLotNumber)))));
             Samples = new ObservableCollection<RetentionSample>(samples);
+            // Kalite onayı bekleyen teslimler: depoca teslim alınmış, kalite kontrolü gerekli, henüz onaylanmamış
+            var teslimler = await _receivingService.GetPendingHandoffsAsync();
+            if (!teslimler.IsSuccess) { SetError(teslimler.ErrorMessage ?? "Teslimler yüklenemedi."); return; }
+            QcHandoffs = new ObservableCollection<HandoffDto>((teslimler.Data ?? Enumerable.Empty<HandoffDto>()).Where(h => h.QcRequired
+                && Enum.Parse<HandoffStatus>(h.Status) is HandoffStatus.Received or HandoffStatus.InQualityCheck
+                && Enum.Parse<HandoffQualityStatus>(h.QualityStatus) != HandoffQualityStatus.Onayli));
             IsDataInitialized = true;
         }
         catch (Exception ex)
@@ -117,6 +131,17 @@ public partial class PackagingQualityViewModel : PageViewModel
         {
             SetError($"Numune kaydedilemedi: {ex.Message}");
         }
+    }
+
+    /// <summary>Seçili teslime kalite onayı verir; teslim Üretimden Mal Kabul'de Onayla ile stoğa alınır.</summary>
+    [RelayCommand]
+    private async Task ApproveHandoffAsync()
+    {
+        if (SelectedHandoff == null) { SetError("Önce bir teslim seçin."); return; }
+        var result = await _receivingService.ApproveHandoffQualityAsync(SelectedHandoff.Id, _authService?.CurrentUser?.Id ?? 0, string.Empty);
+        if (!result.IsSuccess) { SetError(result.ErrorMessage ?? "Kalite onayı yapılamadı."); return; }
+        SetSuccess("Teslim kalite onaylandı: " + SelectedHandoff.HandoffNumber);
+        await LoadDataAsync();
     }
 
     /// <summary>Seçili numuneyi kontrol edildi olarak işaretler.</summary>

@@ -11,7 +11,8 @@ namespace CYRIVIA.Desktop.ViewModels.Warehouse;
 
 /// <summary>
 /// Üretimden mal kabul: üretimin depoya teslim ettiği bekleyen kayıtlar (IWarehouseReceivingService);
-/// seçilen teslim, lokasyon ve sayılan miktarla kabul edilip stoğa alınır.
+/// seçilen teslim, lokasyon ve sayılan miktarla kabul edilip stoğa alınır. Kalite kontrolü gereken teslim
+/// Paketleme Kalite'de onaylandıktan sonra Onayla ile stoğa alınır.
 /// </summary>
 public partial class ProductionReceivingViewModel : PageViewModel
 {
@@ -65,7 +66,7 @@ public partial class ProductionReceivingViewModel : PageViewModel
         await using var context = await _contextFactory.CreateDbContextAsync();
         Locations = await context.WarehouseLocations.AsNoTracking()
             .Where(l => l.WarehouseId == value.TargetWarehouseId && l.IsActive).OrderBy(l => l.LocationCode).ToListAsync();
-        SelectedLocation = Locations.FirstOrDefault(l => l.Id == value.SuggestedLocationId) ?? Locations.FirstOrDefault();
+        SelectedLocation = Locations.FirstOrDefault(l => l.Id == (value.TargetLocationId ?? value.SuggestedLocationId)) ?? Locations.FirstOrDefault();
     }
 
     [RelayCommand]
@@ -85,6 +86,17 @@ public partial class ProductionReceivingViewModel : PageViewModel
             if (!stok.IsSuccess) { ErrorMessage = stok.ErrorMessage; return; }
         }
         SuccessMessage = "Teslim kabul edildi: " + SelectedHandoff.HandoffNumber;
+        await LoadDataAsync();
+    }
+
+    /// <summary>Kalite onaylı teslimi seçili lokasyonda stoğa alır (lot + üretim girişi hareketi).</summary>
+    [RelayCommand]
+    private async Task ConfirmAsync()
+    {
+        if (SelectedHandoff == null || SelectedLocation == null) { ErrorMessage = "Teslim ve lokasyon seçiniz."; return; }
+        var stok = await _receivingService.ConfirmAndCreateInventoryAsync(SelectedHandoff.Id, SelectedLocation.Id, _currentUser.UserId ?? 0);
+        if (!stok.IsSuccess) { ErrorMessage = stok.ErrorMessage; return; }
+        SuccessMessage = "Teslim stoğa alındı: " + SelectedHandoff.HandoffNumber;
         await LoadDataAsync();
     }
 }

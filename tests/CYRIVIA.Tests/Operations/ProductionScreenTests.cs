@@ -110,6 +110,23 @@ public class ProductionScreenTests
         Assert.Equal((7m, 10m), (satirlar.TotalActualConsumption, satirlar.TotalActualOutput));
     }
 
+    // Emrin serbest bırakmada aldığı kendi rezervi (Un 75 / 100) tamamlamayı engellemez ve ardında kalmaz.
+    [Fact]
+    public async Task Completion_ConsumesTheOrdersOwnReservation_AndLeavesNoneBehind()
+    {
+        var (db, sp, t) = await KurAsync();
+        await using var _ = db;
+        var emirId = await UretimEmriAsync(sp, t, 187.5m, baslat: true);
+
+        var sonuc = await sp.GetRequiredService<IProductionCompletionService>().CompleteOrderAsync(emirId, 187.5m, t.AnaDepo, t.AnaRaf);
+
+        Assert.True(sonuc.IsSuccess, sonuc.ErrorMessage);
+        await using var ctx = await db.Factory.CreateDbContextAsync();
+        var un = await ctx.InventoryLots.FindAsync(t.UnLot);
+        Assert.Equal((25m, 0m), (un!.Quantity, un.ReservedQuantity));
+        Assert.False(await ctx.ProductionOrderReservations.AnyAsync(r => r.ProductionOrderId == emirId && r.ReleasedDate == null));
+    }
+
     [Fact]
     public async Task Equipment_IsNotSavedWithoutACategory()
     {

@@ -12,8 +12,9 @@ namespace CYRIVIA.Infrastructure.Services.Production;
 /// <summary>
 /// Üretim emrinin tek adımda tamamlanması: serbest bırakılmış emir başlatılır, üretilen miktar için
 /// bir parti açılır, parti reçeteye göre kaynak depodan hammadde tüketip hedef rafta mamul lotu
-/// oluşturur (ProductionStockService), parti ve emir tamamlanır. Tüketim veya lot başarısız olursa
-/// açılan parti silinir ve emir devam eder durumda kalır.
+/// oluşturur (ProductionStockService), parti ve emir tamamlanır. Emrin kendi rezervi tüketimden önce
+/// çözülür. Tüketim veya lot başarısız olursa açılan parti silinir, rezerv geri yazılır ve emir devam
+/// eder durumda kalır.
 /// </summary>
 public class ProductionCompletionService : IProductionCompletionService
 {
@@ -69,6 +70,11 @@ public class ProductionCompletionService : IProductionCompletionService
             return Result<ProductionCompletionResultDto>.Failure(parti.ErrorMessage ?? "Üretim partisi açılamadı.");
         var partiId = parti.Data.Id;
 
+        // Emrin serbest bırakmada aldığı kendi rezervi tüketimden önce çözülür (tüketim rezervesiz
+        // miktardan düşer); tamamlama olmazsa geri yazılır.
+        var rezervler = await ProductionOrderService.RezervleriCozAsync(context, productionOrderId, cancellationToken);
+        await context.SaveChangesAsync(cancellationToken);
+
         // Üretim Emri Satırları'nda gerçekleşen sarf girildiyse reçete önerisi yerine o tüketilir;
         // girilmeyen satır, planının üretilen miktara düşen payı kadar.
         var satirlar = await context.ProductionOrderLines
@@ -97,6 +103,12 @@ public class ProductionCompletionService : IProductionCompletionService
         if (!sonuc.IsSuccess || sonuc.Data == null)
         {
             context.ProductionBatches.Remove(batch);
+            foreach (var r in rezervler)
+            {
+                r.ReleasedDate = null;
+                if (await context.InventoryLots.FindAsync(new object[] { r.InventoryLotId }, cancellationToken) is { } lot)
+                    lot.ReservedQuantity += r.Quantity;
+            }
             await context.SaveChangesAsync(cancellationToken);
             return Result<ProductionCompletionResultDto>.Failure(sonuc.ErrorMessage ?? "Üretim partisi tamamlanamadı.");
         }

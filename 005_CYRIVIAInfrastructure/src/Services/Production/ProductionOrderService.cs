@@ -683,13 +683,14 @@ public class ProductionOrderService : IProductionOrderService
     /// <summary>
     /// Emrin aktif (iz bırakılmamış) rezervelerini çözer: lot rezerve miktarı düşer,
     /// iz geçmeli olarak işaretlenir (ReleasedDate). İdempotent — iz bırakılmış varsa etkisi yok.
+    /// İptal, tamamlama ve tamamlamadaki tüketimden önce çağrılır; çözülen izler döner.
     /// </summary>
-    private static async Task RezervleriCozAsync(CyriviaDbContext ctx, int orderId, CancellationToken ct)
+    internal static async Task<List<ProductionOrderReservation>> RezervleriCozAsync(CyriviaDbContext ctx, int orderId, CancellationToken ct)
     {
         var izler = await ctx.ProductionOrderReservations
             .Where(r => r.ProductionOrderId == orderId && r.ReleasedDate == null)
             .ToListAsync(ct);
-        if (izler.Count == 0) return;
+        if (izler.Count == 0) return izler;
 
         var lotIds = izler.Select(r => r.InventoryLotId).Distinct().ToList();
         var lotlar = await ctx.InventoryLots.Where(l => lotIds.Contains(l.Id)).ToListAsync(ct);
@@ -704,6 +705,7 @@ public class ProductionOrderService : IProductionOrderService
             }
             iz.ReleasedDate = now;
         }
+        return izler;
     }
 
     /// <summary>
@@ -782,8 +784,8 @@ public class ProductionOrderService : IProductionOrderService
     }
 
     /// <summary>
-    /// Yalnız durum işaretler: emri tamamlandı yapar ve gerçekleşen miktarı yazar;
-    /// stok, lot, tüketim, rezerv ve maliyet üretmez. Kanonik tamamlama yolu
+    /// Yalnız durum işaretler: emri tamamlandı yapar, gerçekleşen miktarı yazar ve emrin
+    /// kendi rezervlerini çözer; stok, lot, tüketim ve maliyet üretmez. Kanonik tamamlama yolu
     /// <c>ProductionOrdersViewModel.Completion</c>'dır (tek transaction).
     /// </summary>
     [Obsolete("D4: Kanonik tamamlama yolu ProductionOrdersViewModel.Completion (tek transaction). Bu metot YALNIZ durum işaretler; stok/lot/tüketim/rezerv/maliyet ÜRETMEZ — yeni çağıran ekleme.")]
@@ -819,6 +821,9 @@ public class ProductionOrderService : IProductionOrderService
             order.Status = ProductionStatus.Completed;
             order.ActualEndDate = DateTime.Now;
             order.ModifiedDate = DateTime.Now;
+
+            // Serbest bırakmayla alınan rezervler tamamlanan emirde de kalmaz.
+            await RezervleriCozAsync(ctx, id, cancellationToken);
 
             // ALL-008: üretim emri tamamlama geçmişe yazılıyor
             ctx.Denetle("Uretim", "Complete", "ProductionOrder", order.Id,

@@ -182,7 +182,8 @@ public class WarehouseScreenTests
         await using var kontrol = await db.Factory.CreateDbContextAsync();
         var kalemler = await kontrol.DispatchListItems.OrderBy(i => i.Id).ToListAsync();
         Assert.Equal(new[] { ("UN-001", 100m, 100m), ("UN-002", 20m, 20m) }, kalemler.Select(i => (i.LotNumber!, i.OrderedQuantity, i.PreparedQuantity)));
-        Assert.All(kalemler, i => Assert.Equal(DispatchItemStatus.Prepared, i.ItemStatus));
+        Assert.All(kalemler, i => Assert.Equal((DispatchItemStatus.Prepared, (int?)t.AnaRaf), (i.ItemStatus, i.WarehouseLocationId)));
+        Assert.Equal(new[] { "UN-001", "UN-002" }, kalemler.Select(i => kontrol.InventoryLots.Single(l => l.Id == i.InventoryLotId).LotNumber));
     }
 
     [Fact]
@@ -216,5 +217,35 @@ public class WarehouseScreenTests
 
         var row = Assert.Single(vm.Satirlar);
         Assert.Equal(("Satışa Uygun", 8m), (row.Durum, row.KabulEdilenMiktar));
+    }
+
+    [Fact]
+    public async Task ManualStockEntry_OffersEachTypeOnce_AndEveryOfferedTypeMovesTheLot()
+    {
+        var (db, sp, t) = await KurAsync();
+        await using var _ = db;
+        var tipler = new CreateInventoryTransactionViewModel(db.Factory, sp.GetRequiredService<IInventoryService>(), null!).TransactionTypeOptions;
+        Assert.Equal(tipler.Count, tipler.Select(o => o.Value).Distinct().Count());
+
+        foreach (var tip in tipler.Select(o => o.Value))
+        {
+            // Kayıttan sonraki listeye dönüş ana pencereyi ister; burada yok, stok yine yazılmış olmalı.
+            var vm = new CreateInventoryTransactionViewModel(db.Factory, sp.GetRequiredService<IInventoryService>(), null!);
+            await vm.InitializeAsync();
+            vm.SelectedTransactionType = tip;
+            vm.NextStepCommand.Execute(null);
+            vm.SelectedProduct = vm.Products.Single(p => p.Id == t.Seker);
+            if (vm.IsReceiptType) vm.LotNumber = "SKR-001";
+            else await BekleAsync(() => vm.SelectedLot != null);
+            vm.SelectedUnit = vm.Units.Single(u => u.Id == t.Kg);
+            vm.Quantity = 1m;
+            vm.NextStepCommand.Execute(null);
+            vm.NextStepCommand.Execute(null);
+            var once = await LotMiktariAsync(db, t.SekerLot);
+
+            await vm.SaveTransactionCommand.ExecuteAsync(null);
+
+            Assert.True(once != await LotMiktariAsync(db, t.SekerLot), $"{tip} stoğu değiştirmedi");
+        }
     }
 }

@@ -48,7 +48,13 @@ public partial class CreateInventoryTransactionViewModel : PageViewModel
     [ObservableProperty]
     private InventoryTransactionType _selectedTransactionType = InventoryTransactionType.Adjustment;
 
-    public List<EnumDisplayItem<InventoryTransactionType>> TransactionTypeOptions { get; } = EnumHelper.GetDisplayItems<InventoryTransactionType>();
+    // Yalnız kaydın lota uyguladığı tipler, her biri bir kez (enumun diğer adları aynı değerleri tekrarlar)
+    public List<EnumDisplayItem<InventoryTransactionType>> TransactionTypeOptions { get; } = EnumHelper.GetDisplayItems<InventoryTransactionType>()
+        .Where(i => i.Value is InventoryTransactionType.Receipt or InventoryTransactionType.Return or InventoryTransactionType.Conversion
+            or InventoryTransactionType.Issue or InventoryTransactionType.Reserve or InventoryTransactionType.Quarantine
+            or InventoryTransactionType.Adjustment)
+        .Distinct()
+        .ToList();
 
     [ObservableProperty]
     private ObservableCollection<Domain.Entities.MDM.Warehouse> _warehouses = new();

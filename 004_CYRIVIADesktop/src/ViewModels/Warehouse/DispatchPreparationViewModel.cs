@@ -162,8 +162,10 @@ public partial class DispatchPreparationViewModel : PageViewModel
                     OrderNumber = i.SalesOrder?.OrderNumber ?? "",
                     OrderedQuantity = i.OrderedQuantity,
                     PreparedQuantity = i.PreparedQuantity,
+                    LotId = i.InventoryLotId,
                     LotNumber = i.LotNumber,
                     ExpiryDate = i.ExpiryDate,
+                    LocationId = i.WarehouseLocationId,
                     LocationCode = i.WarehouseLocation?.LocationCode,
                     ItemStatus = i.ItemStatus,
                     RouteOrder = i.CustomerRouteOrder

@@ -100,6 +100,32 @@ public class FinanceScreenTests
     }
 
     [Fact]
+    public async Task Statements_LeaveACancelledExpenseVoucherOut()
+    {
+        await using var db = await TestDatabase.CreateAsync();
+        var t = await TanimlarAsync(db);
+        var giderler = ActivatorUtilities.CreateInstance<ExpenseVoucherService>(db.Services, ActivatorUtilities.CreateInstance<AccountingPostingService>(db.Services));
+        foreach (var (tur, kasa, banka, tutar) in new[] { (ExpensePaymentType.Cash, (int?)t.CashId, (int?)null, 175m), (ExpensePaymentType.Bank, null, t.BankId, 48m) })
+        {
+            var fis = await giderler.CreateExpenseVoucherAsync(new CreateExpenseVoucherDto
+            {
+                PaymentType = tur, CashRegisterId = kasa, BankAccountId = banka, CurrencyId = t.CurrencyId,
+                Lines = { new CreateExpenseVoucherLineDto { ExpenseAccountCode = "770", ExpenseAccountName = "Genel Yönetim", Amount = tutar } },
+            }, userId: 1);
+            Assert.True((await giderler.ConfirmExpenseVoucherAsync(fis.Data, 1)).IsSuccess);
+            Assert.True((await giderler.CancelExpenseVoucherAsync(fis.Data, 1)).IsSuccess);
+        }
+
+        var kasaEkstre = new CashStatementViewModel(db.Factory);
+        await kasaEkstre.LoadDataCommand.ExecuteAsync(null);
+        var bankaEkstre = new BankStatementViewModel(db.Factory);
+        await bankaEkstre.LoadDataCommand.ExecuteAsync(null);
+
+        // İptal kasayı ve bankayı sıfıra döndürdü; ekstreler de sıfırda kapanır.
+        Assert.Equal((0m, 0m), (kasaEkstre.ClosingBalance, bankaEkstre.ClosingBalance));
+    }
+
+    [Fact]
     public async Task ReceiptForm_LoadedAsTheMenuOpensIt_OffersPartnersRegistersAndALine()
     {
         await using var db = await TestDatabase.CreateAsync();
@@ -145,6 +171,32 @@ public class FinanceScreenTests
         await report.LoadDataCommand.ExecuteAsync(null);
         Assert.Equal(500m, report.TotalIncome);
 
+        var pending = new PendingPostingViewModel(db.Factory, db.Services);
+        await pending.LoadDataCommand.ExecuteAsync(null);
+        Assert.Null(pending.ErrorMessage);
+        Assert.DoesNotContain(pending.Findings, f => f.Title.StartsWith("Banka hareketi"));
+    }
+
+    [Fact]
+    public async Task ReconciledPosReceipt_LeavesNoUnpostedBankMovement()
+    {
+        await using var db = await TestDatabase.CreateAsync();
+        var t = await TanimlarAsync(db);
+        await MakbuzAsync(db, t, PaymentReceiptType.Collection,
+            new MultiLineReceiptLineDto { PaymentMethod = PaymentMethod.POS, Amount = 250m, GlAccountCode = "108.01" });
+        await using (var ctx = await db.Factory.CreateDbContextAsync())
+        {
+            ctx.Add(new GeneralLedgerAccount { AccountCode = "102.01", AccountName = "Banka TL", AccountClass = 1, AccountGroup = 10 });
+            await ctx.SaveChangesAsync();
+        }
+        var pos = new PendingPosReceiptsViewModel(Makbuzlar(db), db.Factory, new Kullanici());
+        await pos.LoadDataCommand.ExecuteAsync(null);
+        pos.SelectedReceipt = Assert.Single(pos.Receipts);
+        pos.TargetBankAccountId = t.BankId;
+
+        await pos.CompleteReconciliationCommand.ExecuteAsync(null);
+
+        Assert.Null(pos.ErrorMessage);
         var pending = new PendingPostingViewModel(db.Factory, db.Services);
         await pending.LoadDataCommand.ExecuteAsync(null);
         Assert.Null(pending.ErrorMessage);

@@ -110,7 +110,7 @@ public class ReportScreenTests
     }
 
     [Fact]
-    public async Task ExecutiveDashboard_ThisMonth_CountsTodaysOrders()
+    public async Task ExecutiveDashboard_ThisMonthAndToday_LeaveCancelledOrdersOut()
     {
         var (db, _, t) = await KurAsync();
         await using var _db = db;
@@ -122,6 +122,8 @@ public class ReportScreenTests
         Assert.Null(vm.ErrorMessage);
         // "Bu Ay": 1800 + 550 + 635 = 2985 in 3 orders; only the draft SO-3 is pending.
         Assert.Equal((2985m, 3, 1), (vm.TotalSales, vm.TotalOrders, vm.PendingOrders));
+        // "Bugün" aynı üç siparişi sayar; iptal edilen SO-4 dışarıda kalır.
+        Assert.Equal((3, 2985m), (vm.TodayOrders, vm.TodaySales));
     }
 
     [Fact]

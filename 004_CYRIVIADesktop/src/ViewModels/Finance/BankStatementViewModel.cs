@@ -71,12 +71,12 @@ public partial class BankStatementViewModel : PageViewModel
             var start = StartDate.Date;
             var end = EndDate.Date.AddDays(1);
             var before = await ctx.BankTransactions.AsNoTracking()
-                .Where(t => ids.Contains(t.BankAccountId) && t.TransactionDate < start)
+                .Where(t => t.IsActive && ids.Contains(t.BankAccountId) && t.TransactionDate < start)
                 .Select(t => new { t.TransactionType, t.Amount }).ToListAsync();
             var balance = picked.Sum(a => a.OpeningBalance) + before.Sum(t => Signed(t.TransactionType, t.Amount));
 
             var txs = await ctx.BankTransactions.AsNoTracking()
-                .Where(t => ids.Contains(t.BankAccountId) && t.TransactionDate >= start && t.TransactionDate < end)
+                .Where(t => t.IsActive && ids.Contains(t.BankAccountId) && t.TransactionDate >= start && t.TransactionDate < end)
                 .OrderBy(t => t.TransactionDate).ThenBy(t => t.Id).ToListAsync();
             var txIds = txs.Select(t => t.Id).ToList();
             var reconciled = await ctx.PaymentReceipts.AsNoTracking()

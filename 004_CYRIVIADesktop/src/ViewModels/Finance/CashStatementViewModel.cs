@@ -63,7 +63,7 @@ public partial class CashStatementViewModel : PageViewModel
             var start = StartDate.Date;
             var end = EndDate.Date.AddDays(1);
             var before = await ctx.CashTransactions.AsNoTracking()
-                .Where(t => t.CashRegisterId == id && t.TransactionDate < start)
+                .Where(t => t.IsActive && t.CashRegisterId == id && t.TransactionDate < start)
                 .Select(t => new { t.TransactionType, t.Amount }).ToListAsync();
             var balance = before.Sum(t => IsInflow(t.TransactionType) ? Math.Abs(t.Amount) : -Math.Abs(t.Amount));
 
@@ -73,7 +73,7 @@ public partial class CashStatementViewModel : PageViewModel
                         RunningBalance = balance, IsOpeningRow = true },
             };
             var txs = await ctx.CashTransactions.AsNoTracking()
-                .Where(t => t.CashRegisterId == id && t.TransactionDate >= start && t.TransactionDate < end)
+                .Where(t => t.IsActive && t.CashRegisterId == id && t.TransactionDate >= start && t.TransactionDate < end)
                 .OrderBy(t => t.TransactionDate).ThenBy(t => t.Id).ToListAsync();
             var row = 0;
             foreach (var t in txs)

@@ -343,11 +343,11 @@ public partial class ExecutiveDashboardViewModel : PageViewModel
         var tomorrow = today.AddDays(1);
         
         TodayOrders = await context.Set<CYRIVIA.Domain.Entities.Sales.SalesOrder>()
-            .Where(o => o.OrderDate >= today && o.OrderDate < tomorrow)
+            .Where(o => o.IsActive && !o.IsDeleted && (int)o.Status != 5 && o.OrderDate >= today && o.OrderDate < tomorrow)
             .CountAsync();
 
         TodaySales = await context.Set<CYRIVIA.Domain.Entities.Sales.SalesOrder>()
-            .Where(o => o.OrderDate >= today && o.OrderDate < tomorrow)
+            .Where(o => o.IsActive && !o.IsDeleted && (int)o.Status != 5 && o.OrderDate >= today && o.OrderDate < tomorrow)
             .SumAsync(o => o.TotalAmount);
 
         TodayDeliveries = await context.Set<CYRIVIA.Domain.Entities.Sales.DeliveryNote>()

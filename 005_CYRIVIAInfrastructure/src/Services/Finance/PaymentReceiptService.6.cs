@@ -138,6 +138,8 @@ public partial class PaymentReceiptService : IPaymentReceiptService
                 ReferenceId = receipt.Id,
                 ReferenceNumber = receipt.ReceiptNumber,
                 CustomerId = receipt.CustomerId,
+                // Fiş yukarıda kesildi: hareket muhasebeleşmiş sayılır (makbuz onayındaki gibi).
+                IsAccounted = postingResult.Success,
                 IsActive = true
             };
 

@@ -69,6 +69,34 @@ public class HrScreenTests
         Assert.Equal(("Sabah Vardiyası", 'A', 45), (vardiya.ShiftName, vardiya.ShiftLetter, vardiya.BreakDurationMinutes));
     }
 
+    // The schedule's shift options carry WPF brushes; a filled option list skips building them.
+    // Cells are read from one-day assignments, as the schedule's save writes them.
+    [Fact]
+    public async Task ShiftSchedule_counts_and_colours_cells_by_the_shift_code_not_the_lot_letter()
+    {
+        await using var db = await TestDatabase.CreateAsync();
+        await using (var ctx = await db.Factory.CreateDbContextAsync())
+        {
+            // G, A and N made on Vardiya Tanımları get the lot letters A, B and C.
+            var gunduz = new ShiftDefinition { ShiftCode = "G", ShiftName = "Gündüz", ShiftLetter = 'A', WorkingHours = 8 };
+            var aksam = new ShiftDefinition { ShiftCode = "A", ShiftName = "Akşam", ShiftLetter = 'B', WorkingHours = 8 };
+            var (ali, ayse) = (Personel("P001"), Personel("P002"));
+            ctx.AddRange(gunduz, aksam, new ShiftDefinition { ShiftCode = "N", ShiftName = "Gece", ShiftLetter = 'C', WorkingHours = 8 }, ali, ayse);
+            await ctx.SaveChangesAsync();
+            foreach (var (kim, vardiya, gun) in new[] { (ali, gunduz, 1), (ali, gunduz, 2), (ayse, aksam, 2) })
+                ctx.Add(new ShiftAssignment { EmployeeId = kim.Id, ShiftDefinitionId = vardiya.Id, EffectiveDate = new DateTime(2026, 12, gun), EndDate = new DateTime(2026, 12, gun) });
+            await ctx.SaveChangesAsync();
+        }
+
+        var vm = new ShiftScheduleViewModel(db.Factory) { SelectedMonth = new DateTime(2026, 12, 1) };
+        vm.ShiftOptions.Add(null!);
+        await vm.LoadDataCommand.ExecuteAsync(null);
+
+        Assert.Null(vm.ErrorMessage);
+        Assert.Equal(("G:1 A:0 N:0", "G:1 A:1 N:0", 2), (vm.DailySummaries[0].SummaryText, vm.DailySummaries[1].SummaryText, vm.DailySummaries[1].TotalCount));
+        Assert.Equal("G", vm.EmployeeRows[0].DayCells[0].ShiftCode);
+    }
+
     [Fact]
     public async Task Attendance_monthly_summary_counts_weekdays_less_holidays_and_is_shown()
     {

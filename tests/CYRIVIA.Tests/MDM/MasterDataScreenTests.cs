@@ -97,10 +97,10 @@ public class MasterDataScreenTests
     }
 
     [Fact]
-    public async Task Customer_edit_loads_its_stored_address_into_the_form()
+    public async Task Customer_edit_loads_its_stored_address_into_the_form_and_stores_its_changes()
     {
         await using var db = await MasaustuAsync();
-        int musteri, il, ilce;
+        int musteri, il, ilce, besiktasId;
         await using (var ctx = await db.Factory.CreateDbContextAsync())
         {
             var para = new Currency { CurrencyCode = "TRY", CurrencyName = "Türk Lirası" };
@@ -117,7 +117,7 @@ public class MasterDataScreenTests
             await ctx.SaveChangesAsync();
             ctx.Add(new Address { EntityType = "BusinessPartner", EntityId = bp.Id, AddressType = "MERKEZ", CityId = istanbul.Id, DistrictId = kadikoy.Id, CountryId = tr.Id, Neighborhood = "Moda" });
             await ctx.SaveChangesAsync();
-            (musteri, il, ilce) = (bp.Id, istanbul.Id, kadikoy.Id);
+            (musteri, il, ilce, besiktasId) = (bp.Id, istanbul.Id, kadikoy.Id, besiktas.Id);
         }
 
         var kart = db.Services.GetRequiredService<CustomerEditViewModel>();
@@ -127,6 +127,18 @@ public class MasterDataScreenTests
         Assert.Equal(ilce, kart.AddressForm.SelectedDistrict?.Id);
         Assert.Equal(new[] { "Beşiktaş", "Kadıköy" }, kart.AddressForm.Districts.Select(d => d.DistrictName));
         Assert.True(kart.AddressForm.Validate(out _));
+
+        // Kaydet yeni müşteride MessageBox'a dokunur, burada çalışmaz: düzenlemede adresi yazan çağrısı aynı argümanlarla.
+        kart.AddressForm.SelectedDistrict = kart.AddressForm.Districts.Single(d => d.Id == besiktasId);
+        kart.AddressForm.Neighborhood = "Levent Mah.";
+        await using (var ctx = await db.Factory.CreateDbContextAsync())
+        {
+            await kart.AddressForm.StoreAsync(ctx, "BusinessPartner", musteri, "MERKEZ");
+            await ctx.SaveChangesAsync();
+        }
+        await using var kontrol = await db.Factory.CreateDbContextAsync();
+        var adres = await kontrol.Addresses.SingleAsync();
+        Assert.Equal((besiktasId, "Levent Mah."), (adres.DistrictId, adres.Neighborhood));
     }
 
     [Fact]

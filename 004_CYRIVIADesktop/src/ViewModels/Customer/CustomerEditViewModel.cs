@@ -628,14 +628,14 @@ namespace CYRIVIA.Desktop.ViewModels.Customer
                     return;
                 }
 
-                // Yeni kayıtta: merkez adresi, müşteri kodu ve vergi levhası kontrolü
+                // Her kayıtta merkez adresi; yeni kayıtta ayrıca müşteri kodu ve vergi levhası kontrolü
+                if (!AddressForm.Validate(out var addrErr))
+                {
+                    SetError($"Merkez adresi: {addrErr}");
+                    return;
+                }
                 if (IsNewRecord)
                 {
-                    if (!AddressForm.Validate(out var addrErr))
-                    {
-                        SetError($"Merkez adresi: {addrErr}");
-                        return;
-                    }
                     if (string.IsNullOrWhiteSpace(EditingEntity.PartnerCode))
                     {
                         SetError("Müşteri kodu oluşturulamadı! Lütfen il seçin.");
@@ -747,6 +747,9 @@ namespace CYRIVIA.Desktop.ViewModels.Customer
                         entity.EInvoiceAlias = EditingEntity.EInvoiceAlias;
                         entity.AccountId = EditingEntity.AccountId;
                         entity.IsActive = EditingEntity.IsActive;
+
+                        // Merkez adresi: formdaki değişiklikler kayıtlı adrese yazılır.
+                        await AddressForm.StoreAsync(context, "BusinessPartner", entity.Id, "MERKEZ");
 
                         // Ensure TDHP account exists for this partner
                         if (!entity.AccountId.HasValue)

@@ -183,9 +183,9 @@ public partial class ShiftScheduleViewModel : PageViewModel
                     .OrderBy(d => d.SortOrder).ThenBy(d => d.ShiftCode).ToListAsync();
                 ShiftOptions = new ObservableCollection<ShiftOption>(defs.Select(d => new ShiftOption
                 {
-                    Code = KodOf(d), Name = d.ShiftName, ShiftDefinitionId = d.Id,
+                    Code = d.ShiftCode, Name = d.ShiftName, ShiftDefinitionId = d.Id,
                     TimeRange = $"{d.StartTime:hh\\:mm}-{d.EndTime:hh\\:mm}",
-                    ColorBrush = new ShiftDayCell { ShiftCode = KodOf(d) }.ForegroundBrush
+                    ColorBrush = new ShiftDayCell { ShiftCode = d.ShiftCode }.ForegroundBrush
                 }).Append(new ShiftOption { Code = "", Name = "Temizle" }));
                 SelectedShiftOption = ShiftOptions.FirstOrDefault();
                 Departments = new ObservableCollection<Department>(await context.Departments.AsNoTracking()
@@ -231,7 +231,7 @@ public partial class ShiftScheduleViewModel : PageViewModel
                     return new ShiftDayCell
                     {
                         Day = c.Day, EmployeeId = e.Id, IsSunday = c.IsSunday, IsSaturday = c.IsSaturday, IsHoliday = c.IsHoliday,
-                        ShiftCode = a?.ShiftDefinition == null ? "" : KodOf(a.ShiftDefinition),
+                        ShiftCode = a?.ShiftDefinition?.ShiftCode ?? "",
                         ShiftName = a?.ShiftDefinition?.ShiftName ?? "", ShiftDefinitionId = a?.ShiftDefinitionId
                     };
                 }).ToList()
@@ -251,8 +251,6 @@ public partial class ShiftScheduleViewModel : PageViewModel
             IsLoading = false;
         }
     }
-
-    private static string KodOf(ShiftDefinition d) => d.ShiftLetter != default ? d.ShiftLetter.ToString() : d.ShiftCode;
 
     /// <summary>WorkDays is a JSON list of weekdays 1 (Mon) … 7 (Sun); empty or unreadable means every day.</summary>
     private static bool GunUyar(string? workDays, DateTime date)

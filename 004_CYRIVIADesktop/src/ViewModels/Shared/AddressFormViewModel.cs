@@ -196,6 +196,35 @@ public partial class AddressFormViewModel : ObservableObject
         return true;
     }
 
+    /// <summary>
+    /// Puts the form's address on the given context for the owner: the loaded address takes the
+    /// form's values; when none was loaded the address is added with the given type. The caller saves.
+    /// </summary>
+    public async Task StoreAsync(CyriviaDbContext context, string entityType, int entityId, string addressType)
+    {
+        var address = BuildAddress(entityType, entityId);
+        var stored = _addressId == 0 ? null : await context.Addresses.FindAsync(_addressId);
+        if (stored == null)
+        {
+            address.Id = 0;
+            address.AddressType ??= addressType;
+            context.Addresses.Add(address);
+            return;
+        }
+        stored.CityId = address.CityId;
+        stored.DistrictId = address.DistrictId;
+        stored.CountryId = address.CountryId;
+        stored.Neighborhood = address.Neighborhood;
+        stored.StreetName = address.StreetName;
+        stored.BuildingName = address.BuildingName;
+        stored.BuildingNumber = address.BuildingNumber;
+        stored.AddressLine1 = address.AddressLine1;
+        stored.AddressLine2 = address.AddressLine2;
+        stored.PostalCode = address.PostalCode;
+        stored.Latitude = address.Latitude;
+        stored.Longitude = address.Longitude;
+    }
+
     /// <summary>The address to save for the given owner (the loaded address keeps its id).</summary>
     public Address BuildAddress(string entityType, int entityId) => new()
     {

@@ -142,6 +142,35 @@ public class MasterDataScreenTests
     }
 
     [Fact]
+    public async Task Customer_edit_without_address_offers_cities_and_stores_a_new_merkez_address()
+    {
+        await using var db = await MasaustuAsync();
+        var kadikoy = new District { DistrictName = "Kadıköy", City = new City { CityCode = "34", CityName = "İstanbul", Country = new Country { CountryCode = "TR", CountryName = "Türkiye" } } };
+        var bp = new BusinessPartner { PartnerCode = "120.34.0002", CompanyName = "Ay Market", PartnerType = BusinessPartnerType.Customer, Currency = new Currency { CurrencyCode = "TRY", CurrencyName = "Türk Lirası" } };
+        await using (var ctx = await db.Factory.CreateDbContextAsync())
+        {
+            ctx.AddRange(kadikoy, bp);
+            await ctx.SaveChangesAsync();
+        }
+
+        // Adres satırı olmayan müşteri: kart illeri yine sunar; seçilen adres kayıtta yeni MERKEZ adresi olur.
+        var kart = db.Services.GetRequiredService<CustomerEditViewModel>();
+        await kart.InitializeAsync(bp.Id);
+        kart.AddressForm.SelectedCity = Assert.Single(kart.AddressForm.Cities);
+        kart.AddressForm.SelectedDistrict = kadikoy;
+        kart.AddressForm.Neighborhood = "Moda";
+        Assert.True(kart.AddressForm.Validate(out _));
+        await using (var ctx = await db.Factory.CreateDbContextAsync())
+        {
+            await kart.AddressForm.StoreAsync(ctx, "BusinessPartner", bp.Id, "MERKEZ");
+            await ctx.SaveChangesAsync();
+        }
+        await using var kontrol = await db.Factory.CreateDbContextAsync();
+        var adres = await kontrol.Addresses.SingleAsync();
+        Assert.Equal((bp.Id, "MERKEZ", kadikoy.CityId, kadikoy.Id), (adres.EntityId, adres.AddressType, adres.CityId, adres.DistrictId));
+    }
+
+    [Fact]
     public async Task Supplier_notes_picker_lists_suppliers_and_new_note_takes_the_selected_one()
     {
         await using var db = await MasaustuAsync();

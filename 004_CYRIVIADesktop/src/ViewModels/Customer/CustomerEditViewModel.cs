@@ -149,11 +149,13 @@ namespace CYRIVIA.Desktop.ViewModels.Customer
                 // The untracked row is copied, and the form edits the copy. SaveAsync writes
                 // fields back onto a separately loaded tracked row.
                 EditingEntity = CloneForEdit(partner);
-                // Kayıtlı merkez adresi forma yüklenir; adresi olmayan müşteride form boş açılır.
+                // Kayıtlı merkez adresi forma yüklenir; adresi olmayan müşteride form illerle boş
+                // açılır ve kayıtta yeni MERKEZ adresi eklenir.
                 var merkez = await context.Addresses.AsNoTracking()
                     .Where(a => a.EntityType == "BusinessPartner" && a.EntityId == id && !a.IsDeleted)
                     .OrderByDescending(a => a.AddressType == "MERKEZ").FirstOrDefaultAsync();
                 if (merkez != null) await AddressForm.LoadFromAsync(merkez);
+                else await AddressForm.ResetForNewAsync(clearVkn: false, clearIdentity: false, clearGeometry: true);
                 SyncPaymentTermSelection(partner.PaymentDueDays);
                 // This runs after EditingEntity is set, because the account filter reads its Id
                 // and AccountId.

@@ -63,11 +63,12 @@ public sealed class GarteviaStandIn : IDisposable
         BaseUrl = $"http://127.0.0.1:{port}/api/";
         DespatchUrl = $"http://127.0.0.1:{port}/despatch/";
         _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        _listener.Prefixes.Add($"http://localhost:{port}/");
         foreach (var json in data.InboxInvoices) _inboxInvoices.Add(InvoiceDoc(JsonNode.Parse(json)!, inbox: true));
         foreach (var xml in data.InboxDespatches) _inboxDespatches.Add(DespatchDoc(XElement.Parse(xml), inbox: true));
     }
 
-    /// <summary>Starts listening on 127.0.0.1; port 0 picks a free port.</summary>
+    /// <summary>Starts listening on 127.0.0.1 and localhost; port 0 picks a free port.</summary>
     public static GarteviaStandIn Start(StandInData data, int port = 0)
     {
         if (port == 0)

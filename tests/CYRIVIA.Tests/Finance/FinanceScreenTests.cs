@@ -126,6 +126,29 @@ public class FinanceScreenTests
     }
 
     [Fact]
+    public async Task CashRegister_ListsOnlyActiveMovements()
+    {
+        await using var db = await TestDatabase.CreateAsync();
+        var t = await TanimlarAsync(db);
+        await MakbuzAsync(db, t, PaymentReceiptType.Collection, new MultiLineReceiptLineDto { PaymentMethod = PaymentMethod.Kasa, Amount = 500m, CashRegisterId = t.CashId });
+        var giderler = ActivatorUtilities.CreateInstance<ExpenseVoucherService>(db.Services, ActivatorUtilities.CreateInstance<AccountingPostingService>(db.Services));
+        var fis = await giderler.CreateExpenseVoucherAsync(new CreateExpenseVoucherDto
+        {
+            PaymentType = ExpensePaymentType.Cash, CashRegisterId = t.CashId, CurrencyId = t.CurrencyId,
+            Lines = { new CreateExpenseVoucherLineDto { ExpenseAccountCode = "770", ExpenseAccountName = "Genel Yönetim", Amount = 175m } },
+        }, userId: 1);
+        Assert.True((await giderler.ConfirmExpenseVoucherAsync(fis.Data, 1)).IsSuccess);
+        Assert.True((await giderler.CancelExpenseVoucherAsync(fis.Data, 1)).IsSuccess);
+
+        var vm = new CashRegisterViewModel(db.Factory);
+        await vm.LoadDataCommand.ExecuteAsync(null);
+        vm.SelectedRegister = vm.Registers.Single();
+        await Operations.WarehouseScreenTests.BekleAsync(() => vm.Transactions.Count > 0);
+
+        Assert.Equal(500m, Assert.Single(vm.Transactions).Amount);
+    }
+
+    [Fact]
     public async Task ReceiptForm_LoadedAsTheMenuOpensIt_OffersPartnersRegistersAndALine()
     {
         await using var db = await TestDatabase.CreateAsync();

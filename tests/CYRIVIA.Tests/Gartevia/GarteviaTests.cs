@@ -39,15 +39,15 @@ public class GarteviaTests
             InboxDespatches = gelenIrsaliyeler ?? new()
         });
 
-    /// <summary>Program'ın kurduğu servisler; Gartevia ayarları yerel sunucuya işaret eder.</summary>
+    /// <summary>Program'ın kurduğu servisler; Gartevia ayarları appsettings gibi localhost'taki yerel sunucuya işaret eder.</summary>
     private static ServiceProvider Servisler(GarteviaStandIn g, string sifre = "gizli")
     {
         var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
         {
             ["ConnectionStrings:DefaultConnection"] = "Host=localhost;Database=unused",
             ["Database:Provider"] = "PostgreSql",
-            ["Gartevia:BaseUrl"] = g.BaseUrl,
-            ["Gartevia:DespatchUrl"] = g.DespatchUrl,
+            ["Gartevia:BaseUrl"] = g.BaseUrl.Replace("127.0.0.1", "localhost"),
+            ["Gartevia:DespatchUrl"] = g.DespatchUrl.Replace("127.0.0.1", "localhost"),
             ["Gartevia:Username"] = "cyrivia",
             ["Gartevia:Password"] = sifre,
             ["Gartevia:CompanyVkn"] = Biz,

@@ -68,7 +68,7 @@ public partial class CashRegisterViewModel : PageViewModel
         {
             await using var ctx = await _contextFactory.CreateDbContextAsync();
             Transactions = new ObservableCollection<CashTransaction>(await ctx.CashTransactions.AsNoTracking()
-                .Where(t => t.CashRegisterId == register.Id)
+                .Where(t => t.IsActive && t.CashRegisterId == register.Id)
                 .OrderByDescending(t => t.TransactionDate).ThenByDescending(t => t.Id)
                 .Take(200).ToListAsync());
         }

@@ -24,6 +24,19 @@ public class ProductionScreenTests
         Assert.Equal((miktar, miktar), (lot!.Quantity, lot.AvailableQuantity));
     }
 
+    /// <summary>Tamamlamanın öntanımlı hedefi: sanal üretim ara deposu (URT-ARA) ve rafı.</summary>
+    private static async Task<int> AraRafAsync(TestDatabase db)
+    {
+        await using var ctx = await db.Factory.CreateDbContextAsync();
+        var ara = new Warehouse { WarehouseCode = "URT-ARA", WarehouseName = "Üretim Ara", WarehouseType = WarehouseType.Production, IsVirtual = true, City = "İstanbul" };
+        ctx.Add(ara);
+        await ctx.SaveChangesAsync();
+        var raf = new WarehouseLocation { WarehouseId = ara.Id, LocationCode = "ARA-01", Zone = "STORAGE" };
+        ctx.Add(raf);
+        await ctx.SaveChangesAsync();
+        return raf.Id;
+    }
+
     // Liste görünüm modeli kök sağlayıcıdan gelir: tamamlama servisi ve bağlamı oturum boyu aynıdır.
     [Fact]
     public async Task TwoCompletionsInOneSession_EachConsumeBomAndLowerLotQuantity()
@@ -48,17 +61,7 @@ public class ProductionScreenTests
     {
         var (db, sp, t) = await KurAsync();
         await using var _ = db;
-        int araRaf;
-        await using (var ctx = await db.Factory.CreateDbContextAsync())
-        {
-            var ara = new Warehouse { WarehouseCode = "URT-ARA", WarehouseName = "Üretim Ara", WarehouseType = WarehouseType.Production, IsVirtual = true, City = "İstanbul" };
-            ctx.Add(ara);
-            await ctx.SaveChangesAsync();
-            var raf = new WarehouseLocation { WarehouseId = ara.Id, LocationCode = "ARA-01", Zone = "STORAGE" };
-            ctx.Add(raf);
-            await ctx.SaveChangesAsync();
-            araRaf = raf.Id;
-        }
+        var araRaf = await AraRafAsync(db);
         var emirId = await UretimEmriAsync(sp, t, 10m, baslat: true);
         var vm = new ProductionOrderDetailViewModel(db.Factory, sp.GetRequiredService<IProductionOrderService>(), sp);
         await vm.InitializeAsync(emirId);
@@ -71,6 +74,32 @@ public class ProductionScreenTests
         await LotAsync(db, t.SekerLot, 48m);
         await using var ctx2 = await db.Factory.CreateDbContextAsync();
         var mamul = await ctx2.InventoryLots.SingleAsync(l => l.ProductId == t.Baklava);
+        Assert.Equal((10m, araRaf), (mamul.Quantity, mamul.LocationId!.Value));
+    }
+
+    // Takip ekranının Tamamla'sı da aynı yoldan: 0 reddedilir, girilen Tamamlanan tüketir ve lot yapar.
+    [Fact]
+    public async Task TrackingComplete_RefusesZero_ThenConsumesMaterialsAndMakesALot()
+    {
+        var (db, sp, t) = await KurAsync();
+        await using var _ = db;
+        var araRaf = await AraRafAsync(db);
+        var emirId = await UretimEmriAsync(sp, t, 10m, baslat: true);
+        var vm = new ProductionTrackingViewModel(db.Factory, sp.GetRequiredService<IProductionOrderService>(), null, sp);
+        await vm.LoadDataAsync();
+        vm.SelectedOrder = vm.ActiveOrders.Single(o => o.Id == emirId);
+
+        vm.CompletedQuantity = 0m;
+        await vm.CompleteOrderCommand.ExecuteAsync(null);
+        Assert.Equal("Üretilen miktar sıfırdan büyük olmalı.", vm.ErrorMessage);
+        vm.CompletedQuantity = 10m;
+        await vm.CompleteOrderCommand.ExecuteAsync(null);
+
+        Assert.Null(vm.ErrorMessage);
+        await LotAsync(db, t.UnLot, 96m);
+        await LotAsync(db, t.SekerLot, 48m);
+        await using var ctx = await db.Factory.CreateDbContextAsync();
+        var mamul = await ctx.InventoryLots.SingleAsync(l => l.ProductId == t.Baklava);
         Assert.Equal((10m, araRaf), (mamul.Quantity, mamul.LocationId!.Value));
     }
 

@@ -89,13 +89,20 @@ public partial class ProductionOrderDetailViewModel : PageViewModel
         if (Order == null) return;
         if (Order.Status != ProductionStatus.InProgress) { SetError("Sadece devam eden emirler tamamlanabilir!"); return; }
         if (_serviceProvider?.GetService(typeof(IProductionCompletionService)) is not IProductionCompletionService tamamla) { SetError("Tamamlama servisi kayıtlı değil."); return; }
-        await using var ctx = await _contextFactory.CreateDbContextAsync();
-        var kaynak = await ctx.Warehouses.Where(w => w.IsActive).OrderByDescending(w => w.IsMainWarehouse).ThenBy(w => w.WarehouseCode).Select(w => (int?)w.Id).FirstOrDefaultAsync();
-        var hedefDepo = await ProductionWarehouseResolver.ResolveTargetAsync(ctx, Order.ProductionLineId);
-        var hedef = await ctx.WarehouseLocations.Where(l => l.IsActive && l.WarehouseId == hedefDepo).OrderBy(l => l.LocationCode).Select(l => (int?)l.Id).FirstOrDefaultAsync();
+        var (kaynak, hedef) = await TamamlamaOntanimlariAsync(_contextFactory, Order.ProductionLineId);
         if (kaynak == null || hedef == null) { SetError("Tanımlı üretim ara deposu yok. Önce Depolar'dan sanal/üretim ara deposu (örn. URT-ARA) oluşturun."); return; }
         var miktar = Order.ActualQuantity ?? Order.PlannedQuantity;
         await RunAsync(async id => await tamamla.CompleteOrderAsync(id, miktar, kaynak.Value, hedef.Value), "Emir tamamlandı.");
+    }
+
+    /// <summary>Tamamlamanın öntanımlı kaynak deposu (ana depo önce) ve hedef lokasyonu (üretim ara deposunun ilki).</summary>
+    internal static async Task<(int? Kaynak, int? Hedef)> TamamlamaOntanimlariAsync(IDbContextFactory<CyriviaDbContext> contextFactory, int? productionLineId)
+    {
+        await using var ctx = await contextFactory.CreateDbContextAsync();
+        var kaynak = await ctx.Warehouses.Where(w => w.IsActive).OrderByDescending(w => w.IsMainWarehouse).ThenBy(w => w.WarehouseCode).Select(w => (int?)w.Id).FirstOrDefaultAsync();
+        var hedefDepo = await ProductionWarehouseResolver.ResolveTargetAsync(ctx, productionLineId);
+        var hedef = await ctx.WarehouseLocations.Where(l => l.IsActive && l.WarehouseId == hedefDepo).OrderBy(l => l.LocationCode).Select(l => (int?)l.Id).FirstOrDefaultAsync();
+        return (kaynak, hedef);
     }
 
     [RelayCommand]

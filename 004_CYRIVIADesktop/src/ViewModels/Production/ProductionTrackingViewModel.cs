@@ -12,13 +12,14 @@ namespace CYRIVIA.Desktop.ViewModels.Production;
 
 /// <summary>
 /// Üretim takip ve devir: serbest bırakılmış / işlemdeki emirler, seçili emrin adımları; adım
-/// başlat/bitir (zaman damgası ve kullanıcı), emri başlat/tamamla (üretim emri servisi).
+/// başlat/bitir (zaman damgası ve kullanıcı), emri başlat (üretim emri servisi) / tamamla (tamamlama servisi).
 /// </summary>
 public partial class ProductionTrackingViewModel : PageViewModel
 {
     private readonly IDbContextFactory<CyriviaDbContext> _contextFactory;
     private readonly IProductionOrderService _orderService;
     private readonly IAuthService? _authService;
+    private readonly IServiceProvider? _serviceProvider;
 
     public override string RequiredPermissionCode => "PROD.ORDERS.VIEW";
 
@@ -30,12 +31,13 @@ public partial class ProductionTrackingViewModel : PageViewModel
     [ObservableProperty] private int _inProgressCount;
     [ObservableProperty] private decimal? _completedQuantity;
 
-    public ProductionTrackingViewModel(IDbContextFactory<CyriviaDbContext> contextFactory, IProductionOrderService orderService, IAuthService? authService = null)
+    public ProductionTrackingViewModel(IDbContextFactory<CyriviaDbContext> contextFactory, IProductionOrderService orderService, IAuthService? authService = null, IServiceProvider? serviceProvider = null)
         : base("Takip & Devir", "Üretim takip ve vardiya devir işlemleri", "ProgressCheck")
     {
         _contextFactory = contextFactory;
         _orderService = orderService;
         _authService = authService;
+        _serviceProvider = serviceProvider;
     }
 
     [RelayCommand]
@@ -114,11 +116,15 @@ public partial class ProductionTrackingViewModel : PageViewModel
         await LoadDataAsync();
     }
 
+    /// <summary>Detay sayfasının tamamlama yolu ve öntanımları; miktar girilen Tamamlanan.</summary>
     [RelayCommand]
     private async Task CompleteOrderAsync()
     {
         if (SelectedOrder == null) return;
-        var result = await _orderService.CompleteOrderAsync(SelectedOrder.Id, CompletedQuantity);
+        if (_serviceProvider?.GetService(typeof(IProductionCompletionService)) is not IProductionCompletionService tamamla) { SetError("Tamamlama servisi kayıtlı değil."); return; }
+        var (kaynak, hedef) = await ProductionOrderDetailViewModel.TamamlamaOntanimlariAsync(_contextFactory, SelectedOrder.ProductionLineId);
+        if (kaynak == null || hedef == null) { SetError("Tanımlı üretim ara deposu yok. Önce Depolar'dan sanal/üretim ara deposu (örn. URT-ARA) oluşturun."); return; }
+        var result = await tamamla.CompleteOrderAsync(SelectedOrder.Id, CompletedQuantity ?? 0, kaynak.Value, hedef.Value);
         if (!result.IsSuccess) { SetError(result.ErrorMessage ?? "Emir tamamlanamadı."); return; }
         SetSuccess($"{SelectedOrder.OrderNumber} tamamlandı.");
         await LoadDataAsync();

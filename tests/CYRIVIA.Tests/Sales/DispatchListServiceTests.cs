@@ -21,8 +21,9 @@ public class DispatchListServiceTests
 {
     private sealed record Veri(int DepoId, int MusteriA, int MusteriB, int[] Satirlar);
 
-    private static Task<TestDatabase> VeritabaniAsync() => TestDatabase.CreateAsync(s =>
+    private static Task<TestDatabase> VeritabaniAsync(Action<IServiceCollection>? ekran = null) => TestDatabase.CreateAsync(s =>
     {
+        ekran?.Invoke(s);
         s.AddScoped<Application.Interfaces.System.ICodeSequenceService, CodeSequenceService>();
         s.AddScoped<IDeliveryNoteService, DeliveryNoteService>();
         s.AddScoped<IDispatchListService, DispatchListService>();
@@ -188,6 +189,38 @@ public class DispatchListServiceTests
         var son = await ListeAsync(db, id);
         Assert.Equal(DispatchListStatus.Delivered, son.Status);
         Assert.All(son.Items, i => Assert.Equal(DispatchItemStatus.Delivered, i.ItemStatus));
+    }
+
+    [Fact]
+    public async Task PreparedList_IsOfferedByDeliveryNoteForm_ThatSavesItsLotsAndShipsIt()
+    {
+        await using var db = await VeritabaniAsync(SalesScreenTests.AppKayitlari);
+        var v = await VeriAsync(db);
+        var id = (await Servis(db).CreateAsync(Istek(v, (0, 10m), (1, 6m), (2, 8m)), 1, "test")).Data!.Created[0].Id;
+        Assert.True((await Servis(db).ConfirmAsync(id, 1)).IsSuccess);
+        await using (var ctx = await db.Factory.CreateDbContextAsync())
+        {
+            foreach (var k in ctx.DispatchListItems.Where(i => i.DispatchListId == id)) k.LotNumber = $"LOT-{k.OrderedQuantity:0}";
+            await ctx.SaveChangesAsync();
+        }
+        Assert.True((await Servis(db).CompletePreparationAsync(id, eksikleTamamla: true, taslakKes: false, 1, "depo")).IsSuccess);
+        Assert.Equal(DispatchListStatus.PrepareComplete, (await ListeAsync(db, id)).Status);
+
+        // İrsaliye → Yeni → "Çıkış Listesinden": hazırlığı biten liste sunulur, lotlarıyla yüklenir ve kaydedilir.
+        var form = ActivatorUtilities.CreateInstance<Desktop.ViewModels.Sales.CreateDeliveryNoteViewModel>(db.Services.CreateScope().ServiceProvider);
+        await form.InitializeAsync(null);
+        form.CreationMode = "CIKIS_LISTESI";
+        for (var i = 0; i < 500 && form.DispatchLists.Count == 0; i++) await Task.Delay(20);
+        form.SelectedDispatchList = Assert.Single(form.DispatchLists, d => d.Id == id);
+        for (var i = 0; i < 500 && form.DeliveryLines.Count < 3; i++) await Task.Delay(20);
+        await form.BuildPreviewCommand.ExecuteAsync(null);
+        await form.SaveDeliveryNoteCommand.ExecuteAsync(null);
+
+        Assert.Null(form.ErrorMessage);
+        Assert.Equal(DispatchListStatus.Shipped, (await ListeAsync(db, id)).Status);
+        await using var oku = await db.Factory.CreateDbContextAsync();
+        var satirlar = await oku.Set<DeliveryNoteDetail>().Select(d => new { d.LotNumber, d.QuantityShipped }).ToListAsync();
+        Assert.Equal(["LOT-10:10", "LOT-6:6", "LOT-8:8"], satirlar.Select(s => $"{s.LotNumber}:{s.QuantityShipped:0}").Order());
     }
 
     [Fact]

@@ -33,7 +33,7 @@ public class SalesScreenTests
     private sealed record Temel(int Musteri, int Urun, int Birim, int Vade);
 
     /// <summary>App.xaml.cs'in bu ekranlar için yaptığı kayıtlar.</summary>
-    private static void AppKayitlari(IServiceCollection s)
+    internal static void AppKayitlari(IServiceCollection s)
     {
         s.AddSingleton<INavigationService, NavigationService>();
         s.AddSingleton<ThemeService>();

@@ -345,10 +345,10 @@ public partial class CreateDeliveryNoteViewModel : PageViewModel, INavigationGua
 		try
 		{
 			await using CyriviaDbContext context = await _contextFactory.CreateDbContextAsync();
-			// Only active lists in Yuklendi status can be turned into delivery notes; newest
-			// first.
+			// Only active lists whose preparation is complete (PrepareComplete or Loading) can be
+			// turned into delivery notes; newest first.
 			List<DispatchList> lists = await context.DispatchLists.Include((DispatchList d) => d.Items).AsNoTracking()
-				.Where((DispatchList d) => d.IsActive && d.Status == DispatchListStatus.Loading)
+				.Where((DispatchList d) => d.IsActive && (d.Status == DispatchListStatus.PrepareComplete || d.Status == DispatchListStatus.Loading))
 				.OrderByDescending((DispatchList d) => d.DispatchDate)
 				.ToListAsync();
 			DispatchLists = new ObservableCollection<DispatchListSelectionItem>(lists.Select((DispatchList d) => new DispatchListSelectionItem

@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
+using System.Text.RegularExpressions;
 using CYRIVIA.Domain.Enums;
 
 namespace CYRIVIA.Application.DTOs.Sales;
@@ -98,7 +99,7 @@ public class DeliveryNoteDto : INotifyPropertyChanged
         // The checks run in order and the first match wins, so a code containing both a cancel
         // marker and a receipt marker is shown as cancelled.
         if (u.Contains("PTAL") || u.Contains("CANCEL")) return "İptal";
-        if (u.Contains("RED") || u.Contains("REJECT")) return "Reddedildi";
+        if (u.Contains("REDDED") || Regex.IsMatch(u, "(?<![A-Z])RED(?![A-Z])") || u.Contains("REJECT")) return "Reddedildi";
         // GİB irsaliye durum kodları: 1100/1200 alındı; 1000 gönderildi.
         if (u.Contains("ALIND") || u.Contains("KABUL") || u.Contains("RECEIV") || u.Contains("ACCEPT")
             || u.Contains("1100") || u.Contains("1200"))

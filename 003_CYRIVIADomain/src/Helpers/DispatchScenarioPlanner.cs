@@ -282,10 +282,12 @@ public static class DispatchScenarioPlanner
 
             var yuklenecek = Math.Min(sigan, kalan);
             // The quantity is the cases times the units per case, with a units per case below 1
-            // counted as 1, and it is capped at the plannable quantity; for example 4 cases of 12
-            // give 48, or less if the plannable quantity is smaller.
+            // counted as 1, and it is capped at the plannable quantity not yet taken by earlier pieces of
+            // the line; for example 4 cases of 12 give 48, or less if that quantity is smaller.
             decimal miktar = (decimal)yuklenecek * Math.Max(1, satir.UnitsPerCase);
-            if (miktar > satir.PlannableQuantity) miktar = satir.PlannableQuantity; // güvenlik kilidi
+            decimal kalanMiktar = satir.PlannableQuantity
+                - (decimal)(satir.PlannableCases - kalan) * Math.Max(1, satir.UnitsPerCase);
+            if (miktar > kalanMiktar) miktar = Math.Max(0m, kalanMiktar); // güvenlik kilidi
 
             liste.Lines.Add(new PlannedLine
             {

@@ -724,8 +724,8 @@ public static class PalletLayoutCalculator
                 seq++;
                 // A 180° turn mirrors each spot inside the layer's bounding box. For example, in a
                 // box from 0 to 120, a 40 cm carton at x = 0 moves to x = 80.
-                decimal x = rotated180 ? left + widt - s.X - s.A : s.X;
-                decimal y = rotated180 ? bottom + wLength - s.Y - s.B : s.Y;
+                decimal x = rotated180 ? 2M * left + widt - s.X - s.A : s.X;
+                decimal y = rotated180 ? 2M * bottom + wLength - s.Y - s.B : s.Y;
                 placements.Add(new CartonPlacement(Round2(x), Round2(y), Round2(layer * h),
                                                    s.A, s.B, h, layer + 1, seq, s.Rotated));
             }

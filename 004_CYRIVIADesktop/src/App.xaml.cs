@@ -905,6 +905,12 @@ public partial class App : System.Windows.Application
                 Console.WriteLine($"[APP] ERROR in LoginSuccessful: {ex.Message}");
                 Console.WriteLine($"[APP] Stack: {ex.StackTrace}");
                 System.Windows.MessageBox.Show($"Hata: {ex.Message}\n\n{ex.StackTrace}", "Hata", MessageBoxButton.OK, MessageBoxImage.Error);
+                // Main window not on screen: bring the login window back as MainWindow so the user can retry or close.
+                if (Current.MainWindow?.IsVisible != true)
+                {
+                    Current.MainWindow = loginWindow;
+                    loginWindow.Show();
+                }
             }
         };
 

@@ -157,8 +157,8 @@ public static class DatePickerQuickInputBehavior
         {
             case 1:
             case 2: return TryMakeDate(N(0, s.Length), today.Month, today.Year, out date);
-            case 3: return TryMakeDate(N(0, 1), N(1, 2), today.Year, out date)
-                        || TryMakeDate(N(0, 2), N(2, 1), today.Year, out date);
+            case 3: return TryMakeDate(N(0, 2), N(2, 1), today.Year, out date)
+                        || TryMakeDate(N(0, 1), N(1, 2), today.Year, out date);
             case 4: return TryMakeDate(N(0, 2), N(2, 2), today.Year, out date)
                         || TryMakeDate(N(0, 1), N(1, 1), 2000 + N(2, 2), out date);
             case 5: return TryMakeDate(N(0, 2), N(2, 1), 2000 + N(3, 2), out date)

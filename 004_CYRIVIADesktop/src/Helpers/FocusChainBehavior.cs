@@ -289,11 +289,12 @@ namespace CYRIVIA.Desktop.Helpers
                    || string.Equals(pt, SelectedDisplayText(combo), StringComparison.Ordinal);
         }
 
-        /// <summary>SelectedItem'in TextSearch.TextPath karşılığı; yol yoksa ToString().</summary>
+        /// <summary>SelectedItem'in TextSearch.TextPath (yoksa DisplayMemberPath) karşılığı; yol yoksa ToString().</summary>
         private static string? SelectedDisplayText(ComboBox combo)
         {
             if (combo.SelectedItem == null) return null;
             var path = TextSearch.GetTextPath(combo);
+            if (string.IsNullOrEmpty(path)) path = combo.DisplayMemberPath;
             if (!string.IsNullOrEmpty(path))
             {
                 // Reflection reads a direct property name only; a dotted path yields null, so the

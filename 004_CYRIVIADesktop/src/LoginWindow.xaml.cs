@@ -41,8 +41,10 @@ public partial class LoginWindow : Window
         if (_versionClickCount >= 7)
         {
             _versionClickCount = 0;
+#if DEBUG
             _viewModel.Username = "admin";
             PasswordBox.Password = "admin123";
+#endif
         }
     }
 

@@ -21,6 +21,7 @@ public class AccountStatementPdfData
     public decimal AgingNotYetDue { get; set; }
     public decimal Aging0to30 { get; set; }
     public decimal Aging31to60 { get; set; }
+    public decimal Aging61to90 { get; set; }
     public decimal Aging91Plus { get; set; }
 
     public List<AccountStatementPdfLine> Lines { get; set; } = new();

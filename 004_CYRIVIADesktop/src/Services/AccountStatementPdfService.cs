@@ -319,6 +319,8 @@ public class AccountStatementPdfService
                     text.Span($"{data.Aging0to30:N2}  ").FontSize(7).Bold();
                     text.Span("31-60g: ").FontSize(7).FontColor(Colors.Grey.Darken2);
                     text.Span($"{data.Aging31to60:N2}  ").FontSize(7).Bold();
+                    text.Span("61-90g: ").FontSize(7).FontColor(Colors.Grey.Darken2);
+                    text.Span($"{data.Aging61to90:N2}  ").FontSize(7).Bold();
                     text.Span("90+g: ").FontSize(7).FontColor(Colors.Red.Medium);
                     text.Span($"{data.Aging91Plus:N2}").FontSize(7).Bold().FontColor(Colors.Red.Darken2);
                 });

@@ -135,10 +135,12 @@ public sealed class AdresCozumleyici
         sonuc.KapiNo = sonuc.Farklar.FirstOrDefault(f => f.Alan == "Kapı No")?.Sonrasi;
 
         // ---- İlçe --------------------------------------------------
+        // The current district is looked up by id, so a diff shows it even when the province
+        // changes; it is kept only when it belongs to the resolved province.
         District? mevcutIlce = null;
         if (girdi.DistrictId is { } did && il != null)
-            mevcutIlce = _katalog.Ilceler(il.Id).FirstOrDefault(d => d.Id == did);
-        var ilce = mevcutIlce;
+            mevcutIlce = _katalog.IlceId(did);
+        var ilce = mevcutIlce?.CityId == il?.Id ? mevcutIlce : null;
         string? ilceGerekce = null;
         var ilceGuven = AdresCozumGuveni.Kesin;
         string? tamPostaAday = null;

@@ -98,7 +98,7 @@ public sealed class AdresKatalogu
         return Ilceler(cityId).FirstOrDefault(d =>
         {
             var k = Katla(d.DistrictName);
-            return k.Contains(f, StringComparison.Ordinal) || f.Contains(k, StringComparison.Ordinal);
+            return k.Length > 0 && (k.Contains(f, StringComparison.Ordinal) || f.Contains(k, StringComparison.Ordinal));
         });
     }
 

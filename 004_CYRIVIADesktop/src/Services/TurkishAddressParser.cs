@@ -79,9 +79,10 @@ namespace CYRIVIA.Desktop.Services
             if (string.IsNullOrEmpty(mah))
             {
                 // The lazy repetition together with a left-to-right scan makes the match begin at
-                // the first word that can start it. All the words before the marker therefore end
-                // up in the neighbourhood value, together with the marker itself.
-                var mahMatch = Regex.Match(s, @"([A-Za-zÇĞİÖŞÜçğıöşü0-9\.]+(?:\s+[A-Za-zÇĞİÖŞÜçğıöşü0-9\.]+)*?)\s+(MAH\.?|MAHALLES[İI]|MH\.?)(?=\s|$)",
+                // the first word that can start it. Street-type abbreviations cannot be name words,
+                // so only the words after the last one end up in the neighbourhood value, together
+                // with the marker itself.
+                var mahMatch = Regex.Match(s, @"(?<![A-Za-zÇĞİÖŞÜçğıöşü0-9\.])((?!(?:SK|SOK|SOKAK|CAD|CADDES[İI]?|CD|BLV|BULVAR[Iı]?)\.?(?:\s|$))[A-Za-zÇĞİÖŞÜçğıöşü0-9\.]+(?:\s+(?!(?:SK|SOK|SOKAK|CAD|CADDES[İI]?|CD|BLV|BULVAR[Iı]?)\.?(?:\s|$))[A-Za-zÇĞİÖŞÜçğıöşü0-9\.]+)*?)\s+(MAH\.?|MAHALLES[İI]|MH\.?)(?=\s|$)",
                     RegexOptions.IgnoreCase);
                 if (mahMatch.Success)
                     mah = mahMatch.Value.Trim();
@@ -100,7 +101,7 @@ namespace CYRIVIA.Desktop.Services
             // "Ç" (U+00C7) kasıtlı uppercase — str IgnoreCase ayrıca küçük "iÇ" varyantını yakalar.
             var ictaKapiMatch = Regex.Match(s, @"İÇ\s*KAPI\s*NO\s*:?\s*(\d[\w/\-]*)", RegexOptions.IgnoreCase);
             // Union: IgnoreCase zaten hem "NO" hem "no"/"No" yakalar (Türkçe culture bağımsız).
-            var noMatch = Regex.Match(s, @"(?:^|\s)NO\b\s*[:\.]?\s*(\d[\w/\-]*)", RegexOptions.IgnoreCase);
+            var noMatch = Regex.Match(s, @"(?:^|\s)(?<!İÇ\s*KAPI\s*)NO\b\s*[:\.]?\s*(\d[\w/\-]*)", RegexOptions.IgnoreCase);
 
             // The variable names are crossed over: icta holds the plain "NO" value and no holds
             // the "İÇ KAPI NO" value. When both are present the result is "NO/İÇ KAPI NO", e.g.

@@ -60,9 +60,14 @@ public static class Valretor2013DetailService
             if (await r.ReadAsync(ct))
             {
                 detail.ValretorDocNumber = r.GetString(1);
-                // The date column is read as text, not as a date; an empty value or one in neither
-                // known format leaves InvoiceDate null.
-                detail.InvoiceDate = ParseValretorDate(r.GetString(2).Trim());
+                // The date column may hold a date value or text; NULL, an empty value or text in
+                // neither known format leaves InvoiceDate null.
+                detail.InvoiceDate = r.GetValue(2) switch
+                {
+                    DateTime tarDate => tarDate,
+                    string tarText => ParseValretorDate(tarText.Trim()),
+                    _ => null
+                };
                 detail.PartnerCode = r.GetString(3);
                 detail.PartnerName = r.GetString(4);
                 detail.PartnerVkn = r.GetString(5);

@@ -180,7 +180,7 @@ public partial class AccountingPeriodsViewModel : ModernListPageViewModel<Accoun
 
     /// <summary>
     /// Field-by-field copy so edits to the form do not touch the list item until saved; LockedDate
-    /// and LockedBy are not part of the copy.
+    /// and LockedBy are part of the copy.
     /// </summary>
     protected override AccountingPeriod CloneEntity(AccountingPeriod source)
     {
@@ -196,6 +196,8 @@ public partial class AccountingPeriodsViewModel : ModernListPageViewModel<Accoun
             Status = source.Status,
             ClosedDate = source.ClosedDate,
             ClosedBy = source.ClosedBy,
+            LockedDate = source.LockedDate,
+            LockedBy = source.LockedBy,
             IsFiscalYearEnd = source.IsFiscalYearEnd,
             Notes = source.Notes,
             IsActive = source.IsActive

@@ -62,6 +62,7 @@ public partial class BalanceSheetViewModel : PageViewModel
             // Income and expense balances run from January 1 of the chosen year, so profit covers
             // only the current year; a positive sum is net profit, e.g. 6* credit 1,000 and 7*
             // debit 400 give 600.
+            if (no != _yuklemeNo) return;
             PeriodProfit = bal.Where(r => FinancialStatementEngine.ClassOf(r.AccountCode) is 6 or 7)
                               .Sum(r => r.ClosingCredit - r.ClosingDebit);
 

@@ -60,6 +60,7 @@ namespace CYRIVIA.Desktop.ViewModels.Accounting
         public ObservableCollection<int> Months { get; } = new();
 
         private List<AuditFinding> _allFindings = new();
+        private int _loadVersion;
 
 
 
@@ -106,6 +107,7 @@ namespace CYRIVIA.Desktop.ViewModels.Accounting
         {
             // IsLoading is cleared in the finally block, so a failed query does not leave the
             // screen stuck in the loading state.
+            var version = ++_loadVersion;
             IsLoading = true;
             ClearError();
 
@@ -158,6 +160,7 @@ namespace CYRIVIA.Desktop.ViewModels.Accounting
                 // first only if Kritik has the lowest value. Within a severity, findings group by
                 // rule name and then run in document date order. Findings without a date sort by
                 // the DateTime default or by null.
+                if (version != _loadVersion) return;
                 _allFindings = cikti
                     .OrderBy(f => f.Severity)
                     .ThenBy(f => f.RuleName)
@@ -172,11 +175,13 @@ namespace CYRIVIA.Desktop.ViewModels.Accounting
             {
                 // The innermost exception message is shown, because EF Core often wraps the actual
                 // provider error.
-                SetError("Bütünlük denetimi yapılamadı: " + ex.GetBaseException().Message);
+                if (version == _loadVersion)
+                    SetError("Bütünlük denetimi yapılamadı: " + ex.GetBaseException().Message);
             }
             finally
             {
-                IsLoading = false;
+                if (version == _loadVersion)
+                    IsLoading = false;
             }
         }
 

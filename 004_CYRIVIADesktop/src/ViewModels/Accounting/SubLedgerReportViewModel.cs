@@ -246,6 +246,8 @@ public partial class SubLedgerReportViewModel : PageViewModel
                 // or inactive accounts.
                 accountsToProcess = Accounts
                     .Where(a => InRange(a.AccountCode))
+                    .GroupBy(a => NormCode(a.AccountCode))
+                    .Select(g => g.First())
                     .OrderBy(a => NormCode(a.AccountCode))
                     .ToList();
                 if (accountsToProcess.Count == 0)

@@ -265,8 +265,9 @@ public partial class OpportunitiesViewModel : PageViewModel
                     existing.NextStep = EditingOpportunity.NextStep;
                     existing.IsActive = EditingOpportunity.IsActive;
 
-                    // If stage is set to ClosedWon or ClosedLost, set actual close date
-                    if (existing.Stage == OpportunityStage.ClosedWon || existing.Stage == OpportunityStage.ClosedLost)
+                    // If stage is changed to ClosedWon or ClosedLost, set actual close date
+                    if ((existing.Stage == OpportunityStage.ClosedWon || existing.Stage == OpportunityStage.ClosedLost)
+                        && context.Entry(existing).Property(o => o.Stage).OriginalValue != existing.Stage)
                     {
                         existing.ActualCloseDate = DateTime.UtcNow;
                     }

@@ -593,7 +593,7 @@ public partial class CustomerCodeManagementViewModel : PageViewModel
         foreach (var item in conflicts)
         {
             var parts = item.SuggestedCode!.Split(separators);
-            if (parts.Length >= 3)
+            if (parts.Length >= 3 && !item.SuggestedCode.Contains(':'))
             {
                 var prefix = $"{parts[0]}{SEPARATOR}{parts[1]}";
                 // This increments from the highest sequence seen on the prefix, not from the

@@ -283,6 +283,7 @@ public partial class CustomerEInvoiceViewModel : PageViewModel
 
             // Pagination
             var customers = await query
+                .Include(p => p.EInvoiceProfiles)
                 .OrderBy(p => p.CompanyName)
                 .Skip((CurrentPage - 1) * PageSize)
                 .Take(PageSize)

@@ -703,10 +703,11 @@ namespace CYRIVIA.Desktop.ViewModels.Customer
                     }
                     catch (Exception ex)
                     {
-                        // On rollback EditingEntity stays attached to this disposed context and
-                        // may already hold a database-assigned Id. The method returns here, so the
-                        // shared outer save below is skipped.
+                        // On rollback the database-assigned Id is cleared, so a later save adds
+                        // the record as new again. The method returns here, so the shared outer
+                        // save below is skipped.
                         await tx.RollbackAsync();
+                        EditingEntity.Id = 0;
                         SetError($"Kayıt hatası: {ex.Message}");
                         return;
                     }

@@ -277,7 +277,7 @@ namespace CYRIVIA.Desktop.ViewModels.Finance
                 query = query.Where(t => t.TransactionDate >= FilterStartDate.Value);
 
             if (FilterEndDate.HasValue)
-                query = query.Where(t => t.TransactionDate <= FilterEndDate.Value);
+                query = query.Where(t => t.TransactionDate < FilterEndDate.Value.Date.AddDays(1));
 
             if (!string.IsNullOrWhiteSpace(SelectedReconcileStatus))
             {

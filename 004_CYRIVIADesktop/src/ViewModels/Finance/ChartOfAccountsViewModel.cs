@@ -376,6 +376,7 @@ namespace CYRIVIA.Desktop.ViewModels.Finance
                 Nature = source.Nature,
                 Category = source.Category,
                 AllowPosting = source.AllowPosting,
+                HasChildren = source.HasChildren,
                 CurrencyId = source.CurrencyId,
                 IsMultiCurrency = source.IsMultiCurrency,
                 RequiresCostCenter = source.RequiresCostCenter,

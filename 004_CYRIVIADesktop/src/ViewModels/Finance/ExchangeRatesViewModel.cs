@@ -126,7 +126,8 @@ public partial class ExchangeRatesViewModel : PageViewModel
                         e.RateDate = r.RateDate;
                         e.Source = r.Source;
                         e.IsActive = r.IsActive;
-                        e.ModifiedDate = DateTime.UtcNow;
+                        if (ctx.Entry(e).State == EntityState.Modified)
+                            e.ModifiedDate = DateTime.UtcNow;
                     }
                 }
             }

@@ -325,14 +325,13 @@ public partial class ExpenseVouchersViewModel : ModernListPageViewModel<JournalE
 
         if (FilterStartDate.HasValue)
         {
-            // The end date is compared including its time part. A date-only end value at midnight
-            // leaves out entries made later that same day.
             query = query.Where(j => j.EntryDate >= FilterStartDate.Value);
         }
 
         if (FilterEndDate.HasValue)
         {
-            query = query.Where(j => j.EntryDate <= FilterEndDate.Value);
+            // The end day is included whole, so entries made later that same day still match.
+            query = query.Where(j => j.EntryDate < FilterEndDate.Value.Date.AddDays(1));
         }
 
         return query;
@@ -451,6 +450,8 @@ public partial class ExpenseVouchersViewModel : ModernListPageViewModel<JournalE
                 CurrencyId = d.CurrencyId,
                 ExchangeRate = d.ExchangeRate,
                 CostCenterId = d.CostCenterId,
+                SupplierId = d.SupplierId,
+                CustomerId = d.CustomerId,
                 Description = d.Description,
                 IsActive = d.IsActive
             }).OrderBy(d => d.LineNumber));
@@ -789,6 +790,8 @@ public partial class ExpenseVouchersViewModel : ModernListPageViewModel<JournalE
                             CurrencyId = detail.CurrencyId,
                             ExchangeRate = detail.ExchangeRate,
                             CostCenterId = detail.CostCenterId,
+                            SupplierId = detail.SupplierId,
+                            CustomerId = detail.CustomerId,
                             Description = detail.Description,
                             IsActive = true
                         });

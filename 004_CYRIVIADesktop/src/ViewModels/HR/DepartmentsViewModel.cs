@@ -90,7 +90,7 @@ public partial class DepartmentsViewModel : PageViewModel
             {
                 // Both sides are lowered, so the match ignores case. Whitespace-only text applies
                 // no filter.
-                var search = SearchText.ToLower();
+                var search = SearchText.ToLowerInvariant();
                 query = query.Where(d =>
                     d.DepartmentCode.ToLower().Contains(search) ||
                     d.DepartmentName.ToLower().Contains(search));

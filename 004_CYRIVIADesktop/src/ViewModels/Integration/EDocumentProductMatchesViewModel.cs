@@ -231,7 +231,8 @@ namespace CYRIVIA.Desktop.ViewModels.Integration
                     e.ModifiedDate = System.DateTime.UtcNow;
                     await ctx.SaveChangesAsync();
                 }
-                await LoadDataAsync();
+                _all.Remove(row);
+                Matches.Remove(row);
             }
             catch (Exception ex)
             {

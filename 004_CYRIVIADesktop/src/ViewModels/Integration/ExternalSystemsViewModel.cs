@@ -76,7 +76,7 @@ public partial class ExternalSystemsViewModel : PageViewModel
         {
             // The term is lowered here and each column is lowered in the query, so matching
             // ignores case whatever the database collation is.
-            var searchLower = SearchText.ToLower();
+            var searchLower = SearchText.ToLowerInvariant();
             query = query.Where(s =>
                 s.SystemName.ToLower().Contains(searchLower) ||
                 s.SystemCode.ToLower().Contains(searchLower) ||

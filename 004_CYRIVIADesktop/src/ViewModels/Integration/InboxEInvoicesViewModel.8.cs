@@ -53,7 +53,7 @@ public partial class InboxEInvoicesViewModel : PageViewModel
                 var opts = new List<LineUnitOption> { new() { Label = line.BaseUnitName, Multiplier = 1m, IsBase = true } };
                 if (convs.TryGetValue(line.MatchedProductId!.Value, out var clist))
                 {
-                    foreach (var c in clist.Where(c => c.FromUnitId == baseUnitId))
+                    foreach (var c in clist.Where(c => c.ToUnitId == baseUnitId && c.FromUnitId != baseUnitId))
                     {
                         var uName = unitNames.TryGetValue(c.FromUnitId, out var un) ? un : "Birim";
                         // Multipliers within 0.0001 count as the same option; e.g. factors 12 and

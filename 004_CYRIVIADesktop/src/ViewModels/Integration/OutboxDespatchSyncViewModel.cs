@@ -466,8 +466,8 @@ public partial class OutboxDespatchSyncViewModel : PageViewModel
 
             // Counters are recomputed after the rows changed above, so skipped, imported and
             // matched transfer rows move from missing to matched.
-            MatchedCount = SyncItems.Count(i => i.ExistsInLocal);
-            MissingCount = SyncItems.Count(i => !i.ExistsInLocal);
+            MatchedCount = _hamKayitlar.Count(i => i.ExistsInLocal);
+            MissingCount = _hamKayitlar.Count(i => !i.ExistsInLocal);
             UpdateSelectedCount();
 
             var msgParts = new List<string>();
@@ -591,6 +591,7 @@ public partial class OutboxDespatchSyncViewModel : PageViewModel
     private int _transferMatchedCount;
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(CanCreateTransfer))]
     private int _transferUnmatchedCount;
 
     [ObservableProperty]
@@ -897,8 +898,8 @@ public partial class OutboxDespatchSyncViewModel : PageViewModel
     /// </summary>
     private void RefreshMatchCounts()
     {
-        MatchedCount = SyncItems.Count(i => i.ExistsInLocal);
-        MissingCount = SyncItems.Count(i => !i.ExistsInLocal);
+        MatchedCount = _hamKayitlar.Count(i => i.ExistsInLocal);
+        MissingCount = _hamKayitlar.Count(i => !i.ExistsInLocal);
         UpdateSelectedCount();
     }
 }

@@ -102,6 +102,12 @@ public partial class SyncJobsViewModel : PageViewModel
             if (SelectedSystemId.HasValue)
                 query = query.Where(j => j.ExternalSystemId == SelectedSystemId.Value);
 
+            if (!string.IsNullOrWhiteSpace(SearchText))
+            {
+                var search = SearchText.Trim();
+                query = query.Where(j => j.JobCode.Contains(search) || j.JobName.Contains(search));
+            }
+
             var dbJobs = await query
                 .OrderByDescending(j => j.LastRunDate)
                 .ThenBy(j => j.JobCode)
@@ -192,8 +198,7 @@ public partial class SyncJobsViewModel : PageViewModel
     [RelayCommand]
     private async Task ClearFiltersAsync()
     {
-        // SearchText is cleared, but LoadDataAsync does not apply it to the query. Only status and
-        // system actually filter the list.
+        // SearchText, status and system are all cleared before the list is reloaded.
         SearchText = string.Empty;
         SelectedStatus = null;
         SelectedSystemId = null;

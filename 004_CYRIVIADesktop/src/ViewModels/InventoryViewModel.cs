@@ -12,7 +12,7 @@ public partial class InventoryViewModel : BaseViewModel
 {
     /// <summary>
     /// All queries of this view model share one context instance, so the two loads started from the
-    /// constructor may overlap on it.
+    /// constructor run one after the other on it.
     /// </summary>
     private readonly CyriviaDbContext _context;
 
@@ -33,10 +33,15 @@ public partial class InventoryViewModel : BaseViewModel
         _context = context;
         Title = "Stok Yönetimi";
 
-        // These calls are not awaited, so the constructor returns before either load finishes, and
+        // This call is not awaited, so the constructor returns before either load finishes, and
         // any error is only reported through SetError.
-        LoadInventory();
-        LoadExpiryAlerts();
+        _ = LoadInitialAsync();
+    }
+
+    private async Task LoadInitialAsync()
+    {
+        await LoadInventory();
+        await LoadExpiryAlerts();
     }
 
     [RelayCommand]

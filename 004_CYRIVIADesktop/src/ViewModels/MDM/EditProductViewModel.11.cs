@@ -207,6 +207,8 @@ public partial class EditProductViewModel : PageViewModel
                         masterToSet = null; // var olmayan kaydı bağlama
                     else if (master.MasterProductId.HasValue)
                         masterToSet = master.MasterProductId;
+                    if (!IsNewRecord && masterToSet == EditingProductId)
+                        masterToSet = null;
                 }
             }
             product.MasterProductId = masterToSet;

@@ -302,8 +302,14 @@ public partial class ProductListManagementViewModel : PageViewModel
                 // still closes and data reloads.
                 if (existing != null)
                 {
-                    // Edits do not repeat the duplicate-code check done on create, so a changed
-                    // code is written as entered after trimming.
+                    // Edits repeat the duplicate-code check done on create, excluding the edited
+                    // list itself; the code is written as entered after trimming.
+                    if (await context.CustomerProductLists.AnyAsync(pl => pl.Id != SelectedList.Id && pl.Code == NewListCode.Trim() && !pl.IsDeleted))
+                    {
+                        SetError($"'{NewListCode}' kodu zaten kullanılıyor!");
+                        return;
+                    }
+
                     existing.Code = NewListCode.Trim();
                     existing.Name = NewListName.Trim();
                     existing.Description = NewListDescription?.Trim();
@@ -427,36 +433,60 @@ public partial class ProductListManagementViewModel : PageViewModel
     {
         if (SelectedList == null) return;
 
-        // Zaten listede olmayan ürünleri yükle
-        await using var context = await _contextFactory.CreateDbContextAsync();
+        try
+        {
+            // Zaten listede olmayan ürünleri yükle
+            await using var context = await _contextFactory.CreateDbContextAsync();
 
-        // Product ids already in the list are fetched first so the product query can exclude them
-        // with an IN clause.
-        var existingProductIds = await context.CustomerProductListItems
-            .Where(i => i.ProductListId == SelectedList.Id && !i.IsDeleted)
-            .Select(i => i.ProductId)
-            .ToListAsync();
+            // Product ids already in the list are fetched first so the product query can exclude them
+            // with an IN clause.
+            var existingProductIds = await context.CustomerProductListItems
+                .Where(i => i.ProductListId == SelectedList.Id && !i.IsDeleted)
+                .Select(i => i.ProductId)
+                .ToListAsync();
 
-        var products = await context.Products
-            .Where(p => p.IsActive && !p.IsDeleted && !existingProductIds.Contains(p.Id))
-            .OrderBy(p => p.ProductName)
-            .AsNoTracking()
-            .ToListAsync();
+            var products = await context.Products
+                .Where(p => p.IsActive && !p.IsDeleted && !existingProductIds.Contains(p.Id))
+                .OrderBy(p => p.ProductName)
+                .AsNoTracking()
+                .ToListAsync();
 
-        AvailableProducts = new ObservableCollection<Product>(products);
-        SelectedProduct = null;
-        ProductSearchText = string.Empty;
-        SelectedCategoryFilter = null;
-        ShowAddProductPanel = true;
-        ShowCreateListPanel = false;
+            AvailableProducts = new ObservableCollection<Product>(products);
+            SelectedProduct = null;
+            ProductSearchText = string.Empty;
+            SelectedCategoryFilter = null;
+            ShowAddProductPanel = true;
+            ShowCreateListPanel = false;
+        }
+        catch (Exception ex)
+        {
+            SetError("Ürünler yüklenirken hata: " + ex.GetBaseException().Message);
+        }
     }
 
     [RelayCommand]
     private async Task SearchProductsAsync()
     {
         // Refreshing the search reloads the whole available set; the search text and category
-        // filter are reset by ShowAddProductAsync.
+        // filter, which ShowAddProductAsync resets, are then restored and applied.
+        var search = ProductSearchText;
+        var category = SelectedCategoryFilter;
         await ShowAddProductAsync();
+        ProductSearchText = search;
+        SelectedCategoryFilter = category;
+
+        IEnumerable<Product> filtered = AvailableProducts;
+        if (!string.IsNullOrWhiteSpace(search))
+        {
+            var normalized = CYRIVIA.Shared.Helpers.TurkishSearch.Normalize(search.Trim());
+            filtered = filtered.Where(p =>
+                CYRIVIA.Shared.Helpers.TurkishSearch.NormalizedContains(p.ProductCode, normalized) ||
+                CYRIVIA.Shared.Helpers.TurkishSearch.NormalizedContains(p.ProductName, normalized));
+        }
+        if (category != null)
+            filtered = filtered.Where(p => p.CategoryId == category.Id);
+
+        AvailableProducts = new ObservableCollection<Product>(filtered);
     }
 
     [RelayCommand]

@@ -275,7 +275,22 @@ public partial class CreateEditRoutingViewModel : PageViewModel, INavigationGuar
                 Routing routing;
                 if (EditingRouting.Id == 0)
                 {
-                    routing = EditingRouting;
+                    // A separate instance is inserted so a rolled-back attempt leaves no Id on
+                    // EditingRouting and a retry still takes the insert path.
+                    routing = new Routing
+                    {
+                        Code = EditingRouting.Code,
+                        Name = EditingRouting.Name,
+                        Description = EditingRouting.Description,
+                        ProductId = EditingRouting.ProductId,
+                        Version = EditingRouting.Version,
+                        ValidFrom = EditingRouting.ValidFrom,
+                        ValidTo = EditingRouting.ValidTo,
+                        Status = EditingRouting.Status,
+                        BOMId = EditingRouting.BOMId,
+                        Notes = EditingRouting.Notes,
+                        IsActive = EditingRouting.IsActive
+                    };
                     routing.CreatedDate = DateTime.Now;
                     ctx.Routings.Add(routing);
                 }

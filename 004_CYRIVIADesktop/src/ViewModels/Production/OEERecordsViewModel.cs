@@ -184,6 +184,10 @@ public partial class OEERecordsViewModel : PageViewModel
             CurrentPage = 1; // Reset to first page when filters change
             await LoadRecordsAsync();
         }
+        catch (Exception ex)
+        {
+            SetError($"Veriler yüklenirken hata: {ex.Message}");
+        }
         finally
         {
             IsLoading = false;
@@ -196,6 +200,10 @@ public partial class OEERecordsViewModel : PageViewModel
         {
             IsLoading = true;
             await LoadRecordsAsync();
+        }
+        catch (Exception ex)
+        {
+            SetError($"Veriler yüklenirken hata: {ex.Message}");
         }
         finally
         {

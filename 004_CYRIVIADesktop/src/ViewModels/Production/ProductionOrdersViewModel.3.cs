@@ -101,6 +101,7 @@ public partial class ProductionOrdersViewModel : PageViewModel
                 .AsNoTracking()
                 .Where(c => finalIds.Contains(c.ProductId)
                             && c.CostType == CostType.Standard
+                            && c.EffectiveDate <= today
                             && (c.ExpiryDate == null || c.ExpiryDate >= today))
                 .OrderByDescending(c => c.EffectiveDate)
                 .Select(c => new { c.ProductId, c.UnitCost })

@@ -178,7 +178,7 @@ public partial class RoutingsViewModel : PageViewModel
             .CountAsync(o => o.Routing.IsActive);
         // AverageAsync throws on an empty sequence, so zero routings yields 0 instead.
         AverageLeadTime = TotalRoutings > 0
-            ? await activeRoutings.AverageAsync(r => r.TotalRunTime)
+            ? await activeRoutings.AverageAsync(r => r.TotalLeadTime)
             : 0;
     }
 

@@ -374,8 +374,8 @@ public partial class ShiftControlPanelViewModel : PageViewModel
                 MinLimit = p.MinTemperature ?? p.MinDuration,
                 MaxLimit = p.MaxTemperature ?? p.MaxDuration,
                 TargetValue = p.TargetTemperature ?? p.TargetDuration,
-                OlcumTipi = p.TargetTemperature != null || p.MinTemperature != null ? "Sıcaklık" : "Süre",
-                Birim = p.TargetTemperature != null || p.MinTemperature != null ? "°C" : "dk"
+                OlcumTipi = p.TargetTemperature != null || p.MinTemperature != null || p.MaxTemperature != null ? "Sıcaklık" : "Süre",
+                Birim = p.TargetTemperature != null || p.MinTemperature != null || p.MaxTemperature != null ? "°C" : "dk"
             };
         }));
 

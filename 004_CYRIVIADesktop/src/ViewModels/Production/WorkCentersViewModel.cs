@@ -256,8 +256,7 @@ public partial class WorkCentersViewModel : PageViewModel
 
         // Toplam sayıyı hesapla
         var totalCount = await query.CountAsync();
-        // TotalCenters holds the filtered count only until LoadStatisticsAsync runs, which sets it
-        // again from all active centers, so TotalPages reflects the later value.
+        // TotalCenters holds the filtered count, so TotalPages follows the active filters.
         TotalCenters = totalCount;
 
         // Sayfalama ve sıralama
@@ -278,7 +277,7 @@ public partial class WorkCentersViewModel : PageViewModel
             .Where(wc => wc.IsActive);
 
         // Toplam sayı
-        TotalCenters = await activeCenters.CountAsync();
+        var activeTotal = await activeCenters.CountAsync();
 
         // Durum bazında sayılar
         AvailableCount = await activeCenters
@@ -295,7 +294,7 @@ public partial class WorkCentersViewModel : PageViewModel
             .SumAsync(wc => wc.DailyCapacity);
 
         // Ortalama verimlilik
-        AverageEfficiency = TotalCenters > 0
+        AverageEfficiency = activeTotal > 0
             ? await activeCenters.AverageAsync(wc => wc.EfficiencyRate)
             : 0m;
     }

@@ -151,7 +151,7 @@ public partial class EditPurchaseOrderViewModel : PageViewModel, INavigationGuar
             ["OrderDate"] = OrderDate,
             ["RequestedDeliveryDate"] = RequestedDeliveryDate,
             ["DetailCount"] = EditingDetails.Count,
-            ["TotalAmount"] = OrderTotalAmount
+            ["TotalAmount"] = EditingDetails.Sum(d => d.OrderedQuantity * d.UnitPrice * (1 + d.TaxRate / 100m))
         };
     }
 
@@ -590,13 +590,13 @@ public partial class EditPurchaseOrderViewModel : PageViewModel, INavigationGuar
                 return;
             }
 
-            // Only the status is written. Pending header or line edits are not saved, and retaking
-            // the snapshot below means they no longer prompt on leave.
+            // Only the status is written. Pending header or line edits are not saved, so the
+            // snapshot is retaken only when there are none, and they still prompt on leave.
             order.Status = OrderStatus.Confirmed;
             await context.SaveChangesAsync();
 
             OrderStatus = OrderStatus.Confirmed;
-            _originalSnapshot = CreateSnapshot();
+            if (!HasUnsavedChanges()) _originalSnapshot = CreateSnapshot();
             SuccessMessage = "Sipariş onaylandı!";
 
             _ = Task.Delay(3000).ContinueWith(_ =>

@@ -82,15 +82,18 @@ namespace CYRIVIA.Desktop.ViewModels.Purchasing
                             // never matched.
                             foreach (var searchNum in new[] { inv.SupplierInvoiceNumber ?? "", inv.InvoiceNumber ?? "" }.Where(n => !string.IsNullOrEmpty(n)))
                             {
-                                // Matching is loose: an equal number ignoring case, or either
-                                // number containing the other. The containment checks are
-                                // case-sensitive, and the first hit in outbox-then-inbox order
-                                // wins, so a short number can link to an unrelated document.
+                                // An equal number ignoring case is preferred. Otherwise either
+                                // number containing the other is accepted only when exactly one
+                                // document matches that way; the containment checks are
+                                // case-sensitive.
+                                var containsCandidates = foundInvoices.Where(i =>
+                                    !string.IsNullOrEmpty(i.InvoiceNumber) &&
+                                    (i.InvoiceNumber.Contains(searchNum) ||
+                                     searchNum.Contains(i.InvoiceNumber))).ToList();
                                 match = foundInvoices.FirstOrDefault(i =>
                                     !string.IsNullOrEmpty(i.InvoiceNumber) &&
-                                    (i.InvoiceNumber.Equals(searchNum, StringComparison.OrdinalIgnoreCase) ||
-                                     i.InvoiceNumber.Contains(searchNum) ||
-                                     searchNum.Contains(i.InvoiceNumber)));
+                                    i.InvoiceNumber.Equals(searchNum, StringComparison.OrdinalIgnoreCase))
+                                    ?? (containsCandidates.Count == 1 ? containsCandidates[0] : null);
                                 // A hit without a UUID does not stop the search; the next
                                 // candidate number is tried.
                                 if (match?.Uuid != null)

@@ -513,7 +513,7 @@ public partial class PurchaseQuotationsViewModel : PageViewModel
             $"{SelectedQuotation.DisplayCompany} — {SelectedQuotation.QuotationNumber} " +
             $"({SelectedQuotation.GrandTotal:N2})\nSatıcıdan ne istiyorsunuz? (revizyon notu, satıcı görecek)",
             "Revizyon / İskonto İste", "",
-            "Örn: %10 iskonto bekliyoruz / teslim 3 güne inmeli", isNumeric: true, isMultiline: true)
+            "Örn: %10 iskonto bekliyoruz / teslim 3 güne inmeli", isMultiline: true)
         { Owner = System.Windows.Application.Current?.MainWindow };
 
         if (dialog.ShowDialog() != true || string.IsNullOrWhiteSpace(dialog.InputValue)) return;

@@ -120,7 +120,7 @@ public partial class QuotationComparisonViewModel : PageViewModel
                 // matches column index. A quote with no item for this line gets an empty cell.
                 foreach (var t in teklifler)
                 {
-                    var item = t.Items.FirstOrDefault(i => i.RequisitionDetailId == d.Id);
+                    var item = t.Items.FirstOrDefault(i => i.RequisitionDetailId == d.Id && !i.IsDeleted);
                     satir.Hucreler.Add(new MatrisHucre
                     {
                         BirimFiyat = item?.UnitPrice,

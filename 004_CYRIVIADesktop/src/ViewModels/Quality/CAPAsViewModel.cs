@@ -218,6 +218,7 @@ public partial class CAPAsViewModel : PageViewModel
             NonConformanceId = SelectedItem.NonConformanceId,
             OpenDate = SelectedItem.OpenDate,
             TargetCloseDate = SelectedItem.TargetCloseDate,
+            ActualCloseDate = SelectedItem.ActualCloseDate,
             Priority = SelectedItem.Priority,
             ProblemDescription = SelectedItem.ProblemDescription,
             RootCause = SelectedItem.RootCause,

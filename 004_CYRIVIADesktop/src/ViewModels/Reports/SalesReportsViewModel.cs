@@ -131,27 +131,7 @@ public partial class SalesReportsViewModel : PageViewModel
 
     private async Task LoadReportDataAsync(CyriviaDbContext context)
     {
-        // The upper bound is EndDate plus one day, inclusive, so orders at any time on the end
-        // date are kept; an order stamped exactly midnight of the following day is also included.
-        var query = BaglamyaGoreSatisSiparisleri(context)
-            .Where(s => s.OrderDate >= StartDate && s.OrderDate <= EndDate.AddDays(1));
-
-        if (SelectedCustomerId.HasValue)
-        {
-            query = query.Where(s => s.CustomerId == SelectedCustomerId.Value);
-        }
-
-        if (SelectedProductId.HasValue)
-        {
-            query = query.Where(s => s.Details.Any(i => i.ProductId == SelectedProductId.Value));
-        }
-
-        if (!string.IsNullOrWhiteSpace(SearchText))
-        {
-            query = query.Where(s =>
-                s.OrderNumber.Contains(SearchText) ||
-                (s.Customer!.CompanyName != null && s.Customer.CompanyName.Contains(SearchText)));
-        }
+        var query = FiltreliSatisSiparisleri(context);
 
         // Any leading filter must be built before this projection, which runs as one database
         // query; nullable sums let an order whose items carry no value fall back to zero.
@@ -176,15 +156,9 @@ public partial class SalesReportsViewModel : PageViewModel
 
     private async Task LoadStatisticsAsync(CyriviaDbContext context)
     {
-        // This query repeats the date and customer filters of the report list but not the product
-        // or search filters, so the totals can cover more orders than the grid shows.
-        var query = BaglamyaGoreSatisSiparisleri(context)
-            .Where(s => s.OrderDate >= StartDate && s.OrderDate <= EndDate.AddDays(1));
-
-        if (SelectedCustomerId.HasValue)
-        {
-            query = query.Where(s => s.CustomerId == SelectedCustomerId.Value);
-        }
+        // The totals use the report list's date, customer, product and search filters, so they
+        // cover the same orders the grid shows.
+        var query = FiltreliSatisSiparisleri(context);
 
         TotalSalesAmount = await query.SumAsync(s => s.TotalAmount);
         // TotalSalesAmount and OrderCount come from separate round trips, so they are only
@@ -240,6 +214,33 @@ public partial class SalesReportsViewModel : PageViewModel
     public override string RequiredPermissionCode => "RPT.SALES.VIEW";
 
     /// <summary>Raporun kaynağı: silinmemiş, iptal edilmemiş satış siparişleri.</summary>
+    private IQueryable<SalesOrder> FiltreliSatisSiparisleri(CyriviaDbContext context)
+    {
+        // The upper bound is EndDate plus one day, exclusive, so orders at any time on the end
+        // date are kept; an order stamped exactly midnight of the following day is excluded.
+        var query = BaglamyaGoreSatisSiparisleri(context)
+            .Where(s => s.OrderDate >= StartDate && s.OrderDate < EndDate.AddDays(1));
+
+        if (SelectedCustomerId.HasValue)
+        {
+            query = query.Where(s => s.CustomerId == SelectedCustomerId.Value);
+        }
+
+        if (SelectedProductId.HasValue)
+        {
+            query = query.Where(s => s.Details.Any(i => i.ProductId == SelectedProductId.Value));
+        }
+
+        if (!string.IsNullOrWhiteSpace(SearchText))
+        {
+            query = query.Where(s =>
+                s.OrderNumber.Contains(SearchText) ||
+                (s.Customer!.CompanyName != null && s.Customer.CompanyName.Contains(SearchText)));
+        }
+
+        return query;
+    }
+
     private static IQueryable<SalesOrder> BaglamyaGoreSatisSiparisleri(CyriviaDbContext context)
         => context.SalesOrders.AsNoTracking().Where(s => !s.IsDeleted && s.Status != CYRIVIA.Domain.Enums.OrderStatus.Cancelled);
 }

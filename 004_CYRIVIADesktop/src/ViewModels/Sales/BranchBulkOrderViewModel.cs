@@ -155,6 +155,7 @@ public partial class BranchBulkOrderViewModel : PageViewModel
             IsLoading = true;
             ClearError();
             var branches = await _bulkService.GetCustomerBranchesAsync(value.Id);
+            if (!ReferenceEquals(SelectedCustomer, value)) return;
             // Only the fields the grid needs are kept. The rows are rebuilt from this list, so it
             // must be filled before RebuildRows.
             _branchCache = branches.Select(b => new BranchCacheItem(b.Id, b.CompanyName, b.PartnerCode, b.ShippingAddressId)).ToList();

@@ -121,9 +121,10 @@ public partial class CreateDeliveryNoteViewModel : PageViewModel, INavigationGua
                         for (var attempt = 0; attempt < 10 && !numberAvailable; attempt++)
                         {
                             currentNumber += sequence.IncrementBy;
-                            // Retries always go through FormatCodeSequenceNumber, whichever format
-                            // produced the first candidate.
-                            assignedNumber = FormatCodeSequenceNumber(sequence, currentNumber);
+                            // Retries use the same format that produced the first candidate.
+                            assignedNumber = sequence.Prefix == null && !sequence.IncludeYear && !sequence.IncludeMonth
+                                ? $"IRS-{DateTime.Now.Year}-{currentNumber.ToString().PadLeft(sequence.NumberLength, '0')}"
+                                : FormatCodeSequenceNumber(sequence, currentNumber);
                             numberAvailable = !await context.DeliveryNotes.AnyAsync(d => d.DeliveryNoteNumber == assignedNumber);
                         }
                     }

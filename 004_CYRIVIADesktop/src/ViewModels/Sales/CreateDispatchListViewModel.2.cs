@@ -267,6 +267,17 @@ public partial class CreateDispatchListViewModel : PageViewModel
             AllCities = new ObservableCollection<CityLookup>(cities);
         }
 
+        EditAddressLine = "";
+        EditAddressLine2 = "";
+        EditNeighborhood = "";
+        EditStreetName = "";
+        EditBuildingName = "";
+        EditBuildingNumber = "";
+        EditPostalCode = "";
+        EditCoordinates = "";
+        EditCity = null;
+        await LoadDistrictsAsync(0);
+
         if (order.ShippingAddressId != null)
         {
             using var context = await _contextFactory.CreateDbContextAsync();
@@ -304,6 +315,10 @@ public partial class CreateDispatchListViewModel : PageViewModel
                 {
                     await LoadDistrictsAsync(addr.CityId.Value);
                     EditDistrict = EditDistricts.FirstOrDefault(d => d.Id == addr.DistrictId.Value);
+                }
+                else
+                {
+                    EditDistrict = null;
                 }
             }
         }

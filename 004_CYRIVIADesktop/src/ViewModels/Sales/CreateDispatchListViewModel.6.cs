@@ -209,6 +209,7 @@ public partial class CreateDispatchListViewModel : PageViewModel
         try
         {
             using CyriviaDbContext context = await _dbFactory.CreateDbContextAsync();
+            await using var transaction = await context.Database.BeginTransactionAsync();
             string prefix = DUUSs.GetPrefix();
             // The next number is the current maximum plus one, or 1 when the table is empty. Two
             // saves running at the same time can read the same maximum.
@@ -261,9 +262,10 @@ public partial class CreateDispatchListViewModel : PageViewModel
                 so.UpdatedByByUserId = Injector.WorkingUser.Id;
             }
             context.Set<SalesOrder>().UpdateRange(orders);
-            // There are three separate SaveChanges calls with no transaction, so a failure here
-            // leaves the list and its orders saved while the sales orders keep their old status.
+            // There are three separate SaveChanges calls inside one transaction, so a failure here
+            // rolls back the list and its orders along with the sales order changes.
             await context.SaveChangesAsync();
+            await transaction.CommitAsync();
             Sayi++;
             // The message adds the prefix once more to QRCode, which already holds the doubled
             // prefix.

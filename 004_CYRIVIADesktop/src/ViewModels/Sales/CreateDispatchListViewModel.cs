@@ -175,6 +175,7 @@ namespace CYRIVIA.Desktop.ViewModels.Sales
                     SelectedVehicle.Capacity = EditVCapacity;
                     SelectedVehicle.CapacityPallets = EditVCapacityPallets;
                     SelectedVehicle.IsRefrigerated = EditVRefrigerated;
+                    SelectedVehicle.Notes = vehicle.Notes;
                     // The capacity fields must be set before RecalculateCapacity, because the
                     // fill, remaining and over-capacity values read them.
                     VehicleCapacityM3 = EditVCapacity;

@@ -328,6 +328,10 @@ public partial class CreateSalesInvoiceViewModel : PageViewModel, INavigationGua
                         line.LotNumber = lot.LotNumber;
                         line.ExpiryDate = lot.ExpiryDate;
                     }
+                    else if (line.LotAllocations.Count > 1)
+                    {
+                        line.LotAllocations = new ObservableCollection<LotAllocationDto>();
+                    }
                     line.Recalculate();
                 }
                 else

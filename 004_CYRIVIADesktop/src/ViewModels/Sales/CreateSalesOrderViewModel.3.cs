@@ -136,9 +136,9 @@ public partial class CreateSalesOrderViewModel : PageViewModel, INavigationGuard
 
             // Line calculations
             var lineTotal = finalPrice * Quantity;
-            // Cart lines always use 20% tax, whatever the product's own tax rate; 90 × 2 = 180 net
+            // Cart lines use the product's own tax rate, defaulting to 20%; at 20%, 90 × 2 = 180 net
             // gives 36 tax and 216 gross.
-            const decimal taxRate = 20m;
+            var taxRate = resolvedItem?.TaxRate ?? (decimal)(SelectedProduct.Tax?.Rate ?? 20);
             var taxAmount = lineTotal * (taxRate / 100m);
             var lineTotalWithTax = lineTotal + taxAmount;
 

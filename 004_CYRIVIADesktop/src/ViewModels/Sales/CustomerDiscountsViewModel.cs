@@ -18,6 +18,7 @@ public partial class CustomerDiscountsViewModel : PageViewModel
     private readonly IDbContextFactory<CyriviaDbContext> _dbContextFactory;
     private readonly CYRIVIA.Desktop.Services.INavigationContext? _navigationContext;
     private int? _navigationCustomerId;
+    private CustomerDiscount? _editingDiscount;
 
     public override string? RequiredPermissionCode => "SALES.DISCOUNTS.VIEW";
 
@@ -508,10 +509,11 @@ public partial class CustomerDiscountsViewModel : PageViewModel
 
             // Tablodaki en yüksek kademe sayısını belirle
             MaxTierCount = list.Count > 0
-                ? list.Max(d => 
-                    (d.Discount1Percentage > 0 ? 1 : 0) + 
-                    (d.Discount2Percentage > 0 ? 1 : 0) + 
-                    (d.Discount3Percentage > 0 ? 1 : 0))
+                ? list.Max(d => Math.Max(
+                    d.Tiers.Count(t => !t.IsDeleted),
+                    d.Discount3Percentage > 0 ? 3 :
+                    d.Discount2Percentage > 0 ? 2 :
+                    d.Discount1Percentage > 0 ? 1 : 0))
                 : 1;
             // A list whose discounts all have zero percentages would give 0 here, so at least one
             // discount column always stays visible.
@@ -578,6 +580,8 @@ public partial class CustomerDiscountsViewModel : PageViewModel
                 return;
             }
 
+            _editingDiscount = discount;
+
             // Formu doldur
             EditingDiscountType = discount.DiscountType;
             EditingProductId = discount.ProductId;
@@ -630,6 +634,10 @@ public partial class CustomerDiscountsViewModel : PageViewModel
             SuccessMessage = null;
             ErrorMessage = null;
             RecalculatePreview();
+        }
+        catch (Exception ex)
+        {
+            ErrorMessage = $"İskonto yüklenirken hata oluştu: {ex.Message}";
         }
         finally
         {
@@ -725,9 +733,10 @@ public partial class CustomerDiscountsViewModel : PageViewModel
             }
             else
             {
+                var editingDiscountId = _editingDiscount?.Id;
                 var discount = await context.Set<CustomerDiscount>()
                     .Include(d => d.Tiers)
-                    .Where(d => d.Id == SelectedDiscount!.Id)
+                    .Where(d => d.Id == editingDiscountId)
                     .FirstOrDefaultAsync();
 
                 if (discount == null) { ErrorMessage = "Kayıt bulunamadı!"; return; }

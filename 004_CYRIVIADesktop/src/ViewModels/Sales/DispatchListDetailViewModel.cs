@@ -305,6 +305,7 @@ public partial class DispatchListDetailViewModel : PageViewModel
         // The HasCoordinates filter above ensures both latitude and longitude are set here.
         points.AddRange(duraklar.Select(p => new RouteWaypoint(p.Latitude!.Value, p.Longitude!.Value, p.CustomerName)));
         if (points.Count < 2) return;
+        if (ReturnToDepot) points.Add(new(DepotLatitude, DepotLongitude, DepotName));
 
         var route = await _geocodingService.ComputeRouteAsync(points);
         string kaynak;
@@ -320,11 +321,9 @@ public partial class DispatchListDetailViewModel : PageViewModel
         {
             // Gerçek yol servisi yanıt vermedi: kuş uçuşu mesafe, ~40 km/sa ile süre tahmini.
             double toplam = 0;
-            // Sum the straight-line legs in list order, starting at the depot.
+            // Sum the straight-line legs in list order, starting at the depot. With ReturnToDepot
+            // the depot is also the last point, so the closing leg is included.
             for (int i = 1; i < points.Count; i++) toplam += Haversine(points[i - 1], points[i]);
-            // The closing leg from the last stop back to the depot (points[0]) is added only when
-            // ReturnToDepot is set.
-            if (ReturnToDepot && points.Count > 1) toplam += Haversine(points[^1], points[0]);
             TotalRouteDistance = Math.Round(toplam, 1);
             // Fallback speed is 40 km/h, so 30 km gives 30 / 40 * 60 = 45 minutes.
             SureyiYaz(toplam / 40.0 * 60.0);
@@ -422,8 +421,9 @@ public partial class DispatchListDetailViewModel : PageViewModel
                 Latitude = p.Latitude, Longitude = p.Longitude
             }).ToList();
             var optimized = svc.OptimizeRoute(routePoints, DepotLatitude, DepotLongitude);
-            // Map the optimised keys back to the existing stop objects by StopKey.
-            var ordered = optimized.Select(r => RoutePoints.First(p => p.StopKey == r.Key)).ToList();
+            // Map the optimised points back to the existing stop objects by position, since
+            // several stops can share a StopKey.
+            var ordered = optimized.Select(r => list[routePoints.IndexOf(r)]).ToList();
             // Stops without coordinates keep their relative order at the end.
             ordered.AddRange(RoutePoints.Where(p => !p.HasCoordinates)); // koordinatsızlar sonda
 

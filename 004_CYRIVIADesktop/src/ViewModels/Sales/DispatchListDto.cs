@@ -277,10 +277,14 @@ public partial class PoolLineItem : ObservableObject
         // The count is at least one case, and at most PlannableCases when that is above zero.
         // Example: 25 units at 12 per case rounds up to 3 cases; with only 2 plannable cases it
         // becomes 2.
-        AssignedCases = Math.Min(Math.Max(koli, 1), PlannableCases > 0 ? PlannableCases : koli);
-        _duzenlemeKoli = AssignedCases;
+        var hedef = Math.Min(Math.Max(koli, 1), PlannableCases > 0 ? PlannableCases : koli);
+        _duzenlemeKoli = hedef;
         _duzenlemeMiktari = miktar;
+        var onceki = AssignedCases;
+        AssignedCases = hedef;
+        _duzenlemeKoli = AssignedCases;
         OnPropertyChanged(nameof(AssignedQuantity));
+        if (AssignedCases == onceki) AtamaDegisti?.Invoke(this);
     }
 
     // Atanan miktar: düzenleyiciden gelen miktar aynı koli sayısına

@@ -232,7 +232,7 @@ public partial class DispatchWorkbenchViewModel : PageViewModel, INavigationGuar
 
             // The edit path replaces the vehicle, driver, date and lines all at once, and returns
             // before the basket is reset or the pool is refreshed, so the editor stays open.
-            // Confirming is never applied here, even when ConfirmPlanAsync started the save.
+            // When ConfirmPlanAsync started the save, a Draft list is also confirmed here.
             if (IsEditMode && _editListId is { } editListId)
             {
                 // Düzenleme yolu: mevcut listenin araç/şoför/tarih + kalemleri toptan yerine konur; durum korunur.
@@ -262,6 +262,14 @@ public partial class DispatchWorkbenchViewModel : PageViewModel, INavigationGuar
 
                 _kaydedildi = true;
                 _eksikBilgiOnayli = false;
+                if (onayla && EditStatusText == DispatchListStatus.Draft.GetDescription())
+                {
+                    var onaySonuc = await servis.ConfirmAsync(editListId, _mainViewModel.CurrentUserId.GetValueOrDefault());
+                    if (!onaySonuc.IsSuccess) { SetError($"Liste güncellendi ancak onaylanamadı (Taslak kaldı): {onaySonuc.ErrorMessage}"); return; }
+                    EditStatusText = DispatchListStatus.Confirmed.GetDescription();
+                    SetSuccess($"Çıkış listesi güncellendi ve onaylandı: {EditDispatchNumber}");
+                    return;
+                }
                 SetSuccess($"Çıkış listesi güncellendi: {EditDispatchNumber} — mevcut durum korundu ({EditStatusText}).");
                 return;
             }

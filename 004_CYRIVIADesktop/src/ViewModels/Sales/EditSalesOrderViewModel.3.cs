@@ -65,13 +65,17 @@ public partial class EditSalesOrderViewModel
             if (invoiceIds.Count > 0)
             {
                 // E-invoices are loaded only when there is at least one invoice. If there is none,
-                // RelatedEInvoices keeps its previous contents and is not cleared.
+                // RelatedEInvoices is reset to an empty collection.
                 var eInvoices = await context.EInvoices
                     .Where(ei => ei.InvoiceId != null && invoiceIds.Contains(ei.InvoiceId.Value) && !ei.IsDeleted)
                     .OrderByDescending(ei => ei.InvoiceDate)
                     .AsNoTracking()
                     .ToListAsync();
                 RelatedEInvoices = new ObservableCollection<EInvoice>(eInvoices);
+            }
+            else
+            {
+                RelatedEInvoices = new ObservableCollection<EInvoice>();
             }
 
             // E-İrsaliyeler
@@ -84,6 +88,10 @@ public partial class EditSalesOrderViewModel
                     .AsNoTracking()
                     .ToListAsync();
                 RelatedEDeliveryNotes = new ObservableCollection<EDeliveryNote>(eDeliveryNotes);
+            }
+            else
+            {
+                RelatedEDeliveryNotes = new ObservableCollection<EDeliveryNote>();
             }
 
             // Ödemeler/Tahsilatlar (fatura numaralarıyla eşleştir)
@@ -102,12 +110,16 @@ public partial class EditSalesOrderViewModel
                     .ToListAsync();
                 RelatedTransactions = new ObservableCollection<CurrentAccountTransaction>(transactions);
             }
+            else
+            {
+                RelatedTransactions = new ObservableCollection<CurrentAccountTransaction>();
+            }
 
             // === GÖRSEL ZİNCİR (S7) ===
             HasDeliveryStep = deliveryNotes.Count > 0;
             HasInvoiceStep = invoices.Count > 0;
             // These three use the Related* collections, not local lists. If the queries above were
-            // skipped, values left from an earlier load still count here.
+            // skipped, those collections were reset to empty.
             HasEInvoiceStep = RelatedEInvoices.Count > 0;
             HasPaymentStep = RelatedTransactions.Any(t => t.CreditAmount > 0);
 

@@ -173,11 +173,12 @@ namespace CYRIVIA.Desktop.ViewModels.Sales
                 if (detail.ExtraQuantity < 0)
                     detail.ExtraQuantity = 0;
 
-                // A zero tax rate is treated as not set, so a line that was truly saved at 0% is
-                // given the product's rate or 20% here. Its amounts are then recomputed from a
+                // A zero tax rate on a line with no stored gross total is treated as not set, so
+                // that line is given the product's rate or 20% here, while a line saved at 0% with
+                // its amounts keeps them. Its amounts are then recomputed from a
                 // single flat discount. For example, 10 × 50 at 10% gives a net of 450, tax of 90
                 // at 20%, and a gross of 540.
-                if (detail.TaxRate == 0)
+                if (detail.TaxRate == 0 && detail.LineTotalWithTax == 0)
                 {
                     var product = detail.Product ?? Products.FirstOrDefault(p => p.Id == detail.ProductId);
                     detail.TaxRate = product?.Tax?.Rate ?? 20m;

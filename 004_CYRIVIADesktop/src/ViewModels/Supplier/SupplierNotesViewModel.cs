@@ -166,6 +166,11 @@ public partial class SupplierNotesViewModel : PageViewModel
             {
                 query = query.Where(n => n.SupplierId == _navigationSupplierId.Value);
             }
+            else if (SelectedSupplier != null)
+            {
+                var selectedSupplierId = SelectedSupplier.Id;
+                query = query.Where(n => n.SupplierId == selectedSupplierId);
+            }
 
             // SearchText varsa uygula
             if (!string.IsNullOrWhiteSpace(SearchText))
@@ -384,9 +389,17 @@ public partial class SupplierNotesViewModel : PageViewModel
             }
             else
             {
-                // Update marks every column of the copy as modified, so every field copied above
-                // is written back.
-                context.SupplierNotes.Update(EditingEntity);
+                // Only the fields copied above are marked as modified, so the columns that were not
+                // copied keep their stored values.
+                context.SupplierNotes.Attach(EditingEntity);
+                var entry = context.Entry(EditingEntity);
+                entry.Property(n => n.SupplierId).IsModified = true;
+                entry.Property(n => n.Subject).IsModified = true;
+                entry.Property(n => n.Content).IsModified = true;
+                entry.Property(n => n.IsPrivate).IsModified = true;
+                entry.Property(n => n.ReminderDate).IsModified = true;
+                entry.Property(n => n.IsReminded).IsModified = true;
+                entry.Property(n => n.IsActive).IsModified = true;
                 SuccessMessage = "Not basariyla guncellendi.";
             }
 

@@ -230,7 +230,7 @@ namespace CYRIVIA.Desktop.ViewModels.SysAdmin
                 // This header has 11 columns, one for each value in the row format below.
                 sb.AppendLine($"Kategori,VALRETOR Adet,VALRETOR Borç,VALRETOR Alacak,CYRIVIA Adet,CYRIVIA Borç,CYRIVIA Alacak,Δ Adet,Δ Borç,Δ Alacak,Durum");
                 foreach (var c in Categories)
-                    sb.AppendLine($"\"{c.CategoryName}\",{c.ValretorCount},{c.ValretorDebit:F2},{c.ValretorCredit:F2},{c.CyriviaCount},{c.CyriviaDebit:F2},{c.CyriviaCredit:F2},{c.DeltaCount},{c.DeltaDebit:F2},{c.DeltaCredit:F2},{c.Status}");
+                    sb.AppendLine(FormattableString.Invariant($"\"{c.CategoryName}\",{c.ValretorCount},{c.ValretorDebit:F2},{c.ValretorCredit:F2},{c.CyriviaCount},{c.CyriviaDebit:F2},{c.CyriviaCredit:F2},{c.DeltaCount},{c.DeltaDebit:F2},{c.DeltaCredit:F2},{c.Status}"));
                 // Encoding.UTF8 writes a byte-order mark, which lets spreadsheet apps detect UTF-8
                 // for the Turkish and Δ characters.
                 await File.WriteAllTextAsync(path, sb.ToString(), System.Text.Encoding.UTF8);

@@ -255,6 +255,7 @@ public partial class SunucuYonetimiViewModel : PageViewModel
 
         // K2 — ilerleme: ~1 dk içinde bekçi alır; 5 sn'de bir yoklayıp sonucu göster (max 5 dk).
         var basladi = DateTime.UtcNow;
+        var yeniIstekGoruldu = false;
         // Polls every 5 s for up to 5 minutes, reloading only once SonIstek reaches a final state
         // ("tamam" or "hata"). A failed poll or a still-running state just waits for the next
         // round, so the loop ends by timeout at the latest.
@@ -263,9 +264,11 @@ public partial class SunucuYonetimiViewModel : PageViewModel
             await Task.Delay(5000);
             var env = await _api.GetAsync<SunucuYedekEnvanter>("api/v1/sunucu/yedekler");
             var son = env.Veri?.SonIstek;
-            // SonIstek is the most recent request; if it still holds a finished result from an
-            // earlier backup, the loop can stop on the first poll.
-            if (env.BasariliMi && son != null && (son.Durum == "tamam" || son.Durum == "hata"))
+            // SonIstek is the most recent request; a final state counts only after this request
+            // has been seen waiting or running, so an earlier backup's result is not reported.
+            if (env.BasariliMi && son != null && (son.Durum == "bekliyor" || son.Durum == "isleniyor"))
+                yeniIstekGoruldu = true;
+            if (yeniIstekGoruldu && env.BasariliMi && son != null && (son.Durum == "tamam" || son.Durum == "hata"))
             {
                 IslemSonucu = son.Durum == "tamam"
                     ? $"✓ Yedek alındı: {son.Dosya}"

@@ -119,8 +119,8 @@ public partial class DispatchPreparationViewModel : PageViewModel
     partial void OnSelectedDispatchChanged(DispatchListSummary? value)
     {
         // The returned task is discarded, so LoadPrepLinesAsync must catch its own exceptions.
-        // Switching quickly between lists can start loads that overlap, and whichever finishes
-        // last sets PrepLines.
+        // Switching quickly between lists can start loads that overlap; a load whose list is no
+        // longer selected does not set PrepLines.
         if (value != null)
             _ = LoadPrepLinesAsync(value.Id);
     }
@@ -144,6 +144,8 @@ public partial class DispatchPreparationViewModel : PageViewModel
                 .ThenBy(i => i.Customer.CompanyName)
                 .ThenBy(i => i.Product.ProductName)
                 .ToListAsync();
+
+            if (SelectedDispatch?.Id != dispatchListId) return;
 
             PrepLines = new ObservableCollection<PrepLineItem>(
                 items.Select(i => new PrepLineItem
@@ -175,6 +177,7 @@ public partial class DispatchPreparationViewModel : PageViewModel
             var dispatch = await context.DispatchLists
                 .AsNoTracking()
                 .FirstOrDefaultAsync(d => d.Id == dispatchListId);
+            if (SelectedDispatch?.Id != dispatchListId) return;
             if (dispatch != null)
             {
                 // WarehouseId comes from the dispatch list, not from each item, and every line

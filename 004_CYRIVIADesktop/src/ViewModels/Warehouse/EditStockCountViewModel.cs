@@ -27,6 +27,7 @@ public partial class EditStockCountViewModel : PageViewModel
     [ObservableProperty] private StockCount? _stockCount;
     [ObservableProperty] private ObservableCollection<StockCountDetail> _details = new();
     [ObservableProperty] private StockCountDetail? _selectedDetail;
+    private bool _lastSaveFailed;
 
     // Product search
     [ObservableProperty] private string _productSearchText = string.Empty;
@@ -171,7 +172,11 @@ public partial class EditStockCountViewModel : PageViewModel
                 .Where(il => il.ProductId == product.Id && il.WarehouseId == StockCount.WarehouseId && il.IsActive)
                 .SumAsync(il => il.Quantity);
         }
-        catch { }
+        catch (Exception ex)
+        {
+            SetError($"Sistem miktari alinirken hata: {ex.Message}");
+            return;
+        }
 
         // Line numbers continue from the highest existing one, not from the count, so gaps left by
         // other edits never produce duplicates. Example: lines 1, 2, 5 give 6.
@@ -288,6 +293,7 @@ public partial class EditStockCountViewModel : PageViewModel
     private async Task SaveAsync()
     {
         if (StockCount == null) return;
+        _lastSaveFailed = false;
         try
         {
             IsLoading = true;
@@ -297,7 +303,7 @@ public partial class EditStockCountViewModel : PageViewModel
             var sc = await context.StockCounts
                 .Include(s => s.Details)
                 .FirstOrDefaultAsync(s => s.Id == StockCountId);
-            if (sc == null) { SetError("Sayim bulunamadi!"); return; }
+            if (sc == null) { _lastSaveFailed = true; SetError("Sayim bulunamadi!"); return; }
 
             // Update main fields
             sc.Description = StockCount.Description;
@@ -331,6 +337,7 @@ public partial class EditStockCountViewModel : PageViewModel
         }
         catch (Exception ex)
         {
+            _lastSaveFailed = true;
             SetError($"Kayit sirasinda hata: {ex.Message}");
         }
         finally
@@ -376,6 +383,7 @@ public partial class EditStockCountViewModel : PageViewModel
             // IsLoading can drop to false before the status change below finishes. Saving first
             // keeps last-minute edits from being lost when the count leaves the editable states.
             await SaveAsync(); // Save current state first
+            if (_lastSaveFailed) return;
 
             using var context = await _contextFactory.CreateDbContextAsync();
             var sc = await context.StockCounts.FindAsync(StockCountId);
@@ -408,6 +416,7 @@ public partial class EditStockCountViewModel : PageViewModel
             // Same ordering as completion: persist the edited lines before the status moves to
             // Approved, after which CanEdit is false.
             await SaveAsync(); // Save current state
+            if (_lastSaveFailed) return;
 
             using var context = await _contextFactory.CreateDbContextAsync();
             var sc = await context.StockCounts.FindAsync(StockCountId);

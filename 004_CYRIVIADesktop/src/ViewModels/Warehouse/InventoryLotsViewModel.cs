@@ -577,7 +577,7 @@ namespace CYRIVIA.Desktop.ViewModels.Warehouse
                         // The tag format must match the Tags that BuildMapAsync gives its shapes:
                         // "aisle|rack" for racks, "LOC|id" for cells without coordinates.
                         // Otherwise SelectMapCellAsync cannot reopen the same cell.
-                        tag = !string.IsNullOrEmpty(kaynakRaf.Aisle) && kaynakRaf.RackNumber is not null
+                        tag = !string.IsNullOrEmpty(kaynakRaf.Aisle) && kaynakRaf.RackNumber is not null && kaynakRaf.Floor is not null
                             ? $"{kaynakRaf.Aisle}|{kaynakRaf.RackNumber.Value}" : $"LOC|{currentLocId.Value}";
                     }
                 }
@@ -907,9 +907,9 @@ namespace CYRIVIA.Desktop.ViewModels.Warehouse
                     if (i + 2 < aisles.Count) top += 35;
                 }
 
-                // Koridor/raf koordinatı olmayan lokasyonlar — ayrı kart ızgarası
+                // Koridor/raf koordinatı ya da katı olmayan lokasyonlar — ayrı kart ızgarası
                 var legacy = locs.Where(l => l.Floor == floor || l.Floor is null)
-                                 .Where(l => string.IsNullOrEmpty(l.Aisle) || l.RackNumber is null)
+                                 .Where(l => string.IsNullOrEmpty(l.Aisle) || l.RackNumber is null || l.Floor is null)
                                  .OrderBy(l => l.LocationCode).ToList();
                 // Floor-less locations show on every floor. Cards are 340x220 on a 365x245 pitch,
                 // and at most 40 are drawn.

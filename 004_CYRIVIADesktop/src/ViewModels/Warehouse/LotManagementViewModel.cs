@@ -196,7 +196,7 @@ public partial class LotManagementViewModel : PageViewModel
         {
             // The search term is lowered here and the columns are lowered inside the query, so the
             // database applies the same lowering to both sides.
-            var search = SearchText.ToLower();
+            var search = SearchText.ToLowerInvariant();
             query = query.Where(l =>
                 l.LotNumber.ToLower().Contains(search) ||
                 l.Product!.ProductName.ToLower().Contains(search));

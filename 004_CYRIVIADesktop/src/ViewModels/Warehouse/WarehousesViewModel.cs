@@ -230,8 +230,15 @@ namespace CYRIVIA.Desktop.ViewModels.Warehouse
                     query = query.Where(w => w.IsTemperatureControlled == false);
                 }
 
-                // All three counts use the filtered query, so they follow the search and
-                // temperature filter. Under "Normal", TemperatureControlledCount is always 0.
+                // Warehouse type filter
+                if (SelectedWarehouseType.HasValue)
+                {
+                    var selectedType = SelectedWarehouseType.Value;
+                    query = query.Where(w => w.WarehouseType == selectedType);
+                }
+
+                // All three counts use the filtered query, so they follow the search, type and
+                // temperature filters. Under "Normal", TemperatureControlledCount is always 0.
                 TotalCount = await query.CountAsync();
                 ActiveCount = await query.CountAsync(w => w.IsActive == true);
                 TemperatureControlledCount = await query.CountAsync(w => w.IsTemperatureControlled == true);
@@ -469,9 +476,18 @@ namespace CYRIVIA.Desktop.ViewModels.Warehouse
                         return;
                     }
 
-                    // Update attaches the detached copy as modified. It is written together with
-                    // any address change by the single SaveChangesAsync below.
-                    context.Warehouses.Update(EditingEntity);
+                    // The detached copy is attached and only the form's fields are marked modified.
+                    // It is written together with any address change by the single SaveChangesAsync below.
+                    context.Warehouses.Attach(EditingEntity);
+                    var warehouseEntry = context.Entry(EditingEntity);
+                    warehouseEntry.Property(w => w.WarehouseCode).IsModified = true;
+                    warehouseEntry.Property(w => w.WarehouseName).IsModified = true;
+                    warehouseEntry.Property(w => w.WarehouseType).IsModified = true;
+                    warehouseEntry.Property(w => w.IsTemperatureControlled).IsModified = true;
+                    warehouseEntry.Property(w => w.Address).IsModified = true;
+                    warehouseEntry.Property(w => w.District).IsModified = true;
+                    warehouseEntry.Property(w => w.City).IsModified = true;
+                    warehouseEntry.Property(w => w.Description).IsModified = true;
 
                     // An existing address row is updated in place, even when the address line is
                     // now blank.

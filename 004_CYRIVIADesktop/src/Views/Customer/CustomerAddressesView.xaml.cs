@@ -208,9 +208,8 @@ namespace CYRIVIA.Desktop.Views.Customer
                 map.Layers.Remove(layer);
 
             var items = vm.Items;
-            // Old layers are already gone at this point, so an empty list clears the map. Search
-            // results are not drawn in that case either.
-            if (items is null || items.Count == 0) return;
+            // Old layers are already gone at this point, so an empty list clears the address
+            // pins. Search results are still drawn below.
 
             // A null layer style means only the styles added to each feature are drawn.
             var pinLayer = new MemoryLayer { Name = "AddressPins", Style = null };
@@ -220,7 +219,7 @@ namespace CYRIVIA.Desktop.Views.Customer
             MPoint? selectedPoint = null;
             var allPoints = new List<MPoint>();
 
-            foreach (var item in items)
+            foreach (var item in items ?? Enumerable.Empty<CustomerAddressItem>())
             {
                 var addr = item.Address;
                 if (addr.Latitude is null || addr.Longitude is null || 

@@ -27,7 +27,7 @@ public partial class ProductListsView : UserControl
 
     private void UserControl_PreviewKeyDown(object sender, KeyEventArgs e)
     {
-        if (e.Key == Key.Escape && DataContext is ProductListsViewModel viewModel && !viewModel.IsDataInitialized)
+        if (e.Key == Key.Escape && DataContext is ProductListsViewModel viewModel)
         {
             // The product panel is checked first, so one Escape closes only one panel.
             if (viewModel.ShowAddProductPanel)

@@ -41,7 +41,7 @@ namespace CYRIVIA.Desktop.Views.Dialogs
             }
             catch
             {
-                this.Close();
+                Loaded += (s, e) => this.Close();
             }
         }
 

@@ -90,14 +90,16 @@ public partial class Valretor2013SyncView : UserControl
             int startIndex = Math.Min(_lastClickedIndex, clickedIndex);
             int endIndex = Math.Max(_lastClickedIndex, clickedIndex);
 
-            // Row indexes are used directly as CompareItems positions, so this assumes the grid
-            // shows the items in list order.
+            // Row indexes are positions in the grid's current (sorted) view, so items are taken
+            // from that view and matched back to CompareItems.
+            var grid = (ItemsControl)sender;
             for (int i = startIndex; i <= endIndex; i++)
             {
-                if (i < vm.CompareItems.Count)
+                if (i < grid.Items.Count)
                 {
-                    var item = vm.CompareItems[i];
-                    if (!item.ExistsInValretor)
+                    var viewItem = grid.Items[i];
+                    var item = vm.CompareItems.FirstOrDefault(x => ReferenceEquals(x, viewItem));
+                    if (item != null && !item.ExistsInValretor)
                         item.IsSelected = true;
                 }
             }

@@ -25,7 +25,7 @@ public partial class DistrictsView : UserControl
 
     private async void UserControl_PreviewKeyDown(object sender, KeyEventArgs e)
     {
-        if (e.Key == Key.Enter && DataContext is DistrictsViewModel vm && vm.IsEditing)
+        if (e.Key == Key.Escape && DataContext is DistrictsViewModel vm && vm.IsEditing)
         {
             await TryCloseModal(vm);
             e.Handled = true;

@@ -23,10 +23,10 @@ public partial class GeneralLedgerAccountsView : UserControl
 
     private void UserControl_PreviewKeyDown(object sender, KeyEventArgs e)
     {
-        if (e.Key == Key.Enter && DataContext is GeneralLedgerAccountsViewModel vm && vm.IsEditing)
+        if (e.Key == Key.Escape && DataContext is GeneralLedgerAccountsViewModel vm && vm.IsEditing)
         {
-            // Enter closes the popup straight through CancelEdit, without asking about unsaved
-            // changes.
+            // Escape closes the popup through CancelEdit, as a click on the overlay does; Enter
+            // stays with the text box.
             vm.CancelEditCommand.Execute(null);
             e.Handled = true;
         }

@@ -161,10 +161,10 @@ public partial class CyriviaDbContext : DbContext
             if (entry.State == EntityState.Modified)
             {
                 // Every save of a modified entity sets ModifiedDate to the current UTC time.
-                // ModifiedBy is set only once, so the first user who changed the row stays
-                // recorded.
+                // ModifiedBy is set to the current user unless the caller assigned it in this
+                // change.
                 entry.Entity.ModifiedDate = DateTime.UtcNow;
-                if (userId.HasValue && !entry.Entity.ModifiedBy.HasValue)
+                if (userId.HasValue && Equals(entry.Property(e => e.ModifiedBy).OriginalValue, entry.Entity.ModifiedBy))
                     entry.Entity.ModifiedBy = userId;
             }
             else if (entry.State == EntityState.Added)

@@ -214,21 +214,21 @@ public class CyriviaDbContext : DbContext
 
         // Seed Data with CreatedAt && UpdatedAt
         modelBuilder.Entity<Product>().HasData(new Product 
-        { Id = Guid.NewGuid().ToString(), Code = "MAMUL-01", Name = "Standart Ekmek", ProductType = "MAMUL", Uom = "ADET", IsDeleted = false, CreatedAt = defaultDateTime, UpdatedAt = defaultDateTime }
+        { Id = "00000000-0000-0000-0000-000000000101", Code = "MAMUL-01", Name = "Standart Ekmek", ProductType = "MAMUL", Uom = "ADET", IsDeleted = false, CreatedAt = defaultDateTime, UpdatedAt = defaultDateTime }
         );
 
         modelBuilder.Entity<Department>().HasData(new Department 
-        { Id = Guid.NewGuid().ToString(), Code = "DEPT-01", Name = "Üretim", CreatedAt = defaultDateTime, UpdatedAt = defaultDateTime }
+        { Id = "00000000-0000-0000-0000-000000000201", Code = "DEPT-01", Name = "Üretim", CreatedAt = defaultDateTime, UpdatedAt = defaultDateTime }
         );
 
         modelBuilder.Entity<Machine>().HasData(new Machine 
-        { Id = Guid.NewGuid().ToString(), Name = "Fırın 1", Type = "OVEN", Status = "ACTIVE", CreatedAt = defaultDateTime, UpdatedAt = defaultDateTime }
+        { Id = "00000000-0000-0000-0000-000000000301", Name = "Fırın 1", Type = "OVEN", Status = "ACTIVE", CreatedAt = defaultDateTime, UpdatedAt = defaultDateTime }
         );
 
         // Product's Uom is the code string "ADET", not a foreign key to this seeded Uom row.
         modelBuilder.Entity<Uom>().HasData(new Uom 
-        { Id = Guid.NewGuid().ToString(), Code = "ADET", Name = "Adet", CreatedAt = defaultDateTime, UpdatedAt = defaultDateTime },
-          new Uom { Id = Guid.NewGuid().ToString(), Code = "KG", Name = "Kilogram", CreatedAt = defaultDateTime, UpdatedAt = defaultDateTime }
+        { Id = "00000000-0000-0000-0000-000000000401", Code = "ADET", Name = "Adet", CreatedAt = defaultDateTime, UpdatedAt = defaultDateTime },
+          new Uom { Id = "00000000-0000-0000-0000-000000000402", Code = "KG", Name = "Kilogram", CreatedAt = defaultDateTime, UpdatedAt = defaultDateTime }
         );
 
         // ── K001 Kalite + Uretim sertlemesi ──

@@ -142,24 +142,24 @@ public class CyriviaDbContext : DbContext
         modelBuilder.Entity<SyncSource>().HasData(
             new SyncSource
             {
-                Id = Guid.NewGuid(),
+                Id = new Guid("552f6bea-9b32-4da9-b1ed-022b2ff9f442"),
                 Name = "Azure",
                 SourceType = "Azure",
                 IsActive = true,
-                CreatedAt = DateTime.UtcNow,
-                UpdatedAt = DateTime.UtcNow,
+                CreatedAt = new DateTime(2025, 12, 8, 1, 45, 48, 315, DateTimeKind.Utc).AddTicks(4503),
+                UpdatedAt = new DateTime(2025, 12, 8, 1, 45, 48, 315, DateTimeKind.Utc).AddTicks(4506),
                 BaseUrl = "https://login.microsoftonline.com",
                 AuthenticationType = null, // Azure uses OAuth
                 Description = "Microsoft Azure Active Directory for esnek çalışan"
             },
             new SyncSource
             {
-                Id = Guid.NewGuid(),
+                Id = new Guid("3266e3d0-86d7-42a2-92f1-4e9baf29ec34"),
                 Name = "Service Trace",
                 SourceType = "ServiceTrace",
                 IsActive = true,
-                CreatedAt = DateTime.UtcNow,
-                UpdatedAt = DateTime.UtcNow,
+                CreatedAt = new DateTime(2025, 12, 8, 1, 45, 48, 315, DateTimeKind.Utc).AddTicks(4547),
+                UpdatedAt = new DateTime(2025, 12, 8, 1, 45, 48, 315, DateTimeKind.Utc).AddTicks(4547),
                 BaseUrl = "https://api.servicetrace.com",
                 AuthenticationType = "ApiKey", // Default, can be changed to OAuth2
                 Description = "Service Trace for personel detail information"

@@ -59,12 +59,14 @@ public partial class DbSeeder
         var kdv10 = await _context.Taxes.FirstOrDefaultAsync(t => t.TaxCode == "KDV-10");
         var hammaddeGrup = await _context.AccountingGroups.FirstOrDefaultAsync(g => g.GroupCode == "HAMMADDE");
         var tryBirimi = await _context.Currencies.FirstOrDefaultAsync(c => c.CurrencyCode == "TRY");
+        // Products need both the brand and the currency; without them no product is created below.
+        var urunOlusturulabilir = valretorMarka != null && tryBirimi != null;
 
         // Eksik hammaddeleri ekle
         var eksikHammaddeler = new List<Product>();
 
         // Su
-        if (!await _context.Products.AnyAsync(p => p.ProductCode == "HM-SU"))
+        if (urunOlusturulabilir && !await _context.Products.AnyAsync(p => p.ProductCode == "HM-SU"))
         {
             // Water is stocked as a 1000-unit item: 1000 net and gross weight, in LT when
             // available, otherwise KG.
@@ -78,7 +80,7 @@ public partial class DbSeeder
         }
 
         // Yumurta
-        if (!await _context.Products.AnyAsync(p => p.ProductCode == "HM-YUMURTA-30"))
+        if (urunOlusturulabilir && !await _context.Products.AnyAsync(p => p.ProductCode == "HM-YUMURTA-30"))
         {
             // Eggs are counted in AD units, not weighed, and carry a 28-day shelf life with lot
             // and expiry tracking.
@@ -93,7 +95,7 @@ public partial class DbSeeder
         }
 
         // Yaş Maya
-        if (!await _context.Products.AnyAsync(p => p.ProductCode == "HM-MAYA"))
+        if (urunOlusturulabilir && !await _context.Products.AnyAsync(p => p.ProductCode == "HM-MAYA"))
         {
             // Fresh yeast is cold-chain stock, kept between 2 and 8 degrees with lot and expiry
             // tracking.
@@ -109,7 +111,7 @@ public partial class DbSeeder
         }
 
         // Dana Kıyma (10kg)
-        if (!await _context.Products.AnyAsync(p => p.ProductCode == "HM-KIYMA"))
+        if (urunOlusturulabilir && !await _context.Products.AnyAsync(p => p.ProductCode == "HM-KIYMA"))
         {
             // Minced meat has the shortest shelf life here (3 days) and the tightest cold range (0
             // to 4 degrees).
@@ -125,7 +127,7 @@ public partial class DbSeeder
         }
 
         // Soğan (25kg)
-        if (!await _context.Products.AnyAsync(p => p.ProductCode == "HM-SOGAN"))
+        if (urunOlusturulabilir && !await _context.Products.AnyAsync(p => p.ProductCode == "HM-SOGAN"))
         {
             eksikHammaddeler.Add(new Product
             {
@@ -138,7 +140,7 @@ public partial class DbSeeder
         }
 
         // Mantı Baharatı Karışımı
-        if (!await _context.Products.AnyAsync(p => p.ProductCode == "HM-BAHARAT-KRS"))
+        if (urunOlusturulabilir && !await _context.Products.AnyAsync(p => p.ProductCode == "HM-BAHARAT-KRS"))
         {
             eksikHammaddeler.Add(new Product
             {
@@ -151,7 +153,7 @@ public partial class DbSeeder
         }
 
         // Vanilya Özütü
-        if (!await _context.Products.AnyAsync(p => p.ProductCode == "HM-VANILYA"))
+        if (urunOlusturulabilir && !await _context.Products.AnyAsync(p => p.ProductCode == "HM-VANILYA"))
         {
             eksikHammaddeler.Add(new Product
             {
@@ -164,7 +166,7 @@ public partial class DbSeeder
         }
 
         // Kabartma Tozu
-        if (!await _context.Products.AnyAsync(p => p.ProductCode == "HM-KABARTMA"))
+        if (urunOlusturulabilir && !await _context.Products.AnyAsync(p => p.ProductCode == "HM-KABARTMA"))
         {
             eksikHammaddeler.Add(new Product
             {
@@ -202,7 +204,7 @@ public partial class DbSeeder
         var yeniYarimamul = new List<Product>();
 
         // Pişmiş Mantı (Dökme)
-        if (!await _context.Products.AnyAsync(p => p.ProductCode == "YM-MNT-PISMIS-10"))
+        if (urunOlusturulabilir && !await _context.Products.AnyAsync(p => p.ProductCode == "YM-MNT-PISMIS-10"))
         {
             // Chilled semi-finished doughs and fillings share a 2 to 6 degree range and short
             // shelf lives of 3 to 7 days.
@@ -218,7 +220,7 @@ public partial class DbSeeder
         }
 
         // Kurutulmuş Güllaç Yaprağı (Dökme)
-        if (!await _context.Products.AnyAsync(p => p.ProductCode == "YM-GLC-KURU-10"))
+        if (urunOlusturulabilir && !await _context.Products.AnyAsync(p => p.ProductCode == "YM-GLC-KURU-10"))
         {
             yeniYarimamul.Add(new Product
             {
@@ -231,7 +233,7 @@ public partial class DbSeeder
         }
 
         // Çiğ Şekerpare Hamuru (Dökme - Dozlanmış, şekere bulanacak)
-        if (!await _context.Products.AnyAsync(p => p.ProductCode == "YM-SKP-CIG-10"))
+        if (urunOlusturulabilir && !await _context.Products.AnyAsync(p => p.ProductCode == "YM-SKP-CIG-10"))
         {
             yeniYarimamul.Add(new Product
             {
@@ -245,7 +247,7 @@ public partial class DbSeeder
         }
 
         // Şambaba Şerbeti
-        if (!await _context.Products.AnyAsync(p => p.ProductCode == "YM-SMB-SERBET-10"))
+        if (urunOlusturulabilir && !await _context.Products.AnyAsync(p => p.ProductCode == "YM-SMB-SERBET-10"))
         {
             yeniYarimamul.Add(new Product
             {
@@ -258,7 +260,7 @@ public partial class DbSeeder
         }
 
         // Kadayıf Hamuru (Çiğ)
-        if (!await _context.Products.AnyAsync(p => p.ProductCode == "YM-KDY-HAMUR-10"))
+        if (urunOlusturulabilir && !await _context.Products.AnyAsync(p => p.ProductCode == "YM-KDY-HAMUR-10"))
         {
             yeniYarimamul.Add(new Product
             {
@@ -272,7 +274,7 @@ public partial class DbSeeder
         }
 
         // Tortilla Hamuru (Mayalı Fermente)
-        if (!await _context.Products.AnyAsync(p => p.ProductCode == "YM-TRT-MAYALI-10"))
+        if (urunOlusturulabilir && !await _context.Products.AnyAsync(p => p.ProductCode == "YM-TRT-MAYALI-10"))
         {
             yeniYarimamul.Add(new Product
             {

@@ -230,7 +230,7 @@ public partial class DbSeeder
             IF NOT EXISTS (SELECT 1 FROM sys.columns WHERE object_id = OBJECT_ID('[MDM].[Currencies]') AND name = 'IsDefault')
             BEGIN
                 ALTER TABLE [MDM].[Currencies] ADD [IsDefault] BIT NOT NULL DEFAULT 0;
-                UPDATE [MDM].[Currencies] SET [IsDefault] = 1 WHERE [CurrencyCode] = 'TRY';
+                EXEC('UPDATE [MDM].[Currencies] SET [IsDefault] = 1 WHERE [CurrencyCode] = ''TRY''');
             END"));
 
         // === Notification schema ===
@@ -639,8 +639,8 @@ public partial class DbSeeder
                 await _context.Database.ExecuteSqlRawAsync(@"
                     IF NOT EXISTS (SELECT 1 FROM sys.columns WHERE object_id = OBJECT_ID('[MDM].[Currencies]') AND name = 'IsDefault')
                         ALTER TABLE [MDM].[Currencies] ADD [IsDefault] BIT NOT NULL DEFAULT 0;
-                    IF EXISTS (SELECT 1 FROM [MDM].[Currencies] WHERE [CurrencyCode] = 'TRY' AND [IsDefault] = 0)
-                        UPDATE [MDM].[Currencies] SET [IsDefault] = 1 WHERE [CurrencyCode] = 'TRY';
+                    EXEC('IF EXISTS (SELECT 1 FROM [MDM].[Currencies] WHERE [CurrencyCode] = ''TRY'' AND [IsDefault] = 0)
+                        UPDATE [MDM].[Currencies] SET [IsDefault] = 1 WHERE [CurrencyCode] = ''TRY'';');
                 ");
                 // All four PriceLists columns are re-checked here, not only CustomerTypeFilter.
                 // Later code may rely on BasePriceListId, PriceAdjustmentPercent and

@@ -54,9 +54,9 @@ public partial class DbSeeder
                 return;
             }
 
-            // ToDictionary throws on a repeated code, so a second DB_STOKLAR row with the same
-            // trimmed code (case ignored) fails the whole pass here, outside the try.
-            var legacyNameByCode = legacyProducts.ToDictionary(p => p.Code, p => p.Name, StringComparer.OrdinalIgnoreCase);
+            // A second DB_STOKLAR row with the same trimmed code (case ignored) is folded into
+            // the first, whose name is kept.
+            var legacyNameByCode = legacyProducts.GroupBy(p => p.Code, StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.First().Name, StringComparer.OrdinalIgnoreCase);
             var existingProducts = await _context.Products.Where(p => !p.IsDeleted).ToListAsync();
             var alreadyMapped = existingProducts.Where(p => !string.IsNullOrWhiteSpace(p.LegacyCode)).Select(p => p.LegacyCode!.Trim()).ToHashSet(StringComparer.OrdinalIgnoreCase);
             var productsByName = new Dictionary<string, Product>();

@@ -270,7 +270,7 @@ public partial class DbSeeder
                 var unitId = MapUnit(line.Birim);
 
                 // Calculate line amounts
-                var taxRate = line.KdvPct > 0 ? line.KdvPct : 1m;
+                var taxRate = line.KdvPct > 0 ? line.KdvPct : 0m;
                 var grossAmount = line.Adet * line.Fiyat;
                 var lineAmount = grossAmount;
                 // Discounts compound rather than add: 100 gross with Isk1 = 10 and Isk2 = 5 gives

@@ -17,7 +17,7 @@ public static class EmployeeUserSyncService
     /// <summary>Sentetik e-posta alanı (valretor.local).</summary>
     private const string SentetikEpostaAlani = "valretor.local";
     // İlk şifre = TC kimlik son 6 hane;
-    // TC YOKSA legacy fallback: "<sicil>123".
+    // TC YOKSA rastgele ilk şifre (yönetici sıfırlar).
     // MustChangePassword = true.
 
     /// <summary>Toplu kurulum/onarım (tüm personel).</summary>
@@ -104,14 +104,14 @@ public static class EmployeeUserSyncService
                 if (mevcutAd.Contains(kullanici)) continue; // nadir — bu ad da dolu, atla
 
                 // İLK ŞİFRE = TC kimlik son 6 hane.
-                // TC boş/kısaysa legacy "<sicil>123" fallback.
+                // TC boş/kısaysa rastgele ilk şifre (yönetici sıfırlar).
                 var tc = p.IdentityNumber?.Trim();
                 string sifre;
                 if (!string.IsNullOrEmpty(tc) && tc!.Length >= 6)
                     sifre = tc.Substring(tc.Length - 6);
                 else
                 {
-                    sifre = baz + "123";
+                    sifre = Convert.ToBase64String(System.Security.Cryptography.RandomNumberGenerator.GetBytes(18));
                     skUretilen++;
                 }
 

@@ -170,7 +170,7 @@ public static class SchemaEvolutionSales
                     $"  AND TABLE_NAME='{table}' AND COLUMN_NAME='{column}' AND CHARACTER_MAXIMUM_LENGTH = -1) " +
                     $"AND NOT EXISTS (SELECT 1 FROM [{schema}].[{table}] WHERE [IsDeleted] = 0 AND [{column}] IS NOT NULL " +
                     $"  GROUP BY [{column}] HAVING COUNT(*) > 1) " +
-                    $"CREATE UNIQUE INDEX [{indexName}] ON [{schema}].[{table}]([{column}]) WHERE [IsDeleted] = 0;");
+                    $"CREATE UNIQUE INDEX [{indexName}] ON [{schema}].[{table}]([{column}]) WHERE [IsDeleted] = 0 AND [{column}] IS NOT NULL;");
             }
             catch (Exception ex)
             {

@@ -108,7 +108,13 @@ public static class SchemaFastPath
         // Foreign-key guards are tested first, before the broader patterns below.
         var mFk = RxFk.Match(sql);
         if (mFk.Success)
+        {
+            // A guard that drops a foreign key acts when the key exists, so its presence is no
+            // reason to skip.
+            if (sql.IndexOf("DROP", StringComparison.OrdinalIgnoreCase) >= 0)
+                return false;
             return fks.Contains(mFk.Groups["n"].Value);
+        }
 
         var mIdx = RxIdx.Match(sql);
         if (mIdx.Success)

@@ -9,9 +9,7 @@ using Microsoft.EntityFrameworkCore.Migrations.Operations;
 namespace CYRIVIA.Infrastructure.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(CYRIVIA.Infrastructure.Data.CyriviaDbContext))]
-    [Migration("20260216031219_AddEInvoiceFields")]
-    public class AddEInvoiceFields : Migration
+    public partial class AddEInvoiceFields : Migration
     {
         /// <inheritdoc />
         protected override void Up(MigrationBuilder migrationBuilder)

@@ -9,8 +9,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace CYRIVIA.Infrastructure.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(CyriviaDbContext))]
-    [Migration("20260227225236_AddMultiOrderDeliveryNoteSupport")]
     public partial class AddMultiOrderDeliveryNoteSupport : Migration
     {
     }

@@ -9,8 +9,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace CYRIVIA.Infrastructure.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(Data.CyriviaDbContext))]
-    [Migration("20260227155644_RemoveFixedPriceColumn")]
     public partial class RemoveFixedPriceColumn : Migration
     {
     }

@@ -583,7 +583,7 @@ public class PdksSyncService
             var logs = await cyriviaDb.TimeClockLogs
                 .Where(l => l.EmployeeCode == enrollId &&
                            l.LogDateTime >= rangeStart.AddDays(-1) &&
-                           l.LogDateTime <= rangeEnd.AddDays(1) &&
+                           l.LogDateTime < rangeEnd.AddDays(1).AddHours(8) &&
                            !l.IsDeleted)
                 .OrderBy(l => l.LogDateTime)
                 .ToListAsync();

@@ -351,10 +351,13 @@ public partial class AccountingPostingService : IAccountingPostingService
                 totalCredit += line.CreditAmount;
             }
 
-            // Posting is refused only when both totals are zero or less. If either side has an
-            // amount, the voucher proceeds.
+            // Posting is refused when both totals are zero or less, or when the debit total
+            // differs from the credit total.
             if (totalDebit <= 0 && totalCredit <= 0)
                 return AccountingPostingResult.Fail("Journal voucher has no debit or credit amounts.");
+
+            if (totalDebit != totalCredit)
+                return AccountingPostingResult.Fail("Journal voucher debit and credit totals do not match.");
 
             // ── 6. Save ─────────────────────────────────────────────
             db.LedgerTransactions.Update(ledgerTransaction);

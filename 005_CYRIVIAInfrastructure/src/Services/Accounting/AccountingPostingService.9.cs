@@ -313,10 +313,14 @@ namespace CYRIVIA.Infrastructure.Services.Accounting
                     var isAccs = isAccList.Select(a => a.Id).ToList();
                     var isMap = isAccList.ToDictionary(a => a.Id, a => a.AccountCode);
 
-                    // Sadece KAPANAN ayın ledger satırları.
+                    // Bu çalıştırmada eklenen fişler de sorguya girsin diye önce kaydedilir (transaction içinde).
+                    await ctx.SaveChangesAsync(ct);
+                    var yearStart = new DateTime(year, 1, 1);
+                    // Kapanan yılın (Ocak–Aralık) ledger satırları.
                     var satirlar = await ctx.LedgerTransactionLines
                         .Where(l => isAccs.Contains(l.AccountId)
-                                    && l.Transaction.PeriodId == period.Id
+                                    && l.Transaction.TransactionDate >= yearStart
+                                    && l.Transaction.TransactionDate < monthEnd
                                     && l.Transaction.Status == VoucherStatus.Posted)
                         .GroupBy(l => l.AccountId)
                         .Select(g => new { AccountId = g.Key, Debit = g.Sum(x => x.DebitAmount), Credit = g.Sum(x => x.CreditAmount) })

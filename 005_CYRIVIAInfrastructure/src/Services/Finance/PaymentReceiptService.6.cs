@@ -143,6 +143,8 @@ public partial class PaymentReceiptService : IPaymentReceiptService
                 IsActive = true
             };
 
+            await using var dbTransaction = await context.Database.BeginTransactionAsync(ct);
+
             // Tracked load, so the balance change is saved with the bank transaction; if the
             // account is missing the transaction is still added with no BalanceAfter.
             var targetAccount = await context.BankAccounts.FindAsync(new object[] { targetId.Value }, ct);
@@ -197,8 +199,8 @@ public partial class PaymentReceiptService : IPaymentReceiptService
 
                     context.Transfers.Add(transfer);
                     // Saved early so the generated transfer Id exists for the receipt link; this
-                    // also commits the bank transaction and balance change before the receipt is
-                    // marked reconciled.
+                    // also writes the bank transaction and balance change, which only become
+                    // permanent when the database transaction commits after the final save.
                     await context.SaveChangesAsync(ct);
 
                     receipt.SettlementTransferId = transfer.Id;
@@ -229,6 +231,7 @@ public partial class PaymentReceiptService : IPaymentReceiptService
 
             // Second save persists the reconciliation flags, settlement bank and audit entry.
             await context.SaveChangesAsync(ct);
+            await dbTransaction.CommitAsync(ct);
             return Result.Success();
         }
         catch (Exception ex)

@@ -217,6 +217,7 @@ public class PaymentReceiptService : IPaymentReceiptService
         catch (Exception ex)
         {
             System.Diagnostics.Debug.WriteLine($"Makbuz muhasebe hatasi: {ex.Message}");
+            return Result.Failure($"Makbuz muhasebe hatasi: {ex.Message}");
         }
 
         // The audit text always labels the amount as TL, even when the receipt is in another
@@ -569,12 +570,12 @@ public class PaymentReceiptService : IPaymentReceiptService
 
                         foreach (var li in bankLineItems)
                         {
-                            // Unlike the FIFO path above, this first match does not exclude
-                            // commissions that already have a bank record. A commission matched
-                            // for an earlier line item can be chosen again and linked to a second
-                            // bank record.
+                            // As in the FIFO path above, this first match excludes commissions
+                            // that already have a bank record, so a commission matched for an
+                            // earlier line item is not chosen again.
                             var paycomm = paycomms
-                                .Where(c => c.CommissionRate == (li.CommissionRate ?? 0)
+                                .Where(c => c.BankCbRecordId == null
+                                    && c.CommissionRate == (li.CommissionRate ?? 0)
                                     && c.CommissionAmount == (li.CommissionAmount ?? 0))
                                 .OrderBy(c => c.ExpectedDate)
                                 .FirstOrDefault();
@@ -1322,21 +1323,21 @@ public class PaymentReceiptService : IPaymentReceiptService
                 {
                     // Only the source balance is adjusted here. The target gets a collection
                     // movement further down, but its CurrentBalance is not changed in this branch.
-                    sBank.CurrentBalance -= (receipt.Amount + comm);
+                    sBank.CurrentBalance -= (receipt.Amount + comm) * (receipt.ExchangeRate ?? 1);
                     sBank.AvailableBalance = sBank.CurrentBalance;
                 }
 
                 // Muhasebe fişi oluştur
                 var docNumber = receipt.ReceiptNumber ?? $"PR-{receipt.Id}";
                 var lines = new List<CYRIVIA.Application.Common.AccountingLineRequest>();
-                // Debit 102 with the net local amount and 780 with the commission, and credit 120
-                // with their sum, so the entry balances. For example, 1000 plus 25 equals a credit
+                // Debit 102 with the net local amount and 780 with the commission, and credit the
+                // source bank with their sum, so the entry balances. For example, 1000 plus 25 equals a credit
                 // of 1025. This posting is not wrapped in a try block, so a failure ends the whole
                 // call with a failure result, after the transfer was already saved.
                 lines.Add(new CYRIVIA.Application.Common.AccountingLineRequest("102", "Banka Hesaplari", amount, 0, "Transfer tahsilata"));
                 if (comm > 0)
                     lines.Add(new CYRIVIA.Application.Common.AccountingLineRequest("780", "Finansal Kiralama Giderleri", comm, 0, "Banka komisyonu"));
-                lines.Add(new CYRIVIA.Application.Common.AccountingLineRequest("120", "Alicilar", 0, amount + comm, "Virman — tahsilat"));
+                lines.Add(new CYRIVIA.Application.Common.AccountingLineRequest(sBank?.AccountCode ?? "102", sBank?.BankName ?? "Banka Hesaplari", 0, amount + comm, "Virman — tahsilat"));
 
                 await _postingService.CreateEntryAsync(
                     CYRIVIA.Application.Interfaces.Accounting.AccountingEntryType.Air,
@@ -1358,6 +1359,12 @@ public class PaymentReceiptService : IPaymentReceiptService
                 if (receiptToUpdate != null)
                 {
                     receiptToUpdate.BankAccountId = bankAccountId.Value;
+                    if (receiptToUpdate.CashRegisterId.HasValue)
+                    {
+                        var cash = await ctx.CashRegisters.FirstOrDefaultAsync(c => c.Id == receiptToUpdate.CashRegisterId.Value, ct);
+                        if (cash != null)
+                            cash.CurrentBalance -= receiptToUpdate.Amount * (receiptToUpdate.ExchangeRate ?? 1);
+                    }
                     receiptToUpdate.CashRegisterId = null;
                     foreach (var li in receiptToUpdate.LineItems)
                     {

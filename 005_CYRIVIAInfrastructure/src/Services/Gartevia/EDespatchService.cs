@@ -398,8 +398,8 @@ public class EDespatchService : IEDespatchService
                 Uuid = uuid
             };
 
-            // Unlike the inbox query, this method always returns success. When the data cannot be
-            // read, the status text carries the service message or "Sorgulandı".
+            // Unlike the inbox query, a successful call whose data cannot be read still returns
+            // success. The status text then carries the service message or "Sorgulandı".
             if (result.IsSuccess && result.Data != null)
             {
                 statusResult.Status = result.Data.Status;
@@ -409,6 +409,10 @@ public class EDespatchService : IEDespatchService
                 statusResult.ResponseDate = result.Data.ResponseDate;
                 statusResult.GibResponseCode = result.Data.GibResponseCode;
                 statusResult.GibResponseDescription = result.Data.GibResponseDescription;
+            }
+            else if (!result.IsSuccess)
+            {
+                return ServiceResult<EDespatchStatusResult>.Failure(result.Message ?? "Durum sorgulanamadı", result.ErrorCode);
             }
             else
             {

@@ -174,7 +174,7 @@ public partial class EDocumentImportService : IEDocumentImportService
                     .ToListAsync();
                 var productsToRevert = await db.Set<Domain.Entities.MDM.Product>()
                     .Where(p => undoPidler.Contains(p.Id)).ToListAsync();
-                foreach (var h in undoHist)
+                foreach (var h in undoHist.OrderByDescending(x => x.CreatedDate).ThenByDescending(x => x.Id))
                 {
                     // A null OldPrice means there was no prior cost to return to, so the current
                     // StandardCost is left as is.

@@ -145,7 +145,7 @@ namespace CYRIVIA.Infrastructure.Services.Gartevia
                 // Return VAT is rounded per rate, but the credit uses the rounded overall VAT.
                 // Rates of 10 with 0.004 each give 0.01 in the total yet no rate row, so the two
                 // sides can differ by cents.
-                var iadeKdvGroups = preview.Lines.Where(x => x.VatAmount != 0m)
+                var iadeKdvGroups = preview.Lines.Where(x => x.VatAmount != 0m && !string.IsNullOrEmpty(x.StockAccountCode))
                     .GroupBy(x => x.VatRate)
                     .Select(g => new { Rate = g.Key, Vat = decimal.Round(g.Sum(x => x.VatAmount), 2) })
                     .Where(x => x.Vat != 0m).OrderBy(x => x.Rate);

@@ -780,7 +780,7 @@ public class EInvoiceService : IEInvoiceService
         EInvoiceType.Invoice => "SATIS",
         EInvoiceType.SalesInvoice => "SATIS",
         EInvoiceType.Return => "IADE",
-        EInvoiceType.Proforma => "IADE",
+        EInvoiceType.Proforma => "SATIS",
         _ => "SATIS"
     };
 

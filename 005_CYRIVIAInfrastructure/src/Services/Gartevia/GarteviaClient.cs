@@ -654,7 +654,12 @@ public class GarteviaClient : IGarteviaClient
                                         else if (pEl.ValueKind == JsonValueKind.Object && SafeTryGetProperty(pEl, "valueField", out var pv) && pv.ValueKind == JsonValueKind.Number)
                                             percent = pv.GetDecimal();
                                     }
-                                    dlt.TaxSubtotals.Add(new TaxSubtotalDto { Percent = percent, TaxAmount = ltAmt });
+                                    dlt.TaxSubtotals.Add(new TaxSubtotalDto
+                                    {
+                                        Percent = percent,
+                                        TaxableAmount = SafeTryGetProperty(ls, "taxableAmountField", out var lta) ? SafeGetDecimal(lta) : 0m,
+                                        TaxAmount = SafeTryGetProperty(ls, "taxAmountField", out var lsa) ? SafeGetDecimal(lsa) : ltAmt
+                                    });
                                 }
                             }
                             dl.TaxTotal = dlt;

@@ -60,7 +60,7 @@ public partial class OutboxDocumentImportService : IOutboxDocumentImportService
 
             // Aynı evrak numarası zaten kayıtlı mı (UUID dışı, ör. taslak) → duplicate önle
             if (!string.IsNullOrEmpty(invoiceNumber)
-                && await ctx.SalesInvoices.AnyAsync(i => i.InvoiceNumber == invoiceNumber && i.Status != InvoiceStatus.Cancelled, ct))
+                && await ctx.SalesInvoices.AnyAsync(i => i.InvoiceNumber == invoiceNumber && !i.IsDeleted && i.Status != InvoiceStatus.Cancelled, ct))
             { res.Skipped = true; res.Success = true; return res; }
 
             // Cari (ihracat: yurt dışı alıcı)

@@ -71,12 +71,13 @@ public partial class OutboxDocumentImportService : IOutboxDocumentImportService
 
             await using var ctx = await _contextFactory.CreateDbContextAsync(ct);
             var despatchNoForWhere = despatchNumber;
-            // Matches by provider UUID or by number, without the deleted-status filter used above,
+            // Matches by provider UUID or by number, ignoring soft-deleted notes as above,
             // so an import that skipped an existing record still yields its id.
             var localId = await ctx.Set<DeliveryNote>()
                 .Where(d =>
-                    d.EDispatchUUID == hit.Uuid
+                    (d.EDispatchUUID == hit.Uuid
                     || d.DeliveryNoteNumber == despatchNoForWhere)
+                    && !d.IsDeleted)
                 .Select(d => d.Id)
                 .FirstOrDefaultAsync(ct);
 

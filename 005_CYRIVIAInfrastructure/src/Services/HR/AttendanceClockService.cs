@@ -2,6 +2,7 @@ using System.Text.Json;
 using CYRIVIA.Domain.Entities.HR;
 using CYRIVIA.Infrastructure.Data;
 using CYRIVIA.Infrastructure.Services.SystemAdmin;
+using CYRIVIA.Shared.Extensions;
 using Microsoft.EntityFrameworkCore;
 
 namespace CYRIVIA.Infrastructure.Services.HR;
@@ -284,6 +285,7 @@ public sealed class AttendanceClockService : IAttendanceClockService
             // Date is compared without its time part, so a stored time of day does not hide the
             // record.
             var kayit = kayitlar.FirstOrDefault(x => x.Date.Date == gun);
+            var calisti = kayit is not null && (kayit.CheckInTime is not null || kayit.Status is AttendanceStatus.Present or AttendanceStatus.Late);
             ozet.Gunler.Add(new GunSatiriBilgisi
             {
                 Tarih = gun,
@@ -293,13 +295,14 @@ public sealed class AttendanceClockService : IAttendanceClockService
                 GecDakika = kayit?.LateMinutes ?? 0,
                 HaftaSonu = gun.DayOfWeek is DayOfWeek.Saturday or DayOfWeek.Sunday,
                 ResmiTatil = resmiTatiller.Contains(gun),
-                DurumMetni = kayit is not null ? (kayit.LateMinutes > 0 ? "Geç" : "Çalıştı")
+                DurumMetni = calisti ? (kayit!.LateMinutes > 0 ? "Geç" : "Çalıştı")
+                    : kayit is not null ? kayit.Status.GetDescription()
                     : resmiTatiller.Contains(gun) ? "Tatil"
                     : (gun.DayOfWeek is DayOfWeek.Saturday or DayOfWeek.Sunday ? "Hafta sonu" : "")
             });
-            if (kayit is not null)
+            if (calisti)
             {
-                ozet.ToplamCalismaSaati += kayit.WorkHours;
+                ozet.ToplamCalismaSaati += kayit!.WorkHours;
                 ozet.CalisilanGun++;
                 if (kayit.LateMinutes > 0) ozet.GecGun++;
             }

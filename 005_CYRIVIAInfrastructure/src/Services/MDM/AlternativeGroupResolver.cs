@@ -101,7 +101,7 @@ public static class AlternativeGroupResolver
             ? new List<ProjeksiyonUrun>()
             : await context.Products.AsNoTracking()
                 .Where(AlternativeGroups.AyniGrupta(anahtarlar))
-                .Where(p => p.IsActive)
+                .Where(p => p.IsActive && !p.IsDeleted)
                 .Select(p => new ProjeksiyonUrun
                 {
                     Id = p.Id,

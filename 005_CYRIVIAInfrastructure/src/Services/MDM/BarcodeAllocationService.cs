@@ -135,12 +135,18 @@ public class BarcodeAllocationService : IBarcodeAllocationService
         {
             // Legacy mode first tries the candidate sequences derived from the variety number,
             // keeping only those inside [floor, ceiling]; if none survive, the flag is set and
-            // allocation falls through to the ordinary free-slot scan.
+            // allocation falls through to the ordinary free-slot scan. Candidates already used in
+            // the ledger or printed on a product are counted as skipped.
             legacyAdaylar = Gs1.LegacySiraAdaylari(ulke, onek, istek.CesitNo)
                 .Where(s => s >= taban && s <= tavan)
                 .ToList();
             if (legacyAdaylar.Count == 0)
                 siraliyaDusuldu = true;
+            else
+            {
+                var basiliSiralar = await KullanilanSiralarAsync(ctx, ulke, onek, config.SequenceLength, ct);
+                atlanan += legacyAdaylar.RemoveAll(s => basiliSiralar.Contains(s));
+            }
         }
 
         // Sequential mode never starts at or below CurrentSequence, so it does not hand out a gap
@@ -252,10 +258,15 @@ public class BarcodeAllocationService : IBarcodeAllocationService
             return BarcodeAllocationResult.Hata("NO_PARENT",
                 $"Kaynak tahsis 13 haneli EAN-13 olmalı ('{ebeveyn.Barcode}' {ebeveyn.Barcode.Length} hane).");
 
+        var onekId = await ctx.BarcodePrefixes.AsNoTracking()
+            .Where(p => p.CountryCode == ebeveyn.CountryCode && p.PrefixCode == ebeveyn.PrefixCode)
+            .Select(p => (int?)p.Id)
+            .FirstOrDefaultAsync(ct);
+
         await using var tx = await ctx.Database.BeginTransactionAsync(ct);
-        // The lock key comes from PrefixIdCoz on the parent row, and it must match the key used by
+        // The lock key is the prefix id of the parent row, and it must match the key used by
         // AllocateAsync for the two to exclude each other.
-        await AdvisoryLockAlAsync(ctx, PrefixIdCoz(ebeveyn), ct);
+        await AdvisoryLockAlAsync(ctx, onekId ?? PrefixIdCoz(ebeveyn), ct);
 
         var adaylar = indicatorDigit.HasValue ? new[] { indicatorDigit.Value } : VarsayilanIndicatorSirasi(seviye);
         // This runs on its own context, so it does not see rows written by this transaction. Any

@@ -170,8 +170,8 @@ public class BarcodeGeneratorService : IBarcodeGeneratorService
         var existingBarcode = await context.ProductBarcodes
             .AnyAsync(pb => pb.Barcode == result.Barcode && !pb.IsDeleted, ct);
 
-        // This is a single retry. The second candidate is formatted but not checked against
-        // ProductBarcodes again, and its Success flag is not re-read before the save.
+        // This is a single retry. If the second candidate fails to format or also exists, a
+        // failed result is returned and nothing is saved.
         if (existingBarcode)
         {
             // Bir sonraki sira numarasini dene
@@ -181,6 +181,16 @@ public class BarcodeGeneratorService : IBarcodeGeneratorService
                 config.BarcodePrefix.PrefixCode,
                 config.CurrentSequence,
                 config.SequenceLength);
+
+            if (!result.Success)
+                return result;
+
+            if (await context.ProductBarcodes
+                .AnyAsync(pb => pb.Barcode == result.Barcode && !pb.IsDeleted, ct))
+            {
+                return BarcodeGenerationResult.Failed(
+                    $"Barkod {result.Barcode} zaten mevcut.");
+            }
         }
 
         // Veritabanini guncelle

@@ -47,7 +47,7 @@ public partial class CustomerCodeGenerator : ICustomerCodeGenerator
         if (parentInfo == null || parentInfo.IsBranch)
             throw new ArgumentException("Geçersiz ana müşteri/satıcı kodu", nameof(parentCode));
 
-        var normalizedParent = NormalizeSeparators(parentCode);
+        var normalizedParent = $"{parentInfo.AccountCode}{SEPARATOR}{parentInfo.CityCode}{SEPARATOR}{parentInfo.SequenceCode}";
 
         await using var context = await _contextFactory.CreateDbContextAsync();
 

@@ -128,6 +128,8 @@ namespace CYRIVIA.Infrastructure.Services.Migration
             }
 
             // CARHAR işlemleri
+            // The opening type is already in the totals through the opening row.
+            var countedTypes = new[] { CurrentTransactionType.OPENING_BALANCE }.ToHashSet();
             foreach (var (tipRaw, adet, borc, alacak) in carharRows)
             {
                 // reverseSign is passed as true here and again below, so both places map a code to
@@ -140,7 +142,10 @@ namespace CYRIVIA.Infrastructure.Services.Migration
                 sb.AppendLine(FormatCompRow(label, adet, borc, alacak, cyriviaVal.Adet, cyriviaVal.Borc, cyriviaVal.Alacak, 26, 10, 17));
 
                 totalValretorAdet += adet; totalValretorBorc += borc; totalValretorAlacak += alacak;
-                totalCyriviaAdet += cyriviaVal.Adet; totalCyriviaBorc += cyriviaVal.Borc; totalCyriviaAlacak += cyriviaVal.Alacak;
+                if (countedTypes.Add(type))
+                {
+                    totalCyriviaAdet += cyriviaVal.Adet; totalCyriviaBorc += cyriviaVal.Borc; totalCyriviaAlacak += cyriviaVal.Alacak;
+                }
             }
 
             // CARHAR'da karşılığı olmayan CYRIVIA tipleri

@@ -140,6 +140,7 @@ public partial class ValretorMigrationService : IValretorMigrationService
 
             // 4. Insert transactions
             var balanceTracker = new Dictionary<int, decimal>();
+            var sideByPartner = new Dictionary<int, bool>();
             var processed = 0;
 
             foreach (var rec in records)
@@ -199,6 +200,7 @@ public partial class ValretorMigrationService : IValretorMigrationService
                     // CustomerId only.
                     var isCustomer = partnerInfo.Type == BusinessPartnerType.Customer || partnerInfo.Type == BusinessPartnerType.Both;
                     var partnerId = partnerInfo.Id;
+                    sideByPartner[partnerId] = isCustomer;
 
                     // Calculate running balance
                     balanceTracker.TryGetValue(partnerId, out var currentBalance);
@@ -247,10 +249,10 @@ public partial class ValretorMigrationService : IValretorMigrationService
                 {
                     result.FailedCount++;
                     if (result.Errors.Count < 50) result.Errors.Add($"FISDATA {rec.Sıra}: {ex.Message}");
-                    // Clearing here discards every unsaved row of the current batch, not only the
-                    // failing one, yet those rows stay counted in SuccessCount. Without
+                    // A failed batch save clears every unsaved row of that batch; a failure while
+                    // mapping leaves the batch tracked for the next save. Without
                     // SkipErrors, rethrowing ends the run through the outer catch.
-                    clearContext.ChangeTracker.Clear();
+                    if (ex is DbUpdateException) clearContext.ChangeTracker.Clear();
                     if (!options.SkipErrors) throw;
                 }
             }
@@ -269,10 +271,9 @@ public partial class ValretorMigrationService : IValretorMigrationService
                 var partner = partners.FirstOrDefault(p => p.Id == kvp.Key);
                 if (partner == null) continue;
 
-                // The type here comes from PartnerType, not from the bridge's 320 prefix rule. For
-                // bridged partners it can therefore differ from the side their transactions were
-                // written under, and then the totals query finds nothing.
-                var isC = partner.PartnerType == BusinessPartnerType.Customer || partner.PartnerType == BusinessPartnerType.Both;
+                // The side here is the one the partner's transactions were written under, so the
+                // totals query looks on the same side as the saved rows.
+                var isC = sideByPartner[kvp.Key];
 
                 // Totals are summed from the saved transactions rather than taken from the running
                 // tracker. Grouping by a constant gives one row, or null when the partner has no

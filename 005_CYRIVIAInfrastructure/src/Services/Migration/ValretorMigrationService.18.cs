@@ -97,6 +97,7 @@ public partial class ValretorMigrationService : IValretorMigrationService
             int goglSkipped = 0;
             foreach (var opening in openings)
             {
+                CurrentAccountTransaction? pendingTx = null;
                 try
                 {
                     var trimmedChno = opening.TrimmedChno;
@@ -166,7 +167,8 @@ public partial class ValretorMigrationService : IValretorMigrationService
                     var txNumber = $"DVR-{partnerAoCode}";
 
                     // Aynı transaction zaten varsa üzerine ekleme (idempotent)
-                    var exists = await writeContext.Set<CurrentAccountTransaction>()
+                    var exists = writeContext.Set<CurrentAccountTransaction>().Local.Any(t => t.TransactionNumber == txNumber) ||
+                        await writeContext.Set<CurrentAccountTransaction>()
                         .AnyAsync(t => t.TransactionNumber == txNumber, ct);
 
                     // When the number already exists, no transaction is added, but the balance
@@ -194,10 +196,15 @@ public partial class ValretorMigrationService : IValretorMigrationService
                             CreatedDate = DateTime.UtcNow
                         };
                         writeContext.Set<CurrentAccountTransaction>().Add(tx);
+                        pendingTx = tx;
                     }
 
                     // Mevcut cari bakiye kaydını kontrol et.
-                    var balance = await writeContext.Set<CurrentAccountBalance>()
+                    var balance = writeContext.Set<CurrentAccountBalance>().Local
+                        .FirstOrDefault(b =>
+                            (isCustomer ? b.CustomerId == partnerInfo.Id : b.SupplierId == partnerInfo.Id) &&
+                            (int)b.AccountType == (int)accountType)
+                        ?? await writeContext.Set<CurrentAccountBalance>()
                         .FirstOrDefaultAsync(b =>
                             (isCustomer ? b.CustomerId == partnerInfo.Id : b.SupplierId == partnerInfo.Id) &&
                             (int)b.AccountType == (int)accountType, ct);
@@ -246,9 +253,12 @@ public partial class ValretorMigrationService : IValretorMigrationService
                     result.FailedCount++;
                     if (result.Errors.Count < 50)
                         result.Errors.Add($"Cari devir {opening.TrimmedChno}: {ex.Message}");
-                    // Clearing the tracker drops every pending unsaved change, including earlier
-                    // successful records since the last save, not just the one that failed.
-                    writeContext.ChangeTracker.Clear();
+                    // A failed save leaves the whole pending batch unwritable, so the tracker is
+                    // cleared; otherwise only this record's pending transaction is dropped.
+                    if (ex is DbUpdateException)
+                        writeContext.ChangeTracker.Clear();
+                    else if (pendingTx != null)
+                        writeContext.Entry(pendingTx).State = EntityState.Detached;
                     // Without SkipErrors, the exception goes to the outer catch, which marks the
                     // whole run as failed.
                     if (!options.SkipErrors) throw;

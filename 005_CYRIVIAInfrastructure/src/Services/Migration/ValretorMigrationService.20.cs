@@ -281,7 +281,8 @@ namespace CYRIVIA.Infrastructure.Services.Migration
                     // Saving, clearing the tracker and replacing the context every batchSize
                     // customers keeps the tracked set small. With the default of 100, a run of 250
                     // new customers saves at 100, 200, and then the last 50 after the loop.
-                    await context.SaveChangesAsync(ct);
+                    if (options?.DryRun != true)
+                        await context.SaveChangesAsync(ct);
                     context.ChangeTracker.Clear(); // Detach all tracked entities
                     await context.DisposeAsync();
                     // The new context must use the same provider rule as the first one: a

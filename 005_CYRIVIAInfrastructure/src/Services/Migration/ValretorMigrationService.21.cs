@@ -367,6 +367,7 @@ public partial class ValretorMigrationService : IValretorMigrationService
                     // FailedCount counts every failure, but only the first 50 messages are kept so
                     // the result stays small.
                     result.FailedCount++;
+                    context.ChangeTracker.Clear();
                     if (result.Errors.Count < 50)
                         result.Errors.Add($"Şube {branch.ALT_CHNO}-S{branch.ALT_NUM}: {ex.Message}");
 

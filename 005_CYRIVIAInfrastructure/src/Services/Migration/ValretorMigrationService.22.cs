@@ -260,12 +260,13 @@ public partial class ValretorMigrationService : IValretorMigrationService
 
             var existingAssignmentsRaw = await initContext.Set<CustomerProductAssignment>()
                 .Where(a => bpIds.Contains(a.CustomerId))
-                .Select(a => new { a.CustomerId, a.MaterialId, a.SalesOrganizationId, a.Id })
+                .Select(a => new { a.CustomerId, a.MaterialId, a.SalesOrganizationId, a.Id, a.HierarchyLevel })
                 .ToListAsync(ct);
 
             // Build lookup: "CustomerNumber_MaterialId_SalesOrganizationId" → integer PK
             var existingAssignmentLookup = existingAssignmentsRaw
-                .ToDictionary(a => $"{bpByCustomerNumber.First(kv => kv.Value == a.CustomerId).Key}_{a.MaterialId}_{a.SalesOrganizationId}", a => a.Id);
+                .GroupBy(a => $"{bpByCustomerNumber.First(kv => kv.Value == a.CustomerId).Key}_{a.MaterialId}_{a.SalesOrganizationId}")
+                .ToDictionary(g => g.Key, g => g.OrderByDescending(a => a.HierarchyLevel == CYRIVIA.Domain.Enums.HierarchyLevel.Product).First().Id);
 
             result.Errors.Add($"Asignaciones existentes cargadas: {existingAssignmentLookup.Count}");
 
@@ -387,10 +388,10 @@ public partial class ValretorMigrationService : IValretorMigrationService
                     }
 
                     // Lookup existing assignment (O(1) — composite key CustomerNumber_MaterialId_SalesOrgId)
-                    var assignmentKey = $"{product.CustomerNumber}_{materialInfo.MaterialAssociationId}_{salesOrganizationId}";
+                    var assignmentKey = $"{product.CustomerNumber}_{materialInfo.MaterialAssociationId}_{salesOrganizationId ?? 0}";
                     // The key must be built exactly like the keys of existingAssignmentLookup. A
-                    // null sales organisation gives a trailing underscore, e.g. "C100_42_", so it
-                    // only matches stored rows whose SalesOrganizationId also formats as empty.
+                    // null sales organisation is keyed as 0, e.g. "C100_42_0", matching how such
+                    // rows are stored.
                     var existingAssignmentId = existingAssignmentLookup.TryGetValue(assignmentKey, out var existingId) ? existingId : 0;
 
                     // Track missing parent assignments

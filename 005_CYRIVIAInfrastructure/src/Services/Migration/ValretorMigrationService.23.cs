@@ -364,7 +364,7 @@ public partial class ValretorMigrationService : IValretorMigrationService
                         ctx.Set<CustomerDiscount>().AddRange(batch);
                         await ctx.SaveChangesAsync(ct);
                     }
-                    catch
+                    catch (Exception batchEx) when (batchEx is not OperationCanceledException)
                     {
                         // Batch hatası — tek tek kaydetmeyi dene
                         foreach (var discount in batch)
@@ -375,9 +375,10 @@ public partial class ValretorMigrationService : IValretorMigrationService
                                 ctx.Set<CustomerDiscount>().Add(discount);
                                 await ctx.SaveChangesAsync(ct);
                             }
-                            catch
+                            catch (Exception saveEx) when (saveEx is not OperationCanceledException)
                             {
                                 result.FailedCount++;
+                                result.Errors.Add($"İskonto kaydedilemedi (Müşteri Id {discount.CustomerId}): {saveEx.InnerException?.Message ?? saveEx.Message}");
                                 // SuccessCount was already raised when the row was built, so each
                                 // save failure moves one count from success to failed and the two
                                 // still add up to the accepted rows.

@@ -21,8 +21,8 @@ public partial class ValretorMigrationService : IValretorMigrationService
     /// Runs the whole partner migration in fixed stages: read all legacy rows, merge duplicate
     /// active partners, assign new codes, insert or update partners, rebuild the code-to-Id bridge,
     /// then run independent post-fix stages. Each post-fix stage catches its own exception and only
-    /// adds a warning, so a failure there never flips IsSuccess; only an exception outside those
-    /// stages sets IsSuccess to false.
+    /// adds a warning, so a failure there never flips IsSuccess; only a failed final partner save
+    /// or an exception outside those stages sets IsSuccess to false.
     /// </summary>
     public async Task<MigrationResult> MigrateCustomersAsync(ValretorConnectionSettings settings, MigrationOptions options,
         IProgress<MigrationProgress>? progress = null, CancellationToken ct = default)
@@ -120,9 +120,8 @@ public partial class ValretorMigrationService : IValretorMigrationService
                     foreach (var duplicate in ordered.Skip(1))
                     {
                         // Each reference update moves rows from the duplicate's Id to the
-                        // primary's Id, one table at a time. The updates are raw SQL and are not
-                        // wrapped in a transaction, so a failure partway leaves the earlier tables
-                        // already repointed.
+                        // primary's Id, one table at a time. The updates are raw SQL and run in
+                        // one transaction, so a failure partway rolls back the earlier tables.
                         var dupId = duplicate.Id;
                         var primId = primary.Id;
 
@@ -139,6 +138,7 @@ public partial class ValretorMigrationService : IValretorMigrationService
                         // Transaction tablolarındaki CustomerId / SupplierId
                         try
                         {
+                            await using var mergeTx = await context.Database.BeginTransactionAsync(ct);
                             // Raw SQL avoids EF global query filters. The {0} and {1} placeholders
                             // are sent as parameters by ExecuteSqlRawAsync, not pasted into the
                             // text.
@@ -199,13 +199,14 @@ public partial class ValretorMigrationService : IValretorMigrationService
                             await context.Database.ExecuteSqlRawAsync(
                                 "UPDATE Customer.CustomerBankAccounts SET CustomerId = {0} WHERE CustomerId = {1}",
                                 primId, dupId);
+                            await mergeTx.CommitAsync(ct);
                         }
                         catch (Exception ex)
                         {
                             // Warnings are capped at 100 so a large merge cannot flood the result.
-                            // The duplicate is still deactivated below even when its references
-                            // could not be moved.
+                            // The duplicate stays active when its references could not be moved.
                             if (result.Warnings.Count < 100) result.Warnings.Add($"Duplikat merge hatası ({duplicate.PartnerCode}→{primary.PartnerCode}): {ex.Message}");
+                            continue;
                         }
 
                         // Duplikatı pasife al
@@ -428,9 +429,10 @@ public partial class ValretorMigrationService : IValretorMigrationService
             // Akıllı Merge bittikten sonra Kalan ID'leri Diske/Belleğe oturt
             // Kalan batch'i işle
             await TxtLog_PersistPendingMappingsAndClear(pendingValretorMappings, context, ct);
-            // A failed final save is swallowed, so partners that were not saved simply have no Id
-            // in the bridge below.
-            try { await context.SaveChangesAsync(ct); } catch { /* Duplikat cari/e-posta hataları yok sayılır */ }
+            // A failed final save is recorded as an error and the run is not reported as successful;
+            // partners that were not saved simply have no Id in the bridge below.
+            var finalSaveFailed = false;
+            try { await context.SaveChangesAsync(ct); } catch (Exception saveEx) { finalSaveFailed = true; result.Errors.Add($"Kayıt hatası: {saveEx.Message}"); }
 
             // ============================================================
             // AŞAMA 2: TÜM PARTNER KODLARINI DBBEN YÜKLE -> BRIDGE TABLOSUNU DÜZENLE
@@ -472,6 +474,7 @@ public partial class ValretorMigrationService : IValretorMigrationService
                 // The bank stages use fresh contexts, so nothing tracked in the main context is
                 // saved with them.
                 await using var bankContext = await _contextFactory.CreateDbContextAsync(ct);
+                await using var bankTx = await bankContext.Database.BeginTransactionAsync(ct);
 
                 // Mevcut müşteri/satıcı banka hesaplarını temizle
                 await bankContext.Set<CYRIVIA.Domain.Entities.Customer.CustomerBankAccount>().ExecuteDeleteAsync(ct);
@@ -554,8 +557,9 @@ public partial class ValretorMigrationService : IValretorMigrationService
                 }
 
                 // Every account from this stage is saved in one batch at the end. Any failure
-                // loses all of them but leaves the delete above in place.
+                // loses all of them and rolls back the delete above as well.
                 await bankContext.SaveChangesAsync(ct);
+                await bankTx.CommitAsync(ct);
                 result.Warnings.Add($"{bankAccountCreated} müşteri/satıcı banka hesabı oluşturuldu.");
             }
             catch (Exception bankEx)
@@ -733,6 +737,7 @@ public partial class ValretorMigrationService : IValretorMigrationService
                 var all = await GetValretorCustomersAsync(settings, 0, 100_000, ct);
                 foreach (var c in all)
                 {
+                    if (c.IsSupplier) continue;
                     if (string.IsNullOrWhiteSpace(c.CS_BANKA1) && string.IsNullOrWhiteSpace(c.CS_HESAP1)) continue;
                     var valretorId = NormalizeValretorCode(c.CS_NUM);
                     // This stage uses the normalized code, while stage 2b used the raw code.
@@ -842,7 +847,7 @@ public partial class ValretorMigrationService : IValretorMigrationService
                 result.Warnings.Add($"TDHP hesap oluşturma hatası: {accEx.Message}");
             }
 
-            result.IsSuccess = true;
+            result.IsSuccess = !finalSaveFailed;
         }
         catch (Exception ex)
         {

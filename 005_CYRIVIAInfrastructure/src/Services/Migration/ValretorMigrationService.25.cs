@@ -253,6 +253,13 @@ public partial class ValretorMigrationService : IValretorMigrationService
 
                         // A line whose code has no mapping keeps a null AccountPlanId but still
                         // carries the raw code in AccountCode.
+                        if (accountPlanId == null && !accountMapping.ContainsKey(detail.KodMuhasebe))
+                        {
+                            // KodMuhasebe ile başlayan ilk hesabı eşle
+                            var match = accountByCode.FirstOrDefault(kv => kv.Key.StartsWith(detail.KodMuhasebe));
+                            if (match.Key != null)
+                                accountMapping[detail.KodMuhasebe] = match.Value;
+                        }
                         if (accountPlanId == null && accountMapping.TryGetValue(detail.KodMuhasebe, out var mappedId))
                         {
                             accountPlanId = mappedId;

@@ -377,16 +377,15 @@ public partial class ValretorMigrationService : IValretorMigrationService
                         {
                             var detailGchno = det.TrimmedGchno;
                             // Detail codes are looked up exactly as stored, with no dash-to-dot
-                            // conversion. The fallback order is "632.01", then the first key
-                            // starting with "632" or "6", then the payment account itself.
+                            // conversion. The fallback order is "632.01", then the lowest key
+                            // starting with "632", then the payment account itself.
                             if (string.IsNullOrWhiteSpace(detailGchno) || !accountCodeToId.TryGetValue(detailGchno, out var detDebitAccId))
                             {
                                 if (!accountCodeToId.TryGetValue("632.01", out detDebitAccId)) // Genel gider
                                 {
-                                    // The "632" and "6" prefixes are tested together in one
-                                    // predicate over an unordered dictionary. The account picked
-                                    // is therefore not guaranteed to be a 632 account.
-                                    var giderKey = accountCodeToId.FirstOrDefault(a => a.Key.StartsWith("632") || a.Key.StartsWith("6"));
+                                    // Only "632" accounts are considered, ordered by code so the
+                                    // pick does not depend on dictionary order.
+                                    var giderKey = accountCodeToId.Where(a => a.Key.StartsWith("632")).OrderBy(a => a.Key, StringComparer.Ordinal).FirstOrDefault();
                                     detDebitAccId = giderKey.Key != null ? giderKey.Value : chnoAccountId;
                                 }
                                 
@@ -443,15 +442,15 @@ public partial class ValretorMigrationService : IValretorMigrationService
                     {
                         var gchno = expense.TrimmedGchno;
                         // For header-only expenses, dashes in the code become dots before the
-                        // lookup. The fallback order is "632.01", then "770.01", then any key
-                        // starting with 632, 770, 6 or 7, then the payment account.
+                        // lookup. The fallback order is "632.01", then "770.01", then the lowest
+                        // key starting with 632, then with 770, then the payment account.
                         var normalizedGchno = gchno.Replace("-", ".");
                         
                         if (string.IsNullOrWhiteSpace(normalizedGchno) || !accountCodeToId.TryGetValue(normalizedGchno, out var debitAccId))
                         {
                             if (!accountCodeToId.TryGetValue("632.01", out debitAccId) && !accountCodeToId.TryGetValue("770.01", out debitAccId))
                             {
-                                var giderKey = accountCodeToId.FirstOrDefault(a => a.Key.StartsWith("632") || a.Key.StartsWith("770") || a.Key.StartsWith("6") || a.Key.StartsWith("7"));
+                                var giderKey = accountCodeToId.Where(a => a.Key.StartsWith("632") || a.Key.StartsWith("770")).OrderBy(a => a.Key.StartsWith("632") ? 0 : 1).ThenBy(a => a.Key, StringComparer.Ordinal).FirstOrDefault();
                                 debitAccId = giderKey.Key != null ? giderKey.Value : chnoAccountId;
                             }
                         }

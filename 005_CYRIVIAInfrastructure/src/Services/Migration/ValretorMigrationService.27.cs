@@ -36,6 +36,8 @@ public partial class ValretorMigrationService : IValretorMigrationService
 
         try
         {
+            options ??= new MigrationOptions();
+
             // Runs before the lookups are built, because the loops below read _valretorCodeToPartnerId
             // to map VALRETOR customer and supplier codes.
             await EnsureValretorCodeBridgeAsync(settings, ct);
@@ -325,6 +327,7 @@ public partial class ValretorMigrationService : IValretorMigrationService
                 // Change detection is manual; DetectChanges is called just before each save.
                 batchCtx.ChangeTracker.AutoDetectChangesEnabled = false;
                 var batchCount = 0;
+                var pendingNumbers = new List<string>();
 
                 foreach (var header in headers)
                 {
@@ -479,6 +482,7 @@ public partial class ValretorMigrationService : IValretorMigrationService
                         // Added before the save so that a repeat of the same number later in this
                         // run is skipped.
                         existingEntryNumbers.Add(fisNo);
+                        pendingNumbers.Add(fisNo);
                         batchCount++;
                         result.SuccessCount++;
 
@@ -491,6 +495,7 @@ public partial class ValretorMigrationService : IValretorMigrationService
                             await batchCtx.SaveChangesAsync(ct);
                             batchCtx.ChangeTracker.Clear();
                             batchCount = 0;
+                            pendingNumbers.Clear();
                         }
                     }
                     catch (Exception rowEx)
@@ -501,10 +506,14 @@ public partial class ValretorMigrationService : IValretorMigrationService
                         if (result.Errors.Count < 50)
                             result.Errors.Add($"Fiş {header.TrimmedMnum}: {message}");
                         // Clearing drops every unsaved voucher in the current batch, not only the
-                        // failing one, yet those stay counted as successes and stay marked as
-                        // existing.
+                        // failing one, so those are counted as failed and unmarked as existing.
                         batchCtx.ChangeTracker.Clear();
                         batchCount = 0;
+                        foreach (var pending in pendingNumbers)
+                            existingEntryNumbers.Remove(pending);
+                        result.SuccessCount -= pendingNumbers.Count;
+                        result.FailedCount += pendingNumbers.Count(n => n != header.TrimmedMnum);
+                        pendingNumbers.Clear();
                         // Without SkipErrors the exception reaches the outer catch. Work already
                         // saved stays in place and the run is reported as failed.
                         if (!options.SkipErrors)
@@ -515,10 +524,24 @@ public partial class ValretorMigrationService : IValretorMigrationService
                 // Kalan degisiklikler
                 if (batchCount > 0)
                 {
-                    batchCtx.ChangeTracker.DetectChanges();
-                    await batchCtx.SaveChangesAsync(ct);
-                    // Kalan batch sonrasi da tracker'i temizle.
-                    batchCtx.ChangeTracker.Clear();
+                    try
+                    {
+                        batchCtx.ChangeTracker.DetectChanges();
+                        await batchCtx.SaveChangesAsync(ct);
+                        // Kalan batch sonrasi da tracker'i temizle.
+                        batchCtx.ChangeTracker.Clear();
+                    }
+                    catch (Exception ex)
+                    {
+                        foreach (var pending in pendingNumbers)
+                            existingEntryNumbers.Remove(pending);
+                        result.SuccessCount -= pendingNumbers.Count;
+                        result.FailedCount += pendingNumbers.Count;
+                        if (result.Errors.Count < 50)
+                            result.Errors.Add($"Fiş kaydı: {ex.InnerException?.Message ?? ex.Message}");
+                        if (!options.SkipErrors)
+                            throw;
+                    }
                 }
 
                 // The offset advances by the rows read, skipped ones included, so the next page

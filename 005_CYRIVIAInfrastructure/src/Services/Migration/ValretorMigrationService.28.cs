@@ -133,12 +133,12 @@ public partial class ValretorMigrationService : IValretorMigrationService
             await using var context = await _contextFactory.CreateDbContextAsync(ct);
 
             // Önbellek: kod ⇒ id (Product, BusinessPartner)
-            var productCache = await context.Set<Product>()
+            var productCache = (await context.Set<Product>()
+                .OrderBy(p => p.Id)
                 .Select(p => new { p.Id, p.LegacyCode, p.ProductCode })
-                .ToDictionaryAsync(p => (p.LegacyCode ?? p.ProductCode).Trim(),
-                                   p => p.Id,
-                                   StringComparer.OrdinalIgnoreCase,
-                                   ct);
+                .ToListAsync(ct))
+                .GroupBy(p => (p.LegacyCode ?? p.ProductCode).Trim(), StringComparer.OrdinalIgnoreCase)
+                .ToDictionary(g => g.Key, g => g.First().Id, StringComparer.OrdinalIgnoreCase);
 
             // Only active partners whose code has no ':' are candidates for customer lists. Codes
             // are compared trimmed and case-insensitively.
@@ -261,7 +261,9 @@ public partial class ValretorMigrationService : IValretorMigrationService
 
                 // Each row queries the database for an item with the same list and product.
                 // Matches are updated or skipped depending on UpdateExisting.
-                var existingItem = await context.Set<PriceListItem>()
+                var existingItem = context.Set<PriceListItem>().Local
+                    .FirstOrDefault(pi => pi.PriceListId == targetList.Id && pi.ProductId == productId)
+                    ?? await context.Set<PriceListItem>()
                     .FirstOrDefaultAsync(pi => pi.PriceListId == targetList.Id && pi.ProductId == productId, ct);
 
                 if (existingItem != null)

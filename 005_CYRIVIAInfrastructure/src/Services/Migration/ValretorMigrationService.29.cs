@@ -203,10 +203,15 @@ namespace CYRIVIA.Infrastructure.Services.Migration
                             };
                             var full = d2.TrimmedMnumSira;
                             var dashIdx = full.LastIndexOf('-');
-                            // Object rows are cut only at the last dash. Each row is stored under
+                            // Object rows are cut by the same rule as detail lines. Each row is stored under
                             // its full key so that a detail line can find its own row by its full
                             // MNUM_SIRA.
-                            var cut2 = dashIdx > 0 ? full.Substring(0, dashIdx) : full;
+                            var cut2 = full;
+                            if (dashIdx > 0) cut2 = full.Substring(0, dashIdx);
+                            else if (full.Contains("  "))
+                                cut2 = full.Split("  ", StringSplitOptions.None)[0].Trim();
+                            else if (full.Length > 10)
+                                cut2 = full[..^5].Trim();
                             if (!headerToObjLines.TryGetValue(cut2, out var objDict))
                             {
                                 objDict = new Dictionary<string, ValretorJournalDetail2Dto>(StringComparer.OrdinalIgnoreCase);
@@ -280,6 +285,7 @@ namespace CYRIVIA.Infrastructure.Services.Migration
                     context2.ChangeTracker.AutoDetectChangesEnabled = false;
 
                     int batchEntryCount = 0;
+                    var pendingMnums = new List<string>();
                     foreach (var h in headers)
                     {
                         try
@@ -442,6 +448,7 @@ namespace CYRIVIA.Infrastructure.Services.Migration
                             // Added before the save, so a repeated FSS_MNUM later in the run is
                             // skipped.
                             existingMnumSet.Add(fisNo);
+                            pendingMnums.Add(fisNo);
                             batchEntryCount++;
                             result.SuccessCount++;
 
@@ -453,6 +460,7 @@ namespace CYRIVIA.Infrastructure.Services.Migration
                                 await context2.SaveChangesAsync(ct);
                                 context2.ChangeTracker.Clear();
                                 batchEntryCount = 0;
+                                pendingMnums.Clear();
                             }
                         }
                         catch (Exception ex)
@@ -461,10 +469,18 @@ namespace CYRIVIA.Infrastructure.Services.Migration
                             result.FailedCount++;
                             if (result.Errors.Count < 50)
                                 result.Errors.Add($"Fiş {h.TrimmedMnum}: {inner}");
-                            // Clearing drops every entry not yet saved in the current chunk. This
-                            // keeps the failing entry from being retried by the next save.
-                            context2.ChangeTracker.Clear();
-                            batchEntryCount = 0;
+                            // A failed chunk save drops every entry not yet saved in the chunk, so
+                            // those vouchers are counted as failed and no longer marked as existing.
+                            // A failure before the entry was added leaves the chunk in place.
+                            if (pendingMnums.Contains(h.TrimmedMnum))
+                            {
+                                foreach (var m in pendingMnums) existingMnumSet.Remove(m);
+                                result.SuccessCount -= pendingMnums.Count;
+                                result.FailedCount += pendingMnums.Count - 1;
+                                pendingMnums.Clear();
+                                context2.ChangeTracker.Clear();
+                                batchEntryCount = 0;
+                            }
                             // When errors are not skipped, rethrowing ends the run through the
                             // outer catch, and IsSuccess is set to false.
                             if (!options.SkipErrors) throw;
@@ -475,9 +491,21 @@ namespace CYRIVIA.Infrastructure.Services.Migration
                     // opens a new context.
                     if (batchEntryCount > 0)
                     {
-                        context2.ChangeTracker.DetectChanges();
-                        await context2.SaveChangesAsync(ct);
-                        context2.ChangeTracker.Clear();
+                        try
+                        {
+                            context2.ChangeTracker.DetectChanges();
+                            await context2.SaveChangesAsync(ct);
+                            context2.ChangeTracker.Clear();
+                        }
+                        catch (Exception ex)
+                        {
+                            foreach (var m in pendingMnums) existingMnumSet.Remove(m);
+                            result.SuccessCount -= pendingMnums.Count;
+                            result.FailedCount += pendingMnums.Count;
+                            if (result.Errors.Count < 50)
+                                result.Errors.Add($"Fiş kaydı: {ex.InnerException?.Message ?? ex.Message}");
+                            if (!options.SkipErrors) throw;
+                        }
                     }
 
                     // Paging advances by rows actually read, whether they were imported or

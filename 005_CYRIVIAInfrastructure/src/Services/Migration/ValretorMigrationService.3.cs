@@ -255,18 +255,18 @@ public partial class ValretorMigrationService : IValretorMigrationService
     {
         if (order.US_UIMAL && order.US_PAKET) return CYRIVIA.Domain.Entities.Production.PackagingOrderStatus.Completed;
         if (order.US_UIMAL) return CYRIVIA.Domain.Entities.Production.PackagingOrderStatus.InProgress;
-        // A header with neither flag set is also reported as Completed. Only production finished
-        // without packaging gives InProgress.
-        return CYRIVIA.Domain.Entities.Production.PackagingOrderStatus.Completed;
+        // A header with neither flag set is also reported as InProgress. Only both flags together
+        // give Completed.
+        return CYRIVIA.Domain.Entities.Production.PackagingOrderStatus.InProgress;
     }
 
     private ProductionStatus DetermineProductionStatus(ValretorProductionHeaderDto order)
     {
         if (order.US_UIMAL && order.US_PAKET) return ProductionStatus.Completed;
         if (order.US_UIMAL) return ProductionStatus.InProgress;
-        // This mapping mirrors DeterminePackagingStatus: both flags give Completed, production
-        // alone gives InProgress, and everything else gives Completed.
-        return ProductionStatus.Completed;
+        // This mapping mirrors DeterminePackagingStatus: both flags give Completed, and
+        // everything else gives InProgress.
+        return ProductionStatus.InProgress;
     }
 
     private ProductionLineType DetermineLineType(ValretorProductionLineDto line)

@@ -76,7 +76,7 @@ public class ValretorMigrationService :
 
             Dictionary<string, int> projeMappings = [];
 
-            if (options.KurumMapping)
+            if (options?.KurumMapping == true)
             {
                 var kurumRows = await cyriviaContext.KurumMappings.AsNoTracking()
                     .Select(m => new
@@ -87,7 +87,7 @@ public class ValretorMigrationService :
                         m => m.MevcutKurumId);
             }
 
-            if (options.ProjeMapping)
+            if (options?.ProjeMapping == true)
             {
                 var projeRows = await cyriviaContext.ProjeMappings
                 .AsNoTracking()
@@ -105,7 +105,7 @@ public class ValretorMigrationService :
 
             #region Migrate each table
 
-            if (options.IncludeCurrentBalances)
+            if (options?.IncludeCurrentBalances == true)
             {
                 progress?.Report(migrationProgress with
                 { Phase = MigrationPhase.MigratingReceipts, CurrentTable = "Odeme makbuzlari..." });
@@ -113,7 +113,7 @@ public class ValretorMigrationService :
                 await MigratePaymentReceiptsAsync(settings, migrationProgress, options.BatchSize);
             }
 
-            if (options.IncludePaymentDetails)
+            if (options?.IncludePaymentDetails == true)
             {
                 progress?.Report(migrationProgress with
                 { Phase = MigrationPhase.MigratingDetails, CurrentTable = "Odeme detaylari..." });
@@ -173,8 +173,7 @@ public class ValretorMigrationService :
     private async Task MigratePaymentReceiptsAsync(ValretorConnectionSettings settings, MigrationProgress progress, int batchSize)
     {
         List<ValretorPaymentReceiptDto> receipts = await GetPaymentReceiptsFromValretorAsync(settings);
-        progress = progress with
-        { TotalRows = progress.TotalRows + receipts.Count };
+        progress.TotalRows += receipts.Count;
 
         using CyriviaDbContext cyriviaContext = await GetContextAsync(settings);
 
@@ -224,8 +223,7 @@ public class ValretorMigrationService :
                 progress.MigratedRows += batchSize;
 
                 int percent = (int)((double)progress.MigratedRows / progress.TotalRows * 100);
-                progress = progress with
-                { PercentComplete = percent };
+                progress.PercentComplete = percent;
             }
 
             progress.CurrentLog = $"IhalekHesaplari aktariliyor {processed}, {receipt.YukleniciKodu}";
@@ -281,7 +279,7 @@ public class ValretorMigrationService :
             {
                 DATASOURCE = 1,
 
-                IhalekHesapId = reader.GetInt32(0), Yil = reader.GetInt32(1), Sno = reader.GetInt32(2),
+                IhalekHesapId = reader.GetInt32(0), Yil = reader[17] == DBNull.Value ? 0 : reader.GetInt32(17), Sno = reader.GetInt32(1),
                 Kod = reader.GetInt32(3),
                 Tarih = reader.GetDateTime(4), Saat = reader.GetDateTime(5),
                 YatanKanal = reader.GetString(6),
@@ -294,7 +292,7 @@ public class ValretorMigrationService :
                 MuhasebeIslendi = reader.GetBoolean(19), MuhasebeFisNo = reader.GetInt32(20), ExportDonusKodu = reader.GetInt32(21),
                 ExportFaturaNo = reader.GetInt32(22), ExportBelgeNo = reader.GetInt32(23), AlisFaturaNo = reader.GetInt32(24), TeklifOdemeTipi = reader.GetInt32(25),
                 TeklifPlSet = reader.GetString(26), TeklifPlSetKod = reader.GetString(27), TeklifSNo = reader.GetInt32(28),
-                YetvKisaAdi = reader.GetString(29), YetvUzunAdi = reader.GetString(30), YuklenicilerKodu = reader.GetString(31), ValretorFirmaAdi = reader.GetString(32)
+                YetvKisaAdi = reader[29] == DBNull.Value ? string.Empty : reader.GetString(29), YetvUzunAdi = reader[30] == DBNull.Value ? string.Empty : reader.GetString(30), YuklenicilerKodu = reader.GetString(31), ValretorFirmaAdi = reader.GetString(32)
             };
 
             list.Add(item);

@@ -108,11 +108,12 @@ public partial class ValretorMigrationService : IValretorMigrationService
                 bankAccountMapByName = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
                 foreach (var ba in bankAccounts)
                 {
-                    // Each code is indexed as written and with '.' replaced by '-'. The lookups
-                    // below use dotted KR_CHNO, so the dotted original is the key that matches. A
-                    // null Code throws here and fails the whole run.
+                    // Each code is indexed as written, with '.' replaced by '-' and with '-'
+                    // replaced by '.'. The lookups below use dotted KR_CHNO, so the dotted form is
+                    // the key that matches. A null Code throws here and fails the whole run.
                     bankAccountMapByName.TryAdd(ba.Code!.Trim(), ba.Id);
                     bankAccountMapByName.TryAdd(ba.Code!.Trim().Replace(".", "-"), ba.Id);
+                    bankAccountMapByName.TryAdd(ba.Code!.Trim().Replace("-", "."), ba.Id);
                 }
             }
 
@@ -129,6 +130,7 @@ public partial class ValretorMigrationService : IValretorMigrationService
                 {
                     cashRegisterMapByCode.TryAdd(cr.Code!.Trim(), cr.Id);
                     cashRegisterMapByCode.TryAdd(cr.Code!.Trim().Replace(".", "-"), cr.Id);
+                    cashRegisterMapByCode.TryAdd(cr.Code!.Trim().Replace("-", "."), cr.Id);
                 }
             }
 
@@ -268,12 +270,15 @@ public partial class ValretorMigrationService : IValretorMigrationService
                     // Prefix-match fallback
                     if (!custId.HasValue && !string.IsNullOrWhiteSpace(origParentCustCode))
                     {
-                        // Takes the first key that starts with the parent code, in dictionary
-                        // order. For "320.10.1775" this can also match "320.10.17750". When
-                        // several keys share the prefix, the chosen partner is not defined by any
-                        // sort.
+                        // Takes the shortest key that continues the parent code after a '.' or
+                        // '-' separator, so "320.10.1775" does not match "320.10.17750". Ties
+                        // are broken by key order.
                         custId = partnerMapByCode
-                            .Where(kvp => kvp.Key.StartsWith(origParentCustCode, StringComparison.OrdinalIgnoreCase))
+                            .Where(kvp => kvp.Key.Length > origParentCustCode.Length
+                                && kvp.Key.StartsWith(origParentCustCode, StringComparison.OrdinalIgnoreCase)
+                                && (kvp.Key[origParentCustCode.Length] == '.' || kvp.Key[origParentCustCode.Length] == '-'))
+                            .OrderBy(kvp => kvp.Key.Length)
+                            .ThenBy(kvp => kvp.Key, StringComparer.OrdinalIgnoreCase)
                             .Select(kvp => (int?)kvp.Value.PartnerId)
                             .FirstOrDefault();
                     }
@@ -355,20 +360,24 @@ public partial class ValretorMigrationService : IValretorMigrationService
 
                     context.Set<PaymentReceipt>().Add(receipt);
                     result.SuccessCount++;
-                    // Changes are saved every 200 successes. A failure clears the tracker, so
-                    // receipts added since the last save are dropped. They stay counted in
-                    // SuccessCount, however.
+                    // Changes are saved every 200 successes. After a failure, receipts added since
+                    // the last save are saved one at a time, and those that fail are recounted.
                     if (result.SuccessCount % 200 == 0)
                         await context.SaveChangesAsync(ct);
                 }
                 catch (Exception ex)
                 {
-                    result.FailedCount++;
+                    if (ex is not DbUpdateException) result.FailedCount++;
                     if (result.Errors.Count < 50) result.Errors.Add($"Tahsilat {rec.TrimmedNum}: {ex.Message}");
                     // The tracker is cleared so that a bad entity does not make later batch saves
-                    // fail. Unsaved good rows are lost with it.
+                    // fail. Unsaved rows are then saved one by one.
+                    var pendingReceipts = context.ChangeTracker.Entries<PaymentReceipt>()
+                        .Where(e => e.State == EntityState.Added)
+                        .Select(e => e.Entity)
+                        .ToList();
                     context.ChangeTracker.Clear();
                     if (!options.SkipErrors) throw;
+                    await SaveReceiptsOneByOneAsync(context, pendingReceipts, result, "Tahsilat", ct);
                 }
             }
 
@@ -424,7 +433,11 @@ public partial class ValretorMigrationService : IValretorMigrationService
                     if (!custId.HasValue && !suppId.HasValue && !string.IsNullOrWhiteSpace(origParentPayCode))
                     {
                         var prefixResolved = partnerMapByCode
-                            .Where(kvp => kvp.Key.StartsWith(origParentPayCode, StringComparison.OrdinalIgnoreCase))
+                            .Where(kvp => kvp.Key.Length > origParentPayCode.Length
+                                && kvp.Key.StartsWith(origParentPayCode, StringComparison.OrdinalIgnoreCase)
+                                && (kvp.Key[origParentPayCode.Length] == '.' || kvp.Key[origParentPayCode.Length] == '-'))
+                            .OrderBy(kvp => kvp.Key.Length)
+                            .ThenBy(kvp => kvp.Key, StringComparer.OrdinalIgnoreCase)
                             .Select(kvp => (int?)kvp.Value.PartnerId)
                             .FirstOrDefault();
                         if (prefixResolved.HasValue)
@@ -489,10 +502,15 @@ public partial class ValretorMigrationService : IValretorMigrationService
                 }
                 catch (Exception ex)
                 {
-                    result.FailedCount++;
+                    if (ex is not DbUpdateException) result.FailedCount++;
                     if (result.Errors.Count < 50) result.Errors.Add($"Tediye {rec.TrimmedNum}: {ex.Message}");
+                    var pendingReceipts = context.ChangeTracker.Entries<PaymentReceipt>()
+                        .Where(e => e.State == EntityState.Added)
+                        .Select(e => e.Entity)
+                        .ToList();
                     context.ChangeTracker.Clear();
                     if (!options.SkipErrors) throw;
+                    await SaveReceiptsOneByOneAsync(context, pendingReceipts, result, "Tediye", ct);
                 }
             }
 
@@ -552,5 +570,25 @@ public partial class ValretorMigrationService : IValretorMigrationService
         // Start and end times use local time, while CreatedDate is set in UTC.
         result.EndTime = DateTime.Now;
         return result;
+    }
+
+    private static async Task SaveReceiptsOneByOneAsync(
+        DbContext context, List<PaymentReceipt> pending, MigrationResult result, string label, CancellationToken ct)
+    {
+        foreach (var pr in pending)
+        {
+            context.Set<PaymentReceipt>().Add(pr);
+            try
+            {
+                await context.SaveChangesAsync(ct);
+            }
+            catch (Exception ex) when (!ct.IsCancellationRequested)
+            {
+                context.ChangeTracker.Clear();
+                result.SuccessCount--;
+                result.FailedCount++;
+                if (result.Errors.Count < 50) result.Errors.Add($"{label} {pr.ReceiptNumber}: {ex.Message}");
+            }
+        }
     }
 }

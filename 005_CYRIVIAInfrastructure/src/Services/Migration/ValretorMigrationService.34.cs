@@ -160,6 +160,9 @@ public partial class ValretorMigrationService : IValretorMigrationService
                 // product loaded. If the product table is empty, it falls back to id 1.
                 var defaultProductId = productMap.FirstOrDefault()?.Id ?? 1;
 
+                var batchSuccessStart = result.SuccessCount;
+                var batchSucceeded = new HashSet<string>();
+
                 foreach (var orderHeader in orders)
                 {
                     try
@@ -188,6 +191,7 @@ public partial class ValretorMigrationService : IValretorMigrationService
                                 // written by the batch save below.
                                 UpdateProductionOrderFromValretor(existingPo, orderHeader, cyriviaProductIds, productionGroups);
                                 result.SuccessCount++;
+                                batchSucceeded.Add(orderNumber);
                             }
                             else
                             {
@@ -262,6 +266,7 @@ public partial class ValretorMigrationService : IValretorMigrationService
                         }
 
                         result.SuccessCount++;
+                        batchSucceeded.Add(orderNumber);
                     }
                     catch (Exception ex)
                     {
@@ -317,14 +322,25 @@ public partial class ValretorMigrationService : IValretorMigrationService
                         try
                         {
                             var orderNumber = orderHeader.US_NUM.Trim();
+                            if (!batchSucceeded.Contains(orderNumber)) continue;
                             
                             // Zaten kaydedilmiş mi?
                             var alreadyExists = await fallbackCtx.Set<ProductionOrder>().AnyAsync(o => o.OrderNumber == orderNumber, ct)
                                 | await fallbackCtx.Set<PackagingOrder>().AnyAsync(o => o.OrderNumber == orderNumber, ct);
                             
-                            // Rows found here leave the loop before retryCount is incremented, so
-                            // on line 367 they are counted as failures.
-                            if (alreadyExists) continue;
+                            // Rows found here that are not updated leave the loop before retryCount
+                            // is incremented, so below they are counted as failures.
+                            if (alreadyExists)
+                            {
+                                var existingPo2 = options.UpdateExisting ? await fallbackCtx.Set<ProductionOrder>().FirstOrDefaultAsync(o => o.OrderNumber == orderNumber, ct) : null;
+                                if (existingPo2 != null)
+                                {
+                                    UpdateProductionOrderFromValretor(existingPo2, orderHeader, cyriviaProductIds2, productionGroups2);
+                                    await fallbackCtx.SaveChangesAsync(ct);
+                                    retryCount++;
+                                }
+                                continue;
+                            }
 
                             var groupCode = orderHeader.US_GRPNO.Trim();
                             productionGroups2.TryGetValue(groupCode, out var productionGroupId);
@@ -404,8 +420,9 @@ public partial class ValretorMigrationService : IValretorMigrationService
                     }
 
                     // Başarısız sayılanları düzelt (fallback'te yazıldı)
-                    result.SuccessCount = result.SuccessCount - orders.Count + retryCount;
-                    result.FailedCount += orders.Count - retryCount;
+                    var batchSuccess = result.SuccessCount - batchSuccessStart;
+                    result.SuccessCount = batchSuccessStart + retryCount;
+                    result.FailedCount += batchSuccess - retryCount;
                     result.Warnings.Add($"Batch hatası sonrası tekli kayıt: {retryCount}/{orders.Count} başarılı");
                 }
 

@@ -90,6 +90,7 @@ public partial class ValretorMigrationService : IValretorMigrationService
 
             // Çıktı sıra numarası takibi (BillOfMaterialsId → son sıra)
             var outputSortCounter = new Dictionary<int, int>();
+            var savedSuccessCount = 0;
 
             foreach (var detail in details)
             {
@@ -142,6 +143,7 @@ public partial class ValretorMigrationService : IValretorMigrationService
                         int.TryParse(detail.RD_ASAMA.Trim(), out var sira);
 
                         var unitId = productBaseUnitDict.GetValueOrDefault(materialProductId, fallbackUnitId);
+                        if (unitId == 0) unitId = fallbackUnitId;
 
                         // ÇokluBirimID → gösterim birimi (kg→gr, metre→cm, vb.)
                         var displayUnitId = quantityConversion.GetValueOrDefault(unitId, unitId);
@@ -177,6 +179,7 @@ public partial class ValretorMigrationService : IValretorMigrationService
                         outputSortCounter[bomInfo.Id]++;
 
                         var unitId = productBaseUnitDict.GetValueOrDefault(materialProductId, fallbackUnitId);
+                        if (unitId == 0) unitId = fallbackUnitId;
 
                         // ÇokluBirimID → gösterim birimi (kg→gr, metre→cm, vb.)
                         var displayUnitId = quantityConversion.GetValueOrDefault(unitId, unitId);
@@ -211,7 +214,19 @@ public partial class ValretorMigrationService : IValretorMigrationService
                     // or the modulo throws.
                     if ((result.SuccessCount + result.FailedCount + result.SkippedCount) % options.BatchSize == 0)
                     {
-                        await context.SaveChangesAsync(ct);
+                        try
+                        {
+                            await context.SaveChangesAsync(ct);
+                        }
+                        catch (DbUpdateException ex) when (options.SkipErrors)
+                        {
+                            var unsaved = result.SuccessCount - savedSuccessCount;
+                            result.SuccessCount -= unsaved;
+                            result.FailedCount += unsaved;
+                            context.ChangeTracker.Clear();
+                            result.Errors.Add($"Reçete detay kaydı ({unsaved} satır): {ex.Message}");
+                        }
+                        savedSuccessCount = result.SuccessCount;
                     }
                 }
                 catch (Exception ex)

@@ -468,6 +468,7 @@ public partial class ValretorMigrationService : IValretorMigrationService
                 catch (Exception ex)
                 {
                     result.Errors.Add($"Shipment #{header.QueryId}: {ex.Message}");
+                    context.ChangeTracker.Clear();
                 }
             }
 
@@ -537,6 +538,7 @@ public partial class ValretorMigrationService : IValretorMigrationService
 
             // Recompute order statuses
             var ordersToUpd = await context.SalesOrders
+                .Include(o => o.Details)
                 .Where(o => o.Status != SalesOrderStatus.Cancelled && o.Status != SalesOrderStatus.Closed && o.Status != SalesOrderStatus.Invoiced)
                 .ToListAsync(ct);
             int statusUpd = 0;

@@ -80,14 +80,20 @@ public partial class ValretorMigrationService : IValretorMigrationService
                 // Rows are summed per product and warehouse, so several carry-over rows collapse
                 // into one lot: quantities 10 and 5 give 15, costs 4 and 6 give an average of 5,
                 // and the latest date is kept.
+                if (string.IsNullOrEmpty(depCol) || string.IsNullOrEmpty(malCol) || string.IsNullOrEmpty(tarCol))
+                    result.Warnings.Add($"DB_STOKDEVIR'de isteğe bağlı kolonlar bulunamadı (DEP={depCol}, MAL={malCol}, TAR={tarCol}). Varsayılan değerler kullanıldı.");
+                string depExpr = string.IsNullOrEmpty(depCol) ? "''" : depCol;
+                string malExpr = string.IsNullOrEmpty(malCol) ? "0" : malCol;
+                string tarExpr = string.IsNullOrEmpty(tarCol) ? "'19000101'" : tarCol;
+                string depGroup = string.IsNullOrEmpty(depCol) ? "" : $", {depCol}";
                 var sql = $@"
                     SELECT RTRIM(ISNULL({stnoCol},'')) AS STNO,
-                           RTRIM(ISNULL({depCol},'')) AS DEPNO,
+                           RTRIM(ISNULL({depExpr},'')) AS DEPNO,
                            ISNULL(SUM({adetCol}),0) AS ADET,
-                           ISNULL(AVG({malCol}),0) AS MALIYET,
-                           ISNULL(MAX({tarCol}),'19000101') AS TAR
+                           ISNULL(AVG({malExpr}),0) AS MALIYET,
+                           ISNULL(MAX({tarExpr}),'19000101') AS TAR
                     FROM DB_STOKDEVIR WITH (NOLOCK)
-                    GROUP BY {stnoCol}, {depCol}";
+                    GROUP BY {stnoCol}{depGroup}";
 
                 using var devCmd = new SqlCommand(sql, srcConn);
                 devCmd.CommandTimeout = 120;

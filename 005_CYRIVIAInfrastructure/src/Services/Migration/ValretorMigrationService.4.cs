@@ -206,7 +206,7 @@ public partial class ValretorMigrationService : Application.Interfaces.Migration
                         CurrentItem = username
                     });
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (ex is not OperationCanceledException)
                 {
                     result.FailedCount++;
                     var errMsg = ex.InnerException?.Message ?? ex.Message;
@@ -434,7 +434,7 @@ public partial class ValretorMigrationService : Application.Interfaces.Migration
                     // IDENTITY sıfırla
                     try { await context.Database.ExecuteSqlRawAsync($"DBCC CHECKIDENT('{qualifiedName}', RESEED, 0)", ct); } catch { }
                 }
-                catch (Exception innerEx)
+                catch (Exception innerEx) when (innerEx is not OperationCanceledException)
                 {
                     result.Warnings.Add($"{table}: {innerEx.Message}");
                     if (!options.SkipErrors) throw;
@@ -516,7 +516,7 @@ public partial class ValretorMigrationService : Application.Interfaces.Migration
                     
                     try { await context.Database.ExecuteSqlRawAsync($"DBCC CHECKIDENT('{qualifiedName}', RESEED, 0)", ct); } catch { }
                 }
-                catch (Exception innerEx)
+                catch (Exception innerEx) when (innerEx is not OperationCanceledException)
                 {
                     result.Warnings.Add($"{table}: {innerEx.Message}");
                     if (!options.SkipErrors) throw;
@@ -572,7 +572,7 @@ public partial class ValretorMigrationService : Application.Interfaces.Migration
                 "dbo.ProductionOrderLines",
                 "Production.ProductionOrders",
                 "Production.BOMProductionParameters",
-                "dbo.BOMOutputs",
+                "Production.BOMOutputs",
                 "Production.BOMDetails",
                 "Production.BillOfMaterials",
                 "Warehouse.InventoryTransactions",
@@ -634,7 +634,7 @@ public partial class ValretorMigrationService : Application.Interfaces.Migration
                     
                     try { await context.Database.ExecuteSqlRawAsync($"DBCC CHECKIDENT('{qualifiedName}', RESEED, 0)", ct); } catch { }
                 }
-                catch (Exception innerEx)
+                catch (Exception innerEx) when (innerEx is not OperationCanceledException)
                 {
                     result.Warnings.Add($"{table}: {innerEx.Message}");
                     if (!options.SkipErrors) throw;

@@ -33,8 +33,11 @@ public partial class ValretorMigrationService : IValretorMigrationService
             await using (var ctx = await _contextFactory.CreateDbContextAsync(ct))
             {
                 // All Transfer rows are deleted before import, so a rerun starts from empty and
-                // the "VIR-" numbers do not collide. BankTransaction rows are not deleted here.
+                // the "VIR-" numbers do not collide. Bank movements from earlier runs ("VM-" numbers) are deleted too.
                 var deleted = await ctx.Set<Transfer>().ExecuteDeleteAsync(ct);
+                await ctx.Set<BankTransaction>()
+                    .Where(t => t.TransactionNumber.StartsWith("VM-") && (t.ReferenceType == "VIRMAN" || t.ReferenceType == "TRANSFER"))
+                    .ExecuteDeleteAsync(ct);
                 if (deleted > 0)
                     result.Warnings.Add($"Silinen mevcut virman: {deleted}");
             }
@@ -173,6 +176,7 @@ public partial class ValretorMigrationService : IValretorMigrationService
             // === Insert ===
             await using var ctx2 = await _contextFactory.CreateDbContextAsync(ct);
             var skippedCustomerSupplier = 0;
+            var savedSuccessCount = 0;
 
             foreach (var r in records)
             {
@@ -190,6 +194,7 @@ public partial class ValretorMigrationService : IValretorMigrationService
                     CurrentItem = r.TrimmedNum
                 });
 
+                var successBefore = result.SuccessCount;
                 try
                 {
                     var achHesap = r.VM_ACHNO.Trim();
@@ -275,7 +280,10 @@ public partial class ValretorMigrationService : IValretorMigrationService
                         // A batch is saved after every 100 successes. Entities added since the
                         // last save are lost to ChangeTracker.Clear if a later record throws.
                         if (result.SuccessCount % 100 == 0)
+                        {
                             await ctx2.SaveChangesAsync(ct);
+                            savedSuccessCount = result.SuccessCount;
+                        }
                         continue;
                     }
 
@@ -394,7 +402,7 @@ public partial class ValretorMigrationService : IValretorMigrationService
                     };
 
                     // Kaynak tarafı set et
-                    if (acType == "BANKA")
+                    if (acType == "BANKA" && achBankId > 0)
                         transfer.SourceBankAccountId = achBankId;
                     else
                     {
@@ -410,7 +418,7 @@ public partial class ValretorMigrationService : IValretorMigrationService
                     }
 
                     // Hedef tarafı set et
-                    if (bcType == "BANKA")
+                    if (bcType == "BANKA" && bchBankId > 0)
                         transfer.TargetBankAccountId = bchBankId;
                     else
                     {
@@ -425,12 +433,19 @@ public partial class ValretorMigrationService : IValretorMigrationService
                     result.SuccessCount++;
 
                     if (result.SuccessCount % 100 == 0)
+                    {
                         await ctx2.SaveChangesAsync(ct);
+                        savedSuccessCount = result.SuccessCount;
+                    }
                 }
                 catch (Exception ex)
                 {
                     var msg = ex.InnerException?.Message ?? ex.Message;
-                    result.FailedCount++;
+                    var lost = successBefore - savedSuccessCount;
+                    result.SuccessCount = savedSuccessCount;
+                    result.FailedCount += lost + 1;
+                    if (lost > 0)
+                        result.Errors.Add($"Virman {r.TrimmedNum}: son kayıttan beri bekleyen {lost} virman kaydedilmedi");
                     if (result.Errors.Count < 50)
                         result.Errors.Add($"Virman {r.TrimmedNum}: {msg}");
 

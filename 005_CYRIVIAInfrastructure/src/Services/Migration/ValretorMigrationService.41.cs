@@ -264,12 +264,10 @@ public partial class ValretorMigrationService : IValretorMigrationService
                 }
             }
 
-            // This save flushes the rows after the last full batch. A failure here only adds an
-            // error, and IsSuccess is still set to true.
-            try { await context.SaveChangesAsync(ct); }
+            // This save flushes the rows after the last full batch. A failure here adds an
+            // error and leaves IsSuccess false.
+            try { await context.SaveChangesAsync(ct); result.IsSuccess = true; }
             catch (Exception finalEx) { result.Errors.Add($"Son batch kayıt hatası: {finalEx.InnerException?.Message ?? finalEx.Message}"); }
-
-            result.IsSuccess = true;
         }
         catch (OperationCanceledException) { result.IsSuccess = false; result.Errors.Add("İşlem iptal edildi."); }
         catch (Exception ex) { result.IsSuccess = false; result.Errors.Add($"Genel hata: {ex.InnerException?.Message ?? ex.Message}"); }

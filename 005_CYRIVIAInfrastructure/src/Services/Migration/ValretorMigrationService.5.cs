@@ -132,6 +132,7 @@ public partial class ValretorMigrationService : IValretorMigrationService
                             existingAccount.Name = name;
                             existingAccount.IsActive = valretor.IsActive;
                             existingAccount.ModifiedDate = DateTime.UtcNow;
+                            await context.SaveChangesAsync(ct);
                             // An existing account is still added to the map, so new children can
                             // link to a parent that was migrated in an earlier run.
                             codeToIdMap[code] = existingAccount.Id;
@@ -440,6 +441,7 @@ public partial class ValretorMigrationService : IValretorMigrationService
                         }
 
                         existingBankAccount.ModifiedDate = DateTime.UtcNow;
+                        await context.SaveChangesAsync(ct);
                         result.SuccessCount++;
                         continue;
                     }
@@ -530,10 +532,10 @@ public partial class ValretorMigrationService : IValretorMigrationService
                         CreatedDate = DateTime.UtcNow
                     };
 
-                    // New bank accounts are only added to the tracker and saved together after the
-                    // loop. A failure inside the loop clears the tracker, which discards every row
-                    // added before it as well as the pending updates.
+                    // Each new bank account is saved at once, so a later failure that clears the
+                    // tracker does not discard rows written before it.
                     context.Set<BankAccount>().Add(bankAccount);
+                    await context.SaveChangesAsync(ct);
                     result.SuccessCount++;
                 }
                 catch (Exception ex)
@@ -546,7 +548,7 @@ public partial class ValretorMigrationService : IValretorMigrationService
                 }
             }
 
-            // A single save writes all inserts and updates at once. If it fails, the outer catch
+            // A final save writes any changes still pending. If it fails, the outer catch
             // marks the whole module as failed, even though SuccessCount has already been
             // incremented.
             await context.SaveChangesAsync(ct);

@@ -24,8 +24,7 @@ namespace CYRIVIA.Infrastructure.Services.Migration
     {
         /// <summary>
         /// Returns one page of cheques ordered by portfolio number, with skip and take mapping to
-        /// OFFSET/FETCH. Any failure, including cancellation, is swallowed and returns the rows
-        /// read so far, which may be an empty list.
+        /// OFFSET/FETCH. Any failure, including cancellation, is passed on to the caller.
         /// </summary>
         public async Task<List<ValretorReceivedCheckDto>> GetValretorChecksAsync(ValretorConnectionSettings settings, int skip = 0, int take = 100, CancellationToken ct = default)
         {
@@ -75,14 +74,14 @@ namespace CYRIVIA.Infrastructure.Services.Migration
                     });
                 }
             }
-            catch { }
+            catch { throw; }
 
             return items;
         }
 
         /// <summary>
         /// Pages transfers by VM_NUM in the same way as the cheque reader. Errors and cancellation
-        /// also yield a partial or empty list here.
+        /// are also passed on to the caller here.
         /// </summary>
         public async Task<List<ValretorTransferDto>> GetValretorTransfersAsync(ValretorConnectionSettings settings, int skip = 0, int take = 100, CancellationToken ct = default)
         {
@@ -129,7 +128,7 @@ namespace CYRIVIA.Infrastructure.Services.Migration
                     });
                 }
             }
-            catch { }
+            catch { throw; }
 
             return items;
         }

@@ -78,6 +78,7 @@ public partial class ValretorMigrationService : IValretorMigrationService
         }
         catch (Exception)
         {
+            throw;
         }
         return result;
     }
@@ -155,6 +156,7 @@ public partial class ValretorMigrationService : IValretorMigrationService
         }
         catch (Exception)
         {
+            throw;
         }
         
         return result;

@@ -84,7 +84,7 @@ public partial class ValretorMigrationService
                     string? sonucCol = columns.FirstOrDefault(c => c.Equals("SONUC", StringComparison.OrdinalIgnoreCase)) ?? columns.FirstOrDefault(c => c.IndexOf("SONUC", StringComparison.OrdinalIgnoreCase) >= 0 && c.IndexOf("TAR", StringComparison.OrdinalIgnoreCase) < 0);
                     string? tutarCol = columns.FirstOrDefault(c => c.IndexOf("TUTAR", StringComparison.OrdinalIgnoreCase) >= 0);
                     string? vrkCol = columns.FirstOrDefault(c => c.IndexOf("VRK", StringComparison.OrdinalIgnoreCase) >= 0);
-                    string? cikCol = columns.FirstOrDefault(c => c.IndexOf("CIK", StringComparison.OrdinalIgnoreCase) >= 0);
+                    string? cikCol = columns.FirstOrDefault(c => c.IndexOf("CIK", StringComparison.OrdinalIgnoreCase) >= 0 && c.IndexOf("ACIK", StringComparison.OrdinalIgnoreCase) < 0);
                     string? acikCol = columns.FirstOrDefault(c => c.Equals("ACIK", StringComparison.OrdinalIgnoreCase)) ?? columns.FirstOrDefault(c => c.IndexOf("ACIKLAMA", StringComparison.OrdinalIgnoreCase) >= 0);
 
                     if (portfoyCol == null)

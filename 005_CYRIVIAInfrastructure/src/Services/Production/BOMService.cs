@@ -384,6 +384,16 @@ public class BOMService : IBOMService
             await _bomRepository.AddAsync(newBom, cancellationToken);
             await _unitOfWork.SaveChangesAsync(cancellationToken);
 
+            foreach (var param in sourceBom.ProductionParameters)
+            {
+                var newParam = new BOMProductionParameter();
+                var paramEntry = _context.Entry(newParam);
+                paramEntry.CurrentValues.SetValues(param);
+                paramEntry.Property(p => p.Id).CurrentValue = 0;
+                paramEntry.Property(p => p.BOMId).CurrentValue = newBom.Id;
+                paramEntry.State = EntityState.Added;
+            }
+
             // Detayları kopyala
             foreach (var detail in sourceBom.Details)
             {
@@ -431,10 +441,9 @@ public class BOMService : IBOMService
 
             foreach (var detail in bom.Details)
             {
-                // The same set is shared across the top-level components, and each call adds its
-                // product to it. A second top-level detail with the same ComponentProductId is
-                // therefore reported as a cycle.
-                if (!await CheckCircularReferenceAsync(detail.ComponentProductId, visited, cancellationToken))
+                // Each top-level component gets its own copy of the visited set, so a second
+                // top-level detail with the same ComponentProductId is not reported as a cycle.
+                if (!await CheckCircularReferenceAsync(detail.ComponentProductId, new HashSet<int>(visited), cancellationToken))
                 {
                     return Result<bool>.Failure($"Döngüsel referans tespit edildi. Bileşen ID: {detail.ComponentProductId}");
                 }
@@ -669,10 +678,10 @@ public class BOMService : IBOMService
 
             if (subBom != null)
             {
-                // The child recipe is passed the parent's demand times its own batch size. Its
-                // detail step then divides by that same batch size, so the child's quantities come
-                // out per unit of the component that is needed.
-                await ExplodeBOMRecursiveAsync(subBom.Id, adjustedQty * subBom.BatchSize, result, cancellationToken);
+                // The child recipe is passed the parent's demand. Its detail step then divides by
+                // its own batch size, so the child's quantities come out for the number of
+                // component units that is needed.
+                await ExplodeBOMRecursiveAsync(subBom.Id, adjustedQty, result, cancellationToken);
             }
             else
             {

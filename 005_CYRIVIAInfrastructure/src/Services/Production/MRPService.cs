@@ -242,7 +242,7 @@ public class MRPService : IMRPService
                     ReservedStock = g.First().ReservedStock,
                     OnOrderQuantity = g.First().OnOrderQuantity,
                     SafetyStock = g.First().SafetyStock,
-                    NetRequirement = g.Sum(x => x.NetRequirement),
+                    NetRequirement = Math.Max(0, g.Sum(x => x.GrossRequirement) - (g.First().OnHandStock - g.First().ReservedStock + g.First().OnOrderQuantity)),
                     RequiredDate = g.Min(x => x.RequiredDate),
                     LeadTimeDays = g.First().LeadTimeDays,
                     MaterialType = g.First().MaterialType,

@@ -67,7 +67,7 @@ public class OEEService : IOEEService
             dashboard.DailyTrend = records
                 .GroupBy(r => r.RecordDate.Date)
                 .OrderBy(g => g.Key)
-                .Take(30)
+                .TakeLast(30)
                 .Select(g => new OEETrendDto
                 {
                     Date = g.Key,

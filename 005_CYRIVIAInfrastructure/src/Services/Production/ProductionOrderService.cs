@@ -932,6 +932,24 @@ public class ProductionOrderService : IProductionOrderService
 
             order.ModifiedDate = DateTime.Now;
 
+            // Rezervasyon durumu yeni duruma göre güncellenir.
+            if (newStatus == ProductionStatus.Cancelled || newStatus == ProductionStatus.Planned)
+            {
+                await RezervleriCozAsync(ctx, id, cancellationToken);
+            }
+            else if (newStatus == ProductionStatus.Released
+                     && !await ctx.ProductionOrderReservations
+                         .AnyAsync(r => r.ProductionOrderId == id && r.ReleasedDate == null, cancellationToken))
+            {
+                await ctx.Entry(order).Collection(o => o.Lines).LoadAsync(cancellationToken);
+                var uyarilar = await RezervasyonYazAsync(ctx, order, cancellationToken);
+                if (uyarilar.Count > 0)
+                {
+                    order.Notes = (order.Notes + "\n⚠ Rezervasyon kısmi/eksik: "
+                                   + string.Join("; ", uyarilar)).Trim();
+                }
+            }
+
             // ALL-008: üretim emri durum değişikliği geçmişe yazılıyor
             ctx.Denetle("Uretim", newStatus switch
             {

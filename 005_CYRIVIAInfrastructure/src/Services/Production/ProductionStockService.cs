@@ -55,24 +55,36 @@ public class ProductionStockService : IProductionStockService
                 .FirstOrDefaultAsync(b => b.Id == batchId, cancellationToken);
 
             if (batch == null)
+            {
+                await _unitOfWork.RollbackTransactionAsync(cancellationToken);
                 return Result<InventoryLotDto>.Failure($"Üretim partisi bulunamadı. ID: {batchId}");
+            }
 
             // Only batches in the "COMPLETED" status may be booked into stock. The internal
             // variant used by the completion flow does not check this status.
             if (batch.Status != "COMPLETED")
+            {
+                await _unitOfWork.RollbackTransactionAsync(cancellationToken);
                 return Result<InventoryLotDto>.Failure($"Üretim partisi tamamlanmamış. Durum: {batch.Status}");
+            }
 
             // This flag stops the same batch from being booked into stock twice. It is set further
             // down in this same transaction.
             if (batch.IsInventoryCreated)
+            {
+                await _unitOfWork.RollbackTransactionAsync(cancellationToken);
                 return Result<InventoryLotDto>.Failure("Bu parti için stok girişi zaten oluşturulmuş.");
+            }
 
             // The quantity booked into stock is the first non-null of good quantity, produced
             // quantity and planned quantity. A batch with only a plan recorded is therefore booked
             // at its planned amount.
             var producedQuantity = batch.GoodQuantity ?? batch.ProducedQuantity ?? batch.PlannedQuantity;
             if (producedQuantity <= 0)
+            {
+                await _unitOfWork.RollbackTransactionAsync(cancellationToken);
                 return Result<InventoryLotDto>.Failure("Üretilen miktar 0 veya negatif olamaz.");
+            }
 
             // Lokasyon bilgisi
             var location = await _context.WarehouseLocations
@@ -80,7 +92,10 @@ public class ProductionStockService : IProductionStockService
                 .FirstOrDefaultAsync(l => l.Id == warehouseLocationId, cancellationToken);
 
             if (location == null)
+            {
+                await _unitOfWork.RollbackTransactionAsync(cancellationToken);
                 return Result<InventoryLotDto>.Failure($"Depo lokasyonu bulunamadı. ID: {warehouseLocationId}");
+            }
 
             // Mamul lotu oluştur
             var lot = new InventoryLot
@@ -185,7 +200,10 @@ public class ProductionStockService : IProductionStockService
                     && l.IsActive, cancellationToken);
 
             if (lot == null)
+            {
+                await _unitOfWork.RollbackTransactionAsync(cancellationToken);
                 return Result<bool>.Failure($"Lot bulunamadı. Lot No: {consumption.ConsumedLotNumber}");
+            }
 
             // Usable stock is available minus reserved. For example, 100 available with 30
             // reserved leaves 70 that can be consumed.
@@ -193,7 +211,10 @@ public class ProductionStockService : IProductionStockService
             // The check uses the usable stock figure, so the requested quantity may equal it
             // exactly but must not go above it.
             if (availableQuantity < consumption.ConsumedQuantity)
+            {
+                await _unitOfWork.RollbackTransactionAsync(cancellationToken);
                 return Result<bool>.Failure($"Yetersiz stok. Mevcut: {availableQuantity}, İstenen: {consumption.ConsumedQuantity}");
+            }
 
             // Lot miktarını güncelle
             lot.Quantity -= consumption.ConsumedQuantity;

@@ -224,7 +224,7 @@ public partial class BulkOrderImportService : IBulkOrderImportService
         {
             // Cancellation is checked only between stores; orders already created for earlier
             // stores stay in place.
-            ct.ThrowIfCancellationRequested();
+            if (ct.IsCancellationRequested) break;
             progress?.Report(new BulkOrderCommitProgress
             {
                 Processed = done,
@@ -243,7 +243,7 @@ public partial class BulkOrderImportService : IBulkOrderImportService
             {
                 var details = new List<CreateSalesOrderDetailDto>();
                 var lineNo = 0;
-                foreach (var kv in store.CasesByColumn.OrderBy(k => k.Key))
+                foreach (var kv in store.CasesByColumn.Where(k => k.Value > 0).OrderBy(k => k.Key))
                 {
                     // First() cannot miss here: every used column was checked above to have a
                     // matched product with a unit, which is also why ProductId and UnitId are
@@ -433,7 +433,7 @@ public partial class BulkOrderImportService : IBulkOrderImportService
                 // order; an identical layout JSON for this customer is not stored twice.
                 var layoutJson = JsonSerializer.Serialize(preview.Layout, JsonOpts);
                 var alreadySaved = await dbx.CustomerOrderImportTemplates.AnyAsync(t =>
-                    t.CustomerId == preview.CustomerId && !t.IsDeleted && t.LayoutJson == layoutJson, ct);
+                    t.CustomerId == preview.CustomerId && !t.IsDeleted && t.LayoutJson == layoutJson, CancellationToken.None);
                 if (!alreadySaved)
                 {
                     dbx.CustomerOrderImportTemplates.Add(new CustomerOrderImportTemplate
@@ -457,7 +457,7 @@ public partial class BulkOrderImportService : IBulkOrderImportService
             }
             // A single save writes the batch update, the template and the audit entry together; if
             // it fails, the orders already created are not rolled back.
-            await dbx.SaveChangesAsync(ct);
+            await dbx.SaveChangesAsync(CancellationToken.None);
         }
         catch (Exception ex)
         {
@@ -468,6 +468,7 @@ public partial class BulkOrderImportService : IBulkOrderImportService
                 Message = "Parti kaydı güncellenemedi (siparişler etkilenmedi): " + ex.Message
             });
         }
+        ct.ThrowIfCancellationRequested();
         return result;
     }
 }

@@ -129,7 +129,8 @@ public partial class BulkOrderImportService : IBulkOrderImportService
                 // A missing or non-positive UnitsPerCase counts as 1. For example, 10 cases at 12
                 // units per case gives 120 units, and 10 cases with no unit size gives 10 units.
                 var lineUnits = quantityIsCases ? qty * (product.UnitsPerCase > 0m ? product.UnitsPerCase : 1m) : qty;
-                cases += qty;
+                var lineCases = quantityIsCases ? qty : qty / (product.UnitsPerCase > 0m ? product.UnitsPerCase : 1m);
+                cases += lineCases;
                 units += lineUnits;
                 // Products without a positive CasesPerPallet add nothing to pallets or pallet
                 // lines.
@@ -138,8 +139,8 @@ public partial class BulkOrderImportService : IBulkOrderImportService
                     // Fractional pallets are summed here for display, while pallet lines are
                     // rounded up per product. For example, 30 cases at 24 per pallet adds 1.25
                     // pallets but 2 pallet lines. Two such products give 2.5 pallets and 4 lines.
-                    pallets += qty / perPallet;
-                    palletLines += (int)Math.Ceiling(qty / perPallet);
+                    pallets += lineCases / perPallet;
+                    palletLines += (int)Math.Ceiling(lineCases / perPallet);
                 }
                 // The discounted price wins whenever it is positive. Otherwise the list price is
                 // used.

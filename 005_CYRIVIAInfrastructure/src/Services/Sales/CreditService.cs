@@ -278,7 +278,11 @@ public class CreditService : ICreditService
                     && i.PaymentStatus == Domain.Enums.PaymentStatus.Overdue)
                 .ToListAsync(ct);
 
-            var latePaymentRatio = unpaidInvoices.Count > 0 ? 0m : 0m;
+            var totalInvoiceCount = await context.Set<SalesInvoice>()
+                .CountAsync(i => i.CustomerId == customerId, ct);
+            var latePaymentRatio = totalInvoiceCount > 0
+                ? (decimal)unpaidInvoices.Count / totalInvoiceCount * 100
+                : 0m;
             var paymentScore = latePaymentRatio switch
             {
                 0 => 0,

@@ -96,15 +96,16 @@ public class CustomerDiscountService : ICustomerDiscountService
                     && (d.ExpiryDate == null || d.ExpiryDate >= now)
                     && (d.MinQuantity == null || d.MinQuantity <= quantity)
                     && (d.MaxQuantity == null || d.MaxQuantity >= quantity))
+                .OrderByDescending(d => d.Priority)
+                .ThenBy(d => d.EffectiveDate)
                 .ToListAsync(cancellationToken);
 
             // Priority: Product > Category > General
             var discount = activeDiscounts
                 .FirstOrDefault(d => d.DiscountType == CustomerDiscountType.PRODUCT && d.ProductId == productId);
 
-            // Each level takes the first match in the order the query returned it. Priority is not
-            // used here, so when two rules of the same type and target both match, which one wins
-            // is not fixed.
+            // Each level takes the first match in the order the query returned it. Higher Priority
+            // comes first, and ties are ordered by the earliest effective date.
             if (discount == null && product.CategoryId > 0)
             {
                 discount = activeDiscounts

@@ -63,10 +63,10 @@ namespace CYRIVIA.Infrastructure.Services.Sales
                     .OrderBy(l => l.ExpiryDate)
                     .ToListAsync())
                     .GroupBy(l => l.ProductId)
-                    .ToDictionary(g => g.Key, g => g.First());
+                    .ToDictionary(g => g.Key, g => g.ToList());
                 // Lines sharing a product and stock are summed first, so two lines of 2 and 3 are
-                // checked against the lot as one demand of 5. Later groups for the same product
-                // see the lot already reduced.
+                // checked against the stock's lots as one demand of 5. Later groups for the same
+                // product and stock see the lots already reduced.
                 foreach (var group in groupedItems)
                 {
                     var productId = group.Key.ProductId;
@@ -85,21 +85,27 @@ namespace CYRIVIA.Infrastructure.Services.Sales
                     decimal remainingQtyToPick = plannedQty;
 
                     // Step A: Consume from Inventory Lots (Actual Physical Stock)
-                    // Find the lot that has enough stock
-                    var targetLot = inventoryLots.GetValueOrDefault(productId);
-                    // Only the earliest-expiring lot with stock left is checked, chosen per
-                    // product with no stock filter. If that one lot cannot cover the whole grouped
-                    // quantity, the throw below rolls back the entire issue, even when other lots
-                    // together would cover it. Example: lots of 3 and 10, planned 5 → failure.
-                    if (targetLot != null && targetLot.RemainingQuantity >= remainingQtyToPick)
+                    // Find the lots of this product in this stock, earliest expiry first
+                    var targetLots = (inventoryLots.GetValueOrDefault(productId) ?? new())
+                        .Where(l => l.StockId == stockId)
+                        .ToList();
+                    // Lots of this stock are taken in expiry order until the grouped quantity is
+                    // covered. If they together cannot cover it, the throw below rolls back the
+                    // entire issue. Example: lots of 3 and 10, planned 5 → 3 then 2.
+                    if (targetLots.Sum(l => l.RemainingQuantity) >= remainingQtyToPick)
                     {
-                        targetLot.RemainingQuantity -= remainingQtyToPick;
-                        remainingQtyToPick = 0;
+                        foreach (var lot in targetLots)
+                        {
+                            if (remainingQtyToPick <= 0) break;
+                            var take = Math.Min(lot.RemainingQuantity, remainingQtyToPick);
+                            lot.RemainingQuantity -= take;
+                            remainingQtyToPick -= take;
+                        }
                     }
 
                     if (remainingQtyToPick > 0)
                     {
-                        // Fallback logic if no single lot can cover it
+                        // Fallback logic if the stock's lots cannot cover it
                         throw new Exception($"Hệ thống phát hiện sự chênh lệch số lượng tồn kho. Vui lòng liên hệ quản trị.");
                     }
 

@@ -62,6 +62,7 @@ public partial class DispatchListService : IDispatchListService
             int tasinan = 0;
             decimal toplamMiktar = 0;
             var atlanan = new List<string>();
+            var acikKalanlar = new List<DispatchList>();
 
             foreach (var kaynak in kaynaklar)
             {
@@ -76,6 +77,7 @@ public partial class DispatchListService : IDispatchListService
                     continue;
                 }
 
+                var kaynaktanOnce = tasinan;
                 var tasinabilir = kaynak.Items
                     .Where(i => !i.IsDeleted
                              && DispatchSplitRules.TasinabilirMi(i.ItemStatus, i.DeliveryNoteId));
@@ -127,8 +129,14 @@ public partial class DispatchListService : IDispatchListService
                     toplamMiktar += kalem.OrderedQuantity;
                 }
 
-                // Every eligible source is cancelled, even one with no movable lines, as long as
-                // some other source moved at least one line.
+                // An eligible source is cancelled only when no active lines remain in it, as long as
+                // some source moved at least one line. A source with unmovable lines stays open.
+                if (AktifKalemler(kaynak).Any())
+                {
+                    atlanan.Add($"{kaynak.DispatchNumber} taşınamayan kalemler içeriyor — iptal edilmedi.");
+                    if (tasinan > kaynaktanOnce) acikKalanlar.Add(kaynak);
+                    continue;
+                }
                 kaynak.Status = DispatchListStatus.Cancelled; // birleştirildi, boşaldı
                 kaynak.Notes = string.IsNullOrWhiteSpace(kaynak.Notes)
                     ? $"{hedef.DispatchNumber} ile birleştirildi."
@@ -138,11 +146,12 @@ public partial class DispatchListService : IDispatchListService
             }
 
             // Nothing is written before this point, so rolling back here leaves target and sources
-            // untouched even though tracked entities were already changed in memory.
+            // untouched; clearing the tracker drops the changes already made in memory.
             if (tasinan == 0)
             {
                 // Taşıyacak hiçbir şey yoksa hedef/kaynaklar hiç kaydedilmemeli
                 await trx.RollbackAsync(ct);
+                _context.ChangeTracker.Clear();
                 return Result<DispatchSplitResultDto>.Failure(
                     "Hiçbir kalem taşınamadı." +
                     (atlanan.Count > 0 ? "\n" + string.Join("\n", atlanan) : ""));
@@ -153,6 +162,12 @@ public partial class DispatchListService : IDispatchListService
 
             await RecalculateActualsAsync(hedef, ct);
             RotayiGecersizKil(hedef);
+            // A source that stays open lost lines, so its totals and route are refreshed too.
+            foreach (var acik in acikKalanlar)
+            {
+                await RecalculateActualsAsync(acik, ct);
+                RotayiGecersizKil(acik);
+            }
 
             _context.Denetle("Satis", "Merge", "DispatchLists", hedef.Id,
                              $"Birleştirme: {dto.SourceDispatchListIds.Count} liste → {hedef.DispatchNumber} — " +

@@ -159,6 +159,7 @@ public partial class DispatchListService : IDispatchListService
             if (tasinan == 0)
             {
                 await tx.RollbackAsync(ct);
+                _context.ChangeTracker.Clear();
                 return Result<DispatchSplitResultDto>.Failure("Hiçbir kalem taşınamadı." + (uyari.Count > 0 ? "\n" + string.Join("\n", uyari) : ""));
             }
 

@@ -36,6 +36,7 @@ public partial class RevenueCostMatchViewModel : PageViewModel
     [ObservableProperty] private string _rangeText = string.Empty;
 
     private List<AuditFinding> _allFindings = new();
+    private int _loadVersion;
 
     public ObservableCollection<int> Years { get; } = new();
     public ObservableCollection<int> Months { get; } = new();
@@ -67,6 +68,7 @@ public partial class RevenueCostMatchViewModel : PageViewModel
     [RelayCommand]
     private async Task LoadDataAsync()
     {
+        var version = ++_loadVersion;
         IsLoading = true;
         ClearError();
 
@@ -250,7 +252,8 @@ public partial class RevenueCostMatchViewModel : PageViewModel
             }
 
             // ── Dönem kârı ──────────────────────────────────────────────────
-            await HesaplaKarAsync(ctx, start, endExclusive);
+            await HesaplaKarAsync(ctx, start, endExclusive, version);
+            if (version != _loadVersion) return;
 
             // TotalCogs sums the cost of every period COGS posting linked to a note, including
             // notes not shipped in this period. It can therefore differ from the cost of the
@@ -280,12 +283,14 @@ public partial class RevenueCostMatchViewModel : PageViewModel
         {
             // GetBaseException is used so the innermost cause is shown, such as the database error
             // inside an EF Core wrapper.
-            SetError($"Gelir–maliyet eşleşmesi yapılamadı: {ex.GetBaseException().Message}");
+            if (version == _loadVersion)
+                SetError($"Gelir–maliyet eşleşmesi yapılamadı: {ex.GetBaseException().Message}");
         }
         finally
         {
             // IsLoading is cleared in finally, so it is reset on success and on error alike.
-            IsLoading = false;
+            if (version == _loadVersion)
+                IsLoading = false;
         }
     }
 
@@ -306,7 +311,7 @@ public partial class RevenueCostMatchViewModel : PageViewModel
                 yield return n;
     }
 
-    private async Task HesaplaKarAsync(CyriviaDbContext ctx, DateTime start, DateTime endExclusive)
+    private async Task HesaplaKarAsync(CyriviaDbContext ctx, DateTime start, DateTime endExclusive, int version)
     {
         // 60 brüt satışlar, 61 satış iadeleri, 62 satışların maliyeti.
         var pl = await ctx.LedgerTransactionLines.AsNoTracking()
@@ -322,6 +327,7 @@ public partial class RevenueCostMatchViewModel : PageViewModel
                 Alacak = g.Sum(x => x.CreditAmount)
             })
             .ToListAsync();
+        if (version != _loadVersion) return;
 
         // Revenue accounts carry credit balances, so credit minus debit is the revenue. Return and
         // cost accounts carry debit balances, so they use debit minus credit. The grouping uses

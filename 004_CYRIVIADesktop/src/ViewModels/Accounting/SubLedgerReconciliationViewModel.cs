@@ -34,6 +34,7 @@ public partial class SubLedgerReconciliationViewModel : PageViewModel
 
 	/// <summary>Kalem filtresi sıfırlanınca elde tamamı kalsın diye asıl liste tutulur.</summary>
 	private List<AuditFinding> _allFindings = new();
+	private int _loadVersion;
 
 	public SubLedgerReconciliationViewModel(IDbContextFactory<CyriviaDbContext> contextFactory, IServiceProvider serviceProvider)
         : base("Alt Defter Mutabakatı", "Cari, kasa ve banka alt defterlerinin muhasebe defteriyle karşılaştırması", "ScaleBalance")
@@ -65,6 +66,7 @@ public partial class SubLedgerReconciliationViewModel : PageViewModel
     [RelayCommand]
     private async Task LoadDataAsync()
     {
+        var version = ++_loadVersion;
         try
         {
             IsLoading = true;
@@ -98,6 +100,7 @@ public partial class SubLedgerReconciliationViewModel : PageViewModel
 			ozetler.Add(banka);
 			bulgular.AddRange(Etiketle(bankaB, banka.Taraf));
 
+			if (version != _loadVersion) return;
 			Summaries = new ObservableCollection<MutabakatOzet>(ozetler);
 			TotalVariance = ozetler.Sum(o => o.Fark);
 			MismatchedSides = ozetler.Count(o => !o.Tutuyor);
@@ -118,13 +121,15 @@ public partial class SubLedgerReconciliationViewModel : PageViewModel
         {
 	        // Only the innermost exception message is shown, since wrapped database errors carry
 	        // the useful text there.
-	        SetError("Mutabakat yapılamadı: " + ex.GetBaseException().Message);
+	        if (version == _loadVersion)
+	            SetError("Mutabakat yapılamadı: " + ex.GetBaseException().Message);
         }
         finally
         {
 	        // The loading flag is cleared even after a failure, so the page never stays stuck in
 	        // the loading state.
-	        IsLoading = false;
+	        if (version == _loadVersion)
+	            IsLoading = false;
         }
     }
 

@@ -172,15 +172,14 @@ public partial class CustomerTransactionsViewModel : ModernListPageViewModel<Cur
 
         if (DateFrom.HasValue)
         {
-            // Date bounds compare the full DateTime values and both ends are inclusive.
+            // The start bound compares the full DateTime value and is inclusive.
             query = query.Where(t => t.TransactionDate >= DateFrom.Value);
         }
 
         if (DateTo.HasValue)
         {
-            // With a date-only DateTo, entries later that same day are outside the range unless
-            // their time part is midnight.
-            query = query.Where(t => t.TransactionDate <= DateTo.Value);
+            // The DateTo day is included whole, so entries later that same day are in the range.
+            query = query.Where(t => t.TransactionDate < DateTo.Value.Date.AddDays(1));
         }
 
         return query;

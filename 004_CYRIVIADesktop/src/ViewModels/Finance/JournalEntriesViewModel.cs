@@ -229,9 +229,9 @@ namespace CYRIVIA.Desktop.ViewModels.Finance
 
             if (DateTo.HasValue)
             {
-                // EntryDate is compared against DateTo as given; if DateTo carries midnight, an
-                // entry on that day with a later time of day is excluded.
-                query = query.Where(je => je.EntryDate <= DateTo.Value);
+                // The DateTo day is included whole, so an entry on that day with a later time of
+                // day still matches.
+                query = query.Where(je => je.EntryDate < DateTo.Value.Date.AddDays(1));
             }
 
             return query;

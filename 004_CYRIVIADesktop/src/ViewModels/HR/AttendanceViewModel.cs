@@ -181,7 +181,7 @@ public partial class AttendanceViewModel : PageViewModel
             query = query.Where(ar => ar.Status == SelectedStatus.Value);
         if (!string.IsNullOrWhiteSpace(SearchText))
         {
-            var search = SearchText.ToLower();
+            var search = SearchText.ToLowerInvariant();
             query = query.Where(ar => ar.Employee != null && (ar.Employee.FirstName.ToLower().Contains(search)
                 || ar.Employee.LastName.ToLower().Contains(search) || ar.Employee.EmployeeCode.ToLower().Contains(search)));
         }

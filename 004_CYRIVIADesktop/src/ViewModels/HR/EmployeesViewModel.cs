@@ -122,7 +122,7 @@ public partial class EmployeesViewModel : ModernListPageViewModel<Employee>
 
     protected override IQueryable<Employee> ApplySearchFilter(IQueryable<Employee> query, string searchText)
     {
-        var s = searchText.ToLower();
+        var s = searchText.ToLowerInvariant();
         return query.Where(e => e.EmployeeCode.ToLower().Contains(s) || e.FirstName.ToLower().Contains(s)
                                 || e.LastName.ToLower().Contains(s) || (e.IdentityNumber != null && e.IdentityNumber.Contains(s)));
     }

@@ -42,7 +42,7 @@ public partial class PositionsViewModel : ModernListPageViewModel<Position>
 
     protected override IQueryable<Position> ApplySearchFilter(IQueryable<Position> query, string searchText)
     {
-        var s = searchText.ToLower();
+        var s = searchText.ToLowerInvariant();
         return query.Where(p => p.PositionCode.ToLower().Contains(s) || p.PositionName.ToLower().Contains(s));
     }
 

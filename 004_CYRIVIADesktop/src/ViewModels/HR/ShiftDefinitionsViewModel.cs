@@ -123,7 +123,7 @@ public partial class ShiftDefinitionsViewModel : PageViewModel
             {
                 // Both sides are lowercased so the match ignores case, whatever the database
                 // collation.
-                var search = SearchText.ToLower();
+                var search = SearchText.ToLowerInvariant();
                 query = query.Where(s => 
                     (s.ShiftCode ?? "").ToLower().Contains(search) ||
                     (s.ShiftName ?? "").ToLower().Contains(search));

@@ -121,7 +121,7 @@ public partial class EInvoicesViewModel : PageViewModel
             {
                 // Both sides are lower-cased so the match is case-insensitive inside the database
                 // query. PartnerVKN holds a tax number and is compared without lower-casing.
-                var search = SearchText.ToLower();
+                var search = SearchText.ToLowerInvariant();
                 query = query.Where(i =>
                     i.InvoiceNumber.ToLower().Contains(search) ||
                     i.UUID.ToLower().Contains(search) ||

@@ -3,6 +3,7 @@ using CYRIVIA.Application.Interfaces.Finance;
 using CYRIVIA.Desktop.ViewModels.Accounting;
 using CYRIVIA.Desktop.ViewModels.Finance;
 using CYRIVIA.Desktop.ViewModels.Reports;
+using CYRIVIA.Domain.Entities.Accounting;
 using CYRIVIA.Domain.Entities.Finance;
 using CYRIVIA.Domain.Entities.MDM;
 using CYRIVIA.Domain.Entities.Sales;
@@ -274,6 +275,40 @@ public class FinanceScreenTests
         Assert.Equal(105m, vat.OutputVat);
         Assert.NotEmpty(vat.DocumentRows);
         Assert.NotEmpty(vat.AccountRows);
+    }
+
+    [Fact]
+    public async Task SubLedgerRange_CountsAnAccountStoredWithDotAndDashCodesOnce()
+    {
+        await using var db = await TestDatabase.CreateAsync();
+        await using (var ctx = await db.Factory.CreateDbContextAsync())
+        {
+            var donem = new AccountingPeriod { Code = "D1", Name = "Dönem", Year = DateTime.Today.Year, Month = DateTime.Today.Month,
+                StartDate = DateTime.Today.AddDays(-1), EndDate = DateTime.Today.AddDays(1), Status = AccountingPeriodStatus.Open };
+            var noktali = new LedgerAccount { AccountCode = "120.01", AccountName = "Güneş Market", IsPostable = true };
+            var tireli = new LedgerAccount { AccountCode = "120-01", AccountName = "Güneş Market", IsPostable = true };
+            var satis = new LedgerAccount { AccountCode = "600", AccountName = "Satışlar", IsPostable = true };
+            ctx.AddRange(donem, noktali, tireli, satis);
+            await ctx.SaveChangesAsync();
+            foreach (var (no, hesap, tutar) in new[] { ("F-1", noktali, 100m), ("F-2", tireli, 50m) })
+                ctx.LedgerTransactions.Add(new LedgerTransaction
+                {
+                    VoucherNumber = no, PeriodId = donem.Id, TransactionDate = DateTime.Today, Status = VoucherStatus.Posted,
+                    TotalDebit = tutar, TotalCredit = tutar,
+                    Lines =
+                    {
+                        new LedgerTransactionLine { LineNumber = 1, AccountId = hesap.Id, DebitAmount = tutar },
+                        new LedgerTransactionLine { LineNumber = 2, AccountId = satis.Id, CreditAmount = tutar },
+                    },
+                });
+            await ctx.SaveChangesAsync();
+        }
+
+        var vm = new SubLedgerReportViewModel(db.Factory, db.Services) { IsRangeMode = true, RangeStartCode = "120", RangeEndCode = "120.99" };
+        await vm.LoadDataCommand.ExecuteAsync(null);
+
+        Assert.Null(vm.ErrorMessage);
+        Assert.Equal((150m, 2), (vm.GrandPeriodDebit, vm.TotalMovementCount));
     }
 
     private sealed class Kullanici : ICurrentUserProvider

@@ -171,6 +171,27 @@ public class MasterDataScreenTests
     }
 
     [Fact]
+    public async Task Customer_einvoice_grid_counts_the_customers_profiles()
+    {
+        await using var db = await MasaustuAsync();
+        await using (var ctx = await db.Factory.CreateDbContextAsync())
+        {
+            var bp = new BusinessPartner { PartnerCode = "120.34.0003", CompanyName = "Deniz Market", PartnerType = BusinessPartnerType.Customer, IsEInvoiceUser = true,
+                Currency = new Currency { CurrencyCode = "TRY", CurrencyName = "Türk Lirası" } };
+            bp.EInvoiceProfiles.Add(new BusinessPartnerEInvoiceProfile { Alias = "urn:mail:defaultpk@deniz.com", IsDefault = true, RegisterDate = DateTime.Today });
+            bp.EInvoiceProfiles.Add(new BusinessPartnerEInvoiceProfile { Alias = "urn:mail:faturapk@deniz.com", RegisterDate = DateTime.Today });
+            ctx.Add(bp);
+            await ctx.SaveChangesAsync();
+        }
+
+        var vm = new CustomerEInvoiceViewModel(db.Factory, new NavigationContext(), db.Services);
+        await vm.LoadDataAsync();
+
+        Assert.Null(vm.ErrorMessage);
+        Assert.Equal(2, Assert.Single(vm.Items).ProfileCount);
+    }
+
+    [Fact]
     public async Task Supplier_notes_picker_lists_suppliers_and_new_note_takes_the_selected_one()
     {
         await using var db = await MasaustuAsync();

@@ -7,6 +7,7 @@ using CYRIVIA.Desktop.ViewModels.MDM;
 using CYRIVIA.Desktop.ViewModels.Shared;
 using CYRIVIA.Desktop.ViewModels.Supplier;
 using CYRIVIA.Domain.Entities.MDM;
+using CYRIVIA.Domain.Entities.Supplier;
 using CYRIVIA.Domain.Entities.System;
 using CYRIVIA.Domain.Enums;
 using CYRIVIA.Infrastructure.Services.MDM;
@@ -217,5 +218,35 @@ public class MasterDataScreenTests
         Assert.Null(vm.ErrorMessage);
         Assert.True(vm.IsEditing);
         Assert.Equal(vm.SelectedSupplier.Id, vm.EditingEntity.SupplierId);
+    }
+
+    [Fact]
+    public async Task Supplier_note_edit_keeps_the_stored_fields_the_form_does_not_hold()
+    {
+        await using var db = await MasaustuAsync();
+        await using (var ctx = await db.Factory.CreateDbContextAsync())
+        {
+            var para = new Currency { CurrencyCode = "TRY", CurrencyName = "Türk Lirası" };
+            ctx.Add(para);
+            await ctx.SaveChangesAsync();
+            var tedarikci = new BusinessPartner { PartnerCode = "320.01", CompanyName = "Un Fabrikası", PartnerType = BusinessPartnerType.Supplier, CurrencyId = para.Id };
+            ctx.Add(new SupplierNote { Supplier = tedarikci, Subject = "Fiyat", Content = "Eski liste", CreatedBy = 7 });
+            await ctx.SaveChangesAsync();
+        }
+        DateTime olusturma;
+        await using (var ctx = await db.Factory.CreateDbContextAsync())
+            olusturma = (await ctx.SupplierNotes.SingleAsync()).CreatedDate;
+
+        var vm = new SupplierNotesViewModel(db.Factory, new NavigationContext(), db.Services);
+        await vm.LoadDataCommand.ExecuteAsync(null);
+        vm.SelectedNote = Assert.Single(vm.Notes);
+        vm.EditNoteCommand.Execute(null);
+        vm.EditingEntity.Content = "Yeni liste";
+        await vm.SaveNoteCommand.ExecuteAsync(null);
+
+        Assert.Null(vm.ErrorMessage);
+        await using var oku = await db.Factory.CreateDbContextAsync();
+        var not = await oku.SupplierNotes.SingleAsync();
+        Assert.Equal(("Yeni liste", (int?)7, olusturma), (not.Content, not.CreatedBy, not.CreatedDate));
     }
 }

@@ -258,6 +258,20 @@ public class DispatchListServiceTests
     }
 
     [Fact]
+    public void PoolLine_loaded_from_the_editor_reports_the_edited_quantity()
+    {
+        // 12'li koli, 5 koli planlanabilir: 25 ve 30 adet ikisi de 3 koli eder.
+        var satir = new Desktop.ViewModels.Sales.PoolLineItem(new DispatchPoolLineDto { UnitsPerCase = 12, PlannableCases = 5, PlannableQuantity = 60m });
+        var gorulen = new List<decimal>();
+        satir.AtamaDegisti = s => gorulen.Add(s.AssignedQuantity);
+
+        satir.DuzenlemedenYukle(25m);
+        satir.DuzenlemedenYukle(30m);
+
+        Assert.Equal([25m, 30m], gorulen);
+    }
+
+    [Fact]
     public async Task RefusedTransitions_AndCancel()
     {
         await using var db = await VeritabaniAsync();

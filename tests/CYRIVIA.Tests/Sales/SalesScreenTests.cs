@@ -209,6 +209,38 @@ public class SalesScreenTests
     }
 
     [Fact]
+    public async Task CustomerDiscounts_edit_saves_onto_the_discount_opened_even_after_another_row_is_selected()
+    {
+        await using var db = await TestDatabase.CreateAsync();
+        var t = await TemelVeriAsync(db);
+        int urunIsk, genelIsk;
+        await using (var ctx = await db.Factory.CreateDbContextAsync())
+        {
+            CustomerDiscount Iskonto(CustomerDiscountType tip, int? urun, decimal oran) => new()
+                { CustomerId = t.Musteri, DiscountType = tip, ProductId = urun, Discount1Percentage = oran, ExpiryDate = DateTime.Today.AddYears(1) };
+            var (u, g) = (Iskonto(CustomerDiscountType.PRODUCT, t.Urun, 5m), Iskonto(CustomerDiscountType.GENERAL, null, 3m));
+            ctx.AddRange(u, g);
+            await ctx.SaveChangesAsync();
+            (urunIsk, genelIsk) = (u.Id, g.Id);
+        }
+        var vm = new CustomerDiscountsViewModel(db.Factory, new NavigationContext { CustomerId = t.Musteri });
+        for (var i = 0; i < 500 && vm.CustomerDiscounts.Count < 2; i++) await Task.Delay(20);
+
+        vm.SelectedDiscount = vm.CustomerDiscounts.Single(d => d.Id == urunIsk);
+        await vm.EditDiscountCommand.ExecuteAsync(null);
+        vm.EditingTiers[0].DiscountPercentage = 8m;
+        // Düzenleme paneli açıkken listede başka satır seçilir.
+        vm.SelectedDiscount = vm.CustomerDiscounts.Single(d => d.Id == genelIsk);
+        await vm.SaveCommand.ExecuteAsync(null);
+
+        Assert.Null(vm.ErrorMessage);
+        await using var oku = await db.Factory.CreateDbContextAsync();
+        var kayitlar = await oku.Set<CustomerDiscount>().ToDictionaryAsync(d => d.Id, d => (d.DiscountType, d.Discount1Percentage));
+        Assert.Equal((CustomerDiscountType.PRODUCT, 8m), kayitlar[urunIsk]);
+        Assert.Equal((CustomerDiscountType.GENERAL, 3m), kayitlar[genelIsk]);
+    }
+
+    [Fact]
     public async Task SalesOrder_lines_store_their_gross_amount()
     {
         await using var db = await TestDatabase.CreateAsync(AppKayitlari);

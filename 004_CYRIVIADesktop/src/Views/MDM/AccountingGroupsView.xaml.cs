@@ -21,12 +21,12 @@ namespace CYRIVIA.Desktop.Views.MDM
         }
 
         /// <summary>
-        /// Enter while editing goes through the same unsaved-changes check as a click on the
+        /// Escape while editing goes through the same unsaved-changes check as a click on the
         /// overlay.
         /// </summary>
         private async void UserControl_PreviewKeyDown(object sender, KeyEventArgs e)
         {
-            if (e.Key == Key.Enter && DataContext is AccountingGroupsViewModel viewModel && viewModel.IsEditing)
+            if (e.Key == Key.Escape && DataContext is AccountingGroupsViewModel viewModel && viewModel.IsEditing)
             {
                 await TryCloseModal(viewModel);
                 e.Handled = true;

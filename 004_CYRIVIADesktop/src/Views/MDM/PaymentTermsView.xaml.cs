@@ -25,7 +25,7 @@ public partial class PaymentTermsView : UserControl
 
     private void UserControl_PreviewKeyDown(object sender, KeyEventArgs e)
     {
-        if (e.Key == Key.Enter && DataContext is PaymentTermsViewModel vm && vm.IsEditing)
+        if (e.Key == Key.Escape && DataContext is PaymentTermsViewModel vm && vm.IsEditing)
         {
             // Not awaited. The dialog still runs synchronously before Handled is set; only a Save
             // continues after this handler returns.

@@ -23,9 +23,9 @@ public partial class SupplierAddressesView : UserControl
 
     private void UserControl_PreviewKeyDown(object sender, KeyEventArgs e)
     {
-        // Enter is caught during tunnelling, before the focused control in the modal, and marked
+        // Escape is caught during tunnelling, before the focused control in the modal, and marked
         // handled.
-        if (e.Key == Key.Enter && DataContext is SupplierAddressesViewModel vm && vm.IsEditing)
+        if (e.Key == Key.Escape && DataContext is SupplierAddressesViewModel vm && vm.IsEditing)
         {
             TryCloseModal(vm);
             e.Handled = true;

@@ -26,11 +26,11 @@ public partial class SupplierBankAccountsView : UserControl
 
     private void UserControl_PreviewKeyDown(object sender, KeyEventArgs e)
     {
-        if (e.Key == Key.Enter && DataContext is SupplierBankAccountsViewModel viewModel)
+        if (e.Key == Key.Escape && DataContext is SupplierBankAccountsViewModel viewModel)
         {
             if (viewModel.IsEditing)
             {
-                // Enter goes through the same unsaved-changes check as an overlay click. Handling
+                // Escape goes through the same unsaved-changes check as an overlay click. Handling
                 // it stops the key from reaching the focused field.
                 TryCloseModal(viewModel);
                 e.Handled = true;

@@ -26,11 +26,11 @@ public partial class SupplierContactsView : UserControl
 
     private void UserControl_PreviewKeyDown(object sender, KeyEventArgs e)
     {
-        if (e.Key == Key.Enter && DataContext is SupplierContactsViewModel viewModel)
+        if (e.Key == Key.Escape && DataContext is SupplierContactsViewModel viewModel)
         {
             if (viewModel.IsEditing)
             {
-                // Closing by Enter asks about unsaved changes just as the overlay does. The
+                // Closing by Escape asks about unsaved changes just as the overlay does. The
                 // handled key then goes no further.
                 TryCloseModal(viewModel);
                 e.Handled = true;

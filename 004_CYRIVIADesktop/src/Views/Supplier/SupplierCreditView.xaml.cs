@@ -26,11 +26,11 @@ public partial class SupplierCreditView : UserControl
 
     private void UserControl_PreviewKeyDown(object sender, KeyEventArgs e)
     {
-        if (e.Key == Key.Enter && DataContext is SupplierCreditViewModel viewModel)
+        if (e.Key == Key.Escape && DataContext is SupplierCreditViewModel viewModel)
         {
             if (viewModel.IsEditing)
             {
-                // Enter while editing runs the unsaved-changes check instead of reaching the
+                // Escape while editing runs the unsaved-changes check instead of reaching the
                 // focused control.
                 TryCloseModal(viewModel);
                 e.Handled = true;

@@ -26,9 +26,9 @@ public partial class SupplierEInvoiceView : UserControl
 
     private void UserControl_PreviewKeyDown(object sender, KeyEventArgs e)
     {
-        if (e.Key == Key.Enter && DataContext is SupplierEInvoiceViewModel viewModel)
+        if (e.Key == Key.Escape && DataContext is SupplierEInvoiceViewModel viewModel)
         {
-            // The profile modal is checked first. If both editing flags are set, Enter closes only
+            // The profile modal is checked first. If both editing flags are set, Escape closes only
             // the profile modal and leaves settings editing active.
             if (viewModel.IsEditingProfile)
             {

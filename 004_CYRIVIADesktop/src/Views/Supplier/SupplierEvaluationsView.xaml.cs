@@ -23,11 +23,11 @@ public partial class SupplierEvaluationsView : UserControl
 
     private void UserControl_PreviewKeyDown(object sender, KeyEventArgs e)
     {
-        if (e.Key == Key.Enter && DataContext is SupplierEvaluationsViewModel viewModel)
+        if (e.Key == Key.Escape && DataContext is SupplierEvaluationsViewModel viewModel)
         {
             if (viewModel.IsEditing)
             {
-                // This view shows no unsaved-changes prompt. Enter and an overlay click both
+                // This view shows no unsaved-changes prompt. Escape and an overlay click both
                 // cancel the edit straight away.
                 viewModel.CancelEditCommand.Execute(null);
                 e.Handled = true;

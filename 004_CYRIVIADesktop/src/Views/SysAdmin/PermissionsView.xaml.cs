@@ -24,9 +24,9 @@ public partial class PermissionsView : UserControl
 
     private void UserControl_PreviewKeyDown(object sender, KeyEventArgs e)
     {
-        // PreviewKeyDown tunnels from the root, so Enter is caught before any control inside the
+        // PreviewKeyDown tunnels from the root, so Escape is caught before any control inside the
         // modal; marking it handled keeps that control from acting on it.
-        if (e.Key == Key.Enter && DataContext is PermissionsViewModel vm && vm.IsEditing)
+        if (e.Key == Key.Escape && DataContext is PermissionsViewModel vm && vm.IsEditing)
         {
             TryCloseModal(vm);
             e.Handled = true;

@@ -24,9 +24,9 @@ namespace CYRIVIA.Desktop.Views.SysAdmin
 
         private void UserControl_PreviewKeyDown(object sender, KeyEventArgs e)
         {
-            // The permissions modal is checked first because Enter should close only the topmost
+            // The permissions modal is checked first because Escape should close only the topmost
             // modal.
-            if (e.Key == Key.Enter && DataContext is RolesViewModel vm)
+            if (e.Key == Key.Escape && DataContext is RolesViewModel vm)
             {
                 // Yetki modalı açıksa önce onu kapat
                 if (vm.IsEditingPermissions)

@@ -24,9 +24,9 @@ public partial class SystemSettingsView : UserControl
 
     private void UserControl_PreviewKeyDown(object sender, KeyEventArgs e)
     {
-        // PreviewKeyDown sees Enter before the focused control inside the modal, and Handled keeps
+        // PreviewKeyDown sees Escape before the focused control inside the modal, and Handled keeps
         // that control from acting on it.
-        if (e.Key == Key.Enter && DataContext is SystemSettingsViewModel vm && vm.IsEditing)
+        if (e.Key == Key.Escape && DataContext is SystemSettingsViewModel vm && vm.IsEditing)
         {
             TryCloseModal(vm);
             e.Handled = true;

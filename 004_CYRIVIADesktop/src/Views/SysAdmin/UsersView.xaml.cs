@@ -61,9 +61,9 @@ namespace CYRIVIA.Desktop.Views.SysAdmin
 
         private void UserControl_PreviewKeyDown(object sender, KeyEventArgs e)
         {
-            // Enter is intercepted in the tunnelling phase so no control inside the modal also
+            // Escape is intercepted in the tunnelling phase so no control inside the modal also
             // handles it.
-            if (e.Key == Key.Enter && DataContext is UsersViewModel vm && vm.IsEditing)
+            if (e.Key == Key.Escape && DataContext is UsersViewModel vm && vm.IsEditing)
             {
                 TryCloseModal(vm);
                 e.Handled = true;

@@ -125,6 +125,29 @@ public class HrScreenTests
     }
 
     [Fact]
+    public async Task Attendance_clock_monthly_summary_does_not_count_a_leave_day_as_worked()
+    {
+        await using var db = await TestDatabase.CreateAsync();
+        int personelId;
+        await using (var ctx = await db.Factory.CreateDbContextAsync())
+        {
+            var personel = Personel("P001");
+            ctx.Add(personel);
+            await ctx.SaveChangesAsync();
+            personelId = personel.Id;
+            ctx.AddRange(
+                new AttendanceRecord { EmployeeId = personelId, Date = new DateTime(2026, 11, 2), CheckInTime = new TimeSpan(8, 0, 0), Status = AttendanceStatus.Present, WorkHours = 8 },
+                new AttendanceRecord { EmployeeId = personelId, Date = new DateTime(2026, 11, 3), Status = AttendanceStatus.Leave, WorkHours = 0 });
+            await ctx.SaveChangesAsync();
+        }
+
+        var ozet = await new CYRIVIA.Infrastructure.Services.HR.AttendanceClockService(db.Factory).GetMonthlySummaryAsync(personelId, 2026, 11);
+
+        Assert.Equal((1, 8m), (ozet.CalisilanGun, ozet.ToplamCalismaSaati));
+        Assert.Equal("İzinli", ozet.Gunler.Single(g => g.Tarih == new DateTime(2026, 11, 3)).DurumMetni);
+    }
+
+    [Fact]
     public async Task Dashboard_counts_pending_leave_and_open_work_orders_only()
     {
         await using var db = await TestDatabase.CreateAsync();

@@ -18,22 +18,9 @@ public class PdksSyncServiceTests
     public async Task ProcessAttendance_turns_stored_logs_into_attendance_and_overtime()
     {
         await using var db = await TestDatabase.CreateAsync();
-        int employeeId;
-        await using (var ctx = await db.Factory.CreateDbContextAsync())
-        {
-            // An employee with a department counts as office staff: shift 08:00-18:30, 90-minute break.
-            var employee = new Employee { EmployeeCode = "P-1", FirstName = "Ayşe", LastName = "Yılmaz", HireDate = new DateTime(2020, 1, 1),
-                Department = new Department { DepartmentCode = "MUH", DepartmentName = "Muhasebe" } };
-            var device = new TimeClockDevice { DeviceCode = "1", DeviceName = "Kapı" };
-            ctx.AddRange(employee, device);
-            await ctx.SaveChangesAsync();
-            employeeId = employee.Id;
-            ctx.Add(new PdksPersonnelMapping { EmployeeId = employee.Id, PdksPersonnelId = 7, PdksEnrollId = 1234, PdksFullName = "Ayşe Yılmaz", MappedAt = DateTime.Now });
-            ctx.AddRange(
-                new TimeClockLog { DeviceId = device.Id, EmployeeCode = "1234", LogDateTime = new DateTime(2026, 11, 3, 8, 0, 0) },
-                new TimeClockLog { DeviceId = device.Id, EmployeeCode = "1234", LogDateTime = new DateTime(2026, 11, 3, 18, 30, 0) });
-            await ctx.SaveChangesAsync();
-        }
+        // An employee with a department counts as office staff: shift 08:00-18:30, 90-minute break.
+        var employeeId = await EslenmisPersonelVeLoglarAsync(db, new Department { DepartmentCode = "MUH", DepartmentName = "Muhasebe" },
+            new DateTime(2026, 11, 3, 8, 0, 0), new DateTime(2026, 11, 3, 18, 30, 0));
 
         var service = db.Services.CreateScope().ServiceProvider.GetRequiredService<PdksSyncService>();
         var result = await service.ProcessAttendanceAsync(2026, 11);
@@ -52,5 +39,35 @@ public class PdksSyncServiceTests
         var overtime = await check.Overtimes.SingleAsync(o => o.AttendanceRecordId == day.Id);
         Assert.Equal((0.5m, OvertimeType.Weekday, 1.5m), (overtime.Hours, overtime.Type, overtime.Multiplier));
         Assert.All(await check.TimeClockLogs.ToListAsync(), l => Assert.True(l.IsProcessed));
+    }
+
+    [Fact]
+    public async Task ProcessAttendance_night_shift_on_the_last_day_keeps_its_check_out_next_morning()
+    {
+        await using var db = await TestDatabase.CreateAsync();
+        var employeeId = await EslenmisPersonelVeLoglarAsync(db, null,
+            new DateTime(2026, 11, 30, 22, 0, 0), new DateTime(2026, 12, 1, 6, 0, 0));
+
+        var service = db.Services.CreateScope().ServiceProvider.GetRequiredService<PdksSyncService>();
+        var result = await service.ProcessAttendanceAsync(2026, 11);
+
+        Assert.True(result.Success);
+        await using var check = await db.Factory.CreateDbContextAsync();
+        var day = await check.AttendanceRecords.SingleAsync(a => a.EmployeeId == employeeId && a.Date == new DateTime(2026, 11, 30));
+        Assert.Equal(new DateTime(2026, 12, 1, 6, 0, 0), day.CheckOutDateTime);
+    }
+
+    // PDKS kaydı 1234'e eşlenmiş bir personel ve cihazdan alınmış geçiş logları.
+    private static async Task<int> EslenmisPersonelVeLoglarAsync(TestDatabase db, Department? department, params DateTime[] logs)
+    {
+        await using var ctx = await db.Factory.CreateDbContextAsync();
+        var employee = new Employee { EmployeeCode = "P-1", FirstName = "Ayşe", LastName = "Yılmaz", HireDate = new DateTime(2020, 1, 1), Department = department };
+        var device = new TimeClockDevice { DeviceCode = "1", DeviceName = "Kapı" };
+        ctx.AddRange(employee, device);
+        await ctx.SaveChangesAsync();
+        ctx.Add(new PdksPersonnelMapping { EmployeeId = employee.Id, PdksPersonnelId = 7, PdksEnrollId = 1234, PdksFullName = "Ayşe Yılmaz", MappedAt = DateTime.Now });
+        ctx.AddRange(logs.Select(t => new TimeClockLog { DeviceId = device.Id, EmployeeCode = "1234", LogDateTime = t }));
+        await ctx.SaveChangesAsync();
+        return employee.Id;
     }
 }

@@ -239,6 +239,25 @@ public class WarehouseScreenTests
     }
 
     [Fact]
+    public async Task Warehouses_EditingTheMainWarehouse_KeepsItMainWarehouse()
+    {
+        var (db, _, t) = await KurAsync();
+        await using var _db = db;
+        var vm = new WarehousesViewModel(db.Factory, null!);
+        await vm.LoadDataCommand.ExecuteAsync(null);
+        vm.SelectedItem = vm.Items.Single(w => w.Id == t.AnaDepo);
+        await vm.EditRecordCommand.ExecuteAsync(null);
+        vm.EditingEntity.WarehouseName = "Merkez Depo";
+
+        await vm.SaveCommand.ExecuteAsync(null);
+
+        Assert.Null(vm.ErrorMessage);
+        await using var kontrol = await db.Factory.CreateDbContextAsync();
+        var depo = await kontrol.Warehouses.SingleAsync(w => w.Id == t.AnaDepo);
+        Assert.Equal(("Merkez Depo", true), (depo.WarehouseName, depo.IsMainWarehouse));
+    }
+
+    [Fact]
     public async Task ReturnReceipt_ApprovedAsSaleable_ShowsSaleableOnTheReturnsScreen()
     {
         var (db, sp, t) = await KurAsync();

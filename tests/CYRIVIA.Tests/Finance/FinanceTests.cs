@@ -215,6 +215,31 @@ public class FinanceTests
     }
 
     [Fact]
+    public async Task YearEndClose_InDecember_ClosesIncomePostedInEarlierMonths()
+    {
+        await using var db = await TestDatabase.CreateAsync();
+        var r = await SeedAsync(db);
+        var posting = Posting(db);
+        int invoiceId;
+        await using (var ctx = await db.Factory.CreateDbContextAsync())
+        {
+            var inv = new SalesInvoice { InvoiceNumber = "SF-20", InvoiceDate = new DateTime(2026, 3, 12), CustomerId = r.CustomerId, CurrencyId = r.CurrencyId,
+                Status = InvoiceStatus.Approved, Subtotal = 1500m, TaxAmount = 300m, TotalAmount = 1800m };
+            ctx.SalesInvoices.Add(inv);
+            await ctx.SaveChangesAsync();
+            invoiceId = inv.Id;
+        }
+        Assert.True((await posting.PostSalesInvoiceAsync(invoiceId, 1)).Success);
+
+        var end = await posting.DonemSonuMahsupAsync(2026, 12, preview: false, closePeriod: true, userId: 1);
+
+        Assert.True(end.Success, end.Error);
+        var close = Assert.Single(await VouchersAsync(db, "Kapanış-Sonuç"));
+        Assert.Equal(1500m, close.Lines.Single(l => l.Account!.AccountCode == "600").DebitAmount);
+        Assert.Equal(1500m, close.Lines.Single(l => l.Account!.AccountCode == "690").CreditAmount);
+    }
+
+    [Fact]
     public async Task ChequeEvents_PostPortfolioThenCollectionVouchers()
     {
         await using var db = await TestDatabase.CreateAsync();

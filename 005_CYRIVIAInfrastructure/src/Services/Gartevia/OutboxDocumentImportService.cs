@@ -296,9 +296,9 @@ public partial class OutboxDocumentImportService : IOutboxDocumentImportService
             // Numara zaten sistemde var mı? İptal edilmemiş aynı numaralı kayıt varsa atla.
             if (!string.IsNullOrEmpty(res.InvoiceNumber))
             {
-                // This check excludes only cancelled invoices, so any other record with the same
-                // number blocks the import.
-                var numaraVar = await ctx.SalesInvoices.AnyAsync(i => i.InvoiceNumber == res.InvoiceNumber && i.Status != InvoiceStatus.Cancelled, ct);
+                // This check excludes cancelled and deleted invoices, so any other record with the
+                // same number blocks the import.
+                var numaraVar = await ctx.SalesInvoices.AnyAsync(i => i.InvoiceNumber == res.InvoiceNumber && !i.IsDeleted && i.Status != InvoiceStatus.Cancelled, ct);
                 if (numaraVar)
                 {
                     res.Skipped = true;

@@ -151,6 +151,29 @@ public class DispatchListServiceTests
     }
 
     [Fact]
+    public async Task Merge_SourceWithUnmovableLine_StaysOpenWithThatLine()
+    {
+        await using var db = await VeritabaniAsync();
+        var v = await VeriAsync(db);
+        var hedef = (await Servis(db).CreateAsync(Istek(v, (0, 10m)), 1, "test")).Data!.Created[0].Id;
+        var kaynak = (await Servis(db).CreateAsync(Istek(v, (1, 6m), (2, 8m)), 1, "test")).Data!.Created[0].Id;
+        // B'nin kalemi hazırlığa girmiş: taşınamaz.
+        await using (var ctx = await db.Factory.CreateDbContextAsync())
+        {
+            var kalem = await ctx.Set<DispatchListItem>().SingleAsync(i => i.DispatchListId == kaynak && i.SalesOrderDetailId == v.Satirlar[2]);
+            kalem.ItemStatus = DispatchItemStatus.Preparing;
+            await ctx.SaveChangesAsync();
+        }
+
+        var birles = await Servis(db).MergeAsync(new MergeDispatchListsDto { TargetDispatchListId = hedef, SourceDispatchListIds = { kaynak } }, 1, "test");
+
+        Assert.True(birles.IsSuccess, birles.ErrorMessage);
+        var kalan = await ListeAsync(db, kaynak);
+        Assert.NotEqual(DispatchListStatus.Cancelled, kalan.Status);
+        Assert.Equal(v.Satirlar[2], Assert.Single(kalan.Items, i => !i.IsDeleted).SalesOrderDetailId);
+    }
+
+    [Fact]
     public async Task Lifecycle_ConfirmPrepareDeliveryNotesLoadShipDeliver()
     {
         await using var db = await VeritabaniAsync();

@@ -166,6 +166,49 @@ public class SalesServicesTests
     }
 
     [Fact]
+    public async Task CustomerDiscount_TwoMatchingProductRules_HigherPriorityWins()
+    {
+        await using var db = await VeritabaniAsync();
+        var t = await TemelVeriAsync(db);
+        await using (var ctx = await db.Factory.CreateDbContextAsync())
+        {
+            ctx.Add(new CustomerDiscount
+            {
+                CustomerId = t.MusteriId, DiscountType = CustomerDiscountType.PRODUCT, ProductId = t.UrunA,
+                Discount1Percentage = 5m, Priority = 10, EffectiveDate = DateTime.Today.AddDays(-1),
+            });
+            await ctx.SaveChangesAsync();
+            ctx.Add(new CustomerDiscount
+            {
+                CustomerId = t.MusteriId, DiscountType = CustomerDiscountType.PRODUCT, ProductId = t.UrunA,
+                Discount1Percentage = 20m, Priority = 200, EffectiveDate = DateTime.Today.AddDays(-1),
+            });
+            await ctx.SaveChangesAsync();
+        }
+
+        var sonuc = await Servis<ICustomerDiscountService>(db).CalculateDiscountAsync(t.MusteriId, t.UrunA, 100m, 5m);
+
+        Assert.Equal(80m, sonuc.Data!.FinalPrice);
+    }
+
+    [Fact]
+    public async Task BulkOrderTotals_UnitLayout_CountsPalletsFromCases()
+    {
+        await using var db = await VeritabaniAsync();
+        var onizleme = new BulkOrderImportPreview
+        {
+            Layout = new BulkOrderTemplateLayout { QuantityUnit = "UNIT" },
+            Products = { new BulkImportProductColumn { ColumnIndex = 1, UnitsPerCase = 12m, CasesPerPallet = 10m, UnitPrice = 2m } },
+            Stores = { new BulkImportStoreRow { CasesByColumn = { [1] = 240m } } },
+        };
+
+        Servis<IBulkOrderImportService>(db).RecalculateTotals(onizleme);
+
+        var magaza = onizleme.Stores[0];
+        Assert.Equal((20m, 240m, 2m, 2), (magaza.TotalCases, magaza.TotalUnits, magaza.TotalPallets, magaza.PalletLineQty));
+    }
+
+    [Fact]
     public async Task SalesOrder_CreateFromPriceList_ThenChangeAndConfirm()
     {
         await using var db = await VeritabaniAsync();

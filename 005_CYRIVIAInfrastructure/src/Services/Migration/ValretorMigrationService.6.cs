@@ -413,7 +413,7 @@ namespace CYRIVIA.Infrastructure.Services.Migration
                     });
                 }
             }
-            catch { }
+            catch { throw; }
             return items;
         }
 
@@ -454,7 +454,7 @@ namespace CYRIVIA.Infrastructure.Services.Migration
                     });
                 }
             }
-            catch { }
+            catch { throw; }
             return items;
         }
     }

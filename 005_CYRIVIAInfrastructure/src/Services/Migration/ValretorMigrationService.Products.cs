@@ -17,6 +17,7 @@ public partial class ValretorMigrationService
         IProgress<MigrationProgress>? progress = null,
         CancellationToken ct = default)
     {
+        options ??= new();
         var result = new MigrationResult { Module = "Paketleme Verileri", StartTime = DateTime.Now };
         
         try

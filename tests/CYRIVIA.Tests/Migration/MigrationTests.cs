@@ -2,6 +2,7 @@ using CYRIVIA.Application.DTOs.Migration;
 using CYRIVIA.Application.Interfaces.Migration;
 using CYRIVIA.Domain.Entities.Finance;
 using CYRIVIA.Domain.Entities.MDM;
+using CYRIVIA.Domain.Entities.Production;
 using CYRIVIA.Domain.Entities.System;
 using CYRIVIA.Domain.Enums;
 using CYRIVIA.Infrastructure.Services.Migration;
@@ -9,6 +10,8 @@ using CYRIVIA.Tests.Support;
 using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using Xunit;
 
 namespace CYRIVIA.Tests.Migration;
@@ -41,6 +44,21 @@ public class MigrationTests
         var sqlLogin = new SqlConnectionStringBuilder(settings.GetConnectionString());
         Assert.False(sqlLogin.IntegratedSecurity);
         Assert.Equal(("sa", "x"), (sqlLogin.UserID, sqlLogin.Password));
+    }
+
+    [Fact]
+    public void Production_slip_without_production_or_packaging_flag_is_not_migrated_as_completed()
+    {
+        // The status mappings are private helpers that read only the slip's two flags.
+        var service = RuntimeHelpers.GetUninitializedObject(typeof(ValretorMigrationService));
+        object Status(string helper, bool produced, bool packed) => typeof(ValretorMigrationService)
+            .GetMethod(helper, BindingFlags.Instance | BindingFlags.NonPublic)!
+            .Invoke(service, new object[] { new ValretorProductionHeaderDto { US_NUM = "U1", US_UIMAL = produced, US_PAKET = packed } })!;
+
+        Assert.Equal(PackagingOrderStatus.InProgress, Status("DeterminePackagingStatus", false, false));
+        Assert.Equal(ProductionStatus.InProgress, Status("DetermineProductionStatus", false, false));
+        Assert.Equal(PackagingOrderStatus.Completed, Status("DeterminePackagingStatus", true, true));
+        Assert.Equal(ProductionStatus.Completed, Status("DetermineProductionStatus", true, true));
     }
 
     [Fact]

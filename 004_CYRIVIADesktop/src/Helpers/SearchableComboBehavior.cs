@@ -607,8 +607,9 @@ public static class SearchableComboBehavior
     {
         if (combo.SelectedItem is null) return null;
         var path = TextSearch.GetTextPath(combo);
-        // TextSearch.TextPath is used so this text matches what the ComboBox writes into the text
-        // box for the selection.
+        if (string.IsNullOrEmpty(path)) path = combo.DisplayMemberPath;
+        // TextSearch.TextPath, or DisplayMemberPath without it, is used so this text matches what
+        // the ComboBox writes into the text box for the selection.
         return !string.IsNullOrEmpty(path) ? GetPathValue(combo.SelectedItem, path) : combo.SelectedItem.ToString();
     }
 

@@ -179,6 +179,14 @@ public class DesktopServicesTests
     }
 
     [Fact]
+    public void TurkishAddressParser_keeps_street_out_of_neighbourhood_and_main_door_number_after_inner_door()
+    {
+        var p = TurkishAddressParser.Parse("Kupalı Cad. Acıbadem Mah. İÇ KAPI NO:8 NO:3 Kadıköy / İstanbul");
+
+        Assert.Equal(("Acıbadem Mah.", "Kupalı Cad.", "3/8"), (p.Neighborhood, p.Street, p.DoorNo));
+    }
+
+    [Fact]
     public async Task AddressResolver_fills_city_district_and_text_fields_without_touching_filled_ones()
     {
         var katalog = new AdresKatalogu(

@@ -3,6 +3,7 @@ using CYRIVIA.Application.Interfaces.Sales;
 using CYRIVIA.Domain.Entities.MDM;
 using CYRIVIA.Domain.Entities.Sales;
 using CYRIVIA.Domain.Enums;
+using CYRIVIA.Domain.Helpers;
 using CYRIVIA.Infrastructure.Services.Core;
 using CYRIVIA.Infrastructure.Services.Sales;
 using CYRIVIA.Tests.Support;
@@ -83,6 +84,24 @@ public class DispatchListServiceTests
     {
         await using var ctx = await db.Factory.CreateDbContextAsync();
         return await ctx.DispatchLists.Include(d => d.Items).AsNoTracking().FirstAsync(d => d.Id == id);
+    }
+
+    [Fact]
+    public void ScenarioPlanner_SplitLine_PlansNoMoreThanTheLineHas()
+    {
+        // 9 units at 2 a case make 5 cases; by weight each vehicle takes 3, so the line is split 3 + 2.
+        var satir = new DispatchScenarioPlanner.LineInput { SalesOrderDetailId = 1, SalesOrderId = 1, CustomerId = 1, StopKey = "1-1",
+            PlannableQuantity = 9m, PlannableCases = 5, UnitsPerCase = 2, WeightKgPerCase = 10m };
+        var araclar = new[] { 1, 2 }.Select(i => new DispatchScenarioPlanner.VehicleInput { Id = i, Plate = $"34 AB {i}", CapacityKg = 30m }).ToList();
+
+        var senaryolar = DispatchScenarioPlanner.Build(new[] { satir }, araclar);
+
+        Assert.Equal(3, senaryolar.Count);
+        foreach (var parcalar in senaryolar.Select(s => s.Lists.SelectMany(l => l.Lines).ToList()))
+        {
+            Assert.Equal(new[] { 3, 2 }, parcalar.Select(p => p.Cases));
+            Assert.Equal(new[] { 6m, 3m }, parcalar.Select(p => p.Quantity));
+        }
     }
 
     [Fact]

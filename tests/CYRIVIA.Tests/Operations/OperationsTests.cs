@@ -281,6 +281,39 @@ public class OperationsTests
     }
 
     [Fact]
+    public async Task MrpRun_SharedComponent_NetsStockOnceAgainstTheSummedDemand()
+    {
+        var (db, sp, t) = await KurAsync();
+        await using var _ = db;
+        await using (var ctx = await db.Factory.CreateDbContextAsync())
+        {
+            var baklava = (await ctx.Products.FindAsync(t.Baklava))!;
+            var kadayif = new Domain.Entities.MDM.Product { ProductCode = "MM-KDY", ProductName = "Kadayıf", ProductType = "Mamul", CategoryId = baklava.CategoryId, BrandId = baklava.BrandId, BaseUnitId = t.Kg, CurrencyId = t.Para };
+            var ulke = new Domain.Entities.MDM.Country { CountryCode = "TR", CountryName = "Türkiye" };
+            var musteri = new Domain.Entities.MDM.BusinessPartner { PartnerCode = "120.01", CompanyName = "C1", PartnerType = BusinessPartnerType.Customer, CurrencyId = t.Para };
+            ctx.AddRange(kadayif, ulke, musteri);
+            await ctx.SaveChangesAsync();
+            var bom = new BillOfMaterials { BOMCode = "R-KDY", BOMVersion = "1", BOMType = "Production", ProductId = kadayif.Id, BatchSize = 10m, BatchSizeUnitId = t.Kg, ValidFrom = DateTime.Today.AddDays(-30), IsActive = true };
+            bom.Details.Add(new BOMDetail { ItemSequence = 1, ComponentProductId = t.Un, Quantity = 4m, UnitId = t.Kg });
+            var adres = new Domain.Entities.MDM.Address { EntityType = "BusinessPartner", EntityId = musteri.Id, CountryId = ulke.Id, IsShippingAddress = true, AddressLine1 = "Merkez 1" };
+            ctx.AddRange(bom, adres);
+            await ctx.SaveChangesAsync();
+            var siparis = new Domain.Entities.Sales.SalesOrder { OrderNumber = "SO-1", OrderDate = DateTime.Today, CustomerId = musteri.Id, ShippingAddressId = adres.Id, CurrencyId = t.Para, RequestedDeliveryDate = DateTime.Today, Status = OrderStatus.Confirmed };
+            siparis.Details.Add(new Domain.Entities.Sales.SalesOrderDetail { LineNumber = 1, ProductId = t.Baklava, UnitId = t.Kg, OrderedQuantity = 200m });
+            siparis.Details.Add(new Domain.Entities.Sales.SalesOrderDetail { LineNumber = 2, ProductId = kadayif.Id, UnitId = t.Kg, OrderedQuantity = 200m });
+            ctx.Add(siparis);
+            await ctx.SaveChangesAsync();
+        }
+
+        var mrp = await sp.GetRequiredService<IMRPService>().RunMRPAsync(new MRPParameters());
+
+        Assert.True(mrp.IsSuccess, mrp.ErrorMessage);
+        // İki mamul 200'er kg: un 80 + 80 = 160 kg, stok 100 kg bir kez düşülür → 60 kg eksik.
+        var un = mrp.Data!.MaterialRequirements.Single(r => r.MaterialId == t.Un);
+        Assert.Equal((160m, 60m), (un.GrossRequirement, un.NetRequirement));
+    }
+
+    [Fact]
     public async Task PackagingOrder_OpensFromPackagingBom_AndMovesThroughReleaseStartCancel()
     {
         var (db, sp, t) = await KurAsync();

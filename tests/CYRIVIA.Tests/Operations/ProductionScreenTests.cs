@@ -185,4 +185,24 @@ public class ProductionScreenTests
         Assert.Equal(2, vm.Boms.Count);
         Assert.All(vm.Boms, b => Assert.Equal("Production", b.BOMType));
     }
+
+    [Fact]
+    public async Task BomCopy_CarriesTheProductionSteps()
+    {
+        var (db, sp, t) = await KurAsync();
+        await using var __ = db;
+        await using (var ctx = await db.Factory.CreateDbContextAsync())
+        {
+            ctx.Add(new Domain.Entities.Production.BOMProductionParameter { BOMId = t.BaklavaBom, StepOrder = 1, StepName = "Pişirme", StepType = Domain.Entities.Production.ProductionStepType.Baking, TargetTemperature = 180m,
+                MixingType = "", FermentationType = "", OvenType = "Taş", CoolingMethod = "", CCPDescription = "", CorrectiveAction = "", Instructions = "", EquipmentRequirements = "", Notes = "" });
+            await ctx.SaveChangesAsync();
+        }
+
+        var kopya = await sp.GetRequiredService<IBOMService>().CopyBOMAsync(t.BaklavaBom, "2");
+
+        Assert.True(kopya.IsSuccess, kopya.ErrorMessage);
+        await using var kontrol = await db.Factory.CreateDbContextAsync();
+        var adim = await kontrol.Set<Domain.Entities.Production.BOMProductionParameter>().SingleAsync(p => p.BOMId == kopya.Data!.Id);
+        Assert.Equal(("Pişirme", 180m, "Taş"), (adim.StepName, adim.TargetTemperature, adim.OvenType));
+    }
 }

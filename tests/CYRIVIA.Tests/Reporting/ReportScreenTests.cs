@@ -110,6 +110,22 @@ public class ReportScreenTests
     }
 
     [Fact]
+    public async Task SalesReports_TotalsFollowTheSearchFilter()
+    {
+        var (db, _, t) = await KurAsync();
+        await using var _db = db;
+        await SiparislerAsync(db, t);
+
+        var vm = new SalesReportsViewModel(db.Factory) { SearchText = "C2" };
+        await vm.LoadDataCommand.ExecuteAsync(null);
+
+        Assert.Null(vm.ErrorMessage);
+        // Arama yalnız SO-2'yi (C2, 550) bırakır; özet rakamlar da aynı siparişi sayar.
+        Assert.Equal(["SO-2"], vm.ReportData.Select(r => r.OrderNumber));
+        Assert.Equal((550m, 1, 550m, 1), (vm.TotalSalesAmount, vm.OrderCount, vm.AverageOrderValue, vm.CustomerCount));
+    }
+
+    [Fact]
     public async Task ExecutiveDashboard_ThisMonthAndToday_LeaveCancelledOrdersOut()
     {
         var (db, _, t) = await KurAsync();

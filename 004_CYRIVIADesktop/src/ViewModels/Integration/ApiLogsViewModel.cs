@@ -107,7 +107,7 @@ namespace CYRIVIA.Desktop.ViewModels.Integration
             var query = context.EDocumentLogs.AsQueryable();
 
             // Tarih filtresi
-            query = query.Where(l => l.CreatedDate >= StartDate && l.CreatedDate <= EndDate.AddDays(1));
+            query = query.Where(l => l.CreatedDate >= StartDate && l.CreatedDate < EndDate.AddDays(1));
 
             // Belge tipi filtresi
             if (!string.IsNullOrEmpty(SelectedDocumentType))
@@ -145,7 +145,7 @@ namespace CYRIVIA.Desktop.ViewModels.Integration
             // Only the date range applies here; the type, action, outcome and text filters and the
             // 200-row cap do not, so these totals can exceed the rows listed.
             var logsInRange = context.EDocumentLogs
-                .Where(l => l.CreatedDate >= StartDate && l.CreatedDate <= EndDate.AddDays(1));
+                .Where(l => l.CreatedDate >= StartDate && l.CreatedDate < EndDate.AddDays(1));
 
             TotalLogs = await logsInRange.CountAsync();
             SuccessCount = await logsInRange.CountAsync(l => l.IsSuccess);

@@ -336,12 +336,13 @@ public partial class SalesInvoiceService : ISalesInvoiceService
                 if (match == null)
                 {
                     // As a fallback, leading zeros are trimmed and a containment match is tried in
-                    // either direction, so "000123" can match "ABC2024000000123"; the first
-                    // containing entry wins even if several match.
+                    // either direction, so "000123" can match "ABC2024000000123"; it is used only
+                    // when exactly one entry matches that way.
                     var invoiceNum = invoice.InvoiceNumber.TrimStart('0');
-                    match = listResult.Data.FirstOrDefault(i =>
+                    var containing = listResult.Data.Where(i =>
                         !string.IsNullOrEmpty(i.InvoiceNumber) &&
-                        (i.InvoiceNumber.Contains(invoiceNum) || invoiceNum.Contains(i.InvoiceNumber)));
+                        (i.InvoiceNumber.Contains(invoiceNum) || invoiceNum.Contains(i.InvoiceNumber))).ToList();
+                    match = containing.Count == 1 ? containing[0] : null;
                 }
                 // A match without a UUID does not stop the loop, so the other list is still
                 // searched.

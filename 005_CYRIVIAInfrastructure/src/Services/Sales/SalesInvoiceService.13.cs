@@ -131,11 +131,11 @@ public partial class SalesInvoiceService : ISalesInvoiceService
             // Subtotal is gross (quantity × price) before any discount. Line discounts are added
             // back through DiscountAmount.
             invoice.Subtotal = invoice.Details.Sum(d => d.Quantity * d.UnitPrice);
-            // The header percentage is taken on the gross subtotal, while tax comes only from the
-            // lines. With header 0% and the example line, the result is discount 5, tax 9, total
-            // 50 - 5 + 9 = 54.
-            invoice.DiscountAmount = (invoice.Subtotal * invoice.DiscountPercent / 100) + invoice.Details.Sum(d => d.DiscountAmount);
-            invoice.TaxAmount = invoice.Details.Sum(d => d.TaxAmount);
+            // The header percentage is taken on the line totals after line discounts, and the line
+            // tax is reduced by the same percentage. With header 0% and the example line, the
+            // result is discount 5, tax 9, total 50 - 5 + 9 = 54.
+            invoice.DiscountAmount = (invoice.Details.Sum(d => d.LineTotal) * invoice.DiscountPercent / 100) + invoice.Details.Sum(d => d.DiscountAmount);
+            invoice.TaxAmount = invoice.Details.Sum(d => d.TaxAmount) * (100 - invoice.DiscountPercent) / 100;
             invoice.TotalAmount = invoice.Subtotal - invoice.DiscountAmount + invoice.TaxAmount;
 
             await _context.SaveChangesAsync(cancellationToken);

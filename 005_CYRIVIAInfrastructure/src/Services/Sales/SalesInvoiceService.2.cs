@@ -67,10 +67,10 @@ public partial class SalesInvoiceService : ISalesInvoiceService
             // İhracat ön-teslim doğrulama — kur, KDV ve müşteri ülkesi kontrol edilir.
             if (invoice.EInvoiceScenario == Domain.Entities.MDM.EInvoiceScenario.Export)
             {
-                // A TRY invoice needs no rate, but a foreign-currency export with a rate of 1 or
-                // less is treated as having no rate, e.g. a USD invoice left at the default 1.
+                // A TRY invoice needs no rate, but a foreign-currency export with a rate of exactly 1
+                // or of zero or less is treated as having no rate, e.g. a USD invoice left at the default 1.
                 if (!string.Equals(currencyCode, "TRY", StringComparison.OrdinalIgnoreCase)
-                    && invoice.ExchangeRate <= 1m)
+                    && (invoice.ExchangeRate <= 0m || invoice.ExchangeRate == 1m))
                 {
                     return Result.Failure(
                         "İhracat faturasında döviz kuru zorunludur — faturayı düzenleyip 'Kur Getir' ile kur ekleyin.");

@@ -317,12 +317,12 @@ public partial class SalesInvoiceService : ISalesInvoiceService
             var year = DateTime.Now.Year;
             var prefix = $"FAT-{year}-";
 
-            // Ordering is by string, so the "D5" padding keeps it numeric only up to 99999; a
-            // six-digit suffix sorts below "FAT-2025-99999" and the same next number would be
-            // issued again.
+            // Ordering is by length first and then by string, so a six-digit suffix still sorts
+            // above "FAT-2025-99999" and the numeric order is kept past the "D5" padding.
             var lastInvoice = await _context.SalesInvoices
                 .Where(i => i.InvoiceNumber.StartsWith(prefix))
-                .OrderByDescending(i => i.InvoiceNumber)
+                .OrderByDescending(i => i.InvoiceNumber.Length)
+                .ThenByDescending(i => i.InvoiceNumber)
                 .FirstOrDefaultAsync(cancellationToken);
 
             int sequence = 1;

@@ -134,6 +134,13 @@ public partial class SalesInvoiceService : ISalesInvoiceService
                 return Result<SalesInvoiceDto>.Failure("Birden fazla irsaliyeden fatura oluşturmak için tüm irsaliyeler aynı müşteriye ait olmalıdır.");
             }
 
+            // Taslak, iptal edilmiş veya iade edilmiş irsaliyeler faturalandırılamaz
+            var invalidStatus = deliveryNotes.FirstOrDefault(d => d.Status is DeliveryNoteStatus.Draft or DeliveryNoteStatus.Cancelled or DeliveryNoteStatus.Returned);
+            if (invalidStatus != null)
+            {
+                return Result<SalesInvoiceDto>.Failure($"Sadece onaylanmış, sevk edilmiş veya teslim edilmiş irsaliyelerden fatura kesilebilir: {invalidStatus.DeliveryNoteNumber}");
+            }
+
             // Tam faturalanmış irsaliye kontrolü
             var fullyInvoiced = deliveryNotes.FirstOrDefault(d => d.IsFullyInvoiced);
             if (fullyInvoiced != null)

@@ -184,6 +184,11 @@ public class SalesStockVisibilityService : ISalesStockVisibilityService
                 .Select(p => new { p.Id, p.ProductCode, p.ProductName, p.BaseUnitId, p.MasterProductId })
                 .ToListAsync(ct);
             var uyeIds = uyeler.Select(x => x.Id).ToList();
+            var uyeCevrimleri = uyeIds.Count == 0
+                ? new List<ProductUnitConversion>()
+                : await ctx.ProductUnitConversions.AsNoTracking()
+                    .Where(c => !c.IsDeleted && uyeIds.Contains(c.ProductId))
+                    .ToListAsync(ct);
 
             List<LotSatiri> uyeLotlari;
             if (uyeIds.Count == 0 || depoIds.Count == 0)
@@ -343,12 +348,19 @@ public class SalesStockVisibilityService : ISalesStockVisibilityService
                 // master product and its variants find each other.
                 foreach (var uye in uyeler.Where(u => (u.MasterProductId ?? u.Id) == anahtar))
                 {
-                    // Alternatives are added up in whatever unit each lot carries, with no
-                    // conversion. Each lot's net is clamped at zero, so an over-reserved lot
+                    // Each lot is converted to the member's base unit; lots without a conversion
+                    // are not counted. Each lot's net is clamped at zero, so an over-reserved lot
                     // cannot reduce the total. The unit label shown is the member's base unit.
+                    var uyeCevrimler = uyeCevrimleri.Where(c => c.ProductId == uye.Id).ToList();
                     var uyeNet = uyeLotlari
                         .Where(l => l.ProductId == uye.Id)
-                        .Sum(l => Math.Max(0m, l.Available - l.Reserved));
+                        .Sum(l =>
+                        {
+                            var uyeCarpan = Cevir(1m, l.UnitId, uye.BaseUnitId, uyeCevrimler, birimler);
+                            return uyeCarpan is null || uyeCarpan.Value <= 0m
+                                ? 0m
+                                : Math.Max(0m, l.Available - l.Reserved) * uyeCarpan.Value;
+                        });
                     if (uyeNet <= Tolerans)
                         continue;
 

@@ -106,6 +106,7 @@ namespace CYRIVIA.Infrastructure.Services.Warehouse
                 // Aynı (ÜrünId, Parti) grubunda birden çok satır varsa aynı fiziksel parti birden
                 // çok kez sayılmıştır; tutulan satır dışındaki eşitlenmemiş satırların sistem
                 // miktarı sıfırlanır, böylece çift sayım gerçek fark gibi görünmez.
+                var dupDropLines = new HashSet<StockCountDetail>();
                 var dupLotGroups = stockCount.Details
                     .GroupBy(d => (d.ProductId, LotKey: d.LotNumber ?? string.Empty))
                     .Where(g => g.Count() > 1);
@@ -121,6 +122,7 @@ namespace CYRIVIA.Infrastructure.Services.Warehouse
                         .OrderBy(d => d.Id == 0 ? int.MaxValue : d.Id)
                         .ThenBy(d => d.LineNumber)
                         .First();
+                    dupDropLines.UnionWith(grp.Where(d => d != keeper && !d.IsAdjusted));
                     // Only lines that are still pending and carry nonzero system stock are zeroed.
                     // Lines already adjusted keep their recorded values, so past transactions
                     // still agree with them.
@@ -153,9 +155,9 @@ namespace CYRIVIA.Infrastructure.Services.Warehouse
 
                     // With a snapshot, SystemQuantity stays as the value taken at activation, and
                     // the variance is measured against it. Without one, SystemQuantity is
-                    // recomputed here from the live lots, so movements made during the count are
-                    // already included.
-                    if (!useSnapshot)
+                    // recomputed here from the live lots (except duplicate lines zeroed above), so
+                    // movements made during the count are already included.
+                    if (!useSnapshot && !dupDropLines.Contains(detail))
                         detail.SystemQuantity = matchingLots.Sum(il => il.Quantity);
                     detail.Variance = detail.CountedQuantity - detail.SystemQuantity;
                     var variance = detail.Variance;

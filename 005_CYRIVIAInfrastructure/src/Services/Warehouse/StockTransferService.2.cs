@@ -60,6 +60,8 @@ public partial class StockTransferService : IStockTransferService
                     return ResultBase.Failure(StockCountFreezeGuard.BuildBlockMessage(blockReason));
             }
 
+            var pendingTransactions = new List<InventoryTransactionDto>();
+
             // Stok iadesi
             if (transfer.Status == TransferStatus.Shipped)
             {
@@ -82,9 +84,9 @@ public partial class StockTransferService : IStockTransferService
                     }
                 }
 
-                // One movement per shipped line, in a second pass so every lot is adjusted before
-                // any movement is recorded. The reference type marks it as a cancel-side Transfer
-                // movement tied to this transfer id.
+                // One movement per shipped line, recorded only after the save below, so a failed
+                // save leaves no movement behind. The reference type marks it as a cancel-side
+                // Transfer movement tied to this transfer id.
                 foreach (var detail in transfer.Details.Where(d => d.ShippedQuantity > 0))
                 {
                     var transaction = new InventoryTransactionDto
@@ -101,7 +103,7 @@ public partial class StockTransferService : IStockTransferService
                         ReferenceId = transfer.Id
                     };
 
-                    await _inventoryService.RecordTransactionAsync(transaction, cancellationToken);
+                    pendingTransactions.Add(transaction);
                 }
             }
 
@@ -126,6 +128,9 @@ public partial class StockTransferService : IStockTransferService
             // The status change, the lot quantities and the audit entry all go through this one
             // save on this context.
             await context.SaveChangesAsync(cancellationToken);
+
+            foreach (var pendingTransaction in pendingTransactions)
+                await _inventoryService.RecordTransactionAsync(pendingTransaction, cancellationToken);
 
             // Logged as a warning so cancellations stand out from routine transfer activity.
             _logger.LogWarning("Transfer iptal edildi: {TransferNumber}, Neden: {Reason}",

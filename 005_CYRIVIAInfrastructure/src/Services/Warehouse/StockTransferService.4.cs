@@ -131,10 +131,10 @@ public partial class StockTransferService : IStockTransferService
 
             // FromWarehouse otomatik olarak ana depo olmalı
             var mainWarehouse = await context.Set<CYRIVIA.Domain.Entities.MDM.Warehouse>()
-                .FirstOrDefaultAsync(w => w.IsMainWarehouse, cancellationToken);
+                .FirstOrDefaultAsync(w => w.IsMainWarehouse && w.IsActive && !w.IsDeleted, cancellationToken);
 
-            // Unlike GetMainWarehouseIdAsync, this lookup does not check IsActive or IsDeleted, so
-            // an inactive or deleted warehouse flagged as main can still become the source here.
+            // Like GetMainWarehouseIdAsync, this lookup checks IsActive and IsDeleted, so an
+            // inactive or deleted warehouse flagged as main cannot become the source here.
             if (mainWarehouse == null)
                 return Result<StockTransferDto>.Failure("Ana depo bulunamadı. Lütfen bir depoyu ana depo olarak işaretleyin.");
 

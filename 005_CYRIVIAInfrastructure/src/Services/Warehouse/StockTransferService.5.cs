@@ -73,8 +73,8 @@ public partial class StockTransferService(CyriviaDbContext context) : IStockTran
                 var fromWarehouseId = transfer.FromWarehouseId;
                 var productId = detail.ProductId;
 
-                // Only lots with stock left in the source warehouse are considered. The requested
-                // quantity may be covered by several lots combined, yet a single lot is assigned.
+                // Only lots with stock left in the source warehouse are considered. A single lot is
+                // assigned, so it must cover the requested quantity on its own.
                 var availableLots = await context.Set<InventoryLot>()
                     .Where(l => l.WarehouseId == fromWarehouseId && l.ProductId == productId && l.QuantityRemaining > 0)
                     .ToListAsync(cancellationToken);
@@ -87,8 +87,16 @@ public partial class StockTransferService(CyriviaDbContext context) : IStockTran
                 if (totalAvailable < detail.Quantity)
                     throw new BusinessRuleException($"Yetersiz stok. (Ürün: {product?.Name}) Mevcut: {totalAvailable} {product?.Unit}, İstenen: {detail.Quantity} {product?.Unit}");
 
-                // The list has no ordering, so the database decides which lot comes first.
-                detail.InventoryLotId = availableLots.First().Id;
+                // Lots are taken in FIFO order (earliest expiry first, then creation time), and the
+                // first lot that covers the whole requested quantity is assigned.
+                var coveringLot = availableLots
+                    .OrderBy(l => l.ExpiryDate ?? DateTime.MaxValue)
+                    .ThenBy(l => l.CreatedAt)
+                    .FirstOrDefault(l => l.QuantityRemaining >= detail.Quantity);
+                if (coveringLot == null)
+                    throw new BusinessRuleException($"Yetersiz stok. (Ürün: {product?.Name}) Mevcut: {availableLots.Max(l => l.QuantityRemaining)} {product?.Unit}, İstenen: {detail.Quantity} {product?.Unit}");
+
+                detail.InventoryLotId = coveringLot.Id;
             }
         }
 
@@ -145,6 +153,9 @@ public partial class StockTransferService(CyriviaDbContext context) : IStockTran
 
         await AssignLotDatesAsync(transfer.Details, context, cancellationToken);
 
+        if (transfer.Details.Any(d => d.InventoryLotId == null))
+            return Result.Failure<InventoryTransactionDto>("Yetersiz stok / Hareket edecek lot bulunamadı.");
+
         // Fiziksel stok sarfi (cikis) apply-after-confirm ile merkezi akisa devredildi.
         // UpdateStockQuantity sprocu cagirilmiyor. Bu metot artik yalnizca StockTransfer
         // status=Shipped + transactionId donduruyor; cikis kaydi ConfirmDespatchAsync'te.
@@ -163,8 +174,8 @@ public partial class StockTransferService(CyriviaDbContext context) : IStockTran
 
         foreach (var detail in transfer.Details)
         {
-            // AppliedQuantity stays at zero because the transaction is recorded as pending. Any
-            // line still lacking a lot fails on .Value here.
+            // AppliedQuantity stays at zero because the transaction is recorded as pending. Every
+            // line has a lot by this point.
             shipTransaction.Details.Add(new InventoryTransactionDetail
             {
                 ProductId = detail.ProductId,
@@ -237,13 +248,13 @@ public partial class StockTransferService(CyriviaDbContext context) : IStockTran
                 return Result.Failure<InventoryTransactionDto>("Geçersiz sevk veya kabul miktarı.");
         }
 
-        // This compares accepted amounts against the ShippedQuantity stored on the transfer line
-        // before this call, because the loop below overwrites it. One short line makes the whole
+        // This compares accepted amounts against the shipped amount given in the request, which
+        // the loop below stores on the transfer line. One short line makes the whole
         // transfer PartialReceived. Lines not in the request never affect this flag.
         bool isPartial = dto.Details.Any(d => 
         {
             var transferDetail = transfer.Details.FirstOrDefault(td => td.Id == d.DetailId);
-            return transferDetail != null && d.AcceptedQuantity < transferDetail.ShippedQuantity;
+            return transferDetail != null && d.AcceptedQuantity < d.ShippedQuantity;
         });
 
         var receiveTransaction = new InventoryTransaction
@@ -345,10 +356,11 @@ public partial class StockTransferService(CyriviaDbContext context) : IStockTran
         // Previously skipped lines due to UI dropping "Kabul Edilen" items on insufficient inventory
         var unprocessedDetails = transfer.Details.Where(d => d.ShippedQuantity > 0 && dto.Details.All(x => x.DetailId != d.Id));
         // These are lines that still had a shipped quantity but were missing from the request.
-        // Their full ordered Quantity, not their ShippedQuantity, is returned to the source lot.
+        // Their ShippedQuantity is returned to the source lot.
         // Their shipped amount is reset to zero.
         foreach (var leftover in unprocessedDetails)
         {
+            var leftoverQty = leftover.ShippedQuantity;
             leftover.ShippedQuantity = 0m; // Nullify eDespatch submission volume
             
             if (leftover.InventoryLotId != null)
@@ -358,7 +370,7 @@ public partial class StockTransferService(CyriviaDbContext context) : IStockTran
                 {
                     // The lot may be missing. In that case the quantity is not restored and no
                     // transaction detail is written.
-                    lot.QuantityRemaining += leftover.Quantity;
+                    lot.QuantityRemaining += leftoverQty;
                     lot.RackId = null;
                     
                     var takipNoLeftover = CYRIVIA.Application.Services.LotTrackNoHelper.AppendRemainingToTrackNo(lot.BatchNumber, lot.ProductTypeId);
@@ -368,8 +380,8 @@ public partial class StockTransferService(CyriviaDbContext context) : IStockTran
                     {
                         ProductId = leftover.ProductId,
                         InventoryLot = lot,
-                        RequestedQuantity = leftover.Quantity,
-                        AppliedQuantity = leftover.Quantity
+                        RequestedQuantity = leftoverQty,
+                        AppliedQuantity = leftoverQty
                     });
                 }
             }

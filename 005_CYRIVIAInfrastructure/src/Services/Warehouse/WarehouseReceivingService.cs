@@ -208,6 +208,12 @@ public class WarehouseReceivingService : IWarehouseReceivingService
             if (line == null)
                 return Result<HandoffDto>.Failure($"Paketleme emri kalemi bulunamadı: {packagingOrderLineId}");
 
+            var existingHandoff = await context.Set<ProductionWarehouseHandoff>()
+                .FirstOrDefaultAsync(h => h.SourceType == "PackagingOrderLine" && h.SourceId == packagingOrderLineId &&
+                    h.Status != HandoffStatus.Rejected && h.Status != HandoffStatus.Cancelled, cancellationToken);
+            if (existingHandoff != null)
+                return Result<HandoffDto>.Failure($"Bu paketleme kalemi için zaten teslim kaydı mevcut: {existingHandoff.HandoffNumber}");
+
             // An ActualQuantity of zero is refused. The quantity is converted to decimal for both
             // the location suggestion and ProducedQuantity.
             if (line.ActualQuantity == 0)
@@ -501,9 +507,12 @@ public class WarehouseReceivingService : IWarehouseReceivingService
             if (handoff.IsInventoryCreated)
                 return Result<CYRIVIA.Application.DTOs.InventoryLotDto>.Failure("Bu teslim için stok zaten oluşturulmuş");
 
+            if (handoff.Status == HandoffStatus.Rejected || handoff.Status == HandoffStatus.Cancelled)
+                return Result<CYRIVIA.Application.DTOs.InventoryLotDto>.Failure($"Bu teslim kaydı onaylanamaz. Mevcut durum: {handoff.Status}");
+
             // Handoffs that need quality control are confirmed only with an "Onayli" quality
-            // status. Other handoffs can be confirmed from any state that does not already have
-            // stock created.
+            // status. Other handoffs can be confirmed from any state other than rejected or
+            // cancelled that does not already have stock created.
             if (handoff.QcRequired && handoff.QualityStatus != HandoffQualityStatus.Onayli)
                 return Result<CYRIVIA.Application.DTOs.InventoryLotDto>.Failure("Kalite kontrolü gerekli ve henüz onaylanmamış");
 
@@ -513,7 +522,7 @@ public class WarehouseReceivingService : IWarehouseReceivingService
                 return Result<CYRIVIA.Application.DTOs.InventoryLotDto>.Failure($"Lokasyon bulunamadı: {locationId}");
 
             // Quantity falls back to the produced amount when the handoff was never received
-            // through AcceptHandoffAsync. No status check stands in the way of this path.
+            // through AcceptHandoffAsync. Only rejected and cancelled handoffs are stopped by status.
             var quantity = handoff.ReceivedQuantity ?? handoff.ProducedQuantity;
 
             var inventoryLot = new InventoryLot
@@ -647,6 +656,9 @@ public class WarehouseReceivingService : IWarehouseReceivingService
                     _logger.LogInformation(
                         "Teslim {HandoffNumber}: kaynak lot hedef depo/lokasyonun kendisi — ara depo düşümü yapılmadı.",
                         handoff.HandoffNumber);
+                    context.Set<InventoryLot>().Remove(inventoryLot);
+                    context.Set<InventoryTransaction>().Remove(receiptTransaction);
+                    inventoryLot = kaynakLot;
                 }
                 else if (kaynakLot.UnitId != handoff.UnitId)
                 {

@@ -17,7 +17,7 @@ public static class ExchangeRateNoteBuilder
 
     /// <summary>
     /// Kur notu: 'Döviz Kuru: 1 USD = 42,8137 TL (08.05.2026)'. Döviz kodu boşsa,
-    /// TRY/TRL ise ya da kur 1 ve altındaysa <see langword="null"/>.
+    /// TRY/TRL ise ya da kur tam 1, sıfır veya eksiyse <see langword="null"/>.
     /// </summary>
     public static string? Build(string? currencyCode, decimal exchangeRate, DateTime invoiceDate)
     {
@@ -27,8 +27,8 @@ public static class ExchangeRateNoteBuilder
         if (string.Equals(code, "TRY", StringComparison.OrdinalIgnoreCase)
             || string.Equals(code, "TRL", StringComparison.OrdinalIgnoreCase))
             return null;
-        // Rates of 1 or less, including 0 and negatives, produce no note.
-        if (exchangeRate <= 1m) return null;
+        // A rate of exactly 1, of 0 or a negative one produces no note.
+        if (exchangeRate <= 0m || exchangeRate == 1m) return null;
         // Up to six decimals are printed, with trailing zeros dropped, so 42.813700 prints as
         // "42,8137".
         return $"Döviz Kuru: 1 {code.ToUpperInvariant()} = {exchangeRate.ToString("#,##0.######", Tr)} TL "

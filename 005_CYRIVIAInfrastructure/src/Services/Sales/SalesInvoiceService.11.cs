@@ -35,10 +35,10 @@ namespace CYRIVIA.Infrastructure.Services.Sales
                     ?? await _context.Set<Currency>()
                     .Where(c => c.CurrencyCode == "TRY").Select(c => (int?)c.Id).FirstOrDefaultAsync(cancellationToken);
                 // Blocks issuing when the invoice currency differs from the default currency and
-                // the rate is still 1 or less. Invoices with CurrencyId 0, or runs where no
-                // default or TRY currency exists, skip this check.
+                // the rate is still exactly 1, or zero or less. Invoices with CurrencyId 0, or runs
+                // where no default or TRY currency exists, skip this check.
                 if (invoice.CurrencyId != 0 && defaultCurr is int dc
-                    && invoice.CurrencyId != dc && invoice.ExchangeRate <= 1)
+                    && invoice.CurrencyId != dc && (invoice.ExchangeRate <= 0 || invoice.ExchangeRate == 1))
                     return Result.Failure("Dövizli faturada güncel kur zorunludur — faturayı düzenleyip 'Kur Getir' ile kuru ekleyin.");
 
                 // Set before the later saves, so the status change is stored together with the

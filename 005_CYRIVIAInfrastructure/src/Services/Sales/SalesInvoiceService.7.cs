@@ -124,14 +124,13 @@ namespace CYRIVIA.Infrastructure.Services.Sales
                 }
 
                 invoice.Subtotal = invoice.Details.Sum(d => d.Quantity * d.UnitPrice);
-                // The header discount applies to the gross subtotal, not to the amount after line
-                // discounts, and the line discounts are then added. With subtotal 1000, header 10%
-                // and line discounts 50, DiscountAmount is 150.
-                invoice.DiscountAmount = (invoice.Subtotal * invoice.DiscountPercent / 100)
+                // The header discount applies to the line totals after line discounts, and the line
+                // discounts are then added. With subtotal 1000, header 10% and line discounts 50,
+                // DiscountAmount is 95 + 50 = 145.
+                invoice.DiscountAmount = (invoice.Details.Sum(d => d.LineTotal) * invoice.DiscountPercent / 100)
                                        + invoice.Details.Sum(d => d.DiscountAmount);
-                invoice.TaxAmount = invoice.Details.Sum(d => d.TaxAmount);
-                // Tax comes from line totals that already exclude line discounts but not the
-                // header discount, so a header discount does not lower TaxAmount.
+                // The line tax is reduced by the same header percentage.
+                invoice.TaxAmount = invoice.Details.Sum(d => d.TaxAmount) * (100 - invoice.DiscountPercent) / 100;
                 invoice.TotalAmount = invoice.Subtotal - invoice.DiscountAmount + invoice.TaxAmount;
 
                 // Adding the header also adds its lines through the Details collection, and one

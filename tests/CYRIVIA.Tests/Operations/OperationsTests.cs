@@ -216,6 +216,14 @@ public class OperationsTests
             Assert.Equal(52m, (await ctx.InventoryLots.FindAsync(t.SekerLot))!.Quantity);
         }
 
+        // Aynı lot iki rafta sayılır (anlık görüntüsüz spot sayım): toplam 95, lot 95 kalır.
+        var spot = await svc.CreateCountAsync(t.AnaDepo, "Raf", StockCountType.Spot);
+        Assert.True((await svc.SetCountedQuantityAsync(spot.Data, null, t.Un, "UN-001", 60m, locationId: t.AnaRaf)).IsSuccess);
+        Assert.True((await svc.SetCountedQuantityAsync(spot.Data, null, t.Un, "UN-001", 35m, locationId: t.KarantinaRaf)).IsSuccess);
+        Assert.True((await svc.ApplyStockCountAdjustmentAsync(spot.Data, 1)).IsSuccess);
+        await using (var ctx = await db.Factory.CreateDbContextAsync())
+            Assert.Equal(95m, (await ctx.InventoryLots.FindAsync(t.UnLot))!.Quantity);
+
         var iptal = await svc.CreateCountAsync(t.Depo2, "İptal");
         Assert.True((await svc.CancelCountAsync(iptal.Data, 1)).IsSuccess);
         Assert.False((await svc.SetCountedQuantityAsync(iptal.Data, null, t.Un, "UN-001", 1m)).IsSuccess);

@@ -119,6 +119,32 @@ public class WarehouseScreenTests
     }
 
     [Fact]
+    public async Task ProductionReceiving_RejectedHandoffStillListed_IsNotTakenIntoStock()
+    {
+        var (db, sp, t) = await KurAsync();
+        await using var _ = db;
+        await using (var ctx = await db.Factory.CreateDbContextAsync())
+        {
+            ctx.Add(new ProductionWarehouseHandoff
+            {
+                HandoffNumber = "TES-003", SourceType = "PackagingOrder", ProductId = t.Baklava, LotNumber = "URT-003",
+                ProducedQuantity = 50m, UnitId = t.Kg, TargetWarehouseId = t.Depo2, Status = HandoffStatus.Rejected, RejectedDate = DateTime.UtcNow
+            });
+            await ctx.SaveChangesAsync();
+        }
+        var vm = new ProductionReceivingViewModel(sp.GetRequiredService<IWarehouseReceivingService>(), db.Factory, new Kullanici());
+        await vm.InitializeAsync();
+        vm.SelectedHandoff = vm.PendingHandoffs.Single();
+        await BekleAsync(() => vm.SelectedLocation != null);
+
+        await vm.ConfirmCommand.ExecuteAsync(null);
+
+        Assert.NotNull(vm.ErrorMessage);
+        await using var kontrol = await db.Factory.CreateDbContextAsync();
+        Assert.False(await kontrol.InventoryLots.AnyAsync(l => l.LotNumber == "URT-003"));
+    }
+
+    [Fact]
     public async Task ProductionReceiving_QcHandoff_ApprovedOnPackagingQuality_ThenConfirmedIntoStock()
     {
         var (db, sp, t) = await KurAsync();

@@ -482,6 +482,8 @@ public class SalesServicesTests
             (sevkli, taslak, satirId) = (n1.Id, n2.Id, n1.Details.First().Id);
         }
         var invoices = Servis<ISalesInvoiceService>(db);
+        // Birden fazla irsaliye seçilince de taslak irsaliye faturalanmaz.
+        Assert.False((await invoices.CreateInvoiceFromDeliveryNotesAsync([sevkli, taslak])).IsSuccess);
 
         var fatura = await invoices.CreateInvoiceFromDeliveryNoteAsync(sevkli);
 

@@ -25,7 +25,7 @@ public class SchemaScriptTests
 
         var yeni = Path.Combine(Path.GetTempPath(), "cyrivia-" + Guid.NewGuid().ToString("N") + ".sql");
         File.WriteAllText(yeni, uretilen + "\n\n" + betik[kesim..]);
-        Assert.Fail("005_CYRIVIAInfrastructure/Schema/cyrivia.sql is not what the model generates now. " +
+        Assert.Fail("CYRIVIA.Infrastructure/Schema/cyrivia.sql is not what the model generates now. " +
             $"Regenerate it (schema from GenerateCreateScript, first user kept): cp {yeni} {TestDatabase.SchemaScriptPath}");
     }
 

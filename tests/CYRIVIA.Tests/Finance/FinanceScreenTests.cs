@@ -66,7 +66,7 @@ public class FinanceScreenTests
     {
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
         while (!File.Exists(Path.Combine(dir!.FullName, "CYRIVIA.sln"))) dir = dir.Parent;
-        return File.ReadAllText(Path.Combine(dir.FullName, "004_CYRIVIADesktop", "src", "Views", name));
+        return File.ReadAllText(Path.Combine(dir.FullName, "CYRIVIA.Desktop", "src", "Views", name));
     }
 
     /// <summary>Adı verilen öğenin bağlamaları: öğenin kendisi view model'e, sütunları satır tipine.</summary>

@@ -89,8 +89,8 @@ public class SalesScreenTests
     public void EditSalesOrderView_binds_existing_members_of_the_order_and_its_lines()
     {
         var dizin = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!Directory.Exists(Path.Combine(dizin.FullName, "004_CYRIVIADesktop"))) dizin = dizin.Parent!;
-        var xaml = File.ReadAllText(Path.Combine(dizin.FullName, "004_CYRIVIADesktop/src/Views/Sales/EditSalesOrderView.xaml"));
+        while (!Directory.Exists(Path.Combine(dizin.FullName, "CYRIVIA.Desktop"))) dizin = dizin.Parent!;
+        var xaml = File.ReadAllText(Path.Combine(dizin.FullName, "CYRIVIA.Desktop/src/Views/Sales/EditSalesOrderView.xaml"));
         var kolonlar = Regex.Match(xaml, "<DataGrid.Columns>.*</DataGrid.Columns>", RegexOptions.Singleline).Value;
         static List<string> Yollar(string metin) => Regex.Matches(metin, @"\{Binding (?:Path=)?([\w.]+)|<Binding Path=""([\w.]+)""")
             .Select(m => m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value).ToList();

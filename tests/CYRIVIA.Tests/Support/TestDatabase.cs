@@ -10,7 +10,7 @@ namespace CYRIVIA.Tests.Support;
 /// <summary>
 /// A fresh, uniquely named PostgreSQL database on the server named by CYRIVIA_TEST_PG, with the
 /// services built as the program's start builds them and the schema of the shipped script
-/// (005_CYRIVIAInfrastructure/Schema/cyrivia.sql), as a new installation makes it.
+/// (CYRIVIA.Infrastructure/Schema/cyrivia.sql), as a new installation makes it.
 /// </summary>
 public sealed class TestDatabase : IAsyncDisposable
 {
@@ -73,7 +73,7 @@ public sealed class TestDatabase : IAsyncDisposable
         {
             var dir = new DirectoryInfo(AppContext.BaseDirectory);
             while (!File.Exists(Path.Combine(dir!.FullName, "CYRIVIA.sln"))) dir = dir.Parent;
-            return Path.Combine(dir.FullName, "005_CYRIVIAInfrastructure", "Schema", "cyrivia.sql");
+            return Path.Combine(dir.FullName, "CYRIVIA.Infrastructure", "Schema", "cyrivia.sql");
         }
     }
 

@@ -10,9 +10,9 @@ public class DesignTimeDbContextFactory : IDesignTimeDbContextFactory<CyriviaDbC
     public CyriviaDbContext CreateDbContext(string[] args)
     {
         // The path is relative to the working directory, so the tooling must run from a folder
-        // beside 004_CYRIVIADesktop; a missing appsettings.json throws.
+        // beside CYRIVIA.Desktop; a missing appsettings.json throws.
         var configuration = new ConfigurationBuilder()
-            .SetBasePath(Path.Combine(Directory.GetCurrentDirectory(), "../004_CYRIVIADesktop"))
+            .SetBasePath(Path.Combine(Directory.GetCurrentDirectory(), "../CYRIVIA.Desktop"))
             .AddJsonFile("appsettings.json", optional: false)
             .Build();
 

@@ -17,7 +17,8 @@ namespace CYRIVIA.Infrastructure.Data;
 
 /// <summary>
 /// The sets of the master data, sales, production, HR, accounting and system modules. The other
-/// modules' sets are in CyriviaDbContext.2.cs, the mappings in .3 and .4.
+/// modules' sets are in CyriviaDbContext.OtherModuleSets.cs, the mappings in
+/// .IndexesProviderAndSave.cs and .OnModelCreating.cs.
 /// </summary>
 public partial class CyriviaDbContext : DbContext
 {

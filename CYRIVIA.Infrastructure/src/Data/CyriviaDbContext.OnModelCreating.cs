@@ -141,7 +141,7 @@ public partial class CyriviaDbContext : DbContext
              .HasConstraintName("FK_InspectionPhotos_InspectionOrders");
         });
 
-        // ── T-B2 FAZ 2: PostalCodeOverrides ──────────────────────
+        // ── PostalCodeOverrides ──────────────────────
         modelBuilder.Entity<CYRIVIA.Domain.Entities.MDM.PostalCodeOverride>(entity =>
         {
             entity.ToTable("PostalCodeOverrides", "dbo");
@@ -152,7 +152,7 @@ public partial class CyriviaDbContext : DbContext
             entity.Property(e => e.Code).HasMaxLength(10);
         });
 
-        // ── Way 2 — Tahsilat/Ödeme döviz toleransı ───────────────
+        // ── Tahsilat/Ödeme döviz toleransı ───────────────
         modelBuilder.Entity<CYRIVIA.Domain.Entities.Finance.PaymentReceiptAllocation>(e =>
         {
             e.ToTable("PaymentReceiptAllocations", "Finance");

@@ -45,7 +45,7 @@ public partial class CyriviaDbContext : DbContext
     public DbSet<CYRIVIA.Domain.Entities.Warehouse.StockTransferDetail> StockTransferDetails => Set<CYRIVIA.Domain.Entities.Warehouse.StockTransferDetail>();
     public DbSet<CYRIVIA.Domain.Entities.Warehouse.ProductionWarehouseHandoff> ProductionWarehouseHandoffs => Set<CYRIVIA.Domain.Entities.Warehouse.ProductionWarehouseHandoff>();
 
-    // Warehouse sayım ve lokasyon modülü (P0-1/P0-2)
+    // Warehouse sayım ve lokasyon modülü
     public DbSet<CYRIVIA.Domain.Entities.Warehouse.StockCountEntry> StockCountEntries => Set<CYRIVIA.Domain.Entities.Warehouse.StockCountEntry>();
     /// <summary>
     /// This set uses a full namespace like the other Warehouse sets, since no using covers that
@@ -117,7 +117,7 @@ public partial class CyriviaDbContext : DbContext
     public DbSet<ExpenseVoucher> ExpenseVouchers => Set<ExpenseVoucher>();
     public DbSet<ExpenseVoucherLine> ExpenseVoucherLines => Set<ExpenseVoucherLine>();
 
-    // P2-2: Virman + Döviz Kuru
+    // Virman + Döviz Kuru
     public DbSet<Transfer> Transfers => Set<Transfer>();
     /// <summary>
     /// Transfer here is the Finance type. It is separate from the Warehouse StockTransfer above,

@@ -231,7 +231,7 @@ public class CyriviaDbContext : DbContext
           new Uom { Id = "00000000-0000-0000-0000-000000000402", Code = "KG", Name = "Kilogram", CreatedAt = defaultDateTime, UpdatedAt = defaultDateTime }
         );
 
-        // ── K001 Kalite + Uretim sertlemesi ──
+        // ── Kalite + Uretim sertlemesi ──
         // ProductSpecification kendi grubuna KALITE yönetimi (ürüne özel reçete)
         modelBuilder.Entity<ProductSpecification>(e =>
         {

@@ -41,7 +41,7 @@ public partial class DbSeeder
         var glVadesizDoviz = await _context.GeneralLedgerAccounts.FirstOrDefaultAsync(g => g.AccountCode == "102.02");
         // The savings account (BNK-003) is linked to this ledger account, not to the TL checking
         // one.
-        var glKrediKartX1 = await _context.GeneralLedgerAccounts.FirstOrDefaultAsync(g => g.AccountCode == "102.03");
+        var glVadeliTL = await _context.GeneralLedgerAccounts.FirstOrDefaultAsync(g => g.AccountCode == "102.03");
 
         // Codes BNK-001 to BNK-007 are distinct, and each opening balance equals its current
         // balance, so every account starts with no movements recorded.
@@ -102,7 +102,7 @@ public partial class DbSeeder
                 AccountType = BankAccountType.Savings,
                 OpeningBalance = 5000000.00m,
                 CurrentBalance = 5000000.00m,
-                GeneralLedgerAccountId = glKrediKartX1?.Id,
+                GeneralLedgerAccountId = glVadeliTL?.Id,
                 Description = "Vadeli mevduat hesabi",
                 IsActive = true,
                 CreatedDate = DateTime.UtcNow

@@ -112,7 +112,7 @@ public partial class DbSeeder
         // are not added to it, which is harmless because each role only checks keys with its own
         // id. Re-running the seeder skips every pair that already exists, so existing grants are
         // never altered.
-        var existingSet2 = new HashSet<string>(
+        var existingRolePermKeys = new HashSet<string>(
             existingRolePerms.Select(x => $"{x.RoleId}_{x.PermissionId}")
         );
 
@@ -128,7 +128,7 @@ public partial class DbSeeder
             {
                 // Admin gets every right on each permission it lacks. Permissions it already holds
                 // keep their stored flags.
-                if (!existingSet2.Contains($"{adminRole.Id}_{perm.Id}"))
+                if (!existingRolePermKeys.Contains($"{adminRole.Id}_{perm.Id}"))
                 {
                     missingForAdmin.Add(new RolePermission
                     {
@@ -161,7 +161,7 @@ public partial class DbSeeder
         {
             // Only missing pairs are built, so flags edited on existing manager grants survive a
             // re-run.
-            if (!existingSet2.Contains($"{managerRole.Id}_{perm.Id}"))
+            if (!existingRolePermKeys.Contains($"{managerRole.Id}_{perm.Id}"))
             {
                 var code = perm.PermissionCode;
                 bool canRead = true;
@@ -219,7 +219,7 @@ public partial class DbSeeder
         {
             // viewerRole is non-null at this point because the block above either found the role
             // or created it.
-            if (!existingSet2.Contains($"{viewerRole!.Id}_{perm.Id}"))
+            if (!existingRolePermKeys.Contains($"{viewerRole!.Id}_{perm.Id}"))
             {
                 // Viewers get read access on every permission and no write or approve rights.
                 // Export is granted only on codes ending in ".VIEW", so FIN.BANK.VIEW can be

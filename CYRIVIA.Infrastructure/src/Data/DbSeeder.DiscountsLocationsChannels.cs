@@ -270,8 +270,8 @@ public partial class DbSeeder
     private async Task SeedWarehouseLocationsAsync()
     {
         // Special areas get 5000 kg per location and pallet slots 1500 kg.
-        int MaxWeightKg_Ev = 5000;
-        int MaxWeightKg_Ex = 1500;
+        int SpecialAreaMaxWeightKg = 5000;
+        int PalletSlotMaxWeightKg = 1500;
 
         // The match also accepts any warehouse whose name contains "FABRIKA" or "Fabrika", so a
         // differently coded warehouse with that name takes the locations instead of a new "0001".
@@ -324,7 +324,7 @@ public partial class DbSeeder
                     Floor = 1,
                     LocationType = special.LocationType,
                     Zone = special.Zone,
-                    MaxWeight = MaxWeightKg_Ev,
+                    MaxWeight = SpecialAreaMaxWeightKg,
                     IsOccupied = false,
                     Temperature = "AMBIENT",
                     IsActive = true,
@@ -365,7 +365,7 @@ public partial class DbSeeder
                                 Position = pos,
                                 LocationType = "PALLET",
                                 Zone = "STORAGE",
-                                MaxWeight = MaxWeightKg_Ex,
+                                MaxWeight = PalletSlotMaxWeightKg,
                                 IsOccupied = false,
                                 Temperature = "AMBIENT",
                                 IsActive = true,

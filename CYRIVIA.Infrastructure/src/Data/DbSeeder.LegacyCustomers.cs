@@ -55,7 +55,7 @@ public partial class DbSeeder
 
         // May be null. The chain customer's addresses then have no district, because DistrictId
         // takes a null value.
-        var ayn = await _context.Districts.FirstOrDefaultAsync(d => d.DistrictName == "Yenimahalle" && d.CityId == ankara.Id);
+        var yenimahalle = await _context.Districts.FirstOrDefaultAsync(d => d.DistrictName == "Yenimahalle" && d.CityId == ankara.Id);
 
         var primaryCustomer = new BusinessPartner
         {
@@ -402,7 +402,7 @@ public partial class DbSeeder
             BuildingNumber = "15",
             CityId = ankara.Id,
             CountryId = country.Id,
-            DistrictId = ayn?.Id,
+            DistrictId = yenimahalle?.Id,
             PostalCode = "06170",
             IsDefault = true
         });
@@ -418,7 +418,7 @@ public partial class DbSeeder
             BuildingNumber = "15/A",
             CityId = ankara.Id,
             CountryId = country.Id,
-            DistrictId = ayn?.Id,
+            DistrictId = yenimahalle?.Id,
             PostalCode = "06170",
             IsDefault = true
         });

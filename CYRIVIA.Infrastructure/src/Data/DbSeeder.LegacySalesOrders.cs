@@ -304,8 +304,8 @@ public partial class DbSeeder
                     TaxAmount = taxAmount,
                     LineTotal = netLineTotal,
                     LineTotalWithTax = netLineTotal + taxAmount,
-                    ShippedQuantity = (int)orderStatus >= (int)OrderStatus.Delivered ? line.Adet : 0,
-                    InvoicedQuantity = (int)orderStatus >= (int)OrderStatus.Invoiced ? line.Adet : 0
+                    ShippedQuantity = orderStatus >= OrderStatus.Delivered ? line.Adet : 0,
+                    InvoicedQuantity = orderStatus >= OrderStatus.Invoiced ? line.Adet : 0
                 });
             }
 
@@ -316,7 +316,7 @@ public partial class DbSeeder
             }
 
             var subtotal = orderDetails.Sum(d => d.LineTotal);
-            var taxAmount2 = orderDetails.Sum(d => d.TaxAmount);
+            var orderTaxAmount = orderDetails.Sum(d => d.TaxAmount);
             var discountAmountTotal = orderDetails.Sum(d => d.DiscountAmount);
 
             // Map currency & payment term
@@ -332,21 +332,21 @@ public partial class DbSeeder
                 ShippingAddressId = shippingAddrId.Value,
                 SalesChannel = "Toptan",
                 RequestedDeliveryDate = orderDate.AddDays(3),
-                ConfirmedDeliveryDate = (int)orderStatus >= (int)OrderStatus.Delivered ? orderDate.AddDays(2) : null,
+                ConfirmedDeliveryDate = orderStatus >= OrderStatus.Delivered ? orderDate.AddDays(2) : null,
                 PaymentTermId = paymentTermId,
                 CurrencyId = currencyId,
                 ExchangeRate = 1m,
                 Subtotal = subtotal,
                 DiscountAmount = discountAmountTotal,
-                TaxAmount = taxAmount2,
-                TotalAmount = subtotal + taxAmount2,
+                TaxAmount = orderTaxAmount,
+                TotalAmount = subtotal + orderTaxAmount,
                 Status = orderStatus,
                 CustomerPOReference = header.KNUM,
                 Notes = $"VALRETOR2013 Import: {header.KNUM}",
-                IsFullyShipped = (int)orderStatus >= (int)OrderStatus.Delivered,
-                ShippedPercentage = (int)orderStatus >= (int)OrderStatus.Delivered ? 100 : 0,
-                IsFullyInvoiced = (int)orderStatus >= (int)OrderStatus.Invoiced,
-                InvoicedPercentage = (int)orderStatus >= (int)OrderStatus.Invoiced ? 100 : 0,
+                IsFullyShipped = orderStatus >= OrderStatus.Delivered,
+                ShippedPercentage = orderStatus >= OrderStatus.Delivered ? 100 : 0,
+                IsFullyInvoiced = orderStatus >= OrderStatus.Invoiced,
+                InvoicedPercentage = orderStatus >= OrderStatus.Invoiced ? 100 : 0,
                 Details = orderDetails,
                 CreatedDate = DateTime.UtcNow
             };

@@ -153,7 +153,7 @@ namespace CYRIVIA.Infrastructure.Data
             // PackQuantity is used only when it is set and positive; null or zero falls back to
             // the per-product value, e.g. a null PackQuantity for 0096 gives 24, so the name
             // becomes "Standart Koli (×24)".
-            var icerik = urun.PackQuantity is > 0 ? (decimal)urun.PackQuantity.Value : fallbackKoliIci;
+            var icerik = urun.PackQuantity is > 0 ? urun.PackQuantity.Value : fallbackKoliIci;
             var def = new ProductPackageDefinition
             {
                 ProductId = urun.Id,

@@ -80,10 +80,10 @@ public static class EmployeeUserSyncService
             if (!(p.TerminationDate == null && p.IsActive && !p.IsDeleted))
             {
                 // Ayrılmış/silinmiş personel (varsa hesabı) → pasifle.
-                bagMap.TryGetValue(p.Id, out var axEski);
-                if (axEski is { IsActive: true })
+                bagMap.TryGetValue(p.Id, out var eskiBag);
+                if (eskiBag is { IsActive: true })
                 {
-                    var hesap = await ctx.Users.FirstAsync(u => u.Id == axEski.Id, ct);
+                    var hesap = await ctx.Users.FirstAsync(u => u.Id == eskiBag.Id, ct);
                     hesap.IsActive = false;
                     ctx.Denetle("Kimlik",
                         "Update", "Users", hesap.Id,

@@ -14,18 +14,17 @@ public static class KullaniciDepartmanCozucu
     public static async Task<int?> KisiselAsync(CyriviaDbContext ctx, int userId, CancellationToken ct = default)
     {
         // 1) Kullanıcının bağlı çalışanının departmanı
-        var empDepId = await ctx.Users.AsNoTracking()
+        var employeeId = await ctx.Users.AsNoTracking()
             .Where(u => u.Id == userId && u.EmployeeId != null)
             .Select(u => u.EmployeeId)
             .FirstOrDefaultAsync(ct);
-        // The variable holds the linked employee id, not a department id; a user with no linked
-        // employee skips straight to the role lookup.
-        if (empDepId != null)
+        // A user with no linked employee skips straight to the role lookup.
+        if (employeeId != null)
         {
             // Soft-deleted employees are ignored, so a deleted employee record falls through to
             // the role-based department.
             var id = await ctx.Employees.AsNoTracking()
-                .Where(e => e.Id == empDepId && e.DepartmentId != null && !e.IsDeleted)
+                .Where(e => e.Id == employeeId && e.DepartmentId != null && !e.IsDeleted)
                 .Select(e => e.DepartmentId)
                 .FirstOrDefaultAsync(ct);
             if (id != null) return id.Value;

@@ -1,5 +1,0 @@
-namespace CYRIVIA.Infrastructure.Data;
-
-public partial class DbSeeder
-{
-}

@@ -183,7 +183,7 @@ public partial class EDocumentImportService : IEDocumentImportService
                 var paketListesi = await dbO.ProductPackageDefinitions.AsNoTracking()
                     .Where(d => d.ProductId == kaynakPid && !d.IsDeleted && d.IsActive)
                     .ToListAsync(ct);
-                var kopuk = new Dictionary<int, ProductPackageDefinition>();
+                var kopyalar = new Dictionary<int, ProductPackageDefinition>();
                 foreach (var p in paketListesi)
                 {
                     var kopya = new ProductPackageDefinition
@@ -196,10 +196,10 @@ public partial class EDocumentImportService : IEDocumentImportService
                         GrossWeight = p.GrossWeight, TareWeight = p.TareWeight, Length = p.Length, Width = p.Width,
                         Height = p.Height, IsDefault = p.IsDefault, Description = p.Description, IsActive = true,
                     };
-                    kopuk[p.Id] = kopya;
+                    kopyalar[p.Id] = kopya;
                     dbO.ProductPackageDefinitions.Add(kopya);
                 }
-                if (kopuk.Count > 0)
+                if (kopyalar.Count > 0)
                 {
                     // Copies must be saved first so their generated Ids exist before parent links
                     // are remapped from template Ids to copy Ids. The remapped links are saved by
@@ -209,7 +209,7 @@ public partial class EDocumentImportService : IEDocumentImportService
                     {
                         // A parent that was not copied, such as an inactive or deleted definition,
                         // leaves the child's parent link unset.
-                        if (kopuk.TryGetValue(p.Id, out var cocuk) && kopuk.TryGetValue(p.ParentPackageDefinitionId!.Value, out var ebeveyn))
+                        if (kopyalar.TryGetValue(p.Id, out var cocuk) && kopyalar.TryGetValue(p.ParentPackageDefinitionId!.Value, out var ebeveyn))
                             cocuk.ParentPackageDefinitionId = ebeveyn.Id;
                     }
                 }

@@ -101,7 +101,7 @@ namespace CYRIVIA.Infrastructure.Services.Gartevia
                 where d.ProductId != null && pids.Contains(d.ProductId.Value)
                       && inv.SupplierId == saticiId
                       && !inv.IsDeleted
-                      && (int)inv.Status != 6
+                      && inv.Status != PurchaseInvoiceStatus.Cancelled
                       && d.UnitPrice > 0
                 orderby inv.InvoiceDate descending
                 select new { ProductId = d.ProductId!.Value, d.UnitPrice })

@@ -42,7 +42,7 @@ public partial class EDocumentImportService : IEDocumentImportService
                         .AnyAsync(i => i.Id == staging.InvoiceId.Value
                             && !i.IsDeleted
                             && i.InvoiceTypeCode == "IADE"
-                            && (int)i.Status != 5)
+                            && i.Status != InvoiceStatus.Cancelled)
                     || await context.Set<SalesReturn>()
                         .AnyAsync(r => r.Id == staging.InvoiceId.Value && !r.IsDeleted));
         }
@@ -54,7 +54,7 @@ public partial class EDocumentImportService : IEDocumentImportService
             return await context.Set<PurchaseInvoice>()
                 .AnyAsync(p => p.Id == staging.PurchaseInvoiceId.Value
                     && !p.IsDeleted
-                    && ((int)p.Status != 6));
+                    && (p.Status != PurchaseInvoiceStatus.Cancelled));
         }
 
         // A non-archive document with no purchase invoice link is never pending.

@@ -176,6 +176,6 @@ public partial class EDocumentImportService : IEDocumentImportService
     /// <summary>Bu UUID ile aktarılmış faturanın bağlı alış (durum 6 dışı) veya satış faturası (durum 5 dışı) hâlâ geçerli mi?</summary>
     private static Task<bool> IsImportTargetAliveAsync(CyriviaDbContext context, string uuid)
         => context.EInvoices.AsNoTracking().AnyAsync(e => e.UUID == uuid && e.ImportedDate != null
-            && (context.PurchaseInvoices.Any(p => p.Id == e.PurchaseInvoiceId && !p.IsDeleted && (int)p.Status != 6)
-                || context.SalesInvoices.Any(i => i.Id == e.InvoiceId && !i.IsDeleted && (int)i.Status != 5)));
+            && (context.PurchaseInvoices.Any(p => p.Id == e.PurchaseInvoiceId && !p.IsDeleted && p.Status != PurchaseInvoiceStatus.Cancelled)
+                || context.SalesInvoices.Any(i => i.Id == e.InvoiceId && !i.IsDeleted && i.Status != CYRIVIA.Domain.Enums.InvoiceStatus.Cancelled)));
 }

@@ -71,7 +71,7 @@ namespace CYRIVIA.Infrastructure.Services.Gartevia
                 // 4.
                 var transferAlive = await context.Set<StockTransfer>()
                     .AsNoTracking()
-                    .AnyAsync(t => t.Id == deliveryNote.StockTransferId!.Value && !t.IsDeleted && (int)t.Status != 4);
+                    .AnyAsync(t => t.Id == deliveryNote.StockTransferId!.Value && !t.IsDeleted && t.Status != CYRIVIA.Domain.Enums.TransferStatus.Cancelled);
                 if (transferAlive) return true;
             }
 

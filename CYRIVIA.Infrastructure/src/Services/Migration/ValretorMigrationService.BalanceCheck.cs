@@ -196,14 +196,14 @@ public partial class ValretorMigrationService : IValretorMigrationService
                     // costs several database round trips.
                     var cyriviaTotalDebit = await context.CurrentAccountTransactions
                         .AsNoTracking()
-                        .Where(t => ((int)t.AccountType == (int)accountType &&
+                        .Where(t => (t.AccountType == accountType &&
                                      ((isCustomer && t.CustomerId == (int?)pid) || (!isCustomer && t.SupplierId == (int?)pid))) &&
                                     t.IsActive)
                         .SumAsync(t => (decimal?)t.DebitAmount, ct) ?? 0m;
 
                     var cyriviaTotalCredit = await context.CurrentAccountTransactions
                         .AsNoTracking()
-                        .Where(t => ((int)t.AccountType == (int)accountType &&
+                        .Where(t => (t.AccountType == accountType &&
                                      ((isCustomer && t.CustomerId == (int?)pid) || (!isCustomer && t.SupplierId == (int?)pid))) &&
                                     t.IsActive)
                         .SumAsync(t => (decimal?)t.CreditAmount, ct) ?? 0m;

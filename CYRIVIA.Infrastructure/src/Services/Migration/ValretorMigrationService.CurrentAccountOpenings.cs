@@ -94,7 +94,7 @@ public partial class ValretorMigrationService : IValretorMigrationService
 
             // Counts records skipped by the prefix filter separately from the other reasons for
             // skipping.
-            int goglSkipped = 0;
+            int glSkipped = 0;
             foreach (var opening in openings)
             {
                 CurrentAccountTransaction? pendingTx = null;
@@ -116,7 +116,7 @@ public partial class ValretorMigrationService : IValretorMigrationService
                         !normalizedChno.StartsWith("120.") &&
                         !normalizedChno.StartsWith("320."))
                     {
-                        goglSkipped++;
+                        glSkipped++;
                         result.SkippedCount++;
                         continue;
                     }
@@ -203,11 +203,11 @@ public partial class ValretorMigrationService : IValretorMigrationService
                     var balance = writeContext.Set<CurrentAccountBalance>().Local
                         .FirstOrDefault(b =>
                             (isCustomer ? b.CustomerId == partnerInfo.Id : b.SupplierId == partnerInfo.Id) &&
-                            (int)b.AccountType == (int)accountType)
+                            b.AccountType == accountType)
                         ?? await writeContext.Set<CurrentAccountBalance>()
                         .FirstOrDefaultAsync(b =>
                             (isCustomer ? b.CustomerId == partnerInfo.Id : b.SupplierId == partnerInfo.Id) &&
-                            (int)b.AccountType == (int)accountType, ct);
+                            b.AccountType == accountType, ct);
 
                     // The balance is replaced with this record's totals, not added to, so running
                     // the migration again writes the same values.
@@ -269,8 +269,8 @@ public partial class ValretorMigrationService : IValretorMigrationService
 
             // Inserted at index 0 so the GL summary leads the list. This insert is not limited by
             // the 100-warning cap.
-            if (goglSkipped > 0)
-                result.Warnings.Insert(0, $"{goglSkipped} GL hesap kodu atlandı (sadece 120/320 müşteri/satıcı kodları işlenir)");
+            if (glSkipped > 0)
+                result.Warnings.Insert(0, $"{glSkipped} GL hesap kodu atlandı (sadece 120/320 müşteri/satıcı kodları işlenir)");
 
             // With SkipErrors, the run reports success even when some records failed. Check
             // FailedCount as well.

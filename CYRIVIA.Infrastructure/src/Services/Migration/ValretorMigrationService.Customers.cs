@@ -397,7 +397,7 @@ public partial class ValretorMigrationService : IValretorMigrationService
                     // BATCH İŞLEME: BatchSize entity'de bir SaveChanges yap ve eşleştirmeleri flush et
                     if (pendingValretorMappings.Count >= options.BatchSize)
                     {
-                        await TxtLog_PersistPendingMappingsAndClear(pendingValretorMappings, context, ct);
+                        await PersistPendingMappingsAndClearAsync(pendingValretorMappings, context, ct);
                     }
                 }
                 catch (Exception ex)
@@ -428,7 +428,7 @@ public partial class ValretorMigrationService : IValretorMigrationService
 
             // Akıllı Merge bittikten sonra Kalan ID'leri Diske/Belleğe oturt
             // Kalan batch'i işle
-            await TxtLog_PersistPendingMappingsAndClear(pendingValretorMappings, context, ct);
+            await PersistPendingMappingsAndClearAsync(pendingValretorMappings, context, ct);
             // A failed final save is recorded as an error and the run is not reported as successful;
             // partners that were not saved simply have no Id in the bridge below.
             var finalSaveFailed = false;

@@ -169,7 +169,7 @@ public partial class ValretorMigrationService
     /// Saves the queued new partners and puts each one's legacy codes into the code bridge,
     /// then empties the queue.
     /// </summary>
-    private async Task TxtLog_PersistPendingMappingsAndClear(List<(string[] ValretorCodes, BusinessPartner Entity)> pending,
+    private async Task PersistPendingMappingsAndClearAsync(List<(string[] ValretorCodes, BusinessPartner Entity)> pending,
         CyriviaDbContext context, CancellationToken ct)
     {
         if (pending.Count == 0) return;

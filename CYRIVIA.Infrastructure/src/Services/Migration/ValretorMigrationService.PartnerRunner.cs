@@ -17,7 +17,7 @@ namespace CYRIVIA.Infrastructure.Services.Migration
     /// <summary>
     /// VALRETOR PBNAV1 → CYRIVIA MDMPartners migration servisi.
     ///
-    /// Mimari 2026-04-16:
+    /// Mimari:
     /// - ValretorCompanyId NULL olan kayıt = KENDİ FİRMA
     /// - ValretorCompanyId SET olan kayıt = MÜŞTERİ (VALRETOR firması BusinessPartnerCompanies'a eklendi)
     /// - Her müşteri için BusinessPartnerBranch otomatik oluşturulur (1:1 link için zorunlu)
@@ -257,7 +257,7 @@ namespace CYRIVIA.Infrastructure.Services.Migration
                         ValretorMovementGroupId = movementGroupId,
                         ValretorRoroGroupId = roroGroupId,
                         IsActive = !k.Closed,
-                        IsReady = false, // Schedule engine iterasyon 1: Manual update için
+                        IsReady = false, // Schedule engine: Manual update için
                         IsValretorDataMigrated = true,
                         ValretorMigrationDate = DateTime.UtcNow,
                         CreatedAt = DateTime.UtcNow

@@ -118,20 +118,20 @@ namespace CYRIVIA.Infrastructure.Services.Migration
 
                         // This trimmed number is the key for both order lookups and appears in all
                         // generated lot and batch numbers.
-                        var soruceDocNumber = dto.UR_KNUM.Trim();
+                        var sourceDocNumber = dto.UR_KNUM.Trim();
 
-                        bool isProd = productionOrderMap.TryGetValue(soruceDocNumber, out int productionOrderId);
+                        bool isProd = productionOrderMap.TryGetValue(sourceDocNumber, out int productionOrderId);
                         int packagingOrderId = 0;
                         // A document number found among production orders is never looked up among
                         // packaging orders, so production wins when both tables share a number.
-                        bool isPkg = !isProd && packagingOrderMap.TryGetValue(soruceDocNumber, out packagingOrderId);
+                        bool isPkg = !isProd && packagingOrderMap.TryGetValue(sourceDocNumber, out packagingOrderId);
 
                         if (!isProd && !isPkg)
                         {
                             // Warnings are capped at 200 and errors at 20 so a large run keeps the
                             // result small. Counts still cover every record.
                             if (result.Warnings.Count < 200)
-                                result.Warnings.Add($"Emir bulunamadı (Üretim/Paketleme): {soruceDocNumber}");
+                                result.Warnings.Add($"Emir bulunamadı (Üretim/Paketleme): {sourceDocNumber}");
                             if (options.SkipErrors) { result.SkippedCount++; continue; }
                         }
 
@@ -210,7 +210,7 @@ namespace CYRIVIA.Infrastructure.Services.Migration
                                     {
                                         WarehouseId = targetWarehouseId,
                                         ProductId = productId,
-                                        LotNumber = finalLot ?? $"VALRETOR-PKT-{soruceDocNumber}-{lineNumberCounter}",
+                                        LotNumber = finalLot ?? $"VALRETOR-PKT-{sourceDocNumber}-{lineNumberCounter}",
                                         Quantity = dto.UR_ADET,
                                         AvailableQuantity = dto.UR_ADET,
                                         ReservedQuantity = 0,
@@ -254,7 +254,7 @@ namespace CYRIVIA.Infrastructure.Services.Migration
                                     TransactionType = InventoryTransactionType.ProductionConsumption,
                                     WarehouseId = targetWarehouseId,
                                     ProductId = productId,
-                                    LotNumber = finalLot ?? $"VALRETOR-PKT-TKT-{soruceDocNumber}-{lineNumberCounter}",
+                                    LotNumber = finalLot ?? $"VALRETOR-PKT-TKT-{sourceDocNumber}-{lineNumberCounter}",
                                     Quantity = -dto.UR_ADET,
                                     UnitId = defaultUnitId,
                                     ReferenceType = "PackagingConsumption",
@@ -347,7 +347,7 @@ namespace CYRIVIA.Infrastructure.Services.Migration
                                         // for that order do not change it.
                                         var newBatch = new ProductionBatch
                                         {
-                                            BatchNumber = $"VALRETOR-URT-{soruceDocNumber}",
+                                            BatchNumber = $"VALRETOR-URT-{sourceDocNumber}",
                                             ProductionOrderId = productionOrderId,
                                             ProductId = productId,
                                             ManufacturingDate = dto.UR_SKTT ?? DateTime.UtcNow,
@@ -371,7 +371,7 @@ namespace CYRIVIA.Infrastructure.Services.Migration
                                     {
                                         WarehouseId = targetWarehouseId,
                                         ProductId = productId,
-                                        LotNumber = finalLot ?? $"VALRETOR-URT-{soruceDocNumber}-{lineNumberCounter}",
+                                        LotNumber = finalLot ?? $"VALRETOR-URT-{sourceDocNumber}-{lineNumberCounter}",
                                         Quantity = dto.UR_ADET,
                                         AvailableQuantity = dto.UR_ADET,
                                         ReservedQuantity = 0,
@@ -416,7 +416,7 @@ namespace CYRIVIA.Infrastructure.Services.Migration
                                             ProductionOrderId = productionOrderId,
                                             ProductionBatch = batch,
                                             ComponentProductId = productId,
-                                            ConsumedLotNumber = finalLot ?? $"VALRETOR-TKT-{soruceDocNumber}-{lineNumberCounter}",
+                                            ConsumedLotNumber = finalLot ?? $"VALRETOR-TKT-{sourceDocNumber}-{lineNumberCounter}",
                                             ConsumedQuantity = dto.UR_ADET,
                                             UnitId = defaultUnitId,
                                             ConsumedDate = dto.UR_SKTT ?? DateTime.UtcNow,

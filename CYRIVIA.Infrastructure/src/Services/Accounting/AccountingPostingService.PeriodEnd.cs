@@ -306,19 +306,19 @@ namespace CYRIVIA.Infrastructure.Services.Accounting
                 if (closePeriod && month == 12 && !kapanisVar)
                 {
                     // Every account whose code starts with 6 or 7 is selected.
-                    var isAccList = await ctx.LedgerAccounts
+                    var incomeStatementAccList = await ctx.LedgerAccounts
                         .Where(a => a.AccountCode.StartsWith("6") || a.AccountCode.StartsWith("7"))
                         .Select(a => new { a.Id, a.AccountCode })
                         .ToListAsync(ct);
-                    var isAccs = isAccList.Select(a => a.Id).ToList();
-                    var isMap = isAccList.ToDictionary(a => a.Id, a => a.AccountCode);
+                    var incomeStatementAccIds = incomeStatementAccList.Select(a => a.Id).ToList();
+                    var incomeStatementCodes = incomeStatementAccList.ToDictionary(a => a.Id, a => a.AccountCode);
 
                     // Bu çalıştırmada eklenen fişler de sorguya girsin diye önce kaydedilir (transaction içinde).
                     await ctx.SaveChangesAsync(ct);
                     var yearStart = new DateTime(year, 1, 1);
                     // Kapanan yılın (Ocak–Aralık) ledger satırları.
                     var satirlar = await ctx.LedgerTransactionLines
-                        .Where(l => isAccs.Contains(l.AccountId)
+                        .Where(l => incomeStatementAccIds.Contains(l.AccountId)
                                     && l.Transaction.TransactionDate >= yearStart
                                     && l.Transaction.TransactionDate < monthEnd
                                     && l.Transaction.Status == VoucherStatus.Posted)
@@ -333,9 +333,9 @@ namespace CYRIVIA.Infrastructure.Services.Accounting
                         // closed with a debit. Zero balances add no line.
                         var fark = g.Debit - g.Credit; // 6xx (gider) → Borç > 0 ; 7xx (gelir) → Borç < 0
                         if (fark > 0) // Gider pozitif → Alacak ile kapat
-                        { AddLine(closeLines, g.AccountId, 0, fark, $"Gider kapama ({isMap[g.AccountId]})", ref cln, ref ctd, ref ctc); giderToplam += fark; }
+                        { AddLine(closeLines, g.AccountId, 0, fark, $"Gider kapama ({incomeStatementCodes[g.AccountId]})", ref cln, ref ctd, ref ctc); giderToplam += fark; }
                         else if (fark < 0) // Gelir negatif → Borç ile kapat
-                        { AddLine(closeLines, g.AccountId, -fark, 0, $"Gelir kapama ({isMap[g.AccountId]})", ref cln, ref ctd, ref ctc); gelirToplam += -fark; }
+                        { AddLine(closeLines, g.AccountId, -fark, 0, $"Gelir kapama ({incomeStatementCodes[g.AccountId]})", ref cln, ref ctd, ref ctc); gelirToplam += -fark; }
                     }
                     if (closeLines.Count > 0)
                     {

@@ -468,7 +468,7 @@ public partial class DemoUretimSeeder : IDemoUretimSeeder
                 {
                     // Only component lines of type 1 are requested, in line order. An order with
                     // none gets no request.
-                    detaylar = await db.ProductionOrderLines.Where(l => l.ProductionOrderId == emirId && (int)l.LineType == 1 && !l.IsDeleted)
+                    detaylar = await db.ProductionOrderLines.Where(l => l.ProductionOrderId == emirId && (int)l.LineType == (int)ProductionLineType.RawMaterialConsumption && !l.IsDeleted)
                         .OrderBy(l => l.LineNumber)
                         .Select(l => new CreateTransferDetailDto { ProductId = l.ProductId, UnitId = l.UnitId, RequestedQuantity = l.PlannedQuantity, Notes = Etiket })
                         .ToListAsync(ct);

@@ -237,7 +237,7 @@ public class PaymentReceiptService : IPaymentReceiptService
             {
                 await using var pdksCtx = await _pdksFactory.CreateDbContextAsync(ct);
 
-                // Parça 6: POS/EFT komisyon makbuzu — banka komisyon kaydı + muhasebe fark kaydı
+                // POS/EFT komisyon makbuzu — banka komisyon kaydı + muhasebe fark kaydı
                 if (receipt.ReceiptNumber?.StartsWith("POS-KOM-") == true || receipt.ReceiptNumber?.StartsWith("EFT-KOM-") == true)
                 {
                     try
@@ -1210,7 +1210,7 @@ public class PaymentReceiptService : IPaymentReceiptService
         }
     }
 
-    // ---- POS mutabakat (Parça 5) ----
+    // ---- POS mutabakat ----
     public async Task<Result<List<PendingPosReceiptDto>>> GetPendingPosReceiptsAsync(CancellationToken ct = default)
     {
         try

@@ -519,7 +519,7 @@ public class BOMService : IBOMService
                 // A missing product or missing StandardCost counts as zero cost, so the total can
                 // be understated without any failure. The total is for one whole batch as written,
                 // not per unit.
-                var componentCost = (decimal)(detail.ComponentProduct?.StandardCost ?? 0);
+                var componentCost = detail.ComponentProduct?.StandardCost ?? 0;
                 totalCost += quantityWithScrap * componentCost;
             }
 

@@ -536,7 +536,7 @@ public class MRPService : IMRPService
         CancellationToken cancellationToken)
     {
         var stock = await context.Set<InventoryLot>()
-            .Where(l => l.ProductId == productId && (int)l.QualityStatus == 2 && l.IsActive)
+            .Where(l => l.ProductId == productId && (int)l.QualityStatus == (int)Domain.Enums.QualityStatus.Approved && l.IsActive)
             .SumAsync(l => l.AvailableQuantity, cancellationToken);
 
         var reserved = await context.Set<SalesOrderDetail>()

@@ -13,7 +13,7 @@ public partial class PackagingStockService : IPackagingStockService
 {
     // Kaynak ürünün onaylı stoğu bulunan ilk uygun depo (önce sanal depolar, sonra depo koduna göre);
     // hiçbirinde yoksa ilk aday depo, aday yoksa 0.
-    public async Task<int> AutoSelectWardropForProductAsync(CyriviaDbContext ctx, int sourceProductId, System.Threading.CancellationToken ct)
+    public async Task<int> AutoSelectWarehouseForProductAsync(CyriviaDbContext ctx, int sourceProductId, System.Threading.CancellationToken ct)
     {
         // Virtual warehouses sort first because true orders before false when descending; ties are
         // broken by warehouse code so the choice is repeatable.

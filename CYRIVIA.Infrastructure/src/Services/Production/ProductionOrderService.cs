@@ -330,7 +330,7 @@ public class ProductionOrderService : IProductionOrderService
 
             SatirlariYaz(ctx, order, bom, dto.Lines);
 
-            // ALL-008: üretim emri oluşturma geçmişe yazılıyor
+            // üretim emri oluşturma geçmişe yazılıyor
             ctx.Denetle("Uretim", "Create", "ProductionOrder", order.Id,
                 $"Üretim emri oluşturuldu: {order.OrderNumber} ({product.ProductName}, {order.PlannedQuantity:N2})",
                 order.OrderNumber);
@@ -506,7 +506,7 @@ public class ProductionOrderService : IProductionOrderService
                 SatirlariYaz(ctx, order, bom, dto.Lines);
             }
 
-            // ALL-008: emir düzenleme geçmişe yazılıyor
+            // emir düzenleme geçmişe yazılıyor
             ctx.Denetle("Uretim", "Update", "ProductionOrder", order.Id,
                 $"Üretim emri güncellendi: {order.OrderNumber} " +
                 $"(planlanan miktar: {dto.PlannedQuantity:N2})",
@@ -568,7 +568,7 @@ public class ProductionOrderService : IProductionOrderService
                 }
             }
 
-            // ALL-008: üretim emrini serbest bırakma geçmişe yazılıyor
+            // üretim emrini serbest bırakma geçmişe yazılıyor
             ctx.Denetle("Uretim", "Issue", "ProductionOrder", order.Id,
                 $"Üretim emri serbest bırakıldı: {order.OrderNumber} " +
                 $"(planlanan: {order.PlannedQuantity:N2})",
@@ -766,7 +766,7 @@ public class ProductionOrderService : IProductionOrderService
                 }
             }
 
-            // ALL-008: üretim emri başlatma geçmişe yazılıyor
+            // üretim emri başlatma geçmişe yazılıyor
             ctx.Denetle("Uretim", "Confirm", "ProductionOrder", order.Id,
                 "Üretim emri başlatıldı: " + order.OrderNumber + " (üretim başladı)",
                 order.OrderNumber);
@@ -825,7 +825,7 @@ public class ProductionOrderService : IProductionOrderService
             // Serbest bırakmayla alınan rezervler tamamlanan emirde de kalmaz.
             await RezervleriCozAsync(ctx, id, cancellationToken);
 
-            // ALL-008: üretim emri tamamlama geçmişe yazılıyor
+            // üretim emri tamamlama geçmişe yazılıyor
             ctx.Denetle("Uretim", "Complete", "ProductionOrder", order.Id,
                 $"Üretim emri tamamlandı (durum işareti): {order.OrderNumber} " +
                 $"(gerçekleşen: {order.ActualQuantity:N2})",
@@ -876,7 +876,7 @@ public class ProductionOrderService : IProductionOrderService
             // Serbest bırakmayla alınan rezervler iz geçmeli olarak çözülür.
             await RezervleriCozAsync(ctx, id, cancellationToken);
 
-            // ALL-008: üretim emri iptal geçmişe yazılıyor
+            // üretim emri iptal geçmişe yazılıyor
             ctx.Denetle("Uretim", "Cancel", "ProductionOrder", order.Id,
                 "Üretim emri iptal edildi: " + order.OrderNumber
                 + (string.IsNullOrWhiteSpace(cancellationReason)
@@ -950,7 +950,7 @@ public class ProductionOrderService : IProductionOrderService
                 }
             }
 
-            // ALL-008: üretim emri durum değişikliği geçmişe yazılıyor
+            // üretim emri durum değişikliği geçmişe yazılıyor
             ctx.Denetle("Uretim", newStatus switch
             {
                 ProductionStatus.Released => "Issue",

@@ -7,7 +7,7 @@ namespace CYRIVIA.Infrastructure.Services.Purchasing;
 
 /// <summary>
 /// Depo kabulünde <b>durum tespiti olan</b> satır girilince Kalite Kontrol'e
-/// otomatik haber gönderir (v3.16.x).
+/// otomatik haber gönderir.
 ///
 /// <para><b>Mükerrer kayıt:</b> aynı kabul için aynı konuda ikinci haber
 /// gönderilmez.</para>

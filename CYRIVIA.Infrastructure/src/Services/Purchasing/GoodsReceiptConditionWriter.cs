@@ -7,7 +7,7 @@ using Microsoft.EntityFrameworkCore;
 namespace CYRIVIA.Infrastructure.Services.Purchasing;
 
 /// <summary>
-/// Bir mal kabule ait kalem bazlı <b>depo durum tespitlerini</b> yazar (v3.16.x).
+/// Bir mal kabule ait kalem bazlı <b>depo durum tespitlerini</b> yazar.
 ///
 /// <para><b>Sözleşme:</b></para>
 /// <para>• Yalnız dolu gönderilen alanlar yazılır — null "değişiklik yok"
@@ -133,7 +133,7 @@ public static class GoodsReceiptConditionWriter
 }
 
 /// <summary>
-/// Kalem bazlı durum tespiti payload'ı (v3.16.x).
+/// Kalem bazlı durum tespiti payload'ı.
 /// <para>Tüm alanlar opsiyonel: yalnız DOLU gönderilenler DB'ye yazılır.</para>
 /// </summary>
 public sealed class ReceiptConditionEntry

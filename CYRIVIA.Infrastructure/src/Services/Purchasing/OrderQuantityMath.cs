@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 namespace CYRIVIA.Infrastructure.Services.Purchasing;
 
 /// <summary>
-/// Faz 3 (miktar birimleştirme) — sipariş bazlı rezerve (kabul edilen) hesabında
+/// Sipariş bazlı rezerve (kabul edilen) hesabında
 /// sipariş birimine dönüştürme yardımcıları:
 /// - <see cref="Cevir"/>: Domain'deki tenant-bağımsız çekirdek etrafında ince sarmalayıcı.
 /// - <see cref="RezerveByOrderDetailAsync"/>: Bir listedeki sipariş detayları için

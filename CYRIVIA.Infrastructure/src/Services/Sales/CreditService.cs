@@ -9,7 +9,7 @@ using Microsoft.Extensions.Logging;
 namespace CYRIVIA.Infrastructure.Services.Sales;
 /// <summary>
 /// Kredi Yönetimi Service implementasyonu.
-/// SPEC-011: Credit Management System
+/// Credit Management System
 /// </summary>
 public class CreditService : ICreditService
 {

@@ -153,7 +153,7 @@ namespace CYRIVIA.Infrastructure.Services.Sales
                     _context.BackgroundWorkflows.Add(workflow);
                 }
 
-                // Sprint 59: Sync Real-time Fulfillment to Order Lines
+                // Sync Real-time Fulfillment to Order Lines
                 await SyncOrderLineDeliveryStatusAsync(dn.Id, cancellationToken);
 
                 // All tracked changes are saved in one call: lot quantities, reservations, note

@@ -95,7 +95,7 @@ public partial class DeliveryNoteService : IDeliveryNoteService
 
                 // The 0.0001 margin absorbs decimal rounding, so a total equal to the open
                 // quantity passes. Example: 10.00005 against 10 still passes.
-                if (totalShipping > openToShip + 0.0001m)
+                if (totalShipping > openToShip + Eps)
                 {
                     await transaction.RollbackAsync(cancellationToken);
                     return Result<DeliveryNoteDto>.Failure($"Sipariş satırı için sevk edilebilir açık miktar aşıldı (istenen {totalShipping:0.##}, açık {openToShip:0.##}).");

@@ -36,7 +36,7 @@ public partial class SalesInvoiceService : ISalesInvoiceService
                 query = query.Where(i => i.CustomerId == filter.CustomerId.Value);
 
             if (filter.CustomerBranchId.HasValue)
-                query = query.Where(i => i.CustomerBranchId == (int)filter.CustomerBranchId.Value);
+                query = query.Where(i => i.CustomerBranchId == filter.CustomerBranchId.Value);
 
             // Customer search text takes precedence; when it is present the InvoiceNumber filter
             // is ignored, though the search text is itself matched against invoice numbers.

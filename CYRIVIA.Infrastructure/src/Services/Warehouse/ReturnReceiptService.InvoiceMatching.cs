@@ -29,7 +29,7 @@ public partial class ReturnReceiptService : IReturnReceiptService
         // Ids of zero or less are dropped.
         var idSnapshot = (explicitReceiptIds ?? Enumerable.Empty<int>()).Distinct().Where(i => i > 0).ToList();
         // Only the date part of the invoice date is used for the candidate search.
-        var ct0 = customerId; var invDate = invoiceDate.Date;
+        var invDate = invoiceDate.Date;
         try
         {
             await using var db = await _contextFactory.CreateDbContextAsync(ct);
@@ -148,7 +148,7 @@ public partial class ReturnReceiptService : IReturnReceiptService
                 sonuc.Status = "MalKabulYok";
                 sonuc.StatusText = "Mal Kabul Yok";
                 sonuc.Summary = "Bu iade için depo mal kabulü yapılmamış — stok faturadan (karantina-bekler) girecek.";
-                sonuc.Candidates = await GetPotentialReturnsAsync(ct0, invDate, db, ct);
+                sonuc.Candidates = await GetPotentialReturnsAsync(customerId, invDate, db, ct);
             }
             else
             {
@@ -184,7 +184,7 @@ public partial class ReturnReceiptService : IReturnReceiptService
             // Any failure, including cancellation through ct, becomes a "MalKabulYok" preview
             // instead of an exception. Receipts and Lines may already be partly filled when this
             // happens.
-            _logger?.LogError(ex, "İade mutabakat önizlemesi üretilemedi (cari {CustomerId})", ct0);
+            _logger?.LogError(ex, "İade mutabakat önizlemesi üretilemedi (cari {CustomerId})", customerId);
             sonuc.Status = "MalKabulYok";
             sonuc.StatusText = "Mal Kabul Yok";
             sonuc.Summary = "Mal kabul mutabakatı okunamadı (bilgi amaçlı panel).";

@@ -61,16 +61,16 @@ public partial class StockTransferService
             if (transfer.Details == null || transfer.Details.Count == 0)
                 return Result.Failure("Transferde kalem yok — e-İrsaliye düzenlenemez.");
 
-            // KRITIK-2: Kaynak + hedef depo sayım dondurma korumasına giriyor.
+            // Kaynak + hedef depo sayım dondurma korumasına giriyor.
             // Ortak kapı: merkezi StockCountFreezeGuard.
             foreach (var depoId in new[] { transfer.FromWarehouseId, transfer.ToWarehouseId }.Distinct())
             {
-                var sevkAlinirmi = await StockCountFreezeGuard.GetActiveMovementBlockAsync(dbContext, depoId, cancellationToken);
-                if (sevkAlinirmi != null)
-                    return Result.Failure(StockCountFreezeGuard.BuildBlockMessage(sevkAlinirmi));
+                var blok = await StockCountFreezeGuard.GetActiveMovementBlockAsync(dbContext, depoId, cancellationToken);
+                if (blok != null)
+                    return Result.Failure(StockCountFreezeGuard.BuildBlockMessage(blok));
             }
 
-            // KALITE-1: Kalite onayi olmayan lota e-irsaliye kesilemez.
+            // Kalite onayi olmayan lota e-irsaliye kesilemez.
             foreach (var detail in transfer.Details.Where(d => d.InventoryLotId.HasValue))
             {
                 var kaliteLotId = detail.InventoryLotId!.Value;

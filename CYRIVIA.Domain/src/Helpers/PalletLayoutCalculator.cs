@@ -78,7 +78,7 @@ public static class PalletLayoutCalculator
         decimal usableHeight = c.MaxTotalHeightCm - pallet.DeckHeightCm;
         // The same Eps is used here, so a usable height that rounds to zero is rejected before any
         // stance is tried.
-        if (usableHeight <= 0.0005M)
+        if (usableHeight <= Eps)
             return LayoutResult.Invalid(
                 $"İzin verilen toplam yükseklik ({c.MaxTotalHeightCm:0.#} cm) palet tablasından " +
                 $"({pallet.DeckHeightCm:0.#} cm) düşük.");
@@ -199,7 +199,7 @@ public static class PalletLayoutCalculator
     {
         // A carton taller than the usable height blocks this stance before any layer solving is
         // done.
-        if (stance.HeightCm > usableHeight + 0.0005M)
+        if (stance.HeightCm > usableHeight + Eps)
         {
             return new Candidate
             {
@@ -224,7 +224,7 @@ public static class PalletLayoutCalculator
 
         // Eps lets a stack that fills the height exactly keep its last layer. For example, 150 cm
         // usable with 30 cm cartons gives 5 layers, even if decimal noise leaves 149.9999.
-        int layerCount = (int)Math.Floor((usableHeight + 0.0005M) / stance.HeightCm);
+        int layerCount = (int)Math.Floor((usableHeight + Eps) / stance.HeightCm);
         bool weightLimited = false;
         // A cap of zero or below is ignored. The cap only ever lowers the count and never raises
         // it above what the height allows.
@@ -276,9 +276,9 @@ public static class PalletLayoutCalculator
         // height. Any remaining tie keeps the incumbent, which is the earlier stance.
         if (a.TotalCases != b.TotalCases) return a.TotalCases > b.TotalCases;
         if (a.FootprintPct != b.FootprintPct) return a.FootprintPct > b.FootprintPct;
-        // The product is cast to long before multiplying, then compared as a decimal. A shorter
-        // stack wins at equal case count and footprint.
-        return (long)a.LayerCount * a.Stance.HeightCm < (long)b.LayerCount * b.Stance.HeightCm;
+        // The product is compared as a decimal. A shorter stack wins at equal case count and
+        // footprint.
+        return a.LayerCount * a.Stance.HeightCm < b.LayerCount * b.Stance.HeightCm;
     }
 
     // ════════════════════════════════════════════════════════════════════
@@ -329,7 +329,7 @@ public static class PalletLayoutCalculator
     private static int GridCount(decimal w, decimal h, decimal u, decimal v)
     {
         // A side shorter than the carton, within Eps, gives 0 rather than a negative count.
-        if (u <= 0.0005M || v <= 0.0005M || w < u - 0.0005M || h < v - 0.0005M)
+        if (u <= Eps || v <= Eps || w < u - Eps || h < v - Eps)
             return 0;
         return Bol(w, u) * Bol(h, v);
     }
@@ -339,7 +339,7 @@ public static class PalletLayoutCalculator
     /// </summary>
     private static int Bol(decimal kenar, decimal koli)
     {
-        if (koli <= 0.0005M) return 0;
+        if (koli <= Eps) return 0;
         // Bol divides in double with Eps, so an exact fit such as 120/40 still yields 3 despite
         // rounding. A negative edge counts as zero.
         int adet = (int)Math.Floor(((double)kenar + EpsD) / (double)koli);
@@ -349,7 +349,7 @@ public static class PalletLayoutCalculator
     private static void EmitGrid(
         List<Spot> into, decimal x0, decimal y0, decimal w, decimal h, decimal u, decimal v, bool rotated)
     {
-        if (u <= 0.0005M || v <= 0.0005M) return;
+        if (u <= Eps || v <= Eps) return;
         int cols = Bol(w, u);
         int rows = Bol(h, v);
         for (int r = 0; r < rows; r++)
@@ -397,7 +397,7 @@ public static class PalletLayoutCalculator
         {
             // Cuts at 0 or at the full length are skipped, because they would leave one part empty
             // and only repeat the plain block.
-            if (t <= 0.0005M || t >= length - 0.0005M) continue;
+            if (t <= Eps || t >= length - Eps) continue;
             int total = BestGrid(t, width, a, b, allowRotate).Count
                       + BestGrid(length - t, width, a, b, allowRotate).Count;
             // X cuts are tried first and Y cuts replace them only when they give strictly more, so
@@ -407,7 +407,7 @@ public static class PalletLayoutCalculator
         // Genişlik boyunca (Y) bölme.
         foreach (var t in Raster(width, a, b))
         {
-            if (t <= 0.0005M || t >= width - 0.0005M) continue;
+            if (t <= Eps || t >= width - Eps) continue;
             int total = BestGrid(length, t, a, b, allowRotate).Count
                       + BestGrid(length, width - t, a, b, allowRotate).Count;
             if (total > best) { best = total; bestCut = t; splitAlongX = false; }
@@ -469,10 +469,10 @@ public static class PalletLayoutCalculator
 
             foreach (var t in xs)
             {
-                if (t <= 0.0005M) continue;
+                if (t <= Eps) continue;
                 // xs is sorted ascending, so once t passes half of w every later cut mirrors one
                 // already tried. Breaking here halves the search without losing results.
-                if (2M * t > w + 0.0005M) break;                       // ayna simetrisi elenir
+                if (2M * t > w + Eps) break;                       // ayna simetrisi elenir
                 // The remainder is rounded to four places, so it maps to the same memo key as
                 // equal rectangles reached by other routes.
                 int sum = Best(t, h) + Best(Round4(w - t), h);
@@ -484,8 +484,8 @@ public static class PalletLayoutCalculator
             }
             foreach (var t in ys)
             {
-                if (t <= 0.0005M) continue;
-                if (2M * t > h + 0.0005M) break;
+                if (t <= Eps) continue;
+                if (2M * t > h + Eps) break;
                 int sum = Best(w, t) + Best(w, Round4(h - t));
                 if (sum > bestSum)
                 {
@@ -622,7 +622,7 @@ public static class PalletLayoutCalculator
             var (cx, cy, cw, ch) = PinwheelCenter(length, width, bestPivotX, bestPivotY);
             // The centre block is filled only when the gap is positive in both directions. With an
             // exactly centred pivot, the gap has zero size and no centre block is placed.
-            if (cw > 0.0005M && ch > 0.0005M)
+            if (cw > Eps && ch > Eps)
                 FillBest(spots, cx, cy, cw, ch, a, b, allowRotate);
         }
 
@@ -633,8 +633,8 @@ public static class PalletLayoutCalculator
     {
         // A pivot is rejected when both of its halves fall on the same side of the middle in both
         // directions. Those layouts make the blocks overlap or leave no interlocking pinwheel.
-        bool firstTooLarge = 2M * p > length + 0.0005M && 2M * q > width + 0.0005M;
-        bool firstTooSmall = 2M * p < length - 0.0005M && 2M * q < width - 0.0005M;
+        bool firstTooLarge = 2M * p > length + Eps && 2M * q > width + Eps;
+        bool firstTooSmall = 2M * p < length - Eps && 2M * q < width - Eps;
         return !firstTooSmall && !firstTooLarge;
     }
 
@@ -655,21 +655,21 @@ public static class PalletLayoutCalculator
     private static List<decimal> Raster(decimal d, decimal a, decimal b)
     {
         var set = new SortedSet<decimal>();
-        if (a <= 0.0005M && b <= 0.0005M)
+        if (a <= Eps && b <= Eps)
             return new List<decimal>(); // iki ölçü de sıfırsa aday yok
 
         // Candidates are every sum i·a + j·b that fits on the edge, rounded to four places. For
         // example, edge 120 with a = 40 and b = 30 gives 0, 30, 40, 60, 70, 80, 90, 100, 110 and
         // 120.
-        int pa = a > 0.0005M ? (int)Math.Floor((d + 0.0005M) / a) : 0;
+        int pa = a > Eps ? (int)Math.Floor((d + Eps) / a) : 0;
         for (int i = 0; i <= pa; i++)
         {
             decimal di = i * a;
-            int pb = b > 0.0005M ? (int)Math.Floor((d - di + 0.0005M) / b) : 0;
+            int pb = b > Eps ? (int)Math.Floor((d - di + Eps) / b) : 0;
             for (int j = 0; j <= pb; j++)
             {
                 decimal v = Round4(di + j * b);
-                if (v <= d + 0.0005M) set.Add(v);
+                if (v <= d + Eps) set.Add(v);
                 // When the limit is hit, the points found so far are returned. These are biased
                 // toward small i, so larger cut positions can be missing.
                 if (set.Count > RasterLimit)
@@ -712,7 +712,7 @@ public static class PalletLayoutCalculator
         var placements = new List<CartonPlacement>(baseSpots.Count * best.LayerCount);
 
         var (left, bottom, right, top) = Bounds(baseSpots);
-        decimal widt = right - left, wLength = top - bottom;
+        decimal boxLength = right - left, boxWidth = top - bottom;
 
         for (int layer = 0; layer < best.LayerCount; layer++)
         {
@@ -724,8 +724,8 @@ public static class PalletLayoutCalculator
                 seq++;
                 // A 180° turn mirrors each spot inside the layer's bounding box. For example, in a
                 // box from 0 to 120, a 40 cm carton at x = 0 moves to x = 80.
-                decimal x = rotated180 ? 2M * left + widt - s.X - s.A : s.X;
-                decimal y = rotated180 ? 2M * bottom + wLength - s.Y - s.B : s.Y;
+                decimal x = rotated180 ? 2M * left + boxLength - s.X - s.A : s.X;
+                decimal y = rotated180 ? 2M * bottom + boxWidth - s.Y - s.B : s.Y;
                 placements.Add(new CartonPlacement(Round2(x), Round2(y), Round2(layer * h),
                                                    s.A, s.B, h, layer + 1, seq, s.Rotated));
             }
@@ -763,23 +763,23 @@ public static class PalletLayoutCalculator
     {
         if (placements.Count == 0) return (0M, 0M, 0M, 0M);
 
-        decimal l = decimal.MaxValue, yBo = decimal.MaxValue, r = decimal.MinValue, tT = decimal.MinValue;
+        decimal l = decimal.MaxValue, bo = decimal.MaxValue, r = decimal.MinValue, t = decimal.MinValue;
         foreach (var p in placements)
         {
             if (p.X < l) l = p.X;
-            if (p.Y < yBo) yBo = p.Y;
+            if (p.Y < bo) bo = p.Y;
             if (p.X + p.FootprintACm > r) r = p.X + p.FootprintACm;
-            if (p.Y + p.FootprintBCm > tT) tT = p.Y + p.FootprintBCm;
+            if (p.Y + p.FootprintBCm > t) t = p.Y + p.FootprintBCm;
         }
-        decimal bw = r - l, bx = tT - yBo;
+        decimal boxLength = r - l, boxWidth = t - bo;
 
         // The shift moves the box's left edge to the point where equal margins remain. For
         // example, on a 120 cm pallet with a 116 cm box starting at 0, the shift is 2. A box wider
         // than the pallet gives a negative margin.
-        decimal cX = Round2((pallet.LengthCm - bw) / 2M - l);
-        decimal cY = Round2((pallet.WidthCm  - bx) / 2M - yBo);
+        decimal cX = Round2((pallet.LengthCm - boxLength) / 2M - l);
+        decimal cY = Round2((pallet.WidthCm  - boxWidth) / 2M - bo);
 
-        return (cX, cY, bw, bx);
+        return (cX, cY, boxLength, boxWidth);
     }
 
     // ------------------------------------------------------------------ uyarılar
@@ -795,13 +795,13 @@ public static class PalletLayoutCalculator
             warnings.Add($"Katman sayısını yükseklik değil AĞIRLIK sınırladı ({maxLoadKg:0.#} kg). " +
                          "Palet boyu dolmuyorsa daha hafif koli ya da daha yüksek taşıma kapasiteli palet gerekir.");
 
-        if (overhangLength > 0.0005M || overhangWidth > 0.0005M)
+        if (overhangLength > Eps || overhangWidth > Eps)
         {
             warnings.Add(
                 $"Yük paletten taşıyor (uzun kenarda {overhangLength:0.#} cm, kısa kenarda {overhangWidth:0.#} cm). " +
                 "Taşan yük rafta güvenli oturmaz, streç filmin tutuşu zayıflar ve forklift çatalı koliyi delebilir.");
         }
-        else if (tolerance > 0.0005M)
+        else if (tolerance > Eps)
         {
             warnings.Add($"Taşma payı {tolerance:0.#} cm verilmişti ama yerleşim palet sınırları içinde kaldı.");
         }
@@ -832,7 +832,7 @@ public static class PalletLayoutCalculator
         public decimal WidthCm { get; init; }
         public decimal HeightCm { get; init; }
         public decimal? GrossWeightKg { get; init; }
-        public bool IsUsable => LengthCm > 0.0005M && WidthCm > 0.0005M && HeightCm > 0.0005M;
+        public bool IsUsable => LengthCm > Eps && WidthCm > Eps && HeightCm > Eps;
     }
 
     /// <summary>Palet ölçüsü, tabla yüksekliği, dara ve taşıma sınırı.</summary>
@@ -843,7 +843,7 @@ public static class PalletLayoutCalculator
         public decimal DeckHeightCm { get; init; }
         public decimal TareWeightKg { get; init; }
         public decimal? MaxLoadWeightKg { get; init; }
-        public bool IsUsable => LengthCm > 0.0005M && WidthCm > 0.0005M;
+        public bool IsUsable => LengthCm > Eps && WidthCm > Eps;
     }
 
     /// <summary>Dizilim kısıtları.</summary>

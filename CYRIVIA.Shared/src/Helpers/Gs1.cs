@@ -239,14 +239,14 @@ public static partial class Gs1
         // digits.
         for (int h = 0; h <= 99; h++)
         {
-            var gun = h.ToString("D2");
-            var govde = ulkeKodu + onek + gun + ilk3;
+            var ikiHane = h.ToString("D2");
+            var govde = ulkeKodu + onek + ikiHane + ilk3;
             // The body length does not depend on h. A wrong country code plus prefix length
             // therefore ends on the first pass with no candidates.
             if (govde.Length != Ean13BodyLength) yield break;
             // The sequence is the two digits followed by the kept three, e.g. "07" + "123" gives
             // 7123.
-            if (CheckDigitMod10(govde.AsSpan()) == hedefCheck && int.TryParse(gun + ilk3, out var sira))
+            if (CheckDigitMod10(govde.AsSpan()) == hedefCheck && int.TryParse(ikiHane + ilk3, out var sira))
                 yield return sira;
         }
     }

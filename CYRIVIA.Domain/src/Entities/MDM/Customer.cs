@@ -82,17 +82,17 @@ namespace CYRIVIA.Domain.Entities.MDM
                     : SearchParentCode;
                 // Branch label is always built; the parent part is only prefixed when a parent
                 // name exists.
-                var sube = BlirlestirCariEtiketi(CompanyName, PartnerCode);
+                var sube = BirlestirCariEtiketi(CompanyName, PartnerCode);
                 return string.IsNullOrWhiteSpace(parentName)
                     ? sube
-                    : BlirlestirCariEtiketi(parentName, parentCode) + " › " + sube;
+                    : BirlestirCariEtiketi(parentName, parentCode) + " › " + sube;
             }
         }
 
         /// <summary>
         /// Ad ve kodu "Ad (Kod)" biçiminde birleştirir; biri boşsa diğerini döner.
         /// </summary>
-        internal static string BlirlestirCariEtiketi(string? ad, string? kod)
+        internal static string BirlestirCariEtiketi(string? ad, string? kod)
         {
             // Trims both parts; with neither present the result is an empty string.
             var a = (ad ?? "").Trim();

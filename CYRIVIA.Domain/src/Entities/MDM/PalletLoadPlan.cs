@@ -5,7 +5,7 @@ using CYRIVIA.Domain.Enums;
 namespace CYRIVIA.Domain.Entities.MDM;
 
 /// <summary>
-/// Paletizasyon plani basligi (Faz 5.x).
+/// Paletizasyon plani basligi.
 /// PalletType (fiziksel pallet kodu) ile karistirilmamalidir:
 /// - PalletType "hangi pallet tipini kullaniyoruz?" (EURO, ASYA, EU-MINI)
 /// - PalletLoadPlan "pallet'in ustune NASIL yuklemek istiyoruz?" (10/kat × 4 kat)
@@ -52,7 +52,7 @@ public class PalletLoadPlan : BaseEntity
 
     /// <summary>
     /// Hangi urun paketi icin tasarlandi (opsiyonel).
-    /// NULL ise ProductId'nin master carton boyutu kullanilir (henuz Faz 3.2 master carton yok -
+    /// NULL ise ProductId'nin master carton boyutu kullanilir (henuz master carton yok -
     /// su an pkg_def'e bakar).
     /// </summary>
     public int? PackageDefinitionId { get; set; }
@@ -146,7 +146,7 @@ public class PalletLoadPlan : BaseEntity
     /// <summary>90° rotasyon izni - aynı katta CW rotasyon (cok yon).</summary>
     public bool AllowRotate90 { get; set; } = true;
 
-    // ----- Pattern Mode (Faz 5.4 secimleme) -----
+    // ----- Pattern Mode (secimleme) -----
 
     public LayerPatternMode PatternMode { get; set; } = LayerPatternMode.Otomatik;
     /// <summary>

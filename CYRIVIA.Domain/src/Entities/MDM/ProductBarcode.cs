@@ -78,33 +78,33 @@ public class ProductBarcode : AuditableEntity
     [MaxLength(20)]
     public string? SerialNumber { get; set; }
 
-    // FAZ 3: PACKAGE DEFINITION ARASI (Barkod → Belirli Paket Tanımı)
+    // PACKAGE DEFINITION ARASI (Barkod → Belirli Paket Tanımı)
 
     /// <summary>
-    /// Faz 3: Bu barkod belirli bir PackageDefinition'a mi (örn. tam masterkarton)
+    /// Bu barkod belirli bir PackageDefinition'a mi (örn. tam masterkarton)
     /// ait? NULL ise barkod belirli bir paket tanimina bagli degildir.
     /// </summary>
     public int? PackageDefinitionId { get; set; }
 
-    /// <summary>Faz 3: navigation - bagli PackageDefinition (master carton, karton vs.).</summary>
+    /// <summary>navigation - bagli PackageDefinition (master carton, karton vs.).</summary>
     public ProductPackageDefinition? PackageDefinition { get; set; }
 
     /// <summary>
-    /// Faz 3: Bu barkodun temsil ettigi paketin tuketim birimi (Ad/KG/USD...).
+    /// Bu barkodun temsil ettigi paketin tuketim birimi (Ad/KG/USD...).
     /// NULL preserve; set edilirse Product.BaseUnit yerine bu unit baz alinir.
     /// </summary>
     public int? UnitId { get; set; }
 
-    /// <summary>Faz 3: navigation - bagli tuketim birimi (References-only).</summary>
+    /// <summary>navigation - bagli tuketim birimi (References-only).</summary>
     public Unit? Unit { get; set; }
 
     /// <summary>
-    /// Faz 3: PackageDefinition.ContentQuantity snapshot.
+    /// PackageDefinition.ContentQuantity snapshot.
     /// </summary>
     public decimal? BaseQuantity { get; set; }
 
     /// <summary>
-    /// Faz A: Bu barkodun ne tür bir sahibine (Product / PackageDefinition /
+    /// Bu barkodun ne tür bir sahibine (Product / PackageDefinition /
     /// UnitConversion) ait olduğunu açıkça belirtir. Kullanılmayan
     /// sahiplerin FK'sına null dönmek yerine her zaman buna gönderilerek
     /// veri bütünlüğü garanti edilir.
@@ -114,7 +114,7 @@ public class ProductBarcode : AuditableEntity
     public BarcodeOwnerKind OwnerKind { get; set; } = BarcodeOwnerKind.Manuel;
 
     /// <summary>
-    /// Faz A: Bu barkod, farklı olabilir düzeyinde olan paket tipinde
+    /// Bu barkod, farklı olabilir düzeyinde olan paket tipinde
     /// "varsayılan" (ana kullanım) mı? Bir pakette yalnızca 1 true olabilir
     /// (validation seviyesinde). IsPrimary ise alan eski konuma da sync alır.
     ///

@@ -86,7 +86,7 @@ public class ProductPackageDefinition : BaseEntity
     /// </summary>
     public decimal? Height { get; set; }
 
-    // ----- Legacy ResultLinkType + UseOwnBarcode (Faz 3.2/3.3 korundu) -----
+    // ----- Legacy ResultLinkType + UseOwnBarcode (korundu) -----
 
     public int? ResultProductId { get; set; }
 

@@ -30,7 +30,7 @@ public class UserNotificationPreference : BaseEntity
     /// <summary>SMS ile al? (true/false)</summary>
     public bool SmsEnabled { get; set; }
 
-    // ===== FAZ 3: Daha İnce Ayar =====
+    // ===== Daha İnce Ayar =====
 
     /// <summary>Bu tip bildirimleri sessize al?</summary>
     public bool IsMuted { get; set; }

@@ -109,7 +109,7 @@ public class PackagingOrder : AuditableEntity
     // ========== Изчислени полета ==========
 
     public decimal TotalPackedQuantity => Lines.Sum(l =>
-        (decimal)l.ActualQuantity * (l.TargetProduct?.NetWeight ?? 0));
+        l.ActualQuantity * (l.TargetProduct?.NetWeight ?? 0));
 
     /// <summary>
     /// Waste is whatever source quantity is not accounted for by packed net weight. For example, a

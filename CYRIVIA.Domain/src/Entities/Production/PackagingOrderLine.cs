@@ -79,5 +79,5 @@ public class PackagingOrderLine : AuditableEntity
     /// When TargetProduct is not loaded, its weight counts as 0, so the result is 0 rather than an
     /// error. For example, 40 units at 0.5 gives 20.
     /// </summary>
-    public decimal TotalNetWeight => (decimal)ActualQuantity * (TargetProduct?.NetWeight ?? 0);
+    public decimal TotalNetWeight => ActualQuantity * (TargetProduct?.NetWeight ?? 0);
 }

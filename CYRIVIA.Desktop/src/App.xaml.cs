@@ -42,7 +42,6 @@ using Communication = CYRIVIA.Desktop.ViewModels.Communication;
 using Finance = CYRIVIA.Desktop.ViewModels.Finance;
 using Reports = CYRIVIA.Desktop.ViewModels.Reports;
 using CYRIVIA.Desktop.Views;
-using Microsoft.Extensions.DependencyInjection;
 using Microsoft.EntityFrameworkCore;
 
 namespace CYRIVIA.Desktop;

@@ -129,7 +129,7 @@ public static class DatePickerQuickInputBehavior
         var parts = text.Split(new[] { '.', '/', '-', ' ' }, StringSplitOptions.RemoveEmptyEntries);
         // Two or three separated numbers are read as day, month and optional year; "4.8" is 4
         // August of this year, and a year of 26 becomes 2026.
-        if (parts.Length is 2 or 3 && int.TryParse(parts[0], out int d1) && int.TryParse(parts[1], out int e1))
+        if (parts.Length is 2 or 3 && int.TryParse(parts[0], out int day) && int.TryParse(parts[1], out int month))
         {
             int yr = today.Year;
             if (parts.Length == 3)
@@ -137,7 +137,7 @@ public static class DatePickerQuickInputBehavior
                 if (!int.TryParse(parts[2], out yr)) return false;
                 if (yr < 100) yr += 2000;
             }
-            return TryMakeDate(d1, e1, yr, out date);
+            return TryMakeDate(day, month, yr, out date);
         }
 
         return DateTime.TryParse(text, Tr, DateTimeStyles.None, out date);

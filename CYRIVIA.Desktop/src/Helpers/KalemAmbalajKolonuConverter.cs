@@ -25,8 +25,8 @@ namespace CYRIVIA.Desktop.Helpers
             // A non-int or unset value becomes null, meaning no package chosen.
             var packageId = values?.Length > 1 ? values[1] as int? : null;
             var kaynak = values?.Length > 2 ? values[2] as IKalemIzgarasiSahibi : null;
-            var satir = values?.Length > 3 && values[3] is int lix ? lix : 0;
-            var miktar = values?.Length > 4 && values[4] is decimal mq ? mq : 0m;
+            var satir = values?.Length > 3 && values[3] is int rowIndex ? rowIndex : 0;
+            var miktar = values?.Length > 4 && values[4] is decimal qty ? qty : 0m;
             // With no source, options are an empty array, so "vis" collapses the column.
             var seceneklerAll = kaynak?.GetPackageOptionsForProduct(productId)
                                 ?? Array.Empty<PackageDefinitionDto>();

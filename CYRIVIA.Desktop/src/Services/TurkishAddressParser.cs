@@ -44,20 +44,20 @@ namespace CYRIVIA.Desktop.Services
 
             string? mah = null;
             string? cad = null;
-            string? vTurk = null;
-            string? vUrban = null;
+            string? il = null;
+            string? ilce = null;
 
             // 1. Üç parçalı "A / B / C" bölümü; yoksa sondaki "A / B" bölümü
-            var fraktylMatch = Regex.Match(s, @"([\p{L}][\p{L}\.]*)\s*/\s*([\p{L}][\p{L}\.]*)\s*/\s*([\p{L}][\p{L}\.]*)");
-            if (fraktylMatch.Success)
+            var threePartMatch = Regex.Match(s, @"([\p{L}][\p{L}\.]*)\s*/\s*([\p{L}][\p{L}\.]*)\s*/\s*([\p{L}][\p{L}\.]*)");
+            if (threePartMatch.Success)
             {
-                mah = fraktylMatch.Groups[1].Value.Trim();
-                vUrban = fraktylMatch.Groups[2].Value.Trim();
-                vTurk = fraktylMatch.Groups[3].Value.Trim();
+                mah = threePartMatch.Groups[1].Value.Trim();
+                ilce = threePartMatch.Groups[2].Value.Trim();
+                il = threePartMatch.Groups[3].Value.Trim();
                 // Cut the matched segment out of the middle and rejoin the two sides with one
                 // space, so later patterns never see the slash parts. Whitespace is collapsed
                 // again because the cut leaves a double space.
-                s = Regex.Replace((s.Substring(0, fraktylMatch.Index) + " " + s.Substring(fraktylMatch.Index + fraktylMatch.Length)).Trim(), @"\s+", " ");
+                s = Regex.Replace((s.Substring(0, threePartMatch.Index) + " " + s.Substring(threePartMatch.Index + threePartMatch.Length)).Trim(), @"\s+", " ");
             }
             else
             {
@@ -67,8 +67,8 @@ namespace CYRIVIA.Desktop.Services
                 var tailMatch = Regex.Match(s, @"([\p{L}]+)\s*/\s*([\p{L}]+)\s*$");
                 if (tailMatch.Success)
                 {
-                    vUrban = tailMatch.Groups[1].Value.Trim();
-                    vTurk = tailMatch.Groups[2].Value.Trim();
+                    ilce = tailMatch.Groups[1].Value.Trim();
+                    il = tailMatch.Groups[2].Value.Trim();
                     s = s.Substring(0, tailMatch.Index).Trim();
                 }
             }
@@ -99,27 +99,26 @@ namespace CYRIVIA.Desktop.Services
             // 4. Kapı No: "İÇ KAPI NO:8", "NO:3", "NO: 6"
             // "NO:" marker'ından sonraki ilk numeric kümeyi al (sokak ismindeki rakamı değil).
             // "Ç" (U+00C7) kasıtlı uppercase — str IgnoreCase ayrıca küçük "iÇ" varyantını yakalar.
-            var ictaKapiMatch = Regex.Match(s, @"İÇ\s*KAPI\s*NO\s*:?\s*(\d[\w/\-]*)", RegexOptions.IgnoreCase);
+            var icKapiMatch = Regex.Match(s, @"İÇ\s*KAPI\s*NO\s*:?\s*(\d[\w/\-]*)", RegexOptions.IgnoreCase);
             // Union: IgnoreCase zaten hem "NO" hem "no"/"No" yakalar (Türkçe culture bağımsız).
             var noMatch = Regex.Match(s, @"(?:^|\s)(?<!İÇ\s*KAPI\s*)NO\b\s*[:\.]?\s*(\d[\w/\-]*)", RegexOptions.IgnoreCase);
 
-            // The variable names are crossed over: icta holds the plain "NO" value and no holds
-            // the "İÇ KAPI NO" value. When both are present the result is "NO/İÇ KAPI NO", e.g.
-            // "NO:3 İÇ KAPI NO:8" gives "3/8".
-            string? icta = noMatch.Success ? noMatch.Groups[1].Value.Trim().TrimEnd('.', ',') : null;
-            string? no = ictaKapiMatch.Success ? ictaKapiMatch.Groups[1].Value.Trim().TrimEnd('.', ',') : null;
+            // When both are present the result is "NO/İÇ KAPI NO", e.g. "NO:3 İÇ KAPI NO:8" gives
+            // "3/8".
+            string? kapiNo = noMatch.Success ? noMatch.Groups[1].Value.Trim().TrimEnd('.', ',') : null;
+            string? icKapiNo = icKapiMatch.Success ? icKapiMatch.Groups[1].Value.Trim().TrimEnd('.', ',') : null;
 
             // İkisi aynı ise numara yalnızca bir kez kullanılır
-            if (icta != null && no != null && icta == no)
-                icta = null;
+            if (kapiNo != null && icKapiNo != null && kapiNo == icKapiNo)
+                kapiNo = null;
 
             // Kapı no = ikisi varsa "NO/İÇ KAPI NO" formatı, yoksa bulunan tek değer
-            string? finalKapiNo = icta;
-            if (no != null) finalKapiNo = string.IsNullOrEmpty(finalKapiNo) ? no : finalKapiNo + "/" + no;
+            string? finalKapiNo = kapiNo;
+            if (icKapiNo != null) finalKapiNo = string.IsNullOrEmpty(finalKapiNo) ? icKapiNo : finalKapiNo + "/" + icKapiNo;
 
             // The third field is always null in this parser, and every other field stays null when
             // its pattern does not match.
-            return new ParsedAddressParts(mah, cad, null, finalKapiNo, vTurk, vUrban);
+            return new ParsedAddressParts(mah, cad, null, finalKapiNo, il, ilce);
         }
     }
 }

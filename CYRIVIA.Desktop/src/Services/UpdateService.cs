@@ -344,11 +344,11 @@ namespace CYRIVIA.Desktop.Services
             Gunluk("UYGULA: paket staging'e cikarildi -> " + stagingDir);
 
             var resultFile = Path.Combine(_appDir, "update_result.json");
-            var currentVer2 = GetCurrentVersion();
+            var currentVer = GetCurrentVersion();
             File.WriteAllText(resultFile,
-                $"{{\"previousVersion\":\"{currentVer2}\",\"status\":\"pending\"}}");
+                $"{{\"previousVersion\":\"{currentVer}\",\"status\":\"pending\"}}");
 
-            StartUpdaterBatch(stagingDir, resultFile, currentVer2, null);
+            StartUpdaterBatch(stagingDir, resultFile, currentVer, null);
         }
 
         /// <summary>
@@ -487,11 +487,11 @@ exit
                 var rc = rcEl.ValueKind != JsonValueKind.Undefined ? rcEl.ToString() : "-";
 
                 // Hayatta kalma sinyali: status 'success' olmasa da sürüm değiştiyse güncelleme başarılıdır.
-                var sayet = !string.IsNullOrWhiteSpace(prevVer) && !string.Equals(prevVer, currentVer, StringComparison.Ordinal);
+                var surumDegisti = !string.IsNullOrWhiteSpace(prevVer) && !string.Equals(prevVer, currentVer, StringComparison.Ordinal);
                 Gunluk($"SONUC: status={status ?? "(yok)"} robocopy={rc} onceki=v{prevVer} simdiki=v{currentVer} " +
-                    $"=> {(status == "success" || sayet ? "BASARILI" : "BASARISIZ")}");
+                    $"=> {(status == "success" || surumDegisti ? "BASARILI" : "BASARISIZ")}");
 
-                if (status == "success" || sayet)
+                if (status == "success" || surumDegisti)
                 {
                     System.Windows.MessageBox.Show(
                         $"Güncelleme başarıyla tamamlandı!\n\n" +

@@ -9,7 +9,7 @@ namespace CYRIVIA.Desktop.Services;
 
 /// <summary>
 /// Valretor 2013 fatura detayı — DB_ALIMSICIL (alış) / DB_SATISSICIL (satış) başlık + satır
-/// + DB_ERP_FISDATA opsiyonel muhasebe cascade'i (Faz L5).
+/// + DB_ERP_FISDATA opsiyonel muhasebe cascade'i.
 /// </summary>
 public static class Valretor2013DetailService
 {

@@ -115,7 +115,7 @@ public static class AlacakYaslandirmaHesabi
 						kalan -= pay;
 						// An invoice without a due date is aged as if due today, which places it
 						// in Current.
-						Kovala(satir, fatura.Vade ?? today, pay, today);
+						KovayaEkle(satir, fatura.Vade ?? today, pay, today);
 					}
 				}
 			}
@@ -130,7 +130,7 @@ public static class AlacakYaslandirmaHesabi
 		return satirlar;
 	}
 
-	private static void Kovala(AgingRow satir, DateTime vade, decimal tutar, DateTime today)
+	private static void KovayaEkle(AgingRow satir, DateTime vade, decimal tutar, DateTime today)
 	{
 		// Bucket bounds are inclusive at the newer end. Due exactly 30 days ago falls in 1–30, and
 		// 31 days ago in 31–60.

@@ -50,7 +50,7 @@ public static class FinancialStatementEngine
 
         var lines = await ctx.LedgerTransactionLines
             .Include(l => l.Transaction)
-            .Where(l => (int)l.Transaction.Status == 1
+            .Where(l => l.Transaction.Status == VoucherStatus.Posted
                 && l.Transaction.TransactionDate <= endDate)
             .Select(l => new { l.AccountId,
                                l.DebitAmount, l.CreditAmount,
@@ -108,7 +108,7 @@ public static class FinancialStatementEngine
         var hareketli = await (
                 from l in ctx.LedgerTransactionLines
                 join a in ctx.LedgerAccounts on l.AccountId equals a.Id
-                where !a.IsActive && (int)l.Transaction.Status == 1
+                where !a.IsActive && l.Transaction.Status == VoucherStatus.Posted
                 select new { l.DebitAmount, l.CreditAmount })
             .ToListAsync(ct);
 
@@ -118,7 +118,7 @@ public static class FinancialStatementEngine
                 hareketli.Sum(x => x.CreditAmount));
     }
 
-    /// <summary>2026-05-18: Hesap kodundan sınıf (1–9) çıkar.
+    /// <summary>Hesap kodundan sınıf (1–9) çıkar.
     /// «100.06.031» → 1; «191» → 1; geçersiz → 0.</summary>
     public static int ClassOf(string? code)
     {
@@ -146,7 +146,7 @@ public static class FinancialStatementEngine
         return false;
     }
 
-    /// <summary>2026-05-18: Hesap kodunu breakdown düzeyine göre tabanlaştırır.
+    /// <summary>Hesap kodunu breakdown düzeyine göre tabanlaştırır.
     /// Örnekler:
     ///   Class1:  "100.06.031" → "1",     "120" → "1"
     ///   Group2:  "100.06.031" → "10",    "120" → "12"

@@ -59,10 +59,9 @@ public sealed class AddressResolutionService : IAddressResolutionService
         // so they need no flag.
         var (belgede, gibde) = await BelgeKullanimAsync(ctx, yazmaAdaylari, ct);
 
-        const int partiBoyutu = 200;
         var toplam = filtre.Kategoriler.Count;
         var islenen = 0;
-        foreach (var parti in filtre.Kategoriler.Chunk(partiBoyutu))
+        foreach (var parti in filtre.Kategoriler.Chunk(PartiBoyutu))
         {
             ct.ThrowIfCancellationRequested();
             foreach (var sinif in parti)

@@ -327,16 +327,16 @@ public partial class CreateSalesInvoiceView : UserControl
                 // The highlighted dropdown item wins over the current selection. When the text
                 // filters the list down to a single item, that item is taken even if nothing is
                 // highlighted.
-                object? highlitem = productCombo.IsDropDownOpen ? GetHighlightedItem(productCombo) : null;
-                if (highlitem == null) highlitem = productCombo.SelectedItem;
-                if (highlitem == null && hasText && productCombo.Items.Count == 1)
-                    highlitem = productCombo.Items[0];
+                object? chosenItem = productCombo.IsDropDownOpen ? GetHighlightedItem(productCombo) : null;
+                if (chosenItem == null) chosenItem = productCombo.SelectedItem;
+                if (chosenItem == null && hasText && productCombo.Items.Count == 1)
+                    chosenItem = productCombo.Items[0];
 
-                if (highlitem != null)
+                if (chosenItem != null)
                 {
-                    if (!object.Equals(highlitem, productCombo.SelectedItem))
+                    if (!object.Equals(chosenItem, productCombo.SelectedItem))
                     {
-                        productCombo.SelectedItem = highlitem;
+                        productCombo.SelectedItem = chosenItem;
                         // The SelectedValue binding is pushed at once, so the line's ProductId is
                         // set before the commit below runs.
                         productCombo.GetBindingExpression(Selector.SelectedValueProperty)?.UpdateSource();

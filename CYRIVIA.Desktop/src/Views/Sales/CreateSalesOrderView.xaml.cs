@@ -109,7 +109,7 @@ public partial class CreateSalesOrderView : UserControl
 
             BranchCombo.Focus();
 
-            // §4.5: editable ComboBox — TextBox'ı da doğrudan focus et.
+            // Editable ComboBox — TextBox'ı da doğrudan focus et.
             var textBox = CYRIVIA.Desktop.Helpers.VisualTreeUtils.FindVisualChild<TextBox>(BranchCombo);
             textBox?.Focus();
         }
@@ -175,7 +175,7 @@ public partial class CreateSalesOrderView : UserControl
             }
             if (template == null) return;
 
-            // §4.2 & §4.3: Kolon ref'ini önceden al — VirtualizingPanel (boş listede aktif) container'ı
+            // Kolon ref'ini önceden al — VirtualizingPanel (boş listede aktif) container'ı
             // scroll işlemi sırasında geri dönüştürebilir; asenkron callback'te Columns[0] yerine
             // bu ref'i kullanmak hem sıra kayması hem de "Cell is not based on a known column" hatasını önler.
             if (ProductColumn is not DataGridTemplateColumn col) return;
@@ -186,7 +186,7 @@ public partial class CreateSalesOrderView : UserControl
             dg.ScrollIntoView(template, col);
             dg.BeginEdit();
 
-            // §4.3: ContentPresenter henüz generate edilmediyse Input önceliği bekle ve ComboBox'ı focus'la.
+            // ContentPresenter henüz generate edilmediyse Input önceliği bekle ve ComboBox'ı focus'la.
             Dispatcher.BeginInvoke(new System.Action(() =>
             {
                 var cell = col.GetCellContent(template);
@@ -411,10 +411,10 @@ public partial class CreateSalesOrderView : UserControl
                 // again.
                 if (hedefSatirIdx < dg.Items.Count)
                 {
-                    var stajli = dg.Items[hedefSatirIdx];
-                    dg.CurrentCell = new DataGridCellInfo(stajli, hedefKol);
-                    dg.SelectedItem = stajli;
-                    dg.ScrollIntoView(stajli, hedefKol);
+                    var hedefSatir = dg.Items[hedefSatirIdx];
+                    dg.CurrentCell = new DataGridCellInfo(hedefSatir, hedefKol);
+                    dg.SelectedItem = hedefSatir;
+                    dg.ScrollIntoView(hedefSatir, hedefKol);
 
                     Dispatcher.BeginInvoke(new System.Action(() =>
                     {

@@ -1,5 +1,0 @@
-namespace CYRIVIA.Desktop.ViewModels.MDM;
-
-public partial class EditProductViewModel : PageViewModel
-{
-}

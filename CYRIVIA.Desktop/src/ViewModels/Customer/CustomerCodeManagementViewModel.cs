@@ -183,14 +183,14 @@ public partial class CustomerCodeManagementViewModel : PageViewModel
             }
 
             // Tüm aktif şehirleri yükle (combobox için)
-            var cities2 = await context.Cities
+            var activeCities = await context.Cities
                 .AsNoTracking()
                 .Where(c => c.IsActive)
                 .OrderBy(c => c.CityCode)
                 .ToListAsync();
 
             // Şehirlerin il koduna göre map'i
-            var cityByCode = cities2
+            var cityByCode = activeCities
                 .Where(c => !string.IsNullOrEmpty(c.CityCode))
                 .GroupBy(c => c.CityCode!)
                 .ToDictionary(g => g.Key, g => g.First());
@@ -245,7 +245,7 @@ public partial class CustomerCodeManagementViewModel : PageViewModel
             // 4. Pass: Çakışmayı otomatik düzelt
             ResolveConflicts(items);
 
-            Cities = new ObservableCollection<City>(cities2);
+            Cities = new ObservableCollection<City>(activeCities);
             Items = new ObservableCollection<CodeAnalysisItem>(items);
             UpdateStatistics();
             ApplyFilters();
@@ -782,18 +782,18 @@ public partial class CustomerCodeManagementViewModel : PageViewModel
             var conflictCount = Items.Count(i => i.Status == CodeStatus.Conflict);
             // This counts Error statuses from the last analysis. It is separate from errorCount,
             // which counts failed lookups.
-            var errorCount2 = Items.Count(i => i.Status == CodeStatus.Error);
+            var remainingErrorCount = Items.Count(i => i.Status == CodeStatus.Error);
 
             string msg = $"DÖNÜŞTÜRME SONUÇLARI:\n" +
                          $"  Dönüştürülen: {successCount}\n" +
                          $"  Dönüştürme hatası: {errorCount}\n\n" +
                          $"KALAN DURUMLAR:\n" +
                          $"  Çakışma: {conflictCount}\n" +
-                         $"  Hata: {errorCount2}\n" +
+                         $"  Hata: {remainingErrorCount}\n" +
                          $"  Uyumlu: {ConformingCount}\n" +
                          $"  Dönüşüm Bekleyen: {NeedsConversionCount}";
 
-            if (conflictCount > 0 || errorCount2 > 0)
+            if (conflictCount > 0 || remainingErrorCount > 0)
             {
                 var errors = Items.Where(i => i.Status == CodeStatus.Error).Take(5)
                     .Select(i => $"  {i.CurrentCode} — {i.CompanyName}");
@@ -807,7 +807,7 @@ public partial class CustomerCodeManagementViewModel : PageViewModel
             }
 
             MessageBox.Show(msg, "Dönüştürme Sonuçları", MessageBoxButton.OK,
-                conflictCount > 0 || errorCount2 > 0 ? MessageBoxImage.Warning : MessageBoxImage.Information);
+                conflictCount > 0 || remainingErrorCount > 0 ? MessageBoxImage.Warning : MessageBoxImage.Information);
         }
         catch (Exception ex) { SetError($"Dönüştürme sırasında hata oluştu: {ex.Message}"); }
         finally { IsConverting = false; IsLoading = false; }

@@ -11,7 +11,7 @@ using Microsoft.EntityFrameworkCore;
 namespace CYRIVIA.Desktop.ViewModels.Finance;
 
 /// <summary>
-/// Döviz kurları (Fin-19) — ExchangeRates tablosu; dönem-sonu kur farkı (646/656) bunu kullanır.
+/// Döviz kurları — ExchangeRates tablosu; dönem-sonu kur farkı (646/656) bunu kullanır.
 /// </summary>
 public partial class ExchangeRatesViewModel : PageViewModel
 {

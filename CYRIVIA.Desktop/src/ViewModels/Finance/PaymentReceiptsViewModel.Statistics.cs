@@ -78,9 +78,9 @@ namespace CYRIVIA.Desktop.ViewModels.Finance
                 var today = DateTime.Today;
                 var tomorrow = today.AddDays(1);
 
-                // This query filters on the raw numeric status value 1, not on an enum member.
+                // This query filters on the Confirmed status.
                 var dailyStats = await db.PaymentReceipts.AsNoTracking()
-                    .Where(r => (int)r.Status == 1 && r.ReceiptDate >= today && r.ReceiptDate < tomorrow)
+                    .Where(r => r.Status == PaymentReceiptStatus.Confirmed && r.ReceiptDate >= today && r.ReceiptDate < tomorrow)
                     .GroupBy(r => r.ReceiptType)
                     .Select(g => new { g.Key, Total = g.Sum(x => x.Amount) })
                     .ToListAsync();
@@ -88,10 +88,10 @@ namespace CYRIVIA.Desktop.ViewModels.Finance
                 DailyCollections = dailyStats.Where(s => s.Key == PaymentReceiptType.Collection).Sum(s => s.Total);
                 DailyPayments = dailyStats.Where(s => s.Key == PaymentReceiptType.Payment).Sum(s => s.Total);
 
-                // Uses the same raw status value 1. Receipts with no ledger transaction are
+                // Uses the same Confirmed status. Receipts with no ledger transaction are
                 // counted.
                 ConfirmedWithoutVoucherCount = await db.PaymentReceipts.AsNoTracking()
-                    .CountAsync(r => (int)r.Status == 1 && r.LedgerTransactionId == null);
+                    .CountAsync(r => r.Status == PaymentReceiptStatus.Confirmed && r.LedgerTransactionId == null);
 
                 // The generic statistic slots mirror the all-status counts of each type.
                 Statistic1Count = TotalCollectionCount;

@@ -12,7 +12,7 @@ public partial class InboxEInvoicesViewModel : PageViewModel
 {
     [ObservableProperty] private bool _hasReturnReceiptCandidates;
 
-    // V3 §12.6: varsayılan KAPALI (güvenli).
+    // varsayılan KAPALI (güvenli).
     [ObservableProperty] private bool _otomatikSiparisUret = false;
 
     [ObservableProperty] private ProductMatchLineVM? _selectedImportLine;
@@ -48,10 +48,10 @@ public partial class InboxEInvoicesViewModel : PageViewModel
     [ObservableProperty] private int? _importSupplierId;
     [ObservableProperty] private string? _importSupplierVkn;
     /// <summary>Carinin 120 (Alıcı) veya 320 (Satıcı) hesabı etiketi.
-    /// Faz 12.8B — yalnız display.</summary>
+    /// yalnız display.</summary>
     [ObservableProperty] private string _importCariAccountLabel;
 
-    // ═══ Faz 13.4 — Counterpart Cari Resolution ═══════════════════════════
+    // ═══ Counterpart Cari Resolution ═══════════════════════════
 
     /// <summary>Cari kodu (ör. GK-0014-CSR-4309).</summary>
     [ObservableProperty]
@@ -60,7 +60,7 @@ public partial class InboxEInvoicesViewModel : PageViewModel
     [ObservableProperty] private BusinessPartnerType? _importSupplierPartnerType;
     [ObservableProperty] private bool _hasCounterpartCari;
 
-    // ═══ V3 §6.4.1 PostingResolver — Manuel karar ════════════════════════
+    // ═══ PostingResolver — Manuel karar ════════════════════════
     [ObservableProperty] private string _importPostingTarget = "MIRO"; // "MIRO" | "PURCHASE_INVOICE"
     [ObservableProperty] private bool _importPostingExplicit;
 

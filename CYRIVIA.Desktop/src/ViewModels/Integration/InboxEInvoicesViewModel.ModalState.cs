@@ -62,7 +62,7 @@ namespace CYRIVIA.Desktop.ViewModels.Integration
         /// </summary>
         [ObservableProperty] private bool _hasSupplierSuggestions;
 
-        // ===== EX.E.1: Quick-Add Partner modal state =====
+        // ===== Quick-Add Partner modal state =====
         /// <summary>Modal visibility.</summary>
         [ObservableProperty] private bool _isAddPartnerOpen;
 
@@ -85,7 +85,7 @@ namespace CYRIVIA.Desktop.ViewModels.Integration
         [ObservableProperty]
         private bool _isImportSupplierResultsOpen;
 
-        // ===== EX.E.2: Create-From-Template modal =====
+        // ===== Create-From-Template modal =====
         [ObservableProperty] private string _productSearchText = string.Empty;
         /// <summary>
         /// Starts empty rather than null. Replacing the whole collection notifies through the
@@ -113,7 +113,7 @@ namespace CYRIVIA.Desktop.ViewModels.Integration
         [ObservableProperty] private CYRIVIA.Domain.Entities.MDM.Unit? _createFromTemplateSelectedUnit;
         [ObservableProperty] private bool _createFromTemplateUnitDiffers;
 
-        // ===== EX.E.3: Unit Conversion Wizard =====
+        // ===== Unit Conversion Wizard =====
         [ObservableProperty] private bool _isUnitConversionModalOpen;
         [ObservableProperty]
         private ObservableCollection<UnitConversionItemVM>

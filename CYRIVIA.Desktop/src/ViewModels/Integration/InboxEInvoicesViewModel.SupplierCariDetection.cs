@@ -32,7 +32,7 @@ public partial class InboxEInvoicesViewModel : PageViewModel
             using var ctx = await _contextFactory.CreateDbContextAsync();
             var alt = await ctx.BusinessPartners
                 .Where(bp => bp.TaxNumber == vkn && bp.IsActive && !bp.IsDeleted
-                             && ((int)bp.PartnerType == (int)initialType || (int)bp.PartnerType == 3)
+                             && (bp.PartnerType == initialType || bp.PartnerType == BusinessPartnerType.Both)
                              && bp.Id != (ImportSupplierId ?? 0))
                 .Select(bp => new { bp.Id, bp.CompanyName, bp.PartnerCode, bp.PartnerType })
                 .AsNoTracking()
@@ -55,7 +55,7 @@ public partial class InboxEInvoicesViewModel : PageViewModel
                 ? BusinessPartnerType.Supplier : BusinessPartnerType.Customer;
             HasCounterpartCari = await ctx.BusinessPartners.AnyAsync(bp => bp.TaxNumber == vkn && bp.IsActive && !bp.IsDeleted
                 && bp.Id != alt.Id
-                && ((int)bp.PartnerType == (int)oppositeOfAlt || (int)bp.PartnerType == 3 || (int)alt.PartnerType == 3));
+                && (bp.PartnerType == oppositeOfAlt || bp.PartnerType == BusinessPartnerType.Both || alt.PartnerType == BusinessPartnerType.Both));
             UpdateCariLabel();
             // Product matching depends on the counterparty, so the preview is rebuilt only after
             // rematching.

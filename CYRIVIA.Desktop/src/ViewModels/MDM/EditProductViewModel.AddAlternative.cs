@@ -130,7 +130,7 @@ public partial class EditProductViewModel : PageViewModel
 
     /// <summary>Verilen ürünün kodunu, adını ve aktiflik durumunu okuyup taslak bir satır
     /// üretir; sadece UI'daki kart görünümü için — DB'ye yazma yapmaz.</summary>
-    private static async Task<AlternativeSiblingRow> CreateAyraliYonakilMarkAsync(int productId, CyriviaDbContext ctx, bool capaGorunumu)
+    private static async Task<AlternativeSiblingRow> CreatePendingSiblingRowAsync(int productId, CyriviaDbContext ctx, bool capaGorunumu)
     {
         // A missing product still yields a row, with the ID as its code, an empty name and
         // IsActive true.

@@ -35,7 +35,7 @@ public partial class EditProductViewModel : PageViewModel
                     // The row goes into the collection this call built, even if
                     // AlternativeSiblings is reassigned during the await below.
                     var snap = AlternativeSiblings;
-                    var row = await CreateAyraliYonakilMarkAsync(pendingId, ctx, capaGorunumu);
+                    var row = await CreatePendingSiblingRowAsync(pendingId, ctx, capaGorunumu);
                     snap.Add(row);
                 }
             }

@@ -82,7 +82,7 @@ public partial class EditProductViewModel : PageViewModel
     // Salt-okunur: bu urunun satildigi fiyat listeleri/fiyati (PriceListItem).
     [ObservableProperty] private ObservableCollection<PriceListItem> _productPriceListItems = new();
 
-    // ═══════ 🆕 6.14.11.2d — KDV + Muhasebe dropdown data ═══════
+    // ═══════ KDV + Muhasebe dropdown data ═══════
     [ObservableProperty] private ObservableCollection<Tax> _taxes = new();
     [ObservableProperty] private ObservableCollection<AccountingGroup> _accountingGroups = new();
     [ObservableProperty] private Tax? _selectedTax;
@@ -400,7 +400,7 @@ public partial class EditProductViewModel : PageViewModel
     /// <summary>HasMaster — XAML binding kolayligi icin.</summary>
     public bool HasMaster => MasterProductId.HasValue;
 
-    // ═══════════════════ GRUP YONETIMI (§23.5) ═══════════════════
+    // ═══════════════════ GRUP YONETIMI ═══════════════════
     /// <summary>Alternatif uye eklenip cikarilabilir mi: kayitli ve bir gruba bagli olmayan
     /// urun kendi grubunu yonetir.</summary>
     public bool CanManageChildren => !IsNewRecord && !HasMaster;

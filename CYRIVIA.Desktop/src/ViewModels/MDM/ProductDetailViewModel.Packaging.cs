@@ -1,3 +1,4 @@
+using CYRIVIA.Domain.Entities.MDM;
 using CYRIVIA.Domain.Helpers;
 using CYRIVIA.Infrastructure.Data;
 using Microsoft.EntityFrameworkCore;
@@ -33,7 +34,7 @@ public partial class ProductDetailViewModel : PageViewModel
 
         var cartonPackaging = await context.ProductPackagings
             .Include(p => p.CartonProduct)
-            .Where(p => p.ProductId == this.ProductId && (int)p.Level == 3 && p.IsActive)
+            .Where(p => p.ProductId == this.ProductId && p.Level == PackagingLevel.Case && p.IsActive)
             .AsNoTracking()
             .FirstOrDefaultAsync();
 
@@ -85,7 +86,7 @@ public partial class ProductDetailViewModel : PageViewModel
         }
 
         var palletPackaging = await context.ProductPackagings
-            .Where(p => p.ProductId == this.ProductId && (int)p.Level == 4 && p.IsActive)
+            .Where(p => p.ProductId == this.ProductId && p.Level == PackagingLevel.Pallet && p.IsActive)
             .AsNoTracking()
             .FirstOrDefaultAsync();
 

@@ -75,7 +75,7 @@ public partial class CreateDeliveryNoteViewModel : PageViewModel, INavigationGua
 			foreach (DeliveryLineItem line in DeliveryLines.Where((DeliveryLineItem l) => l.ProductId > 0 && l.QuantityShipped > 0m))
 			{
 				int? pkgId = line.PackageDefinitionId ?? line.SelectedPackageOption?.Id;
-				int? packQty = ((line.PackQuantity > 0) ? new int?(line.PackQuantity) : ((int?)null));
+				int? packQty = ((line.PackQuantity > 0) ? new int?(line.PackQuantity) : null);
 				// Each lot allocation becomes its own detail row, so one screen line can produce
 				// several saved rows numbered consecutively.
 				if (line.LotAllocations.Count > 0)
@@ -84,7 +84,7 @@ public partial class CreateDeliveryNoteViewModel : PageViewModel, INavigationGua
 					{
 						// Case count is whole cases only: 25 units with PackQuantity 12 gives
 						// Floor(25/12) = 2; a result of 0 is stored as null, not 0.
-						decimal? caseQty = ((line.PackQuantity > 1) ? new decimal?(Math.Floor(a.QuantityToAllocate / (decimal)line.PackQuantity)) : ((decimal?)null));
+						decimal? caseQty = ((line.PackQuantity > 1) ? new decimal?(Math.Floor(a.QuantityToAllocate / (decimal)line.PackQuantity)) : null);
 						items.Add(new CreateDeliveryNoteDetailDto
 						{
 							LineNumber = satirNo++,
@@ -379,15 +379,15 @@ public partial class CreateDeliveryNoteViewModel : PageViewModel, INavigationGua
 	/// </summary>
 	private static int CikisKalemiKoliIci(DispatchListItem item, int? satirUnitsPerCase)
 	{
-		int? num = (int?)item.PackQuantitySnapshot;
-		if (num.HasValue && num.GetValueOrDefault() > 1)
+		int? koliIci = (int?)item.PackQuantitySnapshot;
+		if (koliIci.HasValue && koliIci.GetValueOrDefault() > 1)
 		{
 			return (int)item.PackQuantitySnapshot.Value;
 		}
 		if (!satirUnitsPerCase.HasValue || satirUnitsPerCase.GetValueOrDefault() <= 1)
 		{
-			num = item.Product?.PackQuantity;
-			if (!num.HasValue || num.GetValueOrDefault() <= 1)
+			koliIci = item.Product?.PackQuantity;
+			if (!koliIci.HasValue || koliIci.GetValueOrDefault() <= 1)
 			{
 				return 1;
 			}

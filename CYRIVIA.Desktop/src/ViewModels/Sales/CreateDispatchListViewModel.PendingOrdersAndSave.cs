@@ -59,13 +59,13 @@ public partial class CreateDispatchListViewModel : PageViewModel
             // Pallet capacity from packaging is a fallback used only when the product's own
             // CasesPerPallet is not positive.
             Dictionary<int, int> palletQtyDict = new Dictionary<int, int>();
-            foreach (var item2 in await (from p in context.Set<ProductPackaging>()
+            foreach (var palletEntry in await (from p in context.Set<ProductPackaging>()
                                          where productIds.Contains(p.ProductId) && p.IsPallet && p.QuantityPerPallet.HasValue
                                          select new { p.ProductId, p.QuantityPerPallet }).GroupBy(p => p.ProductId).Select(g => new { ProductId = g.Key, Qty = g.First().QuantityPerPallet }).ToListAsync())
             {
-                if (item2.Qty.HasValue)
+                if (palletEntry.Qty.HasValue)
                 {
-                    palletQtyDict[item2.ProductId] = item2.Qty.Value;
+                    palletQtyDict[palletEntry.ProductId] = palletEntry.Qty.Value;
                 }
             }
 
@@ -176,8 +176,7 @@ public partial class CreateDispatchListViewModel : PageViewModel
         }
         catch (Exception ex)
         {
-            Exception ex2 = ex;
-            CustomMessageBox.Show(ex2.ToString());
+            CustomMessageBox.Show(ex.ToString());
         }
         finally
         {
@@ -246,10 +245,10 @@ public partial class CreateDispatchListViewModel : PageViewModel
             // of ordersQuery.
             await context.Set<DispatchOrder>().AddRangeAsync(selectedOrders.Select((SelectableOrder s, int i) => new DispatchOrder(s, qrContent, i + 1)));
             await context.SaveChangesAsync();
-            Dictionary<int, SalesOrderDetail> dictionary = await context.Set<SalesOrderDetail>().Where((SalesOrderDetail d) => detailIds.Contains(d.Id)).ToDictionaryAsync((SalesOrderDetail d) => d.Id);
+            Dictionary<int, SalesOrderDetail> detailsById = await context.Set<SalesOrderDetail>().Where((SalesOrderDetail d) => detailIds.Contains(d.Id)).ToDictionaryAsync((SalesOrderDetail d) => d.Id);
             // Each DispatchDetail gets the tracked detail dictionary. All remaining lines are
             // passed in, including any with zero quantity that have no dictionary entry.
-            foreach (DispatchDetail item in selectedOrders.SelectMany((SelectableOrder s) => s.RemainingLines.Select((OrderLinePreview r, int idx) => new DispatchDetail(r, dictionary, dispatchList.Id))))
+            foreach (DispatchDetail item in selectedOrders.SelectMany((SelectableOrder s) => s.RemainingLines.Select((OrderLinePreview r, int idx) => new DispatchDetail(r, detailsById, dispatchList.Id))))
             {
                 await context.Set<DispatchDetail>().AddAsync(item);
             }
@@ -274,8 +273,7 @@ public partial class CreateDispatchListViewModel : PageViewModel
         }
         catch (Exception ex)
         {
-            Exception ex2 = ex;
-            CustomMessageBox.Show(ex2.ToString());
+            CustomMessageBox.Show(ex.ToString());
         }
         finally
         {

@@ -296,8 +296,8 @@ public partial class CreateDispatchListViewModel : PageViewModel
             RouteCustomers = new ObservableCollection<RouteCustomerItem>(routeCustomers);
 
             // Koordinatı eksik olanlar için otomatik geocode
-            var missingCount = routeCustomers.Where(r => !r.HasCoordinates && r.AddressId.HasValue).ToList();
-            if (missingCount.Count > 0)
+            var missingCoordinates = routeCustomers.Where(r => !r.HasCoordinates && r.AddressId.HasValue).ToList();
+            if (missingCoordinates.Count > 0)
             {
                 // This is not awaited. The method returns and IsLoading is cleared while geocoding
                 // goes on; the geocoding method catches its own errors and redraws the route when

@@ -307,7 +307,7 @@ public partial class CreateSalesInvoiceViewModel : PageViewModel, INavigationGua
 
             if (dialog.ShowDialog() == true && dialogVm.WasSuccessful)
             {
-                // Phase 8: lot seçimi esnasında belirlenen koli carpanını koru
+                // lot seçimi esnasında belirlenen koli carpanını koru
                 var existingPackQty = line.PackQuantity > 0 ? line.PackQuantity : (product.PackQuantity ?? 1);
 
                 // Sync the warehouse context to the warehouse picked in the dialog.
@@ -379,7 +379,7 @@ public partial class CreateSalesInvoiceViewModel : PageViewModel, INavigationGua
                                 AvailableTaxes = Taxes
                             };
                             newLine.InitializeFilteredProducts();
-                            // Paket listesini kopyala (Phase 8)
+                            // Paket listesini kopyala
                             newLine.PackageOptions = new ObservableCollection<CYRIVIA.Application.DTOs.MDM.PackageDefinitionDto>(line.PackageOptions);
                             newLine.SelectedPackageOption = line.SelectedPackageOption;
                             newLine.PackageDefinitionId = line.PackageDefinitionId;

@@ -144,8 +144,8 @@ namespace CYRIVIA.Desktop.ViewModels.Sales
                     existing.LineTotalWithTax = updatedTotal + updatedTax;
 
                     // Koli bilgisini de güncelle + ambalaj snapshot'ı.
-                    var tmpCase = (existing.CaseQuantity ?? 0m) + (item.EntryKoli > 0 ? item.EntryKoli : 0);
-                    existing.CaseQuantity = tmpCase > 0 ? tmpCase : null;
+                    var mergedCases = (existing.CaseQuantity ?? 0m) + (item.EntryKoli > 0 ? item.EntryKoli : 0);
+                    existing.CaseQuantity = mergedCases > 0 ? mergedCases : null;
                     // The pack size comes from the latest entry, even when that entry added no
                     // cases.
                     existing.UnitsPerCase = item.PackQuantity;

@@ -138,7 +138,7 @@ public partial class CreateSalesOrderViewModel : PageViewModel, INavigationGuard
             var lineTotal = finalPrice * Quantity;
             // Cart lines use the product's own tax rate, defaulting to 20%; at 20%, 90 × 2 = 180 net
             // gives 36 tax and 216 gross.
-            var taxRate = resolvedItem?.TaxRate ?? (decimal)(SelectedProduct.Tax?.Rate ?? 20);
+            var taxRate = resolvedItem?.TaxRate ?? (SelectedProduct.Tax?.Rate ?? 20);
             var taxAmount = lineTotal * (taxRate / 100m);
             var lineTotalWithTax = lineTotal + taxAmount;
 
@@ -547,7 +547,7 @@ public partial class CreateSalesOrderViewModel : PageViewModel, INavigationGuard
         detail.OrderedQuantity = (detail.CaseQuantity ?? 0) * (detail.UnitsPerCase ?? 1) + detail.ExtraQuantity;
         
         // The rate comes from the display item, then the product's tax, then a 20% default.
-        detail.TaxRate = displayItem?.TaxRate ?? (decimal)(product.Tax?.Rate ?? 20);
+        detail.TaxRate = displayItem?.TaxRate ?? (product.Tax?.Rate ?? 20);
 
         detail.UnitPrice = displayItem?.ListPrice ?? product.ListPrice ?? 0;
         // Clearing the cached price forces the next price lookup to run again for the new product.

@@ -144,7 +144,7 @@ public partial class CreateSalesOrderViewModel : PageViewModel, INavigationGuard
         }
     }
 
-    // ---- D3 + K5.3-4: ürün paket satiri ----
+    // ---- ürün paket satiri ----
     private Dictionary<int, List<PackageDefinitionDto>> _packageOptionsByProduct = new();
     /// <summary>
     /// Keyed by order line reference, so a line is identified by its instance, not by its values.

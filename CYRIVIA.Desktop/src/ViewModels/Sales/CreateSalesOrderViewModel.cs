@@ -63,7 +63,7 @@ public partial class CreateSalesOrderViewModel : PageViewModel, CYRIVIA.Desktop.
     [RelayCommand] private void ClearSuccessMsg() => SuccessMessage = null;
     [RelayCommand] private void ClearErrorMsg() => ErrorMessage = null;
 
-    // #19: Müşteri detayları debounce — hızlı ardışık seçimde eski müşteri için istek atılmasın.
+    // Müşteri detayları debounce — hızlı ardışık seçimde eski müşteri için istek atılmasın.
     private async System.Threading.Tasks.Task LoadCustomerDetailsDebouncedAsync(BusinessPartner customer, int cascadeVersion, System.Threading.CancellationToken ct)
     {
         try { await System.Threading.Tasks.Task.Delay(200, ct); }

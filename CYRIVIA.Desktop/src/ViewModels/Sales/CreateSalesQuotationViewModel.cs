@@ -1183,8 +1183,7 @@ namespace CYRIVIA.Desktop.ViewModels.Sales
 
             // Union removes products that come both from a direct assignment and from an assigned
             // list.
-            var ids = await directProducts.Union(productsFromList).ToListAsync();
-            return ids;
+            return await directProducts.Union(productsFromList).ToListAsync();
         }
 
         [RelayCommand]

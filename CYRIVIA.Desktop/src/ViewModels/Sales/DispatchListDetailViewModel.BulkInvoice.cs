@@ -26,17 +26,17 @@ namespace CYRIVIA.Desktop.ViewModels.Sales
             IsLoading = true;
             try
             {
-                await using var dbTmp = await _contextFactory.CreateDbContextAsync();
-                var deliveryNoteIds = await dbTmp.DeliveryNotes
+                await using var db = await _contextFactory.CreateDbContextAsync();
+                var deliveryNotes = await db.DeliveryNotes
                     .AsNoTracking()
                     .Where(d => d.DispatchListId == DispatchListId && !d.IsDeleted && d.IsActive)
                     .Select(d => new { d.Id, d.Status })
                     .ToListAsync();
                 // Only Approved notes are sent to the invoice service; Draft notes are counted
                 // here only so both dialogs can say they were left out.
-                var approvedIds = deliveryNoteIds.Where(n => n.Status == Domain.Enums.DeliveryNoteStatus.Confirmed)
+                var approvedIds = deliveryNotes.Where(n => n.Status == Domain.Enums.DeliveryNoteStatus.Confirmed)
                     .Select(n => n.Id).ToList();
-                var draftCount = deliveryNoteIds.Count(n => n.Status == Domain.Enums.DeliveryNoteStatus.Draft);
+                var draftCount = deliveryNotes.Count(n => n.Status == Domain.Enums.DeliveryNoteStatus.Draft);
 
                 // With no approved notes the service is never called, and the message depends on
                 // whether drafts exist: approving them is the way forward.

@@ -11,10 +11,6 @@ using CYRIVIA.Domain.Enums;
 using CYRIVIA.Infrastructure.Services;
 using CYRIVIA.Infrastructure.Services.Sales;
 using Microsoft.EntityFrameworkCore;
-using WinFlow = global::System.Windows.Window;
-using WinFlowPos = global::System.Windows.WindowStartupLocation;
-using WinFlowRes = global::System.Windows.ResizeMode;
-using WinFlowStyle = global::System.Windows.WindowStyle;
 
 namespace CYRIVIA.Desktop.ViewModels.Sales;
 

@@ -49,9 +49,9 @@ public partial class DispatchWorkbenchViewModel : PageViewModel, INavigationGuar
         // Returns early if the key already matches the chosen zone, so the zone chips are not
         // re-marked and the pool is not refreshed twice for one selection.
         if (_filtreDolduruluyor) return;
-        string? neu = value?.Key;
-        if (SelectedZoneKey == neu) return;
-        SelectedZoneKey = neu;
+        string? newKey = value?.Key;
+        if (SelectedZoneKey == newKey) return;
+        SelectedZoneKey = newKey;
         BolgeCipleriniIsaretle();
         _ = RefreshAsync();
     }

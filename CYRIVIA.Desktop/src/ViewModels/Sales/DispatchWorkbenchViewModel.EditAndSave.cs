@@ -216,7 +216,7 @@ public partial class DispatchWorkbenchViewModel : PageViewModel, INavigationGuar
             // Eksik bilgi engel değil UYARIdır.
             var eksikler = new List<string>();
             if (DorseUyarisiGoster) eksikler.Add("araç çekici/TIR görünüyor ama dorse plakası boş");
-            // [U7] İkinci (TEKRAR) basışta kayıt devam eder.
+            // İkinci (TEKRAR) basışta kayıt devam eder.
             if (eksikler.Count > 0 && !_eksikBilgiOnayli)
             {
                 _eksikBilgiOnayli = true;

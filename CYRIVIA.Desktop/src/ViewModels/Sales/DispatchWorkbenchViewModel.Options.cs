@@ -8,7 +8,7 @@ public partial class DispatchWorkbenchViewModel : PageViewModel, INavigationGuar
     /// Raises change for the derived flag too, since bindings to KayitBasariUyariVar otherwise
     /// never refresh when the text changes.
     /// </summary>
-    partial void OnKayitBasariUyariChanged(string _v) { OnPropertyChanged(nameof(KayitBasariUyariVar)); }
+    partial void OnKayitBasariUyariChanged(string value) { OnPropertyChanged(nameof(KayitBasariUyariVar)); }
 
     /// <summary>
     /// True for every choice except the one whose Id equals WarehouseId.

@@ -61,7 +61,7 @@ namespace CYRIVIA.Desktop.ViewModels.Sales
             PaymentTerms = new ObservableCollection<PaymentTerm>(paymentTerms);
         }
 
-        // v0.19.92: müşteri filtre kademesi — doğrudan atanmış ürünler (CustomerProductAssignment)
+        // müşteri filtre kademesi — doğrudan atanmış ürünler (CustomerProductAssignment)
         // + atanmış listelerin kalemleri (ProductListItem). Sadece kısıtlı müşteride daraltma.
         private async Task LoadAssignedProductsAsync(int? cascadeVersion = null)
         {
@@ -94,7 +94,7 @@ namespace CYRIVIA.Desktop.ViewModels.Sales
             // Eskimiş müşteri yayılımıysa sonucu uygulama.
             if (cascadeVersion.HasValue && _customerCascade.IsStale(cascadeVersion.Value)) return;
 
-            // v0.19.108: atanmamış müşteri ürünü düzenlenen kayıtta kayboluyordu — düzenlenen
+            // atanmamış müşteri ürünü düzenlenen kayıtta kayboluyordu — düzenlenen
             // siparişteki tüm kalem ürünleri atanmış tutulur.
             var detailProductIds = EditingDetails
                 .Where(d => d.ProductId > 0).Select(d => d.ProductId).ToHashSet();
@@ -120,7 +120,7 @@ namespace CYRIVIA.Desktop.ViewModels.Sales
         }
 
         /// <summary>
-        /// Sprint 18 yaris kalkani (v0.19.2): _isOrderLoading BURADA sahiplenilir.
+        /// Yaris kalkani: _isOrderLoading BURADA sahiplenilir.
         /// </summary>
         private async Task LoadOrderAsync(int orderId)
         {
@@ -153,13 +153,13 @@ namespace CYRIVIA.Desktop.ViewModels.Sales
             await CYRIVIA.Desktop.Helpers.PartnerSearchStamp.StampAsync(
                 context, branches, SelectedCustomer?.CompanyName);
 
-            // Sprint 18 yaris kalkani (v0.19.47)
+            // yaris kalkani
             if (cascadeVersion.HasValue && _customerCascade.IsStale(cascadeVersion.Value)) return;
 
             CustomerBranches = new ObservableCollection<BusinessPartner>(branches);
         }
 
-        // Selection PRESERVATION (v0.16.2): now delegates preserving current SelectedShippingAddress
+        // Selection PRESERVATION: now delegates preserving current SelectedShippingAddress
         private Task LoadCustomerAddressesAsync(int customerId, int? cascadeVersion = null)
         {
             // The current branch and shipping address ids are passed along so the chosen address
@@ -177,7 +177,7 @@ namespace CYRIVIA.Desktop.ViewModels.Sales
                 .ThenByDescending(c => c.IsPrimary)
                 .ToListAsync();
 
-            // Sprint 18 yaris kalkani (v0.19.47)
+            // yaris kalkani
             if (cascadeVersion.HasValue && _customerCascade.IsStale(cascadeVersion.Value)) return;
             
             CustomerContacts = new ObservableCollection<CustomerContact>(contacts);

@@ -115,7 +115,7 @@ public partial class EditSalesOrderViewModel
                 RelatedTransactions = new ObservableCollection<CurrentAccountTransaction>();
             }
 
-            // === GÖRSEL ZİNCİR (S7) ===
+            // === GÖRSEL ZİNCİR ===
             HasDeliveryStep = deliveryNotes.Count > 0;
             HasInvoiceStep = invoices.Count > 0;
             // These three use the Related* collections, not local lists. If the queries above were

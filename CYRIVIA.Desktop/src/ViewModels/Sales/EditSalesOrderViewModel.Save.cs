@@ -47,7 +47,7 @@ public partial class EditSalesOrderViewModel
             return;
         }
 
-        // Zorunlu alanlar (S1) — EksikAlanlar yardımcı sınıfıyla
+        // Zorunlu alanlar — EksikAlanlar yardımcı sınıfıyla
         var eksikler = new EksikAlanlar()
             .Ekle(SelectedCustomer == null, "Müşteri")
             .Ekle(SelectedCurrency == null, "Para Birimi")

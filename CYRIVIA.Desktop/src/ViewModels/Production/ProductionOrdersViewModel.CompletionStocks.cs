@@ -61,21 +61,21 @@ namespace CYRIVIA.Desktop.ViewModels.Production
                 .Where(c => ids.Contains(c.ProductId))
                 .ToListAsync();
             var units = await db.Units.AsNoTracking().ToListAsync();
-            foreach (var acc2 in CompletionComponents)
+            foreach (var component in CompletionComponents)
             {
-                var pid = acc2.SelectedCandidate?.ProductId ?? acc2.PrimaryProductId;
+                var pid = component.SelectedCandidate?.ProductId ?? component.PrimaryProductId;
                 decimal totalAvail = 0;
                 bool hasConv = true;
                 // Depodan gelen (filtre/lot aktif) satırları topla
                 foreach (var add in stocks.Where(x => x.ProductId == pid))
                 {
-                    if (add.UnitId == acc2.UnitId)
+                    if (add.UnitId == component.UnitId)
                     {
                         totalAvail += add.Qty;
                     }
                     else
                     {
-                        var conv = UnitConversionHelper.Convert(1, acc2.UnitId, add.UnitId,
+                        var conv = UnitConversionHelper.Convert(1, component.UnitId, add.UnitId,
                             convs.Where(c => c.ProductId == pid).ToList(), units);
                         // Convert gives how many add.UnitId units make one component unit, so
                         // dividing turns lot stock into the component's unit: with 1 box = 12
@@ -86,8 +86,8 @@ namespace CYRIVIA.Desktop.ViewModels.Production
                     }
                 }
                 // The total is always expressed in the component's own unit.
-                acc2.AvailableQuantity = totalAvail;
-                acc2.HasConversionIssue = !hasConv;
+                component.AvailableQuantity = totalAvail;
+                component.HasConversionIssue = !hasConv;
             }
         }
     }

@@ -62,7 +62,7 @@ public class CcpOlcumSatirVM
 }
 
 /// <summary>
-/// Karar Destek #16 — Vardiya Kontrol Paneli. Gün + vardiya; o vardiyanın
+/// Vardiya Kontrol Paneli. Gün + vardiya; o vardiyanın
 /// üretim/paketleme emirleri, adımları ve CCP durumu tek yüzeyde.
 /// </summary>
 public partial class ShiftControlPanelViewModel : PageViewModel
@@ -169,14 +169,14 @@ public partial class ShiftControlPanelViewModel : PageViewModel
         var uretimler = await ctx.ProductionOrders.AsNoTracking()
             .Include(o => o.Product)
             .Where(o => o.IsActive && !o.IsDeleted && o.PlannedStartDate >= gun && o.PlannedStartDate < gunSonu
-                     && ((int)o.Status == 0 || (int)o.Status == 1 || (int)o.Status == 2))
+                     && (o.Status == ProductionStatus.Planned || o.Status == ProductionStatus.Released || o.Status == ProductionStatus.InProgress))
             .ToListAsync();
 
         var paketlemeler = await ctx.PackagingOrders.AsNoTracking()
             .Include(o => o.SourceProduct)
             .Where(o => o.IsActive && !o.IsDeleted && o.PlannedStartDate != null
                      && o.PlannedStartDate >= gun && o.PlannedStartDate < gunSonu
-                     && ((int)o.Status == 1 || (int)o.Status == 2 || (int)o.Status == 3 || (int)o.Status == 0))
+                     && (o.Status == PackagingOrderStatus.Planned || o.Status == PackagingOrderStatus.Released || o.Status == PackagingOrderStatus.InProgress || o.Status == PackagingOrderStatus.Draft))
             .ToListAsync();
 
         // Steps, measurements and CCP parameters are fetched once for all orders and then grouped

@@ -1087,7 +1087,7 @@ namespace CYRIVIA.Desktop.ViewModels.Purchasing
                 IsActive = true
             };
             // Tedarikçi adayları (sıra numaraları yeniden verilir)
-            int s2 = 0;
+            int sortOrder = 0;
             // Candidates keep their SortOrder order but are renumbered from 0. For example, 0, 2,
             // 5 becomes 0, 1, 2.
             foreach (var c in d.SupplierCandidates.OrderBy(c => c.SortOrder))
@@ -1101,7 +1101,7 @@ namespace CYRIVIA.Desktop.ViewModels.Purchasing
                     Phone = c.Phone,
                     Email = c.Email,
                     Note = c.Note,
-                    SortOrder = s2++,
+                    SortOrder = sortOrder++,
                     IsPreferred = c.IsPreferred,
                     IsActive = true,
                 });

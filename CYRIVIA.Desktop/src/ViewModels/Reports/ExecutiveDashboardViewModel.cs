@@ -190,7 +190,7 @@ public partial class ExecutiveDashboardViewModel : PageViewModel
     {
         // Status 5 orders and inactive or deleted orders are left out of every sales figure built
         // on this query.
-        var baseQuery = context.SalesOrders.Where(o => o.IsActive && !o.IsDeleted && (int)o.Status != 5);
+        var baseQuery = context.SalesOrders.Where(o => o.IsActive && !o.IsDeleted && o.Status != CYRIVIA.Domain.Enums.OrderStatus.Cancelled);
         var bitisHaric = Helpers.TarihAraligi.GunSonuHaricKesim(today);
 
         var totalSales = await baseQuery
@@ -229,7 +229,7 @@ public partial class ExecutiveDashboardViewModel : PageViewModel
 
         PendingOrders = await baseQuery
             .Where(o => o.OrderDate >= startDate && o.OrderDate < bitisHaric)
-            .Where(o => (int)o.Status == 0 || (int)o.Status == 1)
+            .Where(o => o.Status == CYRIVIA.Domain.Enums.OrderStatus.Draft || o.Status == CYRIVIA.Domain.Enums.OrderStatus.Confirmed)
             .CountAsync();
     }
 
@@ -331,7 +331,7 @@ public partial class ExecutiveDashboardViewModel : PageViewModel
         // Distinct employee ids mean that overlapping approved leave requests for one person are
         // counted once.
         OnLeaveCount = await context.Set<CYRIVIA.Domain.Entities.HR.LeaveRequest>()
-            .Where(l => l.StartDate <= DateTime.Today && l.EndDate >= DateTime.Today && (int)l.Status == 1)
+            .Where(l => l.StartDate <= DateTime.Today && l.EndDate >= DateTime.Today && l.Status == CYRIVIA.Domain.Entities.HR.LeaveStatus.Approved)
             .Select(l => l.EmployeeId)
             .Distinct()
             .CountAsync();
@@ -343,11 +343,11 @@ public partial class ExecutiveDashboardViewModel : PageViewModel
         var tomorrow = today.AddDays(1);
         
         TodayOrders = await context.Set<CYRIVIA.Domain.Entities.Sales.SalesOrder>()
-            .Where(o => o.IsActive && !o.IsDeleted && (int)o.Status != 5 && o.OrderDate >= today && o.OrderDate < tomorrow)
+            .Where(o => o.IsActive && !o.IsDeleted && o.Status != CYRIVIA.Domain.Enums.OrderStatus.Cancelled && o.OrderDate >= today && o.OrderDate < tomorrow)
             .CountAsync();
 
         TodaySales = await context.Set<CYRIVIA.Domain.Entities.Sales.SalesOrder>()
-            .Where(o => o.IsActive && !o.IsDeleted && (int)o.Status != 5 && o.OrderDate >= today && o.OrderDate < tomorrow)
+            .Where(o => o.IsActive && !o.IsDeleted && o.Status != CYRIVIA.Domain.Enums.OrderStatus.Cancelled && o.OrderDate >= today && o.OrderDate < tomorrow)
             .SumAsync(o => o.TotalAmount);
 
         TodayDeliveries = await context.Set<CYRIVIA.Domain.Entities.Sales.DeliveryNote>()
@@ -359,7 +359,7 @@ public partial class ExecutiveDashboardViewModel : PageViewModel
             .SumAsync(po => po.ActualQuantity ?? 0);
 
         TodayCollection = await context.Set<CYRIVIA.Domain.Entities.Finance.PaymentReceipt>()
-            .Where(p => !p.IsDeleted && (int)p.ReceiptType == 0 && (int)p.Status == 1 && p.ReceiptDate >= today && p.ReceiptDate < tomorrow)
+            .Where(p => !p.IsDeleted && p.ReceiptType == CYRIVIA.Domain.Entities.Finance.PaymentReceiptType.Collection && p.Status == CYRIVIA.Domain.Entities.Finance.PaymentReceiptStatus.Confirmed && p.ReceiptDate >= today && p.ReceiptDate < tomorrow)
             .SumAsync(p => p.AmountInLocalCurrency) ?? 0;
     }
 

@@ -44,7 +44,7 @@ namespace CYRIVIA.Desktop.ViewModels.SysAdmin
         [ObservableProperty] private bool _isVisible;
     }
 
-    /// <summary>F-027 firma favorileri yönetim listesi için hafif satır modeli.</summary>
+    /// <summary>Firma favorileri yönetim listesi için hafif satır modeli.</summary>
     public class AdminMenuOption
     {
         public string Key { get; set; } = string.Empty;

@@ -220,7 +220,7 @@ namespace CYRIVIA.Desktop.ViewModels.SysAdmin
             (DateTime? start, DateTime? end) = ActiveDatePreset switch
             {
                 "Today" => (today, today),
-                "ThisWeek" => (today.AddDays(-((int)today.DayOfWeek == 0 ? 6 : (int)today.DayOfWeek - 1)), today),
+                "ThisWeek" => (today.AddDays(-(today.DayOfWeek == DayOfWeek.Sunday ? 6 : (int)today.DayOfWeek - 1)), today),
                 "Last30" => (today.AddDays(-30), today),
                 _ => ((DateTime?)null, (DateTime?)null),
             };

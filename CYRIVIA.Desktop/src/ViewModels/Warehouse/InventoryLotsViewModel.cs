@@ -971,12 +971,12 @@ namespace CYRIVIA.Desktop.ViewModels.Warehouse
                 var floor = SelectedMapFloor;
 
                 // Etiket: "LOC|<id>" (rafsız lokasyon) ya da "<koridor>|<raf>"
-                var pjg = tag.Split('|');
+                var parts = tag.Split('|');
                 List<WarehouseLocation> loc;
                 // A "LOC|id" tag is looked up by Id alone, with no warehouse, floor or active
                 // filter. Any other tag is read as aisle and rack. A non-integer rack makes
                 // int.Parse throw, and the error message is shown.
-                if (pjg[0] == "LOC" && int.TryParse(pjg[1], out var locId))
+                if (parts[0] == "LOC" && int.TryParse(parts[1], out var locId))
                 {
                     loc = await ctx.WarehouseLocations.AsNoTracking()
                         .Where(l => l.Id == locId)
@@ -985,8 +985,8 @@ namespace CYRIVIA.Desktop.ViewModels.Warehouse
                 }
                 else
                 {
-                    var renderKoridor = pjg[0];
-                    var renderRaf = int.Parse(pjg[1]);
+                    var renderKoridor = parts[0];
+                    var renderRaf = int.Parse(parts[1]);
                     // Cells of the rack are ordered by level, then position, then depth position.
                     loc = await ctx.WarehouseLocations.AsNoTracking()
                         .Where(l => l.WarehouseId == wid && l.Floor == floor

@@ -296,9 +296,9 @@ public partial class StockCountScanViewModel : PageViewModel
             var ctxWarehouseId = StockCount?.WarehouseId;
             // A fresh scope and context are used so this lookup does not share change tracking
             // with the page's other contexts.
-            using var loc = _serviceProvider.CreateScope();
-            var lcDb = loc.ServiceProvider.GetRequiredService<IDbContextFactory<CyriviaDbContext>>();
-            using var ctx = await lcDb.CreateDbContextAsync();
+            using var scope = _serviceProvider.CreateScope();
+            var dbFactory = scope.ServiceProvider.GetRequiredService<IDbContextFactory<CyriviaDbContext>>();
+            using var ctx = await dbFactory.CreateDbContextAsync();
             // The first location with this code is taken, whatever warehouse it is in. The
             // warehouse is checked next, so a code that exists in another warehouse is rejected
             // rather than searched for in this one.

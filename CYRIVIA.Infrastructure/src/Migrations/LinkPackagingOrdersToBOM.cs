@@ -8,7 +8,7 @@ using System;
 namespace CYRIVIA.Infrastructure.Migrations
 {
     /// <summary>
-    /// T-02-1013: Link existing PackagingOrders to Packaging BOMs.
+    /// Link existing PackagingOrders to Packaging BOMs.
     /// - Backfill BOMId by matching SourceProductId to bom.ProductId
     /// - Convert SourceProductId to actual raw material (BOMDetails.ComponentProductId)
     /// </summary>

@@ -64,19 +64,19 @@ namespace CYRIVIA.Desktop.ViewModels.Finance
                     // All cheque lines of the matched receipts are loaded, not only those on this
                     // page, so a receipt counts as advanced if any of its cheques has left the
                     // default status.
-                    var kalemCechleri = await context.PaymentReceiptLines
+                    var kalemCekleri = await context.PaymentReceiptLines
                         .AsNoTracking()
                         .Where(l => makbuzIdleri.Contains(l.PaymentReceiptId) && l.CheckId.HasValue && !l.IsDeleted)
                         .Select(l => new { l.PaymentReceiptId, CekId = l.CheckId!.Value })
                         .ToListAsync();
-                    var tumCekIdleri = kalemCechleri.Select(x => x.CekId).Distinct().ToList();
+                    var tumCekIdleri = kalemCekleri.Select(x => x.CekId).Distinct().ToList();
                     var bulunanTarihli = (await context.Checks
                         .AsNoTracking()
                         .Where(c => tumCekIdleri.Contains(c.Id) && c.Status != default(CheckStatus))
                         .Select(c => c.Id)
                         .ToListAsync())
                         .ToHashSet();
-                    foreach (var x in kalemCechleri)
+                    foreach (var x in kalemCekleri)
                     {
                         if (bulunanTarihli.Contains(x.CekId))
                         {

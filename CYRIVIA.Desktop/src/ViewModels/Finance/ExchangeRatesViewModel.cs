@@ -156,7 +156,7 @@ public partial class ExchangeRatesViewModel : PageViewModel
         // confirmation or database access.
         if (rate.Id == 0) { Rates.Remove(rate); return; }
 
-        // D6: Silmeden önce "Onaylıyor musunuz?" diyaloğu ile onay al.
+        // Silmeden önce "Onaylıyor musunuz?" diyaloğu ile onay al.
         if (!FinansOnay.Sor(
                 "Bu kur kaydı kalıcı olarak silinecek. Onaylıyor musunuz?",
                 "Silme Onayı",

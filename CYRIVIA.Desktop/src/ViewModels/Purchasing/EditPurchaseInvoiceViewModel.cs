@@ -221,7 +221,7 @@ public partial class EditPurchaseInvoiceViewModel : PageViewModel, INavigationGu
     private bool _isLeaveConfirmOpen;
     private Action? _pendingLeaveAction;
 
-    /// <summary>G3: Kaydedilmemiş değişiklik var mı?</summary>
+    /// <summary>Kaydedilmemiş değişiklik var mı?</summary>
     public bool HasUnsavedWork => HasUnsavedChanges();
 
     /// <summary>MainViewModel bu metodu çağırarak "Kaydetmeden Çık / Kal" sorar.</summary>
@@ -960,7 +960,7 @@ public partial class EditPurchaseInvoiceViewModel : PageViewModel, INavigationGu
             // retaken. The snapshot then reflects saved values.
             await LoadInvoiceAsync(EditingInvoiceId);
 
-            // G3: Kaydet sonrası snapshot'u güncelle
+            // Kaydet sonrası snapshot'u güncelle
             _originalSnapshot = CreateSnapshot();
 
             SuccessMessage = "Fatura başarıyla güncellendi!";

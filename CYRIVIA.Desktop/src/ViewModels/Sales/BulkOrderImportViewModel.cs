@@ -17,7 +17,7 @@ using Microsoft.Win32;
 namespace CYRIVIA.Desktop.ViewModels.Sales;
 
 /// <summary>
-/// F.12.2 — EXCEL'DEN TOPLU SİPARİŞ (ihtiyaç planı).
+/// EXCEL'DEN TOPLU SİPARİŞ (ihtiyaç planı).
 /// AKIŞ: müşteri + Excel dosyası → ÖNİZLEME (mağaza × ürün ızgarası,
 /// ürün/şube eşleme + öğrenme) → ONAYLI siparişler → SİPARİŞLER sayfası.
 ///

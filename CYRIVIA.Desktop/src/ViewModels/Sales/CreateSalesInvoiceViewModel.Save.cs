@@ -47,14 +47,14 @@ public partial class CreateSalesInvoiceViewModel : PageViewModel, INavigationGua
         // drafts and IADE invoices skip them.
         if (!asDraft && InvoiceTypeCode != "IADE")
         {
-            // HME-940: Bloke müşteriye yeni fatura kesilemez — açık alacak kapanana kadar. (İade faturası istisna — alacağı düşürür.)
+            // Bloke müşteriye yeni fatura kesilemez — açık alacak kapanana kadar. (İade faturası istisna — alacağı düşürür.)
             if (Credit.IsBlocked)
             {
                 SetError($"⛔ Kredisi bloke müşteriye fatura kesilemez: {Credit.BlockReason ?? "blokaj nedeni belirtilmemiş"}");
                 return;
             }
 
-            // HME-932: Manuel faturada kredi limiti aşılırsa kayıt durdurulur.
+            // Manuel faturada kredi limiti aşılırsa kayıt durdurulur.
             // (Sipariş/irsaliye/iade faturalarında sipariş/sevk aşamasında zaten kontrol edilmiş — burada yalnız manuel.)
             if (IsManual && Credit.AvailableCredit.HasValue && InvoiceGrandTotal > Credit.AvailableCredit.Value)
             {

@@ -23,7 +23,7 @@ public partial class DispatchWorkbenchViewModel : PageViewModel, INavigationGuar
     public string EditBaslik => "Çıkış Listesi Düzenle — " + EditDispatchNumber;
 
     /// <summary>
-    /// KK-12: seçili siparişin şubesini değiştirir; sevk adresi ve bölge yeniden hesaplanır.
+    /// Seçili siparişin şubesini değiştirir; sevk adresi ve bölge yeniden hesaplanır.
     /// Şube değişmediyse kayıt yapılmaz.
     /// </summary>
     [RelayCommand(CanExecute = nameof(SubeKaydedilebilirMi))]

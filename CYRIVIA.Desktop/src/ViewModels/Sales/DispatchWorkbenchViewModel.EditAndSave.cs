@@ -84,7 +84,7 @@ public partial class DispatchWorkbenchViewModel : PageViewModel, INavigationGuar
             if (liste.DriverId is { } soforId)
             {
                 var sofor = AvailableDrivers.FirstOrDefault(d => d.Id == soforId);
-                // K-35: şoför kartı silinmiş/listede yoksa kayıtlı ad/TC/telefon ile seçim korunur.
+                // Şoför kartı silinmiş/listede yoksa kayıtlı ad/TC/telefon ile seçim korunur.
                 if (sofor is null && !string.IsNullOrWhiteSpace(liste.DriverName))
                 {
                     sofor = new SoforSecenek(soforId, liste.DriverName, liste.DriverTcNo, liste.DriverPhone,

@@ -12,7 +12,7 @@ using System.Net.Http;
 namespace CYRIVIA.Desktop.ViewModels.SysAdmin;
 
 /// <summary>
-/// K5 — Sunucu Yönetimi. Yalnız API-modu: /api/v1/sunucu/* uçları.
+/// Sunucu Yönetimi. Yalnız API-modu: /api/v1/sunucu/* uçları.
 /// Rol-tabanlı kod: SYS.SERVER.VIEW (izleme), SYS.SERVER.MANAGE (restart/yedek).
 /// </summary>
 public partial class SunucuYonetimiViewModel : PageViewModel
@@ -253,7 +253,7 @@ public partial class SunucuYonetimiViewModel : PageViewModel
         if (!sonuc.BasariliMi) { SetError("Yedek isteği başarısız: " + sonuc.Hata); return; }
         IslemSonucu = "⏳ Yedek isteği bırakıldı — sonuç bekleniyor…";
 
-        // K2 — ilerleme: ~1 dk içinde bekçi alır; 5 sn'de bir yoklayıp sonucu göster (max 5 dk).
+        // İlerleme: ~1 dk içinde bekçi alır; 5 sn'de bir yoklayıp sonucu göster (max 5 dk).
         var basladi = DateTime.UtcNow;
         var yeniIstekGoruldu = false;
         // Polls every 5 s for up to 5 minutes, reloading only once SonIstek reaches a final state

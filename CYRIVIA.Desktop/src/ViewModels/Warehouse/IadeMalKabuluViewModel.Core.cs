@@ -124,7 +124,7 @@ namespace CYRIVIA.Desktop.ViewModels.Warehouse
                 var son = EndDate ?? DateTime.Today;
                 var sonuc = await _despatchService.GetInboxDespatchesAsync(bas, son);
                 if (!sonuc.IsSuccess || sonuc.Data == null) { SetError(sonuc.Message ?? "e-İrsaliyeler alınamadı."); return; }
-                var alinmis = await _returnReceiptService.GetMevcutEIrsaliyeNumalarıAsync(bas, son);
+                var alinmis = await _returnReceiptService.GetMevcutEIrsaliyeNumaralarıAsync(bas, son);
                 await using var ctx = await _contextFactory.CreateDbContextAsync();
                 var vknler = sonuc.Data.Select(d => d.TargetVknTckn).Where(v => !string.IsNullOrWhiteSpace(v)).Distinct().ToList();
                 var cariler = (await ctx.BusinessPartners.AsNoTracking().Where(bp => vknler.Contains(bp.TaxNumber) && bp.IsActive && !bp.IsDeleted)

@@ -10,7 +10,7 @@ namespace CYRIVIA.Infrastructure.Services.Production;
 /// <summary>
 /// Packaging stock service for packaging-level Lot selection.
 /// Determines which InventoryLots are available for a given packaging product and warehouse.
-/// D-12: Packaging Uretimi icin Lot Secici + Depo Stok Yeterlilik
+/// Packaging Uretimi icin Lot Secici + Depo Stok Yeterlilik
 /// </summary>
 public partial class PackagingStockService : IPackagingStockService
 {

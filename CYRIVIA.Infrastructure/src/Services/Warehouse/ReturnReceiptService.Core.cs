@@ -15,7 +15,7 @@ public interface IReturnReceiptService
 {
     Task<Result<int>> ApproveAsync(int receiptId, int userId, bool imhaYetkisi = false, string? imhaGerekcesi = null, CancellationToken ct = default);
     Task<Result<int>> CreateReturnReceiptFromSalesInvoiceAsync(int salesInvoiceId, int warehouseId, int userId, string? notes, List<ProductMatchResult>? matchedLines, CancellationToken ct = default);
-    Task<HashSet<string>> GetMevcutEIrsaliyeNumalarıAsync(DateTime fromDate, DateTime toDate, CancellationToken ct = default);
+    Task<HashSet<string>> GetMevcutEIrsaliyeNumaralarıAsync(DateTime fromDate, DateTime toDate, CancellationToken ct = default);
     Task<ReturnReceiptMatchPreview> FaturaVeMakbuzUzlastirAsync(IEnumerable<string> despatchNumbers, IEnumerable<string> originalInvoiceNumbers,
         IEnumerable<int>? explicitReceiptIds, int customerId, DateTime invoiceDate, List<ProductMatchResult> invoiceLines, CancellationToken ct = default);
     Task<List<ReturnReceiptCandidate>> GetPotentialReturnsAsync(int customerId, DateTime invoiceDate, CyriviaDbContext ctx, CancellationToken ct = default);

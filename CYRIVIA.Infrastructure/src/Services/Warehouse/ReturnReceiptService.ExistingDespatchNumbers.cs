@@ -13,7 +13,7 @@ public partial class ReturnReceiptService : IReturnReceiptService
     /// Returns identifiers seen on non-deleted, non-cancelled receipts whose receipt or despatch
     /// date falls in the range; the set ignores case.
     /// </summary>
-    public async Task<HashSet<string>> GetMevcutEIrsaliyeNumalarıAsync(DateTime fromDate, DateTime toDate, CancellationToken ct = default)
+    public async Task<HashSet<string>> GetMevcutEIrsaliyeNumaralarıAsync(DateTime fromDate, DateTime toDate, CancellationToken ct = default)
     {
         var from = fromDate.Date;
         // Inclusive end of day: toDate 2024-03-05 14:00 gives 2024-03-05 23:59:59.9999999.

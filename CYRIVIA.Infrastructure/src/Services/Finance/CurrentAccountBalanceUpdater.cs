@@ -44,7 +44,7 @@ public static class CurrentAccountBalanceUpdater
         var bal = await ctx.Set<CurrentAccountBalance>()
             .FirstOrDefaultAsync(b =>
                     (int)b.AccountType == (int)type &&
-                    ((int)type == 0 ? b.CustomerId == partyId : b.SupplierId == partyId),
+                    (type == CurrentAccountType.Customer ? b.CustomerId == partyId : b.SupplierId == partyId),
                 ct);
 
         if (bal == null)

@@ -27,7 +27,7 @@ public partial class EDocumentImportService : IEDocumentImportService
         var rows = await db.PurchaseOrderDetails
             .Where(d => !d.PurchaseOrder.IsDeleted
                         && d.PurchaseOrder.SupplierId == supplierId
-                        && ((int)d.PurchaseOrder.Status == 1 || (int)d.PurchaseOrder.Status == 2 || (int)d.PurchaseOrder.Status == 4)
+                        && (d.PurchaseOrder.Status == OrderStatus.Confirmed || d.PurchaseOrder.Status == OrderStatus.InProgress || d.PurchaseOrder.Status == OrderStatus.Delivered)
                         && (d.OrderedQuantity > d.ReceivedQuantity
                             || d.PurchaseOrder.OrderDate >= pencereBaslangic))
             .Select(d => new

@@ -61,12 +61,14 @@ public static class TextBoxAutoSelectBehavior
         // Once the first click after focus has been consumed, later clicks fall through to normal
         // caret placement.
         if (box.IsKeyboardFocusWithin && !(bool)box.GetValue(IlkTikBekleniyorProperty!)) return;
-        box.SetValue(IlkTikBekleniyorProperty, false);
 
         if (box.IsKeyboardFocusWithin)
             SelectAllNow(box);
         else
             box.Focus(); // OnGotKeyboardFocus seçimi yapar
+        // Cleared after Focus(), whose focus handler sets it again, so this click counts as the
+        // first one.
+        box.SetValue(IlkTikBekleniyorProperty, false);
         // Handling the mouse-down stops the TextBox from moving the caret and collapsing the
         // selection just made.
         e.Handled = true;

@@ -69,6 +69,10 @@ public class HrScreenTests
         Assert.Equal(("Sabah Vardiyası", 'A', 45), (vardiya.ShiftName, vardiya.ShiftLetter, vardiya.BreakDurationMinutes));
     }
 
+    [Fact]
+    public void ShiftDefinitions_an_eight_o_clock_shift_of_nine_hours_is_an_office_shift()
+        => Assert.Equal("Ofis", ShiftDefinitionsViewModel.GetShiftType(new ShiftDefinition { StartTime = new TimeSpan(8, 0, 0), WorkingHours = 9 }));
+
     // The schedule's shift options carry WPF brushes; a filled option list skips building them.
     // Cells are read from one-day assignments, as the schedule's save writes them.
     [Fact]
@@ -122,6 +126,7 @@ public class HrScreenTests
         // December 2026: 23 weekdays less the two Thursday holidays = 21; 1 present day = 4.76 %.
         var ozet = Assert.Single(vm.Summaries);
         Assert.Equal((21, 1, 4.76m), (ozet.WorkingDays, ozet.PresentDays, Math.Round(ozet.AttendanceRate, 2)));
+        Assert.Equal("2026/12 donemi ozeti hesaplandi", vm.SuccessMessage);
     }
 
     [Fact]

@@ -367,9 +367,9 @@ public partial class AttendanceViewModel : PageViewModel
             }
 
             await context.SaveChangesAsync();
-            SuccessMessage = IsNewRecord ? "Kayit olusturuldu" : "Kayit guncellendi";
             IsEditing = false;
             await LoadDataAsync();
+            SuccessMessage = IsNewRecord ? "Kayit olusturuldu" : "Kayit guncellendi";
         }
         catch (Exception ex)
         {
@@ -420,8 +420,8 @@ public partial class AttendanceViewModel : PageViewModel
                 await context.SaveChangesAsync();
             }
 
-            SuccessMessage = "Kayit silindi";
             await LoadDataAsync();
+            SuccessMessage = "Kayit silindi";
         }
         catch (Exception ex)
         {
@@ -518,9 +518,9 @@ public partial class AttendanceViewModel : PageViewModel
             }
 
             await context.SaveChangesAsync();
-            SuccessMessage = IsNewRecord ? "Mesai talebi olusturuldu" : "Mesai talebi guncellendi";
             IsEditingOvertime = false;
             await LoadDataAsync();
+            SuccessMessage = IsNewRecord ? "Mesai talebi olusturuldu" : "Mesai talebi guncellendi";
         }
         catch (Exception ex)
         {
@@ -553,8 +553,8 @@ public partial class AttendanceViewModel : PageViewModel
                 await context.SaveChangesAsync();
             }
 
-            SuccessMessage = "Mesai talebi onaylandi";
             await LoadDataAsync();
+            SuccessMessage = "Mesai talebi onaylandi";
         }
         catch (Exception ex)
         {
@@ -585,8 +585,8 @@ public partial class AttendanceViewModel : PageViewModel
                 await context.SaveChangesAsync();
             }
 
-            SuccessMessage = "Mesai talebi reddedildi";
             await LoadDataAsync();
+            SuccessMessage = "Mesai talebi reddedildi";
         }
         catch (Exception ex)
         {
@@ -686,8 +686,8 @@ public partial class AttendanceViewModel : PageViewModel
             }
 
             await context.SaveChangesAsync();
-            SuccessMessage = $"{year}/{month} donemi ozeti hesaplandi";
             await LoadDataAsync();
+            SuccessMessage = $"{year}/{month} donemi ozeti hesaplandi";
         }
         catch (Exception ex)
         {

@@ -454,6 +454,8 @@ public partial class ShiftDefinitionsViewModel : PageViewModel
     public static string GetShiftType(ShiftDefinition shift)
     {
         // Determine shift type based on start time
+        if (shift.StartTime.Hours >= 8 && shift.StartTime.Hours < 10 && shift.WorkingHours >= 9)
+            return "Ofis";
         if (shift.StartTime.Hours >= 7 && shift.StartTime.Hours < 10)
             return "Gündüz";
         if (shift.StartTime.Hours >= 14 && shift.StartTime.Hours < 18)
@@ -461,8 +463,6 @@ public partial class ShiftDefinitionsViewModel : PageViewModel
         // The night range wraps midnight and covers 22, 23, 0, 1 and 2.
         if (shift.StartTime.Hours >= 22 || shift.StartTime.Hours < 3)
             return "Gece";
-        if (shift.StartTime.Hours >= 8 && shift.StartTime.Hours < 10 && shift.WorkingHours >= 9)
-            return "Ofis";
         
         return "Gündüz";
     }

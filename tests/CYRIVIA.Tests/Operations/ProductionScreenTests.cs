@@ -172,6 +172,31 @@ public class ProductionScreenTests
     }
 
     [Fact]
+    public async Task OeeRecord_OpenedForEdit_KeepsItsGoodCount()
+    {
+        await using var db = await TestDatabase.CreateAsync();
+        int kayitId;
+        await using (var ctx = await db.Factory.CreateDbContextAsync())
+        {
+            var depo = new Warehouse { WarehouseCode = "URT", WarehouseName = "Üretim", WarehouseType = WarehouseType.Production, City = "İstanbul" };
+            ctx.Add(depo);
+            await ctx.SaveChangesAsync();
+            var hat = new Domain.Entities.Production.ProductionLine { LineCode = "H1", LineName = "Hat 1", WarehouseId = depo.Id };
+            ctx.Add(hat);
+            await ctx.SaveChangesAsync();
+            var kayit = new Domain.Entities.Production.OEERecord { ProductionLineId = hat.Id, RecordDate = DateTime.Today, PlannedProductionTime = 480, ActualProducedCount = 500, GoodCount = 470, DefectCount = 20 };
+            ctx.Add(kayit);
+            await ctx.SaveChangesAsync();
+            kayitId = kayit.Id;
+        }
+
+        var vm = new CreateEditOEERecordViewModel(db.Factory);
+        await vm.InitializeAsync(kayitId);
+
+        Assert.Equal((null, 470), (vm.ErrorMessage, vm.EditingGoodCount));
+    }
+
+    [Fact]
     public async Task BomCopy_KeepsTheBomType()
     {
         var (db, sp, _) = await KurAsync();

@@ -108,6 +108,7 @@ namespace CYRIVIA.Desktop.ViewModels.Production
                     }
 
                     _editingId = record.Id;
+                    IsEditMode = true;
                     EditingProductionLineId = record.ProductionLineId;
                     EditingRecordDate = record.RecordDate;
                     EditingShiftId = record.ShiftId;
@@ -119,7 +120,6 @@ namespace CYRIVIA.Desktop.ViewModels.Production
                     EditingGoodCount = record.GoodCount;
                     EditingDefectCount = record.DefectCount;
                     EditingNotes = record.Notes ?? string.Empty;
-                    IsEditMode = true;
 
                     PageTitle = $"OEE Kaydı — {record.RecordDate:dd.MM.yyyy}";
                 }

@@ -24,7 +24,7 @@ public partial class CreateDispatchListViewModel : PageViewModel
             List<SalesOrder> source = await (from o in context.Set<SalesOrder>()
                                              where o.ConfirmedAt != null && (o.OrderStatus == OrderStatus.Open || o.OrderStatus == OrderStatus.PartiallyShipped)
                                              orderby o.RequestedDeliveryDate, o.Customer!.RouteOrder, o.ShippingAddress!.City!.CityName
-                                             select o).Include(x => x.Customer).Include(x => x.ShippingAddress)
+                                             select o).Include(x => x.Customer!.DeliveryZone).Include(x => x.ShippingAddress)
                 .ThenInclude((Address a) => a!.City)
                 .ThenInclude((City c) => c.Zone)
                 .Include(x => x.CustomerBranch!.DeliveryZone)
@@ -123,8 +123,7 @@ public partial class CreateDispatchListViewModel : PageViewModel
                 }
                 // The branch's delivery zone takes precedence over the customer's.
                 int? deliveryZoneId = o.CustomerBranch?.DeliveryZoneId ?? o.Customer?.DeliveryZoneId;
-                // ZoneName looks up zoneNames with the delivery zone id, while zoneNames is keyed
-                // by product id.
+                // ZoneName is that same zone's name.
                 return new SelectableOrder
                 {
                     OrderId = o.Id,
@@ -146,7 +145,7 @@ public partial class CreateDispatchListViewModel : PageViewModel
                     EstimatedPallets = Math.Round(totalPallets, 2),
                     HasUnknownPallet = hasUnknownPallet,
                     DeliveryZoneId = deliveryZoneId,
-                    ZoneName = deliveryZoneId.HasValue && zoneNames.TryGetValue(deliveryZoneId.Value, out string? zoneName) ? zoneName : "",
+                    ZoneName = (o.CustomerBranch?.DeliveryZone ?? o.Customer?.DeliveryZone)?.ZoneName ?? "",
                     HasCity = o.ShippingAddress?.CityId > 0,
                     HasDistrict = o.ShippingAddress?.DistrictId > 0,
                     HasAddress = !string.IsNullOrWhiteSpace(o.ShippingAddress?.AddressLine1),

@@ -885,6 +885,7 @@ public partial class ValretorMigrationService
                 }
             }
 
+            await context.SaveChangesAsync(ct);
             result.IsSuccess = true;
             result.Warnings.Add($"✅ {created} yeni şube oluşturuldu, {updated} güncellendi");
         }
@@ -1251,6 +1252,7 @@ public partial class ValretorMigrationService
 
                         var newPartner = CreateCustomerFromValretor(valretorCustomer, cities, options, generatedCode);
                         context.Set<BusinessPartner>().Add(newPartner);
+                        await context.SaveChangesAsync(ct);
                     }
 
                     result.SuccessCount++;
@@ -1312,6 +1314,8 @@ public partial class ValretorMigrationService
                     }
                 }
             }
+
+            await context.SaveChangesAsync(ct);
 
             // Migration tamamlanınca cari kart cache'ini yeniden doldur
             try

@@ -145,6 +145,7 @@ namespace CYRIVIA.Infrastructure.Services.Migration
                             if (result.Warnings.Count < 200)
                                 result.Warnings.Add($"Ürün bulunamadı: {stockCode}, Satır: {dto.UR_KNUM}");
                             if (options.SkipErrors) { result.SkippedCount++; continue; }
+                            throw new InvalidOperationException($"Ürün bulunamadı: {stockCode}");
                         }
 
                         var lineType = DetermineLineType(dto);

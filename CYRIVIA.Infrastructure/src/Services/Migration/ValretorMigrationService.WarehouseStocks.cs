@@ -92,6 +92,10 @@ public partial class ValretorMigrationService : IValretorMigrationService
                 }
             }
 
+            // A product code may have several rows; its stock is the sum over all of them.
+            movements = movements.GroupBy(m => m.TrimmedStno, StringComparer.OrdinalIgnoreCase)
+                .Select(g => new ValretorStockMovementDto { SH_STNO = g.Key, SH_STADI = g.First().SH_STADI, SH_DEV = g.Sum(m => m.SH_DEV), SH_GIR = g.Sum(m => m.SH_GIR), SH_CIK = g.Sum(m => m.SH_CIK) })
+                .ToList();
             result.TotalRecords = movements.Count;
             if (movements.Count == 0)
             {
@@ -143,8 +147,7 @@ public partial class ValretorMigrationService : IValretorMigrationService
                 .Select(l => l.LotNumber)
                 .ToListAsync(ct);
             // Holds lot numbers already written by this migration, plus those added during this
-            // run, so a repeated code within one run updates or skips instead of inserting a
-            // second lot.
+            // run.
             var existingSet = new HashSet<string>(existingLots, StringComparer.OrdinalIgnoreCase);
 
             foreach (var mov in movements)

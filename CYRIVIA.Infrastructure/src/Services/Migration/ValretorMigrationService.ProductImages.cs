@@ -38,17 +38,17 @@ public partial class ValretorMigrationService : IValretorMigrationService
             if (products.Count == 0) { result.IsSuccess = true; result.Warnings.Add("Görselsiz ürün yok."); result.EndTime = DateTime.Now; return result; }
 
             var images = new[] {
-                (new[]{"GULLAC","GÜLLAC"},"gullac-300-web-e2.jpg",false),
                 (new[]{"GÜLLAC 400","GULLAC 400"},"gullac-web-400-kutu-e2.jpg",false),
                 (new[]{"GÜLLAC 500","GULLAC 500"},"gullac-web-500-e2.jpg",false),
                 (new[]{"GÜLLAC 250 GTS","GULLAC 250 GTS"},"gullac-250-gts-web-e2.jpg",false),
                 (new[]{"GÜLLAC 250","GULLAC 250"},"gullac-250-web-e2.jpg",false),
                 (new[]{"GÜLLAC 100","GULLAC 100"},"valretor-gullac-100-e2.jpg",false),
-                (new[]{"KEMALPASA","KEMALPAŞA","KPASA","KEMAL PASA"},"kpasa-1000-we3b.jpg",false),
+                (new[]{"GULLAC","GÜLLAC"},"gullac-300-web-e2.jpg",false),
                 (new[]{"KEMALPASA 140","KEMALPAŞA 140","KPASA 140"},"kpasa-140-we3b.jpg",false),
+                (new[]{"KEMALPASA","KEMALPAŞA","KPASA","KEMAL PASA"},"kpasa-1000-we3b.jpg",false),
                 (new[]{"PEYNIR TATLI","PEYNİR TATLI"},"kpasa-peynir-1000-web.jpg",false),
-                (new[]{"SEKERPARE","ŞEKERPARE"},"sekerpare-250gr-1.jpg",false),
                 (new[]{"SEKERPARE 405","ŞEKERPARE 405"},"sekerpare-405-art.jpg",false),
+                (new[]{"SEKERPARE","ŞEKERPARE"},"sekerpare-250gr-1.jpg",false),
                 (new[]{"KURU KADAYIF","KURU KADAYIF"},"Kuru-Kadayif-200g.jpg",false),
                 (new[]{"TAZE KADAYIF"},"taze-kadayif-web.jpg",false),
                 (new[]{"TEL KADAYIF 500","TEL 500"},"tel500.jpg",false),
@@ -63,22 +63,22 @@ public partial class ValretorMigrationService : IValretorMigrationService
                 (new[]{"BURMA BAKLAVA"},"burma-baklava.jpg",false),
                 (new[]{"BULBUL","BÜLBÜL"},"bulbul1.jpg",false),
                 (new[]{"KALBURABASTI","KALBURABASTI"},"Valretor-kalburabasti-200-web.jpg",false),
-                (new[]{"BAKLAVALIK YUFKA","BAK BOR YUFKA"},"bak-bor-yufka-800-web-2.jpg",false),
                 (new[]{"BAKLAVALIK YUFKA 500"},"bak-bor-yufka-500-web-2.jpg",false),
+                (new[]{"BAKLAVALIK YUFKA","BAK BOR YUFKA"},"bak-bor-yufka-800-web-2.jpg",false),
                 (new[]{"BOREKLIK","BÖREKLİK","BOREK YUFKA","BÖREK YUFKA"},"Valretor-Boreklikyufka-web-1.jpg",false),
                 (new[]{"TORTILLA"},"Valretor-Boreklikyufka-web-1.jpg",false),
                 (new[]{"LAVAS","LAVAŞ"},"Valretor-Lavas-web-1.jpg",false),
                 (new[]{"CINBABA","CİNBABA","CIN BABA","CİN BABA"},"Valretor-Cinbaba-web.jpg",false),
-                (new[]{"MANTI","MANTI"},"sol-manti1.jpg",false),
                 (new[]{"PASTORIZE MANTI","PASTÖRİZE MANTI"},"sol-pastorize-manti.jpg",false),
+                (new[]{"MANTI","MANTI"},"sol-manti1.jpg",false),
                 (new[]{"ERISTE","ERİŞTE"},"sol-eriste2.jpg",false),
                 (new[]{"TARHANA"},"sol-valretor-tarhana-1.jpg",false),
                 (new[]{"PASTA KAK","PASTA K"},"pasta-k.jpg",false),
                 (new[]{"PASTA SADE"},"pasta-sade.jpg",false),
                 (new[]{"TZK PARMAK","TUZLU PARMAK"},"tzk-parmak.jpg",false),
                 (new[]{"TZK KANDIL","TUZLU KANDIL"},"tzk-kandil.jpg",false),
-                (new[]{"TZK COREK","TUZLU ÇÖREK","COREK HALKA","ÇÖREK HALKA"},"tzk-corekhalka.jpg",false),
                 (new[]{"TZK COREK YILDIZ","ÇÖREK YILDIZ"},"tzk-corekyildiz.jpg",false),
+                (new[]{"TZK COREK","TUZLU ÇÖREK","COREK HALKA","ÇÖREK HALKA"},"tzk-corekhalka.jpg",false),
                 (new[]{"TZK HASHAS","TUZLU HASHAS","TUZLU HAŞHAŞ"},"tzk-hashas.jpg",false),
                 (new[]{"TZK SUSAM AY","TUZLU SUSAM AY"},"tzk-susamay.jpg",false),
                 (new[]{"TZK SUSAM KALP","TUZLU SUSAM KALP"},"tzk-susamkalp.jpg",false),
@@ -110,6 +110,7 @@ public partial class ValretorMigrationService : IValretorMigrationService
                 (new[]{"SUT","SÜT"},"Glass_of_Milk__33657535532_.jpg",false),
                 (new[]{"YOGURT","YOĞURT"},"Joghurt.jpg",false),
                 (new[]{"PEYNIR","PEYNİR"},"Cheese_platter.jpg",false),
+                (new[]{"LIMON TUZU","LİMON TUZU","SITRIK","SİTRİK"},"Citric-acid-3D-balls.png",false),
                 (new[]{"TUZ"},"Rock_salt__halitite___Billianwala_Salt_M.jpg",false),
                 (new[]{"MAYA"},"20100911_232323_Yeast_Live.jpg",false),
                 (new[]{"BAL "},"Runny_hunny.jpg",false),
@@ -127,7 +128,6 @@ public partial class ValretorMigrationService : IValretorMigrationService
                 (new[]{"SIRKE","SİRKE"},"Eguilles_20110828_14.jpg",false),
                 (new[]{"SARIMSAK","SARIMSAK"},"Garlic_bulbs_and_cloves.jpg",false),
                 (new[]{"VANILYA","VANİLYA"},"Vanilla_planifolia__6998639597_.jpg",false),
-                (new[]{"LIMON TUZU","LİMON TUZU","SITRIK","SİTRİK"},"Citric-acid-3D-balls.png",false),
             };
 
             int cnt = 0;
@@ -150,9 +150,9 @@ public partial class ValretorMigrationService : IValretorMigrationService
                         // change which image is matched.
                         var tn = tag.ToUpperInvariant().Replace("İ","I").Replace("Ö","O").Replace("Ü","U").Replace("Ş","S").Replace("Ç","C").Replace("Ğ","G");
                         // Contains is a plain substring test, so short tags match inside longer
-                        // words: "TUZ" also matches "LIMON TUZU", and since the salt entry comes
-                        // before the citric acid entry, that name gets the salt picture. Tags with
-                        // spaces, such as " UN " and "BAL ", exist to narrow this.
+                        // words: "TUZ" also matches "LIMON TUZU", so the citric acid entry comes
+                        // before the salt entry. Tags with spaces, such as " UN " and "BAL ",
+                        // exist to narrow this.
                         if (nm.Contains(tn))
                         {
                             // The stored ImageUrl is this absolute local path, not a relative
@@ -166,9 +166,9 @@ public partial class ValretorMigrationService : IValretorMigrationService
                         }
                     }
                     // The first entry that yields an existing file wins. Table order is therefore
-                    // the matching priority: "GULLAC" comes before "GULLAC 400", so a name like
-                    // "GULLAC 400" takes gullac-300-web-e2.jpg whenever that file exists, and the
-                    // same holds for "KEMALPASA" before "KEMALPASA 140".
+                    // the matching priority: "GULLAC 400" comes before "GULLAC", so a name like
+                    // "GULLAC 400" takes gullac-web-400-kutu-e2.jpg whenever that file exists, and
+                    // the same holds for "KEMALPASA 140" before "KEMALPASA".
                     if (url != null) break;
                 }
                 if (url != null)

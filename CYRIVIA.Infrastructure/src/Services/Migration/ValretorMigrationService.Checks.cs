@@ -284,6 +284,7 @@ public partial class ValretorMigrationService
                         // amount and dates from the source are not rewritten. A row whose status
                         // is unchanged counts as skipped, not success.
                         var updatedStatus = MapCheckSonuc(rec.TrimmedSonuc);
+                        if (updatedStatus == CheckStatus.Ciro && rec.ACK_VRK_CHNO.Trim().StartsWith("101")) updatedStatus = CheckStatus.IN_PORTFOLIO;
                         // Vade +7 gün geçmişse Portföyde → Tahsil Edildi
                         if (updatedStatus == CheckStatus.IN_PORTFOLIO && existing.DueDate < DateTime.Today.AddDays(-7))
                         {
@@ -411,7 +412,8 @@ public partial class ValretorMigrationService
                         // Eğer VRK_CHNO "101" ile başlıyorsa bu kayıt ciro değil, tahsile yazılmış demektir.
                         if (vrkCodeTrimmed.StartsWith("101"))
                         {
-                            check.Status = CheckStatus.IN_PORTFOLIO;
+                            status = CheckStatus.IN_PORTFOLIO;
+                            check.Status = status;
                             check.IsEndorsed = false;
 
                             var endDate = rec.ACK_VRK_TAR.Trim();
@@ -457,8 +459,8 @@ public partial class ValretorMigrationService
                     var nowToday = DateTime.Today;
                     var tahsilEdildiThreshold = nowToday.AddDays(-7);
 
-                    // The promotion uses the local status variable, which is still Portfoyde only
-                    // for rows that were not reclassified from Ciro.
+                    // The promotion uses the local status variable, which is also Portfoyde for
+                    // rows reclassified from Ciro.
                     if (status == CheckStatus.IN_PORTFOLIO && dueDate < tahsilEdildiThreshold)
                     {
                         status = CheckStatus.COLLECTED;

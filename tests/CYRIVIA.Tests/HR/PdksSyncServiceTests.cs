@@ -57,6 +57,25 @@ public class PdksSyncServiceTests
         Assert.Equal(new DateTime(2026, 12, 1, 6, 0, 0), day.CheckOutDateTime);
     }
 
+    [Fact]
+    public async Task ProcessAttendance_day_shift_check_in_next_morning_opens_the_next_day()
+    {
+        await using var db = await TestDatabase.CreateAsync();
+        var employeeId = await EslenmisPersonelVeLoglarAsync(db, null,
+            new DateTime(2026, 11, 3, 7, 25, 0), new DateTime(2026, 11, 3, 15, 35, 0),
+            new DateTime(2026, 11, 4, 7, 25, 0), new DateTime(2026, 11, 4, 15, 35, 0));
+
+        var service = db.Services.CreateScope().ServiceProvider.GetRequiredService<PdksSyncService>();
+        await service.ProcessAttendanceAsync(2026, 11);
+
+        await using var check = await db.Factory.CreateDbContextAsync();
+        var worked = await check.AttendanceRecords.Where(a => a.EmployeeId == employeeId && a.CheckInDateTime != null)
+            .OrderBy(a => a.Date).Select(a => new { a.CheckInDateTime, a.CheckOutDateTime }).ToListAsync();
+        Assert.Equal(new DateTime?[] { new DateTime(2026, 11, 3, 7, 25, 0), new DateTime(2026, 11, 3, 15, 35, 0), new DateTime(2026, 11, 4, 7, 25, 0), new DateTime(2026, 11, 4, 15, 35, 0) },
+            worked.SelectMany(a => new[] { a.CheckInDateTime, a.CheckOutDateTime }));
+        Assert.Empty(await check.Overtimes.ToListAsync());
+    }
+
     // PDKS kaydı 1234'e eşlenmiş bir personel ve cihazdan alınmış geçiş logları.
     private static async Task<int> EslenmisPersonelVeLoglarAsync(TestDatabase db, Department? department, params DateTime[] logs)
     {

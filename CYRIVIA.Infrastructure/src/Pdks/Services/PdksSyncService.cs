@@ -590,6 +590,16 @@ public class PdksSyncService
 
             if (logs.Count == 0) continue;
 
+            // Punches are split into sessions and each session is dated as on the PDKS grid, so a
+            // night shift's exit next morning stays with its entry, while a day shift's check-in
+            // the next morning opens the next day instead of closing this one.
+            var sessionDays = new Dictionary<long, DateOnly>();
+            foreach (var session in PdksAttendanceCalculator.GroupLogsIntoSessions(
+                         logs.Select(l => new PdksAttendanceLog { Id = l.Id, EventTime = l.LogDateTime }).ToList()))
+                foreach (var sessionLog in session)
+                    sessionDays[sessionLog.Id] = _calculator.AssignSessionToDay(session,
+                        mapping.Employee!.DepartmentId > 0 ? PdksEmployeeType.WhiteCollar : PdksEmployeeType.BlueCollar);
+
             var shiftAssignment = await cyriviaDb.ShiftAssignments
                 .Include(sa => sa.ShiftDefinition)
                 .Where(sa => sa.EmployeeId == employeeId &&
@@ -631,13 +641,8 @@ public class PdksSyncService
                 // Pazar mı?
                 bool isSunday = currentDate.DayOfWeek == DayOfWeek.Sunday;
 
-                // Bu gün için log'ları al (gece vardiyası dahil bir sonraki güne taşanları da bul)
-                var dayStart = date.ToDateTime(TimeOnly.MinValue).AddHours(-3); // Önceki gün 21:00
-                var dayEnd = date.AddDays(1).ToDateTime(TimeOnly.MinValue).AddHours(8); // Ertesi gün 08:00
-
-                // The window is half-open: a punch at exactly 08:00 the next morning is excluded,
-                // and one at 21:00 the previous evening is included.
-                var dayLogs = logs.Where(l => l.LogDateTime >= dayStart && l.LogDateTime < dayEnd).ToList();
+                // Bu gün için log'ları al: bu güne atanmış oturumlar (gece vardiyasının ertesi sabaha taşan çıkışı dahil)
+                var dayLogs = logs.Where(l => sessionDays[l.Id] == date).ToList();
 
                 // Approved leave takes precedence over holiday or Sunday when there are no
                 // punches. Only with punches does the day become a worked record.

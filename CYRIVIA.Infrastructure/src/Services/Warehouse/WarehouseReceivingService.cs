@@ -133,6 +133,12 @@ public class WarehouseReceivingService : IWarehouseReceivingService
             // Location suggestion uses the produced quantity and falls back to the planned
             // quantity when nothing has been recorded as produced.
             var suggestedLocation = await SuggestLocationInternalAsync(context, targetWarehouseId, batch.ProductId, batch.ProducedQuantity ?? batch.PlannedQuantity, cancellationToken);
+            // The number is read and the handoff saved inside one transaction that holds the
+            // handoff number lock on PostgreSQL, so a concurrent handoff from any client reads the
+            // day's last number only after this one is stored.
+            await using var numaraIslemi = await context.Database.BeginTransactionAsync(cancellationToken);
+            if (context.Database.IsNpgsql())
+                await context.Database.ExecuteSqlInterpolatedAsync($"SELECT pg_advisory_xact_lock({DevirNumarasiKilidi})", cancellationToken);
             var handoffNumber = await GenerateHandoffNumberAsync(cancellationToken);
 
             // Birim maliyet partinin çıktı lotundan taşınır
@@ -165,6 +171,7 @@ public class WarehouseReceivingService : IWarehouseReceivingService
                 $"Üretimden teslim kaydı oluşturuldu: {handoffNumber} — parti {batch.BatchNumber}, {UrunEtiketi(batch.Product)}, {handoff.ProducedQuantity:N2} {batch.Unit?.UnitCode}, hedef depo {warehouse.WarehouseName}",
                 handoffNumber);
             await context.SaveChangesAsync(cancellationToken);
+            await numaraIslemi.CommitAsync(cancellationToken);
 
             var created = await context.Set<ProductionWarehouseHandoff>()
                 .Include(h => h.Product)
@@ -225,6 +232,12 @@ public class WarehouseReceivingService : IWarehouseReceivingService
                 return Result<HandoffDto>.Failure($"Hedef depo bulunamadı: {targetWarehouseId}");
 
             var suggestedLocation = await SuggestLocationInternalAsync(context, targetWarehouseId, line.TargetProductId, (decimal)line.ActualQuantity, cancellationToken);
+            // The number is read and the handoff saved inside one transaction that holds the
+            // handoff number lock on PostgreSQL, so a concurrent handoff from any client reads the
+            // day's last number only after this one is stored.
+            await using var numaraIslemi = await context.Database.BeginTransactionAsync(cancellationToken);
+            if (context.Database.IsNpgsql())
+                await context.Database.ExecuteSqlInterpolatedAsync($"SELECT pg_advisory_xact_lock({DevirNumarasiKilidi})", cancellationToken);
             var handoffNumber = await GenerateHandoffNumberAsync(cancellationToken);
 
             // Packaging handoffs set no UnitCost and no ProductionBatchId. Confirmation deducts
@@ -256,6 +269,7 @@ public class WarehouseReceivingService : IWarehouseReceivingService
                 $"Paketlemeden teslim kaydı oluşturuldu: {handoffNumber} — emir {line.PackagingOrder.OrderNumber}, {UrunEtiketi(line.TargetProduct)}, {line.ActualQuantity:N2} {line.Unit?.UnitCode}, hedef depo {warehouse.WarehouseName}",
                 handoffNumber);
             await context.SaveChangesAsync(cancellationToken);
+            await numaraIslemi.CommitAsync(cancellationToken);
 
             var created = await context.Set<ProductionWarehouseHandoff>()
                 .Include(h => h.Product)
@@ -942,7 +956,8 @@ public class WarehouseReceivingService : IWarehouseReceivingService
     /// </summary>
     public async Task<string> GenerateHandoffNumberAsync(CancellationToken cancellationToken = default)
     {
-        // Eşzamanlı iki çağrının aynı sıra numarasını üretmesini engeller
+        // Bu süreçteki okumaları sıraya sokar; iki kaydın aynı numarayı almasını PostgreSQL'de
+        // çağıranın kayda dek tuttuğu devir numarası kilidi engeller.
         await _numberGeneratorLock.WaitAsync(cancellationToken);
         try
         {
@@ -1224,8 +1239,11 @@ public class WarehouseReceivingService : IWarehouseReceivingService
 
     #region Teslim Numarası Üretimi
 
-    /// <summary>Aynı anda iki teslim kaydının aynı sıra numarasını üretmesini engelleyen tek geçişli kilit.</summary>
+    /// <summary>Bu süreçte numara okumalarını sıraya sokan tek geçişli kilit.</summary>
     private static readonly SemaphoreSlim _numberGeneratorLock = new(1, 1);
+
+    /// <summary>Devir numarası okuma ile teslim kaydı arasında tutulan pg_advisory_xact_lock anahtarı.</summary>
+    private const long DevirNumarasiKilidi = 16964;
 
     #endregion
 }

@@ -499,6 +499,8 @@ public class SalesServicesTests
             Details = { new CreateSalesInvoiceDetailDto { DeliveryNoteDetailId = satirId, ProductId = t.UrunA, UnitId = t.BirimId, Quantity = 11m, UnitPrice = 40m, TaxRate = 10m } },
         });
         Assert.False(fazla.IsSuccess);
+        // Liste yüklenemezse (burada iptal) boş sayfa değil hata döner.
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => invoices.GetInvoicesAsync(new InvoiceFilterDto(), new CancellationToken(true)));
     }
 
     [Fact]

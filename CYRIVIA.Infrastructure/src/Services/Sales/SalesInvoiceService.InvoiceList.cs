@@ -156,9 +156,9 @@ public partial class SalesInvoiceService : ISalesInvoiceService
         }
         catch (Exception)
         {
-            // Any failure, including cancellation, yields an empty page with zero total instead of
-            // an exception, so callers cannot tell an error from no matches.
-            return new PagedResult<SalesInvoiceDto>(new List<SalesInvoiceDto>(), 0, filter.PageNumber, filter.PageSize);
+            // Any failure, including cancellation, reaches the caller, which shows it as an error
+            // rather than as an empty list.
+            throw;
         }
     }
 }

@@ -8851,7 +8851,8 @@ ALTER TABLE "Document"."Documents" ADD CONSTRAINT "FK_Documents_DocumentVersions
 
 -- İlk kurulum: ADMIN rolü ve ilk kullanıcı
 -- Kullanıcı admin, ilk parola admin123 (README; Kullanıcılar ekranında değiştirilir). Parola
--- CYRIVIA.Shared.Security.PasswordHasher'ın biçiminde: UTF-8 baytlarının SHA-256 özeti, Base64.
+-- CYRIVIA.Shared.Security.PasswordHasher'ın eski, tuzsuz biçiminde (Verify onu da kabul eder): UTF-8
+-- baytlarının SHA-256 özeti, Base64.
 -- İzinler burada yok: program her açılışta (PermissionSeedService) ADMIN'e hepsini verir.
 INSERT INTO "System"."Roles" ("RoleCode", "RoleName", "RoleDescription", "RoleLevel", "IsSystemRole", "CreatedDate", "IsActive", "IsDeleted")
 VALUES ('ADMIN', 'Sistem Yoneticisi', 'Tam yetkili sistem yoneticisi', 100, TRUE, timezone('utc', now()), TRUE, FALSE);

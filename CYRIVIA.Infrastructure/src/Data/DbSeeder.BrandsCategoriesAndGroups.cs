@@ -186,15 +186,12 @@ public partial class DbSeeder
     }
 
     /// <summary>
-    /// Returns the Base64 SHA-256 digest of the UTF-8 bytes. The same password always yields the
-    /// same 44-character string, since 32 bytes encode to 44 Base64 characters.
+    /// Returns the salted hash that login verifies (CYRIVIA.Shared.Security.PasswordHasher); the
+    /// same password yields a different string each time.
     /// </summary>
     private static string HashPassword(string password)
     {
-        // The hasher is disposed when the method returns.
-        using var sha256 = System.Security.Cryptography.SHA256.Create();
-        var bytes = sha256.ComputeHash(System.Text.Encoding.UTF8.GetBytes(password));
-        return Convert.ToBase64String(bytes);
+        return CYRIVIA.Shared.Security.PasswordHasher.Hash(password);
     }
 
     private async Task SeedAccountingGroupsAsync()

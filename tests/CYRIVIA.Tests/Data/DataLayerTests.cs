@@ -1,6 +1,7 @@
 using CYRIVIA.Domain.Entities.MDM;
 using CYRIVIA.Domain.Entities.System;
 using CYRIVIA.Infrastructure.Data;
+using CYRIVIA.Shared.Security;
 using CYRIVIA.Tests.Support;
 using Microsoft.EntityFrameworkCore;
 using Xunit;
@@ -68,5 +69,15 @@ public class DataLayerRulesTests
         Assert.Equal(1, await CyriviaDbContext.NextSequenceBaseAsync(ctx, "OrderSeq"));
         Assert.Equal(2, await CyriviaDbContext.NextSequenceBaseAsync(ctx, "OrderSeq"));
         Assert.Equal(1, await CyriviaDbContext.NextSequenceBaseAsync(ctx, "OtherSeq"));
+    }
+
+    // Equal passwords get different hashes; the login's Verify reads the salted form.
+    [Fact]
+    public void PasswordHasher_SaltsEachHash_AndVerifiesIt()
+    {
+        var hash = PasswordHasher.Hash("gizli1");
+        Assert.NotEqual(hash, PasswordHasher.Hash("gizli1"));
+        Assert.True(PasswordHasher.Verify("gizli1", hash));
+        Assert.False(PasswordHasher.Verify("gizli2", hash));
     }
 }

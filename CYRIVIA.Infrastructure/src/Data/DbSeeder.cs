@@ -228,7 +228,8 @@ namespace CYRIVIA.Infrastructure.Data
 
             Console.WriteLine($"[SEEDER] Admin user found: {adminUser != null}");
 
-            // Always reset admin password to ensure login works
+            // The default password goes only to a new admin or one without a password; a changed
+            // password and a lockout stay as they are.
             var expectedHash = HashPassword("admin123");
             Console.WriteLine("[SEEDER] Expected admin password hash computed");
             if (adminUser == null)
@@ -265,9 +266,9 @@ namespace CYRIVIA.Infrastructure.Data
                 await _context.SaveChangesAsync();
                 Console.WriteLine("[SEEDER] Admin role assigned to user");
             }
-            else
+            else if (string.IsNullOrEmpty(adminUser.PasswordHash))
             {
-                // FORCE update password hash on every startup
+                // An admin without a password could not log in at all
                 Console.WriteLine("[SEEDER] Existing admin user found.");
                 Console.WriteLine("[SEEDER] Resetting password to default...");
                 adminUser.PasswordHash = expectedHash;

@@ -113,8 +113,7 @@ public partial class ValretorMigrationService : Application.Interfaces.Migration
             var existingUsernames = (await context.Set<User>()
                 .Select(u => u.Username).ToListAsync(ct)).ToHashSet(StringComparer.OrdinalIgnoreCase);
 
-            using var sha256 = System.Security.Cryptography.SHA256.Create();
-            var defaultPasswordHash = Convert.ToBase64String(sha256.ComputeHash(System.Text.Encoding.UTF8.GetBytes("Valretor2025!")));
+            const string defaultPassword = "Valretor2025!";
 
             int processedCount = 0;
             int adminCount = 0, temsilciCount = 0, depoCount = 0;
@@ -151,7 +150,7 @@ public partial class ValretorMigrationService : Application.Interfaces.Migration
                     var user = new User
                     {
                         Username = username,
-                        PasswordHash = defaultPasswordHash,
+                        PasswordHash = CYRIVIA.Shared.Security.PasswordHasher.Hash(defaultPassword),
                         Email = username.ToLowerInvariant().Replace(" ", "") + "@valretor.local",
                         FirstName = firstName,
                         LastName = lastName,

@@ -249,4 +249,29 @@ public class MasterDataScreenTests
         var not = await oku.SupplierNotes.SingleAsync();
         Assert.Equal(("Yeni liste", (int?)7, olusturma), (not.Content, not.CreatedBy, not.CreatedDate));
     }
+
+    [Fact]
+    public async Task Price_list_line_without_its_own_tax_shows_the_products_tax()
+    {
+        await using var db = await MasaustuAsync();
+        var t = await UrunVerisiAsync(db);
+        int listeId;
+        await using (var ctx = await db.Factory.CreateDbContextAsync())
+        {
+            var kdv = new Tax { TaxCode = "KDV10", TaxName = "KDV %10", Rate = 10 };
+            ctx.Add(kdv);
+            await ctx.SaveChangesAsync();
+            (await ctx.Products.SingleAsync(p => p.Id == t.Urun)).TaxId = kdv.Id;
+            var liste = new PriceList { Code = "L1", Name = "Liste", CurrencyId = t.Para, EffectiveDate = DateTime.Today };
+            liste.Items.Add(new PriceListItem { ProductId = t.Urun, UnitPrice = 100 });
+            ctx.Add(liste);
+            await ctx.SaveChangesAsync();
+            listeId = liste.Id;
+        }
+
+        var vm = new PriceListDetailViewModel(db.Factory);
+        await vm.InitializeAsync(listeId);
+        var kalem = Assert.Single(vm.Items);
+        Assert.Equal((10m, 10m), (kalem.TaxRate, kalem.KdvTutar));
+    }
 }

@@ -119,6 +119,7 @@ public partial class EditProductViewModel : PageViewModel
                 .AsNoTracking()
                 .Include(i => i.PriceList).ThenInclude(pl => pl!.CustomerOwner)
                 .Include(i => i.Tax)
+                .Include(i => i.Product).ThenInclude(p => p!.Tax)
                 .Include(i => i.Currency)
                 .Where(i => i.ProductId == productId && i.IsActive && !i.IsDeleted
                     && i.PriceList!.IsActive && !i.PriceList.IsDeleted)

@@ -48,7 +48,7 @@ public partial class PriceListDetailViewModel : PageViewModel
             ClearError();
             await using var context = await _contextFactory.CreateDbContextAsync();
             var items = await context.PriceListItems.AsNoTracking()
-                .Include(i => i.Product).Include(i => i.Tax)
+                .Include(i => i.Product).ThenInclude(p => p!.Tax).Include(i => i.Tax)
                 .Where(i => i.PriceListId == PriceList.Id && !i.IsDeleted)
                 .OrderBy(i => i.Product!.ProductCode)
                 .ToListAsync();

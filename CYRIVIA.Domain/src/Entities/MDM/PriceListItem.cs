@@ -72,7 +72,7 @@ public class PriceListItem : BaseEntity
     /// KDV orani navigation.
     /// </summary>
     [NotMapped]
-    public decimal TaxRate => Tax?.Rate ?? 0;
+    public decimal TaxRate => Tax?.Rate ?? Product?.Tax?.Rate ?? 0;
 
     // Navigation properties
     public virtual PriceList? PriceList { get; set; }
@@ -85,8 +85,8 @@ public class PriceListItem : BaseEntity
     /// </summary>
     public virtual Currency? Currency { get; set; }
     /// <summary>
-    /// Without a loaded Tax, TaxRate is 0, so KdvTutar comes out as 0 as well; for example
-    /// UnitPrice 100 with Rate 18 gives 18.00.
+    /// Without a loaded Tax, TaxRate falls back to the loaded Product's Tax, and without either it
+    /// is 0, as is KdvTutar; for example UnitPrice 100 with Rate 18 gives 18.00.
     /// </summary>
     public virtual Tax? Tax { get; set; }
     /// <summary>

@@ -46,7 +46,8 @@ namespace CYRIVIA.Infrastructure.Migrations
                 nullable: true);
 
             // Each table below is created inside an IF NOT EXISTS block, so a database that
-            // already has the table keeps it and its data unchanged. Here the check matches on
+            // already has the table keeps it and its data unchanged; a table created here gets a
+            // CreatedBy property naming this migration, which Down reads. Here the check matches on
             // table name only, so a CashRegisters table in any schema skips creation of the dbo
             // one.
             migrationBuilder.Sql(@"
@@ -72,6 +73,7 @@ namespace CYRIVIA.Infrastructure.Migrations
                         CONSTRAINT [FK_CashRegisters_Currencies_CurrencyId] FOREIGN KEY ([CurrencyId]) REFERENCES [MDM].[Currencies]([Id])
                     );
                     CREATE INDEX [IX_CashRegisters_CurrencyId] ON [dbo].[CashRegisters]([CurrencyId]);
+                    EXEC sys.sp_addextendedproperty @name = N'CreatedBy', @value = N'20260304161023_AddBusinessPartnerMobileRegionSpecial', @level0type = N'SCHEMA', @level0name = N'dbo', @level1type = N'TABLE', @level1name = N'CashRegisters';
                 END
             ");
 
@@ -109,6 +111,7 @@ namespace CYRIVIA.Infrastructure.Migrations
                     CREATE INDEX [IX_CashTransactions_CashRegisterId] ON [dbo].[CashTransactions]([CashRegisterId]);
                     CREATE INDEX [IX_CashTransactions_CustomerId] ON [dbo].[CashTransactions]([CustomerId]);
                     CREATE INDEX [IX_CashTransactions_SupplierId] ON [dbo].[CashTransactions]([SupplierId]);
+                    EXEC sys.sp_addextendedproperty @name = N'CreatedBy', @value = N'20260304161023_AddBusinessPartnerMobileRegionSpecial', @level0type = N'SCHEMA', @level0name = N'dbo', @level1type = N'TABLE', @level1name = N'CashTransactions';
                 END
             ");
 
@@ -140,6 +143,7 @@ namespace CYRIVIA.Infrastructure.Migrations
                     CREATE INDEX [IX_InternalMessages_CreatedDate] ON [Communication].[InternalMessages]([CreatedDate]);
                     CREATE INDEX [IX_InternalMessages_ParentMessageId] ON [Communication].[InternalMessages]([ParentMessageId]);
                     CREATE INDEX [IX_InternalMessages_SenderId] ON [Communication].[InternalMessages]([SenderId]);
+                    EXEC sys.sp_addextendedproperty @name = N'CreatedBy', @value = N'20260304161023_AddBusinessPartnerMobileRegionSpecial', @level0type = N'SCHEMA', @level0name = N'Communication', @level1type = N'TABLE', @level1name = N'InternalMessages';
                 END
             ");
 
@@ -167,6 +171,7 @@ namespace CYRIVIA.Infrastructure.Migrations
                     );
                     CREATE INDEX [IX_InternalMessageRecipients_MessageId] ON [Communication].[InternalMessageRecipients]([MessageId]);
                     CREATE INDEX [IX_InternalMessageRecipients_RecipientUserId_IsRead] ON [Communication].[InternalMessageRecipients]([RecipientUserId], [IsRead]);
+                    EXEC sys.sp_addextendedproperty @name = N'CreatedBy', @value = N'20260304161023_AddBusinessPartnerMobileRegionSpecial', @level0type = N'SCHEMA', @level0name = N'Communication', @level1type = N'TABLE', @level1name = N'InternalMessageRecipients';
                 END
             ");
 
@@ -207,6 +212,7 @@ namespace CYRIVIA.Infrastructure.Migrations
                         [IsDeleted] bit NOT NULL,
                         CONSTRAINT [PK_PaymentReceipts] PRIMARY KEY ([Id])
                     );
+                    EXEC sys.sp_addextendedproperty @name = N'CreatedBy', @value = N'20260304161023_AddBusinessPartnerMobileRegionSpecial', @level0type = N'SCHEMA', @level0name = N'dbo', @level1type = N'TABLE', @level1name = N'PaymentReceipts';
                 END
             ");
 
@@ -240,6 +246,7 @@ namespace CYRIVIA.Infrastructure.Migrations
                         [IsDeleted] bit NOT NULL,
                         CONSTRAINT [PK_Transfers] PRIMARY KEY ([Id])
                     );
+                    EXEC sys.sp_addextendedproperty @name = N'CreatedBy', @value = N'20260304161023_AddBusinessPartnerMobileRegionSpecial', @level0type = N'SCHEMA', @level0name = N'dbo', @level1type = N'TABLE', @level1name = N'Transfers';
                 END
             ");
 
@@ -274,6 +281,7 @@ namespace CYRIVIA.Infrastructure.Migrations
                     CREATE INDEX [IX_UserTasks_AssignedById] ON [Communication].[UserTasks]([AssignedById]);
                     CREATE INDEX [IX_UserTasks_AssignedToId] ON [Communication].[UserTasks]([AssignedToId]);
                     CREATE INDEX [IX_UserTasks_Status_DueDate] ON [Communication].[UserTasks]([Status], [DueDate]);
+                    EXEC sys.sp_addextendedproperty @name = N'CreatedBy', @value = N'20260304161023_AddBusinessPartnerMobileRegionSpecial', @level0type = N'SCHEMA', @level0name = N'Communication', @level1type = N'TABLE', @level1name = N'UserTasks';
                 END
             ");
         }
@@ -286,35 +294,26 @@ namespace CYRIVIA.Infrastructure.Migrations
             // InternalMessages, because dropping a referenced table while a foreign key still
             // points at it fails. Moving a drop earlier than its dependents would break this
             // rollback.
-            migrationBuilder.DropTable(
-                name: "CashTransactions",
-                schema: "dbo");
-
-            migrationBuilder.DropTable(
-                name: "InternalMessageRecipients",
-                schema: "Communication");
-
-            migrationBuilder.DropTable(
-                name: "PaymentReceipts",
-                schema: "dbo");
-
-            migrationBuilder.DropTable(
-                name: "Transfers",
-                schema: "dbo");
-
-            migrationBuilder.DropTable(
-                name: "UserTasks",
-                schema: "Communication");
-
+            // A table is dropped only if Up created it (its CreatedBy property names this
+            // migration); a table that was there before Up ran keeps its data.
             // InternalMessages is dropped only after its recipients. Its self-referencing key is
             // removed along with the table itself.
-            migrationBuilder.DropTable(
-                name: "InternalMessages",
-                schema: "Communication");
-
-            migrationBuilder.DropTable(
-                name: "CashRegisters",
-                schema: "dbo");
+            migrationBuilder.Sql(@"
+                IF EXISTS (SELECT 1 FROM sys.extended_properties WHERE major_id = OBJECT_ID(N'[dbo].[CashTransactions]') AND minor_id = 0 AND name = N'CreatedBy' AND CAST(value AS nvarchar(128)) = N'20260304161023_AddBusinessPartnerMobileRegionSpecial')
+                    DROP TABLE [dbo].[CashTransactions];
+                IF EXISTS (SELECT 1 FROM sys.extended_properties WHERE major_id = OBJECT_ID(N'[Communication].[InternalMessageRecipients]') AND minor_id = 0 AND name = N'CreatedBy' AND CAST(value AS nvarchar(128)) = N'20260304161023_AddBusinessPartnerMobileRegionSpecial')
+                    DROP TABLE [Communication].[InternalMessageRecipients];
+                IF EXISTS (SELECT 1 FROM sys.extended_properties WHERE major_id = OBJECT_ID(N'[dbo].[PaymentReceipts]') AND minor_id = 0 AND name = N'CreatedBy' AND CAST(value AS nvarchar(128)) = N'20260304161023_AddBusinessPartnerMobileRegionSpecial')
+                    DROP TABLE [dbo].[PaymentReceipts];
+                IF EXISTS (SELECT 1 FROM sys.extended_properties WHERE major_id = OBJECT_ID(N'[dbo].[Transfers]') AND minor_id = 0 AND name = N'CreatedBy' AND CAST(value AS nvarchar(128)) = N'20260304161023_AddBusinessPartnerMobileRegionSpecial')
+                    DROP TABLE [dbo].[Transfers];
+                IF EXISTS (SELECT 1 FROM sys.extended_properties WHERE major_id = OBJECT_ID(N'[Communication].[UserTasks]') AND minor_id = 0 AND name = N'CreatedBy' AND CAST(value AS nvarchar(128)) = N'20260304161023_AddBusinessPartnerMobileRegionSpecial')
+                    DROP TABLE [Communication].[UserTasks];
+                IF EXISTS (SELECT 1 FROM sys.extended_properties WHERE major_id = OBJECT_ID(N'[Communication].[InternalMessages]') AND minor_id = 0 AND name = N'CreatedBy' AND CAST(value AS nvarchar(128)) = N'20260304161023_AddBusinessPartnerMobileRegionSpecial')
+                    DROP TABLE [Communication].[InternalMessages];
+                IF EXISTS (SELECT 1 FROM sys.extended_properties WHERE major_id = OBJECT_ID(N'[dbo].[CashRegisters]') AND minor_id = 0 AND name = N'CreatedBy' AND CAST(value AS nvarchar(128)) = N'20260304161023_AddBusinessPartnerMobileRegionSpecial')
+                    DROP TABLE [dbo].[CashRegisters];
+            ");
 
             // Dropping these columns discards any data stored in them. Unlike the table creation
             // in Up, the drops here are unconditional.

@@ -198,9 +198,7 @@ public partial class ValretorMigrationService : IValretorMigrationService
                     {
                         if (options.UpdateExisting)
                         {
-                            // This looks up the lot by number alone, not by SourceType. If the lot
-                            // is still unsaved from earlier in this run, the database query does
-                            // not find it and nothing is counted.
+                            // This looks up the lot by number alone, not by SourceType.
                             var existing = await context.Set<InventoryLot>()
                                 .FirstOrDefaultAsync(l => l.LotNumber == lotNumber, ct);
                             if (existing != null)

@@ -79,6 +79,29 @@ public class MigrationTests
     }
 
     [Fact]
+    public async Task Weight_conversion_refresh_keeps_existing_conversions_when_the_legacy_read_fails()
+    {
+        await using var db = await CreateAsync();
+        await using (var ctx = await db.Factory.CreateDbContextAsync())
+        {
+            var unit = new Unit { UnitCode = "AD", UnitName = "Adet" };
+            var product = new Product
+            {
+                ProductCode = "U-A", ProductName = "Ürün A", BaseUnit = unit, Category = new ProductCategory { CategoryCode = "K1", CategoryName = "Kuru Gıda" },
+                Brand = new Brand { BrandCode = "M1", BrandName = "Marka" }, Currency = new Currency { CurrencyCode = "TRY", CurrencyName = "Türk Lirası" }
+            };
+            ctx.Add(new ProductUnitConversion { Product = product, FromUnit = unit, ToUnit = unit, ConversionFactor = 12 });
+            await ctx.SaveChangesAsync();
+        }
+
+        var result = await Service(db).RefreshWeightConversionsAsync(Unreachable);
+
+        Assert.False(result.IsSuccess);
+        await using var check = await db.Factory.CreateDbContextAsync();
+        Assert.Equal(1, await check.Set<ProductUnitConversion>().CountAsync());
+    }
+
+    [Fact]
     public async Task Current_account_balances_are_recalculated_from_the_migrated_movements()
     {
         await using var db = await CreateAsync();

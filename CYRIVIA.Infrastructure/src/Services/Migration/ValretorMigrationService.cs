@@ -406,6 +406,9 @@ public partial class ValretorMigrationService : IValretorMigrationService
             });
 
             await using var context = await _contextFactory.CreateDbContextAsync(ct);
+            // The delete and the rebuild share one transaction, so a failed fetch or save leaves
+            // the existing conversions in place.
+            await using var transaction = await context.Database.BeginTransactionAsync(ct);
 
             // 1. Remove ALL existing ProductUnitConversion records
             var deletedCount = await context.ProductUnitConversions.ExecuteDeleteAsync(ct);
@@ -542,6 +545,7 @@ public partial class ValretorMigrationService : IValretorMigrationService
             }
 
             await context.SaveChangesAsync(ct);
+            await transaction.CommitAsync(ct);
 
             result.IsSuccess = true;
             // Insert(0) and Insert(1) put these totals ahead of the deleted-count warning added

@@ -101,6 +101,7 @@ namespace CYRIVIA.Infrastructure.Services.Migration
                 var batchLookup = new Dictionary<int, ProductionBatch>(); // emir → batch
 
                 int lineNumberCounter = 0;
+                int savedSuccessCount = 0;
                 foreach (var dto in sourceList)
                 {
                     try
@@ -133,6 +134,7 @@ namespace CYRIVIA.Infrastructure.Services.Migration
                             if (result.Warnings.Count < 200)
                                 result.Warnings.Add($"Emir bulunamadı (Üretim/Paketleme): {sourceDocNumber}");
                             if (options.SkipErrors) { result.SkippedCount++; continue; }
+                            throw new InvalidOperationException($"Emir bulunamadı: {sourceDocNumber}");
                         }
 
                         var stockCode = dto.UR_STNO.Trim();
@@ -464,10 +466,14 @@ namespace CYRIVIA.Infrastructure.Services.Migration
                                 result.Errors.Add($"Satır batch kayıt hatası: {batchInnerMsg}");
                                 // After a failed batch save, the tracker is cleared so the next
                                 // batch does not retry the same rejected entities. Everything
-                                // added since the previous successful save is dropped and is still
-                                // counted as success.
+                                // added since the previous successful save is dropped and is
+                                // counted as failed.
+                                var unsaved = result.SuccessCount - savedSuccessCount;
+                                result.SuccessCount -= unsaved;
+                                result.FailedCount += unsaved;
                                 context.ChangeTracker.Clear();
                             }
+                            savedSuccessCount = result.SuccessCount;
                         }
                     }
                     catch (Exception recordEx)
@@ -484,14 +490,16 @@ namespace CYRIVIA.Infrastructure.Services.Migration
                 }
 
                 // The final save writes the remainder left after the last multiple of BatchSize. A
-                // failure here is logged as an error, but IsSuccess is still set to true.
+                // failure here is logged as an error and its unsaved records count as failed.
                 try { await context.SaveChangesAsync(ct); }
                 catch (Exception finalEx)
                 {
                     var finalInnerMsg = finalEx.InnerException?.Message ?? finalEx.Message;
                     result.Errors.Add($"Son batch kayıt hatası: {finalInnerMsg}");
+                    result.FailedCount += result.SuccessCount - savedSuccessCount;
+                    result.SuccessCount = savedSuccessCount;
                 }
-                result.IsSuccess = true;
+                result.IsSuccess = result.FailedCount == 0 || options.SkipErrors;
             }
             catch (Exception ex)
             {

@@ -443,21 +443,17 @@ public partial class ValretorMigrationService : IValretorMigrationService
                     if (options.MigrateSalesDocuments)
                     {
                         // Delivery notes and invoices are keyed by the order's SourceID plus ":OD"
-                        // or ":ID". A record left by an earlier run is removed here so the new
-                        // document can take its number. The removal is only applied by the
-                        // SaveChangesAsync below.
+                        // or ":ID". A record left by an earlier run is only counted here and
+                        // kept: this run creates no delivery note or invoice to take its place.
                         var odKey = $"{settings.FirmaAdi}:{header.QueryId}:OD";
                         var existingOd = await context.DeliveryNotes.FirstOrDefaultAsync(d => d.SourceID == odKey, ct);
                         if (existingOd != null) {
-                            // sacrifice: delete old DN so new Invoice gets the document number
-                            context.DeliveryNotes.Remove(existingOd);
                             odSacrificedDn++;
                         }
 
                         var invKey = $"{settings.FirmaAdi}:{header.QueryId}:ID";
                         var existingInv = await context.Invoices.FirstOrDefaultAsync(i => i.SourceID == invKey, ct);
                         if (existingInv != null) {
-                            context.Invoices.Remove(existingInv);
                             idSacrificedDn++;
                         }
                     }

@@ -175,6 +175,9 @@ public partial class DbSeeder
         int batchSize = 0;
         var orderNumberSeq = new Dictionary<string, int>(); // year -> seq
 
+        // One transaction covers every batch and the code sequence, so a failed save leaves no
+        // partial import behind to block the next run.
+        await using var tx = await _context.Database.BeginTransactionAsync();
         foreach (var header in headers)
         {
             // Find customer
@@ -382,6 +385,7 @@ public partial class DbSeeder
             salesOrderSeq.CurrentNumber = orderNumberSeq.Values.DefaultIfEmpty(0).Max() + 1;
             await _context.SaveChangesAsync();
         }
+        await tx.CommitAsync();
 
         Console.WriteLine($"[SEEDER] Sales order import complete: {totalOrders} orders, {totalLines} lines imported, {skippedNoCustomer + skippedNoDetails} skipped");
 

@@ -1,5 +1,6 @@
 using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
 using CYRIVIA.Application.DTOs.Migration;
 using CYRIVIA.Application.Interfaces.Migration;
 using CYRIVIA.Infrastructure.Data;
@@ -317,6 +318,12 @@ public class ValretorMigrationService :
             ? $"Server={s.server};Database={s.database};Trusted_Connection=True;Integrated Security=SSPI;TrustServerCertificate=True;MultipleActiveResultSets=True;Connect Timeout=30;Max Pool Size=200;Min Pool Size=0;Connection Lifetime=0;Packet Size=4096;Encrypt=False"
             : $"Server={s.server};Database={s.database};Integrated Security=False;User ID={s.username};Password={s.password};TrustServerCertificate=True;MultipleActiveResultSets=True;Connect Timeout=30;Max Pool Size=200;Min Pool Size=0;Connection Lifetime=0;Packet Size=4096;Encrypt=False";
 
+    // The target is the application's own database (appsettings.json's DefaultConnection), never
+    // the VALRETOR source that GetConnectionString points to.
+    private static string GetTargetConnectionString() =>
+        new ConfigurationBuilder().SetBasePath(AppContext.BaseDirectory).AddJsonFile("appsettings.json", optional: false).Build()
+            .GetConnectionString("DefaultConnection")!;
+
     private async Task<bool> TestConnectionAsync(string connectionString, CancellationToken ct)
     {
         try
@@ -340,7 +347,7 @@ public class ValretorMigrationService :
         {
             case DatabaseProvider.SqlServer:
                 {
-                    optionsBuilder.UseSqlServer(GetConnectionString(settings));
+                    optionsBuilder.UseSqlServer(GetTargetConnectionString());
 
                     CyriviaDbContext context = new(optionsBuilder.Options);
                     await context.Database.EnsureCreatedAsync();
@@ -348,7 +355,7 @@ public class ValretorMigrationService :
                 }
             case DatabaseProvider.PostgreSQL:
                 {
-                    optionsBuilder.UseNpgsql(GetConnectionString(settings));
+                    optionsBuilder.UseNpgsql(GetTargetConnectionString());
 
                     CyriviaDbContext context = new(optionsBuilder.Options);
                     await context.Database.EnsureCreatedAsync();

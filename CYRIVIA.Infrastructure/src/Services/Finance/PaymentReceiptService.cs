@@ -689,8 +689,8 @@ public class PaymentReceiptService : IPaymentReceiptService
     }
 
     /// <summary>
-    /// Any status except Cancelled can be cancelled, including Draft. Balances are reversed only
-    /// for receipts that were Confirmed.
+    /// Any status except Cancelled can be cancelled, including Draft. Balances, the invoice payment
+    /// and the ledger entry are reversed only for receipts that were Confirmed.
     /// </summary>
     public async Task<Result> CancelReceiptAsync(int receiptId, int userId, CancellationToken ct = default)
     {
@@ -733,6 +733,25 @@ public class PaymentReceiptService : IPaymentReceiptService
                         ? localAmount : -localAmount;
                 }
             }
+
+            // Fatura ödemesi ise onayda eklenen tutarı faturadan geri düş
+            if (receipt.DocumentType == "SALES_INVOICE" && receipt.DocumentId.HasValue)
+            {
+                var invoice = await ctx.SalesInvoices.FirstOrDefaultAsync(i => i.Id == receipt.DocumentId.Value, ct);
+                if (invoice != null)
+                {
+                    invoice.PaidAmount -= receipt.Amount;
+                    invoice.PaymentStatus = invoice.PaidAmount <= 0 ? CYRIVIA.Domain.Enums.Sales.PaymentStatus.Unpaid
+                        : invoice.PaidAmount >= invoice.TotalAmount ? CYRIVIA.Domain.Enums.Sales.PaymentStatus.Paid
+                        : CYRIVIA.Domain.Enums.Sales.PaymentStatus.Partial;
+                }
+            }
+
+            // Onayda yazılan muhasebe fişi ters kayıtla (storno) geri alınır
+            var storno = await _postingService.ReverseVoucherAsync(
+                CYRIVIA.Application.Interfaces.Accounting.AccountingReferenceTypes.PaymentReceipt, receipt.Id, userId, ct);
+            if (!storno.Success)
+                return Result.Failure($"Makbuz muhasebe hatasi: {storno.Error}");
         }
 
         ctx.Denetle("Finans", "Iptal", "PaymentReceipt", receipt.Id,

@@ -365,6 +365,17 @@ public class OperationsTests
         Assert.True((await svc.ReleaseAsync(emir.Data)).IsSuccess);
         Assert.True((await svc.StartAsync(emir.Data)).IsSuccess);
         Assert.False((await svc.ReleaseAsync(emir.Data)).IsSuccess);
+        // Teslime tamamlama: çıktı lotları hedef deponun rafına yazılır.
+        await using (var ctx = await db.Factory.CreateDbContextAsync())
+        {
+            foreach (var l in await ctx.PackagingOrderLines.Where(l => l.PackagingOrderId == emir.Data).ToListAsync()) l.ActualQuantity = l.PlannedQuantity;
+            await ctx.SaveChangesAsync();
+        }
+        var teslim = await sp.GetRequiredService<IPackagingStockService>().CompletePackagingToHandoffAsync(emir.Data, t.AnaDepo, t.Depo2, 1);
+        Assert.True(teslim.IsSuccess, teslim.ErrorMessage);
+        await using (var ctx = await db.Factory.CreateDbContextAsync())
+            Assert.Equal(new[] { (t.Depo2, (int?)t.Depo2Raf) },
+                (await ctx.InventoryLots.Where(l => l.SourceType == "PackagingOrder").ToListAsync()).Select(l => (l.WarehouseId, l.LocationId)));
         Assert.True((await svc.CancelAsync(emir.Data, "test")).IsSuccess);
         Assert.False((await svc.CreateFromBomAsync(new CreatePackagingOrderFromBomDto { BOMId = t.BaklavaBom })).IsSuccess);
 

@@ -34,10 +34,14 @@ public partial class PackagingStockService : IPackagingStockService
         CancellationToken cancellationToken = default)
     {
         // These parameters are accepted for the interface but do not affect the result. Output
-        // lots go to sourceWarehouseId.
-        _ = (targetWarehouseId, handedOverBy);
+        // lots go to the first active location (by code) of targetWarehouseId.
+        _ = (sourceWarehouseId, handedOverBy);
+        int hedefRaf;
+        await using (var ctx = await _contextFactory.CreateDbContextAsync(cancellationToken))
+            hedefRaf = await ctx.WarehouseLocations.Where(l => l.IsActive && l.WarehouseId == targetWarehouseId)
+                .OrderBy(l => l.LocationCode).Select(l => l.Id).FirstOrDefaultAsync(cancellationToken);
 
-        var result = await CreateOutputLotsAsync(packagingOrderId, sourceWarehouseId, cancellationToken);
+        var result = await CreateOutputLotsAsync(packagingOrderId, hedefRaf, cancellationToken);
         if (!result.IsSuccess || result.Data is null)
             return Result<PackagingCompletionResultDto>.Failure(result.ErrorMessage ?? "Paketlemeden stoga gecis basarisiz.");
 
@@ -52,7 +56,7 @@ public partial class PackagingStockService : IPackagingStockService
         {
             ProductionOrderId = null,
             ProductionOrderNumber = null,
-            TargetWarehouseId = sourceWarehouseId,
+            TargetWarehouseId = targetWarehouseId,
             MoveAsSecondQuantity = false,
             Message = mesaj
         });
@@ -151,8 +155,7 @@ public partial class PackagingStockService : IPackagingStockService
                     $"Paketleme emri bulunamadi. ID: {packagingOrderId}");
             }
 
-            // The value passed is handed on as a warehouse location id, even when the caller
-            // passes a warehouse id (see CompletePackagingToHandoffAsync).
+            // The value passed is handed on as a warehouse location id.
             var sonuc = await CiktiLotlariOlusturAsync(ctx, order, warehouseLocationId, DateTime.Now, cancellationToken);
             if (!sonuc.IsSuccess)
                 return Result<IEnumerable<InventoryLotDto>>.Failure(sonuc.ErrorMessage ?? "Çıktı lotları olusturulamadi");

@@ -466,6 +466,13 @@ public sealed class GarteviaStandIn : IDisposable
                 }
                 case "IsEDespatchUser":
                     return SoapResult(action, true, null, $"<Value>{Taxpayer(Val("vknTckn"), t => t.EDespatchUser).ToString().ToLowerInvariant()}</Value>");
+                case "GetDespatchUserAliases":
+                {
+                    // Each e-despatch alias is one <Items> entry: the receiver box (PK) and the sender box (GB).
+                    var t = _data.Taxpayers.FirstOrDefault(x => x.VknTckn == Val("vknTckn") && x.EDespatchUser);
+                    string Alias(string box, string type) => $"<Items><Alias>urn:mail:{box}@{t!.VknTckn}.example</Alias><Title>{Esc(t.Title)}</Title><Type>{type}</Type><FirstCreationTime>2020-01-01T00:00:00</FirstCreationTime></Items>";
+                    return SoapResult(action, true, null, t == null ? "" : $"<Value>{Alias("irsaliyepk", "PK")}{Alias("irsaliyegb", "GB")}</Value>");
+                }
                 default:
                     return SoapResult(action, false, $"Bilinmeyen işlem: {action}", "");
             }

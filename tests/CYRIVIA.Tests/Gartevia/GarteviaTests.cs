@@ -3,6 +3,8 @@ using CYRIVIA.Application.Interfaces.Accounting;
 using CYRIVIA.Domain.Entities.Integration;
 using CYRIVIA.Domain.Entities.MDM;
 using CYRIVIA.Domain.Entities.Purchasing;
+using CYRIVIA.Domain.Entities.Sales;
+using CYRIVIA.Infrastructure.Services.Sales;
 using CYRIVIA.Infrastructure.Services.Accounting;
 using Microsoft.EntityFrameworkCore;
 using CYRIVIA.Infrastructure.Services.Gartevia;
@@ -249,7 +251,7 @@ public class GarteviaTests
     }
 
     [Fact]
-    public async Task Vkn_kontrol_e_irsaliye_kullanicisina_evet_listede_olmayana_hayir_der()
+    public async Task Vkn_kontrol_e_irsaliye_kullanicisina_evet_listede_olmayana_hayir_der_etiketleri_okunur()
     {
         using var g = Baslat();
         await using var sp = Servisler(g);
@@ -257,9 +259,48 @@ public class GarteviaTests
 
         var evet = await irsaliye.IsEDespatchUserAsync(Musteri);
         var hayir = await irsaliye.IsEDespatchUserAsync("5555555555");
+        var etiketler = await irsaliye.GetUserAliasesAsync(Musteri);
 
         Assert.True(evet.IsSuccess && evet.Data, evet.Message);
         Assert.True(hayir.IsSuccess && !hayir.Data, hayir.Message);
+        Assert.Equal(new[] { ("PK", $"urn:mail:irsaliyepk@{Musteri}.example"), ("GB", $"urn:mail:irsaliyegb@{Musteri}.example") },
+            etiketler.Data!.Select(a => (a.Type, a.Alias)));
+    }
+
+    [Fact]
+    public async Task Satis_faturasinin_uuid_si_sira_numarasiyla_baglanir_numarasi_baska_faturada_gecince_baglanmaz()
+    {
+        var uuid = Guid.NewGuid().ToString();
+        using var g = Baslat(gelenFaturalar: new() { GelenFatura(uuid) });
+        await using var sp = Servisler(g);
+        await using var db = await TestDatabase.CreateAsync();
+        int faturaId, yediId;
+        await using (var ctx = await db.Factory.CreateDbContextAsync())
+        {
+            var para = new Currency { CurrencyCode = "TRY", CurrencyName = "Türk Lirası" };
+            ctx.Add(para);
+            await ctx.SaveChangesAsync();
+            var cari = new BusinessPartner { PartnerCode = "120.01", CompanyName = "Müşteri Market A.Ş.", PartnerType = Domain.Enums.BusinessPartnerType.Customer, CurrencyId = para.Id };
+            ctx.Add(cari);
+            await ctx.SaveChangesAsync();
+            // "20", gelen kutusundaki TED2026000000007'nin yılında geçer; sıra numarası 7'dir.
+            var fatura = new SalesInvoice { InvoiceNumber = "000020", InvoiceDate = new DateTime(2026, 3, 10), CustomerId = cari.Id, CurrencyId = para.Id, TotalAmount = 120m };
+            var yedi = new SalesInvoice { InvoiceNumber = "000007", InvoiceDate = new DateTime(2026, 3, 10), CustomerId = cari.Id, CurrencyId = para.Id, TotalAmount = 220m };
+            ctx.AddRange(fatura, yedi);
+            await ctx.SaveChangesAsync();
+            (faturaId, yediId) = (fatura.Id, yedi.Id);
+        }
+        var eFatura = ActivatorUtilities.CreateInstance<EInvoiceService>(db.Services,
+            sp.GetRequiredService<IGarteviaClient>(), sp.GetRequiredService<IOptions<GarteviaSettings>>());
+        await using var satisCtx = await db.Factory.CreateDbContextAsync();
+        var satis = new SalesInvoiceService(satisCtx, eFatura, null!);
+
+        var sonuc = await satis.FindAndLinkEInvoiceUUIDAsync(faturaId);
+
+        Assert.False(sonuc.IsSuccess, sonuc.Data);
+        Assert.Equal(uuid, (await satis.FindAndLinkEInvoiceUUIDAsync(yediId)).Data);
+        await using var kontrol = await db.Factory.CreateDbContextAsync();
+        Assert.Null((await kontrol.SalesInvoices.FindAsync(faturaId))!.EInvoiceUUID);
     }
 
     [Fact]

@@ -1525,7 +1525,7 @@ public class EDespatchService : IEDespatchService
         }
         else if (!string.IsNullOrEmpty(param?.VknTckn))
         {
-            // IsEDespatchUser: sorgulanan VKN/TCKN tek string değer
+            // IsEDespatchUser / GetDespatchUserAliases: sorgulanan VKN/TCKN tek string değer
             sb.AppendLine($"      <tem:vknTckn>{System.Security.SecurityElement.Escape(param.VknTckn)}</tem:vknTckn>");
         }
 
@@ -1910,6 +1910,30 @@ public class EDespatchService : IEDespatchService
 
                     return ServiceResult<object>.Success(resp, message);
                 }
+            }
+
+            // Alias listesi (GetDespatchUserAliases): her <Items> bir alias
+            if (action == "GetDespatchUserAliases")
+            {
+                var aliasResp = new DespatchUserAliasResponse { Aliases = new List<EDespatchUserAlias>() };
+                var aliasPos = 0;
+                while ((aliasPos = contentXml.IndexOf("<Items>", aliasPos, StringComparison.OrdinalIgnoreCase)) >= 0)
+                {
+                    var aliasEnd = contentXml.IndexOf("</Items>", aliasPos, StringComparison.OrdinalIgnoreCase);
+                    if (aliasEnd < 0) break;
+                    var itemXml = contentXml.Substring(aliasPos, aliasEnd + 8 - aliasPos);
+                    aliasResp.Aliases.Add(new EDespatchUserAlias
+                    {
+                        Alias = ExtractElement(itemXml, "Alias"),
+                        Title = ExtractElement(itemXml, "Title"),
+                        Type = ExtractElement(itemXml, "Type"),
+                        FirstCreationTime = DateTime.TryParse(ExtractElement(itemXml, "FirstCreationTime"), CultureInfo.InvariantCulture, DateTimeStyles.None, out var fct) ? fct : null,
+                        AliasCreationTime = DateTime.TryParse(ExtractElement(itemXml, "AliasCreationTime"), CultureInfo.InvariantCulture, DateTimeStyles.None, out var act) ? act : null
+                    });
+                    aliasPos = aliasEnd + 8;
+                }
+
+                return ServiceResult<object>.Success(aliasResp, message);
             }
 
             // Evet/hayır sonucu (IsEDespatchUser): <Value>true|false</Value>

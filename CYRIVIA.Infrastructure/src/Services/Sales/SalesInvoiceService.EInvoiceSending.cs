@@ -335,13 +335,14 @@ public partial class SalesInvoiceService : ISalesInvoiceService
                     i.InvoiceNumber.Equals(invoice.InvoiceNumber, StringComparison.OrdinalIgnoreCase));
                 if (match == null)
                 {
-                    // As a fallback, leading zeros are trimmed and a containment match is tried in
-                    // either direction, so "000123" can match "ABC2024000000123"; it is used only
-                    // when exactly one entry matches that way.
+                    // As a fallback, leading zeros are trimmed and compared with the 9-digit
+                    // sequence that ends a GİB number, also without leading zeros, so "000123"
+                    // matches "ABC2024000000123" but not "ABC2024000001123"; it is used only when
+                    // exactly one entry matches that way.
                     var invoiceNum = invoice.InvoiceNumber.TrimStart('0');
                     var containing = listResult.Data.Where(i =>
-                        !string.IsNullOrEmpty(i.InvoiceNumber) &&
-                        (i.InvoiceNumber.Contains(invoiceNum) || invoiceNum.Contains(i.InvoiceNumber))).ToList();
+                        !string.IsNullOrEmpty(i.InvoiceNumber) && i.InvoiceNumber.Length >= 9 &&
+                        i.InvoiceNumber[^9..].TrimStart('0') == invoiceNum).ToList();
                     match = containing.Count == 1 ? containing[0] : null;
                 }
                 // A match without a UUID does not stop the loop, so the other list is still

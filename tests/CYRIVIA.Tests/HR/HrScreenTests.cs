@@ -1,7 +1,12 @@
+using CYRIVIA.Desktop.Services;
 using CYRIVIA.Desktop.ViewModels;
+using CYRIVIA.Desktop.ViewModels.Communication;
 using CYRIVIA.Desktop.ViewModels.HR;
 using CYRIVIA.Domain.Entities.HR;
 using CYRIVIA.Domain.Entities.Maintenance;
+using CYRIVIA.Domain.Entities.Notification;
+using CYRIVIA.Domain.Entities.System;
+using CYRIVIA.Shared.Security;
 using CYRIVIA.Tests.Support;
 using Microsoft.EntityFrameworkCore;
 using Xunit;
@@ -9,7 +14,7 @@ using Xunit;
 namespace CYRIVIA.Tests.HR;
 
 /// <summary>
-/// İK ekranları ve ana sayfa, görünüm modelleri üzerinden (WPF'siz yollar) PostgreSQL'de.
+/// İK ekranları, ana sayfa ve bildirimler, görünüm modelleri üzerinden (WPF'siz yollar) PostgreSQL'de.
 /// </summary>
 public class HrScreenTests
 {
@@ -176,6 +181,33 @@ public class HrScreenTests
         Assert.False(vm.IsLoading);
         Assert.Null(vm.ErrorMessage);
         Assert.Equal((1, 2), (vm.PendingLeaveRequests, vm.OpenWorkOrders));
+    }
+
+    [Fact]
+    public async Task Notifications_a_filter_goes_back_to_page_one_and_the_end_date_keeps_its_day()
+    {
+        await using var db = await TestDatabase.CreateAsync();
+        await using (var ctx = await db.Factory.CreateDbContextAsync())
+        {
+            var kullanici = new User { Username = "ali", PasswordHash = PasswordHasher.Hash("x") };
+            var kanal = new NotificationChannel { Code = "APP", Name = "Uygulama" };
+            ctx.AddRange(kullanici, kanal);
+            await ctx.SaveChangesAsync();
+            foreach (var kategori in new[] { NotificationCategory.Alert, NotificationCategory.HR, NotificationCategory.HR })
+                ctx.Add(new UserNotification { UserId = kullanici.Id, NotificationLog = new NotificationLog { ChannelId = kanal.Id, UserId = kullanici.Id, Subject = "B", Category = kategori } });
+            await ctx.SaveChangesAsync();
+            await ctx.UserNotifications.ExecuteUpdateAsync(u => u.SetProperty(x => x.CreatedDate, DateTime.Today.AddHours(12)));
+        }
+        var auth = new AuthService(db.Factory);
+        Assert.True(await auth.LoginAsync("ali", "x"));
+        var vm = new UserNotificationsViewModel(db.Factory, auth) { PageSize = 1, DateTo = DateTime.Today };
+        await vm.LoadDataCommand.ExecuteAsync(null);
+        Assert.Equal(3, vm.TotalPages);
+
+        vm.CurrentPage = 3;
+        vm.SelectedCategory = "Alert";
+        await vm.LoadDataCommand.ExecuteAsync(null);
+        Assert.Equal((1, 1), (vm.CurrentPage, vm.Notifications.Count));
     }
 
     [Fact]

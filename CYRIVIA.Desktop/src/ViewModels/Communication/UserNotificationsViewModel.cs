@@ -171,10 +171,9 @@ public partial class UserNotificationsViewModel : PageViewModel
                 if (DateFrom.HasValue)
                     query = query.Where(un => un.CreatedDate >= DateFrom.Value);
 
-                // DateTo is compared against the full timestamp and is inclusive. A DateTo at
-                // midnight therefore admits nothing created later on that day.
+                // The end day is included whole, so rows created later that same day still match.
                 if (DateTo.HasValue)
-                    query = query.Where(un => un.CreatedDate <= DateTo.Value);
+                    query = query.Where(un => un.CreatedDate < DateTo.Value.Date.AddDays(1));
 
                 // Calculate total count
                 TotalCount = await query.CountAsync();
@@ -609,16 +608,19 @@ public partial class UserNotificationsViewModel : PageViewModel
 
     partial void OnSelectedCategoryChanged(string? value)
     {
+        CurrentPage = 1;
         _ = LoadDataAsync();
     }
 
     partial void OnSelectedPriorityChanged(string? value)
     {
+        CurrentPage = 1;
         _ = LoadDataAsync();
     }
 
     partial void OnSelectedReadStatusChanged(string? value)
     {
+        CurrentPage = 1;
         _ = LoadDataAsync();
     }
 }

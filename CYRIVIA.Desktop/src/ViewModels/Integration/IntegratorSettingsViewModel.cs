@@ -355,6 +355,14 @@ public partial class IntegratorSettingsViewModel : PageViewModel
             return;
         }
 
+        // The service connects with the default Gartevia entry's settings, so only that entry can
+        // be tested and take the result.
+        if (!SelectedIntegrator.IsDefault || SelectedIntegrator.Type != IntegratorType.Gartevia)
+        {
+            SetError("Bağlantı testi varsayılan Gartevia entegratörünün ayarlarıyla yapılır; önce bu entegratörü varsayılan yapın");
+            return;
+        }
+
         try
         {
             IsLoading = true;

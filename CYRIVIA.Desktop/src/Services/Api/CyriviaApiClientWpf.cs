@@ -363,7 +363,7 @@ public class ApiHatasiW
     // "error" (kısa kod) + "mesaj" (Türkçe açıklama).
     public string? Error { get; set; }
     public string? Mesaj { get; set; }
-    public string? Aciklama => string.IsNullOrWhiteSpace(Error) ? Mesaj : Error;
+    public string? Aciklama => string.IsNullOrWhiteSpace(Mesaj) ? Error : Mesaj;
 }
 
 /// <summary>Login / Refresh yanıtı.</summary>

@@ -242,8 +242,22 @@ public partial class CustomerTransactionsViewModel : ModernListPageViewModel<Cur
             ExchangeRate = source.ExchangeRate,
             AmountInLocalCurrency = source.AmountInLocalCurrency,
             DocumentType = source.DocumentType,
+            DocumentId = source.DocumentId,
             DocumentNumber = source.DocumentNumber,
-            Description = source.Description
+            Description = source.Description,
+            SupplierId = source.SupplierId,
+            BalanceAfter = source.BalanceAfter,
+            OpenAmount = source.OpenAmount,
+            ClosedAmount = source.ClosedAmount,
+            IsClosed = source.IsClosed,
+            IsAccounted = source.IsAccounted,
+            PaymentTermId = source.PaymentTermId,
+            CreatedDate = source.CreatedDate,
+            CreatedBy = source.CreatedBy,
+            ModifiedDate = source.ModifiedDate,
+            ModifiedBy = source.ModifiedBy,
+            IsActive = source.IsActive,
+            IsDeleted = source.IsDeleted
         };
     }
 
@@ -285,8 +299,9 @@ public partial class CustomerTransactionsViewModel : ModernListPageViewModel<Cur
         // When no item is passed, the current selection is used, as in Edit.
         item ??= SelectedItem;
         if (item == null) { SetError("Lütfen bir hareket seçiniz."); return Task.CompletedTask; }
-        // Edit clears IsViewMode, so view mode is switched on only after it returns.
-        Edit(item); // hareket her zaman Edit düzeni + trigger ile doldurulur
+        // The base Edit is called past the lock on document entries, since viewing changes nothing;
+        // view mode is switched on after it returns.
+        base.Edit(item); // hareket her zaman Edit düzeni + trigger ile doldurulur
         IsViewMode = true;
         return Task.CompletedTask;
     }
@@ -337,6 +352,9 @@ public partial class CustomerTransactionsViewModel : ModernListPageViewModel<Cur
             ClearError();
 
             await using var context = await _contextFactory.CreateDbContextAsync();
+            // The customer the entry had before this edit, whose balance must also drop it when it moves.
+            var oncekiMusteriId = IsNewRecord ? null : await context.CurrentAccountTransactions
+                .Where(t => t.Id == EditingItem.Id).Select(t => t.CustomerId).FirstOrDefaultAsync();
 
             // The debit amount wins whenever it is positive; otherwise the credit amount is used.
             // Validation allows both to be set, so an entry with debit 100 and credit 40 stores
@@ -377,6 +395,9 @@ public partial class CustomerTransactionsViewModel : ModernListPageViewModel<Cur
             if (EditingItem.CustomerId.HasValue)
                 await CurrentAccountBalanceUpdater.RecalculateAsync(
                     context, CurrentAccountType.Customer, EditingItem.CustomerId.Value, EditingItem.CurrencyId);
+            if (oncekiMusteriId.HasValue && oncekiMusteriId != EditingItem.CustomerId)
+                await CurrentAccountBalanceUpdater.RecalculateAsync(
+                    context, CurrentAccountType.Customer, oncekiMusteriId.Value, EditingItem.CurrencyId);
             await context.SaveChangesAsync();
 
             IsEditing = false;

@@ -332,4 +332,44 @@ public class WarehouseScreenTests
             Assert.True(once != await LotMiktariAsync(db, t.SekerLot), $"{tip} stoğu değiştirmedi");
         }
     }
+
+    [Fact]
+    public async Task ManualStockEntry_ReceiptLotNumberTypedLast_EnablesNext()
+    {
+        var (db, sp, t) = await KurAsync();
+        await using var _ = db;
+        var vm = new CreateInventoryTransactionViewModel(db.Factory, sp.GetRequiredService<IInventoryService>(), null!);
+        await vm.InitializeAsync();
+        vm.SelectedTransactionType = InventoryTransactionType.Receipt;
+        vm.NextStepCommand.Execute(null);
+        vm.SelectedProduct = vm.Products.Single(p => p.Id == t.Seker);
+        vm.SelectedUnit = vm.Units.Single(u => u.Id == t.Kg);
+        vm.Quantity = 5m;
+
+        vm.GenerateLotNumberCommand.Execute(null);
+
+        Assert.True(vm.CanGoNext);
+    }
+
+    [Fact]
+    public async Task ManualStockEntry_IssueFromALotNumberNotInStock_SavesNoMovement()
+    {
+        var (db, sp, t) = await KurAsync();
+        await using var _ = db;
+        var vm = new CreateInventoryTransactionViewModel(db.Factory, sp.GetRequiredService<IInventoryService>(), null!);
+        await vm.InitializeAsync();
+        vm.SelectedTransactionType = InventoryTransactionType.Issue;
+        vm.NextStepCommand.Execute(null);
+        vm.SelectedProduct = vm.Products.Single(p => p.Id == t.Seker);
+        await BekleAsync(() => vm.SelectedLot != null);
+        (vm.SelectedUnit, vm.Quantity, vm.LotNumber) = (vm.Units.Single(u => u.Id == t.Kg), 5m, "SKR-YOK");
+        vm.NextStepCommand.Execute(null);
+        vm.NextStepCommand.Execute(null);
+
+        await vm.SaveTransactionCommand.ExecuteAsync(null);
+
+        Assert.Contains("SKR-YOK", vm.ErrorMessage);
+        await using var kontrol = await db.Factory.CreateDbContextAsync();
+        Assert.False(await kontrol.InventoryTransactions.AnyAsync(m => m.LotNumber == "SKR-YOK"));
+    }
 }

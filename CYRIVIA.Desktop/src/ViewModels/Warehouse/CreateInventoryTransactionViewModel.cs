@@ -300,6 +300,11 @@ public partial class CreateInventoryTransactionViewModel : PageViewModel
         ValidateCurrentStep();
     }
 
+    partial void OnLotNumberChanged(string value)
+    {
+        ValidateCurrentStep();
+    }
+
     partial void OnStockSearchTextChanged(string value)
     {
         FilterWarehouseStock();
@@ -538,12 +543,14 @@ public partial class CreateInventoryTransactionViewModel : PageViewModel
             };
 
             // Saved on its own first. The lot update below runs a second SaveChangesAsync on the
-            // same context.
+            // same context, and both commit together in one transaction.
+            await using var tx = await context.Database.BeginTransactionAsync();
             context.Set<InventoryTransaction>().Add(transaction);
             await context.SaveChangesAsync();
 
             // Lot stok miktarını güncelle
             await UpdateInventoryLotAsync(context);
+            await tx.CommitAsync();
 
             // Navigation happens only after both saves succeed. On an error the user stays on the
             // summary step and sees the message.
@@ -561,8 +568,8 @@ public partial class CreateInventoryTransactionViewModel : PageViewModel
 
     /// <summary>
     /// Applies the saved movement to the matching lot, looked up by warehouse, product and lot
-    /// number. The movement row is already saved by the caller, so if this step throws, the
-    /// movement stays in place and the lot is not changed.
+    /// number. The caller's transaction is not committed if this step throws, so the movement is
+    /// rolled back with the lot. A lot that is not found fails every type but the receipt types.
     /// </summary>
     private async Task UpdateInventoryLotAsync(CyriviaDbContext context)
     {
@@ -634,6 +641,10 @@ public partial class CreateInventoryTransactionViewModel : PageViewModel
                 ReceivedDate = DateTime.Now
             };
             context.Set<InventoryLot>().Add(lot);
+        }
+        else
+        {
+            throw new InvalidOperationException($"Lot bulunamadi: {actualLotNumber}");
         }
 
         await context.SaveChangesAsync();

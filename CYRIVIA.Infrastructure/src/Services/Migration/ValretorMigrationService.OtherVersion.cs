@@ -520,8 +520,8 @@ public partial class ValretorMigrationService
         IProgress<MigrationProgress>? progress = null,
         CancellationToken ct = default)
     {
-        // Loads every VALRETOR product in pages of 500, closes all open "Standart" prices, then adds
-        // new prices dated today.
+        // Loads every VALRETOR product in pages of 500, closes all open "Standart" and "Maliyet"
+        // prices, then adds new prices dated today.
         var result = new MigrationResult { Module = "Ürün Fiyat Listeleri", StartTime = DateTime.Now };
 
         try
@@ -580,12 +580,12 @@ public partial class ValretorMigrationService
                     productByCode.TryAdd(p.LegacyCode.Trim(), p);
             }
 
-            // 4. Mevcut standart fiyatların geçerliliğini bugün itibarıyla kapat
+            // 4. Mevcut standart ve maliyet fiyatlarının geçerliliğini bugün itibarıyla kapat
             var existingPrices = await context.PriceLists
-                .Where(pl => pl.PriceListType == "Standart" && pl.ValidTo == null)
+                .Where(pl => (pl.PriceListType == "Standart" || pl.PriceListType == "Maliyet") && pl.ValidTo == null)
                 .ToListAsync(ct);
-            // Open standard prices end today and are saved before any new rows are added. This
-            // closure stays in place even if the later save fails.
+            // Open standard and cost prices end today and are saved before any new rows are added.
+            // This closure stays in place even if the later save fails.
             foreach (var ep in existingPrices)
             {
                 ep.ValidTo = DateTime.Today;

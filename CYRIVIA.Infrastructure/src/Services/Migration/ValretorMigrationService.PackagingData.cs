@@ -48,10 +48,9 @@ public partial class ValretorMigrationService
             // CYRIVIA DbContext ile çalış - IDbContextFactory kullan
             await using var context = await _contextFactory.CreateDbContextAsync(ct);
             
-            // ToDictionaryAsync throws if two products share a ProductCode. That exception reaches
-            // the outer catch and ends the import.
-            var existingProducts = await context.Set<Product>()
-                .ToDictionaryAsync(p => p.ProductCode, p => p, ct);
+            // When two products share a ProductCode, the first one keeps the code.
+            var existingProducts = (await context.Set<Product>().ToListAsync(ct))
+                .DistinctBy(p => p.ProductCode).ToDictionary(p => p.ProductCode, p => p);
             
             // Birim Kodu -> Birim Id eşleştirmesi
             var unitCodeMap = await context.Set<Unit>().ToDictionaryAsync(u => u.UnitCode, u => u.Id, ct);

@@ -249,15 +249,19 @@ namespace CYRIVIA.Infrastructure.Services.Migration
                             else if (isInputLine)
                             {
                                 // Packaging inputs create only a negative consumption movement. No
-                                // line or lot is written, and because nothing is checked for
-                                // existing records, a rerun adds the movement again.
+                                // line or lot is written, so an existing movement is matched by
+                                // order, product and lot, and a rerun skips it instead of adding
+                                // it again.
+                                var consumedLot = finalLot ?? $"VALRETOR-PKT-TKT-{sourceDocNumber}-{lineNumberCounter}";
+                                if (await context.Set<InventoryTransaction>().AnyAsync(t => t.ReferenceType == "PackagingConsumption" && t.ReferenceId == packagingOrderId && t.ProductId == productId && t.LotNumber == consumedLot, ct))
+                                { result.SkippedCount++; continue; }
                                 var sourceTx = new InventoryTransaction
                                 {
                                     TransactionDate = dto.UR_SKTT ?? DateTime.UtcNow,
                                     TransactionType = InventoryTransactionType.ProductionConsumption,
                                     WarehouseId = targetWarehouseId,
                                     ProductId = productId,
-                                    LotNumber = finalLot ?? $"VALRETOR-PKT-TKT-{sourceDocNumber}-{lineNumberCounter}",
+                                    LotNumber = consumedLot,
                                     Quantity = -dto.UR_ADET,
                                     UnitId = defaultUnitId,
                                     ReferenceType = "PackagingConsumption",

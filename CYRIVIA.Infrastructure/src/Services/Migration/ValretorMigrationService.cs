@@ -438,9 +438,9 @@ public partial class ValretorMigrationService : IValretorMigrationService
             // skipped for having no match are still included in it.
             result.TotalRecords = allValretorProducts.Count(k => k.STK_PAKET_ICI > 0 || k.STK_KOLI_ICI > 0);
 
-            // 3. Load CYRIVIA products by ProductCode
-            var cyriviaProducts = await context.Set<Product>()
-                .ToDictionaryAsync(p => p.ProductCode, p => p, ct);
+            // 3. Load CYRIVIA products by ProductCode; when codes repeat, the first product keeps it
+            var cyriviaProducts = (await context.Set<Product>().ToListAsync(ct))
+                .DistinctBy(p => p.ProductCode).ToDictionary(p => p.ProductCode, p => p);
 
             // 4. Load existing Unit IDs for AD, GR, KG and KOL
             var unitMap = await context.Set<Unit>()

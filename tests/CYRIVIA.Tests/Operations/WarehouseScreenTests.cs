@@ -372,4 +372,29 @@ public class WarehouseScreenTests
         await using var kontrol = await db.Factory.CreateDbContextAsync();
         Assert.False(await kontrol.InventoryTransactions.AnyAsync(m => m.LotNumber == "SKR-YOK"));
     }
+
+    [Theory]
+    [InlineData(InventoryTransactionType.Issue)]
+    [InlineData(InventoryTransactionType.Quarantine)]
+    public async Task ManualStockEntry_TakingMoreThanTheLotHas_SavesNothing(InventoryTransactionType tip)
+    {
+        var (db, sp, t) = await KurAsync();
+        await using var _ = db;
+        var vm = new CreateInventoryTransactionViewModel(db.Factory, sp.GetRequiredService<IInventoryService>(), null!);
+        await vm.InitializeAsync();
+        vm.SelectedTransactionType = tip;
+        vm.NextStepCommand.Execute(null);
+        vm.SelectedProduct = vm.Products.Single(p => p.Id == t.Seker);
+        await BekleAsync(() => vm.SelectedLot != null);
+        (vm.SelectedUnit, vm.Quantity) = (vm.Units.Single(u => u.Id == t.Kg), 60m);
+        vm.NextStepCommand.Execute(null);
+        vm.NextStepCommand.Execute(null);
+
+        await vm.SaveTransactionCommand.ExecuteAsync(null);
+
+        Assert.Contains("Yetersiz stok", vm.ErrorMessage);
+        Assert.Equal(50m, await LotMiktariAsync(db, t.SekerLot));
+        await using var kontrol = await db.Factory.CreateDbContextAsync();
+        Assert.False(await kontrol.InventoryTransactions.AnyAsync(m => m.Quantity == 60m));
+    }
 }

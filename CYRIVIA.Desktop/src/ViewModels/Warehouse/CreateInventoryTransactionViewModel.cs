@@ -598,8 +598,9 @@ public partial class CreateInventoryTransactionViewModel : PageViewModel
 
                 case InventoryTransactionType.Issue:
                 case InventoryTransactionType.Reserve:
-                    // Nothing here stops the lot from going negative. IsOverAllocated only signals
-                    // this in the UI; it does not block Next or Save.
+                    // IsOverAllocated only signals this in the UI; the lot as saved is checked here.
+                    if (lot.AvailableQuantity < Quantity)
+                        throw new InvalidOperationException($"Yetersiz stok. Lot: {lot.LotNumber}, Mevcut: {lot.AvailableQuantity}, Istenen: {Quantity}");
                     lot.Quantity -= Quantity;
                     lot.AvailableQuantity -= Quantity;
                     break;
@@ -611,6 +612,8 @@ public partial class CreateInventoryTransactionViewModel : PageViewModel
                 case InventoryTransactionType.Quarantine:
                     lot.Quantity -= Quantity;
                     var fromQuarantine = Math.Min(lot.QuarantineQuantity, Quantity);
+                    if (lot.AvailableQuantity < Quantity - fromQuarantine)
+                        throw new InvalidOperationException($"Yetersiz stok. Lot: {lot.LotNumber}, Mevcut: {lot.AvailableQuantity + fromQuarantine}, Istenen: {Quantity}");
                     lot.QuarantineQuantity -= fromQuarantine;
                     lot.AvailableQuantity -= (Quantity - fromQuarantine);
                     break;

@@ -44,6 +44,7 @@ public sealed class GarteviaStandIn : IDisposable
         public XElement? Despatch;
         public int StatusCode;
         public string StatusText = "";
+        public string? RejectReason;
         public bool Draft;
         public string EnvelopeId = Guid.NewGuid().ToString();
         public DateTime CreatedUtc = DateTime.UtcNow;
@@ -462,6 +463,7 @@ public sealed class GarteviaStandIn : IDisposable
                     if (d == null) return SoapResult(action, false, "İrsaliye bulunamadı", "");
                     if (d.StatusCode != 1000) return SoapResult(action, false, "İrsaliye daha önce yanıtlanmış", "");
                     (d.StatusCode, d.StatusText) = action == "AcceptDespatch" ? (1200, "Kabul edildi") : (1300, "Reddedildi");
+                    if (action == "RejectDespatch") d.RejectReason = Val("rejectReason");
                     return SoapResult(action, true, d.StatusText, "");
                 }
                 case "IsEDespatchUser":
@@ -488,4 +490,7 @@ public sealed class GarteviaStandIn : IDisposable
 
     /// <summary>Status code the stand-in holds for an incoming despatch (1000 waiting, 1200 accepted, 1300 rejected).</summary>
     public int InboxDespatchStatus(string uuid) { lock (_gate) return Find(_inboxDespatches, uuid)?.StatusCode ?? 0; }
+
+    /// <summary>Reason the stand-in received when an incoming despatch was rejected.</summary>
+    public string? InboxDespatchRejectReason(string uuid) { lock (_gate) return Find(_inboxDespatches, uuid)?.RejectReason; }
 }

@@ -242,6 +242,7 @@ public class GarteviaTests
         Assert.True((await irsaliye.AcceptDespatchAsync(a)).IsSuccess);
         Assert.True((await irsaliye.RejectDespatchAsync(b, "Eksik teslimat")).IsSuccess);
         Assert.Equal((1200, 1300), (g.InboxDespatchStatus(a), g.InboxDespatchStatus(b)));
+        Assert.Equal("Eksik teslimat", g.InboxDespatchRejectReason(b));
 
         var tekrar = await irsaliye.RejectDespatchAsync(a, "geç");
         Assert.False(tekrar.IsSuccess);

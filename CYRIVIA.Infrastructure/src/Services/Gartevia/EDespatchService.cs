@@ -1517,10 +1517,14 @@ public class EDespatchService : IEDespatchService
             {
                 // Common/ListOfString — QuerySingle* için tek elemanlı liste
                 sb.AppendLine(@"      <tem:despatchIds xmlns:arr=""http://schemas.microsoft.com/2003/10/Serialization/Arrays"">");
-                // `RejectReason` and `VknTckn` are never written into the body. Only the uuid
-                // reaches the service for the actions handled here.
+                // `VknTckn` is never written into the body; a reject reason follows the ids as
+                // `rejectReason`.
                 sb.AppendLine($"        <arr:string>{System.Security.SecurityElement.Escape(param.Uuid)}</arr:string>");
                 sb.AppendLine(@"      </tem:despatchIds>");
+                if (!string.IsNullOrEmpty(param.RejectReason))
+                {
+                    sb.AppendLine($"      <tem:rejectReason>{System.Security.SecurityElement.Escape(param.RejectReason)}</tem:rejectReason>");
+                }
             }
         }
         else if (!string.IsNullOrEmpty(param?.VknTckn))

@@ -388,6 +388,34 @@ public class OperationsTests
     }
 
     [Fact]
+    public async Task PackagingOrder_SourceIsConsumedOnce_ASecondCallIsRefused()
+    {
+        var (db, sp, t) = await KurAsync();
+        await using var _ = db;
+        int emirId;
+        await using (var ctx = await db.Factory.CreateDbContextAsync())
+        {
+            var emir = new PackagingOrder
+            {
+                OrderNumber = "PKT-T1", SourceProductId = t.Un, PlannedSourceQuantity = 10m, SourceUnitId = t.Kg,
+                SourceWarehouseId = t.AnaDepo, Status = PackagingOrderStatus.InProgress
+            };
+            ctx.Add(emir);
+            await ctx.SaveChangesAsync();
+            emirId = emir.Id;
+        }
+        var stok = sp.GetRequiredService<IPackagingStockService>();
+
+        var ilk = await stok.ConsumeSourceMaterialAsync(emirId, t.AnaDepo);
+        var ikinci = await stok.ConsumeSourceMaterialAsync(emirId, t.AnaDepo);
+
+        Assert.True(ilk.IsSuccess, ilk.ErrorMessage);
+        Assert.False(ikinci.IsSuccess);
+        await using var kontrol = await db.Factory.CreateDbContextAsync();
+        Assert.Equal(90m, (await kontrol.InventoryLots.SingleAsync(l => l.Id == t.UnLot)).AvailableQuantity);
+    }
+
+    [Fact]
     public async Task Requisition_IsApprovedAndConvertedIntoAPurchaseOrder_ButNotByItsOwnRequester()
     {
         var (db, sp, t) = await KurAsync();

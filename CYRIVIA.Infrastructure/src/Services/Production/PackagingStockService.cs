@@ -104,9 +104,20 @@ public partial class PackagingStockService : IPackagingStockService
                     $"Paketleme emri uygun durumda degil. Durum: {order.Status}");
             }
 
+            // Source already consumed for this order is not deducted a second time.
+            if (await ctx.Set<InventoryTransaction>().AnyAsync(t =>
+                    t.ReferenceType == "PackagingOrder" &&
+                    t.ReferenceId == order.Id &&
+                    t.ProductId == order.SourceProductId &&
+                    t.TransactionType == InventoryTransactionType.ProductionConsumption, cancellationToken))
+            {
+                return Result<IEnumerable<PackagingConsumptionDto>>.Failure(
+                    "Bu emir icin kaynak tuketimi zaten yapilmis.");
+            }
+
             var allUnits = await ctx.Units.AsNoTracking().ToListAsync(cancellationToken);
-            // The actual quantity takes priority over the planned one when it has been entered, so
-            // a re-run consumes the recorded amount. A user id of 0 is written as TransactedBy.
+            // The actual quantity takes priority over the planned one when it has been entered. A
+            // user id of 0 is written as TransactedBy.
             var tuketim = await KaynakTuketAsync(ctx, order, warehouseId, 0, DateTime.Now, allUnits, cancellationToken,
                 stratejiyeUy: true, istenenMiktar: order.ActualSourceQuantity > 0
                     ? order.ActualSourceQuantity

@@ -250,7 +250,8 @@ public partial class StockTransferService(CyriviaDbContext context) : IStockTran
 
         // This compares accepted amounts against the shipped amount given in the request, which
         // the loop below stores on the transfer line. One short line makes the whole
-        // transfer PartialReceived. Lines not in the request never affect this flag.
+        // transfer PartialReceived. Shipped lines missing from the request also make it
+        // PartialReceived (see below).
         bool isPartial = dto.Details.Any(d => 
         {
             var transferDetail = transfer.Details.FirstOrDefault(td => td.Id == d.DetailId);
@@ -357,9 +358,10 @@ public partial class StockTransferService(CyriviaDbContext context) : IStockTran
         var unprocessedDetails = transfer.Details.Where(d => d.ShippedQuantity > 0 && dto.Details.All(x => x.DetailId != d.Id));
         // These are lines that still had a shipped quantity but were missing from the request.
         // Their ShippedQuantity is returned to the source lot.
-        // Their shipped amount is reset to zero.
+        // Their shipped amount is reset to zero, and the transfer is not fully received.
         foreach (var leftover in unprocessedDetails)
         {
+            isPartial = true;
             var leftoverQty = leftover.ShippedQuantity;
             leftover.ShippedQuantity = 0m; // Nullify eDespatch submission volume
             
@@ -387,7 +389,8 @@ public partial class StockTransferService(CyriviaDbContext context) : IStockTran
             }
         }
 
-        // Received is set only when no listed line accepted less than its earlier shipped amount.
+        // Received is set only when no listed line accepted less than its earlier shipped amount and
+        // no shipped line was left out of the request.
         if (isPartial)
         {
             transfer.StatusId = StockTransferStatus.PartialReceived;
